@@ -1,0 +1,5 @@
+namespace NanoCADBridge;
+
+internal static partial class CadModifier
+{
+}

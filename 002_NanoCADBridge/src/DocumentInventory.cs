@@ -1,0 +1,3 @@
+using System.Buffers.Binary;using System.Security.Cryptography;
+using Teigha.DatabaseServices;using N=NanoCAD.Contracts;
+namespace NanoCADBridge;internal static class DocumentInventory{internal static object Fingerprint(BlockTableRecord model){using var h=IncrementalHash.CreateHash(HashAlgorithmName.SHA256);Span<byte> b=stackalloc byte[8];long n=0;foreach(ObjectId id in model){if(id.IsErased||id.IsEffectivelyErased)continue;BinaryPrimitives.WriteInt64LittleEndian(b,id.Handle.Value);h.AppendData(b);n++;}return new{top_level_entities_loaded=n,drawing_document_fingerprint_sha256=Convert.ToHexString(h.GetHashAndReset())};}}

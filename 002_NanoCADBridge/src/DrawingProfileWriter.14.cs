@@ -1,0 +1,105 @@
+using System.Collections.Generic;
+using System.Text.Json;
+using NanoCAD.Contracts;
+using Multicad;
+using ObjectId = Teigha.DatabaseServices.ObjectId;
+
+namespace NanoCADBridge;
+
+internal static partial class DrawingProfileWriter
+{
+    private sealed partial record Consumer
+    {
+        /// <summary>
+        /// Each property is init-only, so a Consumer is fixed once built and can only be changed by
+        /// copying it with a with-expression.
+        /// </summary>
+        public McObjectId[] Projections
+        {
+            get => aayv;
+            init => aayv = value;
+        }
+
+        public string[] Sources
+        {
+            get => aayw;
+            init => aayw = value;
+        }
+
+        public double Height
+        {
+            get => aayx;
+            init => aayx = value;
+        }
+
+        public ProcessedBody Processed
+        {
+            get => aayy;
+            init => aayy = value;
+        }
+
+        public RevolvedBody Revolved
+        {
+            get => aayz;
+            init => aayz = value;
+        }
+
+        public RetainedSweepBody RetainedSweeps
+        {
+            get => aaza;
+            init => aaza = value;
+        }
+    }
+
+    /// <summary>
+    /// Identifies a history feature by its feature, profile and sketch ids. Placement defaults to
+    /// null, so callers may omit it.
+    /// </summary>
+    internal sealed record TailFeature(
+        McObjectId Feature,
+        McObjectId Profile,
+        McObjectId Sketch,
+        string Operation,
+        ModelExtrusionSpec Definition,
+        string GeometryIdentity,
+        ModelPlacement? Placement = null);
+
+    /// <summary>
+    /// Keeps the sketch that was touched apart from the feature's own Sketch; the two ids need not
+    /// be the same.
+    /// </summary>
+    private sealed record ProcessedBody(
+        McObjectId Sketch,
+        McObjectId Feature,
+        McObjectId[] Projections,
+        string[] Sources,
+        double Height,
+        string Fingerprint,
+        McObjectId TouchedSketch);
+
+    /// <summary>
+    /// Groups the relations and variables to remove together with the McObjectId stored as User.
+    /// </summary>
+    private sealed record RemovalPlan(
+        Relation[] Relations,
+        DrawingVariableState[] Variables,
+        McObjectId User);
+
+    private sealed partial record RetainedSweepBody(
+        McObjectId Body,
+        McObjectId Sketch,
+        string Owner,
+        string SourceId,
+        string ConstraintId,
+        string SourceVariable,
+        double Radius,
+        McObjectId[] Projections,
+        string[] Sources,
+        JsonElement Protected,
+        DrawingRetainedShape366[] Shapes,
+        DrawingRetainedSweepConsumer366[] Consumers,
+        HashSet<ObjectId> Inventory,
+        ModelViewFollowers.Snapshot Views,
+        JsonElement[] Constraints,
+        string[] Warnings);
+}

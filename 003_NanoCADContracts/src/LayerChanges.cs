@@ -1,0 +1,22 @@
+using System.Text.Json.Nodes;
+using System.Text.Json.Serialization;
+
+namespace NanoCAD.Contracts;
+
+/// <summary>
+/// The OPTIONAL mutable-field set of a layer edit. Fields present in the edit set the target layer's
+/// corresponding property; fields ABSENT leave that property unchanged.
+///
+/// The caller declares the colour as <paramref name="ColorAci"/> or <paramref name="ColorRgb"/>.
+/// </summary>
+public sealed record LayerChanges(
+    int? ColorAci,
+    string? Linetype,
+    int? LineweightHundredthMm,
+    bool? IsOff,
+    bool? IsFrozen,
+    bool? IsLocked,
+    bool? IsPlottable,
+    RgbColor? ColorRgb = null,
+    TransparencyChange? Transparency = null,
+    string? Description = null);

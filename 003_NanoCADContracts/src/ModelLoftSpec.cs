@@ -1,0 +1,6 @@
+namespace NanoCAD.Contracts;
+/// <summary>
+/// A loft built from extrusion-shaped sections along one path, with guide handles grouped per
+/// guide.
+/// </summary>
+public sealed record ModelLoftSpec(ModelExtrusionSpec[] Sections,string PathHandle,string[][] GuideHandles):EntitySpec;
