@@ -1,6 +1,6 @@
 using System.Text.Json.Nodes;
 
-namespace EvviVel.McpServer;
+namespace NanoCAD.McpServer;
 
 internal static class AssociativeArraySchema441
 {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
 
-namespace EvviVel.Contracts;
+namespace NanoCAD.Contracts;
 
 /// <summary>Validates native associative polar and path array create/edit requests.</summary>
 public static class AssociativeArrayValidation441

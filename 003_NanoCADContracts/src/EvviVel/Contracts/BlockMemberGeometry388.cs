@@ -1,4 +1,4 @@
-namespace EvviVel.Contracts;
+namespace NanoCAD.Contracts;
 
 /// <summary>
 /// Every member carries Start, End and Center; the optional fields hold only the shape data its

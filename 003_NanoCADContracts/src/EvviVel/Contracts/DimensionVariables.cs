@@ -1,4 +1,4 @@
-namespace EvviVel.Contracts;
+namespace NanoCAD.Contracts;
 
 /// <summary>
 /// Current values of all AutoCAD-compatible dimension variables for a drawing.

@@ -1,4 +1,4 @@
-namespace EvviVel.Contracts;
+namespace NanoCAD.Contracts;
 
 public sealed record SnapshotPage<T>(T[] items, int total_count, int returned_count, bool complete, string? next_cursor, string selection_revision);
 /// <summary>

@@ -2,7 +2,7 @@
 using System;
 using System.Text.Json.Serialization;
 
-namespace EvviVel.Contracts;
+namespace NanoCAD.Contracts;
 
 /// <summary>
 /// Public Story 8 drawing-profile edit carrier. The existing Story 7 identity

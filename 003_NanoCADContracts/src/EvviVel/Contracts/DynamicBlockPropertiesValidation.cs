@@ -5,7 +5,7 @@ using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
-namespace EvviVel.Contracts;
+namespace NanoCAD.Contracts;
 
 /// <summary>
 /// Validation for the single-representation editor's current mutator.

@@ -1,7 +1,7 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 
-namespace EvviVel.Contracts;
+namespace NanoCAD.Contracts;
 
 public sealed record CircularLoftSection(Point3 Center, double Radius);
 

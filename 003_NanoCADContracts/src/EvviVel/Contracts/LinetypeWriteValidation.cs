@@ -1,6 +1,6 @@
 using System.Text.Json;
 
-namespace EvviVel.Contracts;
+namespace NanoCAD.Contracts;
 
 public static class LinetypeWriteValidation
 {

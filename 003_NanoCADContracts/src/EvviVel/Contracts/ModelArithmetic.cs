@@ -1,7 +1,7 @@
 using System.Globalization;
 using System.Text;
 
-namespace EvviVel.Contracts;
+namespace NanoCAD.Contracts;
 
 /// <summary>
 /// Immutable arithmetic restricted to numeric literals, references and + - * /.

@@ -1,4 +1,4 @@
-namespace EvviVel.Contracts;
+namespace NanoCAD.Contracts;
 
 using System.Text.Json;
 

@@ -1,4 +1,4 @@
-namespace EvviVel.Contracts;
+namespace NanoCAD.Contracts;
 
 /// <summary>
 /// Per-index record of one pattern element: its source and body, the

@@ -1,4 +1,4 @@
-namespace EvviVel.Contracts;
+namespace NanoCAD.Contracts;
 
 /// <summary>
 /// Typed mirror of a <c>placement</c> payload: a kind, one vector, and an

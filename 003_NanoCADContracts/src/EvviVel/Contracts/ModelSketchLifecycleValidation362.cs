@@ -1,5 +1,5 @@
 using System.Text.Json;
-namespace EvviVel.Contracts;
+namespace NanoCAD.Contracts;
 public static class ModelSketchLifecycleValidation362
 {
     static DomainException Invalid(string path,string message)=>new("INVALID_ARGUMENT",message,false,new{path});

@@ -1,4 +1,4 @@
-namespace EvviVel.Contracts;
+namespace NanoCAD.Contracts;
 /// <summary>
 /// Field names are snake_case so they serialize as the wire names.
 /// </summary>

@@ -1,4 +1,4 @@
-namespace EvviVel.Contracts;
+namespace NanoCAD.Contracts;
 public sealed record ModelSketchRegion377(SketchConstraintCurve[] Outer,SketchConstraintCurve[][] Holes);
 public static class ModelSketchRegions377
 {

@@ -1,6 +1,6 @@
 using System.Text.Json.Serialization;
 
-namespace EvviVel.Contracts;
+namespace NanoCAD.Contracts;
 
 /// <summary>
 /// Each optional result list is left out of JSON only when null; an empty array is still written as

@@ -1,7 +1,7 @@
 using System.Text;
 using System.Text.Json;
 
-namespace EvviVel.Contracts;
+namespace NanoCAD.Contracts;
 
 /// <summary>
 /// Native table formula syntax: same-table A1 arithmetic and SUM/AVERAGE/COUNT

@@ -1,6 +1,6 @@
 using System.Text.Json.Serialization;
 
-namespace EvviVel.Contracts;
+namespace NanoCAD.Contracts;
 
 /// <summary>
 /// Third and the three segment indexes are left out of written JSON when null, so a two-element

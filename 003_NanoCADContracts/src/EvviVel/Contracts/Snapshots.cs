@@ -1,7 +1,7 @@
 using System.Security.Cryptography;
 using System.Text.Json;
 
-namespace EvviVel.Contracts;
+namespace NanoCAD.Contracts;
 
 /// <summary>Generic snapshot-pagination mechanism: deterministic handle ordering, a 60-second snapshot, and HMAC cursors bound to exact filter/revision/selection state.</summary>
 public sealed class SnapshotPages<T>(Func<T, string> handle, Func<DateTime>? now = null) {
