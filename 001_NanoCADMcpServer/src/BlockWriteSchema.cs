@@ -26,7 +26,7 @@ if(p["type"]!["const"]!.GetValue<string>()=="Text")p["text"]=PlainText(1);}
 RedactLiteralOnlyPlaceholderRules(entities);
 // oneOf is the same array already edited above, so the reference variant sits alongside the
 // filtered shapes.
-oneOf.Add(BlockTemplateSchema.Reference());
+oneOf.Add(BlockTemplateSchema391.Reference());
 // ToArray takes a snapshot so variants can be removed while iterating; Hatch variants that name
 // boundary_handle or boundary_groups are dropped.
 foreach(var variant in oneOf.Where(v=>v?["properties"]?["type"]?["const"]?.GetValue<string>()=="Hatch").ToArray())if(variant?["properties"]?["boundary_handle"]!=null||variant?["properties"]?["boundary_groups"]!=null)oneOf.Remove(variant);

@@ -64,8 +64,8 @@ internal static class DrawingProfileSchema
             // callers may omit them.
             if (op["properties"]!["operation"]!["const"]!.GetValue<string>() == "add_drawing_constraints")
             {
-                op["properties"]!["preserve_motion"] = NativeSketchSchema.PreserveMotion();
-                op["properties"]!["require_verified_constraints"] = NativeSketchSchema.RequireVerified();
+                op["properties"]!["preserve_motion"] = NativeSketchSchema385.PreserveMotion();
+                op["properties"]!["require_verified_constraints"] = NativeSketchSchema385.RequireVerified();
             }
             yield return op;
         }
@@ -137,9 +137,9 @@ internal static class DrawingProfileSchema
             }
             // All removal fields are required. Only one of constraint_ids or variable_id exists
             // for each action, so the branch decides which is required.
-            JsonObject definition = Object(raw);
             if (removal)
             {
+                JsonObject definition = Object(raw);
                 definition["description"] = "Reconfigure ordinary ACAD drawing constraints without recreating source geometry. First inspect_constraints(include_variables=true); use fresh IDs and the complete connected Line/Circle/Arc components and consuming profiles/axes in handles. remove_drawing_constraints removes only the explicitly listed relations. A dimensional variable must have no other consumers: detach dependent formulas first. Geometry, retained constraints, variables and dependent models must remain unchanged. Native orphan scalar retention is possible; returned removed_variable_ids lists only verified actual deletions. remove_drawing_variable removes an exact document-owned User scalar only when no variables, dimensions or3D objects depend on it; match current name/expression/value. Delete unused leaf variables before their former drivers. After removal, add needed relations only when current geometry satisfies them, then use existing dimension/formula edits. This changes remaining solver freedom; it does not claim fully constrained geometry. Sole operation, WCSXY/Z0 and millimeters for source geometry. No internal MCS network deletion. ROLLBACK_NOT_GUARANTEED; partial failure is unknown, never inferred rolled back.";
                 yield return definition;
                 continue;

@@ -72,7 +72,7 @@ internal static class GeometryAnalysisSchema
         // Each variant pins or enumerates mode, so oneOf requires exactly one branch to match; the
         // hatch consumer constant is set on selectedPoint after the loft and stations clones, so
         // only selected_contours accepts it.
-        var variants = new JsonObject { ["type"] = "object", ["oneOf"] = new JsonArray(schema, BoundaryTraceSchema408.Input(), SolidMeasurementSchema409.Input(), SolidSectionSchema.Input(false), SolidSectionSchema.Input(true), selectedPoint, loftGuide, stations) };
+        var variants = new JsonObject { ["type"] = "object", ["oneOf"] = new JsonArray(schema, BoundaryTraceSchema.Input(), SolidMeasurementSchema409.Input(), SolidSectionSchema.Input(false), SolidSectionSchema.Input(true), selectedPoint, loftGuide, stations) };
         return JsonSerializer.SerializeToElement(variants);
     }
 }

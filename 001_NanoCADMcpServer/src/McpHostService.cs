@@ -6,6 +6,7 @@ using NanoCAD.Contracts;
 using NanoCAD.Ipc;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using Result = NanoCAD.Contracts.Result;
 
 namespace NanoCAD.McpServer;
 
@@ -180,7 +181,7 @@ public sealed class ToolService
             if (bytes <= ResponseBudget) (response, lastFit) = (wrapped, candidate);
             return bytes;
         }
-        WriteResponseBudget432.TryFit(result, operation, ResponseBudget, Size, ref result, selectedBridge);
+        WriteResponseBudget432.TryFit(result, operation, ResponseBudget, Size, out result, selectedBridge);
         // Reuse the last fitted response only when it was built from the exact final result; if
         // the fit ended on a candidate that did not fit, or nothing fit, rewrap the final result
         // so the response always matches the returned Result.

@@ -53,8 +53,8 @@ internal static class ModelPatternSchema
         else { properties["source_feature_id"] = Id(); properties["source_feature_ids"] = Ids(); properties["direction_x_handle"] = Handle(); properties["direction_y_handle"] = Handle(); }
         // Both modes share the direction selectors; they are added after the mode-specific fields,
         // so they are optional in each mode through the exclusion list below.
-        properties["direction_x"] = ModelPatternDirectionSchema.Selector();
-        properties["direction_y"] = ModelPatternDirectionSchema.Selector();
+        properties["direction_x"] = ModelPatternDirectionSchema439.Selector();
+        properties["direction_y"] = ModelPatternDirectionSchema439.Selector();
         // Required is derived from the properties already built, so every field except the listed
         // optional ones is mandatory. In update mode that makes feature_id and all four expected
         // counts and steps required; in add mode it leaves operation, handles,

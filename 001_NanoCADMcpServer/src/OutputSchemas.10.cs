@@ -132,7 +132,7 @@ internal static partial class OutputSchemas
         // These are set after Object, so unlike the fields passed to it they are not added to
         // "required".
         schema["properties"]!["dimension_text_mode"] = Text();
-        schema["properties"]!["native_details"] = Nullable(ExtendedAnnotationSchema.ArcDetails());
+        schema["properties"]!["native_details"] = Nullable(ExtendedAnnotationSchema356.ArcDetails());
         schema["properties"]!["native_binding"] = Object(
             ("opened_runtime_type", Text()),
             ("definition_runtime_type", Text()),
@@ -140,9 +140,9 @@ internal static partial class OutputSchemas
             ("scope", Text()));
         schema["properties"]!["format"] = Nullable(DimensionFormatSchema.Read());
         schema["properties"]!["format_unavailable_reason"] = Nullable(Text());
-        schema["properties"]!["display"] = Nullable(DimensionEditingSchema.ReadDisplay());
+        schema["properties"]!["display"] = Nullable(DimensionEditingSchema341.ReadDisplay());
         schema["properties"]!["display_unavailable_reason"] = Nullable(Text());
-        schema["properties"]!["association"] = DimensionAssociationSchema.Read();
+        schema["properties"]!["association"] = DimensionAssociationSchema385.Read();
         schema["properties"]!["view_association"] = Nullable(ProjectedDimensionViewAssociation());
         return schema;
     }
@@ -222,5 +222,5 @@ internal static class PaperDrawingViewsSchema
         ("view_ref", (JsonObject)reference.DeepClone()),
         ("identity", Sources()),
         ("section_source_selection", Nullable(
-            SectionSourceSelectionSchema.Read())));
+            SectionSourceSelectionSchema357.Read())));
 }

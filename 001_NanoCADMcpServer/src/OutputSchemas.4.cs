@@ -2,7 +2,7 @@ using System.Text.Json.Nodes;
 
 namespace NanoCAD.McpServer;
 
-internal static class OutputSchemas
+internal static partial class OutputSchemas
 {
     private static JsonObject CameraRendererData370() => Object(
         ("view_document_id", Text()),

@@ -143,7 +143,7 @@ internal static partial class OutputSchemas
             ("complete", Bool()),
             ("items", Array(viewItem)));
         // A separate Ref node is passed here for the same single-parent reason.
-        AddOptional(schema, "selected_source_identity", PaperDrawingViewsSchema356.SelectedSources(Ref("ref")));
+        AddOptional(schema, "selected_source_identity", PaperDrawingViewsSchema.SelectedSources(Ref("ref")));
         AddOptional(schema, "body_dependencies", Object(
             ("source_body_ref", Ref("ref")),
             ("complete", Bool()),

@@ -19,61 +19,61 @@ internal static partial class OutputSchemas
         // This overrides the const solver set by Common, because the metrics mode can also report
         // the analytic spline variant.
         metrics["properties"]!["solver"] = new JsonObject { ["type"] = "string", ["enum"] = new JsonArray("native_kernel", "native_kernel_with_analytic_linear_spline_metrics") };
-        AddRequired(metrics, "items", Array(Object(
+        Required(metrics, "items", Array(Object(
             ("ref", Ref("ref")), ("type", Text()), ("length", Number()), ("closed", Bool()), ("area", Nullable(Number())),
             ("area_source", new JsonObject { ["type"] = "string", ["enum"] = new JsonArray("native_kernel", "analytic_degree1_simple_xy_polygon", "unavailable") }),
             ("bounds", Object(("min", Point(3)), ("max", Point(3)))),
             ("nearest", Nullable(Object(("point", Point(3)), ("distance", Number())))),
             ("metric_source", new JsonObject { ["type"] = "string", ["enum"] = new JsonArray("native_kernel", "analytic_degree1_nurbs_length_and_bounds") }))));
-        AddRequired(metrics, "complete", Bool());
-        AddRequired(metrics, "remaining_handles", Array(Text()));
-        AddRequired(metrics, "area_scope", Text());
-        AddRequired(metrics, "distance_scope", Text());
+        Required(metrics, "complete", Bool());
+        Required(metrics, "remaining_handles", Array(Text()));
+        Required(metrics, "area_scope", Text());
+        Required(metrics, "distance_scope", Text());
         var intersections = Common("intersections");
-        AddRequired(intersections, "first", Ref("ref"));
-        AddRequired(intersections, "second", Ref("ref"));
-        AddRequired(intersections, "points", Array(Point(3)));
-        AddRequired(intersections, "result_scope", Text());
+        Required(intersections, "first", Ref("ref"));
+        Required(intersections, "second", Ref("ref"));
+        Required(intersections, "points", Array(Point(3)));
+        Required(intersections, "result_scope", Text());
         // Intersections are points only. The const false tells the client that collinear overlaps
         // were not looked for, unlike the relations mode where the same flag is true.
-        AddRequired(intersections, "overlap_evaluated", new JsonObject { ["const"] = false });
-        AddRequired(intersections, "warning", Text());
+        Required(intersections, "overlap_evaluated", new JsonObject { ["const"] = false });
+        Required(intersections, "warning", Text());
         var distance = Common("distance");
         distance["properties"]!["solver"] = new JsonObject { ["type"] = "string", ["enum"] = new JsonArray("native_kernel", "analytic_finite_segments", "analytic_segment_circle", "analytic_segment_arc") };
-        AddRequired(distance, "first", Ref("ref"));
-        AddRequired(distance, "second", Ref("ref"));
-        AddRequired(distance, "first_point", Point(3));
-        AddRequired(distance, "second_point", Point(3));
+        Required(distance, "first", Ref("ref"));
+        Required(distance, "second", Ref("ref"));
+        Required(distance, "first_point", Point(3));
+        Required(distance, "second_point", Point(3));
         var distanceValue = Number();
         // The distance may be zero, for touching or crossing curves. A negative distance is
         // invalid.
         distanceValue["minimum"] = 0;
-        AddRequired(distance, "distance", distanceValue);
-        AddRequired(distance, "result_scope", new JsonObject { ["const"] = "minimum_euclidean_distance_between_finite_curves" });
-        AddRequired(distance, "overlap_evaluated", new JsonObject { ["const"] = false });
-        AddRequired(distance, "warning", Text());
+        Required(distance, "distance", distanceValue);
+        Required(distance, "result_scope", new JsonObject { ["const"] = "minimum_euclidean_distance_between_finite_curves" });
+        Required(distance, "overlap_evaluated", new JsonObject { ["const"] = false });
+        Required(distance, "warning", Text());
         var relations = Common("relations");
-        AddRequired(relations, "first", Ref("ref"));
-        AddRequired(relations, "second", Ref("ref"));
-        AddRequired(relations, "points", Array(Point(3)));
+        Required(relations, "first", Ref("ref"));
+        Required(relations, "second", Ref("ref"));
+        Required(relations, "points", Array(Point(3)));
         var overlapLength = Number();
         // An overlap is only reported with a positive length. A zero-length contact belongs in
         // "points".
         overlapLength["exclusiveMinimum"] = 0;
-        AddRequired(relations, "overlaps", Array(Object(
+        Required(relations, "overlaps", Array(Object(
             ("first_start", Point(3)), ("first_end", Point(3)), ("second_start", Point(3)), ("second_end", Point(3)),
             ("length", overlapLength))));
-        AddRequired(relations, "overlap_evaluated", new JsonObject { ["const"] = true });
-        AddRequired(relations, "result_scope", new JsonObject { ["enum"] = new JsonArray("finite_curves_in_WCS_XY_Z0", "finite_curves_in_explicit_workplane") });
-        AddRequired(relations, "warning", Text());
+        Required(relations, "overlap_evaluated", new JsonObject { ["const"] = true });
+        Required(relations, "result_scope", new JsonObject { ["enum"] = new JsonArray("finite_curves_in_WCS_XY_Z0", "finite_curves_in_explicit_workplane") });
+        Required(relations, "warning", Text());
         var containment = Common("containment");
-        AddRequired(containment, "boundary", Ref("ref"));
-        AddRequired(containment, "point", Point(3));
+        Required(containment, "boundary", Ref("ref"));
+        Required(containment, "point", Point(3));
         containment["properties"]!["solver"] = new JsonObject { ["const"] = "native_bounds_and_brep" };
-        AddRequired(containment, "classification", new JsonObject { ["enum"] = new JsonArray("inside", "outside", "boundary") });
-        AddRequired(containment, "method", new JsonObject { ["const"] = "native_bounds_then_brep_face" });
-        AddRequired(containment, "tolerance_policy", new JsonObject { ["const"] = "native_kernel_with_conservative_bounds_exclusion" });
-        AddRequired(containment, "result_scope", new JsonObject { ["enum"] = new JsonArray("single_simple_contour_in_WCS_XY_Z0", "single_simple_contour_in_explicit_workplane") });
+        Required(containment, "classification", new JsonObject { ["enum"] = new JsonArray("inside", "outside", "boundary") });
+        Required(containment, "method", new JsonObject { ["const"] = "native_bounds_then_brep_face" });
+        Required(containment, "tolerance_policy", new JsonObject { ["const"] = "native_kernel_with_conservative_bounds_exclusion" });
+        Required(containment, "result_scope", new JsonObject { ["enum"] = new JsonArray("single_simple_contour_in_WCS_XY_Z0", "single_simple_contour_in_explicit_workplane") });
         // The root is a oneOf over whole result shapes, so each mode's "mode" const is what keeps
         // two branches from matching the same reply. A new branch that lacks a distinct mode
         // const, or that can match another branch's shape, makes valid replies fail.
@@ -83,13 +83,13 @@ internal static partial class OutputSchemas
         // position of each branch.
         SolidGeometryAnalysisSchema.ExtendOutput(root);
         var stations = Common("curve_stations");
-        AddRequired(stations, "source", Ref("ref"));
-        AddRequired(stations, "station_from", new JsonObject { ["enum"] = new JsonArray("start", "end") });
-        AddRequired(stations, "workplane", Object(("origin", Point(3)), ("x_axis", Point(3)), ("y_axis", Point(3))));
-        AddRequired(stations, "length", Number());
+        Required(stations, "source", Ref("ref"));
+        Required(stations, "station_from", new JsonObject { ["enum"] = new JsonArray("start", "end") });
+        Required(stations, "workplane", Object(("origin", Point(3)), ("x_axis", Point(3)), ("y_axis", Point(3))));
+        Required(stations, "length", Number());
         // Each station is told apart by its status const. An out_of_range station carries only its
         // distance, with no point.
-        AddRequired(stations, "stations", Array(new JsonObject
+        Required(stations, "stations", Array(new JsonObject
         {
             ["oneOf"] = new JsonArray(
                 Object(("distance", Number()), ("status", Status("oriented")), ("point", Point(3)), ("tangent", Point(3))),
@@ -100,7 +100,7 @@ internal static partial class OutputSchemas
         // The later modes are appended to the same oneOf array instead of being listed in the
         // initializer above.
         root["oneOf"]!.AsArray().Add(stations);
-        root["oneOf"]!.AsArray().Add(BoundaryTraceSchema408.Output());
+        root["oneOf"]!.AsArray().Add(BoundaryTraceSchema.Output());
         root["oneOf"]!.AsArray().Add(SolidMeasurementSchema409.Output());
         root["oneOf"]!.AsArray().Add(SolidSectionSchema.Output(false));
         root["oneOf"]!.AsArray().Add(SolidSectionSchema.Output(true));
@@ -124,7 +124,7 @@ internal static partial class OutputSchemas
         // "sections" or the "guides" list with "loft_sources". A reply with both matches both
         // branches and fails oneOf.
         guideContacts["oneOf"] = JsonNode.Parse("[{\"required\":[\"guide\",\"sections\"]},{\"required\":[\"guides\",\"loft_sources\"]}]");
-        AddRequired(guideContacts, "overlap_evaluated", new JsonObject { ["const"] = false });
+        Required(guideContacts, "overlap_evaluated", new JsonObject { ["const"] = false });
         root["oneOf"]!.AsArray().Add(guideContacts);
         // This schema is written as raw JSON. Its own oneOf means either the full contour report
         // or a lone hatch_boundary is present, not both. The ordered status needs at least one

@@ -36,21 +36,21 @@ internal static partial class OutputSchemas
         // The geometry is a oneOf with one case per dimension runtime type; each case lists only
         // the points and values that type has, so a new dimension type needs its own case here.
         schema["oneOf"] = new JsonArray(
-            Case("AlignedDimension", Object(
+            Dimension("AlignedDimension", Object(
                 ("xline1_point", Point(3)), ("xline2_point", Point(3)), ("dimline_point", Point(3)))),
-            Case("RotatedDimension", Object(
+            Dimension("RotatedDimension", Object(
                 ("xline1_point", Point(3)), ("xline2_point", Point(3)), ("dimline_point", Point(3)), ("rotation", Number()))),
-            Case("RadialDimension", Object(("center", Point(3)), ("chord_point", Point(3)), ("leader_length", Number()))),
-            Case("DiametricDimension", Object(("chord_point", Point(3)), ("far_chord_point", Point(3)), ("leader_length", Number()))),
-            Case("LineAngularDimension2", Object(
+            Dimension("RadialDimension", Object(("center", Point(3)), ("chord_point", Point(3)), ("leader_length", Number()))),
+            Dimension("DiametricDimension", Object(("chord_point", Point(3)), ("far_chord_point", Point(3)), ("leader_length", Number()))),
+            Dimension("LineAngularDimension2", Object(
                 ("xline1_start", Point(3)), ("xline1_end", Point(3)), ("xline2_start", Point(3)), ("xline2_end", Point(3)), ("arc_point", Point(3)))),
-            Case("Point3AngularDimension", Object(
+            Dimension("Point3AngularDimension", Object(
                 ("center_point", Point(3)), ("xline1_point", Point(3)), ("xline2_point", Point(3)), ("arc_point", Point(3)))),
-            Case("ArcDimension", Object(
+            Dimension("ArcDimension", Object(
                 ("center_point", Point(3)), ("xline1_point", Point(3)), ("xline2_point", Point(3)), ("arc_point", Point(3)))),
-            Case("RadialDimensionLarge", Object(
+            Dimension("RadialDimensionLarge", Object(
                 ("center", Point(3)), ("chord_point", Point(3)), ("override_center", Point(3)), ("jog_point", Point(3)), ("jog_angle", Number()))),
-            Case("OrdinateDimension", Object(
+            Dimension("OrdinateDimension", Object(
                 ("origin", Point(3)), ("defining_point", Point(3)), ("leader_end_point", Point(3)), ("using_x_axis", Bool()))));
         return schema;
     }

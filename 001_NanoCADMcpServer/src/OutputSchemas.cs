@@ -47,6 +47,7 @@ static partial class OutputSchemas
     private static JsonObject Number() => new() { ["type"] = "number" };
     private static JsonObject Integer() => new() { ["type"] = "integer" };
     private static JsonObject Ref(string name) => new() { ["$ref"] = $"#/$defs/{name}" };
+    private static JsonObject Ref() => Ref("ref");
     /// <summary>
     /// Uses anyOf with a separate null schema instead of a type list, so it also wraps $ref and
     /// const schemas that have no "type" key.
@@ -182,7 +183,7 @@ static partial class OutputSchemas
             ("dissolved", Bool())
         ));
         schema["properties"]!["viewport_lifecycle_results"] = Array(ViewportLifecycleSchema.Output());
-        schema["properties"]!["viewport_clipping_changes"] = Array(ViewportClippingSchema358.Change(Ref("ref")));
+        schema["properties"]!["viewport_clipping_changes"] = Array(ViewportClippingSchema.Change(Ref("ref")));
         schema["properties"]!["table_style_changes"] = Array(TableStyleSchema337.ChangeOutput());
         schema["properties"]!["drawing_view_lifecycle_changes"] = Array(Object(
             ("operation_index", Integer()),
@@ -195,7 +196,7 @@ static partial class OutputSchemas
             ("child_view_ids", Array(Text()))
         ));
         schema["properties"]!["section_cut_changes"] = Array(SectionCutSchema351.Change(Ref("ref")));
-        schema["properties"]!["drawing_view_creation_results"] = Array(PaperDrawingViewsSchema356.Creation(Ref("ref")));
+        schema["properties"]!["drawing_view_creation_results"] = Array(PaperDrawingViewsSchema.Creation(Ref("ref")));
         var blockLibrary = Object(
             ("source_path", Text()),
             ("source_sha256", Text()),

@@ -915,7 +915,7 @@ internal static class ModifySchema
                     "or feature parameters. Dedicated content-edit restrictions do not apply to display "+
                     "properties. Existing layer/ownership checks apply.";
         }
-        PlaneCurveTransformSchema394.Enrich(operations);
+        PlaneCurveTransformSchema.Enrich(operations);
         // This appends to the erase description only after PlaneCurveTransformSchema394.Enrich has
         // run, so whatever Enrich wrote for erase is kept and this text follows it.
         foreach(var value in operations.OfType<JsonObject>().Where(value=>

@@ -1,5 +1,6 @@
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.DependencyInjection;
 using ModelContextProtocol.Client;
 using ModelContextProtocol.Protocol;
 using ModelContextProtocol.Server;
@@ -218,5 +219,38 @@ internal static class PolylineVertexSchema431
             ["minimum"] = 0,
             ["maximum"] = 1e6
         };
+    }
+}
+
+/// <summary>
+/// Starts the MCP server over stdio. stdout carries the protocol, so every log line goes to stderr.
+/// tools/list publishes McpPresentation.ListTools(); tools/call resolves the published name through
+/// ToolCatalog and runs ToolService.CallAsync, which answers get_guidance itself.
+/// </summary>
+public static class Program
+{
+    public static async Task Main(string[] args)
+    {
+        var builder = Host.CreateApplicationBuilder(args);
+        builder.Logging.ClearProviders();
+        builder.Logging.AddConsole(options => options.LogToStandardErrorThreshold = LogLevel.Trace);
+        builder.Services.AddSingleton<ToolService>();
+        builder.Services
+            .AddMcpServer(options =>
+            {
+                options.ServerInfo = new Implementation { Name = "nanocad", Version = ServerGuidance.Version };
+                options.ServerInstructions = ServerGuidance.Instructions;
+            })
+            .WithStdioServerTransport()
+            .WithListToolsHandler((request, cancellationToken) =>
+                ValueTask.FromResult(new ListToolsResult { Tools = McpPresentation.ListTools() }))
+            .WithCallToolHandler(async (request, cancellationToken) =>
+            {
+                var name = request.Params?.Name;
+                if (name is null || !ToolCatalog.TryResolveOperation(name, out var operation))
+                    throw new ModelContextProtocol.McpProtocolException($"Unknown tool: '{name}'.", ModelContextProtocol.McpErrorCode.InvalidParams);
+                return await request.Services!.GetRequiredService<ToolService>().CallAsync(operation, request.Params!.Arguments, cancellationToken);
+            });
+        await builder.Build().RunAsync();
     }
 }

@@ -24,7 +24,7 @@ internal static class SketchConstraintsSchema
         schema["properties"]!["proposed_constraints"] = new JsonObject
         {
             ["type"] = "array",
-            ["items"] = NativeSketchSchema385.Constraint(initialInput: true),
+            ["items"] = NativeSketchSchema385.Constraint(nativeIds: true),
             ["description"] = "Preview these relations together against the current sketch, using actual native member IDs, sketch-plane coordinates and radians. The preview preserves the drawing.",
         };
         schema["properties"]!["measure_smooth"] = new JsonObject

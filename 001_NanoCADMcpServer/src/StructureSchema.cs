@@ -177,7 +177,7 @@ internal static class StructureSchema
                     ("table_style", TableStyleSchema337.ReadProperties())),
                     O(("native_type", new JsonObject { ["type"] = "string", ["const"] = "TableStyle" }), ("is_local", B()), ("can_reference", B()), ("is_current", B()), ("table_style_unavailable_reason", S())),
                     MLeaderStyleSchema337.ReadProperties(),
-                    ViewportClippingSchema358.ReadWithReason(R("ref")))
+                    ViewportClippingSchema.ReadWithReason(R("ref")))
             }));
             return O(("section", S()), ("items", Array(R("structure_record"))), ("total_count", I()),
                 ("returned_count", I()), ("complete", B()), ("next_cursor", Null(S())));

@@ -270,7 +270,7 @@ internal static class StructureWriteSchema
         foreach (var schema in TableStyleSchema337.Operations()) operations.Add(schema);
         foreach (var schema in MLeaderStyleSchema337.Operations()) operations.Add(schema);
         foreach (var schema in NativeStyleLifecycleSchema352.Operations()) operations.Add(schema);
-        foreach (var schema in ViewportClippingSchema358.Operations()) operations.Add(schema);
+        foreach (var schema in ViewportClippingSchema.Operations()) operations.Add(schema);
         operations.Add(Node(DrawingViewEditSchema.Properties()));
         operations.Add(Node(DrawingViewEditSchema.Refresh()));
         operations.Add(Node(DrawingViewEditSchema.Delete()));

@@ -25,8 +25,8 @@ internal static class ModelSketchFrame
 		McObjectId second,
 		JsonElement d)
 	{
-		using var firstEdge = Mc3D.Service.GetFEVGeometry(first);
-		using var secondEdge = Mc3D.Service.GetFEVGeometry(second);
+		using var firstEdge = Service.GetFEVGeometry(first);
+		using var secondEdge = Service.GetFEVGeometry(second);
 		// A null edge or a non-straight edge leaves the line null, which the next check rejects.
 		using var firstLine = firstEdge?.LineSeg;
 		using var secondLine = secondEdge?.LineSeg;

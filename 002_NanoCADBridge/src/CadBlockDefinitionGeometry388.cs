@@ -7,6 +7,7 @@ using NanoCAD.Ipc;
 using Teigha.DatabaseServices;
 using Teigha.Geometry;
 
+using static NanoCADBridge.ProjectionIntegrity;
 namespace NanoCADBridge;
 
 /// <summary>Shared ordinary static block direct-member two-dimensional curves.</summary>

@@ -10,6 +10,7 @@ using Teigha.DatabaseServices;
 using Teigha.Geometry;
 using Teigha.Runtime;
 
+using static NanoCADBridge.ProjectionIntegrity;
 namespace NanoCADBridge;
 
 internal static partial class CadBlockDefinitionRename349

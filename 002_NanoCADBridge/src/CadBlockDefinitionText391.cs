@@ -333,7 +333,7 @@ internal static partial class CadBlockDefinitionText391
             var observed = Resolve(args, state, transaction, job.CheckCancellation, warnings.Add);
             var members = edit.Members.Select(e => CadStructureWriter.Find(db, e.Handle)).ToHashSet();
             var before = Invariants(observed, edit);
-            var changes = edit.Members.Select((e, i) => new StructureChild(new(args.BridgeId, args.DocumentId, e.Handle), e.Type, i)).Concat(observed.References.Select(id => new StructureChild(new(args.BridgeId, args.DocumentId, Id(id)), "block_reference", 0))).ToArray();
+            var changes = edit.Members.Select((e, i) => new StructureChild(new(args.BridgeId, args.DocumentId, e.Handle), e.Type, i, null)).Concat(observed.References.Select(id => new StructureChild(new(args.BridgeId, args.DocumentId, Id(id)), "block_reference", 0, null))).ToArray();
             var structural = new ModifiedStructure(args.OperationId, "committed", false, [new(0, edit.Operation, new(args.BridgeId, args.DocumentId, edit.DefinitionHandle), "block_definition", observed.Name, false, changes)], "not_guaranteed");
             // The size check runs before any mutation, so an oversized result fails while nothing
             // has changed yet.

@@ -122,7 +122,7 @@ internal static class CadBlockFromObjects407
             // Originals are read back after cloning, so that one case the check catches is
             // DeepClone altering the sources it must leave unchanged.
             phase="retained_source_readback";Retained(selection,tr,job.CheckCancellation);
-            var changes=new[]{new StructureChange(0,edit.Operation,new EntityRef(args.BridgeId,args.DocumentId,Id(definition)),"block_definition",edit.Name,true,pairs.Select((item,index)=>new StructureChild(new EntityRef(args.BridgeId,args.DocumentId,Id(item.Clone)),((Entity)tr.GetObject(item.Clone,OpenMode.ForRead)).GetType().Name,index)).ToArray())};
+            var changes=new[]{new StructureChange(0,edit.Operation,new EntityRef(args.BridgeId,args.DocumentId,Id(definition)),"block_definition",edit.Name,true,pairs.Select((item,index)=>new StructureChild(new EntityRef(args.BridgeId,args.DocumentId,Id(item.Clone)),((Entity)tr.GetObject(item.Clone,OpenMode.ForRead)).GetType().Name,index, null)).ToArray())};
             // The serialized result is capped at 237568 bytes before commit, so an oversized
             // report fails while rollback by disposal is still possible.
             var result=new ModifiedStructure(args.OperationId,"committed",false,changes,"not_guaranteed");SerializedCapacity357.Check(result,237568L,job.CheckCancellation);

@@ -111,7 +111,7 @@ namespace NanoCADBridge
         public static StructureChange Project(StructureWriteArguments args,int index,Resolved resolved)
         {EntityRef Reference(){var id=new EntityRef(args.BridgeId,args.DocumentId,"FFFFFFFFFFFFFFFF");return id;}
             var children=new List<StructureChild>();
-            if(args.Operations[index] is DefineBlockEdit define){children.AddRange(define.Entities.Select((entity,i)=>new StructureChild(Reference(),"entity",i)));children.AddRange(define.Attributes.Select((attribute,i)=>new StructureChild(Reference(),"attribute_definition",i,attribute.Tag)));foreach(var pair in resolved.Nested)children.AddRange(pair.Value.Templates.Select(attribute=>new StructureChild(Reference(),"nested_attribute",pair.Key,attribute.Tag)));}
+            if(args.Operations[index] is DefineBlockEdit define){children.AddRange(define.Entities.Select((entity,i)=>new StructureChild(Reference(),"entity",i, null)));children.AddRange(define.Attributes.Select((attribute,i)=>new StructureChild(Reference(),"attribute_definition",i,attribute.Tag)));foreach(var pair in resolved.Nested)children.AddRange(pair.Value.Templates.Select(attribute=>new StructureChild(Reference(),"nested_attribute",pair.Key,attribute.Tag)));}
             else children.AddRange(resolved.Templates.Select((attribute,i)=>new StructureChild(Reference(),"attribute",i,attribute.Tag)));
             return new StructureChange(index,args.Operations[index].Operation,Reference(),args.Operations[index] is DefineBlockEdit? "block_definition":"block_insert",resolved.Name,true,children.ToArray());}
 

@@ -6,6 +6,7 @@ using Teigha.Geometry;
 using NanoCAD.Contracts;
 using JsonElement = System.Text.Json.JsonElement;
 
+using static NanoCADBridge.ProjectionIntegrity;
 namespace NanoCADBridge;
 
 static partial class CadDimensionAssociation385

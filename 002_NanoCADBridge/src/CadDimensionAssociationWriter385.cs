@@ -196,7 +196,7 @@ internal static class CadDimensionAssociationWriter385
             observed = CadDimensionAssociation385.Capture(dimension, db, tr, cancel);
             VerifyBound(points, observed);
             CadDimensionAssociation385.CheckCircleDiameter(dimension, observed, tr);
-            CadDimensionAssociation385.VerifyDefinition(before, observed, expectUpdate: false);
+            CadDimensionAssociation385.VerifyDefinition(before, observed, updating: false);
         }
         catch (DomainException failure)
         {
@@ -361,7 +361,7 @@ internal static class CadDimensionAssociationWriter385
                 if (binding.Edit.Action == "detach_dimension_association")
                     CadDimensionAssociation385.Need(after.Flags == 0, "Native removal left active source-point association flags.", "NATIVE_DIMENSION_ASSOCIATION_MISMATCH");
                 else VerifyBound(binding.Points, after);
-                CadDimensionAssociation385.VerifyDefinition(binding.Before, after, expectUpdate: binding.Edit.Action == "update_dimension_association");
+                CadDimensionAssociation385.VerifyDefinition(binding.Before, after, updating: binding.Edit.Action == "update_dimension_association");
                 CadDimensionAssociation385.Retained(binding.Before.Metadata, after.Metadata, after.Association, tr, db, job.CheckCancellation, binding.Before.Containers);
                 // After a detach, sources are still compared against the removed association, to
                 // confirm its reactors were cleared.
@@ -410,7 +410,7 @@ internal static class CadDimensionAssociationWriter385
                             CadDimensionAssociation385.Retained(binding.Before.Metadata, observed.Metadata, observed.Association, readback, db, job.CheckCancellation, binding.Before.Containers);
                         }
                     }
-                    CadDimensionAssociation385.VerifyDefinition(binding.Before, observed, expectUpdate: binding.Edit.Action == "update_dimension_association");
+                    CadDimensionAssociation385.VerifyDefinition(binding.Before, observed, updating: binding.Edit.Action == "update_dimension_association");
                     after[index] = observed;
                 }
                 var postCommit = Outcome(args, bindings, after, job, context, synchronized);

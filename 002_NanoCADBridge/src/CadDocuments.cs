@@ -44,7 +44,7 @@ internal sealed class CadDocuments
         // The capacity is 241664 bytes, 4096 below the 245760-byte response limit in List, so an
         // oversized document set fails while it is being enumerated. The serialized result is
         // still checked afterwards.
-        var size = new SerializedCapacity(241664L, check);
+        var size = new SerializedCapacity357(241664L, check);
         foreach (Document document in Application.DocumentManager)
         {
             check?.Invoke();
@@ -264,7 +264,7 @@ internal sealed class CadDocuments
             Database database = state.Document.Database;
             // Reserve any incremental save structures before committing to the host command.
             Action<string>? nativeSave = args.Action == "save"
-                ? NativeDocumentSave.Resolve(state, job.CheckCancellation)
+                ? NativeDocumentSave358.Resolve(state, job.CheckCancellation)
                 : null;
             // From this point a failure is reported as an unknown outcome, because the host or
             // file may already have changed.

@@ -38,7 +38,7 @@ internal static class CadDrawingViewEditWriter
             // request only refreshes it.
             if (cuts.Length != 0 || !outer.IsNull)
                 throw new DomainException("UNSUPPORTED_DRAWING_VIEW_CUT_WRITE",
-                    "Writes to drawing views with local/outer cuts are excluded.", data: new
+                    "Writes to drawing views with local/outer cuts are excluded.", details: new
                     {
                         handle = Validation.NormalizeHandle(view.Entity.Handle.ToString()),
                         id = view.Id.ToString(), localCutCount = cuts.Length, outerCutId = CadDrawingViewEditState.Id(outer)

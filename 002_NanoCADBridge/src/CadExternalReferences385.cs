@@ -437,7 +437,7 @@ internal static partial class CadExternalReferences385
         catch (Teigha.Runtime.Exception native)
         {
             throw new DomainException("SOURCE_FILE_UNAVAILABLE", "The replacement DWG could not be opened read-only.",
-                data: new { source = path, status = native.ErrorStatus.ToString() });
+                details: new { source = path, status = native.ErrorStatus.ToString() });
         }
     }
     /// <summary>
@@ -772,7 +772,7 @@ internal static partial class CadExternalReferences385
                     !string.Equals(Path.GetFullPath(active), resolved.Source.Path, StringComparison.OrdinalIgnoreCase))
                     throw new DomainException("SOURCE_RESOLUTION_UNVERIFIED",
                         "The loaded native reference did not identify the selected local file.",
-                        data: new { definition_id = Handle(definition), stored = expectedSource,
+                        details: new { definition_id = Handle(definition), stored = expectedSource,
                             expected = resolved.Source.Path, active });
             }
         }
@@ -808,11 +808,11 @@ internal static partial class CadExternalReferences385
         // database was being changed fails the whole operation.
         Step("source_post_verify_before"); CheckSource(resolved.Source, job.CheckCancellation); Step("source_post_verify_returned");
         EntityRef effectSubject = new(args.BridgeId, args.DocumentId, Handle(target));
-        if (created) children = [new(new EntityRef(args.BridgeId, args.DocumentId, Handle(definition)), resolved.Kind + "_definition", -1)];
+        if (created) children = [new(new EntityRef(args.BridgeId, args.DocumentId, Handle(definition)), resolved.Kind + "_definition", -1, null)];
         else if (resolved.Edit is ReferenceLifecycle385 { Action: "detach_xref" or "reload_xref" or "reload_reference" })
-            children = resolved.Peers.Keys.Select(id => new StructureChild(new(args.BridgeId, args.DocumentId, Handle(id)), resolved.Kind, 0)).ToArray();
+            children = resolved.Peers.Keys.Select(id => new StructureChild(new(args.BridgeId, args.DocumentId, Handle(id)), resolved.Kind, 0, null)).ToArray();
         return new(index, resolved.Edit.Operation, effectSubject, resolved.Kind, resolved.Name, created, children,
-            Calibration: calibration);
+            raster_calibration: calibration);
     }
 
     internal static void Batch(IEnumerable<Resolved> operations)
@@ -847,12 +847,12 @@ internal static partial class CadExternalReferences385
         bool created = resolved.Edit is AttachXref385 or InsertRasterImage385 or AttachUnderlay385;
         // A projection has no real handles yet, so created subjects and definitions use an all-F
         // placeholder handle.
-        StructureChild[]? children = created ? [new(new(args.BridgeId, args.DocumentId, new string('F', 16)), resolved.Kind + "_definition", -1)]
+        StructureChild[]? children = created ? [new(new(args.BridgeId, args.DocumentId, new string('F', 16)), resolved.Kind + "_definition", -1, null)]
             : resolved.Edit is ReferenceLifecycle385 { Action: "detach_xref" or "reload_xref" or "reload_reference" }
-                ? resolved.Peers.Keys.Select(id => new StructureChild(new(args.BridgeId, args.DocumentId, Handle(id)), resolved.Kind, 0)).ToArray()
+                ? resolved.Peers.Keys.Select(id => new StructureChild(new(args.BridgeId, args.DocumentId, Handle(id)), resolved.Kind, 0, null)).ToArray()
                 : null;
         return new(index, resolved.Edit.Operation, new(args.BridgeId, args.DocumentId, new string('F', 16)),
-            resolved.Kind, resolved.Name, created, children, Calibration: resolved.Calibration?.Result);
+            resolved.Kind, resolved.Name, created, children, raster_calibration: resolved.Calibration?.Result);
     }
     internal static bool Near(double actual, double expected) => ModelParameterSnapshot.Near(actual, expected);
     internal sealed record FileStamp(string Path, long Length, string Sha256);

@@ -12,7 +12,7 @@ internal static double Configure(Aut.Hatch hatch,Bridge.HatchSpec spec){hatch.Se
 /// <summary>
 /// A zero bound marks a solid fill, which has no lines to count.
 /// </summary>
-internal static void VerifyEvaluation(Aut.Hatch hatch,double bound){if(bound==0)return;int lines=hatch.NumberOfHatchLines;if(lines<1)throw new Bridge.DomainException("NATIVE_HATCH_MISMATCH","Native patterned hatch generated no lines.",data:new{lines,bound});}}
+internal static void VerifyEvaluation(Aut.Hatch hatch,double bound){if(bound==0)return;int lines=hatch.NumberOfHatchLines;if(lines<1)throw new Bridge.DomainException("NATIVE_HATCH_MISMATCH","Native patterned hatch generated no lines.",details:new{lines,bound});}}
 static class CadHatchPatternEditor{static void Require(bool ok,string message){if(!ok)throw new Bridge.DomainException("UNSUPPORTED_HATCH_CONTENT",message);}
 /// <summary>
 /// Only plain stored polylines without external sources are read. A two-vertex loop with equal

@@ -84,7 +84,7 @@ internal sealed class CadHatchSourceDimensions
             throw new DomainException(
                 "DIMENSION_SOURCE_LEAVES_HATCH",
                 "Rebinding would leave a dimension attached to a curve outside the new Hatch boundary. Select its intended datum before replacing the boundary.",
-                data: new
+                details: new
                 {
                     boundary = source.Handle.ToString(),
                     dimension = retained.Dimension.Handle.ToString(),

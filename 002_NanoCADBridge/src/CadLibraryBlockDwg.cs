@@ -687,12 +687,12 @@ internal static partial class CadLibraryBlockDwg
             "UNSUPPORTED_BLOCK_CONTENT");
         // Counts match the real receipt: one child per imported root and per imported nested
         // attribute, one per retired member and per retired nested attribute.
-        var children = source.Roots.Select((a, i) => new NanoCAD.Contracts.StructureChild(Projected(), "imported_member", i))
+        var children = source.Roots.Select((a, i) => new NanoCAD.Contracts.StructureChild(Projected(), "imported_member", i, null))
             .Concat(source.Roots.SelectMany((root, i) => source.Entities[root].Attributes.Select(id =>
                 new NanoCAD.Contracts.StructureChild(Projected(), "imported_nested_attribute", i,
                     ((Teigha.DatabaseServices.AttributeReference)source.Transaction.GetObject(id,
                         Teigha.DatabaseServices.OpenMode.ForRead)).Tag))))
-            .Concat(target.Removed.Select((a, i) => new NanoCAD.Contracts.StructureChild(Projected(), "retired_member", i)))
+            .Concat(target.Removed.Select((a, i) => new NanoCAD.Contracts.StructureChild(Projected(), "retired_member", i, null)))
             .Concat(target.Removed.SelectMany((root, i) => target.RetiredAttributes.TryGetValue(root, out var attrs)
                 ? attrs.Select(id => new NanoCAD.Contracts.StructureChild(Projected(), "retired_nested_attribute", i,
                     ((Teigha.DatabaseServices.AttributeReference)tr.GetObject(id,
@@ -1565,7 +1565,7 @@ internal static partial class CadLibraryBlockDwg
                                 ((Teigha.DatabaseServices.AttributeReference)transaction.GetObject(attr,
                                     Teigha.DatabaseServices.OpenMode.ForRead)).Tag));
                     entity.Erase(true);
-                    children.Add(new(R(id), "retired_member", Array.IndexOf(target.Removed, id)));
+                    children.Add(new(R(id), "retired_member", Array.IndexOf(target.Removed, id), null));
                 }
                 // Imported roots join the changed set only after they are cloned.
                 foreach (var id in imported) changedBefore.Add(Id(id));
@@ -1578,7 +1578,7 @@ internal static partial class CadLibraryBlockDwg
                 stage = "native_readback";
                 VerifyPostMutation(transaction);
                 foreach (var root in source.Roots)
-                    children.Add(new(R(Map(root)), "imported_member", Array.IndexOf(source.Roots, root)));
+                    children.Add(new(R(Map(root)), "imported_member", Array.IndexOf(source.Roots, root), null));
                 foreach (var root in source.Roots)
                     foreach (var attr in source.Entities[root].Attributes)
                         children.Add(new(R(Map(attr)), "imported_nested_attribute", Array.IndexOf(source.Roots, root),

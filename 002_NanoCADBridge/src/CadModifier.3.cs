@@ -22,6 +22,10 @@ internal static partial class CadModifier
         List<string>? nativeFormatWarnings = null
     )
     {
+        EntityRef Ref(string handle) => new(args.BridgeId, args.DocumentId, handle);
+        Entity ResolveEntity(string handle) => (Entity)tr.GetObject(resolved.Sources[handle], OpenMode.ForRead);
+        Region ResolveRegion(string handle) => (Region)tr.GetObject(resolved.Sources[handle], OpenMode.ForRead);
+        Solid3d ResolveSolid(string handle) => (Solid3d)tr.GetObject(resolved.Sources[handle], OpenMode.ForRead);
         // Any solid replacement anywhere in the batch rejects the whole batch before any entity is
         // opened. That type cannot be combined with other operations here.
         if (args.Operations.Any(operation => operation is SolidReplacement409))
@@ -1354,7 +1358,8 @@ internal static partial class CadModifier
             .Where(pair => CopyTransforms2d407.Handles(pair.operation))
             .Select(pair => new RepetitionResult407(
                 pair.index,
-                CopyTransforms2d407.Evidence(pair.operation)
+                pair.operation.Operation, false, pair.operation is PolarRepeat2d407 polar ? polar.Count : 2,
+                pair.operation.Handles.Select(Ref).ToArray(), copies.Where(copy => copy.operation_index == pair.index).Select(copy => copy.created).ToArray()
             ))
             .ToArray();
         // Completed excludes anything later erased, for example by a trim in a later operation.

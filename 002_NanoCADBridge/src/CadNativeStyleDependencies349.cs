@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using NanoCAD.Contracts;
 using Teigha.DatabaseServices;
+using static NanoCADBridge.ProjectionIntegrity;
 namespace NanoCADBridge{
  // Exact Q8.8.P.1 native owner/member dependency adapter closure only.
  internal static partial class CadNativeStyleDependencies349{

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text.Json;
 using NanoCAD.Contracts;
 using Teigha.DatabaseServices;
+using static NanoCADBridge.ProjectionIntegrity;
 namespace NanoCADBridge{
  // Exact Q8.8.P.2 native identity and metadata only.
  internal static partial class CadNativeStyleIdentityMetadata352{

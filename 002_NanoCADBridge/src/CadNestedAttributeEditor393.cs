@@ -193,7 +193,7 @@ internal static class CadNestedAttributeEditor393
             attributes = members.ToArray(), references };
         // The inventory is capped at 232 KiB (237568 bytes) once serialized; the budget also
         // limits rows while they are gathered.
-        SerializedCapacity357.Check(row_, maximumPayloadBytes: 232L * 1024L, cancel);
+        SerializedCapacity357.Check(row_, maximum: 232L * 1024L, cancel);
         return row_;
     }
 

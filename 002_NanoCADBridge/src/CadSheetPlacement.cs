@@ -36,8 +36,8 @@ internal static partial class CadSheetPlacement {
    // A label's obstacles are the views, arrows and other owners' labels. Labels sharing its own
    // handle are left out so a dimension's parts do not conflict with each other.
    var nearby=obstacleLabels.Concat(arrows).Concat(labels.Where(l=>l.Handle!=label.Handle)).ToArray();
-   string[] owners=nearby.Where(o=>label.Box.Conflicts(o.Box)).Select(o=>o.Handle).Distinct(StringComparer.Ordinal).ToArray();
-   bool fixedObject=obstacles.Any(b=>label.Box.Conflicts(b));
+   string[] owners=nearby.Where(o=>label.Box.Conflicts(o.Box,clearance)).Select(o=>o.Handle).Distinct(StringComparer.Ordinal).ToArray();
+   bool fixedObject=obstacles.Any(b=>label.Box.Conflicts(b,clearance));
    if(owners.Length!=0 || fixedObject){
     Point2? position=null;
     if(area is {HasArea:true} limits){
@@ -51,7 +51,7 @@ internal static partial class CadSheetPlacement {
      if(position!=null) moved.Add(label.Box.Shift(position.X,position.Y));
     }
     results.Add(new{handle=label.Handle,reason="dimension_text_envelope_overlap",overlapping_handles=owners,
-     fixed_object_overlap=obstacles.Any(b=>label.Box.Conflicts(b)),text_bounds=label.Box.Coordinates(),
+     fixed_object_overlap=obstacles.Any(b=>label.Box.Conflicts(b,clearance)),text_bounds=label.Box.Coordinates(),
      suggested_text_position=position==null?null:new[]{position.X,position.Y},
      suggested_operation="set_dimension_text_position"});
    }
@@ -430,7 +430,7 @@ internal static partial class CadSheetPlacement {
  }
  static bool OtherAnnotationOverlap(List<Footprint> objects,Footprint current,SheetBox box,Action check){
   foreach(var other in objects){ check(); if(other.Handle!=current.Handle && other.Parts!=null &&
-   other.Parts.Marks.Any(m=>box.Conflicts(m.Bounds))) return true; }
+   other.Parts.Marks.Any(m=>box.Conflicts(m.Bounds,0))) return true; }
   return false;
  }
  // Only line segments and circular arcs in the XY plane are read; an arc's

@@ -99,7 +99,7 @@ internal static partial class CadSolidImprintEditor393
         // Index is always 0 since the request holds a single imprint edit; the token-change flag
         // compares pre-resolve and post-commit tokens.
         var change = new SolidImprintChange393(0, targetRef, sources, binding.Topology, after, binding.Topology.snapshot_token != after.snapshot_token, completed, "Actual native topology of the retained body before imprint and following commit/documentation refresh. Counts and token change are observations, not a geometric delta guarantee. No persistent source association or feature is created; reacquire topology before selecting later faces.");
-        return Result.Ok(job.OriginalRequestId, new ModifiedEntities(args.OperationId, "committed", false, [targetRef], [], [], [], "not_guaranteed", SolidImprints: [change]), context, [.. warnings]);
+        return Result.Ok(job.OriginalRequestId, new ModifiedEntities(args.OperationId, "committed", false, [targetRef], [], [], [], "not_guaranteed", solid_imprint_changes: [change]), context, [.. warnings]);
     }
     internal static Result Execute(ModifyArguments args, DocumentState state, WriteJob job, ReadContext context, JsonLog log)
     {

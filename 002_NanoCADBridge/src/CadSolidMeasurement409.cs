@@ -42,7 +42,7 @@ internal static class CadSolidMeasurement409
             }
             if (result == null)
                 throw new DomainException("SUBENTITY_NOT_FOUND", "Selected cylinder face no longer belongs to its body.",
-                    data: new { face = selected });
+                    details: new { face = selected });
             // Physical role combines the inward cap normal with the opposite-radial material probe.
             return result with { IsShaft = MaterialInside(body, result, selected, check) };
         }
@@ -63,7 +63,7 @@ internal static class CadSolidMeasurement409
         if (!shaft.IsShaft || bore.IsShaft)
             throw new DomainException("CYLINDER_ROLE_MISMATCH",
                 "Select the external shaft face first and the internal bore face second.",
-                data: new { first = shaft.IsShaft ? "shaft" : "bore",
+                details: new { first = shaft.IsShaft ? "shaft" : "bore",
                     second = bore.IsShaft ? "shaft" : "bore" });
 
         var direction = shaft.Cylinder.Direction;
@@ -334,7 +334,7 @@ internal static class CadSolidMeasurement409
             if (!boundaryObserved || halfProbeChord <= tolerance)
                 throw new DomainException("CYLINDER_ROLE_UNAVAILABLE",
                     "The selected circle and two distinct sides could not be resolved in a normal material section.",
-                    data: new { face = selected, boundaryObserved, minimumProbe });
+                    details: new { face = selected, boundaryObserved, minimumProbe });
             // Material on the axis side of the boundary means a shaft. Material on the far side
             // means a bore.
             var capSide = section.Classify(insideProbe - probe * halfProbeChord);
@@ -345,7 +345,7 @@ internal static class CadSolidMeasurement409
             // unresolved.
             throw new DomainException("CYLINDER_ROLE_UNAVAILABLE",
                 "Native section material does not establish opposite sides of the selected circular boundary.",
-                data: new { face = selected, capSide, oppositeSide, halfProbeChord });
+                details: new { face = selected, capSide, oppositeSide, halfProbeChord });
         }
         finally
         {
@@ -534,17 +534,17 @@ internal static class CadSolidMeasurement409
             if (!state.Document.Database.TryGetObjectId(new Handle(unchecked((long)raw)), out var id)
                 || id.IsNull || !id.IsValid)
                 throw new DomainException("OBJECT_NOT_FOUND", "Solid measurement source was not found.",
-                    data: new { handle = h });
+                    details: new { handle = h });
             if (id.IsErased || id.IsEffectivelyErased)
                 throw new DomainException("OBJECT_ERASED", "Solid measurement source is erased.",
-                    data: new { handle = h });
+                    details: new { handle = h });
             // Subclasses of Solid3d and solids that are not directly owned by model space are
             // refused.
             if (tx.GetObject(id, OpenMode.ForRead) is not Solid3d body
                 || body.GetType() != typeof(Solid3d) || body.OwnerId != modelId)
                 throw new DomainException("OUT_OF_SCOPE",
                     "Solid measurement requires exact top-level native Model Space Solid3d bodies.",
-                    data: new { handle = h });
+                    details: new { handle = h });
             // Every requested body is checked; an incompatible one is never skipped.
             CadSolidEditor.CheckGeometry(body, Check);
             bodies.Add(h, body);
@@ -678,7 +678,7 @@ internal static class CadSolidMeasurement409
             // measurement from bounds is attempted.
             throw new DomainException("NATIVE_SOLID_MEASUREMENT_UNAVAILABLE",
                 "Native geometry could not complete this measurement; no measurement is inferred from bounds.",
-                data: new { mode = measurement.Mode, nativeStatus = e.ErrorStatus.ToString() });
+                details: new { mode = measurement.Mode, nativeStatus = e.ErrorStatus.ToString() });
         }
         finally
         { Exception? first = null; foreach (var item in captured.Values) try { item.Dispose(); } catch (Exception e) { first ??= e; } if (first != null) throw first; }
@@ -840,7 +840,7 @@ internal static class CadSolidMeasurement409
         }
         throw new DomainException("UNSUPPORTED_MEASUREMENT_GEOMETRY",
             "Use a face that exposes a native circular cylinder supporting surface.",
-            data: new { faceId, nativeSurface = surface.GetType().FullName });
+            details: new { faceId, nativeSurface = surface.GetType().FullName });
     }
 
     // Open exactly once in the current database/body, copy only the straight
@@ -926,7 +926,7 @@ internal static class CadSolidMeasurement409
                                     copy.Dispose();
                                     throw new DomainException("UNSUPPORTED_MEASUREMENT_GEOMETRY",
                                         "Finite planar-face measurement requires actual native straight Line edges.",
-                                        data: new { faceId, edgeId });
+                                        details: new { faceId, edgeId });
                                 }
                                 edge = new Segment(edgeId, line);
                                 // The edge is registered before its length check, so a zero-length
@@ -1002,7 +1002,7 @@ internal static class CadSolidMeasurement409
         if (surface is not ExternalBoundedSurface external)
             throw new DomainException("NATIVE_FACE_PLANE_UNAVAILABLE",
                 "This external planar surface does not expose the supported owned BaseSurface Plane path.",
-                data: new { faceId, nativeSurface = surface.GetType().FullName,
+                details: new { faceId, nativeSurface = surface.GetType().FullName,
                     basisPath = "ExternalBoundedSurface.BaseSurface" });
         // This transferred object is an owning copy/wrapper. Never use
         // SingleOwner/UnmanagedClone: their unproved result is deliberately left
@@ -1012,7 +1012,7 @@ internal static class CadSolidMeasurement409
         if (geometry is not Plane plane)
             throw new DomainException("NATIVE_FACE_PLANE_UNAVAILABLE",
                 "The native planar face BaseSurface did not return an actual geometric Plane.",
-                data: new { faceId, nativeSurface = surface.GetType().FullName,
+                details: new { faceId, nativeSurface = surface.GetType().FullName,
                     baseSurface = geometry?.GetType().FullName,
                     basisPath = "ExternalBoundedSurface.BaseSurface" });
         return read(plane);
@@ -1035,7 +1035,7 @@ internal static class CadSolidMeasurement409
                 GC.SuppressFinalize(geometry);
                 throw new DomainException("NATIVE_SURFACE_OWNERSHIP_UNAVAILABLE",
                     "Native BaseSurface did not prove a distinct owned geometric wrapper; an unproved alias was not disposed.",
-                    data: new { faceId, basisPath = "ExternalBoundedSurface.BaseSurface" });
+                    details: new { faceId, basisPath = "ExternalBoundedSurface.BaseSurface" });
             }
         }
         return geometry!;

@@ -95,7 +95,7 @@ internal static class CadStructureLifecycleWriter {
   // Only the current id that set_current_text_style or set_current_dimension_style targets may
   // change. The current layer must always stay as captured.
   Need(db.Clayer==resolved.CurrentLayer&&db.Textstyle==(edit.Operation=="set_current_text_style"?resolved.Target:resolved.CurrentTextStyle)&&db.Dimstyle==(edit.Operation=="set_current_dimension_style"?resolved.Target:resolved.CurrentDimensionStyle),"Native operation changed an unrelated current record identity.","NATIVE_STRUCTURE_MISMATCH");
-  return new StructureChange(index,edit.Operation,resolved.Reference,kind,edit.Name??edit.ExpectedName);
+  return new StructureChange(index,edit.Operation,resolved.Reference,kind,edit.Name??edit.ExpectedName, false);
  }
  internal sealed record Resolved(StructureLifecycleEdit Edit,ObjectId Target,ObjectId Table,EntityRef Reference,JsonElement Properties,JsonElement Inventory,ObjectId CurrentLayer,ObjectId CurrentTextStyle,ObjectId CurrentDimensionStyle,CadUsedDimensionStyleRename.State? UsedDimensionRename=null);
 }

@@ -261,7 +261,7 @@ internal static class CadEmptyLayoutDeletionWriter
             "Native empty-layout deletion changed retained drawing content/current space.",
             "NATIVE_STRUCTURE_MISMATCH");
         return new(index, resolved.Edit.Operation, resolved.Reference, "layout",
-            resolved.Edit.ExpectedName);
+            resolved.Edit.ExpectedName, false);
     }
 
     internal sealed record Existing(ObjectId Id, string Name, ObjectId Block,

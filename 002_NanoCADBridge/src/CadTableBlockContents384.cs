@@ -3,6 +3,7 @@ using System.Text.Json;
 using NanoCAD.Contracts;
 using Teigha.DatabaseServices;
 
+using static NanoCADBridge.ProjectionIntegrity;
 namespace NanoCADBridge;
 
 internal static partial class CadTableBlockContents384

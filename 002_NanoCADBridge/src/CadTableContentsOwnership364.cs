@@ -3,6 +3,7 @@ using System.Text.Json;
 using NanoCAD.Contracts;
 using Teigha.DatabaseServices;
 using TD=Teigha.DatabaseServices; using Json=System.Text.Json.JsonElement;
+using static NanoCADBridge.ProjectionIntegrity;
 namespace NanoCADBridge {
     internal static partial class CadTableContentsOwnership364 {
 static void Need([DoesNotReturnIf(false)] bool value,string message,string code="UNSUPPORTED_OWNED_METADATA"){if(!value)throw new DomainException(code,message,false,null);}

@@ -1,5 +1,6 @@
 using Teigha.DatabaseServices;
 
+using static NanoCADBridge.ProjectionIntegrity;
 namespace NanoCADBridge;
 
 internal static partial class CadTableFieldDeletion379

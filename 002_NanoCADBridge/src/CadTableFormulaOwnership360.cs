@@ -4,8 +4,6 @@ using System.Text.Json;
 using NanoCAD.Contracts;
 using Teigha.DatabaseServices;
 using Teigha.Runtime;
-using static NanoCADBridge.NativeTableApi;
-using static NanoCADBridge.NativeTableProjection;
 using static NanoCADBridge.ProjectionIntegrity;
 
 namespace NanoCADBridge;

@@ -66,7 +66,7 @@ internal static class CadTableStyleIndexedConsumers367 {
         // their expected record from it.
         if (!((explicitValue || !enabled || Same(oldDefault, newDefault) || !Same(prior, oldDefault)) ? Same(actual, prior) : Same(actual, prior) || Same(actual, newDefault)))
             throw new Contracts.DomainException("NATIVE_TABLE_STYLE_MISMATCH", reason,
-                data: new { prior, actual, oldDefault, newDefault, enabled, explicitValue, rule = "explicit_unselected_or_unproved_inheritance_retains_prior; proved_selected_default_accepts_prior_or_actual_requested_default" });
+                details: new { prior, actual, oldDefault, newDefault, enabled, explicitValue, rule = "explicit_unselected_or_unproved_inheritance_retains_prior; proved_selected_default_accepts_prior_or_actual_requested_default" });
         return actual;
     }
     internal static string[] CheckFonts(Consumer consumer, CadTableStyleWriter337.Stored beforeStyle, CadTableStyleWriter337.Stored afterStyle, Contracts.TableStyleProperties337 edit, DB.Database db, DB.Transaction tr, Action cancel, CadTableContentsReader364.Snapshot? after = null) {

@@ -14,6 +14,7 @@ using Teigha.Runtime;
 using NanoCAD.Contracts;
 using NanoCAD.Ipc;
 
+using static NanoCADBridge.ProjectionIntegrity;
 namespace NanoCADBridge;
 
 internal static partial class CadViewportClipping358

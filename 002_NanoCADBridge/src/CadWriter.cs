@@ -423,10 +423,10 @@ internal sealed class CadWriter
             // The layer must exist and be usable. Locked, frozen, off or dependent layers are
             // refused instead of creating entities the user cannot see or edit.
             if (!((SymbolTable)layers).Has(spec.Layer))
-                throw new DomainException("LAYER_UNAVAILABLE", "Layer does not exist.", data: new { entity_index = i, layer = spec.Layer });
+                throw new DomainException("LAYER_UNAVAILABLE", "Layer does not exist.", details: new { entity_index = i, layer = spec.Layer });
             var record = (LayerTableRecord)tr.GetObject(((SymbolTable)layers)[spec.Layer], OpenMode.ForRead);
             if (record.IsLocked || record.IsFrozen || record.IsOff || record.IsDependent)
-                throw new DomainException("LAYER_UNAVAILABLE", "Layer is locked, frozen, off or dependent.", data: new { entity_index = i, layer = spec.Layer });
+                throw new DomainException("LAYER_UNAVAILABLE", "Layer is locked, frozen, off or dependent.", details: new { entity_index = i, layer = spec.Layer });
             ids[i] = record.ObjectId;
             {
             if (spec is TextSpec or MTextSpec)
@@ -434,14 +434,14 @@ internal sealed class CadWriter
                 string textStyle = spec is TextSpec ? ((TextSpec)spec).TextStyle : ((MTextSpec)spec).TextStyle;
                 double textHeight = spec is TextSpec ? ((TextSpec)spec).Height : ((MTextSpec)spec).Height;
                 if (!annotationStyles.Has(textStyle))
-                    throw new DomainException("TEXT_STYLE_UNAVAILABLE", "Text style does not exist.", data: new { entity_index = i, text_style = textStyle });
+                    throw new DomainException("TEXT_STYLE_UNAVAILABLE", "Text style does not exist.", details: new { entity_index = i, text_style = textStyle });
                 var annotationStyle = (TextStyleTableRecord)tr.GetObject(annotationStyles[textStyle], OpenMode.ForRead);
                 // A style with TextSize greater than zero has a fixed height. The requested height
                 // must match it within 1e-9, otherwise the style would override the requested
                 // height. A TextSize of zero accepts any height.
                 if (annotationStyle.IsDependent || annotationStyle.IsVertical || annotationStyle.IsShapeFile ||
                     annotationStyle.TextSize > 0 && Math.Abs(annotationStyle.TextSize - textHeight) > 1e-9)
-                    throw new DomainException("TEXT_STYLE_UNAVAILABLE", "Style is dependent, vertical, a shape style or has a different fixed height.", data: new { entity_index = i, text_style = textStyle });
+                    throw new DomainException("TEXT_STYLE_UNAVAILABLE", "Style is dependent, vertical, a shape style or has a different fixed height.", details: new { entity_index = i, text_style = textStyle });
                 // Every character of the text, or of all MText paragraphs joined, must be covered
                 // by the style's font.
                 FontCoverage.Require(tr, annotationStyle.ObjectId, spec is TextSpec singleText ? singleText.Text : string.Concat(((MTextSpec)spec).Paragraphs));
@@ -1248,11 +1248,11 @@ internal sealed class CadWriter
         { error = new DomainError("CANCELLED", "Write cancelled before Commit."); }
         catch (Teigha.Runtime.Exception ex)
         {
-            error = new DomainError("TRANSACTION_FAILED", "nanoCAD rejected the write operation.", data: new { code = ex.ErrorStatus.ToString() });
+            error = new DomainError("TRANSACTION_FAILED", "nanoCAD rejected the write operation.", details: new { code = ex.ErrorStatus.ToString() });
             WriteCheckpoint($"native_failure_{ex.ErrorStatus}");
         }
         catch (Exception ex)
-        { error = new DomainError("API_EXCEPTION", "Unexpected write failure; see bridge diagnostics.", data: new { type = ex.GetType().Name }); }
+        { error = new DomainError("API_EXCEPTION", "Unexpected write failure; see bridge diagnostics.", details: new { type = ex.GetType().Name }); }
         finally
         {
             if (error != null) WriteCheckpoint($"failure_{error.code}");

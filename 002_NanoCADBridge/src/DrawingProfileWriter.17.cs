@@ -12,7 +12,6 @@ using Multicad.Mc3D.Constraints;
 using NanoCAD.Contracts;
 using NanoCAD.Ipc;
 using Teigha.DatabaseServices;
-using static NanoCADBridge.DrawingHost;
 using Teigha.Geometry;
 namespace NanoCADBridge;
 

@@ -1,5 +1,5 @@
 using Teigha.DatabaseServices;
-using Multicad.DatabaseServices;
+using Multicad; using Multicad.DatabaseServices;
 using Multicad.DatabaseServices.Constraints;
 using Multicad.DatabaseServices.DocumentVariables;
 using Multicad.Geometry;

@@ -1,5 +1,5 @@
 using System.Runtime.CompilerServices;
-using Multicad.DatabaseServices;
+using Multicad; using Multicad.DatabaseServices;
 using Multicad.Geometry;
 using NanoCAD.Contracts;
 

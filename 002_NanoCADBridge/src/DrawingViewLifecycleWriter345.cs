@@ -158,7 +158,7 @@ internal static class DrawingViewLifecycleWriter345
         // an upper bound for the child's entry.
         if (adds) entityPage.Add(entityPage[0]);
         var viewName = args.Operations[0] switch { RenameDrawingView345 rename => rename.Name, AddDrawingViewChild345 child => child.Name, _ => selected[0].Native.Name };
-        var viewChanges = selected.Select(view => new StructureChange(0, args.Operations[0].Operation, new EntityRef(args.BridgeId, args.DocumentId, maximumHandle), "drawing_view", args.Operations[0] is RenameDrawingView345 rename ? rename.Name : view.Native.Name)).ToList();
+        var viewChanges = selected.Select(view => new StructureChange(0, args.Operations[0].Operation, new EntityRef(args.BridgeId, args.DocumentId, maximumHandle), "drawing_view", args.Operations[0] is RenameDrawingView345 rename ? rename.Name : view.Native.Name, false)).ToList();
         if (adds) viewChanges.Add(new StructureChange(0, args.Operations[0].Operation, new EntityRef(args.BridgeId, args.DocumentId, maximumHandle), "drawing_view", viewName, true));
         CadDrawingViewLifecycleState345.Bytes(new { operation_id = args.OperationId, status = "committed", verified = false, changes = viewChanges, generation_after = "not_guaranteed", view_changes = entityPage }, cancel, 229_376);
     }

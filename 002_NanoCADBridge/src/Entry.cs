@@ -4,6 +4,7 @@ using Teigha.Runtime;
 using NanoCAD.Contracts;
 using NanoCAD.Ipc;
 using Environment = System.Environment;
+using Exception = System.Exception;
 namespace NanoCADBridge;
 /// <summary>NanoCAD native bridge entry point.</summary>
 public sealed class Entry : IExtensionApplication {

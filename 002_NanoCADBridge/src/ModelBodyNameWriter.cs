@@ -55,12 +55,7 @@ internal static partial class ModelBodyNameWriter
                 modified.ToArray(),
                 Array.Empty<EntityRef>(), Array.Empty<EntityRef>(),
                 Array.Empty<CopyMapping>(), "not_guaranteed",
-                OutsetMappings: null, FeatureMappings: null, SketchChanges: null, SketchConstraintChanges: null,
-                ParameterChanges: null, VariableChanges: null, DrawingChanges: null, ProfileChanges: null, PlacementChanges: null,
-                AssemblyMappings: null, RevolutionChanges: null, EdgeFeatureChanges: null, PatternChanges: null, PatternElementChanges: null,
-                ShellChanges: null, FeatureSuppressionChanges: null, SliceMappings: null, SeparationMappings: null, ManufacturingChanges: null,
-                BooleanChanges: null, RegionBooleanChanges: null, FeatureRevolutionMappings: null, MTextChanges: null, CornerResults: null,
-                SolidStockChanges: null, TableTopologyChanges: null, ToleranceChanges: null, ImprintChanges: null, RepetitionResults: null, SketchVisibilityChanges: null, TextFormatChanges: null, ModelBodyNameChanges: changes.ToArray()),
+                model_body_names: changes.ToArray()),
             context,
             new[] { "ROLLBACK_NOT_GUARANTEED: A failure after native work starts can leave partial changes. If the outcome is unknown, inspect the affected document state before further writes and retain the original operation_id." });
         void CloseUndo()

@@ -81,7 +81,7 @@ internal static class ModelConcentricHole
 
     private static (double[] Center, double[] Axis, double Radius) Circle(EntityGeometry? geometry)
     {
-        Need(geometry is { GeometryType: GeomType.Or }, "The native placement parameter does not evaluate to a circle.");
+        Need(geometry != null && geometry.GeometryType == GeomType.Or, "The native placement parameter does not evaluate to a circle.");
         using CircArc3d arc = geometry!.CircArc;
         Need(arc != null && double.IsFinite(arc.Radius) && arc.Radius > 0 &&
              Near(arc.LengthOfCurve / arc.Radius, Math.Tau),

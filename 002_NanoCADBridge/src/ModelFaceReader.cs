@@ -3,7 +3,6 @@ using System.Globalization;
 using System.Security.Cryptography;
 using System.Text.Json;
 using NanoCAD.Contracts;
-using NanoCADBridge.Infrastructure;
 using Multicad;
 using Multicad.DatabaseServices;
 using Multicad.Geometry;
@@ -64,7 +63,7 @@ internal static class ModelFaceReader {
          using var geom = Service.GetFEVGeometry(fevId, FEVGeometryQueryMode.kMode_GetRelativeToParent);
          NativeTopologyReadTrace362.Observe("face_subentity_geometry", marker);
          using var plane = geom?.Plane;
-         using var cylinder = geom is { GeometryType: EntityGeomType.kGeCylinder } ? geom.CylinderSurf : null;
+         using var cylinder = geom != null && geom.GeometryType == EntityGeomType.kGeCylinder ? geom.CylinderSurf : null;
          CylinderGeometry? cylinderGeometry = null;
          if (cylinder is { } cyl) {
             var axisOrigin = new[] { cyl.BasePnt.X, cyl.BasePnt.Y, cyl.BasePnt.Z }; var axisDirection = new[] { cyl.Axis.X, cyl.Axis.Y, cyl.Axis.Z };

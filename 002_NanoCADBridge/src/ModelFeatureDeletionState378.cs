@@ -278,7 +278,7 @@ internal static partial class ModelFeatureDeletionState378
    if(geometry==null)throw Unclassified("exact_current_FEV_geometry_unavailable");
    // Circular and elliptic edges also pass a native-reference geometry check; other FEV types are
    // used as they are.
-   if(input.IsEdge && geometry.GeometryType is Multicad.Geometry.EntityGeomType.Circle or Multicad.Geometry.EntityGeomType.Ellipse)
+   if(input.IsEdge && (geometry.GeometryType == Multicad.Geometry.EntityGeomType.Circle || geometry.GeometryType == Multicad.Geometry.EntityGeomType.Ellipse))
     ModelSketchNativeReferences410.Geometry(input,part.Body.ID,cancel);
    var result=Wire.Element(new{input=Key(input),type,parent=Key(directParent),creating_feature_id=Key(hostOrParent),owner_document=Key(owner.ID),geometry_type=geometry.GeometryType.ToString()});
    new ModelInventoryBudget(cancel).Add(result);return result;

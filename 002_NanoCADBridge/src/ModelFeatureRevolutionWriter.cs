@@ -94,7 +94,7 @@ static class ModelFeatureRevolutionWriter
         var views = ModelViewFollowers.Resolve(body, [.. contents], cancel, allowStandalone: true);
         // Called here with allowStandalone set to true so that the view layout is checked during
         // preflight. Execute repeats the call with false before mutating.
-        ModelViewFollowers.PrepareInsertion(views, allowStandalone: true);
+        ModelViewFollowers.PrepareInsertion(views, tryOnly: true);
         var external = ProjectedHistorySources.Read(body, [.. contents], state, tx, cancel);
         ProjectedHistorySources.Healthy([.. contents], external);
         var sources = new List<ProtectedSource>(); var sourceBudget = new ModelInventoryBudget(cancel);
@@ -179,7 +179,7 @@ static class ModelFeatureRevolutionWriter
             job.CheckCancellation(); ModelViewFollowers.CheckStandalone(binding.Body, binding.Views, job.CheckCancellation);
             tracker = new McUndoPoint(false); tracker.Start(); governedMutationStarted = true; Checkpoint("append_before");
             McObjectId redrawAnchor = binding.Views.LastModelItem;
-            ModelViewFollowers.PrepareInsertion(binding.Views, allowStandalone: false);
+            ModelViewFollowers.PrepareInsertion(binding.Views, tryOnly: false);
             created = ModelRevolutionFactory.Append(binding.Body, binding.ProfileDefinition, binding.ProfileSources.Select(s => s.Source.Native).ToArray(), binding.Axis.Source.Native, edit.AngleDegrees, edit.PartOperation, job.CheckCancellation, Checkpoint);
             // The feature must be placed directly after the anchor read before insertion. The
             // anchor is the last model item ahead of any drawing views, so views that follow still
@@ -230,7 +230,7 @@ static class ModelFeatureRevolutionWriter
                     var dependencies = created.Profile.GetDependsOn(false, false); Need(created.Profile.ParentSketchID == created.Sketch.ID && dependencies is not null && dependencies.Contains(created.Sketch.ID), "MODEL_STATE_UNAVAILABLE", "Profile lost its owning sketch dependency.");
                     // Angle is in radians while the request is in degrees. For example, 90 degrees
                     // is compared against π/2 ≈ 1.5708.
-                    Need(created.Feature.OrderObjBefore == redrawAnchor && created.Feature.Status.ToString() == "Ok" && !created.Feature.IsSuppressed && created.Feature.PartOperation == (edit.PartOperation == "cut" ? FeaturePartOperation.Subtraction : FeaturePartOperation.Adding) && created.Feature.Extent == Mc3D.RevolveParamExtType.RevolveAngle && created.Feature.Direction == FeatureExtentDirection.Positive && created.Feature.Angle > 0 && ModelParameterSnapshot.Near(created.Feature.Angle, edit.AngleDegrees * Math.PI / 180) && ModelParameterSnapshot.Near(created.Feature.Angle2, 0), "MODEL_STATE_UNAVAILABLE", "Revolution operation, extent, angle, status or predecessor differs from the request.");
+                    Need(created.Feature.OrderObjBefore == redrawAnchor && created.Feature.Status.ToString() == "Ok" && !created.Feature.IsSuppressed && created.Feature.PartOperation == (edit.PartOperation == "cut" ? PartFeatureOperation.Cut : PartFeatureOperation.Join) && created.Feature.Extent == RevolveParamExtType.RevolveAngle && created.Feature.Direction == FeatureExtentDirection.Positive && created.Feature.Angle > 0 && ModelParameterSnapshot.Near(created.Feature.Angle, edit.AngleDegrees * Math.PI / 180) && ModelParameterSnapshot.Near(created.Feature.Angle2, 0), "MODEL_STATE_UNAVAILABLE", "Revolution operation, extent, angle, status or predecessor differs from the request.");
                     // When drawing views exist, they must stay at the end of the part. Otherwise
                     // the new feature must now be the last item.
                     Need(binding.Body.LastPartItemID == (binding.Views.ViewIds.Length == 0 ? created.Feature.ID : binding.Views.LastHistoryItem), "MODEL_STATE_UNAVAILABLE", "End-of-part changed unexpectedly.");

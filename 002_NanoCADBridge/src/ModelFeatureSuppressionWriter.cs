@@ -288,7 +288,7 @@ internal static class ModelFeatureSuppressionWriter
                     handleChanged ? new[] { reference } : Array.Empty<EntityRef>(),
                     handleChanged ? new[] { entity } : Array.Empty<EntityRef>(),
                     Array.Empty<CopyMapping>(), "not_guaranteed",
-                    FeatureSuppressionChanges: new[] { change });
+                    model_feature_suppression_changes: new[] { change });
                 var complete = Result.Ok(job.OriginalRequestId, result, context,
                     new[] { "ROLLBACK_NOT_GUARANTEED: A failure after native work starts can " +
                         "leave partial changes. If the outcome is unknown, inspect the affected document " +

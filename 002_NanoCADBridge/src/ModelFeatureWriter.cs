@@ -203,7 +203,7 @@ internal static class ModelFeatureWriter
                 // must be the last item.
                 Need(binding.Body.LastPartItemID == (binding.Views.ViewIds.Length == 0 ? created.Feature.ID : binding.Views.LastHistoryItem) &&
                      created.Feature.HostSolidID == binding.Body.ID && created.Feature.ProfileID == created.Profile.ID &&
-                     !created.Feature.DistanceParamVarID.IsNull && created.Feature.PartOperation == (edit.PartOperation == "cut" ? Mc3dBooleanOp.Cut : Mc3dBooleanOp.Join) &&
+                     !created.Feature.DistanceParamVarID.IsNull && created.Feature.PartOperation == (edit.PartOperation == "cut" ? PartFeatureOperation.Cut : PartFeatureOperation.Join) &&
                      Math.Abs(created.Feature.Distance - definition.Distance) < 1e-7,
                     "MODEL_STATE_UNAVAILABLE", "Native feature operation, distance or ownership differs from the request.");
                 if (binding.Views.HasFollowers)

@@ -20,7 +20,7 @@ internal static class ModelMultiExpressionWriter
         DocumentState state,
         Transaction tx,
         Action? cancel = null) =>
-        ModelParameterGraphWriter410.Preflight(args, state, tx, cancel, allowExtendedTarget: false);
+        ModelParameterGraphWriter410.Preflight(args, state, tx, cancel);
 
     internal static Result Execute(
         ModelParameterArguments args,
@@ -33,6 +33,5 @@ internal static class ModelMultiExpressionWriter
             state,
             job,
             context,
-            log,
-            allowExtendedTarget: false);
+            log);
 }

@@ -1,4 +1,4 @@
-using System.Text.Json; using Multicad; using Multicad.DatabaseServices; using Multicad.Geometry; using Multicad.Mc3D; using NanoCAD.Contracts; using Teigha.DatabaseServices; using H = ProjectedHistorySources; using static ModelProfileAreas377; using static ModelProfileDiscovery348; using static ModelProfileElementsReader358; using static ModelProfileLifecycleState340; using static SketchGeometryReader;
+using System.Text.Json; using Multicad; using Multicad.DatabaseServices; using Multicad.Geometry; using Multicad.Mc3D; using NanoCAD.Contracts; using Teigha.DatabaseServices; using H = NanoCADBridge.ProjectedHistorySources; using static NanoCADBridge.ModelProfileAreas377; using static NanoCADBridge.ModelProfileDiscovery348; using static NanoCADBridge.ModelProfileElementsReader358; using static NanoCADBridge.ModelProfileLifecycleState340; using static NanoCADBridge.SketchGeometryReader;
 namespace NanoCADBridge;
 internal static class ModelProfileRebindProfiles414
 {

@@ -1,4 +1,4 @@
-using Multicad.Mc3D; using NanoCAD.Contracts; using static ModelProfileDiscovery348;
+using Multicad.Mc3D; using NanoCAD.Contracts; using static NanoCADBridge.ModelProfileDiscovery348;
 namespace NanoCADBridge;
 /// <summary>Blueprint 349 boundary-scoped reader for existing ExtrudeFeature candidates.</summary>
 internal static class ModelProfileRebindReader349

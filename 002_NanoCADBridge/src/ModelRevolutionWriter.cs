@@ -1,4 +1,9 @@
 using System.Text.Json;
+using NanoCAD.Contracts;
+using NanoCAD.Ipc;
+using Tx = Teigha.DatabaseServices;
+using Mc = Multicad;
+using Contracts = NanoCAD.Contracts;
 
 namespace NanoCADBridge;
 
@@ -389,8 +394,8 @@ internal static class ModelRevolutionWriter
                 changedTarget ? new[] { originalEdit } : [],
                 changedTarget ? new[] { target } : [],
                 [],
-                Contour: "not_guaranteed",
-                ModelRevolutions: new[]
+                undo_history: "not_guaranteed",
+                model_revolution_changes: new[]
                 {
                     new ModelRevolutionChange(
                         target,

@@ -1,4 +1,4 @@
-using System;using System.Collections.Generic;using System.Linq;using System.Text.Json;using System.Text.Json.Nodes;using NanoCAD.Contracts;using NanoCAD.Contracts.IpcV0;using Multicad;using Multicad.Mc3D;using Multicad.DatabaseServices;using Teigha.DatabaseServices;using System.Diagnostics.CodeAnalysis;
+using System;using System.Collections.Generic;using System.Linq;using System.Text.Json;using System.Text.Json.Nodes;using NanoCAD.Contracts;using Multicad;using Multicad.Mc3D;using Multicad.DatabaseServices;using Teigha.DatabaseServices;using System.Diagnostics.CodeAnalysis;
 namespace NanoCADBridge;
 internal static class ModelSecondaryRevolutionHistory {
  static void Need([DoesNotReturnIf(false)]bool ok,string message){if(!ok)throw new DomainException("OUT_OF_SCOPE",message,false,null);}

@@ -90,7 +90,7 @@ internal static class ModelShellWriter
         var views = ModelViewFollowers.Resolve(body!, [.. history], cancel);
         // This runs inside the read transaction with history initialisation enabled; the write
         // path calls it again without initialisation after the undo point starts.
-        ModelViewFollowers.PrepareInsertion(views, initializeHistory: true);
+        ModelViewFollowers.PrepareInsertion(views, tryOnly: true);
         var sources = ProjectedHistorySources.Read(body!, [.. history], state, tx, cancel);
         ProjectedHistorySources.Healthy([.. history], sources, null);
         var snapshot = ModelFaceReader.Capture(
@@ -205,7 +205,7 @@ internal static class ModelShellWriter
             // From this point native changes may exist, so any later failure is treated as an
             // unknown outcome.
             tracker = new McUndoPoint(false); tracker.Start(); writeStarted = true;
-            ModelViewFollowers.PrepareInsertion(binding!.Views, initializeHistory: false);
+            ModelViewFollowers.PrepareInsertion(binding!.Views, tryOnly: false);
             checkpoint("append_before");
             var feature = binding!.Body.AddThicknessFeature(
                 McObjectId.Null, FeatureExtentDirection.Inward, edit.Thickness, 0);

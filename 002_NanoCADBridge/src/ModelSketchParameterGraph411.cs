@@ -250,8 +250,8 @@ internal static class ModelSketchParameterGraph411
         IEnumerable<ModelFeatureVariable> features, Comparison boundaries, Action cancel)
     {
         var raw = NativeSketchConstraintState385.Protected(value.Part, value.Sketch,
-            value.Inputs, [], null, cancel, affected: affected, stationary: stationary,
-            boundaryComparison: boundaries);
+            value.Inputs, [], null, cancel, affected: affected, stationaryRoots: stationary,
+            boundaries: boundaries);
         var root = JsonNode.Parse(raw.GetRawText())!.AsObject();
         var part = root["part"]!.AsObject();
         // Variables are removed from the part view, since solved values are expected to differ;

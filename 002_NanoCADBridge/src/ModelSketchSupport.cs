@@ -7,7 +7,6 @@ using Doc = Multicad.DatabaseServices.McDocumentsManager;
 #if !NETFRAMEWORK
 using Multicad.CustomJig;
 using Multicad.Runtime;
-using NanoCADEx.Runtime;
 #endif
 
 namespace NanoCADBridge;

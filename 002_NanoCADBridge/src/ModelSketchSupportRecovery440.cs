@@ -73,7 +73,7 @@ namespace NanoCADBridge {
    else if(frame!=null&&!ModelSketchSupportRecoveryFrame440.Same(binding.Before.Frame,frame))notices=notices.Append("SKETCH_WCS_FRAME_CHANGED: Native support reassignment changed the sketch WCS frame; retained local geometry and controls are unchanged. Review the intended engineering placement.");
    // Ordinal Distinct drops repeated notices, such as a verification notice that equals one
    // appended here.
-   return ModelViewFollowers.WithWarnings(NanoCAD.Contracts.Result.Ok(job.OriginalRequestId,new NanoCAD.Contracts.ModifiedEntities(args.OperationId,"committed",false,new[]{terminal},replaced?new[]{spec}:Array.Empty<NanoCAD.Contracts.EntityRef>(),replaced?new[]{terminal}:Array.Empty<NanoCAD.Contracts.EntityRef>(),Array.Empty<NanoCAD.Contracts.CopyMapping>(),"not_guaranteed",ModelManufacturingMapping:new[]{mapping}),context,notices.Distinct(System.StringComparer.Ordinal).ToArray()),new[]{binding.Before.Views});
+   return ModelViewFollowers.WithWarnings(NanoCAD.Contracts.Result.Ok(job.OriginalRequestId,new NanoCAD.Contracts.ModifiedEntities(args.OperationId,"committed",false,new[]{terminal},replaced?new[]{spec}:Array.Empty<NanoCAD.Contracts.EntityRef>(),replaced?new[]{terminal}:Array.Empty<NanoCAD.Contracts.EntityRef>(),Array.Empty<NanoCAD.Contracts.CopyMapping>(),"not_guaranteed",manufacturing_changes:new[]{mapping}),context,notices.Distinct(System.StringComparer.Ordinal).ToArray()),new[]{binding.Before.Views});
   }
   /// <summary>
   /// Cancellation is honoured before serializing. The limit is 240 * 1024 = 245760 UTF-8 bytes of

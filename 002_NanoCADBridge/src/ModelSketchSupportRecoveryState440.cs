@@ -208,7 +208,7 @@ internal static class ModelSketchSupportRecoveryState440
     private static JsonElement Geometry(EntityGeometry geometry, Action cancel)
     {
         cancel();
-        switch (geometry.GeometryType)
+        switch ((GeometryType)(int)geometry.GeometryType)
         {
             case GeometryType.Line:
                 using (var line = geometry.LineSeg) return JsonWire.Element(SketchGeometryReader.Line(line));

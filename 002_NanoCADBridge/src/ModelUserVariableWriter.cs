@@ -182,7 +182,7 @@ internal static class ModelUserVariableWriter
             var result = Result.Ok(job.OriginalRequestId, new ModifiedEntities(args.OperationId, "committed", false,
                 Array.Empty<EntityRef>(), Array.Empty<EntityRef>(), Array.Empty<EntityRef>(),
                 Array.Empty<CopyMapping>(), "not_guaranteed",
-                UserVariables: new[] { new ModelUserVariableChange(reference, identity.ToString(), edit.Name,
+                model_variables_created: new[] { new ModelUserVariableChange(reference, identity.ToString(), edit.Name,
                     final.GetProperty("expression").GetString()!, edit.Value, "native_variable_units") }), context,
                 new[] { "ROLLBACK_NOT_GUARANTEED: A failure after native work starts can leave partial changes. If the outcome is unknown, inspect the affected document state before further writes and retain the original operation_id." });
             job.RecordCommit(result); Trace("commit_recorded");

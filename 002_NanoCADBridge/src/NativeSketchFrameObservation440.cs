@@ -163,7 +163,7 @@ internal static class NativeSketchFrameObservation440
             "SKETCH_FRAME_REFERENCES_UNAVAILABLE",
             "The exact native sketch frame references could not be proved; viewport/block/complex paths are outside this part-only adapter.",
             retryable: false,
-            toolResult: new
+            details: new
             {
                 native_status = "0x" + ((uint)status).ToString("X8"),
                 sketch_id = ((Multicad.McObject)sketch).ID.ToString(),

@@ -286,7 +286,7 @@ internal static class NativeSketchInitializationIdentity445
         if(witness.Relations is not null){
             Need(relations is not null,"A complete pre-exit relation inventory cannot be replaced by an unavailable post-exit network.");
             var mapping=NativeSketchCorrespondence410.Resolve(witness.Relations with{Items=items.ToArray()},current,relations.Value,
-                cancel,"initialization_after_exit",requireExactHostGeometryAliases:true,manager:manager);
+                cancel,"initialization_after_exit",preserveGeometry:true,observedManager:manager);
             foreach(var variable in witness.Variables){
                 cancel();var expected=NativeSketchCorrespondence410.OwnerVariable(current,mapping.Map(variable.Key),cancel);
                 Need(ModelParameterSnapshot.Equivalent(NativeSketchCorrespondence410.Identities(variable.Value,mapping,cancel),expected),

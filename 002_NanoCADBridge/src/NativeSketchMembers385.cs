@@ -18,7 +18,7 @@ internal static class NativeSketchMembers385
     internal static void Need([DoesNotReturnIf(false)] bool ok, string code, string message)
     { if (!ok) throw new DomainException(code, message); }
     private static string Key(McObjectId id) => id.ToString();
-    internal static bool IsPoint(EntityGeometry geometry) => geometry.GeometryType is EntityGeomType.ptPoint or EntityGeomType.ptConstructionPoint;
+    internal static bool IsPoint(EntityGeometry geometry) => (geometry.GeometryType == EntityGeomType.ptPoint || geometry.GeometryType == EntityGeomType.ptConstructionPoint);
     private static Point3 P(Point3d p) => new(p.X, p.Y, p.Z);
     internal static Point3d World(SketchPlaneSpec plane, Point2 local)
     {

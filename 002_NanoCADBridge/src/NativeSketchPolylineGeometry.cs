@@ -17,7 +17,7 @@ internal static class NativeSketchPolylineGeometry
         cancel();
         // Only the polyline geometry type is accepted; any other type throws rather than returning
         // partial data.
-        if (geometry.GeometryType != (EntityGeometryType)4096)
+        if (geometry.GeometryType != Multicad.EntityGeometryType.GT_POLYLINE)
             throw new NanoCAD.Contracts.DomainException("SKETCH_GEOMETRY_UNAVAILABLE", "A native polyline is required for this observation.");
         using var polyline = geometry.Polyline;
         using var segments = polyline.Segments;

@@ -74,7 +74,7 @@ static partial class PointCloudAnalysisReader
             {
                 throw new DomainException("POINT_CLOUD_ITERATOR_FAILED",
                     "Native feature enumeration returned an invalid identity despite an observed cursor or nonempty feature count.",
-                    diagnostics: new
+                    details: new
                     {
                         operation = "feature_enumeration_validity",
                         first_identity = featureId,
@@ -87,7 +87,7 @@ static partial class PointCloudAnalysisReader
             return source.Metadata(
                 "features",
                 Array.Empty<PointCloudReader.FeatureRecord>(),
-                true);
+                true, null);
         }
         // The first identity seen is kept across pages so that a later wrap-around to it is
         // detected as a cycle, not taken as new features.
@@ -103,7 +103,7 @@ static partial class PointCloudAnalysisReader
         int budget = Math.Min(ItemByteBudget,
             224 * 1024 -
             JsonSerializer.SerializeToUtf8Bytes(
-                source.Metadata("features", Array.Empty<PointCloudReader.FeatureRecord>(), false),
+                source.Metadata("features", Array.Empty<PointCloudReader.FeatureRecord>(), false, null),
                 Wire.Json).Length);
         while (featureId != uint.MaxValue)
         {

@@ -6,6 +6,7 @@ using System.Text.Json;
 using NanoCAD.Contracts;
 using Teigha.DatabaseServices;
 
+using static NanoCADBridge.ProjectionIntegrity;
 namespace NanoCADBridge
 {
     internal static partial class CadTableFormulaMTextOwner362

@@ -36,7 +36,7 @@ internal static class SectionSourceSelection357 {
   // neither off nor frozen. Hidden, off-layer and frozen-layer solids may remain unselected.
   if(remaining.Count==0)return;
   throw new DomainException("SECTION_SOURCE_SELECTION_UNSUPPORTED","This native root Section path has not retained selected subsets when other visible Model solids remain. Use it only when the complete native Model solid scope is intended; this subset request is stopped before changing objects.",
-   data:new{path="root_Section_view_with_unselected_visible_top_level_Model_solids",stored_native_settings_by_generation_mode=Detail(stored),remaining_visible_top_level_model_solids=Detail(remaining),native_reason="SDK root Section views derive participants from Section; actual361 view top/complex sources expanded despite exact selected settings",retained_fields="No source visibility, geometry, layer, ownership or existing view is edited; exact post-regeneration view participants remain mandatory for admitted requests"});
+   details:new{path="root_Section_view_with_unselected_visible_top_level_Model_solids",stored_native_settings_by_generation_mode=Detail(stored),remaining_visible_top_level_model_solids=Detail(remaining),native_reason="SDK root Section views derive participants from Section; actual361 view top/complex sources expanded despite exact selected settings",retained_fields="No source visibility, geometry, layer, ownership or existing view is edited; exact post-regeneration view participants remain mandatory for admitted requests"});
  }
  private static SectionNativeBinding357.Binding<Section> Native(Multicad.Mc3D.Section section,DocumentState state,Transaction tx,Action cancel){
   cancel();var mc=CadDrawingViewEditState.Context(state);var db=state.Document.Database;var id=ObjectId.Null;
@@ -143,7 +143,7 @@ internal static class SectionSourceSelection357 {
   // participant mismatch.
   try{Need(actual.complex_sources is not null,"Selected Section view has no complete native projection participation inventory.","VIEW_SOURCE_SELECTION_UNVERIFIED");DrawingViewSources356.Exact(actual,plan.Sources,cancel);}
   catch(DomainException failure){throw new DomainException(failure.Error.code,"Native Section view did not retain the configured exact selected projection participants.",
-   data:new{config=ConfigurationDiagnostic(plan.ExpectedSettings,cancel),processing_observation=new{observation="configuration_derived_processing_observation_not_selected_view_comparison",value=DrawingViewSources356.Diagnostic(CadDrawingViewEditState.Ids(plan.Sources,"Requested Section sources"),observed,cancel)},view=DrawingViewSources356.Diagnostic(CadDrawingViewEditState.Ids(plan.Sources,"Requested Section view sources"),actual,cancel)});}}
+   details:new{config=ConfigurationDiagnostic(plan.ExpectedSettings,cancel),processing_observation=new{observation="configuration_derived_processing_observation_not_selected_view_comparison",value=DrawingViewSources356.Diagnostic(CadDrawingViewEditState.Ids(plan.Sources,"Requested Section sources"),observed,cancel)},view=DrawingViewSources356.Diagnostic(CadDrawingViewEditState.Ids(plan.Sources,"Requested Section view sources"),actual,cancel)});}}
  internal static SectionSourceSelectionRead357 Read(Multicad.Mc3D.Section section,DocumentState state,Transaction tx,Action cancel){
   using var sectionBinding=Native(section,state,tx,cancel);var raw=sectionBinding.Value;using var settingsBinding=Settings(raw,tx,OpenMode.ForRead,cancel);var settings=settingsBinding.Value;
   var modes=new List<SectionSourceModeRead357>();var budget=new ModelInventoryBudget(cancel);
@@ -159,7 +159,7 @@ internal static class SectionSourceSelection357 {
     // Source order is not significant: lists are sorted ordinally before the texts are compared.
     item["sources"]=JsonSerializer.SerializeToNode(handles.OrderBy(id=>id,StringComparer.Ordinal).ToArray(),Wire.Json);}return Wire.Element(node);}
   return Normalize(expected).GetRawText()==Normalize(actual).GetRawText();}
- private static void ExactSettings(JsonElement expected,JsonElement actual,string stage,Action cancel){if(!SameSettings(expected,actual,cancel))throw new DomainException("MODEL_UPDATE_FAILED","Fresh native Section source configuration or retained destination/appearance/settings differs.",data:new{stage,expected=ConfigurationDiagnostic(expected,cancel),actual=ConfigurationDiagnostic(actual,cancel)});}
+ private static void ExactSettings(JsonElement expected,JsonElement actual,string stage,Action cancel){if(!SameSettings(expected,actual,cancel))throw new DomainException("MODEL_UPDATE_FAILED","Fresh native Section source configuration or retained destination/appearance/settings differs.",details:new{stage,expected=ConfigurationDiagnostic(expected,cancel),actual=ConfigurationDiagnostic(actual,cancel)});}
  private static object ConfigurationDiagnostic(JsonElement value,Action cancel){
   var modes=new List<object>();foreach(var mode in value.GetProperty("modes").EnumerateArray()){cancel();var sources=mode.GetProperty("sources");var bytes=JsonSerializer.SerializeToUtf8Bytes(sources,Wire.Json);
    // A mode's source array is inlined only up to 512 serialized bytes. Beyond that only its count

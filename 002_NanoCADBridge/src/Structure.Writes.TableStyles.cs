@@ -2271,7 +2271,7 @@ internal static partial class CadTableStyleWriter337
             entity,
             "table_style",
             style.Name,
-            Created: creating
+            created: creating
         );
         return new Applied(
             change,

@@ -78,7 +78,7 @@ namespace NanoCADBridge {
                     case IWriteArguments write:
                         // Output file checks are skipped in preview; only the real preflight in
                         // PumpCore validates the output file.
-                        context = _writer.Context(_writer.Preflight(write, false, null, cancellation.ThrowIfCancellationRequested, value => predicted = value, validateOutputFile: false));
+                        context = _writer.Context(_writer.Preflight(write, false, null, cancellation.ThrowIfCancellationRequested, value => predicted = value));
                         break;
                     default: throw new DomainException("INVALID_ARGUMENT", "Unknown write preview request.", false);
                 }
@@ -156,8 +156,7 @@ namespace NanoCADBridge {
                 var preflightClock = Stopwatch.StartNew();
                 var state = job.Arguments is DocumentArguments documents
                     ? _documents.PreflightSave(documents, false, null, job.CheckCancellation)
-                    : _writer.Preflight((IWriteArguments)job.Arguments, false, null, job.CheckCancellation, null,
-                        validateOutputFile: true);
+                    : _writer.Preflight((IWriteArguments)job.Arguments, false, null, job.CheckCancellation, null);
                 Trace(job, "write_preflight_return", elapsedMs: preflightClock.ElapsedMilliseconds);
                 job.CheckCancellation();
                 // The attempt is bound to the document state from preflight, and its handlers are

@@ -20,7 +20,7 @@ internal static class NativePostCommandVerification422
         ArgumentNullException.ThrowIfNull(read);
         // A deferral is only accepted before commit, so the final read always runs after the
         // command has finished.
-        if(job.Phase!=WritePhase.BeforeCommit)
+        if(job.Phase!=WritePhase.Committed)
             throw new InvalidOperationException("Final native observation requires the commit boundary.");
         // Add throws when the job is already pending, so each job can be deferred only once.
         lock(Gate) Pending.Add(job,new Verification(read,failure));

@@ -80,7 +80,7 @@ public static class DimensionAddedXData358 {
     /// link-free group appeared. Otherwise "added" stays an empty array.
     /// </summary>
     public static bool MetadataPreserved(JsonElement before,JsonElement after,Action cancel,out JsonElement added) {
-        cancel();added=Wire.Element([]);
+        cancel();added=Wire.Element(Array.Empty<object>());
         if(before.ValueKind!=JsonValueKind.Object||after.ValueKind!=JsonValueKind.Object)return false;
         foreach(JsonProperty property in before.EnumerateObject()) {
             cancel();if(!after.TryGetProperty(property.Name,out JsonElement v)||(property.Name!="xdata"&&!Exact(property.Value,v)))return false;

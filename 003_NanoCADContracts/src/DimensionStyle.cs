@@ -167,13 +167,13 @@ public static class DimensionStyleWriteValidation
                     "INVALID_ARGUMENT");
         // Changes are assigned on a copy, so the top-level fields of the source keep their values.
         var expected = source with { };
-        expected.dimension_scale = changes.DimensionScale ?? source.dimension_scale;
-        expected.text_height = changes.TextHeight ?? source.text_height;
-        expected.arrow_size = changes.ArrowSize ?? source.arrow_size;
+        expected = expected with { dimension_scale = changes.DimensionScale ?? source.dimension_scale };
+        expected = expected with { text_height = changes.TextHeight ?? source.text_height };
+        expected = expected with { arrow_size = changes.ArrowSize ?? source.arrow_size };
         // Null defaults keep the source variables unchanged.
-        expected.variables = changes.Defaults is null ? source.variables :
+        expected = expected with { variables = changes.Defaults is null ? source.variables :
             DimensionStyleDefaultsValidation364.Expected(source.variables,
-                changes.Defaults);
+                changes.Defaults) };
         return expected;
     }
 

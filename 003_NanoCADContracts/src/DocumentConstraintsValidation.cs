@@ -31,7 +31,7 @@ public static class DocumentConstraintsValidation
         // Proposed constraints are checked against the handles from the base parse, so this must
         // follow it.
         Arguments constrained = output with { ProposedDrawingConstraints = hasProposedConstraints ? ModifyValidation.ParseDrawingRelations(proposedConstraints, "proposed_constraints", output.Handles) : null };
-        constrained.PreserveMotion = SketchMotionInput.Drawing(hasPreserveMotion ? preserveMotion : null, output.Handles);
+        constrained = constrained with { PreserveMotion = SketchMotionInput.Drawing(hasPreserveMotion ? preserveMotion : null, output.Handles) };
         return constrained;
     }
 }

@@ -21,7 +21,7 @@ public static class DrawingPartialRevolution {
         Point2 L(Point2 p) => new((p.X - start.X) * ux + (p.Y - start.Y) * uy, -(p.X - start.X) * uy + (p.Y - start.Y) * ux);
         // Copies each curve with its points moved into local coordinates; radius and kind are left
         // unchanged.
-        SketchConstraintCurve N(SketchConstraintCurve c) { var r = c with { }; r.Start = c.Start == null ? null : L(c.Start); r.End = c.End == null ? null : L(c.End); r.Center = c.Center == null ? null : L(c.Center); return r; }
+        SketchConstraintCurve N(SketchConstraintCurve c) { var r = c with { Start = c.Start == null ? null : L(c.Start), End = c.End == null ? null : L(c.End), Center = c.Center == null ? null : L(c.Center) }; return r; }
         var local = curves.Select(N).ToArray();
         double moment, squaredMoment;
         Func<double, double, (double Min, double Max)> span;

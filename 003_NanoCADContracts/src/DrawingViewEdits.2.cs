@@ -4,12 +4,14 @@ using System.Linq;
 namespace NanoCAD.Contracts;
 
 /// <summary>
+/// Identifies exactly one persisted drawing-view section.
 /// Both fields are stored canonically: SectionId as the upper-case braced GUID and SectionToken as
 /// 64 upper-case hex digits.
 /// </summary>
 public sealed record DrawingViewSectionRetirementTarget(string SectionId, string SectionToken);
 
 /// <summary>
+/// Bounded predictable properties of an open drawing-view proxy.
 /// A null property means the property is not requested. Parse returns this only when at least one
 /// of these or PreviewMode is set.
 /// </summary>
@@ -21,6 +23,10 @@ public sealed record SetDrawingViewPropertiesEdit(
     bool? ShowHatches,
     bool? ShowTangentEdges) : StructureEdit("set_drawing_view_properties")
 {
+    /// <summary>
+    /// This is init-only and not a positional parameter, so it stays null unless a caller sets it
+    /// in an object initializer.
+    /// </summary>
     public bool? PreviewMode { get; init; }
 }
 

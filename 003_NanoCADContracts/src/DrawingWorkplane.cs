@@ -44,6 +44,6 @@ public sealed record DrilledSolidCopySpec(string SourceHandle,Point3 Start,Point
         if(proof.References==0)throw new DomainException("NO_MATERIAL_REMOVED","The drilling cylinder contains no stock material.");
         // References must match Original within a relative 1e-8. Non-finite values are reported as
         // null.
-        if(!Double.IsFinite(proof.References)||!Double.IsFinite(proof.Original)||proof.References<0||proof.Original<=0||Math.Abs(proof.References-proof.Original)>proof.References*1e-8)throw new DomainException("DRILL_EFFECT_UNVERIFIED","The volume removed inside the drilling cylinder does not match its original material.",data:new{measured_cylinder_volume=Double.IsFinite(proof.References)?proof.References:(double?)null,original_material_volume=Double.IsFinite(proof.Original)?proof.Original:(double?)null});
+        if(!Double.IsFinite(proof.References)||!Double.IsFinite(proof.Original)||proof.References<0||proof.Original<=0||Math.Abs(proof.References-proof.Original)>proof.References*1e-8)throw new DomainException("DRILL_EFFECT_UNVERIFIED","The volume removed inside the drilling cylinder does not match its original material.",details:new{measured_cylinder_volume=Double.IsFinite(proof.References)?proof.References:(double?)null,original_material_volume=Double.IsFinite(proof.Original)?proof.Original:(double?)null});
     }
 }

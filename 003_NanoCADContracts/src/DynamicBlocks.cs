@@ -11,7 +11,7 @@ public sealed record SetDynamicBlockPropertySpec(
     string ExpectedPropertiesToken,
     int PropertyIndex,
     string PropertyName,
-    DynamicBlockPropertyValue Value) : EditSpec("set_dynamic_block_property", Handle);
+    DynamicBlockPropertyValue Value) : EditSpec("set_dynamic_block_property", [Handle]);
 
 /// <summary>One dynamic block property on a block reference.</summary>
 public sealed record DynamicBlockPropertyInfo(

@@ -30,7 +30,6 @@ public sealed record SetMTextFormatSpec(string[] Targets, string MTextToken,
     : EditSpec("set_mtext_format", Targets)
 {
     public string[] Targets { get; init; } = Targets;
-    public override SetMTextFormatSpec ans() => new(this);
 }
 
 // An MText format edit owns the target's whole current token. Separate fields

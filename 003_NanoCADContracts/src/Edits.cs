@@ -10,7 +10,7 @@ public sealed record MLeaderGeometryEdit388(
 public static class MLeaderGeometryValidation388
 {
     private static DomainException Bad(string path, string message) =>
-        new("INVALID_ARGUMENT", path + ": " + message, false, new UserMessageDetails<string>(path));
+        new("INVALID_ARGUMENT", path + ": " + message, false, new { path });
 
     private static JsonElement Required(JsonElement value, string name, string path) =>
         value.TryGetProperty(name, out var result) ? result : throw Bad(path + "." + name, "Required field is missing.");

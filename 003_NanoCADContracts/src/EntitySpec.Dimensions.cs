@@ -13,7 +13,7 @@ public sealed record AngularDimensionSpec(
     string? DimensionStyle,
     string? TextOverride,
     string? LayerName)
-    : EntitySpec(Type: "Dimension", LayerName: LayerName), IDimensionCreation;
+    : EntitySpec(Type: "Dimension", Layer: LayerName), IDimensionCreation;
 
 /// <summary>Ordinate dimension (X or Y coordinate measurement).</summary>
 public sealed record OrdinateDimensionSpec(
@@ -24,4 +24,4 @@ public sealed record OrdinateDimensionSpec(
     string? DimensionStyle,
     string? TextOverride,
     string? LayerName)
-    : EntitySpec(Type: "Dimension", LayerName: LayerName), IDimensionCreation;
+    : EntitySpec(Type: "Dimension", Layer: LayerName), IDimensionCreation;

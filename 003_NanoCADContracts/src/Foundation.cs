@@ -10,7 +10,7 @@ public sealed record NativeSketchEllipse445(double StartAngle,double EndAngle);
 public sealed record NativeSketchEllipseGeometry445(Point3 Center,Point3 MajorAxis,Point3 MinorAxis,double MajorRadius,double MinorRadius,double StartAngle,double EndAngle);
 public static class NativeSketchCurveValidation445
 {
-    static DomainException Invalid(string path,string message)=>new("INVALID_ARGUMENT",message,false,[path]);
+    static DomainException Invalid(string path,string message)=>new("INVALID_ARGUMENT",message,false,new { path });
     static double Number(JsonElement value,string path)
     {
         if(value.ValueKind!=JsonValueKind.Number||!value.TryGetDouble(out var v)||!double.IsFinite(v))throw Invalid(path,"Use finite numeric values.");

@@ -11,7 +11,7 @@ public sealed record HatchBoundaryOutput349(string operation_id, string status, 
 /// <summary>Independent OCS <c>double[2]</c> wire contract for native exact PTH boundary replacement.</summary>
 public static class HatchBoundaryValidation349
 {
-    private static DomainException Invalid(string path, string message) => new("INVALID_ARGUMENT", message, false, [path]);
+    private static DomainException Invalid(string path, string message) => new("INVALID_ARGUMENT", message, false, new { path });
 
     private static void Shape(JsonElement value, string path, params string[] fields)
     {

@@ -5,7 +5,7 @@ namespace NanoCAD.Contracts;
 /// </summary>
 public static class HatchFillValidation377
 {
- public static readonly string[] GradientTypes = ["predefined","user_defined"]; public static readonly string[] PatternTypes = ["predefined","user_defined","custom_defined"]; static DomainException Bad(string path,string message)=>new("INVALID_ARGUMENT",message,false,[path]);
+ public static readonly string[] GradientTypes = ["predefined","user_defined"]; public static readonly string[] PatternTypes = ["predefined","user_defined","custom_defined"]; static DomainException Bad(string path,string message)=>new("INVALID_ARGUMENT",message,false,new { path });
  /// <summary>
  /// Field names match case-sensitively. A repeated name fails even when that name is allowed.
  /// </summary>

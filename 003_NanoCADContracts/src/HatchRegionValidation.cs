@@ -70,7 +70,7 @@ public static class HatchRegionValidation
         SimplePolygonValidation.Validate(outer, "boundary", cancel);
         // Size is capped before the pairwise loops, whose cost grows with vertex counts
         // multiplied.
-        SerializedCapacity.Check(new { outer, holes }, 8388608L, cancel);
+        SerializedCapacity357.Check(new { outer, holes }, 8388608L, cancel);
         foreach (var hole in holes)
         {
             if (hole.Vertices is { } vertices)

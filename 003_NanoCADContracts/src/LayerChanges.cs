@@ -10,13 +10,13 @@ namespace NanoCAD.Contracts;
 /// The caller declares the colour as <paramref name="ColorAci"/> or <paramref name="ColorRgb"/>.
 /// </summary>
 public sealed record LayerChanges(
-    int? ColorAci,
-    string? Linetype,
-    int? LineweightHundredthMm,
-    bool? IsOff,
-    bool? IsFrozen,
-    bool? IsLocked,
-    bool? IsPlottable,
+    int? ColorAci = null,
+    string? Linetype = null,
+    int? LineweightHundredthMm = null,
+    bool? IsOff = null,
+    bool? IsFrozen = null,
+    bool? IsLocked = null,
+    bool? IsPlottable = null,
     RgbColor? ColorRgb = null,
     TransparencyChange? Transparency = null,
     string? Description = null);

@@ -9,7 +9,7 @@ public static class MLeaderInstanceValidation442
     public static readonly string[] Properties = ["content_position_wcs","text_height","text_style_handle","arrow_size","arrow_symbol_handle","landing_gap","dogleg_length","enable_landing","enable_dogleg","enable_frame_text","text_alignment","text_angle_type","text_attachment_left","text_attachment_right","block_scale","block_rotation","block_connection_type"];
     public static readonly string[] BlockConnections = ["ConnectExtents","ConnectBase"];
 
-    private static DomainException Bad(string path,string message)=>new("INVALID_ARGUMENT",path + ": " + message,false,[path]);
+    private static DomainException Bad(string path,string message)=>new("INVALID_ARGUMENT",path + ": " + message,false,new { path });
     private static JsonElement R(JsonElement value,string name,string path)=>value.TryGetProperty(name,out var v)?v:throw Bad(path + "." + name,"Required field.");
     /// <summary>
     /// Fails on the first name that is not allowed or appears twice; ordinal comparison means

@@ -15,7 +15,7 @@ public static class MLeaderStyleValidation337 {
   /// Names are capped at 255 characters and must also pass the ordinary-name rule.
   /// </summary>
   private static string Name(JsonElement input, string field, string path) {
-    var result = StructureWriteValidation.Text(input, field, path, max: 255, required: false);
+    var result = StructureWriteValidation.Text(input, field, path, max: 255);
     if (!BlockWriteValidation.OrdinaryName(result)) throw StructureWriteValidation.Invalid(path + "." + field, "Use an ordinary local native style name.", "INVALID_ARGUMENT");
     return result;
   }
@@ -49,7 +49,7 @@ public static class MLeaderStyleValidation337 {
   /// Only a present field is read and normalized; an absent one stays null so it is not confused
   /// with a stored value.
   /// </summary>
-  private static string? Handle(JsonElement input, string name, string path) => input.TryGetProperty(name, out _) ? Validation.NormalizeHandle(StructureWriteValidation.Text(input, name, path, max: 16, required: false)) : null;
+  private static string? Handle(JsonElement input, string name, string path) => input.TryGetProperty(name, out _) ? Validation.NormalizeHandle(StructureWriteValidation.Text(input, name, path, max: 16)) : null;
 
   /// <summary>
   /// Checks the ACI range here, then copies prefix_rgb and prefix_aci into a color_rgb/color_aci
@@ -60,12 +60,12 @@ public static class MLeaderStyleValidation337 {
     // 0 is ByBlock, 1 to 255 are explicit and 256 is ByLayer; anything else fails.
     if (aci is < 0 or > 256) throw StructureWriteValidation.Invalid(path + "." + prefix + "_aci", "Native ACI is0 ByBlock,1..255 explicit or256 ByLayer.", "INVALID_ARGUMENT");
     var values = new Dictionary<string, JsonElement>(); if (input.TryGetProperty(prefix + "_rgb", out var rgb)) values.Add("color_rgb", rgb); if (input.TryGetProperty(prefix + "_aci", out var value)) values.Add("color_aci", value);
-    return (aci, AppearanceValidation.Parse(Wire.Element(values), path + "." + prefix, required: false).ColorRgb);
+    return (aci, AppearanceValidation.Parse(Wire.Element(values), path + "." + prefix).ColorRgb);
   }
 
   private static string? Enum(JsonElement input, string name, string[] choices, string path) {
     if (!input.TryGetProperty(name, out _)) return null;
-    var value = StructureWriteValidation.Text(input, name, path, max: 64, required: false);
+    var value = StructureWriteValidation.Text(input, name, path, max: 64);
     // Comparison is ordinal, so "leftalignment" is rejected.
     if (!choices.Contains(value, StringComparer.Ordinal)) throw StructureWriteValidation.Invalid(path + "." + name, "Select a published native enum value.", "INVALID_ARGUMENT");
     return value;
@@ -86,12 +86,12 @@ public static class MLeaderStyleValidation337 {
   }
 
   public static MLeaderStyleEdit337 Parse(JsonElement input, string path) {
-    var operation = StructureWriteValidation.Text(input, "operation", path, max: 32, required: false); var create = operation == "create_mleader_style";
+    var operation = StructureWriteValidation.Text(input, "operation", path, max: 32); var create = operation == "create_mleader_style";
     // Unknown operations are rejected before the shape check, because the allowed field set
     // depends on the operation.
     if (!Operations.Contains(operation, StringComparer.Ordinal)) throw StructureWriteValidation.Invalid(path + ".operation", "Unknown native MLeaderStyle operation.", "INVALID_ARGUMENT");
     StructureWriteValidation.Shape(input, path, create ? ["operation", "name", "base_style_handle", "base_style_token", "properties"] : ["operation", "handle", "expected_name", "style_token", "properties"]);
-    var handle = Validation.NormalizeHandle(StructureWriteValidation.Text(input, create ? "base_style_handle" : "handle", path, max: 16, required: false)); var tokenField = create ? "base_style_token" : "style_token"; var token = StructureWriteValidation.Text(input, tokenField, path, max: 64, required: false);
+    var handle = Validation.NormalizeHandle(StructureWriteValidation.Text(input, create ? "base_style_handle" : "handle", path, max: 16)); var tokenField = create ? "base_style_token" : "style_token"; var token = StructureWriteValidation.Text(input, tokenField, path, max: 64);
     // Exactly 64 uppercase hex digits; a lowercase or shorter token fails.
     if (token.Length != 64 || token.Any(character => !"0123456789ABCDEF".Contains(character))) throw StructureWriteValidation.Invalid(path + "." + tokenField, "Use the exact current uppercase editing.style_token from get_structure mleader_styles.", "INVALID_ARGUMENT");
     // Creation carries a new name; an edit instead carries the name the style is expected to have

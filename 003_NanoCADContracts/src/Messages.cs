@@ -16,7 +16,7 @@ public sealed record ModelProfileSpec(
     string Kind,
     Point2 Center,
     double Radius,
-    Point2[] Vertices,
+    Point2[] Vertices = null,
     [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)] double[]? Bulges = null);
 /// <summary>
 /// Every extrusion passes "Solid3d" to EntitySpec. EditableProfile is omitted from JSON when false,

@@ -24,7 +24,7 @@ public sealed record ModelFaceDatumPlaneRelationRead356(
 /// </summary>
 public static class ModelFaceDatumPlaneValidation356
 {
-    private static DomainException Bad(string path, string message) => new("INVALID_ARGUMENT", message, false, new Optional<string>(path));
+    private static DomainException Bad(string path, string message) => new("INVALID_ARGUMENT", message, false, new { path });
     private static string Text(JsonElement value, string key, string path)
     {
         if (!value.TryGetProperty(key, out var item) || item.ValueKind != JsonValueKind.String) throw Bad(path + "." + key, "Expected a string.");

@@ -12,4 +12,4 @@ public sealed record ModelDatumPlaneRevisionSpec354(
     string[] ExpectedMirrorIds,
     SketchPlaneSpec Plane,
     string[]? ExpectedDirectConsumerIds = null)
-    : EditSpec(Kind: "set_model_datum_plane", Targets: Targets);
+    : EditSpec(Operation: "set_model_datum_plane", Handles: Targets);

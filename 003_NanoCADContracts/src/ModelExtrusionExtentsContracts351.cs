@@ -22,7 +22,7 @@ public sealed record ModelExtrusionExtentsOutput351(
 public static class ModelExtrusionExtentsValidation351
 {
     static DomainException Invalid(string path, string message) =>
-        new("INVALID_ARGUMENT", message, false, new DiagnosticDetails<string>(path));
+        new("INVALID_ARGUMENT", message, false, new { path });
     static string Text(JsonElement item, string key, string path) =>
         item.TryGetProperty(key, out var value) && value.ValueKind == JsonValueKind.String
             ? value.GetString()! : throw Invalid(path + "." + key, "Expected a string.");

@@ -2,16 +2,6 @@ using System.Text.Json;
 
 namespace NanoCAD.Contracts;
 
-public sealed record ModelProfileElementsSpec358(
-    string[] Targets,
-    string ProfileId,
-    string ExpectedSketchId,
-    string ExpectedElementToken,
-    string ExpectedLastItemId,
-    string[] RemoveElementIds,
-    string[] SourceHandles,
-    Point3[] RegionPoints) : EditSpec("edit_model_profile_elements", Targets);
-
 public sealed record ModelProfileElementsOutput358(
     string operation_id,
     string status,

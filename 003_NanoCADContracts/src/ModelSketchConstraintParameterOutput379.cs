@@ -9,7 +9,7 @@ public static class ModelSketchConstraintParameterValidation379
     /// <summary>
     /// Every validation failure uses INVALID_ARGUMENT with the offending field path.
     /// </summary>
-    private static DomainException Invalid(string path, string message) => new("INVALID_ARGUMENT", message, false, [path]);
+    private static DomainException Invalid(string path, string message) => new("INVALID_ARGUMENT", message, false, new { path });
     /// <summary>
     /// Only the braced "B" format is accepted, and the empty GUID is rejected. The result is
     /// reformatted in uppercase, so an ID arriving in lowercase comes back in uppercase.

@@ -3,13 +3,11 @@ using System.Text.Json;
 namespace NanoCAD.Contracts;
 
 /// <summary>Sweep payload. Omitted TaperAngle is zero.</summary>
-public sealed record ModelSweepSpec : EntitySpec
-{
-    public required ModelExtrusionSpec Section { get; init; }
-    public required string[] PathHandles { get; init; }
+public sealed record ModelSweepSpec(
+    ModelExtrusionSpec Section,
+    string[] PathHandles,
     /// <summary>
     /// Used when the payload omits Orientation; Section and PathHandles must always be present.
     /// </summary>
-    public string Orientation { get; init; } = "ParallelNoRotation";
-    public double TaperAngle { get; init; }
-}
+    string Orientation = "ParallelNoRotation",
+    double TaperAngle = 0) : EntitySpec("Solid3d", Section.LayerName);

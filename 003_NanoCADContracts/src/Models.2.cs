@@ -36,9 +36,9 @@ public sealed record ModelPatternChange(
     [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     bool? sources_retargeted = null,
     [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-    ModelPatternDirectionBinding? direction_x = null,
+    ModelPatternDirectionBinding439? direction_x = null,
     [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
-    ModelPatternDirectionBinding? direction_y = null);
+    ModelPatternDirectionBinding439? direction_y = null);
 
 /// <summary>
 /// The edit kind passed to EditSpec is fixed as set_model_pattern_element. IndexX and IndexY

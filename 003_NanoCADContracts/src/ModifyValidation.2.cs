@@ -10,7 +10,7 @@ public static partial class ModifyValidation
     private static DrawingProfileEdit ParseDrawingProfileCore(JsonElement item, string path,
         string[] handles, string action)
     {
-        string Id(JsonElement value) => Text(value, null!, path, V2StrictId.Length);
+        string Id(JsonElement value) => V2StrictId.Parse(value, path);
         double NativeValue(string field) => NativeNumber(item, field, path);
         // Both remove actions are handled before the variable-action check. The order matters if
         // IsAction also accepts remove_drawing_variable.
@@ -356,5 +356,40 @@ public static partial class ModifyValidation
             doublePattern = d.GetBoolean();
         }
         return new(handles, token.ToUpperInvariant(), new(name, angle, scale, space, origin, style, doublePattern));
+    }
+
+    /// <summary>Native IDs are braced GUIDs, 38 characters long.</summary>
+    private static class V2StrictId
+    {
+        internal const int Length = 38;
+
+        /// <summary>Reads a string element as a nonempty braced GUID, returned upper-case.</summary>
+        internal static string Parse(JsonElement value, string path) =>
+            value.ValueKind == JsonValueKind.String && value.GetString() is { Length: Length } text &&
+            Guid.TryParseExact(text, "B", out var id) && id != Guid.Empty
+                ? id.ToString("B").ToUpperInvariant()
+                : throw Invalid(path, "Use a current exact nonempty native ID.", "INVALID_ARGUMENT");
+    }
+
+    /// <summary>A required finite native value within +/-1e12.</summary>
+    private static double NativeNumber(JsonElement item, string field, string path) =>
+        Number(Required(item, field, path), path + "." + field, -1e12, 1e12);
+
+    /// <summary>An optional segment index: null when absent, otherwise a nonnegative Int32.</summary>
+    private static int? Selector(string field, JsonElement entry, string path)
+    {
+        if (!entry.TryGetProperty(field, out var value)) return null;
+        if (value.ValueKind != JsonValueKind.Number || !value.TryGetInt32(out var index) || index < 0)
+            throw Invalid(path + "." + field, "Use a nonnegative Polyline segment index.", "INVALID_ARGUMENT");
+        return index;
+    }
+
+    /// <summary>A required string that must be one of choices, compared ordinally.</summary>
+    private static string NativeEnum(JsonElement entry, string field, string[] choices, string path)
+    {
+        var value = Text(entry, field, path, 32);
+        if (!choices.Contains(value, StringComparer.Ordinal))
+            throw Invalid(path + "." + field, "Use one of: " + string.Join(", ", choices) + ".", "INVALID_ARGUMENT");
+        return value;
     }
 }

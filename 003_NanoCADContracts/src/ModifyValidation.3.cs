@@ -288,4 +288,8 @@ public static partial class ModifyValidation
         if (expected == requested) throw Invalid($"{path}.suppressed", "Feature state must change.", "INVALID_ARGUMENT");
         return new(handles, expectedLast, feature, expected, requested);
     }
+
+    /// <summary>An optional number of at least min: null when the field is absent.</summary>
+    private static double? bfb(JsonElement value, string field, string path, double min) =>
+        value.TryGetProperty(field, out var number) ? Number(number, path + "." + field, min) : null;
 }

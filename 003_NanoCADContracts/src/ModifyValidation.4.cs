@@ -31,7 +31,7 @@ public static partial class ModifyValidation
             {
                 Shape(definition,at,[ "kind","plane_id","expected_datum_token","recover_lost_support","expected_support_id","frame_reference_policy" ]);
                 if(Text(definition,"kind",at,16)!="workplane")throw Invalid(at,"Use kind workplane to bind an existing native datum.");
-                ModelDatumPlaneValidation396.Parse(definition,at);
+                ModelSketchSupportValidation396.Parse(definition,at,allowRecovery:true);
             }
             else
             {
@@ -231,6 +231,36 @@ public static partial class ModifyValidation
             if(add)StrictNone(definition,at);
         }
         return new(kind,handles,last,feature,definition.Clone());
+        // The helpers below report errors at the operation path and name the field in the message.
+        // A native ID is a nonempty braced GUID, returned in braced upper case.
+        string StrictString(JsonElement value,string field)
+        {
+            if(!Guid.TryParseExact(Text(value,field,path,38),"B",out Guid id)||id==Guid.Empty)throw Invalid(path,field+" must be an exact current native ID.");
+            return id.ToString("B").ToUpperInvariant();
+        }
+        bool StrictBool(JsonElement value,string field)
+        {
+            JsonElement flag=Required(value,field,path);
+            if(flag.ValueKind is not(JsonValueKind.True or JsonValueKind.False))throw Invalid(path,field+" must be a boolean.");
+            return flag.GetBoolean();
+        }
+        double StrictNumber(JsonElement value,string field,double min,double max)=>Number(Required(value,field,path),path+"."+field,min,max);
+        // Edge and face tokens are exactly 64 hex digits.
+        string StrictEdgeToken(JsonElement value,string field)
+        {
+            string token=Text(value,field,path,64);
+            if(token.Length!=64||token.Any(c=>!Uri.IsHexDigit(c)))throw Invalid(path,field+" must be the current 64-digit native token.");
+            return token.ToUpperInvariant();
+        }
+        // Vets source_feature_ids: a nonempty group of distinct nonempty braced GUIDs.
+        void StrictNone(JsonElement value,string where)
+        {
+            JsonElement sources=Required(value,"source_feature_ids",where);
+            if(sources.ValueKind!=JsonValueKind.Array||sources.GetArrayLength()<1)throw Invalid(where,"Use a nonempty source feature group.");
+            var seen=new HashSet<Guid>();
+            foreach(JsonElement source in sources.EnumerateArray())
+                if(source.ValueKind!=JsonValueKind.String||!Guid.TryParseExact(source.GetString(),"B",out Guid id)||id==Guid.Empty||!seen.Add(id))throw Invalid(where,"Use distinct native source feature IDs.");
+        }
     }
     private static ModelParameterNameEdit ParseParameterName(JsonElement item,string path,string[] handles)
     {
@@ -328,5 +358,48 @@ public static partial class ModifyValidation
         if(sources!=null&&sources.Contains(feature,StringComparer.OrdinalIgnoreCase))throw Invalid(path,"The pattern cannot be its own source.");
         bool replace=false;if(item.TryGetProperty("replace_driver_formulas",out JsonElement r)){if(r.ValueKind is not(JsonValueKind.True or JsonValueKind.False))throw Invalid(path+".replace_driver_formulas","Use a boolean.");replace=r.GetBoolean();}
         return new(kind,handles,last,feature,null,null,null,countX,countY,stepX,stepY,ex,ey,xsx,xsy,sources,expectedSources,replace,dx.Item1,dy.Item1,dx.Item2,dy.Item2);
+        string StrictId(string field)=>PatternId439(item,field,path);
+        // Counts are positive native Int32 values.
+        int ModelInt(string field)
+        {
+            JsonElement value=Required(item,field,path);
+            if(value.ValueKind!=JsonValueKind.Number||!value.TryGetInt32(out int count)||count<1)throw Invalid(path+"."+field,"Use a positive native Int32 count.");
+            return count;
+        }
+        // Steps are finite signed values; the native update judges their geometry.
+        double ModelNumber(string field)=>Number(Required(item,field,path),path+"."+field,double.MinValue,double.MaxValue);
+        // Absent gives null; present gives a nonempty group of distinct IDs.
+        string[]? ModelIds(string field)
+        {
+            if(!item.TryGetProperty(field,out JsonElement values))return null;
+            if(values.ValueKind!=JsonValueKind.Array||values.GetArrayLength()<1)throw Invalid(path+"."+field,"Use a nonempty group of native feature IDs.");
+            var ids=new List<string>();
+            foreach(JsonElement value in values.EnumerateArray())
+            {
+                if(value.ValueKind!=JsonValueKind.String||!Guid.TryParseExact(value.GetString(),"B",out Guid id)||id==Guid.Empty)throw Invalid(path+"."+field,"Use exact current native feature IDs.");
+                string normalized=id.ToString("B").ToUpperInvariant();
+                if(ids.Contains(normalized))throw Invalid(path+"."+field,"Use distinct native feature IDs.");
+                ids.Add(normalized);
+            }
+            return [.. ids];
+        }
+        // Add mode: each direction is either a legacy Line handle or a native selector.
+        (string? Handle,JsonElement? Direction) NullableDirectionLine(string axis)
+        {
+            string field="direction_"+axis;
+            string? handle=item.TryGetProperty(field+"_handle",out _)?Validation.NormalizeHandle(Text(item,field+"_handle",path,16)):null;
+            JsonElement? direction=item.TryGetProperty(field,out JsonElement selector)?PatternDirection439(selector,path+"."+field):null;
+            if((handle==null)==(direction==null))throw Invalid(path,"Choose exactly one of "+field+" or "+field+"_handle.");
+            return(handle,direction);
+        }
+        // Update mode: a replacement selector and its expected current ID come together.
+        (JsonElement? Direction,string? ExpectedId) NullableDirection(string axis)
+        {
+            string field="direction_"+axis,expected="expected_"+field+"_id";
+            JsonElement? direction=item.TryGetProperty(field,out JsonElement selector)?PatternDirection439(selector,path+"."+field):null;
+            string? expectedId=item.TryGetProperty(expected,out _)?PatternId439(item,expected,path):null;
+            if((direction==null)!=(expectedId==null))throw Invalid(path,"Replacing "+field+" requires its "+expected+", and vice versa.");
+            return(direction,expectedId);
+        }
     }
 }

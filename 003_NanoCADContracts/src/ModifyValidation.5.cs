@@ -240,7 +240,7 @@ private static ModelUserVariableEdit ParseUserVariable(JsonElement item, string 
 /// <summary>
 /// The error message starts with the JSON path, so a caller can find the exact field that failed.
 /// </summary>
-private static DomainException Invalid(string path, string message, string code = "INVALID_ARGUMENT") => new(code, path + ": " + message, false, new { reason = path });
+private static DomainException Invalid(string path, string message, string code = "INVALID_ARGUMENT") => new(code, path + ": " + message, false, new { path });
 private static void Shape(JsonElement value, string path, params string[] allowed)
 {
     if (value.ValueKind != JsonValueKind.Object) throw Invalid(path, "Expected object.");
@@ -280,5 +280,15 @@ private static Point2 Point(JsonElement value, string name, string path)
     var required = Required(value, name, path);
     if (required.ValueKind != JsonValueKind.Array || required.GetArrayLength() != 2) throw Invalid(path + "." + name, "Expected WCS XY pair.", "INVALID_GEOMETRY");
     return new(Number(required[0], path + "." + name + "[0]"), Number(required[1], path + "." + name + "[1]"));
+}
+/// <summary>
+/// Reads a WCS XYZ triple as three finite numbers. The method name does not hide the Point2 type,
+/// which is only looked up in type contexts.
+/// </summary>
+private static double[] Point2(JsonElement g, string name, string path)
+{
+    var required = Required(g, name, path);
+    if (required.ValueKind != JsonValueKind.Array || required.GetArrayLength() != 3) throw Invalid(path + "." + name, "Expected WCS XYZ.", "INVALID_GEOMETRY");
+    return [Number(required[0], path + "." + name + "[0]"), Number(required[1], path + "." + name + "[1]"), Number(required[2], path + "." + name + "[2]")];
 }
 }

@@ -48,7 +48,7 @@ public static partial class ModifyValidation
         // error code and the one allowed value, not the generic invalid-input code.
         if (units != "Millimeters")
         {
-            throw InputError.Create("$.units", "Expected Millimeters.", ["Millimeters"], "UNSUPPORTED_UNITS");
+            throw InputError.Create("$.units", "Expected Millimeters.", new[] { "Millimeters" }, "UNSUPPORTED_UNITS");
         }
         var operations = Required(value, "operations", "$");
         if (operations.ValueKind != JsonValueKind.Array || operations.GetArrayLength() is < 1)

@@ -471,9 +471,9 @@ public static partial class ModifyValidation
                     SketchMotionInput.RequireProof(item)
             };
         // PreserveMotion is assigned after construction. A missing property passes null to Read.
-        spec.PreserveMotion = SketchMotionInput.Read(
+        spec = spec with { PreserveMotion = SketchMotionInput.Read(
             item.TryGetProperty("preserve_motion", out var motion) ? motion : null,
-            SketchMotionInput.NativeId);
+            SketchMotionInput.NativeId) };
         return spec;
     }
 

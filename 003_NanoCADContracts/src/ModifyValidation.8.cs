@@ -58,7 +58,18 @@ public static partial class ModifyValidation
             if (routeToken.Length != 64 || routeToken.Any(static c => !Uri.IsHexDigit(c) || char.IsLower(c))) throw Invalid(path + ".path_token", "Use the exact current uppercase geometry.native_curve.curve_token.");
         }
         return new(kind, handles, token, faces, distance, angle, kind == "taper_faces" ? Point3(Required(item, "base_point", path)) : null, direction, transform, routeHandle, routeToken);
+        // Face IDs come from the topology snapshot: decimal without a leading zero.
+        string FaceId(JsonElement value) => value.ValueKind == JsonValueKind.String ? Identity(value.GetString(), path + ".faces") : throw Invalid(path + ".faces", "Expected face ID strings.");
+        Point3 Point3(JsonElement value)
+        {
+            if (value.ValueKind != JsonValueKind.Array || value.GetArrayLength() != 3) throw Invalid(path, "Expected WCS XYZ.", "INVALID_GEOMETRY");
+            return new(Number(value[0], path, -1e6, 1e6), Number(value[1], path, -1e6, 1e6), Number(value[2], path, -1e6, 1e6));
+        }
     }
+    /// <summary>A topology subentity ID: 1 to 19 decimal digits without a leading zero.</summary>
+    private static string Identity(string? v, string path) =>
+        v is { Length: >= 1 and <= 19 } && v[0] is >= '1' and <= '9' && v.All(char.IsAsciiDigit)
+            ? v : throw Invalid(path, "Use subentity IDs from the current topology snapshot.");
     private static SolidFinishingEditSpec ParseSolidFinishingEdit(JsonElement item, string path, string[] handles, string operation)
     {
         if (handles.Length != 1) throw Invalid(path + ".handles", "Finish exactly one direct solid per operation.");

@@ -10,7 +10,7 @@ public static partial class ModifyValidation {
         // core Shape lists never name "workplane", so it must not reach them. The core result gets
         // the plane attached afterwards.
         var result = ParseContourAssemblyCore(DrawingWorkplane.WithoutFrame(item), path, handles, kind)!;
-        result.Workplane = workplane;
+        result = result with { Workplane = workplane };
         return result;
     }
 
@@ -221,10 +221,10 @@ public static partial class ModifyValidation {
             if (type is "Ellipse" or "Spline") {
                 // Layer is refused here so a geometry edit cannot carry a display change.
                 if (value.TryGetProperty("layer", out _)) throw Invalid(gpath + ".layer", "Geometry edits preserve display properties; layer is not a geometry field.");
-                if (type == "Ellipse") return new(type, null, null, null, 0, 0, 0, CreateValidation.ParseEllipse(value, gpath));
+                if (type == "Ellipse") return new(type, null, null, null, 0, 0, 0, CreateValidation.ParseEllipse(value, gpath, "0"));
                 // closed must be present for a Spline before ParseSpline runs.
                 Required(value, "closed", gpath);
-                return new(type, null, null, null, 0, 0, 0, null, CreateValidation.ParseSpline(value, gpath));
+                return new(type, null, null, null, 0, 0, 0, null, CreateValidation.ParseSpline(value, gpath, "0"));
             }
             throw Invalid(gpath + ".type", "Use Line, Circle, Arc, Ellipse or Spline; no entity conversion.");
         }
@@ -349,7 +349,7 @@ public static partial class ModifyValidation {
             item = DrawingWorkplane.WithoutFrame(item);
         }
         var result = ParseDrawingProfileCore(item, path, handles, action)!;
-        result.Workplane = profilePlane;
+        result = result with { Workplane = profilePlane };
         return result;
     }
 }

@@ -1143,10 +1143,10 @@ public static class CreateValidation {
             double baseZ=baseFrame is null
                 ?Number(item.GetProperty("base_z"),path+".base_z")
                 :0;
-            double height=Number(Required(item,"height",path),path+".height",
+            double extrusionHeight=Number(Required(item,"height",path),path+".height",
                 baseFrame is null?.001:-1000000,1000000);
-            if(Math.Abs(height)<.001)throw Invalid(path+".height","Height magnitude must be at least 0.001 mm.","INVALID_GEOMETRY");
-            return new ExtrudedSolidSpec(profile,baseZ,height,layer){BaseFrame=baseFrame};
+            if(Math.Abs(extrusionHeight)<.001)throw Invalid(path+".height","Height magnitude must be at least 0.001 mm.","INVALID_GEOMETRY");
+            return new ExtrudedSolidSpec(profile,baseZ,extrusionHeight,layer){BaseFrame=baseFrame};
         }
         // The field list is built from kind, and an unknown kind throws inside the switch while
         // the list is being built, before any field is read.

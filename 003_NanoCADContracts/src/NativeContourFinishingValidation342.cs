@@ -4,7 +4,7 @@ namespace NanoCAD.Contracts;
 
 public static class NativeContourFinishingValidation342
 {
-    private static DomainException Bad(string path,string message)=>new("INVALID_ARGUMENT",$"{path}: {message}",false,[path]);
+    private static DomainException Bad(string path,string message)=>new("INVALID_ARGUMENT",$"{path}: {message}",false,new { path });
     private static string Text(JsonElement value,string path){ if(value.ValueKind!=JsonValueKind.String) throw Bad(path,"Expected string."); try{return value.GetString()!;}catch(InvalidOperationException){throw Bad(path,"Invalid Unicode scalar text.");} }
     /// <summary>
     /// Legacy mode is accepted only for trim_curve and extend_curve, so split_curve with legacy

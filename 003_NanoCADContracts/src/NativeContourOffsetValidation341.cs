@@ -20,7 +20,7 @@ public sealed record NativeOffsetCurveSpec341(string[] Targets, double Distance,
 public static class NativeContourOffsetValidation341
 {
     public static bool HandlesSide(string side) => side is "native_positive" or "native_negative";
-    private static DomainException Invalid(string path, string message) => new("INVALID_ARGUMENT", $"{path}: {message}", false, [path]);
+    private static DomainException Invalid(string path, string message) => new("INVALID_ARGUMENT", $"{path}: {message}", false, new { path });
     private static string Text(JsonElement value,string path){ if(value.ValueKind!=JsonValueKind.String) throw Invalid(path,"Expected string."); try{return value.GetString()!;}catch(InvalidOperationException){throw Invalid(path,"Invalid Unicode scalar text.");} }
     /// <summary>
     /// An explicit mode wins. Without one, the request counts as native when signed_distance is

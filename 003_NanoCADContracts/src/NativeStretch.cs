@@ -8,7 +8,7 @@ using System.Runtime.CompilerServices;
 namespace NanoCAD.Contracts;public sealed record NativeStretchPoint345(int index,double[] point_wcs);public sealed record NativeStretchObservation345(string stretch_token,string curve_token,string runtime_type,int point_count,bool complete,NativeStretchPoint345[] points,string scope);
 public sealed record NativeStretchEdit345(string[] Targets,string ExpectedStretchToken,int[] Indices,Point3 DisplacementWcs):EditSpec("stretch_curve",Targets){public string[] Targets{get;init;}=Targets;public string ExpectedStretchToken{get;init;}=ExpectedStretchToken;public int[] Indices{get;init;}=Indices;public Point3 DisplacementWcs{get;init;}=DisplacementWcs;}
 public static class NativeStretchValidation345{
- static DomainException Bad(string path,string message)=>new("INVALID_ARGUMENT",path+": "+message,path:path);
+ static DomainException Bad(string path,string message)=>new("INVALID_ARGUMENT",path+": "+message,details:new { path });
  static JsonElement Required(JsonElement value,string name,string path)=>value.TryGetProperty(name,out var found)?found:throw Bad(path+"."+name,"Required field is missing.");
  static string Text(JsonElement value,string path){if(value.ValueKind!=JsonValueKind.String)throw Bad(path,"Expected string.");try{return value.GetString()!;}catch(InvalidOperationException){throw Bad(path,"Invalid Unicode scalar text.");}}
  public static NativeStretchEdit345 Parse(JsonElement value,string path,string[] handles){

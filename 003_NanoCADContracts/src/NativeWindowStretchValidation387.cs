@@ -18,7 +18,7 @@ public sealed record NativeWindowStretchEdit387(string[] Targets,
 public static class NativeWindowStretchValidation387
 {
     private static DomainException Bad(string path, string message) =>
-        new("INVALID_ARGUMENT", $"{path}: {message}", false, [path]);
+        new("INVALID_ARGUMENT", $"{path}: {message}", false, new { path });
 
     private static JsonElement Required(JsonElement value, string name, string path) =>
         value.TryGetProperty(name, out var result)

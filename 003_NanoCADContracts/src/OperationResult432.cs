@@ -186,6 +186,21 @@ public static partial class OperationResult432
 
     private static string MakeCursor(OperationResultArguments432 arguments, string fingerprint, string mode, long offset, int textOffset = 0) =>
         Convert.ToBase64String(JsonSerializer.SerializeToUtf8Bytes(new Cursor432(1, arguments.BridgeId, arguments.OperationId, mode, fingerprint, offset, textOffset), Wire.Json));
+    /// <summary>
+    /// Decodes a cursor made by MakeCursor. It must be version 1 and belong to this bridge,
+    /// operation, mode and recorded result; anything else is INVALID_CURSOR.
+    /// </summary>
+    private static Cursor432? ReadCursor(OperationResultArguments432 arguments, string fingerprint)
+    {
+        if (arguments.Cursor is null) return null;
+        Cursor432? cursor;
+        try { cursor = JsonSerializer.Deserialize<Cursor432>(Convert.FromBase64String(arguments.Cursor), Wire.Json); }
+        catch (Exception error) when (error is FormatException or JsonException or NotSupportedException) { throw InvalidCursor("Cursor is not a cursor issued by get_operation_result."); }
+        if (cursor is null || cursor.version != 1 || cursor.bridge_instance_id != arguments.BridgeId || cursor.operation_id != arguments.OperationId
+            || cursor.mode != arguments.Mode || cursor.result_fingerprint != fingerprint || cursor.offset < 0 || cursor.text_offset < 0)
+            throw InvalidCursor("Cursor belongs to another operation, mode or recorded result.");
+        return cursor;
+    }
     private static DomainException InvalidCursor(string message) => new("INVALID_CURSOR", message);
     private sealed record Cursor432(int version, string bridge_instance_id, string operation_id, string mode, string result_fingerprint, long offset, int text_offset);
 }

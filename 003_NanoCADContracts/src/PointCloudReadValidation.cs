@@ -17,7 +17,7 @@ public static class PointCloudReadValidation
         // for the shared parser.
         if (!fields.Remove("handle", out var handle) || handle.ValueKind != JsonValueKind.String)
             throw new DomainException("INVALID_ARGUMENT", "One existing point cloud insertion handle is required.", false);
-        fields.Add("handles", Wire.Element([handle.GetString()]));
+        fields.Add("handles", Wire.Element(new[] { handle.GetString() }));
         var parsed = Validation.Parse("inspect_objects", Wire.Element(fields));
         // The shared parser may leave bridge, document or revision unset, but a cloud read demands
         // all three explicitly.

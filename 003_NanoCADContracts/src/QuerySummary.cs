@@ -15,7 +15,7 @@ public sealed class QuerySummary {
     private long _total,_unavailable,_spatiallyExcluded;
 
     /// <summary>Counts a candidate independently of an entity page cap. An explicit spatial filter first qualifies every concrete envelope.</summary>
-    public void Add(string type, string layer, QueryEnvelope? envelope, QueryBounds filter,string? nameMatchSource=null) {
+    public void Add(string type, string layer, QueryEnvelope? envelope, QueryBounds407 filter,string? nameMatchSource=null) {
         if (filter is not null) {
             // A filter with no concrete envelope, or one the filter cannot judge, is tallied as
             // excluded and never reaches the totals; a judged envelope that misses the filter is

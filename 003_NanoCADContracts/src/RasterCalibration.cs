@@ -13,8 +13,8 @@ public sealed record RasterCalibration(
         static RasterControlPoint Pair(JsonElement pair,string at) {
             StructureWriteValidation.Shape(pair,at,new[]{"pixel","drawing"});
             return new(
-                ExternalReferenceValidation.Point(StructureWriteValidation.Required(pair,"pixel",at),at+".pixel"),
-                ExternalReferenceValidation.Point(StructureWriteValidation.Required(pair,"drawing",at),at+".drawing"));
+                ExternalReferenceValidation385.Point(StructureWriteValidation.Required(pair,"pixel",at),at+".pixel"),
+                ExternalReferenceValidation385.Point(StructureWriteValidation.Required(pair,"drawing",at),at+".drawing"));
         }
         StructureWriteValidation.Shape(value,path,new[]{"anchors","check_point","max_check_error_mm"});
         var control=StructureWriteValidation.Required(value,"anchors",path);
@@ -27,7 +27,7 @@ public sealed record RasterCalibration(
         // A check point reusing an anchor pixel maps exactly onto that anchor and would always
         // pass.
         if(check is not null&&(check.Pixel==first.Pixel||check.Pixel==second.Pixel)) throw StructureWriteValidation.Invalid(path+".check_point.pixel","Use a separately observed pixel to check calibration away from its fitted anchors.");
-        var tolerance=value.TryGetProperty("max_check_error_mm",out var toleranceValue)?(double?)ExternalReferenceValidation.Number(toleranceValue,path+".max_check_error_mm",false):null;
+        var tolerance=value.TryGetProperty("max_check_error_mm",out var toleranceValue)?(double?)ExternalReferenceValidation385.Number(toleranceValue,path+".max_check_error_mm",false):null;
         // A tolerance is rejected when negative or when no check point exists to measure against.
         if((tolerance is<0||check is null&&tolerance is not null)) throw StructureWriteValidation.Invalid(path+".max_check_error_mm","A nonnegative tolerance requires a check_point.");
         return new(first,second,check,tolerance);

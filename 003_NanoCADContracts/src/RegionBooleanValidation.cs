@@ -31,6 +31,6 @@ public static class RegionBooleanValidation
             throw new DomainException(
                 code: "INVALID_OPERATION_ORDER",
                 message: "boolean_region must be the sole operation; its committed tool Regions stay read-only.",
-                recoverable: false);
+                retryable: false);
     }
 }

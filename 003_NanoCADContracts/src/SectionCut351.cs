@@ -1,6 +1,5 @@
 namespace NanoCAD.Contracts;
 
-using NanoCAD.Native.Contracts;
 using System.Text.Json;
 
 public sealed record SectionCutOutput351(string operation_id, string status, bool replayed, StructureChange[] changes, string undo_history, DrawingViewLifecycleChange345[] drawing_view_lifecycle_changes, SectionCutChange351[] section_cut_changes);

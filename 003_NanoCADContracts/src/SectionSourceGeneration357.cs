@@ -1,6 +1,5 @@
 namespace NanoCAD.Contracts;
 
-using NanoCAD.Native.Contracts;
 
 public sealed record SectionSourceModeRead357(string kind,int generation_flags,string generation_options,string[] source_handles);
 /// <summary>

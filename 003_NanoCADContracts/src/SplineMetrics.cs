@@ -32,7 +32,7 @@ public static class SplineVerification
   if(s.knots.Skip(n).All(k=>k==s.end_parameter)&&!Same(s.end_point,s.control_points[^1]))throw Invalid();
   // Closed curves must be clamped at both ends and have coincident start and end points.
   if(s.closed&&(!Same(s.start_point,s.end_point)||!s.knots.Take(s.degree+1).All(k=>k==s.start_parameter)||!s.knots.Skip(n).All(k=>k==s.end_parameter)))throw Invalid();
-  SerializedCapacity.Check(s,8388608L);
+  SerializedCapacity357.Check(s,8388608L);
  }
  /// <summary>Successive distance measurements must be finite, start at a non-negative distance and span a positive length.</summary>
  public static double LengthFromDistances(double first,double last)

@@ -34,7 +34,7 @@ public sealed record TableStyleEditing337(
 public sealed record TableStyleColor337(
     string method,
     int? aci,
-    int[] rgb);
+    int[] rgb = null);
 
 /// <summary>
 /// Read-only row shape whose snake_case parameter names become the JSON property names unless a

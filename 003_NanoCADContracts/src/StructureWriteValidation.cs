@@ -31,7 +31,7 @@ public static class StructureWriteValidation
                 }
             });
     }
-    internal static DomainException Invalid(string path, string message, string code = "INVALID_ARGUMENT") => new(code, $"{path}: {message}", false, [path]);
+    internal static DomainException Invalid(string path, string message, string code = "INVALID_ARGUMENT") => new(code, $"{path}: {message}", false, new { path });
     internal static void Shape(JsonElement value, string path, params string[] allowed)
     {
         if (value.ValueKind != JsonValueKind.Object) throw Invalid(path, "Expected object.");

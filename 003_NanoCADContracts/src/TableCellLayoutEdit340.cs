@@ -21,7 +21,7 @@ public static class TableCellLayoutValidation340
     public static bool Handles(string operation) => operation == Operation;
 
     private static DomainException Invalid(string path, string message) =>
-        new("INVALID_ARGUMENT", $"{path}: {message}", false, [path]);
+        new("INVALID_ARGUMENT", $"{path}: {message}", false, new { path });
     private static JsonElement Required(JsonElement value, string name, string path)
     { if (!value.TryGetProperty(name, out var child)) throw Invalid($"{path}.{name}", "Required field."); return child; }
     private static void Shape(JsonElement value, string path, params string[] names)

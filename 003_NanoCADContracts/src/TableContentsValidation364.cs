@@ -10,7 +10,7 @@ public static class TableContentsValidation364
     public static readonly string[] Layouts = new[] { "Flow", "StackedHorizontal", "StackedVertical" };
 
     static DomainException Invalid( string path, string message ) =>
-        new( "INVALID_ARGUMENT", $"{path}: {message}", false, [path] );
+        new( "INVALID_ARGUMENT", $"{path}: {message}", false, new { path } );
     static JsonElement Required( JsonElement value, string name, string path ) =>
         value.TryGetProperty( name, out JsonElement child ) ? child : throw Invalid( $"{path}.{name}", "Required field." );
     static void Shape( JsonElement value, string path, params string[] allowed )

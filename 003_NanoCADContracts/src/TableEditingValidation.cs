@@ -33,7 +33,7 @@ public static class TableEditingValidation
         Operations.Contains(operation, StringComparer.Ordinal);
 
     private static DomainException Invalid(string path, string message) =>
-        new("INVALID_ARGUMENT", $"{path}: {message}", false, [path]);
+        new("INVALID_ARGUMENT", $"{path}: {message}", false, new { path });
 
     private static JsonElement Required(JsonElement value, string name, string path)
     {
@@ -106,7 +106,7 @@ public static class TableEditingValidation
         var rgb = AppearanceValidation.Parse(value, path).ColorRgb;
         // A color background needs at least one of the two colors. Both may be given.
         if (color is null && rgb is null) throw Invalid(path, "Color background requires color_aci or color_rgb.");
-        return new(ColorAci: color, ColorRgb: rgb);
+        return new(None: false, ColorAci: color, ColorRgb: rgb);
     }
 
     private static TableGridFormatChanges[] Grids(JsonElement value, string path)

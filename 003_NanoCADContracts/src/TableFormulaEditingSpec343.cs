@@ -85,7 +85,7 @@ public static class NativeTableFormula343
                     // Runs only on a node's first visit, so the budget counts each graph entry
                     // once, as its serialized key and dependencies.
                     jsonBytes += JsonSerializer.SerializeToUtf8Bytes(
-                        new KeyedEntry<TableFormulaReference343, TableFormulaReference343[]>(node, dependencies)).Length;
+                        new { node, dependencies }).Length;
                     if (jsonBytes > PublishedJsonBudgetBytes)
                         throw new DomainException("RESPONSE_LIMIT_EXCEEDED", "Native formula dependency graph exceeds the actual8MiB snapshot budget.", false);
                 }

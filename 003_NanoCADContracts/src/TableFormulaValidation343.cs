@@ -11,7 +11,7 @@ public static class TableFormulaValidation343
 {
     public const string Operation = "set_table_cell_formula";
     private static DomainException Invalid(string path, string message) =>
-        new("INVALID_ARGUMENT", path + ": " + message, false, new TargetReference<string>(path));
+        new("INVALID_ARGUMENT", path + ": " + message, false, new { path });
     private static JsonElement Required(JsonElement value, string name, string path) =>
         value.TryGetProperty(name, out var found) ? found : throw Invalid(path + "." + name, "Required field.");
     private static void Shape(JsonElement value, string path, params string[] allowed)

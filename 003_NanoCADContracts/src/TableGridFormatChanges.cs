@@ -15,5 +15,5 @@ public sealed record TableGridFormatChanges(
     int? ColorAci,                         // null = unchanged
     RgbColor ColorRgb,                     // null = unchanged
     int? Lineweight,                       // null = unchanged
-    string LinetypeHandle                  // object handle of linetype
+    string LinetypeHandle = null           // object handle of linetype
 );

@@ -10,7 +10,7 @@ public static class TableGridLayoutValidation341
     public const string Operation="set_table_grid_layout";
     public static readonly string[] Lines={"HorizontalTop","HorizontalInside","HorizontalBottom","VerticalLeft","VerticalInside","VerticalRight"};
     public static bool Handles(string operation)=>operation==Operation;
-    private static DomainException Invalid(string path,string message)=>new("INVALID_ARGUMENT",$"{path}: {message}",false,new(path));
+    private static DomainException Invalid(string path,string message)=>new("INVALID_ARGUMENT",$"{path}: {message}",false,new { path });
     private static JsonElement Required(JsonElement value,string name,string path){if(!value.TryGetProperty(name,out var found))throw Invalid($"{path}.{name}","Required field.");return found;}
     /// <summary>
     /// Ordinal comparison treats a field that differs only in case as unknown. A name repeated in

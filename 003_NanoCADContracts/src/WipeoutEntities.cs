@@ -24,7 +24,7 @@ public static class WipeoutValidation431
     /// <summary>
     /// Error messages carry the path, for example "edits[0].boundary: Expected string.".
     /// </summary>
-    static DomainException Bad(string path,string message)=>new("INVALID_ARGUMENT",path+": "+message,ArgumentPath:new(path));
+    static DomainException Bad(string path,string message)=>new("INVALID_ARGUMENT",path+": "+message,details:new { path });
     /// <summary>
     /// A JSON null counts as present. The caller's type check rejects it.
     /// </summary>

@@ -162,7 +162,7 @@ public static class WriteResponseBudget432
         {
             fitted = Result.Fail(original.request_id, new DomainError(
                 "RESPONSE_LIMIT_EXCEEDED", "Request a smaller page; no object data was silently truncated.",
-                recoverable: false), original.context);
+                retryable: false), original.context);
             return Fits(fitted, budget, measure);
         }
 

@@ -18,7 +18,7 @@ public static class AssociativeArrayValidation441
         // Every operation that passes the check below is either create_ or set_, so this flag
         // alone picks required fields.
         var create = operation.StartsWith("create_", StringComparison.Ordinal);
-        DomainException Bad(string message) => new("INVALID_ARGUMENT", message, false, new Optional<string>(path));
+        DomainException Bad(string message) => new("INVALID_ARGUMENT", message, false, new { path });
         double? Number(string field, bool positive, bool required)
         {
             if (!input.TryGetProperty(field, out var value))

@@ -17,7 +17,7 @@ public static class DynamicBlockPropertiesValidation
 
     public static bool Handles(string? operation) => operation == Operation;
 
-    private static DomainException Invalid(string path, string message) => new("INVALID_ARGUMENT", path + ": " + message, false, SelectedPath: path);
+    private static DomainException Invalid(string path, string message) => new("INVALID_ARGUMENT", path + ": " + message, false, new { path });
 
     private static void Shape(JsonElement value, string path, params string[] fields)
     {

@@ -81,7 +81,7 @@ public static class LinetypeWriteValidation
     }
 
     public static LinetypeProperties Expected(CreateLinetypeEdit item) => new(false, item.Description, Validate(item), item.Pattern.Length,
-        false, item.Pattern.Select((length, index) => new LinetypeElement(index, length, "", 0, new("text_style", "null"), [0, 0], 0, 0, false)).ToArray(),
+        false, item.Pattern.Select((length, index) => new LinetypeElement(index, length, "", 0, new("text_style", "null", null, null, null), [0, 0], 0, 0, false)).ToArray(),
         false, false, false);
     public static void RequireSame(LinetypeProperties expected, LinetypeProperties actual)
     {

@@ -1,0 +1,224 @@
+// Part of the nanoCAD stand-in (plain replacement of the CAD host API for this project's bridge).
+// The body of a part, computed with plain formulas from profiles (straight and circular edges) and feature values.
+using Multicad.DatabaseServices;
+using Multicad.Geometry;
+
+namespace Multicad.Mc3D
+{
+    /// <summary>A closed loop of a sketch: its world curves and a polygon in sketch (u, v) coordinates.</summary>
+    internal sealed class Loop
+    {
+        public readonly List<Curve3d> Curves = new(); public readonly List<(double X, double Y)> Poly = new();
+        public double Area; public (double X, double Y) Inside; public (double X, double Y) Centroid;
+        public static (double X, double Y) ToPlane(Point3d p, Plane3d f) { var d = p - f.Origin; return (d.DotProduct(f.DirU), d.DotProduct(f.DirV)); }
+        public bool Contains((double X, double Y) q)
+        {
+            bool c = false; for (int i = 0, j = Poly.Count - 1; i < Poly.Count; j = i++)
+                if ((Poly[i].Y > q.Y) != (Poly[j].Y > q.Y) && q.X < (Poly[j].X - Poly[i].X) * (q.Y - Poly[i].Y) / (Poly[j].Y - Poly[i].Y) + Poly[i].X) c = !c;
+            return c;
+        }
+        static IEnumerable<Curve3d> Curves3(EntityGeometry g) => g?.AsCurve() is { } c ? new[] { c } : g?.Polyline?.Segments.Select(s => s.Curve) ?? Enumerable.Empty<Curve3d>();
+        static List<Point3d> Sample(Curve3d c) { if (c is LineSeg3d) return new() { c.StartPoint }; var r = new List<Point3d>(); for (int i = 0; i < 32; i++) { r.Add(c.PointAt(c is CircArc3d a ? a.StartAng + (a.EndAng - a.StartAng) * i / 32 : i / 32.0)); } return r; }
+        /// <summary>Chains the curves end to end into closed loops; full circles and ellipses are loops by themselves.</summary>
+        public static List<Loop> Build(IEnumerable<EntityGeometry> items, Plane3d frame)
+        {
+            var open = items.SelectMany(Curves3).ToList(); var loops = new List<Loop>();
+            foreach (var c in open.Where(c => (c.StartPoint - c.EndPoint).Length < 1e-7 && c is not LineSeg3d).ToList()) { var l = new Loop(); l.Curves.Add(c); loops.Add(l); open.Remove(c); }
+            while (open.Count > 0)
+            {
+                var l = new Loop(); var first = open[0]; open.RemoveAt(0); l.Curves.Add(first); var start = first.StartPoint; var tip = first.EndPoint; var rev = new List<bool> { false };
+                while ((tip - start).Length > 1e-7)
+                {
+                    int k = open.FindIndex(c => (c.StartPoint - tip).Length < 1e-7 || (c.EndPoint - tip).Length < 1e-7); if (k < 0) break;
+                    var c = open[k]; open.RemoveAt(k); var r = (c.StartPoint - tip).Length >= 1e-7; l.Curves.Add(c); rev.Add(r); tip = r ? c.StartPoint : c.EndPoint;
+                }
+                if ((tip - start).Length > 1e-7) continue;
+                for (int i = 0; i < l.Curves.Count; i++) { var pts = Sample(l.Curves[i]); if (rev[i]) { pts.Add(l.Curves[i].EndPoint); pts.Reverse(); pts.RemoveAt(pts.Count - 1); } l.Poly.AddRange(pts.Select(p => ToPlane(p, frame))); }
+                loops.Add(l);
+            }
+            foreach (var l in loops)
+            {
+                if (l.Poly.Count == 0) l.Poly.AddRange(Sample(l.Curves[0]).Select(p => ToPlane(p, frame)));
+                double a = 0, cx = 0, cy = 0; for (int i = 0, j = l.Poly.Count - 1; i < l.Poly.Count; j = i++) { var cr = l.Poly[j].X * l.Poly[i].Y - l.Poly[i].X * l.Poly[j].Y; a += cr; cx += (l.Poly[j].X + l.Poly[i].X) * cr; cy += (l.Poly[j].Y + l.Poly[i].Y) * cr; }
+                l.Area = Math.Abs(a / 2); l.Centroid = a == 0 ? l.Poly[0] : (cx / (3 * a), cy / (3 * a));
+                if (l.Curves.Count == 1 && l.Curves[0] is CircArc3d ci) { l.Area = Math.PI * ci.Radius * ci.Radius; l.Centroid = ToPlane(ci.Center, frame); }
+                l.Inside = l.Contains(l.Centroid) ? l.Centroid : Enumerable.Range(0, l.Poly.Count).Select(i => ((l.Poly[i].X + l.Poly[(i + 1) % l.Poly.Count].X + l.Poly[(i + 2) % l.Poly.Count].X) / 3, (l.Poly[i].Y + l.Poly[(i + 1) % l.Poly.Count].Y + l.Poly[(i + 2) % l.Poly.Count].Y) / 3)).FirstOrDefault(l.Contains, l.Centroid);
+            }
+            return loops;
+        }
+        public Polyline3d ToPolyline(Plane3d frame) { var p = new Polyline3d(); foreach (var c in Curves) p.Segments.Add(new PolylineSegment { Type = c is LineSeg3d ? SegPlType.Line : SegPlType.Arc, Curve = c }); return p; }
+    }
+
+    /// <summary>The computed body: volume, centroid, bounds, and faces/edges keyed by display marker (with the feature that made each).</summary>
+    public sealed class SolidBody
+    {
+        internal readonly SortedDictionary<long, (char Kind, EntityGeometry Geometry, McObjectId Creator)> items = new();
+        internal double Volume; internal Point3d Centroid, Min, Max;
+        public long[] GetFaces() => items.Where(i => i.Value.Kind == 'F').Select(i => i.Key).ToArray();
+        public long[] GetEdges() => items.Where(i => i.Value.Kind == 'E').Select(i => i.Key).ToArray();
+        internal char Kind(long m) => items.TryGetValue(m, out var i) ? i.Kind : ' ';
+        internal EntityGeometry Geometry(long m) => items.TryGetValue(m, out var i) ? i.Geometry : null;
+        internal McObjectId Creator(long m) => items.TryGetValue(m, out var i) ? i.Creator : McObjectId.Null;
+        internal IEnumerable<long> MarkersOf(McObjectId feature) => items.Where(i => i.Value.Creator == feature).Select(i => i.Key);
+        internal List<EntityGeometry> EdgeGeometry() => items.Values.Where(i => i.Kind == 'E').Select(i => i.Geometry).ToList();
+    }
+
+    internal sealed class BodyBuilder
+    {
+        sealed class Prim { public bool Cut; public double Volume; public Point3d Centroid; public List<Point3d> Hull = new(); public List<(char Kind, EntityGeometry G)> Items = new(); public McObjectId Creator; }
+        readonly List<Prim> prims = new(); readonly Mc3dSolid solid; Prim current;
+        BodyBuilder(Mc3dSolid s) { solid = s; }
+        public static SolidBody Build(Mc3dSolid s)
+        {
+            var b = new BodyBuilder(s);
+            foreach (var id in s.items) { if (id.GetObject() is not FeatureEntity f || f.IsSuppressed) continue; f.Build(b); if (id == s.LastPartItemID) break; }
+            return b.Result();
+        }
+        Prim Start(HistoryItem creator, bool cut) { current = new Prim { Cut = cut, Creator = creator.ID }; prims.Add(current); return current; }
+        void Face(EntityGeometry g) => current.Items.Add(('F', g));
+        void Edge(Curve3d c) => current.Items.Add(('E', new EntityGeometry(c)));
+        /// <summary>Extent of the joined material along a direction (for through-all).</summary>
+        public double Span(Vector3d n) { var h = prims.Where(p => !p.Cut).SelectMany(p => p.Hull).Select(p => new Vector3d(p.X, p.Y, p.Z).DotProduct(n.GetNormal())).ToList(); return h.Count == 0 ? 0 : h.Max() - h.Min(); }
+        public void Prism(HistoryItem f, SketchProfile p, double lo, double hi, bool cut)
+        {
+            var fr = p.Frame; var n = fr.Normal; Point3d W((double X, double Y) q, double h) => fr.Origin + fr.DirU * q.X + fr.DirV * q.Y + n * h;
+            if (cut && hi - lo > 0) { var span = Span(n); if (span > 0 && hi - lo > span) { if (lo < 0) lo = hi - span; else hi = lo + span; } }
+            foreach (var (outer, holes) in p.Regions())
+            {
+                var pr = Start(f, cut); var area = outer.Area - holes.Sum(h => h.Area); pr.Volume = area * (hi - lo);
+                var c2 = ((outer.Centroid.X * outer.Area - holes.Sum(h => h.Centroid.X * h.Area)) / area, (outer.Centroid.Y * outer.Area - holes.Sum(h => h.Centroid.Y * h.Area)) / area);
+                pr.Centroid = W(c2, (lo + hi) / 2); pr.Hull.AddRange(outer.Poly.SelectMany(q => new[] { W(q, lo), W(q, hi) }));
+                Face(new EntityGeometry(new Plane3d(fr.Origin + n * lo, -n))); Face(new EntityGeometry(new Plane3d(fr.Origin + n * hi, n)));
+                foreach (var loop in holes.Prepend(outer))
+                    foreach (var c in loop.Curves)
+                    {
+                        var down = Shift(c, n * lo); var up = Shift(c, n * hi); Edge(down); Edge(up);
+                        if (c is CircArc3d a) Face(new EntityGeometry(new Cylinder { Origin = a.Center + n * lo, Axis = n, Radius = a.Radius, Height = hi - lo }));
+                        else { var d = (c.EndPoint - c.StartPoint).GetNormal(); Face(new EntityGeometry(new Plane3d(c.StartPoint + n * lo, d, n))); }
+                        if (!(c is CircArc3d ca && ca.IsClosed())) Edge(new LineSeg3d(c.StartPoint + n * lo, c.StartPoint + n * hi));
+                    }
+            }
+        }
+        static Curve3d Shift(Curve3d c, Vector3d v) => c switch
+        {
+            CircArc3d a => new CircArc3d(a.Center + v, a.Normal, a.RefVector, a.Radius, a.StartAng, a.EndAng),
+            _ => new LineSeg3d(c.StartPoint + v, c.EndPoint + v),
+        };
+        public void Revolve(HistoryItem f, SketchProfile p, Point3d o, Vector3d axis, double angle, bool cut)
+        {
+            var fr = p.Frame;
+            foreach (var (outer, holes) in p.Regions())
+            {
+                var pr = Start(f, cut); var area = outer.Area - holes.Sum(h => h.Area);
+                var cw = fr.Origin + fr.DirU * outer.Centroid.X + fr.DirV * outer.Centroid.Y; var rv = cw - o; var r = (rv - axis * rv.DotProduct(axis)).Length;
+                pr.Volume = area * angle * r; pr.Centroid = cw;
+                foreach (var q in outer.Poly)
+                {
+                    var w = fr.Origin + fr.DirU * q.X + fr.DirV * q.Y; var v = w - o; var along = axis * v.DotProduct(axis); var radial = v - along; var rr = radial.Length; var c = o + along;
+                    for (int k = 0; k <= 16; k++) { var t = angle * k / 16; pr.Hull.Add(c + radial * Math.Cos(t) + axis.CrossProduct(radial) * Math.Sin(t)); }
+                    if (rr > 1e-9) Edge(new CircArc3d(c, axis, radial, rr, 0, angle));
+                }
+                foreach (var c in outer.Curves) Face(new EntityGeometry(new Cylinder { Origin = o, Axis = axis, Radius = ((c.StartPoint - o) - axis * (c.StartPoint - o).DotProduct(axis)).Length }));
+                if (angle < 2 * Math.PI - 1e-9) { Face(new EntityGeometry(new Plane3d(fr.Origin, fr.Normal))); Face(new EntityGeometry(new Plane3d(fr.Origin, fr.Normal))); }
+            }
+        }
+        public void Hole(HistoryItem f, IppDefinition placement, double diameter, double depth)
+        {
+            var at = placement.Resolve(); if (at == null || diameter <= 0) return; var (p, n) = at.Value; var d = -n.GetNormal();
+            if (double.IsNaN(depth)) depth = Span(d); var r = diameter / 2; var pr = Start(f, true); pr.Volume = Math.PI * r * r * depth; pr.Centroid = p + d * (depth / 2);
+            Face(new EntityGeometry(new Cylinder { Origin = p, Axis = d, Radius = r, Height = depth })); Edge(new CircArc3d(p, d, r)); Edge(new CircArc3d(p + d * depth, d, r));
+            if (!f.IsFullDepth) Face(new EntityGeometry(new Plane3d(p + d * depth, -d)));
+        }
+        public void Loft(HistoryItem f, SketchProfile a, SketchProfile b, bool cut)
+        {
+            var ra = a.Regions(); var rb = b.Regions(); if (ra.Count == 0 || rb.Count == 0) return;
+            double A1 = ra.Sum(x => x.Outer.Area), A2 = rb.Sum(x => x.Outer.Area), h = Math.Abs(b.Frame.SignedDistanceTo(a.Frame.Origin));
+            var pr = Start(f, cut); pr.Volume = h / 3 * (A1 + A2 + Math.Sqrt(A1 * A2)); pr.Centroid = a.Frame.Origin + (b.Frame.Origin - a.Frame.Origin) * 0.5;
+            foreach (var (s, fr) in new[] { (ra, a.Frame), (rb, b.Frame) }) { Face(new EntityGeometry(fr)); foreach (var c in s.SelectMany(x => x.Outer.Curves)) Edge(c); pr.Hull.AddRange(s.SelectMany(x => x.Outer.Poly).Select(q => fr.Origin + fr.DirU * q.X + fr.DirV * q.Y)); }
+            foreach (var c in ra.SelectMany(x => x.Outer.Curves)) Face(new EntityGeometry(new Plane3d(c.StartPoint, (c.EndPoint - c.StartPoint).GetNormal(), b.Frame.Origin - a.Frame.Origin)));
+        }
+        public void Sweep(HistoryItem f, SketchProfile p, double length, bool cut)
+        {
+            var fr = p.Frame; foreach (var (outer, holes) in p.Regions())
+            {
+                var pr = Start(f, cut); pr.Volume = (outer.Area - holes.Sum(h => h.Area)) * length; pr.Centroid = fr.Origin;
+                pr.Hull.AddRange(outer.Poly.Select(q => fr.Origin + fr.DirU * q.X + fr.DirV * q.Y)); Face(new EntityGeometry(fr)); Face(new EntityGeometry(fr));
+                foreach (var c in outer.Curves) { Edge(c); Face(new EntityGeometry(new Cylinder { Origin = c.StartPoint, Axis = fr.Normal })); }
+            }
+        }
+        public void Shell(HistoryItem f, double t, int openFaces)
+        {
+            var all = prims.Where(p => !p.Cut).SelectMany(p => p.Hull).ToList(); if (all.Count == 0 || t <= 0) return;
+            double dx = all.Max(p => p.X) - all.Min(p => p.X), dy = all.Max(p => p.Y) - all.Min(p => p.Y), dz = all.Max(p => p.Z) - all.Min(p => p.Z);
+            double ix = dx - 2 * t, iy = dy - 2 * t, iz = dz - (openFaces > 0 ? t : 2 * t); if (ix <= 0 || iy <= 0 || iz <= 0) return;
+            var pr = Start(f, true); pr.Volume = ix * iy * iz; pr.Centroid = new Point3d(all.Average(p => p.X), all.Average(p => p.Y), all.Average(p => p.Z));
+            for (int i = 0; i < 6 - Math.Max(0, openFaces); i++) Face(new EntityGeometry(new Plane3d()));
+        }
+        public void EdgeBlend(HistoryItem f, List<McObjectId> edges, double size, bool round)
+        {
+            var pr = Start(f, true); var lengths = edges.Select(e => Geometry(e)?.AsCurve()?.Length ?? 0).ToList();
+            pr.Volume = lengths.Sum() * size * size * (round ? 1 - Math.PI / 4 : 0.5); pr.Centroid = Point3d.Origin;
+            foreach (var e in edges) { var l = Geometry(e)?.LineSeg; if (l == null) continue; Face(round ? new EntityGeometry(new Cylinder { Origin = l.StartPoint, Axis = (l.EndPoint - l.StartPoint).GetNormal(), Radius = size }) : new EntityGeometry(new Plane3d(l.StartPoint, Vector3d.ZAxis))); Edge(new LineSeg3d(l.StartPoint, l.EndPoint)); Edge(new LineSeg3d(l.StartPoint, l.EndPoint)); }
+        }
+        EntityGeometry Geometry(McObjectId edge) => edge.ParentId == solid.ID ? Result().Geometry(edge.GsMarker) : Service.GetFEVGeometry(edge);
+        /// <summary>Copies of the source features' material, moved by each transform.</summary>
+        void Copies(HistoryItem f, IEnumerable<McObjectId> sources, IEnumerable<Matrix3d> moves)
+        {
+            var src = prims.Where(p => sources.Contains(p.Creator)).ToList();
+            foreach (var m in moves) foreach (var s in src)
+            {
+                var pr = Start(f, s.Cut); pr.Volume = s.Volume; pr.Centroid = s.Centroid.TransformBy(m); pr.Hull.AddRange(s.Hull.Select(p => p.TransformBy(m)));
+                foreach (var (k, g) in s.Items) pr.Items.Add((k, Move(g, m)));
+            }
+        }
+        static EntityGeometry Move(EntityGeometry g, Matrix3d m)
+        {
+            if (g.Plane is { } pl) return new EntityGeometry(new Plane3d(pl.Origin.TransformBy(m), pl.DirU.TransformBy(m), pl.DirV.TransformBy(m)));
+            if (g.CylinderSurf is { } cy) return new EntityGeometry(new Cylinder { Origin = cy.Origin.TransformBy(m), Axis = cy.Axis.TransformBy(m), Radius = cy.Radius, Height = cy.Height });
+            if (g.AsCurve() is CircArc3d a) { var c = new CircArc3d(a.Center, a.Normal, a.RefVector, a.Radius, a.StartAng, a.EndAng); c.TransformBy(m); return new EntityGeometry(c); }
+            if (g.AsCurve() is { } l) return new EntityGeometry(new LineSeg3d(l.StartPoint.TransformBy(m), l.EndPoint.TransformBy(m)));
+            return new EntityGeometry(g.Point.TransformBy(m));
+        }
+        public void Pattern(ArrayFeature a)
+        {
+            var moves = new List<Matrix3d>();
+            if (a is RectangularPatternFeature)
+            {
+                for (int i = 0; i < Math.Max(1, a.SizeX); i++) for (int j = 0; j < Math.Max(1, a.SizeY); j++)
+                    if ((i, j) != (0, 0) && !a.suppressedElements.Contains(new ArrayElementIndex(i, j))) moves.Add(Matrix3d.Displacement(a.dirX * (a.DistancesX * i) + a.dirY * (a.DistancesY * j)));
+            }
+            else if (a.Path?.GetGeometry()?.LineSeg is { } axis)
+            {
+                var full = Math.Abs(a.Angle - 2 * Math.PI) < 1e-9 || a.Angle == 0; var step = a.Size <= 1 ? 0 : (full ? 2 * Math.PI : a.Angle) / (full ? a.Size : a.Size - 1);
+                for (int i = 1; i < a.Size; i++) if (!a.suppressedElements.Contains(new ArrayElementIndex(i, 0))) moves.Add(Rotation(axis.StartPoint, (axis.EndPoint - axis.StartPoint).GetNormal(), step * i));
+            }
+            Copies(a, a.objects, moves);
+        }
+        public void Mirror(HistoryItem f, List<McObjectId> sources, Plane3d plane)
+        {
+            var n = plane.Normal.GetNormal(); var o = plane.Origin; var k = 2 * new Vector3d(o.X, o.Y, o.Z).DotProduct(n);
+            var m = new Matrix3d(new[] { 1 - 2 * n.X * n.X, -2 * n.X * n.Y, -2 * n.X * n.Z, k * n.X, -2 * n.Y * n.X, 1 - 2 * n.Y * n.Y, -2 * n.Y * n.Z, k * n.Y, -2 * n.Z * n.X, -2 * n.Z * n.Y, 1 - 2 * n.Z * n.Z, k * n.Z, 0, 0, 0, 1 });
+            Copies(f, sources, new[] { m });
+        }
+        static Matrix3d Rotation(Point3d o, Vector3d u, double t)
+        {
+            double c = Math.Cos(t), s = Math.Sin(t), x = u.X, y = u.Y, z = u.Z, C = 1 - c;
+            var r = new Matrix3d(new[] { c + x * x * C, x * y * C - z * s, x * z * C + y * s, 0, y * x * C + z * s, c + y * y * C, y * z * C - x * s, 0, z * x * C - y * s, z * y * C + x * s, c + z * z * C, 0, 0, 0, 0, 1 });
+            return Matrix3d.Displacement(new Vector3d(o.X, o.Y, o.Z)) * r * Matrix3d.Displacement(new Vector3d(-o.X, -o.Y, -o.Z));
+        }
+        SolidBody Result()
+        {
+            var b = new SolidBody(); double v = 0, cx = 0, cy = 0, cz = 0;
+            foreach (var p in prims) { var s = p.Cut ? -p.Volume : p.Volume; v += s; cx += s * p.Centroid.X; cy += s * p.Centroid.Y; cz += s * p.Centroid.Z; }
+            b.Volume = v; b.Centroid = v == 0 ? Point3d.Origin : new Point3d(cx / v, cy / v, cz / v);
+            var hull = prims.Where(p => !p.Cut).SelectMany(p => p.Hull).ToList();
+            if (hull.Count > 0) { b.Min = new Point3d(hull.Min(p => p.X), hull.Min(p => p.Y), hull.Min(p => p.Z)); b.Max = new Point3d(hull.Max(p => p.X), hull.Max(p => p.Y), hull.Max(p => p.Z)); }
+            foreach (var g in prims.GroupBy(p => p.Creator))
+            {
+                long serial = g.Key.Entry?.Serial ?? 0, i = 0;
+                foreach (var (k, geo) in g.SelectMany(p => p.Items)) { var m = serial * 1000 + ++i; geo.GSMarker = (int)m; b.items[m] = (k, geo, g.Key); }
+            }
+            return b;
+        }
+    }
+}

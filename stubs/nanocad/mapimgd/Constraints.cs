@@ -1,0 +1,256 @@
+// Part of the nanoCAD stand-in (plain replacement of the CAD host API for this project's bridge).
+using System.Data;
+using System.Globalization;
+using System.Text.RegularExpressions;
+using Multicad.DatabaseServices.DocumentVariables;
+using Multicad.Geometry;
+using Multicad.Mc3D;
+
+namespace Multicad.DatabaseServices.Constraints
+{
+    public enum Constraint2dNetType { Variables, Parameters = Variables, Numeric = Variables, Integer = Variables, SketchExpr = Variables, ParameterConstraint = Variables, kUserDocument = Variables, OrdinaryDocument = Variables, Base = Variables, Hard = Variables, Absolute = Variables, Centimeter = Variables, AutoCAD2018 = Variables, NurbsNetwork = Variables, Transient = Variables, Global3d = Variables, Constraint3d = Variables, C2D_3DNet = Variables,
+        DrawingConstraints, ACAD = DrawingConstraints, Acad = DrawingConstraints, AcadConstraintNet = DrawingConstraints, ConstraintsMixed = DrawingConstraints, ConstraintsPoints = DrawingConstraints, Coordinate = DrawingConstraints, WCS = DrawingConstraints, Csmbd = DrawingConstraints, mc2dConstrNetScript = DrawingConstraints, c2dntDynamic = DrawingConstraints, Solver2d = DrawingConstraints,
+        LocalSketch, DrawingSketch = LocalSketch, kPlanar = LocalSketch, MCS = LocalSketch, Mcs = LocalSketch, CntMCS = LocalSketch, cnt_SketchMCS = LocalSketch }
+    public enum ConstraintType { Coincident, PointsCoincidence = Coincident, Collinear, Concentric, Equal, EqualLines = Equal, Fix, GeomFix = Fix, FixPointReference = Fix, Horizontal, Vertical, Parallel, Perpendicular, Smooth, SmoothTangency = Smooth, Symmetric, Tangent, MC_STRUCT_POINT_ON_CURVE,
+        Distance, Length = Distance, PointsDistanceDimension = Distance, HorizontalDistance, DistanceX = HorizontalDistance, HorizontalLength = HorizontalDistance, PointsXDistanceDimension = HorizontalDistance, VerticalDistance, DistanceY = VerticalDistance, VerticalLength = VerticalDistance, PointsYDistanceDimension = VerticalDistance,
+        Angle, Angle2L = Angle, Angular = Angle, DimAngular = Angle, LinesAngleDimension = Angle, Radius, DimRadial = Radius, LinearRadialDimension = Radius, Diameter, DimDiametrical = Diameter, LinearDiameterDimension = Diameter, CoordinatePoint }
+    public enum SubentSubType { SubentTypeNone, SubentTypeCurveStartPt, SubentTypeCurveEndPt, SubentTypeCurveCenterPt }
+
+    public interface IConstraintObjectInfo
+    {
+        McObjectId ObjectId { get; set; }
+        McObjectId SubentId { get; }
+        int PolylineSegmentIndex { get; }
+        Point3d PointRefOnObject { get; }
+    }
+    internal sealed class ObjectRef : IConstraintObjectInfo
+    {
+        public McObjectId ObjectId { get; set; } public McObjectId SubentId { get; init; } public int PolylineSegmentIndex { get; init; } = -1; public Point3d PointRefOnObject { get; init; }
+        /// <summary>A reference given as an object id, a point subentity of an object, or a polyline segment id.</summary>
+        public static ObjectRef Of(McObjectId id, McObjectId sub = default)
+        {
+            if (id.IsNull) return null; var e = id.Entry;
+            if (e?.Kind == 'P') return new ObjectRef { ObjectId = e.Parent, PolylineSegmentIndex = (int)e.GsMarker, SubentId = sub };
+            if (e?.Kind is 'a' or 'b' or 'c') return new ObjectRef { ObjectId = e.Parent, SubentId = id };
+            return new ObjectRef { ObjectId = id, SubentId = sub };
+        }
+    }
+
+    /// <summary>One stored constraint.</summary>
+    internal sealed class ConstraintRecord : McObject
+    {
+        public ConstraintType Type; public ObjectRef First, Second, Third; public McObjectId VarId, DimId, Scope; public Point3d DimPosition;
+        public bool Dimensional => Type >= ConstraintType.Distance && Type != ConstraintType.CoordinatePoint;
+        public bool Erased; internal override bool IsErasedObject => Erased;
+    }
+
+    public class ConstraintInfo : IDisposable
+    {
+        public ConstraintInfo() { }
+        /// <summary>A constraint to add: its objects and, for the first two, optional point subentities.</summary>
+        public ConstraintInfo(ConstraintType type, McObjectId first, McObjectId second = default, McObjectId firstPoint = default, McObjectId secondPoint = default)
+        {
+            Type = type; IsDimensional = type >= ConstraintType.Distance && type != ConstraintType.CoordinatePoint; IsGeometrical = !IsDimensional; ThirdObject = new ObjectRef();
+            if (type == ConstraintType.Fix && second.Entry?.Kind is 'a' or 'b' or 'c') { FirstObject = ObjectRef.Of(first, second); return; }
+            FirstObject = ObjectRef.Of(first, firstPoint); SecondObject = ObjectRef.Of(second, secondPoint);
+        }
+        internal ConstraintInfo(ConstraintRecord r, DocumentVariablesManager v)
+        {
+            Type = r.Type; FirstObject = r.First; SecondObject = r.Second; ThirdObject = r.Third; VarId = r.VarId; DimId = r.DimId; PointDimPosition = r.DimPosition;
+            IsDimensional = r.Dimensional; IsGeometrical = !r.Dimensional;
+            if (!r.VarId.IsNull) { var i = v.GetVariableInfo(r.VarId); VarName = i?.Name; VarExpression = i?.Expression; v.GetVariableValue(r.VarId, out double p); Param = p; }
+        }
+        public ConstraintType Type { get; set; }
+        public IConstraintObjectInfo FirstObject { get; set; }
+        public IConstraintObjectInfo SecondObject { get; set; }
+        public IConstraintObjectInfo ThirdObject { get; set; }
+        public McObjectId VarId { get; set; }
+        public McObjectId DimId { get; set; }
+        public bool IsDimensional { get; set; }
+        public bool IsGeometrical { get; set; }
+        public double Param { get; set; }
+        public string VarName { get; set; }
+        public string VarExpression { get; set; }
+        public Point3d PointDimPosition { get; set; }
+        /// <summary>Id of segment <paramref name="index"/> of a polyline.</summary>
+        public static McObjectId MakePolylineSegmentId(McObjectId polyline, int index) => McObjectId.Sub(polyline, index, 'P');
+        public static SubentSubType GetSubentSubType(McObjectId subent) => subent.Entry?.Kind switch { 'a' => SubentSubType.SubentTypeCurveStartPt, 'b' => SubentSubType.SubentTypeCurveEndPt, 'c' => SubentSubType.SubentTypeCurveCenterPt, _ => SubentSubType.SubentTypeNone };
+        public void Dispose() { }
+    }
+
+    /// <summary>2D constraints of one scope (a sketch or a sheet). Dimensional constraints drive a document variable.</summary>
+    public class Constraints2D : IDisposable
+    {
+        readonly McDocument doc;
+        internal Constraints2D(McDocument doc, Constraint2dNetType type, McObjectId scope, object plane) { this.doc = doc; ConstraintsNetworkType = type; ScopeId = scope.IsNull ? doc.ID : scope; PlanarSketchId = scope.GetObject() is PlanarSketch ? scope : McObjectId.Null; }
+        public Constraints2D(Plane3d plane) : this(McDocumentsManager.GetActiveSheet(), Constraint2dNetType.DrawingConstraints, McObjectId.Null, plane) { }
+        public Constraints2D(McObjectId scope) : this(McDocumentsManager.GetDocument(scope) ?? McDocument.ActiveDocument, Constraint2dNetType.LocalSketch, scope, null) { }
+        public McObjectId ScopeId { get; }
+        public McObjectId DocumentId => doc.ID;
+        public McObjectId PlanarSketchId { get; }
+        public Constraint2dNetType ConstraintsNetworkType { get; }
+        IEnumerable<ConstraintRecord> All => McIdTable.Entries.Values.Select(e => e.Object).OfType<ConstraintRecord>().Where(c => !c.Erased && c.Scope == ScopeId).OrderBy(c => c.ID.Entry.Serial);
+        DocumentVariablesManager Vars => doc.GetDocumentVariablesManager();
+        McObjectId Add(ConstraintType type, McObjectId a, McObjectId b = default, McObjectId c = default, McObjectId pa = default, McObjectId pb = default, double? value = null)
+        {
+            if (a.IsNull) return McObjectId.Null;
+            var r = new ConstraintRecord { Type = type, First = ObjectRef.Of(a, pa), Second = ObjectRef.Of(b, pb), Third = ObjectRef.Of(c), Scope = ScopeId };
+            if (r.Dimensional)
+            {
+                var v = value ?? Measure(r); var vars = Vars; var name = "d" + (All.Count(x => x.Dimensional) + 1);
+                while (!vars.ValidateName(McObjectId.Null, name)) name += "_";
+                r.VarId = vars.AddVariable(name, v.ToString("R", CultureInfo.InvariantCulture)); vars.Bind(r.VarId, r.ID, type == ConstraintType.Angle); r.DimId = McObjectId.NewID(); r.DimId.Entry.Parent = r.ID;
+            }
+            return r.ID;
+        }
+        /// <summary>Current measure of the constrained geometry (length, distance, radius, diameter, angle).</summary>
+        static double Measure(ConstraintRecord r)
+        {
+            var g1 = Service.GetFEVGeometry(r.First.ObjectId); var g2 = r.Second == null ? null : Service.GetFEVGeometry(r.Second.ObjectId);
+            Point3d P(ObjectRef o, EntityGeometry g) => o?.SubentId.Entry?.Kind == 'b' ? g?.AsCurve()?.EndPoint ?? default : o?.SubentId.Entry?.Kind == 'c' ? g?.CircArc?.Center ?? default : g?.AsCurve()?.StartPoint ?? g?.Point ?? default;
+            switch (r.Type)
+            {
+                case ConstraintType.Radius: return g1?.CircArc?.Radius ?? 0;
+                case ConstraintType.Diameter: return 2 * (g1?.CircArc?.Radius ?? 0);
+                case ConstraintType.Angle:
+                    if (g1?.LineSeg is { } l1 && g2?.LineSeg is { } l2) { var a = (l1.EndPoint - l1.StartPoint).GetNormal(); var b = (l2.EndPoint - l2.StartPoint).GetNormal(); return Math.Acos(Math.Clamp(a.DotProduct(b), -1, 1)); }
+                    return 0;
+                default:
+                    Point3d p = P(r.First, g1), q = r.Second == null || r.Second.ObjectId == r.First.ObjectId && r.Second.SubentId == r.First.SubentId ? g1?.AsCurve()?.EndPoint ?? p : P(r.Second, g2);
+                    var d = q - p; return r.Type == ConstraintType.HorizontalDistance ? Math.Abs(d.X) : r.Type == ConstraintType.VerticalDistance ? Math.Abs(d.Y) : d.Length;
+            }
+        }
+        public McObjectId AddConstraint(ConstraintType type, List<McObjectId> objects) => Add(type, objects.ElementAtOrDefault(0), objects.ElementAtOrDefault(1), objects.ElementAtOrDefault(2));
+        public McObjectId AddConstraint(ConstraintInfo info, bool apply = true) => info == null ? McObjectId.Null : Add(info.Type, info.FirstObject?.ObjectId ?? default, info.SecondObject?.ObjectId ?? default, info.ThirdObject?.ObjectId ?? default, info.FirstObject?.SubentId ?? default, info.SecondObject?.SubentId ?? default, info.IsDimensional && info.Param != 0 ? info.Param : null);
+        public McObjectId AddDimAligned(McObjectId a, McObjectId b, McObjectId pa, McObjectId pb) => Add(ConstraintType.Distance, a, b, default, pa, pb);
+        public McObjectId AddDimHorizontal(McObjectId a, McObjectId b, McObjectId pa, McObjectId pb) => Add(ConstraintType.HorizontalDistance, a, b, default, pa, pb);
+        public McObjectId AddDimVertical(McObjectId a, McObjectId b, McObjectId pa, McObjectId pb) => Add(ConstraintType.VerticalDistance, a, b, default, pa, pb);
+        public McObjectId AddDimAngular(McObjectId a, McObjectId b, Point3d sector) => Add(ConstraintType.Angle, a, b);
+        public McObjectId AddDimRadial(McObjectId a) => Add(ConstraintType.Radius, a);
+        public McObjectId AddDimDiametrical(McObjectId a) => Add(ConstraintType.Diameter, a);
+        public McObjectId AddGeomFix(McObjectId a) => Add(ConstraintType.Fix, a);
+        public McObjectId AddGeomFix(McObjectId a, McObjectId point) => Add(ConstraintType.Fix, a, default, default, point);
+        public McObjectId AddGeomCoincident(McObjectId a, McObjectId b, McObjectId pa, McObjectId pb) => Add(ConstraintType.Coincident, a, b, default, pa, pb);
+        public McObjectId AddGeomSmooth(McObjectId a, McObjectId b, McObjectId pa, McObjectId pb) => Add(ConstraintType.Smooth, a, b, default, pa, pb);
+        public McObjectId AddGeomCollinear(McObjectId a, McObjectId b) => Add(ConstraintType.Collinear, a, b);
+        public McObjectId AddGeomConcentric(McObjectId a, McObjectId b) => Add(ConstraintType.Concentric, a, b);
+        public McObjectId AddGeomEqual(McObjectId a, McObjectId b) => Add(ConstraintType.Equal, a, b);
+        public McObjectId AddGeomParallel(McObjectId a, McObjectId b) => Add(ConstraintType.Parallel, a, b);
+        public McObjectId AddGeomPerpendicular(McObjectId a, McObjectId b) => Add(ConstraintType.Perpendicular, a, b);
+        public McObjectId AddGeomTangent(McObjectId a, McObjectId b) => Add(ConstraintType.Tangent, a, b);
+        public McObjectId AddGeomSymmetric(McObjectId a, McObjectId b, McObjectId axis) => Add(ConstraintType.Symmetric, a, b, axis);
+        public McObjectId AddGeomHorizontal(McObjectId a) => Add(ConstraintType.Horizontal, a);
+        public McObjectId AddGeomVertical(McObjectId a) => Add(ConstraintType.Vertical, a);
+        public bool DeleteConstraint(McObjectId id) { if (id.GetObject() is not ConstraintRecord r || r.Scope != ScopeId) return false; r.Erased = true; if (!r.VarId.IsNull) Vars.DeleteVariable(r.VarId); return true; }
+        public List<McObjectId> GetAllConstraints() => All.Select(c => c.ID).ToList();
+        public List<McObjectId> GetAllConstraints(ref Dictionary<McObjectId, List<McObjectId>> byObject) { byObject = GetAllObjectsToConstraints(); return GetAllConstraints(); }
+        public Dictionary<McObjectId, List<McObjectId>> GetAllObjectsToConstraints()
+        {
+            var d = new Dictionary<McObjectId, List<McObjectId>>();
+            foreach (var c in All) foreach (var o in new[] { c.First, c.Second, c.Third }.Where(o => o != null).Select(o => o.ObjectId).Distinct()) { if (!d.TryGetValue(o, out var l)) d[o] = l = new(); l.Add(c.ID); }
+            return d;
+        }
+        /// <summary>Constraints touching the objects; those also touching other objects are returned in <paramref name="external"/>.</summary>
+        public List<McObjectId> GetConstraints(List<McObjectId> objects, ref List<McObjectId> external)
+        {
+            var touching = All.Where(c => new[] { c.First, c.Second, c.Third }.Any(o => o != null && objects.Contains(o.ObjectId))).ToList();
+            external = touching.Where(c => new[] { c.First, c.Second, c.Third }.Any(o => o != null && !o.ObjectId.IsNull && !objects.Contains(o.ObjectId))).Select(c => c.ID).ToList();
+            return touching.Select(c => c.ID).ToList();
+        }
+        public ConstraintInfo GetConstraintInfo(McObjectId id) => id.GetObject() is ConstraintRecord r ? new ConstraintInfo(r, Vars) : null;
+        public McObjectId GetConstraintParamId(McObjectId id) => (id.GetObject() as ConstraintRecord)?.VarId ?? McObjectId.Null;
+        public double GetConstraintParamValue(McObjectId id) { var v = GetConstraintParamId(id); return !v.IsNull && Vars.GetVariableValue(v, out double x) ? x : 0; }
+        public bool SetConstraintParamValue(McObjectId id, double value) { var v = GetConstraintParamId(id); return !v.IsNull && Vars.SetVariableExpression(v, value.ToString("R", CultureInfo.InvariantCulture)); }
+        public bool ApplyAllConstraints(bool update = true) => true;
+        public void Dispose() { }
+    }
+}
+
+namespace Multicad.DatabaseServices.DocumentVariables
+{
+    using Multicad.DatabaseServices.Constraints;
+    public enum DocumentVariableType { Real, Length = Real, Angle, Integer, String }
+
+    public class DocumentVariableInfo
+    {
+        public string Name { get; set; }
+        public string Expression { get; set; }
+        public DocumentVariableType Type { get; set; }
+    }
+
+    /// <summary>A user or driving parameter. A driving one is bound to a value of a feature or a constraint.</summary>
+    internal sealed class DocumentVariable : McObject
+    {
+        public string Name, Expression; public bool Angular, Erased; public McObjectId Document, Host; public string HostProperty;
+        internal override bool IsErasedObject => Erased;
+    }
+
+    /// <summary>Variables of a document. Expressions are evaluated as plain arithmetic over numbers and other variables' names.</summary>
+    public class DocumentVariablesManager : IDisposable
+    {
+        readonly McDocument doc;
+        internal DocumentVariablesManager(McDocument doc, Constraint2dNetType type) { this.doc = doc; ConstraintsNetworkType = type; }
+        public McObjectId DocumentId => doc.ID;
+        public Constraint2dNetType ConstraintsNetworkType { get; }
+        IEnumerable<DocumentVariable> All => McIdTable.Entries.Values.Select(e => e.Object).OfType<DocumentVariable>().Where(v => !v.Erased && v.Document == doc.ID).OrderBy(v => v.ID.Entry.Serial);
+        static DocumentVariable V(McObjectId id) => id.GetObject() as DocumentVariable;
+        public List<McObjectId> GetAllVariables() => All.Select(v => v.ID).ToList();
+        public McObjectId AddVariable(string name, string expression)
+        {
+            if (!ValidateName(McObjectId.Null, name) || !TryEval(expression, null, out _)) return McObjectId.Null;
+            return new DocumentVariable { Name = name, Expression = expression, Document = doc.ID }.ID;
+        }
+        /// <summary>Binds a variable to a numeric property of a feature (or to a constraint), so changing it changes that value.</summary>
+        internal void Bind(McObjectId variable, McObjectId host, bool angular, string property = null) { var v = V(variable); if (v == null) return; v.Host = host; v.HostProperty = property; v.Angular = angular; }
+        internal McObjectId Driving(HistoryItem host, string property, bool angular)
+        {
+            var value = (double)host.GetType().GetProperty(property).GetValue(host);
+            var n = 1; while (!ValidateName(McObjectId.Null, "V" + n)) n++;
+            var id = AddVariable("V" + n, value.ToString("R", CultureInfo.InvariantCulture)); Bind(id, host.ID, angular, property); return id;
+        }
+        public bool ValidateName(McObjectId variable, string name) => !string.IsNullOrWhiteSpace(name) && Regex.IsMatch(name, @"^[A-Za-z_][A-Za-z0-9_]*$") && !All.Any(v => v.ID != variable && string.Equals(v.Name, name, StringComparison.OrdinalIgnoreCase));
+        public bool SetVariableName(McObjectId id, string name)
+        {
+            var v = V(id); if (v == null || !ValidateName(id, name)) return false; var old = v.Name; v.Name = name;
+            foreach (var o in All) o.Expression = Regex.Replace(o.Expression, $@"\b{Regex.Escape(old)}\b", name);
+            return true;
+        }
+        public DocumentVariableInfo GetVariableInfo(McObjectId id) { var v = V(id); return v == null ? null : new DocumentVariableInfo { Name = v.Name, Expression = v.Expression, Type = v.Angular ? DocumentVariableType.Angle : DocumentVariableType.Real }; }
+        public bool GetVariableValue(McObjectId id, out double value) { value = 0; var v = V(id); return v != null && TryEval(v.Expression, new HashSet<McObjectId> { id }, out value); }
+        public bool IsAngularValue(McObjectId id) => V(id)?.Angular == true;
+        public McObjectId GetVariableHostObjectId(McObjectId id) => V(id)?.Host ?? McObjectId.Null;
+        public McObjectId GetDimensionIdByVariableId(McObjectId id) => (V(id)?.Host.GetObject() as ConstraintRecord)?.DimId ?? McObjectId.Null;
+        public McObjectId GetVariableIdByDimensionId(McObjectId dim) => McIdTable.Entries.Values.Select(e => e.Object).OfType<ConstraintRecord>().FirstOrDefault(c => c.DimId == dim)?.VarId ?? McObjectId.Null;
+        public List<McObjectId> GetDependentOnVariables(McObjectId id) { var v = V(id); return v == null ? new List<McObjectId>() : All.Where(o => o != v && Regex.IsMatch(o.Expression, $@"\b{Regex.Escape(v.Name)}\b")).Select(o => o.ID).ToList(); }
+        public List<McObjectId> GetDependentOn3dObjects(McObjectId id)
+        { var r = new List<McObjectId>(); foreach (var d in GetDependentOnVariables(id).Prepend(id)) { var h = V(d)?.Host ?? McObjectId.Null; if (h.GetObject() is HistoryItem && !r.Contains(h)) r.Add(h); } return r; }
+        public bool CanVariableBeDeleted(McObjectId id) => V(id) is { } v && v.Host.IsNull && !GetDependentOnVariables(id).Any();
+        public bool DeleteVariable(McObjectId id) { var v = V(id); if (v == null || GetDependentOnVariables(id).Any()) return false; v.Erased = true; return true; }
+        /// <summary>Sets the expression if it evaluates (no cycles); a bound feature value follows it.</summary>
+        public bool SetVariableExpression(McObjectId id, string expression)
+        {
+            var v = V(id); if (v == null) return false; var old = v.Expression; v.Expression = expression;
+            if (!TryEval(expression, new HashSet<McObjectId> { id }, out _)) { v.Expression = old; return false; }
+            foreach (var d in GetDependentOnVariables(id).Prepend(id)) Push(V(d));
+            return true;
+        }
+        void Push(DocumentVariable v)
+        {
+            if (v?.HostProperty == null || v.Host.GetObject() is not HistoryItem h || !TryEval(v.Expression, new HashSet<McObjectId> { v.ID }, out var x)) return;
+            var p = h.GetType().GetProperty(v.HostProperty); p.SetValue(h, p.PropertyType == typeof(int) ? (object)(int)Math.Round(x) : x); h.Changed();
+        }
+        bool TryEval(string expression, HashSet<McObjectId> seen, out double value)
+        {
+            value = 0; if (string.IsNullOrWhiteSpace(expression)) return false; bool ok = true; seen ??= new();
+            var text = Regex.Replace(expression, @"[A-Za-z_][A-Za-z0-9_]*", m =>
+            {
+                var o = All.FirstOrDefault(v => string.Equals(v.Name, m.Value, StringComparison.OrdinalIgnoreCase));
+                if (o == null || !seen.Add(o.ID) || !TryEval(o.Expression, seen, out var x)) { ok = false; return "0"; }
+                seen.Remove(o.ID); return "(" + x.ToString("R", CultureInfo.InvariantCulture) + ")";
+            });
+            if (!ok || !Regex.IsMatch(text, @"^[0-9eE+\-*/(). ]+$")) return false;
+            try { value = Convert.ToDouble(new DataTable().Compute(text, null), CultureInfo.InvariantCulture); return double.IsFinite(value); } catch { return false; }
+        }
+        public void Dispose() { }
+    }
+}

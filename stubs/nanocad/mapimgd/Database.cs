@@ -1,0 +1,263 @@
+// Part of the nanoCAD stand-in (plain replacement of the CAD host API for this project's bridge).
+using Multicad.ApplicationServices;
+using Multicad.DatabaseServices.Constraints;
+using Multicad.DatabaseServices.DocumentVariables;
+using Multicad.Geometry;
+using Multicad.Mc3D;
+using Tdb = Teigha.DatabaseServices;
+
+namespace Multicad.DatabaseServices
+{
+    [Flags] public enum DbObjectStatus : uint { None = 0, Erased = 1 }
+    [Flags] public enum FlagStatus : uint { None = 0, ERASED = 1 }
+    [Flags] public enum McDbObjectStateFlags : uint { None = 0, IsErased = 1 }
+    [Flags] public enum McdObjectFlags : uint { None = 0, IsErased = 1 }
+    public enum ChildrenSysFilterType { All, AlienSolidData }
+    public enum GeomParamCoordSys { World, Local }
+    public enum ViewRenderModesEnum { Wireframe2d, Wireframe3d, Shaded }
+
+    /// <summary>Erase state of an object; compared by the bridge with several flag enums of one meaning.</summary>
+    public readonly struct StatusFlagSet
+    {
+        readonly uint v; public StatusFlagSet(uint value) { v = value; }
+        public static implicit operator StatusFlagSet(DbObjectStatus s) => new((uint)s);
+        public static implicit operator StatusFlagSet(FlagStatus s) => new((uint)s);
+        public static implicit operator StatusFlagSet(McDbObjectStateFlags s) => new((uint)s);
+        public static implicit operator StatusFlagSet(McdObjectFlags s) => new((uint)s);
+        public static implicit operator StatusFlagSet(uint s) => new(s);
+        public static implicit operator uint(StatusFlagSet s) => s.v;
+        public bool HasFlag(StatusFlagSet f) => (v & f.v) == f.v;
+        public static StatusFlagSet operator &(StatusFlagSet a, StatusFlagSet b) => new(a.v & b.v);
+    }
+
+    /// <summary>Teigha-side representation of a Multicad object: an entity in the drawing with its own handle.</summary>
+    public class McProxyEntity : Tdb.Entity, IMcHostProxy
+    {
+        public McDbObject Owner { get; set; }
+    }
+
+    /// <summary>A Multicad object stored in a document. Once added, it has a Teigha entity (and so a handle) in that drawing.</summary>
+    public class McDbObject : McObject
+    {
+        internal Tdb.ObjectId HostId;
+        internal bool erased;
+        internal McDbObject() { }
+        internal McDbObject(Tdb.ObjectId hostId, McObjectId document) { HostId = hostId; var e = ID.Entry; e.Handle = hostId.Handle.Value; e.Document = document; }
+        public McDocument Document => DocumentID.GetObject() as McDocument;
+        public McObjectId DocumentID => ID.Entry?.Document ?? McObjectId.Null;
+        public string Layer { get; set; } = "0";
+        public double Visibility { get; set; } = 1;
+        public double DScale { get; set; } = 1;
+        public double Scale { get; set; } = 1;
+        public McObjectId ParentId { get; set; }
+        public IEnumerable<McObjectId> ChildrenIds => McIdTable.Entries.Where(kv => kv.Value.Object is McDbObject o && !o.IsErasedObject && o.ParentId == ID).OrderBy(kv => kv.Value.Serial).Select(kv => new McObjectId(kv.Key)).ToList();
+        public List<McObjectId> GetChildrenIdsEx(ChildrenSysFilterType filter) => ChildrenIds.ToList();
+        public StatusFlagSet StatusFlags => IsErasedObject ? DbObjectStatus.Erased : DbObjectStatus.None;
+        [Flags] public enum ObjChangesType : uint { None = 0, ModPosition = 1, Mod3dPreview = 2, ModGeometry = 4 }
+        public Tdb.Entity Entity => HostLink.Open(HostId) as Tdb.Entity;
+        public List<McObjectId> GetReactors() => new();
+        internal override bool IsErasedObject => erased || (!HostId.IsNull && HostId.IsErased);
+        internal override IntPtr OldIdPtr => HostId.IsNull ? IntPtr.Zero : HostId.OldIdPtr;
+        public virtual void Update() { }
+        public bool Erase() { if (IsErasedObject) return false; erased = true; HostLink.Erase(HostId); OnErased(); return true; }
+        internal virtual void OnErased() { }
+        public bool AddToCurrentDocument() => McObjectManager.Add2Document(this);
+        public virtual List<McObjectId> GetDependsOn(bool all = false, bool critical = false) => new List<McObjectId>();
+    }
+
+    public class McDbEntity : McDbObject { }
+
+    public class McEntity : McDbEntity
+    {
+        public McDbEntity DbEntity => this;
+        public McDbEntity DbObject => this;
+        public string Name { get; set; } = "";
+        public Multicad.Geometry.Point3d Position { get; set; }
+        public virtual HistoryItemStatus Status => IsErasedObject ? HistoryItemStatus.Error : HistoryItemStatus.Ok;
+        public bool TryModify(uint flags = 0) => !IsErasedObject;
+        public virtual List<McObjectId> GetDependent() => new();
+        public override List<McObjectId> GetDependsOn(bool all = false, bool critical = false) => new List<McObjectId>();
+        // Part (body) members, given real behaviour by Mc3dSolid.
+        public virtual McObjectId LastPartItemID => McObjectId.Null;
+        public virtual McObjectId HostBooleanFeatureID => McObjectId.Null;
+        public virtual FeatureExtentDirection Direction { get; set; }
+        public virtual List<McObjectId> GetPartContents(bool ordered = true) => null;
+        public virtual SolidBody GetSolidBody() => null;
+        public virtual bool RebuildPart() => false;
+    }
+
+
+    /// <summary>A Multicad document. The top document stands for a drawing (Teigha database); its sheets stand for
+    /// the model space and the layouts (block table records).</summary>
+    public class McDocument : McDbObject
+    {
+        /// <summary>Set by the host: the database of the active document.</summary>
+        public static Func<Tdb.Database> ActiveDatabase;
+        static readonly Dictionary<Tdb.Database, McDocument> tops = new();
+        internal readonly Tdb.Database Database; internal readonly Tdb.ObjectId SpaceId; readonly McDocument top;
+        internal readonly Dictionary<long, McObjectId> byHandle = new();
+        internal readonly List<McObjectId> variables = new();
+        internal readonly History3d history;
+        McDocument(Tdb.Database db, McDocument top, Tdb.ObjectId space, bool layout)
+        { Database = db; this.top = top ?? this; SpaceId = space; IsLayout = layout; HostId = space; ID.Entry.Document = ID; history = top?.history ?? new History3d(this); }
+        public static McDocument ActiveDocument => For(ActiveDatabase?.Invoke());
+        internal static McDocument For(Tdb.Database db)
+        {
+            if (db == null) return null;
+            lock (tops) { if (!tops.TryGetValue(db, out var d)) tops[db] = d = new McDocument(db, null, HostLink.ModelSpaceId(db), false); return d; }
+        }
+        internal readonly Dictionary<Tdb.ObjectId, McDocument> sheets = new();
+        internal McDocument Sheet(Tdb.ObjectId space, bool layout)
+        {
+            if (space.IsNull || space == HostLink.ModelSpaceId(Database) && !layout) return space.IsNull ? this : ModelSheet;
+            if (!top.sheets.TryGetValue(space, out var d)) top.sheets[space] = d = new McDocument(Database, top, space, layout); return d;
+        }
+        McDocument modelSheet;
+        internal McDocument ModelSheet => top.modelSheet ??= new McDocument(Database, top, HostLink.ModelSpaceId(Database), false);
+        public McDocument TopDoc => top;
+        public McDocument GetTopDoc() => top;
+        public bool IsSub => top != this;
+        public bool IsModel => !IsLayout;
+        public bool IsLayout { get; }
+        public bool IsNew => string.IsNullOrEmpty(Path);
+        public McObjectId ModelSpaceId => ModelSheet.ID;
+        public string Path => HostLink.FileName(Database);
+        public NativeView ActiveView => new NativeView(top.ID);
+        public bool SaveAs(string path) { HostLink.SaveAs(Database, path); return true; }
+        public History3d Get3dHistory() => history;
+        public DocumentVariablesManager GetDocumentVariablesManager(Constraint2dNetType type = Constraint2dNetType.Variables) => new(top, type);
+        public Constraints2D Get2dConstraintsManager(Constraint2dNetType type, McObjectId scope, object plane = null) => new(this, type, scope, plane);
+        internal override McObjectId TopDocumentId => top.ID;
+        internal override McObjectId ResolveHandle(long handle)
+        {
+            if (top.byHandle.TryGetValue(handle, out var known) && known.GetObject() != null) return known;
+            var hostId = HostLink.FindHandle(Database, handle); if (hostId.IsNull || hostId.IsErased) return McObjectId.Null;
+            var obj = HostLink.Open(hostId);
+            if (obj is IMcHostProxy p && p.Owner != null) return p.Owner.ID;
+            if (obj is Tdb.BlockTableRecord) return Sheet(hostId, HostLink.IsLayout(obj)).ID;
+            var owner = Sheet(obj?.OwnerId ?? Tdb.ObjectId.Null, false);
+            McDbObject wrapper = obj switch
+            {
+                Tdb.BlockReference => new StandardObjects.McBlockRef(hostId, owner.ID),
+                Tdb.Line => new StandardObjects.DbLine(hostId, owner.ID),
+                Tdb.Arc => new StandardObjects.DbCircArc(hostId, owner.ID),
+                Tdb.Circle => new StandardObjects.DbCircle(hostId, owner.ID),
+                Tdb.Polyline => new StandardObjects.DBPolyline2d(hostId, owner.ID),
+                _ => new StandardObjects.DbGeometry(hostId, owner.ID),
+            };
+            return top.byHandle[handle] = wrapper.ID;
+        }
+    }
+
+    public static class McDocumentsManager
+    {
+        public static McDocument GetActiveSheet() { var d = McDocument.ActiveDocument; return d == null ? null : d.Sheet(HostLink.CurrentSpaceId(d.Database), HostLink.CurrentSpaceId(d.Database) != HostLink.ModelSpaceId(d.Database)); }
+        public static McDocument GetDocument(McObjectId id) => id.GetObject() as McDocument ?? (id.GetObject() as McDbObject)?.Document;
+    }
+
+    public static class McObjectManager
+    {
+        public static bool Add2Document(McDbObject obj) => Add2Document(obj, McDocument.ActiveDocument);
+        /// <summary>Puts the object in the document: it gets a Teigha entity (with a handle) in the document's space.</summary>
+        public static bool Add2Document(McDbObject obj, McDocument document)
+        {
+            if (obj == null || document == null || obj.IsErasedObject) return false;
+            if (!obj.HostId.IsNull) return obj.DocumentID == document.ID;
+            var space = document.IsSub ? document.SpaceId : HostLink.ModelSpaceId(document.Database);
+            Tdb.Entity proxy = obj is Mc3dSolid s ? s.NewProxy() : new McProxyEntity(); ((IMcHostProxy)proxy).Owner = obj;
+            obj.HostId = HostLink.Append(document.Database, space, proxy);
+            var e = obj.ID.Entry; e.Handle = obj.HostId.Handle.Value; e.Document = document.ID;
+            document.TopDoc.byHandle[e.Handle] = obj.ID;
+            if (obj is HistoryItem h) h.OnAdded(document);
+            return true;
+        }
+        public static bool Add2Document(McDbObject obj, McObjectId document) => Add2Document(obj, document.GetObject() as McDocument);
+        public static void UpdateAll() { foreach (var s in McIdTable.Entries.Values.Select(e => e.Object).OfType<Mc3dSolid>().ToList()) if (!s.IsErasedObject) s.Refresh(); }
+    }
+
+    /// <summary>Undo point: Undo erases every Multicad object made after Start.</summary>
+    public class McUndoPoint : McObject
+    {
+        long start = -1; bool open;
+        public McUndoPoint() { }
+        public McUndoPoint(bool start) { if (start) Start(); }
+        public void Start() { start = McIdTable.Counter; open = true; }
+        public void Stop() { open = false; }
+        public void Undo(bool force = true)
+        {
+            if (start < 0) return;
+            foreach (var e in McIdTable.Entries.Values.Where(e => e.Serial > start && e.Object is McDbObject).OrderByDescending(e => e.Serial).ToList())
+                ((McDbObject)e.Object).Erase();
+            open = false;
+        }
+        public override void Dispose() { if (open) Stop(); }
+    }
+
+    /// <summary>A reference to geometry on an object (an object id plus a parameter or marker).</summary>
+    public class McGeomParam : ICloneable
+    {
+        public object Clone() => MemberwiseClone();
+        public McGeomParam() { }
+        public McGeomParam(McObjectId id) { ID = id; }
+        public McObjectId ID { get; set; }
+        public bool IsNull => ID.IsNull;
+        public double Param { get; set; }
+        public long Data { get; set; }
+        public int GSMarker { get; set; }
+        public bool Init(McObjectId id, double param) { ID = id; Param = param; return !id.IsNull; }
+        public bool Init(McObjectId id, Multicad.Geometry.Point3d pick, McObjectId sub = default, GeomParamCoordSys sys = GeomParamCoordSys.World) { ID = id; Pick = pick; return !id.IsNull; }
+        internal Multicad.Geometry.Point3d Pick;
+        public bool Init(McObjectId id, int marker, Multicad.Geometry.Point3d pick, GeomParamCoordSys sys = GeomParamCoordSys.World) { ID = id; GSMarker = marker; Data = marker; return !id.IsNull; }
+        public EntityGeometry GetGeometry() => Service.GetFEVGeometry(ID) is { } g ? g : null;
+        public bool CalculatePoint(ref Multicad.Geometry.Point3d point)
+        {
+            var g = GetGeometry(); if (g == null) return false;
+            if (g.AsCurve() is Curve3d c) { point = c.PointAt(Param); return true; }
+            point = g.Point; return true;
+        }
+    }
+
+    public sealed class ObjectFilter
+    {
+        internal readonly List<McObjectId> Docs = new();
+        public static ObjectFilter Create() => new();
+        public ObjectFilter AddDoc(McDocument doc) { if (doc != null) Docs.Add(doc.ID); return this; }
+    }
+}
+
+namespace Multicad.DatabaseServices.StandardObjects
+{
+    public abstract class DbEntity : McEntity
+    {
+        EntityGeometry own;
+        public long? CreationTime { get; set; }
+        internal DbEntity() { }
+        internal DbEntity(Tdb.ObjectId hostId, McObjectId document) { HostId = hostId; var e = ID.Entry; e.Handle = hostId.Handle.Value; e.Document = document; }
+        public EntityGeometry Geometry { get => own ?? HostLink.Geometry(Entity); set => own = value; }
+    }
+    public class DbGeometry : DbEntity { public DbGeometry() { } internal DbGeometry(Tdb.ObjectId h, McObjectId d) : base(h, d) { } }
+    public class DbLine : DbEntity { public DbLine() { } internal DbLine(Tdb.ObjectId h, McObjectId d) : base(h, d) { } public static explicit operator DbLine(LineSeg3d l) => new DbLine { Geometry = new EntityGeometry(l) }; }
+    public class DbCircle : DbEntity { internal DbCircle(Tdb.ObjectId h, McObjectId d) : base(h, d) { } }
+    public class DbCircArc : DbEntity { public DbCircArc() { } internal DbCircArc(Tdb.ObjectId h, McObjectId d) : base(h, d) { } public static explicit operator DbCircArc(CircArc3d a) => new DbCircArc { Geometry = new EntityGeometry(a) }; }
+    public class DBPolyline2d : DbEntity { internal DBPolyline2d(Tdb.ObjectId h, McObjectId d) : base(h, d) { } }
+    public class DBPolygon : DbEntity { internal DBPolygon() { } }
+    public class DBColumn : DbEntity { internal DBColumn() { } }
+    public class McBlockRef : DbEntity { internal McBlockRef(Tdb.ObjectId h, McObjectId d) : base(h, d) { } }
+}
+
+namespace Multicad.ApplicationServices
+{
+    public class NativeView
+    {
+        internal NativeView(McObjectId doc) { DocID = doc; }
+        public McObjectId DocID { get; }
+        public IntPtr Handle => IntPtr.Zero;
+        public Multicad.DatabaseServices.ViewRenderModesEnum ViewRenderMode { get; set; }
+        public McObjectId VisualStyle { get; set; }
+        public double GetPixelSize() => 1.0;
+        public void Regenerate(bool all = true) { }
+        public bool Update() => true;
+        public bool Zoom(double factor) => true;
+        public bool SetCamera(Multicad.Geometry.Point3d eye, Multicad.Geometry.Point3d target, Multicad.Geometry.Vector3d up, bool perspective, double scaleOrAngle, bool animate) => true;
+    }
+}
