@@ -47,6 +47,9 @@ namespace Multicad.DatabaseServices.Constraints
     public class ConstraintInfo : IDisposable
     {
         public ConstraintInfo() { }
+        public ConstraintInfo(ConstraintType type, McObjectId first, McObjectId second, Point3d firstPoint, Point3d secondPoint) : this(type, first, second)
+        { FirstObject = new ObjectRef { ObjectId = first, PointRefOnObject = firstPoint }; SecondObject = new ObjectRef { ObjectId = second, PointRefOnObject = secondPoint }; }
+        public ConstraintInfo(ConstraintType type, McObjectId first, Point3d point) : this(type, first) { FirstObject = new ObjectRef { ObjectId = first, PointRefOnObject = point }; }
         /// <summary>A constraint to add: its objects and, for the first two, optional point subentities.</summary>
         public ConstraintInfo(ConstraintType type, McObjectId first, McObjectId second = default, McObjectId firstPoint = default, McObjectId secondPoint = default)
         {

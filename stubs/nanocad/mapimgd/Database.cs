@@ -236,10 +236,10 @@ namespace Multicad.DatabaseServices.StandardObjects
         public EntityGeometry Geometry { get => own ?? HostLink.Geometry(Entity); set => own = value; }
     }
     public class DbGeometry : DbEntity { public DbGeometry() { } internal DbGeometry(Tdb.ObjectId h, McObjectId d) : base(h, d) { } }
-    public class DbLine : DbEntity { public DbLine() { } internal DbLine(Tdb.ObjectId h, McObjectId d) : base(h, d) { } public static explicit operator DbLine(LineSeg3d l) => new DbLine { Geometry = new EntityGeometry(l) }; }
-    public class DbCircle : DbEntity { internal DbCircle(Tdb.ObjectId h, McObjectId d) : base(h, d) { } }
-    public class DbCircArc : DbEntity { public DbCircArc() { } internal DbCircArc(Tdb.ObjectId h, McObjectId d) : base(h, d) { } public static explicit operator DbCircArc(CircArc3d a) => new DbCircArc { Geometry = new EntityGeometry(a) }; }
-    public class DBPolyline2d : DbEntity { internal DBPolyline2d(Tdb.ObjectId h, McObjectId d) : base(h, d) { } }
+    public class DbLine : DbGeometry { public DbLine() { } internal DbLine(Tdb.ObjectId h, McObjectId d) : base(h, d) { } public static explicit operator DbLine(LineSeg3d l) => new DbLine { Geometry = new EntityGeometry(l) }; }
+    public class DbCircle : DbGeometry { internal DbCircle(Tdb.ObjectId h, McObjectId d) : base(h, d) { } }
+    public class DbCircArc : DbGeometry { public DbCircArc() { } internal DbCircArc(Tdb.ObjectId h, McObjectId d) : base(h, d) { } public static explicit operator DbCircArc(CircArc3d a) => new DbCircArc { Geometry = new EntityGeometry(a) }; }
+    public class DBPolyline2d : DbGeometry { internal DBPolyline2d(Tdb.ObjectId h, McObjectId d) : base(h, d) { } }
     public class DBPolygon : DbEntity { internal DBPolygon() { } }
     public class DBColumn : DbEntity { internal DBColumn() { } }
     public class McBlockRef : DbEntity { internal McBlockRef(Tdb.ObjectId h, McObjectId d) : base(h, d) { } }

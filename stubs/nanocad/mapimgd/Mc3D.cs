@@ -255,11 +255,11 @@ namespace Multicad.Mc3D
     public class CoordSysObject : FeatureEntity
     {
         public bool SetDefinition(object definitionType, IEnumerable<McGeomParam> parameters) { definition.Clear(); if (parameters != null) { definition.AddRange(parameters); foreach (var p in parameters) dependsOn.Add(p.ID); } IsFixedDef = false; if (definitionType is WPLDefinitionType t) DefinitionType = t; Changed(); return true; }
-        public bool SetFixedDefinition(Plane3d plane) { Plane = plane; IsFixedDef = true; Axis = plane.Normal; Position = plane.Origin; return true; }
+        public bool SetFixedDefinition(Plane3d plane, bool keepOrigin = false) { Plane = plane; IsFixedDef = true; Axis = plane.Normal; Position = plane.Origin; return true; }
         public bool SetFixedDefinition(Point3d point) { Position = point; Plane = new Plane3d(point, Plane.Normal); IsFixedDef = true; return true; }
         public bool SetFixedDefinition(Point3d point, Vector3d axis) { Position = point; Axis = axis; Plane = new Plane3d(point, axis); IsFixedDef = true; return true; }
         public bool SetFixedDefinition(Point3d start, Point3d end) => SetFixedDefinition(start, end - start);
-        public bool SetFixedDefinition(LineSeg3d line) => SetFixedDefinition(line.StartPoint, line.EndPoint - line.StartPoint);
+        public bool SetFixedDefinition(LineSeg3d line, bool reverse = false) => SetFixedDefinition(line.StartPoint, line.EndPoint - line.StartPoint);
         public List<Mc3dConstraint> GetAttached3dConstraints() => new();
     }
     public class WorkPlane : CoordSysObject, IDisposable

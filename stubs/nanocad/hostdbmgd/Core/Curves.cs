@@ -115,7 +115,7 @@ namespace Teigha.DatabaseServices
         public double Angle { get { var d = Delta.TransformBy(Matrix3d.WorldToPlane(Normal)); return Num.NormAngle(Math.Atan2(d.Y, d.X)); } }
         public override double EndParam => sp.DistanceTo(ep);
         public override Point3d GetPointAtParameter(double t) { var l = sp.DistanceTo(ep); return l == 0 ? sp : sp + (ep - sp) * (t / l); }
-        public override Vector3d GetFirstDerivative(double t) => (ep - sp).GetNormal() * Math.Max(1e-300, 1) * 1 * (ep - sp).Length / Math.Max(1e-300, (ep - sp).Length);
+        public override Vector3d GetFirstDerivative(double t) => (ep - sp).GetNormal();
         public override double GetDistanceAtParameter(double t) => t;
         public override double GetParameterAtDistance(double d) => d;
         internal override int Pieces => 1;
