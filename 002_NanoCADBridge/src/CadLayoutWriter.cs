@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using System.Text.Json;
 using NanoCAD.Contracts;
+using NanoCAD.Ipc;
 
 namespace NanoCADBridge;
 

@@ -193,4 +193,3 @@ internal static class Program
         return files;
     }
 }
-internal static class BuildInfo { internal const string PayloadSha256 = "5DFF0FCFE946B79A43F8E8791923A0264B4A06508ABE867BD74C96BA5617E469"; }

@@ -91,7 +91,7 @@ namespace Teigha.Geometry
         public virtual bool IsClosed() => StartPoint.IsEqualTo(EndPoint);
         public bool IsClosed(Tolerance t) => IsClosed();
         public virtual bool IsPeriodic(out double period) { period = 0; return false; }
-        public virtual bool IsPlanar(out Plane plane) { var pts = Sample(16); plane = Plane.Fit(pts); return plane != null && pts.All(q => plane.DistanceTo(q) < 1e-8 * Math.Max(1, q.GetAsVector().Length)); }
+        public virtual bool IsPlanar(out Plane plane) { var pts = Sample(16); var pl = Plane.Fit(pts); plane = pl; return pts.All(q => pl.DistanceTo(q) < 1e-8 * Math.Max(1, q.GetAsVector().Length)); }
         internal virtual int Pieces => 64;
         internal Point3d[] Sample(int n) { double a = Lo, b = Hi; if (double.IsInfinity(a)) a = -1e6; if (double.IsInfinity(b)) b = 1e6; return Enumerable.Range(0, n + 1).Select(i => EvaluatePoint(a + (b - a) * i / n)).ToArray(); }
         public virtual Curve3d GetTrimmedOffset(double d, Vector3d normal, OffsetCurveExtensionType t) => throw new Teigha.Runtime.Exception(ErrorStatus.NotImplementedYet);

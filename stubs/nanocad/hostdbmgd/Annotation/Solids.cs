@@ -1,0 +1,517 @@
+// Part of the nanoCAD stand-in (plain replacement of the CAD host API for this project's bridge).
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Teigha.Geometry;
+using Teigha.Runtime;
+namespace Teigha.DatabaseServices
+{
+    public enum BooleanOperationType { BoolUnite = 0, BoolIntersect = 1, BoolSubtract = 2 }
+    public enum SubentityType { Null = 0, Face = 1, Edge = 2, Vertex = 3, Mline = 4, Class = 5, AxisSubentity = 6 }
+    public struct SubentityId
+    {
+        public SubentityId(SubentityType type, IntPtr index) { Type = type; IndexPtr = index; }
+        public SubentityId(SubentityType type, long index) : this(type, new IntPtr(index)) { }
+        public SubentityType Type { get; }
+        public IntPtr IndexPtr { get; }
+        public long Index => IndexPtr.ToInt64();
+        public static SubentityId Null => default;
+        public bool IsNull => Type == SubentityType.Null;
+        public static bool operator ==(SubentityId a, SubentityId b) => a.Type == b.Type && a.IndexPtr == b.IndexPtr;
+        public static bool operator !=(SubentityId a, SubentityId b) => !(a == b);
+        public override bool Equals(object o) => o is SubentityId s && s == this;
+        public override int GetHashCode() => HashCode.Combine(Type, IndexPtr);
+        public override string ToString() => $"({Type},{IndexPtr.ToInt64()})";
+    }
+    public class FullSubentityPath
+    {
+        readonly ObjectId[] ids;
+        public FullSubentityPath(ObjectId[] objectIds, SubentityId subentId) { ids = objectIds ?? Array.Empty<ObjectId>(); SubentId = subentId; }
+        public ObjectId[] GetObjectIds() => ids.ToArray();
+        public SubentityId SubentId { get; }
+        public bool IsNull => ids.Length == 0;
+        public static FullSubentityPath Null => new FullSubentityPath(Array.Empty<ObjectId>(), SubentityId.Null);
+    }
+
+    /// <summary>Plain solid body: a profile prism, sphere, torus or revolution in local space under a matrix, or a boolean of bodies.</summary>
+    internal class Body
+    {
+        internal enum K { Prism, Sphere, Torus, Revolve, Bool }
+        internal K Kind; internal Matrix3d M = Matrix3d.Identity;
+        internal List<List<Point2d>> Loops = new(); internal double CircleR = -1; internal double H, TopScale = 1; // prism: loops in XY, z 0..H, top scaled about origin
+        internal double R1, R2; // sphere R1; torus major R1 minor R2
+        internal double Angle; // revolve: profile loops in XZ plane (x = radius), about Z
+        internal Body A, B; internal BooleanOperationType Op;
+        internal Body Copy() => new Body { Kind = Kind, M = M, Loops = Loops.Select(l => l.ToList()).ToList(), CircleR = CircleR, H = H, TopScale = TopScale, R1 = R1, R2 = R2, Angle = Angle, A = A?.Copy(), B = B?.Copy(), Op = Op };
+        internal void Transform(Matrix3d m) { if (Kind == K.Bool) { A.Transform(m); B.Transform(m); } else M = m * M; }
+        internal static double Area(List<Point2d> p) => HatchLoop.SignedArea(p);
+        internal static Point2d Centroid(List<Point2d> p)
+        {
+            double a = 0, cx = 0, cy = 0; for (int i = 0; i < p.Count; i++) { var u = p[i]; var v = p[(i + 1) % p.Count]; var c = u.X * v.Y - v.X * u.Y; a += c; cx += (u.X + v.X) * c; cy += (u.Y + v.Y) * c; }
+            return Math.Abs(a) < 1e-300 ? p.FirstOrDefault() : new Point2d(cx / (3 * a), cy / (3 * a));
+        }
+        internal static bool Inside(List<Point2d> p, Point2d q)
+        {
+            bool c = false; for (int i = 0, j = p.Count - 1; i < p.Count; j = i++) if ((p[i].Y > q.Y) != (p[j].Y > q.Y) && q.X < (p[j].X - p[i].X) * (q.Y - p[i].Y) / (p[j].Y - p[i].Y) + p[i].X) c = !c;
+            return c;
+        }
+        double ProfArea => CircleR > 0 ? Math.PI * CircleR * CircleR : Loops.Count == 0 ? 0 : Math.Abs(Area(Loops[0])) - Loops.Skip(1).Sum(l => Math.Abs(Area(l)));
+        Point2d ProfCentroid { get { if (CircleR > 0 || Loops.Count == 0) return CircleR > 0 ? Centroid(Loops[0]) : Point2d.Origin; double a = 0, x = 0, y = 0; for (int i = 0; i < Loops.Count; i++) { var s = Math.Abs(Area(Loops[i])) * (i == 0 ? 1 : -1); var c = Centroid(Loops[i]); a += s; x += c.X * s; y += c.Y * s; } return a == 0 ? Point2d.Origin : new Point2d(x / a, y / a); } }
+        double Det => Math.Abs(M.Determinant);
+        double LocalVolume => Kind switch
+        {
+            K.Prism => ProfArea * H * (1 + TopScale + TopScale * TopScale) / 3,
+            K.Sphere => 4.0 / 3 * Math.PI * R1 * R1 * R1,
+            K.Torus => 2 * Math.PI * Math.PI * R1 * R2 * R2,
+            K.Revolve => Angle * ProfArea * Math.Abs(ProfCentroid.X),
+            _ => 0
+        };
+        internal double Volume => Kind == K.Bool ? Sampled().vol : LocalVolume * Det;
+        internal Point3d Centroid3 { get { if (Kind == K.Bool) return Sampled().c; Point3d c; switch (Kind) { case K.Prism: var pc = ProfCentroid; double s = TopScale, zb = (1 + 2 * s + 3 * s * s) / (4 * (1 + s + s * s)) * H; c = new Point3d(pc.X * Cs(s), pc.Y * Cs(s), zb); break; case K.Revolve: var rc = ProfCentroid; var rr = Angle >= 2 * Math.PI - 1e-12 ? 0 : rc.X * 2 * Math.Sin(Angle / 2) / Angle; c = new Point3d(rr * Math.Cos(Angle / 2), rr * Math.Sin(Angle / 2), rc.Y); break; default: c = Point3d.Origin; break; } return c.TransformBy(M); } }
+        static double Cs(double s) => 3 * (1 + s) * (1 + s * s) / (4 * (1 + s + s * s));
+        IEnumerable<Point3d> LocalCorners()
+        {
+            double x0, x1, y0, y1, z0, z1;
+            switch (Kind)
+            {
+                case K.Prism: var all = Loops.SelectMany(l => l).ToList(); if (all.Count == 0) all.Add(Point2d.Origin); x0 = all.Min(p => Math.Min(p.X, p.X * TopScale)); x1 = all.Max(p => Math.Max(p.X, p.X * TopScale)); y0 = all.Min(p => Math.Min(p.Y, p.Y * TopScale)); y1 = all.Max(p => Math.Max(p.Y, p.Y * TopScale)); z0 = 0; z1 = H; break;
+                case K.Sphere: x0 = y0 = z0 = -R1; x1 = y1 = z1 = R1; break;
+                case K.Torus: x0 = y0 = -(R1 + R2); x1 = y1 = R1 + R2; z0 = -R2; z1 = R2; break;
+                default: var pts = Loops.SelectMany(l => l).ToList(); double rmax = pts.Max(p => Math.Abs(p.X)); x0 = y0 = -rmax; x1 = y1 = rmax; z0 = pts.Min(p => p.Y); z1 = pts.Max(p => p.Y); break;
+            }
+            if (z0 == z1) z1 = z0;
+            foreach (var x in new[] { x0, x1 }) foreach (var y in new[] { y0, y1 }) foreach (var z in new[] { z0, z1 }) yield return new Point3d(x, y, z);
+        }
+        internal Extents3d Ext
+        {
+            get
+            {
+                if (Kind == K.Bool) { var ea = A.Ext; if (Op == BooleanOperationType.BoolUnite) { ea.AddExtents(B.Ext); return ea; } if (Op == BooleanOperationType.BoolSubtract) return ea; var eb = B.Ext; return new Extents3d(new Point3d(Math.Max(ea.MinPoint.X, eb.MinPoint.X), Math.Max(ea.MinPoint.Y, eb.MinPoint.Y), Math.Max(ea.MinPoint.Z, eb.MinPoint.Z)), new Point3d(Math.Min(ea.MaxPoint.X, eb.MaxPoint.X), Math.Min(ea.MaxPoint.Y, eb.MaxPoint.Y), Math.Min(ea.MaxPoint.Z, eb.MaxPoint.Z))); }
+                var e = Extents3d.None; foreach (var p in LocalCorners()) e.AddPoint(p.TransformBy(M)); return e;
+            }
+        }
+        internal bool Contains(Point3d w)
+        {
+            if (Kind == K.Bool) { bool a = A.Contains(w), b = B.Contains(w); return Op switch { BooleanOperationType.BoolUnite => a || b, BooleanOperationType.BoolIntersect => a && b, _ => a && !b }; }
+            var p = w.TransformBy(M.Inverse()); const double e = 1e-9;
+            switch (Kind)
+            {
+                case K.Prism:
+                    if (p.Z < -e || p.Z > H + e) return false; var s = H == 0 ? 1 : 1 + (TopScale - 1) * p.Z / H; if (s <= 0) return false; var q = new Point2d(p.X / s, p.Y / s);
+                    if (CircleR > 0) return q.GetDistanceTo(Centroid(Loops[0])) <= CircleR + e;
+                    return Loops.Count > 0 && Inside(Loops[0], q) && !Loops.Skip(1).Any(l => Inside(l, q));
+                case K.Sphere: return p.GetAsVector().Length <= R1 + e;
+                case K.Torus: var d = Math.Sqrt(p.X * p.X + p.Y * p.Y) - R1; return d * d + p.Z * p.Z <= R2 * R2 + e;
+                default:
+                    var ang = Math.Atan2(p.Y, p.X); if (ang < 0) ang += 2 * Math.PI; if (ang > Angle + e) return false;
+                    var rq = new Point2d(Math.Sqrt(p.X * p.X + p.Y * p.Y), p.Z); return Loops.Count > 0 && Inside(Loops[0], rq) && !Loops.Skip(1).Any(l => Inside(l, rq));
+            }
+        }
+        (double vol, Point3d c) cache; bool cached;
+        (double vol, Point3d c) Sampled()
+        {
+            if (cached) return cache; var e = Ext; const int n = 40; double dx = (e.MaxPoint.X - e.MinPoint.X) / n, dy = (e.MaxPoint.Y - e.MinPoint.Y) / n, dz = (e.MaxPoint.Z - e.MinPoint.Z) / n;
+            if (dx <= 0 || dy <= 0 || dz <= 0) return (0, e.MinPoint);
+            long hits = 0; double sx = 0, sy = 0, sz = 0;
+            for (int i = 0; i < n; i++) for (int j = 0; j < n; j++) for (int k = 0; k < n; k++) { var p = new Point3d(e.MinPoint.X + (i + .5) * dx, e.MinPoint.Y + (j + .5) * dy, e.MinPoint.Z + (k + .5) * dz); if (Contains(p)) { hits++; sx += p.X; sy += p.Y; sz += p.Z; } }
+            cache = (hits * dx * dy * dz, hits == 0 ? e.MinPoint : new Point3d(sx / hits, sy / hits, sz / hits)); cached = true; return cache;
+        }
+        /// <summary>Faces as (surface kind, boundary loops in world space).</summary>
+        internal List<(bool planar, List<List<Point3d>> loops, List<Curve3d> edges)> Faces()
+        {
+            var r = new List<(bool, List<List<Point3d>>, List<Curve3d>)>();
+            Point3d W(double x, double y, double z) => new Point3d(x, y, z).TransformBy(M);
+            switch (Kind)
+            {
+                case K.Bool: r.AddRange(A.Faces()); if (Op != BooleanOperationType.BoolSubtract || B.Ext.MinPoint.X < A.Ext.MaxPoint.X) r.AddRange(B.Faces()); break;
+                case K.Prism:
+                    foreach (var z in new[] { 0.0, H })
+                    {
+                        double s = z == 0 ? 1 : TopScale; if (s == 0) continue;
+                        var loops = Loops.Select(l => l.Select(p => W(p.X * s, p.Y * s, z)).ToList()).ToList();
+                        var edges = CircleR > 0 ? new List<Curve3d> { new CircularArc3d(W(Centroid(Loops[0]).X * s, Centroid(Loops[0]).Y * s, z), Vector3d.ZAxis.TransformBy(M).GetNormal(), CircleR * s * Math.Pow(Det, 1.0 / 3)) } : loops.SelectMany(Segs).ToList();
+                        r.Add((true, loops, edges));
+                    }
+                    if (CircleR > 0) r.Add((false, new List<List<Point3d>>(), new List<Curve3d>()));
+                    else foreach (var l in Loops) for (int i = 0; i < l.Count; i++)
+                            {
+                                var a = l[i]; var b = l[(i + 1) % l.Count]; var quad = new List<Point3d> { W(a.X, a.Y, 0), W(b.X, b.Y, 0), W(b.X * TopScale, b.Y * TopScale, H), W(a.X * TopScale, a.Y * TopScale, H) };
+                                r.Add((true, new List<List<Point3d>> { quad }, Segs(quad).ToList()));
+                            }
+                    break;
+                default: r.Add((false, new List<List<Point3d>>(), new List<Curve3d>())); break;
+            }
+            return r;
+        }
+        static IEnumerable<Curve3d> Segs(List<Point3d> l) { for (int i = 0; i < l.Count; i++) yield return new LineSegment3d(l[i], l[(i + 1) % l.Count]); }
+        /// <summary>Closed planar profile of an entity: loops in the plane's 2d frame.</summary>
+        internal static (Plane plane, List<List<Point2d>> loops, double circle) Profile(Entity e)
+        {
+            switch (e)
+            {
+                case Region rg: return (rg.plane, rg.loops.Select(l => l.ToList()).ToList(), rg.circle);
+                case Circle c: { var pl = new Plane(c.Center, c.Normal); return (pl, new List<List<Point2d>> { Sample(pl, c) }, c.Radius); }
+                case Curve cv: { var pts = cv.Samples().ToArray(); var pl = cv.GetPlaneOrNull() ?? new Plane(pts[0], Vector3d.ZAxis); pl = new Plane(pts[0], pl.Normal); return (pl, new List<List<Point2d>> { Sample(pl, cv) }, -1); }
+            }
+            throw new Exception(ErrorStatus.InvalidInput);
+        }
+        internal static List<Point2d> Sample(Plane pl, Curve c)
+        {
+            var pts = c.Samples().Select(p => pl.ToPlane(p)).ToList();
+            if (pts.Count > 1 && pts[0].IsEqualTo(pts[^1])) pts.RemoveAt(pts.Count - 1);
+            return pts;
+        }
+    }
+
+    public class Solid3dMassProperties
+    {
+        internal Solid3dMassProperties(double v, Point3d c, Extents3d e) { Volume = v; Centroid = c; Extents = e; }
+        public double Volume { get; }
+        public Point3d Centroid { get; }
+        public Extents3d Extents { get; }
+    }
+
+    public class SweepOptions : DisposableWrapper
+    {
+        public double DraftAngle { get; set; }
+        public double TwistAngle { get; set; }
+        public double ScaleFactor { get; set; } = 1;
+        public bool Align { get; set; }
+        public bool Bank { get; set; }
+        public Point3d BasePoint { get; set; }
+    }
+    public class RevolveOptions : DisposableWrapper { public double DraftAngle { get; set; } public bool CloseToAxis { get; set; } public double TwistAngle { get; set; } }
+    public class LoftOptions : DisposableWrapper
+    {
+        public bool AlignDirection { get; internal set; } public bool Closed { get; internal set; } public bool NoTwist { get; internal set; } public bool Ruled { get; internal set; } public bool Simplify { get; internal set; }
+    }
+    public class LoftOptionsBuilder : DisposableWrapper
+    {
+        public bool AlignDirection { get; set; } public bool Closed { get; set; } public bool NoTwist { get; set; } public bool Ruled { get; set; } public bool Simplify { get; set; }
+        public LoftOptions ToLoftOptions() => new LoftOptions { AlignDirection = AlignDirection, Closed = Closed, NoTwist = NoTwist, Ruled = Ruled, Simplify = Simplify };
+    }
+
+    public class Solid3d : Entity
+    {
+        internal Body body; int changes;
+        public Solid3d() { }
+        public bool IsNull => body == null || body.Volume <= 1e-12;
+        public bool RecordHistory { get; set; }
+        public bool ShowHistory { get; set; }
+        public int NumChanges => changes;
+        void Set(Body b) { W(); body = b; changes++; }
+        public Solid3dMassProperties MassProperties => body == null ? throw new Exception(ErrorStatus.NullPtr) : new Solid3dMassProperties(body.Volume, body.Centroid3, body.Ext);
+        static Body Prism(List<Point2d> loop, double h, double top = 1) => new Body { Kind = Body.K.Prism, Loops = new() { loop }, H = h, TopScale = top };
+        static List<Point2d> Rect(double x, double y) => new() { new(-x / 2, -y / 2), new(x / 2, -y / 2), new(x / 2, y / 2), new(-x / 2, y / 2) };
+        static List<Point2d> Ngon(int n, double r) => Enumerable.Range(0, n).Select(i => new Point2d(r * Math.Cos(2 * Math.PI * i / n), r * Math.Sin(2 * Math.PI * i / n))).ToList();
+        public void CreateBox(double x, double y, double z) { var b = Prism(Rect(x, y), z); b.M = Matrix3d.Displacement(new Vector3d(0, 0, -z / 2)); Set(b); }
+        public void CreateFrustum(double height, double xRadius, double yRadius, double topXRadius)
+        {
+            var b = Prism(Ngon(128, xRadius), height, xRadius == 0 ? 1 : topXRadius / xRadius); b.CircleR = xRadius; b.M = Matrix3d.Displacement(new Vector3d(0, 0, -height / 2));
+            if (yRadius != xRadius && xRadius != 0) b.M = b.M * new Matrix3d(new[] { 1, 0, 0, 0, 0, yRadius / xRadius, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1.0 });
+            Set(b);
+        }
+        public void CreatePyramid(double height, int sides, double radius, double topRadius) { var b = Prism(Ngon(sides, radius), height, radius == 0 ? 1 : topRadius / radius); b.M = Matrix3d.Displacement(new Vector3d(0, 0, -height / 2)); Set(b); }
+        public void CreateSphere(double radius) => Set(new Body { Kind = Body.K.Sphere, R1 = radius });
+        public void CreateTorus(double majorRadius, double minorRadius) => Set(new Body { Kind = Body.K.Torus, R1 = majorRadius, R2 = minorRadius });
+        public void CreateWedge(double x, double y, double z)
+        {
+            var tri = new List<Point2d> { new(-x / 2, -z / 2), new(x / 2, -z / 2), new(-x / 2, z / 2) }; var b = Prism(tri, y);
+            b.M = new Matrix3d(new[] { 1, 0, 0, 0, 0, 0, -1, y / 2, 0, 1, 0, 0, 0, 0, 0, 1.0 }); Set(b);
+        }
+        public void CreateExtrudedSolid(Entity profile, Vector3d direction, SweepOptions options)
+        {
+            var (pl, loops, circle) = Body.Profile(profile); var n = pl.Normal; double h = direction.DotProduct(n); if (Math.Abs(h) < 1e-12) throw new Exception(ErrorStatus.InvalidInput);
+            var b = new Body { Kind = Body.K.Prism, Loops = loops, CircleR = circle, H = 1 };
+            double taper = options?.DraftAngle ?? 0; if (taper != 0 && circle > 0) b.TopScale = Math.Max(0, 1 - Math.Abs(h) * Math.Tan(taper) / circle);
+            b.M = new Matrix3d(new[] { pl.XAxis.X, pl.YAxis.X, direction.X, pl.Origin.X, pl.XAxis.Y, pl.YAxis.Y, direction.Y, pl.Origin.Y, pl.XAxis.Z, pl.YAxis.Z, direction.Z, pl.Origin.Z, 0, 0, 0, 1 });
+            Set(b);
+        }
+        public void CreateSweptSolid(Entity profile, Entity path, SweepOptions options) { var c = path as Curve ?? throw new Exception(ErrorStatus.InvalidInput); CreateExtrudedSolid(profile, (c.EndPoint - c.StartPoint).Length > 1e-12 ? c.EndPoint - c.StartPoint : Profile(profile).Normal * c.GetDistanceAtParameter(c.EndParam), options); }
+        static Plane Profile(Entity e) => Body.Profile(e).plane;
+        public void CreateRevolvedSolid(Entity profile, Point3d axisPoint, Vector3d axisDir, double revAngle, double startAngle, RevolveOptions options)
+        {
+            var (pl, loops, circle) = Body.Profile(profile); var z = axisDir.GetNormal();
+            var anyP = pl.ToWorld(loops[0][0]); var radial = (anyP - axisPoint) - z * (anyP - axisPoint).DotProduct(z); var x = radial.Length < 1e-12 ? Plane.Arbitrary(z) : radial.GetNormal(); var y = z.CrossProduct(x);
+            var toLocal = new List<List<Point2d>>();
+            foreach (var l in loops) toLocal.Add(l.Select(p => { var w = pl.ToWorld(p) - axisPoint; return new Point2d(w.DotProduct(x), w.DotProduct(z)); }).ToList());
+            var rot = Matrix3d.Rotation(startAngle, z, axisPoint);
+            var b = new Body { Kind = Body.K.Revolve, Loops = toLocal, Angle = Math.Min(Math.Abs(revAngle), 2 * Math.PI) };
+            b.M = rot * new Matrix3d(new[] { x.X, y.X, z.X, axisPoint.X, x.Y, y.Y, z.Y, axisPoint.Y, x.Z, y.Z, z.Z, axisPoint.Z, 0, 0, 0, 1 }); Set(b);
+        }
+        public void CreateLoftedSolid(Entity[] crossSections, Entity[] guideCurves, Entity pathCurve, LoftOptions options)
+        {
+            if (crossSections == null || crossSections.Length < 2) throw new Exception(ErrorStatus.InvalidInput);
+            var first = Body.Profile(crossSections[0]); var last = Body.Profile(crossSections[^1]);
+            var dir = last.plane.Origin - first.plane.Origin; double a0 = Math.Abs(first.loops.Sum(l => HatchLoop.SignedArea(l))), a1 = Math.Abs(last.loops.Sum(l => HatchLoop.SignedArea(l)));
+            CreateExtrudedSolid(crossSections[0], dir.DotProduct(first.plane.Normal) * first.plane.Normal + (dir - first.plane.Normal * dir.DotProduct(first.plane.Normal)), null);
+            body.TopScale = a0 == 0 ? 1 : Math.Sqrt(a1 / a0);
+            if (first.circle > 0) body.CircleR = first.circle;
+        }
+        public void BooleanOperation(BooleanOperationType operation, Solid3d other)
+        {
+            if (other?.body == null) throw new Exception(ErrorStatus.InvalidInput);
+            if (body == null) { if (operation == BooleanOperationType.BoolUnite) Set(other.body.Copy()); other.body = null; return; }
+            var a = body; var b = other.body; var ea = a.Ext; var eb = b.Ext;
+            bool apart = ea.MaxPoint.X < eb.MinPoint.X || eb.MaxPoint.X < ea.MinPoint.X || ea.MaxPoint.Y < eb.MinPoint.Y || eb.MaxPoint.Y < ea.MinPoint.Y || ea.MaxPoint.Z < eb.MinPoint.Z || eb.MaxPoint.Z < ea.MinPoint.Z;
+            if (apart && operation == BooleanOperationType.BoolSubtract) { other.body = null; changes++; return; }
+            if (apart && operation == BooleanOperationType.BoolIntersect) { Set(null); other.body = null; return; }
+            Set(new Body { Kind = Body.K.Bool, A = a, B = b.Copy(), Op = operation }); other.body = null;
+        }
+        public bool CheckInterference(Solid3d other)
+        {
+            if (body == null || other?.body == null) return false;
+            var t = new Body { Kind = Body.K.Bool, A = body, B = other.body, Op = BooleanOperationType.BoolIntersect }; return t.Volume > 1e-9;
+        }
+        public Solid3d[] SeparateBody() => Array.Empty<Solid3d>();
+        public Solid3d Slice(Plane plane, bool getNegHalfToo)
+        {
+            if (body == null) throw new Exception(ErrorStatus.NullPtr);
+            var e = body.Ext; var size = (e.MaxPoint - e.MinPoint).Length * 2 + 1; var c = plane.ClosestPointTo(e.MinPoint + (e.MaxPoint - e.MinPoint) * 0.5);
+            Body Half(Vector3d n) { var h = Prism(Rect(size, size), size); h.M = Matrix3d.Displacement(c.GetAsVector()) * Matrix3d.PlaneToWorld(n); return h; }
+            var pos = Half(plane.Normal); var neg = Half(-plane.Normal); var old = body;
+            Set(new Body { Kind = Body.K.Bool, A = old, B = neg, Op = BooleanOperationType.BoolSubtract });
+            if (!getNegHalfToo) return null;
+            return new Solid3d { body = new Body { Kind = Body.K.Bool, A = old.Copy(), B = pos, Op = BooleanOperationType.BoolSubtract } };
+        }
+        public void OffsetBody(double offset)
+        {
+            if (body == null) return; var c = body.Centroid3; var e = body.Ext; var size = Math.Max(1e-9, (e.MaxPoint - e.MinPoint).Length / 2);
+            var s = Math.Max(0, 1 + offset / size); var b = body.Copy(); b.Transform(Matrix3d.Scaling(s, c)); Set(b);
+        }
+        public void ShellBody(ObjectId[] faces, double offset) => OffsetBody(-Math.Abs(offset));
+        public void ShellBody(SubentityId[] faces, double offset) => Shell(offset);
+        void Shell(double offset) { if (body == null) return; var inner = body.Copy(); var c = body.Centroid3; var e = body.Ext; var size = Math.Max(1e-9, (e.MaxPoint - e.MinPoint).Length / 2); inner.Transform(Matrix3d.Scaling(Math.Max(0, 1 - Math.Abs(offset) / size), c)); Set(new Body { Kind = Body.K.Bool, A = body, B = inner, Op = BooleanOperationType.BoolSubtract }); }
+        public void ExtrudeFaces(SubentityId[] faces, double height, double taper) { if (body?.Kind == Body.K.Prism && body.TopScale == 1) { var b = body.Copy(); b.M = b.M * new Matrix3d(new[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, (b.H + height) / b.H, 0, 0, 0, 0, 1.0 }); Set(b); } else changes++; }
+        public void ExtrudeFacesAlongPath(SubentityId[] faces, Curve path) => ExtrudeFaces(faces, path.GetDistanceAtParameter(path.EndParam), 0);
+        public void OffsetFaces(SubentityId[] faces, double offset) => ExtrudeFaces(faces, offset, 0);
+        public void TaperFaces(SubentityId[] faces, Point3d basePoint, Vector3d draftVector, double draftAngle) { changes++; }
+        public void TransformFaces(SubentityId[] faces, Matrix3d m) { if (body != null && faces.Length >= FaceCount) { var b = body.Copy(); b.Transform(m); Set(b); } else changes++; }
+        public void RemoveFaces(SubentityId[] faces) { changes++; }
+        public void FilletEdges(SubentityId[] edges, DoubleCollection radius, DoubleCollection startSetback, DoubleCollection endSetback) { changes++; }
+        public void ChamferEdges(SubentityId[] edges, SubentityId baseFace, double baseDist, double otherDist) { changes++; }
+        int FaceCount => body?.Faces().Count ?? 0;
+        public Entity CopyEdge(SubentityId edge)
+        {
+            var edges = body?.Faces().SelectMany(f => f.edges).ToList() ?? new List<Curve3d>(); var i = (int)edge.Index - 1;
+            if (i < 0 || i >= edges.Count) throw new Exception(ErrorStatus.InvalidInput);
+            return edges[i] switch { LineSegment3d l => new Line(l.StartPoint, l.EndPoint), CircularArc3d c => new Circle(c.Center, c.Normal, c.Radius), _ => throw new Exception(ErrorStatus.NotImplementedYet) };
+        }
+        public Entity GetSection(Plane plane) => throw new Exception(ErrorStatus.NotImplementedYet);
+        protected internal override Extents3d Bounds() => body == null ? throw new Exception(ErrorStatus.NullExtents) : body.Ext;
+        protected internal override void Transform(Matrix3d m) { body = body?.Copy(); body?.Transform(m); }
+        public override object Clone() { var c = (Solid3d)base.Clone(); c.body = body?.Copy(); return c; }
+    }
+
+    public class Region : Entity
+    {
+        internal Plane plane = new Plane(); internal List<List<Point2d>> loops = new(); internal double circle = -1;
+        public Region() { }
+        public static DBObjectCollection CreateFromCurves(DBObjectCollection curves)
+        {
+            var res = new DBObjectCollection(); var open = new List<Curve>();
+            foreach (DBObject o in curves)
+            {
+                if (o is not Curve c) throw new Exception(ErrorStatus.InvalidInput);
+                if (c.Closed) { var (pl, l, cr) = Body.Profile(c); res.Add(new Region { plane = pl, loops = l, circle = cr, Normal = pl.Normal }); } else open.Add(c);
+            }
+            while (open.Count > 0)
+            {
+                var chain = new List<Curve> { open[0] }; open.RemoveAt(0); var end = chain[0].EndPoint; var start = chain[0].StartPoint; var pts = chain[0].Samples().ToList();
+                while (!end.IsEqualTo(start, new Tolerance(1e-6, 1e-6)))
+                {
+                    int i = open.FindIndex(c => c.StartPoint.IsEqualTo(end, new Tolerance(1e-6, 1e-6)) || c.EndPoint.IsEqualTo(end, new Tolerance(1e-6, 1e-6))); if (i < 0) break;
+                    var c = open[i]; open.RemoveAt(i); var s = c.Samples().ToList(); if (!c.StartPoint.IsEqualTo(end, new Tolerance(1e-6, 1e-6))) s.Reverse(); pts.AddRange(s.Skip(1)); end = pts[^1];
+                }
+                if (!end.IsEqualTo(start, new Tolerance(1e-6, 1e-6)) || pts.Count < 4) throw new Exception(ErrorStatus.InvalidInput);
+                pts.RemoveAt(pts.Count - 1); var pl = Plane.Fit(pts.ToArray()); pl = new Plane(pts[0], pl.Normal);
+                res.Add(new Region { plane = pl, loops = new() { pts.Select(p => pl.ToPlane(p)).ToList() }, Normal = pl.Normal });
+            }
+            return res;
+        }
+        public Vector3d Normal { get; set; } = Vector3d.ZAxis;
+        public bool IsNull => loops.Count == 0;
+        double LoopArea(int i) => i == 0 && circle > 0 ? Math.PI * circle * circle : Math.Abs(HatchLoop.SignedArea(loops[i]));
+        double LoopLen(int i) => i == 0 && circle > 0 ? 2 * Math.PI * circle : loops[i].Select((p, k) => p.GetDistanceTo(loops[i][(k + 1) % loops[i].Count])).Sum();
+        public double Area => loops.Count == 0 ? 0 : LoopArea(0) - Enumerable.Range(1, loops.Count - 1).Sum(LoopArea);
+        public double Perimeter => Enumerable.Range(0, loops.Count).Sum(LoopLen);
+        public Point2d Centroid2 { get { double a = 0, x = 0, y = 0; for (int i = 0; i < loops.Count; i++) { var s = LoopArea(i) * (i == 0 ? 1 : -1); var c = Body.Centroid(loops[i]); a += s; x += c.X * s; y += c.Y * s; } return a == 0 ? Point2d.Origin : new Point2d(x / a, y / a); } }
+        public RegionAreaProperties AreaProperties(ref Point3d origin, ref Vector3d xAxis, ref Vector3d yAxis)
+        {
+            var c = plane.ToWorld(Centroid2) - origin; return new RegionAreaProperties(Area, Perimeter, new Point2d(c.DotProduct(xAxis.GetNormal()), c.DotProduct(yAxis.GetNormal())));
+        }
+        public void BooleanOperation(BooleanOperationType op, Region other)
+        {
+            if (other == null || other.loops.Count == 0) return; W();
+            var mine = loops.Count == 0 ? new List<Point2d>() : loops[0].Select(p => p).ToList();
+            var theirs = other.loops.Select(l => l.Select(p => plane.ToPlane(other.plane.ToWorld(p))).ToList()).ToList();
+            bool inside = loops.Count > 0 && theirs[0].All(p => Body.Inside(mine, p)); bool contains = loops.Count > 0 && mine.All(p => Body.Inside(theirs[0], p));
+            bool apart = !inside && !contains && !theirs[0].Any(p => Body.Inside(mine, p)) && !mine.Any(p => Body.Inside(theirs[0], p));
+            switch (op)
+            {
+                case BooleanOperationType.BoolSubtract: if (inside) { loops.Add(theirs[0]); } else if (contains) { loops.Clear(); circle = -1; } else if (!apart) throw new Exception(ErrorStatus.NotImplementedYet); break;
+                case BooleanOperationType.BoolIntersect: if (contains) { } else if (inside) { loops = theirs; circle = other.circle; } else if (apart) { loops.Clear(); circle = -1; } else throw new Exception(ErrorStatus.NotImplementedYet); break;
+                default: if (inside) { } else if (contains) { loops = theirs; circle = other.circle; } else if (apart) loops.AddRange(theirs) ; else throw new Exception(ErrorStatus.NotImplementedYet); break;
+            }
+            other.loops = new(); other.circle = -1;
+        }
+        internal override IEnumerable<Point3d> ExtPts() => loops.Count == 0 ? Enumerable.Empty<Point3d>() : circle > 0 ? new[] { -1.0, 1 }.SelectMany(s => new[] { plane.ToWorld(Body.Centroid(loops[0])) + plane.XAxis * circle * s, plane.ToWorld(Body.Centroid(loops[0])) + plane.YAxis * circle * s }) : loops.SelectMany(l => l).Select(p => plane.ToWorld(p));
+        internal override IEnumerable<Entity> ExplodeParts()
+        {
+            for (int i = 0; i < loops.Count; i++)
+            {
+                if (i == 0 && circle > 0) { yield return new Circle(plane.ToWorld(Body.Centroid(loops[0])), plane.Normal, circle) { Layer = Layer }; continue; }
+                var l = loops[i]; for (int k = 0; k < l.Count; k++) yield return new Line(plane.ToWorld(l[k]), plane.ToWorld(l[(k + 1) % l.Count])) { Layer = Layer };
+            }
+        }
+        protected internal override void Transform(Matrix3d m)
+        {
+            var world = loops.Select(l => l.Select(p => plane.ToWorld(p).TransformBy(m)).ToList()).ToList();
+            var o = plane.Origin.TransformBy(m); var x = plane.XAxis.TransformBy(m); var y = plane.YAxis.TransformBy(m); var s = x.Length;
+            plane = new Plane(o, x, y); if (circle > 0) circle *= s; Normal = plane.Normal;
+            loops = world.Select(l => l.Select(p => plane.ToPlane(p)).ToList()).ToList();
+        }
+        public override object Clone() { var c = (Region)base.Clone(); c.loops = loops.Select(l => l.ToList()).ToList(); return c; }
+    }
+    public class RegionAreaProperties
+    {
+        internal RegionAreaProperties(double area, double perimeter, Point2d centroid) { Area = area; Perimeter = perimeter; Centroid = centroid; }
+        public double Area { get; }
+        public double Perimeter { get; }
+        public Point2d Centroid { get; }
+    }
+
+    public class Surface : Entity
+    {
+        internal Body body;
+        public double GetArea() => body == null ? 0 : body.Faces().Sum(f => f.loops.Sum(l => AreaOf(l)));
+        static double AreaOf(List<Point3d> l) { var n = Vector3d.XAxis * 0; for (int i = 0; i < l.Count; i++) n += l[i].GetAsVector().CrossProduct(l[(i + 1) % l.Count].GetAsVector()); return n.Length / 2; }
+        protected internal override Extents3d Bounds() => body == null ? throw new Exception(ErrorStatus.NullExtents) : body.Ext;
+        protected internal override void Transform(Matrix3d m) { body = body?.Copy(); body?.Transform(m); }
+    }
+
+    public enum SectionType { LiveSection = 1, Section2d = 2, Section3d = 4 }
+    [Flags] public enum SectionGeometry { IntersectionBoundary = 1, IntersectionFill = 2, BackgroundGeometry = 4, ForegroundGeometry = 8, CurveTangencyLines = 16 }
+    public enum SectionGeneration { SourceAllObjects = 1, SourceSelectedObjects = 2, DestinationNewBlock = 16, DestinationReplaceBlock = 32, DestinationFile = 64 }
+    public enum SectionState { Plane = 1, Boundary = 2, Volume = 4 }
+    public class Section : Entity
+    {
+        readonly List<Point3d> vertices = new();
+        public Section() { }
+        public Section(Point3dCollection pts, Vector3d verticalDir) { foreach (Point3d p in pts) vertices.Add(p); VerticalDirection = verticalDir; }
+        public string Name { get; set; } = "";
+        public SectionState State { get; set; } = SectionState.Plane;
+        public Vector3d VerticalDirection { get; set; } = Vector3d.ZAxis;
+        public Vector3d ViewingDirection => vertices.Count < 2 ? Vector3d.XAxis : (vertices[1] - vertices[0]).CrossProduct(VerticalDirection).GetNormal();
+        public bool IsLiveSectionEnabled { get; set; }
+        public ObjectId Settings { get; set; }
+        public double Value => vertices.Count > 0 ? new Plane(vertices[0], ViewingDirection).SignedDistanceTo(Point3d.Origin) : 0;
+        public Teigha.Colors.Color IndicatorFillColor { get; set; } = Teigha.Colors.Color.FromColorIndex(Teigha.Colors.ColorMethod.ByAci, 1);
+        public int IndicatorTransparency { get; set; } = 70;
+        public Point3dCollection Vertices { get { var c = new Point3dCollection(); foreach (var p in vertices) c.Add(p); return c; } }
+        public Point3dCollection Boundary => Vertices;
+        internal override IEnumerable<Point3d> ExtPts() => vertices;
+        protected internal override void Transform(Matrix3d m) { for (int i = 0; i < vertices.Count; i++) vertices[i] = vertices[i].TransformBy(m); VerticalDirection = VerticalDirection.TransformBy(m).GetNormal(); }
+    }
+    public class SectionSettings : DBObject
+    {
+        readonly Dictionary<(SectionType, SectionGeometry), bool> visible = new(); readonly Dictionary<SectionType, SectionGeneration> gen = new();
+        public SectionType CurrentSectionType { get; set; } = SectionType.LiveSection;
+        public SectionGeneration GenerationOptions(SectionType t) => gen.TryGetValue(t, out var g) ? g : SectionGeneration.SourceAllObjects;
+        public void SetGenerationOptions(SectionType t, SectionGeneration g) => gen[t] = g;
+        public bool Visibility(SectionType t, SectionGeometry g) => !visible.TryGetValue((t, g), out var v) || v;
+        public void SetVisibility(SectionType t, SectionGeometry g, bool v) => visible[(t, g)] = v;
+    }
+}
+namespace Teigha.BoundaryRepresentation
+{
+    using Teigha.DatabaseServices;
+    public enum PointContainment { Inside = 0, OutSide = 1, OnBoundary = 2 }
+    public enum LoopType { LoopUnclassified = 0, LoopExterior = 1, LoopInterior = 2, LoopWinding = 3 }
+    public class BrepEntity : DisposableWrapper
+    {
+        internal BrepEntity() { }
+        public bool IsNull { get; internal set; }
+        public FullSubentityPath SubentityPath { get; internal set; } = FullSubentityPath.Null;
+    }
+    public class Vertex : BrepEntity { public Point3d Point { get; internal set; } public double GetDistanceTo(Point3d p) => Point.DistanceTo(p); }
+    public class Edge : BrepEntity
+    {
+        internal Curve3d curve;
+        public Curve3d Curve => curve;
+        public bool IsOrientToCurve => true;
+        public Vertex Vertex1 => new Vertex { Point = curve.StartPoint };
+        public Vertex Vertex2 => new Vertex { Point = curve.EndPoint };
+    }
+    public class BoundaryLoop : BrepEntity
+    {
+        internal List<Edge> edges = new();
+        public LoopType LoopType { get; internal set; }
+        public IEnumerable<Edge> Edges => edges;
+        public IEnumerable<Vertex> Vertices => edges.Select(e => e.Vertex1);
+    }
+    public class Face : BrepEntity
+    {
+        internal List<BoundaryLoop> loops = new(); internal Func<Point3d, bool> inside; internal Func<Point3d, bool> onBoundary; internal Teigha.Geometry.Surface surface;
+        public IEnumerable<BoundaryLoop> Loops => loops;
+        public Teigha.Geometry.Surface Surface => surface;
+        public bool IsOrientToSurface => true;
+        public BrepEntity GetPointContainment(Point3d p, out PointContainment containment)
+        {
+            containment = onBoundary(p) ? PointContainment.OnBoundary : inside(p) ? PointContainment.Inside : PointContainment.OutSide;
+            return new BrepEntity { IsNull = containment == PointContainment.OutSide };
+        }
+    }
+    public class Shell : BrepEntity { }
+    public class Complex : BrepEntity { }
+    public class Brep : DisposableWrapper
+    {
+        readonly Entity ent; readonly List<Face> faces = new();
+        public Brep(Entity entity)
+        {
+            ent = entity;
+            if (entity is Region r)
+            {
+                var f = new Face { surface = r.plane };
+                for (int i = 0; i < r.loops.Count; i++)
+                {
+                    var l = new BoundaryLoop { LoopType = i == 0 ? LoopType.LoopExterior : LoopType.LoopInterior }; var w = r.loops[i].Select(p => r.plane.ToWorld(p)).ToList();
+                    if (i == 0 && r.circle > 0) l.edges.Add(new Edge { curve = new CircularArc3d(r.plane.ToWorld(Body.Centroid(r.loops[0])), r.plane.Normal, r.circle) });
+                    else for (int k = 0; k < w.Count; k++) l.edges.Add(new Edge { curve = new LineSegment3d(w[k], w[(k + 1) % w.Count]) });
+                    f.loops.Add(l);
+                }
+                f.inside = p => r.plane.DistanceTo(p) < 1e-7 && In(r, r.plane.ToPlane(p));
+                f.onBoundary = p => r.plane.DistanceTo(p) < 1e-7 && f.loops.SelectMany(l => l.edges).Any(e => e.curve.GetDistanceTo(p) < 1e-7);
+                faces.Add(f);
+            }
+            else if (entity is Solid3d s && s.body != null)
+            {
+                int n = 1;
+                foreach (var (planar, loops, edges) in s.body.Faces())
+                {
+                    var f = new Face { SubentityPath = new FullSubentityPath(new[] { s.ObjectId }, new SubentityId(SubentityType.Face, n++)) };
+                    var l = new BoundaryLoop { LoopType = LoopType.LoopExterior }; l.edges.AddRange(edges.Select(c => new Edge { curve = c })); f.loops.Add(l);
+                    if (planar && loops.Count > 0 && loops[0].Count > 2) f.surface = new Plane(loops[0][0], (loops[0][1] - loops[0][0]).CrossProduct(loops[0][2] - loops[0][1]));
+                    f.inside = p => false; f.onBoundary = p => false; faces.Add(f);
+                }
+            }
+            else IsNull = true;
+        }
+        static bool In(Region r, Point2d q) => r.circle > 0 ? q.GetDistanceTo(Body.Centroid(r.loops[0])) < r.circle - 1e-9 : Body.Inside(r.loops[0], q) && !r.loops.Skip(1).Any(l => Body.Inside(l, q));
+        public bool IsNull { get; }
+        public IEnumerable<Face> Faces => faces;
+        public bool CheckEntity() => !IsNull && (ent is not Solid3d s || !s.IsNull);
+        public BrepEntity GetPointContainment(Point3d p, out PointContainment containment)
+        {
+            if (ent is Solid3d s && s.body != null)
+            {
+                bool a = s.body.Contains(p); int near = 0; const double h = 1e-6;
+                foreach (var d in new[] { Vector3d.XAxis, Vector3d.YAxis, Vector3d.ZAxis }) { if (s.body.Contains(p + d * h) != a || s.body.Contains(p - d * h) != a) near++; }
+                containment = near > 0 ? PointContainment.OnBoundary : a ? PointContainment.Inside : PointContainment.OutSide;
+                return new BrepEntity { IsNull = containment == PointContainment.OutSide };
+            }
+            foreach (var f in faces) { var r = f.GetPointContainment(p, out containment); if (containment != PointContainment.OutSide) return r; }
+            containment = PointContainment.OutSide; return new BrepEntity { IsNull = true };
+        }
+    }
+}
