@@ -118,11 +118,11 @@ internal static class CadAnnotationTransformEditor
         else if(entity is Teigha.DatabaseServices.Helix helix)body=new{turns=helix.Turns,twist=reflection?null:(bool?)helix.Twist};
         // The common envelope covers exact runtime type, layer and stored display properties, so a
         // change to any of them fails equivalence.
-        var value=Wire.Element(new{type=entity.GetType().FullName,layerId=Id(entity.LayerId),properties=EntityAdapter.StoredProperties(entity),body});
+        var content=Wire.Element(new{type=entity.GetType().FullName,layerId=Id(entity.LayerId),properties=EntityAdapter.StoredProperties(entity),body});
         // The serialized element is counted once more as a whole, which bounds the total content
         // size.
-        new ModelInventoryBudget(cancel).Add(value);
-        return value;
+        new ModelInventoryBudget(cancel).Add(content);
+        return content;
     }
     internal static void Apply(Entity entity,EditSpec operation,Action cancel)
     {

@@ -675,7 +675,7 @@ internal static class CadAssociativeArray441
             }
             // This throw runs only when the path branch did not reopen a transaction. Polar edits
             // and creates keep their first transaction, so here it holds a value.
-            transaction??=throw new DomainException("NATIVE_ARRAY_UNAVAILABLE","Native array readback requires the reopened transaction.",false,null);
+            if(transaction==null)throw new DomainException("NATIVE_ARRAY_UNAVAILABLE","Native array readback requires the reopened transaction.",false,null);
             stage="native_array_readback";
             var observed=CadAssociativeArray431.Read(root,transaction,job.CheckCancellation)!;
             Need(observed is not null,"Native array disappeared after evaluation.","NATIVE_ARRAY_MISMATCH");

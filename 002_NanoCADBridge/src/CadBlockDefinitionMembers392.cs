@@ -4,6 +4,7 @@ using Teigha.DatabaseServices;
 using Teigha.Geometry;
 using Teigha.Runtime;
 using ReadAction = System.Action;
+using Exception = System.Exception;
 
 namespace NanoCADBridge;
 internal static class CadBlockDefinitionMembers392

@@ -113,7 +113,7 @@ static class CadBlockMover
             foreach (var id in resolved.Attributes)
             {
                 cancel(); var live = (AttributeReference)tr.GetObject(id, OpenMode.ForRead);
-                var copy = live.IsMTextAttribute ? NativeBlockMultiline442.Detached(live, cancel) : (AttributeReference)live.Clone(); attributes.Add(copy); Require(copy.ObjectId.IsNull, "Attribute preview must be detached.");
+                var copy = live.IsMTextAttribute ? (AttributeReference)NativeBlockMultiline442.Detached(live, cancel) : (AttributeReference)live.Clone(); attributes.Add(copy); Require(copy.ObjectId.IsNull, "Attribute preview must be detached.");
             }
             // The detached copy must reproduce the original BlockTransform element by element,
             // along with its stored properties. Otherwise the preview would not start from the
@@ -131,7 +131,7 @@ static class CadBlockMover
         {
             r.Normal = source.Normal; r.Rotation = source.Rotation; r.ScaleFactors = source.ScaleFactors; r.SetPropertiesFrom(source);
             foreach (var a in original.Attributes)
-            { cancel(); attributes.Add(a.IsMTextAttribute ? NativeBlockMultiline442.Detached(a, cancel) : (AttributeReference)a.Clone()); Require(attributes[^1].ObjectId.IsNull, "Attribute copy preview must be detached."); }
+            { cancel(); attributes.Add(a.IsMTextAttribute ? (AttributeReference)NativeBlockMultiline442.Detached(a, cancel) : (AttributeReference)a.Clone()); Require(attributes[^1].ObjectId.IsNull, "Attribute copy preview must be detached."); }
             var result = new Preview(r, attributes.ToArray());
             // The duplicate must snapshot identically to its source, including every attribute,
             // before it is handed out.

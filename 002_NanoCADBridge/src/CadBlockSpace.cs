@@ -1,5 +1,6 @@
 using HostMgd.EditorInput;
 using Teigha.DatabaseServices;
+using NanoCAD.Contracts;
 namespace NanoCADBridge;
 
 /// <summary>Native model/paper ownership for exact root occurrences.</summary>

@@ -25,7 +25,7 @@ internal static class CadBoundaryTrace408
             // before each native containment query.
             using var face = faces.Current; cancel();
             using var containment = face.GetPointContainment(point, out var state);
-            var classified = PointContainment.Classify(state.ToString(), containment is null || containment.IsNull);
+            var classified = NanoCAD.Contracts.PointContainment.Classify(state.ToString(), containment is null || containment.IsNull);
             // Any face that reports inside or on boundary decides the answer. Otherwise the last
             // face's result is kept, and "unavailable" is returned only when there were no faces
             // at all.

@@ -5,6 +5,7 @@ using Teigha.DatabaseServices;
 using Teigha.Geometry;
 using Teigha.Runtime;
 using NanoCAD.Contracts;
+using Exception = System.Exception;
 
 namespace NanoCADBridge;
 

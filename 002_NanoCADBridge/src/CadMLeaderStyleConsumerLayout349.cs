@@ -31,7 +31,7 @@ internal static class CadMLeaderStyleConsumerLayout349
                     b.Add(p); vertices.Add(p); }
                 lines.Add(new { index = lineIndex, vertices });
             }
-            var root = new { rootIndex, dogleg = R(leader.GetDogleg(rootIndex)),
+            var root = new { rootIndex, dogleg = R(leader.GetDogleg(rootIndex).ToPoint()),
                 doglegLength = N(leader.GetDoglegLength(rootIndex)), lines };
             b.Add(root); roots.Add(root);
         }

@@ -14,6 +14,10 @@ using Teigha.Geometry;
 using Teigha.Runtime;
 using NanoCAD.Contracts;
 using NanoCAD.Ipc;
+using Exception = System.Exception;
+using Point3d = Teigha.Geometry.Point3d;
+using Vector3d = Teigha.Geometry.Vector3d;
+using Tolerance = Teigha.Geometry.Tolerance;
 
 namespace NanoCADBridge;
 

@@ -228,7 +228,7 @@ internal static partial class CadSheetPlacement {
    tx.GetObject(labelId,OpenMode.ForRead) is Dimension dimension && dimension.OwnerId==space.ObjectId){}
   else
    throw new DomainException("OUT_OF_SCOPE","Choose a dimension on the selected Paper layout.");
-  using var association=CadNativeDimensionBinding357.Bind(dimension); dimension=association.Value;
+  using var association=CadNativeDimensionBinding357.Bind(dimension); dimension=(Dimension)association.Value;
   var parts=DimensionParts(dimension,check);
   SheetBox[] measured=parts.Marks.Where(m=>m.Kind=="text").Select(m=>m.Bounds).ToArray();
   var current=dimension.TextPosition;

@@ -118,16 +118,16 @@ internal static class CadSmoothPolylineCreator409
                 }
                 Need(converted != null, "Native conversion did not return a curve."); cancel();
                 Need(converted.GetType() == typeof(Teigha.DatabaseServices.Polyline) && !converted.HasFields && converted.ExtensionDictionary.IsNull, "Native arc conversion did not return an ordinary lightweight Polyline.");
-                var polyline = (Teigha.DatabaseServices.Polyline)converted!;
+                var smoothPolyline = (Teigha.DatabaseServices.Polyline)converted!;
                 // Passes no corners because this branch only runs when the request has none.
-                var read = ReadLocal(polyline, spec, [], cancel, false);
+                var read = ReadLocal(smoothPolyline, spec, [], cancel, false);
                 SmoothPolylineGeometry409.Observe(read, spec.SourcePoints, spec.FitTolerance, false, cancel);
                 SmoothPolylineGeometry409.RequireEndpointDirections(read, spec.StartTangent, spec.EndTangent);
-                Origins.Add(polyline, new("native_fit_spline_arc_conversion", null, []));
+                Origins.Add(smoothPolyline, new("native_fit_spline_arc_conversion", null, []));
                 // Ownership passes to the caller, so the finally block must not dispose the
                 // returned polyline.
                 convertedRaw = null;
-                return polyline;
+                return smoothPolyline;
             }
             catch (DomainException error) when (error.Error.code is "SMOOTH_POLYLINE_FIT_MISMATCH" or "RESPONSE_LIMIT_EXCEEDED") { smoothRejection = error.Message; }
             catch (Teigha.Runtime.Exception error) when (RecoverableConversion(error)) { smoothRejection = "Native arc conversion returned " + error.ErrorStatus + " for this detached request."; }

@@ -9,6 +9,7 @@ using NanoCAD.Ipc;
 using Teigha.DatabaseServices;
 using Teigha.Runtime;
 using static NanoCADBridge.ModelParameterSnapshot;
+using Exception = System.Exception;
 
 namespace NanoCADBridge;
 

@@ -51,7 +51,7 @@ namespace NanoCADBridge {
         /// the first operation that cannot be honoured, so nothing is written for a rejected batch.
         /// </summary>
         public static Resolved Resolve(StructureWriteArguments args,Database db,Transaction tr,Action cancel,Action<string>? warning=null){
-            var ms = (BlockTableRecord)tr.GetObject(db.BlockTableId,OpenMode.ForRead)[BlockTableRecord.ModelSpace];
+            var ms = ((BlockTable)tr.GetObject(db.BlockTableId,OpenMode.ForRead))[BlockTableRecord.ModelSpace];
             // The target write space is required only when some operation places or edits block
             // content. Other batches fall back to model space and never fail on the space check.
             var blockOps = args.Operations.Any(op=>op is ExternalReferenceEdit385 or DefineBlockEdit or InsertBlockEdit or InsertBlockArray384 or SetBlockArray384 or SetAttributeEdit);

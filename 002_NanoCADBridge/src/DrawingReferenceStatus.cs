@@ -6,6 +6,7 @@ using Teigha.DatabaseServices;
 using Teigha.Geometry;
 using Teigha.Runtime;
 using CadDR = Multicad.DatabaseServices.DrawingManagement;
+using Exception = System.Exception;
 
 namespace NanoCADBridge;
 

@@ -36,7 +36,7 @@ namespace NanoCADBridge
         {
             // Only polygon clips that are switched on are checked; rectangular or disabled clips
             // pass through.
-            if ((image.DisplayOptions & RasterImageDisplayOptions.Clip) == 0
+            if ((image.DisplayOptions & ImageDisplayOptions.Clip) == 0
                 || image.ClipBoundaryType != ClipBoundaryType.Poly)
                 return;
             using var clip = image.GetClipBoundary();

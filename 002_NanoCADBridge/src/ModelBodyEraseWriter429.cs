@@ -8,6 +8,7 @@ using Multicad.Mc3D;
 using NanoCAD.Contracts;
 using NanoCAD.Ipc;
 using Teigha.DatabaseServices;
+using Section = Multicad.Mc3D.Section;
 
 namespace NanoCADBridge;
 
@@ -492,7 +493,7 @@ internal static class ModelBodyEraseWriter429
                     return (false, true);
                 }
 
-                var genericObject = (McObject)entity.Entity;
+                var genericObject = McObjectId.FromOldIdPtr(entity.Entity?.ObjectId.OldIdPtr ?? IntPtr.Zero).GetObject();
                 Need(genericObject is not null, "CAPABILITY_UNAVAILABLE",
                     "The owned data database view has no actual native entity identity.");
                 var genericId = genericObject.ID;

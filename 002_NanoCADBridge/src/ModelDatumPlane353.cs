@@ -376,8 +376,8 @@ internal static class ModelDatumPlaneReader353
                     cancel) == dbId,
                 "OBJECT_IDENTITY_MISMATCH",
                 "The selected current native part identity is unavailable.");
-            var owner = ModelProfileDiscovery348.OwnerDocument(body, state);
-            owners[owner.ID] = owner;
+            var bodyOwner = ModelProfileDiscovery348.OwnerDocument(body, state);
+            owners[bodyOwner.ID] = bodyOwner;
             bodies.Add(body);
         }
         // Bodies from several owner documents are rejected, because a plane id resolves in only

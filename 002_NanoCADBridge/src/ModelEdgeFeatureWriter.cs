@@ -270,7 +270,7 @@ internal static class ModelEdgeFeatureWriter {
                 return;
             }
         }
-        JsonElement? diagnostics = ModelSketchBodyDiagnostics363.Capture(false,
+        var diagnostics = ModelSketchBodyDiagnostics363.Capture(false,
             binding.Body.ID.ToString(), binding.Source.Handle.ToString(),
             body.Handle.ToString(), original.Display, finalDisplay, original.Metadata,
             finalMetadata, displayChanged, metadataChanged, cancel);

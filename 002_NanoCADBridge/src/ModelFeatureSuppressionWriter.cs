@@ -8,6 +8,7 @@ using Teigha.Runtime;
 using Multicad;
 using Multicad.DatabaseServices;
 using Multicad.Mc3D;
+using Exception = System.Exception;
 
 /// <summary>Truthfully suppress or restore one native top-level model feature.</summary>
 internal static class ModelFeatureSuppressionWriter
@@ -73,11 +74,11 @@ internal static class ModelFeatureSuppressionWriter
         if (item is null || item.HostSolidID != body || item.IsSuppressed || item.Status.ToString() != "Ok")
             return false;
         return id.GetObjectOfType<ExtrudeFeature>() is { PartOperation: PartFeatureOperation.Add }
-            or
+            ||
             id.GetObjectOfType<RevolveFeature>() is { PartOperation: PartFeatureOperation.Add }
-            or
+            ||
             id.GetObjectOfType<ExtrudeAlongPathFeature>() is { PartOperation: PartFeatureOperation.Add }
-            or
+            ||
             id.GetObjectOfType<LoftFeature>() is { PartOperation: PartFeatureOperation.Add };
     }
 

@@ -1,3 +1,5 @@
+using Multicad;
+using NanoCAD.Contracts;
 namespace NanoCADBridge;
 
 internal static class ModelHoleParameter412 {

@@ -12,7 +12,7 @@ internal static class ModelProfileRebindProfiles414
     /// Builds a hashed snapshot of a multi-area profile with its parent sketch, plane, dependencies
     /// and projections, so a later rebind can detect any change by comparing hashes.
     /// </summary>
-    internal static Snapshot Capture(Multicad.Mc3D.SketchProfile profile, Mc3dSolid body, DocumentState state, Transaction tx, Action cancel, McDocument documentScope=null)
+    internal static ModelProfileLifecycleState340.Snapshot Capture(Multicad.Mc3D.SketchProfile profile, Mc3dSolid body, DocumentState state, Transaction tx, Action cancel, McDocument documentScope=null)
     {
         cancel();var contours=profile.GetContours(false);Need(contours!=null,"PROFILE_GEOMETRY_UNAVAILABLE","The native selected profile areas are unavailable.");var areaCount=contours.Count;
         // A single-area profile is handed to the lifecycle capture after its contours are

@@ -8,7 +8,7 @@ using NanoCAD.Contracts;
 using System.Diagnostics.CodeAnalysis;
 using System.Text.Json;
 using Teigha.DatabaseServices;
-using Teigha.Geometry; using Math = System.Math;
+using Teigha.Geometry; using Math = System.Math; using Point3d = Teigha.Geometry.Point3d;
 namespace NanoCADBridge;
 /// <summary>
 /// Rejects the angle before any lookup, so a NaN, zero, negative or over-360 request never reaches

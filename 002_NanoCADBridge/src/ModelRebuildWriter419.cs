@@ -9,7 +9,7 @@ using Multicad.DatabaseServices.DocumentVariables;
 using Multicad.Mc3D;
 using NanoCAD.Contracts;
 using NanoCAD.Ipc;
-using DocumentModel = Teigha.DatabaseServices.Document;
+using DocumentModel = HostMgd.ApplicationServices.Document;
 using DatabaseModel = Teigha.DatabaseServices.Database;
 using EntityModel = Teigha.DatabaseServices.Entity;
 using LayerTableRecordModel = Teigha.DatabaseServices.LayerTableRecord;

@@ -14,6 +14,7 @@ using NanoCAD.Contracts;
 using NanoCAD.Ipc;
 using Teigha.DatabaseServices;
 using Teigha.Runtime;
+using Exception = System.Exception;
 
 namespace NanoCADBridge;
 

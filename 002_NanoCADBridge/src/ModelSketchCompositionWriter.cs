@@ -9,6 +9,7 @@ using Teigha.DatabaseServices;
 using Teigha.Runtime;
 using NanoCAD.Contracts;
 using NanoCAD.Ipc;
+using Exception = System.Exception;
 
 namespace NanoCADBridge;
 

@@ -3,6 +3,8 @@ using System.Text.Json;
 using Multicad; using Multicad.DatabaseServices; using Multicad.DatabaseServices.StandardObjects; using Multicad.Geometry; using Multicad.Mc3D;
 using Teigha.DatabaseServices; using Teigha.Geometry; using Teigha.Runtime;
 using NanoCAD.Contracts; using NanoCAD.Ipc;
+using Exception = System.Exception;
+using Point3d = Multicad.Geometry.Point3d; using Vector3d = Multicad.Geometry.Vector3d; using Line3d = Multicad.Geometry.Line3d;
 
 namespace NanoCADBridge;
 internal static partial class ModelSketchLifecycleWriter362 {
@@ -238,8 +240,8 @@ internal static partial class ModelSketchLifecycleWriter362 {
     JsonElement comparableBefore=Wire.Element(new[]{Observation(before)}), comparableAfter=Wire.Element(new[]{Observation(after)});
     // The only metadata entries allowed to appear under this identity are the added IDs.
     var comparisonAdditions=new Dictionary<string,string[]>(StringComparer.OrdinalIgnoreCase){{identity,added}};
-    if (!ModelProfileSourcePreservation360.Retained(comparableBefore,comparableAfter,identity,new(),
-        comparisonAdditions,new(),new(),(a,b)=>Equal(a,b,cancel),cancel,out string? reason,out JsonElement retainedBefore,out JsonElement retainedAfter))
+    if (!ModelProfileSourcePreservation360.Retained(comparableBefore,comparableAfter,identity,new Dictionary<string,string[]>(),
+        comparisonAdditions,new HashSet<string>(),new HashSet<string>(),(a,b)=>Equal(a,b,cancel),cancel,out string? reason,out JsonElement retainedBefore,out JsonElement retainedAfter))
       throw new DomainException("PROFILE_SOURCE_CHANGED","Retained native construction owned metadata or unrelated reactors changed.",
         details:ModelProfileSourcePreservation360.Describe(comparableBefore,comparableAfter,retainedBefore,retainedAfter,reason,cancel));
   }

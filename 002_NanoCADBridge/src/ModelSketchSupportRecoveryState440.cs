@@ -12,6 +12,7 @@ using Multicad.Geometry;
 using Multicad.Mc3D;
 using Teigha.BoundaryRepresentation;
 using Teigha.DatabaseServices;
+using NanoCAD.Contracts;
 
 namespace NanoCADBridge;
 

@@ -12,6 +12,7 @@ using Multicad.DatabaseServices.DocumentVariables;
 using Multicad.Mc3D;
 using NanoCAD.Contracts;
 using NanoCAD.Ipc;
+using Exception = System.Exception;
 
 namespace NanoCADBridge;
 

@@ -11,7 +11,7 @@ using Geo = Teigha.Geometry;
 
 namespace NanoCADBridge;
 
-internal sealed class StructureReader
+internal sealed partial class StructureReader
 {
     private readonly string _instance;
     private readonly SnapshotPages<string> _pages = new SnapshotPages<string>(handle => handle, null);

@@ -11,10 +11,31 @@ namespace Teigha.DatabaseServices
     public enum RotatedDimType { Unknown = 0, Parallel = 1, Perpendicular = 2 }
     [Flags] public enum ObjectSnapModes { ModeEnd = 1, ModeMid = 2, ModeCenter = 4, ModeNode = 8, ModeQuad = 16, ModeIns = 64, ModePerp = 128, ModeTan = 256, ModeNear = 512, ModeStart = 4096, ModeCen = 8192 }
 
+    /// <summary>Copies dimension variables between a style record and an entity by property name.</summary>
+    internal static class DimVars
+    {
+        internal static void Copy(object from, object to)
+        {
+            if (from == null || to == null) return;
+            foreach (var p in to.GetType().GetProperties().Where(p => p.Name.StartsWith("Dim") && p.Name.Length > 3 && char.IsLower(p.Name[3]) && p.CanWrite))
+            {
+                var q = from.GetType().GetProperty(p.Name); if (q != null && q.CanRead && q.PropertyType == p.PropertyType) p.SetValue(to, q.GetValue(from));
+            }
+        }
+        internal static DimStyleTableRecord Data(Entity e, ObjectId style, Database db)
+        {
+            var src = style.Peek() as DimStyleTableRecord; var r = src != null ? (DimStyleTableRecord)src.Clone() : db?.GetDimstyleData() ?? new DimStyleTableRecord();
+            Copy(e, r); return r;
+        }
+    }
+
     public abstract class Dimension : Entity
     {
-        public ObjectId DimensionStyle { get; set; }
-        public string DimensionStyleName { get; set; } = "Standard";
+        ObjectId dimStyle;
+        public ObjectId DimensionStyle { get => dimStyle; set { dimStyle = value; DimVars.Copy(value.Peek() as DimStyleTableRecord, this); } }
+        public string DimensionStyleName { get => (dimStyle.Peek() as SymbolTableRecord)?.Name ?? ""; set => DimensionStyle = db?.DimStyleTableId.Peek() is DimStyleTable t && t.Has(value) ? t[value] : throw new Teigha.Runtime.Exception(Teigha.Runtime.ErrorStatus.KeyNotFound, value); }
+        public DimStyleTableRecord GetDimstyleData() => DimVars.Data(this, dimStyle, db);
+        public void SetDimstyleData(DimStyleTableRecord r) { W(); DimVars.Copy(r, this); }
         public string DimensionText { get; set; } = "";
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public double Elevation { get; set; }
@@ -37,10 +58,10 @@ namespace Teigha.DatabaseServices
         }
         internal string ShownText => string.IsNullOrEmpty(DimensionText) ? FormatMeasurement() : DimensionText.Replace("<>", FormatMeasurement());
         public void RecomputeDimensionBlock(bool forceUpdate) { }
-        public void Explode(DBObjectCollection entitySet)
+        internal override IEnumerable<Entity> ExplodeParts()
         {
-            foreach (var (a, b) in Segments) entitySet.Add(new Line(a, b) { Layer = Layer, Color = Color });
-            entitySet.Add(new MText { Contents = ShownText, Location = TextPosition, TextHeight = Dimtxt * Dimscale, Attachment = AttachmentPoint.MiddleCenter, Rotation = TextRotation, Normal = Normal, Layer = Layer });
+            foreach (var (a, b) in Segments) yield return new Line(a, b) { Layer = Layer, Color = Color };
+            yield return new MText { Contents = ShownText, Location = TextPosition, TextHeight = Dimtxt * Dimscale, Attachment = AttachmentPoint.MiddleCenter, Rotation = TextRotation, Normal = Normal, Layer = Layer };
         }
         protected internal override Extents3d Bounds()
         {
@@ -301,7 +322,9 @@ namespace Teigha.DatabaseServices
         public Point3d Location { get; set; }
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public Vector3d Direction { get; set; } = Vector3d.XAxis;
-        public ObjectId DimensionStyle { get; set; }
+        ObjectId dimStyle;
+        public ObjectId DimensionStyle { get => dimStyle; set { dimStyle = value; DimVars.Copy(value.Peek() as DimStyleTableRecord, this); } }
+        public DimStyleTableRecord GetDimstyleData() => DimVars.Data(this, dimStyle, db);
         public ObjectId TextStyleId { get; set; }
         public double Dimtxt { get; set; } = 2.5;
         public double Dimscale { get; set; } = 1;
@@ -366,6 +389,7 @@ namespace Teigha.DatabaseServices
         public void GetDimAssocGeomIds(ObjectIdCollection ids) { foreach (var r in refs) foreach (var id in r?.IdPath?.GetObjectIds() ?? Array.Empty<ObjectId>()) if (!ids.Contains(id)) ids.Add(id); }
         public void AddToDimensionReactor(bool isAdd) { var dim = DimObjId.Peek(); if (dim == null) return; if (isAdd) dim.AddPersistentReactor(ObjectId); else dim.RemovePersistentReactor(ObjectId); }
         public void AddToPointRefReactor() { foreach (var r in refs) foreach (var id in r?.IdPath?.GetObjectIds() ?? Array.Empty<ObjectId>()) id.Peek()?.AddPersistentReactor(ObjectId); }
+        public void RemoveAssociativity(bool force) { W(); RemoveFromPointRefReactor(); DimObjId.Peek()?.RemovePersistentReactor(ObjectId); for (int i = 0; i < refs.Length; i++) refs[i] = null; Erase(); }
         public void RemoveFromPointRefReactor() { foreach (var r in refs) foreach (var id in r?.IdPath?.GetObjectIds() ?? Array.Empty<ObjectId>()) id.Peek()?.RemovePersistentReactor(ObjectId); }
         public ObjectId Post(ObjectId dimId, ObjectId xrefId, bool isActive)
         {

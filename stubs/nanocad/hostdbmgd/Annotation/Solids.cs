@@ -6,43 +6,21 @@ using Teigha.Geometry;
 using Teigha.Runtime;
 namespace Teigha.DatabaseServices
 {
+    using Exception = Teigha.Runtime.Exception;
+    using BrepBody = Teigha.BoundaryRepresentation.Body;
+    using BrepFace = Teigha.BoundaryRepresentation.BodyFace;
+    using PC = Teigha.BoundaryRepresentation.PointContainment;
     public enum BooleanOperationType { BoolUnite = 0, BoolIntersect = 1, BoolSubtract = 2 }
-    public enum SubentityType { Null = 0, Face = 1, Edge = 2, Vertex = 3, Mline = 4, Class = 5, AxisSubentity = 6 }
-    public struct SubentityId
-    {
-        public SubentityId(SubentityType type, IntPtr index) { Type = type; IndexPtr = index; }
-        public SubentityId(SubentityType type, long index) : this(type, new IntPtr(index)) { }
-        public SubentityType Type { get; }
-        public IntPtr IndexPtr { get; }
-        public long Index => IndexPtr.ToInt64();
-        public static SubentityId Null => default;
-        public bool IsNull => Type == SubentityType.Null;
-        public static bool operator ==(SubentityId a, SubentityId b) => a.Type == b.Type && a.IndexPtr == b.IndexPtr;
-        public static bool operator !=(SubentityId a, SubentityId b) => !(a == b);
-        public override bool Equals(object o) => o is SubentityId s && s == this;
-        public override int GetHashCode() => HashCode.Combine(Type, IndexPtr);
-        public override string ToString() => $"({Type},{IndexPtr.ToInt64()})";
-    }
-    public class FullSubentityPath
-    {
-        readonly ObjectId[] ids;
-        public FullSubentityPath(ObjectId[] objectIds, SubentityId subentId) { ids = objectIds ?? Array.Empty<ObjectId>(); SubentId = subentId; }
-        public ObjectId[] GetObjectIds() => ids.ToArray();
-        public SubentityId SubentId { get; }
-        public bool IsNull => ids.Length == 0;
-        public static FullSubentityPath Null => new FullSubentityPath(Array.Empty<ObjectId>(), SubentityId.Null);
-    }
-
     /// <summary>Plain solid body: a profile prism, sphere, torus or revolution in local space under a matrix, or a boolean of bodies.</summary>
-    internal class Body
+    internal class SolidBody
     {
         internal enum K { Prism, Sphere, Torus, Revolve, Bool }
         internal K Kind; internal Matrix3d M = Matrix3d.Identity;
         internal List<List<Point2d>> Loops = new(); internal double CircleR = -1; internal double H, TopScale = 1; // prism: loops in XY, z 0..H, top scaled about origin
         internal double R1, R2; // sphere R1; torus major R1 minor R2
         internal double Angle; // revolve: profile loops in XZ plane (x = radius), about Z
-        internal Body A, B; internal BooleanOperationType Op;
-        internal Body Copy() => new Body { Kind = Kind, M = M, Loops = Loops.Select(l => l.ToList()).ToList(), CircleR = CircleR, H = H, TopScale = TopScale, R1 = R1, R2 = R2, Angle = Angle, A = A?.Copy(), B = B?.Copy(), Op = Op };
+        internal SolidBody A, B; internal BooleanOperationType Op;
+        internal SolidBody Copy() => new SolidBody { Kind = Kind, M = M, Loops = Loops.Select(l => l.ToList()).ToList(), CircleR = CircleR, H = H, TopScale = TopScale, R1 = R1, R2 = R2, Angle = Angle, A = A?.Copy(), B = B?.Copy(), Op = Op };
         internal void Transform(Matrix3d m) { if (Kind == K.Bool) { A.Transform(m); B.Transform(m); } else M = m * M; }
         internal static double Area(List<Point2d> p) => HatchLoop.SignedArea(p);
         internal static Point2d Centroid(List<Point2d> p)
@@ -193,15 +171,15 @@ namespace Teigha.DatabaseServices
 
     public class Solid3d : Entity
     {
-        internal Body body; int changes;
+        internal SolidBody body; int changes;
         public Solid3d() { }
         public bool IsNull => body == null || body.Volume <= 1e-12;
         public bool RecordHistory { get; set; }
         public bool ShowHistory { get; set; }
         public int NumChanges => changes;
-        void Set(Body b) { W(); body = b; changes++; }
+        void Set(SolidBody b) { W(); body = b; changes++; }
         public Solid3dMassProperties MassProperties => body == null ? throw new Exception(ErrorStatus.NullPtr) : new Solid3dMassProperties(body.Volume, body.Centroid3, body.Ext);
-        static Body Prism(List<Point2d> loop, double h, double top = 1) => new Body { Kind = Body.K.Prism, Loops = new() { loop }, H = h, TopScale = top };
+        static SolidBody Prism(List<Point2d> loop, double h, double top = 1) => new SolidBody { Kind = SolidBody.K.Prism, Loops = new() { loop }, H = h, TopScale = top };
         static List<Point2d> Rect(double x, double y) => new() { new(-x / 2, -y / 2), new(x / 2, -y / 2), new(x / 2, y / 2), new(-x / 2, y / 2) };
         static List<Point2d> Ngon(int n, double r) => Enumerable.Range(0, n).Select(i => new Point2d(r * Math.Cos(2 * Math.PI * i / n), r * Math.Sin(2 * Math.PI * i / n))).ToList();
         public void CreateBox(double x, double y, double z) { var b = Prism(Rect(x, y), z); b.M = Matrix3d.Displacement(new Vector3d(0, 0, -z / 2)); Set(b); }
@@ -212,8 +190,8 @@ namespace Teigha.DatabaseServices
             Set(b);
         }
         public void CreatePyramid(double height, int sides, double radius, double topRadius) { var b = Prism(Ngon(sides, radius), height, radius == 0 ? 1 : topRadius / radius); b.M = Matrix3d.Displacement(new Vector3d(0, 0, -height / 2)); Set(b); }
-        public void CreateSphere(double radius) => Set(new Body { Kind = Body.K.Sphere, R1 = radius });
-        public void CreateTorus(double majorRadius, double minorRadius) => Set(new Body { Kind = Body.K.Torus, R1 = majorRadius, R2 = minorRadius });
+        public void CreateSphere(double radius) => Set(new SolidBody { Kind = SolidBody.K.Sphere, R1 = radius });
+        public void CreateTorus(double majorRadius, double minorRadius) => Set(new SolidBody { Kind = SolidBody.K.Torus, R1 = majorRadius, R2 = minorRadius });
         public void CreateWedge(double x, double y, double z)
         {
             var tri = new List<Point2d> { new(-x / 2, -z / 2), new(x / 2, -z / 2), new(-x / 2, z / 2) }; var b = Prism(tri, y);
@@ -221,28 +199,28 @@ namespace Teigha.DatabaseServices
         }
         public void CreateExtrudedSolid(Entity profile, Vector3d direction, SweepOptions options)
         {
-            var (pl, loops, circle) = Body.Profile(profile); var n = pl.Normal; double h = direction.DotProduct(n); if (Math.Abs(h) < 1e-12) throw new Exception(ErrorStatus.InvalidInput);
-            var b = new Body { Kind = Body.K.Prism, Loops = loops, CircleR = circle, H = 1 };
+            var (pl, loops, circle) = SolidBody.Profile(profile); var n = pl.Normal; double h = direction.DotProduct(n); if (Math.Abs(h) < 1e-12) throw new Exception(ErrorStatus.InvalidInput);
+            var b = new SolidBody { Kind = SolidBody.K.Prism, Loops = loops, CircleR = circle, H = 1 };
             double taper = options?.DraftAngle ?? 0; if (taper != 0 && circle > 0) b.TopScale = Math.Max(0, 1 - Math.Abs(h) * Math.Tan(taper) / circle);
             b.M = new Matrix3d(new[] { pl.XAxis.X, pl.YAxis.X, direction.X, pl.Origin.X, pl.XAxis.Y, pl.YAxis.Y, direction.Y, pl.Origin.Y, pl.XAxis.Z, pl.YAxis.Z, direction.Z, pl.Origin.Z, 0, 0, 0, 1 });
             Set(b);
         }
         public void CreateSweptSolid(Entity profile, Entity path, SweepOptions options) { var c = path as Curve ?? throw new Exception(ErrorStatus.InvalidInput); CreateExtrudedSolid(profile, (c.EndPoint - c.StartPoint).Length > 1e-12 ? c.EndPoint - c.StartPoint : Profile(profile).Normal * c.GetDistanceAtParameter(c.EndParam), options); }
-        static Plane Profile(Entity e) => Body.Profile(e).plane;
+        static Plane Profile(Entity e) => SolidBody.Profile(e).plane;
         public void CreateRevolvedSolid(Entity profile, Point3d axisPoint, Vector3d axisDir, double revAngle, double startAngle, RevolveOptions options)
         {
-            var (pl, loops, circle) = Body.Profile(profile); var z = axisDir.GetNormal();
+            var (pl, loops, circle) = SolidBody.Profile(profile); var z = axisDir.GetNormal();
             var anyP = pl.ToWorld(loops[0][0]); var radial = (anyP - axisPoint) - z * (anyP - axisPoint).DotProduct(z); var x = radial.Length < 1e-12 ? Plane.Arbitrary(z) : radial.GetNormal(); var y = z.CrossProduct(x);
             var toLocal = new List<List<Point2d>>();
             foreach (var l in loops) toLocal.Add(l.Select(p => { var w = pl.ToWorld(p) - axisPoint; return new Point2d(w.DotProduct(x), w.DotProduct(z)); }).ToList());
             var rot = Matrix3d.Rotation(startAngle, z, axisPoint);
-            var b = new Body { Kind = Body.K.Revolve, Loops = toLocal, Angle = Math.Min(Math.Abs(revAngle), 2 * Math.PI) };
+            var b = new SolidBody { Kind = SolidBody.K.Revolve, Loops = toLocal, Angle = Math.Min(Math.Abs(revAngle), 2 * Math.PI) };
             b.M = rot * new Matrix3d(new[] { x.X, y.X, z.X, axisPoint.X, x.Y, y.Y, z.Y, axisPoint.Y, x.Z, y.Z, z.Z, axisPoint.Z, 0, 0, 0, 1 }); Set(b);
         }
         public void CreateLoftedSolid(Entity[] crossSections, Entity[] guideCurves, Entity pathCurve, LoftOptions options)
         {
             if (crossSections == null || crossSections.Length < 2) throw new Exception(ErrorStatus.InvalidInput);
-            var first = Body.Profile(crossSections[0]); var last = Body.Profile(crossSections[^1]);
+            var first = SolidBody.Profile(crossSections[0]); var last = SolidBody.Profile(crossSections[^1]);
             var dir = last.plane.Origin - first.plane.Origin; double a0 = Math.Abs(first.loops.Sum(l => HatchLoop.SignedArea(l))), a1 = Math.Abs(last.loops.Sum(l => HatchLoop.SignedArea(l)));
             CreateExtrudedSolid(crossSections[0], dir.DotProduct(first.plane.Normal) * first.plane.Normal + (dir - first.plane.Normal * dir.DotProduct(first.plane.Normal)), null);
             body.TopScale = a0 == 0 ? 1 : Math.Sqrt(a1 / a0);
@@ -256,23 +234,23 @@ namespace Teigha.DatabaseServices
             bool apart = ea.MaxPoint.X < eb.MinPoint.X || eb.MaxPoint.X < ea.MinPoint.X || ea.MaxPoint.Y < eb.MinPoint.Y || eb.MaxPoint.Y < ea.MinPoint.Y || ea.MaxPoint.Z < eb.MinPoint.Z || eb.MaxPoint.Z < ea.MinPoint.Z;
             if (apart && operation == BooleanOperationType.BoolSubtract) { other.body = null; changes++; return; }
             if (apart && operation == BooleanOperationType.BoolIntersect) { Set(null); other.body = null; return; }
-            Set(new Body { Kind = Body.K.Bool, A = a, B = b.Copy(), Op = operation }); other.body = null;
+            Set(new SolidBody { Kind = SolidBody.K.Bool, A = a, B = b.Copy(), Op = operation }); other.body = null;
         }
         public bool CheckInterference(Solid3d other)
         {
             if (body == null || other?.body == null) return false;
-            var t = new Body { Kind = Body.K.Bool, A = body, B = other.body, Op = BooleanOperationType.BoolIntersect }; return t.Volume > 1e-9;
+            var t = new SolidBody { Kind = SolidBody.K.Bool, A = body, B = other.body, Op = BooleanOperationType.BoolIntersect }; return t.Volume > 1e-9;
         }
         public Solid3d[] SeparateBody() => Array.Empty<Solid3d>();
         public Solid3d Slice(Plane plane, bool getNegHalfToo)
         {
             if (body == null) throw new Exception(ErrorStatus.NullPtr);
             var e = body.Ext; var size = (e.MaxPoint - e.MinPoint).Length * 2 + 1; var c = plane.ClosestPointTo(e.MinPoint + (e.MaxPoint - e.MinPoint) * 0.5);
-            Body Half(Vector3d n) { var h = Prism(Rect(size, size), size); h.M = Matrix3d.Displacement(c.GetAsVector()) * Matrix3d.PlaneToWorld(n); return h; }
+            SolidBody Half(Vector3d n) { var h = Prism(Rect(size, size), size); h.M = Matrix3d.Displacement(c.GetAsVector()) * Matrix3d.PlaneToWorld(n); return h; }
             var pos = Half(plane.Normal); var neg = Half(-plane.Normal); var old = body;
-            Set(new Body { Kind = Body.K.Bool, A = old, B = neg, Op = BooleanOperationType.BoolSubtract });
+            Set(new SolidBody { Kind = SolidBody.K.Bool, A = old, B = neg, Op = BooleanOperationType.BoolSubtract });
             if (!getNegHalfToo) return null;
-            return new Solid3d { body = new Body { Kind = Body.K.Bool, A = old.Copy(), B = pos, Op = BooleanOperationType.BoolSubtract } };
+            return new Solid3d { body = new SolidBody { Kind = SolidBody.K.Bool, A = old.Copy(), B = pos, Op = BooleanOperationType.BoolSubtract } };
         }
         public void OffsetBody(double offset)
         {
@@ -281,8 +259,8 @@ namespace Teigha.DatabaseServices
         }
         public void ShellBody(ObjectId[] faces, double offset) => OffsetBody(-Math.Abs(offset));
         public void ShellBody(SubentityId[] faces, double offset) => Shell(offset);
-        void Shell(double offset) { if (body == null) return; var inner = body.Copy(); var c = body.Centroid3; var e = body.Ext; var size = Math.Max(1e-9, (e.MaxPoint - e.MinPoint).Length / 2); inner.Transform(Matrix3d.Scaling(Math.Max(0, 1 - Math.Abs(offset) / size), c)); Set(new Body { Kind = Body.K.Bool, A = body, B = inner, Op = BooleanOperationType.BoolSubtract }); }
-        public void ExtrudeFaces(SubentityId[] faces, double height, double taper) { if (body?.Kind == Body.K.Prism && body.TopScale == 1) { var b = body.Copy(); b.M = b.M * new Matrix3d(new[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, (b.H + height) / b.H, 0, 0, 0, 0, 1.0 }); Set(b); } else changes++; }
+        void Shell(double offset) { if (body == null) return; var inner = body.Copy(); var c = body.Centroid3; var e = body.Ext; var size = Math.Max(1e-9, (e.MaxPoint - e.MinPoint).Length / 2); inner.Transform(Matrix3d.Scaling(Math.Max(0, 1 - Math.Abs(offset) / size), c)); Set(new SolidBody { Kind = SolidBody.K.Bool, A = body, B = inner, Op = BooleanOperationType.BoolSubtract }); }
+        public void ExtrudeFaces(SubentityId[] faces, double height, double taper) { if (body?.Kind == SolidBody.K.Prism && body.TopScale == 1) { var b = body.Copy(); b.M = b.M * new Matrix3d(new[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, (b.H + height) / b.H, 0, 0, 0, 0, 1.0 }); Set(b); } else changes++; }
         public void ExtrudeFacesAlongPath(SubentityId[] faces, Curve path) => ExtrudeFaces(faces, path.GetDistanceAtParameter(path.EndParam), 0);
         public void OffsetFaces(SubentityId[] faces, double offset) => ExtrudeFaces(faces, offset, 0);
         public void TaperFaces(SubentityId[] faces, Point3d basePoint, Vector3d draftVector, double draftAngle) { changes++; }
@@ -291,13 +269,41 @@ namespace Teigha.DatabaseServices
         public void FilletEdges(SubentityId[] edges, DoubleCollection radius, DoubleCollection startSetback, DoubleCollection endSetback) { changes++; }
         public void ChamferEdges(SubentityId[] edges, SubentityId baseFace, double baseDist, double otherDist) { changes++; }
         int FaceCount => body?.Faces().Count ?? 0;
+        internal override BrepBody BrepBody()
+        {
+            if (body == null) return null; var b = new BrepBody(); int id = 1;
+            foreach (var (planar, loops, edges) in body.Faces())
+            {
+                var f = new BrepFace(); if (planar && loops.Count > 0 && loops[0].Count > 2) f.Surface = new Plane(loops[0][0], (loops[0][1] - loops[0][0]).CrossProduct(loops[0][2] - loops[0][1]));
+                f.Loops.Add(edges.Select(c => (c, id++)).ToList()); b.Faces.Add(f);
+            }
+            var sb = body; b.Contains = p => { bool a = sb.Contains(p); const double h = 1e-7; foreach (var d in new[] { Vector3d.XAxis, Vector3d.YAxis, Vector3d.ZAxis }) if (sb.Contains(p + d * h) != a || sb.Contains(p - d * h) != a) return PC.OnBoundary; return a ? PC.Inside : PC.Outside; };
+            return b;
+        }
         public Entity CopyEdge(SubentityId edge)
         {
-            var edges = body?.Faces().SelectMany(f => f.edges).ToList() ?? new List<Curve3d>(); var i = (int)edge.Index - 1;
+            var edges = body?.Faces().SelectMany(f => f.edges).ToList() ?? new List<Curve3d>(); var i = (int)edge.IndexPtr.ToInt64() - 1;
             if (i < 0 || i >= edges.Count) throw new Exception(ErrorStatus.InvalidInput);
             return edges[i] switch { LineSegment3d l => new Line(l.StartPoint, l.EndPoint), CircularArc3d c => new Circle(c.Center, c.Normal, c.Radius), _ => throw new Exception(ErrorStatus.NotImplementedYet) };
         }
-        public Entity GetSection(Plane plane) => throw new Exception(ErrorStatus.NotImplementedYet);
+        public Region GetSection(Plane plane)
+        {
+            var b = body ?? throw new Exception(ErrorStatus.NullPtr); var inv = b.M.Inverse(); var q0 = plane.PointOnPlane.TransformBy(inv);
+            if (b.Kind == SolidBody.K.Sphere)
+            {
+                var d = q0.GetAsVector().DotProduct(plane.Normal.TransformBy(b.M.Transpose()).GetNormal()); if (Math.Abs(d) >= b.R1) return null;
+                var c = plane.ClosestPointTo(Point3d.Origin.TransformBy(b.M)); var r = Math.Sqrt(b.R1 * b.R1 - d * d) * Math.Pow(Math.Abs(b.M.Determinant), 1.0 / 3);
+                using var cc = new DBObjectCollection { new Circle(c, plane.Normal, r) }; return (Region)Region.CreateFromCurves(cc)[0];
+            }
+            if (b.Kind != SolidBody.K.Prism) throw new Exception(ErrorStatus.NotImplementedYet);
+            var ln = plane.Normal.TransformBy(b.M.Transpose()).GetNormal(); if (!ln.IsParallelTo(Vector3d.ZAxis)) throw new Exception(ErrorStatus.NotImplementedYet);
+            double z = q0.Z; if (z < -1e-9 || z > b.H + 1e-9) return null; double s = b.H == 0 ? 1 : 1 + (b.TopScale - 1) * z / b.H;
+            var world = b.Loops.Select(l => l.Select(p => new Point3d(p.X * s, p.Y * s, z).TransformBy(b.M)).ToList()).ToList();
+            var pl = new Plane(world[0][0], plane.Normal);
+            var reg = new Region { plane = pl, Normal = pl.Normal, loops = world.Select(l => l.Select(p => pl.ToPlane(p)).ToList()).ToList() };
+            if (b.CircleR > 0) reg.circle = b.CircleR * s * new Vector3d(1, 0, 0).TransformBy(b.M).Length;
+            return reg;
+        }
         protected internal override Extents3d Bounds() => body == null ? throw new Exception(ErrorStatus.NullExtents) : body.Ext;
         protected internal override void Transform(Matrix3d m) { body = body?.Copy(); body?.Transform(m); }
         public override object Clone() { var c = (Solid3d)base.Clone(); c.body = body?.Copy(); return c; }
@@ -313,7 +319,7 @@ namespace Teigha.DatabaseServices
             foreach (DBObject o in curves)
             {
                 if (o is not Curve c) throw new Exception(ErrorStatus.InvalidInput);
-                if (c.Closed) { var (pl, l, cr) = Body.Profile(c); res.Add(new Region { plane = pl, loops = l, circle = cr, Normal = pl.Normal }); } else open.Add(c);
+                if (c.Closed) { var (pl, l, cr) = SolidBody.Profile(c); res.Add(new Region { plane = pl, loops = l, circle = cr, Normal = pl.Normal }); } else open.Add(c);
             }
             while (open.Count > 0)
             {
@@ -335,7 +341,19 @@ namespace Teigha.DatabaseServices
         double LoopLen(int i) => i == 0 && circle > 0 ? 2 * Math.PI * circle : loops[i].Select((p, k) => p.GetDistanceTo(loops[i][(k + 1) % loops[i].Count])).Sum();
         public double Area => loops.Count == 0 ? 0 : LoopArea(0) - Enumerable.Range(1, loops.Count - 1).Sum(LoopArea);
         public double Perimeter => Enumerable.Range(0, loops.Count).Sum(LoopLen);
-        public Point2d Centroid2 { get { double a = 0, x = 0, y = 0; for (int i = 0; i < loops.Count; i++) { var s = LoopArea(i) * (i == 0 ? 1 : -1); var c = Body.Centroid(loops[i]); a += s; x += c.X * s; y += c.Y * s; } return a == 0 ? Point2d.Origin : new Point2d(x / a, y / a); } }
+        public Point2d Centroid2 { get { double a = 0, x = 0, y = 0; for (int i = 0; i < loops.Count; i++) { var s = LoopArea(i) * (i == 0 ? 1 : -1); var c = SolidBody.Centroid(loops[i]); a += s; x += c.X * s; y += c.Y * s; } return a == 0 ? Point2d.Origin : new Point2d(x / a, y / a); } }
+        internal override BrepBody BrepBody()
+        {
+            if (loops.Count == 0) return null; var f = new BrepFace { Surface = plane }; int id = 1;
+            for (int i = 0; i < loops.Count; i++)
+            {
+                var w = loops[i].Select(p => plane.ToWorld(p)).ToList(); var l = new List<(Curve3d, int)>();
+                if (i == 0 && circle > 0) l.Add((new CircularArc3d(plane.ToWorld(SolidBody.Centroid(loops[0])), plane.Normal, circle), id++));
+                else for (int k = 0; k < w.Count; k++) l.Add((new LineSegment3d(w[k], w[(k + 1) % w.Count]), id++));
+                f.Loops.Add(l);
+            }
+            var b = new BrepBody(); b.Faces.Add(f); return b;
+        }
         public RegionAreaProperties AreaProperties(ref Point3d origin, ref Vector3d xAxis, ref Vector3d yAxis)
         {
             var c = plane.ToWorld(Centroid2) - origin; return new RegionAreaProperties(Area, Perimeter, new Point2d(c.DotProduct(xAxis.GetNormal()), c.DotProduct(yAxis.GetNormal())));
@@ -345,8 +363,8 @@ namespace Teigha.DatabaseServices
             if (other == null || other.loops.Count == 0) return; W();
             var mine = loops.Count == 0 ? new List<Point2d>() : loops[0].Select(p => p).ToList();
             var theirs = other.loops.Select(l => l.Select(p => plane.ToPlane(other.plane.ToWorld(p))).ToList()).ToList();
-            bool inside = loops.Count > 0 && theirs[0].All(p => Body.Inside(mine, p)); bool contains = loops.Count > 0 && mine.All(p => Body.Inside(theirs[0], p));
-            bool apart = !inside && !contains && !theirs[0].Any(p => Body.Inside(mine, p)) && !mine.Any(p => Body.Inside(theirs[0], p));
+            bool inside = loops.Count > 0 && theirs[0].All(p => SolidBody.Inside(mine, p)); bool contains = loops.Count > 0 && mine.All(p => SolidBody.Inside(theirs[0], p));
+            bool apart = !inside && !contains && !theirs[0].Any(p => SolidBody.Inside(mine, p)) && !mine.Any(p => SolidBody.Inside(theirs[0], p));
             switch (op)
             {
                 case BooleanOperationType.BoolSubtract: if (inside) { loops.Add(theirs[0]); } else if (contains) { loops.Clear(); circle = -1; } else if (!apart) throw new Exception(ErrorStatus.NotImplementedYet); break;
@@ -355,12 +373,12 @@ namespace Teigha.DatabaseServices
             }
             other.loops = new(); other.circle = -1;
         }
-        internal override IEnumerable<Point3d> ExtPts() => loops.Count == 0 ? Enumerable.Empty<Point3d>() : circle > 0 ? new[] { -1.0, 1 }.SelectMany(s => new[] { plane.ToWorld(Body.Centroid(loops[0])) + plane.XAxis * circle * s, plane.ToWorld(Body.Centroid(loops[0])) + plane.YAxis * circle * s }) : loops.SelectMany(l => l).Select(p => plane.ToWorld(p));
+        internal override IEnumerable<Point3d> ExtPts() => loops.Count == 0 ? Enumerable.Empty<Point3d>() : circle > 0 ? new[] { -1.0, 1 }.SelectMany(s => new[] { plane.ToWorld(SolidBody.Centroid(loops[0])) + plane.XAxis * circle * s, plane.ToWorld(SolidBody.Centroid(loops[0])) + plane.YAxis * circle * s }) : loops.SelectMany(l => l).Select(p => plane.ToWorld(p));
         internal override IEnumerable<Entity> ExplodeParts()
         {
             for (int i = 0; i < loops.Count; i++)
             {
-                if (i == 0 && circle > 0) { yield return new Circle(plane.ToWorld(Body.Centroid(loops[0])), plane.Normal, circle) { Layer = Layer }; continue; }
+                if (i == 0 && circle > 0) { yield return new Circle(plane.ToWorld(SolidBody.Centroid(loops[0])), plane.Normal, circle) { Layer = Layer }; continue; }
                 var l = loops[i]; for (int k = 0; k < l.Count; k++) yield return new Line(plane.ToWorld(l[k]), plane.ToWorld(l[(k + 1) % l.Count])) { Layer = Layer };
             }
         }
@@ -383,7 +401,7 @@ namespace Teigha.DatabaseServices
 
     public class Surface : Entity
     {
-        internal Body body;
+        internal SolidBody body;
         public double GetArea() => body == null ? 0 : body.Faces().Sum(f => f.loops.Sum(l => AreaOf(l)));
         static double AreaOf(List<Point3d> l) { var n = Vector3d.XAxis * 0; for (int i = 0; i < l.Count; i++) n += l[i].GetAsVector().CrossProduct(l[(i + 1) % l.Count].GetAsVector()); return n.Length / 2; }
         protected internal override Extents3d Bounds() => body == null ? throw new Exception(ErrorStatus.NullExtents) : body.Ext;
@@ -421,97 +439,5 @@ namespace Teigha.DatabaseServices
         public void SetGenerationOptions(SectionType t, SectionGeneration g) => gen[t] = g;
         public bool Visibility(SectionType t, SectionGeometry g) => !visible.TryGetValue((t, g), out var v) || v;
         public void SetVisibility(SectionType t, SectionGeometry g, bool v) => visible[(t, g)] = v;
-    }
-}
-namespace Teigha.BoundaryRepresentation
-{
-    using Teigha.DatabaseServices;
-    public enum PointContainment { Inside = 0, OutSide = 1, OnBoundary = 2 }
-    public enum LoopType { LoopUnclassified = 0, LoopExterior = 1, LoopInterior = 2, LoopWinding = 3 }
-    public class BrepEntity : DisposableWrapper
-    {
-        internal BrepEntity() { }
-        public bool IsNull { get; internal set; }
-        public FullSubentityPath SubentityPath { get; internal set; } = FullSubentityPath.Null;
-    }
-    public class Vertex : BrepEntity { public Point3d Point { get; internal set; } public double GetDistanceTo(Point3d p) => Point.DistanceTo(p); }
-    public class Edge : BrepEntity
-    {
-        internal Curve3d curve;
-        public Curve3d Curve => curve;
-        public bool IsOrientToCurve => true;
-        public Vertex Vertex1 => new Vertex { Point = curve.StartPoint };
-        public Vertex Vertex2 => new Vertex { Point = curve.EndPoint };
-    }
-    public class BoundaryLoop : BrepEntity
-    {
-        internal List<Edge> edges = new();
-        public LoopType LoopType { get; internal set; }
-        public IEnumerable<Edge> Edges => edges;
-        public IEnumerable<Vertex> Vertices => edges.Select(e => e.Vertex1);
-    }
-    public class Face : BrepEntity
-    {
-        internal List<BoundaryLoop> loops = new(); internal Func<Point3d, bool> inside; internal Func<Point3d, bool> onBoundary; internal Teigha.Geometry.Surface surface;
-        public IEnumerable<BoundaryLoop> Loops => loops;
-        public Teigha.Geometry.Surface Surface => surface;
-        public bool IsOrientToSurface => true;
-        public BrepEntity GetPointContainment(Point3d p, out PointContainment containment)
-        {
-            containment = onBoundary(p) ? PointContainment.OnBoundary : inside(p) ? PointContainment.Inside : PointContainment.OutSide;
-            return new BrepEntity { IsNull = containment == PointContainment.OutSide };
-        }
-    }
-    public class Shell : BrepEntity { }
-    public class Complex : BrepEntity { }
-    public class Brep : DisposableWrapper
-    {
-        readonly Entity ent; readonly List<Face> faces = new();
-        public Brep(Entity entity)
-        {
-            ent = entity;
-            if (entity is Region r)
-            {
-                var f = new Face { surface = r.plane };
-                for (int i = 0; i < r.loops.Count; i++)
-                {
-                    var l = new BoundaryLoop { LoopType = i == 0 ? LoopType.LoopExterior : LoopType.LoopInterior }; var w = r.loops[i].Select(p => r.plane.ToWorld(p)).ToList();
-                    if (i == 0 && r.circle > 0) l.edges.Add(new Edge { curve = new CircularArc3d(r.plane.ToWorld(Body.Centroid(r.loops[0])), r.plane.Normal, r.circle) });
-                    else for (int k = 0; k < w.Count; k++) l.edges.Add(new Edge { curve = new LineSegment3d(w[k], w[(k + 1) % w.Count]) });
-                    f.loops.Add(l);
-                }
-                f.inside = p => r.plane.DistanceTo(p) < 1e-7 && In(r, r.plane.ToPlane(p));
-                f.onBoundary = p => r.plane.DistanceTo(p) < 1e-7 && f.loops.SelectMany(l => l.edges).Any(e => e.curve.GetDistanceTo(p) < 1e-7);
-                faces.Add(f);
-            }
-            else if (entity is Solid3d s && s.body != null)
-            {
-                int n = 1;
-                foreach (var (planar, loops, edges) in s.body.Faces())
-                {
-                    var f = new Face { SubentityPath = new FullSubentityPath(new[] { s.ObjectId }, new SubentityId(SubentityType.Face, n++)) };
-                    var l = new BoundaryLoop { LoopType = LoopType.LoopExterior }; l.edges.AddRange(edges.Select(c => new Edge { curve = c })); f.loops.Add(l);
-                    if (planar && loops.Count > 0 && loops[0].Count > 2) f.surface = new Plane(loops[0][0], (loops[0][1] - loops[0][0]).CrossProduct(loops[0][2] - loops[0][1]));
-                    f.inside = p => false; f.onBoundary = p => false; faces.Add(f);
-                }
-            }
-            else IsNull = true;
-        }
-        static bool In(Region r, Point2d q) => r.circle > 0 ? q.GetDistanceTo(Body.Centroid(r.loops[0])) < r.circle - 1e-9 : Body.Inside(r.loops[0], q) && !r.loops.Skip(1).Any(l => Body.Inside(l, q));
-        public bool IsNull { get; }
-        public IEnumerable<Face> Faces => faces;
-        public bool CheckEntity() => !IsNull && (ent is not Solid3d s || !s.IsNull);
-        public BrepEntity GetPointContainment(Point3d p, out PointContainment containment)
-        {
-            if (ent is Solid3d s && s.body != null)
-            {
-                bool a = s.body.Contains(p); int near = 0; const double h = 1e-6;
-                foreach (var d in new[] { Vector3d.XAxis, Vector3d.YAxis, Vector3d.ZAxis }) { if (s.body.Contains(p + d * h) != a || s.body.Contains(p - d * h) != a) near++; }
-                containment = near > 0 ? PointContainment.OnBoundary : a ? PointContainment.Inside : PointContainment.OutSide;
-                return new BrepEntity { IsNull = containment == PointContainment.OutSide };
-            }
-            foreach (var f in faces) { var r = f.GetPointContainment(p, out containment); if (containment != PointContainment.OutSide) return r; }
-            containment = PointContainment.OutSide; return new BrepEntity { IsNull = true };
-        }
     }
 }

@@ -430,7 +430,25 @@ namespace Teigha.DatabaseServices
         public void SetBackgroundColorNone(bool none, int rowTypes) { foreach (var r in R(rowTypes)) r.BackgroundNone = none; }
         public string Format(DatabaseServices.RowType t) => R1(t).Format;
         public void SetFormat(string f, int rowTypes) { foreach (var r in R(rowTypes)) r.Format = f; }
-        public void SetDataType(DataType d, UnitType u, int rowTypes) { foreach (var r in R(rowTypes)) r.Type = new DataTypeParameter(d, u); }
+        public DatabaseServices.DataType DataType(DatabaseServices.RowType t) => R1(t).Type.DataType;
+        public DatabaseServices.UnitType UnitType(DatabaseServices.RowType t) => R1(t).Type.UnitType;
+        static DatabaseServices.RowType Of(string cellStyle) => cellStyle == "_TITLE" ? DatabaseServices.RowType.TitleRow : cellStyle == "_HEADER" ? DatabaseServices.RowType.HeaderRow : DatabaseServices.RowType.DataRow;
+        public double TextHeight(string cellStyle) => TextHeight(Of(cellStyle));
+        public ObjectId TextStyle(string cellStyle) => TextStyle(Of(cellStyle));
+        public CellAlignment Alignment(string cellStyle) => Alignment(Of(cellStyle));
+        public Teigha.Colors.Color Color(string cellStyle) => Color(Of(cellStyle));
+        public Teigha.Colors.Color BackgroundColor(string cellStyle) => BackgroundColor(Of(cellStyle));
+        public bool IsBackgroundColorNone(string cellStyle) => IsBackgroundColorNone(Of(cellStyle));
+        public string Format(string cellStyle) => Format(Of(cellStyle));
+        public DatabaseServices.DataType DataType(string cellStyle) => DataType(Of(cellStyle));
+        public DatabaseServices.UnitType UnitType(string cellStyle) => UnitType(Of(cellStyle));
+        public Teigha.Colors.Color GridColor(GridLineType g, string cellStyle) => GridColor(g, Of(cellStyle));
+        public LineWeight GridLineWeight(GridLineType g, string cellStyle) => GridLineWeight(g, Of(cellStyle));
+        public bool GridVisibility(GridLineType g, string cellStyle) => GridVisibility(g, Of(cellStyle));
+        public ObjectId GridLinetype(GridLineType g, string cellStyle) => GridLinetype(g, Of(cellStyle));
+        public DatabaseServices.GridLineStyle GridLineStyle(GridLineType g, string cellStyle) => GridLineStyle(g, Of(cellStyle));
+        public double GridDoubleLineSpacing(GridLineType g, string cellStyle) => GridDoubleLineSpacing(g, Of(cellStyle));
+        public void SetDataType(DatabaseServices.DataType d, DatabaseServices.UnitType u, int rowTypes) { foreach (var r in R(rowTypes)) r.Type = new DataTypeParameter(d, u); }
         public Teigha.Colors.Color GridColor(GridLineType g, DatabaseServices.RowType t) => R1(t).Grid(g).Color;
         public void SetGridColor(Teigha.Colors.Color c, int gridTypes, int rowTypes) { foreach (var r in R(rowTypes)) foreach (var g in Grids(gridTypes)) r.Grid(g).Color = c; }
         public LineWeight GridLineWeight(GridLineType g, DatabaseServices.RowType t) => R1(t).Grid(g).Weight;

@@ -30,6 +30,12 @@ namespace Teigha.DatabaseServices
         internal static string Plain(string s) => s == null ? "" : Regex.Replace(Regex.Replace(s, @"\\[A-Za-z][^;\\{}]*;|\\P|[{}]", m => m.Value == "\\P" ? "\n" : ""), @"%<[^>]*>%", "");
     }
 
+    internal static class TextStyles
+    {
+        internal static string Name(ObjectId id) => (id.Peek() as SymbolTableRecord)?.Name ?? "";
+        internal static ObjectId Id(Database db, string name) => db != null && db.TextStyleTable.Has(name) ? db.TextStyleTable[name] : throw new Teigha.Runtime.Exception(Teigha.Runtime.ErrorStatus.KeyNotFound, name);
+    }
+
     public class DBText : Entity
     {
         public string TextString { get; set; } = "";
@@ -42,6 +48,7 @@ namespace Teigha.DatabaseServices
         public double Thickness { get; set; }
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public ObjectId TextStyleId { get; set; }
+        public string TextStyleName { get => TextStyles.Name(TextStyleId); set => TextStyleId = TextStyles.Id(db, value); }
         public TextHorizontalMode HorizontalMode { get; set; }
         public TextVerticalMode VerticalMode { get; set; }
         public TextHorizontalMode Justify { get => HorizontalMode; set => HorizontalMode = value; }
@@ -115,6 +122,7 @@ namespace Teigha.DatabaseServices
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public Vector3d Direction { get => new Vector3d(Math.Cos(Rotation), Math.Sin(Rotation), 0); set => Rotation = Math.Atan2(value.Y, value.X); }
         public ObjectId TextStyleId { get; set; }
+        public string TextStyleName { get => TextStyles.Name(TextStyleId); set => TextStyleId = TextStyles.Id(db, value); }
         public AttachmentPoint Attachment { get; set; } = AttachmentPoint.TopLeft;
         public FlowDirection FlowDirection { get; set; } = FlowDirection.LeftToRight;
         public double LineSpacingFactor { get; set; } = 1;

@@ -31,7 +31,6 @@ namespace Teigha.DatabaseServices
         public Point3d GetPointAtDist(double d) => GetPointAtParameter(GetParameterAtDistance(d));
         internal virtual double ClosestParam(Point3d p) => Num.Closest(GetPointAtParameter, StartParam, EndParam, p, Pieces * 4);
         public virtual double GetParameterAtPoint(Point3d p) { var t = ClosestParam(p); if (GetPointAtParameter(t).DistanceTo(p) > 1e-6 * Math.Max(1, p.GetAsVector().Length)) throw new Exception(ErrorStatus.InvalidInput, "Point is not on curve"); return t; }
-        public double GetDistAtPoint(Point3d p) => GetDistanceAtParameter(GetParameterAtPoint(p));
         public Point3d GetClosestPointTo(Point3d p, bool extend) => extend ? ClosestExtended(p) : GetPointAtParameter(ClosestParam(p));
         internal virtual Point3d ClosestExtended(Point3d p) => GetPointAtParameter(ClosestParam(p));
         public Point3d GetClosestPointTo(Point3d p, Vector3d direction, bool extend)
@@ -97,8 +96,6 @@ namespace Teigha.DatabaseServices
         internal virtual IEnumerable<Curve> Offset(double d) => throw new Exception(ErrorStatus.NotImplementedYet);
         public DBObjectCollection GetOffsetCurves(double offsetDist) { var r = new DBObjectCollection(); foreach (var c in Offset(offsetDist)) r.Add(c); return r; }
         public DBObjectCollection GetOffsetCurvesGivenPlaneNormal(Vector3d normal, double offsetDist) { var pl = GetPlaneOrNull(); var d = pl != null && pl.Normal.DotProduct(normal) < 0 ? -offsetDist : offsetDist; return GetOffsetCurves(d); }
-        public virtual Curve GetOrthoProjectedCurve(Plane p) { var pts = Samples().Select(q => q.OrthoProject(p)); return new Polyline3d(Poly3dType.SimplePoly, new Point3dCollection(pts), false); }
-        public virtual Curve GetProjectedCurve(Plane p, Vector3d dir) { var pts = Samples().Select(q => q.Project(p, dir)); return new Polyline3d(Poly3dType.SimplePoly, new Point3dCollection(pts), false); }
         public virtual void ReverseCurve() => throw new Exception(ErrorStatus.NotImplementedYet);
         internal static Vector3d Side(Vector3d tangent, Vector3d normal) => tangent.CrossProduct(normal).GetNormal();
     }
@@ -213,7 +210,6 @@ namespace Teigha.DatabaseServices
         public double StartAngle { get => sa; set => sa = Num.NormAngle(value); }
         public double EndAngle { get => ea; set => ea = Num.NormAngle(value); }
         public double TotalAngle => ea > sa ? ea - sa : ea - sa + 2 * Math.PI;
-        public double ArcLength => TotalAngle * Radius;
         internal Vector3d X => Plane.Arbitrary(Normal);
         internal Vector3d Y => Normal.CrossProduct(X);
         public override double StartParam => sa;
@@ -278,8 +274,6 @@ namespace Teigha.DatabaseServices
         public override double EndParam => ea;
         public override Point3d GetPointAtParameter(double t) => Center + MajorAxis * Math.Cos(t) + MinorAxis * Math.Sin(t);
         public override Vector3d GetFirstDerivative(double t) => MajorAxis * -Math.Sin(t) + MinorAxis * Math.Cos(t);
-        public double GetParameterAtAngle(double angle) => Math.Atan2(Math.Sin(angle) / RadiusRatio, Math.Cos(angle));
-        public double GetAngleAtParameter(double p) => Math.Atan2(Math.Sin(p) * RadiusRatio, Math.Cos(p));
         public override bool Closed { get => Math.Abs(ea - sa - 2 * Math.PI) < 1e-10; set { } }
         public override double Area => Closed ? Math.PI * MajorRadius * MinorRadius : base.Area;
         public override Curve3d GetGeCurve() => new EllipticalArc3d(Center, MajorAxis, MinorAxis, MajorRadius, MinorRadius, sa, ea);

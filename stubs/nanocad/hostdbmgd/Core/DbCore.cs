@@ -22,20 +22,13 @@ namespace Teigha.DatabaseServices
         public bool IsErased => erased;
         public bool IsWriteEnabled => writeEnabled || db == null;
         public bool IsReadEnabled => true;
-        public bool IsNotifyEnabled => false;
         public bool IsNewObject => isNew;
-        public bool IsModified => writeEnabled;
-        public bool IsPersistent => !ObjectId.IsNull;
-        public bool IsUndoing => false;
-        public bool IsAProxy => false;
         public virtual bool HasFields => false;
         public AnnotativeStates Annotative { get; set; } = AnnotativeStates.NotApplicable;
         public DuplicateRecordCloning MergeStyle { get; set; } = DuplicateRecordCloning.Ignore;
         internal void W() { db?.TransactionManager.TopTransaction?.Touch(this); }
         public void UpgradeOpen() { W(); writeEnabled = true; }
         public void DowngradeOpen() { writeEnabled = false; }
-        public void UpgradeFromNotify() { }
-        public void DowngradeToNotify(bool wasWritable) { }
         public void Close() { writeEnabled = false; }
         public void Cancel() { }
         public void Erase() => Erase(true);
@@ -47,7 +40,6 @@ namespace Teigha.DatabaseServices
         }
         public ObjectId ExtensionDictionary => db == null || xdict == 0 ? ObjectId.Null : new ObjectId(db, xdict);
         public void CreateExtensionDictionary() { if (xdict != 0 && db.Find(xdict) is DBObject d && !d.erased) return; if (db == null) throw new Exception(ErrorStatus.NotInDatabase); W(); var x = new DBDictionary(); db.AddObject(x, this); xdict = x.handle; }
-        public void ReleaseExtensionDictionary() { var d = db?.Find(xdict) as DBDictionary; if (d != null && d.Count > 0) return; W(); if (d != null) d.Erase(); xdict = 0; }
         public ResultBuffer XData
         {
             get => xdata == null || xdata.Count == 0 ? null : new ResultBuffer(xdata.ToArray());
@@ -65,7 +57,6 @@ namespace Teigha.DatabaseServices
             foreach (var v in l) { if (v.TypeCode == 1001 || r.Count == 0) r.Add(new List<TypedValue>()); r[^1].Add(v); }
             return r;
         }
-        public ResultBuffer GetXDataForApplication(string app) { var g = Groups(xdata).FirstOrDefault(c => string.Equals(c[0].Value as string, app, StringComparison.OrdinalIgnoreCase)); return g == null ? null : new ResultBuffer(g.ToArray()); }
         public ObjectIdCollection GetPersistentReactorIds() => new ObjectIdCollection((reactors ?? new List<long>()).Select(h => new ObjectId(db, h)));
         public void AddPersistentReactor(ObjectId id) { W(); (reactors ??= new()).Add(id.H); }
         public void RemovePersistentReactor(ObjectId id) { W(); reactors?.Remove(id.H); }
@@ -87,7 +78,6 @@ namespace Teigha.DatabaseServices
         {
             newObject.db = db; newObject.handle = handle; newObject.owner = owner; if (keepXData) newObject.xdata = xdata; if (keepExtDict) newObject.xdict = xdict; db.objs[handle] = newObject; db = null;
         }
-        public void SetXDataForApplication(ResultBuffer rb) => XData = rb;
         public override string ToString() => GetType().Name + " " + Handle;
     }
     public partial class Database : DisposableWrapper
@@ -125,12 +115,10 @@ namespace Teigha.DatabaseServices
         public ObjectId GetObjectId(bool createIfNotFound, Handle h, int identifier) => objs.ContainsKey(h.Value) ? new ObjectId(this, h.Value) : createIfNotFound ? new ObjectId(this, h.Value) : throw new Exception(ErrorStatus.KeyNotFound);
         public Handle Handseed => new Handle(seed);
         public IEnumerable<DBObject> Objects => objs.Values;
-        public bool IsNull => false;
         public bool IsPartiallyOpened => false;
         public Guid FingerprintGuid { get; set; } = Guid.NewGuid();
         public Guid VersionGuid { get; set; } = Guid.NewGuid();
         public string Filename { get; internal set; } = "";
-        public DwgVersion OriginalFileVersion { get; internal set; } = DwgVersion.AC1032;
         public SecurityParameters SecurityParameters => null;
         public void CloseInput(bool closeFile) { }
         internal void MarkSaved() { }
@@ -146,15 +134,11 @@ namespace Teigha.DatabaseServices
         public Transaction StartTransaction() { var t = new Transaction(this); stack.Add(t); return t; }
         public OpenCloseTransaction StartOpenCloseTransaction() { var t = new OpenCloseTransaction(this); stack.Add(t); return t; }
         public Transaction TopTransaction => stack.Count == 0 ? null : stack[^1];
-        public int NumberOfActiveTransactions => stack.Count;
         public DBObject GetObject(ObjectId id, OpenMode mode) => GetObject(id, mode, false, false);
         public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased) => GetObject(id, mode, openErased, false);
         public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased, bool force) => (TopTransaction ?? throw new Exception(ErrorStatus.NoActiveTransactions)).GetObject(id, mode, openErased, force);
         public void AddNewlyCreatedDBObject(DBObject o, bool add) => TopTransaction?.AddNewlyCreatedDBObject(o, add);
         internal DBObject Open(ObjectId id, OpenMode mode, bool openErased) { var o = Transaction.Resolve(db, id, openErased); if (mode == OpenMode.ForWrite) o.writeEnabled = true; return o; }
-        public void QueueForGraphicsFlush() { }
-        public void FlushGraphics() { }
-        public void EnableGraphicsFlush(bool enable) { }
     }
     public class Transaction : DisposableWrapper
     {
@@ -185,7 +169,6 @@ namespace Teigha.DatabaseServices
             if (o == null) throw new Exception(ErrorStatus.NullPtr);
             if (add) { if (o.db == null) throw new Exception(ErrorStatus.NotInDatabase); Added(o); }
         }
-        public DBObjectCollection GetAllObjects() { var c = new DBObjectCollection(); foreach (var o in opened) c.Add(o); return c; }
         void Close()
         {
             done = true; tm.stack.Remove(this);

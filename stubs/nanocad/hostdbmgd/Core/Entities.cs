@@ -29,14 +29,11 @@ namespace Teigha.DatabaseServices
         public Transparency Transparency { get => transparency; set { W(); transparency = value; } }
         public ObjectId MaterialId { get => material == 0 || db == null ? ObjectId.Null : new ObjectId(db, material); set => material = value.H; }
         public string Material => MaterialId.IsNull ? "ByLayer" : "";
-        public ObjectId PlotStyleNameId { get => plotStyle == 0 || db == null ? ObjectId.Null : new ObjectId(db, plotStyle); set => plotStyle = value.H; }
+        public PlotStyleDescriptor PlotStyleNameId { get => new PlotStyleDescriptor(plotStyle == 0 ? PlotStyleNameType.PlotStyleNameByLayer : PlotStyleNameType.PlotStyleNameById, plotStyle == 0 || db == null ? ObjectId.Null : new ObjectId(db, plotStyle)); set => plotStyle = value.Id.H; }
         public string PlotStyleName { get; set; } = "ByLayer";
         public ObjectId BlockId => OwnerId;
         public string BlockName => (Owner as BlockTableRecord)?.Name ?? "";
-        public bool CastShadows { get; set; }
-        public bool ReceiveShadows { get; set; }
         public bool IsPlanar => GetPlaneOrNull() != null;
-        public bool CloneMeForDragging => true;
         public void SetDatabaseDefaults() => SetDatabaseDefaults(db ?? HostApplicationServices.WorkingDatabase);
         public void SetDatabaseDefaults(Database d) { if (d == null) return; layer = (d.Clayer.Peek() as SymbolTableRecord)?.name ?? "0"; linetype = (d.Celtype.Peek() as SymbolTableRecord)?.name ?? "ByLayer"; color = d.Cecolor; lineWeight = d.Celweight; ltScale = d.Celtscale; }
         public void SetPropertiesFrom(Entity e) { W(); layer = e.layer; linetype = e.linetype; color = e.color; lineWeight = e.lineWeight; ltScale = e.ltScale; transparency = e.transparency; visible = e.visible; material = e.material; plotStyle = e.plotStyle; }
@@ -45,9 +42,7 @@ namespace Teigha.DatabaseServices
         internal virtual IEnumerable<Point3d> ExtPts() => Enumerable.Empty<Point3d>();
         protected internal virtual void Transform(Matrix3d m) => throw new Exception(ErrorStatus.NotApplicable);
         public Extents3d GeometricExtents => Bounds();
-        public Extents3d? Bounds2 => null;
         public virtual void TransformBy(Matrix3d m) { W(); Transform(m); }
-        public Entity GetTransformedCopy(Matrix3d m) { var c = (Entity)Clone(); c.Transform(m); return c; }
         public void XDataTransformBy(Matrix3d m)
         {
             if (xdata == null) return; W();
@@ -63,23 +58,22 @@ namespace Teigha.DatabaseServices
         }
         public void RecordGraphicsModified(bool setModified) { }
         public void Draw() { }
-        public void Highlight() { }
-        public void Unhighlight() { }
         public virtual void Explode(DBObjectCollection entitySet) { foreach (var e in ExplodeParts()) entitySet.Add(e); }
         internal virtual IEnumerable<Entity> ExplodeParts() => throw new Exception(ErrorStatus.NotApplicable);
         internal Plane GetPlaneOrNull() { var pts = (this is Curve c ? c.Samples() : ExtPts()).ToArray(); if (pts.Length == 0) return null; var p = Plane.Fit(pts); return pts.All(q => p.DistanceTo(q) < 1e-7 * Math.Max(1, q.GetAsVector().Length)) ? p : null; }
         public virtual Plane GetPlane() => GetPlaneOrNull() ?? throw new Exception(ErrorStatus.NotApplicable);
         public virtual void GetStretchPoints(Point3dCollection pts) { foreach (var p in GripPts()) pts.Add(p); }
-        public void GetGripPoints(Point3dCollection pts, IntegerCollection snapModes, IntegerCollection geomIds) => GetStretchPoints(pts);
         internal virtual IEnumerable<Point3d> GripPts() => ExtPts();
         public virtual void MoveStretchPointsAt(IntegerCollection indices, Vector3d offset) { W(); MoveGrips(indices.ToArray(), offset); }
-        public void MoveGripPointsAt(IntegerCollection indices, Vector3d offset) => MoveStretchPointsAt(indices, offset);
         internal virtual void MoveGrips(int[] idx, Vector3d v) { if (idx.Length > 0) Transform(Matrix3d.Displacement(v)); }
         public void IntersectWith(Entity other, Intersect mode, Point3dCollection points, IntPtr thisGsMarker, IntPtr otherGsMarker) => Isect.Run(this, other, mode, null, points);
         public void IntersectWith(Entity other, Intersect mode, Point3dCollection points, long thisGsMarker, long otherGsMarker) => Isect.Run(this, other, mode, null, points);
         public void IntersectWith(Entity other, Intersect mode, Plane projectionPlane, Point3dCollection points, IntPtr thisGsMarker, IntPtr otherGsMarker) => Isect.Run(this, other, mode, projectionPlane, points);
         public void IntersectWith(Entity other, Intersect mode, Plane projectionPlane, Point3dCollection points, long thisGsMarker, long otherGsMarker) => Isect.Run(this, other, mode, projectionPlane, points);
         public ObjectId[] GetObjectIds() => new[] { ObjectId };
+        public virtual FullSubentityPath[] GetSubentityPathsAtGraphicsMarker(SubentityType type, IntPtr gsMarker, Point3d pickPoint, Matrix3d viewTransform, ObjectId[] containers) => new FullSubentityPath[0];
+        public virtual List<IntPtr> GetGraphicsMarkersAtSubentityPathIntPtr(FullSubentityPath path) => path.SubentId.Type == SubentityType.Null ? new List<IntPtr>() : new List<IntPtr> { path.SubentId.IndexPtr };
+        public virtual Entity GetSubentity(FullSubentityPath path) => null;
         internal virtual void OnAppendedEntity() { }
     }
     public partial class DBObject { internal virtual void OnAppended() { } }
@@ -136,6 +130,9 @@ namespace Teigha.DatabaseServices
     {
         public string PropertyName { get; set; } = ""; public object Value { get; set; } public bool ReadOnly { get; set; } public bool Show { get; set; } = true; public string Description { get; set; } = ""; public string UnitsType { get; set; } = "";
         public object[] GetAllowedValues() => new object[0];
+        public ObjectId BlockId { get; set; }
+        public short PropertyTypeCode { get; set; }
+        public bool VisibleInCurrentVisibilityState { get; set; } = true;
     }
     public class DynamicBlockReferencePropertyCollection : List<DynamicBlockReferenceProperty>, IDisposable { public void Dispose() { } }
     public partial class BlockReference : Entity
@@ -172,9 +169,6 @@ namespace Teigha.DatabaseServices
         protected internal override void Transform(Matrix3d m) { BlockTransform = m * BlockTransform; foreach (var h in attrs) if (db?.Find(h) is Entity a) { a.W(); a.Transform(m); } }
         internal override IEnumerable<Point3d> GripPts() => new[] { Position };
         internal override IEnumerable<Entity> ExplodeParts() { var m = BlockTransform; foreach (var x in Btr?.Entities() ?? Enumerable.Empty<Entity>()) { if (x is AttributeDefinition) continue; var c = (Entity)x.Clone(); if (c.layer == "0") c.layer = layer; c.Transform(m); yield return c; } }
-        public void ExplodeToOwnerSpace() { var o = Owner as BlockTableRecord ?? throw new Exception(ErrorStatus.NotInDatabase); foreach (var e in ExplodeParts().ToList()) o.AppendEntity(e); }
-        public void RecordGraphicsModified2() { }
-        public void ResetBlock() { }
         public void ConvertToStaticBlock() { }
         public void ConvertToStaticBlock(string name) { }
     }
@@ -213,15 +207,14 @@ namespace Teigha.DatabaseServices
         public double CustomScale { get => ViewHeight == 0 ? 1 : Height / ViewHeight; set { if (value != 0) ViewHeight = Height / value; } }
         public StandardScaleType StandardScale { get; set; } = StandardScaleType.CustomScale;
         public ObjectId VisualStyleId { get; set; }
-        public bool GridOn { get; set; }
-        public bool UcsFollowModeOn { get; set; }
         public void FreezeLayersInViewport(IEnumerator layerIds) { W(); while (layerIds.MoveNext()) if (layerIds.Current is ObjectId id && !frozen.Contains(id.H)) frozen.Add(id.H); }
-        public void ThawLayersInViewport(IEnumerator layerIds) { W(); while (layerIds.MoveNext()) if (layerIds.Current is ObjectId id) frozen.Remove(id.H); }
         public void ThawAllLayersInViewport() { W(); frozen.Clear(); }
-        public bool IsLayerFrozenInViewport(ObjectId id) => frozen.Contains(id.H);
         public ObjectIdCollection GetFrozenLayers() => new ObjectIdCollection(frozen.Select(h => new ObjectId(db, h)));
         internal override IEnumerable<Point3d> ExtPts() => new[] { CenterPoint - new Vector3d(Width / 2, Height / 2, 0), CenterPoint + new Vector3d(Width / 2, Height / 2, 0) };
         protected internal override void Transform(Matrix3d m) { var s = Vector3d.XAxis.TransformBy(m).Length; CenterPoint = CenterPoint.TransformBy(m); Width *= s; Height *= s; }
     }
+    public enum PlotStyleNameType { PlotStyleNameByLayer = 0, PlotStyleNameByBlock = 1, PlotStyleNameIsDictDefault = 2, PlotStyleNameById = 3 }
+    public struct PlotStyleDescriptor { public PlotStyleDescriptor(PlotStyleNameType type, ObjectId id) { Type = type; Id = id; } public PlotStyleNameType Type { get; } public ObjectId Id { get; } }
+    public class SequenceEnd : Entity { }
     public enum StandardScaleType { ScaleToFit = 0, CustomScale = 1, Scale1To1 = 2 }
 }

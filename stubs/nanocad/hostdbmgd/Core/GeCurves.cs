@@ -82,10 +82,19 @@ namespace Teigha.Geometry
         public double GetLength(double from, double to) => GetLength(from, to, 1e-9);
         public virtual double GetParameterOf(Point3d p) => Num.Closest(EvaluatePoint, Lo, Hi, p);
         public double GetParameterOf(Point3d p, Tolerance t) => GetParameterOf(p);
-        public double GetParameterAtLength(double from, double len, bool forward, double tol) { double a = from, b = forward ? Hi : Lo; for (int i = 0; i < 100; i++) { double m = (a + b) / 2; if (Math.Abs(GetLength(Math.Min(from, m), Math.Max(from, m))) < len) a = m; else b = m; } return (a + b) / 2; }
         public PointOnCurve3d GetClosestPointTo(Point3d p) => new PointOnCurve3d(this, GetParameterOf(p));
         public PointOnCurve3d GetClosestPointTo(Point3d p, Tolerance t) => GetClosestPointTo(p);
         public double GetDistanceTo(Point3d p) => EvaluatePoint(GetParameterOf(p)).DistanceTo(p);
+        public double GetDistanceTo(Curve3d other) { var p = GetClosestPointTo(other); return p[0].Point.DistanceTo(p[1].Point); }
+        public PointOnCurve3d[] GetClosestPointTo(Curve3d other) => GetClosestPointTo(other, Tolerance.Global);
+        public PointOnCurve3d[] GetClosestPointTo(Curve3d other, Tolerance t)
+        {
+            Interval A = GetInterval(), B = other.GetInterval(); double a0 = A.IsBoundedBelow ? A.LowerBound : -1e6, a1 = A.IsBoundedAbove ? A.UpperBound : 1e6; int n = Pieces * 8; double best = a0, bd = double.MaxValue;
+            for (int i = 0; i <= n; i++) { double s = a0 + (a1 - a0) * i / n; double d = other.GetDistanceTo(EvaluatePoint(s)); if (d < bd) { bd = d; best = s; } }
+            double h = (a1 - a0) / n, lo = Math.Max(a0, best - h), hi = Math.Min(a1, best + h), g = (Math.Sqrt(5) - 1) / 2;
+            for (int i = 0; i < 60; i++) { double x1 = hi - g * (hi - lo), x2 = lo + g * (hi - lo); if (other.GetDistanceTo(EvaluatePoint(x1)) < other.GetDistanceTo(EvaluatePoint(x2))) hi = x2; else lo = x1; }
+            double sa = (lo + hi) / 2; return new[] { new PointOnCurve3d(this, sa), new PointOnCurve3d(other, other.GetParameterOf(EvaluatePoint(sa))) };
+        }
         public double GetDistanceTo(Point3d p, Tolerance t) => GetDistanceTo(p);
         public override bool IsOn(Point3d p, Tolerance t) => GetDistanceTo(p) <= Math.Max(Tolerance.P(t), 1e-9);
         public virtual bool IsClosed() => StartPoint.IsEqualTo(EndPoint);
@@ -94,9 +103,7 @@ namespace Teigha.Geometry
         public virtual bool IsPlanar(out Plane plane) { var pts = Sample(16); var pl = Plane.Fit(pts); plane = pl; return pts.All(q => pl.DistanceTo(q) < 1e-8 * Math.Max(1, q.GetAsVector().Length)); }
         internal virtual int Pieces => 64;
         internal Point3d[] Sample(int n) { double a = Lo, b = Hi; if (double.IsInfinity(a)) a = -1e6; if (double.IsInfinity(b)) b = 1e6; return Enumerable.Range(0, n + 1).Select(i => EvaluatePoint(a + (b - a) * i / n)).ToArray(); }
-        public virtual Curve3d GetTrimmedOffset(double d, Vector3d normal, OffsetCurveExtensionType t) => throw new Teigha.Runtime.Exception(ErrorStatus.NotImplementedYet);
         public BoundBlock3d BoundBlock { get { var pts = Sample(Pieces * 4); return new BoundBlock3d(pts); } }
-        public BoundBlock3d GetGeomExtents() => BoundBlock;
         public virtual Curve3d GetReverseParameterCurve() => new PolylineCurve3d(new Point3dCollection(Sample(Pieces).Reverse().ToArray()));
     }
     public enum OffsetCurveExtensionType { Chamfer, Fillet, Extend }
@@ -112,8 +119,6 @@ namespace Teigha.Geometry
         public Curve3d Curve { get; }
         public double Parameter { get; }
         public Point3d Point => Curve.EvaluatePoint(Parameter);
-        public Point3d GetPoint() => Point;
-        public double GetParameter() => Parameter;
     }
     public abstract class LinearEntity3d : Curve3d
     {
@@ -236,22 +241,31 @@ namespace Teigha.Geometry
         public NurbCurve3d(Point3dCollection fitPoints, Tolerance tol) { FromFit(fitPoints.ToArray(), 3); }
         public NurbCurve3d(int degree, PolylineCurve3d fitPolyline, bool periodic) { FromFit(Enumerable.Range(0, fitPolyline.NumberOfFitPoints).Select(fitPolyline.FitPointAt).ToArray(), degree); }
         public NurbCurve3d(int degree, Point3dCollection fitPoints, bool periodic) { FromFit(fitPoints.ToArray(), degree); }
-        // interpolating fit: control points = fit points with clamped uniform knots of degree min(deg, n-1) (plain approximation)
+        // global interpolation of the fit points: chord-length parameters, averaged clamped knots, control points solved
         internal void FromFit(Point3d[] fit, int degree)
         {
-            Fit = fit.ToList(); int n = fit.Length; Deg = Math.Max(1, Math.Min(degree, n - 1)); Cp = fit.ToList(); W.Clear(); K.Clear();
-            for (int i = 0; i <= Deg; i++) K.Add(0); int inner = n - Deg - 1; for (int i = 1; i <= inner; i++) K.Add((double)i / (inner + 1)); for (int i = 0; i <= Deg; i++) K.Add(1);
+            Fit = fit.ToList(); int n = fit.Length; Deg = Math.Max(1, Math.Min(degree, n - 1)); W.Clear(); K.Clear(); Cp = fit.ToList(); if (n < 2) return;
+            var u = new double[n]; double tot = 0; for (int i = 1; i < n; i++) tot += fit[i].DistanceTo(fit[i - 1]);
+            for (int i = 1; i < n; i++) u[i] = tot == 0 ? (double)i / (n - 1) : u[i - 1] + fit[i].DistanceTo(fit[i - 1]) / tot; u[n - 1] = 1;
+            for (int i = 0; i <= Deg; i++) K.Add(0); for (int j = 1; j < n - Deg; j++) { double a = 0; for (int i = j; i < j + Deg; i++) a += u[i]; K.Add(a / Deg); } for (int i = 0; i <= Deg; i++) K.Add(1);
+            var A = new double[n, n]; for (int r = 0; r < n; r++) for (int c = 0; c < n; c++) { var unit = new List<double[]>(); for (int k = 0; k < n; k++) unit.Add(new[] { k == c ? 1.0 : 0.0 }); A[r, c] = DeBoor.Eval(Deg, K, unit, W, u[r], 1)[0]; }
+            var B = new double[n, 3]; for (int r = 0; r < n; r++) { B[r, 0] = fit[r].X; B[r, 1] = fit[r].Y; B[r, 2] = fit[r].Z; }
+            for (int c = 0; c < n; c++)
+            {
+                int p = c; for (int r = c + 1; r < n; r++) if (Math.Abs(A[r, c]) > Math.Abs(A[p, c])) p = r; if (Math.Abs(A[p, c]) < 1e-14) return;
+                for (int k = 0; k < n; k++) (A[c, k], A[p, k]) = (A[p, k], A[c, k]); for (int k = 0; k < 3; k++) (B[c, k], B[p, k]) = (B[p, k], B[c, k]);
+                for (int r = 0; r < n; r++) if (r != c) { double f = A[r, c] / A[c, c]; if (f == 0) continue; for (int k = 0; k < n; k++) A[r, k] -= f * A[c, k]; for (int k = 0; k < 3; k++) B[r, k] -= f * B[c, k]; }
+            }
+            Cp = Enumerable.Range(0, n).Select(i => new Point3d(B[i, 0] / A[i, i], B[i, 1] / A[i, i], B[i, 2] / A[i, i])).ToList();
         }
         public int Degree => Deg;
-        public int NumberOfControlPoints => Cp.Count;
-        public int NumberOfKnots => K.Count;
         public int NumberOfFitPoints => Fit.Count;
         public Point3d ControlPointAt(int i) => Cp[i];
         public Point3d FitPointAt(int i) => Fit[i];
         public double KnotAt(int i) => K[i];
         public double WeightAt(int i) => W.Count > i ? W[i] : 1;
         public bool IsRational => W.Count > 0 && W.Any(w => Math.Abs(w - 1) > 1e-12);
-        public Tolerance FitTolerance => Tolerance.Global;
+        public Tolerance FitTolerance { get; set; } = Tolerance.Global;
         public KnotCollection Knots { get { var k = new KnotCollection(); k.AddRange(K); return k; } }
         public override bool IsPeriodic(out double period) { period = Per ? GetInterval().Length : 0; return Per; }
         public void MakeClosed() { if (!IsClosed() && Cp.Count > 0) { Cp[Cp.Count - 1] = Cp[0]; } }
@@ -301,20 +315,22 @@ namespace Teigha.Geometry
     {
         readonly List<Point3d> pts = new(); readonly List<(double, double)> pars = new(); readonly List<Interval[]> overlaps = new();
         public CurveCurveIntersector3d(Curve3d a, Curve3d b, Vector3d planeNormal) : this(a, b, planeNormal, Tolerance.Global) { }
-        public CurveCurveIntersector3d(Curve3d a, Curve3d b, Vector3d planeNormal, Tolerance tol)
+        public CurveCurveIntersector3d(Curve3d a, Curve3d b, Interval ra, Interval rb, Vector3d planeNormal) : this(a, b, planeNormal, Tolerance.Global, ra, rb) { }
+        public CurveCurveIntersector3d(Curve3d a, Curve3d b, Interval ra, Interval rb, Vector3d planeNormal, Tolerance tol) : this(a, b, planeNormal, tol, ra, rb) { }
+        public CurveCurveIntersector3d(Curve3d a, Curve3d b, Vector3d planeNormal, Tolerance tol) : this(a, b, planeNormal, tol, null, null) { }
+        CurveCurveIntersector3d(Curve3d a, Curve3d b, Vector3d planeNormal, Tolerance tol, Interval ra, Interval rb)
         {
             if (a is LinearEntity3d la && b is LinearEntity3d lb && la.IsColinearTo(lb))
             {
                 var ia = a.GetInterval(); double s = a.GetParameterOf(b.StartPoint), e = a.GetParameterOf(b.EndPoint); double lo = Math.Max(ia.LowerBound, Math.Min(s, e)), hi = Math.Min(ia.UpperBound, Math.Max(s, e));
                 if (hi > lo + 1e-12) { overlaps.Add(new[] { new Interval(lo, hi, 1e-12), new Interval(b.GetParameterOf(a.EvaluatePoint(lo)), b.GetParameterOf(a.EvaluatePoint(hi)), 1e-12) }); return; }
             }
-            Interval A = a.GetInterval(), B = b.GetInterval();
+            Interval A = ra ?? a.GetInterval(), B = rb ?? b.GetInterval();
             double a0 = A.IsBoundedBelow ? A.LowerBound : -1e6, a1 = A.IsBoundedAbove ? A.UpperBound : 1e6, b0 = B.IsBoundedBelow ? B.LowerBound : -1e6, b1 = B.IsBoundedAbove ? B.UpperBound : 1e6;
             foreach (var (s, t) in Num.Intersect(a.EvaluatePoint, a0, a1, a.Pieces, b.EvaluatePoint, b0, b1, b.Pieces)) { pars.Add((s, t)); pts.Add(a.EvaluatePoint(s)); }
         }
         public int NumberOfIntersectionPoints => pts.Count;
         public Point3d GetIntersectionPoint(int i) => pts[i];
-        public double[] GetIntersectionParameters(int i) => new[] { pars[i].Item1, pars[i].Item2 };
         public int OverlapCount() => overlaps.Count;
         public Interval[] GetOverlapRanges(int i) => overlaps[i];
     }
@@ -470,7 +486,6 @@ namespace Teigha.Geometry
         public double DistanceTo(Point3d p) => Math.Abs((p - O).DotProduct(N));
         public double SignedDistanceTo(Point3d p) => (p - O).DotProduct(N);
         public Point3d ClosestPointTo(Point3d p) => p - N * (p - O).DotProduct(N);
-        public bool IsCoplanarTo(Plane p) => N.IsParallelTo(p.N) && DistanceTo(p.O) < 1e-9;
         public bool IsParallelTo(Plane p) => N.IsParallelTo(p.N);
         public override bool IsOn(Point3d p, Tolerance t) => DistanceTo(p) <= Math.Max(Tolerance.P(t), 1e-9);
         public Point3d[] IntersectWith(LinearEntity3d l) => l.IntersectWith(this);
@@ -498,9 +513,8 @@ namespace Teigha.Geometry
     public class ExternalBoundedSurface : Surface
     {
         internal Surface Inner; public ExternalBoundedSurface(Surface s) { Inner = s; }
-        public DisposableWrapper BaseSurface => new ExternalSurface(Inner);
+        public Surface BaseSurface => new ExternalSurface(Inner);
         public bool IsCylinder => Inner is Cylinder;
-        public bool IsSphere => Inner is Sphere;
         public override bool IsPlane => Inner is Plane;
     }
 }

@@ -137,7 +137,6 @@ namespace Teigha.Geometry
         public static Vector3d YAxis => new Vector3d(0, 1, 0);
         public static Vector3d ZAxis => new Vector3d(0, 0, 1);
         public double Length => Math.Sqrt(X * X + Y * Y + Z * Z);
-        public double LengthSqrd => X * X + Y * Y + Z * Z;
         public Vector3d GetNormal() { var l = Length; return l == 0 ? this : new Vector3d(X / l, Y / l, Z / l); }
         public Vector3d GetNormal(Tolerance t) => GetNormal();
         public Vector3d Normalize() => GetNormal();
@@ -148,7 +147,6 @@ namespace Teigha.Geometry
         public Vector3d GetPerpendicularVector() { var a = Math.Abs(X) < 1.0 / 64 && Math.Abs(Y) < 1.0 / 64 ? YAxis.CrossProduct(this) : ZAxis.CrossProduct(this); return a.GetNormal(); }
         public bool IsZeroLength() => Length <= 1e-10;
         public bool IsZeroLength(Tolerance t) => Length <= Tolerance.V(t);
-        public bool IsUnitLength() => Math.Abs(Length - 1) <= 1e-10;
         public bool IsEqualTo(Vector3d v) => IsEqualTo(v, Tolerance.Global);
         public bool IsEqualTo(Vector3d v, Tolerance t) => (this - v).Length <= Tolerance.V(t);
         public bool IsParallelTo(Vector3d v) => IsParallelTo(v, Tolerance.Global);
@@ -187,7 +185,6 @@ namespace Teigha.Geometry
         public double X { get; }
         public double Y { get; }
         public double Z { get; }
-        public bool IsProportional() => Math.Abs(X - Y) < 1e-10 && Math.Abs(Y - Z) < 1e-10;
         public static Scale3d operator *(Scale3d a, double s) => new Scale3d(a.X * s, a.Y * s, a.Z * s);
         public static bool operator ==(Scale3d a, Scale3d b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z;
         public static bool operator !=(Scale3d a, Scale3d b) => !(a == b);
@@ -201,7 +198,6 @@ namespace Teigha.Geometry
         public Point3d Origin { get; }
         public Vector3d Xaxis { get; }
         public Vector3d Yaxis { get; }
-        public Vector3d Zaxis => Xaxis.CrossProduct(Yaxis);
     }
     public struct Matrix3d : IEnumerable<double>
     {
@@ -240,11 +236,8 @@ namespace Teigha.Geometry
         public double GetScale() => Math.Pow(Math.Abs(Determinant), 1.0 / 3);
         public bool IsUniscaledOrtho() => IsUniscaledOrtho(Tolerance.Global);
         public bool IsUniscaledOrtho(Tolerance t) { var cs = CoordinateSystem3d; var x = cs.Xaxis; var y = cs.Yaxis; var z = Apply(Vector3d.ZAxis); double l = x.Length; return l > 0 && Math.Abs(y.Length - l) < 1e-9 * Math.Max(1, l) && Math.Abs(z.Length - l) < 1e-9 * Math.Max(1, l) && Math.Abs(x.DotProduct(y)) < 1e-9 * l * l && Math.Abs(x.DotProduct(z)) < 1e-9 * l * l && Math.Abs(y.DotProduct(z)) < 1e-9 * l * l; }
-        public bool IsScaledOrtho() => IsUniscaledOrtho();
         public bool IsEqualTo(Matrix3d o) => IsEqualTo(o, Tolerance.Global);
         public bool IsEqualTo(Matrix3d o, Tolerance t) { var a = A; var b = o.A; for (int i = 0; i < 16; i++) if (Math.Abs(a[i] - b[i]) > Math.Max(1e-10, Tolerance.V(t))) return false; return true; }
-        public Matrix3d PreMultiplyBy(Matrix3d l) => l * this;
-        public Matrix3d PostMultiplyBy(Matrix3d r) => this * r;
         public Matrix3d Transpose() { var a = A; var r = new double[16]; for (int i = 0; i < 4; i++) for (int j = 0; j < 4; j++) r[i * 4 + j] = a[j * 4 + i]; return new Matrix3d(r); }
         public Matrix3d Inverse()
         {

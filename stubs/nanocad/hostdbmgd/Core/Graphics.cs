@@ -45,13 +45,11 @@ namespace Teigha.GraphicsSystem
     public class GsModule : Module
     {
         public Device CreateBitmapDevice() => new Device();
-        public Device CreateDevice() => new Device();
     }
     public class Device : DisposableWrapper
     {
         internal System.Drawing.Size size = new System.Drawing.Size(1, 1); internal GIRasterImage raster;
         public static uint[] DarkPalette { get; } = new uint[256];
-        public static uint[] LightPalette { get; } = new uint[256];
         public uint[] LogicalPalette { get; set; } = DarkPalette;
         public System.Drawing.Color BackgroundColor { get; set; } = System.Drawing.Color.Black;
         public virtual void OnSize(System.Drawing.Size s) { size = s; }

@@ -54,17 +54,14 @@ namespace Teigha.DatabaseServices
         public ObjectId RegAppTableId => Id(rat);
         public ObjectId ViewTableId => Id(vt);
         public ObjectId ViewportTableId => Id(vpt);
-        public ObjectId UcsTableId => Id(ucst);
         public ObjectId NamedObjectsDictionaryId => Id(nod);
         ObjectId Nod(string k) => NOD != null && NOD.Contains(k) ? NOD.GetAt(k) : ObjectId.Null;
         public ObjectId GroupDictionaryId => Nod("ACAD_GROUP");
         public ObjectId LayoutDictionaryId => Nod("ACAD_LAYOUT");
         public ObjectId MLeaderStyleDictionaryId => Nod("ACAD_MLEADERSTYLE");
         public ObjectId TableStyleDictionaryId => Nod("ACAD_TABLESTYLE");
-        public ObjectId MLStyleDictionaryId => Nod("ACAD_MLINESTYLE");
         public ObjectId PlotSettingsDictionaryId => Nod("ACAD_PLOTSETTINGS");
         public ObjectId VisualStyleDictionaryId => Nod("ACAD_VISUALSTYLE");
-        public ObjectId MaterialDictionaryId => Nod("ACAD_MATERIAL");
         public ObjectId LayerZero => LayerTable?.Get("0") ?? ObjectId.Null;
         public ObjectId Clayer { get => Id(clayer); set => SetVar(ref clayer, value, "CLAYER"); }
         public ObjectId Textstyle { get => Id(textstyle); set => SetVar(ref textstyle, value, "TEXTSTYLE"); }
@@ -73,43 +70,21 @@ namespace Teigha.DatabaseServices
         public ObjectId MLeaderstyle { get => Id(mleaderstyle); set => SetVar(ref mleaderstyle, value, "CMLEADERSTYLE"); }
         public ObjectId Celtype { get => celtype == 0 ? LinetypeTable?.Get("ByLayer") ?? ObjectId.Null : Id(celtype); set => SetVar(ref celtype, value, "CELTYPE"); }
         public ObjectId CurrentSpaceId => TileMode ? Id(ms) : Id(ps);
-        public ObjectId PaperSpaceVportId => ObjectId.Null;
         bool tile = true; int insunits = 4, measurement = 1, lunits = 2, luprec = 4, aunits, auprec, pdmode, orthomode;
         double ltscale = 1, textsize = 2.5, pdsize, angbase, celtscale = 1, filletrad, dimscale = 1;
         public bool TileMode { get => tile; set { if (tile == value) return; tile = value; RaiseSysVar("TILEMODE"); } }
         public UnitsValue Insunits { get => (UnitsValue)insunits; set { insunits = (int)value; RaiseSysVar("INSUNITS"); } }
         public MeasurementValue Measurement { get => (MeasurementValue)measurement; set { measurement = (int)value; RaiseSysVar("MEASUREMENT"); } }
-        public int Lunits { get => lunits; set { lunits = value; RaiseSysVar("LUNITS"); } }
-        public int Luprec { get => luprec; set { luprec = value; RaiseSysVar("LUPREC"); } }
-        public int Aunits { get => aunits; set { aunits = value; RaiseSysVar("AUNITS"); } }
-        public int Auprec { get => auprec; set { auprec = value; RaiseSysVar("AUPREC"); } }
-        public int Pdmode { get => pdmode; set { pdmode = value; RaiseSysVar("PDMODE"); } }
-        public double Pdsize { get => pdsize; set { pdsize = value; RaiseSysVar("PDSIZE"); } }
-        public bool Orthomode { get => orthomode != 0; set { orthomode = value ? 1 : 0; RaiseSysVar("ORTHOMODE"); } }
-        public double Ltscale { get => ltscale; set { ltscale = value; RaiseSysVar("LTSCALE"); } }
         public double Celtscale { get => celtscale; set { celtscale = value; RaiseSysVar("CELTSCALE"); } }
-        public double Textsize { get => textsize; set { textsize = value; RaiseSysVar("TEXTSIZE"); } }
-        public double Angbase { get => angbase; set { angbase = value; RaiseSysVar("ANGBASE"); } }
-        public bool Angdir { get; set; }
-        public double Filletrad { get => filletrad; set { filletrad = value; RaiseSysVar("FILLETRAD"); } }
         public double Dimscale { get => dimscale; set { dimscale = value; RaiseSysVar("DIMSCALE"); } }
         public Color Cecolor { get; set; } = Color.FromColorIndex(ColorMethod.ByLayer, 256);
         public LineWeight Celweight { get; set; } = LineWeight.ByLayer;
         public Point3d Insbase { get; set; }
-        public Point3d Extmin { get { var e = Ext(); return e.Empty ? new Point3d(1e20, 1e20, 1e20) : e.MinPoint; } }
-        public Point3d Extmax { get { var e = Ext(); return e.Empty ? new Point3d(-1e20, -1e20, -1e20) : e.MaxPoint; } }
         Extents3d Ext() { var e = Extents3d.None; var m = Find(ms) as BlockTableRecord; if (m != null) foreach (var x in m.Entities()) { try { e.AddExtents(x.GeometricExtents); } catch (Exception) { } } return e; }
-        public void UpdateExt(bool bestFit) { }
-        public Point2d Limmin { get; set; }
-        public Point2d Limmax { get; set; } = new Point2d(420, 297);
         public bool LayerEval { get; set; }
         public int LayerNotify { get; set; }
         public int Tduupdate => 0;
-        public DateTime Tdupdate => DateTime.Now;
-        public DateTime Tdcreate { get; } = DateTime.Now;
         public AnnotationScale Cannoscale { get; set; } = new AnnotationScale { Name = "1:1", PaperUnits = 1, DrawingUnits = 1 };
-        public bool Visretain { get; set; } = true;
-        public int Lineweightdisplay => 0;
         public void Purge(ObjectIdCollection ids)
         {
             var keep = new HashSet<ObjectId>();
@@ -158,21 +133,33 @@ namespace Teigha.DatabaseServices
         public void Remove(ObjectId id) { W(); if (items.RemoveAll(kv => kv.Value == id.H) == 0) throw new Exception(ErrorStatus.KeyNotFound); }
         internal override void Adopt(DBObject c) { }
         internal override IEnumerable<long> Children() => base.Children().Concat(items.Select(i => i.Value));
-        public IEnumerator<DBDictionaryEntry> GetEnumerator() => Live.Select(kv => new DBDictionaryEntry(kv.Key, new ObjectId(db, kv.Value))).ToList().GetEnumerator();
+        public DbDictionaryEnumerator GetEnumerator() => new DbDictionaryEnumerator(Live.Select(kv => new DBDictionaryEntry(kv.Key, new ObjectId(db, kv.Value))).ToList());
+        IEnumerator<DBDictionaryEntry> IEnumerable<DBDictionaryEntry>.GetEnumerator() => GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
         public DBDictionary IncludingErased => this;
+    }
+    public sealed class DbDictionaryEnumerator : IEnumerator<DBDictionaryEntry>
+    {
+        readonly List<DBDictionaryEntry> l; int i = -1;
+        internal DbDictionaryEnumerator(List<DBDictionaryEntry> items) { l = items; }
+        public DBDictionaryEntry Current => l[i];
+        object IEnumerator.Current => Current;
+        public string Key => Current.Key;
+        public ObjectId Value => Current.Value;
+        public bool MoveNext() => ++i < l.Count;
+        public void Reset() => i = -1;
+        public void Dispose() { }
     }
     public class Xrecord : DBObject
     {
         internal List<TypedValue> data = new();
         public ResultBuffer Data { get => data.Count == 0 ? null : new ResultBuffer(data.ToArray()); set { W(); data = value?.AsArray().ToList() ?? new(); } }
         public bool XlateReferences { get; set; } = true;
-        public DuplicateRecordCloning MergeStyle2 { get; set; }
     }
     public class DBVisualStyle : DBObject { public string Name { get; set; } = ""; public string Description { get; set; } = ""; public Teigha.GraphicsInterface.VisualStyleType Type { get; set; } }
     public class ProxyObject : DBObject { public string ApplicationDescription => ""; public string OriginalClassName => ""; public string OriginalDxfName => ""; public int ProxyFlags => 0; public DBObjectReferenceCollection GetReferences() => new(); }
     public class ProxyEntity : Entity { public string ApplicationDescription => ""; public string OriginalClassName => ""; public string OriginalDxfName => ""; public int ProxyFlags => 0; public DBObjectReferenceCollection GetReferences() => new(); }
-    public class DBObjectReference { public DBObjectReference(ObjectId id, ReferenceType t) { ObjectId = id; ReferenceType = t; } public ObjectId ObjectId { get; } public ReferenceType ReferenceType { get; } }
+    public class DBObjectReference { public DBObjectReference(ObjectId id, ReferenceType t) { ObjectId = id; ReferenceType = t; } public ObjectId ObjectId { get; } public ReferenceType ReferenceType { get; } public int Kind => (int)ReferenceType; }
     public enum ReferenceType { SoftPointerReference = 0, HardPointerReference = 1, SoftOwnershipReference = 2, HardOwnershipReference = 3 }
     public class DBObjectReferenceCollection : List<DBObjectReference> { }
     public class PlotSettings : DBObject
@@ -198,7 +185,6 @@ namespace Teigha.DatabaseServices
         public StdScaleType StdScaleType { get; set; } = StdScaleType.StdScale1To1;
         public bool UseStandardScale { get; set; } = true;
         public bool ModelType { get; set; }
-        public void AddToPlotSettingsDictionary(Database db) { var d = (DBDictionary)db.Find(db.PlotSettingsDictionaryId.H); d.SetAt(PlotSettingsName, this); }
     }
     public enum PlotPaperUnit { Inches = 0, Millimeters = 1, Pixels = 2 }
     public enum PlotRotation { Degrees000 = 0, Degrees090 = 1, Degrees180 = 2, Degrees270 = 3 }
@@ -213,7 +199,6 @@ namespace Teigha.DatabaseServices
         public Extents2d Limits { get; set; } = new Extents2d(0, 0, 420, 297);
         public Extents3d Extents => new Extents3d(Point3d.Origin, new Point3d(420, 297, 0));
         public ObjectId BlockTableRecordId { get => btrH == 0 || db == null ? ObjectId.Null : new ObjectId(db, btrH); set { btrH = value.IsNull ? 0 : value.H; if (value.Obj is BlockTableRecord b) b.layout = handle; } }
-        public ObjectIdCollection GetViewports() => new ObjectIdCollection(db?.Find(btrH) is BlockTableRecord b ? b.Entities().OfType<Viewport>().Select(v => v.ObjectId).ToArray() : new ObjectId[0]);
         public void AddToLayoutDictionary(Database d, ObjectId btrId) { var dict = (DBDictionary)d.Find(d.LayoutDictionaryId.H); dict.SetAt(LayoutName, this); BlockTableRecordId = btrId; }
         public void Initialize() { }
     }
@@ -225,7 +210,6 @@ namespace Teigha.DatabaseServices
         public event EventHandler<LayoutEventArgs> LayoutSwitched, LayoutCreated, LayoutRemoved;
         static DBDictionary Dict(Database d) => (DBDictionary)d.Find(d.LayoutDictionaryId.H);
         static IEnumerable<Layout> All(Database d) => Dict(d).Select(e => e.Value.Obj as Layout).Where(l => l != null);
-        public int LayoutCount => All(Db).Count();
         public string CurrentLayout { get => All(Db).FirstOrDefault(l => l.ModelType == Db.TileMode && (Db.TileMode || l.btrH == Db.ps))?.LayoutName ?? "Model"; set => SetCurrentLayoutId(GetLayoutId(value)); }
         public ObjectId GetLayoutId(string name) => All(Db).FirstOrDefault(l => string.Equals(l.LayoutName, name, StringComparison.OrdinalIgnoreCase))?.ObjectId ?? ObjectId.Null;
         public bool LayoutExists(string name) => !GetLayoutId(name).IsNull;
@@ -250,9 +234,6 @@ namespace Teigha.DatabaseServices
             LayoutCreated?.Invoke(this, new LayoutEventArgs(name, l.ObjectId)); return l.ObjectId;
         }
         public void DeleteLayout(string name) { var id = GetLayoutId(name); var l = id.Obj as Layout; if (l == null || l.ModelType) throw new Exception(ErrorStatus.InvalidInput); if (All(Db).Count(x => !x.ModelType) < 2) throw new Exception(ErrorStatus.InvalidInput); l.Erase(); (Db.Find(l.btrH))?.Erase(); LayoutRemoved?.Invoke(this, new LayoutEventArgs(name, id)); }
-        public void RenameLayout(string oldName, string newName) { var l = GetLayoutId(oldName).Obj as Layout ?? throw new Exception(ErrorStatus.KeyNotFound); if (LayoutExists(newName)) throw new Exception(ErrorStatus.DuplicateKey); Dict(Db).SetName(l.LayoutName, newName); l.LayoutName = newName; }
-        public void CopyLayout(string from, string to) { var src = GetLayoutId(from).Obj as Layout ?? throw new Exception(ErrorStatus.KeyNotFound); var id = CreateLayout(to); }
-        public ObjectId GetActiveViewportId() => ObjectId.Null;
     }
     public class Group : DBObject, IEnumerable<ObjectId>
     {
@@ -263,8 +244,6 @@ namespace Teigha.DatabaseServices
         public string Description { get; set; } = "";
         public bool Selectable { get; set; } = true;
         public bool IsAnonymous => Name.StartsWith("*");
-        public bool IsNotAccessible => false;
-        public int NumEntities => Live().Count();
         IEnumerable<long> Live() => ids.Where(h => db?.Find(h) is DBObject o && !o.erased);
         public void Append(ObjectId id) { W(); if (!ids.Contains(id.H)) ids.Add(id.H); }
         public void Append(ObjectIdCollection c) { foreach (ObjectId i in c) Append(i); }
@@ -274,9 +253,7 @@ namespace Teigha.DatabaseServices
         public void Clear() { W(); ids.Clear(); }
         public bool Has(Entity e) => ids.Contains(e.handle);
         public void SetColor(Color c) { foreach (var h in Live()) if (db.Find(h) is Entity e) e.Color = c; }
-        public void SetLayer(string l) { foreach (var h in Live()) if (db.Find(h) is Entity e) e.Layer = l; }
         public void SetVisibility(bool v) { foreach (var h in Live()) if (db.Find(h) is Entity e) e.Visible = v; }
-        public void SetAnonymous() { }
         public void Reverse() { W(); ids.Reverse(); }
         public void SetName(string n) { (Owner as DBDictionary)?.SetName(Name, n); }
         public ObjectId[] GetAllEntityIds() => Live().Select(h => new ObjectId(db, h)).ToArray();
@@ -289,14 +266,11 @@ namespace Teigha.DatabaseServices
         BlockTableRecord Btr => Owner as BlockTableRecord;
         List<long> Full() { var all = Btr?.ents.Where(h => db.Find(h) is Entity e && !e.erased).ToList() ?? new(); var r = order.Where(all.Contains).ToList(); r.AddRange(all.Where(h => !r.Contains(h))); return r; }
         public ObjectIdCollection GetFullDrawOrder(byte honorSortentsMask) => new ObjectIdCollection(Full().Select(h => new ObjectId(db, h)));
-        public ObjectIdCollection GetRelativeDrawOrder(byte honorSortentsMask) => GetFullDrawOrder(honorSortentsMask);
-        public void SetRelativeDrawOrder(ObjectIdCollection ids) { W(); var f = Full(); var hs = ids.Cast<ObjectId>().Select(i => i.H).ToList(); var pos = f.Select((h, i) => (h, i)).Where(x => hs.Contains(x.h)).Select(x => x.i).ToList(); for (int k = 0; k < pos.Count; k++) f[pos[k]] = hs[k]; order = f; }
         void Move(ObjectIdCollection ids, Func<List<long>, int> at) { W(); var f = Full(); var hs = ids.Cast<ObjectId>().Select(i => i.H).Where(f.Contains).ToList(); f.RemoveAll(hs.Contains); f.InsertRange(Math.Clamp(at(f), 0, f.Count), hs); order = f; }
         public void MoveToTop(ObjectIdCollection ids) => Move(ids, f => f.Count);
         public void MoveToBottom(ObjectIdCollection ids) => Move(ids, f => 0);
         public void MoveAbove(ObjectIdCollection ids, ObjectId target) => Move(ids, f => f.IndexOf(target.H) + 1);
         public void MoveBelow(ObjectIdCollection ids, ObjectId target) => Move(ids, f => Math.Max(0, f.IndexOf(target.H)));
-        public void SwapOrder(ObjectId a, ObjectId b) { W(); var f = Full(); int i = f.IndexOf(a.H), j = f.IndexOf(b.H); if (i < 0 || j < 0) return; (f[i], f[j]) = (f[j], f[i]); order = f; }
         public bool FirstEntityIsDrawnBeforeSecond(ObjectId a, ObjectId b) { var f = Full(); return f.IndexOf(a.H) < f.IndexOf(b.H); }
     }
 }

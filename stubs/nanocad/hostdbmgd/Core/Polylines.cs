@@ -45,10 +45,7 @@ namespace Teigha.DatabaseServices
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public double Elevation { get => elevation; set { W(); elevation = value; } }
         public double Thickness { get; set; }
-        public bool Plinegen { get; set; }
         public bool IsOnlyLines => v.All(x => Math.Abs(x.B) < 1e-12);
-        public bool HasBulges => !IsOnlyLines;
-        public bool HasWidth => v.Any(x => x.Sw != 0 || x.Ew != 0);
         public double ConstantWidth { get => constWidth; set { W(); constWidth = value; for (int i = 0; i < v.Count; i++) v[i] = new Vtx { P = v[i].P, B = v[i].B, Sw = value, Ew = value }; } }
         public int NumberOfVertices => v.Count;
         public override bool Closed { get => closed; set { W(); closed = value; } }
@@ -78,8 +75,6 @@ namespace Teigha.DatabaseServices
         public CircularArc2d GetArcSegment2dAt(int i) { if (GetSegmentType(i) != SegmentType.Arc) throw new Exception(ErrorStatus.InvalidInput); var a = V(i); var b = V(i + 1); return new CircularArc2d(a.P, Bulge.At(a.P, b.P, a.B, 0.5), b.P); }
         public CircularArc3d GetArcSegmentAt(int i) { if (GetSegmentType(i) != SegmentType.Arc) throw new Exception(ErrorStatus.InvalidInput); var a = V(i); var b = V(i + 1); return new CircularArc3d(W3(a.P), W3(Bulge.At(a.P, b.P, a.B, 0.5)), W3(b.P)); }
         public void Reset(bool reuse, int vertices) { W(); if (!reuse) v.Clear(); else if (vertices < v.Count) v.RemoveRange(vertices, v.Count - vertices); }
-        public void ConvertFrom(Entity e, bool transferId) => throw new Exception(ErrorStatus.NotImplementedYet);
-        public Entity ConvertTo(bool transferId) { var p = new Polyline2d(Poly2dType.SimplePoly, new Point3dCollection(v.Select(x => new Point3d(x.P.X, x.P.Y, elevation))), elevation, closed, 0, 0, new DoubleCollection(v.Select(x => x.B).ToArray())) { Normal = Normal }; p.SetPropertiesFrom(this); return p; }
         public override double EndParam => Segs;
         public override Point3d GetPointAtParameter(double t) { if (v.Count == 0) throw new Exception(ErrorStatus.InvalidInput); if (Segs == 0) return W3(v[0].P); if (t < -1e-9 || t > Segs + 1e-9) throw new Exception(ErrorStatus.InvalidInput); int i = Math.Clamp((int)Math.Floor(t), 0, Segs - 1); return W3(Bulge.At(V(i).P, V(i + 1).P, V(i).B, t - i)); }
         public override double GetDistanceAtParameter(double t) { double s = 0; int i = 0; for (; i < Math.Min(Segs, (int)Math.Floor(t)); i++) s += Bulge.Len(V(i).P, V(i + 1).P, V(i).B); if (i < Segs && t > i) { var a = V(i); var b = V(i + 1); double f = t - i; s += Math.Abs(a.B) < 1e-12 ? a.P.GetDistanceTo(b.P) * f : Bulge.Len(a.P, b.P, a.B) * f; } return s; }
@@ -179,7 +174,6 @@ namespace Teigha.DatabaseServices
         public double Tangent { get; set; }
         public bool TangentUsed { get; set; }
         public Vertex2dType VertexType { get; set; }
-        public int VertexIdentifier { get; set; }
         internal override IEnumerable<Point3d> ExtPts() => new[] { Position };
         protected internal override void Transform(Matrix3d m) { Position = Position.TransformBy(m); }
     }
@@ -230,7 +224,6 @@ namespace Teigha.DatabaseServices
         public double DefaultStartWidth { get; set; }
         public double DefaultEndWidth { get; set; }
         public double ConstantWidth { get => DefaultStartWidth; set { DefaultStartWidth = DefaultEndWidth = value; } }
-        public bool LinetypeGenerationOn { get; set; }
         public ObjectId AppendVertex(Vertex2d v) => Append(v);
         public ObjectId InsertVertexAt(ObjectId indexVertexId, Vertex2d v) => InsertAt(indexVertexId.Peek() as Entity, v);
         public void InsertVertexAt(Vertex2d indexVertex, Vertex2d v) => InsertAt(indexVertex, v);
@@ -280,9 +273,6 @@ namespace Teigha.DatabaseServices
         public Point3dCollection GetControlPoints() => new Point3dCollection(cp);
         public DoubleCollection GetKnots() => new DoubleCollection(k.ToArray());
         public DoubleCollection GetWeights() => new DoubleCollection(w.ToArray());
-        public void SetControlPoints(Point3dCollection p) { cp = p.ToList(); }
-        public void SetKnots(DoubleCollection d) { k = d.ToList(); }
-        public void SetWeights(DoubleCollection d) { w = d.ToList(); }
     }
     public class FitData
     {
@@ -315,12 +305,9 @@ namespace Teigha.DatabaseServices
         public Vector3d StartFitTangent { get => st; set => st = value; }
         public Vector3d EndFitTangent { get => et; set => et = value; }
         public Point3d GetControlPointAt(int i) => ge.Cp[i];
-        public void SetControlPointAt(int i, Point3d p) { W(); ge.Cp[i] = p; ge.Fit.Clear(); }
-        public Point3d GetFitPointAt(int i) => ge.Fit[i];
         public double WeightAt(int i) => ge.WeightAt(i);
         public NurbsData NurbsData { get => new NurbsData(ge, Closed); set { W(); ge = new NurbCurve3d(value.Degree, new KnotCollection().Also2(k => k.AddRange(value.k)), new Point3dCollection(value.cp), value.Rational ? new DoubleCollection(value.w.ToArray()) : null, value.Periodic); } }
         public FitData FitData { get { var f = new FitData { Degree = ge.Deg, TangentsExist = !st.IsZeroLength() || !et.IsZeroLength(), StartTangent = st, EndTangent = et }; f.pts.AddRange(ge.Fit); return f; } set { W(); ge.FromFit(value.pts.ToArray(), value.Degree); st = value.StartTangent; et = value.EndTangent; } }
-        public void PurgeFitData() { W(); ge.Fit.Clear(); }
         public override double StartParam => ge.GetInterval().LowerBound;
         public override double EndParam => ge.GetInterval().UpperBound;
         public override Point3d GetPointAtParameter(double t) => ge.EvaluatePoint(t);
@@ -333,16 +320,12 @@ namespace Teigha.DatabaseServices
             var pts = Samples().ToArray(); var pl = new Polyline(); var plane = GetPlaneOrNull() ?? new Plane(Point3d.Origin, Vector3d.ZAxis); pl.Normal = plane.Normal;
             pl.elevation = pts.Length > 0 ? pts[0].TransformBy(Matrix3d.WorldToPlane(pl.Normal)).Z : 0; int i = 0; foreach (var p in pts) pl.v.Add(new Vtx { P = pl.Ocs2(p) }); pl.SetPropertiesFrom(this); return pl;
         }
-        public void InsertFitPointAt(int i, Point3d p) { W(); var f = ge.Fit.ToList(); f.Insert(i, p); ge.FromFit(f.ToArray(), ge.Deg); }
-        public void SetFitPointAt(int i, Point3d p) { W(); var f = ge.Fit.ToList(); f[i] = p; ge.FromFit(f.ToArray(), ge.Deg); }
-        public void RemoveFitPointAt(int i) { W(); var f = ge.Fit.ToList(); f.RemoveAt(i); ge.FromFit(f.ToArray(), ge.Deg); }
         internal override Curve Sub(double a, double b) { var pts = Enumerable.Range(0, 33).Select(i => GetPointAtParameter(a + (b - a) * i / 32)).ToArray(); var s = new Spline(new Point3dCollection(pts), ge.Deg + 1, 0); s.SetPropertiesFrom(this); return s; }
         public override void ReverseCurve() { W(); ge.Cp.Reverse(); ge.Fit.Reverse(); ge.W.Reverse(); double lo = ge.K.First(), hi = ge.K.Last(); ge.K = ge.K.Select(k => lo + hi - k).Reverse().ToList(); }
         protected internal override void Transform(Matrix3d m) { ge.TransformBy(m); st = st.TransformBy(m); et = et.TransformBy(m); }
         internal override IEnumerable<Point3d> GripPts() => HasFitData ? ge.Fit : ge.Cp;
     }
     internal static class Also2Ext { public static T Also2<T>(this T v, Action<T> a) { a(v); return v; } }
-    public enum HelixConstrainType { TurnHeight = 0, Turns = 1, Height = 2 }
     public class Helix : Spline
     {
         internal Point3d axisPoint, start = new Point3d(1, 0, 0);
@@ -351,9 +334,8 @@ namespace Teigha.DatabaseServices
         public double TopRadius { get; set; } = 1;
         public double Turns { get; set; } = 3;
         public double Height { get; set; } = 1;
-        public double TurnHeight { get => Turns == 0 ? 0 : Height / Turns; set => Height = value * Turns; }
         public bool Twist { get; set; } = true;
-        public HelixConstrainType Constrain { get; set; } = HelixConstrainType.Height;
+        public ConstrainType Constrain { get; set; } = ConstrainType.Height;
         public void CreateHelix() { W(); var pts = Enumerable.Range(0, Math.Max(8, (int)(Turns * 32)) + 1).Select(i => Eval((double)i / Math.Max(8, (int)(Turns * 32)))).ToArray(); ge.FromFit(pts, 3); }
         public Point3d GetAxisPoint() => axisPoint;
         public void SetAxisPoint(Point3d p, bool moveStartPoint) { W(); if (moveStartPoint) start += p - axisPoint; axisPoint = p; }

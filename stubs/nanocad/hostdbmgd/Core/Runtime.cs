@@ -8,6 +8,7 @@ namespace Teigha.Runtime
         public bool AutoDelete { get; set; } = true;
         public IntPtr UnmanagedObject => new IntPtr(System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this));
         public bool IsDisposed { get; private set; }
+        public bool IsNull => IsDisposed;
         public virtual void Dispose() { IsDisposed = true; }
     }
     public class RXObject : DisposableWrapper
@@ -26,7 +27,6 @@ namespace Teigha.Runtime
         internal static RXClass Of(Type t) { lock (all) { if (!all.TryGetValue(t, out var c)) all[t] = c = new RXClass(t); return c; } }
         public string Name => "AcDb" + (Type.Name == "DBText" ? "Text" : Type.Name.StartsWith("DB") ? Type.Name.Substring(2) : Type.Name);
         public string DxfName => dxf.TryGetValue(Type.Name, out var n) ? n : Type.Name.EndsWith("Dimension") || Type.Name.EndsWith("Dimension2") ? "DIMENSION" : Type.Name.ToUpperInvariant();
-        public RXClass MyParent => Type.BaseType == null ? null : Of(Type.BaseType);
         public bool IsDerivedFrom(RXClass other) => other != null && other.Type.IsAssignableFrom(Type);
         public override string ToString() => Name;
     }
@@ -60,7 +60,6 @@ namespace Teigha.Runtime
     public static class SystemObjects { public static DynamicLinker DynamicLinker { get; } = new DynamicLinker(); }
     public enum FileShareMode { DenyReadWrite = 0x10, DenyWrite = 0x20, DenyRead = 0x30, DenyNo = 0x40 }
     public enum FileCreationDisposition { CreateNew = 1, CreateAlways = 2, OpenExisting = 3, OpenAlways = 4, TruncateExisting = 5 }
-    public enum FileAccessMode { Read = unchecked((int)0x80000000), Write = 0x40000000 }
     public class FileStreamBuf : DisposableWrapper
     {
         public FileStreamBuf(string path, bool read, FileShareMode share, FileCreationDisposition disposition) { Path = path; }
@@ -90,17 +89,13 @@ namespace Teigha.Colors
         public string ColorName { get; private set; } = "";
         public string BookName { get; private set; } = "";
         public bool HasColorName => !string.IsNullOrEmpty(ColorName);
-        public bool HasBookName => !string.IsNullOrEmpty(BookName);
         public bool IsByAci => ColorMethod == ColorMethod.ByAci;
         public bool IsByColor => ColorMethod == ColorMethod.ByColor;
         public bool IsByLayer => ColorMethod == ColorMethod.ByLayer;
         public bool IsByBlock => ColorMethod == ColorMethod.ByBlock;
-        public bool IsNone => ColorMethod == ColorMethod.None;
-        public bool IsForeground => ColorMethod == ColorMethod.Foreground;
         public string ColorNameForDisplay => IsByLayer ? "ByLayer" : IsByBlock ? "ByBlock" : IsByAci ? ColorIndex.ToString() : $"{Red},{Green},{Blue}";
         public int EntityColor => IsByColor ? (Red << 16 | Green << 8 | Blue) : ColorIndex;
         public static Color FromRgb(byte r, byte g, byte b) => new Color { ColorMethod = ColorMethod.ByColor, Red = r, Green = g, Blue = b, ColorIndex = 256 };
-        public static Color FromNames(string name, string book) { var c = new Color { ColorMethod = ColorMethod.ByColor, ColorName = name, BookName = book }; return c; }
         public static Color FromColorIndex(ColorMethod method, short index)
         {
             var c = new Color { ColorMethod = method, ColorIndex = method == ColorMethod.ByLayer ? (short)256 : method == ColorMethod.ByBlock ? (short)0 : index };
@@ -122,8 +117,7 @@ namespace Teigha.Colors
         public bool IsByAlpha => TransparencyMethod == TransparencyMethod.ByAlpha;
         public bool IsByLayer => TransparencyMethod == TransparencyMethod.ByLayer;
         public bool IsByBlock => TransparencyMethod == TransparencyMethod.ByBlock;
-        public bool IsClear => IsByAlpha && Alpha == 0;
-        public bool IsSolid => IsByAlpha && Alpha == 255;
         public override string ToString() => IsByAlpha ? Alpha.ToString() : TransparencyMethod.ToString();
     }
 }
+namespace Teigha.ApplicationServices { public static class Placeholder { } }

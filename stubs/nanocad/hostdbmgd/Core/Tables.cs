@@ -47,7 +47,6 @@ namespace Teigha.DatabaseServices
         internal string name = "";
         public string Name { get => name; set { if (name == value) return; var t = Owner as SymbolTable; if (t != null && !string.Equals(name, value, StringComparison.OrdinalIgnoreCase) && t.Has(value)) throw new Exception(ErrorStatus.DuplicateRecordName, value); W(); name = value; } }
         public bool IsDependent => name.Contains('|');
-        public bool IsResolved => true;
         internal virtual bool Undeletable => db != null && (this is LayerTableRecord && (name == "0" || db.Clayer.H == handle) || this is LinetypeTableRecord && name is "Continuous" or "ByLayer" or "ByBlock" || this is BlockTableRecord b && b.IsLayout && b.name.Equals(BlockTableRecord.ModelSpace, StringComparison.OrdinalIgnoreCase) || this is TextStyleTableRecord && db.Textstyle.H == handle || this is DimStyleTableRecord && db.Dimstyle.H == handle);
     }
     public partial class BlockTableRecord : SymbolTableRecord, IEnumerable<ObjectId>
@@ -67,7 +66,6 @@ namespace Teigha.DatabaseServices
         public bool IsFromOverlayReference { get; set; }
         public bool IsUnloaded { get; set; }
         public bool IsDynamicBlock => false;
-        public bool HasAttributeDefinitions => Entities().OfType<AttributeDefinition>().Any();
         public XrefStatus XrefStatus => IsFromExternalReference ? (IsUnloaded ? XrefStatus.Unloaded : System.IO.File.Exists(PathName) ? XrefStatus.Resolved : XrefStatus.FileNotFound) : XrefStatus.NotAnXref;
         public ObjectId LayoutId { get => layout == 0 ? ObjectId.Null : new ObjectId(db, layout); set { W(); layout = value.IsNull ? 0 : value.H; } }
         public ObjectId BlockBeginId => Aux(ref beginH, () => new BlockBegin());
@@ -87,7 +85,6 @@ namespace Teigha.DatabaseServices
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
         public BlockTableRecord IncludingErased => this;
         public ObjectIdCollection GetBlockReferenceIds(bool directOnly, bool forceValidity) => new ObjectIdCollection(db == null ? new ObjectId[0] : db.objs.Values.OfType<BlockReference>().Where(r => !r.erased && r.btr == handle && !(r.Owner is BlockTableRecord b && b.erased)).Select(r => r.ObjectId).ToArray());
-        public ObjectIdCollection GetAnonymousBlockIds() => new ObjectIdCollection();
         public Database GetXrefDatabase(bool includeUnresolved) { if (!IsFromExternalReference || !System.IO.File.Exists(PathName)) return null; var d = new Database(false, true); d.ReadDwgFile(PathName, FileOpenMode.OpenForReadAndAllShare, true, ""); return d; }
     }
     public class BlockBegin : Entity { }
@@ -101,8 +98,6 @@ namespace Teigha.DatabaseServices
         public bool IsOff { get; set; }
         public bool IsHidden { get; set; }
         public bool IsPlottable { get; set; } = true;
-        public bool IsUsed => db != null && db.objs.Values.OfType<Entity>().Any(e => !e.erased && string.Equals(e.layer, name, StringComparison.OrdinalIgnoreCase));
-        public bool IsReconciled { get; set; } = true;
         public bool ViewportVisibilityDefault { get; set; }
         public LineWeight LineWeight { get; set; } = LineWeight.ByLineWeightDefault;
         public string Description { get; set; } = "";
@@ -122,9 +117,7 @@ namespace Teigha.DatabaseServices
         public double DashLengthAt(int i) => dashes[i];
         public void SetDashLengthAt(int i, double v) { W(); dashes[i] = v; }
         public string TextAt(int i) => texts[i];
-        public void SetTextAt(int i, string t) { texts[i] = t; }
         public int ShapeNumberAt(int i) => shapes[i];
-        public void SetShapeNumberAt(int i, int n) { shapes[i] = n; }
         public Vector2d ShapeOffsetAt(int i) => new Vector2d(0, 0);
         public double ShapeRotationAt(int i) => 0;
         public double ShapeScaleAt(int i) => 1;
@@ -158,23 +151,17 @@ namespace Teigha.DatabaseServices
         public double BackClipDistance { get; set; }
         public bool FrontClipEnabled { get; set; }
         public bool BackClipEnabled { get; set; }
-        public bool FrontClipAtEye { get; set; }
         public bool PerspectiveEnabled { get; set; }
         public ObjectId VisualStyleId { get; set; }
-        public Point3d Ucs_Origin { get; set; }
     }
     public class ViewTableRecord : AbstractViewTableRecord
     {
         public bool IsPaperspaceView { get; set; }
         public bool ViewAssociatedToViewport { get; set; }
         public ObjectId Layout { get; set; }
-        public string CategoryName { get; set; } = "";
     }
     public class ViewportTableRecord : AbstractViewTableRecord
     {
-        public Point2d LowerLeftCorner { get; set; }
-        public Point2d UpperRightCorner { get; set; } = new Point2d(1, 1);
-        public bool GridEnabled { get; set; }
     }
     public class UcsTableRecord : SymbolTableRecord
     {
@@ -257,6 +244,5 @@ namespace Teigha.DatabaseServices
         public int Dimtzin { get; set; } = 8;
         public bool Dimupt { get; set; }
         public int Dimzin { get; set; } = 8;
-        public bool IsModifiedForRecompute => false;
     }
 }

@@ -1,6 +1,5 @@
 // Part of the nanoCAD stand-in (plain replacement of the CAD host API for this project's bridge).
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using Teigha.DatabaseServices;
@@ -16,10 +15,12 @@ namespace Teigha.DatabaseServices
         public SubentityType Type { get; }
         public IntPtr IndexPtr { get; }
         public static SubentityId Null => default;
+        public bool IsNull => Type == SubentityType.Null && IndexPtr == IntPtr.Zero;
         public static bool operator ==(SubentityId a, SubentityId b) => a.Type == b.Type && a.IndexPtr == b.IndexPtr;
         public static bool operator !=(SubentityId a, SubentityId b) => !(a == b);
         public override bool Equals(object o) => o is SubentityId s && s == this;
         public override int GetHashCode() => HashCode.Combine(Type, IndexPtr);
+        public override string ToString() => $"({Type},{IndexPtr.ToInt64()})";
     }
     public class FullSubentityPath : DisposableWrapper
     {
@@ -36,13 +37,13 @@ namespace Teigha.BoundaryRepresentation
 {
     public enum PointContainment { Inside = 0, Outside = 1, OnBoundary = 2 }
     public enum LoopType { LoopUnclassified = 0, LoopExterior = 1, LoopInterior = 2, LoopWinding = 3 }
-    // the body an entity hands to Brep: faces with a surface and loops of edge curves (edges shared by id)
+    // the body an entity hands to Brep: faces with a surface and loops of edge curves (edges numbered)
     internal sealed class Body
     {
         public List<BodyFace> Faces = new();
         public Func<Point3d, PointContainment> Contains;
     }
-    internal sealed class BodyFace { public Surface Surface; public bool OrientToSurface = true; public List<List<(Curve3d curve, int edgeId)>> Loops = new(); }
+    internal sealed class BodyFace { public Teigha.Geometry.Surface Surface; public bool OrientToSurface = true; public List<List<(Curve3d curve, int edgeId)>> Loops = new(); }
     public class BrepEntity : DisposableWrapper
     {
         internal Brep brep; internal SubentityType kind; internal int index;
@@ -56,7 +57,7 @@ namespace Teigha.BoundaryRepresentation
         public Brep(Entity e) { body = e?.BrepBody(); id = e?.ObjectId ?? ObjectId.Null; }
         public Brep(FullSubentityPath path) { var e = path.GetObjectIds().LastOrDefault().Peek() as Entity; body = e?.BrepBody(); id = e?.ObjectId ?? ObjectId.Null; }
         public bool IsNull => body == null;
-        public bool CheckEntity() => body != null && body.Faces.Count > 0 && body.Faces.All(f => f.Loops.Count > 0 && f.Loops.All(l => l.Count > 0));
+        public bool CheckEntity() => body != null && body.Faces.Count > 0 && body.Faces.All(f => f.Loops.Count == 0 || f.Loops.All(l => l.Count > 0));
         public IEnumerable<Face> Faces => body == null ? Enumerable.Empty<Face>() : body.Faces.Select((f, i) => new Face { brep = this, kind = SubentityType.Face, index = i + 1, f = f }).ToList();
         public IEnumerable<Edge> Edges => body == null ? Enumerable.Empty<Edge>() : body.Faces.SelectMany(f => f.Loops.SelectMany(l => l)).GroupBy(e => e.edgeId).Select(g => new Edge { brep = this, kind = SubentityType.Edge, index = g.Key, curve = g.First().curve }).ToList();
         public IEnumerable<Vertex> Vertices { get { var pts = new List<Point3d>(); foreach (var e in Edges) foreach (var p in new[] { e.curve.StartPoint, e.curve.EndPoint }) if (!pts.Any(q => q.IsEqualTo(p))) pts.Add(p); return pts.Select((p, i) => new Vertex { brep = this, kind = SubentityType.Vertex, index = i + 1, Point = p }).ToList(); } }
@@ -65,12 +66,9 @@ namespace Teigha.BoundaryRepresentation
         public BrepEntity GetPointContainment(Point3d p, out PointContainment result)
         {
             if (body == null) throw new Teigha.Runtime.Exception(ErrorStatus.NullPtr);
-            foreach (var f in Faces) { f.GetPointContainment(p, out var r); if (r != PointContainment.Outside && !(f.f.Surface is Plane pl && pl.DistanceTo(p) > 1e-9)) { result = PointContainment.OnBoundary; return f; } }
-            if (body.Contains != null) { result = body.Contains(p); return result == PointContainment.Outside ? null : this.Faces.FirstOrDefault(); }
-            // ray cast along an odd direction through planar faces
-            var dir = new Vector3d(0.5773, 0.5774, 0.5775).GetNormal(); int hits = 0;
-            foreach (var f in Faces) { if (f.f.Surface is not Plane pl) continue; double den = dir.DotProduct(pl.Normal); if (Math.Abs(den) < 1e-12) continue; double t = (pl.PointOnPlane - p).DotProduct(pl.Normal) / den; if (t <= 0) continue; f.GetPointContainment(p + dir * t, out var r); if (r != PointContainment.Outside) hits++; }
-            result = hits % 2 == 1 ? PointContainment.Inside : PointContainment.Outside; return result == PointContainment.Inside ? Faces.FirstOrDefault() : null;
+            if (body.Contains != null) { result = body.Contains(p); return result == PointContainment.Outside ? null : Faces.FirstOrDefault(); }
+            foreach (var f in Faces) { var e = f.GetPointContainment(p, out var r); if (r != PointContainment.Outside) { result = r; return e; } }
+            result = PointContainment.Outside; return null;
         }
     }
     public class Shell : BrepEntity { }
@@ -78,9 +76,17 @@ namespace Teigha.BoundaryRepresentation
     public class Face : BrepEntity
     {
         internal BodyFace f;
-        public Surface Surface => f.Surface;
+        public Teigha.Geometry.Surface Surface => f.Surface;
         public bool IsOrientToSurface => f.OrientToSurface;
         public IEnumerable<BoundaryLoop> Loops => f.Loops.Select((l, i) => new BoundaryLoop { brep = brep, kind = SubentityType.Null, index = i + 1, edges = l, type = i == 0 ? LoopType.LoopExterior : LoopType.LoopInterior }).ToList();
+        public double GetArea()
+        {
+            if (f.Surface is not Plane pl) throw new Teigha.Runtime.Exception(ErrorStatus.NotApplicable);
+            double a = 0; int i = 0;
+            foreach (var l in f.Loops) { double x = l.Count == 1 && l[0].curve is CircularArc3d c && c.IsClosed() ? Math.PI * c.Radius * c.Radius : Math.Abs(Teigha.DatabaseServices.HatchLoop.SignedArea(Poly(l).Select(p => pl.ToPlane(p)).ToList())); a += i++ == 0 ? x : -x; }
+            return a;
+        }
+        public BoundBlock3d BoundBlock => new BoundBlock3d(f.Loops.SelectMany(Poly).DefaultIfEmpty(Point3d.Origin));
         internal static List<Point3d> Poly(List<(Curve3d curve, int edgeId)> loop) { var r = new List<Point3d>(); foreach (var (c, _) in loop) { var iv = c.GetInterval(); int n = c is LinearEntity3d ? 1 : 64; for (int i = 0; i < n; i++) r.Add(c.EvaluatePoint(iv.LowerBound + iv.Length * i / n)); } return r; }
         public BrepEntity GetPointContainment(Point3d p, out PointContainment result)
         {
