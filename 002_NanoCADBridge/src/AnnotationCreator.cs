@@ -132,9 +132,9 @@ internal static class AnnotationCreator
 
     private static void Loop(Hatch hatch, HatchLoopTypes type, Point2[] points, double[] bulges)
     {
-        // Polyline loops are closed by repeating the first vertex.
-        var vertices = new Point2dCollection(points.Select(p => new Point2d(p.X, p.Y)).Append(new Point2d(points[0].X, points[0].Y)).ToArray());
-        var values = new DoubleCollection(bulges.Append(0).ToArray());
+        // Hatch polyline loops are closed implicitly, one bulge per vertex.
+        var vertices = new Point2dCollection(points.Select(p => new Point2d(p.X, p.Y)).ToArray());
+        var values = new DoubleCollection(bulges);
         hatch.AppendLoop(type, vertices, values);
     }
 }

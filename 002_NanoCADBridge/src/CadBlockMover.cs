@@ -169,7 +169,7 @@ static class CadBlockMover
                 // to check.
                 if (!preview && a.IsMTextAttribute) expectedMultilines[i] = NativeBlockMultiline442.RootData(a, tr, cancel);
                 var expectedMultiline = NativeBlockMultiline442.Expected(a, matrix, cancel);
-                using var keep = a.IsMTextAttribute ? NativeBlockMultiline442.Detached(a, cancel) : (AttributeReference)a.Clone(); Require(keep.ObjectId.IsNull, "Attribute transform oracle must be detached."); keep.TransformBy(matrix);
+                using var keep = a.IsMTextAttribute ? (AttributeReference)NativeBlockMultiline442.Detached(a, cancel) : (AttributeReference)a.Clone(); Require(keep.ObjectId.IsNull, "Attribute transform oracle must be detached."); keep.TransformBy(matrix);
                 // A mirror would otherwise flip attribute text. Restoring the pre-transform mirror
                 // flags keeps it readable, and the same reset is done on the live attributes so
                 // both sides compare equal.

@@ -30,7 +30,7 @@ internal static class CadHatchFillReader377 {
      foreach(var stop in stops){cancel();var color=stop.Color;Need(color!=null,"Native gradient stop color is unavailable.","OBJECT_READ_FAILED");var value=new{stop_fraction=Single(stop.Value),color=Color(color)};bytes+=JsonSerializer.SerializeToUtf8Bytes(value,Wire.Json).Length+1;Need(bytes<=8388608L,"Native gradient color array exceeds the actual snapshot-byte budget.","RESPONSE_LIMIT_EXCEEDED");annotations.Add(value);}
      // The returned element is checked against the same 8 MiB budget after assembly.
      var active=Wire.Element(new{gradient_type=GradientType(hatch.GradientType),Name=hatch.GradientName,Angle=Number(hatch.GradientAngle),Shift=Single(hatch.GradientShift),IsOneColorGreyscale=hatch.GradientOneColorMode,ShadeTintValue=Single(hatch.ShadeTintValue),Colors=annotations});Bytes(active,8388608,cancel);return("gradient",active);
-   }finally{foreach(var color in stops.Select(stop=>stop.Color).Where(color=>color!=null).Distinct(ReferenceEqualityComparer.Instance))color.Dispose();}}
+   }finally{foreach(var color in stops.Select(stop=>stop.Color).Where(color=>color!=null).Distinct(ReferenceEqualityComparer.Instance))((IDisposable)color).Dispose();}}
   Need(hatch.HatchObjectType is HatchObjectType.HatchObject&&!hatch.IsGradient,"Unknown native Hatch fill type.","UNSUPPORTED_HATCH_CONTENT");
   if(hatch.IsSolidFill)return("solid",Wire.Element(new{SolidFillName=hatch.PatternName,PatternType=PatternType(hatch.PatternType)}));
   // Dash bytes are counted the same way, and each definition adds a flat 128 bytes for its angle,

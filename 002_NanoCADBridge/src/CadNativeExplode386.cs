@@ -97,4 +97,22 @@ return Result.Ok(job.OriginalRequestId,new NativeExplodeOutput386(args.Operation
 /// Caps the serialized result at 232*1024 = 237,568 bytes.
 /// </summary>
 private static void Bytes(Result result,Action cancel)=>SerializedCapacity357.Check(result,232*1024,cancel);
+/// <summary>
+/// Explodes every resolved source with the native exploder into its own space, erases the source
+/// in replace mode, rechecks every retained source/definition capture and commits once.
+/// </summary>
+internal static Result Execute(ModifyArguments args,DocumentState state,WriteJob job,ReadContext context,JsonLog log){
+var db=state.Document.Database;Transaction? tr=null;Exception? failure=null;bool mutated=false;string operation="preparation";var prepared=new List<Prepared>();
+try{tr=db.TransactionManager.StartTransaction();var bindings=Resolve(args,state,tr,job.CheckCancellation);
+foreach(var binding in bindings){job.CheckCancellation();var item=new Prepared(binding);prepared.Add(item);var source=(Entity)tr.GetObject(binding.Id,OpenMode.ForRead);
+operation="native_explode";mutated=true;source.Explode(item.Native);var space=(BlockTableRecord)tr.GetObject(binding.Owner,OpenMode.ForWrite);
+foreach(DBObject output in item.Native){job.CheckCancellation();Need(output is Entity,"Native explode produced a non-entity object.","NATIVE_EXPLODE_MISMATCH");var entity=(Entity)output;space.AppendEntity(entity);tr.AddNewlyCreatedDBObject(entity,true);item.Outputs.Add(entity);}
+if(binding.Edit.SourceMode=="replace")((Entity)tr.GetObject(binding.Id,OpenMode.ForWrite)).Erase();
+Retained(binding.Before,db,tr,job.CheckCancellation,binding.Edit.SourceMode=="replace"?binding.Id:default);}
+var result=Outcome(args,prepared,false,job,context);Bytes(result,job.CheckCancellation);operation="native_commit";job.BeginCommit();tr.Commit();job.RecordCommit(result);}
+catch(Exception ex){failure=ex;}
+finally{foreach(var item in prepared)try{item.Dispose();}catch(Exception ex){failure??=ex;}}
+Result? committed=NativeTransactionCompletion.DisposeAndGetCommit(tr,job,"POST_COMMIT_CLEANUP_FAILED: Native explode commit is recorded; refresh current state before further writes.",out Exception? cleanup);if(committed!=null)return committed;
+string code=failure is DomainException domain?domain.Error.code:failure is OperationCanceledException?"CANCELLED":"NATIVE_EXPLODE_FAILED";bool unknown=mutated||cleanup!=null;
+return job.Error(unknown?"WRITE_OUTCOME_UNKNOWN":code,unknown?"Native explode started or cleanup failed; inspect the current drawing and preserve the exact request. Do not submit another operation_id.":failure?.Message??"Native explode did not complete.",unknown?"unknown":"not_started",context,new{code,step=operation,system_status=(failure as Teigha.Runtime.Exception)?.ErrorStatus.ToString()});}
 }

@@ -455,7 +455,7 @@ internal sealed class CadReader
                 }
                 else
                 {
-                    var detail = EntityAdapter.Detail(entity, summary, cancellationToken, withEditProfile: true);
+                    var detail = EntityAdapter.Detail(entity, summary, cancellationToken, includeTextEditing: true);
                     detail = CadDynamicBlockObservation.Detail(detail, entity, transaction,
                         _instance, state.Id, cancellationToken.ThrowIfCancellationRequested);
                     items.Add(new ItemResult(handleText, true, detail, null));

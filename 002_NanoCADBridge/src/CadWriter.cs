@@ -207,7 +207,7 @@ internal sealed class CadWriter
                         [NativeContourFinishingSpec342])
                         observePlan(CadNativeContourFinishing342.Preview(
                             requested, preflightResolved, document.Database, preflight,
-                            cancellation, committed: true));
+                            cancellation, includeGeometry: true));
                     else CadModifier.Preview(requested, preflightResolved, preflight, cancellation);
                 }
             }

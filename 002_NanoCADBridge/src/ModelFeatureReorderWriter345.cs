@@ -167,6 +167,54 @@ namespace NanoCADBridge
             Resolve(args, state, tx, cancel ?? (() => { }));
 
         /// <summary>
+        /// Resolves in its own read transaction, moves the selected feature after its requested
+        /// predecessor under one native undo point, verifies the rebuilt part against the planned
+        /// order and records the receipt. Once the native move starts a failure is reported as an
+        /// unknown outcome.
+        /// </summary>
+        internal static Result Execute(ModifyArguments args, DocumentState state, WriteJob job, ReadContext context, JsonLog log)
+        {
+            var progress = new WriteProgress { stage = "preparation", log = log, job = job };
+            var started = false;
+            try
+            {
+                Binding binding;
+                using (var tx = state.Document.Database.TransactionManager.StartTransaction())
+                    binding = Resolve(args, state, tx, job.CheckCancellation);
+                Checkpoint("undo_point", ref progress);
+                progress.tracker = new McUndoPoint(false);
+                progress.tracker.Start();
+                Checkpoint("native_reorder", ref progress);
+                started = true;
+                var item = binding.Feature.GetObjectOfType<HistoryItem>();
+                Need(item is not null && item.SetOrderObjBefore(binding.Predecessor, false), "MODEL_UPDATE_FAILED", "Native feature predecessor was rejected.");
+                Checkpoint("verification", ref progress);
+                var after = Verify(binding, args, state, job.CheckCancellation, true);
+                var result = Outcome(binding, args, job, context, after, job.CheckCancellation);
+                ResultBytes(result, job.CheckCancellation);
+                Checkpoint("commit", ref progress);
+                job.BeginCommit();
+                ReleaseTracker(ref progress);
+                job.RecordCommit(result);
+                return result;
+            }
+            catch (Exception error)
+            {
+                if (job.CommittedResult is { } committed) return committed;
+                Exception? trackerFailure = null;
+                try { ReleaseTracker(ref progress); }
+                catch (Exception failure) { trackerFailure = failure; }
+                var code = error is DomainException domain ? domain.Error.code : error is OperationCanceledException ? "CANCELLED" : "MODEL_UPDATE_FAILED";
+                var unknown = started || trackerFailure is not null;
+                return job.Error(unknown ? "WRITE_OUTCOME_UNKNOWN" : code,
+                        unknown ? "Native feature reorder started; inspect the current part history before another edit. No rollback is claimed." : error.Message,
+                        unknown ? "unknown" : "not_started", context,
+                        new { code, stage = progress.stage, error = error.Message, tracker_failure = trackerFailure?.Message, error_details = (error as DomainException)?.Error.details })
+                    with { warnings = ["ROLLBACK_NOT_GUARANTEED: A failure after native work starts can leave partial changes. If the outcome is unknown, inspect the affected document state before further writes and retain the original operation_id."] };
+            }
+        }
+
+        /// <summary>
         /// Builds the receipt entry. For each predecessor link in ordinal key order it reports only
         /// the links that changed, or every link in project mode, in which case no after snapshot
         /// is read.

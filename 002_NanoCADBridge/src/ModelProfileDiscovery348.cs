@@ -123,7 +123,7 @@ internal static class ModelProfileDiscovery348
             cancel();
             // A zero handle or a handle that maps to an erased object means the drawing entity
             // behind the projection no longer exists.
-            ulong handle=(ulong)sourceId.Handle;Need(handle!=0&&state.Document.Database.TryGetObjectId(new Handle((long)handle),out var id)&&!id.IsNull&&!id.IsErased&&!id.IsEffectivelyErased,"PROFILE_SOURCE_UNAVAILABLE","The exact drawing projection source has no current database handle.");
+            ulong handle=(ulong)sourceId.Handle;Need(state.Document.Database.TryGetObjectId(new Handle((long)handle),out var id)&&handle!=0&&!id.IsNull&&!id.IsErased&&!id.IsEffectivelyErased,"PROFILE_SOURCE_UNAVAILABLE","The exact drawing projection source has no current database handle.");
             // Only entities owned directly by Model Space are accepted, which excludes block
             // contents and other layouts.
             var entity=tx.GetObject(id,OpenMode.ForRead)as Entity;Need(entity!=null&&entity.OwnerId==space,"PROFILE_SOURCE_UNAVAILABLE","A profile projection source is absent from current top-level Model Space.");

@@ -193,6 +193,28 @@ internal static class SolidCreator{
    }catch{solid.Dispose();throw;}
   }finally{foreach(var e in entities)e.Dispose();}
  }
+ /// <summary>
+ /// A circular profile of the requested radius, normal to the path at its start, swept along a
+ /// straight segment or a circular arc in the XY plane through the arc center.
+ /// </summary>
+ public static Solid3d Create(SweptSolidSpec spec)
+ {
+  var p=spec.Path;
+  using Curve path=p.Kind=="line"
+   ?new Line(new Point3d(p.Start.X,p.Start.Y,p.Start.Z),new Point3d(p.End.X,p.End.Y,p.End.Z))
+   :new Arc(new Point3d(p.Center.X,p.Center.Y,p.Center.Z),Vector3d.ZAxis,p.Radius,p.StartAngle,p.StartAngle+p.SweepAngle);
+  var start=path.StartPoint;
+  var tangent=path.GetFirstDerivative(path.StartParam).GetNormal();
+  using var profile=new Circle(start,tangent,spec.Radius);
+  using var options=new SweepOptions();
+  var solid=new Solid3d();
+  try{
+   solid.RecordHistory=false;
+   solid.CreateSweptSolid(profile,path,options);
+   RequireVolume(solid);
+   return solid;
+  }catch{solid.Dispose();throw;}
+ }
  private static Solid3d CreateRuled(LoftedSolidSpec spec)
  {
   Solid3d? result=null;

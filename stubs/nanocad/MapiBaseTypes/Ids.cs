@@ -103,8 +103,8 @@ namespace Multicad
     {
         protected McObject() { ID = McIdTable.Add(new McIdEntry { Object = this }); }
         public McObjectId ID { get; protected set; }
-        public static Teigha.DatabaseServices.OpenMode OpenMode => Teigha.DatabaseServices.OpenMode.ForRead;
-        public T Cast<T>() where T : class => this as T;
+        public enum OpenMode { OpenForRead, OpenForWrite }
+        public T Cast<T>(bool check = true) where T : class => this as T;
         public virtual void Dispose() { }
         IEnumerator IEnumerable.GetEnumerator() { yield break; }
         internal virtual bool IsErasedObject => false;

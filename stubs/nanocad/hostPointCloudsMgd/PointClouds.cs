@@ -1,7 +1,6 @@
 // Part of the nanoCAD stand-in (plain replacement of the CAD host for this project's bridge).
 // A point cloud is a plain text file (x y z [intensity [class [r g b]]] per line) attached to a
-// drawing: a definition object names the file, an insertion entity in model space places it.
-using System.Globalization;
+// drawing (the objects are in hostdbmgd, Teigha.PointCloudCollection); here the enums and attaching.
 using Teigha.DatabaseServices;
 using Teigha.Geometry;
 using Teigha.PointCloudCollection;
@@ -24,7 +23,7 @@ public static class PointCloudHost
     /// <summary>Adds a definition for the file and an insertion in model space moved by the offset.</summary>
     public static ObjectId Attach(Database db, string file, Vector3d offset)
     {
-        var data = CloudData.Load(file) ?? throw new FileNotFoundException("Point cloud file not found.", file);
+        _ = CloudData.Load(file) ?? throw new FileNotFoundException("Point cloud file not found.", file);
         using var tr = db.TransactionManager.StartTransaction();
         var named = (DBDictionary)tr.GetObject(db.NamedObjectsDictionaryId, OpenMode.ForWrite);
         DBDictionary clouds;

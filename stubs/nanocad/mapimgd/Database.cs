@@ -50,15 +50,16 @@ namespace Multicad.DatabaseServices
         public double DScale { get; set; } = 1;
         public double Scale { get; set; } = 1;
         public McObjectId ParentId { get; set; }
-        public IEnumerable<McObjectId> ChildrenIds => McIdTable.Entries.Where(kv => kv.Value.Object is McDbObject o && !o.IsErasedObject && o.ParentId == ID).OrderBy(kv => kv.Value.Serial).Select(kv => new McObjectId(kv.Key)).ToList();
-        public List<McObjectId> GetChildrenIdsEx(ChildrenSysFilterType filter) => ChildrenIds.ToList();
+        public List<McObjectId> ChildrenIds => McIdTable.Entries.Where(kv => kv.Value.Object is McDbObject o && !o.IsErasedObject && o.ParentId == ID).OrderBy(kv => kv.Value.Serial).Select(kv => new McObjectId(kv.Key)).ToList();
+        public List<McObjectId> GetChildrenIdsEx(ChildrenSysFilterType filter) => ChildrenIds;
         public StatusFlagSet StatusFlags => IsErasedObject ? DbObjectStatus.Erased : DbObjectStatus.None;
         [Flags] public enum ObjChangesType : uint { None = 0, ModPosition = 1, Mod3dPreview = 2, ModGeometry = 4 }
-        public Tdb.Entity Entity => HostLink.Open(HostId) as Tdb.Entity;
+        public McEntity Entity => this as McEntity;
+        internal Tdb.Entity HostEntity => HostLink.Open(HostId) as Tdb.Entity;
         public List<McObjectId> GetReactors() => new();
         internal override bool IsErasedObject => erased || (!HostId.IsNull && HostId.IsErased);
         internal override IntPtr OldIdPtr => HostId.IsNull ? IntPtr.Zero : HostId.OldIdPtr;
-        public virtual void Update() { }
+        public virtual bool Update() => !IsErasedObject;
         public bool Erase() { if (IsErasedObject) return false; erased = true; HostLink.Erase(HostId); OnErased(); return true; }
         internal virtual void OnErased() { }
         public bool AddToCurrentDocument() => McObjectManager.Add2Document(this);
@@ -71,10 +72,13 @@ namespace Multicad.DatabaseServices
     {
         public McDbEntity DbEntity => this;
         public McDbEntity DbObject => this;
+        /// <summary>The drawing (Teigha) object that stands for this entity.</summary>
+        public Tdb.ObjectId ObjectId => HostId;
         public string Name { get; set; } = "";
         public Multicad.Geometry.Point3d Position { get; set; }
         public virtual HistoryItemStatus Status => IsErasedObject ? HistoryItemStatus.Error : HistoryItemStatus.Ok;
         public bool TryModify(uint flags = 0) => !IsErasedObject;
+        public bool TryModify(OpenMode mode) => !IsErasedObject;
         public virtual List<McObjectId> GetDependent() => new();
         public override List<McObjectId> GetDependsOn(bool all = false, bool critical = false) => new List<McObjectId>();
         // Part (body) members, given real behaviour by Mc3dSolid.
@@ -221,7 +225,23 @@ namespace Multicad.DatabaseServices
     {
         internal readonly List<McObjectId> Docs = new();
         public static ObjectFilter Create() => new();
+        internal readonly List<Type> Types = new();
         public ObjectFilter AddDoc(McDocument doc) { if (doc != null) Docs.Add(doc.ID); return this; }
+        public ObjectFilter AddType(Type type) { Types.Add(type); return this; }
+        public bool IncludeChildren { get; set; }
+        public bool IncludeInvisible { get; set; }
+        public bool ExcludeHiddenLayers { get; set; }
+        public bool ExcludeSystemLayers { get; set; }
+        /// <summary>Live objects of the added types in the added documents (a history item counts in its part's document).</summary>
+        public List<McObjectId> GetObjects()
+        {
+            static McObjectId Top(McObjectId d) => d.GetObject() is McDocument doc ? doc.TopDoc.ID : d;
+            var docs = Docs.Select(Top).ToHashSet();
+            return McIdTable.Entries.Values.OrderBy(e => e.Serial).Select(e => e.Object).OfType<McDbObject>()
+                .Where(o => !o.IsErasedObject && (Types.Count == 0 || Types.Any(t => t.IsInstanceOfType(o))) && (IncludeInvisible || o.Visibility != 0))
+                .Where(o => docs.Count == 0 || docs.Contains(Top(o.DocumentID)) || o is HistoryItem h && h.Solid is { } s && docs.Contains(Top(s.DocumentID)))
+                .Select(o => o.ID).ToList();
+        }
     }
 }
 
@@ -233,7 +253,7 @@ namespace Multicad.DatabaseServices.StandardObjects
         public long? CreationTime { get; set; }
         internal DbEntity() { }
         internal DbEntity(Tdb.ObjectId hostId, McObjectId document) { HostId = hostId; var e = ID.Entry; e.Handle = hostId.Handle.Value; e.Document = document; }
-        public EntityGeometry Geometry { get => own ?? HostLink.Geometry(Entity); set => own = value; }
+        public EntityGeometry Geometry { get => own ?? HostLink.Geometry(HostEntity); set => own = value; }
     }
     public class DbGeometry : DbEntity { public DbGeometry() { } internal DbGeometry(Tdb.ObjectId h, McObjectId d) : base(h, d) { } }
     public class DbLine : DbGeometry { public DbLine() { } internal DbLine(Tdb.ObjectId h, McObjectId d) : base(h, d) { } public static explicit operator DbLine(LineSeg3d l) => new DbLine { Geometry = new EntityGeometry(l) }; }

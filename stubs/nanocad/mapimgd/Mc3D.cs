@@ -30,6 +30,16 @@ namespace Multicad.Mc3D
         public int Index2 { get; set; }
     }
 
+    public enum StatusSeverity { Info, Warning, Error }
+    [Flags] public enum HealingActionKind { None = 0, Erase = 1, Redefine = 2 }
+    public class HealingAction { public McObjectId TargetObjectId { get; set; } public HealingActionKind ApplicableActions { get; set; } }
+    public class HistoryStatusRecord { public StatusSeverity Severity { get; set; } public string Description { get; set; } public List<HealingAction> HealingActions { get; } = new(); }
+    public class HistoryStatusInfo
+    {
+        public List<HistoryStatusRecord> Records { get; } = new();
+        internal void Add(string description, McObjectId target) { var r = new HistoryStatusRecord { Severity = StatusSeverity.Error, Description = description }; r.HealingActions.Add(new HealingAction { TargetObjectId = target, ApplicableActions = HealingActionKind.Erase | HealingActionKind.Redefine }); Records.Add(r); }
+    }
+
     public class Mc3dConstraint { public McObjectId ID { get; } = McObjectId.NewID(); }
 
     /// <summary>Document-level 3D history: the global coordinate system's planes and axes.</summary>
@@ -67,16 +77,38 @@ namespace Multicad.Mc3D
         public bool CanBeSafelyUnsuppressed => GetAllDependsOn(false).All(d => d.GetObject() is not HistoryItem h || !h.IsErasedObject);
         public bool IsBeyondEndOfPart => Solid is { } s && s.IsBeyondEnd(ID);
         public bool SetAsLastPartItem(bool rebuild = true) { var s = Solid; if (s == null || !s.items.Contains(ID)) return false; s.end = ID; if (rebuild) s.Refresh(); return true; }
-        /// <summary>The item this one is ordered before (the next in the part's history), or Null when last.</summary>
-        public McObjectId OrderObjBefore { get { var s = Solid; if (s == null) return McObjectId.Null; var i = s.items.IndexOf(ID); return i >= 0 && i + 1 < s.items.Count ? s.items[i + 1] : McObjectId.Null; } set => SetOrderObjBefore(value); }
-        public bool SetOrderObjBefore(McObjectId before, bool rebuild = true)
+        /// <summary>The item ordered just before this one in the part's history (its predecessor), or Null when first.</summary>
+        public McObjectId OrderObjBefore { get { var s = Solid; if (s == null) return McObjectId.Null; var i = s.items.IndexOf(ID); return i > 0 ? s.items[i - 1] : McObjectId.Null; } set => SetOrderObjBefore(value); }
+        /// <summary>Moves this item to just after <paramref name="before"/> (Null: to the front).</summary>
+        public bool SetOrderObjBefore(McObjectId before, bool toRemake = true)
         {
             var s = Solid; if (s == null || before == ID || !before.IsNull && !s.items.Contains(before)) return false;
-            s.items.Remove(ID); var i = before.IsNull ? s.items.Count : s.items.IndexOf(before); s.items.Insert(i, ID); if (rebuild) s.Refresh(); return true;
+            s.items.Remove(ID); var i = before.IsNull ? 0 : s.items.IndexOf(before) + 1; s.items.Insert(i, ID); if (toRemake) s.Refresh(); return true;
         }
         public bool IsInEditMode => editing;
-        public override HistoryItemStatus Status => IsErasedObject || GetDependsOn(false, true).Any(d => !d.IsNull && (d.GetObject() == null)) ? HistoryItemStatus.Error : HistoryItemStatus.Ok;
-        public object StatusInfo => Status.ToString();
+        public override HistoryItemStatus Status => StatusInfo.Records.Any(r => r.Severity >= StatusSeverity.Error) ? HistoryItemStatus.Error : HistoryItemStatus.Ok;
+        /// <summary>Why the item fails: its plane support, a reference it uses is gone, or an item it is built from has an error.</summary>
+        public HistoryStatusInfo StatusInfo
+        {
+            get
+            {
+                var r = new HistoryStatusInfo(); if (IsErasedObject) { r.Add("The object is erased", ID); return r; }
+                if (this is PlanarSketch && !PlanarEntityID.IsNull && !Alive(PlanarEntityID)) r.Add("Cannot to get a sketch's plane geometry", PlanarEntityID);
+                foreach (var d in Deps.Where(d => d != PlanarEntityID || this is not PlanarSketch))
+                    if (!Alive(d)) r.Add("A referenced object is missing", d);
+                    else if (d.GetObject() is HistoryItem h && h.Status == HistoryItemStatus.Error)
+                        r.Add(h is PlanarSketch ? "There is an error in the host sketch" : h is SketchProfile ? "There is an error in the base sketch profile" : "There is an error in a parent object", d);
+                return r;
+            }
+        }
+        /// <summary>An object is alive; a face/edge/vertex while its body still has it, a sketch element while its sketch holds it.</summary>
+        internal static bool Alive(McObjectId id)
+        {
+            var e = id.Entry; if (e == null) return false;
+            if (e.Kind is 'F' or 'E' or 'V') return e.Parent.GetObject() is Mc3dSolid s && s.GetSolidBody().Kind(e.GsMarker) == e.Kind;
+            if (e.Object == null && e.Parent.GetObject() is PlanarSketch sk) return sk.items.Any(x => x.Id == id);
+            return id.GetObject() != null || e.Object == null && !e.Parent.IsNull && e.Parent.GetObject() != null;
+        }
         public override List<McObjectId> GetDependsOn(bool all = false, bool critical = false) => all ? GetAllDependsOn(false) : Deps.ToList();
         public List<McObjectId> DependsOn => GetDependsOn().ToList();
         public List<McObjectId> GetAllDependsOn(bool critical = false)
@@ -97,7 +129,7 @@ namespace Multicad.Mc3D
         public int SourceItemsCount => objects.Count;
         public bool HasSubFeatureItems => objects.Any(o => o.GetObject() is FeatureEntity);
         public McObjectId GetSourceItemFeature(int index) => index >= 0 && index < objects.Count ? objects[index] : McObjectId.Null;
-        public List<McObjectId> GetContainingObjects(bool a = false, bool b = false, bool c = false) => objects.ToList();
+        public List<McObjectId> GetContainingObjects(bool includeReferences = false, bool includeExternalReferences = false, bool includeReferencesOrigins = false) => ((this as PlanarSketch)?.items.Select(x => x.Id) ?? Enumerable.Empty<McObjectId>()).Concat(objects).Distinct().ToList();
         // Sections (loft) and guide rails / path (sweep, loft).
         internal readonly List<McObjectId> sections = new(); internal readonly List<McGeomParam> rails = new(), path = new();
         public int SectionsCount => sections.Count;
@@ -125,23 +157,23 @@ namespace Multicad.Mc3D
         internal List<McObjectId> Edges = new();
         public IppDefinition GetPlacement() => placement?.Clone() as IppDefinition;
         internal IppDefinition placement;
-        public object GetThread() => this is ThreadFeature ? this : null;
+        public HistoryItem GetThread() => this is ThreadFeature ? this : null;
         public bool IsValidVarValForObject(McObjectId variable, double value) => double.IsFinite(value) && value > 0;
         public bool ApplyConstraints(bool all = true) => true;
-        public EntityGeometry GetItemGeometry(McObjectId item, bool exact = false) => Service.GetFEVGeometry(item);
-        public Dictionary<McObjectId, EntityGeometry> GetAllItemsGeometry(bool exact = false) => objects.ToDictionary(o => o, o => Service.GetFEVGeometry(o));
+        public EntityGeometry GetItemGeometry(McObjectId item, bool useTransform = false) => Service.GetFEVGeometry(item);
+        public Dictionary<McObjectId, EntityGeometry> GetAllItemsGeometry(bool useTransform = false) => GetContainingObjects().ToDictionary(o => o, o => Service.GetFEVGeometry(o));
         public List<LocationLoops> GetContours(bool all = true) => (this as SketchProfile)?.Loops() ?? new();
         public List<McGeomParam> GetDefinitionParams() => definition.ToList();
         internal readonly List<McGeomParam> definition = new();
         public List<McObjectId> GetTop3dEntitiesInView() => objects.ToList();
         public List<McObjectId> GetTop3dEntitiesForSectioning() => objects.ToList();
         public List<McObjectId> GetViews() => ChildViews.ToList();
-        public List<EntityGeometry> GetViewGeometry(bool asSections = false, bool hidden = false) => objects.Select(o => o.GetObject()).OfType<Mc3dSolid>().SelectMany(s => s.GetSolidBody()?.EdgeGeometry() ?? new()).ToList();
+        public List<EntityGeometry> GetViewGeometry(bool asSections = false, int hidden = 0) => objects.Select(o => o.GetObject()).OfType<Mc3dSolid>().SelectMany(s => s.GetSolidBody()?.EdgeGeometry() ?? new()).ToList();
         public List<EntityGeometry> GetShiftedBreakLines() => new();
         public object Geometry => GetItemGeometry(ID);
-        public double Angle { get; set; } public double Angle2 { get; set; } public McObjectId AngleParamVarID { get; set; } public double AssocOffset { get; set; }
+        public double Angle { get; set; } public double Angle2 { get; set; } public McObjectId AngleParamVarID { get; set; } public Vector3d AssocOffset { get; set; }
         public McObjectId[] Attached2dBreaks { get; set; } = Array.Empty<McObjectId>(); public McObjectId[] AttachedLocalCuts { get; set; } = Array.Empty<McObjectId>(); public Vector3d Axis { get; set; } public Point3d BasePoint { get; set; }
-        public double BasePointParam { get; set; } public double BottomAngle { get; set; } public object BreakType { get; set; } public int BreakTypeIndex { get; set; }
+        public McGeomParam BasePointParam { get; set; } public double BottomAngle { get; set; } public object BreakType { get; set; } public int BreakTypeIndex { get; set; }
         public List<McObjectId> ChildViews { get; set; } = new(); public bool Closed { get; set; } public McObjectId CountParamVarID { get; set; } public bool CreatesCopy { get; set; }
         public long? CreationTime { get; set; } public WPLDefinitionType DefinitionType { get; set; } public McObjectId Dependent3dFeatureID { get; set; } public bool DependsOnSlice { get; set; }
         public double Depth { get; set; } public object Designation { get; set; } public double Diameter { get; set; } public DrawingView.ViewDirectionType DirectionType { get; set; }
@@ -155,14 +187,14 @@ namespace Multicad.Mc3D
         public bool IsFullLength { get; set; } public bool IsGCSObject { get; set; } public bool IsInternal { get; set; } public bool IsRight { get; set; }
         public bool IsRootSectionView { get; set; } public bool IsSlice { get; set; } public LoftCondition LastSectionCondition { get; set; } public double Length { get; set; }
         public McObjectId LengthVarID { get; set; } public bool LiveSectionEnabled { get; set; } public LoftType LoftType { get; set; } public object MaxDiameter { get; set; }
-        public object MinDiameter { get; set; } public Vector3d Normal { get; set; } public object OffsetParamVal { get; set; } public McObjectId OffsetParamVarID { get; set; }
+        public object MinDiameter { get; set; } public Vector3d Normal { get; set; } public double OffsetParamVal { get; set; } public McObjectId OffsetParamVarID { get; set; }
         public McObjectId OffsetXParamVarID { get; set; } public McObjectId OffsetYParamVarID { get; set; } public McObjectId OffsetZParamVarID { get; set; }
         public List<McObjectId> OutFaces { get; set; } = new(); public double ParamVal { get; set; } public McObjectId ParamVarID { get; set; } public McObjectId ParentSketchID { get; set; }
         public McObjectId ParentViewID { get; set; } public PartFeatureOperation PartOperation { get; set; } public double Pitch { get; set; } public McObjectId PitchVarID { get; set; }
         public McObjectId PlanarEntityID { get; set; } public McObjectId PlanarObjectID { get; set; } public LineSeg3d PositionAsLineSeg { get; set; } public object ProfileGeomType { get; set; }
         public McObjectId ProfileID { get; set; } public SweepProfileOrientation ProfileOrientation { get; set; } public Plane3d ProjPlane { get; set; } = new Plane3d(); public double Radius { get; set; }
-        public McObjectId RadiusParamVarID { get; set; } public McObjectId RootViewID { get; set; } public object RotateX { get; set; } public McObjectId RotateXParamVarID { get; set; }
-        public object RotateY { get; set; } public McObjectId RotateYParamVarID { get; set; } public object RotateZ { get; set; } public McObjectId RotateZParamVarID { get; set; }
+        public McObjectId RadiusParamVarID { get; set; } public McObjectId RootViewID { get; set; } public double RotateX { get; set; } public McObjectId RotateXParamVarID { get; set; }
+        public double RotateY { get; set; } public McObjectId RotateYParamVarID { get; set; } public double RotateZ { get; set; } public McObjectId RotateZParamVarID { get; set; }
         public McObjectId RotationAngle2ParamVarID { get; set; } public McObjectId RotationAngleParamVarID { get; set; } public double SeatAngle { get; set; } public double SeatDepth { get; set; }
         public double SeatDiameter { get; set; } public HoleSeatType SeatType { get; set; } public McObjectId SectionID { get; set; } public bool ShowHatches { get; set; }
         public bool ShowHiddenLines { get; set; } public bool ShowTangentEdges { get; set; } public int Size { get; set; } public int SizeX { get; set; }
@@ -198,6 +230,7 @@ namespace Multicad.Mc3D
         public new RevolveParamExtType Extent { get; set; }
         public McObjectComplexId FaceToID1 { get; set; } = new();
         public McObjectComplexId FaceToID2 { get; set; } = new();
+        public new McGeomParam Axis { get => Path; set => Path = value; }
         internal override void Build(BodyBuilder b)
         {
             if (ProfileID.GetObject() is not SketchProfile p) return;
@@ -269,7 +302,7 @@ namespace Multicad.Mc3D
         public Plane3d GetCoordinateSystem() => Plane;
     }
     public class WorkAxis : CoordSysObject { }
-    public class WorkPoint : CoordSysObject { }
+    public class WorkPoint : CoordSysObject { public new WPTDefinitionType DefinitionType { get; set; } public new bool SetFixedDefinition(Point3d point) { DefinitionType = WPTDefinitionType.Point; return base.SetFixedDefinition(point); } }
 
     public class ProjectionSketchEnt : HistoryItem { }
 
@@ -297,8 +330,8 @@ namespace Multicad.Mc3D
         public Point3d TransformPointWorldToSketch(Point3d p) => p.TransformBy(GetSketchToWorldTransform().Inverse());
         public bool? IsFullyConstrained() => null;
         public bool? IsGeomFullyConstrained(McObjectId id) => null;
-        public McObjectId GetSketchEntityByGsMarker(int marker) => items.FirstOrDefault(x => x.Geometry.GSMarker == marker).Id;
-        public McObjectId GetSketchEntityByGsMarker(int marker, ref EntityGeometry geometry, bool exact = false) { var i = items.FirstOrDefault(x => x.Geometry.GSMarker == marker); geometry = i.Geometry; return i.Id; }
+        public McObjectId GetSketchEntityByGsMarker(long marker) => items.FirstOrDefault(x => x.Geometry.GSMarker == marker).Id;
+        public McObjectId GetSketchEntityByGsMarker(long marker, ref EntityGeometry geometry, bool exact = false) { var i = items.FirstOrDefault(x => x.Geometry.GSMarker == marker); geometry = i.Geometry; return i.Id; }
         public SketchProfile CreateProfile()
         {
             var p = new SketchProfile { HostSketchID = ID, HostSolidID = HostSolidID };
@@ -396,8 +429,8 @@ namespace Multicad.Mc3D
     /// <summary>Interface of sheet-metal bodies; none are made by this stand-in.</summary>
     public interface ISmSolid
     {
-        McObjectId Dist1VarID { get; } McObjectId Dist2VarID { get; } object ExtrusionType { get; } object FeatureEnt { get; } bool IsReversedDirection { get; }
-        McObjectId ProfileID { get; } McObjectId RadiusVarID { get; } object Solid { get; } McObjectId ThicknessVarID { get; }
+        McObjectId Dist1VarID { get; } McObjectId Dist2VarID { get; } object ExtrusionType { get; } McEntity FeatureEnt { get; } bool IsReversedDirection { get; }
+        McObjectId ProfileID { get; } McObjectId RadiusVarID { get; } McEntity Solid { get; } McObjectId ThicknessVarID { get; }
     }
 
     /// <summary>Placement of a hole: a point given directly or by offsets from two edges on a target face.</summary>
@@ -484,8 +517,8 @@ namespace Multicad.Mc3D
             var a = new RectangularPatternFeature { SizeX = countX, DistancesX = stepX, SizeY = countY, DistancesY = stepY }; foreach (var s in sources) a.AddObject(s, false);
             a.SetDirectionX(directionX); if (directionY != null && !directionY.IsNull) a.SetDirectionY(directionY); return Add(a);
         }
-        public HistoryItem addAssocMoveFeature(Vector3d offset, bool copy) => Add(new AssocMoveFeature { Axis = offset, CreatesCopy = copy });
-        public HistoryItem addAssocRotateFeature(McGeomParam axis) { var r = new AssocRotateFeature(); r.Path = axis; return Add(r); }
+        public HistoryItem addAssocMoveFeature(Vector3d offset, bool copy) => Add(new AssocMoveFeature { Axis = offset, AssocOffset = offset, CreatesCopy = copy });
+        public HistoryItem addAssocRotateFeature(McGeomParam axis) { var r = new AssocRotateFeature { BasePointParam = axis }; var p = default(Point3d); if (axis != null && axis.CalculatePoint(ref p)) r.BasePoint = p; r.Path = axis; return Add(r); }
     }
     public class Mc3dAlienSolid : Mc3dSolid { }
 

@@ -47,7 +47,11 @@ static class Host
         var documents = HostMgd.ApplicationServices.Application.DocumentManager;
         var active = drawing != null && File.Exists(drawing) ? documents.Open(drawing, false) : documents.Add("");
         Console.WriteLine("nCad: drawing " + active.Name);
-        foreach (var plugin in plugins) Load(plugin);
+        foreach (var plugin in plugins)
+        {
+            try { Load(plugin); }
+            catch (Exception error) { Console.Error.WriteLine("nCad: error loading " + plugin + ": " + error); }
+        }
 
         using var term = PosixSignalRegistration.Create(PosixSignal.SIGTERM, context => { context.Cancel = true; HostMgd.ApplicationServices.UiLoop.Stop(); });
         Console.CancelKeyPress += (_, e) => { e.Cancel = true; HostMgd.ApplicationServices.UiLoop.Stop(); };

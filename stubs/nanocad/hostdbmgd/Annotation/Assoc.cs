@@ -8,7 +8,7 @@ namespace Teigha.DatabaseServices
 {
     using Exception = Teigha.Runtime.Exception;
     public enum AssocStatus { IsUpToDateAssocStatus = 0, ChangedDirectlyAssocStatus = 1, ChangedTransitivelyAssocStatus = 2, ChangedNoDifferenceAssocStatus = 3, FailedToEvaluateAssocStatus = 4, ErasedAssocStatus = 5, SuppressedAssocStatus = 6, UnresolvedAssocStatus = 7 }
-    public enum AssocEvaluationCallback { None = 0 }
+    public class AssocEvaluationCallback { }
     public enum ConstrainType { Turns = 0, Height = 1, Pitch = 2 }
 
     public class GeomRef : RXObject { public virtual bool IsEmpty => false; }
@@ -112,12 +112,13 @@ namespace Teigha.DatabaseServices
 
     public class AssocManager : DBObject
     {
-        public static AssocStatus EvaluateTopLevelNetwork(Database database, AssocEvaluationCallback callback, int callbackOrder)
+        /// <summary>Evaluates the actions that are not up to date; true when some evaluation ran.</summary>
+        public static bool EvaluateTopLevelNetwork(Database database, AssocEvaluationCallback callback, int callbackOrder)
         {
-            var top = AssocNetwork.GetInstanceFromDatabase(database, false, "");
-            if (top.Peek() is AssocNetwork n) n.Evaluate();
-            foreach (var a in database.Objects.OfType<AssocArray>().Where(a => !((DBObject)a).IsErased && a.Status != AssocStatus.IsUpToDateAssocStatus).ToList()) { a.Evaluate(); a.Status = AssocStatus.IsUpToDateAssocStatus; }
-            return AssocStatus.IsUpToDateAssocStatus;
+            bool ran = false;
+            foreach (var a in database.Objects.OfType<AssocAction>().Where(a => a is not AssocNetwork && !((DBObject)a).IsErased && a.Status != AssocStatus.IsUpToDateAssocStatus).ToList()) { a.Evaluate(); a.Status = AssocStatus.IsUpToDateAssocStatus; ran = true; }
+            foreach (var n in database.Objects.OfType<AssocNetwork>().Where(n => !n.IsErased)) n.Status = AssocStatus.IsUpToDateAssocStatus;
+            return ran;
         }
     }
 
@@ -162,7 +163,7 @@ namespace Teigha.DatabaseServices
         public double ColumnSpacing { get; set; }
         public double AxesAngle { get; set; } = 90;
         public Vector3d XAxisDirection { get; set; } = Vector3d.XAxis;
-        public Vector3d YAxisDirection => XAxisDirection.RotateBy(AxesAngle * Math.PI / 180, BaseNormal);
+        public Vector3d YAxisDirection { get => XAxisDirection.RotateBy(AxesAngle * Math.PI / 180, BaseNormal); set => AxesAngle = XAxisDirection.GetAngleTo(value, BaseNormal) * 180 / Math.PI; }
         internal override IEnumerable<(ItemLocator, Matrix3d)> Items(Point3d b) => Grid().Select(p => (p, Matrix3d.Displacement(XAxisDirection.GetNormal() * (p.ItemIndex * ColumnSpacing) + YAxisDirection.GetNormal() * (p.RowIndex * RowSpacing) + Lift(p))));
     }
     public class AssocArrayPolarParameters : AssocArrayCommonParameters
@@ -242,9 +243,10 @@ namespace Teigha.DatabaseServices
             if (sourceEntities == null || sourceEntities.Count == 0 || parameters == null) throw new Exception(ErrorStatus.InvalidInput);
             var first = sourceEntities[0].Peek() as Entity ?? throw new Exception(ErrorStatus.InvalidInput); var db = first.Database; var space = first.OwnerId.Peek() as BlockTableRecord ?? throw new Exception(ErrorStatus.NotInDatabase);
             var bt = (BlockTable)db.BlockTableId.Peek(); var tr = db.TransactionManager.TopTransaction;
-            var src = new BlockTableRecord { Name = "*U" }; bt.UpgradeOpen(); bt.Add(src); tr?.AddNewlyCreatedDBObject(src, true);
+            string Anon() { int i = 1; while (bt.Has("*U" + i)) i++; return "*U" + i; }
+            var src = new BlockTableRecord { Name = Anon() }; bt.UpgradeOpen(); bt.Add(src); tr?.AddNewlyCreatedDBObject(src, true);
             foreach (ObjectId id in sourceEntities) { var e = (Entity)id.Peek(); var c = (Entity)e.Clone(); src.AppendEntity(c); tr?.AddNewlyCreatedDBObject(c, true); e.UpgradeOpen(); e.Erase(); }
-            var blk = new BlockTableRecord { Name = "*U" }; bt.Add(blk); tr?.AddNewlyCreatedDBObject(blk, true);
+            var blk = new BlockTableRecord { Name = Anon() }; bt.Add(blk); tr?.AddNewlyCreatedDBObject(blk, true);
             var br = new BlockReference(Point3d.Origin, blk.ObjectId) { Layer = first.Layer }; space.UpgradeOpen(); space.AppendEntity(br); tr?.AddNewlyCreatedDBObject(br, true);
             var a = new AssocArray { root = br.handle, sourceBlock = src.handle, parameters = parameters, basePoint = (basePoint ?? new VertexRef(Point3d.Origin)).Point };
             var net = (AssocNetwork)AssocNetwork.GetInstanceFromDatabase(db, true, "").Peek(); net.UpgradeOpen();

@@ -150,11 +150,8 @@ namespace Teigha.DatabaseServices
         public ObjectId TextStyleId { get => Dimtxsty; set => Dimtxsty = value; }
     }
 
-    public class AlignedDimension : Dimension
+    public abstract class LinearDimension : Dimension
     {
-        public AlignedDimension() { }
-        public AlignedDimension(Point3d xLine1Point, Point3d xLine2Point, Point3d dimLinePoint, string dimText, ObjectId dimStyle)
-        { XLine1Point = xLine1Point; XLine2Point = xLine2Point; DimLinePoint = dimLinePoint; DimensionText = dimText ?? ""; DimensionStyle = dimStyle; }
         public Point3d XLine1Point { get; set; }
         public Point3d XLine2Point { get; set; }
         public Point3d DimLinePoint { get; set; }
@@ -168,11 +165,18 @@ namespace Teigha.DatabaseServices
         protected override void MovePoints(Matrix3d m) { XLine1Point = XLine1Point.TransformBy(m); XLine2Point = XLine2Point.TransformBy(m); DimLinePoint = DimLinePoint.TransformBy(m); }
     }
 
-    public class RotatedDimension : AlignedDimension
+    public class AlignedDimension : LinearDimension
+    {
+        public AlignedDimension() { }
+        public AlignedDimension(Point3d xLine1Point, Point3d xLine2Point, Point3d dimLinePoint, string dimText, ObjectId dimStyle)
+        { XLine1Point = xLine1Point; XLine2Point = xLine2Point; DimLinePoint = dimLinePoint; DimensionText = dimText ?? ""; DimensionStyle = dimStyle; }
+    }
+
+    public class RotatedDimension : LinearDimension
     {
         public RotatedDimension() { }
         public RotatedDimension(double rotation, Point3d xLine1Point, Point3d xLine2Point, Point3d dimLinePoint, string dimText, ObjectId dimStyle)
-            : base(xLine1Point, xLine2Point, dimLinePoint, dimText, dimStyle) { Rotation = rotation; }
+        { XLine1Point = xLine1Point; XLine2Point = xLine2Point; DimLinePoint = dimLinePoint; DimensionText = dimText ?? ""; DimensionStyle = dimStyle; Rotation = rotation; }
         public double Rotation { get; set; }
         protected override Vector3d Axis => new Vector3d(Math.Cos(Rotation), Math.Sin(Rotation), 0);
         protected override void MovePoints(Matrix3d m) { var a = Axis.TransformBy(m); Rotation = Math.Atan2(a.Y, a.X); base.MovePoints(m); }
@@ -316,6 +320,7 @@ namespace Teigha.DatabaseServices
     public class FeatureControlFrame : Entity
     {
         public FeatureControlFrame() { }
+        public FeatureControlFrame(string text, Point3d location, Vector3d normal, Vector3d direction) : this(text, location, normal, direction, ObjectId.Null) { }
         public FeatureControlFrame(string text, Point3d location, Vector3d normal, Vector3d direction, ObjectId dimStyle)
         { Text = text ?? ""; Location = location; Normal = normal; Direction = direction; DimensionStyle = dimStyle; }
         public string Text { get; set; } = "";
@@ -408,7 +413,7 @@ namespace Teigha.DatabaseServices
             Point3d? P(DimAssocPointType t) => refs[(int)t]?.EvalPoint();
             switch (d)
             {
-                case AlignedDimension a: if (P(DimAssocPointType.XLine1Point) is { } p1) a.XLine1Point = p1; if (P(DimAssocPointType.XLine2Point) is { } p2) a.XLine2Point = p2; break;
+                case LinearDimension a: if (P(DimAssocPointType.XLine1Point) is { } p1) a.XLine1Point = p1; if (P(DimAssocPointType.XLine2Point) is { } p2) a.XLine2Point = p2; break;
                 case RadialDimension r: if (P(DimAssocPointType.CenterPoint) is { } c) r.Center = c; if (P(DimAssocPointType.ChordPoint) is { } ch) r.ChordPoint = ch; break;
                 case DiametricDimension dd: if (P(DimAssocPointType.ChordPoint) is { } c1) dd.ChordPoint = c1; if (P(DimAssocPointType.FarChordPoint) is { } c2) dd.FarChordPoint = c2; break;
                 case Point3AngularDimension pa: if (P(DimAssocPointType.CenterPoint) is { } cc) pa.CenterPoint = cc; if (P(DimAssocPointType.XLine1Point) is { } q1) pa.XLine1Point = q1; if (P(DimAssocPointType.XLine2Point) is { } q2) pa.XLine2Point = q2; break;

@@ -167,12 +167,31 @@ namespace Teigha.DatabaseServices
         }
         public void RemoveLoopAt(int index) { loops.RemoveAt(index); assoc.RemoveAt(index); }
         public void EvaluateHatch(bool underEstimateNumLines) { }
+        /// <summary>Exact loop area: chord polygon plus circular segments of arcs and bulges.</summary>
+        internal static double LoopArea(HatchLoop l)
+        {
+            double s = 0;
+            static double Seg(double r, double th) => r * r / 2 * (th - Math.Sin(th));
+            if (l.IsPolyline)
+                for (int i = 0; i < l.Polyline.Count; i++)
+                {
+                    var a = l.Polyline[i].Vertex; var b = l.Polyline[(i + 1) % l.Polyline.Count].Vertex; var bu = l.Polyline[i].Bulge; s += (a.X * b.Y - b.X * a.Y) / 2;
+                    if (Math.Abs(bu) > 1e-12 && !a.IsEqualTo(b)) { double th = 4 * Math.Atan(Math.Abs(bu)), r = a.GetDistanceTo(b) / (2 * Math.Sin(th / 2)); s += Math.Sign(bu) * Seg(r, th); }
+                }
+            else foreach (var c in l.Curves)
+                {
+                    if (c is CircularArc2d ca) { double th = Math.Abs(ca.EndAngle - ca.StartAngle); var a = ca.IsClockWise ? ca.EndPoint : ca.StartPoint; var b = ca.IsClockWise ? ca.StartPoint : ca.EndPoint; s += ((a.X * b.Y - b.X * a.Y) / 2 + Seg(ca.Radius, th)) * (ca.IsClockWise ? -1 : 1); continue; }
+                    var iv = c.GetInterval(); int n = c is LinearEntity2d ? 1 : 256;
+                    for (int k = 0; k < n; k++) { var p = c.EvaluatePoint(iv.LowerBound + (iv.UpperBound - iv.LowerBound) * k / n); var q = c.EvaluatePoint(iv.LowerBound + (iv.UpperBound - iv.LowerBound) * (k + 1) / n); s += (p.X * q.Y - q.X * p.Y) / 2; }
+                }
+            return s;
+        }
         public double Area
         {
             get
             {
                 double s = 0;
-                foreach (var l in loops) { var a = Math.Abs(HatchLoop.SignedArea(l.Outline())); s += (l.LoopType & (HatchLoopTypes.External | HatchLoopTypes.Outermost)) != 0 || s == 0 ? a : -a; }
+                foreach (var l in loops) { var a = Math.Abs(LoopArea(l)); s += (l.LoopType & (HatchLoopTypes.External | HatchLoopTypes.Outermost)) != 0 || s == 0 ? a : -a; }
                 return Math.Abs(s);
             }
         }

@@ -94,7 +94,10 @@ namespace Teigha.DatabaseServices
         public bool? IsMerged => t.D(r, c).Merge != null;
         public CellRange GetMergeRange() => t.D(r, c).Merge;
         public object Value { get => t.GetValue(r, c, 0); set => t.SetValue(r, c, value); }
-        public string TextString { get => t.GetTextString(r, c, 0); set => t.SetTextString(r, c, value); }
+        public string TextString { get => t.D(r, c).Contents.Count == 0 ? "" : t.GetTextString(r, c, 0); set => t.SetTextString(r, c, value); }
+        public ObjectId TextStyleId { get => t.TextStyle(r, c); set => t.SetTextStyle(r, c, value); }
+        public double? TextHeight { get => t.TextHeight(r, c); set { if (value is double h) t.SetTextHeight(r, c, h); } }
+        public CellAlignment? Alignment { get => t.Alignment(r, c); set { if (value is CellAlignment a) t.SetAlignment(r, c, a); } }
         public CellStates State => t.GetCellState(r, c);
         public string Style { get => t.GetCellStyle(r, c); set => t.SetCellStyle(r, c, value); }
     }

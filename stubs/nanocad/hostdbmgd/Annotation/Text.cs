@@ -14,6 +14,7 @@ namespace Teigha.DatabaseServices
     public enum LineSpacingStyle { AtLeast = 1, Exactly = 2 }
     public enum FlowDirection { LeftToRight = 1, RightToLeft = 2, TopToBottom = 3, BottomToTop = 4, ByStyle = 5 }
     [Flags] public enum FieldCodeFlags { FieldCode = 1, EvaluatedText = 2, EvaluatedChildren = 4, ObjectReference = 8, AddMarkers = 16, EscapeBackslash = 32, StripOptions = 64, PreserveFields = 128, TextField = 256, ForExpression = 512, DetachChildren = 1024, PreserveOptions = 2048 }
+    public sealed record FieldEvaluationStatusResult(FieldEvaluationStatus Status, int ErrorCode);
     public enum FieldEvaluationStatus { NotYetEvaluated = 1, Success = 2, EvaluatorNotFound = 4, SyntaxError = 8, InvalidCode = 16, InvalidContext = 32, OtherError = 64 }
     [Flags] public enum FieldEvaluationOptions { Disable = 0, OnOpen = 1, OnSave = 2, OnPlot = 4, OnEtransmit = 8, OnRegen = 16, OnDemand = 32, Automatic = 63 }
     [Flags] public enum FieldFilingOptions { None = 0, SkipFilingResult = 1 }
@@ -170,24 +171,25 @@ namespace Teigha.DatabaseServices
         public Field(string code) { code0 = code ?? ""; }
         public Field(string code, bool textField) : this(code) { IsTextField = textField; }
         string code0 = "", value0 = "";
-        readonly List<ObjectId> children = new();
+        internal readonly List<Field> children = new();
         public string EvaluatorId { get; set; } = "";
         public string Format { get; set; } = "";
         public bool IsTextField { get; set; }
         public FieldEvaluationOptions EvaluationOption { get; set; } = FieldEvaluationOptions.Automatic;
         public FieldFilingOptions FilingOption { get; set; }
-        public FieldEvaluationStatus EvaluationStatus { get; private set; } = FieldEvaluationStatus.NotYetEvaluated;
+        public FieldEvaluationStatusResult EvaluationStatus => new(status0, status0 == FieldEvaluationStatus.Success ? 0 : (int)status0);
+        FieldEvaluationStatus status0 = FieldEvaluationStatus.NotYetEvaluated;
         public string Value => value0;
         public string GetFieldCode() => code0;
         public string GetFieldCode(FieldCodeFlags flags) => (flags & FieldCodeFlags.EvaluatedText) != 0 ? value0 : code0;
-        public void SetFieldCode(string code) { code0 = code ?? ""; EvaluationStatus = FieldEvaluationStatus.NotYetEvaluated; }
-        public ObjectId[] GetChildren() => children.ToArray();
+        public void SetFieldCode(string code) { code0 = code ?? ""; status0 = FieldEvaluationStatus.NotYetEvaluated; }
+        public Field[] GetChildren() => children.ToArray();
         public void Evaluate(int context, Database db)
         {
             var m = Regex.Match(code0, @"%<\\AcExpr\s+\(?([0-9eE+\-*/(). ]+)\)?\s*>%");
             if (m.Success && TryCompute(m.Groups[1].Value, out var v)) value0 = v.ToString(System.Globalization.CultureInfo.InvariantCulture);
             else value0 = Regex.Replace(code0, @"%<[^>]*>%", "");
-            EvaluationStatus = FieldEvaluationStatus.Success;
+            status0 = FieldEvaluationStatus.Success;
         }
         internal static bool TryCompute(string expr, out double v)
         {

@@ -93,11 +93,12 @@ namespace Teigha.DatabaseServices
         public event EventHandler<IdMappingEventArgs> BeginDeepClone, BeginDeepCloneTranslation, WblockMappingAvailable, BeginWblockObjects;
         public event EventHandler SaveComplete, BeginSave;
         internal DBObject Find(long h) => objs.TryGetValue(h, out var o) ? o : null;
-        internal ObjectId AddObject(DBObject o, DBObject owner)
+        internal ObjectId AddObject(DBObject o, DBObject owner, bool track = true)
         {
             if (o.db != null && o.db != this) throw new Exception(ErrorStatus.WrongDatabase);
             if (o.db == this && o.handle != 0 && objs.ContainsKey(o.handle)) { o.owner = owner?.handle ?? o.owner; return o.ObjectId; }
             o.db = this; o.handle = seed++; o.owner = owner?.handle ?? 0; o.isNew = true; o.erased = false; o.writeEnabled = true; objs[o.handle] = o;
+            if (!track) { o.isNew = false; o.writeEnabled = false; return o.ObjectId; }
             TransactionManager.TopTransaction?.Added(o);
             o.OnAppended();
             ObjectAppended?.Invoke(this, new ObjectEventArgs(o));

@@ -128,12 +128,13 @@ namespace Teigha.DatabaseServices
     }
     public class DynamicBlockReferenceProperty
     {
-        public string PropertyName { get; set; } = ""; public object Value { get; set; } public bool ReadOnly { get; set; } public bool Show { get; set; } = true; public string Description { get; set; } = ""; public string UnitsType { get; set; } = "";
+        public string PropertyName { get; set; } = ""; public object Value { get; set; } public bool ReadOnly { get; set; } public bool Show { get; set; } = true; public string Description { get; set; } = ""; public DynamicBlockReferencePropertyUnitsType UnitsType { get; set; }
         public object[] GetAllowedValues() => new object[0];
         public ObjectId BlockId { get; set; }
         public short PropertyTypeCode { get; set; }
         public bool VisibleInCurrentVisibilityState { get; set; } = true;
     }
+    public enum DynamicBlockReferencePropertyUnitsType { NoUnits = 0, Angular = 1, Distance = 2, Area = 3 }
     public class DynamicBlockReferencePropertyCollection : List<DynamicBlockReferenceProperty>, IDisposable { public void Dispose() { } }
     public partial class BlockReference : Entity
     {

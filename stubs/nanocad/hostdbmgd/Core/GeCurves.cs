@@ -109,9 +109,10 @@ namespace Teigha.Geometry
     public enum OffsetCurveExtensionType { Chamfer, Fillet, Extend }
     public class BoundBlock3d : Entity3d
     {
-        internal BoundBlock3d(IEnumerable<Point3d> pts) { var a = pts.ToArray(); GetMinimumPoint = new Point3d(a.Min(p => p.X), a.Min(p => p.Y), a.Min(p => p.Z)); GetMaximumPoint = new Point3d(a.Max(p => p.X), a.Max(p => p.Y), a.Max(p => p.Z)); }
-        public Point3d GetMinimumPoint { get; }
-        public Point3d GetMaximumPoint { get; }
+        internal BoundBlock3d(IEnumerable<Point3d> pts) { var a = pts.ToArray(); min = new Point3d(a.Min(p => p.X), a.Min(p => p.Y), a.Min(p => p.Z)); max = new Point3d(a.Max(p => p.X), a.Max(p => p.Y), a.Max(p => p.Z)); }
+        readonly Point3d min, max;
+        public Point3d GetMinimumPoint() => min;
+        public Point3d GetMaximumPoint() => max;
     }
     public class PointOnCurve3d : Entity3d
     {
@@ -349,6 +350,7 @@ namespace Teigha.Geometry
         internal virtual int Pieces => 64;
         public virtual double GetLength(double a, double b, double tol) => Num.Length(E3, a, b);
         public double GetLength(double a, double b) => GetLength(a, b, 1e-9);
+        public double GetLength(double a, double b, Tolerance t) => GetLength(a, b, t.EqualPoint);
         public double GetParameterOf(Point2d p) { var i = GetInterval(); return Num.Closest(E3, i.LowerBound, i.UpperBound, new Point3d(p.X, p.Y, 0)); }
         public double GetDistanceTo(Point2d p) => EvaluatePoint(GetParameterOf(p)).GetDistanceTo(p);
         public virtual bool IsClosed() => StartPoint.IsEqualTo(EndPoint);
@@ -400,8 +402,8 @@ namespace Teigha.Geometry
         internal Point2d C; internal Vector2d Maj = Vector2d.XAxis, Min = Vector2d.YAxis; internal double Ra = 1, Rb = 1, A0, A1 = 2 * Math.PI;
         public EllipticalArc2d(Point2d c, Vector2d major, Vector2d minor, double ra, double rb, double a0, double a1) { C = c; Maj = major.GetNormal(); Min = minor.GetNormal(); Ra = ra; Rb = rb; A0 = a0; A1 = a1; }
         public override Point2d Center => C;
-        public Vector3d MajorAxis => new Vector3d(Maj.X, Maj.Y, 0);
-        public Vector3d MinorAxis => new Vector3d(Min.X, Min.Y, 0);
+        public Vector2d MajorAxis => Maj;
+        public Vector2d MinorAxis => Min;
         public double MajorRadius => Ra;
         public double MinorRadius => Rb;
         public override double StartAngle => A0;
@@ -422,7 +424,7 @@ namespace Teigha.Geometry
         public int NumControlPoints => Cp.Count;
         public Point2d GetControlPointAt(int i) => Cp[i];
         public bool IsClosed(Tolerance t) => IsClosed();
-        public bool IsEqualTo(NurbCurve2d o, Tolerance t) => o != null && o.Deg == Deg && o.Cp.Count == Cp.Count && o.Cp.Zip(Cp).All(z => z.First.IsEqualTo(z.Second, t)) && o.K.Zip(K).All(z => Math.Abs(z.First - z.Second) <= Math.Max(1e-9, t.EqualVector));
+        public bool IsEqualTo(Entity2d other, Tolerance t) => other is NurbCurve2d o && o.Deg == Deg && o.Cp.Count == Cp.Count && o.Cp.Zip(Cp).All(z => z.First.IsEqualTo(z.Second, t)) && o.K.Zip(K).All(z => Math.Abs(z.First - z.Second) <= Math.Max(1e-9, t.EqualVector));
         public void SetInterval(Interval i) { if (K.Count == 0) return; double a = K[Deg], b = K[K.Count - Deg - 1], s = (b - a) == 0 ? 1 : (i.UpperBound - i.LowerBound) / (b - a); K = K.Select(k => i.LowerBound + (k - a) * s).ToList(); }
         public NurbCurve2dData DefinitionData => new NurbCurve2dData { Degree = Deg, Rational = W.Any(w => Math.Abs(w - 1) > 1e-12), Periodic = Per, Knots = new KnotCollection().Also(k => k.AddRange(K)), ControlPoints = new Point2dCollection(Cp.ToArray()), Weights = new DoubleCollection(W.ToArray()) };
         public NurbCurve2dFitData FitData => new NurbCurve2dFitData { Degree = Deg, FitPoints = new Point2dCollection(Fit.ToArray()), FitTolerance = Tolerance.Global };

@@ -168,7 +168,7 @@ namespace Teigha.DatabaseServices
         public string PlotConfigurationName { get; set; } = "None";
         public string CanonicalMediaName { get; set; } = "ISO_A4_(297.00_x_210.00_MM)";
         public string CurrentStyleSheet { get; set; } = "";
-        public double CustomPrintScale { get; set; } = 1;
+        public CustomScale CustomPrintScale { get; set; } = new CustomScale(1, 1);
         public bool PlotCentered { get; set; }
         public Point2d PlotOrigin { get; set; }
         public Extents2d PlotPaperMargins { get; set; }
@@ -186,6 +186,7 @@ namespace Teigha.DatabaseServices
         public bool UseStandardScale { get; set; } = true;
         public bool ModelType { get; set; }
     }
+    public struct CustomScale { public CustomScale(double numerator, double denominator) { Numerator = numerator; Denominator = denominator; } public double Numerator { get; } public double Denominator { get; } public double ScaleFactor => Denominator == 0 ? 0 : Numerator / Denominator; }
     public enum PlotPaperUnit { Inches = 0, Millimeters = 1, Pixels = 2 }
     public enum PlotRotation { Degrees000 = 0, Degrees090 = 1, Degrees180 = 2, Degrees270 = 3 }
     public enum PlotType { Display = 0, Extents = 1, Limits = 2, View = 3, Window = 4, Layout = 5 }

@@ -68,10 +68,10 @@ namespace Teigha.Runtime
     }
     public class Dictionary : DisposableWrapper
     {
-        readonly Dictionary<string, object> map = new(StringComparer.OrdinalIgnoreCase);
-        public object At(string key) => map.TryGetValue(key, out var v) ? v : null;
+        readonly Dictionary<string, DisposableWrapper> map = new(StringComparer.OrdinalIgnoreCase);
+        public DisposableWrapper At(string key) => map.TryGetValue(key, out var v) ? v : null;
         public bool Contains(string key) => map.ContainsKey(key);
-        public void Add(string key, object value) => map[key] = value;
+        public void Add(string key, DisposableWrapper value) => map[key] = value;
     }
 }
 namespace Teigha.Colors
@@ -83,9 +83,10 @@ namespace Teigha.Colors
         static readonly int[] aci = { 0x000000, 0xFF0000, 0xFFFF00, 0x00FF00, 0x00FFFF, 0x0000FF, 0xFF00FF, 0xFFFFFF, 0x808080, 0xC0C0C0 };
         public ColorMethod ColorMethod { get; private set; } = ColorMethod.ByLayer;
         public short ColorIndex { get; private set; } = 256;
-        public byte Red { get; private set; }
-        public byte Green { get; private set; }
-        public byte Blue { get; private set; }
+        internal byte r, g, b;
+        public byte Red => r;
+        public byte Green => g;
+        public byte Blue => b;
         public string ColorName { get; private set; } = "";
         public string BookName { get; private set; } = "";
         public bool HasColorName => !string.IsNullOrEmpty(ColorName);
@@ -95,11 +96,11 @@ namespace Teigha.Colors
         public bool IsByBlock => ColorMethod == ColorMethod.ByBlock;
         public string ColorNameForDisplay => IsByLayer ? "ByLayer" : IsByBlock ? "ByBlock" : IsByAci ? ColorIndex.ToString() : $"{Red},{Green},{Blue}";
         public int EntityColor => IsByColor ? (Red << 16 | Green << 8 | Blue) : ColorIndex;
-        public static Color FromRgb(byte r, byte g, byte b) => new Color { ColorMethod = ColorMethod.ByColor, Red = r, Green = g, Blue = b, ColorIndex = 256 };
+        public static Color FromRgb(byte r, byte g, byte b) => new Color { ColorMethod = ColorMethod.ByColor, r = r, g = g, b = b, ColorIndex = 256 };
         public static Color FromColorIndex(ColorMethod method, short index)
         {
             var c = new Color { ColorMethod = method, ColorIndex = method == ColorMethod.ByLayer ? (short)256 : method == ColorMethod.ByBlock ? (short)0 : index };
-            if (method == ColorMethod.ByAci && index >= 0 && index < aci.Length) { int v = aci[index]; c.Red = (byte)(v >> 16); c.Green = (byte)(v >> 8); c.Blue = (byte)v; }
+            if (method == ColorMethod.ByAci && index >= 0 && index < aci.Length) { int v = aci[index]; c.r = (byte)(v >> 16); c.g = (byte)(v >> 8); c.b = (byte)v; }
             return c;
         }
         public System.Drawing.Color ColorValue => System.Drawing.Color.FromArgb(Red, Green, Blue);

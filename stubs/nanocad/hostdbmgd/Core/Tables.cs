@@ -70,7 +70,7 @@ namespace Teigha.DatabaseServices
         public ObjectId LayoutId { get => layout == 0 ? ObjectId.Null : new ObjectId(db, layout); set { W(); layout = value.IsNull ? 0 : value.H; } }
         public ObjectId BlockBeginId => Aux(ref beginH, () => new BlockBegin());
         public ObjectId BlockEndId => Aux(ref endH, () => new BlockEnd());
-        ObjectId Aux(ref long h, Func<DBObject> make) { if (db == null) return ObjectId.Null; if (h == 0) { var o = make(); db.AddObject(o, this); h = o.handle; } return new ObjectId(db, h); }
+        ObjectId Aux(ref long h, Func<DBObject> make) { if (db == null) return ObjectId.Null; if (h == 0 || db.Find(h) == null) { var o = make(); db.AddObject(o, this, false); h = o.handle; } return new ObjectId(db, h); }
         public ObjectId DrawOrderTableId => Aux(ref drawOrder, () => new DrawOrderTable());
         internal IEnumerable<Entity> Entities(bool erasedToo = false) => ents.Select(h => db?.Find(h) as Entity).Where(e => e != null && (erasedToo || !e.erased));
         public ObjectId AppendEntity(Entity e)

@@ -107,6 +107,7 @@ public sealed class Document
         database.ObjectAppended += (_, _) => Modified = true;
         database.ObjectModified += (_, _) => Modified = true;
         database.ObjectErased += (_, _) => Modified = true;
+        database.SaveComplete += (_, _) => Modified = false;
     }
 
     public Database Database { get; }
@@ -135,11 +136,7 @@ public sealed class Document
     internal void OnImpliedSelectionChanged() => ImpliedSelectionChanged?.Invoke(this, EventArgs.Empty);
 
     /// <summary>Saves in the stand-in's own file format under the given path (the drawing takes that name).</summary>
-    public void SaveAs(string path)
-    {
-        Database.SaveAs(Path.GetFullPath(path), DwgVersion.Current);
-        Modified = false;
-    }
+    public void SaveAs(string path) => Database.SaveAs(Path.GetFullPath(path), DwgVersion.AC1032);
 }
 
 /// <summary>Hands out the host's off-screen graphics devices (blank rasters in the stand-in).</summary>

@@ -79,11 +79,12 @@ public sealed class Editor
         }
     }
 
-    /// <summary>A detached copy of the current camera.</summary>
+    /// <summary>A detached (new, not database-resident) copy of the current camera.</summary>
     public ViewTableRecord GetCurrentView() => new()
     {
         Target = _target, ViewDirection = _direction, CenterPoint = _center, Width = _width, Height = _height,
         ViewTwist = _twist, FrontClipDistance = _front, BackClipDistance = _back, VisualStyleId = _visualStyle,
+        isNew = true,
     };
 
     public void SetCurrentView(ViewTableRecord value)
@@ -173,7 +174,8 @@ public sealed class Editor
         {
             foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies())
             {
-                if (assembly.IsDynamic || !Scanned.Add(assembly)) continue;
+                // Only plug-ins (assemblies built against the host API) declare commands.
+                if (assembly.IsDynamic || !Scanned.Add(assembly) || !assembly.GetReferencedAssemblies().Any(a => a.Name == "hostdbmgd")) continue;
                 Type[] types;
                 try { types = assembly.GetTypes(); }
                 catch (ReflectionTypeLoadException error) { types = error.Types.Where(t => t != null).ToArray(); }
