@@ -32,7 +32,7 @@ internal static class CadCurveRelations
         Exception? failure = null;
         // Interval objects are compared by reference, so one native interval returned twice is
         // disposed only once.
-        foreach (var interval in intervals.Distinct(ReferenceEqualityComparer.Instance))
+        foreach (var interval in intervals.Distinct<Interval>(ReferenceEqualityComparer.Instance))
         {
             try { interval?.Dispose(); }
             catch (Exception ex) when (failure is null) { failure = ex; }

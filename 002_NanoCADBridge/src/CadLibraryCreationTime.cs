@@ -261,7 +261,7 @@ internal static class CadLibraryCreationTime
     {
         // A wrapper added more than once is disposed only once; the list is emptied so a later
         // call does not dispose it again.
-        var distinct = objects.Distinct(ReferenceEqualityComparer.Instance).ToArray();
+        var distinct = objects.Distinct<McObject>(ReferenceEqualityComparer.Instance).ToArray();
         objects.Clear();
         var errors = new List<string>();
         foreach (var disposable in distinct)

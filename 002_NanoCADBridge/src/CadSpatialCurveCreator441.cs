@@ -131,7 +131,7 @@ internal static partial class CadSpatialCurveCreator441
                 // recorded, so the check after this block does not drop it a second time.
                 if(polyline.Closed){double[] first=points[0],last=points[^1];if(!SameEndpoint(new(first[0],first[1],first[2]),new(last[0],last[1],last[2])))throw new DomainException("NATIVE_POLYLINE3D_READ_UNAVAILABLE","Native closed spatial polyline composite does not close at its first vertex.");points.RemoveAt(points.Count-1);closure=true;}
             }
-            finally{if(segments is not null)foreach(var segment in segments.Distinct(ReferenceEqualityComparer.Instance))segment?.Dispose();}
+            finally{if(segments is not null)foreach(var segment in segments.Distinct<Teigha.Geometry.Curve3d>(ReferenceEqualityComparer.Instance))segment?.Dispose();}
         }
         else throw new DomainException("NATIVE_POLYLINE3D_READ_UNAVAILABLE","Native SimplePoly geometry did not expose an exact polyline or ordered line-segment composite definition.",false,new{geometry_type=reported?.GetType().FullName});
         // On the fit-point path, a closed polyline that repeats its first vertex exactly at the

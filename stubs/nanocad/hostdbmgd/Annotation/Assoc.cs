@@ -95,7 +95,8 @@ namespace Teigha.DatabaseServices
         public string Expression { get; private set; } = "";
         public ObjectId EvaluatorId { get; set; }
         public string Description { get; set; } = "";
-        public double Value { get; private set; }
+        double value0;
+        public ResultBuffer Value => new ResultBuffer(new TypedValue(40, value0));
         public void SetName(string name, bool updateReferencingExpressions) { W(); Name = name; }
         public void ValidateNameAndExpression(string name, string expression, ref string errorMessage)
         {
@@ -105,7 +106,7 @@ namespace Teigha.DatabaseServices
         public void SetExpression(string expression, ObjectId evaluatorId, bool checkForCyclicalDependencies, bool updateDependentOnObjects, ref string errorMessage)
         {
             if (!Field.TryCompute(expression ?? "", out var v)) { errorMessage = "Invalid expression"; throw new Exception(ErrorStatus.InvalidInput, errorMessage); }
-            W(); Expression = expression; EvaluatorId = evaluatorId; Value = v; errorMessage = "";
+            W(); Expression = expression; EvaluatorId = evaluatorId; value0 = v; errorMessage = "";
         }
     }
     public class Assoc2dConstraintGroup : AssocAction { public Plane WorkPlane { get; set; } = new Plane(); }
