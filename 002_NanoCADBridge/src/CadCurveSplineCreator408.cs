@@ -40,6 +40,30 @@ internal static class CadCurveSplineCreator408
         Source(id, database, transaction, owner, cancel);
         return id;
     }
+    /// <summary>
+    /// A new native Spline converted from the source curve; the source stays in place and its
+    /// observed owned data must read the same after the conversion.
+    /// </summary>
+    internal static Spline Create(CurveSplineSpec408 spec, ObjectId id, Database database, Transaction transaction, ObjectId owner, Action cancel, ICollection<string>? warnings)
+    {
+        var source = Source(id, database, transaction, owner, cancel);
+        var before = CaptureOwned(source, transaction, cancel, warnings);
+        var spline = source.Spline;
+        try
+        {
+            Require(spline is not null && spline.GetType() == typeof(Spline) && Finite(spline.StartPoint) && Finite(spline.EndPoint), "The native curve did not convert to a finite Spline.");
+            Require((spline!.StartPoint - source.StartPoint).Length <= 1e-7 && (spline.EndPoint - source.EndPoint).Length <= 1e-7, "The converted Spline does not keep the source endpoints.");
+            cancel();
+            var after = CaptureOwned(source, transaction, cancel, null);
+            Require(before?.GetRawText() == after?.GetRawText(), "Conversion changed the source curve's owned data.");
+            return spline;
+        }
+        catch
+        {
+            spline?.Dispose();
+            throw;
+        }
+    }
     private static System.Text.Json.JsonElement? CaptureOwned(Curve source, Transaction transaction, Action cancel, ICollection<string>? warnings)
     {
         // Only unsupported owned metadata is downgraded to a warning with a null result; every

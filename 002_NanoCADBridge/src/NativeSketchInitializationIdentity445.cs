@@ -121,7 +121,7 @@ internal static class NativeSketchInitializationIdentity445
             "The new actual native Spline does not match its full requested WCS definition.");
         // Projected items belong to the real-body containing set; the new spline must not appear
         // there.
-        var roles=sketch.GetContainingObjects(useTransform:false,realBody:true,projection:false);
+        var roles=sketch.GetContainingObjects(false,true,false);
         Need(roles is not null&&!roles.Contains(id),"A newly observed Spline is a projection or its role is unavailable.");
         // Every other sketch in the owning document is scanned, so an ID already present in a peer
         // sketch's inventory is refused as shared, not new.
@@ -149,7 +149,7 @@ internal static class NativeSketchInitializationIdentity445
         Need(inventory is not null,"The actual native marker inventory is unavailable.");
         // The dictionary is fully built before the finally block disposes the geometries, so the
         // counts stay valid after they are released.
-        try{return inventory.Values.Where(value=>value is not null&&value.GSMarker!=-1).GroupBy(value=>value.GSMarker)
+        try{return inventory.Values.Where(value=>value is not null&&value.GSMarker!=-1).GroupBy(value=>(long)value.GSMarker)
             .ToDictionary(group=>group.Key,group=>group.Count());}
         finally{foreach(var disposable in inventory.Values.Distinct(ReferenceEqualityComparer.Instance).OfType<IDisposable>())disposable.Dispose();}
     }

@@ -60,7 +60,7 @@ internal static class NativeSketchInventory
                     includeExternalReferences: true,
                     includeReferencesOrigins: true);
                 Dictionary<McObjectId, EntityGeometry> geometries =
-                    owner.GetAllItemsGeometry(indirect: false);
+                    owner.GetAllItemsGeometry(false);
                 try
                 {
                     if (projected != null)

@@ -19,7 +19,7 @@ internal static class NativeSketchMobilityReader
         NanoCAD.Contracts.SketchConstraintSpec[] proposed, NanoCAD.Contracts.SketchMobilityMotion[]? preserve, Action cancel)
     {
         var frame = DrawingWorkplaneNative.FromSketch(sketch);
-        var containing = sketch.GetContainingObjects(includeSources: false, includeHistoryItems: true, readClassInfo: false);
+        var containing = sketch.GetContainingObjects(false, true, false);
         // A null containment list means membership is unknown, so the result cannot count as
         // complete even when the inventory is.
         var complete = inventory.Complete && containing != null;

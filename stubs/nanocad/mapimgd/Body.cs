@@ -54,6 +54,8 @@ namespace Multicad.Mc3D
     {
         internal readonly SortedDictionary<long, (char Kind, EntityGeometry Geometry, McObjectId Creator)> items = new();
         internal double Volume; internal Point3d Centroid, Min, Max;
+        /// <summary>The same body as the drawing's Solid3d carries it (shapes combined in feature order), or null when empty.</summary>
+        internal Teigha.DatabaseServices.SolidBody Shape;
         public long[] GetFaces() => items.Where(i => i.Value.Kind == 'F').Select(i => i.Key).ToArray();
         public long[] GetEdges() => items.Where(i => i.Value.Kind == 'E').Select(i => i.Key).ToArray();
         internal char Kind(long m) => items.TryGetValue(m, out var i) ? i.Kind : ' ';
@@ -65,13 +67,14 @@ namespace Multicad.Mc3D
 
     internal sealed class BodyBuilder
     {
-        sealed class Prim { public bool Cut; public double Volume; public Point3d Centroid; public List<Point3d> Hull = new(); public List<(char Kind, EntityGeometry G)> Items = new(); public McObjectId Creator; }
+        sealed class Prim { public Teigha.DatabaseServices.SolidBody Shape; public bool Cut; public double Volume; public Point3d Centroid; public List<Point3d> Hull = new(); public List<(char Kind, EntityGeometry G)> Items = new(); public McObjectId Creator; }
         readonly List<Prim> prims = new(); readonly Mc3dSolid solid; Prim current;
         BodyBuilder(Mc3dSolid s) { solid = s; }
         public static SolidBody Build(Mc3dSolid s)
         {
-            var b = new BodyBuilder(s);
-            foreach (var id in s.items) { if (id.GetObject() is not FeatureEntity f || f.IsSuppressed) continue; f.Build(b); if (id == s.LastPartItemID) break; }
+            var b = new BodyBuilder(s); s.building = b;
+            try { foreach (var id in s.items) { if (id.GetObject() is not FeatureEntity f || f.IsSuppressed) continue; f.Build(b); if (id == s.LastPartItemID) break; } }
+            finally { s.building = null; }
             return b.Result();
         }
         Prim Start(HistoryItem creator, bool cut) { current = new Prim { Cut = cut, Creator = creator.ID }; prims.Add(current); return current; }
@@ -86,6 +89,8 @@ namespace Multicad.Mc3D
             foreach (var (outer, holes) in p.Regions())
             {
                 var pr = Start(f, cut); var area = outer.Area - holes.Sum(h => h.Area); pr.Volume = area * (hi - lo);
+                var circle = holes.Count == 0 && outer.Curves.Count == 1 && outer.Curves[0] is CircArc3d oc ? oc.Radius : -1;
+                pr.Shape = Teigha.DatabaseServices.SolidBody.Prism(Frame(fr.Origin + n * lo, fr.DirU, fr.DirV, n), holes.Prepend(outer).Select(l => l.Poly.Select(P2).ToList()).ToList(), hi - lo, circle);
                 var c2 = ((outer.Centroid.X * outer.Area - holes.Sum(h => h.Centroid.X * h.Area)) / area, (outer.Centroid.Y * outer.Area - holes.Sum(h => h.Centroid.Y * h.Area)) / area);
                 pr.Centroid = W(c2, (lo + hi) / 2); pr.Hull.AddRange(outer.Poly.SelectMany(q => new[] { W(q, lo), W(q, hi) }));
                 Face(new EntityGeometry(new Plane3d(fr.Origin + n * lo, -n))); Face(new EntityGeometry(new Plane3d(fr.Origin + n * hi, n)));
@@ -99,6 +104,9 @@ namespace Multicad.Mc3D
                     }
             }
         }
+        static Teigha.Geometry.Point2d P2((double X, double Y) q) => new(q.X, q.Y);
+        /// <summary>Teigha matrix whose X, Y, Z axes and origin are the given ones.</summary>
+        static Teigha.Geometry.Matrix3d Frame(Point3d o, Vector3d x, Vector3d y, Vector3d z) => new(new[] { x.X, y.X, z.X, o.X, x.Y, y.Y, z.Y, o.Y, x.Z, y.Z, z.Z, o.Z, 0, 0, 0, 1.0 });
         static Curve3d Shift(Curve3d c, Vector3d v) => c switch
         {
             CircArc3d a => new CircArc3d(a.Center + v, a.Normal, a.RefVector, a.Radius, a.StartAng, a.EndAng),
@@ -112,6 +120,8 @@ namespace Multicad.Mc3D
                 var pr = Start(f, cut); var area = outer.Area - holes.Sum(h => h.Area);
                 var cw = fr.Origin + fr.DirU * outer.Centroid.X + fr.DirV * outer.Centroid.Y; var rv = cw - o; var r = (rv - axis * rv.DotProduct(axis)).Length;
                 pr.Volume = area * angle * r; pr.Centroid = cw;
+                var x0 = (cw - o) - axis * (cw - o).DotProduct(axis); var xa = x0.Length < 1e-12 ? fr.DirU : x0.GetNormal(); Point3d Wp((double X, double Y) q) => fr.Origin + fr.DirU * q.X + fr.DirV * q.Y;
+                pr.Shape = Teigha.DatabaseServices.SolidBody.Revolution(Frame(o, xa, axis.CrossProduct(xa), axis), holes.Prepend(outer).Select(l => l.Poly.Select(q => new Teigha.Geometry.Point2d((Wp(q) - o).DotProduct(xa), (Wp(q) - o).DotProduct(axis))).ToList()).ToList(), angle);
                 foreach (var q in outer.Poly)
                 {
                     var w = fr.Origin + fr.DirU * q.X + fr.DirV * q.Y; var v = w - o; var along = axis * v.DotProduct(axis); var radial = v - along; var rr = radial.Length; var c = o + along;
@@ -126,6 +136,7 @@ namespace Multicad.Mc3D
         {
             var at = placement.Resolve(); if (at == null || diameter <= 0) return; var (p, n) = at.Value; var d = -n.GetNormal();
             if (double.IsNaN(depth)) depth = Span(d); var r = diameter / 2; var pr = Start(f, true); pr.Volume = Math.PI * r * r * depth; pr.Centroid = p + d * (depth / 2);
+            var hx = new Plane3d(p, d).DirU; pr.Shape = Teigha.DatabaseServices.SolidBody.Prism(Frame(p, hx, d.CrossProduct(hx), d), new() { Enumerable.Range(0, 64).Select(i => new Teigha.Geometry.Point2d(r * Math.Cos(i * Math.PI / 32), r * Math.Sin(i * Math.PI / 32))).ToList() }, depth, r);
             Face(new EntityGeometry(new Cylinder { Origin = p, Axis = d, Radius = r, Height = depth })); Edge(new CircArc3d(p, d, r)); Edge(new CircArc3d(p + d * depth, d, r));
             if (!f.IsFullDepth) Face(new EntityGeometry(new Plane3d(p + d * depth, -d)));
         }
@@ -206,11 +217,14 @@ namespace Multicad.Mc3D
             var r = new Matrix3d(new[] { c + x * x * C, x * y * C - z * s, x * z * C + y * s, 0, y * x * C + z * s, c + y * y * C, y * z * C - x * s, 0, z * x * C - y * s, z * y * C + x * s, c + z * z * C, 0, 0, 0, 0, 1 });
             return Matrix3d.Displacement(new Vector3d(o.X, o.Y, o.Z)) * r * Matrix3d.Displacement(new Vector3d(-o.X, -o.Y, -o.Z));
         }
-        SolidBody Result()
+        /// <summary>The body built so far (what a feature being built sees of the part).</summary>
+        internal SolidBody Result()
         {
             var b = new SolidBody(); double v = 0, cx = 0, cy = 0, cz = 0;
             foreach (var p in prims) { var s = p.Cut ? -p.Volume : p.Volume; v += s; cx += s * p.Centroid.X; cy += s * p.Centroid.Y; cz += s * p.Centroid.Z; }
             b.Volume = v; b.Centroid = v == 0 ? Point3d.Origin : new Point3d(cx / v, cy / v, cz / v);
+            foreach (var p in prims.Where(p => p.Shape != null)) b.Shape = b.Shape == null ? (p.Cut ? null : p.Shape) : Teigha.DatabaseServices.SolidBody.Combine(b.Shape, p.Shape, p.Cut);
+            if (b.Shape?.Kind == Teigha.DatabaseServices.SolidBody.K.Bool) b.Shape.WithFigures(v, new Teigha.Geometry.Point3d(b.Centroid.X, b.Centroid.Y, b.Centroid.Z));
             var hull = prims.Where(p => !p.Cut).SelectMany(p => p.Hull).ToList();
             if (hull.Count > 0) { b.Min = new Point3d(hull.Min(p => p.X), hull.Min(p => p.Y), hull.Min(p => p.Z)); b.Max = new Point3d(hull.Max(p => p.X), hull.Max(p => p.Y), hull.Max(p => p.Z)); }
             foreach (var g in prims.GroupBy(p => p.Creator))

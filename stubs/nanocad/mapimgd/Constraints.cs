@@ -207,7 +207,7 @@ namespace Multicad.DatabaseServices.DocumentVariables
         internal void Bind(McObjectId variable, McObjectId host, bool angular, string property = null) { var v = V(variable); if (v == null) return; v.Host = host; v.HostProperty = property; v.Angular = angular; }
         internal McObjectId Driving(HistoryItem host, string property, bool angular)
         {
-            var value = (double)host.GetType().GetProperty(property).GetValue(host);
+            var value = Convert.ToDouble(host.GetType().GetProperty(property).GetValue(host), CultureInfo.InvariantCulture); if (angular) value *= 180 / Math.PI;
             var n = 1; while (!ValidateName(McObjectId.Null, "V" + n)) n++;
             var id = AddVariable("V" + n, value.ToString("R", CultureInfo.InvariantCulture)); Bind(id, host.ID, angular, property); return id;
         }
@@ -218,8 +218,15 @@ namespace Multicad.DatabaseServices.DocumentVariables
             foreach (var o in All) o.Expression = Regex.Replace(o.Expression, $@"\b{Regex.Escape(old)}\b", name);
             return true;
         }
-        public DocumentVariableInfo GetVariableInfo(McObjectId id) { var v = V(id); return v == null ? null : new DocumentVariableInfo { Name = v.Name, Expression = v.Expression, Type = v.Angular ? DocumentVariableType.Angle : DocumentVariableType.Real }; }
-        public bool GetVariableValue(McObjectId id, out double value) { value = 0; var v = V(id); return v != null && TryEval(v.Expression, new HashSet<McObjectId> { id }, out value); }
+        /// <summary>A driving variable holding a plain number follows its feature's value (set on the feature directly); one holding a formula drives it.</summary>
+        static DocumentVariable Sync(DocumentVariable v)
+        {
+            if (v?.HostProperty == null || v.Host.GetObject() is not HistoryItem h || !Regex.IsMatch(v.Expression ?? "", @"^\s*[-+]?[0-9.]+([eE][-+]?[0-9]+)?\s*$")) return v;
+            var x = Convert.ToDouble(h.GetType().GetProperty(v.HostProperty).GetValue(h), CultureInfo.InvariantCulture); if (v.Angular) x *= 180 / Math.PI;
+            v.Expression = x.ToString("R", CultureInfo.InvariantCulture); return v;
+        }
+        public DocumentVariableInfo GetVariableInfo(McObjectId id) { var v = Sync(V(id)); return v == null ? null : new DocumentVariableInfo { Name = v.Name, Expression = v.Expression, Type = v.Angular ? DocumentVariableType.Angle : DocumentVariableType.Real }; }
+        public bool GetVariableValue(McObjectId id, out double value) { value = 0; var v = V(id); foreach (var o in All) Sync(o); return v != null && TryEval(v.Expression, new HashSet<McObjectId> { id }, out value); }
         public bool IsAngularValue(McObjectId id) => V(id)?.Angular == true;
         public McObjectId GetVariableHostObjectId(McObjectId id) => V(id)?.Host ?? McObjectId.Null;
         public McObjectId GetDimensionIdByVariableId(McObjectId id) => (V(id)?.Host.GetObject() as ConstraintRecord)?.DimId ?? McObjectId.Null;
@@ -232,6 +239,7 @@ namespace Multicad.DatabaseServices.DocumentVariables
         /// <summary>Sets the expression if it evaluates (no cycles); a bound feature value follows it.</summary>
         public bool SetVariableExpression(McObjectId id, string expression)
         {
+            foreach (var o in All) Sync(o);
             var v = V(id); if (v == null) return false; var old = v.Expression; v.Expression = expression;
             if (!TryEval(expression, new HashSet<McObjectId> { id }, out _)) { v.Expression = old; return false; }
             foreach (var d in GetDependentOnVariables(id).Prepend(id)) Push(V(d));
@@ -240,6 +248,7 @@ namespace Multicad.DatabaseServices.DocumentVariables
         void Push(DocumentVariable v)
         {
             if (v?.HostProperty == null || v.Host.GetObject() is not HistoryItem h || !TryEval(v.Expression, new HashSet<McObjectId> { v.ID }, out var x)) return;
+            if (v.Angular) x *= Math.PI / 180;
             var p = h.GetType().GetProperty(v.HostProperty); p.SetValue(h, p.PropertyType == typeof(int) ? (object)(int)Math.Round(x) : x); h.Changed();
         }
         bool TryEval(string expression, HashSet<McObjectId> seen, out double value)

@@ -95,8 +95,6 @@ namespace Multicad.DatabaseServices
     /// the model space and the layouts (block table records).</summary>
     public class McDocument : McDbObject
     {
-        /// <summary>Set by the host: the database of the active document.</summary>
-        public static Func<Tdb.Database> ActiveDatabase;
         static readonly Dictionary<Tdb.Database, McDocument> tops = new();
         internal readonly Tdb.Database Database; internal readonly Tdb.ObjectId SpaceId; readonly McDocument top;
         internal readonly Dictionary<long, McObjectId> byHandle = new();
@@ -104,7 +102,8 @@ namespace Multicad.DatabaseServices
         internal readonly History3d history;
         McDocument(Tdb.Database db, McDocument top, Tdb.ObjectId space, bool layout)
         { Database = db; this.top = top ?? this; SpaceId = space; IsLayout = layout; HostId = space; ID.Entry.Document = ID; history = top?.history ?? new History3d(this); }
-        public static McDocument ActiveDocument => For(ActiveDatabase?.Invoke());
+        /// <summary>The document of the host's active drawing (the host sets the working database when it activates a drawing).</summary>
+        public static McDocument ActiveDocument => For(Tdb.HostApplicationServices.WorkingDatabase);
         internal static McDocument For(Tdb.Database db)
         {
             if (db == null) return null;
@@ -138,6 +137,7 @@ namespace Multicad.DatabaseServices
             var hostId = HostLink.FindHandle(Database, handle); if (hostId.IsNull || hostId.IsErased) return McObjectId.Null;
             var obj = HostLink.Open(hostId);
             if (obj is IMcHostProxy p && p.Owner != null) return p.Owner.ID;
+            if (obj != null && HostLink.Owners.TryGetValue(obj, out var owned)) return owned.ID;
             if (obj is Tdb.BlockTableRecord) return Sheet(hostId, HostLink.IsLayout(obj)).ID;
             var owner = Sheet(obj?.OwnerId ?? Tdb.ObjectId.Null, false);
             McDbObject wrapper = obj switch
@@ -168,7 +168,7 @@ namespace Multicad.DatabaseServices
             if (obj == null || document == null || obj.IsErasedObject) return false;
             if (!obj.HostId.IsNull) return obj.DocumentID == document.ID;
             var space = document.IsSub ? document.SpaceId : HostLink.ModelSpaceId(document.Database);
-            Tdb.Entity proxy = obj is Mc3dSolid s ? s.NewProxy() : new McProxyEntity(); ((IMcHostProxy)proxy).Owner = obj;
+            Tdb.Entity proxy = obj is Mc3dSolid s ? s.NewProxy() : new McProxyEntity { Owner = obj }; HostLink.Owners.AddOrUpdate(proxy, obj);
             obj.HostId = HostLink.Append(document.Database, space, proxy);
             var e = obj.ID.Entry; e.Handle = obj.HostId.Handle.Value; e.Document = document.ID;
             document.TopDoc.byHandle[e.Handle] = obj.ID;

@@ -10,6 +10,8 @@ namespace Multicad
 
     internal static class HostLink
     {
+        /// <summary>The Multicad object each proxy entity stands for.</summary>
+        public static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Tdb.DBObject, McDbObject> Owners = new();
         static T Read<T>(Tdb.Database db, Func<Tdb.Transaction, T> f)
         {
             using var tr = db.TransactionManager.StartTransaction(); var r = f(tr); tr.Commit(); return r;

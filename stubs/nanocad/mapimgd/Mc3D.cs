@@ -209,6 +209,23 @@ namespace Multicad.Mc3D
         public PartFeatureOperation PartOperation { get; set; }
         /// <summary>Adds this feature's primitives to the body being built.</summary>
         internal virtual void Build(BodyBuilder b) { }
+        /// <summary>Numeric values driven by a document variable: (value property, variable id property, angular).</summary>
+        internal virtual (string Value, string Id, bool Angular)[] Drivers => this switch
+        {
+            ExtrudeFeature => new[] { ("Distance", "DistanceParamVarID", false), ("Distance2", "Distance2ParamVarID", false) },
+            RevolveFeature => new[] { ("Angle", "RotationAngleParamVarID", true) },
+            FilletFeature => new[] { ("Radius", "RadiusParamVarID", false) },
+            ChamferFeature => new[] { ("Distance", "DistanceParamVarID", false) },
+            ThreadFeature => new[] { ("Pitch", "PitchVarID", false), ("Length", "LengthVarID", false) },
+            RectangularPatternFeature => new[] { ("SizeX", "SizeXParamVarID", false), ("SizeY", "SizeYParamVarID", false), ("DistancesX", "DistancesXParamVarID", false), ("DistancesY", "DistancesYParamVarID", false) },
+            CircularPatternFeature => new[] { ("Size", "CountParamVarID", false), ("Angle", "AngleParamVarID", true) },
+            _ => Array.Empty<(string, string, bool)>(),
+        };
+        internal override void OnAdded(McDocument doc)
+        {
+            var vars = doc.GetDocumentVariablesManager();
+            foreach (var (value, id, angular) in Drivers) { var p = GetType().GetProperty(id); if (p.GetValue(this) is McObjectId v && v.IsNull) p.SetValue(this, vars.Driving(this, value, angular)); }
+        }
     }
 
     public class ExtrudeFeature : FeatureEntity
@@ -484,10 +501,12 @@ namespace Multicad.Mc3D
         internal bool IsSuppressedBy(HistoryItem h) => false;
         public override McObjectId LastPartItemID => !end.IsNull && items.Contains(end) ? end : items.LastOrDefault();
         public override List<McObjectId> GetPartContents(bool ordered = true) => items.Where(i => i.GetObject() != null).ToList();
-        public override SolidBody GetSolidBody() => body ??= BodyBuilder.Build(this);
+        internal BodyBuilder building;
+        public override SolidBody GetSolidBody() => body ?? building?.Result() ?? (body = BodyBuilder.Build(this));
         public override bool RebuildPart() { Refresh(); return body != null; }
-        internal void Refresh() { body = null; GetSolidBody(); (HostLink.Open(HostId) as Teigha.DatabaseServices.Entity as McSolidProxy)?.Set(body); }
-        internal Teigha.DatabaseServices.Entity NewProxy() { var p = new McSolidProxy(); p.Set(GetSolidBody()); return p; }
+        internal void Refresh() { body = null; GetSolidBody(); if (HostLink.Open(HostId) is Teigha.DatabaseServices.Solid3d p) p.body = body.Shape; }
+        /// <summary>The drawing entity that stands for the part: a Solid3d carrying the part's body (volume, centroid, extents, faces and edges).</summary>
+        internal Teigha.DatabaseServices.Entity NewProxy() => new Teigha.DatabaseServices.Solid3d { body = GetSolidBody().Shape };
         internal override char SubentKind(long marker) => GetSolidBody().Kind(marker);
         internal override void OnErased() { foreach (var i in items.ToList()) (i.GetObject() as HistoryItem)?.Erase(); }
         T Add<T>(T item) where T : HistoryItem
@@ -521,15 +540,6 @@ namespace Multicad.Mc3D
         public HistoryItem addAssocRotateFeature(McGeomParam axis) { var r = new AssocRotateFeature { BasePointParam = axis }; var p = default(Point3d); if (axis != null && axis.CalculatePoint(ref p)) r.BasePoint = p; r.Path = axis; return Add(r); }
     }
     public class Mc3dAlienSolid : Mc3dSolid { }
-
-    /// <summary>The drawing entity that stands for a part; its extents follow the part's body.
-    /// (The bridge expects an exact Teigha Solid3d here; see the report: Solid3d needs a way to take a body's mass and extents.)</summary>
-    public class McSolidProxy : McProxyEntity
-    {
-        SolidBody body;
-        internal void Set(SolidBody b) { body = b; }
-        public double Volume => body?.Volume ?? 0;
-    }
 
     public static class Service
     {

@@ -12,7 +12,7 @@ namespace Teigha.DatabaseServices
     using PC = Teigha.BoundaryRepresentation.PointContainment;
     public enum BooleanOperationType { BoolUnite = 0, BoolIntersect = 1, BoolSubtract = 2 }
     /// <summary>Plain solid body: a profile prism, sphere, torus or revolution in local space under a matrix, or a boolean of bodies.</summary>
-    internal class SolidBody
+    internal partial class SolidBody
     {
         internal enum K { Prism, Sphere, Torus, Revolve, Bool }
         internal K Kind; internal Matrix3d M = Matrix3d.Identity;

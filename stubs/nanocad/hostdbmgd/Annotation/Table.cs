@@ -377,7 +377,7 @@ namespace Teigha.DatabaseServices
         public Visibility GridVisibility(GridLineType g, DatabaseServices.RowType role) => roles[role].Grid(g).Visible;
         // layout
         public void GenerateLayout() { }
-        public void RecomputeTableBlock(bool forceUpdate) { }
+        public void RecomputeTableBlock(bool recursive) { }
         public void SuppressRegenerateTable(bool suppress) { }
         protected internal override Extents3d Bounds()
         {

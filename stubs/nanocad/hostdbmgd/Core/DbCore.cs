@@ -27,6 +27,7 @@ namespace Teigha.DatabaseServices
         public AnnotativeStates Annotative { get; set; } = AnnotativeStates.NotApplicable;
         public DuplicateRecordCloning MergeStyle { get; set; } = DuplicateRecordCloning.Ignore;
         internal void W() { db?.TransactionManager.TopTransaction?.Touch(this); }
+        public override void CopyFrom(RXObject other) { var (d, h, o, x, e, w, n, xd, r) = (db, handle, owner, xdict, erased, writeEnabled, isNew, xdata, reactors); base.CopyFrom(other); (db, handle, owner, xdict, erased, writeEnabled, isNew, xdata, reactors) = (d, h, o, x, e, w, n, xd, r); }
         public void UpgradeOpen() { W(); writeEnabled = true; }
         public void DowngradeOpen() { writeEnabled = false; }
         public void Close() { writeEnabled = false; }

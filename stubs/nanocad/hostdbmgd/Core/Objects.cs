@@ -194,7 +194,8 @@ namespace Teigha.DatabaseServices
     public class Layout : PlotSettings
     {
         internal long btrH;
-        public string LayoutName { get; set; } = "";
+        string lname = "";
+        public string LayoutName { get => lname; set { if (Owner is DBDictionary d && d.items.FindIndex(kv => kv.Value == handle) is var i and >= 0) { d.W(); d.items[i] = new(value, handle); } W(); lname = value; } }
         public int TabOrder { get; set; }
         public bool TabSelected { get; set; }
         public Extents2d Limits { get; set; } = new Extents2d(0, 0, 420, 297);

@@ -45,7 +45,7 @@ namespace Teigha.DatabaseServices
     public partial class SymbolTableRecord : DBObject
     {
         internal string name = "";
-        public string Name { get => name; set { if (name == value) return; var t = Owner as SymbolTable; if (t != null && !string.Equals(name, value, StringComparison.OrdinalIgnoreCase) && t.Has(value)) throw new Exception(ErrorStatus.DuplicateRecordName, value); W(); name = value; } }
+        public string Name { get => name; set { if (name == value) return; var t = Owner as SymbolTable; if (t != null && !string.Equals(name, value, StringComparison.OrdinalIgnoreCase) && t.Has(value)) throw new Exception(ErrorStatus.DuplicateRecordName, value); W(); var was = name; name = value; if (db != null && this is LayerTableRecord or LinetypeTableRecord) foreach (var e in db.objs.Values.OfType<Entity>()) if (string.Equals(this is LayerTableRecord ? e.layer : e.linetype, was, StringComparison.OrdinalIgnoreCase)) { e.W(); if (this is LayerTableRecord) e.layer = value; else e.linetype = value; } } }
         public bool IsDependent => name.Contains('|');
         internal virtual bool Undeletable => db != null && (this is LayerTableRecord && (name == "0" || db.Clayer.H == handle) || this is LinetypeTableRecord && name is "Continuous" or "ByLayer" or "ByBlock" || this is BlockTableRecord b && b.IsLayout && b.name.Equals(BlockTableRecord.ModelSpace, StringComparison.OrdinalIgnoreCase) || this is TextStyleTableRecord && db.Textstyle.H == handle || this is DimStyleTableRecord && db.Dimstyle.H == handle);
     }
