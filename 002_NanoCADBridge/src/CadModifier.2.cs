@@ -255,7 +255,7 @@ static partial class CadModifier
                     }
                     else if (edit is SolidOffsetEdit353 offsetEdit) CadSolidStockEditor353.Offset(offsetEdit, (Solid3d)target, new EntityRef(args.BridgeId, args.DocumentId, handle), cancel, (Solid3d)tr.GetObject(resolved.Sources[handle], OpenMode.ForRead));
                     else if (edit is SolidBooleanEditSpec booleanEdit) CadSolidBooleanEditor.Apply(booleanEdit, (Solid3d)target, h => (Solid3d)tr.GetObject(resolved.Sources[h], OpenMode.ForRead), cancel);
-                    else if (edit is SolidFinishingEditSpec finish) SolidFinisher.Apply(finish.AsCopySpec(target.Layer), (Solid3d)target, new EntityRef(args.BridgeId, args.DocumentId, handle), copy: false, cancel, (Solid3d)tr.GetObject(resolved.Sources[handle], OpenMode.ForRead));
+                    else if (edit is SolidFinishingEditSpec finish) SolidFinisher.Apply(finish.AsCopySpec(target.Layer), (Solid3d)target, new EntityRef(args.BridgeId, args.DocumentId, handle), false, cancel, (Solid3d)tr.GetObject(resolved.Sources[handle], OpenMode.ForRead));
                     else if (edit is SolidFaceEditSpec faceEdit) CadSolidFaceEditor.Apply(faceEdit, (Solid3d)target, new EntityRef(args.BridgeId, args.DocumentId, handle), cancel, null);
                     else if (edit is SolidDrillEditSpec drillEdit) SolidCreator.Drill(drillEdit.AsCopySpec(target.Layer), (Solid3d)target);
                     else if (edit is WipeoutBoundaryEdit431 wipeoutBoundary) CadWipeout431.SetBoundary((Wipeout)target, wipeoutBoundary, tr, cancel, false);
@@ -266,12 +266,12 @@ static partial class CadModifier
                     else if (edit is DimensionFormatSpec dimensionFormat) CadDimensionFormatEditor.Apply(target, dimensionFormat, target.Database ?? tr.GetObject(resolved.Model, OpenMode.ForRead).Database!, tr, cancel, false);
                     else if (edit is SetHatchPatternSpec pattern) CadHatchPatternEditor.Apply((Hatch)target, pattern, cancel, false);
                     else if (edit is ReplaceMLeaderTextSpec text) CadMLeaderTextEditor.Apply((MLeader)target, text, cancel);
-                    else if (edit is TableEditingSpec tableEdit) CadTableLifecycleEditor.Apply((Table)target, tableEdit, target.Database ?? tr.GetObject(resolved.Model, OpenMode.ForRead).Database!, tr, cancel);
-                    else if (edit is ReplaceTableTextSpec tableText) CadTableTextEditor.Apply((Table)target, tableText, cancel);
-                    else if (edit is ResizeTableSpec tableResize) CadTableSizeEditor.Apply((Table)target, tableResize, cancel);
+                    else if (edit is TableEditingSpec tableEdit) CadTableLifecycleEditor.Apply((Table)target, tableEdit, target.Database ?? tr.GetObject(resolved.Model, OpenMode.ForRead).Database!, tr, cancel, false);
+                    else if (edit is ReplaceTableTextSpec tableText) CadTableTextEditor.Apply((Table)target, tableText, cancel, false);
+                    else if (edit is ResizeTableSpec tableResize) CadTableSizeEditor.Apply((Table)target, tableResize, cancel, false);
                     else if (edit is SetDimensionTextPositionSpec dimensionPosition) CadDimensionTextPositionEditor.Apply(target, dimensionPosition, cancel, false);
-                    else if (edit is SetDimensionLineSpec dimensionLine) CadDimensionLineEditor.Apply(target, dimensionLine, cancel);
-                    else if (edit is ReplaceDimensionTextSpec dimensionText) CadDimensionTextEditor.Apply(target, dimensionText, cancel);
+                    else if (edit is SetDimensionLineSpec dimensionLine) CadDimensionLineEditor.Apply(target, dimensionLine, cancel, false);
+                    else if (edit is ReplaceDimensionTextSpec dimensionText) CadDimensionTextEditor.Apply(target, dimensionText, cancel, false);
                     else if (edit is ReplaceTextSpec plainText) CadTextEditor407.Apply(target, plainText, tr.GetObject(resolved.Model, OpenMode.ForRead).Database!, cancel);
                     else if (edit is ReplaceMTextSpec mtextFormat) CadMTextEditor.Apply(target, mtextFormat, cancel);
                     else if (edit is PropertiesSpec properties) ApplyProperties(target, properties, resolved.Properties[index]); else Transform(target, edit, tr, cancel);

@@ -16,7 +16,7 @@ static partial class DrawingProfileWriter
             string.Equals(Path.GetFullPath(document.Path),
                 Path.GetFullPath(state.Document.Name), StringComparison.OrdinalIgnoreCase), "DOCUMENT_CONTEXT_MISMATCH", "Matching named drawing required.");
         Need(state.Document.Database.CurrentSpaceId == Model(state, tx), "OUT_OF_SCOPE", "Activate Model Space.");
-        var selected = edit.Handles.Select(h => SourceOf(h, state, tx, false, edit.Workplane)).ToDictionary(s => s.Curve.Id, StringComparer.OrdinalIgnoreCase);
+        var selected = edit.Handles.Select(h => SourceOf(CadStructureWriter.Find(state.Document.Database, h), state, tx, false, edit.Workplane)).ToDictionary(s => s.Curve.Id, StringComparer.OrdinalIgnoreCase);
         // Splines in constraint or variable edits need a verified arc-solver frame on the plane;
         // sweeps do not.
         if (edit.Action is not "extrude_drawing_profile" and not "revolve_drawing_profile" && selected.Values.Any(s => s.Curve.Kind == "spline"))
