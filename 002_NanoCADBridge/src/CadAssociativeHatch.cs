@@ -29,7 +29,7 @@ internal static class CadAssociativeHatch {
       foreach (ObjectId reactorId in reactors) { cancel(); var reactor = tr.GetObject(reactorId, OpenMode.ForRead);
         // A reactor that is not a Hatch is accepted only if the dimension tracker claims it.
         // Anything else must be an associative local Hatch whose forward links list this source.
-        if (!(reactor is Hatch) && dimensions.Observe(reactor, entity, tr, budget, cancel)) continue;
+        if (!(reactor is Hatch) && dimensions.Observe(reactor, entity, tr, budget, cancel, false)) continue;
         Need(reactor is Hatch && reactor.GetType() == typeof(Hatch) && reactor.OwnerId == space && reactor.Database == db, "Boundary has an unclassified or foreign persistent dependency.", "UNSUPPORTED_HATCH_BOUNDARY_DEPENDENCY");
         var hatch = (Hatch)reactor; using var links = hatch.GetAssociatedObjectIds(); Need(hatch.Associative && links.Cast<ObjectId>().Contains(id), "A retained Hatch reverse link has no matching forward source ID.", "UNSUPPORTED_HATCH_BOUNDARY_DEPENDENCY"); }
       var captured = CadHatchEditingReader.CaptureBoundary358(entity, tr, cancel);

@@ -66,7 +66,7 @@ internal static class CadBlockArray384
             var entity =(Entity)tr.GetObject(id, OpenMode.ForRead);
             // Summary gets empty-guid ids and no owner, so the member detail does not depend on
             // any particular array instance.
-            var value = new { metadata = Metadata(entity, tr, cancel), source = CadBlockMover.PreservedProperties(entity), detail = EntityAdapter.Detail(entity, EntityAdapter.Summary(entity, ObjectId.Null, Guid.Empty.ToString(), Guid.Empty.ToString(), false), cancellation: default, begun: false, includeProperties: true, includeNative: true) };
+            var value = new { metadata = Metadata(entity, tr, cancel), source = CadBlockMover.PreservedProperties(entity), detail = EntityAdapter.Detail(entity, EntityAdapter.Summary(entity, ObjectId.Null, Guid.Empty.ToString(), Guid.Empty.ToString(), false), default, false, true, true) };
             budget.Add(value); members.Add(value);
         }
         var result = Wire.Element(new { block_metadata = Metadata(block, tr, cancel), name = block.Name, origin = Point(block.Origin), units = (int)block.Units, block_scaling = (int)block.BlockScaling, explodable = block.Explodable, entities = members.ToArray(),

@@ -69,7 +69,7 @@ static ObjectId[] Definitions(CadBlockDefinitionGeometry388.State state, Databas
 static Plan Resolve(NanoCAD.Contracts.StructureWriteArguments args, DocumentState state, Transaction tr, ReadAction cancel, Action<string>? warning = null)
 {
 Need(Handles(args), "Edit one shared definition's composition in a separate request.", "INVALID_ARGUMENT"); var edit=(NanoCAD.Contracts.SetBlockDefinitionMembers392)args.Operations[0]; var db=state.Document.Database; var target=CadStructureWriter.Find(db,edit.DefinitionHandle); DefinitionWrite(CadBlockDefinitionGeometry388.Definition(target,db,tr,edit.AddEntities.Length>0)); var removed=edit.RemoveHandles.Select(handle=>CadStructureWriter.Find(db,handle)).ToArray();
-var before=CadBlockDefinitionGeometry388.Capture(target,removed.ToHashSet(),db,tr,cancel,allowMember:true,allowReference:false,removeConsumers:true,allowCyclicChild:edit.AddEntities.Length>0);
+var before=CadBlockDefinitionGeometry388.Capture(target,removed.ToHashSet(),db,tr,cancel,true,false,true,edit.AddEntities.Length>0);
 // The caller's token must match the one captured now. Otherwise the edit would be applied to a
 // composition the caller never inspected.
 Need(CadBlockDefinitionGeometry388.Token(before)==edit.ExpectedDefinitionToken,"Definition composition, sources or actual consumers changed; refresh inspect_block.definition_membership.","STALE_BLOCK_DEFINITION_TOKEN");
@@ -94,7 +94,7 @@ try
  // Each member reports whether it can be retired and, if not, why. Cancellation is passed through
  // rather than being turned into a reason.
  foreach(var id in CadBlockDefinitionGeometry388.Members(definition,db,tr,cancel)){ cancel(); var entity=(Entity)tr.GetObject(id,OpenMode.ForRead); string? reason=null; try{ RequireRetirement(entity,db,tr,cancel);} catch(OperationCanceledException){throw;} catch(Exception e){ reason=Reason(e); } var member=new { entity=Reference(id),type=entity.GetType()==typeof(DBText)?"Text":entity.GetType().Name,retirement_available=reason is null,reason }; budget.Add(member); members.Add(member); }
- var state=CadBlockDefinitionGeometry388.Capture(target,new HashSet<ObjectId>(),db,tr,cancel,allowMember:true,allowReference:false,removeConsumers:true,allowCyclicChild:false);
+ var state=CadBlockDefinitionGeometry388.Capture(target,new HashSet<ObjectId>(),db,tr,cancel,true,false,true,false);
  token=CadBlockDefinitionGeometry388.Token(state); references=state.References.Select(Reference).ToArray();
  // A write problem only clears write_available. The read itself stays available, so failure and
  // error are tracked separately.
@@ -155,7 +155,7 @@ CadBlockWriter.Prepared? source=plan.Addition is null?null:CadBlockWriter.Previe
 phase="preview_source_readback";
 // Building the preview must not have changed the source state. If it did, the catch block reports
 // the outcome as unknown.
-Same(plan.Before.Value,CadBlockDefinitionGeometry388.Capture(target,plan.Removed.ToHashSet(),db,transaction,job.CheckCancellation,allowMember:true,allowReference:false,removeConsumers:true,allowCyclicChild:edit.AddEntities.Length>0).Value,"BLOCK_DEFINITION_CHANGED");
+Same(plan.Before.Value,CadBlockDefinitionGeometry388.Capture(target,plan.Removed.ToHashSet(),db,transaction,job.CheckCancellation,true,false,true,edit.AddEntities.Length>0).Value,"BLOCK_DEFINITION_CHANGED");
 var geometry=source is null?Array.Empty<JsonElement?>():source.Members.Select(entity=>entity is Hatch or MText or BlockReference or Ellipse or Spline ? null : (JsonElement?)NanoCAD.Contracts.Wire.Element(CadBlockDefinitionGeometry388.StoredGeometry(entity,job.CheckCancellation))).ToArray();
 var children=new List<NanoCAD.Contracts.StructureChild>(); var retired=new List<Retired>(); var added=new List<ObjectId>(); var nestedAttributes=new Dictionary<int,ObjectId[]>();
 var childRows=edit.AddEntities.Select((_,i)=>new NanoCAD.Contracts.StructureChild(new NanoCAD.Contracts.EntityRef(args.BridgeId,args.DocumentId,"FFFFFFFFFFFFFFFF"),"added_member",i, null)).Concat(plan.Removed.Select((_,i)=>new NanoCAD.Contracts.StructureChild(new NanoCAD.Contracts.EntityRef(args.BridgeId,args.DocumentId,"FFFFFFFFFFFFFFFF"),"retired_member",i, null))).Concat(plan.Before.References.Select(id=>new NanoCAD.Contracts.StructureChild(new NanoCAD.Contracts.EntityRef(args.BridgeId,args.DocumentId,Id(id)),"block_reference",0, null)));
@@ -192,7 +192,7 @@ var semantics=oldIds.Where(id=>!plan.Removed.Contains(id)).Concat(added).ToArray
 // The same verification runs twice: first inside the write transaction, then after commit in a
 // fresh transaction.
 void PostWrite(Transaction read)
-{job.CheckCancellation(); var current=(BlockTableRecord)read.GetObject(target,OpenMode.ForRead); DefinitionWrite(current); Need(CadBlockDefinitionGeometry388.Members(current,db,read,job.CheckCancellation).SequenceEqual(semantics),"Actual native definition membership differs from retained-minus-retired-plus-added order.","NATIVE_BLOCK_MEMBERSHIP_MISMATCH"); foreach(var item in retired) Erased(item,db,read,job.CheckCancellation); VerifyAdded(plan,addedIds,geometry,nestedAttributes,read,job.CheckCancellation); foreach(var prepared in plan.Source?.Nested.Values ?? Enumerable.Empty<CadBlockWriter.Resolved>()) prepared.Graph?.Verify(read,job.CheckCancellation); var after=CadBlockDefinitionGeometry388.Capture(target,new HashSet<ObjectId>(),db,read,job.CheckCancellation,allowMember:true,allowReference:false,removeConsumers:true,allowCyclicChild:edit.AddEntities.Length>0,plan.RetainedDefinitions); Same(invariant,CadBlockDefinitionMembers392.Retained(after,changed,definitions));}
+{job.CheckCancellation(); var current=(BlockTableRecord)read.GetObject(target,OpenMode.ForRead); DefinitionWrite(current); Need(CadBlockDefinitionGeometry388.Members(current,db,read,job.CheckCancellation).SequenceEqual(semantics),"Actual native definition membership differs from retained-minus-retired-plus-added order.","NATIVE_BLOCK_MEMBERSHIP_MISMATCH"); foreach(var item in retired) Erased(item,db,read,job.CheckCancellation); VerifyAdded(plan,addedIds,geometry,nestedAttributes,read,job.CheckCancellation); foreach(var prepared in plan.Source?.Nested.Values ?? Enumerable.Empty<CadBlockWriter.Resolved>()) prepared.Graph?.Verify(read,job.CheckCancellation); var after=CadBlockDefinitionGeometry388.Capture(target,new HashSet<ObjectId>(),db,read,job.CheckCancellation,true,false,true,edit.AddEntities.Length>0,plan.RetainedDefinitions); Same(invariant,CadBlockDefinitionMembers392.Retained(after,changed,definitions));}
 PostWrite(transaction);
 var result=new NanoCAD.Contracts.ModifiedStructure(args.OperationId,"committed",false,new[]{new NanoCAD.Contracts.StructureChange(0,edit.Operation,new NanoCAD.Contracts.EntityRef(args.BridgeId,args.DocumentId,Id(target)),"block_definition",plan.Before.Name,false,children.ToArray())},"not_guaranteed",null); NanoCAD.Contracts.SerializedCapacity357.Check(result,237568,job.CheckCancellation);
 NanoCAD.Contracts.EntityRef Reference(ObjectId id) => new NanoCAD.Contracts.EntityRef(args.BridgeId,args.DocumentId,Id(id));

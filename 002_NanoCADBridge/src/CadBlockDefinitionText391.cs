@@ -264,7 +264,7 @@ internal static partial class CadBlockDefinitionText391
             }
             // Only members that passed every check are treated as editable in the capture that the
             // observation token is derived from.
-            var state = CadBlockDefinitionGeometry388.Capture(target, immediate, db, tr, cancel, referenceProvenance: true);
+            var state = CadBlockDefinitionGeometry388.Capture(target, immediate, db, tr, cancel, true, true);
             references = [.. state.References.Select(id => new EntityRef(bridge, document, Id(id)))];
             token = CadBlockDefinitionGeometry388.Token(state);
             if (immediate.Count == 0)
@@ -359,7 +359,7 @@ internal static partial class CadBlockDefinitionText391
             }
             phase = "native_readback";
             Requested(edit, db, transaction, job.CheckCancellation);
-            Retained(before, Invariants(CadBlockDefinitionGeometry388.Capture(observed.Definition, members, db, transaction, job.CheckCancellation, referenceProvenance: true), edit));
+            Retained(before, Invariants(CadBlockDefinitionGeometry388.Capture(observed.Definition, members, db, transaction, job.CheckCancellation, true, true), edit));
             job.CheckCancellation();
             phase = "commit";
             // BeginCommit runs before Commit so the job knows the write may be durable even if
@@ -375,7 +375,7 @@ internal static partial class CadBlockDefinitionText391
             using (var read = db.TransactionManager.StartTransaction())
             {
                 Requested(edit, db, read, job.CheckCancellation);
-                Retained(before, Invariants(CadBlockDefinitionGeometry388.Capture(observed.Definition, members, db, read, job.CheckCancellation, referenceProvenance: true), edit));
+                Retained(before, Invariants(CadBlockDefinitionGeometry388.Capture(observed.Definition, members, db, read, job.CheckCancellation, true, true), edit));
             }
             var result = Result.Ok(job.OriginalRequestId, structural, context, [.. warnings.Distinct(StringComparer.Ordinal)]);
             job.RecordCommit(result);

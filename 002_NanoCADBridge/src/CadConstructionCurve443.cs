@@ -171,4 +171,28 @@ internal static class CadConstructionCurve443
              GeometryMatches(expectedGeometry, after.Geometry) && Exact(WithoutXData(before.Metadata), WithoutXData(after.Metadata)) && Exact(xdWithoutTransform, after.Metadata.GetProperty("xdata")) && Exact(before.Display, after.Display) && Exact(before.Owned, after.Owned),
              "Native construction curve transform changed retained identity/display/owned data or differs from its complete native geometry and requested position.");
     }
+
+    /// <summary>
+    /// Copies through a detached clone that takes the checked transform, then joins the requested
+    /// space. The source snapshot is retaken afterwards, so copying cannot alter the original.
+    /// </summary>
+    internal static Entity Copy(Entity source, EditSpec operation, ObjectId targetOwner, Transaction transaction, Action cancel)
+    {
+        CheckGeometry(source, cancel);
+        var before = Capture(source, transaction, cancel);
+        var matrix = CadModifier.Matrix(operation);
+        var expectedPoint = Base(source).TransformBy(matrix);
+        var copy = Detached(source);
+        try
+        {
+            Transform(copy, operation, transaction, cancel);
+            var owner = (BlockTableRecord)transaction.GetObject(targetOwner, OpenMode.ForWrite);
+            cancel(); owner.AppendEntity(copy); transaction.AddNewlyCreatedDBObject(copy, true);
+        }
+        catch { if (copy.ObjectId.IsNull) copy.Dispose(); throw; }
+        Need(Exact(before, Capture(source, transaction, cancel)), "Construction-curve copy changed its retained original source.", "NATIVE_CONSTRUCTION_CURVE_SOURCE_CHANGED");
+        CheckGeometry(copy, cancel);
+        Need(copy.OwnerId == targetOwner && SamePosition(Base(copy), expectedPoint), "Native construction-curve copy has a different owner or base than requested.");
+        return copy;
+    }
 }

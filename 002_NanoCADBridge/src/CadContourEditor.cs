@@ -77,7 +77,7 @@ internal static class CadContourEditor {
   else if(expected.Kind=="Polyline")ok&=NanoCAD.Contracts.PolylineTopologyGeometry.SameLocus(Shape(actual),Shape(expected),guard);
   else { ok&=Near(actual.Center,expected.Center)&&Near(actual.Radius,expected.Radius); if(expected.Kind=="Arc")ok&=Near(NanoCAD.Contracts.ContourGeometry.At(actual,0),NanoCAD.Contracts.ContourGeometry.At(expected,0))&&Near(NanoCAD.Contracts.ContourGeometry.At(actual,actual.Sweep),NanoCAD.Contracts.ContourGeometry.At(expected,expected.Sweep))&&Near(actual.Sweep,expected.Sweep); }
   if(!ok)throw new NanoCAD.Contracts.DomainException("NATIVE_GEOMETRY_MISMATCH","Native contour differs from the computed trim/extension/offset.",false);
-  NanoCAD.Contracts.PolylineShape Shape(NanoCAD.Contracts.ContourCurve c)=>new NanoCAD.Contracts.PolylineShape(c.Closed,c.Vertices!.Select(p=>{guard();return new NanoCAD.Contracts.PolylineShapeVertex(p);}).ToArray());
+  NanoCAD.Contracts.PolylineShape Shape(NanoCAD.Contracts.ContourCurve c)=>new NanoCAD.Contracts.PolylineShape(c.Closed,c.Vertices!.Select(p=>{guard();return new NanoCAD.Contracts.PolylineShapeVertex(p,0,0,0);}).ToArray());
  }
  /// <summary>
  /// Fixed absolute tolerance of 1e-7 drawing units, independent of drawing scale; a null point

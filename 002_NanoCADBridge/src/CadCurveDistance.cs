@@ -14,7 +14,7 @@ namespace NanoCADBridge
         /// Returns both closest points and the verified distance. checkBudget runs before and after
         /// each native call so a long geometry query can be stopped between steps.
         /// </summary>
-        internal static (double[] A, double[] B, double Distance) Read(Curve first, Curve second, Action checkBudget)
+        internal static (double[] First, double[] Second, double Distance) Read(Curve first, Curve second, Action checkBudget)
         {
             checkBudget();
             using var a = first.GetGeCurve();

@@ -12,7 +12,7 @@ internal static class CadDimensionLineEditor
         // Exact type match, so subclasses of these dimension types are rejected.
         if (entity.GetType() != typeof(AlignedDimension) && entity.GetType() != typeof(RotatedDimension))
             throw new DomainException("UNSUPPORTED_DIMENSION_CONTENT", "Dimension line placement supports exact native aligned/rotated dimensions.");
-        CadDimensionTextEditor.CheckSource(entity, allowSimpleAutomatic: false);
+        CadDimensionTextEditor.CheckSource(entity, false);
         if (!((Dimension)entity).UsingDefaultTextPosition)
             throw new DomainException("UNSUPPORTED_DIMENSION_CONTENT", "Dimension line placement requires automatic text placement.");
         var definition = Wire.Element(DimensionGeometryReader.Definition((Dimension)entity));

@@ -23,7 +23,7 @@ private static double[] Vector(Teigha.Geometry.Vector3d vector)=>new[] {Number(v
 internal sealed record ColorValue(string method,int? aci,int[] rgb);
 private static ColorValue Color(Teigha.Colors.Color color)=>
     new(color.IsByLayer?"by_layer":color.IsByBlock?"by_block":color.IsByAci?"aci":color.IsByColor?"true_color":color.ColorMethod.ToString(),
-        color.IsByAci?color.ColorIndex:null,color.IsByColor?new[] {color.Red,color.Green,color.Blue}:null);
+        color.IsByAci?color.ColorIndex:null,color.IsByColor?new int[] {color.Red,color.Green,color.Blue}:null);
 /// <summary>
 /// Null, invalid, erased and effectively erased ids all fail. A handle is only published for an
 /// object that is still live in the database.

@@ -244,7 +244,7 @@ internal static class CadLayoutWriter
             CheckBase(prepared.Layout, tr, job.CheckCancellation, false);
         }
         return new(index, "create_layout", Reference(resolved.Context, layoutId), "layout", resolved.Name, true,
-            DecorationCopies: decorations);
+            decoration_copies: decorations);
     }
     internal sealed record Existing(Teigha.DatabaseServices.ObjectId Id, string Name, Teigha.DatabaseServices.ObjectId Block, string BlockName, LayoutProperties Properties);
     internal sealed record Resolved(Teigha.DatabaseServices.ObjectId Dictionary, Teigha.DatabaseServices.ObjectId BlockTable,

@@ -17,6 +17,12 @@ if(args.GuideHandles==null){var one1=one(args.GuideHandle);return new{kind="loft
 // every section at exactly one point.
 var bound=args.GuideHandles.Select(one).ToArray();var fan=args.Read.Handles.Length>=2&&bound.All(row=>row.sections.All(section=>section.points.Length==1&&section.status=="points_reported"))?new {section_handles=args.Read.Handles,guide_handles=args.GuideHandles,reason=(string?)null}:null;budget.Add(fan);return new{kind="loft_guide_contacts",coordinate_space="WCS",method="native_kernel",units,guides=bound,fan,truncated=false};}
 /// <summary>
+/// Each section is resolved as a loft section and met with the guide; a section the guide does not
+/// touch is reported with no points and a reason rather than failing the read.
+/// </summary>
+static List<SectionContacts> ReadSections(GET.Curve guide,string[] handles,GET.Database db,GET.Transaction tx,GET.ObjectId model,DocumentState state,string instance,SerializedCapacity357 budget,Action cancel){var rows=new List<SectionContacts>();
+foreach(var handle in handles){cancel();var section=CadLoftSource409.Resolve(handle,true,db,tx,model,cancel);var points=ContactPoints(guide,section,cancel);var row=new SectionContacts(new EntityRef(instance,state.Id,handle),points.Length>0?"points_reported":"no_contact",points,points.Length>0?null:"The guide does not meet this section's boundary.");budget.Add(row);rows.Add(row);}return rows;}
+/// <summary>
 /// Region sections are split into boundary curves that this method owns and releases in finally;
 /// other sections are used as the curve itself.
 /// </summary>

@@ -25,6 +25,11 @@ internal static class CadLoftSource409{
  /// reactors plus large xdata can exceed it together. HasOwnedData is true when the source has
  /// fields, a non-null extension dictionary or at least one persistent reactor.
  /// </summary>
+ /// <summary>
+ /// A source must be a live entity directly in model space: a curve, or for a section also a
+ /// nonempty region.
+ /// </summary>
+ internal static DatabaseServices.Entity Resolve(string handle,bool section,DatabaseServices.Database db,DatabaseServices.Transaction tx,DatabaseServices.ObjectId model,Action cancel){ cancel(); var id=CadStructureWriter.Find(db,handle); var source=tx.GetObject(id,DatabaseServices.OpenMode.ForRead) as DatabaseServices.Entity; Need(source!=null&&!source.IsErased,"OBJECT_NOT_FOUND","The loft or sweep source is not a live native entity."); Need(source!.OwnerId==model,"OUT_OF_SCOPE","Loft and sweep sources must lie directly in model space."); Need(source is DatabaseServices.Curve||section&&source is DatabaseServices.Region{IsNull:false},"UNSUPPORTED_ENTITY_TYPE",section?"A section or profile must be a native curve or nonempty region.":"A guide or path must be a native curve."); return source; }
  internal static State Capture(DatabaseServices.Entity source,Action cancel){ var shape=Shape(source,cancel,out var complete); var budget=new CadContourBudget344(cancel,8388608L); using var xdata=source.XData; using var reactors=source.GetPersistentReactorIds(); List<string> owners=new(); foreach(DatabaseServices.ObjectId oid in reactors) { cancel(); string id=Id(oid); budget.Add(id); owners.Add(id); } var root=Wire.Element(new{id=Id(source.ObjectId),owner=Id(source.OwnerId),type=source.GetType().FullName,hasFields=source.HasFields,extension=Id(source.ExtensionDictionary),xdata=xdata==null?null:NativeOwnedMetadata.Buffer(xdata,cancel,budget.Add,"buffer"),reactors=owners}); var display=Wire.Element(new{layer=Id(source.LayerId),properties=EntAdapter.StoredProperties(source)}); CadContourBudget344.Check(new{shape,root,display},cancel); return new(source,shape,root,display,complete,source.HasFields||!source.ExtensionDictionary.IsNull||owners.Count!=0); }
  /// <summary>
  /// Each source is recaptured and compared by raw JSON text, together with the completeness flag.

@@ -50,7 +50,7 @@ internal static class CadMLeaderInstance442 {
 
   static JsonElement Metadata(DBObject value,Transaction tr,Action cancel){
     // Reactor handles and xdata share one budget of 8,388,608 bytes (8 MiB).
-    using var buffer=value.XData; using var reactors=value.GetPersistentReactorIds(); var budget=new SerializedCapacity357(8_388_608,cancel); var keys=new List<string>(); foreach(ObjectId k in reactors){cancel();budget.Add(Id(k));keys.Add(Id(k)!);} return Wire.Element(new{handle=Id(value.ObjectId),owner=Id(value.OwnerId),type=value.GetType().FullName,extension=Id(value.ExtensionDictionary),has_fields=value.HasFields,annotative=value.Annotative.ToString(),xdata=buffer is null?null:NativeOwnedMetadata.Buffer(buffer,cancel,v=>budget.Add(v)),persistent_reactors=keys,object_extensions=NativeOwnedMetadata.Capture(value,tr,cancel,transactional:false)});}
+    using var buffer=value.XData; using var reactors=value.GetPersistentReactorIds(); var budget=new SerializedCapacity357(8_388_608,cancel); var keys=new List<string>(); foreach(ObjectId k in reactors){cancel();budget.Add(Id(k));keys.Add(Id(k)!);} return Wire.Element(new{handle=Id(value.ObjectId),owner=Id(value.OwnerId),type=value.GetType().FullName,extension=Id(value.ExtensionDictionary),has_fields=value.HasFields,annotative=value.Annotative.ToString(),xdata=buffer is null?null:NativeOwnedMetadata.Buffer(buffer,cancel,v=>budget.Add(v)),persistent_reactors=keys,object_extensions=NativeOwnedMetadata.Capture(value,tr,cancel,false)});}
 
   /// <summary>
   /// The symbol must be of the exact type, owned by the given table and in the same database. Names

@@ -34,7 +34,7 @@ internal static class CadNestedAttributeEditor393
 
     private static CadBlockDefinitionGeometry388.State Capture(ObjectId target, Database db,
         Transaction tr, Action cancel) => CadBlockDefinitionGeometry388.Capture(target, [], db, tr, cancel,
-            includeRootUnselectedContents: true, renderActual: false, recordActualConsumers: true);
+            true);
 
     private static AttributeReference Attribute(ObjectId definition, ObjectId block, ObjectId attribute,
         Database db, Transaction tr, Action cancel)
@@ -42,7 +42,7 @@ internal static class CadNestedAttributeEditor393
         // The insertion must be a direct member of the owner definition, so a handle from another
         // block or from deeper nesting is rejected.
         Need(Enumerable.Contains(CadBlockDefinitionGeometry388.Members(
-            CadBlockDefinitionGeometry388.Definition(definition, db, tr, rejectIndependent: false), db, tr, cancel), block),
+            CadBlockDefinitionGeometry388.Definition(definition, db, tr, false), db, tr, cancel), block),
             "block_handle must be an actual direct nested insertion in owner_definition_handle.", "ATTRIBUTE_NOT_IN_BLOCK");
         Need(Live(block) && tr.GetObject(block, OpenMode.ForRead) is BlockReference,
             "The nested insertion is unavailable.", "UNSUPPORTED_NESTED_ATTRIBUTE");
@@ -54,7 +54,7 @@ internal static class CadNestedAttributeEditor393
             && reference.Database.UnmanagedObject == db.UnmanagedObject && !reference.IsDynamicBlock,
             "Select an exact local static nested insertion with its actual native owner.", "UNSUPPORTED_NESTED_ATTRIBUTE");
         Independent(reference);
-        CadBlockDefinitionGeometry388.Definition(reference.BlockTableRecord, db, tr, rejectIndependent: false);
+        CadBlockDefinitionGeometry388.Definition(reference.BlockTableRecord, db, tr, false);
         CadBlockDefinitionGeometry388.Writable(reference, db, tr);
         var seen = new HashSet<ObjectId>();
         bool selected = false;
@@ -96,7 +96,7 @@ internal static class CadNestedAttributeEditor393
         Database db = state.Document.Database;
         CadBlockSpace.RequireWriteSpace(db, tr, args.EffectiveTargetSpace, cancel);
         ObjectId owner = CadStructureWriter.Find(db, first.OwnerDefinitionHandle);
-        Independent(CadBlockDefinitionGeometry388.Definition(owner, db, tr, rejectIndependent: false));
+        Independent(CadBlockDefinitionGeometry388.Definition(owner, db, tr, false));
         CadBlockDefinitionGeometry388.State before = Capture(owner, db, tr, cancel);
         // The token covers membership, native sources and consumers; every edit in the batch must
         // carry the token read from this current capture, or the request was built from stale
@@ -153,7 +153,7 @@ internal static class CadNestedAttributeEditor393
         var budget = new ModelInventoryBudget(cancel);
         try
         {
-            BlockTableRecord record = CadBlockDefinitionGeometry388.Definition(target, db, tr, rejectIndependent: false);
+            BlockTableRecord record = CadBlockDefinitionGeometry388.Definition(target, db, tr, false);
             Independent(record);
             foreach (ObjectId member in CadBlockDefinitionGeometry388.Members(record, db, tr, cancel))
             {

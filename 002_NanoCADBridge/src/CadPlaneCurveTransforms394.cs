@@ -181,4 +181,25 @@ internal static class CadPlaneCurveTransforms394
     /// must also be at least 1e-9, which rejects zero-length lines and zero radii.
     /// </summary>
     internal static void U(double value, bool positive = false) => Need(double.IsFinite(value) && Math.Abs(value) <= 1e9 && (!positive || value >= 1e-9), "Native curve geometry is nonfinite, excessive or degenerate.", "INVALID_GEOMETRY");
+    /// <summary>
+    /// Copies through a detached curve that takes the same checked plane transform as a direct
+    /// edit, then joins the requested space; the original must keep its observed state.
+    /// </summary>
+    internal static Entity Copy(Entity source, EditSpec operation, ObjectId targetOwner, Transaction tr, Action cancel)
+    {
+        var frame = Frame(operation) ?? throw new DomainException("INVALID_ARGUMENT", "Use the declared plane.");
+        Check(source, frame, cancel); var before = Capture(source, tr, cancel);
+        var copy = CadContourBudget344.Detached(source);
+        try
+        {
+            Transform(copy, operation, tr, cancel);
+            var owner = (BlockTableRecord)tr.GetObject(targetOwner, OpenMode.ForWrite);
+            cancel(); owner.AppendEntity(copy); tr.AddNewlyCreatedDBObject(copy, true);
+        }
+        catch { if (copy.ObjectId.IsNull) copy.Dispose(); throw; }
+        VerifyRetained(source, before, tr, cancel);
+        Check(copy, frame, cancel);
+        Need(copy.OwnerId == targetOwner && copy.GetType() == source.GetType(), "Native plane-curve copy has a different type or requested space owner.");
+        return copy;
+    }
 }

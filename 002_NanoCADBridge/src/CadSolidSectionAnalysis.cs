@@ -121,7 +121,7 @@ internal static class CadSolidSectionAnalysis
                     // Ellipses and splines go through the general finite intersection; overlap
                     // ends are projected onto the axis and clamped to the segment.
                     var relation = CadCurveRelations.IntersectFinite(query, curve, section.Normal, check);
-                    foreach (var point in relation.Points)
+                    foreach (var point in relation.Intersections)
                     {
                         Add(ParameterAt(point));
                     }

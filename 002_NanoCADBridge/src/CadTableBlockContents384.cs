@@ -219,8 +219,8 @@ internal static partial class CadTableBlockContents384
                 entity,
                 summary,
                 CancellationToken.None,
-                includeNested: false,
-                includeGeometry: true);
+                false,
+                true);
             cancel();
             var record = new
             {

@@ -10,7 +10,7 @@ internal static class CadTableGridLayoutEditor341
 {
     private static CadTableEditingReader.Snapshot Read(Table table, Action cancel)
     {
-        return CadTableEditingReader.Capture(table, cancel, raw: false, detail: true, pictures: true, evaluation: true);
+        return CadTableEditingReader.Capture(table, cancel, false, true, true, true);
     }
     private static bool Exact(object a, object b)
     {

@@ -11,7 +11,7 @@ internal static class CadTableSizeEditor
     internal static CadTableSizeState361.State Capture(Table table, Action cancel)
     {
         CheckSource(table, cancel);
-        var fullSnapshot = CadTableEditingReader.Capture(table, cancel, includeScalars: true, includeValues: false, true, false);
+        var fullSnapshot = CadTableEditingReader.Capture(table, cancel, true, false, true, false);
         cancel();
         double width = table.Width, height = table.Height;
         // Rejects NaN, infinite, zero, negative or values above 1e9 before they can become the

@@ -352,7 +352,7 @@ internal static class CadTargetedRead407
                 summary,
                 cancel,
                 editingDetail,
-                includeProperties: false);
+                false);
             result["geometry"] = detail.geometry;
             if (detail.warnings.Length > 0)
             {

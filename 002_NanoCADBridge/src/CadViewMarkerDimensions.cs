@@ -47,7 +47,7 @@ internal static class CadViewMarkerDimensions
             var dimension = (Dimension)tx.GetObject(dimensions[index], OpenMode.ForRead);
             var common = EntityAdapter.Summary(dimension, space, instance, state.Id, dimension.OwnerId != space);
             var association = CadProjectedDimensionAssociationReader.ReadLoaded(
-                dimension, common, cancel, returnBeforeNestedWork: false, returnBeforeDimensionStyle: false);
+                dimension, common, cancel, validateOnly: false, includeDependents: false);
             var associationElement = association is null ? default : Wire.Element(association);
             object? row;
             List<object> rows;

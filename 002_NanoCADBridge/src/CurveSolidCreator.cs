@@ -20,6 +20,34 @@ using AcPoint3 = Teigha.Geometry.Point3d;namespace NanoCADBridge;static class Cu
         if(s.PathHandle is not null)ResolveSource(s.PathHandle,"path",0);
         return sources.ToArray();
     }
+    /// <summary>
+    /// The kernel receives independent detached copies of the resolved sources (profiles, then
+    /// guides, then the path), so the originals stay read-only; they are rechecked afterwards.
+    /// </summary>
+    internal static Solid3d Create(CurveSolidSpec s,ObjectId[] sources,Transaction tx,Action cancel,List<string>? warnings)
+    {var states=sources.Select(id=>CadLoftSource409.Capture((Entity)tx.GetObject(id,OpenMode.ForRead),cancel)).ToArray();var copies=new List<Entity>();
+        try{
+            foreach(var state in states){cancel();var copy=state.Source is Curve?CadContourBudget344.Detached(state.Source):(Entity)state.Source.Clone();copies.Add(copy);CadLoftSource409.VerifyCopy(state,copy,cancel,warnings);}
+            var solid=new Solid3d();
+            try{solid.RecordHistory=false;cancel();
+                if(s.Kind=="sweep"){
+                    using var options=new SweepOptions{Align=s.Align,Bank=s.Bank,TwistAngle=s.Twist,ScaleFactor=s.Scale,BasePoint=new AcPoint3(s.BasePoint.X,s.BasePoint.Y,s.BasePoint.Z)};
+                    solid.CreateSweptSolid(copies[0],copies[^1],options);
+                }else{
+                    // Sections come first, then guides; a direct path, when given, is the last copy.
+                    var sections=copies.Take(s.Profiles.Length).ToArray();var guides=copies.Skip(s.Profiles.Length).Take(s.Guides.Length).ToArray();
+                    var path=s.PathHandle is null?null:copies[^1];
+                    var builder=new LoftOptionsBuilder{Ruled=s.Ruled,Closed=s.Closed??false,NoTwist=true,AlignDirection=true,Simplify=true};
+                    using var options=builder.ToLoftOptions();
+                    if(options.Ruled!=s.Ruled||options.Closed!=(s.Closed??false))throw new DomainException("NATIVE_OPTIONS_MISMATCH","Loft options do not preserve the requested interpolation or closure.",false);
+                    solid.CreateLoftedSolid(sections,guides,path,options);
+                }
+                if(solid.IsNull||!double.IsFinite(solid.MassProperties.Volume)||solid.MassProperties.Volume<=0)throw new DomainException("EMPTY_SOLID_RESULT","Kernel returned an empty solid; nothing appended.",false);
+            }catch{solid.Dispose();throw;}
+            CadLoftSource409.Verify(states,cancel);CadLoftSource409.Warnings(states,warnings);
+            return solid;
+        }finally{foreach(var copy in copies)copy.Dispose();}
+    }
     internal static Helix Create(HelixSpec s)
     {var helix=new Helix();
         // Axis and radial direction are normalised, so only their directions matter; the start

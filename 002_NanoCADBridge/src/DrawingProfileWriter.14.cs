@@ -14,6 +14,13 @@ internal static partial class DrawingProfileWriter
         /// Each property is init-only, so a Consumer is fixed once built and can only be changed by
         /// copying it with a with-expression.
         /// </summary>
+        private McObjectId[] aayv = Projections;
+        private string[] aayw = Sources;
+        private double aayx = Height;
+        private ProcessedBody aayy = Processed;
+        private RevolvedBody aayz = Revolved;
+        private RetainedSweepBody aaza = RetainedSweeps;
+
         public McObjectId[] Projections
         {
             get => aayv;
@@ -49,6 +56,9 @@ internal static partial class DrawingProfileWriter
             get => aaza;
             init => aaza = value;
         }
+
+        // A consumer read through the processed (manufacturing) route keeps that route after rebuild.
+        public bool Manufacturing => Processed != null;
     }
 
     /// <summary>

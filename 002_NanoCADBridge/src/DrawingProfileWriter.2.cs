@@ -51,6 +51,10 @@ static partial class DrawingProfileWriter {
             DrawingConstraintOperands431.Resolve(s.Curve, segment);
             return ConstraintInfo.MakePolylineSegmentId(s.Native, segment.Value);
         }
+        // Point subentity of the operand: the start, end or center of the curve or of its segment.
+        Multicad.McObjectId psid(Source s, string? point, int? segment) => ConstraintInfo.MakeCurvePointId(Operand(s, segment), point switch {
+            "start" => SubentSubType.SubentTypeCurveStartPt, "end" => SubentSubType.SubentTypeCurveEndPt, "center" => SubentSubType.SubentTypeCurveCenterPt,
+            _ => throw new DomainException("INVALID_ARGUMENT", "Unsupported drawing relation point.", false) });
         // For smooth, the spec is reordered from the kinds of both operands before the operands
         // are built, so first and second follow that native order.
         if (spec.Kind == "smooth") spec = SplineConstraintGeometry445.NativeOrder(spec,

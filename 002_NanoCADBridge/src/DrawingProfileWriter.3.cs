@@ -14,7 +14,7 @@ using Teigha.DatabaseServices;
 namespace NanoCADBridge;
 internal static partial class DrawingProfileWriter{
  internal static Result Execute(ModifyArguments args,DocumentState state,WriteJob job,ReadContext context,JsonLog log){
-  var changeAdded=false;string stage="preparation";var added=new List<McObjectId>();
+  var changeAdded=false;string stage="preparation";var added=new List<McObjectId>();var scope=new WriteScope{args=args,job=job,log=log,added=added,state=state};
   try{
    var edit=(DrawingProfileEdit)args.Operations.Single();
    Binding b;List<Consumer> consumers;
@@ -27,7 +27,7 @@ internal static partial class DrawingProfileWriter{
     // Only constraints not already in the network are kept; when none remain, a committed no-op is
     // reported without opening the solver or rebuilding anything.
     if(edit.Action=="add_drawing_constraints"){edit=edit with{Constraints=b.Effective};if(edit.Constraints.Length==0){
-     var selectedRefs=b.Selected.Keys.Select(Ref).ToArray();var constraintPlan=Assess(b.Selected.Values.Select(s=>s.Curve),b.Network,null,null,job.CheckCancellation);
+     var selectedRefs=b.Selected.Keys.Select(scope.Ref).ToArray();var constraintPlan=Assess(b.Selected.Values.Select(s=>s.Curve),b.Network,null,null,job.CheckCancellation);
      var unchangedChange=new DrawingProfileChange(edit.Action,selectedRefs,[],null,null,[],null,[],null,null,null,null,b.Plan,constraintPlan);
      job.CheckCancellation();job.BeginCommit();
      var reportedExisting=new ModifiedEntities(args.OperationId,"committed",false,[],[],[],[],"not_applicable",null,null,null,null,null,null,null,[unchangedChange]);
@@ -94,7 +94,7 @@ internal static partial class DrawingProfileWriter{
     }
     Dictionary<string,Source> sources;
     using(var tx=state.Document.Database.TransactionManager.StartTransaction())
-    sources=b.Selected.Values.Select(s=>s with{Curve=DrawingProfileGeometry.Current(tx,s.Native,s.Sketch)}).ToDictionary(s=>s.Curve.Id,StringComparer.OrdinalIgnoreCase);
+    sources=b.Selected.Values.Select(s=>s with{Curve=SourceOf(s.Id,state,tx,false,s.Workplane,job.CheckCancellation).Curve}).ToDictionary(s=>s.Curve.Id,StringComparer.OrdinalIgnoreCase);
     // Creating a solid must leave every source curve and its layer unchanged; any difference
     // aborts before commit.
     if(created!=null)foreach(var s in b.Selected.Values)Need(DrawingProfileGeometry.Same(s.Curve,sources[s.Curve.Id].Curve)&&s.Layer==sources[s.Curve.Id].Layer,"NATIVE_GEOMETRY_MISMATCH","Projection creation changed a source.");
@@ -106,21 +106,21 @@ internal static partial class DrawingProfileWriter{
     // VerifyModels returns new consumer records, so the created one is re-found by its native
     // object and manufacturing flag to pick up verified data.
     if(created!=null)created=consumers.Single(c=>c.Native==created.Native&&c.Manufacturing==created.Manufacturing);
-    var kept=sources.Values.Select(Ref).ToArray();
-    var replaced=consumers.Select(Ref).ToArray();
-    var retainedRows=consumers.Where(c=>c.RetainedSweeps!=null).Select(c=>c.RetainedSweeps!.Row).ToArray();
+    var kept=sources.Values.Select(scope.SourceRef).ToArray();
+    var replaced=consumers.Select(scope.ConsumerRef).ToArray();
+    var retainedRows=consumers.Where(c=>c.RetainedSweeps!=null).Select(new EditScope{edit=edit,previousConsumers=previousConsumers,scope=scope}.RetainedSweepPart).ToArray();
     var change=new DrawingProfileChange(edit.Action,kept,[.. relations],
-     created==null?null:Ref(created.Id),created?.Sketch.ToString(),created?.Projections.Select(p=>p.ToString()).ToArray()??[],
+     created==null?null:scope.Ref(created.Id),created?.Sketch.ToString(),created?.Projections.Select(p=>p.ToString()).ToArray()??[],
      created?.Feature.ToString(),created==null?replaced:[],variableChanges,
      removal?.Relations.Select(r=>Key(r.Id)).ToArray(),
      removedOrdinals,retainedRows.Length==0?null:retainedRows,b.Plan,constraintAssessment);
     // Consumers present before the edit but absent after verification are reported as replaced.
-    var replacedRefs=previousConsumers.Where(c=>!consumers.Any(v=>v.Native==c.Native&&v.Manufacturing==c.Manufacturing)).Select(Ref).ToArray();
-    var affected=consumers.Where(c=>c.Native != ((Consumer?)created)?.Native||c.Manufacturing!=((Consumer?)created)?.Manufacturing).Select(Ref).ToArray();
+    var replacedRefs=previousConsumers.Where(c=>!consumers.Any(v=>v.Native==c.Native&&v.Manufacturing==c.Manufacturing)).Select(scope.ReplacedConsumerRef).ToArray();
+    var affected=consumers.Where(c=>c.Native != ((Consumer?)created)?.Native||c.Manufacturing!=((Consumer?)created)?.Manufacturing).Select(scope.ConsumerRef).ToArray();
     // When a solid is created, only the new solid is reported as affected; otherwise sources and
     // consumers are reported as modified.
     var mapping=new ModifiedEntities(args.OperationId,"committed",false,created==null?[.. kept,.. replaced]:[],replacedRefs,
-     created==null?affected:[Ref(created.Id)],[],"not_guaranteed",null,null,null,null,null,null,null,[change]);
+     created==null?affected:[scope.Ref(created.Id)],[],"not_guaranteed",null,null,null,null,null,null,null,[change]);
     var warnings=new List<string>{"ROLLBACK_NOT_GUARANTEED: A failure after native work starts can leave partial changes. If the outcome is unknown, inspect the affected document state before further writes and retain the original operation_id.","DRAWING_PROFILE_SCOPE: Native relations, their values and dependent model history were checked. Full constraint status is not inferred; an underconstrained component may move within its remaining degrees of freedom. Inspect the rebuilt shape and an MCP image after dimensional edits."};
     // If the prior inventory was unavailable, the resulting network is described as initialized
     // rather than as a diff.

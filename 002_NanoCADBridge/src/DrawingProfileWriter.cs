@@ -323,6 +323,23 @@ internal static partial class DrawingProfileWriter
             : decoded;
     }
 
+    /// <summary>
+    /// Names the point a relation operand references: a point subentity by its type, otherwise the
+    /// start, end or center of the source (or of its segment) at the referenced position.
+    /// </summary>
+    private static string? VertexOf(Source source, IConstraintObjectInfo reference)
+    {
+        if (!reference.SubentId.IsNull) return NativeSketchMembers385.PointRole(ConstraintInfo.GetSubentSubType(reference.SubentId));
+        var segment = DrawingConstraints431.Segment(source.Curve, reference); var at = reference.PointRefOnObject;
+        foreach (var role in new[] { "start", "end", "center" })
+        {
+            Multicad.Geometry.Point3d p;
+            try { p = Point(source, role, segment); } catch (DomainException) { continue; }
+            if (DrawingProfileGeometry.Near(p.X, at.X) && DrawingProfileGeometry.Near(p.Y, at.Y) && DrawingProfileGeometry.Near(p.Z, at.Z)) return role;
+        }
+        return null;
+    }
+
     /// <summary>Every requested state is resolved to the native AssocVariable object, not a saved coordinate.</summary>
     private static AssocBinding BindAssoc(DrawingVariableState[] variables, DocumentState state, Transaction tx)
     {

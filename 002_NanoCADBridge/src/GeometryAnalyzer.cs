@@ -101,8 +101,8 @@ internal static class GeometryAnalyzer
                 precisionSource = "native_kernel",
                 first = EntityOf(curves[0]),
                 second = EntityOf(curves[1]),
-                points = result.points,
-                overlaps = result.overlaps,
+                points = result.Intersections,
+                overlaps = result.Overlaps,
                 sampled = true,
                 curveScope = args.Workplane is null ? "finite_curves_in_WCS_XY_Z0" : "finite_curves_in_explicit_workplane",
                 caveat = "Native kernel tolerance is used. Overlap intervals have positive length; no containment or simple-boundary classification is performed."
@@ -127,9 +127,9 @@ internal static class GeometryAnalyzer
                 precisionSource = combinesAnalyticAndSampled ? "analytic_segment_arc" : usesAnalyticCircle ? "analytic_segment_circle" : hasLinearSpline ? "analytic_finite_segments" : "native_kernel",
                 first = EntityOf(curves[0]),
                 second = EntityOf(curves[1]),
-                firstPoint = measured.first,
-                secondPoint = measured.second,
-                distance = measured.distance,
+                firstPoint = measured.First,
+                secondPoint = measured.Second,
+                distance = measured.Distance,
                 metric = "minimum_euclidean_distance_between_finite_curves",
                 sampled = false,
                 caveat = hasLinearSpline ? "All actual finite segments are checked against the other segments, exact circle or finite arc, without curve approximation. Closest points may be nonunique; zero distance does not classify overlap. No extension or projection out of WCS XY/Z0." : "The closest pair need not be unique. Zero distance does not classify overlap. Native kernel tolerance is used; curves are not extended or projected."

@@ -43,7 +43,7 @@ internal static class ModelDatumPlaneRevisionState354
         // Any attached 3D constraint makes the plane out of scope, because this branch moves the
         // plane without solving constraints.
         Need(datum.Design.GetProperty("constraint_ids").GetArrayLength() == 0, "OUT_OF_SCOPE", "This fixed-plane branch does not set or solve attached native 3D constraints.");
-        var views = ModelViewFollowers.Resolve(body, part.Contents, cancel, requireFollowers: true);
+        var views = ModelViewFollowers.Resolve(body, part.Contents, cancel, true);
         ModelDatumDependents411.RequireConsumerScope(plane, body, datum.Document, cancel);
 
         var mirrors = new System.Collections.Generic.List<ModelDatumMirrorConsumer354>();
@@ -250,7 +250,7 @@ internal static class ModelDatumPlaneRevisionState354
                 Root(representationAfter.GetProperty("metadata"), after.Datum.Representation.Value.Handle.ToString()).GetRawText(),
                 "The retained datum's actual drawing appearance/readable metadata changed.");
         }
-        ModelViewFollowers.Verify(after.Part.Body, before.Views, cancel, requireFollowers: true);
+        ModelViewFollowers.Verify(after.Part.Body, before.Views, cancel, true);
         return effects;
     }
 

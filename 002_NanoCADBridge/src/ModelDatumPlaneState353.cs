@@ -54,7 +54,7 @@ internal static class ModelDatumPlaneState353
         Need(externalRep!=null&&externalRep.GetType()==typeof(Solid3d)&&externalRep.OwnerId==ModelFeatureReorderState345.Model(state.Document.Database,tx)&&!externalRep.IsNull,"OUT_OF_SCOPE","Select a nonempty exact current top-level native part.");
         McObjectId[] contents=ModelInventoryBudget.History(body,cancel).ToArray();
         ModelViewFollowers.Snapshot views=ModelViewFollowers.Resolve(body,contents,cancel,true);
-        JsonElement parameters=ModelParameterSnapshot.Capture(new ModelParameterArguments(args.BridgeId,args.DocumentId,args.ExpectedRevision,args.OperationId,args.Units,Validation.NormalizeHandle(rep.Handle.ToString())),state,cancel);
+        JsonElement parameters=ModelParameterSnapshot.Capture(new ModelParameterArguments(args.BridgeId,args.DocumentId,args.ExpectedRevision,args.OperationId,args.Units,Validation.NormalizeHandle(rep.Handle.ToString()),"","",0),state,cancel);
         ModelParameterSnapshot.Healthy(parameters);
         var warnings=new List<string>();
         cancel();

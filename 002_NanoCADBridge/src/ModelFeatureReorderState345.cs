@@ -194,7 +194,7 @@ internal static partial class ModelFeatureReorderState345 {
             body,
             raw,
             cancel,
-            includeAppearanceFollowers: true);
+            true);
         ModelInventoryBudget budget = new(cancel);
         Dictionary<string, string?> previous = new(StringComparer.OrdinalIgnoreCase);
         List<ModelSequenceLink> links = [];
@@ -233,7 +233,7 @@ internal static partial class ModelFeatureReorderState345 {
         Arguments audit = new(args.BridgeId,
                               args.DocumentId,
                               args.ExpectedRevision,
-                              100,
+                              100, null, null, null,
                               Handles: [NanoCAD.Contracts.Validation.NormalizeHandle(representation.Handle.ToString())]);
         JsonElement history = Wire.Element(ModelHistoryReader.Read(
             audit,
@@ -243,7 +243,7 @@ internal static partial class ModelFeatureReorderState345 {
             args.BridgeId,
             default,
             cancel,
-            graphicsOnly: false));
+            false));
         history = history.GetProperty("items");
         // The audit names one handle, so only the first report is read.
         JsonElement report = history[0];

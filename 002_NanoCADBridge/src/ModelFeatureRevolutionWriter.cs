@@ -49,7 +49,7 @@ static class ModelFeatureRevolutionWriter
         var source = DrawingProfileWriter.SourceOf(id, state, tx, true, plane, null);
         var entity = (TeighaDS.Entity)tx.GetObject(id, TeighaDS.OpenMode.ForRead);
         var summary = EntityAdapter.Summary(entity, Model(state, tx), "", "", false);
-        var detail = Wire.Element(EntityAdapter.Detail(entity, summary, CancellationToken.None, deep: false, includeSketchGeometry: true, revolutionAxis: true));
+        var detail = Wire.Element(EntityAdapter.Detail(entity, summary, CancellationToken.None, false, true, true));
         var result = new ProtectedSource(source, detail.GetProperty("geometry").Clone(), detail.GetProperty("properties").Clone());
         // A throwaway budget bounds the size of a single source's captured data.
         new ModelInventoryBudget(cancel).Add(new { source.Curve, source.Layer, result.Geometry, result.Properties });
@@ -91,7 +91,7 @@ static class ModelFeatureRevolutionWriter
         Need(previousLast.ToString().Equals(edit.ExpectedLastItemId, StringComparison.OrdinalIgnoreCase), "PRECONDITION_FAILED", "Read the current last_item_id before appending.");
         var contents = ModelInventoryBudget.History(body, cancel);
         Need(contents.Count > 0, "HISTORY_UNAVAILABLE", "A retained existing part history is required.");
-        var views = ModelViewFollowers.Resolve(body, [.. contents], cancel, allowStandalone: true);
+        var views = ModelViewFollowers.Resolve(body, [.. contents], cancel, true);
         // Called here with allowStandalone set to true so that the view layout is checked during
         // preflight. Execute repeats the call with false before mutating.
         ModelViewFollowers.PrepareInsertion(views, tryOnly: true);
@@ -234,7 +234,7 @@ static class ModelFeatureRevolutionWriter
                     // When drawing views exist, they must stay at the end of the part. Otherwise
                     // the new feature must now be the last item.
                     Need(binding.Body.LastPartItemID == (binding.Views.ViewIds.Length == 0 ? created.Feature.ID : binding.Views.LastHistoryItem), "MODEL_STATE_UNAVAILABLE", "End-of-part changed unexpectedly.");
-                    if (binding.Views.HasFollowers) ModelViewFollowers.VerifyAfterInsertion(binding.Body, binding.Views, created.Feature.ID, job.CheckCancellation, allowStandalone: true);
+                    if (binding.Views.HasFollowers) ModelViewFollowers.VerifyAfterInsertion(binding.Body, binding.Views, created.Feature.ID, job.CheckCancellation, true);
                     var appendedProjections = new List<ProjectionSketchEnt>();
                     foreach (var id in contents) { job.CheckCancellation(); var projection = id.GetObjectOfType<ProjectionSketchEnt>(); if (projection is not null && projection.HostSketchID == created.Sketch.ID) appendedProjections.Add(projection); }
                     selected = [.. binding.ProfileSources.Select(s => s.Source.Native)];

@@ -25,7 +25,7 @@ internal static class ModelFeatureSuppressionState414
     {
         var owner = ModelProfileDiscovery348.OwnerDocument(body, state);
         var nativeHistory = ModelInventoryBudget.History(body, cancel).ToArray();
-        var query = new Arguments(args.BridgeId, args.DocumentId, args.ExpectedRevision, 100, Handles: new[] { Validation.NormalizeHandle(representation.Handle.ToString()) });
+        var query = new Arguments(args.BridgeId, args.DocumentId, args.ExpectedRevision, 100, null, null, null, Handles: new[] { Validation.NormalizeHandle(representation.Handle.ToString()) });
         var ms = ((BlockTable)tx.GetObject(state.Document.Database.BlockTableId, OpenMode.ForRead))[BlockTableRecord.ModelSpace];
         var item = Wire.Element(ModelHistoryReader.Read(query, state, tx, ms, args.BridgeId, CancellationToken.None, cancel))
             .GetProperty("items")[0];
@@ -35,7 +35,7 @@ internal static class ModelFeatureSuppressionState414
         {
             pathEvidence = ProjectedHistorySources.Read(body, nativeHistory, state, tx, cancel);
             pathRecovery = ModelFeatureSuppressionRecovery420.RequireHistory(
-                body, nativeHistory, pathEvidence, recovery, cancel, allowUnbound: true);
+                body, nativeHistory, pathEvidence, recovery, cancel, true);
         }
         // Without a recovery context, the history read must be complete. With recovery, the
         // partial history is instead validated by the recovery checks above.

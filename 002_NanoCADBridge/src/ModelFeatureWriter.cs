@@ -48,7 +48,7 @@ internal static class ModelFeatureWriter
         // editable profile instead.
         if (edit.SourceHandles is not { Length: > 0 }) return Array.Empty<DrawingProfileWriter.Source>();
         var sources = edit.SourceHandles.Select(h => { cancel?.Invoke(); return DrawingProfileWriter.SourceOf(
-            CadStructureWriter.Find(state.Document.Database, h), state, tx, close: true, plane: edit.Definition.Plane); }).ToArray();
+            CadStructureWriter.Find(state.Document.Database, h), state, tx, true, edit.Definition.Plane); }).ToArray();
         var actual = sources.Select(s => s.Curve).ToArray();
         // These calls are made only for their validation. They throw when the sources do not form
         // a closed profile, and their results are discarded.

@@ -244,7 +244,7 @@ namespace NanoCADBridge
                     semantics = "native_thread_feature_helical_brep_unverified" };
             if (id.GetObjectOfType<CircularPatternFeature>() is { } c)
             {
-                var pd = NativePatternObservation439.TryRead(c);
+                var pd = NativePatternObservation439.TryRead(c, 0);
                 // A null result means the suppressed indices could not be read. It becomes an
                 // empty list with skipped_indices_known false, which keeps "unknown" distinct from
                 // "none skipped".

@@ -56,9 +56,9 @@ internal static class ModelNumericDriverEditor
     }
 
     internal static void Validate(HistoryItem feature,McObjectId id,double value,
-        bool replaceFormula)=>Resolve(feature,id,value,replaceFormula,false);
+        bool replaceFormula=false)=>Resolve(feature,id,value,replaceFormula,false);
     internal static void Set(HistoryItem feature,McObjectId id,double value,
-        bool replaceFormula)=>Resolve(feature,id,value,replaceFormula,true);
+        bool replaceFormula=false)=>Resolve(feature,id,value,replaceFormula,true);
 
     /// <summary>
     /// Walks every variable and 3D object reachable from the driver, breadth first, and fails
@@ -158,7 +158,7 @@ internal static class ModelNumericDriverEditor
     /// Returns the current expression only when no value is requested or the request matches the
     /// current value; a changing request yields null.
     /// </summary>
-    internal static string? RetainedExpression(HistoryItem feature,McObjectId id,double? requestedValue)
+    internal static string? RetainedExpression(HistoryItem feature,McObjectId id,double? requestedValue=null)
     {
         using var numericNetwork=feature.DbEntity.Document.GetDocumentVariablesManager(
             Constraint2dNetType.Numeric);

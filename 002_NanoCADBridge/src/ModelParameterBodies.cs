@@ -33,7 +33,7 @@ internal static class ModelParameterBodies
             // Every body must share the first body's owning document so one variable network
             // serves all of them.
             var body = McObjectId.FromHandle(id.Handle.Value, active.ID).GetObjectOfType<Mc3dSolid>(); if (body is null) throw new DomainException("OBJECT_IDENTITY_MISMATCH", "Scoped body identity unavailable."); if (bodies.Count > 0 && bodies[0].Body.DbEntity.Document.ID != body.DbEntity.Document.ID) throw new DomainException("OUT_OF_SCOPE", "Scoped models must share one owning MCS document network.");
-            var historyIds = ModelInventoryBudget.History(body, cancel); var views = ModelViewFollowers.Resolve(body, historyIds.ToArray(), cancel, acceptStandalone: true);
+            var historyIds = ModelInventoryBudget.History(body, cancel); var views = ModelViewFollowers.Resolve(body, historyIds.ToArray(), cancel, true);
             // A snapshot is captured per handle and must be healthy before the body is accepted.
             var snapshot = ModelParameterSnapshot.Capture(args with { Handle = handle }, state, cancel); ModelParameterSnapshot.Healthy(snapshot); bodies.Add(new ModelParameterBody(handle, body, snapshot, views));
         }

@@ -161,7 +161,7 @@ internal static class ModelParameterDimensionBinding
                         "ANCHOR_PARAMETER_UNAVAILABLE")
                     : new ParameterDimensionObservation(DimensionHandle,
                         SameLinks(current) ? "same_stored_anchors" : "stored_anchors_changed",
-                        Reading, current.Reading);
+                        Reading, current.Reading, null);
 
         /// <summary>
         /// Record equality on Anchor compares slot, source, marker, parameter and data, so anchor

@@ -359,7 +359,7 @@ internal static class ModelParameterGraphWriter410
             }
             var after = ModelParameterSnapshot.Capture(args with { Handle = handle }, state, cancel);
             ModelParameterSnapshot.Healthy(after);
-            ModelViewFollowers.Verify(body.Body, body.Views, cancel, pageCandidate: false);
+            ModelViewFollowers.Verify(body.Body, body.Views, cancel, false);
             controls = binding.Controls.Values.Where(p => p.Body == body && p.Feature is not null).Select(p => p.Feature!).ToArray();
             same_sketch = binding.Controls.Values.Any(p => p.Body == body && p.Sketch is not null);
             var expectedBody = NativeSketchSolveExpected445.Body(body, transitions, cancel);

@@ -490,7 +490,7 @@ internal static class ModelProfileElementsState358
             "A dependent is outside this retained native part.");
         var warnings = new List<string>();
         warnings.AddRange(ModelSketchConstraintObservation353.Warnings(
-            new { constraints = selection.Constraints }));
+            new[] { selection.Constraints }));
         ModelFeatureOracle.Read(naturalSolid);
         cancel();
         using (var brep = new Brep(naturalSolid))

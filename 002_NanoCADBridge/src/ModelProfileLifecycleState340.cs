@@ -178,7 +178,7 @@ internal static class ModelProfileLifecycleState340
         var geometry = ProfileGeometry(profile, sk, cancel, allowCircularHoles);
         // Multi-area or curved geometry yields no reusable contour spec, only the sketch frame
         // plane.
-        var contour = geometry.TryGetProperty("areas", out _) || ModelProfileCurvedGeometry445.HasCurves(geometry) ? ((ModelProfileSpec?)null, ModelProfileAreas377.Plane(sk.GetProperty("frame"))) : Contour(geometry, cancel);
+        var contour = geometry.TryGetProperty("areas", out _) || ModelProfileCurvedGeometry445.HasCurves(geometry) ? (Contour: (ModelProfileSpec?)null, Plane: ModelProfileAreas377.Plane(sk.GetProperty("frame"))) : Contour(geometry, cancel);
         using var outerPlane = profile.Plane;
         var normal = DrawingWorkplane.Normal(contour.Plane);
         // The profile plane must pass within 1e-7 of the sketch origin and its normal must point

@@ -154,7 +154,7 @@ internal static class ModelProfileRebindState349
         var oldState=ModelProfileRebindProfiles414.Capture(oldProfile,null,state,tx,cancel,document);
         var nextState=ModelProfileRebindProfiles414.Capture(nextProfile,body,state,tx,cancel,document);
         var views=ModelViewFollowers.Resolve(body,history,cancel,includeStandalone);
-        var parameters=ModelParameterSnapshot.Capture(new ModelParameterArguments(args.BridgeId,args.DocumentId,args.ExpectedRevision,args.OperationId,args.Units,Validation.NormalizeHandle(current.Handle.ToString())),state,cancel);
+        var parameters=ModelParameterSnapshot.Capture(new ModelParameterArguments(args.BridgeId,args.DocumentId,args.ExpectedRevision,args.OperationId,args.Units,Validation.NormalizeHandle(current.Handle.ToString()),"","",0),state,cancel);
         ModelParameterSnapshot.Healthy(parameters);
         var nodesElement=parameters.GetProperty("nodes");var nodes=nodesElement.EnumerateArray().ToArray();
         Need(nodes.All(node=>!node.TryGetProperty("detail_unavailable_reason",out var value)||value.ValueKind==JsonValueKind.Null),"HISTORY_UNAVAILABLE","Retained history contains an unverified native source or support.");

@@ -180,7 +180,7 @@ internal static class ModelProfileRegionsState350 {
             Need(source != null && source.OwnerId == ModelFeatureReorderState345.Model(state.Document.Database, tx),
                 "PROFILE_SOURCE_UNAVAILABLE", "A retained drawing source is not present in ordinary Model Space.");
             var detail = NanoCAD.Contracts.Wire.Element(EntityAdapter.Detail(source,
-                EntityAdapter.Summary(source, source.OwnerId), System.Threading.CancellationToken.None));
+                EntityAdapter.Summary(source, source.OwnerId, "", ""), System.Threading.CancellationToken.None));
             cancel();
             var element = NanoCAD.Contracts.Wire.Element(new {
                 source_handle = handle,

@@ -130,7 +130,7 @@ internal static class ModelRevolutionWriter
             mc,
             history.ToArray(),
             cancel,
-            restrictToHistory: true);
+            true);
         var variable = feature.RotationAngleParamVarID;
         Need(!variable.IsNull, "CAPABILITY_UNAVAILABLE",
             "Native angle variable must be available for ownership/formula checks.");
@@ -307,7 +307,7 @@ internal static class ModelRevolutionWriter
                 ModelParameterSnapshot.Healthy(after);
                 ModelViewFollowers.Verify(
                     binding.Body, binding.Views, job.CheckCancellation,
-                    restrictToHistory: true);
+                    true);
                 // These snapshot sections must be unchanged by an angle edit.
                 foreach (var field in new[] { "external_sources", "native_source_ids", "owner", "body", "last_item" })
                     Need(ModelParameterSnapshot.Equivalent(

@@ -337,7 +337,7 @@ internal static class ModelSketchLifecycleReader362
                 state,
                 tx,
                 cancel,
-                nativeElements: elements);
+                elements);
         // Each projection source must be a member both by the containing-object list and by the
         // sketch's own membership test.
         Need(

@@ -35,14 +35,14 @@ internal static class ModelSketchSupportRecoveryDatum440
         Need(args.Units == "Millimeters" && args.TargetSpace == "model" && state.Document.Database.Insunits == UnitsValue.Millimeters, "OUT_OF_SCOPE", "Use Model Space and verified Millimeters.");
         var edit = (ModelDatumPlaneCreate353)args.Operations[0];
         var context = edit.RecoveryContext!;
-        var body = ModelDatumPlaneRevisionReader354.Body(edit.Handles.Single(), state, tx, cancel, transientOnly: true);
+        var body = ModelDatumPlaneRevisionReader354.Body(edit.Handles.Single(), state, tx, cancel, true);
         // The selected part's current history terminal must match the one the caller read,
         // compared case-insensitively, so a stale selection is refused.
         Need(Key(body.LastPartItemID).Equals(edit.ExpectedLastItemId, StringComparison.OrdinalIgnoreCase), "PRECONDITION_FAILED", "Refresh the selected failed part's current history terminal.");
         var owner = ModelProfileDiscovery348.OwnerDocument(body, state);
         var sketch = ModelSketchLifecycleReader362.Resolve(context.SketchId, owner, cancel);
         var scope = ModelSketchSupportRecoveryState440.Resolve(body, sketch, McObjectId.Null, context.ExpectedSupportId, cancel);
-        var before = ModelSketchSupportRecoveryState440.Capture(body, scope, state, tx, cancel, transientOnly: true);
+        var before = ModelSketchSupportRecoveryState440.Capture(body, scope, state, tx, cancel, true);
         var planes = ModelProfileDiscovery348.Ids<WorkPlane>(owner, cancel);
         foreach (var id in planes)
         {
@@ -117,7 +117,7 @@ internal static class ModelSketchSupportRecoveryDatum440
         // and must have no direct or downstream consumers. Creating the datum must not also
         // reassign any support.
         Need(plane.HostSolidID.IsNull && !datum.Read.in_selected_body_contents && datum.Read.direct_consumer_ids.Length == 0 && datum.Read.downstream_consumer_ids.Length == 0, "DATUM_HOST_MISMATCH", "The fresh fixed recovery datum must remain unconsumed document construction; no early selected-part support assignment is admitted.");
-        var part = ModelSketchSupportRecoveryState440.Capture(binding.Before.Body, binding.Scope, state, tx, cancel, transientOnly: true);
+        var part = ModelSketchSupportRecoveryState440.Capture(binding.Before.Body, binding.Scope, state, tx, cancel, true);
         return (part, datum, ModelSketchSupportRecoveryState440.VerifyCreatedDatum(binding.Before, part, cancel));
     }
 

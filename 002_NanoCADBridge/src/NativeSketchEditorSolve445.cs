@@ -95,7 +95,7 @@ internal static class NativeSketchEditorSolve445
         }
         return true;
     }
-    static (NativeSketchMembers385.Snapshot Inputs, JsonElement Relations) Capture(PlanarSketch sketch, DocumentState document,
+    static (NativeSketchMembers385.Snapshot BeforeInputs, JsonElement BeforeRelations) Capture(PlanarSketch sketch, DocumentState document,
         Constraints2D manager, Action cancel)
     {
         cancel();

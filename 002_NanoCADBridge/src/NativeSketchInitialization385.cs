@@ -164,7 +164,7 @@ internal static class NativeSketchInitialization385
                 var resolvedBindings = InputBindings(input, createdObjects.ToArray(), captured, cancel);
                 mobility = NativeSketchMobility.Plan(captured, manager,
                     inventory.Ids, inventory.Complete, requested, cancel,
-                    motion: input.PreserveMotion?.Select(
+                    preserve: input.PreserveMotion?.Select(
                         m => m with { object_ids = m.object_ids.Select(id => resolvedBindings[id]).ToArray() }).ToArray());
                 // The planner may drop implied candidates, so requested shrinks to the effective
                 // set. SubmittedIndices keeps the non-implied candidate positions so VerifyCreated

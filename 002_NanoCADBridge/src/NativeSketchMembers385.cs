@@ -412,7 +412,7 @@ internal static class NativeSketchMembers385
         {
             using Constraints2D manager = Manager(sketch);
             var native = NativeSketchInventory.Read(manager, sketch, cancel);
-            mobility = NativeSketchMobilityReader.Read(sketch, manager, native, cancel: cancel);
+            mobility = NativeSketchMobilityReader.Read(sketch, manager, native, null, null, cancel);
         }
         catch (OperationCanceledException) { throw; }
         catch (DomainException bounded) when (bounded.Error.code == "RESPONSE_LIMIT_EXCEEDED") { throw; }
@@ -740,7 +740,7 @@ internal static class NativeSketchMembers385
                 }
             }
             var (First,firstRole)=Operand("first");var (Second,secondRole)=Operand("second");
-            ValidateSolved(new[]{new SketchConstraintSpec("smooth",Key(First.Id),Key(Second.Id),firstRole,secondRole)},inputs);
+            ValidateSolved(new[]{new SketchConstraintSpec("smooth",Key(First.Id),Key(Second.Id),firstRole,secondRole,null)},inputs);
         }
     }
     internal static void FixedRequested(SketchConstraintSpec[] specs, Snapshot before, Snapshot after)

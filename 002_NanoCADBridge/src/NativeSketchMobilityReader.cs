@@ -105,6 +105,6 @@ internal static class NativeSketchMobilityReader
         // point, for the record to remain complete.
         complete &= contained.IsSubsetOf(documented);
         return NativeSketchMobility.Plan(new NativeSketchMembers385.Snapshot(sketch, frame, members.ToArray(), default, "",
-            constructions.ToArray(), Array.Empty<McObjectId>()), manager, inventory.Ids, complete, proposed, cancel, preserveMotions: preserve);
+            constructions.ToArray(), Array.Empty<McObjectId>()), manager, inventory.Ids, complete, proposed, cancel, preserve: preserve);
     }
 }

@@ -421,7 +421,7 @@ internal static class NativeSketchRelations410
         // check; other kinds return without checks.
         if (spec.Kind is not ("fix_point" or "coincident" or "distance_x" or "distance_y" or "smooth" or "length" or "distance")) return;
         using var requested = NativeSketchMembers385.Info(spec, inputs);
-        Need(NativeSketchMembers385.RequestedReferences(actual, requested, spec, inputs, requireWorld: true),
+        Need(NativeSketchMembers385.RequestedReferences(actual, requested, spec, inputs, true),
             "CONSTRAINT_POINT_REFERENCE_CHANGED",
             "Returned native relation does not retain the requested endpoint/center selector and actual WCS geometry; unresolved picks require exact finite WCS coordinates.");
     }
@@ -449,7 +449,7 @@ internal static class NativeSketchRelations410
                 // The && binds tighter than the kind pattern's "or", so the world-coordinate check
                 // is tied to the last alternative, "distance", alone.
                 if (spec.Kind is "fix_point" or "coincident" or "distance_x" or "distance_y" or "smooth" or "length" or "distance" &&
-                    !NativeSketchMembers385.RequestedReferences(info, requested, spec, inputs, requireWorld: true)) continue;
+                    !NativeSketchMembers385.RequestedReferences(info, requested, spec, inputs, true)) continue;
                 // A valued spec also needs a dimensional relation whose parameter ID is its
                 // variable and whose value is near the requested number.
                 if (spec.Value is not null && (!info.IsDimensional || info.VarId.IsNull ||

@@ -117,6 +117,25 @@ internal static partial class CadPointEditor408
         // change it but only to the result the detached copy produced.
         Need(SamePosition(point.Position,expectedPosition)&&GeometryMatches(expectedGeometry,actual.Geometry)&&Exact(WithoutXData(before.Metadata),WithoutXData(actual.Metadata))&&Exact(expectedXData,actual.Metadata.GetProperty("xdata"))&&Exact(before.Display,actual.Display)&&Exact(before.Owned,actual.Owned),"Native Point transform changed retained identity/display/owned data or differs from its complete native geometry and requested position.");
     }
+    /// <summary>
+    /// The clone is adopted only when it is a new, unowned, auto-deleting exact Point with its own
+    /// native object; otherwise it is neither returned nor disposed.
+    /// </summary>
+    internal static DBPoint Detached(DBPoint source){var raw=source.Clone();if(raw is DBPoint{AutoDelete:true} clone&&clone.GetType()==typeof(DBPoint)&&clone.ObjectId.IsNull&&clone.OwnerId.IsNull&&clone.UnmanagedObject!=IntPtr.Zero&&clone.UnmanagedObject!=source.UnmanagedObject)return clone;if(raw is Teigha.Runtime.DisposableWrapper wrapper&&!ReferenceEquals(wrapper,source))GC.SuppressFinalize(wrapper);throw new DomainException("UNSAFE_NATIVE_CLONE","Point clone ownership/identity is unproved; it is not adopted or disposed.",false,null);}
+    /// <summary>
+    /// A detached copy takes the same checked transform as a direct edit, then joins the requested
+    /// space. The source snapshot is retaken afterwards, so copying cannot alter the original.
+    /// </summary>
+    internal static DBPoint Copy(DBPoint source,EditSpec operation,ObjectId targetOwner,Transaction transaction,Action cancel)
+    {
+        CheckGeometry(source,cancel);var before=Capture(source,transaction,cancel);var expected=source.Position.TransformBy(CadModifier.Matrix(operation));
+        var copy=Detached(source);
+        try{Transform(copy,operation,transaction,cancel);var owner=(BlockTableRecord)transaction.GetObject(targetOwner,OpenMode.ForWrite);cancel();owner.AppendEntity(copy);transaction.AddNewlyCreatedDBObject(copy,true);}
+        catch{if(copy.ObjectId.IsNull)copy.Dispose();throw;}
+        Need(Exact(before,Capture(source,transaction,cancel)),"Point copy changed its retained original source.","NATIVE_POINT_SOURCE_CHANGED");
+        CheckGeometry(copy,cancel);Need(copy.OwnerId==targetOwner&&SamePosition(copy.Position,expected),"Native Point copy has a different owner or position than requested.");
+        return copy;
+    }
     private sealed record Snapshot(JsonElement Geometry,JsonElement Metadata,JsonElement Display,JsonElement? Owned);
 }
 

@@ -136,6 +136,15 @@ internal static partial class CadSolidFacePath389 {
         var display = Wire.Element(new { layer_handle = Id(source.LayerId), properties = EntityAdapter.StoredProperties(source) });
         CadContourBudget344.Check(new { shape, meta, display }, cancel); var extension = source.ExtensionDictionary; return new(shape, meta, display, !extension.IsNull);
     }
+    /// <summary>
+    /// A path must be a supported native curve, live and directly in model space of this document.
+    /// </summary>
+    internal static Curve CheckPath(Entity source, Database db, ObjectId model, Action cancel, string operation) {
+        cancel();
+        Need(source is Curve curve && CadRetainedSolidPath392.Supported(curve), "UNSUPPORTED_ENTITY_TYPE", operation + " requires a supported native path curve.");
+        Need(!source.ObjectId.IsNull && source.Database == db && !source.IsErased && source.OwnerId == model, "OUT_OF_SCOPE", operation + " requires a live path curve directly in model space of this document.");
+        return (Curve)source;
+    }
     internal static void Preflight(SolidFaceEditSpec spec, Solid3d body, EntityRef reference, Entity source, Database db, ObjectId model, Action cancel) {
         CadSolidFaceEditor.Validate(spec, body, reference, cancel); var path = CheckPath(source, db, model, cancel, "Face extrusion"); CadRetainedSolidPath392.RequireCurrentToken(path, spec.PathToken, cancel); Capture(path, cancel);
     }

@@ -267,7 +267,7 @@ internal static partial class CadTableStyleWriter337
                             source,
                             tr,
                             cancel,
-                            includeDependencies: false
+                            false
                         ),
             }
         );
@@ -390,7 +390,7 @@ internal static partial class CadTableStyleWriter337
                 "TABLE_FONT_COVERAGE_UNVERIFIED: Selected native SHX/big-font or unresolved family needs its coverage adapter; review actual rendered glyphs."
             );
         else
-            try { FontCoverage.Require(tr, id); }
+            try { FontCoverage.Require(tr, id, string.Empty); }
             catch (DomainException failure) when (failure.Error.code == "FONT_CHECK_UNAVAILABLE") 
             { warnings.Add("TABLE_FONT_COVERAGE_UNVERIFIED: Installed font coverage is unavailable; review actual rendered glyphs."); }
         return id;
@@ -491,10 +491,10 @@ internal static partial class CadTableStyleWriter337
                     before = CadTableEditingReader.Capture(
                         table,
                         cancel,
-                        editable: false,
-                        predictableStyle: true,
-                        supportsFormula: true,
-                        supportsField: true
+                        false,
+                        true,
+                        true,
+                        true
                     );
                 }
                 catch (DomainException failure)
@@ -718,10 +718,10 @@ internal static partial class CadTableStyleWriter337
             var current = CadTableEditingReader.Capture(
                 typed,
                 cancel,
-                editable: false,
-                predictableStyle: true,
-                supportsFormula: true,
-                supportsField: true
+                false,
+                true,
+                true,
+                true
             );
             Require(
                 Exact(RequiredBorrowed(borrowed.Before, cancel), RequiredBorrowed(current, cancel)),
@@ -1094,10 +1094,10 @@ internal static partial class CadTableStyleWriter337
                 CadTableEditingReader.Capture(
                     current,
                     cancel,
-                    editable: false,
-                    predictableStyle: true,
-                    supportsFormula: true,
-                    supportsField: true
+                    false,
+                    true,
+                    true,
+                    true
                 ).Token == consumer.Before.Token
                     && CadTableContentsReader364.Capture(current, tr, cancel).Token
                         == consumer.Contents.Token
@@ -2095,10 +2095,10 @@ internal static partial class CadTableStyleWriter337
                 postLayout = CadTableEditingReader.Capture(
                     table,
                     cancel,
-                    editable: false,
-                    predictableStyle: true,
-                    supportsFormula: true,
-                    supportsField: true
+                    false,
+                    true,
+                    true,
+                    true
                 );
                 postContents = CadTableContentsReader364.Capture(table, tr, cancel);
                 CadTableStyleConsumerPreservation375.VerifyLegacyMetadata(

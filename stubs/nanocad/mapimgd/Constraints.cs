@@ -77,6 +77,8 @@ namespace Multicad.DatabaseServices.Constraints
         public Point3d PointDimPosition { get; set; }
         /// <summary>Id of segment <paramref name="index"/> of a polyline.</summary>
         public static McObjectId MakePolylineSegmentId(McObjectId polyline, int index) => McObjectId.Sub(polyline, index, 'P');
+        /// <summary>Id of the start, end or center point of a curve (or of a polyline segment id).</summary>
+        public static McObjectId MakeCurvePointId(McObjectId curve, SubentSubType type) => McObjectId.Sub(curve, 0, type switch { SubentSubType.SubentTypeCurveStartPt => 'a', SubentSubType.SubentTypeCurveEndPt => 'b', SubentSubType.SubentTypeCurveCenterPt => 'c', _ => throw new ArgumentOutOfRangeException(nameof(type)) });
         public static SubentSubType GetSubentSubType(McObjectId subent) => subent.Entry?.Kind switch { 'a' => SubentSubType.SubentTypeCurveStartPt, 'b' => SubentSubType.SubentTypeCurveEndPt, 'c' => SubentSubType.SubentTypeCurveCenterPt, _ => SubentSubType.SubentTypeNone };
         public void Dispose() { }
     }

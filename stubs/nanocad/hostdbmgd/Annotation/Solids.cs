@@ -271,20 +271,22 @@ namespace Teigha.DatabaseServices
         int FaceCount => body?.Faces().Count ?? 0;
         internal override BrepBody BrepBody()
         {
-            if (body == null) return null; var b = new BrepBody(); int id = 1;
+            if (body == null) return null; var b = new BrepBody(); var seen = new List<Curve3d>();
+            // faces that meet on an edge share its number (a box: 6 faces, 12 edges)
+            int Id(Curve3d c) { int i = seen.FindIndex(s => s.GetType() == c.GetType() && (s.StartPoint.IsEqualTo(c.StartPoint) && s.EndPoint.IsEqualTo(c.EndPoint) || s.StartPoint.IsEqualTo(c.EndPoint) && s.EndPoint.IsEqualTo(c.StartPoint)) && (s is not CircularArc3d a || c is CircularArc3d o && a.Center.IsEqualTo(o.Center))); if (i < 0) { seen.Add(c); i = seen.Count - 1; } return i + 1; }
             foreach (var (planar, loops, edges) in body.Faces())
             {
                 var f = new BrepFace(); if (planar && loops.Count > 0 && loops[0].Count > 2) f.Surface = new Plane(loops[0][0], (loops[0][1] - loops[0][0]).CrossProduct(loops[0][2] - loops[0][1]));
-                f.Loops.Add(edges.Select(c => (c, id++)).ToList()); b.Faces.Add(f);
+                f.Loops.Add(edges.Select(c => (c, Id(c))).ToList()); b.Faces.Add(f);
             }
             var sb = body; b.Contains = p => { bool a = sb.Contains(p); const double h = 1e-7; foreach (var d in new[] { Vector3d.XAxis, Vector3d.YAxis, Vector3d.ZAxis }) if (sb.Contains(p + d * h) != a || sb.Contains(p - d * h) != a) return PC.OnBoundary; return a ? PC.Inside : PC.Outside; };
             return b;
         }
         public Entity CopyEdge(SubentityId edge)
         {
-            var edges = body?.Faces().SelectMany(f => f.edges).ToList() ?? new List<Curve3d>(); var i = (int)edge.IndexPtr.ToInt64() - 1;
-            if (i < 0 || i >= edges.Count) throw new Exception(ErrorStatus.InvalidInput);
-            return edges[i] switch { LineSegment3d l => new Line(l.StartPoint, l.EndPoint), CircularArc3d c => new Circle(c.Center, c.Normal, c.Radius), _ => throw new Exception(ErrorStatus.NotImplementedYet) };
+            var found = BrepBody()?.Faces.SelectMany(f => f.Loops.SelectMany(l => l)).Where(e => e.edgeId == (int)edge.IndexPtr.ToInt64()).Select(e => e.curve).FirstOrDefault();
+            if (found == null) throw new Exception(ErrorStatus.InvalidInput);
+            return found switch { LineSegment3d l => new Line(l.StartPoint, l.EndPoint), CircularArc3d c => new Circle(c.Center, c.Normal, c.Radius), _ => throw new Exception(ErrorStatus.NotImplementedYet) };
         }
         public Region GetSection(Plane plane)
         {
@@ -439,5 +441,27 @@ namespace Teigha.DatabaseServices
         public void SetGenerationOptions(SectionType t, SectionGeneration g) => gen[t] = g;
         public bool Visibility(SectionType t, SectionGeometry g) => !visible.TryGetValue((t, g), out var v) || v;
         public void SetVisibility(SectionType t, SectionGeometry g, bool v) => visible[(t, g)] = v;
+        // source objects per section type (handles); the display of each geometry keeps a new settings object's values
+        readonly Dictionary<SectionType, List<long>> sources = new();
+        public void GetSourceObjects(SectionType t, ObjectIdCollection ids) { if (sources.TryGetValue(t, out var l)) foreach (var h in l) ids.Add(new ObjectId(db, h)); }
+        public void SetSourceObjects(SectionType t, ObjectIdCollection ids) { W(); sources[t] = ids.Cast<ObjectId>().Select(i => i.H).ToList(); }
+        public Teigha.Colors.Color Color(SectionType t, SectionGeometry g) => Teigha.Colors.Color.FromColorIndex(Teigha.Colors.ColorMethod.ByLayer, 256);
+        public string Layer(SectionType t, SectionGeometry g) => "0";
+        public string Linetype(SectionType t, SectionGeometry g) => "ByLayer";
+        public double LinetypeScale(SectionType t, SectionGeometry g) => 1;
+        public LineWeight LineWeight(SectionType t, SectionGeometry g) => Teigha.DatabaseServices.LineWeight.ByLayer;
+        public string PlotStyleName(SectionType t, SectionGeometry g) => "ByLayer";
+        public int FaceTransparency(SectionType t, SectionGeometry g) => 0;
+        public int EdgeTransparency(SectionType t, SectionGeometry g) => 0;
+        public bool HatchVisibility(SectionType t, SectionGeometry g) => g == SectionGeometry.IntersectionFill;
+        public HatchPatternType GetHatchPatternType(SectionType t, SectionGeometry g) => HatchPatternType.PreDefined;
+        public string GetHatchPatternName(SectionType t, SectionGeometry g) => "SOLID";
+        public double HatchAngle(SectionType t, SectionGeometry g) => 0;
+        public double HatchScale(SectionType t, SectionGeometry g) => 1;
+        public double HatchSpacing(SectionType t, SectionGeometry g) => 1;
+        public bool HiddenLine(SectionType t, SectionGeometry g) => false;
+        public bool DivisionLines(SectionType t, SectionGeometry g) => false;
+        public ObjectId DestinationBlock(SectionType t) => ObjectId.Null;
+        public string DestinationFile(SectionType t) => "";
     }
 }

@@ -182,6 +182,8 @@ namespace Teigha.DatabaseServices
         public double ColumnSpacing { get; set; }
         public double RowSpacing { get; set; }
     }
+    /// <summary>A filled 2D solid (for example the arrowhead of an exploded dimension).</summary>
+    public class Solid : Entity { }
     public class Viewport : Entity
     {
         internal List<long> frozen = new();

@@ -106,6 +106,15 @@ namespace Teigha.Geometry
         public BoundBlock3d BoundBlock { get { var pts = Sample(Pieces * 4); return new BoundBlock3d(pts); } }
         public virtual Curve3d GetReverseParameterCurve() => new PolylineCurve3d(new Point3dCollection(Sample(Pieces).Reverse().ToArray()));
     }
+    /// <summary>A curve kept by another modeller, standing for its native curve when it has one.</summary>
+    public class ExternalCurve3d : Curve3d
+    {
+        internal Curve3d native;
+        public bool IsNativeCurve => native != null;
+        public Curve3d NativeCurve => native;
+        public override Point3d EvaluatePoint(double t) => native.EvaluatePoint(t);
+        public override Interval GetInterval() => native.GetInterval();
+    }
     public enum OffsetCurveExtensionType { Chamfer, Fillet, Extend }
     public class BoundBlock3d : Entity3d
     {

@@ -39,7 +39,7 @@ namespace Teigha.DatabaseServices
             var psr = new BlockTableRecord { name = BlockTableRecord.PaperSpace }; BlockTable.Add(psr); ps = psr.handle;
             var lay = (DBDictionary)Find(NOD.GetAt("ACAD_LAYOUT").H);
             var lm = new Layout { LayoutName = "Model", ModelType = true, TabOrder = 0 }; lay.SetAt("Model", lm); lm.BlockTableRecordId = msr.ObjectId; msr.layout = lm.handle;
-            var l1 = new Layout { LayoutName = "Layout1", TabOrder = 1 }; lay.SetAt("Layout1", l1); l1.BlockTableRecordId = psr.ObjectId; psr.layout = l1.handle;
+            var l1 = new Layout { LayoutName = "Layout1", TabOrder = 1 }; lay.SetAt("Layout1", l1); l1.BlockTableRecordId = psr.ObjectId; psr.layout = l1.handle; Layout.AddOverall(psr);
             BuildAnnotationDefaults();
             foreach (var o in objs.Values) { o.isNew = false; o.writeEnabled = false; }
         }
@@ -203,6 +203,8 @@ namespace Teigha.DatabaseServices
         public ObjectId BlockTableRecordId { get => btrH == 0 || db == null ? ObjectId.Null : new ObjectId(db, btrH); set { btrH = value.IsNull ? 0 : value.H; if (value.Obj is BlockTableRecord b) b.layout = handle; } }
         public void AddToLayoutDictionary(Database d, ObjectId btrId) { var dict = (DBDictionary)d.Find(d.LayoutDictionaryId.H); dict.SetAt(LayoutName, this); BlockTableRecordId = btrId; }
         public void Initialize() { }
+        /// <summary>A paper layout owns an overall viewport (number 1) covering its sheet.</summary>
+        internal static void AddOverall(BlockTableRecord b) => b.AppendEntity(new Viewport { CenterPoint = new Point3d(210, 148.5, 0), Width = 420, Height = 297, ViewCenter = new Point2d(210, 148.5), ViewHeight = 297 });
     }
     public class LayoutEventArgs : EventArgs { public LayoutEventArgs(string name, ObjectId id) { Name = name; Id = id; } public string Name { get; } public ObjectId Id { get; } }
     public class LayoutManager : RXObject
@@ -224,6 +226,7 @@ namespace Teigha.DatabaseServices
             {
                 if (l.btrH != d.ps) { var bt = d.BlockTable; var cur = (BlockTableRecord)d.Find(d.ps); var nw = (BlockTableRecord)d.Find(l.btrH); cur.W(); nw.W(); var n = cur.name; cur.name = "*Paper_Space_tmp"; var nn = nw.name; nw.name = BlockTableRecord.PaperSpace; cur.name = nn; d.ps = nw.handle; }
                 d.TileMode = false;
+                if (d.Find(l.btrH) is BlockTableRecord pb && !pb.Entities().OfType<Viewport>().Any()) Layout.AddOverall(pb); // a paper layout is initialized when first made current
             }
             foreach (var x in All(d)) x.TabSelected = x == l;
             d.RaiseSysVar("CTAB"); LayoutSwitched?.Invoke(this, new LayoutEventArgs(l.LayoutName, id));
@@ -232,7 +235,7 @@ namespace Teigha.DatabaseServices
         {
             var d = Db; if (LayoutExists(name)) throw new Exception(ErrorStatus.DuplicateKey);
             var btr = new BlockTableRecord { name = "*Paper_Space" + All(d).Count(x => !x.ModelType) }; d.BlockTable.Add(btr);
-            var l = new Layout { LayoutName = name, TabOrder = All(d).Max(x => x.TabOrder) + 1 }; Dict(d).SetAt(name, l); l.BlockTableRecordId = btr.ObjectId;
+            var l = new Layout { LayoutName = name, TabOrder = All(d).Max(x => x.TabOrder) + 1 }; Dict(d).SetAt(name, l); l.BlockTableRecordId = btr.ObjectId; Layout.AddOverall(btr);
             LayoutCreated?.Invoke(this, new LayoutEventArgs(name, l.ObjectId)); return l.ObjectId;
         }
         public void DeleteLayout(string name) { var id = GetLayoutId(name); var l = id.Obj as Layout; if (l == null || l.ModelType) throw new Exception(ErrorStatus.InvalidInput); if (All(Db).Count(x => !x.ModelType) < 2) throw new Exception(ErrorStatus.InvalidInput); l.Erase(); (Db.Find(l.btrH))?.Erase(); LayoutRemoved?.Invoke(this, new LayoutEventArgs(name, id)); }

@@ -325,6 +325,19 @@ namespace Teigha.DatabaseServices
         protected internal override void Transform(Matrix3d m) { ge.TransformBy(m); st = st.TransformBy(m); et = et.TransformBy(m); }
         internal override IEnumerable<Point3d> GripPts() => HasFitData ? ge.Fit : ge.Cp;
     }
+    public abstract partial class Curve
+    {
+        /// <summary>An arc or ellipse as an exact Spline: rational quadratic pieces of at most a quarter turn (the parameter is the angle about the center).</summary>
+        public virtual Spline Spline => this is Arc or Ellipse ? ConicSpline(this is Arc a ? a.Center : ((Ellipse)this).Center) : throw new Exception(ErrorStatus.NotApplicable);
+        Spline ConicSpline(Point3d center)
+        {
+            double a = StartParam, b = EndParam; int n = Math.Max(1, (int)Math.Ceiling((b - a) / (Math.PI / 2) - 1e-9)); double d = (b - a) / n, w = Math.Cos(d / 2);
+            var cp = new Point3dCollection { GetPointAtParameter(a) }; var ws = new DoubleCollection { 1 }; var knots = new DoubleCollection { a, a, a };
+            for (int i = 0; i < n; i++) { double t = a + d * i; cp.Add(center + (GetPointAtParameter(t + d / 2) - center) / w); ws.Add(w); cp.Add(GetPointAtParameter(t + d)); ws.Add(1); if (i < n - 1) { knots.Add(t + d); knots.Add(t + d); } }
+            knots.Add(b); knots.Add(b); knots.Add(b);
+            var s = new Spline(2, true, false, false, cp, knots, ws, 0, 0); s.SetPropertiesFrom(this); return s;
+        }
+    }
     internal static class Also2Ext { public static T Also2<T>(this T v, Action<T> a) { a(v); return v; } }
     public class Helix : Spline
     {

@@ -62,9 +62,13 @@ namespace Teigha.Runtime
     public enum FileCreationDisposition { CreateNew = 1, CreateAlways = 2, OpenExisting = 3, OpenAlways = 4, TruncateExisting = 5 }
     public class FileStreamBuf : DisposableWrapper
     {
-        public FileStreamBuf(string path, bool read, FileShareMode share, FileCreationDisposition disposition) { Path = path; }
-        public FileStreamBuf(string path) { Path = path; }
+        // open streams by the pointer they hand out, so that a drawing can be read from one (Database.ReadDwgFile(IntPtr, ...))
+        static readonly Dictionary<IntPtr, FileStreamBuf> open = new();
+        public FileStreamBuf(string path, bool read, FileShareMode share, FileCreationDisposition disposition) : this(path) { }
+        public FileStreamBuf(string path) { Path = path; lock (open) open[UnmanagedObject] = this; }
         public string Path { get; }
+        internal static FileStreamBuf At(IntPtr pointer) { lock (open) return open.TryGetValue(pointer, out var s) && !s.IsDisposed ? s : null; }
+        public override void Dispose() { lock (open) if (open.TryGetValue(UnmanagedObject, out var s) && s == this) open.Remove(UnmanagedObject); base.Dispose(); }
     }
     public class Dictionary : DisposableWrapper
     {

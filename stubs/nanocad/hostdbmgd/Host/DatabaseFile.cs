@@ -21,7 +21,7 @@ namespace Teigha.DatabaseServices
         {
             BeginSave?.Invoke(this, EventArgs.Empty);
             var path = System.IO.Path.GetFullPath(fileName);
-            var text = new JsonObject { ["format"] = FileFormat, ["version"] = 1, ["database"] = DrawingFile.Write(this) }.ToJsonString();
+            var text = new JsonObject { ["format"] = FileFormat, ["version"] = 1, ["path"] = path, ["database"] = DrawingFile.Write(this) }.ToJsonString();
             var temporary = path + ".tmp";
             System.IO.File.WriteAllText(temporary, text);
             System.IO.File.Move(temporary, path, true);
@@ -37,13 +37,27 @@ namespace Teigha.DatabaseServices
         public void ReadDwgFile(string fileName, FileOpenMode mode, bool allowCPConversion, string password)
         {
             var path = System.IO.Path.GetFullPath(fileName);
+            Read(path);
+            Filename = path;
+        }
+
+        /// <summary>Reads a drawing from an open file stream (given by its pointer); the drawing takes the name it was saved under.</summary>
+        public void ReadDwgFile(IntPtr drawingStream, bool allowCPConversion, string password)
+        {
+            var stream = Teigha.Runtime.FileStreamBuf.At(drawingStream) ?? throw new Teigha.Runtime.Exception(Teigha.Runtime.ErrorStatus.InvalidInput, "Not an open drawing stream.");
+            var path = System.IO.Path.GetFullPath(stream.Path);
+            Filename = (string)Read(path)["path"] ?? path;
+        }
+
+        JsonNode Read(string path)
+        {
             if (!System.IO.File.Exists(path)) throw new Teigha.Runtime.Exception(Teigha.Runtime.ErrorStatus.FileNotFound, "File not found: " + path);
             JsonNode root;
             try { root = JsonNode.Parse(System.IO.File.ReadAllText(path)); }
             catch (System.Text.Json.JsonException) { throw new Teigha.Runtime.Exception(Teigha.Runtime.ErrorStatus.FilerError, "Not a drawing of this host: " + path); }
             if ((string)root?["format"] != FileFormat) throw new Teigha.Runtime.Exception(Teigha.Runtime.ErrorStatus.FilerError, "Not a drawing of this host: " + path);
             DrawingFile.Read(this, root["database"].AsObject());
-            Filename = path;
+            return root;
         }
 
         /// <summary>A full copy of the drawing as a new database (not named).</summary>
