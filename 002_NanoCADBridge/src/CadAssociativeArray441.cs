@@ -209,7 +209,7 @@ internal static class CadAssociativeArray441
     {
         AssociativeArrayValidation431.Batch(args.Operations);
         WriteSpace.Check(args);
-        Need(args.Operations.Count==1&&AssociativeArrayValidation441.Handles(args.Operations.Single()),"Use one supported native polar/path array operation.");
+        Need(args.Operations.Length==1&&AssociativeArrayValidation441.Handles(args.Operations.Single()),"Use one supported native polar/path array operation.");
         Need(args.TargetSpace=="model","Native2D arrays use ordinary Model space.");
         var db=state.Document.Database;
         var space=CadWriteSpace.Resolve(db,tr,args.TargetSpace);

@@ -234,7 +234,7 @@ internal static partial class CadBlockDefinitionText391
                 try
                 {
                     RequireLiteral(entity, cancel);
-                    _ = CadBlockDefinitionGeometry388.Writable(entity, db, tr);
+                    CadBlockDefinitionGeometry388.Writable(entity, db, tr);
                     _ = Style(entity, db, tr);
                     NativeOwnedMetadata.Capture(entity, tr, cancel, false);
                     _ = immediate.Add(id);

@@ -220,6 +220,21 @@ internal static partial class CadLibraryBlockDwg
         _ => null
     };
     sealed record NativeClass(bool Exact, object? Observation);
+    /// <summary>
+    /// Exact runtime class test (a derived class is no match); the observation names both classes
+    /// for diagnostics.
+    /// </summary>
+    static NativeClass ClassIdentity(Teigha.DatabaseServices.DBObject value, Type? type) =>
+        new(type is not null && value.GetType() == type, new { expected = type?.FullName, actual = value.GetType().FullName });
+    /// <summary>
+    /// True for a symbol that is not externally dependent and is found under its own name in the
+    /// symbol table of this database that owns it.
+    /// </summary>
+    static bool OrdinarySymbolIndex(Teigha.DatabaseServices.SymbolTableRecord record, Teigha.DatabaseServices.Database db,
+        Teigha.DatabaseServices.Transaction tr) =>
+        !record.IsDependent && record.Database?.UnmanagedObject == db.UnmanagedObject &&
+        tr.GetObject(record.OwnerId, Teigha.DatabaseServices.OpenMode.ForRead) is Teigha.DatabaseServices.SymbolTable table &&
+        table.Has(record.Name) && table[record.Name] == record.ObjectId;
     internal static bool ExactNativeClass(Teigha.DatabaseServices.DBObject value, Type type) =>
         ClassIdentity(value, type).Exact;
     /// <summary>

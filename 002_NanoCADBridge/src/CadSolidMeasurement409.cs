@@ -416,7 +416,7 @@ internal static class CadSolidMeasurement409
                     // The query filter may set datum on its first accepted face. Later faces carry
                     // that same datum distance.
                     if (!query.Accept(Point(support.Origin), Point(support.Direction),
-                        support.Diameter / 2d, ref datum)) continue;
+                        support.Diameter / 2d, out datum)) continue;
                     CylinderBand? band = null;
                     if (query.CylinderRole != null)
                         band = ReadCylinderBand(body, face, support, check);

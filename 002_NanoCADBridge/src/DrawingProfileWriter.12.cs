@@ -17,6 +17,8 @@ internal static partial class DrawingProfileWriter{
  /// derived types fail the exact type checks. Points are mapped into the workplane frame before any
  /// length checks.
  /// </summary>
+ // A world point of a source in workplane coordinates.
+ static Point2 ssz(Teigha.Geometry.Point3d p,ref SketchPlaneSpec frame)=>DrawingWorkplane.Local(frame,new Point3(p.X,p.Y,p.Z));
  internal static Source SourceOf(ObjectId id,DocumentState state,Transaction tx,bool editable,SketchPlaneSpec workplane=null,Action cancellation=null){Teigha.DatabaseServices.Entity e=tx.GetObject(id,OpenMode.ForRead) as Teigha.DatabaseServices.Entity;Need(e!=null && e.OwnerId==Model(state,tx),"OUT_OF_SCOPE","Use top-level Model Space sources.");if(editable)Layer(e,tx);string label=id.Handle.ToString();var frame=workplane??DrawingWorkplane.XY;SketchConstraintCurve c;
  var normal=DrawingWorkplane.Normal(frame);
  // A line shorter than 0.001 in workplane coordinates is rejected as degenerate.

@@ -153,7 +153,7 @@ internal static partial class DrawingProfileWriter
         var root = rootSketchId.GetObjectOfType<PlanarSketch>();
         Need(root != null && root.HostSolidID == body.ID && !root.IsInEditMode,
             "OUT_OF_SCOPE", "Base sketch unavailable.");
-        string[] touched = retained.Select(Key).ToArray();
+        string[] touched = retained.Select(p => Key(p.ID)).ToArray();
         // When the selection is in the base sketch and at least one projection is kept, the
         // selected source's workplane is used as the basis; otherwise the basis comes from the
         // base sketch itself.

@@ -98,7 +98,7 @@ internal static class ModelFaceReader {
                // could not be read, is of the requested kind, or has no type name; faces of
                // another kind are simply not matches.
                if (geom == null || geom.GeometryType == requested || face.surface_type == null) excluded++;
-            } else if (query.Accept(values, directionValues, face.cylinder?.radius, ref orientation)) {
+            } else if (query.Accept(values, directionValues, face.cylinder?.radius, out orientation)) {
                // Matches before StartIndex are counted but not materialised; once full is set, no
                // more items are added even if a smaller one would fit.
                if (matching >= query.StartIndex && !full) {

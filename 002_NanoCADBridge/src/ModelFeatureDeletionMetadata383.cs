@@ -123,13 +123,13 @@ internal static class ModelFeatureDeletionMetadata383
         var removed = old.Keys.Except(current.Keys, Ids).ToHashSet(Ids);
         // Nothing was removed, so this falls back to the plain storage check without a retirement
         // set.
-        if (removed.Count == 0) return ModelSketchBodyStorage364.Retained(afterBody, beforeBody, _ => proof, cancel, out reason, out normalizedBody);
+        if (removed.Count == 0) return ModelSketchBodyStorage364.Retained(afterBody, beforeBody, [proof], cancel, out reason, out normalizedBody);
         // Retirement is accepted only when the proved feature's own raw handle is among the
         // vanished records.
         if (!proof.proved || proof.raw_handle is null || !removed.Contains(proof.raw_handle)) { reason = "retired_storage_has_no_exact_selected_feature_anchor"; return false; }
         // Storage is rechecked with the removed set, and the normalized body becomes the canonical
         // source for surviving records.
-        if (!ModelSketchBodyStorage364.Retained(afterBody, beforeBody, _ => proof, cancel, out reason, out normalizedBody, removed)) return false;
+        if (!ModelSketchBodyStorage364.Retained(afterBody, beforeBody, [proof], cancel, out reason, out normalizedBody, removed)) return false;
         var canonicalBody = JsonNode.Parse(normalizedBody.GetRawText()).AsObject();
         var canonical = canonicalBody["owned"].AsArray().ToDictionary(value => Handle(value), value => value, Ids);
         var design = JsonNode.Parse(expectedDesign.GetRawText()).AsObject();

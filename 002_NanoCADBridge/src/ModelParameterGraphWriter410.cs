@@ -223,7 +223,7 @@ internal static class ModelParameterGraphWriter410
                     else
                     {
                         var feature = ModelFeatureVariable.Resolve(body.Body, owner, native_id, manager.IsAngularValue(native_id),
-                            allowAngle: true, allowPlacement: true, cancel);
+                            true, false, cancel);
                         Need(ModelParameterSnapshot.Near(feature.Value, value) &&
                              (!feature.IsAngle || variables[id].GetProperty("value_unit").GetString() == "degrees"),
                             "MODEL_STATE_UNAVAILABLE", "The exact feature getter and native variable value/units disagree.");
@@ -453,7 +453,7 @@ internal static class ModelParameterGraphWriter410
                 if (binding.Controls.TryGetValue(id, out var owned) && owned.Feature is { } feature)
                 {
                     var read = ModelFeatureVariable.Resolve(owned.Body.Body, feature.ID, binding.Variables[id], feature.IsAngle,
-                        allowAngle: true, allowPlacement: true, cancel);
+                        true, false, cancel);
                     double actual = read.Value;
                     if (read.Role != feature.Role || read.PlacementComponent != feature.PlacementComponent ||
                         !ModelParameterSnapshot.Near(actual, expected))

@@ -625,6 +625,12 @@ internal static class ModelSketchLifecycleReader362
     /// </summary>
     internal static string? OptionalKey(McObjectId id) => id.IsNull ? null : Key(id);
 
+    /// <summary>
+    /// The document sketch page (null unless the inventory was asked for) and the described
+    /// sketches, as ModelProfileDiscoveryRead348 pairs them for profiles.
+    /// </summary>
+    internal sealed record ModelSketchDiscovery362(ModelSketchInventory362? Inventory, ModelSketchRead362[] Sketches);
+
     internal sealed record Snapshot(
         PlanarSketch Sketch,
         SketchPlaneSpec Plane,

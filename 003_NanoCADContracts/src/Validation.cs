@@ -6,6 +6,9 @@ using static TargetedRead407;
 
 public static class Validation
 {
+    /// <summary>UTF-8 byte limit of one optional diagnostic warning, as for serialized warnings elsewhere.</summary>
+    public const int MaxWarningBytes = 4096;
+
     private static readonly string[] SemanticEntityTypes =
     {
         "Line", "Circle", "Arc", "Ellipse", "Spline", "Helix", "Region",

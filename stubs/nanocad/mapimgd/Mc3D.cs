@@ -293,7 +293,7 @@ namespace Multicad.Mc3D
         internal Vector3d dirX = Vector3d.XAxis, dirY = Vector3d.YAxis;
         internal override void Build(BodyBuilder b) => b.Pattern(this);
     }
-    public class CircularPatternFeature : ArrayFeature { public Vector3d SetAxis(McGeomParam axis) { Path = axis; Changed(); return Axis; } }
+    public class CircularPatternFeature : ArrayFeature { public bool SetAxis(McGeomParam axis) { Path = axis; Changed(); return true; } }
     public class RectangularPatternFeature : ArrayFeature
     {
         public bool IsElementSuppressed(ArrayElementIndex i) => suppressedElements.Contains(i);
