@@ -63,6 +63,53 @@ namespace NanoCADBridge
         static void Close(double actual,double expected,string label){if(!double.IsFinite(actual)||Math.Abs(actual-expected)>1e-7+Math.Abs(expected)*1e-12)throw new DomainException("TRANSFORM_MISMATCH","Native block transform differs from the independent placement: "+label);}
 
         /// <summary>
+        /// Resolves one block operation against the drawing before anything is built. A definition
+        /// gets a free ordinary name, the text style of each text member and attribute, and its
+        /// nested occurrences resolved in turn; members and attribute definitions go on layer 0,
+        /// which must be writable unless the members inherit an existing occurrence's visibility.
+        /// An insertion gets a local ordinary definition whose members are supported primitives,
+        /// its attribute templates in definition order with the requested values, a writable
+        /// insertion layer in the target space, and the placement of the requested transform.
+        /// </summary>
+        internal static Resolved Resolve(StructureEdit operation,Database db,Transaction tr,ObjectId space,Func<ObjectId,LayerWriteState> layer,Action cancel,Action<string>? warning=null,bool inheritVisibility=false)
+        {cancel();var table=(BlockTable)tr.GetObject(db.BlockTableId,OpenMode.ForRead);var layers=(LayerTable)tr.GetObject(db.LayerTableId,OpenMode.ForRead);var lines=(LinetypeTable)tr.GetObject(db.LinetypeTableId,OpenMode.ForRead);
+            var zero=layers["0"];var byLayer=lines["ByLayer"];
+            if(operation is DefineBlockEdit define)
+            {if(!BlockWriteValidation.OrdinaryName(define.Name))throw new DomainException("INVALID_ARGUMENT","Block names must be ordinary unqualified symbol names.");
+                if(table.Has(define.Name))throw new DomainException("BLOCK_EXISTS","This block name already exists; choose a new name.");
+                if(!inheritVisibility)layer(zero).RequireAttributeWrite();
+                var styles=new ObjectId[define.Entities.Length];var nested=new Dictionary<int,Resolved>();
+                for(var i=0;i<define.Entities.Length;++i)
+                {cancel();switch(define.Entities[i])
+                    {case BlockReferenceSpec391 child:nested.Add(i,Resolve(child.Insertion(),db,tr,space,layer,cancel,warning,inheritVisibility));styles[i]=ObjectId.Null;break;
+                        case TextSpec text:styles[i]=Style(text.TextStyle,db,tr);Font(tr,styles[i],text.Text,warning);break;
+                        case MTextSpec mtext:styles[i]=Style(mtext.TextStyle,db,tr);Font(tr,styles[i],string.Concat(mtext.Paragraphs),warning);break;
+                        default:styles[i]=ObjectId.Null;break;}}
+                var attributeStyles=new ObjectId[define.Attributes.Length];
+                for(var i=0;i<define.Attributes.Length;++i){cancel();attributeStyles[i]=Style(define.Attributes[i].TextStyle,db,tr);Font(tr,attributeStyles[i],define.Attributes[i].DefaultText,warning);}
+                return new Resolved(db.BlockTableId,space,ObjectId.Null,zero,zero,byLayer,define.Name,styles,attributeStyles,Array.Empty<ObjectId>(),Array.Empty<ObjectId>(),define.Attributes,define.Attributes.Select(a=>a.DefaultText).ToArray(),new BlockPlacement(define.BasePoint,define.BasePoint,0,1),0){Nested=nested};}
+            var insert=(InsertBlockEdit)operation;var definitionId=CadStructureWriter.Find(db,insert.DefinitionHandle);
+            if(tr.GetObject(definitionId,OpenMode.ForRead) is not BlockTableRecord definition||definition.GetType()!=typeof(BlockTableRecord)||definition.OwnerId!=db.BlockTableId||definition.IsLayout||definition.IsAnonymous||definition.IsDynamicBlock||definition.IsDependent||definition.IsFromExternalReference||definition.IsFromOverlayReference)
+                throw new DomainException("OUT_OF_SCOPE","Insert an ordinary local block definition of this drawing.");
+            if(!layers.Has(insert.Layer))throw new DomainException("LAYER_UNAVAILABLE","Insertion layer does not exist.");
+            var insertionLayer=layers[insert.Layer];layer(insertionLayer).RequireAttributeWrite();
+            var primitives=new List<ObjectId>();var attributeIds=new List<ObjectId>();var templates=new List<BlockAttributeSpec>();var vertices=0;
+            foreach(ObjectId id in definition)
+            {cancel();var member=tr.GetObject(id,OpenMode.ForRead);
+                if(member is AttributeDefinition attribute)
+                {if(attribute.GetType()!=typeof(AttributeDefinition)||attribute.Constant||attribute.IsMTextAttributeDefinition)throw new DomainException("UNSUPPORTED_BLOCK_CONTENT","Definition attributes must be single-line and not constant.");
+                    var style=(TextStyleTableRecord)tr.GetObject(attribute.TextStyleId,OpenMode.ForRead);
+                    attributeIds.Add(id);templates.Add(new BlockAttributeSpec(attribute.Tag,attribute.TextString,XY(attribute.Position),attribute.Height,style.Name,attribute.Rotation));continue;}
+                if(member is not Entity entity||!Primitive(entity.GetType()))throw new DomainException("UNSUPPORTED_BLOCK_CONTENT","Definition holds content this block writer cannot place.");
+                if(entity is DBText text){Plain(text);Font(tr,text.TextStyleId,text.TextString,warning);}
+                if(entity is Polyline polyline)vertices+=polyline.NumberOfVertices;
+                primitives.Add(id);}
+            var values=BlockWriteValidation.ResolveAttributeValues(templates,insert.AttributeValues);
+            for(var i=0;i<values.Length;++i){cancel();Font(tr,((AttributeDefinition)tr.GetObject(attributeIds[i],OpenMode.ForRead)).TextStyleId,values[i],warning);}
+            var placement=new BlockPlacement(XY(definition.Origin),insert.Position,insert.Rotation,insert.Scale);placement.Matrix();
+            return new Resolved(db.BlockTableId,space,definitionId,zero,insertionLayer,byLayer,definition.Name,Array.Empty<ObjectId>(),attributeIds.Select(id=>((AttributeDefinition)tr.GetObject(id,OpenMode.ForRead)).TextStyleId).ToArray(),primitives.ToArray(),attributeIds.ToArray(),templates.ToArray(),values,placement,vertices);}
+
+        /// <summary>
         /// Builds detached objects for one operation without adding them to the database. Every
         /// created object goes into owned so the caller keeps ownership, and cancel is invoked
         /// before each item so long operations can stop between items.

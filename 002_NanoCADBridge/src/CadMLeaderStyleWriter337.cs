@@ -1186,6 +1186,34 @@ internal static class CadMLeaderStyleWriter337
         }
     }
 
+    /// <summary>
+    /// Rehearses the edit on a detached clone of the source style: the clone must be a fresh exact
+    /// MLeaderStyle with no identity, owner or extension dictionary, it loses the reactors it
+    /// borrowed from the source, and then takes the requested properties. For a creation this clone
+    /// is the style that Apply posts; for a defaults edit it only proves the values.
+    /// </summary>
+    internal static MLeaderStyle Preview(Resolved source, Transaction tr, Database db,
+        List<DBObject> owned, Action cancel)
+    {
+        VerifySource(source, db, tr, cancel);
+        var style = (MLeaderStyle)tr.GetObject(source.Source, OpenMode.ForRead);
+        cancel();
+        var raw = style.Clone();
+        Need(!ReferenceEquals(raw, style) && raw is DBObject, "Native style clone returned its source or no database object.", "API_EXCEPTION");
+        var clone = (DBObject)raw;
+        Need(clone.ObjectId.IsNull && clone.OwnerId.IsNull && clone.UnmanagedObject != IntPtr.Zero &&
+                clone.UnmanagedObject != style.UnmanagedObject && owned.All(item => item.UnmanagedObject != clone.UnmanagedObject),
+            "Native MLeaderStyle clone is a resident/source/owned alias.", "API_EXCEPTION");
+        owned.Add(clone);
+        Need(clone.GetType() == typeof(MLeaderStyle) && clone.ExtensionDictionary.IsNull,
+            "Native MLeaderStyle clone is not an exact detached style without owned dictionaries.", "API_EXCEPTION");
+        var prepared = (MLeaderStyle)clone;
+        using (ObjectIdCollection borrowed = prepared.GetPersistentReactorIds())
+            foreach (ObjectId reactor in borrowed) { cancel(); prepared.RemovePersistentReactor(reactor); }
+        Assign(prepared, source.Edit.Properties, db, tr, cancel);
+        return prepared;
+    }
+
     internal static NanoCAD.Contracts.StructureChange Apply(int index, Resolved source,
         MLeaderStyle prepared, Transaction tr, Database db, NanoCAD.Ipc.WriteJob job,
         List<string>? warnings = null)

@@ -27,6 +27,47 @@ internal static class CadPersistentReferenceObservation
 
     internal sealed record Observation(NativePersistentReferenceState State, object Facts);
 
+    static string? Handle(Teigha.DatabaseServices.ObjectId id) => id.IsNull ? null : Validation.NormalizeHandle(id.Handle.ToString());
+    static string? Database(Teigha.DatabaseServices.Database? database) => database is null ? null : database.UnmanagedObject.ToString("X");
+
+    /// <summary>
+    /// Observes one persistent reference of a root. Identity facts are read for any non-null id;
+    /// the target is opened (erased ones included) only when the id is valid and belongs to the
+    /// root's own database, so a foreign target is never opened.
+    /// </summary>
+    internal static Observation Read(Teigha.DatabaseServices.DBObject root, Teigha.DatabaseServices.ObjectId id,
+        Teigha.DatabaseServices.Transaction tx, Action cancel)
+    {
+        cancel();
+        var facts = new ReferenceFacts
+        {
+            rootHandle = Handle(root.ObjectId)!, rootDatabase = Database(root.Database)!,
+            handle = Handle(id)!, token = id.IsNull ? null! : id.ToString(), isNull = id.IsNull,
+        };
+        if (!id.IsNull)
+        {
+            facts.reactorDatabase = Database(id.Database)!;
+            facts.valid = id.IsValid;
+            facts.local = id.Database is not null && root.Database is not null && id.Database.UnmanagedObject == root.Database.UnmanagedObject;
+            facts.erased = id.IsErased;
+            facts.effectivelyErased = id.IsEffectivelyErased;
+        }
+        if (facts.valid == true && facts.local == true)
+        {
+            try
+            {
+                var target = tx.GetObject(id, Teigha.DatabaseServices.OpenMode.ForRead, true);
+                facts.runtime = target.GetType().FullName!;
+                facts.owner = Handle(target.OwnerId)!;
+                facts.targetRead = true;
+            }
+            catch (Teigha.Runtime.Exception) { }
+        }
+        var state = new NativePersistentReferenceState(id.IsNull, facts.valid ?? false, facts.local ?? false,
+            facts.erased ?? false, facts.effectivelyErased ?? false);
+        return new(state, fact(ref facts));
+    }
+
     /// <summary>
     /// Nullable flags stay null when a fact could not be observed, which is distinct from an
     /// observed false.

@@ -115,6 +115,49 @@ internal sealed class CadPlanarSection : IDisposable
 
     internal IReadOnlyList<Curve> BoundaryCurves() => _boundaries;
 
+    internal double Area => _region.Area;
+    internal double Perimeter => _region.Perimeter;
+
+    /// <summary>
+    /// The section clipped to a local rectangle (minimum and maximum corners) as its own section in
+    /// the same frame; its boundary can include the window's edges.
+    /// </summary>
+    internal CadPlanarSection Clip(Point2 min, Point2 max, Action check)
+    {
+        check();
+        Point3d[] corners = [World(min), World(new Point2(max.X, min.Y)), World(max), World(new Point2(min.X, max.Y))];
+        var edges = new DBObjectCollection();
+        Region window;
+        try
+        {
+            for (var i = 0; i < 4; i++) edges.Add(new Line(corners[i], corners[(i + 1) % 4]));
+            var regions = Region.CreateFromCurves(edges);
+            Need(regions.Count == 1, "INVALID_GEOMETRY", "The section window does not form one region.");
+            window = (Region)regions[0];
+        }
+        finally { DisposeBoundaryObjects(edges); }
+        var clipped = (Region)_region.Clone();
+        try
+        {
+            using (window)
+            {
+                try { clipped.BooleanOperation(BooleanOperationType.BoolIntersect, window); }
+                catch (Teigha.Runtime.Exception error)
+                {
+                    throw new DomainException("NATIVE_SECTION_UNAVAILABLE", "The native kernel could not clip the section to the window.", false, new { status = error.ErrorStatus.ToString() });
+                }
+            }
+            Need(!clipped.IsNull, "EMPTY_SECTION", "The section has no area inside the window.");
+            var (boundaries, ownership) = ReadBoundaries(clipped, check);
+            return new(_body, clipped, boundaries, ownership, _origin, _x, _y);
+        }
+        catch
+        {
+            clipped.Dispose();
+            throw;
+        }
+    }
+
     internal Point3d World(Point2 local) => _origin + _x * local.X + _y * local.Y;
 
     internal double[] Local(Point3d point)

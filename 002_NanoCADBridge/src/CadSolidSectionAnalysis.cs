@@ -26,6 +26,75 @@ internal static class CadSolidSectionAnalysis
     };
 
     /// <summary>
+    /// Sections one top-level Model solid by the request's workplane. solid_section reports the
+    /// section's area, perimeter and boundary (optionally clipped to a local window);
+    /// section_material_intervals classifies one or more local segments against it. A plane that
+    /// misses the body gives status "empty" with no area.
+    /// </summary>
+    internal static object Read(GeometryAnalysisArguments args, DocumentState state, Transaction tx, ObjectId model, string instance, CancellationToken cancellation)
+    {
+        void check() => cancellation.ThrowIfCancellationRequested();
+        var request = args.Section ?? throw new DomainException("INVALID_ARGUMENT", "A section request is required.");
+        var handle = args.Read.Handles.Single();
+        var db = state.Document.Database;
+        var id = CadStructureWriter.Find(db, handle);
+        if (tx.GetObject(id, OpenMode.ForRead) is not Solid3d solid || solid.GetType() != typeof(Solid3d) || solid.OwnerId != model)
+            throw new DomainException("OUT_OF_SCOPE", "Select a native top-level Model Solid3d for the section.");
+        var plane = request.Plane;
+        var normal = DrawingWorkplane.Normal(plane);
+        var intervals = args.Mode == SolidSectionAnalysis.Intervals;
+        object Result(string status, double? area, double? perimeter, object[]? faces, object? measurement) => new
+        {
+            mode = args.Mode,
+            body = new EntityRef(instance, state.Id, handle),
+            units = new { name = db.Insunits.ToString(), code = (int)db.Insunits },
+            solver = "native_planar_section",
+            workplane = new { origin = new[] { plane.Origin.X, plane.Origin.Y, plane.Origin.Z }, x_axis = new[] { plane.XAxis.X, plane.XAxis.Y, plane.XAxis.Z }, y_axis = new[] { plane.YAxis.X, plane.YAxis.Y, plane.YAxis.Z }, normal = new[] { normal.X, normal.Y, normal.Z } },
+            status,
+            area,
+            perimeter,
+            faces,
+            window = request.Window?.Select(p => new[] { p.X, p.Y }).ToArray(),
+            measurement,
+        };
+        CadPlanarSection section;
+        try { section = CadPlanarSection.Open(solid, plane, check); }
+        catch (DomainException error) when (error.Error.code == "EMPTY_SECTION")
+        {
+            return Result("empty", null, null, null, null);
+        }
+        try
+        {
+            if (intervals)
+            {
+                object measurement = request.Segments is { } segments
+                    ? new { segments = segments.Select(segment => Measure(section, segment, check)).ToArray() }
+                    : Measure(section, request.Segment, check);
+                return Result("complete", section.Area, section.Perimeter, null, measurement);
+            }
+            var shown = request.Window is { } window ? section.Clip(window[0], window[1], check) : section;
+            try
+            {
+                var boundary = shown.BoundaryCurves().Select(curve =>
+                {
+                    check();
+                    return (object)new
+                    {
+                        type = curve.GetType().Name,
+                        start = shown.Local(curve.StartPoint),
+                        end = shown.Local(curve.EndPoint),
+                        length = curve.GetDistanceAtParameter(curve.EndParam) - curve.GetDistanceAtParameter(curve.StartParam),
+                    };
+                }).ToArray();
+                var face = new { area = shown.Area, perimeter = shown.Perimeter, boundary };
+                return Result("complete", shown.Area, shown.Perimeter, [face], null);
+            }
+            finally { if (!ReferenceEquals(shown, section)) shown.Dispose(); }
+        }
+        finally { section.Dispose(); }
+    }
+
+    /// <summary>
     /// Ends are section-local points and must hold at least two entries; check is called once per
     /// boundary curve and per span so the caller can abort.
     /// </summary>

@@ -48,5 +48,17 @@ internal static class CadTableStyleTextInheritance373
   bool fontOk=explicitFont||!fontSelected||before.Font==after.Font||priorFont!=before.Font?actualFont==priorFont:(actualFont==priorFont||actualFont==after.Font), heightOk=explicitHeight||!heightSelected||before.Height==after.Height||priorHeight!=before.Height?actualHeight==priorHeight:(actualHeight==priorHeight||actualHeight==after.Height);
   if(!fontOk||!heightOk)throw Failure("NATIVE_TABLE_STYLE_MISMATCH","Native Table text inheritance changed an explicit/unrequested value or an unproved third effective font/height.",handle,row,column,name,role,"after_native_layout",new{font_verified=fontOk,height_verified=heightOk,explicit_font=explicitFont,explicit_height=explicitHeight,style_font_default=before.Font,style_font_after_reset=after.Font,prior_font=priorFont,actual_font=actualFont,style_height_default=before.Height,style_height_after_reset=after.Height,prior_height=priorHeight,actual_height=actualHeight,style_provenance=before.Provenance,reset_style_provenance=after.Provenance});
  }
+ /// <summary>
+ /// Handle of the text style a cell actually renders with: that of the given content, or the
+ /// cell's own text style when no content index is given. It must be a text style of this drawing.
+ /// </summary>
+ internal static string EffectiveFont(Table table,int row,int column,int? content,Database db,Transaction tr,Action cancel)
+ {
+  cancel();
+  var id=content is int index?table.GetTextStyleId(row,column,index):table.TextStyle(row,column);
+  if(id.IsNull||!id.IsValid||id.IsErased||id.Database?.UnmanagedObject!=db.UnmanagedObject||tr.GetObject(id,OpenMode.ForRead) is not TextStyleTableRecord)
+   throw Failure("UNSUPPORTED_TABLE_STYLE_CONSUMER","Actual native effective cell text style is unavailable.",Handle(table.ObjectId),row,column,"","","effective_font",new{content_index=content});
+  return Handle(id);
+ }
  internal sealed record Defaults(string Font,double Height,JsonElement? Named,string Provenance);
 }

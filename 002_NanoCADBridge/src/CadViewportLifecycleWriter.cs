@@ -350,6 +350,81 @@ internal static class CadViewportLifecycleWriter
     }
 
     /// <summary>
+    /// Rechecks the active sheet and the source against the resolved baseline. A copy is rehearsed
+    /// on a detached clone moved to the requested center; the expected copy is the source with
+    /// that center and the requested on state.
+    /// </summary>
+    internal static Prepared Preview(Resolved resolved, Transaction tr, Database db,
+        List<DBObject> owned, Action cancel)
+    {
+        Active(db, resolved.Layout, resolved.Block, resolved.Overview, tr, cancel);
+        var layout = (Layout)tr.GetObject(resolved.Layout, OpenMode.ForRead);
+        var source = (Viewport)tr.GetObject(resolved.Source, OpenMode.ForRead);
+        Need(source.GetType() == typeof(Viewport) && source.OwnerId == resolved.Block && !Gone(resolved.Source),
+            "Viewport is not owned by the explicit Paper layout.", "VIEWPORT_NOT_IN_LAYOUT");
+        ViewportWriteValidation.RequireSame(resolved.Before, Read(source, layout, resolved, tr, db, cancel));
+        Same(resolved.Appearance, Appearance(source), "Viewport display settings changed before the lifecycle edit.");
+        if (resolved.Edit is not CopyViewportEdit copy) return new Prepared(resolved.Before);
+        var detached = (Viewport)source.Clone();
+        owned.Add(detached);
+        Need(detached.ObjectId.IsNull && detached.GetType() == typeof(Viewport),
+            "Viewport preview clone is not detached.", "API_EXCEPTION");
+        SetCenter(detached, copy.Center, cancel);
+        var expected = resolved.Before with
+        {
+            center = [copy.Center[0], copy.Center[1], resolved.Before.center[2]],
+            is_on = copy.IsOn ?? resolved.Before.is_on,
+        };
+        return new Prepared(expected, detached);
+    }
+
+    /// <summary>
+    /// Deletes the source, or appends the rehearsed copy to the sheet and switches it on as
+    /// requested; a copy must read back as the expected viewport with the source's display and
+    /// native data, and the source must keep its own.
+    /// </summary>
+    internal static Applied Apply(int index, Resolved resolved, Prepared prepared, Transaction tr,
+        Database db, NanoCAD.Ipc.WriteJob job, Action<string>? trace)
+    {
+        var scope = new TraceScope { trace = trace, index = index };
+        Active(db, resolved.Layout, resolved.Block, resolved.Overview, tr, job.CheckCancellation);
+        var layout = (Layout)tr.GetObject(resolved.Layout, OpenMode.ForRead);
+        var source = (Viewport)tr.GetObject(resolved.Source, OpenMode.ForRead);
+        ViewportWriteValidation.RequireSame(resolved.Before, Read(source, layout, resolved, tr, db, job.CheckCancellation));
+        var layoutRef = Ref(resolved.Context, resolved.Layout);
+        if (resolved.Edit is DeleteViewportEdit)
+        {
+            Trace("erase", ref scope);
+            job.CheckCancellation();
+            ((Viewport)tr.GetObject(resolved.Source, OpenMode.ForWrite)).Erase();
+            Need(source.IsErased, "Native viewport erase did not take effect.", "VIEWPORT_VERIFICATION_FAILED");
+            return new Applied(
+                new StructureChange(index, resolved.Edit.Operation, resolved.Context, "viewport", resolved.Name, false),
+                new ViewportLifecycleChange(index, resolved.Edit.Operation, layoutRef, resolved.Context, null, true));
+        }
+        var copy = prepared.DetachedViewport ?? throw new DomainException("API_EXCEPTION", "The viewport copy was not prepared.");
+        var block = (BlockTableRecord)tr.GetObject(resolved.Block, OpenMode.ForWrite);
+        Trace("append", ref scope);
+        job.CheckCancellation();
+        var id = block.AppendEntity(copy);
+        tr.AddNewlyCreatedDBObject(copy, true);
+        // A viewport can only be switched on once it is on its sheet.
+        if (copy.On != prepared.Expected.is_on) copy.On = prepared.Expected.is_on;
+        Trace("verify", ref scope);
+        Check(id == copy.ObjectId && copy.OwnerId == resolved.Block, "The viewport copy did not join the explicit Paper layout.", "owner",
+            new { owner = Validation.NormalizeHandle(copy.OwnerId.Handle.ToString()) }, ref scope);
+        var actual = Read(copy, layout, resolved, tr, db, job.CheckCancellation);
+        ViewportLifecycleValidation.RequireCopy(prepared.Expected, actual, true);
+        Check(Digest(resolved.Appearance) == Digest(Appearance(copy)), "The viewport copy changed display settings.", "appearance", null, ref scope);
+        ViewportMviewData.RequireSame(resolved.NativeData, CadViewportWriter.ReadNativeData(copy, job.CheckCancellation), job.CheckCancellation);
+        ViewportMviewData.RequireSame(resolved.NativeData, CadViewportWriter.ReadNativeData(source, job.CheckCancellation), job.CheckCancellation);
+        var created = Ref(resolved.Context, id);
+        return new Applied(
+            new StructureChange(index, resolved.Edit.Operation, created, "viewport", resolved.Name, true),
+            new ViewportLifecycleChange(index, resolved.Edit.Operation, layoutRef, resolved.Context, created, false));
+    }
+
+    /// <summary>
     /// The lock state is cleared only to move the center and is then restored to its earlier value,
     /// so the copy keeps the source's lock setting.
     /// </summary>

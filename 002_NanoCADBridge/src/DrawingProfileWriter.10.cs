@@ -56,7 +56,7 @@ internal static partial class DrawingProfileWriter
         if(history.Contains(axis.Native))owned.Add(axis.Native);
         Need(owned.SetEquals(ids),"OUT_OF_SCOPE","Additional history types are outside full-revolution scope.");
         foreach(var e in extrusions.Values)StraightExtrusion(e,body);
-        var featureLinks=ids.Select(SequenceLink).ToList();
+        var featureLinks=ids.Select(Selectors.Instance.SequenceLink).ToList();
         if(!history.Contains(axis.Native))featureLinks.Add(new ModelSequenceLink(Key(axis.Native),null));
         var sequence=ModelFeatureSequence.FromHistory(featureLinks.ToArray(),extrusions.Keys.Concat(rawPlacements).Concat(followers).Append(r.ID).Select(Key).ToArray(),Key(r.ID),Key(views.LastModelItem),cancel);
         var byText=extrusions.Values.ToDictionary(f=>Key(f.ID),StringComparer.OrdinalIgnoreCase);

@@ -15,7 +15,11 @@ internal static partial class DrawingProfileWriter
     /// Each source curve carries both a Teigha ObjectId and a Multicad McObjectId; Parent is
     /// optional and stays null unless given.
     /// </summary>
-    internal sealed record Source(ObjectId Id,McObjectId Native, SketchConstraintCurve Curve, string Layer, SketchPlaneSpec Workplane, DrawingConstraints431.Parent? Parent=null);
+    internal sealed record Source(ObjectId Id,McObjectId Native, SketchConstraintCurve Curve, string Layer, SketchPlaneSpec Workplane, DrawingConstraints431.Parent? Parent=null)
+    {
+        /// <summary>A name given to the source entity; null unless set.</summary>
+        internal string? Name { get; init; }
+    }
     private sealed partial record RetainedSweepBody
     {
         public DrawingRetainedShape366[] Shapes { get; init; }
@@ -36,5 +40,9 @@ internal static partial class DrawingProfileWriter
     /// case-sensitively.
     /// </summary>
     private sealed record VariablePlan(DrawingVariableState[] Before, McObjectId Target, Dictionary<string,string> Names, Dictionary<string,string> Expressions,
-        Dictionary<string,double> Values, HashSet<string> Affected);
+        Dictionary<string,double> Values, HashSet<string> Affected)
+    {
+        /// <summary>The relations bound to the affected variables (the components they drive).</summary>
+        internal HashSet<McObjectId> ConnectedComponentIds => Before.Where(v => Affected.Contains(Key(v.Id))).SelectMany(v => v.Constraints ?? []).ToHashSet();
+    }
 }

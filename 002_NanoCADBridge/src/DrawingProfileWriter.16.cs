@@ -28,7 +28,12 @@ internal static partial class DrawingProfileWriter
     private sealed record Network(
         bool Available,
         Dictionary<string, Source> Sources,
-        Relation[] Relations);
+        Relation[] Relations)
+    {
+        /// <summary>The relations bound to each dimension variable, by variable id.</summary>
+        internal Dictionary<McObjectId, McObjectId[]> VariableConstraints => Relations.Where(r => !r.Variable.IsNull)
+            .GroupBy(r => r.Variable).ToDictionary(g => g.Key, g => g.Select(r => r.Id).ToArray());
+    }
 
     /// <summary>
     /// Value is nullable, so a relation can carry no numeric value.
@@ -41,5 +46,13 @@ internal static partial class DrawingProfileWriter
         string Name,
         string Expression,
         double? Value,
-        string References);
+        string References)
+    {
+        /// <summary>Operands and kind of the decoded relation; radial drivers are named Radius and Diameter.</summary>
+        internal string? A => Spec?.First;
+        internal string? B => Spec?.Second;
+        internal string Kind => Spec?.Kind switch { "radius" => "Radius", "diameter" => "Diameter", _ => Type };
+        /// <summary>A relation read from the network is live unless a copy says otherwise.</summary>
+        internal bool Available { get; init; } = true;
+    }
 }

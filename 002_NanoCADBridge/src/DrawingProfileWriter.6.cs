@@ -107,7 +107,7 @@ internal static partial class DrawingProfileWriter
         // Resolve one base through the body's actual ordered following
         // features. A single-entry rebuild order is not evidence of an
         // additive base, and ambiguity must reject.
-        var sequence = history.Select(ModelFeatureSequence.Link).ToArray();
+        var sequence = history.Select(Selectors.Instance.SequenceLink).ToArray();
         var bases = new List<(ExtrudeFeature Feature, string[] Order)>();
         // Each additive extrusion is tried as the base; a candidate whose ordered followers cannot
         // be resolved is skipped, and exactly one must remain, so zero or two bases both reject.
@@ -202,8 +202,8 @@ internal static partial class DrawingProfileWriter
         object[] historyContributions = order.Skip(1).Select(id => new
         {
             feature_id = id, settings = followerNodes[id],
-            external_sources = external.TryGetValue(id, out var found)
-                ? found : null
+            external_sources = external.FirstOrDefault(s =>
+                string.Equals(s.id, id, StringComparison.OrdinalIgnoreCase))
         }).ToArray();
         // The inventory and the projections are sorted with ordinal comparison, so the fingerprint
         // text depends on the history's content and not on its enumeration order.

@@ -1,5 +1,8 @@
 using System;using System.Collections.Generic;using System.Linq;using System.Text.Json;using System.Text.Json.Nodes;using NanoCAD.Contracts;using Multicad;using Multicad.DatabaseServices;using Multicad.DatabaseServices.StandardObjects;using Multicad.Geometry;using Multicad.Mc3D;using Teigha.DatabaseServices;using Teigha.Geometry;using Teigha.BoundaryRepresentation;using Teigha.Runtime;using Exception=Teigha.Runtime.Exception;using NotSupportedException=System.NotSupportedException;using WP=NanoCAD.Contracts.DrawingWorkplane;
 namespace NanoCADBridge{internal static partial class DrawingProfileWriter{
+/// <summary>A drawing source is named by its current normalized handle in this document.</summary>
+private static string Name(ObjectId id,Transaction tx,DocumentState state){Need(id.Database==state.Document.Database,"DOCUMENT_CONTEXT_MISMATCH","A retained drawing source belongs to another document.");
+ return Validation.NormalizeHandle(tx.GetObject(id,OpenMode.ForRead).Handle.ToString());}
 /// <summary>
 /// Captures the shared sketch, its projections, profiles, sweeps, paths, variables, constraints and
 /// history for one edited Circle, refusing any state it cannot replay.
@@ -20,6 +23,8 @@ private static RetainedSweepBody CaptureRetainedSweeps366(Mc3dSolid body,ObjectI
   "This source edit requires its projections to share one actual retained sketch.");var shared=hosts[0];var followers=ModelViewFollowers.Resolve(body,contents,cancel,true);
  var use=new ModelInventoryBudget(cancel);var shapes=new List<DrawingRetainedShape366>();var sketchGraphs=new List<object>();var localGraphs=new List<object>();
  var localConstraints=new List<JsonElement>();var sourcesById=new Dictionary<McObjectId,Source>();var projectionsBySource=new Dictionary<McObjectId,McObjectId>();
+ // Each sketch element or profile is kept as a retained shape, marked when the edited Circle drives it.
+ void add(string key,JsonElement geometry,bool driven){var shape=new DrawingRetainedShape366(key,geometry,driven);use.Add(shape);shapes.Add(shape);}
  foreach(var contentId in contents.OrderBy(Key,StringComparer.OrdinalIgnoreCase)){cancel();if(contentId.GetObjectOfType<PlanarSketch>()is not PlanarSketch sketch)continue;
   var state362=ModelSketchLifecycleReader362.Capture(body,sketch,state,tx,cancel);localConstraints.Add(state362.Constraints);
   var stored=Without366(state362.Stored,"geometry","profiles","constraint_observation");
@@ -54,7 +59,7 @@ private static RetainedSweepBody CaptureRetainedSweeps366(Mc3dSolid body,ObjectI
  var sheet=McDocumentsManager.GetActiveSheet();Need(sheet!=null,"DOCUMENT_CONTEXT_MISMATCH","The current drawing source sheet is unavailable.");
  // Names are refreshed from the drawing only when the handle still resolves to a Circle entity;
  // otherwise the captured name is kept.
- var selectedNames=sourcesById.Values.Select(s=>s with{Name=state.Document.Database.TryGetObjectId(new Handle(s.Curve.Source),out var id)&&string.Equals(tx.GetObject(id,OpenMode.ForRead).GetType().Name,"Circle",StringComparison.Ordinal)?Name(id,tx,state):s.Name}).ToDictionary(s=>s.Curve.Id,StringComparer.OrdinalIgnoreCase);
+ var selectedNames=sourcesById.Values.Select(s=>s with{Name=state.Document.Database.TryGetObjectId(new Handle(Convert.ToInt64(s.Curve.Id,16)),out var id)&&string.Equals(tx.GetObject(id,OpenMode.ForRead).GetType().Name,"Circle",StringComparison.Ordinal)?Name(id,tx,state):s.Name}).ToDictionary(s=>s.Curve.Id,StringComparer.OrdinalIgnoreCase);
  var network=ReadNetwork(sheet,selectedNames,state,tx,cancel);Need(network.Available,"CONSTRAINTS_UNAVAILABLE","Read the actual existing ACAD source constraint network before a retained sweep edit.");
  // Only Radius or Diameter relations touching the edited Circle that carry a variable count as
  // drivers; exactly one must exist.
@@ -63,10 +68,10 @@ private static RetainedSweepBody CaptureRetainedSweeps366(Mc3dSolid body,ObjectI
  // Every relation is recorded with Available set to false, so the manifest lists the network
  // without claiming any relation is live.
  var relationStates=network.Relations.Select(r=>r with{Available=false}).ToArray();var variables=DrawingVariablesAccess.Read(sheet,cancel);
- var sourceVars=variables.Select(v=>v with{Constraints=network.VariableConstraints.TryGetValue(v.Id,out var c)?c:null}).OrderBy(v=>v.Id,StringComparer.OrdinalIgnoreCase).ToArray();
+ var sourceVars=variables.Select(v=>v with{Constraints=network.VariableConstraints.TryGetValue(v.Id,out var c)?c:null}).OrderBy(v=>Key(v.Id),StringComparer.OrdinalIgnoreCase).ToArray();
  // The driver's variable must match exactly one sheet variable by id, case-insensitively; zero or
  // duplicate matches refuse the edit.
- Need(variables.Count(v=>v.Id.Equals(driver.Variable!.ToString(),StringComparison.OrdinalIgnoreCase))==1,"CONSTRAINT_VALUE_UNAVAILABLE","The source driver has no unique actual ACAD variable identity.");
+ Need(variables.Count(v=>Key(v.Id).Equals(driver.Variable!.ToString(),StringComparison.OrdinalIgnoreCase))==1,"CONSTRAINT_VALUE_UNAVAILABLE","The source driver has no unique actual ACAD variable identity.");
  var retained=new List<DrawingRetainedSweepConsumer366>();var consumerIds=new HashSet<McObjectId>();var profileToSource=new Dictionary<McObjectId,McObjectId>();
  foreach(var profileId in contents.OrderBy(Key,StringComparer.OrdinalIgnoreCase)){cancel();if(profileId.GetObjectOfType<SketchProfile>()is not SketchProfile profile)continue;
   var upstream=ModelProfileLifecycleState340.Capture(profile,body,state,tx,cancel,true,owner);localGraphs.Add(new{mc_id=Key(profileId),
@@ -98,6 +103,12 @@ private static RetainedSweepBody CaptureRetainedSweeps366(Mc3dSolid body,ObjectI
  // Both counts must equal the number of sources, giving a one-to-one mapping of source to profile
  // and sweep.
  Need(profileToSource.Values.Distinct().Count()==sourcesById.Count&&profileToSource.Count==sourcesById.Count,"PROFILE_OWNERSHIP_MISMATCH","The shared sketch requires one distinct retained Circle profile/sweep per actual source; no whole-sketch selection is substituted.");
+ // Every forming feature of the owner must be present there; one that consumes a retained Circle
+ // profile must be that profile's own retained sweep.
+ void link(HistoryItem? feature,McObjectId featureId,McObjectId profileId){cancel();
+  Need(feature is not null&&((McObject)feature).ID==featureId&&feature.DbEntity.Document?.ID==owner.ID,"PROFILE_DISCOVERY_UNAVAILABLE","Complete actual forming-feature/profile bindings are unavailable.");
+  Need(!profileToSource.ContainsKey(profileId)||consumerIds.Contains(featureId),"PROFILE_OWNERSHIP_MISMATCH","A retained Circle profile has another actual consumer.");
+  use.Add(new{feature=Key(featureId),profile=Key(profileId)});}
  foreach(var featureId in ModelProfileDiscovery348.Ids<ExtrudeFeature>(owner,cancel)){cancel();var product=featureId.GetObjectOfType<ExtrudeFeature>();link(product,featureId,product?.ProfileID??McObjectId.Null);}
  foreach(var featureId in ModelProfileDiscovery348.Ids<RevolveFeature>(owner,cancel)){cancel();var product=featureId.GetObjectOfType<RevolveFeature>();link(product,featureId,product?.ProfileID??McObjectId.Null);}
  foreach(var featureId in ModelProfileDiscovery348.Ids<ExtrudeAlongPathFeature>(owner,cancel)){cancel();var product=featureId.GetObjectOfType<ExtrudeAlongPathFeature>();link(product,featureId,product?.ProfileID??McObjectId.Null);}
@@ -107,6 +118,10 @@ private static RetainedSweepBody CaptureRetainedSweeps366(Mc3dSolid body,ObjectI
   Need(loft is not null,"PROFILE_DISCOVERY_UNAVAILABLE","A native loft section inventory is unavailable.");
   for(int index=0;index<loft!.SectionsCount;index++){var section=loft.GetSection(index);Need(section is not null,"PROFILE_DISCOVERY_UNAVAILABLE","A native loft section is unavailable.");link(loft,featureId,((McObject)section!).ID);}}
  var sourceStates=new Dictionary<string,object>(StringComparer.OrdinalIgnoreCase);foreach(var source in sources)addSource(source.handle,contents.Single(id=>Key(id).Equals(source.id,StringComparison.OrdinalIgnoreCase)));
+ // Each drawing source and path is recorded once by handle, with its native id and stored properties.
+ void addSource(string handle,McObjectId nativeId){cancel();var entity=tx.GetObject(CadStructureWriter.Find(state.Document.Database,handle),OpenMode.ForRead) as Entity;
+  Need(entity is not null,"PROFILE_SOURCE_UNAVAILABLE","A retained drawing source is unavailable.");
+  var value=new{handle,mc_id=Key(nativeId),layer=entity!.Layer,properties=EntityAdapter.StoredProperties(entity)};use.Add(value);sourceStates[handle]=value;}
  var pathObjects=new Dictionary<string,McObjectId>(StringComparer.OrdinalIgnoreCase);foreach(var raw in contents){cancel();
   var sweep=raw.GetObjectOfType<ExtrudeAlongPathFeature>();if(sweep is not null){var path=sweep.GetPath();Need(path is not null&&path.Count>0&&path.All(p=>p is not null&&!p.ID.IsNull),"NATIVE_PATH_STATE_UNAVAILABLE","A retained typed sweep lacks a complete current path binding inventory.");foreach(var p in path)pathObjects[Key(p.ID)]=p.ID;}}
  // Each path must round-trip from its multicad id to a drawing handle and back to the same id, and

@@ -14,6 +14,44 @@ internal static class ModelSketchConstraintMetadata379
     internal sealed record Binding(string native_id, string owner_document_id, string raw_handle, string[] owner_path, bool proved, string reason);
     internal sealed record Observation(bool retained, bool changed, string reason, JsonElement design, JsonElement body);
 
+    /// <summary>
+    /// Binds each native id to its physical DWG record: the id's own handle and document must
+    /// resolve back to the same id (proved), and the record's owner chain is listed upward until
+    /// the representation or the database root. Ids outside the owner and drawing documents, or
+    /// without a live physical record, stay unproved with a reason.
+    /// </summary>
+    internal static Binding[] Bind(IEnumerable<Multicad.McObjectId> ids, Teigha.DatabaseServices.ObjectId representation,
+        Multicad.DatabaseServices.McDocument owner, Multicad.DatabaseServices.McDocument drawing,
+        DocumentState state, Teigha.DatabaseServices.Transaction tx, Action cancel)
+    {
+        var database = state.Document.Database;
+        string? Handle(Teigha.DatabaseServices.ObjectId id) => id.IsNull ? null : Validation.NormalizeHandle(id.Handle.ToString());
+        var rows = new List<Binding>();
+        foreach (var id in ids.Distinct())
+        {
+            cancel();
+            long handle = 0; var document = Multicad.McObjectId.Null;
+            if (id.IsNull || !id.ToHandle(ref handle, ref document) || handle == 0)
+            { rows.Add(new(id.ToString(), owner.ID.ToString(), null!, [], false, "native_identity_has_no_physical_handle")); continue; }
+            if (document != owner.ID && document != drawing.ID)
+            { rows.Add(new(id.ToString(), document.ToString(), null!, [], false, "foreign_owner_document")); continue; }
+            if (!database.TryGetObjectId(new Teigha.DatabaseServices.Handle(handle), out var raw) || raw.IsNull || !raw.IsValid || raw.IsErased)
+            { rows.Add(new(id.ToString(), document.ToString(), null!, [], false, "physical_record_unavailable")); continue; }
+            var path = new List<string>(); var seen = new HashSet<Teigha.DatabaseServices.ObjectId>();
+            var current = tx.GetObject(raw, Teigha.DatabaseServices.OpenMode.ForRead).OwnerId;
+            while (raw != representation && !current.IsNull && seen.Add(current))
+            {
+                cancel();
+                path.Add(Handle(current)!);
+                if (current == representation) break;
+                current = tx.GetObject(current, Teigha.DatabaseServices.OpenMode.ForRead).OwnerId;
+            }
+            var proved = Multicad.McObjectId.FromHandle(handle, document) == id;
+            rows.Add(new(id.ToString(), document.ToString(), Handle(raw)!, path.ToArray(), proved, proved ? null! : "handle_does_not_resolve_to_native_id"));
+        }
+        return rows.ToArray();
+    }
+
     private static JsonNode Copy(JsonNode value) =>
         value is null ? null! : JsonNode.Parse(value.ToJsonString())!;
 

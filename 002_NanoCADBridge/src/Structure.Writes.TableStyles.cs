@@ -609,6 +609,49 @@ internal static partial class CadTableStyleWriter337
             }
         );
 
+    /// <summary>
+    /// Records every live Table that uses the style, with its owner, content and metadata, so a
+    /// change that does not render can be shown to leave those Tables as they were.
+    /// </summary>
+    static BorrowedConsumer[] Borrowed(
+        Teigha.DatabaseServices.TableStyle style,
+        Database db,
+        Transaction tr,
+        Action cancel
+    )
+    {
+        var result = new List<BorrowedConsumer>();
+        var budget = new ModelInventoryBudget(cancel);
+        foreach (
+            ObjectId recordId in (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead)
+        )
+        {
+            cancel();
+            foreach (ObjectId entityId in (BlockTableRecord)tr.GetObject(recordId, OpenMode.ForRead))
+            {
+                cancel();
+                if (
+                    entityId.IsNull
+                    || !entityId.IsValid
+                    || entityId.IsErased
+                    || entityId.IsEffectivelyErased
+                    || tr.GetObject(entityId, OpenMode.ForRead) is not Table table
+                    || table.TableStyle != style.ObjectId
+                )
+                    continue;
+                var borrowed = new BorrowedConsumer(
+                    entityId,
+                    table.OwnerId,
+                    CadTableEditingReader.Capture(table, cancel, false, true, true, true),
+                    BorrowedMetadata(table, tr, cancel)
+                );
+                budget.Add(new { id = Id(entityId), before = borrowed.Before, metadata = borrowed.Metadata });
+                result.Add(borrowed);
+            }
+        }
+        return [.. result];
+    }
+
     static JsonElement BorrowedMetadata(Table table, Transaction tr, Action cancel) =>
         Wire.Element(new
         {

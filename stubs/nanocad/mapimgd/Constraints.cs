@@ -25,7 +25,7 @@ namespace Multicad.DatabaseServices.Constraints
     }
     internal sealed class ObjectRef : IConstraintObjectInfo
     {
-        public McObjectId ObjectId { get; set; } public McObjectId SubentId { get; init; } public int PolylineSegmentIndex { get; init; } = -1; public Point3d PointRefOnObject { get; init; }
+        public McObjectId ObjectId { get; set; } public McObjectId SubentId { get; init; } public int PolylineSegmentIndex { get; init; } = -1; public Point3d PointRefOnObject { get; init; } = new Point3d(double.NaN, double.NaN, double.NaN);
         /// <summary>A reference given as an object id, a point subentity of an object, or a polyline segment id.</summary>
         public static ObjectRef Of(McObjectId id, McObjectId sub = default)
         {
