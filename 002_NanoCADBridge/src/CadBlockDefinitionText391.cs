@@ -194,6 +194,56 @@ internal static partial class CadBlockDefinitionText391
         Need(Contents(entity) == member.Text, "Native label did not retain the exact requested stored content.", "NATIVE_BLOCK_TEXT_MISMATCH");
         Need(beforeInvariant.ToJsonString() == StoredInvariant(entity, cancel).ToJsonString(), "Native label replacement changed its retained alignment anchor, frame, style or appearance.", "NATIVE_BLOCK_TEXT_MISMATCH");
     }
+    /// <summary>
+    /// Rebuilds the observation the client edited against: the eligible direct literal labels of
+    /// the definition give the token that must equal expected_definition_token. Every requested
+    /// member must be one of them, still of the requested type and holding the expected text, and
+    /// its new text is checked against the label's font (an unverifiable font only warns). The
+    /// returned capture selects just the requested members.
+    /// </summary>
+    private static CadBlockDefinitionGeometry388.State Resolve(StructureWriteArguments args, DocumentState state, Transaction tr, Action cancel, Action<string>? warning)
+    {
+        var edit = (SetBlockDefinitionText391)args.Operations[0];
+        var db = state.Document.Database;
+        var target = CadStructureWriter.Find(db, edit.DefinitionHandle);
+        var definition = CadBlockDefinitionGeometry388.Definition(target, db, tr, false);
+        var eligible = new HashSet<ObjectId>();
+        foreach (var id in CadBlockDefinitionGeometry388.Members(definition, db, tr, cancel))
+        {
+            cancel();
+            var entity = (Entity)tr.GetObject(id, OpenMode.ForRead);
+            if (entity.GetType() != typeof(DBText) && entity.GetType() != typeof(MText)) continue;
+            try
+            {
+                RequireLiteral(entity, cancel);
+                CadBlockDefinitionGeometry388.Writable(entity, db, tr);
+                _ = Style(entity, db, tr);
+                NativeOwnedMetadata.Capture(entity, tr, cancel, false);
+                eligible.Add(id);
+            }
+            catch (OperationCanceledException) { throw; }
+            catch (Exception) { }
+        }
+        var whole = CadBlockDefinitionGeometry388.Capture(target, eligible, db, tr, cancel, true, true);
+        Need(CadBlockDefinitionGeometry388.Token(whole) == edit.ExpectedDefinitionToken,
+            "Definition, labels or referring insertions changed; refresh inspect_block.definition_text_editing.", "STALE_BLOCK_DEFINITION_TOKEN");
+        var requested = new HashSet<ObjectId>();
+        foreach (var member in edit.Members)
+        {
+            cancel();
+            var id = CadStructureWriter.Find(db, member.Handle);
+            Need(eligible.Contains(id), "The member is not an eligible direct literal label of this definition.", "UNSUPPORTED_BLOCK_MEMBER");
+            var entity = (Entity)tr.GetObject(id, OpenMode.ForRead);
+            Need(Kind(entity) == member.Type, "Requested type differs from the actual native label.", "UNSUPPORTED_BLOCK_MEMBER");
+            Need(Contents(entity) == member.ExpectedText, "Stored label differs from expected_text; refresh inspect_block.definition_text_editing.", "BLOCK_TEXT_MISMATCH");
+            try { FontCoverage.Require(tr, Style(entity, db, tr), entity is MText ? MTextContent.PlainText(member.Text) ?? member.Text : member.Text); }
+            catch (DomainException error) when (error.Error.code == "FONT_CHECK_UNAVAILABLE")
+            { warning?.Invoke("FONT_CHECK_UNAVAILABLE: Requested label glyph coverage could not be verified; review actual rendered text."); }
+            requested.Add(id);
+        }
+        return CadBlockDefinitionGeometry388.Capture(target, requested, db, tr, cancel, true, true);
+    }
+
     internal static void Preflight(StructureWriteArguments args, DocumentState state, Transaction tr, Action cancel) => Resolve(args, state, tr, cancel, null);
     /// <summary>
     /// Builds the inventory shown to clients. A failure in one member marks only that member as not

@@ -206,6 +206,34 @@ static partial class CadDimensionAssociation385
      // association data. Any change to one of these, including reactor order or XData, gives a
      // different token, so callers compare tokens to detect drift between capture and write.
      var all=JsonSerializer.SerializeToUtf8Bytes(frozen,Wire.Json);var token=Convert.ToHexString(SHA256.HashData(all));return new Snapshot(token,assocId,flags,dimension.GetType().Name,points.ToArray(),definition,sources,associationElement,metadata,containers.ToArray());}
+    /// <summary>
+    /// The stored association of one resident dimension for reads. A fully supported association
+    /// gives its token, points and notification links; storage this route cannot certify is read
+    /// as a partial observation when a DimAssoc can still be found, and otherwise reported as
+    /// unavailable with the reason. A read never fails the containing dimension read.
+    /// </summary>
+    internal static object TryRead(Dimension dimension,Action cancel)
+    {cancel();const string scope="local_resident_native_dimassoc";
+     object Empty(string state,string? reason,bool? active)=>new{association_token=(string?)null,association_handle=(string?)null,active,points=state=="no_native_dimassoc"?new{association_handle=(string?)null}:null,source_handles=(string[]?)null,editing_unavailable_reason=reason,scope,binding_state=state,notification_links=(object?)null,notification_unavailable_reason=reason};
+     var db=dimension.Database;var tr=db?.TransactionManager.TopTransaction;
+     if(db is null||tr is null||dimension.ObjectId.IsNull)return Empty("unavailable","The dimension is not resident in an open read.",null);
+     if(!Supported(dimension.GetType()))return Empty("unavailable","This dimension type has no supported native association route.",null);
+     Snapshot snapshot;
+     try{snapshot=Capture(dimension,db,tr,cancel);}
+     catch(DomainException error){
+      ObjectId found;try{found=FindId(dimension,db,tr,cancel);}catch(DomainException){found=ObjectId.Null;}
+      if(found.IsNull)return Empty("unavailable",error.Error.message,null);
+      using var binding=CadNativeDimAssocBinding434.TryBind(tr.GetObject(found,OpenMode.ForRead));
+      return binding is null?Empty("unavailable",error.Error.message,null):ReadPartial(dimension,binding.Value,cancel,error.Error.message);}
+     if(snapshot.Association.IsNull)return Empty("no_native_dimassoc",null,false);
+     object? links=null;string? linksReason=null;
+     try{links=Connections(dimension,snapshot.Association,snapshot.Points,tr,cancel);}catch(DomainException error){linksReason=error.Error.message;}
+     var association=(DimAssoc)tr.GetObject(snapshot.Association,OpenMode.ForRead);
+     return new{association_token=snapshot.Token,association_handle=Id(snapshot.Association),active=snapshot.Active,
+      points=new{association_handle=Id(snapshot.Association),owner_handle=Id(association.OwnerId),dimension_handle=Id(dimension.ObjectId),flags=snapshot.Flags,trans_spatial=association.TransSpatial,rotated_type=association.RotatedType.ToString(),
+       points=snapshot.Points.Select(point=>new{role=point.Role,source_handle=Id(point.Source),osnap_type=point.Snap.ToString(),point=Point(point.Pick),evaluated_point=Point(point.Evaluated),near_point_parameter=point.NearParameter}).ToArray()},
+      source_handles=snapshot.Points.Select(point=>Id(point.Source)).Distinct().ToArray(),editing_unavailable_reason=(string?)null,scope,
+      binding_state=snapshot.Active?"active_native_dimassoc":"inactive_native_dimassoc",notification_links=links,notification_unavailable_reason=linksReason};}
     static object ReadPartial(Dimension dimension,DimAssoc association,Action cancel,string reason)
     {var flags=(int)association.AssocFlag;var (rc,rf)=Roles(dimension.GetType().Name);var allReferenced=new HashSet<string>();var references=new List<object>();
      // A role counts as active when the bit at its native role value is set in the flag mask. Each

@@ -826,6 +826,56 @@ internal static partial class CadLegacyPolyline408
         Retained(before, after, cancel, transformed: true);
     }
 
+    /// <summary>
+    /// Records the world XData one root or vertex must hold after the placement: the captured data
+    /// (which must still be current) and the result of XDataTransformBy on a detached clone.
+    /// Objects without XData need no entry.
+    /// </summary>
+    private static void TransformData(Entity value, JsonElement metadata, Matrix3d matrix,
+        Dictionary<ObjectId, (JsonElement Before, JsonElement Expected)> data, Action cancel)
+    {
+        cancel();
+        var before = XData(value, cancel);
+        Need(Exact(before, metadata.GetProperty("xdata")),
+            "Retained legacy XData differs from its captured state.",
+            "NATIVE_LEGACY_POLYLINE_SOURCE_CHANGED");
+        if (before.ValueKind == JsonValueKind.Null) return;
+        var raw = value.Clone();
+        Need(raw is Entity clone && !ReferenceEquals(clone, value) && clone.ObjectId.IsNull,
+            "Native XData preview clone is not detached.", "API_EXCEPTION");
+        using var detached = (Entity)raw;
+        cancel();
+        detached.XDataTransformBy(matrix);
+        data[value.ObjectId] = (before, XData(detached, cancel));
+    }
+
+    /// <summary>
+    /// Deep-clones the root with its vertices into the owner, then places the copy with the same
+    /// checked transform as a direct edit; the original must keep its exact captured state.
+    /// </summary>
+    private static Polyline2d Copy(Polyline2d source, EditSpec edit, ObjectId owner,
+        Teigha.DatabaseServices.Transaction tr, Action cancel)
+    {
+        State before = Capture(source, tr, cancel);
+        using var ids = new ObjectIdCollection { source.ObjectId };
+        using var map = new IdMapping();
+        cancel();
+        source.Database.DeepCloneObjects(ids, owner, map, false);
+        Need(map.Contains(source.ObjectId), "Native DeepClone returned no mapping for the legacy polyline.",
+            "NATIVE_LEGACY_POLYLINE_MISMATCH");
+        var pair = map.Lookup(source.ObjectId);
+        Need(pair.IsCloned && pair.Value != source.ObjectId, "Native DeepClone did not create a distinct legacy polyline.",
+            "NATIVE_LEGACY_POLYLINE_MISMATCH");
+        var copy = tr.GetObject(pair.Value, OpenMode.ForWrite) as Polyline2d;
+        Need(copy is not null && copy.GetType() == typeof(Polyline2d) && copy.OwnerId == owner,
+            "Native legacy copy has a different type or requested space owner.", "NATIVE_LEGACY_POLYLINE_MISMATCH");
+        VerifyShape(before.Geometry, Read(copy!, tr, cancel), cancel, identities: false);
+        Transform(copy!, edit, tr, cancel);
+        Need(Capture(source, tr, cancel).Token == before.Token,
+            "Native legacy copy changed its retained original.", "NATIVE_LEGACY_POLYLINE_SOURCE_CHANGED");
+        return copy!;
+    }
+
     private static JsonElement XData(Entity source, Action cancel)
     {
         using var value = source.XData;

@@ -101,6 +101,19 @@ internal sealed partial class CadModelBodyNames
         }
     }
 
+    /// <summary>
+    /// The MultiCAD part behind one physical solid of the given document: its handle must resolve
+    /// in that document to a part whose own identity is the resolved id; otherwise null.
+    /// </summary>
+    internal static Multicad.Mc3D.Mc3dSolid Resolve(Teigha.DatabaseServices.Entity entity,
+        Multicad.DatabaseServices.McDocument document)
+    {
+        if (entity.ObjectId.IsNull || document.ID.IsNull) return null;
+        var id = McObjectId.FromHandle(entity.Handle.Value, document.ID);
+        var solid = id.IsNull ? null : id.GetObjectOfType<Multicad.Mc3D.Mc3dSolid>();
+        return solid is not null && solid.ID == id ? solid : null;
+    }
+
     internal static bool IsAlienSolid(Multicad.Mc3D.Mc3dSolid solid)
         => solid.ID.QueryObjectType() == typeof(Multicad.Mc3D.Mc3dAlienSolid);
 

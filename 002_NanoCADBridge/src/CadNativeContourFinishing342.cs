@@ -528,6 +528,61 @@ internal static partial class CadNativeContourFinishing342
             if (cleanupFailures.Count > 0) { if (secondary != null) cleanupFailures.Insert(0, secondary); throw new AggregateException("Native trim preview detached-piece cleanup failed.", cleanupFailures); }
         }
     }
+    /// <summary>
+    /// Splits the source at the plan's cut parameters into detached pieces. For a trim the piece
+    /// nearest the pick is the removed one; every kept piece must be independent, keep the
+    /// source's thickness and lie in the selected plane, and their count must match an expected
+    /// count when one was given. All pieces are returned as owned so the caller releases the ones
+    /// it does not append.
+    /// </summary>
+    private static Generated Split(Plan plan, Action cancel)
+    {
+        cancel();
+        Curve source = plan.Source; List<Entity> owned = [];
+        try
+        {
+            Point3d[] cutPoints = [.. plan.Cuts.Select(cut => { cancel(); return source.GetPointAtParameter(cut); })];
+            var pieces = new List<Curve>();
+            using (var parameters = new DoubleCollection(plan.Cuts))
+            using (var split = source.GetSplitCurves(parameters))
+                foreach (DBObject item in split)
+                {
+                    cancel();
+                    Need(item is Curve piece && piece.ObjectId.IsNull && piece.OwnerId.IsNull && piece.UnmanagedObject != source.UnmanagedObject
+                        && owned.All(other => other.UnmanagedObject != piece.UnmanagedObject),
+                        "Native split returned a resident/source/owned alias or a non-curve piece.", "UNSUPPORTED_SPLIT_RESULT");
+                    owned.Add((Entity)item); pieces.Add((Curve)item);
+                }
+            Need(pieces.Count > 0, "Native split returned no pieces.", "UNSUPPORTED_SPLIT_RESULT");
+            int removed = -1;
+            if (plan.Pick is { } pick)
+            {
+                double nearest = double.PositiveInfinity;
+                for (int i = 0; i < pieces.Count; i++)
+                {
+                    cancel(); double distance = pieces[i].GetClosestPointTo(pick, false).DistanceTo(pick);
+                    if (distance < nearest) { nearest = distance; removed = i; }
+                }
+            }
+            Curve[] kept = [.. pieces.Where((_, i) => i != removed)];
+            foreach (Curve piece in kept)
+            {
+                cancel(); Independent(piece, cancel); PrimitiveThickness(source, piece, cancel);
+                if (plan.Before.Plane is { } plane) SamePlane(piece, plane, cancel);
+            }
+            Need(plan.ExpectedKeptPieces is not { } expected || kept.Length == expected,
+                "The trim keeps a different number of pieces than expected_kept_pieces.", "TRIM_RESULT_MISMATCH");
+            JsonElement[] shapes = [.. kept.Select(piece => CadNativeCurveInspection342.Shape(piece, cancel))];
+            JsonElement? removedShape = removed < 0 ? null : CadNativeCurveInspection342.Shape(pieces[removed], cancel);
+            return new Generated([.. owned], kept, shapes, removedShape, cutPoints);
+        }
+        catch
+        {
+            foreach (Entity item in owned) item.Dispose();
+            throw;
+        }
+    }
+
     private static void Independent(Entity entity, Action cancel)
     {
         cancel();

@@ -30,6 +30,23 @@ internal sealed partial class CadNativeDimAssocBinding434
     internal static CadNativeDimAssocBinding434? TryBind(DBObject? value) =>
         value is DimAssoc association ? new(value, association, false) : null;
 
+    /// <summary>
+    /// What the opened object is natively, for diagnostics: its managed and runtime class, whether
+    /// it is exactly a dimension association, and its erase state.
+    /// </summary>
+    internal static object Observe(DBObject value)
+    {
+        using var rx = value.GetRXClass();
+        return new
+        {
+            class_name = value.GetType().FullName,
+            runtime_name = rx?.Name,
+            dxf_name = rx?.DxfName,
+            exact_dimassoc = value.GetType() == typeof(DimAssoc),
+            erased = value.IsErased,
+        };
+    }
+
     /// <summary>A borrowed wrapper is released once; the opened original stays reachable until then.</summary>
     public void Dispose()
     {

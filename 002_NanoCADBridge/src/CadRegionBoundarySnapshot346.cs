@@ -65,6 +65,49 @@ internal static class CadRegionBoundarySnapshot346
         for (int i = 0; i < weights.Count; i++) { cancel(); var v = Number(weights[i]); budget.Add(v); w.Add(v); }
         return new { degree = data.Degree, rational = data.Rational, periodic = data.Periodic, knot_tolerance = Number(knots.Tolerance), control_points = p, knots = k, weights = w };
     }
+    /// <summary>
+    /// The stored shape of one Region boundary curve as a node list: composite and external
+    /// curves name their children by index, every other node carries its primitive geometry.
+    /// Children handed out by the native curve are owned here and released at the end; a child
+    /// seen twice (by native pointer) is refused, so a cyclic or shared graph cannot be read.
+    /// </summary>
+    internal static object Capture(Curve3d curve, Action cancel)
+    {
+        var budget = new Budget();
+        var state = new Traversal { pointers = new(), owned = new(), cancel = cancel, nodes = new(), identities = new Budget(), pending = new() };
+        try
+        {
+            Enqueue(curve, ref state);
+            while (state.pending.Count > 0)
+            {
+                cancel();
+                var (node, index) = state.pending.Pop();
+                Need(state.pointers.Add(node.UnmanagedObject), "Native Region boundary curve graph is cyclic or shared.");
+                var mark = budget.Bytes;
+                object value;
+                if (node is CompositeCurve3d composite)
+                {
+                    var children = new List<int>();
+                    foreach (var child in composite.GetCurves()) { state.owned.Add(child); children.Add(Enqueue(child, ref state)); }
+                    value = new { kind = "composite", interval = Interval(node), children };
+                }
+                else if (node is ExternalCurve3d { IsNativeCurve: true } external)
+                {
+                    var native = external.NativeCurve;
+                    state.owned.Add(native);
+                    value = new { kind = "external", interval = Interval(node), native = Enqueue(native, ref state) };
+                }
+                else value = new { kind = node.GetType().Name, interval = Interval(node), primitive = Primitive(node, cancel, budget) };
+                budget.Finish(mark, value);
+                state.nodes[index] = value;
+            }
+            return new { nodes = state.nodes };
+        }
+        finally
+        {
+            foreach (var owned in state.owned) owned.Dispose();
+        }
+    }
     private sealed class Budget
     {
         /// <summary>

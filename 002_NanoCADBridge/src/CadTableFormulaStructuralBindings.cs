@@ -334,6 +334,35 @@ internal static class CadTableFormulaStructuralBindings
     /// <summary>
     /// Cell bindings as a set of row, column and field handle; duplicate bindings collapse.
     /// </summary>
+    /// <summary>
+    /// Handles of the formula Fields in the snapshot that are live and owned, through their owner
+    /// chain, by this very table. A handle that no longer resolves, or whose chain leaves the
+    /// table, is left out rather than failing the read.
+    /// </summary>
+    internal static HashSet<string> LocalExpressions(Table table, Transaction tx,
+        CadTableEditingReader.Snapshot snapshot, Action cancel)
+    {
+        var result = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        foreach (var value in snapshot.Values)
+        {
+            cancel();
+            var handle = value?.native_formula_field?.handle;
+            if (handle is null || value!.formula is null) continue;
+            ObjectId id;
+            try { id = CadStructureWriter.Find(table.Database, handle); }
+            catch (DomainException) { continue; }
+            if (tx.GetObject(id, OpenMode.ForRead, true) is not Field field || field.IsErased) continue;
+            var owner = field.OwnerId; var seen = new HashSet<ObjectId>();
+            while (!owner.IsNull && owner != table.ObjectId && seen.Add(owner))
+            {
+                cancel();
+                owner = tx.GetObject(owner, OpenMode.ForRead, true).OwnerId;
+            }
+            if (owner == table.ObjectId) result.Add(handle);
+        }
+        return result;
+    }
+
     internal static HashSet<(int Row, int Column, string Field)> Cells(JsonElement role) =>
         role.GetProperty("cell_bindings").EnumerateArray().Select(static cell => (
             cell.GetProperty("row").GetInt32(),

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text.Json;
 using Teigha.DatabaseServices;
 
@@ -150,6 +151,42 @@ internal static class CadTableSnapshotDiagnostics346
         if (exhausted) return new Observation(
             snapshot.Token, null, "Complete field fingerprints exceed the diagnostic byte budget; no partial field inventory is claimed.", 256);
         return new Observation(snapshot.Token, fields, null, bytes);
+    }
+
+    /// <summary>
+    /// Names which observed fields differ between the table's last recorded observation with the
+    /// expected token and its current snapshot, by field digest only. Without a recorded whole
+    /// inventory for that token the comparison is reported unavailable, never guessed; the list is
+    /// cut at the diagnostic byte budget and then marked truncated.
+    /// </summary>
+    internal static object Compare(Table table, CadTableEditingReader.Snapshot current, string expected, Action cancel)
+    {
+        cancel();
+        object Unavailable(string reason) => new { status = "unavailable", expected_token = expected, current_token = current.Token, differences = Array.Empty<Difference>(), truncated = false, reason };
+        if (table.ObjectId.IsNull || table.Database is not { } scopedDatabase) return Unavailable("The table is not database-resident.");
+        var key = new Key(scopedDatabase.UnmanagedObject, current.Identity);
+        Observation? before = null;
+        lock (Ledger.Gate)
+            if (Ledger.Entries.TryGetValue(key, out var entry)) before = entry.Value;
+        if (before is null || before.Token != expected) return Unavailable("No observation of the expected table state is retained.");
+        if (before.Fields is null) return Unavailable(before.Reason);
+        var now = Fingerprints(current, cancel);
+        if (now.Fields is null) return Unavailable(now.Reason);
+        var differences = new List<Difference>();
+        var bytes = 256;
+        var truncated = false;
+        foreach (var path in before.Fields.Keys.Union(now.Fields.Keys, StringComparer.Ordinal).OrderBy(path => path, StringComparer.Ordinal))
+        {
+            cancel();
+            before.Fields.TryGetValue(path, out var old);
+            now.Fields.TryGetValue(path, out var fresh);
+            if (old == fresh) continue;
+            var difference = new Difference(path, old!, fresh!);
+            bytes += JsonSerializer.SerializeToUtf8Bytes(difference, NanoCAD.Contracts.Wire.Json).Length + 1;
+            if (bytes > DetailsBytes) { truncated = true; break; }
+            differences.Add(difference);
+        }
+        return new { status = "compared", expected_token = expected, current_token = current.Token, differences, truncated, reason = (string?)null };
     }
 
     internal static void Observe(Table table, CadTableEditingReader.Snapshot snapshot, Action cancel)

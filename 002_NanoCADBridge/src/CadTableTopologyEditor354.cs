@@ -129,6 +129,14 @@ internal static partial class CadTableTopologyEditor354 {
             return true;
         }catch(Teigha.Runtime.Exception exception){throw Failure("Native Table inserted-cell style operation returned "+exception.ErrorStatus.ToString()+".");}
     }
+    /// <summary>
+    /// A text style id usable for the working table: a live local text-style record of its own
+    /// drawing, opened through the current transaction.
+    /// </summary>
+    static ObjectId WorkingId(ObjectId id){var tx=id.Database?.TransactionManager.TopTransaction;
+        if(id.IsNull||!id.IsValid||id.IsErased||tx is null||tx.GetObject(id,OpenMode.ForRead) is not TextStyleTableRecord style||style.OwnerId!=id.Database!.TextStyleTableId)
+            throw new NanoCAD.Contracts.DomainException("NATIVE_TABLE_MISMATCH","The content text style is not a live local text style of this drawing.");
+        return id;}
     internal static NanoCAD.Contracts.TableTopologyChange354 Apply(Table table,NanoCAD.Contracts.TableEditingSpec edit,Database db,Transaction tx,System.Action cancel,int operationIndex,NanoCAD.Contracts.EntityRef source,List<string> warnings) {
         CadTableLifecycleEditor.CheckSource(table,edit,db,tx,cancel);var plan=Build(table,edit,tx,cancel);var before=plan.Before;
         var originalExpressions=CadTableFormulaStructuralBindings.LocalExpressions(table,tx,before,cancel);

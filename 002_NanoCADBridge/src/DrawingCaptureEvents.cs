@@ -45,6 +45,20 @@ internal sealed class DrawingCaptureEvents : IDisposable
     /// </summary>
     private void SideHeader(object sender, SystemVariableChangedEventArgs header) { if (header.Changed) pairs.ObserveSide(header.Name, sender is Database candidate ? candidate.UnmanagedObject : IntPtr.Zero); }
 
+    /// <summary>
+    /// Registers the side database the capture reads into; its header changes are then paired
+    /// with the host's application header changes. Only one side database can be registered.
+    /// </summary>
+    public void Register(Database side)
+    {
+        if (this.side != null && !ReferenceEquals(this.side, side))
+            throw new InvalidOperationException("A side database is already registered for this capture.");
+        if (this.side != null) return;
+        this.side = side;
+        sidePointer = side.UnmanagedObject;
+        side.SystemVariableChanged += SideHeader;
+    }
+
     public void Reading(bool reading) => pairs.Reading = reading;
 
     public void ReleaseSide()

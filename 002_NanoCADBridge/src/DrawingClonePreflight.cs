@@ -51,6 +51,30 @@ internal static class DrawingClonePreflight
         return null;
     }
 
+    /// <summary>
+    /// The first dimension of any block record (layouts and definitions alike) whose extension
+    /// dictionary tree holds a native dimension container that a whole-drawing clone could modify;
+    /// null when there is none. Read in its own read-only transaction.
+    /// </summary>
+    internal static Match? Find(Database db, System.Threading.CancellationToken cancel)
+    {
+        using var tx = db.TransactionManager.StartOpenCloseTransaction();
+        var blocks = (BlockTable)tx.GetObject(db.BlockTableId, OpenMode.ForRead);
+        foreach (ObjectId blockId in blocks)
+        {
+            cancel.ThrowIfCancellationRequested();
+            if (!Live(blockId, db)) continue;
+            var block = (BlockTableRecord)tx.GetObject(blockId, OpenMode.ForRead);
+            foreach (ObjectId id in block)
+            {
+                cancel.ThrowIfCancellationRequested();
+                if (!Live(id, db) || tx.GetObject(id, OpenMode.ForRead) is not Dimension dimension) continue;
+                if (FindInDimension(tx, db, dimension, blockId, cancel) is { } match) return match;
+            }
+        }
+        return null;
+    }
+
     internal sealed record Match(string Instance, string Dimension, string Dictionary, string Block, bool OriginalProxyClass)
     {
         /// <summary>

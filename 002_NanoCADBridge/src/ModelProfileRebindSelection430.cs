@@ -155,3 +155,9 @@ static class ModelProfileRebindSelection430{
   return Wire.Element(complete);
  }
 }
+
+/// <summary>
+/// One source row for ModelProfileSourcePreservation360.Retained: keyed by handle and native_id,
+/// with the metadata and reactor observation it compares.
+/// </summary>
+internal sealed record awq<THandle, TNative, TMetadata, TReactors>(THandle handle, TNative native_id, TMetadata metadata, TReactors reactor_observation);

@@ -362,3 +362,10 @@ internal static class ModelProfileRegionsState350 {
         string[] FeatureOrder, string[] DirectDownstream, string[] Downstream, string[] Owners,
         string[] Warnings);
 }
+
+/// <summary>A read-only sequence of exactly one item.</summary>
+internal sealed class ArrayElements<T>(T item) : IEnumerable<T>
+{
+    public IEnumerator<T> GetEnumerator() { yield return item; }
+    System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+}

@@ -40,4 +40,6 @@ namespace NanoCADBridge {
             return path.Count>=2&&path[0]!=NanoCAD.Contracts.Validation.NormalizeHandle(representation.Handle.ToString())?Result(true,"exact_new_typed_"+kind+"_resident_storage_roundtrip_and_selected_body_owner_path"):Result(false,"new_native_storage_is_not_body_owned_extension_storage");
         }
     }
+    /// <summary>A single value wrapped for the inventory budget, which counts its serialized bytes.</summary>
+    internal sealed record BudgetEntry<T>(T value);
 }

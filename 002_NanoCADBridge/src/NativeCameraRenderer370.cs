@@ -27,6 +27,31 @@ internal static partial class NativeCameraRenderer370
     private static void Need(bool value, string message) { if (!value) throw new DomainException("CAMERA_RENDERER_UNAVAILABLE", message); }
 
     internal sealed record Snapshot(CameraRendererState370 State);
+
+    /// <summary>
+    /// The camera the native view currently renders with, bound to its document, window and pixel
+    /// size at the current SCREENSIZE. Any nonfinite or degenerate value is refused rather than
+    /// recorded.
+    /// </summary>
+    internal static Snapshot Capture(NativeView active)
+    {
+        Need(active is not null && !active.DocID.IsNull, "No native view is active.");
+        Need(active!.GetCamera(out var eye, out var target, out var up, out var perspective, out var scaleOrAngle),
+            "The native view did not report its camera.");
+        var screen = ApplicationProperties.GetSystemVariable("SCREENSIZE");
+        Need(screen is Point2d size && double.IsFinite(size.X) && double.IsFinite(size.Y) && size.X > 0 && size.Y > 0,
+            "The active viewport pixel dimensions are unavailable.");
+        var pixels = (Point2d)screen;
+        var pixel = active.GetPixelSize();
+        double[] eyeValue = Point(eye), targetValue = Point(target), upValue = Vector(up);
+        Need(Finite(eyeValue) && Finite(targetValue) && Finite(upValue) && Length(upValue) > 0 &&
+             Length([eyeValue[0] - targetValue[0], eyeValue[1] - targetValue[1], eyeValue[2] - targetValue[2]]) > 0 &&
+             double.IsFinite(scaleOrAngle) && double.IsFinite(pixel) && pixel > 0,
+            "The native view camera is nonfinite or degenerate.");
+        return new Snapshot(new CameraRendererState370(active.DocID.ToString(), active.Handle.ToInt64().ToString("X"),
+            eyeValue, targetValue, upValue, perspective, scaleOrAngle, pixel, [pixels.X, pixels.Y], null,
+            "native_view_camera"));
+    }
     internal static void RequireBinding(NativeView active, Snapshot before)
     {
         // The view must still be the same document and window recorded in the snapshot; the handle

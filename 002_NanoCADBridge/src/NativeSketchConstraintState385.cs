@@ -50,8 +50,8 @@ internal static class NativeSketchConstraintState385
             budget.Add(row);
             rows.Add(row);
         }
-        return Wire.Element(new{scope=Key(manager.DocumentId),plane=Key(manager.PlanarSketchId),network=Key(manager.ScopeId),
-            type=manager.ConstraintsNetworkType.ToString(),constraints=rows});
+        return Wire.Element(new{document_id=Key(manager.DocumentId),sketch_id=Key(manager.PlanarSketchId),scope_id=Key(manager.ScopeId),
+            network=manager.ConstraintsNetworkType.ToString(),constraints=rows});
     }
 
     static void Shape(System.Text.Json.Nodes.JsonNode? value,Action cancel)
@@ -184,6 +184,58 @@ internal static class NativeSketchConstraintState385
     {
         internal SketchMobilityReport? MobilityPlan{get;init;}
         internal ModelSketchProjectedDatum.Datum[] ProjectedDatums{get;init;}=Array.Empty<ModelSketchProjectedDatum.Datum>();
+    }
+
+    /// <summary>
+    /// Reads the selected part and one of its hosted sketches: part design, sketch, native inputs,
+    /// relations, the protected view, storage bindings and the sketch's downstream closure. The
+    /// token hashes all of them, so any change between two captures changes it. A request with
+    /// operations is a write and also needs an editable layer.
+    /// </summary>
+    internal static Snapshot Capture(string handle,string sketchId,ModifyArguments args,DocumentState state,
+        Teigha.DatabaseServices.Transaction tx,Action cancel)
+    {
+        var drawing=ModelFeatureReorderState345.Scope(state,tx);
+        var representation=CadStructureWriter.Find(state.Document.Database,handle);
+        var solid=tx.GetObject(representation,Teigha.DatabaseServices.OpenMode.ForRead) as Teigha.DatabaseServices.Solid3d;
+        Need(solid is not null&&solid.GetType()==typeof(Teigha.DatabaseServices.Solid3d)&&
+            solid.OwnerId==ModelFeatureReorderState345.Model(state.Document.Database,tx)&&!solid.IsNull,
+            "UNSUPPORTED_ENTITY_TYPE","Select the unique current nonempty native Model Space part representation.");
+        if(args.Operations.Length>0)
+        {
+            var layer=(Teigha.DatabaseServices.LayerTableRecord)tx.GetObject(solid!.LayerId,Teigha.DatabaseServices.OpenMode.ForRead);
+            Need(!layer.IsLocked&&!layer.IsDependent,"LAYER_UNAVAILABLE","The selected part's layer is locked or externally owned.");
+        }
+        var bodyId=Multicad.McObjectId.FromHandle(solid!.Handle.Value,drawing.ID);
+        var body=bodyId.GetObjectOfType<Multicad.Mc3D.Mc3dSolid>();
+        Need(body is not null&&body.ID==bodyId&&ModelHistoryEditGuard.CurrentRepresentation(body,state,tx,cancel)==representation,
+            "OBJECT_IDENTITY_MISMATCH","The selected representation does not resolve to one current native part.");
+        var part=ModelFeatureReorderState345.Capture(body!,representation,args,state,tx,cancel,true);
+        var owner=ModelProfileDiscovery348.OwnerDocument(body!,state);
+        var matches=part.Contents.Where(id=>Same(Key(id),sketchId)).ToArray();
+        Need(matches.Length==1,"OUT_OF_SCOPE","Select the actual current body-owned sketch ID.");
+        var sketch=matches[0].GetObjectOfType<Multicad.Mc3D.PlanarSketch>();
+        Need(sketch is not null&&sketch.ID==matches[0]&&sketch.HostSolidID==body!.ID&&sketch.DbEntity.Document?.ID==owner.ID,
+            "CONSTRAINT_SCOPE_MISMATCH","The sketch must be hosted by this part in its actual native owner.");
+        var lifecycle=ModelSketchLifecycleReader362.Capture(body!,sketch!,state,tx,cancel);
+        using var manager=NativeSketchMembers385.Manager(sketch!,false);
+        var ids=NativeSketchInventory.CompleteIds(manager,cancel,sketch);
+        Need(ids is not null,"CONSTRAINTS_UNAVAILABLE","The actual constraint inventory is unavailable, not observed empty.");
+        var inputs=NativeSketchMembers385.Capture(sketch!,state,tx,cancel,manager,ids);
+        var relations=NativeSketchRelations410.Capture(manager,inputs,cancel,ids).Relations;
+        // The sketch is the only edited root; its owned downstream closure is what a solve may move.
+        var roots=new[]{sketch!.ID};
+        var affected=ModelDependencyGraph410.OwnedClosure(body!,roots,cancel,part.Views);
+        var protectedState=Protected(part,lifecycle,inputs,Array.Empty<string>(),"",cancel,null,affected);
+        var storage=ModelSketchConstraintMetadata379.Bind(new[]{body!.ID,sketch.ID}.Concat(inputs.Helpers)
+            .Concat(inputs.Construction.Select(c=>c.Id)),part.Representation,owner,drawing,state,tx,cancel);
+        // Only a sketch with an owned Spline is solved through the editor, which needs this witness.
+        var transparency=NativeSketchEditorSolve445.HasOwnedSpline(sketch,cancel)?NativeBodyTransparency445.Capture(body,state,tx,cancel):null;
+        var objects=Wire.Element(new{preserved_part=part.Preserved,part_properties=part.Properties,body_metadata=part.BodyMetadata,
+            features=part.Features,previous=part.Previous,sketch=lifecycle.Token,inputs=inputs.Token,relations,protected_state=protectedState,
+            storage,affected=affected.OrderBy(id=>id,StringComparer.OrdinalIgnoreCase).ToArray()});
+        var token=Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(objects,Wire.Json)));
+        return new(part,lifecycle,inputs,relations,protectedState,storage,token,roots,affected,transparency);
     }
 
     internal sealed record Control(
@@ -371,10 +423,10 @@ internal static class NativeSketchConstraintState385
         // Null or empty object references are written as null, keeping the record's shape uniform.
         if(r is null||r.ObjectId.IsNull)return null;
         var p=r.PointRefOnObject;
-        return new{objectId=Key(r.ObjectId),subentityId=r.SubentId.IsNull?null:r.SubentId.ToString(),
-            subentityType=r.SubentId.IsNull?null:Multicad.DatabaseServices.Constraints.ConstraintInfo.GetSubentSubType(r.SubentId).ToString(),
-            polylineSegmentIndex=r.PolylineSegmentIndex,
-            pointRef=double.IsFinite(p.X)&&double.IsFinite(p.Y)&&double.IsFinite(p.Z)?new[]{p.X,p.Y,p.Z}:null,
+        return new{object_id=Key(r.ObjectId),subentity_id=r.SubentId.IsNull?null:r.SubentId.ToString(),
+            subentity_type=r.SubentId.IsNull?null:Multicad.DatabaseServices.Constraints.ConstraintInfo.GetSubentSubType(r.SubentId).ToString(),
+            segment=r.PolylineSegmentIndex,
+            point=double.IsFinite(p.X)&&double.IsFinite(p.Y)&&double.IsFinite(p.Z)?new[]{p.X,p.Y,p.Z}:null,
             reference="native_reference_frame_unspecified"};
     }
 

@@ -30,6 +30,39 @@ static partial class PointCloudAnalysisReader
         return ReadLoaded(args, id, state, tx, model, instance, cancellation);
     }
 
+    /// <summary>
+    /// Opens the loaded insertion and answers one analysis mode: a feature measurement from the
+    /// native feature record, a point measurement or a page of points, section points, statistics
+    /// or a section comparison from one All iterator. The source is verified after the reads, so
+    /// the answer matches what was fingerprinted at Open. NoInlining keeps the point-cloud types
+    /// out of the caller's compilation until Resolve has seen the runtime loaded.
+    /// </summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    static object ReadLoaded(PointCloudAnalysisArguments args, ObjectId id, DocumentState state, Tx tx, ObjectId model, string instance, CancellationToken cancellation)
+    {
+        Stopwatch watch = Stopwatch.StartNew();
+        using var source = PointCloudReader.Source.Open(id, state, tx, instance, cancellation);
+        source.RequireLoaded();
+        object result;
+        if (args.Mode == "measure" && args.Measurement!.FeatureId is not null)
+            result = MeasureFeature(args, source, cancellation);
+        else
+        {
+            using CloudSectionProfile? profile = args.Mode == "compare_section"
+                ? CloudSectionProfile.Open(args, state, tx, model, cancellation) : null;
+            using PointCloudVertexIterator iterator = source.AllIterator(cancellation);
+            string access = ObserveIteratorAccess(iterator);
+            using PointCloudInfo info = PointCloudReader.NativeRead("iterator_cloud_info", () => iterator.CloudInfo())
+                ?? throw new DomainException("POINT_CLOUD_DATA_UNAVAILABLE", "The native iterator provided no cloud information.");
+            var frame = new Frame(info, access);
+            result = args.Mode == "measure"
+                ? MeasurePoints(args, source, iterator, frame, cancellation)
+                : PagePoints(args, source, iterator, info, frame, watch, cancellation, profile);
+        }
+        source.Verify(cancellation);
+        return result;
+    }
+
     internal static object ReadFeatures(
         PointCloudInspectArguments args,
         PointCloudReader.Source source,

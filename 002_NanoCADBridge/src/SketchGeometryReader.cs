@@ -77,12 +77,12 @@ internal static class SketchGeometryReader
                 else if (pair.Value?.GeometryType == EntGeomType.kNurbCurve)
                 {
                     using var nurb = pair.Value.Nurb;
-                    value = NativeSketchCurveGeometry.Spline(nurb, budget);
+                    value = NativeSketchCurveGeometry445.Spline(nurb, budget);
                 }
                 else if (pair.Value?.GeometryType == EntGeomType.kEllipArc)
                 {
                     using var ellipse = pair.Value.EllipArc;
-                    value = NativeSketchCurveGeometry.Ellipse(ellipse, budget);
+                    value = NativeSketchCurveGeometry445.Ellipse(ellipse, budget);
                 }
                 else if (pair.Value?.GeometryType == EntGeomType.kPolyline3d)
                 {
@@ -104,8 +104,8 @@ internal static class SketchGeometryReader
                         object? segmentValue = null;
                         if (type == SegPlType.kLineSeg) { using var segment = segments.GetLineSegAt(segmentIndex); segmentValue = Line(segment); }
                     else if (type == SegPlType.kArcSeg) { using var segment = segments.GetArcSegAt(segmentIndex); segmentValue = Arc(segment); }
-                    else if (type == SegPlType.kNurbSeg) { using var segment = segments.GetNurbSegAt(segmentIndex); segmentValue = NativeSketchCurveGeometry.Spline(segment, budget); }
-                    else if (type == SegPlType.kEllipsSeg) { using var segment = segments.GetEllipsSegAt(segmentIndex); segmentValue = NativeSketchCurveGeometry.Ellipse(segment, budget); }
+                    else if (type == SegPlType.kNurbSeg) { using var segment = segments.GetNurbSegAt(segmentIndex); segmentValue = NativeSketchCurveGeometry445.Spline(segment, budget); }
+                    else if (type == SegPlType.kEllipsSeg) { using var segment = segments.GetEllipsSegAt(segmentIndex); segmentValue = NativeSketchCurveGeometry445.Ellipse(segment, budget); }
                         if (segmentValue is null) polylineComplete = false;
                         // Account as a growing polyline subtree. Charging only the
                         // final entity would omit inventory accumulated by the

@@ -36,6 +36,12 @@ public static class ModelPolycurve
         return curves.ToArray();
     }
 
+    /// <summary>
+    /// True for a curve only the closed Line/Arc contour builder (FromCurves) accepts, an arc; line
+    /// sets and a single circle go to DrawingProfileGeometry.Profile instead.
+    /// </summary>
+    public static bool Closed(SketchConstraintCurve curve) => curve.Kind == "arc";
+
     public static ModelProfileSpec FromCurves(SketchConstraintCurve[] curves, Action? cancel = null)
     {
         var ordered = DrawingArcContours.Order(curves, cancel);

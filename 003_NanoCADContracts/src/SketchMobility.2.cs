@@ -145,7 +145,7 @@ public static class SketchMobility
             bool rejected = candidatesByRoot[group.Key].Any(c => Rejected(results[c.Index])) || movements.Any(m => m.requested && m.status != "permitted");
             // A component with any rejected candidate or blocked requested movement reports no
             // planned freedom, so the plan-wide planned_dof becomes null as well.
-            components.Add(new SketchMobilityComponent(ids, before, rejected ? null : system.Freedom, [.. system.Reasons], movementsBefore, movements, [.. system.ExistingIssues]));
+            components.Add(new SketchMobilityComponent(ids, before, rejected ? null : system.Freedom, [.. system.Reasons], movementsBefore, movements, [.. system.ExistingIssues], ids[0]));
         }
         bool rejectedPlan = results.Any(Rejected) || components.SelectMany(c => c.movements_after).Any(m => m.requested && m.status != "permitted");
         bool conflict = components.Any(c => c.reasons.Contains("existing_conflict"));

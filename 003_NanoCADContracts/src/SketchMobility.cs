@@ -51,7 +51,8 @@ public sealed record SketchMobilityExistingIssue(
 
 /// <summary>
 /// The nullable "remaining_dof" and "planned_dof" keep an unknown count distinct from zero. The
-/// nested arrays serialize using their own records' property orders.
+/// nested arrays serialize using their own records' property orders. The id (first member), the
+/// classification and the driving fields serve only the bridge's plan comparison and stay off the wire.
 /// </summary>
 public sealed record SketchMobilityComponent(
     [property: JsonPropertyName("members")] string[] members,
@@ -60,7 +61,11 @@ public sealed record SketchMobilityComponent(
     [property: JsonPropertyName("reasons"), JsonPropertyOrder(3)] string[] reasons,
     [property: JsonPropertyName("movements_before"), JsonPropertyOrder(4)] SketchMobilityMovement[] movements_before,
     [property: JsonPropertyName("movements_after"), JsonPropertyOrder(5)] SketchMobilityMovement[] movements_after,
-    [property: JsonPropertyName("existing_issues"), JsonPropertyOrder(6)] SketchMobilityExistingIssue[] existing_issues
+    [property: JsonPropertyName("existing_issues"), JsonPropertyOrder(6)] SketchMobilityExistingIssue[] existing_issues,
+    [property: JsonIgnore] string? id = null,
+    [property: JsonIgnore] string? classification = null,
+    [property: JsonIgnore] string? driving_operation = null,
+    [property: JsonIgnore] int? driving_remaining_dof = null
 );
 
 #pragma warning restore CS8618

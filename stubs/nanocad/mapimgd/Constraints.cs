@@ -11,9 +11,20 @@ namespace Multicad.DatabaseServices.Constraints
     public enum Constraint2dNetType { Variables, Parameters = Variables, Numeric = Variables, Integer = Variables, SketchExpr = Variables, ParameterConstraint = Variables, kUserDocument = Variables, OrdinaryDocument = Variables, Base = Variables, Hard = Variables, Absolute = Variables, Centimeter = Variables, AutoCAD2018 = Variables, NurbsNetwork = Variables, Transient = Variables, Global3d = Variables, Constraint3d = Variables, C2D_3DNet = Variables,
         DrawingConstraints, ACAD = DrawingConstraints, Acad = DrawingConstraints, AcadConstraintNet = DrawingConstraints, ConstraintsMixed = DrawingConstraints, ConstraintsPoints = DrawingConstraints, Coordinate = DrawingConstraints, WCS = DrawingConstraints, Csmbd = DrawingConstraints, mc2dConstrNetScript = DrawingConstraints, c2dntDynamic = DrawingConstraints, Solver2d = DrawingConstraints,
         LocalSketch, DrawingSketch = LocalSketch, kPlanar = LocalSketch, MCS = LocalSketch, Mcs = LocalSketch, CntMCS = LocalSketch, cnt_SketchMCS = LocalSketch }
-    public enum ConstraintType { Coincident, PointsCoincidence = Coincident, Collinear, Concentric, Equal, EqualLines = Equal, Fix, GeomFix = Fix, FixPointReference = Fix, Horizontal, Vertical, Parallel, Perpendicular, Smooth, SmoothTangency = Smooth, Symmetric, Tangent, MC_STRUCT_POINT_ON_CURVE,
-        Distance, Length = Distance, PointsDistanceDimension = Distance, HorizontalDistance, DistanceX = HorizontalDistance, HorizontalLength = HorizontalDistance, PointsXDistanceDimension = HorizontalDistance, VerticalDistance, DistanceY = VerticalDistance, VerticalLength = VerticalDistance, PointsYDistanceDimension = VerticalDistance,
-        Angle, Angle2L = Angle, Angular = Angle, DimAngular = Angle, LinesAngleDimension = Angle, Radius, DimRadial = Radius, LinearRadialDimension = Radius, Diameter, DimDiametrical = Diameter, LinearDiameterDimension = Diameter, CoordinatePoint }
+    // ToString gives the native type names the bridge reads (GeomX, DimX); the bridge also matches the
+    // linear, radial and diameter dimensions by their numbers (16384 ... 262144). Runtime name lookup for a
+    // value with several names binary-searches the names sorted by value, so each value's own name is
+    // placed among its aliases where that search lands; keep the order when adding names.
+    public enum ConstraintType { Coincident = GeomCoincident, PointsCoincidence = GeomCoincident, GeomCoincident = 0, Collinear = GeomCollinear, GeomCollinear = 1,
+        Concentric = GeomConcentric, GeomConcentric = 2, Equal = GeomEqual, EqualLines = GeomEqual, GeomEqual = 3, Fix = GeomFix, GeomFix = 4, FixPointReference = GeomFix,
+        GeomHorizontal = 5, Horizontal = GeomHorizontal, Vertical = GeomVertical, GeomVertical = 6, Parallel = GeomParallel, GeomParallel = 7,
+        Perpendicular = GeomPerpendicular, GeomPerpendicular = 8, Smooth = GeomSmooth, SmoothTangency = GeomSmooth, GeomSmooth = 9, Symmetric = GeomSymmetric, GeomSymmetric = 10,
+        Tangent = GeomTangent, GeomTangent = 11, MC_STRUCT_POINT_ON_CURVE = 12,
+        HorizontalDistance = DimHorizontal, DimHorizontal = 16384, DistanceX = DimHorizontal, HorizontalLength = DimHorizontal, PointsXDistanceDimension = DimHorizontal,
+        DimVertical = 32768, VerticalDistance = DimVertical, DistanceY = DimVertical, VerticalLength = DimVertical, PointsYDistanceDimension = DimVertical,
+        Distance = DimAligned, Length = DimAligned, DimAligned = 65536, PointsDistanceDimension = DimAligned, Radius = DimRadial, DimRadial = 131072, LinearRadialDimension = DimRadial,
+        Diameter = DimDiametrical, LinearDiameterDimension = DimDiametrical, DimDiametrical = 262144,
+        Angle = DimAngular, Angle2L = DimAngular, DimAngular = 524288, Angular = DimAngular, LinesAngleDimension = DimAngular, CoordinatePoint = 1048576 }
     public enum SubentSubType { SubentTypeNone, SubentTypeCurveStartPt, SubentTypeCurveEndPt, SubentTypeCurveCenterPt }
 
     public interface IConstraintObjectInfo
@@ -40,7 +51,7 @@ namespace Multicad.DatabaseServices.Constraints
     internal sealed class ConstraintRecord : McObject
     {
         public ConstraintType Type; public ObjectRef First, Second, Third; public McObjectId VarId, DimId, Scope; public Point3d DimPosition;
-        public bool Dimensional => Type >= ConstraintType.Distance && Type != ConstraintType.CoordinatePoint;
+        public bool Dimensional => Type >= ConstraintType.DimHorizontal && Type != ConstraintType.CoordinatePoint;
         public bool Erased; internal override bool IsErasedObject => Erased;
     }
 
@@ -53,7 +64,7 @@ namespace Multicad.DatabaseServices.Constraints
         /// <summary>A constraint to add: its objects and, for the first two, optional point subentities.</summary>
         public ConstraintInfo(ConstraintType type, McObjectId first, McObjectId second = default, McObjectId firstPoint = default, McObjectId secondPoint = default)
         {
-            Type = type; IsDimensional = type >= ConstraintType.Distance && type != ConstraintType.CoordinatePoint; IsGeometrical = !IsDimensional; ThirdObject = new ObjectRef();
+            Type = type; IsDimensional = type >= ConstraintType.DimHorizontal && type != ConstraintType.CoordinatePoint; IsGeometrical = !IsDimensional; ThirdObject = new ObjectRef();
             if (type == ConstraintType.Fix && second.Entry?.Kind is 'a' or 'b' or 'c') { FirstObject = ObjectRef.Of(first, second); return; }
             FirstObject = ObjectRef.Of(first, firstPoint); SecondObject = ObjectRef.Of(second, secondPoint);
         }

@@ -278,6 +278,11 @@ namespace Multicad.ApplicationServices
         public void Regenerate(bool all = true) { }
         public bool Update() => true;
         public bool Zoom(double factor) => true;
-        public bool SetCamera(Multicad.Geometry.Point3d eye, Multicad.Geometry.Point3d target, Multicad.Geometry.Vector3d up, bool perspective, double scaleOrAngle, bool animate) => true;
+        // the view keeps the camera last set on it (a new view looks down Z at the origin)
+        Multicad.Geometry.Point3d eye = new(0, 0, 1), target; Multicad.Geometry.Vector3d up = new(0, 1, 0); bool perspective; double scaleOrAngle = 1;
+        public bool SetCamera(Multicad.Geometry.Point3d eye, Multicad.Geometry.Point3d target, Multicad.Geometry.Vector3d up, bool perspective, double scaleOrAngle, bool animate)
+        { this.eye = eye; this.target = target; this.up = up; this.perspective = perspective; this.scaleOrAngle = scaleOrAngle; return true; }
+        public bool GetCamera(out Multicad.Geometry.Point3d eye, out Multicad.Geometry.Point3d target, out Multicad.Geometry.Vector3d up, out bool perspective, out double scaleOrAngle)
+        { eye = this.eye; target = this.target; up = this.up; perspective = this.perspective; scaleOrAngle = this.scaleOrAngle; return true; }
     }
 }
