@@ -5,7 +5,7 @@ using System.Text.Json;
 using NanoCAD.Contracts;
 namespace NanoCADBridge;
 
-internal sealed class ModelHistoryFocus
+internal sealed partial class ModelHistoryFocus
 {
     private static readonly StringComparer Identity = StringComparer.OrdinalIgnoreCase;
     private readonly HashSet<string> selected, upstream, consumers, external,
