@@ -540,6 +540,47 @@ internal static partial class CadHatchAssociationTopology362
         }
     }
 
+    /// <summary>
+    /// The resident source a boundary curve stands for: a detached observation curve reports the
+    /// live entity it was mapped to, any other curve is itself the source.
+    /// </summary>
+    private static Entity SourceIdentity(
+        Curve curve, Hatch hatch, IReadOnlyDictionary<Entity, Entity>? observationSources)
+    {
+        Entity source = observationSources is not null && observationSources.TryGetValue(curve, out var resident) ? resident : curve;
+        CadHatchBoundaryState349.Need(
+            !source.ObjectId.IsNull && (hatch.Database is null || ReferenceEquals(source.Database, hatch.Database)),
+            "INVALID_SOURCE_PROVENANCE",
+            "Hatch boundary sources must be resident entities of the Hatch's drawing.");
+        return source;
+    }
+
+    /// <summary>
+    /// Classifies a point against a temporary Region built from detached copies of the boundary's
+    /// sources: "inside", "boundary", "outside" or "unavailable".
+    /// </summary>
+    private static string Contains(Boundary boundary, Point3d point, Action cancel)
+    {
+        using DBObjectCollection curves = new();
+        foreach (Curve source in boundary.Sources) curves.Add((Curve)source.Clone());
+        DBObjectCollection? regions = null;
+        try
+        {
+            cancel();
+            regions = Region.CreateFromCurves(curves);
+            CadHatchBoundaryState349.Need(
+                regions.Count == 1 && regions[0] is Region,
+                "NATIVE_HATCH_TOPOLOGY_MISMATCH",
+                "One native boundary did not form a single temporary Region.");
+            return CadBoundaryTrace408.Containment((Region)regions[0], point, cancel);
+        }
+        finally
+        {
+            foreach (DBObject copy in curves) copy.Dispose();
+            if (regions is not null) foreach (DBObject region in regions) region.Dispose();
+        }
+    }
+
     private sealed class Boundary : IDisposable
     {
         internal readonly Curve[] Sources;

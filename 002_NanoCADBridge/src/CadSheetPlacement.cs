@@ -406,6 +406,29 @@ internal static partial class CadSheetPlacement {
   !v.PreviewMode && v.SectionID.IsNull && !v.IsSlice && !v.IsBasedOnSection &&
   v.OuterCutSketch.IsNull && v.AttachedLocalCuts is {Length:0} && v.Attached2dBreaks is {Length:0} &&
   v.DirectionType.ToString() is "kViewFront" or "kViewTop" or "kViewBottom" or "kViewLeft" or "kViewRight" or "kViewBack";
+ /// <summary>
+ /// A frame or an object enclosing the whole sheet is broken into the boxes of its exploded
+ /// primitives (nested blocks too), so only its drawn edges and contents block placement; when any
+ /// primitive cannot be read the whole box stays the obstacle.
+ /// </summary>
+ static List<SheetBox> ObstacleBoxes(Entity entity,SheetBox box,bool breakDown,Transaction tx,Action check){
+  if(!breakDown) return [box];
+  var primitives=new List<SheetBox>();
+  bool Read(Entity source){
+   using DBObjectCollection parts=new();
+   try{source.Explode(parts);
+    if(parts.Count==0) return false;
+    foreach(DBObject item in parts){ check();
+     if(item is not Entity part || !part.ObjectId.IsNull) return false;
+     if(part is BlockReference nested){ if(!Read(nested)) return false; }
+     else if(EntityBounds(part) is {} bounds) primitives.Add(bounds); else return false;
+    }
+    return true;
+   }catch(Exception error) when(PrimitiveReadUnavailable(error)){return false;}
+   finally{foreach(DBObject disposable in parts) disposable.Dispose();}
+  }
+  return Read(entity)?SheetGroupPlacement.FrameObstacles(box,primitives,check):[box];
+ }
  static SheetBox? EntityBounds(Entity entity){
   try{var extents=entity.GeometricExtents; var box=new SheetBox(extents.MinPoint.X,extents.MinPoint.Y,
    extents.MaxPoint.X,extents.MaxPoint.Y);return box.Valid?box:null;}

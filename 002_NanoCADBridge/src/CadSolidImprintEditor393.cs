@@ -27,6 +27,16 @@ internal static partial class CadSolidImprintEditor393
     }
     private static Curve Curve(ObjectId id, ObjectId model, Database db, Transaction tr, Action cancel)
     { cancel(); Need(Live(id) && tr.GetObject(id, OpenMode.ForRead) is Entity, "OBJECT_NOT_FOUND", "A retained native imprint curve is no longer available."); return CadSolidFacePath389.CheckPath((Entity)tr.GetObject(id, OpenMode.ForRead), db, model, cancel, "Solid imprint"); }
+    /// <summary>
+    /// The imprint target: a live exact native Solid3d owned by Model Space in this database, with
+    /// a nonempty body.
+    /// </summary>
+    private static Solid3d Body(ObjectId id, ObjectId model, Database db, Transaction tr, Action cancel)
+    {
+        cancel();
+        Need(Live(id) && tr.GetObject(id, OpenMode.ForRead) is Solid3d body && body.GetType() == typeof(Solid3d) && body.OwnerId == model && body.Database?.UnmanagedObject == db.UnmanagedObject && !body.IsNull, "UNSUPPORTED_ENTITY_TYPE", "Native imprint targets one live nonempty top-level Model Space solid.");
+        return (Solid3d)tr.GetObject(id, OpenMode.ForRead);
+    }
     private sealed record Source(ObjectId Id, SolidImprintCurve393 Input, CadSolidFacePath389.State Before);
     private sealed record Binding(SolidImprintEditSpec393 Edit, ObjectId Target, ObjectId Model, bool Documented, JsonElement Root, SolidImprintTopology393 Topology, Source[] Sources);
     private static Binding Resolve(ModifyArguments args, DocumentState state, Transaction tr, Action cancel)

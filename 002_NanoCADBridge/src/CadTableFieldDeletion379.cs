@@ -255,6 +255,26 @@ internal static partial class CadTableFieldDeletion379
         return result;
     }
 
+    /// <summary>
+    /// True when the Field's owner chain reaches the MText through dictionaries only, the last
+    /// being the MText's own extension dictionary (or the MText owns the Field directly).
+    /// </summary>
+    internal static bool OwnedBy(Field field, MText text, Transaction tr, Action cancel)
+    {
+        var seen = new HashSet<ObjectId>();
+        for (var owner = field.OwnerId; owner != text.ObjectId;)
+        {
+            cancel();
+            if (!Live(owner) || !seen.Add(owner)) return false;
+            var item = tr.GetObject(owner, OpenMode.ForRead);
+            if (item.GetType() != typeof(DBDictionary) || !Local(item, text) ||
+                item.OwnerId == text.ObjectId && text.ExtensionDictionary != owner)
+                return false;
+            owner = item.OwnerId;
+        }
+        return true;
+    }
+
     internal static void ObserveUnbound(
         Table table,
         Transaction tr,

@@ -111,8 +111,7 @@ internal static class CadViewportWriter
    var read=LayoutMetadataReader.ReadViewportDetached(viewport,layout,tr,db,resolved.Context,id=>Reference(resolved.Context,id),check,check) with{number=resolved.Before.number};
    // Before Set runs, the detached copy must match the resident "before" state. After Set, it
    // reports the requested on state, or the previous one when IsOn is null.
-   read.is_on=edited?resolved.Edit.Properties.IsOn??resolved.Before.is_on:resolved.Before.is_on;
-   return read;
+   return read with{is_on=edited?resolved.Edit.Properties.IsOn??resolved.Before.is_on:resolved.Before.is_on};
   }
   ViewportWriteValidation.RequireSame(resolved.Before,ReadDetached());
   ViewportMviewData.RequireSame(resolved.NativeData,ReadNativeData(viewport,check),check);

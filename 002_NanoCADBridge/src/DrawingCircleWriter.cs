@@ -82,6 +82,18 @@ internal static partial class DrawingCircleWriter
             if (new[] { info.FirstObject, info.SecondObject, info.ThirdObject }.Any(p => p is not null && p.ObjectId == source.Native)) result.Add(id); }
         return [.. result];
     }
+    /// <summary>Mobility of the circle under the planned radius relation, and whether the prior drawing-constraint network could be read.</summary>
+    private static (SketchMobilityReport Plan, bool PriorInventoryAvailable) RadiusPlan(Source source, DrawingCircleEdit edit, Action cancel)
+    {
+        using var manager = source.Sheet.Get2dConstraintsManager(Constraint2dNetType.DrawingConstraints, source.Sheet.ID, Plane3d.XYPlane);
+        Need(manager is not null || edit.Action == "add_drawing_radius", "CONSTRAINTS_UNAVAILABLE", "The drawing constraint network of the driving radius is unavailable.");
+        Need(manager is null || manager.DocumentId == source.Sheet.ID && manager.PlanarSketchId.IsNull && manager.ConstraintsNetworkType == Constraint2dNetType.DrawingConstraints, "CONSTRAINT_SCOPE_MISMATCH", "Wrong constraint network.");
+        var id = source.Id.Handle.ToString(); var radius = edit.Radius ?? source.Radius; var spec = new SketchConstraintSpec("radius", id, null, null, null, radius, null, null, null, null);
+        var curve = new SketchConstraintCurve(id, "circle", null, null, new Point2(source.Center.X, source.Center.Y), source.Radius, 0, null, null, null, null, null);
+        if (edit.Action == "add_drawing_radius") { if (manager is not null) Need(Attached(manager, source, cancel).Length == 0, "OUT_OF_SCOPE", "Source already has drawing constraints."); return (SketchMobility.Plan([curve], [], [spec], true, cancel: cancel), manager is not null); }
+        var constraint = FindConstraint(manager!, source, edit, cancel);
+        return (SketchMobility.Plan([curve], [new SketchMobilityRelation(constraint.ToString(), spec, null)], null, true, cancel: cancel), true);
+    }
     private static McObjectId FindConstraint(Constraints2D manager, Source source, DrawingCircleEdit edit, Action? cancel = null)
     {
         var attached = Attached(manager, source, cancel);

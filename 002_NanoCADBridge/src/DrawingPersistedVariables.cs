@@ -45,6 +45,6 @@ internal static class DrawingPersistedVariables
         var references=states.Where(v=>v.Downstream!=null).SelectMany(v=>v.Downstream!).ToHashSet();
         // Each state is copied before its type and value are changed; angular values are reported
         // without a scalar.
-        return states.Select(v=>{var n=v with{};n.Type="User"+(v.Constraints?.Length>0?", Dim2DConstraint":"")+(references.Contains(v.Id)?", Reference":"");n.Value=v.Angular?null:v.Value;return n;}).ToArray();
+        return states.Select(v=>v with{Type="User"+(v.Constraints?.Length>0?", Dim2DConstraint":"")+(references.Contains(v.Id)?", Reference":""),Value=v.Angular?null:v.Value}).ToArray();
     }
 }

@@ -329,7 +329,7 @@ internal static class ModelConcentricHole
         // Every field must match the captured source, so a drift in key, creator, center, axis or
         // radius rejects the placement. The observation is kept as the details.
         if (!(observed.position_unavailable_reason == null && edgeOk && faceOk && creatorOk && center && axis && radius))
-            throw new DomainException("CONCENTRIC_PLACEMENT_UNAVAILABLE", "The host did not retain the selected concentric reference and its evaluated placement.", false, new DomainDetails<Observation>(observed));
+            throw new DomainException("CONCENTRIC_PLACEMENT_UNAVAILABLE", "The host did not retain the selected concentric reference and its evaluated placement.", false, observed);
     }
 
     // For a concentric placement whose creating feature is affected, drops the identities and centers that will change.

@@ -8,7 +8,7 @@ using NanoCAD.Contracts;
 
 namespace NanoCADBridge;
 
-internal static class ModelDatumDependents411
+internal static partial class ModelDatumDependents411
 {
     internal sealed record Snapshot(ModelFeatureReorderState345.Snapshot Part, McObjectId[] Roots, HashSet<string> Affected,
         Dictionary<string, NativeSketchMembers385.Snapshot> Inputs, ModelSketchConstraintMetadata379.Binding[] Storage, HashSet<string> MovingSources);

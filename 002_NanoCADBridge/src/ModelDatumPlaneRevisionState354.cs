@@ -11,7 +11,7 @@ using Teigha.DatabaseServices;
 
 namespace NanoCADBridge;
 
-internal static class ModelDatumPlaneRevisionState354
+internal static partial class ModelDatumPlaneRevisionState354
 {
     internal static void Need([System.Diagnostics.CodeAnalysis.DoesNotReturnIf(false)] bool ok, string code, string message) =>
         ModelDatumPlaneState353.Need(ok, code, message);

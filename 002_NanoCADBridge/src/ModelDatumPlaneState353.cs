@@ -16,7 +16,7 @@ using Teigha.DatabaseServices;
 
 namespace NanoCADBridge;
 
-internal static class ModelDatumPlaneState353
+internal static partial class ModelDatumPlaneState353
 {
     internal static void Need([DoesNotReturnIf(false)] bool value, string code, string message)
     { if(!value) throw new DomainException(code,message); }

@@ -353,7 +353,7 @@ internal static class ModelEdgeFeatureWriter {
             var data = new ModifiedEntities(args.OperationId, "committed", false, [tip],
                 rerouted ? [sourceReference] : [],
                 rerouted ? [tip] : [], [], "not_guaranteed") {
-                edgeFeatures = [change]
+                model_edge_features = [change]
             };
             var result = Result.Ok(job.OriginalRequestId, data, context,
                 "ROLLBACK_NOT_GUARANTEED: A failure after native work starts can "

@@ -15,7 +15,7 @@ using Teigha.DatabaseServices;
 
 namespace NanoCADBridge
 {
-    internal static class ModelFaceDatumPlaneState356
+    internal static partial class ModelFaceDatumPlaneState356
     {
         /// <summary>
         /// Throws with the given code and message when the condition is false, so code after each

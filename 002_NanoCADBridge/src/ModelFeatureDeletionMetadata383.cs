@@ -5,7 +5,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 namespace NanoCADBridge;
 
-internal static class ModelFeatureDeletionMetadata383
+internal static partial class ModelFeatureDeletionMetadata383
 {
     /// <summary>
     /// Handles and ids are compared ordinal and case-insensitive throughout.

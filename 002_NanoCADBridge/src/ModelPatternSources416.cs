@@ -4,7 +4,7 @@ namespace NanoCADBridge;
 /// Scope spells out what validation covers: explicit same-part dependency edges and the native
 /// source count, with no mapping from each copy to its original.
 /// </summary>
-internal static class ModelPatternSources416
+internal static partial class ModelPatternSources416
 { internal const string Scope="explicit_original_same_part_dependency_edges_and_native_source_item_count; native_copies_not_original_history_ids; no_per_item_copy_mapping";
  private static void Need([System.Diagnostics.CodeAnalysis.DoesNotReturnIf(false)]bool ok,string code,string message){ if(!ok)throw new DomainException(code,message); }
  /// <summary>

@@ -21,6 +21,24 @@ internal static partial class NativeBlockMultiline442 {
     private static string? Id(ObjectId value) => value.IsNull ? null : value.Handle.ToString();
     private static object Color(Teigha.Colors.Color value) => new { method = value.ColorMethod.ToString(), aci = value.IsByAci ? (int?)value.ColorIndex : null, rgb = value.IsByColor ? new int[] { value.Red, value.Green, value.Blue } : null };
 
+    private static object Transparency(Teigha.Colors.Transparency value) => new { alpha = value.Alpha, by_alpha = value.IsByAlpha, by_layer = value.IsByLayer, by_block = value.IsByBlock };
+    /// <summary>
+    /// Full data of an embedded multiline root: Contents, stored frame and size, formatting,
+    /// columns, background and display data; geometry must be finite and in WCS XY.
+    /// </summary>
+    private static System.Text.Json.JsonElement Embedded(MText root, Action cancel) {
+        cancel(); var budget = new ModelInventoryBudget(cancel); budget.Add(root.Contents);
+        using var fill = root.BackgroundFillColor; var heights = new List<double>();
+        if (root.ColumnType == ColumnType.StaticColumns) for (int i = 0; i < root.ColumnCount; i++) { cancel(); heights.Add(Number(root.GetColumnHeight(i))); }
+        var result = NanoCAD.Contracts.Wire.Element(new {
+            contents = root.Contents, location = Point(root.Location), normal = Vector(root.Normal), direction = Vector(root.Direction),
+            width = Number(root.Width), height = Number(root.Height), text_height = Number(root.TextHeight), rotation = Number(root.Rotation),
+            attachment = root.Attachment.ToString(), flow_direction = root.FlowDirection.ToString(), line_spacing_style = root.LineSpacingStyle.ToString(), line_spacing_factor = Number(root.LineSpacingFactor), text_style_id = Id(root.TextStyleId),
+            background = new { fill = root.BackgroundFill, use_background_color = root.UseBackgroundColor, scale_factor = Number(root.BackgroundScaleFactor), color = Color(fill), transparency = Transparency(root.BackgroundTransparency) },
+            columns = new { type = root.ColumnType.ToString(), count = root.ColumnCount, width = Number(root.ColumnWidth), gutter = Number(root.ColumnGutterWidth), auto_height = root.ColumnAutoHeight, flow_reversed = root.ColumnFlowReversed, heights },
+            display = new { color = Color(root.Color), layer = root.Layer, linetype = root.Linetype, linetype_scale = Number(root.LinetypeScale), line_weight = root.LineWeight.ToString(), visible = root.Visible, transparency = Transparency(root.Transparency) } });
+        budget.Add(result); return result;
+    }
     /// <summary>
     /// Returns null for single-line text. The acquired root is released in finally, even when Need
     /// throws, and the source stays alive until that release.

@@ -49,6 +49,40 @@ internal static partial class PaperDrawingViewWriter356
         return result.ToArray();
     }
 
+    /// <summary>
+    /// After creation only the fresh views may be new: drawing/layout context, sections, other
+    /// entities, pre-existing views, source bodies and the selected sources' metadata must be as
+    /// captured before; a body's history may gain only the fresh views.
+    /// </summary>
+    internal static void Retained(PaperDrawingViewScope356.Scope scope, CadDrawingViewEditState.Snapshot after, McObjectId[] viewIds, Teigha.DatabaseServices.Database db, Teigha.DatabaseServices.Transaction transaction, Action cancel)
+    {
+        var before = scope.Before; var fresh = viewIds.ToHashSet();
+        PaperDrawingViewScope356.Need(ModelParameterSnapshot.Equivalent(before.Context, after.Context) && ModelParameterSnapshot.Equivalent(before.Layouts, after.Layouts), "Native Paper view creation changed drawing/layout context.", "DOCUMENT_CONTEXT_MISMATCH");
+        var added = after.Views.Where(view => before.Views.All(old => old.Id != view.Id)).ToArray();
+        PaperDrawingViewScope356.Need(added.Length == fresh.Count && added.All(view => fresh.Contains(view.Id)), "Native Paper view creation added or lost an unexpected view.", "DRAWING_VIEW_UPDATE_MISMATCH");
+        var addedEntities = added.Select(view => CadDrawingViewLifecycleState345.Handle(view.Entity)).ToHashSet(StringComparer.Ordinal);
+        var retainedEntities = Wire.Element(after.Entities.EnumerateArray().Where(item => !addedEntities.Contains(item.GetProperty("id").GetString()!)).ToArray());
+        PaperDrawingViewScope356.Need(ModelParameterSnapshot.Equivalent(before.Entities, retainedEntities) && ModelParameterSnapshot.Equivalent(before.Sections, after.Sections), "Native Paper view creation changed other entities or section processing.", "DRAWING_VIEW_UPDATE_MISMATCH");
+        foreach (var old in before.Views)
+        {
+            cancel(); var current = after.Views.SingleOrDefault(view => view.Id == old.Id);
+            PaperDrawingViewScope356.Need(current is not null && current.Entity == old.Entity && current.Layout == old.Layout && current.Space == old.Space && ModelParameterSnapshot.Equivalent(old.Metadata, current.Metadata), "Native Paper view creation changed an existing view.", "DRAWING_VIEW_UPDATE_MISMATCH");
+        }
+        PaperDrawingViewScope356.Need(before.Bodies.Length == after.Bodies.Length, "Native Paper view creation added/removed a source body.", "DRAWING_VIEW_UPDATE_MISMATCH");
+        foreach (var old in before.Bodies)
+        {
+            cancel(); var current = after.Bodies.SingleOrDefault(body => body.Entity == old.Entity);
+            PaperDrawingViewScope356.Need(current is not null && current.Id == old.Id && current.Model == old.Model && ModelParameterSnapshot.Equivalent(old.Geometry, current.Geometry), "Source body identity/geometry changed.", "DRAWING_VIEW_UPDATE_MISMATCH");
+            var nodes = Wire.Element(current!.Nodes.EnumerateArray().Where(item => !fresh.Any(id => id.ToString() == item.GetProperty("id").GetString())).ToArray());
+            PaperDrawingViewScope356.Need(current.Contents.Where(id => !fresh.Contains(id)).ToHashSet().SetEquals(old.Contents) && (current.Last == old.Last || fresh.Contains(current.Last)) && ModelParameterSnapshot.Equivalent(old.Nodes, nodes), "Source body history changed beyond the fresh views.", "DRAWING_VIEW_UPDATE_MISMATCH");
+        }
+        foreach (var (entity, metadata) in scope.SourceMetadata)
+        {
+            cancel();
+            PaperDrawingViewScope356.Need(!CadDrawingViewEditState.Gone(entity) && CadNativeStyleIdentityMetadata352.Metadata(transaction.GetObject(entity, Teigha.DatabaseServices.OpenMode.ForRead), db, transaction, cancel).GetRawText() == metadata.GetRawText(), "Native Paper view creation changed a selected source's identity/style metadata.", "SOURCE_SCOPE_MISMATCH");
+        }
+    }
+
     private static Plane3d Place(Point2 point) =>
         new(new Point3d(point.X, point.Y, 0), Vector3d.XAxis, Vector3d.YAxis);
 

@@ -268,6 +268,8 @@ namespace Teigha.DatabaseServices
         public void RemoveFaces(SubentityId[] faces) { changes++; }
         public void FilletEdges(SubentityId[] edges, DoubleCollection radius, DoubleCollection startSetback, DoubleCollection endSetback) { changes++; }
         public void ChamferEdges(SubentityId[] edges, SubentityId baseFace, double baseDist, double otherDist) { changes++; }
+        // the plain body keeps no imprinted edges: the curve is checked and the change counted
+        public void ImprintEntity(Entity entity) { if (body == null) throw new Exception(ErrorStatus.NullPtr); if (entity is not Curve && entity is not Region) throw new Exception(ErrorStatus.InvalidInput); W(); changes++; }
         int FaceCount => body?.Faces().Count ?? 0;
         internal override BrepBody BrepBody()
         {

@@ -195,6 +195,25 @@ namespace Teigha.Geometry
             N = n.GetNormal(); R = C.DistanceTo(a); Ref = (a - C).GetNormal(); A0 = 0; A1 = Ang(b);
         }
         public void Set(Curve3d c1, Curve3d c2, double radius) { var f = Fillet.Make(c1, c2, radius); Set(f.C, f.N, f.Ref, f.R, f.A0, f.A1); }
+        // fillet of any two coplanar curves: the centre lies on both curves' offsets by the radius, on the side facing the other seed; Newton from the seed parameters
+        public void Set(Curve3d c1, Curve3d c2, double radius, double p0, double p1)
+        {
+            var n = !(c1 is LinearEntity3d) ? c1.Normal : !(c2 is LinearEntity3d) ? c2.Normal : c1.Derivative(p0).CrossProduct(c2.Derivative(p1)).GetNormal();
+            Vector3d Side(Curve3d c, double t) => n.CrossProduct(c.Derivative(t)).GetNormal();
+            double s0 = Math.Sign((c2.EvaluatePoint(p1) - c1.EvaluatePoint(p0)).DotProduct(Side(c1, p0))), s1 = Math.Sign((c1.EvaluatePoint(p0) - c2.EvaluatePoint(p1)).DotProduct(Side(c2, p1)));
+            if (s0 == 0 || s1 == 0) throw new Teigha.Runtime.Exception(ErrorStatus.DegenerateGeometry);
+            Point3d O0(double t) => c1.EvaluatePoint(t) + Side(c1, t) * (s0 * radius); Point3d O1(double t) => c2.EvaluatePoint(t) + Side(c2, t) * (s1 * radius);
+            double a = p0, b = p1; var f = O0(a) - O1(b);
+            for (int i = 0; i < 100 && f.Length > 1e-12 * Math.Max(1, radius); i++)
+            {
+                Vector3d ja = Num.Deriv(O0, a, 1), jb = -Num.Deriv(O1, b, 1); double aa = ja.DotProduct(ja), ab = ja.DotProduct(jb), bb = jb.DotProduct(jb), det = aa * bb - ab * ab;
+                if (Math.Abs(det) < 1e-300) throw new Teigha.Runtime.Exception(ErrorStatus.DegenerateGeometry);
+                double ra = -ja.DotProduct(f), rb = -jb.DotProduct(f); a += (ra * bb - rb * ab) / det; b += (rb * aa - ra * ab) / det; f = O0(a) - O1(b);
+            }
+            if (f.Length > 1e-9 * Math.Max(1, radius)) throw new Teigha.Runtime.Exception(ErrorStatus.DegenerateGeometry);
+            var c = O0(a); Vector3d u = c1.EvaluatePoint(a) - c, v = c2.EvaluatePoint(b) - c; var nn = u.CrossProduct(v); if (nn.Length < 1e-14) nn = n;
+            Set(c, nn, u, radius, 0, u.GetAngleTo(v));
+        }
         internal double Ang(Point3d p) { var v = p - C; var y = N.CrossProduct(Ref); return Num.NormAngle(Math.Atan2(v.DotProduct(y), v.DotProduct(Ref))); }
         public override Point3d Center => C;
         public override Vector3d Normal => N;
