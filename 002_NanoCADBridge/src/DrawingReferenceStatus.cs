@@ -11,7 +11,7 @@ using Exception = System.Exception;
 namespace NanoCADBridge;
 
 /// <summary>Read-only identity/provenance report for placed DWG and raster inputs.</summary>
-internal sealed record DrawingReferenceStatus(
+internal sealed partial record DrawingReferenceStatus(
     int dwg_definitions,
     int raster_definitions,
     int underlay_definitions,
