@@ -27,7 +27,7 @@ internal static partial class CadProjectedDimensionAssociationReader
         var database = source.Database;
         if (database is null || source.ObjectId.IsNull) return null;
         var lookup = McDatabaseServices.McDocument.ActiveDocument;
-        if (lookup is null || lookup.ID.IsNull || lookup.Database != database) return null;
+        if (lookup is null || lookup.ID.IsNull || Teigha.DatabaseServices.HostApplicationServices.WorkingDatabase != database) return null;
         var id = McObjectId.FromHandle(source.Handle.Value, lookup.ID);
         if (id.IsNull || id.GetObject() is not Multicad.Dimensions.McDimension) return null;
         var a = new NativeState { summary = summary, cancel = cancel, anchors = new(), links = new(), dimensionId = id.ToString() };

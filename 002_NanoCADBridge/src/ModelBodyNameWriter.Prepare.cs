@@ -18,7 +18,7 @@ internal static partial class ModelBodyNameWriter
         var db = state.Document.Database;
         var model = SymbolUtilityServices.GetBlockModelSpaceId(db);
         var active = McDocument.ActiveDocument;
-        if (active is null || active.Database != db)
+        if (active is null || Teigha.DatabaseServices.HostApplicationServices.WorkingDatabase != db)
             throw new DomainException("DOCUMENT_CONTEXT_MISMATCH", "The MultiCAD document must be the requested drawing.");
         var targets = new List<Target>();
         foreach (var edit in args.Operations.OfType<ModelBodyNameEdit>())

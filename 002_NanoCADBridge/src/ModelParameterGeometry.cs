@@ -3,7 +3,7 @@ using NanoCAD.Contracts;
 
 namespace NanoCADBridge;
 
-internal static class ModelParameterGeometry
+internal static partial class ModelParameterGeometry
 {
     /// <summary>
     /// Throws only when ok is false; a passing check returns silently.

@@ -16,7 +16,7 @@ using Entity = Teigha.DatabaseServices.Entity;
 
 namespace NanoCADBridge;
 
-internal static class ModelProfileElementsState358
+internal static partial class ModelProfileElementsState358
 {
     internal static void Need([DoesNotReturnIf(false)] bool ok, string code, string message)
     {

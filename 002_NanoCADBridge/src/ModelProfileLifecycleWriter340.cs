@@ -652,6 +652,7 @@ internal static partial class ModelProfileLifecycleWriter340 {
             stage = next;
             log.Write(job.Operation, job.OriginalRequestId, "model_profile340_checkpoint", 0L, next, job.OperationId);
         }
+        (EntityRef, ModelProfileLifecycleState340.Snapshot) VerifyOutcome(Binding b, DocumentState s, PlanarSketch k, SketchProfile p, ExtrudeFeature? f, McObjectId t, Action c, ref double v) => VerifiedOutcome(args, b, s, k, p, f, t, c, ref v);
         // Clears tracker before stopping it, so a second call (from the catch block after a
         // failure during release) does nothing. Dispose runs even if Stop throws.
         void Release() {

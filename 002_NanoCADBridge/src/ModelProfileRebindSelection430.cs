@@ -14,7 +14,7 @@ using MPB = NanoCAD.Contracts.ModelProfileBoundary340;
 
 namespace NanoCADBridge;
 
-static class ModelProfileRebindSelection430{
+static partial class ModelProfileRebindSelection430{
  static void Need([System.Diagnostics.CodeAnalysis.DoesNotReturnIf(false)]bool ok,string code,string message)=>ModelProfileRebindState349.Need(ok,code,message);
  static string Key(McObjectId id){return id.ToString();}
 

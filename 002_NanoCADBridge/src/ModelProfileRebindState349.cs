@@ -11,7 +11,7 @@ using LayerTableRecord=Teigha.DatabaseServices.LayerTableRecord;
 
 namespace NanoCADBridge;
 
-internal static class ModelProfileRebindState349
+internal static partial class ModelProfileRebindState349
 {
     internal const string AssocWarning="ASSOC_MANAGER_PRIVATE_STATE_UNOBSERVED: Exact resident manager identity/owner, readable owned dictionaries/Xrecords, XData and reactors remain checked together with actual body-owner MCS variables/dependencies and available sketch constraints. The SDK exposes no private manager-state inventory; private solver internals are not claimed completely observed or preserved. Profile rebind uses the native ProfileID setter and body rebuild without directly inspecting or editing private manager internals.";
     internal static void Need([System.Diagnostics.CodeAnalysis.DoesNotReturnIf(false)] bool ok,string code,string message)

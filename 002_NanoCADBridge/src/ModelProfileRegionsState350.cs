@@ -14,7 +14,7 @@ using Teigha.Runtime;
 using NanoCAD.Contracts;
 using Entity = Teigha.DatabaseServices.Entity;
 
-internal static class ModelProfileRegionsState350 {
+internal static partial class ModelProfileRegionsState350 {
     /// <summary>
     /// DoesNotReturnIf lets the compiler treat the checked values as non-null after a passing call.
     /// </summary>
