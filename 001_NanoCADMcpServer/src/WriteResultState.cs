@@ -33,7 +33,7 @@ internal static class WriteResultState
                 var complete = true;
                 foreach (var root in roots)
                 {
-                    var inspected = await read("inspect_block", new { bridge_instance_id = context.bridge_instance_id, document_id = context.document_id, revision = context.revision, @ref = root }, cancellation).ConfigureAwait(false);
+                    var inspected = await read("inspect_block", new { bridge_instance_id = context.bridge_instance_id, document_id = context.document_id, expected_revision = context.revision, handle = root }, cancellation).ConfigureAwait(false);
                     // The first failed or context-shifted inspection abandons all collected trees,
                     // because mixing trees from different revisions would misreport the committed
                     // state.
@@ -70,8 +70,8 @@ internal static class WriteResultState
             {
                 bridge_instance_id = context.bridge_instance_id,
                 document_id = context.document_id,
-                revision = context.revision,
-                refs = references.ToArray(),
+                expected_revision = context.revision,
+                handles = references.ToArray(),
                 sections = new[] { "geometry", "editing" }
             }, cancellation).ConfigureAwait(false);
         if (!objectRead.success || objectRead.data is null || !SameContext(objectRead.context, context))
@@ -95,7 +95,7 @@ internal static class WriteResultState
         var historyWarning = references.Count == 0 ? null : "Some returned objects could not be inspected at the committed revision.";
         if (operation == "set_model_parameter" && body.ValueKind == JsonValueKind.Object && Handle(body, context, out var solidHandle))
         {
-            var historyRead = await read("inspect_model_history", new { bridge_instance_id = context.bridge_instance_id, document_id = context.document_id, revision = context.revision, handles = new[] { solidHandle } }, cancellation).ConfigureAwait(false);
+            var historyRead = await read("inspect_model_history", new { bridge_instance_id = context.bridge_instance_id, document_id = context.document_id, expected_revision = context.revision, handles = new[] { solidHandle } }, cancellation).ConfigureAwait(false);
             // A failed or context-shifted history read does not discard the object observations;
             // it only downgrades the status to partial.
             if (historyRead.success && historyRead.data is not null && SameContext(historyRead.context, context))

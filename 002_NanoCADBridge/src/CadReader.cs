@@ -219,6 +219,7 @@ internal sealed class CadReader
         }
         catch (System.Exception exception)
         {
+            Console.Error.WriteLine("JMDEBUG " + exception); //JMDEBUG
             result = Result.Fail(request.requestId, new DomainError("API_EXCEPTION", "Unexpected native read/serialization failure.", false,
                 pointCloudScope is null ? new { type = exception.GetType().Name } : new { type = exception.GetType().Name, diagnostics = pointCloudScope.Snapshot() }), context);
         }
@@ -451,7 +452,7 @@ internal sealed class CadReader
                     if (geometryRequested)
                         CadDynamicBlockObservation.Compact(compact, entity, transaction,
                             _instance, state.Id, cancellationToken.ThrowIfCancellationRequested);
-                    items.Add(new { handle = handleText, ok = true, sections = compact, error = (DomainError?)null });
+                    items.Add(new { handle = handleText, success = true, entity = compact, error = (DomainError?)null });
                 }
                 else
                 {
@@ -485,15 +486,15 @@ internal sealed class CadReader
                 _instance, cancellationToken);
             return new
             {
-                results = items,
-                success = errorCount == 0,
-                error_count = errorCount,
+                items = items,
+                complete = errorCount == 0,
+                failed_count = errorCount,
                 erase_assessment = assessment
             };
         }
         // A batch where every handle failed throws with all item results as details; an empty
         // handle list also takes this path, because 0 equals 0.
         if (errorCount == items.Count) throw new DomainException("BATCH_READ_FAILED", "All requested objects failed to read.", false, new { results = items });
-        return new { results = items, success = errorCount == 0, error_count = errorCount };
+        return new { items = items, complete = errorCount == 0, failed_count = errorCount };
     }
 }

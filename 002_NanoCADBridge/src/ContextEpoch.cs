@@ -21,8 +21,10 @@ internal sealed class DocumentVersion
     private long _changes;
     private long _selection;
     public DocumentVersion(ContextEpoch context) => _context = context;
-    public string Revision => $"{_context.Value}.{Interlocked.Read(ref _changes)}";
-    public string SelectionRevision => $"{_context.Value}.{Interlocked.Read(ref _selection)}";
+    // Writes take expected_revision as a decimal uint64: both counters only grow, so their sum
+    // changes whenever either does.
+    public string Revision => (_context.Value + Interlocked.Read(ref _changes)).ToString(System.Globalization.CultureInfo.InvariantCulture);
+    public string SelectionRevision => (_context.Value + Interlocked.Read(ref _selection)).ToString(System.Globalization.CultureInfo.InvariantCulture);
     public void Changed() => Interlocked.Increment(ref _changes);
     public void SelectionChanged() => Interlocked.Increment(ref _selection);
 }

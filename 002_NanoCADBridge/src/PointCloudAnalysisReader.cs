@@ -462,7 +462,7 @@ static partial class PointCloudAnalysisReader
             query_predicate_coordinate_frame = coordinateFrame,
             items,
             scan,
-            observation,
+            frame_observation = observation,
             statistics,
             measurement,
             comparison

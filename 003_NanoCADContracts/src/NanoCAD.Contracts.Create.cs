@@ -1105,7 +1105,6 @@ public static class CreateValidation {
         return new SolidBooleanSpec(operation,references,layer);
     }
     static EntitySpec ParseSolid(JsonElement item,string path,string layer){
-        Shape(item,path,"type","kind","layer","center");
         Point3 Triple(string field,bool size){var value=Required(item,field,path);double N(int i)=>Number(
                 value[i],path+"."+field+"["+i+"]",size?.001:-1000000000,size?1000000:Maximum);
                 if(value.ValueKind!=JsonValueKind.Array||value.GetArrayLength()!=3)throw Invalid(path+"."+field,"Expected three WCS XYZ values.","INVALID_GEOMETRY");return new Point3(N(0),N(1),N(2));}

@@ -14,7 +14,8 @@ namespace Multicad.DatabaseServices
     [Flags] public enum McdObjectFlags : uint { None = 0, IsErased = 1 }
     public enum ChildrenSysFilterType { All, AlienSolidData }
     public enum GeomParamCoordSys { World, Local }
-    public enum ViewRenderModesEnum { Wireframe2d, Wireframe3d, Shaded }
+    // the view reports its mode by the native names (Optimized2d: the 2D mode; FaceNEdgeFine: shaded with edges)
+    public enum ViewRenderModesEnum { Optimized2d, Wireframe3d, FaceNEdgeFine, Wireframe2d = Optimized2d, Shaded = FaceNEdgeFine }
 
     /// <summary>Erase state of an object; compared by the bridge with several flag enums of one meaning.</summary>
     public readonly struct StatusFlagSet
@@ -125,7 +126,8 @@ namespace Multicad.DatabaseServices
         public bool IsNew => string.IsNullOrEmpty(Path);
         public McObjectId ModelSpaceId => ModelSheet.ID;
         public string Path => HostLink.FileName(Database);
-        public NativeView ActiveView => new NativeView(top.ID);
+        NativeView view;
+        public NativeView ActiveView => top.view ??= new NativeView(top.ID);
         public bool SaveAs(string path) { HostLink.SaveAs(Database, path); return true; }
         public History3d Get3dHistory() => history;
         public DocumentVariablesManager GetDocumentVariablesManager(Constraint2dNetType type = Constraint2dNetType.Variables) => new(top, type);
@@ -269,15 +271,17 @@ namespace Multicad.ApplicationServices
 {
     public class NativeView
     {
-        internal NativeView(McObjectId doc) { DocID = doc; }
+        // one view per drawing: it keeps its camera, render mode and visual style (a new view has a style of its own)
+        internal NativeView(McObjectId doc) { DocID = doc; VisualStyle = McObjectId.NewID(); }
         public McObjectId DocID { get; }
         public IntPtr Handle => IntPtr.Zero;
         public Multicad.DatabaseServices.ViewRenderModesEnum ViewRenderMode { get; set; }
         public McObjectId VisualStyle { get; set; }
-        public double GetPixelSize() => 1.0;
+        double pixel = 1.0;
+        public double GetPixelSize() => pixel;
         public void Regenerate(bool all = true) { }
         public bool Update() => true;
-        public bool Zoom(double factor) => true;
+        public bool Zoom(double factor) { pixel /= factor; return true; }
         // the view keeps the camera last set on it (a new view looks down Z at the origin)
         Multicad.Geometry.Point3d eye = new(0, 0, 1), target; Multicad.Geometry.Vector3d up = new(0, 1, 0); bool perspective; double scaleOrAngle = 1;
         public bool SetCamera(Multicad.Geometry.Point3d eye, Multicad.Geometry.Point3d target, Multicad.Geometry.Vector3d up, bool perspective, double scaleOrAngle, bool animate)

@@ -138,7 +138,8 @@ namespace Teigha.DatabaseServices
     public class MLeaderStyle : DBObject
     {
         public MLeaderStyle() { }
-        public string Name { get; set; } = "";
+        string name = "";
+        public string Name { get => name; set { W(); name = value; (Owner as DBDictionary)?.Rekey(handle, value); } }
         public string Description { get; set; } = "";
         public ContentType ContentType { get; set; } = ContentType.MTextContent;
         public LeaderType LeaderLineType { get; set; } = LeaderType.StraightLeader;

@@ -142,6 +142,8 @@ namespace Teigha.DatabaseServices
         readonly List<TableStyleOverride> tableOverrides = new();
         bool titleSuppressed, headerSuppressed; double hMargin = 0.06, vMargin = 0.06;
         public Table() { }
+        // a table draws through its own anonymous "*T" block definition
+        internal override void OnAppended() { if (btr == 0 && db.BlockTable is BlockTable t) { var r = new BlockTableRecord { name = "*T" + handle }; t.Add(r); btr = r.handle; } }
         public new RowsCollection Rows => rows;
         public new ColumnsCollection Columns => cols;
         public int NumRows => rows.Count;
@@ -468,6 +470,8 @@ namespace Teigha.DatabaseServices
             Name = name; var dict = (DBDictionary)db.TableStyleDictionaryId.GetObject(OpenMode.ForWrite);
             var id = dict.SetAt(name, this); db.TransactionManager.TopTransaction?.AddNewlyCreatedDBObject(this, true); return id;
         }
+        // a copy owns its row formats: setters on the copy leave the source unchanged
+        public override object Clone() { var c = (TableStyle)base.Clone(); foreach (var kv in roles) c.roles[kv.Key] = kv.Value.Copy(); return c; }
     }
 
     public class LinkedData : DBObject { public string Name { get; set; } = ""; public string Description { get; set; } = ""; }

@@ -8,7 +8,7 @@ using Teigha.Runtime;
 namespace Teigha.DatabaseServices
 {
     using Exception = Teigha.Runtime.Exception;
-    public enum AnnotativeStates { NotApplicable = 0, False = 1, True = 2 }
+    public enum AnnotativeStates { True = 0, False = 1, NotApplicable = 2 }
     public partial class DBObject : RXObject
     {
         internal Database db; internal long handle, owner, xdict; internal bool erased, writeEnabled, isNew;

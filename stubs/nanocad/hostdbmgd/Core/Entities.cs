@@ -17,9 +17,10 @@ namespace Teigha.DatabaseServices
         internal LineWeight lineWeight = LineWeight.ByLayer; internal double ltScale = 1; internal bool visible = true; internal Transparency transparency = new Transparency(TransparencyMethod.ByLayer);
         internal long material, plotStyle;
         public string Layer { get => layer; set { if (db != null && !db.LayerTable.Has(value)) throw new Exception(ErrorStatus.KeyNotFound, value); W(); layer = db?.LayerTable.Get(value).Peek() is SymbolTableRecord r ? r.name : value; } }
-        public ObjectId LayerId { get => db?.LayerTable.Get(layer) ?? ObjectId.Null; set { W(); layer = (value.Peek() as LayerTableRecord)?.name ?? throw new Exception(ErrorStatus.InvalidInput); } }
+        public ObjectId LayerId { get => (db ?? home)?.LayerTable.Get(layer) ?? ObjectId.Null; set { W(); layer = (value.Peek() as LayerTableRecord)?.name ?? throw new Exception(ErrorStatus.InvalidInput); home = value.Db; } }
+        [NonSerialized] internal Database home; // an entity not yet in a drawing resolves its layer and linetype in the drawing they came from
         public string Linetype { get => linetype; set { if (db != null && !db.LinetypeTable.Has(value)) throw new Exception(ErrorStatus.KeyNotFound, value); W(); linetype = value; } }
-        public ObjectId LinetypeId { get => db?.LinetypeTable.Get(linetype) ?? ObjectId.Null; set { W(); linetype = (value.Peek() as LinetypeTableRecord)?.name ?? throw new Exception(ErrorStatus.InvalidInput); } }
+        public ObjectId LinetypeId { get => (db ?? home)?.LinetypeTable.Get(linetype) ?? ObjectId.Null; set { W(); linetype = (value.Peek() as LinetypeTableRecord)?.name ?? throw new Exception(ErrorStatus.InvalidInput); home = value.Db; } }
         public Color Color { get => color; set { W(); color = value ?? Color.FromColorIndex(ColorMethod.ByLayer, 256); } }
         public int ColorIndex { get => color.ColorIndex; set { W(); color = Color.FromColorIndex(value == 256 ? ColorMethod.ByLayer : value == 0 ? ColorMethod.ByBlock : ColorMethod.ByAci, (short)value); } }
         public Color EntityColor => color;
@@ -139,8 +140,8 @@ namespace Teigha.DatabaseServices
     public partial class BlockReference : Entity
     {
         internal long btr; internal List<long> attrs = new();
-        public BlockReference() { }
-        public BlockReference(Point3d position, ObjectId blockTableRecord) { Position = position; btr = blockTableRecord.H; }
+        public BlockReference() { Annotative = AnnotativeStates.False; }
+        public BlockReference(Point3d position, ObjectId blockTableRecord) : this() { Position = position; btr = blockTableRecord.H; }
         public Point3d Position { get; set; }
         public double Rotation { get; set; }
         public Scale3d ScaleFactors { get; set; } = new Scale3d(1);

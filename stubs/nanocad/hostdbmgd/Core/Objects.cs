@@ -128,7 +128,10 @@ namespace Teigha.DatabaseServices
             if (i >= 0) { var old = db.Find(items[i].Value); if (old != null && old != o && !old.erased) old.Erase(); items[i] = new(key, o.handle); } else items.Add(new(key, o.handle));
             return id;
         }
-        public void SetName(string oldKey, string newKey) { if (Contains(newKey)) throw new Exception(ErrorStatus.DuplicateKey); W(); int i = items.FindIndex(kv => string.Equals(kv.Key, oldKey, StringComparison.OrdinalIgnoreCase)); if (i < 0) throw new Exception(ErrorStatus.KeyNotFound); items[i] = new(newKey, items[i].Value); }
+        public void SetName(string oldKey, string newKey) { if (Contains(newKey)) throw new Exception(ErrorStatus.DuplicateKey); W(); int i = items.FindIndex(kv => string.Equals(kv.Key, oldKey, StringComparison.OrdinalIgnoreCase)); if (i < 0) throw new Exception(ErrorStatus.KeyNotFound); items[i] = new(newKey, items[i].Value); Named(items[i].Value, newKey); }
+        // a style kept in a dictionary is named by its key
+        void Named(long h, string key) { var o = db.Find(h); if (o is TableStyle || o is MLeaderStyle) o.W(); if (o is TableStyle t) t.Name = key; else if (o is MLeaderStyle m) m.Name = key; }
+        internal void Rekey(long h, string key) { int i = items.FindIndex(kv => kv.Value == h); if (i >= 0 && items[i].Key != key) { W(); items[i] = new(key, h); } }
         public ObjectId Remove(string key) { var id = GetAt(key); W(); items.RemoveAll(kv => kv.Value == id.H); return id; }
         public void Remove(ObjectId id) { W(); if (items.RemoveAll(kv => kv.Value == id.H) == 0) throw new Exception(ErrorStatus.KeyNotFound); }
         internal override void Adopt(DBObject c) { }

@@ -104,7 +104,8 @@ namespace Teigha.DatabaseServices
         public Transparency Transparency { get; set; } = new Transparency((byte)255);
         public ObjectId MaterialId { get; set; }
         public ObjectId PlotStyleNameId { get; set; }
-        public ObjectId LinetypeObjectId { get => linetype == 0 || db == null ? (db?.LinetypeTable.Get("Continuous") ?? ObjectId.Null) : new ObjectId(db, linetype); set => linetype = value.IsNull ? 0 : value.H; }
+        public ObjectId LinetypeObjectId { get => linetype == 0 || (db ?? linetypeDb) == null ? (db?.LinetypeTable.Get("Continuous") ?? ObjectId.Null) : new ObjectId(db ?? linetypeDb, linetype); set { linetype = value.IsNull ? 0 : value.H; linetypeDb = value.Db; } }
+        [NonSerialized] internal Database linetypeDb; // a record not yet in a drawing keeps the drawing of its linetype
     }
     public class LinetypeTableRecord : SymbolTableRecord
     {
@@ -120,7 +121,7 @@ namespace Teigha.DatabaseServices
         public int ShapeNumberAt(int i) => shapes[i];
         public Vector2d ShapeOffsetAt(int i) => new Vector2d(0, 0);
         public double ShapeRotationAt(int i) => 0;
-        public double ShapeScaleAt(int i) => 1;
+        public double ShapeScaleAt(int i) => 0;
         public bool ShapeIsUcsOrientedAt(int i) => false;
         public ObjectId ShapeStyleAt(int i) => ObjectId.Null;
     }

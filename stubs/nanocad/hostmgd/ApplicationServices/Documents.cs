@@ -108,6 +108,8 @@ public sealed class Document
         database.ObjectModified += (_, _) => Modified = true;
         database.ObjectErased += (_, _) => Modified = true;
         database.SaveComplete += (_, _) => Modified = false;
+        // Header variables of an open drawing (CTAB, TILEMODE, INSUNITS...) are host system variables too.
+        database.SystemVariableChanged += (_, e) => Application.OnSystemVariableChanged(e.Name);
     }
 
     public Database Database { get; }
