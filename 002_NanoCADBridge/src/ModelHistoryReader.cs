@@ -190,7 +190,7 @@ internal static class ModelHistoryReader
                     // Any row with a problem marks the whole part as not current, which also
                     // disables its edit routes below.
                     if (nativeFeatureProblem != null) currentContents = false;
-                    rows.Add(new { id = nodeId.ToString(), type = nodeId.QueryObjectType()?.FullName ?? "Unknown", name = (string?)null, status = (string?)null, suppressed = (bool?)null, host_part_id = (string?)null, order_object_before = (string?)null, dependencies = Array.Empty<string>(), feature = nativeDetails, feature_problem = nativeFeatureProblem });
+                    rows.Add(new { mc_id = nodeId.ToString(), runtime_type = nodeId.QueryObjectType()?.FullName ?? "Unknown", name = (string?)null, status = (string?)null, suppressed = (bool?)null, host_solid_id = (string?)null, native_order_before_id = (string?)null, dependencies = Array.Empty<string>(), parameters = nativeDetails, detail_unavailable_reason = nativeFeatureProblem });
                     byteBudget.Add(rows[^1]);
                     continue;
                 }
@@ -234,7 +234,7 @@ internal static class ModelHistoryReader
                     feature = ModelProfileLifecycleState340.Read(editableProfile, part, state, transaction, Poll);
                 var extrusion = nodeId.GetObjectOfType<Mc3d.ExtrudeFeature>();
                 if (feature is null && extrusion is not null)
-                    feature = new { kind = "extrusion", profile_id = Id(extrusion.ProfileID), operation = extrusion.PartOperation.ToString(), extent = extrusion.Extent.ToString(), profile_rebind = includeProfileEditing ? ModelProfileRebindReader349.Describe(extrusion) : null, order_object_before = Id(extrusion.OrderObjBefore), extent_editing = ModelExtrusionExtentEditor.Read(extrusion), direction = extrusion.Direction.ToString(), distance = Finite(extrusion.Distance), angle = Finite(extrusion.Angle), extent2 = extrusion.Extent2.ToString(), distance2 = Finite(extrusion.Distance2), angle2 = Finite(extrusion.Angle2), distance_parameter_id = Id(extrusion.DistanceParamVarID), taper_angle_parameter_id = Id(extrusion.TaperAngleParamVarID), distance2_parameter_id = Id(extrusion.Distance2ParamVarID), taper_angle2_parameter_id = Id(extrusion.TaperAngle2ParamVarID), length_unit = "drawing_units", angle_unit = "radians" };
+                    feature = new { kind = "extrusion", profile_id = Id(extrusion.ProfileID), part_operation = extrusion.PartOperation.ToString(), extent = extrusion.Extent.ToString(), profile_rebind = includeProfileEditing ? ModelProfileRebindReader349.Describe(extrusion) : null, order_object_before = Id(extrusion.OrderObjBefore), extent_editing = ModelExtrusionExtentEditor.Read(extrusion), direction = extrusion.Direction.ToString(), distance = Finite(extrusion.Distance), taper_angle = Finite(extrusion.Angle), extent2 = extrusion.Extent2.ToString(), distance2 = Finite(extrusion.Distance2), taper_angle2 = Finite(extrusion.Angle2), distance_variable_id = Id(extrusion.DistanceParamVarID), taper_angle_variable_id = Id(extrusion.TaperAngleParamVarID), distance2_variable_id = Id(extrusion.Distance2ParamVarID), taper_angle2_variable_id = Id(extrusion.TaperAngle2ParamVarID), distance_unit = "drawing_units", angle_unit = "radians" };
                 else if (feature is null)
                 {
                     var revolution = nodeId.GetObjectOfType<Mc3d.RevolveFeature>();
@@ -297,7 +297,7 @@ internal static class ModelHistoryReader
                             suppression_witness_complete = suppressionWitnessComplete };
                     }
                     else if (revolution is not null)
-                        feature = new { kind = "revolution", profile_id = Id(revolution.ProfileID), axis_id = Id(revolution.Axis.ID), operation = revolution.PartOperation.ToString(), is_full = revolution.IsFull, extent = revolution.Extent.ToString(), extent2 = revolution.Extent2.ToString(), termination = ModelRevolutionTerminationReader377.Read(revolution), direction = revolution.Direction.ToString(), angle = Finite(revolution.Angle), angle2 = Finite(revolution.Angle2), angle_unit = "radians", angle_parameter_id = Id(revolution.RotationAngleParamVarID), angle2_parameter_id = Id(revolution.RotationAngle2ParamVarID) };
+                        feature = new { kind = "revolution", profile_id = Id(revolution.ProfileID), axis_object_id = Id(revolution.Axis.ID), part_operation = revolution.PartOperation.ToString(), is_full = revolution.IsFull, extent = revolution.Extent.ToString(), extent2 = revolution.Extent2.ToString(), termination = ModelRevolutionTerminationReader377.Read(revolution), direction = revolution.Direction.ToString(), angle = Finite(revolution.Angle), angle2 = Finite(revolution.Angle2), angle_unit = "radians", angle_variable_id = Id(revolution.RotationAngleParamVarID), angle2_variable_id = Id(revolution.RotationAngle2ParamVarID) };
                     else if (projection is not null)
                         feature = new { kind = "projection", subject_id = Id(projection.SrcObjectID), host_sketch_id = Id(projection.HostSketchID), target_sketch_id = Id(projection.PlanarObjectID) };
                     else
@@ -308,7 +308,7 @@ internal static class ModelHistoryReader
                 var problem = native.Failures.TryGetValue(nodeId.ToString(), out var detailFailure) ? detailFailure : null;
                 problem ??= focus?.DependencyProblem(nodeId.ToString());
                 if (problem is not null) currentContents = false;
-                rows.Add(new { id = nodeId.ToString(), type = nodeId.QueryObjectType()?.FullName ?? node.GetType().FullName, name = Limit(node.Name), status = node.Status.ToString(), suppressed = node.IsSuppressed, host_part_id = Id(node.HostSolidID), order_object_before = Id(node.OrderObjBefore), dependencies, feature, feature_problem = problem });
+                rows.Add(new { mc_id = nodeId.ToString(), runtime_type = nodeId.QueryObjectType()?.FullName ?? node.GetType().FullName, name = Limit(node.Name), status = node.Status.ToString(), suppressed = node.IsSuppressed, host_solid_id = Id(node.HostSolidID), native_order_before_id = Id(node.OrderObjBefore), dependencies, parameters = feature, detail_unavailable_reason = problem });
                 byteBudget.Add(rows[^1]);
             }
             var partDbId = CadStructureWriter.Find(state.Document.Database, handle);
@@ -317,9 +317,9 @@ internal static class ModelHistoryReader
             var partIdentity = CadModelBodyNames.Inspect(partEntity, transaction, rawInventoryReference,
                 CadModelBodyNames.ReadPartName(part), CadModelBodyNames.ReadTreeName(part),
                 CadModelBodyNames.IsAlienSolid(part), Poll);
-            var renderedPart = new { entity = rawInventoryReference, host_part_id = partId.ToString(), current_document_id = document.ID.ToString(), part_name = partIdentity.Name, part_identity_source = partIdentity.Source,
-                mcad_part_name = partIdentity.Part, native_part_name = partIdentity.Native,
-                part_identity_group = partIdentity.Group, part_identity_ambiguous_part_name = partIdentity.AmbiguousGroup, head_id = Id(part.LastPartItemID), current_contents = currentContents, notices = rows, route_status = ModelEditRoutes.Describe(rows, partId.ToString(), currentContents && focus is null, editableDrawingViewSketchIds) };
+            var renderedPart = new { @ref = rawInventoryReference, mc_id = partId.ToString(), mc_document_id = document.ID.ToString(), body_name = partIdentity.Name, body_name_source = partIdentity.Source,
+                part_name = partIdentity.Part, native_tree_name = partIdentity.Native,
+                body_name_group = partIdentity.Group, body_name_group_ambiguous = partIdentity.AmbiguousGroup, last_item_id = Id(part.LastPartItemID), complete = currentContents, nodes = rows, edit_routes = ModelEditRoutes.Describe(rows, partId.ToString(), currentContents && focus is null, editableDrawingViewSketchIds) };
             if (focus is null)
             {
                 rendered.Add(renderedPart);
@@ -401,28 +401,28 @@ internal static class ModelHistoryReader
         if (modelProfiles is null && modelSketches is null && modelProfileElements is null && modelProfileRegions is null && modelDatumPlanes is null && modelExtrusionExtents is null &&
             modelDatumPlaneRevisions is null && modelFeatureDeletions is null && modelSketcherConstraintParameters is null)
         {
-            var baseline = new { revision_scope = "bridge_document_revision_no_persistent_face_identity", history_scope = historyScope, parts = rendered };
+            var baseline = new { identity_scope = "bridge_document_revision_no_persistent_face_identity", graph_scope = historyScope, items = rendered };
             return includeProfileEditing
                 ? new ModelSketchConstraintObservation353.HistoryOutcome(baseline, historyNotices.ToArray())
                 : baseline;
         }
         var revision = new
         {
-            revision_scope = "bridge_document_revision_no_persistent_face_identity",
-            history_scope = historyScope,
-            parts = rendered,
-            model_sketch_inventory = modelSketches?.Inventory,
-            model_sketches = modelSketches?.Sketches ?? Array.Empty<ModelSketchRead362>(),
-            model_profile_inventory = modelProfiles?.Inventory,
-            model_profiles = modelProfiles?.Profiles ?? Array.Empty<ModelProfileRead340>(),
-            model_profile_regions = modelProfileRegions ?? Array.Empty<ModelProfileRegionsRead350>(),
-            model_profile_elements = modelProfileElements ?? Array.Empty<ModelProfileElementsRead358>(),
-            model_extrusion_extents = modelExtrusionExtents ?? Array.Empty<ModelExtrusionExtentsRead351>(),
-            model_datum_plane_inventory = modelDatumPlanes?.Inventory,
-            model_datum_planes = modelDatumPlanes?.Planes ?? Array.Empty<ModelDatumPlaneRead353>(),
-            model_datum_plane_revisions = modelDatumPlaneRevisions ?? Array.Empty<ModelDatumPlaneRevisionRead354>(),
-            model_feature_deletions = modelFeatureDeletions ?? Array.Empty<ModelFeatureDeletionRead378>(),
-            model_sketcher_constraint_parameters = modelSketcherConstraintParameters ?? Array.Empty<ModelSketchConstraintParameterRead379>()
+            identity_scope = "bridge_document_revision_no_persistent_face_identity",
+            graph_scope = historyScope,
+            items = rendered,
+            document_sketch_inventory = modelSketches?.Inventory,
+            document_sketches = modelSketches?.Sketches ?? Array.Empty<ModelSketchRead362>(),
+            document_profile_inventory = modelProfiles?.Inventory,
+            document_profiles = modelProfiles?.Profiles ?? Array.Empty<ModelProfileRead340>(),
+            profile_regions = modelProfileRegions ?? Array.Empty<ModelProfileRegionsRead350>(),
+            profile_elements = modelProfileElements ?? Array.Empty<ModelProfileElementsRead358>(),
+            extrusion_extents = modelExtrusionExtents ?? Array.Empty<ModelExtrusionExtentsRead351>(),
+            document_datum_plane_inventory = modelDatumPlanes?.Inventory,
+            datum_planes = modelDatumPlanes?.Planes ?? Array.Empty<ModelDatumPlaneRead353>(),
+            datum_plane_revisions = modelDatumPlaneRevisions ?? Array.Empty<ModelDatumPlaneRevisionRead354>(),
+            feature_deletions = modelFeatureDeletions ?? Array.Empty<ModelFeatureDeletionRead378>(),
+            sketch_constraint_parameter_edits = modelSketcherConstraintParameters ?? Array.Empty<ModelSketchConstraintParameterRead379>()
         };
         var baseWarnings = ModelSketchConstraintObservation353.Warnings(
             (modelExtrusionExtents ?? Array.Empty<ModelExtrusionExtentsRead351>())
