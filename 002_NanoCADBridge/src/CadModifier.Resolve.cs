@@ -45,7 +45,7 @@ internal static partial class CadModifier
                     throw new DomainException("OBJECT_NOT_FOUND", "A referenced entity is not a live entity of the active drawing.", false, new { operation_index = index, handle });
                 sources.Add(handle, id);
                 if (PointCloudDiscovery.IsInsertion(id)) pointClouds.Add(handle);
-                else if (entity is BlockReference block) blocks.Add(handle, CadBlockMover.Resolve(block, db, tr, model, cancel));
+                else if (entity is BlockReference block && entity is not Table) blocks.Add(handle, CadBlockMover.Resolve(block, db, tr, model, cancel));
                 else if (entity is Solid3d solid) groups.Capture(solid, tr, cancel);
             }
             if (operation is PropertiesSpec change)

@@ -100,13 +100,13 @@ internal static class DimensionGeometryReader
         dimension = (Dimension)binding.Value;
         return dimension switch
         {
-            AlignedDimension value => new { x_line1 = Point(value.XLine1Point), x_line2 = Point(value.XLine2Point), dimension_line = Point(value.DimLinePoint) },
-            RotatedDimension value => new { x_line1 = Point(value.XLine1Point), x_line2 = Point(value.XLine2Point), dimension_line = Point(value.DimLinePoint), rotation = Number(value.Rotation) },
-            RadialDimension value => new { center = Point(value.Center), chord = Point(value.ChordPoint), leader_length = Number(value.LeaderLength) },
-            DiametricDimension value => new { chord = Point(value.ChordPoint), far_chord = Point(value.FarChordPoint), leader_length = Number(value.LeaderLength) },
-            LineAngularDimension2 value => new { x_line1_start = Point(value.XLine1Start), x_line1_end = Point(value.XLine1End), x_line2_start = Point(value.XLine2Start), x_line2_end = Point(value.XLine2End), arc = Point(value.ArcPoint) },
-            Point3AngularDimension value => new { center = Point(value.CenterPoint), x_line1 = Point(value.XLine1Point), x_line2 = Point(value.XLine2Point), arc = Point(value.ArcPoint) },
-            OrdinateDimension value => new { origin = Point(value.Origin), feature = Point(value.DefiningPoint), leader_end = Point(value.LeaderEndPoint), responds_to_x = value.UsingXAxis },
+            AlignedDimension value => new { xline1_point = Point(value.XLine1Point), xline2_point = Point(value.XLine2Point), dimline_point = Point(value.DimLinePoint) },
+            RotatedDimension value => new { xline1_point = Point(value.XLine1Point), xline2_point = Point(value.XLine2Point), dimline_point = Point(value.DimLinePoint), rotation = Number(value.Rotation) },
+            RadialDimension value => new { center = Point(value.Center), chord_point = Point(value.ChordPoint), leader_length = Number(value.LeaderLength) },
+            DiametricDimension value => new { chord_point = Point(value.ChordPoint), far_chord_point = Point(value.FarChordPoint), leader_length = Number(value.LeaderLength) },
+            LineAngularDimension2 value => new { xline1_start = Point(value.XLine1Start), xline1_end = Point(value.XLine1End), xline2_start = Point(value.XLine2Start), xline2_end = Point(value.XLine2End), arc_point = Point(value.ArcPoint) },
+            Point3AngularDimension value => new { center_point = Point(value.CenterPoint), xline1_point = Point(value.XLine1Point), xline2_point = Point(value.XLine2Point), arc_point = Point(value.ArcPoint) },
+            OrdinateDimension value => new { origin = Point(value.Origin), defining_point = Point(value.DefiningPoint), leader_end_point = Point(value.LeaderEndPoint), using_x_axis = value.UsingXAxis },
             _ when CadExtendedDimensions356.Supported(dimension.GetType()) => CadExtendedDimensions356.Definition(dimension),
             _ => throw new NanoCAD.Contracts.DomainException("UNSUPPORTED_ENTITY_TYPE", "Unsupported native dimension subtype.", false, CadNativeDimensionBinding357.NativeDetails(dimension))
         };
