@@ -71,7 +71,7 @@ namespace Multicad
         public override int GetHashCode() => Guid.GetHashCode();
         public static bool operator ==(McObjectId a, McObjectId b) => a.Guid == b.Guid;
         public static bool operator !=(McObjectId a, McObjectId b) => a.Guid != b.Guid;
-        public override string ToString() => Guid.ToString("B");
+        public override string ToString() => Guid.ToString("B").ToUpperInvariant();
     }
 
     /// <summary>Key of a face/edge/vertex that stays valid across rebuilds (marker and kind).</summary>
