@@ -16,7 +16,7 @@ namespace Teigha.DatabaseServices
     public enum CellMargins { Top = 1, Left = 2, Bottom = 4, Right = 8, HorizontalSpacing = 16, VerticalSpacing = 32 }
     [Flags] public enum GridLineType { InvalidGridLine = 0, HorizontalTop = 1, HorizontalInside = 2, HorizontalBottom = 4, VerticalLeft = 8, VerticalInside = 16, VerticalRight = 32, AllGridLines = 63 }
     public enum GridLineStyle { Single = 1, Double = 2 }
-    public enum DataType { Unknown = 0, Long = 1, Double = 2, String = 4, Date = 8, Point = 16, Point3d = 32, ObjectId = 64, Buffer = 128, ResultBuffer = 256, General = 512, CharString = 1024 }
+    public enum DataType { Unknown = 0, Long = 1, Double = 2, String = 4, Date = 8, Point = 16, Point3d = 32, ObjectId = 64, Buffer = 128, ResultBuffer = 256, General = 512, CharString = String }
     public enum UnitType { Unitless = 0, Distance = 1, Angle = 2, Area = 4, Volume = 8, Currency = 16, Percentage = 32 }
     [Flags] public enum CellStates { None = 0, ContentLocked = 1, ContentReadOnly = 2, Linked = 4, ContentModifiedAfterUpdate = 8, FormatLocked = 16, FormatReadOnly = 32, FormatModifiedAfterUpdate = 64 }
     public enum FormatOption { None = 0, ForEditing = 1, ForExpression = 2, UseMaximumPrecision = 4, IgnoreMtextFormat = 8 }
