@@ -88,7 +88,7 @@ internal sealed class CadReader
                 "query_objects" or "get_selection" => ReadPage(request.operation, args, state, transaction, modelId, cancellationToken),
                 "inspect_objects" => Inspect(args, state, transaction, modelId, cancellationToken),
                 "analyze_geometry" => GeometryAnalyzer.Read(GeometryAnalysisValidation.Parse(request.arguments), state, transaction, modelId, _instance, cancellationToken),
-                "inspect_model_history" => ModelHistoryReader.Read(args, state, transaction, modelId, _instance, cancellationToken),
+                "inspect_model_history" => ModelHistoryReader.Read(args, state, transaction, modelId, _instance, cancellationToken, includeProfileEditing: true),
                 "get_model_variables" => ModelVariablesReader.Read(args, state, transaction, modelId, _instance, cancellationToken),
                 "inspect_sketch_constraints" => SketchConstraintsReader.Read(args, state, transaction, modelId, _instance, cancellationToken),
                 "inspect_constraints" => DocumentConstraintsReader.Read(args, state, transaction, modelId, _instance, cancellationToken),

@@ -43,11 +43,11 @@ internal static class SketchGeometryReader
 
             var transform = new
             {
-                originWorld = Point(origin),
-                xAxisWorldDirection = Vector(xWorld),
-                yAxisWorldDirection = Vector(yWorld),
-                zAxisWorldDirection = Vector(new Vector3d(cross.X / magnitude, cross.Y / magnitude, cross.Z / magnitude)),
-                unitConversion = "native_sketch_coordinates_to_WCS_steps_not_assumed_unit_axes"
+                origin_wcs = Point(origin),
+                x_step_wcs = Vector(xWorld),
+                y_step_wcs = Vector(yWorld),
+                plane_normal_wcs = Vector(new Vector3d(cross.X / magnitude, cross.Y / magnitude, cross.Z / magnitude)),
+                unit_conversion = "native_sketch_coordinates_to_WCS_steps_not_assumed_unit_axes"
             };
 
             budget();
@@ -110,28 +110,28 @@ internal static class SketchGeometryReader
                         // Account as a growing polyline subtree. Charging only the
                         // final entity would omit inventory accumulated by the
                         // nested segment list and by earlier polyline entities.
-                        var accounted = new { segmentIndex, segmentType = type.ToString(), status = segmentValue is null ? "unsupported_geometry" : "read", value = segmentValue, statusReason = segmentValue is null ? "native_segment_type_not_yet_serialized" : (string?)null };
+                        var accounted = new { index = segmentIndex, native_segment_type = type.ToString(), status = segmentValue is null ? "unsupported_geometry" : "read", geometry = segmentValue, unavailable_reason = segmentValue is null ? "native_segment_type_not_yet_serialized" : (string?)null };
                         inventory?.Add(accounted);
                         serialized.Add(accounted);
                     }
                     // One unsupported segment marks both the polyline and the whole sketch
                     // incomplete, while the other segments are still returned.
                     if (!polylineComplete) complete = false;
-                    value = new { primitive = "polyline", closed = polyline.IsClosed(), segments = serialized, complete = polylineComplete, segmentGeometryOrderSemantics = "geometry_order_only_not_constraint_subentity_identity" };
+                    value = new { kind = "polyline", closed = polyline.IsClosed(), segments = serialized, geometry_details_complete = polylineComplete, segment_geometry_order_semantics = "geometry_order_only_not_constraint_subentity_identity" };
                 }
                 // Unknown geometry types and null values are kept as unsupported entries instead
                 // of being skipped, so the entity list stays aligned with the native keys.
                 if (value is null) complete = false;
-                var entity = new { entityId = pair.Key.ToString(), nativeGeometryType = pair.Value?.GetType().FullName, entityGeometryKind = pair.Value?.GeometryType.ToString(), status = value is null ? "unsupported_geometry" : "read", value, statusReason = value is null ? "native_geometry_type_not_yet_serialized" : null };
+                var entity = new { element_id = pair.Key.ToString(), native_geometry_type = pair.Value?.GetType().FullName, geometry_type = pair.Value?.GeometryType.ToString(), status = value is null ? "unsupported_geometry" : "read", geometry = value, unavailable_reason = value is null ? "native_geometry_type_not_yet_serialized" : null };
                 account?.Invoke(entity);
                 entities.Add(entity);
             }
 
             return new
             {
-                kind = "sketch", sketchId = sketch.ID.ToString(), coordinateSystem = "WCS", units = "drawing_units",
-                sketchToWorldTransform = transform, revision = "bridge_document_revision", complete, entities,
-                operationType = "not_read_or_evaluated"
+                kind = "sketch", sketch_id = sketch.ID.ToString(), coordinate_system = "WCS", units = "drawing_units",
+                frame = transform, revision = "bridge_document_revision", geometry_details_complete = complete, elements = entities,
+                operation_type = "not_read_or_evaluated"
             };
         }
         finally
@@ -146,8 +146,8 @@ internal static class SketchGeometryReader
         }
     }
 
-    internal static object Line(LineSeg3d line) => new { primitive = "line", start = Point(line.StartPoint), end = Point(line.EndPoint) };
-    internal static object Arc(CircArc3d arc) => new { primitive = "circular_arc", center = Point(arc.Center), radius = Finite(arc.Radius), normal = Vector(arc.Normal), reference = Vector(arc.RefVector), startAngle = Finite(arc.StartAng), endAngle = Finite(arc.EndAng), angleUnit = "radians" };
+    internal static object Line(LineSeg3d line) => new { kind = "line", start = Point(line.StartPoint), end = Point(line.EndPoint) };
+    internal static object Arc(CircArc3d arc) => new { kind = "circular_arc", center = Point(arc.Center), radius = Finite(arc.Radius), normal = Vector(arc.Normal), reference_direction = Vector(arc.RefVector), start_angle = Finite(arc.StartAng), end_angle = Finite(arc.EndAng), angle_unit = "radians" };
 
     private static double Finite(double value)
     {

@@ -62,11 +62,14 @@ public class InstallerTests
     });
 
     [Fact]
-    public void Gui_install_copies_the_server_into_the_user_folder() => InTemp(temp =>
+    public void Gui_install_copies_the_server_and_the_bridge_into_the_user_folder() => InTemp(temp =>
     {
         var data = Path.Combine(temp, "data");
         Assert.Equal(0, Run(Installer(), data));
         Assert.True(File.Exists(Path.Combine(data, "NanoCADMcp", "server", "NanoCAD.McpServer.dll")));
+        var bridge = Path.Combine(data, "NanoCADMcp", "bridge", "NanoCADBridge.dll");
+        Assert.True(File.Exists(bridge));
+        Assert.Equal(bridge, File.ReadAllText(Path.Combine(data, "NanoCADMcp", "bridge.txt")).Trim());
     });
 
     [Fact]

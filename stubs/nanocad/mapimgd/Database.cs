@@ -163,7 +163,8 @@ namespace Multicad.DatabaseServices
 
     public static class McObjectManager
     {
-        public static bool Add2Document(McDbObject obj) => Add2Document(obj, McDocument.ActiveDocument);
+        // The current document is the active sheet (the model sheet in model space).
+        public static bool Add2Document(McDbObject obj) => Add2Document(obj, McDocumentsManager.GetActiveSheet());
         /// <summary>Puts the object in the document: it gets a Teigha entity (with a handle) in the document's space.</summary>
         public static bool Add2Document(McDbObject obj, McDocument document)
         {

@@ -121,15 +121,21 @@ namespace Multicad.Mc3D
         internal override void OnErased() { foreach (var d in GetDependent()) if (d.GetObject() is HistoryItem h && h.HostSolidID == HostSolidID) h.Erase(); var s = Solid; if (s != null) { if (s.end == ID) s.end = McObjectId.Null; s.items.Remove(ID); s.Refresh(); } }
         internal override McObjectId HostFeatureOrParent => HostSolidID;
         // Objects this item holds (sources of a pattern, sections of a loft, members of a view).
-        public bool AddObject(McObjectId id, bool update = true) { if (id.IsNull || objects.Contains(id)) return false; objects.Add(id); dependsOn.Add(id); if (update) Changed(); return true; }
-        public bool ContainsObject(McObjectId id) => objects.Contains(id);
+        public bool AddObject(McObjectId id, bool update = true)
+        {
+            // A sketch takes a drawing curve in as one of its members.
+            if (this is PlanarSketch sk && id.GetObject() is Multicad.DatabaseServices.StandardObjects.DbEntity curve && curve.Geometry is { } g) { if (sk.items.Any(x => x.Id == id)) return false; sk.Put(id, g); return true; }
+            if (id.IsNull || objects.Contains(id)) return false; objects.Add(id); dependsOn.Add(id); if (update) Changed(); return true;
+        }
+        public bool ContainsObject(McObjectId id) => objects.Contains(id) || this is PlanarSketch sk && sk.items.Any(x => x.Id == id);
         public bool Clear(bool update = true) { foreach (var o in objects) dependsOn.Remove(o); objects.Clear(); OnClear(); if (update) Changed(); return true; }
         internal virtual void OnClear() { }
         public virtual bool IsEmpty => objects.Count == 0;
         public int SourceItemsCount => objects.Count;
         public bool HasSubFeatureItems => objects.Any(o => o.GetObject() is FeatureEntity);
         public McObjectId GetSourceItemFeature(int index) => index >= 0 && index < objects.Count ? objects[index] : McObjectId.Null;
-        public List<McObjectId> GetContainingObjects(bool includeReferences = false, bool includeExternalReferences = false, bool includeReferencesOrigins = false) => ((this as PlanarSketch)?.items.Select(x => x.Id) ?? Enumerable.Empty<McObjectId>()).Concat(objects).Distinct().ToList();
+        // A sketch's own members with the first flag, its projections of other objects with the second (the stand-in keeps no construction helpers).
+        public List<McObjectId> GetContainingObjects(bool includeReferences = false, bool includeExternalReferences = false, bool includeReferencesOrigins = false) => ((this as PlanarSketch)?.items.Select(x => x.Id).Where(i => i.GetObject() is ProjectionSketchEnt ? includeExternalReferences : includeReferences) ?? Enumerable.Empty<McObjectId>()).Concat(objects).Distinct().ToList();
         // Sections (loft) and guide rails / path (sweep, loft).
         internal readonly List<McObjectId> sections = new(); internal readonly List<McGeomParam> rails = new(), path = new();
         public int SectionsCount => sections.Count;
@@ -161,7 +167,7 @@ namespace Multicad.Mc3D
         public bool IsValidVarValForObject(McObjectId variable, double value) => double.IsFinite(value) && value > 0;
         public bool ApplyConstraints(bool all = true) => true;
         public EntityGeometry GetItemGeometry(McObjectId item, bool useTransform = false) => Service.GetFEVGeometry(item);
-        public Dictionary<McObjectId, EntityGeometry> GetAllItemsGeometry(bool useTransform = false) => GetContainingObjects().ToDictionary(o => o, o => Service.GetFEVGeometry(o));
+        public Dictionary<McObjectId, EntityGeometry> GetAllItemsGeometry(bool useTransform = false) => GetContainingObjects(true, true).ToDictionary(o => o, o => Service.GetFEVGeometry(o));
         public List<LocationLoops> GetContours(bool all = true) => (this as SketchProfile)?.Loops() ?? new();
         public List<McGeomParam> GetDefinitionParams() => definition.ToList();
         internal readonly List<McGeomParam> definition = new();
@@ -511,9 +517,12 @@ namespace Multicad.Mc3D
         internal override void OnErased() { foreach (var i in items.ToList()) (i.GetObject() as HistoryItem)?.Erase(); }
         T Add<T>(T item) where T : HistoryItem
         {
-            item.HostSolidID = ID; var at = end.IsNull ? items.Count : items.IndexOf(end) + 1; items.Insert(at, item.ID); if (!end.IsNull) end = item.ID;
+            // A standalone sketch and its profile that the feature consumes join the part just before it.
+            if (item.ProfileID.GetObject() is SketchProfile sp && sp.HostSolidID.IsNull) { if (sp.Sketch is { } sk && sk.HostSolidID.IsNull) Adopt(sk); Adopt(sp); }
+            Adopt(item);
             if (!DocumentID.IsNull) McObjectManager.Add2Document(item, Document); Refresh(); return item;
         }
+        void Adopt(HistoryItem item) { item.HostSolidID = ID; var at = end.IsNull ? items.Count : items.IndexOf(end) + 1; items.Insert(at, item.ID); if (!end.IsNull) end = item.ID; }
         public PlanarSketch AddPlanarSketch() => Add(new PlanarSketch());
         public ExtrudeFeature AddExtrudeFeature(McObjectId profile, double distance, double distance2, FeatureExtentDirection direction)
             => Add(new ExtrudeFeature { ProfileID = profile, Distance = distance, Distance2 = distance2, Direction = direction, PartOperation = items.Any(i => i.GetObject() is FeatureEntity f && f is not CoordSysObject) ? PartFeatureOperation.Join : PartFeatureOperation.New });

@@ -24,7 +24,6 @@ public static class Program
             var path = Path.Combine(bin, name.Name + ".dll");
             return File.Exists(path) ? context.LoadFromAssemblyPath(path) : null;
         };
-        if (Environment.GetEnvironmentVariable("NCAD_TRACE") != null) AppDomain.CurrentDomain.FirstChanceException += (_, e) => { if (e.Exception is System.Collections.Generic.KeyNotFoundException or NullReferenceException or InvalidCastException || e.Exception.GetType().Name == "DomainException") Console.Error.WriteLine("FCE " + e.Exception.GetType().Name + " " + e.Exception.Message + " " + Environment.StackTrace); }; /*TEMPTRACE*/
         return Host.Run(args);
     }
 }

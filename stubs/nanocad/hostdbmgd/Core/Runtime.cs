@@ -33,7 +33,7 @@ namespace Teigha.Runtime
     public enum ErrorStatus { OK = 0, NotImplemented, NotImplementedYet, NotApplicable, InvalidInput, AmbiguousInput, AmbiguousOutput, DegenerateGeometry, GeneralModelingFailure, KeyNotFound, DuplicateKey, DuplicateRecordName, WasErased, NotOpenForWrite, NullObjectId, InvalidObjectId, WrongDatabase, FileNotFound, FilerError, InvalidKey, NotInDatabase, OutOfRange, NoActiveTransactions, InvalidIndex, NullPtr, OnLockedLayer, WrongObjectType, CannotBeErasedByCaller, NotThatKindOfClass, InvalidDwgVersion, BadDxfSequence, NoDatabase, NullExtents, NotInBlock, InvalidExtents }
     public class Exception : System.Exception
     {
-        public Exception(ErrorStatus status) : base(status.ToString()) { ErrorStatus = status; if (System.Environment.GetEnvironmentVariable("NCAD_TRACE") != null) System.Console.Error.WriteLine("TRACE " + status + " " + System.Environment.StackTrace); }
+        public Exception(ErrorStatus status) : base(status.ToString()) { ErrorStatus = status; }
         public Exception(ErrorStatus status, string message) : base(message) { ErrorStatus = status; }
         public ErrorStatus ErrorStatus { get; }
     }
