@@ -47,7 +47,7 @@ internal static class ModelProfileLifecycleState340
             using var outerLoop = area.External;
             Need(outerLoop is not null && outerLoop.IsClosed(), "INVALID_GEOMETRY", "The selected native profile boundary is unavailable or open.");
             var loop = ModelProfileCurvedGeometry445.Loop(outerLoop, sketchGeometry.GetProperty("frame"), cancel);
-            return Wire.Element(new { type = "profile_contour", units = "WCS", geometryDetailsComplete = true, frame = sketchGeometry.GetProperty("frame"), elements = loop.GetProperty("elements"), labeling = "boundary_order_only_not_native_subentity_identity" });
+            return Wire.Element(new { type = "profile_contour", units = "WCS", geometry_details_complete = true, frame = sketchGeometry.GetProperty("frame"), elements = loop.GetProperty("elements"), labeling = "boundary_order_only_not_native_subentity_identity" });
         } finally { foreach (var contour in areaList.Distinct(ReferenceEqualityComparer.Instance)) (contour as System.IDisposable)?.Dispose(); }
     }
 
@@ -58,7 +58,7 @@ internal static class ModelProfileLifecycleState340
         ModelProfileAreas377.Plane(frame);
         var external = ModelProfileElementsReader358.Loop(outer, frame, cancel);
         var innerLoops = holes.Select(hole => { cancel(); return ModelProfileElementsReader358.Loop(hole, frame, cancel); }).ToArray();
-        var region = Wire.Element(new { type = "profile_regions", units = "WCS", geometryDetailsComplete = true, frame,
+        var region = Wire.Element(new { type = "profile_regions", units = "WCS", geometry_details_complete = true, frame,
             areas = new[] { new { outer = external, holes = innerLoops } },
             labeling = "selected_native_area_and_boundary_order; no_parent_sketch_boundary_substitution_or_native_subentity_alias" });
         // Adding the region to a fresh budget applies the inventory size limit to the finished

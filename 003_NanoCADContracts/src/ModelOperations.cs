@@ -138,7 +138,7 @@ public static class DrawingProfileGeometry
         if(!Same(current,points[0]))throw new DomainException("INVALID_GEOMETRY","Contour is open.");
         // The polygon goes through the same extrusion parser on a fixed XY plane with unit height,
         // and only its profile is kept.
-        return ((ModelExtrusionSpec)CreateValidation.ParseModelExtrusion(Wire.Element(new { op="Solid3d",id="model_extrusion",plane=new { origin=new[]{0,0,0},x=new[]{1,0,0},y=new[]{0,1,0}},profile=new { kind="polygon",points=points.Select(p=>new double[]{p.X,p.Y}).ToArray()},height=1,direction="positive",profile_ref="Profile"}),"$.profile","0",cancel)).Profile;
+        return ((ModelExtrusionSpec)CreateValidation.ParseModelExtrusion(Wire.Element(new { type="Solid3d",kind="model_extrusion",plane=new { origin=new[]{0,0,0},x_axis=new[]{1,0,0},y_axis=new[]{0,1,0}},profile=new { kind="polygon",vertices=points.Select(p=>new double[]{p.X,p.Y}).ToArray()},distance=1,direction="positive",name="Profile"}),"$.profile","0",cancel)).Profile;
     }
     /// <summary>
     /// Any arc routes the set to arc-contour measurement. Height is passed as a magnitude, and zero

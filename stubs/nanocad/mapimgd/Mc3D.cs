@@ -357,7 +357,7 @@ namespace Multicad.Mc3D
         public McObjectId GetSketchEntityByGsMarker(long marker, ref EntityGeometry geometry, bool exact = false) { var i = items.FirstOrDefault(x => x.Geometry.GSMarker == marker); geometry = i.Geometry; return i.Id; }
         public SketchProfile CreateProfile()
         {
-            var p = new SketchProfile { HostSketchID = ID, HostSolidID = HostSolidID };
+            var p = new SketchProfile { HostSketchID = ID, ParentSketchID = ID, HostSolidID = HostSolidID };
             if (Solid is { } s) { var i = s.items.IndexOf(ID); var after = s.items.Skip(i + 1).TakeWhile(x => x.GetObject() is SketchProfile sp && sp.HostSketchID == ID).Count(); s.items.Insert(i < 0 ? s.items.Count : i + 1 + after, p.ID); }
             return p;
         }
