@@ -219,7 +219,6 @@ internal sealed class CadReader
         }
         catch (System.Exception exception)
         {
-            Console.Error.WriteLine("JMDEBUG " + exception); //JMDEBUG
             result = Result.Fail(request.requestId, new DomainError("API_EXCEPTION", "Unexpected native read/serialization failure.", false,
                 pointCloudScope is null ? new { type = exception.GetType().Name } : new { type = exception.GetType().Name, diagnostics = pointCloudScope.Snapshot() }), context);
         }

@@ -37,15 +37,15 @@ internal static class ModelParameterSnapshot
         // identically.
         var snapshot = new
         {
-            native_identity = root,
-            body = nativeState,
-            overview_identity = overview.GetProperty("mc_document_id"),
-            source_identities = sources,
-            native_source_sets = NativePathSources.Read(nodes, cancel).OrderBy(id => id, StringComparer.Ordinal).ToArray(),
+            handles = root,
+            native = nativeState,
+            owner = overview.GetProperty("mc_document_id"),
+            external_sources = sources,
+            native_source_ids = NativePathSources.Read(nodes, cancel).OrderBy(id => id, StringComparer.Ordinal).ToArray(),
             variables = overview.GetProperty("variables").EnumerateArray().OrderBy(x => x.GetProperty("mc_id").GetString(), StringComparer.Ordinal).ToArray(),
-            selected_node = node.GetProperty("mc_id"),
-            selected_last = node.GetProperty("last_item_id"),
-            graph = ModelDependencyGraph410.Nodes(Wire.Element(node.GetProperty("nodes").EnumerateArray()
+            body = node.GetProperty("mc_id"),
+            last_item = node.GetProperty("last_item_id"),
+            nodes = ModelDependencyGraph410.Nodes(Wire.Element(node.GetProperty("nodes").EnumerateArray()
                 .OrderBy(x => x.GetProperty("mc_id").GetString(), StringComparer.Ordinal).ToArray()), nodes.ToArray(), cancel)
         };
         var output = Wire.Element(snapshot);

@@ -201,22 +201,22 @@ internal static class ModelProfileLifecycleState340
         // hash, does not depend on enumeration order.
         var stored = Wire.Element(new
         {
-            documentId = doc.ID.ToString(),
-            profileId = profile.ID.ToString(),
-            parentSketchId = sketch.ID.ToString(),
-            profileHostSolidId = ModelProfileDiscovery348.Id(profile.HostSolidID),
-            parentSketchHostSolidId = ModelProfileDiscovery348.Id(sketch.HostSolidID),
-            profileName = profile.Name,
-            parentSketchName = sketch.Name,
-            selectionOrdinal = profile.OrderObjBefore.ToString(),
-            parentSketchOrdinal = sketch.OrderObjBefore.ToString(),
-            planarEntityId = sketch.PlanarEntityID.ToString(),
-            profileDependencies = profileDependencies.Select(id => id.ToString()).OrderBy(id => id, StringComparer.Ordinal).ToArray(),
-            parentSketchDependencies = sketchDependencies.Select(id => id.ToString()).OrderBy(id => id, StringComparer.Ordinal).ToArray(),
-            projectionBindings = discovery.Bindings,
-            consumedDependent3dFeatureId = profile.Dependent3dFeatureID.IsNull ? null : profile.Dependent3dFeatureID.ToString(),
-            sketch = sk, profileGeometry = geometry, plane, sources,
-            projectionIds = projectionIds.Select(id => id.ToString()).OrderBy(id => id, StringComparer.Ordinal).ToArray()
+            mc_document_id = doc.ID.ToString(),
+            profile_id = profile.ID.ToString(),
+            parent_sketch_id = sketch.ID.ToString(),
+            profile_host_solid_id = ModelProfileDiscovery348.Id(profile.HostSolidID),
+            sketch_host_solid_id = ModelProfileDiscovery348.Id(sketch.HostSolidID),
+            profile_name = profile.Name,
+            sketch_name = sketch.Name,
+            profile_previous = profile.OrderObjBefore.ToString(),
+            sketch_previous = sketch.OrderObjBefore.ToString(),
+            planar_entity_id = sketch.PlanarEntityID.ToString(),
+            profile_dependencies = profileDependencies.Select(id => id.ToString()).OrderBy(id => id, StringComparer.Ordinal).ToArray(),
+            sketch_dependencies = sketchDependencies.Select(id => id.ToString()).OrderBy(id => id, StringComparer.Ordinal).ToArray(),
+            projection_bindings = discovery.Bindings,
+            dependent_3d_feature_id = profile.Dependent3dFeatureID.IsNull ? null : profile.Dependent3dFeatureID.ToString(),
+            geometry = sk, profile_geometry = geometry, native_plane = plane, sources,
+            projection_ids = projectionIds.Select(id => id.ToString()).OrderBy(id => id, StringComparer.Ordinal).ToArray()
         });
         new ModelInventoryBudget(cancel).Add(stored);
         // The token is the uppercase hex SHA-256 of the stored JSON serialized with Wire.Json

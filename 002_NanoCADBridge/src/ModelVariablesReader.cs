@@ -143,7 +143,7 @@ internal static class ModelVariablesReader
                         foreach (var native in ModelHoleNativeControl.Observe(hole, Ping,
                             (nativeVariable, error) =>
                             {
-                                var entry = new { host = host.ToString(), variable = nativeVariable.ToString(), code = error.Error.code, message = error.Message };
+                                var entry = new { host_object_id = host.ToString(), variable = nativeVariable.ToString(), code = error.Error.code, reason = error.Message };
                                 bytes.Add(entry);
                                 bindingNotes.Add(entry);
                             }))
@@ -156,7 +156,7 @@ internal static class ModelVariablesReader
                 }
                 catch (DomainException error)
                 {
-                    var entry = new { host = host.ToString(), code = error.Error.code, message = error.Message };
+                    var entry = new { host_object_id = host.ToString(), code = error.Error.code, reason = error.Message };
                     bytes.Add(entry);
                     bindingNotes.Add(entry);
                 }
@@ -173,9 +173,9 @@ internal static class ModelVariablesReader
             {
                 var noted = new
                 {
-                    host = host.ToString(),
+                    host_object_id = host.ToString(),
                     code = "SHELL_NAMED_FORMULA_UNAVAILABLE",
-                    message = "Native Shell thickness formulas that reference named variables did not persist after meaningful value changes. Literal Shell thickness editing remains available."
+                    reason = "Native Shell thickness formulas that reference named variables did not persist after meaningful value changes. Literal Shell thickness editing remains available."
                 };
                 bytes.Add(noted);
                 bindingNotes.Add(noted);
@@ -217,21 +217,21 @@ internal static class ModelVariablesReader
             var cachedHoleOperation = shell?.Role == "hole_native_scalar" && nativeHoleCache.TryGetValue(variable, out var cachedHoleNative) ? cachedHoleNative : null;
             variables.Add(new
             {
-                variable = variable.ToString(),
+                mc_id = variable.ToString(),
                 name = info.Name,
                 type = info.Type.ToString(),
-                formula = info.Expression,
+                expression = info.Expression,
                 value = readable ? rawValue : (double?)null,
-                value_complete = readable,
-                unit,
-                host_object = Id(host),
-                binding_kind = promoted is not null ? "sketch_dimension" : shell is not null ? "feature" : null,
-                binding_sketch = promoted?.SketchId,
-                binding_constraint = promoted?.ConstraintId,
-                binding_subtype = promoted?.Kind ?? shell?.Role,
-                binding_control = cachedHoleOperation is null ? null : ModelHoleNativeControl.Observation(cachedHoleOperation),
-                links = Ids(cachedImpact is null ? manager.GetDependentOnVariables(variable) : cachedImpact.Variables),
-                anchors = Ids(cachedImpact is null ? manager.GetDependentOn3dObjects(variable) : cachedImpact.Objects),
+                value_available = readable,
+                value_unit = unit,
+                host_object_id = Id(host),
+                owner_kind = promoted is not null ? "sketch_dimension" : shell is not null ? "feature" : null,
+                sketch_id = promoted?.SketchId,
+                constraint_id = promoted?.ConstraintId,
+                control_kind = promoted?.Kind ?? shell?.Role,
+                native_control = cachedHoleOperation is null ? null : ModelHoleNativeControl.Observation(cachedHoleOperation),
+                downstream_variables = Ids(cachedImpact is null ? manager.GetDependentOnVariables(variable) : cachedImpact.Variables),
+                downstream_objects = Ids(cachedImpact is null ? manager.GetDependentOn3dObjects(variable) : cachedImpact.Objects),
             });
             // Every emitted entry, including notes, counts toward the byte budget, which is
             // expected to stop oversized outputs.
@@ -240,9 +240,9 @@ internal static class ModelVariablesReader
         Ping();
         var result = new
         {
-            model = "MCS", revision = "bridge_document_revision", relation = "source_variable_to_direct_consumers",
-            live = "native_value_without_requested_recalculation_not_solver_validation", owner_document = ((Multicad.McObject)owner).ID.ToString(), source,
-            feature_id = featureId, unread_links = unreadLinks, variables, variable_notes = bindingNotes
+            network = "MCS", identity_scope = "bridge_document_revision", dependency_direction = "source_variable_to_direct_consumers",
+            value_scope = "native_value_without_requested_recalculation_not_solver_validation", mc_document_id = ((Multicad.McObject)owner).ID.ToString(), source_ref = source,
+            focused_feature_id = featureId, unavailable_consumer_inventories = unreadLinks, variables, parameter_binding_notes = bindingNotes
         };
         // Without an impact query the anonymous object is returned as is; otherwise it is
         // converted to a JSON node so the impact section can be added.

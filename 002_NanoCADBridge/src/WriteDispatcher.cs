@@ -176,7 +176,6 @@ namespace NanoCADBridge {
             } catch (OperationCanceledException) {
                 FailSubmission(job, attempt, "CANCELLED", "Cancelled before command execution.", null);
             } catch (Exception error) {
-                Console.Error.WriteLine("JMDEBUG " + error); //JMDEBUG
                 FailSubmission(job, attempt, "UI_DISPATCH_UNAVAILABLE",
                     "Native command dispatch failed.", new { error = error.GetType().Name, entered = attempt != null });
             }

@@ -185,7 +185,8 @@ namespace Multicad.DatabaseServices.Constraints
 namespace Multicad.DatabaseServices.DocumentVariables
 {
     using Multicad.DatabaseServices.Constraints;
-    public enum DocumentVariableType { Real, Length = Real, Angle, Integer, String }
+    // Who owns a variable: the user (document), a 3D feature, a sketch dimension; Reference marks a driven one.
+    [Flags] public enum DocumentVariableType { User = 1, Model3D = 2, Dim2DConstraint = 4, Reference = 8 }
 
     public class DocumentVariableInfo
     {
@@ -238,7 +239,7 @@ namespace Multicad.DatabaseServices.DocumentVariables
             var x = Convert.ToDouble(h.GetType().GetProperty(v.HostProperty).GetValue(h), CultureInfo.InvariantCulture); if (v.Angular) x *= 180 / Math.PI;
             v.Expression = x.ToString("R", CultureInfo.InvariantCulture); return v;
         }
-        public DocumentVariableInfo GetVariableInfo(McObjectId id) { var v = Sync(V(id)); return v == null ? null : new DocumentVariableInfo { Name = v.Name, Expression = v.Expression, Type = v.Angular ? DocumentVariableType.Angle : DocumentVariableType.Real }; }
+        public DocumentVariableInfo GetVariableInfo(McObjectId id) { var v = Sync(V(id)); return v == null ? null : new DocumentVariableInfo { Name = v.Name, Expression = v.Expression, Type = v.Host.GetObject() is ConstraintRecord ? DocumentVariableType.Dim2DConstraint : v.Host.IsNull ? DocumentVariableType.User : DocumentVariableType.Model3D }; }
         public bool GetVariableValue(McObjectId id, out double value) { value = 0; var v = V(id); foreach (var o in All) Sync(o); return v != null && TryEval(v.Expression, new HashSet<McObjectId> { id }, out value); }
         public bool IsAngularValue(McObjectId id) => V(id)?.Angular == true;
         public McObjectId GetVariableHostObjectId(McObjectId id) => V(id)?.Host ?? McObjectId.Null;
@@ -246,7 +247,7 @@ namespace Multicad.DatabaseServices.DocumentVariables
         public McObjectId GetVariableIdByDimensionId(McObjectId dim) => McIdTable.Entries.Values.Select(e => e.Object).OfType<ConstraintRecord>().FirstOrDefault(c => c.DimId == dim)?.VarId ?? McObjectId.Null;
         public List<McObjectId> GetDependentOnVariables(McObjectId id) { var v = V(id); return v == null ? new List<McObjectId>() : All.Where(o => o != v && Regex.IsMatch(o.Expression, $@"\b{Regex.Escape(v.Name)}\b")).Select(o => o.ID).ToList(); }
         public List<McObjectId> GetDependentOn3dObjects(McObjectId id)
-        { var r = new List<McObjectId>(); foreach (var d in GetDependentOnVariables(id).Prepend(id)) { var h = V(d)?.Host ?? McObjectId.Null; if (h.GetObject() is HistoryItem && !r.Contains(h)) r.Add(h); } return r; }
+        { var h = V(id)?.Host ?? McObjectId.Null; return h.GetObject() is HistoryItem ? new List<McObjectId> { h } : new List<McObjectId>(); } // direct consumers only; dependent variables name their own
         public bool CanVariableBeDeleted(McObjectId id) => V(id) is { } v && v.Host.IsNull && !GetDependentOnVariables(id).Any();
         public bool DeleteVariable(McObjectId id) { var v = V(id); if (v == null || GetDependentOnVariables(id).Any()) return false; v.Erased = true; return true; }
         /// <summary>Sets the expression if it evaluates (no cycles); a bound feature value follows it.</summary>

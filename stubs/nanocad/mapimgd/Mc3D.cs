@@ -10,7 +10,7 @@ namespace Multicad.Mc3D
     public enum LoftCondition { EmptyCondition, PlanarNormal }
     public enum LoftType { Regular, Normal = Regular, EmptyLoftType = Regular, Side = Regular, LINE_CURVE = Regular, Path, AlongPath = Path, ByPath = Path, LoftWithPath = Path, PathAndSections = Path, AlongCenterLine, Guides, Guide = Guides, ltGuideRails = Guides }
     public enum Mc3dBooleanOp { Join, Cut }
-    public enum PartFeatureOperation { Join, Add = Join, Addition = Join, Boss = Join, Union = Join, pfoAdd = Join, Cut, Subtract = Cut, Subtraction = Cut, Difference = Cut, Remove = Cut, poCut = Cut, New, NewPart = New }
+    public enum PartFeatureOperation { Join, Add = Join, Addition = Join, Boss = Join, Union = Join, pfoAdd = Join, Cut, Subtract = Cut, Subtraction = Cut, Difference = Cut, Remove = Cut, poCut = Cut, New = Join, NewPart = Join } // the base feature adds material like a join
     public enum FeaturePartOperation { Adding, Subtraction }
     public enum ExtrudeParamExtType { Dist, Distance = Dist, ByValue = Dist, etDistanceAng = Dist, epetForward = Dist, ThroughAll, etThruAll = ThroughAll, AllBody = ThroughAll, NotLimited = ThroughAll, ThroughAllBoth, ToFace }
     public enum RevolveParamExtType { Angle, AngleRevol = Angle, AngleValue = Angle, RevolveAngle = Angle, pfptAngle = Angle, Full }
@@ -78,7 +78,8 @@ namespace Multicad.Mc3D
         public bool IsBeyondEndOfPart => Solid is { } s && s.IsBeyondEnd(ID);
         public bool SetAsLastPartItem(bool rebuild = true) { var s = Solid; if (s == null || !s.items.Contains(ID)) return false; s.end = ID; if (rebuild) s.Refresh(); return true; }
         /// <summary>The item ordered just before this one in the part's history (its predecessor), or Null when first.</summary>
-        public McObjectId OrderObjBefore { get { var s = Solid; if (s == null) return McObjectId.Null; var i = s.items.IndexOf(ID); return i > 0 ? s.items[i - 1] : McObjectId.Null; } set => SetOrderObjBefore(value); }
+        // A feature's predecessor is the previous feature (its own sketch and profile sit between them); a sketch's or profile's is the previous item.
+        public McObjectId OrderObjBefore { get { var s = Solid; if (s == null) return McObjectId.Null; var i = s.items.IndexOf(ID); if (this is not PlanarSketch and not SketchProfile) while (i > 0 && s.items[i - 1].GetObject() is PlanarSketch or SketchProfile) i--; return i > 0 ? s.items[i - 1] : McObjectId.Null; } set => SetOrderObjBefore(value); }
         /// <summary>Moves this item to just after <paramref name="before"/> (Null: to the front).</summary>
         public bool SetOrderObjBefore(McObjectId before, bool toRemake = true)
         {
@@ -420,7 +421,7 @@ namespace Multicad.Mc3D
     {
         public enum ViewDirectionType { Front, kViewFront = Front, Top, TopDown = Top, Bottom, BottomUp = Bottom, Left, LeftSide = Left, Right, RightSide = Right, Back, IsoTopLeft, IsometricLeftTop = IsoTopLeft, IsoLeftFront = IsoTopLeft, IsoTopRight, IsometricRightTop = IsoTopRight, IsoRightFront = IsoTopRight, IsoBottomLeft, IsometricLeftBottom = IsoBottomLeft, FrontLeftBottom = IsoBottomLeft, IsoBottomRight, IsometricRightBottom = IsoBottomRight, IsoLeftBack, IsoRightBack }
         public bool AlignOnParent { get; set; }
-        public Vector3d AutoCalcProjPlaneByViewDirection { get; set; }
+        public bool AutoCalcProjPlaneByViewDirection { get; set; }
         public McObjectId OuterCutSketch { get; set; }
         public bool PosChanged { get; set; }
         public bool PreviewMode { get; set; }

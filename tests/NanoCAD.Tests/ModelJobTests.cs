@@ -1,0 +1,171 @@
+using System.Text.Json;
+using Xunit;
+
+namespace NanoCAD.Tests;
+
+// Issue [job: 3D model]: a part built from a native rectangular sketch through the server and the
+// bridge in the stand-in host, then its history, variables, topology and constraints read back.
+public sealed class ModelJobTests
+{
+    sealed record Part(JobSession Session, string Handle, JsonElement Creation);
+
+    static object[] Rectangle() =>
+    [
+        new { key = "b", kind = "line", points = new[] { new[] { 0d, 0, 0 }, new[] { 40d, 0, 0 } } },
+        new { key = "r", kind = "line", points = new[] { new[] { 40d, 0, 0 }, new[] { 40d, 20, 0 } } },
+        new { key = "t", kind = "line", points = new[] { new[] { 40d, 20, 0 }, new[] { 0d, 20, 0 } } },
+        new { key = "l", kind = "line", points = new[] { new[] { 0d, 20, 0 }, new[] { 0d, 0, 0 } } },
+    ];
+
+    static async Task<(string Bridge, string Document, string Revision)> Context(JobSession s)
+    {
+        var data = (await s.Call("get_documents", new { })).GetProperty("data");
+        var active = data.GetProperty("documents").EnumerateArray().Single(d => d.GetProperty("is_active").GetBoolean());
+        return (data.GetProperty("bridge_instance_id").GetString()!, active.GetProperty("document_id").GetString()!, active.GetProperty("revision").GetString()!);
+    }
+
+    static async Task<JsonElement> Create(JobSession s, bool save = true)
+    {
+        var (_, document, revision) = await Context(s);
+        if (save)
+        {
+            var saved = await s.Call("manage_document", new { operation_id = Guid.NewGuid().ToString(), action = "save", document_id = document, expected_revision = revision, path = Path.Combine(s.Data, "part.dwg") });
+            Assert.True(saved.GetProperty("success").GetBoolean(), saved.ToString());
+            revision = saved.GetProperty("context").GetProperty("revision").GetString()!;
+        }
+        return await s.Call("create_entities", new
+        {
+            operation_id = Guid.NewGuid().ToString(), document_id = document, expected_revision = revision,
+            entities = new[] { new {
+                type = "Solid3d", kind = "model_extrusion", name = "Box", distance = 10, direction = "positive",
+                plane = new { origin = new[] { 0, 0, 0 }, x_axis = new[] { 1, 0, 0 }, y_axis = new[] { 0, 1, 0 } },
+                native_geometry = Rectangle(), region_point = new[] { 20, 10, 0 },
+                initial_constraints = new object[] { new { kind = "horizontal", first = "b" }, new { kind = "vertical", first = "r" }, new { kind = "perpendicular", first = "b", second = "l" } } } }
+        });
+    }
+
+    static async Task<Part> Start()
+    {
+        var s = await JobSession.StartAsync();
+        var created = await Create(s);
+        Assert.True(created.GetProperty("success").GetBoolean(), created.ToString());
+        var data = created.GetProperty("data");
+        return new(s, data.GetProperty("created")[0].GetProperty("handle").GetString()!, data.GetProperty("model_sketch_creation")[0]);
+    }
+
+    static async Task<JsonElement> Read(JobSession s, string operation, object extra)
+    {
+        var (bridge, document, revision) = await Context(s);
+        var arguments = JsonSerializer.SerializeToNode(extra)!.AsObject();
+        arguments["bridge_instance_id"] = bridge; arguments["document_id"] = document; arguments["expected_revision"] = revision;
+        return await s.Call(operation, arguments);
+    }
+
+    static async Task<JsonElement> Write(JobSession s, string operation, object extra)
+    {
+        var (_, document, revision) = await Context(s);
+        var arguments = JsonSerializer.SerializeToNode(extra)!.AsObject();
+        arguments["operation_id"] = Guid.NewGuid().ToString(); arguments["document_id"] = document; arguments["expected_revision"] = revision;
+        return await s.Call(operation, arguments);
+    }
+
+    static JsonElement Distance(JsonElement variables) =>
+        variables.GetProperty("data").GetProperty("variables").EnumerateArray().First(v => v.GetProperty("type").GetString() == "Model3D");
+
+    [Fact]
+    public async Task Part_is_built_from_a_constrained_rectangle_with_a_user_variable()
+    {
+        var (s, handle, creation) = await Start();
+        await using var _ = s;
+        Assert.Equal(3, creation.GetProperty("constraint_changes").GetArrayLength());
+        var variable = await Write(s, "modify_entities", new { operations = new[] { new { operation = "create_model_variable", handles = new[] { handle }, name = "H", value = 20 } } });
+        Assert.Equal("H", variable.GetProperty("data").GetProperty("model_variables_created")[0].GetProperty("name").GetString());
+    }
+
+    [Fact]
+    public async Task History_variables_topology_and_constraints_read_back()
+    {
+        var (s, handle, creation) = await Start();
+        await using var _ = s;
+        var history = (await Read(s, "inspect_model_history", new { handles = new[] { handle } })).GetProperty("data").GetProperty("items")[0];
+        Assert.Equal(["Multicad.Mc3D.PlanarSketch", "Multicad.Mc3D.SketchProfile", "Multicad.Mc3D.ExtrudeFeature"],
+            history.GetProperty("nodes").EnumerateArray().Select(n => n.GetProperty("runtime_type").GetString()));
+        Assert.Equal(creation.GetProperty("feature_id").GetString(), history.GetProperty("last_item_id").GetString());
+        Assert.Equal(10, history.GetProperty("nodes")[2].GetProperty("parameters").GetProperty("distance").GetDouble());
+
+        var topology = (await Read(s, "inspect_solid_topology", new { handle, include_native_model_edges = true })).GetProperty("data");
+        Assert.Equal(6, topology.GetProperty("faces").GetArrayLength());
+        Assert.Equal(12, topology.GetProperty("edges").GetArrayLength());
+
+        var constraints = await Read(s, "inspect_sketch_constraints", new { handle, sketch_id = creation.GetProperty("sketch_id").GetString() });
+        Assert.Equal(3, constraints.GetProperty("data").GetProperty("constraints").GetArrayLength());
+    }
+
+    [Fact]
+    public async Task Extrusion_distance_follows_a_value_then_a_user_variable()
+    {
+        var (s, handle, _) = await Start();
+        await using var __ = s;
+        var distance = Distance(await Read(s, "get_model_variables", new { handle }));
+        var byValue = await Write(s, "set_model_parameter", new { handle, variable_id = distance.GetProperty("mc_id").GetString(), expected_expression = "10", value = 15 });
+        Assert.Equal(12000, byValue.GetProperty("data").GetProperty("volume").GetDouble(), 6);
+        await Write(s, "modify_entities", new { operations = new[] { new { operation = "create_model_variable", handles = new[] { handle }, name = "H", value = 20 } } });
+        var byName = await Write(s, "set_model_parameter", new { handle, variable_id = distance.GetProperty("mc_id").GetString(), expected_expression = "15", expression = "H" });
+        Assert.Equal(16000, byName.GetProperty("data").GetProperty("volume").GetDouble(), 6);
+        Assert.Equal("H", Distance(await Read(s, "get_model_variables", new { handle })).GetProperty("expression").GetString());
+    }
+
+    [Fact]
+    public async Task Hole_is_cut_suppressed_and_the_part_drawn_in_views()
+    {
+        var (s, handle, creation) = await Start();
+        await using var _ = s;
+        var hole = await Write(s, "modify_entities", new { operations = new[] { new { operation = "add_model_extrusion", handles = new[] { handle },
+            expected_last_item_id = creation.GetProperty("last_item_id").GetString(), part_operation = "cut", definition = new {
+                plane = new { origin = new[] { 0, 0, 10 }, x_axis = new[] { 1, 0, 0 }, y_axis = new[] { 0, 1, 0 } },
+                profile = new { kind = "circle", center = new[] { 20, 10 }, radius = 4 }, distance = 10, direction = "negative", name = "Hole" } } } });
+        Assert.True(hole.GetProperty("success").GetBoolean(), hole.ToString());
+        var history = (await Read(s, "inspect_model_history", new { handles = new[] { handle } })).GetProperty("data").GetProperty("items")[0];
+        var cut = history.GetProperty("nodes").EnumerateArray().Last();
+        Assert.Equal("Hole Extrusion", cut.GetProperty("name").GetString());
+        Assert.Equal("Cut", cut.GetProperty("parameters").GetProperty("part_operation").GetString());
+
+        var suppressed = await Write(s, "modify_entities", new { operations = new[] { new { operation = "set_model_feature_suppressed", handles = new[] { handle },
+            expected_last_item_id = history.GetProperty("last_item_id").GetString(), feature_id = cut.GetProperty("mc_id").GetString(), expected_suppressed = false, suppressed = true } } });
+        Assert.True(suppressed.GetProperty("success").GetBoolean(), suppressed.ToString());
+        history = (await Read(s, "inspect_model_history", new { handles = new[] { handle } })).GetProperty("data").GetProperty("items")[0];
+        Assert.True(history.GetProperty("nodes").EnumerateArray().Last().GetProperty("suppressed").GetBoolean());
+        Assert.Equal(6, (await Read(s, "inspect_solid_topology", new { handle })).GetProperty("data").GetProperty("faces").GetArrayLength());
+
+        await Write(s, "modify_structure", new { operations = new[] { new { operation = "create_layer", name = "VIEWS" } } });
+        var views = await Write(s, "modify_structure", new { operations = new[] { new { operation = "create_drawing_views", source_handle = handle, name_prefix = "P", front_origin = new[] { 100, 0 }, top_origin = new[] { 100, 60 }, scale = 1 } } });
+        Assert.True(views.GetProperty("success").GetBoolean(), views.ToString());
+        var layouts = (await Read(s, "get_structure", new { section = "layouts" })).GetProperty("data").GetProperty("items");
+        var model = layouts.EnumerateArray().Single(l => l.GetProperty("name").GetString() == "Model").GetProperty("ref").GetProperty("handle").GetString();
+        var read = (await Read(s, "get_drawing_views", new { layout_handle = model })).GetProperty("data").GetProperty("items");
+        Assert.Equal(["P Front", "P Top"], read.EnumerateArray().Select(v => v.GetProperty("name").GetString()));
+    }
+
+    // Rules the jobs rest on: history writes bind the current terminal, parameter writes the
+    // stored expression, and native history needs the named drawing.
+    [Fact]
+    public async Task Stale_terminal_expression_and_unnamed_drawing_are_refused()
+    {
+        var (s, handle, creation) = await Start();
+        await using var _ = s;
+        var stale = await Write(s, "modify_entities", new { operations = new[] { new { operation = "set_model_feature_suppressed", handles = new[] { handle },
+            expected_last_item_id = "{00000000-0000-0000-0000-000000000001}", feature_id = creation.GetProperty("feature_id").GetString(), expected_suppressed = false, suppressed = true } } });
+        Assert.Equal("PRECONDITION_FAILED", stale.GetProperty("error").GetProperty("code").GetString());
+
+        var distance = Distance(await Read(s, "get_model_variables", new { handle }));
+        var wrong = await Write(s, "set_model_parameter", new { handle, variable_id = distance.GetProperty("mc_id").GetString(), expected_expression = "11", value = 15 });
+        Assert.False(wrong.GetProperty("success").GetBoolean());
+        Assert.Equal(10, Distance(await Read(s, "get_model_variables", new { handle })).GetProperty("value").GetDouble());
+
+        var (_, _, revision) = await Context(s);
+        var fresh = await s.Call("manage_document", new { operation_id = Guid.NewGuid().ToString(), action = "new" });
+        Assert.True(fresh.GetProperty("success").GetBoolean(), fresh.ToString());
+        var unnamed = await Create(s, save: false);
+        Assert.Contains("DOCUMENT_CONTEXT_MISMATCH", unnamed.ToString());
+    }
+}
