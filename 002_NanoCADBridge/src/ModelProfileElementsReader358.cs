@@ -117,11 +117,11 @@ internal static class ModelProfileElementsReader358
         var identity = new
         {
             document_id = document.ID.ToString(), profile_id = profile.ID.ToString(), parent_sketch_id = parent.ID.ToString(), profile_name = profile.Name, parent_sketch_name = parent.Name,
-            host_solid_id = ModelProfileDiscovery348.Id(profile.HostSolidID), parent_host_solid_id = ModelProfileDiscovery348.Id(parent.HostSolidID),
-            order_before_id = ModelProfileDiscovery348.Id(profile.OrderObjBefore), parent_order_before_id = ModelProfileDiscovery348.Id(parent.OrderObjBefore),
-            parent_planar_entity_id = ModelProfileDiscovery348.Id(parent.PlanarEntityID), consuming_feature_id = ModelProfileDiscovery348.Id(profile.Dependent3dFeatureID),
-            parent_frame = geometry, vertices = verticesValue, constraints, visible_projection_ids = projections.Bindings, projection_sources = projections.Sources,
-            containing = containing.Select(id => id.ToString()).OrderBy(id => id, StringComparer.OrdinalIgnoreCase),
+            profile_host_solid_id = ModelProfileDiscovery348.Id(profile.HostSolidID), sketch_host_solid_id = ModelProfileDiscovery348.Id(parent.HostSolidID),
+            profile_previous = ModelProfileDiscovery348.Id(profile.OrderObjBefore), sketch_previous = ModelProfileDiscovery348.Id(parent.OrderObjBefore),
+            parent_planar_entity_id = ModelProfileDiscovery348.Id(parent.PlanarEntityID), dependent_feature_id = ModelProfileDiscovery348.Id(profile.Dependent3dFeatureID),
+            geometry, selected_profile_geometry = verticesValue, constraints, visible_projection_ids = projections.Bindings, projection_sources = projections.Sources,
+            containing_ids = containing.Select(id => id.ToString()).OrderBy(id => id, StringComparer.OrdinalIgnoreCase),
             dependency_ids = dependencies.Select(id => id.ToString()).OrderBy(id => id, StringComparer.OrdinalIgnoreCase), parent_dependency_ids = parentDependencies.Select(id => id.ToString()).OrderBy(id => id, StringComparer.OrdinalIgnoreCase)
         };
         var stored = Wire.Element(identity); geometryBudget.Add(stored);

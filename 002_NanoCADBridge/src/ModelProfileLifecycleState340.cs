@@ -214,7 +214,7 @@ internal static class ModelProfileLifecycleState340
             profile_dependencies = profileDependencies.Select(id => id.ToString()).OrderBy(id => id, StringComparer.Ordinal).ToArray(),
             sketch_dependencies = sketchDependencies.Select(id => id.ToString()).OrderBy(id => id, StringComparer.Ordinal).ToArray(),
             projection_bindings = discovery.Bindings,
-            dependent_3d_feature_id = profile.Dependent3dFeatureID.IsNull ? null : profile.Dependent3dFeatureID.ToString(),
+            dependent_feature_id = profile.Dependent3dFeatureID.IsNull ? null : profile.Dependent3dFeatureID.ToString(),
             geometry = sk, profile_geometry = geometry, native_plane = plane, sources,
             projection_ids = projectionIds.Select(id => id.ToString()).OrderBy(id => id, StringComparer.Ordinal).ToArray()
         });

@@ -428,7 +428,7 @@ internal static class ModelSketchLifecycleReader362
                 profile_id = Key(resolved.ID),
                 native_dependency = new { resolved.DbEntity.Layer, resolved.DbEntity.Visibility },
                 properties = Metadata(resolved.ID, resolved.DbEntity, owner, state, tx, cancel),
-                elements = profileElements.Stored,
+                state = profileElements.Stored,
             });
             // Each profile counts against the same entity budget as the geometry, so a sketch with
             // many profiles is limited as a whole.

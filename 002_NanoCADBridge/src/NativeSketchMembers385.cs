@@ -322,7 +322,7 @@ internal static class NativeSketchMembers385
         var stored = Wire.Element(new { sketch_id = Key(sketch.ID), owner_document_id = Key(owner.ID), member_context_document_id = Key(input.ID), plane, members = members.Select(Describe).ToArray(),
             objects = objectStates.Select(Wire.Element).OrderBy(row => row.GetProperty("id").GetString(), StringComparer.OrdinalIgnoreCase).ToArray(),
             construction = construct.Select(c => new { id = Key(c.Id), geometry = c.Geometry }).ToArray(),
-            internal_rows = internalRows,
+            constraint_helpers = internalRows,
             helpers = projections.Select(Key).OrderBy(id => id, StringComparer.OrdinalIgnoreCase).ToArray() });
         budget.Add(stored);
         // The token is the uppercase hex SHA-256 of the serialized stored JSON. Any change to

@@ -97,8 +97,17 @@ public sealed class ModelJobTests
         Assert.Equal(6, topology.GetProperty("faces").GetArrayLength());
         Assert.Equal(12, topology.GetProperty("edges").GetArrayLength());
 
-        var constraints = await Read(s, "inspect_sketch_constraints", new { handle, sketch_id = creation.GetProperty("sketch_id").GetString() });
+        var sketch = creation.GetProperty("sketch_id").GetString();
+        var constraints = await Read(s, "inspect_sketch_constraints", new { handle, sketch_id = sketch });
         Assert.Equal(3, constraints.GetProperty("data").GetProperty("constraints").GetArrayLength());
+        var inputs = (await Read(s, "inspect_model_history", new { handles = new[] { handle }, sketch_ids = new[] { sketch } }))
+            .GetProperty("data").GetProperty("document_sketches")[0].GetProperty("native_inputs");
+        var top = inputs.GetProperty("members").EnumerateArray().Single(m => m.GetProperty("geometry").GetProperty("start")[1].GetDouble() == 20 && m.GetProperty("geometry").GetProperty("start")[0].GetDouble() == 40);
+        var added = await Write(s, "modify_entities", new { operations = new[] { new { operation = "add_sketch_constraints", handles = new[] { handle }, sketch_id = sketch,
+            expected_binding_token = inputs.GetProperty("binding_token").GetString(), constraints = new[] { new { kind = "horizontal", first = top.GetProperty("member_id").GetString() } } } } });
+        Assert.True(added.GetProperty("success").GetBoolean(), added.ToString());
+        constraints = await Read(s, "inspect_sketch_constraints", new { handle, sketch_id = sketch });
+        Assert.Equal(4, constraints.GetProperty("data").GetProperty("constraints").GetArrayLength());
     }
 
     [Fact]

@@ -205,9 +205,10 @@ namespace Multicad.DatabaseServices.DocumentVariables
     /// <summary>Variables of a document. Expressions are evaluated as plain arithmetic over numbers and other variables' names.</summary>
     public class DocumentVariablesManager : IDisposable
     {
-        readonly McDocument doc;
-        internal DocumentVariablesManager(McDocument doc, Constraint2dNetType type) { this.doc = doc; ConstraintsNetworkType = type; }
-        public McObjectId DocumentId => doc.ID;
+        readonly McDocument doc, asked;
+        // The drawing keeps one variable network; the manager answers for the document (sheet) it was asked from.
+        internal DocumentVariablesManager(McDocument doc, Constraint2dNetType type, McDocument asked = null) { this.doc = doc; this.asked = asked ?? doc; ConstraintsNetworkType = type; }
+        public McObjectId DocumentId => asked.ID;
         public Constraint2dNetType ConstraintsNetworkType { get; }
         IEnumerable<DocumentVariable> All => McIdTable.Entries.Values.Select(e => e.Object).OfType<DocumentVariable>().Where(v => !v.Erased && v.Document == doc.ID).OrderBy(v => v.ID.Entry.Serial);
         static DocumentVariable V(McObjectId id) => id.GetObject() as DocumentVariable;

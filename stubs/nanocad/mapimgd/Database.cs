@@ -130,7 +130,7 @@ namespace Multicad.DatabaseServices
         public NativeView ActiveView => top.view ??= new NativeView(top.ID);
         public bool SaveAs(string path) { HostLink.SaveAs(Database, path); return true; }
         public History3d Get3dHistory() => history;
-        public DocumentVariablesManager GetDocumentVariablesManager(Constraint2dNetType type = Constraint2dNetType.Variables) => new(top, type);
+        public DocumentVariablesManager GetDocumentVariablesManager(Constraint2dNetType type = Constraint2dNetType.Variables) => new(top, type, this);
         public Constraints2D Get2dConstraintsManager(Constraint2dNetType type, McObjectId scope, object plane = null) => new(this, type, scope, plane);
         internal override McObjectId TopDocumentId => top.ID;
         internal override McObjectId ResolveHandle(long handle)

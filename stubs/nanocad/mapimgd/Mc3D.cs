@@ -150,7 +150,9 @@ namespace Multicad.Mc3D
         public McGeomParam Path { get => path.FirstOrDefault(); set { path.Clear(); if (value != null) path.Add(value); Changed(); } }
         public List<McGeomParam> GetPath() => path.ToList();
         public bool SetPath(List<McGeomParam> p) { foreach (var x in path) dependsOn.Remove(x.ID); path.Clear(); path.AddRange(p); foreach (var x in p) dependsOn.Add(x.ID); Changed(); return true; }
-        public Plane3d Plane { get; set; } = new Plane3d();
+        // A profile lies in its sketch's plane (a copy: callers dispose what they get).
+        public Plane3d Plane { get => this is SketchProfile sp && sp.Sketch is { } sk && !ReferenceEquals(sk, this) ? new Plane3d(sk.Plane.Origin, sk.Plane.DirU, sk.Plane.DirV) : plane; set => plane = value; }
+        Plane3d plane = new Plane3d();
         // Element suppression of patterns, face thickness of shells.
         internal readonly List<ArrayElementIndex> suppressedElements = new(); internal readonly Dictionary<McObjectId, double> faceThickness = new();
         public List<ArrayElementIndex> GetSuppressedElementsIndices() => suppressedElements.ToList();
