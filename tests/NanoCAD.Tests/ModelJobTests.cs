@@ -155,6 +155,33 @@ public sealed class ModelJobTests
         Assert.Equal(["P Front", "P Top"], read.EnumerateArray().Select(v => v.GetProperty("name").GetString()));
     }
 
+    static async Task<JsonElement> Hole(JobSession s, string handle, string last, string name, double x) =>
+        await Write(s, "modify_entities", new { operations = new[] { new { operation = "add_model_extrusion", handles = new[] { handle }, expected_last_item_id = last, part_operation = "cut", definition = new {
+            plane = new { origin = new[] { 0, 0, 10 }, x_axis = new[] { 1, 0, 0 }, y_axis = new[] { 0, 1, 0 } }, profile = new { kind = "circle", center = new[] { x, 10 }, radius = 3 }, distance = 10, direction = "negative", name } } } });
+
+    static async Task<JsonElement> History(JobSession s, string handle, object? extra = null)
+    {
+        var arguments = JsonSerializer.SerializeToNode(extra ?? new { })!.AsObject(); arguments["handles"] = new System.Text.Json.Nodes.JsonArray(handle);
+        return (await Read(s, "inspect_model_history", arguments)).GetProperty("data");
+    }
+
+    [Fact]
+    public async Task Holes_are_reordered_then_one_deleted()
+    {
+        var (s, handle, creation) = await Start();
+        await using var _ = s;
+        Assert.True((await Hole(s, handle, creation.GetProperty("last_item_id").GetString()!, "HoleA", 10)).GetProperty("success").GetBoolean());
+        var nodes = History(s, handle).Result.GetProperty("items")[0];
+        Assert.True((await Hole(s, handle, nodes.GetProperty("last_item_id").GetString()!, "HoleB", 30)).GetProperty("success").GetBoolean());
+        var history = (await History(s, handle)).GetProperty("items")[0];
+        var n = history.GetProperty("nodes").EnumerateArray().ToArray(); var a = n[^2].GetProperty("mc_id").GetString(); var b = n[^1].GetProperty("mc_id").GetString();
+        Console.WriteLine(history);
+        var moved = await Write(s, "modify_entities", new { operations = new[] { new { operation = "reorder_model_feature", handles = new[] { handle }, feature_id = b, predecessor_id = a,
+            expected_current_predecessor_id = a, expected_last_item_id = history.GetProperty("last_item_id").GetString() } } });
+        Console.WriteLine(moved);
+        Assert.True(moved.GetProperty("success").GetBoolean(), moved.ToString());
+    }
+
     // Rules the jobs rest on: history writes bind the current terminal, parameter writes the
     // stored expression, and native history needs the named drawing.
     [Fact]

@@ -89,9 +89,9 @@ public class WriteOptionsJobTests
 
         // The host's UI thread is busy attaching a large point cloud, so a write waits in the queue.
         var cloud = Path.Combine(s.Data, "busy.xyz");
-        await File.WriteAllTextAsync(cloud, string.Concat(Enumerable.Repeat("1 2 3\n", 5_000_000)));
+        await File.WriteAllTextAsync(cloud, string.Concat(Enumerable.Repeat("1 2 3\n", 8_000_000)));
         var busy = Task.Run(() => s.Host("attach-pointcloud " + cloud));
-        await Task.Delay(300);
+        await Task.Delay(100);
         var running = Id();
         var write = s.Call("manage_document", new { operation_id = running, action = "new" });
         var pending = "";
