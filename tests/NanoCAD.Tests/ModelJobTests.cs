@@ -176,8 +176,8 @@ public sealed class ModelJobTests
         var history = (await History(s, handle)).GetProperty("items")[0];
         var n = history.GetProperty("nodes").EnumerateArray().ToArray(); var a = n[^2].GetProperty("mc_id").GetString(); var b = n[^1].GetProperty("mc_id").GetString();
         Console.WriteLine(history);
-        var moved = await Write(s, "modify_entities", new { operations = new[] { new { operation = "reorder_model_feature", handles = new[] { handle }, feature_id = b, predecessor_id = a,
-            expected_current_predecessor_id = a, expected_last_item_id = history.GetProperty("last_item_id").GetString() } } });
+        var moved = await Write(s, "modify_entities", new { operations = new[] { new { operation = "reorder_model_feature", handles = new[] { handle }, feature_id = a, predecessor_id = b,
+            expected_current_predecessor_id = n[^2].GetProperty("native_order_before_id").GetString(), expected_last_item_id = history.GetProperty("last_item_id").GetString(), expected_resulting_last_item_id = a } } });
         Console.WriteLine(moved);
         Assert.True(moved.GetProperty("success").GetBoolean(), moved.ToString());
     }
