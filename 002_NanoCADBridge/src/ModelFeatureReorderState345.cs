@@ -284,7 +284,7 @@ internal static partial class ModelFeatureReorderState345 {
                      "A retained forming feature needs its typed parameter/reference preservation adapter before reordering.");
             }
             if (item["parameters"] is JsonObject parameters) {
-                parameters.Remove("native_order_before_id");
+                parameters.Remove("order_object_before");
                 // Edge identities are replaced by their count, so only the number of edges is
                 // compared and edge ids that change on rebuild are never compared.
                 if (parameters["edge_ids"] is JsonArray edges) {
@@ -386,7 +386,7 @@ internal static partial class ModelFeatureReorderState345 {
                     // Links to the previous item and derived profile and constraint data are
                     // removed from the stored form. Constraints are compared separately through
                     // bodyConstraints.
-                    node.Remove("previous");
+                    node.Remove("order_before_id");
                     node.Remove("profiles");
                     node.Remove("constraint_observation");
                     lifecycle = Wire.Element(node);
@@ -562,7 +562,7 @@ internal static partial class ModelFeatureReorderState345 {
             path_profiles = pathProfiles.OrderBy(pair => pair.Key,
                                                   StringComparer.OrdinalIgnoreCase)
                                          .Select(pair => pair.Value).ToArray(),
-            external_operand_paths = externalPaths
+            native_source_ids = externalPaths
         });
         // Checks the preserved snapshot against the inventory budget; cancel is also passed to it.
         new ModelInventoryBudget(cancel).Add(preserved);
@@ -612,7 +612,7 @@ internal static partial class ModelFeatureReorderState345 {
         JsonElement bodyRoot = Root(solid, cancel);
         JsonElement bodyMetadata = Wire.Element(new {
             root = JsonNode.Parse(bodyRoot.GetRawText())!.AsObject(),
-            feature_owned = featureOwnedNodes
+            owned = featureOwnedNodes
         });
         new ModelInventoryBudget(cancel).Add(bodyMetadata);
         warnings.AddRange(NativeOwnedMetadata.NativeProxyWarnings(

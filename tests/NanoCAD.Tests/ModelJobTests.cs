@@ -69,6 +69,18 @@ public sealed class ModelJobTests
         return await s.Call(operation, arguments);
     }
 
+    static async Task<JsonElement> Hole(JobSession s, string handle, string last, string name, double x) =>
+        await Write(s, "modify_entities", new { operations = new[] { new { operation = "add_model_extrusion", handles = new[] { handle }, expected_last_item_id = last, part_operation = "cut", definition = new {
+            plane = new { origin = new[] { 0, 0, 10 }, x_axis = new[] { 1, 0, 0 }, y_axis = new[] { 0, 1, 0 } }, profile = new { kind = "circle", center = new[] { x, 10 }, radius = 3 }, distance = 10, direction = "negative", name } } } });
+
+    static async Task<JsonElement> History(JobSession s, string handle, object? extra = null)
+    {
+        var arguments = JsonSerializer.SerializeToNode(extra ?? new { })!.AsObject(); arguments["handles"] = new System.Text.Json.Nodes.JsonArray(handle);
+        return (await Read(s, "inspect_model_history", arguments)).GetProperty("data");
+    }
+
+    // HoleA moved after HoleB (a B-rep with holes passes validation); HoleA's deletion is scoped, its
+    // erase refused before start (the project's native history module is absent here).
     static JsonElement Distance(JsonElement variables) =>
         variables.GetProperty("data").GetProperty("variables").EnumerateArray().First(v => v.GetProperty("type").GetString() == "Model3D");
 
@@ -80,6 +92,10 @@ public sealed class ModelJobTests
         Assert.Equal(3, creation.GetProperty("constraint_changes").GetArrayLength());
         var variable = await Write(s, "modify_entities", new { operations = new[] { new { operation = "create_model_variable", handles = new[] { handle }, name = "H", value = 20 } } });
         Assert.Equal("H", variable.GetProperty("data").GetProperty("model_variables_created")[0].GetProperty("name").GetString());
+        // model variables (the extrusion's distance, H) stay out of the drawing's ACAD variable network
+        var line = await Write(s, "create_entities", new { entities = new[] { new { type = "Line", start = new[] { 100.0, 0 }, end = new[] { 130.0, 0 } } } });
+        var drawing = await Read(s, "inspect_constraints", new { handles = new[] { line.GetProperty("data").GetProperty("created")[0].GetProperty("handle").GetString() }, include_variables = true });
+        Assert.Equal(0, drawing.GetProperty("data").GetProperty("variables").GetProperty("variables").GetArrayLength());
     }
 
     [Fact]
@@ -87,7 +103,7 @@ public sealed class ModelJobTests
     {
         var (s, handle, creation) = await Start();
         await using var _ = s;
-        var history = (await Read(s, "inspect_model_history", new { handles = new[] { handle } })).GetProperty("data").GetProperty("items")[0];
+        var history = (await History(s, handle)).GetProperty("items")[0];
         Assert.Equal(["Multicad.Mc3D.PlanarSketch", "Multicad.Mc3D.SketchProfile", "Multicad.Mc3D.ExtrudeFeature"],
             history.GetProperty("nodes").EnumerateArray().Select(n => n.GetProperty("runtime_type").GetString()));
         Assert.Equal(creation.GetProperty("feature_id").GetString(), history.GetProperty("last_item_id").GetString());
@@ -100,8 +116,7 @@ public sealed class ModelJobTests
         var sketch = creation.GetProperty("sketch_id").GetString();
         var constraints = await Read(s, "inspect_sketch_constraints", new { handle, sketch_id = sketch });
         Assert.Equal(3, constraints.GetProperty("data").GetProperty("constraints").GetArrayLength());
-        var inputs = (await Read(s, "inspect_model_history", new { handles = new[] { handle }, sketch_ids = new[] { sketch } }))
-            .GetProperty("data").GetProperty("document_sketches")[0].GetProperty("native_inputs");
+        var inputs = (await History(s, handle, new { sketch_ids = new[] { sketch } })).GetProperty("document_sketches")[0].GetProperty("native_inputs");
         var top = inputs.GetProperty("members").EnumerateArray().Single(m => m.GetProperty("geometry").GetProperty("start")[1].GetDouble() == 20 && m.GetProperty("geometry").GetProperty("start")[0].GetDouble() == 40);
         var added = await Write(s, "modify_entities", new { operations = new[] { new { operation = "add_sketch_constraints", handles = new[] { handle }, sketch_id = sketch,
             expected_binding_token = inputs.GetProperty("binding_token").GetString(), constraints = new[] { new { kind = "horizontal", first = top.GetProperty("member_id").GetString() } } } } });
@@ -129,12 +144,9 @@ public sealed class ModelJobTests
     {
         var (s, handle, creation) = await Start();
         await using var _ = s;
-        var hole = await Write(s, "modify_entities", new { operations = new[] { new { operation = "add_model_extrusion", handles = new[] { handle },
-            expected_last_item_id = creation.GetProperty("last_item_id").GetString(), part_operation = "cut", definition = new {
-                plane = new { origin = new[] { 0, 0, 10 }, x_axis = new[] { 1, 0, 0 }, y_axis = new[] { 0, 1, 0 } },
-                profile = new { kind = "circle", center = new[] { 20, 10 }, radius = 4 }, distance = 10, direction = "negative", name = "Hole" } } } });
+        var hole = await Hole(s, handle, creation.GetProperty("last_item_id").GetString()!, "Hole", 20);
         Assert.True(hole.GetProperty("success").GetBoolean(), hole.ToString());
-        var history = (await Read(s, "inspect_model_history", new { handles = new[] { handle } })).GetProperty("data").GetProperty("items")[0];
+        var history = (await History(s, handle)).GetProperty("items")[0];
         var cut = history.GetProperty("nodes").EnumerateArray().Last();
         Assert.Equal("Hole Extrusion", cut.GetProperty("name").GetString());
         Assert.Equal("Cut", cut.GetProperty("parameters").GetProperty("part_operation").GetString());
@@ -142,7 +154,7 @@ public sealed class ModelJobTests
         var suppressed = await Write(s, "modify_entities", new { operations = new[] { new { operation = "set_model_feature_suppressed", handles = new[] { handle },
             expected_last_item_id = history.GetProperty("last_item_id").GetString(), feature_id = cut.GetProperty("mc_id").GetString(), expected_suppressed = false, suppressed = true } } });
         Assert.True(suppressed.GetProperty("success").GetBoolean(), suppressed.ToString());
-        history = (await Read(s, "inspect_model_history", new { handles = new[] { handle } })).GetProperty("data").GetProperty("items")[0];
+        history = (await History(s, handle)).GetProperty("items")[0];
         Assert.True(history.GetProperty("nodes").EnumerateArray().Last().GetProperty("suppressed").GetBoolean());
         Assert.Equal(6, (await Read(s, "inspect_solid_topology", new { handle })).GetProperty("data").GetProperty("faces").GetArrayLength());
 
@@ -153,33 +165,33 @@ public sealed class ModelJobTests
         var model = layouts.EnumerateArray().Single(l => l.GetProperty("name").GetString() == "Model").GetProperty("ref").GetProperty("handle").GetString();
         var read = (await Read(s, "get_drawing_views", new { layout_handle = model })).GetProperty("data").GetProperty("items");
         Assert.Equal(["P Front", "P Top"], read.EnumerateArray().Select(v => v.GetProperty("name").GetString()));
-    }
-
-    static async Task<JsonElement> Hole(JobSession s, string handle, string last, string name, double x) =>
-        await Write(s, "modify_entities", new { operations = new[] { new { operation = "add_model_extrusion", handles = new[] { handle }, expected_last_item_id = last, part_operation = "cut", definition = new {
-            plane = new { origin = new[] { 0, 0, 10 }, x_axis = new[] { 1, 0, 0 }, y_axis = new[] { 0, 1, 0 } }, profile = new { kind = "circle", center = new[] { x, 10 }, radius = 3 }, distance = 10, direction = "negative", name } } } });
-
-    static async Task<JsonElement> History(JobSession s, string handle, object? extra = null)
-    {
-        var arguments = JsonSerializer.SerializeToNode(extra ?? new { })!.AsObject(); arguments["handles"] = new System.Text.Json.Nodes.JsonArray(handle);
-        return (await Read(s, "inspect_model_history", arguments)).GetProperty("data");
+        Assert.Equal(["FrontLeftBottom", "TopDown"], read.EnumerateArray().Select(v => v.GetProperty("direction").GetString()));
     }
 
     [Fact]
-    public async Task Holes_are_reordered_then_one_deleted()
+    public async Task Holes_are_reordered_and_a_deletion_is_scoped()
     {
         var (s, handle, creation) = await Start();
         await using var _ = s;
         Assert.True((await Hole(s, handle, creation.GetProperty("last_item_id").GetString()!, "HoleA", 10)).GetProperty("success").GetBoolean());
-        var nodes = History(s, handle).Result.GetProperty("items")[0];
-        Assert.True((await Hole(s, handle, nodes.GetProperty("last_item_id").GetString()!, "HoleB", 30)).GetProperty("success").GetBoolean());
+        Assert.True((await Hole(s, handle, (await History(s, handle)).GetProperty("items")[0].GetProperty("last_item_id").GetString()!, "HoleB", 30)).GetProperty("success").GetBoolean());
         var history = (await History(s, handle)).GetProperty("items")[0];
-        var n = history.GetProperty("nodes").EnumerateArray().ToArray(); var a = n[^2].GetProperty("mc_id").GetString(); var b = n[^1].GetProperty("mc_id").GetString();
-        Console.WriteLine(history);
+        var cuts = history.GetProperty("nodes").EnumerateArray().Where(x => x.GetProperty("runtime_type").GetString() == "Multicad.Mc3D.ExtrudeFeature").ToArray();
+        string a = cuts[1].GetProperty("mc_id").GetString()!, b = cuts[2].GetProperty("mc_id").GetString()!;
         var moved = await Write(s, "modify_entities", new { operations = new[] { new { operation = "reorder_model_feature", handles = new[] { handle }, feature_id = a, predecessor_id = b,
-            expected_current_predecessor_id = n[^2].GetProperty("native_order_before_id").GetString(), expected_last_item_id = history.GetProperty("last_item_id").GetString(), expected_resulting_last_item_id = a } } });
-        Console.WriteLine(moved);
+            expected_current_predecessor_id = cuts[1].GetProperty("native_order_before_id").GetString(), expected_last_item_id = b, expected_resulting_last_item_id = a } } });
         Assert.True(moved.GetProperty("success").GetBoolean(), moved.ToString());
+        history = (await History(s, handle)).GetProperty("items")[0];
+        Assert.Equal(a, history.GetProperty("last_item_id").GetString());
+        Assert.Equal(b, history.GetProperty("nodes").EnumerateArray().Single(x => x.GetProperty("mc_id").GetString() == a).GetProperty("native_order_before_id").GetString());
+
+        var deletion = (await History(s, handle, new { feature_deletion_ids = new[] { a } })).GetProperty("feature_deletions")[0];
+        Assert.True(deletion.GetProperty("eligible").GetBoolean(), deletion.ToString());
+        Assert.Equal(b, deletion.GetProperty("resulting_last_item_id").GetString());
+        var deleted = await Write(s, "modify_entities", new { operations = new[] { new { operation = "delete_model_feature", handles = new[] { handle }, feature_id = a,
+            expected_deletion_token = deletion.GetProperty("deletion_token").GetString(), expected_last_item_id = a, expected_remaining_last_item_id = b,
+            retirable_driver_ids = deletion.GetProperty("retirable_driver_ids"), expected_retained_profile_id = deletion.GetProperty("retained_profile").GetProperty("profile_id").GetString() } } });
+        Assert.Equal("not_started", deleted.GetProperty("error").GetProperty("details").GetProperty("outcome").GetString());
     }
 
     // Rules the jobs rest on: history writes bind the current terminal, parameter writes the

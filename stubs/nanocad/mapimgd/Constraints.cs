@@ -8,8 +8,8 @@ using Multicad.Mc3D;
 
 namespace Multicad.DatabaseServices.Constraints
 {
-    public enum Constraint2dNetType { Variables, Parameters = Variables, Numeric = Variables, Integer = Variables, SketchExpr = Variables, ParameterConstraint = Variables, kUserDocument = Variables, OrdinaryDocument = Variables, Base = Variables, Hard = Variables, Absolute = Variables, Centimeter = Variables, AutoCAD2018 = Variables, NurbsNetwork = Variables, Transient = Variables, Global3d = Variables, Constraint3d = Variables, C2D_3DNet = Variables,
-        DrawingConstraints, ACAD = DrawingConstraints, Acad = DrawingConstraints, AcadConstraintNet = DrawingConstraints, ConstraintsMixed = DrawingConstraints, ConstraintsPoints = DrawingConstraints, Coordinate = DrawingConstraints, WCS = DrawingConstraints, Csmbd = DrawingConstraints, mc2dConstrNetScript = DrawingConstraints, c2dntDynamic = DrawingConstraints, Solver2d = DrawingConstraints,
+    public enum Constraint2dNetType { Variables, Parameters = Variables, Numeric = Variables, Integer = Variables, SketchExpr = Variables, ParameterConstraint = Variables, kUserDocument = Variables, OrdinaryDocument = Variables, Base = Variables, Hard = Variables, Absolute = Variables, Centimeter = Variables, AutoCAD2018 = Variables, NurbsNetwork = Variables, Transient = Variables, Global3d = Variables, Constraint3d = Variables, C2D_3DNet = Variables, Csmbd = Variables, ConstraintsMixed = Variables, c2dntDynamic = Variables, Solver2d = Variables, mc2dConstrNetScript = Variables, Coordinate = Variables, // the bridge asks these for model variables
+        DrawingConstraints, ACAD = DrawingConstraints, Acad = DrawingConstraints, AcadConstraintNet = DrawingConstraints, ConstraintsPoints = DrawingConstraints, WCS = DrawingConstraints,
         LocalSketch, DrawingSketch = LocalSketch, kPlanar = LocalSketch, MCS = LocalSketch, Mcs = LocalSketch, CntMCS = LocalSketch, cnt_SketchMCS = LocalSketch }
     // ToString gives the native type names the bridge reads (GeomX, DimX); the bridge also matches the
     // linear, radial and diameter dimensions by their numbers (16384 ... 262144). Runtime name lookup for a
@@ -106,7 +106,7 @@ namespace Multicad.DatabaseServices.Constraints
         public McObjectId PlanarSketchId { get; }
         public Constraint2dNetType ConstraintsNetworkType { get; }
         IEnumerable<ConstraintRecord> All => McIdTable.Entries.Values.Select(e => e.Object).OfType<ConstraintRecord>().Where(c => !c.Erased && c.Scope == ScopeId).OrderBy(c => c.ID.Entry.Serial);
-        DocumentVariablesManager Vars => doc.GetDocumentVariablesManager();
+        DocumentVariablesManager Vars => doc.GetDocumentVariablesManager(PlanarSketchId.IsNull ? Constraint2dNetType.DrawingConstraints : Constraint2dNetType.Variables); // a sheet's dimensions drive drawing variables, a sketch's model ones
         McObjectId Add(ConstraintType type, McObjectId a, McObjectId b = default, McObjectId c = default, McObjectId pa = default, McObjectId pb = default, double? value = null)
         {
             if (a.IsNull) return McObjectId.Null;
@@ -198,7 +198,7 @@ namespace Multicad.DatabaseServices.DocumentVariables
     /// <summary>A user or driving parameter. A driving one is bound to a value of a feature or a constraint.</summary>
     internal sealed class DocumentVariable : McObject
     {
-        public string Name, Expression; public bool Angular, Erased; public McObjectId Document, Host; public string HostProperty;
+        public string Name, Expression; public bool Angular, Erased, Drawing; public McObjectId Document, Host; public string HostProperty;
         internal override bool IsErasedObject => Erased;
     }
 
@@ -206,17 +206,18 @@ namespace Multicad.DatabaseServices.DocumentVariables
     public class DocumentVariablesManager : IDisposable
     {
         readonly McDocument doc, asked;
-        // The drawing keeps one variable network; the manager answers for the document (sheet) it was asked from.
+        // The drawing keeps two variable networks: the drawing's (ACAD) and the model's (all other types); the manager answers for the document (sheet) it was asked from.
         internal DocumentVariablesManager(McDocument doc, Constraint2dNetType type, McDocument asked = null) { this.doc = doc; this.asked = asked ?? doc; ConstraintsNetworkType = type; }
         public McObjectId DocumentId => asked.ID;
         public Constraint2dNetType ConstraintsNetworkType { get; }
-        IEnumerable<DocumentVariable> All => McIdTable.Entries.Values.Select(e => e.Object).OfType<DocumentVariable>().Where(v => !v.Erased && v.Document == doc.ID).OrderBy(v => v.ID.Entry.Serial);
+        bool Drawing => ConstraintsNetworkType == Constraint2dNetType.DrawingConstraints;
+        IEnumerable<DocumentVariable> All => McIdTable.Entries.Values.Select(e => e.Object).OfType<DocumentVariable>().Where(v => !v.Erased && v.Document == doc.ID && v.Drawing == Drawing).OrderBy(v => v.ID.Entry.Serial);
         static DocumentVariable V(McObjectId id) => id.GetObject() as DocumentVariable;
         public List<McObjectId> GetAllVariables() => All.Select(v => v.ID).ToList();
         public McObjectId AddVariable(string name, string expression)
         {
             if (!ValidateName(McObjectId.Null, name) || !TryEval(expression, null, out _)) return McObjectId.Null;
-            return new DocumentVariable { Name = name, Expression = expression, Document = doc.ID }.ID;
+            return new DocumentVariable { Name = name, Expression = expression, Document = doc.ID, Drawing = Drawing }.ID;
         }
         /// <summary>Binds a variable to a numeric property of a feature (or to a constraint), so changing it changes that value.</summary>
         internal void Bind(McObjectId variable, McObjectId host, bool angular, string property = null) { var v = V(variable); if (v == null) return; v.Host = host; v.HostProperty = property; v.Angular = angular; }

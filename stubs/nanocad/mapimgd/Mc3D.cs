@@ -421,7 +421,8 @@ namespace Multicad.Mc3D
 
     public class DrawingView : HistoryItem
     {
-        public enum ViewDirectionType { Front, kViewFront = Front, Top, TopDown = Top, Bottom, BottomUp = Bottom, Left, LeftSide = Left, Right, RightSide = Right, Back, IsoTopLeft, IsometricLeftTop = IsoTopLeft, IsoLeftFront = IsoTopLeft, IsoTopRight, IsometricRightTop = IsoTopRight, IsoRightFront = IsoTopRight, IsoBottomLeft, IsometricLeftBottom = IsoBottomLeft, FrontLeftBottom = IsoBottomLeft, IsoBottomRight, IsometricRightBottom = IsoBottomRight, IsoLeftBack, IsoRightBack }
+        // each name the bridge sets is its own value, so a view reports back the direction it was given
+        public enum ViewDirectionType { Front, kViewFront, Top, TopDown, Bottom, BottomUp, Left, LeftSide, Right, RightSide, Back, IsoTopLeft, IsometricLeftTop, IsoLeftFront, IsoTopRight, IsometricRightTop, IsoRightFront, IsoBottomLeft, IsometricLeftBottom, FrontLeftBottom, IsoBottomRight, IsometricRightBottom, IsoLeftBack, IsoRightBack }
         public bool AlignOnParent { get; set; }
         public bool AutoCalcProjPlaneByViewDirection { get; set; }
         public McObjectId OuterCutSketch { get; set; }
@@ -500,7 +501,7 @@ namespace Multicad.Mc3D
     }
 
     /// <summary>The part: an ordered feature history and the body it builds.</summary>
-    public class Mc3dSolid : McEntity
+    public class Mc3dSolid : HistoryItem // a part is a history item too (its critical inputs are read like a feature's)
     {
         internal readonly List<McObjectId> items = new(); internal McObjectId end; SolidBody body;
         public string PartName { get => Name; set => Name = value; }
@@ -522,7 +523,7 @@ namespace Multicad.Mc3D
         {
             // A standalone sketch and its profile that the feature consumes join the part just before it.
             if (item.ProfileID.GetObject() is SketchProfile sp && sp.HostSolidID.IsNull) { if (sp.Sketch is { } sk && sk.HostSolidID.IsNull) Adopt(sk); Adopt(sp); }
-            Adopt(item);
+            Adopt(item); if (item.ProfileID.GetObject() is SketchProfile used && used.Dependent3dFeatureID.IsNull) used.Dependent3dFeatureID = item.ID; // the profile's forward link to its consumer
             if (!DocumentID.IsNull) McObjectManager.Add2Document(item, Document); Refresh(); return item;
         }
         void Adopt(HistoryItem item) { item.HostSolidID = ID; var at = end.IsNull ? items.Count : items.IndexOf(end) + 1; items.Insert(at, item.ID); if (!end.IsNull) end = item.ID; }

@@ -94,32 +94,39 @@ namespace Teigha.DatabaseServices
             for (int i = 0; i < n; i++) for (int j = 0; j < n; j++) for (int k = 0; k < n; k++) { var p = new Point3d(e.MinPoint.X + (i + .5) * dx, e.MinPoint.Y + (j + .5) * dy, e.MinPoint.Z + (k + .5) * dz); if (Contains(p)) { hits++; sx += p.X; sy += p.Y; sz += p.Z; } }
             cache = (hits * dx * dy * dz, hits == 0 ? e.MinPoint : new Point3d(sx / hits, sy / hits, sz / hits)); cached = true; return cache;
         }
-        /// <summary>Faces as (surface kind, boundary loops in world space).</summary>
-        internal List<(bool planar, List<List<Point3d>> loops, List<Curve3d> edges)> Faces()
+        /// <summary>Faces as (surface kind, boundary loops in world space, edge curves per loop); a cut's faces lying on a face of the body become inner loops of that face.</summary>
+        internal List<(bool planar, List<List<Point3d>> loops, List<List<Curve3d>> edges)> Faces()
         {
-            var r = new List<(bool, List<List<Point3d>>, List<Curve3d>)>();
+            var r = new List<(bool planar, List<List<Point3d>> loops, List<List<Curve3d>> edges)>();
             Point3d W(double x, double y, double z) => new Point3d(x, y, z).TransformBy(M);
             switch (Kind)
             {
-                case K.Bool: r.AddRange(A.Faces()); if (Op != BooleanOperationType.BoolSubtract || B.Ext.MinPoint.X < A.Ext.MaxPoint.X) r.AddRange(B.Faces()); break;
+                case K.Bool: r.AddRange(A.Faces()); if (Op != BooleanOperationType.BoolSubtract || B.Ext.MinPoint.X < A.Ext.MaxPoint.X) foreach (var f in B.Faces()) { var host = Op == BooleanOperationType.BoolSubtract && f.planar ? r.FindIndex(h => h.planar && OnFace(h.loops, f.loops)) : -1; if (host < 0) r.Add(f); else { r[host].loops.AddRange(f.loops); r[host].edges.AddRange(f.edges); } } break;
                 case K.Prism:
                     foreach (var z in new[] { 0.0, H })
                     {
                         double s = z == 0 ? 1 : TopScale; if (s == 0) continue;
                         var loops = Loops.Select(l => l.Select(p => W(p.X * s, p.Y * s, z)).ToList()).ToList();
-                        var edges = CircleR > 0 ? new List<Curve3d> { new CircularArc3d(W(Centroid(Loops[0]).X * s, Centroid(Loops[0]).Y * s, z), Vector3d.ZAxis.TransformBy(M).GetNormal(), CircleR * s * Math.Pow(Det, 1.0 / 3)) } : loops.SelectMany(Segs).ToList();
+                        var edges = CircleR > 0 ? new List<List<Curve3d>> { new() { new CircularArc3d(W(Centroid(Loops[0]).X * s, Centroid(Loops[0]).Y * s, z), Vector3d.ZAxis.TransformBy(M).GetNormal(), CircleR * s * Math.Pow(Det, 1.0 / 3)) } } : loops.Select(l => Segs(l).ToList()).ToList();
                         r.Add((true, loops, edges));
                     }
-                    if (CircleR > 0) r.Add((false, new List<List<Point3d>>(), new List<Curve3d>()));
+                    if (CircleR > 0) r.Add((false, new List<List<Point3d>>(), r.Skip(r.Count - 2).Select(f => f.edges[0].ToList()).ToList()));
                     else foreach (var l in Loops) for (int i = 0; i < l.Count; i++)
                             {
                                 var a = l[i]; var b = l[(i + 1) % l.Count]; var quad = new List<Point3d> { W(a.X, a.Y, 0), W(b.X, b.Y, 0), W(b.X * TopScale, b.Y * TopScale, H), W(a.X * TopScale, a.Y * TopScale, H) };
-                                r.Add((true, new List<List<Point3d>> { quad }, Segs(quad).ToList()));
+                                r.Add((true, new List<List<Point3d>> { quad }, new List<List<Curve3d>> { Segs(quad).ToList() }));
                             }
                     break;
-                default: r.Add((false, new List<List<Point3d>>(), new List<Curve3d>())); break;
+                default: r.Add((false, new List<List<Point3d>>(), new List<List<Curve3d>>())); break;
             }
             return r;
+        }
+        /// <summary>True when the loop <paramref name="inner"/> lies in the plane of <paramref name="face"/>, inside its outer loop.</summary>
+        static bool OnFace(List<List<Point3d>> face, List<List<Point3d>> inner)
+        {
+            if (face.Count == 0 || face[0].Count < 3 || inner.Count == 0 || inner[0].Count == 0) return false;
+            var pl = new Plane(face[0][0], (face[0][1] - face[0][0]).CrossProduct(face[0][2] - face[0][1]));
+            return inner[0].All(p => pl.DistanceTo(p) < 1e-6) && Inside(face[0].Select(p => pl.ToPlane(p)).ToList(), pl.ToPlane(inner[0][0]));
         }
         static IEnumerable<Curve3d> Segs(List<Point3d> l) { for (int i = 0; i < l.Count; i++) yield return new LineSegment3d(l[i], l[(i + 1) % l.Count]); }
         /// <summary>Closed planar profile of an entity: loops in the plane's 2d frame.</summary>
@@ -279,7 +286,7 @@ namespace Teigha.DatabaseServices
             foreach (var (planar, loops, edges) in body.Faces())
             {
                 var f = new BrepFace(); if (planar && loops.Count > 0 && loops[0].Count > 2) f.Surface = new Plane(loops[0][0], (loops[0][1] - loops[0][0]).CrossProduct(loops[0][2] - loops[0][1]));
-                f.Loops.Add(edges.Select(c => (c, Id(c))).ToList()); b.Faces.Add(f);
+                foreach (var l in edges.Where(l => l.Count > 0)) f.Loops.Add(l.Select(c => (c, Id(c))).ToList()); b.Faces.Add(f);
             }
             var sb = body; b.Contains = p => { bool a = sb.Contains(p); const double h = 1e-7; foreach (var d in new[] { Vector3d.XAxis, Vector3d.YAxis, Vector3d.ZAxis }) if (sb.Contains(p + d * h) != a || sb.Contains(p - d * h) != a) return PC.OnBoundary; return a ? PC.Inside : PC.Outside; };
             return b;
