@@ -29,7 +29,7 @@ try {
     }
     Write-Output ("Installed " + $files.Count + " files into " + $root)
     if ($bridge.Count -gt 0) {
-        Set-Content -LiteralPath $loadFile -Value $bridgePath -Encoding Ascii
+        [System.IO.File]::WriteAllText($loadFile, $bridgePath)
         Write-Output ("Wrote " + $loadFile + " naming " + $bridgePath)
     }
     else { Write-Output "The package holds no bridge plug-in; no load file written" }

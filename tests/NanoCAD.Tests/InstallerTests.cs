@@ -64,7 +64,7 @@ public class InstallerTests
     [Fact]
     public void Gui_install_copies_the_server_and_the_bridge_into_the_user_folder() => InTemp(temp =>
     {
-        var data = Path.Combine(temp, "data");
+        var data = Path.Combine(temp, "Иван");
         Assert.Equal(0, Run(Installer(), data));
         Assert.True(File.Exists(Path.Combine(data, "NanoCADMcp", "server", "NanoCAD.McpServer.dll")));
         var bridge = Path.Combine(data, "NanoCADMcp", "bridge", "NanoCADBridge.dll");
