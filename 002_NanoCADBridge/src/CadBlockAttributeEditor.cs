@@ -58,7 +58,7 @@ internal static class CadBlockAttributeEditor
             attribute.IsMTextAttribute ||
             attribute.IsConstant ||
             attribute.HasFields ||
-            attribute.Annotative == AnnotativeStates.False ||
+            attribute.Annotative == AnnotativeStates.True ||
             attribute.HorizontalMode is TextHorizontalMode.TextFit or TextHorizontalMode.TextAlign or TextHorizontalMode.TextMid;
         if (complex || !Enum.IsDefined(typeof(TextVerticalMode), attribute.VerticalMode) || !double.IsFinite(attribute.Oblique) || Math.Abs(attribute.Oblique) >= Math.PI / 2 || !StructureWriteValidation.IsPlainAttribute(attribute.TextString) || attribute.Tag.Length > 255)
         {
@@ -95,7 +95,7 @@ internal static class CadBlockAttributeEditor
             definition.GetType() != typeof(BlockTableRecord) ||
             definition.OwnerId != db.BlockTableId ||
             reference.IsDynamicBlock ||
-            reference.Annotative == AnnotativeStates.False ||
+            reference.Annotative == AnnotativeStates.True ||
             definition.IsDynamicBlock ||
             definition.IsAnonymous ||
             definition.IsLayout ||

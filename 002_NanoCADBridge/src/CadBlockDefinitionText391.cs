@@ -81,7 +81,7 @@ internal static partial class CadBlockDefinitionText391
     {
         cancel();
         Kind(entity);
-        Need(!entity.HasFields && entity.Annotative != AnnotativeStates.NotApplicable, "Selected labels must be native literal nonannotative Text/MText without Fields.");
+        Need(!entity.HasFields && entity.Annotative != AnnotativeStates.True, "Selected labels must be native literal nonannotative Text/MText without Fields.");
         using var reactors = entity.GetPersistentReactorIds();
         Need(reactors.Count == 0, "Selected labels have persistent dependencies requiring their owning route.");
         if (entity is DBText text)
@@ -127,7 +127,7 @@ internal static partial class CadBlockDefinitionText391
     {
         if (value["type"]!.GetValue<string>() == "Text")
         {
-            value.Remove("TextString");
+            value.Remove("text");
             if (value["horizontal"]!.GetValue<string>() != TextHorizontalMode.TextLeft.ToString() || value["vertical"]!.GetValue<string>() != TextVerticalMode.TextBaseline.ToString())
             {
                 value.Remove("position");
@@ -135,10 +135,10 @@ internal static partial class CadBlockDefinitionText391
         }
         else
         {
-            value.Remove("Contents");
+            value.Remove("contents");
             if (value["column_type"]!.GetValue<string>() != ColumnType.NoColumns.ToString())
             {
-                value.Remove("Width");
+                value.Remove("width");
             }
         }
     }
@@ -302,12 +302,12 @@ internal static partial class CadBlockDefinitionText391
                 var content = Contents(entity);
                 var descriptor = new
                 {
-                    entity = new EntityRef(bridge, document, Id(id)),
+                    @ref = new EntityRef(bridge, document, Id(id)),
                     type = Kind(entity),
-                    text = content,
-                    strictly_plain_text = entity is MText ? MTextContent.PlainText(content) : content,
-                    writable = memberReason is null,
-                    reason = memberReason
+                    contents = content,
+                    plain_text = entity is MText ? MTextContent.PlainText(content) : content,
+                    eligible = memberReason is null,
+                    unavailable_reason = memberReason
                 };
                 budget.Add(descriptor);
                 children.Add(descriptor);
@@ -332,14 +332,14 @@ internal static partial class CadBlockDefinitionText391
         }
         var value = new
         {
-            entity = new EntityRef(bridge, document, Id(target)),
-            block = name,
-            role = "parent_definition",
-            observation_token = token,
-            writable = reason is null,
-            reason,
-            contents = children.ToArray(),
-            affected_insertions = references
+            definition_ref = new EntityRef(bridge, document, Id(target)),
+            definition_name = name,
+            coordinate_system = "parent_definition",
+            definition_token = token,
+            can_edit = reason is null,
+            unavailable_reason = reason,
+            members = children.ToArray(),
+            referencing_insertions = references
         };
         // 237_568 bytes is the serialized size limit, shared with the structural result in
         // Execute.

@@ -26,7 +26,7 @@ static class CadBlockMover
     {
         // The exact type comparison rejects any subclass of BlockReference other than
         // MInsertBlock.
-        Require(b.GetType() is Type rootType && (rootType == typeof(BlockReference) || rootType == typeof(MInsertBlock)) && !b.IsDynamicBlock && b.Annotative != AnnotativeStates.NotApplicable, "Only exact native non-annotative static BlockReference/MInsertBlock occurrences use this placement adapter.");
+        Require(b.GetType() is Type rootType && (rootType == typeof(BlockReference) || rootType == typeof(MInsertBlock)) && !b.IsDynamicBlock && b.Annotative != AnnotativeStates.True, "Only exact native non-annotative static BlockReference/MInsertBlock occurrences use this placement adapter.");
         Dependencies(b);
         XY(b.Position); Plane(b.Normal.X); Plane(b.Normal.Y); Plane(Math.Abs(b.Normal.Z) - 1);
         var s = b.ScaleFactors;

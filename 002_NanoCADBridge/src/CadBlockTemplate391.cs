@@ -25,7 +25,7 @@ internal static class CadBlockTemplate391
         cancel();
         // Only a plain Hatch lying flat in the XY plane at zero elevation, with no fields and not
         // associative, is accepted.
-        Need(hatch.GetType()==typeof(Hatch)&&!hatch.HasFields&&hatch.Annotative!=AnnotativeStates.False&&
+        Need(hatch.GetType()==typeof(Hatch)&&!hatch.HasFields&&hatch.Annotative!=AnnotativeStates.True&&
             !hatch.Associative&&hatch.HatchObjectType==HatchObjectType.HatchObject&&
             hatch.Normal.IsEqualTo(Vector3d.ZAxis)&&double.IsFinite(hatch.Elevation)&&
             Math.Abs(hatch.Elevation)<=1e-9,"Static block fills require independent non-annotative native XY Hatch loops; dependent/gradient/Field content needs its owning route.");

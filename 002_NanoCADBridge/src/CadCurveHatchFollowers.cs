@@ -77,7 +77,7 @@ internal sealed class CadCurveHatchFollowers {
         if (hatches.Count == 0 && !nativeOwner) return false;
         if (!operations.All(op => op is CurveGeometrySpec { Workplane: null } || LeavesGeometry(op)))
             throw new DomainException("INVALID_OPERATION_ORDER", "Edit the associated contour with its final WCS curve definitions in one request. Apply other changes separately.");
-        if (source.HasFields || source.Annotative == AnnotativeStates.False)
+        if (source.HasFields || source.Annotative == AnnotativeStates.True)
             throw new DomainException("UNSUPPORTED_CURVE_DEPENDENCIES", "A field-bearing or annotative boundary needs its owning edit.");
         CadIndependentCurve.RequireModelIndependence(source, source.Database, tr, cancel);
         var pendingDimensions = new HashSet<ObjectId>();

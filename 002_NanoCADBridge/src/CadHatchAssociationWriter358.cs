@@ -133,7 +133,7 @@ internal static class CadHatchAssociationWriter358
                 "OUT_OF_SCOPE", "Select an exact local resident Hatch in requested Model or active ordinary Paper space.");
             var hatch = (Hatch)raw;
             Layer(hatch, tr);
-            CadHatchBoundaryState349.Need(hatch.Annotative != AnnotativeStates.False, "UNSUPPORTED_HATCH_CONTENT", "Annotative association editing requires its owning adapter.");
+            CadHatchBoundaryState349.Need(hatch.Annotative != AnnotativeStates.True, "UNSUPPORTED_HATCH_CONTENT", "Annotative association editing requires its owning adapter.");
             var before = CadHatchEditingReader.Capture(hatch, db, tr, cancel);
             // The caller's token must match the current complete state, which guards against edits
             // made since the last read.
@@ -169,7 +169,7 @@ internal static class CadHatchAssociationWriter358
                     boundaryObject.Database == db, "OUT_OF_SCOPE", "Each old/new boundary must remain a local native entity in this Hatch's actual space.");
                 var boundary = (Entity)boundaryObject;
                 Layer(boundary, tr);
-                CadHatchBoundaryState349.Need(boundary.Annotative != AnnotativeStates.False,
+                CadHatchBoundaryState349.Need(boundary.Annotative != AnnotativeStates.True,
                     "UNSUPPORTED_HATCH_BOUNDARY", "Annotative source association needs its adapter.");
                 var snapshot = CadHatchEditingReader.CaptureBoundary358(boundary, tr, cancel);
                 var willLink = replacementIds.Contains(boundaryId);

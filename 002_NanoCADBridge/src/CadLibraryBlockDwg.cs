@@ -623,8 +623,8 @@ internal static partial class CadLibraryBlockDwg
         var block = CadBlockDefinitionGeometry388.Definition(id, db, tr, true);
         Plane(block.Origin);
         Independent(block);
-        // This rejects a target whose Annotative state is anything other than NotApplicable.
-        Need(block.Annotative != Teigha.DatabaseServices.AnnotativeStates.NotApplicable,
+        // This rejects an annotative target definition.
+        Need(block.Annotative != Teigha.DatabaseServices.AnnotativeStates.True,
             "An annotative target definition requires its owning context route.",
             "UNSUPPORTED_BLOCK_LIBRARY");
         var members = CadBlockDefinitionGeometry388.Members(block, db, tr, cancel);

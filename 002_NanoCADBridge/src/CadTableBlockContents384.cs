@@ -172,9 +172,9 @@ internal static partial class CadTableBlockContents384
                 type == typeof(AttributeDefinition),
                 "This source block member needs its geometry/ownership adapter; no unobserved member is omitted.",
                 new { handle, member_handle = Id(memberId), kind = type.FullName });
-            // The member must not be NotApplicable for annotation scale.
+            // The member must not be annotative.
             Require(
-                !entity.HasFields && entity.Annotative != AnnotativeStates.NotApplicable,
+                !entity.HasFields && entity.Annotative != AnnotativeStates.True,
                 "Field-bearing or annotative source members need their owning adapter.",
                 new { handle, member_handle = Id(memberId), kind = type.FullName });
             object? attribute = null;
@@ -576,7 +576,7 @@ internal static partial class CadTableBlockContents384
                 "Anonymous render member requires its stored-data adapter; nested references and unobserved classes are not normalized.",
                 new { block = Id(definition_id), member_handle = Id(id_member), kind = type.FullName });
             Require(
-                ((Entity)value).Annotative != AnnotativeStates.NotApplicable &&
+                ((Entity)value).Annotative != AnnotativeStates.True &&
                 !(value is AttributeDefinition annotative_attribute &&
                     annotative_attribute.IsMTextAttributeDefinition),
                 "Annotative or multiline attribute render data requires its owning adapter.",

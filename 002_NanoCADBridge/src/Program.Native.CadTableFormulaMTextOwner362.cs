@@ -177,8 +177,8 @@ namespace NanoCADBridge
 
                 var text = (MText)member;
                 var fieldId = text.HasFields ? text.GetField() : ObjectId.Null;
-                // Despite the message, this check passes only when the Annotative value is
-                // nonzero, so an MText whose Annotative value converts to zero is rejected here.
+                // The value zero (AnnotativeStates.True) marks an annotative MText, which is
+                // rejected here.
                 Need(
                     (uint)text.Annotative != 0,
                     "Annotative native Table layout MText requires its context owner adapter.",

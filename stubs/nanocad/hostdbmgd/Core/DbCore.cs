@@ -24,7 +24,7 @@ namespace Teigha.DatabaseServices
         public bool IsReadEnabled => true;
         public bool IsNewObject => isNew;
         public virtual bool HasFields => false;
-        public AnnotativeStates Annotative { get; set; } = AnnotativeStates.NotApplicable;
+        public AnnotativeStates Annotative { get; set; } = AnnotativeStates.False;
         public DuplicateRecordCloning MergeStyle { get; set; } = DuplicateRecordCloning.Ignore;
         internal void W() { db?.TransactionManager.TopTransaction?.Touch(this); }
         public override void CopyFrom(RXObject other) { var (d, h, o, x, e, w, n, xd, r) = (db, handle, owner, xdict, erased, writeEnabled, isNew, xdata, reactors); base.CopyFrom(other); (db, handle, owner, xdict, erased, writeEnabled, isNew, xdata, reactors) = (d, h, o, x, e, w, n, xd, r); }
