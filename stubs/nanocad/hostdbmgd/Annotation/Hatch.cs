@@ -166,6 +166,28 @@ namespace Teigha.DatabaseServices
             }
         }
         public void RemoveLoopAt(int index) { loops.RemoveAt(index); assoc.RemoveAt(index); }
+        /// <summary>An associative Hatch follows its boundary objects: when a transaction commits, each loop linked to an
+        /// object changed in it is rebuilt from the current geometry of that loop's objects.</summary>
+        internal static void FollowBoundaries(Transaction tr)
+        {
+            foreach (var source in tr.snaps.Keys.ToList())
+            {
+                if (source.erased || source.reactors == null) continue;
+                foreach (var h in source.reactors.ToList())
+                    if (source.db?.Find(h) is Hatch hatch && !hatch.erased && hatch.Associative) hatch.Follow(tr, source.ObjectId);
+            }
+        }
+        void Follow(Transaction tr, ObjectId source)
+        {
+            for (int i = 0; i < loops.Count; i++)
+            {
+                var ids = assoc[i].Cast<ObjectId>().ToList();
+                if (!ids.Contains(source) || ids.Any(id => id.Obj is not Curve c || c.erased)) continue;
+                var rebuilt = new Hatch { Normal = Normal, Elevation = Elevation };
+                rebuilt.InsertLoopAt(0, loops[i].LoopType & ~HatchLoopTypes.Polyline, new ObjectIdCollection(ids));
+                tr.Touch(this); loops[i] = rebuilt.loops[0];
+            }
+        }
         public void EvaluateHatch(bool underEstimateNumLines) { }
         /// <summary>Exact loop area: chord polygon plus circular segments of arcs and bulges.</summary>
         internal static double LoopArea(HatchLoop l)

@@ -59,7 +59,7 @@ namespace Teigha.DatabaseServices
             return r;
         }
         public ObjectIdCollection GetPersistentReactorIds() => new ObjectIdCollection((reactors ?? new List<long>()).Select(h => new ObjectId(db, h)));
-        public void AddPersistentReactor(ObjectId id) { W(); (reactors ??= new()).Add(id.H); }
+        public void AddPersistentReactor(ObjectId id) { W(); if (!(reactors ??= new()).Contains(id.H)) reactors.Add(id.H); }
         public void RemovePersistentReactor(ObjectId id) { W(); reactors?.Remove(id.H); }
         public override object Clone() { var c = Snap.Clone(this); c.db = null; c.handle = 0; c.owner = 0; c.xdict = 0; c.erased = false; c.isNew = true; c.reactors = null; c.writeEnabled = false; return c; }
         public DBObject DeepClone(DBObject owner, IdMapping map, bool isPrimary)
@@ -180,6 +180,7 @@ namespace Teigha.DatabaseServices
         {
             if (done) throw new Exception(ErrorStatus.NoActiveTransactions);
             var parent = tm.stack.Count > 1 ? tm.stack[tm.stack.IndexOf(this) - 1] : null;
+            if (parent == null) Hatch.FollowBoundaries(this);
             Close();
             if (parent != null)
             {

@@ -37,7 +37,7 @@ namespace Teigha.DatabaseServices
         public bool IsPlanar => GetPlaneOrNull() != null;
         public void SetDatabaseDefaults() => SetDatabaseDefaults(db ?? HostApplicationServices.WorkingDatabase);
         public void SetDatabaseDefaults(Database d) { if (d == null) return; layer = (d.Clayer.Peek() as SymbolTableRecord)?.name ?? "0"; linetype = (d.Celtype.Peek() as SymbolTableRecord)?.name ?? "ByLayer"; color = d.Cecolor; lineWeight = d.Celweight; ltScale = d.Celtscale; }
-        public void SetPropertiesFrom(Entity e) { W(); layer = e.layer; linetype = e.linetype; color = e.color; lineWeight = e.lineWeight; ltScale = e.ltScale; transparency = e.transparency; visible = e.visible; material = e.material; plotStyle = e.plotStyle; }
+        public void SetPropertiesFrom(Entity e) { W(); layer = e.layer; linetype = e.linetype; color = e.color; lineWeight = e.lineWeight; ltScale = e.ltScale; transparency = e.transparency; visible = e.visible; material = e.material; plotStyle = e.plotStyle; if (db == null) home = e.db ?? e.home; }
         // geometry protocol shared with the annotation entities
         protected internal virtual Extents3d Bounds() { var pts = ExtPts().ToList(); if (pts.Count == 0) throw new Exception(ErrorStatus.NullExtents); var e = Extents3d.None; foreach (var p in pts) e.AddPoint(p); return e; }
         internal virtual IEnumerable<Point3d> ExtPts() => Enumerable.Empty<Point3d>();
