@@ -8,8 +8,8 @@ using Multicad.Mc3D;
 
 namespace Multicad.DatabaseServices.Constraints
 {
-    public enum Constraint2dNetType { Variables, Parameters = Variables, Numeric = Variables, Integer = Variables, SketchExpr = Variables, ParameterConstraint = Variables, kUserDocument = Variables, OrdinaryDocument = Variables, Base = Variables, Hard = Variables, Absolute = Variables, Centimeter = Variables, AutoCAD2018 = Variables, NurbsNetwork = Variables, Transient = Variables, Global3d = Variables, Constraint3d = Variables, C2D_3DNet = Variables, Csmbd = Variables, ConstraintsMixed = Variables, c2dntDynamic = Variables, Solver2d = Variables, mc2dConstrNetScript = Variables, Coordinate = Variables, // the bridge asks these for model variables
-        DrawingConstraints, ACAD = DrawingConstraints, Acad = DrawingConstraints, AcadConstraintNet = DrawingConstraints, ConstraintsPoints = DrawingConstraints, WCS = DrawingConstraints,
+    public enum Constraint2dNetType { Variables, Parameters = Variables, Numeric = Variables, Integer = Variables, SketchExpr = Variables, ParameterConstraint = Variables, kUserDocument = Variables, OrdinaryDocument = Variables, Hard = Variables, Absolute = Variables, Centimeter = Variables, AutoCAD2018 = Variables, NurbsNetwork = Variables, Transient = Variables, Global3d = Variables, Constraint3d = Variables, C2D_3DNet = Variables, Csmbd = Variables, ConstraintsMixed = Variables, c2dntDynamic = Variables, Solver2d = Variables, mc2dConstrNetScript = Variables, Coordinate = Variables, // the bridge asks these for model variables
+        DrawingConstraints, ACAD = DrawingConstraints, Base = DrawingConstraints, Acad = DrawingConstraints, AcadConstraintNet = DrawingConstraints, ConstraintsPoints = DrawingConstraints, WCS = DrawingConstraints,
         LocalSketch, DrawingSketch = LocalSketch, kPlanar = LocalSketch, MCS = LocalSketch, Mcs = LocalSketch, CntMCS = LocalSketch, cnt_SketchMCS = LocalSketch }
     // ToString gives the native type names the bridge reads (GeomX, DimX); the bridge also matches the
     // linear, radial and diameter dimensions by their numbers (16384 ... 262144). Runtime name lookup for a

@@ -28,6 +28,7 @@ namespace Teigha.DatabaseServices
         public DuplicateRecordCloning MergeStyle { get; set; } = DuplicateRecordCloning.Ignore;
         internal void W() { db?.TransactionManager.TopTransaction?.Touch(this); }
         public override void CopyFrom(RXObject other) { var (d, h, o, x, e, w, n, xd, r) = (db, handle, owner, xdict, erased, writeEnabled, isNew, xdata, reactors); base.CopyFrom(other); (db, handle, owner, xdict, erased, writeEnabled, isNew, xdata, reactors) = (d, h, o, x, e, w, n, xd, r); }
+        public override void Dispose() { if (db == null) base.Dispose(); } // a wrapper of a database-resident object closes it: the object lives on
         public void UpgradeOpen() { W(); writeEnabled = true; }
         public void DowngradeOpen() { writeEnabled = false; }
         public void Close() { writeEnabled = false; }
@@ -174,7 +175,7 @@ namespace Teigha.DatabaseServices
         void Close()
         {
             done = true; tm.stack.Remove(this);
-            foreach (var o in opened) { o.writeEnabled = false; }
+            foreach (var o in opened) if (!tm.stack.Any(t => t.snaps.ContainsKey(o) || t.added.Contains(o))) o.writeEnabled = false; // an outer transaction's write-open objects stay open
         }
         public virtual void Commit()
         {

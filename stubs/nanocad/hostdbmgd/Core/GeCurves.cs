@@ -286,6 +286,8 @@ namespace Teigha.Geometry
                 for (int r = 0; r < n; r++) if (r != c) { double f = A[r, c] / A[c, c]; if (f == 0) continue; for (int k = 0; k < n; k++) A[r, k] -= f * A[c, k]; for (int k = 0; k < 3; k++) B[r, k] -= f * B[c, k]; }
             }
             Cp = Enumerable.Range(0, n).Select(i => new Point3d(B[i, 0] / A[i, i], B[i, 1] / A[i, i], B[i, 2] / A[i, i])).ToList();
+            // too few fit points for the asked degree: the one Bezier piece is raised to that degree (the same curve)
+            while (Deg < degree) { int p = Deg + 1; var q = new List<Point3d> { Cp[0] }; for (int i = 1; i < p; i++) q.Add(Cp[i - 1] + (Cp[i] - Cp[i - 1]) * (1 - (double)i / p)); q.Add(Cp[^1]); Cp = q; Deg = p; K = Enumerable.Repeat(0.0, p + 1).Concat(Enumerable.Repeat(1.0, p + 1)).ToList(); }
         }
         public int Degree => Deg;
         public int NumberOfFitPoints => Fit.Count;
@@ -297,7 +299,16 @@ namespace Teigha.Geometry
         public Tolerance FitTolerance { get; set; } = Tolerance.Global;
         public KnotCollection Knots { get { var k = new KnotCollection(); k.AddRange(K); return k; } }
         public override bool IsPeriodic(out double period) { period = Per ? GetInterval().Length : 0; return Per; }
-        public void MakeClosed() { if (!IsClosed() && Cp.Count > 0) { Cp[Cp.Count - 1] = Cp[0]; } }
+        public void MakeClosed()
+        {
+            if (IsClosed() || Cp.Count == 0) return;
+            if (Deg != 3 || Fit.Count < 3) { Cp[Cp.Count - 1] = Cp[0]; return; }
+            // a fitted cubic closes through all its fit points: one Bezier piece a fit point pair, the tangent at each
+            // fit point half the chord between its neighbours (so the seam is smooth)
+            int n = Fit.Count; Vector3d T(int i) => (Fit[(i + 1) % n] - Fit[(i + n - 1) % n]) / 2;
+            Cp = new List<Point3d> { Fit[0] }; K = new List<double> { 0, 0, 0, 0 }; W.Clear();
+            for (int i = 0; i < n; i++) { Cp.Add(Fit[i] + T(i) / 3); Cp.Add(Fit[(i + 1) % n] - T(i + 1) / 3); Cp.Add(Fit[(i + 1) % n]); K.AddRange(i < n - 1 ? new double[] { i + 1, i + 1, i + 1 } : new double[] { n, n, n, n }); }
+        }
         public NurbCurve3dData DefinitionData => new NurbCurve3dData { Degree = Deg, Rational = IsRational, Periodic = Per, Knots = Knots, ControlPoints = new Point3dCollection(Cp), Weights = new DoubleCollection(W.ToArray()) };
         public override Interval GetInterval() => K.Count == 0 ? new Interval(0, 1, 1e-12) : new Interval(K[Deg], K[K.Count - Deg - 1], 1e-12);
         public override Point3d EvaluatePoint(double t) => DeBoor.Eval(Deg, K, Cp.Select(p => p.ToArray()).ToList(), W, t, 3) is var a ? new Point3d(a) : default;

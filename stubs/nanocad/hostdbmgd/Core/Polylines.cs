@@ -191,6 +191,8 @@ namespace Teigha.DatabaseServices
         internal List<long> vs = new(); internal List<Entity> pending = new(); internal bool closed;
         internal IEnumerable<Entity> Verts => db == null ? pending : vs.Select(h => db.Find(h) as Entity).Where(e => e != null && !e.erased);
         internal override void OnAppended() { foreach (var e in pending) { db.AddObject(e, this); vs.Add(e.handle); } pending.Clear(); }
+        // a copy holds copies of the vertices (detached, so they wait in pending)
+        public override object Clone() { var c = (VertexPolyline)base.Clone(); c.pending = Verts.Select(e => (Entity)e.Clone()).ToList(); c.vs = new(); return c; }
         internal override IEnumerable<long> Children() => base.Children().Concat(vs);
         internal ObjectId Append(Entity e) { W(); if (db == null) { pending.Add(e); return ObjectId.Null; } var id = db.AddObject(e, this); vs.Add(e.handle); return id; }
         internal ObjectId InsertAt(Entity after, Entity e) { W(); if (db == null) { pending.Insert(after == null ? 0 : pending.IndexOf(after) + 1, e); return ObjectId.Null; } var id = db.AddObject(e, this); int i = after == null ? 0 : vs.IndexOf(after.handle) + 1; vs.Insert(i, e.handle); return id; }
@@ -291,8 +293,8 @@ namespace Teigha.DatabaseServices
     {
         internal NurbCurve3d ge = new NurbCurve3d(); internal Vector3d st, et;
         public Spline() { }
-        public Spline(Point3dCollection fitPoints, int order, double fitTolerance) { ge.FromFit(fitPoints.ToArray(), Math.Max(1, order - 1)); }
-        public Spline(Point3dCollection fitPoints, Vector3d startTangent, Vector3d endTangent, int order, double fitTolerance) : this(fitPoints, order, fitTolerance) { st = startTangent; et = endTangent; }
+        public Spline(Point3dCollection fitPoints, int degree, double fitTolerance) { ge.FromFit(fitPoints.ToArray(), Math.Max(1, degree)); }
+        public Spline(Point3dCollection fitPoints, Vector3d startTangent, Vector3d endTangent, int degree, double fitTolerance) : this(fitPoints, degree, fitTolerance) { st = startTangent; et = endTangent; }
         public Spline(Point3dCollection fitPoints, bool periodic, KnotParameterizationEnum kp, int degree, double fitTolerance) { ge.FromFit(fitPoints.ToArray(), degree); ge.Per = periodic; }
         public Spline(int degree, bool rational, bool closed, bool periodic, Point3dCollection controlPoints, DoubleCollection knots, DoubleCollection weights, double controlPointTolerance, double knotTolerance)
         { ge = new NurbCurve3d(degree, new KnotCollection().Also2(k => k.AddRange(knots)), controlPoints, rational ? weights : null, periodic); }
@@ -311,6 +313,13 @@ namespace Teigha.DatabaseServices
         public override double StartParam => ge.GetInterval().LowerBound;
         public override double EndParam => ge.GetInterval().UpperBound;
         public override Point3d GetPointAtParameter(double t) => ge.EvaluatePoint(t);
+        // exact for a non-rational curve: the derivative curve of degree - 1 over the inner knots
+        public override Vector3d GetFirstDerivative(double t)
+        {
+            int p = ge.Deg, n = ge.Cp.Count; if (ge.IsRational || p < 1 || ge.K.Count < n + p + 1) return base.GetFirstDerivative(t);
+            var q = new List<double[]>(); for (int i = 0; i + 1 < n; i++) { double den = ge.K[i + p + 1] - ge.K[i + 1]; var d = den == 0 ? new Vector3d() : (ge.Cp[i + 1] - ge.Cp[i]) * (p / den); q.Add(new[] { d.X, d.Y, d.Z }); }
+            var r = DeBoor.Eval(p - 1, ge.K.Skip(1).Take(n + p - 1).ToList(), q, new List<double>(), t, 3); return new Vector3d(r[0], r[1], r[2]);
+        }
         internal override int Pieces => Math.Max(16, ge.Cp.Count * 16);
         public override bool Closed { get => ge.IsClosed(); set { if (value) ge.MakeClosed(); } }
         public override Curve3d GetGeCurve() => (Curve3d)ge.Copy();
@@ -320,7 +329,7 @@ namespace Teigha.DatabaseServices
             var pts = Samples().ToArray(); var pl = new Polyline(); var plane = GetPlaneOrNull() ?? new Plane(Point3d.Origin, Vector3d.ZAxis); pl.Normal = plane.Normal;
             pl.elevation = pts.Length > 0 ? pts[0].TransformBy(Matrix3d.WorldToPlane(pl.Normal)).Z : 0; int i = 0; foreach (var p in pts) pl.v.Add(new Vtx { P = pl.Ocs2(p) }); pl.SetPropertiesFrom(this); return pl;
         }
-        internal override Curve Sub(double a, double b) { var pts = Enumerable.Range(0, 33).Select(i => GetPointAtParameter(a + (b - a) * i / 32)).ToArray(); var s = new Spline(new Point3dCollection(pts), ge.Deg + 1, 0); s.SetPropertiesFrom(this); return s; }
+        internal override Curve Sub(double a, double b) { var pts = Enumerable.Range(0, 33).Select(i => GetPointAtParameter(a + (b - a) * i / 32)).ToArray(); var s = new Spline(new Point3dCollection(pts), ge.Deg, 0); s.SetPropertiesFrom(this); return s; }
         public override void ReverseCurve() { W(); ge.Cp.Reverse(); ge.Fit.Reverse(); ge.W.Reverse(); double lo = ge.K.First(), hi = ge.K.Last(); ge.K = ge.K.Select(k => lo + hi - k).Reverse().ToList(); }
         protected internal override void Transform(Matrix3d m) { ge.TransformBy(m); st = st.TransformBy(m); et = et.TransformBy(m); }
         internal override IEnumerable<Point3d> GripPts() => HasFitData ? ge.Fit : ge.Cp;
