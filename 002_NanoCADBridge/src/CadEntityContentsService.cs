@@ -363,7 +363,7 @@ internal static (object? metadata,string? reason) TryRead(Teigha.DatabaseService
 // Row types are read after Capture and are outside the token, so they do not affect it.
 var value=Capture(table,tr,cancel);var rowTypes=new string[value.Rows];
 for(int row=0;row < rowTypes.Length;row++){cancel();rowTypes[row]=table.RowType(row).ToString();}
-	var metadata=new {table_token=value.Token,table_style_handle=value.Common.GetProperty(
+	var metadata=new {contents_token=value.Token,table_style_handle=value.Common.GetProperty(
 		"table_style_handle").GetString(),
 		row_types=rowTypes,
 		Observation=

@@ -266,7 +266,7 @@ static partial class CadModifier
                     else if (edit is DimensionFormatSpec dimensionFormat) CadDimensionFormatEditor.Apply(target, dimensionFormat, target.Database ?? tr.GetObject(resolved.Model, OpenMode.ForRead).Database!, tr, cancel, false);
                     else if (edit is SetHatchPatternSpec pattern) CadHatchPatternEditor.Apply((Hatch)target, pattern, cancel, false);
                     else if (edit is ReplaceMLeaderTextSpec text) CadMLeaderTextEditor.Apply((MLeader)target, text, cancel);
-                    else if (edit is TableEditingSpec tableEdit) CadTableLifecycleEditor.Apply((Table)target, tableEdit, target.Database ?? tr.GetObject(resolved.Model, OpenMode.ForRead).Database!, tr, cancel, false);
+                    else if (edit is TableEditingSpec tableEdit) CadTableLifecycleEditor.Apply((Table)target, tableEdit, target.Database ?? tr.GetObject(resolved.Model, OpenMode.ForRead).Database!, tr, cancel, false, checkToken: false);
                     else if (edit is ReplaceTableTextSpec tableText) CadTableTextEditor.Apply((Table)target, tableText, cancel, false);
                     else if (edit is ResizeTableSpec tableResize) CadTableSizeEditor.Apply((Table)target, tableResize, cancel, false);
                     else if (edit is SetDimensionTextPositionSpec dimensionPosition) CadDimensionTextPositionEditor.Apply(target, dimensionPosition, cancel, false);

@@ -359,7 +359,7 @@ internal static class CadTableEditingReader
             overrides[index] = table.CellStyleOverrides(cell.row, cell.column).Select(item => (int)item).OrderBy(item => item).ToArray();
         }
         var commonElement = Wire.Element(new { table_style_handle = Handle(table.TableStyle, table, "TableStyle"), position = Point(position), direction = Vector(direction), normal = Vector(normal),
-            storage_properties = common, table_override_ids = table.TableStyleOverrides().Select(item => (int)item).OrderBy(item => item).ToArray(),
+            storage_properties = common, table_overrides = table.TableStyleOverrides().Select(item => (int)item).OrderBy(item => item).ToArray(),
             is_title_suppressed = titleSuppressed, is_header_suppressed = headerSuppressed, flow_direction = flowDirection,
             horizontal_cell_margin = horizontalMargin, vertical_cell_margin = verticalMargin,
             row_defaults = defaults });

@@ -19,8 +19,8 @@ internal static class CadTableSizeEditor
         if (!double.IsFinite(width) || !double.IsFinite(height) || width <= 0 || height <= 0 || width > 1e9 || height > 1e9)
             throw new DomainException("INVALID_GEOMETRY", "Native table physical size is unavailable or invalid.");
         return new(fullSnapshot, Wire.Element(new { rowCount = fullSnapshot.Rows, columnCount = fullSnapshot.Columns,
-            totalWidth = width, totalHeight = height, rowHeights = fullSnapshot.RowHeights,
-            columnWidths = fullSnapshot.ColumnWidths }));
+            width, height, row_heights = fullSnapshot.RowHeights,
+            column_widths = fullSnapshot.ColumnWidths }));
     }
 
     internal static void CheckSource(Table table, Action cancel)

@@ -72,8 +72,8 @@ internal static class CadTableValueEditor336
         var bindings=CadTableFormulaField358.Bindings(table,tr,cancel);
         var fieldOwned=CadTableFormulaField358.Owned(table,tr,cancel,bindings);
         var element=Wire.Element(new {handle=table.Handle.ToString(),owner_handle=table.OwnerId.Handle.ToString(),
-            extension_dictionary_handle=table.ExtensionDictionary.IsNull?null:table.ExtensionDictionary.Handle.ToString(),
-            xdata,field_owned=fieldOwned});
+            extension=table.ExtensionDictionary.IsNull?null:table.ExtensionDictionary.Handle.ToString(),
+            xdata,owned=fieldOwned});
         // The final element gets a second 8 MiB check, because bindings and handles add to the
         // XData size.
         CadTableEditingReader.Need(

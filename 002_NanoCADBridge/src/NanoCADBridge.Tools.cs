@@ -125,14 +125,14 @@ internal static partial class CadTableContentsMTextOwner364
             {
                 var blockRole = Wire.Element(new
                 {
-                    block = Id(block),
-                    owner = Id(record.OwnerId),
-                    type = record.GetType().FullName,
+                    handle = Id(block),
+                    owner_handle = Id(record.OwnerId),
+                    runtime_type = record.GetType().FullName,
                     anonymous = record.IsAnonymous,
                     layout = record.IsLayout,
                     externalReference = record.IsFromExternalReference,
                     references = references.Select(Id).ToArray(),
-                    extensionDictionary = Id(record.ExtensionDictionary),
+                    extension_handle = Id(record.ExtensionDictionary),
                     xdata = xdata is null ? null : NativeOwnedMetadata.Buffer(xdata, cancel, budget.Add, "buffer"),
                     reactors = reactorIds.Cast<ObjectId>().Select(Id).ToArray(),
                     extension = NativeOwnedMetadata.Capture(

@@ -234,14 +234,14 @@ namespace NanoCADBridge
             // verification can compare the whole block and not only its MText.
             var fullBlock = Wire.Element(new
             {
-                id = Id(layoutId),
-                owner = Id(block.OwnerId),
-                type = block.GetType().FullName,
+                handle = Id(layoutId),
+                owner_handle = Id(block.OwnerId),
+                runtime_type = block.GetType().FullName,
                 anonymous = block.IsAnonymous,
                 layout = block.IsLayout,
                 external = block.IsFromExternalReference,
                 members = exact.Select(Id).ToArray(),
-                extension = Id(block.ExtensionDictionary),
+                extension_handle = Id(block.ExtensionDictionary),
                 xdata = xdata is null ? null : NativeOwnedMetadata.Buffer(xdata, cancel, item => budget.Add(item), "buffer"),
                 reactors = reactors.Cast<ObjectId>().Select(Id).ToArray(),
                 metadata = NativeOwnedMetadata.Capture(block, tr, cancel, false, null, false)

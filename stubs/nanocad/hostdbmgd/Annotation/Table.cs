@@ -20,7 +20,8 @@ namespace Teigha.DatabaseServices
     public enum UnitType { Unitless = 0, Distance = 1, Angle = 2, Area = 4, Volume = 8, Currency = 16, Percentage = 32 }
     [Flags] public enum CellStates { None = 0, ContentLocked = 1, ContentReadOnly = 2, Linked = 4, ContentModifiedAfterUpdate = 8, FormatLocked = 16, FormatReadOnly = 32, FormatModifiedAfterUpdate = 64 }
     public enum FormatOption { None = 0, ForEditing = 1, ForExpression = 2, UseMaximumPrecision = 4, IgnoreMtextFormat = 8 }
-    public enum CellProperties { Invalid = 0, Lock = 1, Alignment = 2, ContentLayout = 4, ContentColor = 8, DataType = 16, DataFormat = 32, TextStyle = 64, TextHeight = 128, Rotation = 256, Scale = 512, MarginLeft = 1024, MarginTop = 2048, MarginRight = 4096, MarginBottom = 8192, BackgroundColor = 16384, AutoScale = 32768, GridLineStyle = 65536, GridLineWeight = 131072, GridLinetype = 262144, GridColor = 524288, GridVisibility = 1048576, GridDoubleLineSpacing = 2097152 }
+    // the override bits as the bridge's masks read them: content/cell bits, and the grid bits (which reuse the low values)
+    public enum CellProperties { Invalid = 0, DataType = 1, DataFormat = 2, Rotation = 4, Scale = 8, Alignment = 16, ContentColor = 32, TextStyle = 64, TextHeight = 128, AutoScale = 256, BackgroundColor = 512, MarginLeft = 1024, MarginTop = 2048, MarginRight = 4096, MarginBottom = 8192, ContentLayout = 16384, Lock = 32768, GridLineStyle = 1, GridLineWeight = 2, GridLinetype = 4, GridColor = 8, GridVisibility = 16, GridDoubleLineSpacing = 32 }
     public enum TableStyleOverride { TitleSuppressed = 1, HeaderSuppressed = 2, FlowDirection = 3, HorizontalCellMargin = 4, VerticalCellMargin = 5 }
 
     public struct DataTypeParameter
@@ -137,7 +138,7 @@ namespace Teigha.DatabaseServices
 
     public class Table : BlockReference
     {
-        internal readonly RowsCollection rows = new(); internal readonly ColumnsCollection cols = new(); internal List<List<CellData>> cells = new();
+        internal RowsCollection rows = new(); internal ColumnsCollection cols = new(); internal List<List<CellData>> cells = new();
         internal readonly Dictionary<DatabaseServices.RowType, RoleFormat> roles = new() { [DatabaseServices.RowType.TitleRow] = new RoleFormat { Alignment = CellAlignment.TopCenter, TextHeight = 0.25 }, [DatabaseServices.RowType.HeaderRow] = new RoleFormat { Alignment = CellAlignment.TopCenter }, [DatabaseServices.RowType.DataRow] = new RoleFormat() };
         readonly List<TableStyleOverride> tableOverrides = new();
         bool titleSuppressed, headerSuppressed; double hMargin = 0.06, vMargin = 0.06;
@@ -179,12 +180,14 @@ namespace Teigha.DatabaseServices
         // rows and columns
         public void InsertRows(int index, double height, int count)
         {
+            FreezeStyles();
             for (int k = 0; k < count; k++) { rows.items.Insert(index, new Row { Height = height }); cells.Insert(index, Enumerable.Range(0, cols.Count).Select(_ => new CellData()).ToList()); }
             ShiftMerges(true, index, count);
         }
         public void InsertColumns(int index, double width, int count)
         {
-            for (int k = 0; k < count; k++) { cols.items.Insert(index, new Column { Width = width }); foreach (var row in cells) row.Insert(index, new CellData()); }
+            FreezeStyles();
+            for (int k = 0; k < count; k++) { cols.items.Insert(index, new Column { Width = width }); foreach (var row in cells) row.Insert(index, new CellData { Style = row.Count > 1 ? row[index == 0 ? 1 : 0].Style : null }); }
             ShiftMerges(false, index, count);
         }
         public void InsertRowsAndInherit(int index, int inheritFrom, int count)
@@ -197,8 +200,10 @@ namespace Teigha.DatabaseServices
             var src = inheritFrom; InsertColumns(index, cols.items[src].Width, count); if (src >= index) src += count;
             foreach (var row in cells) for (int k = 0; k < count; k++) { var n = row[src].Copy(); n.Contents.Clear(); n.Merge = null; row[index + k] = n; }
         }
-        public void DeleteRows(int index, int count) { rows.items.RemoveRange(index, count); cells.RemoveRange(index, count); ShiftMerges(true, index, -count); }
-        public void DeleteColumns(int index, int count) { cols.items.RemoveRange(index, count); foreach (var row in cells) row.RemoveRange(index, count); ShiftMerges(false, index, -count); }
+        public void DeleteRows(int index, int count) { FreezeStyles(); rows.items.RemoveRange(index, count); cells.RemoveRange(index, count); ShiftMerges(true, index, -count); }
+        public void DeleteColumns(int index, int count) { FreezeStyles(); cols.items.RemoveRange(index, count); foreach (var row in cells) row.RemoveRange(index, count); ShiftMerges(false, index, -count); }
+        // a cell keeps its cell style when rows or columns move: the positional role is stored on each cell first
+        void FreezeStyles() { for (int r = 0; r < cells.Count; r++) for (int c = 0; c < cells[r].Count; c++) cells[r][c].Style ??= GetCellStyle(r, c); }
         void ShiftMerges(bool isRows, int index, int delta)
         {
             var ranges = cells.SelectMany(r => r).Select(d => d.Merge).Where(m => m != null).Distinct().ToList();
@@ -238,7 +243,7 @@ namespace Teigha.DatabaseServices
         RoleFormat Role(int r) => roles[RowType(r)];
         public string GetCellStyle(int r, int c) => D(r, c).Style ?? (RowType(r) == DatabaseServices.RowType.TitleRow ? "_TITLE" : RowType(r) == DatabaseServices.RowType.HeaderRow ? "_HEADER" : "_DATA");
         public void SetCellStyle(int r, int c, string style) => D(r, c).Style = style;
-        public CellProperties[] CellStyleOverrides(int r, int c) => Enum.GetValues<CellProperties>().Where(p => p != CellProperties.Invalid && (D(r, c).Overrides & p) != 0).ToArray();
+        public CellProperties[] CellStyleOverrides(int r, int c) => Enum.GetValues<CellProperties>().Distinct().Where(p => p != CellProperties.Invalid && (D(r, c).Overrides & p) != 0).ToArray();
         public CellProperties GetOverrides(int r, int c, int content) => content >= 0 && content < D(r, c).Contents.Count ? D(r, c).Contents[content].overrides : D(r, c).Overrides;
         public CellProperties GetOverrides(int r, int c, GridLineType line) => D(r, c).Grids.TryGetValue(line, out var g) ? g.Overrides : CellProperties.Invalid;
         // content management
@@ -322,8 +327,9 @@ namespace Teigha.DatabaseServices
         public void SetScale(int r, int c, int i, double scale) { var x = C(r, c, i); x.scale = scale; x.autoScale = false; x.overrides |= CellProperties.Scale; }
         public void SetAutoScale(int r, int c, int i, bool auto) => C(r, c, i).autoScale = auto;
         // format
-        public ObjectId TextStyle(int r, int c) => !D(r, c).TextStyle.IsNull ? D(r, c).TextStyle : Role(r).TextStyle;
-        public ObjectId TextStyle(DatabaseServices.RowType role) => roles[role].TextStyle;
+        public ObjectId TextStyle(int r, int c) => !D(r, c).TextStyle.IsNull ? D(r, c).TextStyle : TextStyle(RowType(r));
+        // a role without its own text style takes the table style's
+        public ObjectId TextStyle(DatabaseServices.RowType role) => !roles[role].TextStyle.IsNull ? roles[role].TextStyle : TableStyle.Obj is DatabaseServices.TableStyle s ? s.TextStyle(role) : ObjectId.Null;
         public void SetTextStyle(int r, int c, ObjectId id) { D(r, c).TextStyle = id; D(r, c).Overrides |= CellProperties.TextStyle; }
         public void SetTextStyle(ObjectId id, int rowTypes) { foreach (var kv in roles) if (((int)kv.Key & rowTypes) != 0) kv.Value.TextStyle = id; }
         public ObjectId GetTextStyleId(int r, int c, int i) { var x = C(r, c, i); return !x.textStyle.IsNull ? x.textStyle : TextStyle(r, c); }
@@ -395,6 +401,10 @@ namespace Teigha.DatabaseServices
         public override object Clone()
         {
             var t = (Table)base.Clone(); t.cells = cells.Select(r => r.Select(d => d.Copy()).ToList()).ToList();
+            // a copy owns its rows, columns and row formats: sizing the copy leaves the source unchanged
+            t.rows = new RowsCollection(); t.rows.items.AddRange(rows.items.Select(r => new Row { Height = r.Height }));
+            t.cols = new ColumnsCollection(); t.cols.items.AddRange(cols.items.Select(c => new Column { Width = c.Width }));
+            foreach (var kv in roles) t.roles[kv.Key] = kv.Value.Copy();
             foreach (var r in t.cells) foreach (var d in r) d.Merge = null;
             foreach (var m in cells.SelectMany(r => r).Select(d => d.Merge).Where(m => m != null).Distinct()) t.ApplyMerge(new CellRange(t, m.TopRow, m.LeftColumn, m.BottomRow, m.RightColumn));
             return t;
