@@ -335,10 +335,10 @@ internal static Snapshot Capture(Teigha.DatabaseServices.Table table,Teigha.Data
 	try{var reactors=((Teigha.DatabaseServices.DBObject)table).GetPersistentReactorIds();
 	try{var metadataValue=NanoCAD.Contracts.Wire.Element(new
 		{handle=Handle(table.ObjectId),owner_handle=Handle(table.OwnerId),
-			extension_dictionary_handle=Reference(((Teigha.DatabaseServices.DBObject)table).ExtensionDictionary),xdata=xdata==null?null:
+			extension=Reference(((Teigha.DatabaseServices.DBObject)table).ExtensionDictionary),xdata=xdata==null?null:
 				NativeOwnedMetadata.Buffer(xdata,cancel,value=>budget.Add(value),"buffer"),
 			reactor_handles=reactors.Cast<Teigha.DatabaseServices.ObjectId>().Select(Reference)
-				.OrderBy(v=>v,StringComparer.Ordinal).ToArray(),ownership=CadTableContentsOwnership364.Capture(table,
+				.OrderBy(v=>v,StringComparer.Ordinal).ToArray(),owned=CadTableContentsOwnership364.Capture(table,
 				tr,cancel,fields)
 	});
 	// The size check runs on the exact value that is hashed next. A token is therefore only

@@ -478,8 +478,8 @@ internal static class CadTableValueEditor336
         // Table-level values whose override code is absent are inherited from the style, so their
         // expected value is whatever the regenerated table now reports. Values with a recorded
         // override must stay exactly as they were.
-        foreach(var (global,code) in new[]{("IsTitleSuppressed",1),("IsHeaderSuppressed",2),
-            ("flow_direction",3),("horizontal_margin",4),("vertical_margin",5)})
+        foreach(var (global,code) in new[]{("is_title_suppressed",1),("is_header_suppressed",2),
+            ("flow_direction",3),("horizontal_cell_margin",4),("vertical_cell_margin",5)})
             if(!inherited.Contains(code))
                 expectedCommon[global]=after.Common.GetProperty(global).Clone();
         var rowDefaults=new List<JsonElement>();
@@ -517,7 +517,7 @@ internal static class CadTableValueEditor336
                     !(row==0 && grid==4 && inherited.Contains(73)))
                     expectedGrid["lineweight"]=postGrid.GetProperty("lineweight").Clone();
                 if(!inherited.Contains(100+row*6+grid))
-                    expectedGrid["visible"]=postGrid.GetProperty("visible").Clone();
+                    expectedGrid["visibility"]=postGrid.GetProperty("visibility").Clone();
                 rowGrids.Add(Wire.Element(expectedGrid));grid++;
             }
             expectedRow["grids"]=Wire.Element(rowGrids);rowDefaults.Add(Wire.Element(expectedRow));row++;

@@ -243,7 +243,25 @@ namespace Teigha.DatabaseServices
         RoleFormat Role(int r) => roles[RowType(r)];
         public string GetCellStyle(int r, int c) => D(r, c).Style ?? (RowType(r) == DatabaseServices.RowType.TitleRow ? "_TITLE" : RowType(r) == DatabaseServices.RowType.HeaderRow ? "_HEADER" : "_DATA");
         public void SetCellStyle(int r, int c, string style) => D(r, c).Style = style;
-        public CellProperties[] CellStyleOverrides(int r, int c) => Enum.GetValues<CellProperties>().Distinct().Where(p => p != CellProperties.Invalid && (D(r, c).Overrides & p) != 0).ToArray();
+        // the cell's own override codes as the bridge reads them: 130 alignment, 131/132 background, 133 content color, 134 text style,
+        // 135 text height, 136/140/144 + outer line (top, right, bottom, left) for grid color/lineweight/visibility
+        public CellProperties[] CellStyleOverrides(int r, int c)
+        {
+            var d = D(r, c); var o = d.Overrides; var l = new List<int>();
+            if ((o & CellProperties.Alignment) != 0) l.Add(130);
+            if ((o & CellProperties.BackgroundColor) != 0) { l.Add(131); l.Add(132); }
+            if ((o & CellProperties.ContentColor) != 0) l.Add(133);
+            if ((o & CellProperties.TextStyle) != 0) l.Add(134);
+            if ((o & CellProperties.TextHeight) != 0) l.Add(135);
+            foreach (var (line, bit) in new[] { (GridLineType.HorizontalTop, 0), (GridLineType.VerticalRight, 1), (GridLineType.HorizontalBottom, 2), (GridLineType.VerticalLeft, 3) })
+                if (d.Grids.TryGetValue(line, out var g))
+                {
+                    if ((g.Overrides & CellProperties.GridColor) != 0) l.Add(136 + bit);
+                    if ((g.Overrides & CellProperties.GridLineWeight) != 0) l.Add(140 + bit);
+                    if ((g.Overrides & CellProperties.GridVisibility) != 0) l.Add(144 + bit);
+                }
+            return l.OrderBy(x => x).Select(x => (CellProperties)x).ToArray();
+        }
         public CellProperties GetOverrides(int r, int c, int content) => content >= 0 && content < D(r, c).Contents.Count ? D(r, c).Contents[content].overrides : D(r, c).Overrides;
         public CellProperties GetOverrides(int r, int c, GridLineType line) => D(r, c).Grids.TryGetValue(line, out var g) ? g.Overrides : CellProperties.Invalid;
         // content management
