@@ -150,7 +150,9 @@ namespace Teigha.DatabaseServices
         public int NumRows => rows.Count;
         public int NumColumns => cols.Count;
         public CellCollection Cells => new CellCollection(this);
-        public ObjectId TableStyle { get; set; }
+        // a table takes its style's row formats when the style is assigned (the stand-in records no table-level format overrides)
+        ObjectId tableStyle;
+        public ObjectId TableStyle { get => tableStyle; set { tableStyle = value; if (value.Obj is DatabaseServices.TableStyle s) foreach (var kv in s.roles) roles[kv.Key] = kv.Value.Copy(); } }
         public Vector3d Direction { get; set; } = Vector3d.XAxis;
         public FlowDirection FlowDirection { get; set; } = FlowDirection.TopToBottom;
         public double HorizontalCellMargin { get => hMargin; set { hMargin = value; Ov(TableStyleOverride.HorizontalCellMargin); } }
