@@ -335,10 +335,10 @@ internal static Snapshot Capture(Teigha.DatabaseServices.Table table,Teigha.Data
 	try{var reactors=((Teigha.DatabaseServices.DBObject)table).GetPersistentReactorIds();
 	try{var metadataValue=NanoCAD.Contracts.Wire.Element(new
 		{handle=Handle(table.ObjectId),owner_handle=Handle(table.OwnerId),
-			extension_dictionary_handle=Reference(((Teigha.DatabaseServices.DBObject)table).ExtensionDictionary),xdata=xdata==null?null:
+			extension=Reference(((Teigha.DatabaseServices.DBObject)table).ExtensionDictionary),xdata=xdata==null?null:
 				NativeOwnedMetadata.Buffer(xdata,cancel,value=>budget.Add(value),"buffer"),
 			reactor_handles=reactors.Cast<Teigha.DatabaseServices.ObjectId>().Select(Reference)
-				.OrderBy(v=>v,StringComparer.Ordinal).ToArray(),ownership=CadTableContentsOwnership364.Capture(table,
+				.OrderBy(v=>v,StringComparer.Ordinal).ToArray(),owned=CadTableContentsOwnership364.Capture(table,
 				tr,cancel,fields)
 	});
 	// The size check runs on the exact value that is hashed next. A token is therefore only
@@ -363,7 +363,7 @@ internal static (object? metadata,string? reason) TryRead(Teigha.DatabaseService
 // Row types are read after Capture and are outside the token, so they do not affect it.
 var value=Capture(table,tr,cancel);var rowTypes=new string[value.Rows];
 for(int row=0;row < rowTypes.Length;row++){cancel();rowTypes[row]=table.RowType(row).ToString();}
-	var metadata=new {table_token=value.Token,table_style_handle=value.Common.GetProperty(
+	var metadata=new {contents_token=value.Token,table_style_handle=value.Common.GetProperty(
 		"table_style_handle").GetString(),
 		row_types=rowTypes,
 		Observation=
