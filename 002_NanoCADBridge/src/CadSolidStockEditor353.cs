@@ -154,7 +154,7 @@ internal static class CadSolidStockEditor353
     {
         var capture = SolidTopologyReader.Capture(
             body, reference, System.Threading.CancellationToken.None,
-            cancel, verifyLinearTransferLedger: false,
+            cancel, pickRequired: false, verifyLinearTransferLedger: false,
             residentSource: residentSource);
         var topology = Wire.Element(capture);
         // The offset is refused unless the caller's topology token matches the body's current one.

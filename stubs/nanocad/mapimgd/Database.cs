@@ -85,7 +85,7 @@ namespace Multicad.DatabaseServices
         // Part (body) members, given real behaviour by Mc3dSolid.
         public virtual McObjectId LastPartItemID => McObjectId.Null;
         public virtual McObjectId HostBooleanFeatureID => McObjectId.Null;
-        public virtual FeatureExtentDirection Direction { get; set; }
+        public virtual FeatureExtentDirection Direction { get; set; } = FeatureExtentDirection.Positive;
         public virtual List<McObjectId> GetPartContents(bool ordered = true) => null;
         public virtual SolidBody GetSolidBody() => null;
         public virtual bool RebuildPart() => false;

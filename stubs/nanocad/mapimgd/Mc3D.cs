@@ -13,8 +13,8 @@ namespace Multicad.Mc3D
     public enum PartFeatureOperation { Join, Add = Join, Addition = Join, Boss = Join, Union = Join, pfoAdd = Join, Cut, Subtract = Cut, Subtraction = Cut, Difference = Cut, Remove = Cut, poCut = Cut, New = Join, NewPart = Join } // the base feature adds material like a join
     public enum FeaturePartOperation { Adding, Subtraction }
     public enum ExtrudeParamExtType { Dist, Distance = Dist, ByValue = Dist, etDistanceAng = Dist, epetForward = Dist, ThroughAll, etThruAll = ThroughAll, AllBody = ThroughAll, NotLimited = ThroughAll, ThroughAllBoth, ToFace }
-    public enum RevolveParamExtType { Angle, AngleRevol = Angle, AngleValue = Angle, RevolveAngle = Angle, pfptAngle = Angle, Full }
-    public enum FeatureExtentDirection { Positive, Normal = Positive, Forward = Positive, PositiveDirection = Positive, pfedNormal = Positive, Outside = Positive, Negative, Reverse = Negative, NegativeDirection = Negative, ReverseExtrusionDirection = Negative, Inward = Negative, Inside = Negative, Symmetric, Both, BothDirections = Both, TwoDirections = Both, TwoSides = Both, Different = Both }
+    public enum RevolveParamExtType { Angle = 41, AngleRevol = Angle, AngleValue = Angle, RevolveAngle = Angle, pfptAngle = Angle, Full }
+    public enum FeatureExtentDirection { Positive = 1, Normal = Positive, Forward = Positive, PositiveDirection = Positive, pfedNormal = Positive, Outside = Positive, Negative, Reverse = Negative, NegativeDirection = Negative, ReverseExtrusionDirection = Negative, Inward = Negative, Inside = Negative, Symmetric, Both, BothDirections = Both, TwoDirections = Both, TwoSides = Both, Different = Both }
     [Flags] public enum FEVGeometryQueryMode { DtModel = 0, DtExact = 1, Exactly = 1, DtValueUndo = 2, FEV_FACE = 4, FEV_EDGE = 8, FEV_VERT = 16, FEV_IGNORED_HOST = 32, FEVAllInfo = 60, RequireNativeSurfaceAndNativeBoundedCurveTopology = 64, kMode_GetRelativeToParent = 128 }
     public enum GCSElementType { XOY, XYPlane = XOY, YOZ, YZPlane = YOZ, XOZ, ZXPlane = XOZ, AxisX, AxisY, AxisZ, Origin }
     public enum SweepProfileOrientation { NormalToPath, DefaultNormal = NormalToPath, ProfilePlane, VerticalToPlaneProfile }
@@ -253,7 +253,7 @@ namespace Multicad.Mc3D
     }
     public class RevolveFeature : FeatureEntity
     {
-        public new RevolveParamExtType Extent { get; set; }
+        public new RevolveParamExtType Extent { get; set; } = RevolveParamExtType.Angle;
         public McObjectComplexId FaceToID1 { get; set; } = new();
         public McObjectComplexId FaceToID2 { get; set; } = new();
         public new McGeomParam Axis { get => Path; set => Path = value; }
@@ -369,7 +369,9 @@ namespace Multicad.Mc3D
         {
             var g = Service.GetFEVGeometry(source) ?? (source.GetObject() as Multicad.DatabaseServices.StandardObjects.DbEntity)?.Geometry; if (g == null) return null;
             var p = new ProjectionSketchEnt { SrcObjectID = source, HostSketchID = ID, HostSolidID = HostSolidID };
-            Put(p.ID, g); return p;
+            Put(p.ID, g);
+            if (Solid is { } s) { var i = s.items.IndexOf(ID); var after = s.items.Skip(i + 1).TakeWhile(x => x.GetObject() is HistoryItem h && h.HostSketchID == ID).Count(); s.items.Insert(i < 0 ? s.items.Count : i + 1 + after, p.ID); } // the projection is part of the body's contents, after its sketch
+            return p;
         }
         internal override void OnErased() { foreach (var p in GetProfiles().ToList()) p.GetObjectOfType<HistoryItem>()?.Erase(); base.OnErased(); }
     }

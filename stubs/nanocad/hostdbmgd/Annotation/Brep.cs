@@ -43,7 +43,7 @@ namespace Teigha.BoundaryRepresentation
         public List<BodyFace> Faces = new();
         public Func<Point3d, PointContainment> Contains;
     }
-    internal sealed class BodyFace { public Teigha.Geometry.Surface Surface; public bool OrientToSurface = true; public List<List<(Curve3d curve, int edgeId)>> Loops = new(); }
+    internal sealed class BodyFace { public Teigha.Geometry.Surface Surface; public double? Area; public bool OrientToSurface = true; public List<List<(Curve3d curve, int edgeId)>> Loops = new(); }
     public class BrepEntity : DisposableWrapper
     {
         internal Brep brep; internal SubentityType kind; internal int index;
@@ -81,6 +81,7 @@ namespace Teigha.BoundaryRepresentation
         public IEnumerable<BoundaryLoop> Loops => f.Loops.Select((l, i) => new BoundaryLoop { brep = brep, kind = SubentityType.Null, index = i + 1, edges = l, type = i == 0 ? LoopType.LoopExterior : LoopType.LoopInterior }).ToList();
         public double GetArea()
         {
+            if (f.Area is double known) return known;
             if (f.Surface is not Plane pl) throw new Teigha.Runtime.Exception(ErrorStatus.NotApplicable);
             double a = 0; int i = 0;
             foreach (var l in f.Loops) { double x = l.Count == 1 && l[0].curve is CircularArc3d c && c.IsClosed() ? Math.PI * c.Radius * c.Radius : Math.Abs(Teigha.DatabaseServices.HatchLoop.SignedArea(Poly(l).Select(p => pl.ToPlane(p)).ToList())); a += i++ == 0 ? x : -x; }

@@ -20,8 +20,8 @@ namespace Teigha.DatabaseServices
         internal double R1, R2; // sphere R1; torus major R1 minor R2
         internal double Angle; // revolve: profile loops in XZ plane (x = radius), about Z
         internal SolidBody A, B; internal BooleanOperationType Op;
-        internal SolidBody Copy() => new SolidBody { Kind = Kind, M = M, Loops = Loops.Select(l => l.ToList()).ToList(), CircleR = CircleR, H = H, TopScale = TopScale, R1 = R1, R2 = R2, Angle = Angle, A = A?.Copy(), B = B?.Copy(), Op = Op };
-        internal void Transform(Matrix3d m) { if (Kind == K.Bool) { A.Transform(m); B.Transform(m); } else M = m * M; }
+        internal SolidBody Copy() => new SolidBody { Kind = Kind, M = M, Loops = Loops.Select(l => l.ToList()).ToList(), CircleR = CircleR, H = H, TopScale = TopScale, R1 = R1, R2 = R2, Angle = Angle, A = A?.Copy(), B = B?.Copy(), Op = Op }.Keep(this);
+        internal void Transform(Matrix3d m) { MoveFigures(m); if (Kind == K.Bool) { A.Transform(m); B.Transform(m); } else M = m * M; }
         internal static double Area(List<Point2d> p) => HatchLoop.SignedArea(p);
         internal static Point2d Centroid(List<Point2d> p)
         {
@@ -33,7 +33,7 @@ namespace Teigha.DatabaseServices
             bool c = false; for (int i = 0, j = p.Count - 1; i < p.Count; j = i++) if ((p[i].Y > q.Y) != (p[j].Y > q.Y) && q.X < (p[j].X - p[i].X) * (q.Y - p[i].Y) / (p[j].Y - p[i].Y) + p[i].X) c = !c;
             return c;
         }
-        double ProfArea => CircleR > 0 ? Math.PI * CircleR * CircleR : Loops.Count == 0 ? 0 : Math.Abs(Area(Loops[0])) - Loops.Skip(1).Sum(l => Math.Abs(Area(l)));
+        double ProfArea => CircleR > 0 ? Math.PI * CircleR * CircleR : Loops.Count == 0 ? 0 : Math.Abs(Area(Loops[0])) - Loops.Skip(1).Sum(l => Math.Abs(Area(l))) + ArcExcess;
         Point2d ProfCentroid { get { if (CircleR > 0 || Loops.Count == 0) return CircleR > 0 ? Centroid(Loops[0]) : Point2d.Origin; double a = 0, x = 0, y = 0; for (int i = 0; i < Loops.Count; i++) { var s = Math.Abs(Area(Loops[i])) * (i == 0 ? 1 : -1); var c = Centroid(Loops[i]); a += s; x += c.X * s; y += c.Y * s; } return a == 0 ? Point2d.Origin : new Point2d(x / a, y / a); } }
         double Det => Math.Abs(M.Determinant);
         double LocalVolume => Kind switch
@@ -103,6 +103,7 @@ namespace Teigha.DatabaseServices
             {
                 case K.Bool: r.AddRange(A.Faces()); if (Op != BooleanOperationType.BoolSubtract || B.Ext.MinPoint.X < A.Ext.MaxPoint.X) foreach (var f in B.Faces()) { var host = Op == BooleanOperationType.BoolSubtract && f.planar ? r.FindIndex(h => h.planar && OnFace(h.loops, f.loops)) : -1; if (host < 0) r.Add(f); else { r[host].loops.AddRange(f.loops); r[host].edges.AddRange(f.edges); } } break;
                 case K.Prism:
+                    if (Arcs.Count > 0) { r.AddRange(ArcPrismFaces()); break; }
                     foreach (var z in new[] { 0.0, H })
                     {
                         double s = z == 0 ? 1 : TopScale; if (s == 0) continue;
@@ -176,7 +177,7 @@ namespace Teigha.DatabaseServices
         public LoftOptions ToLoftOptions() => new LoftOptions { AlignDirection = AlignDirection, Closed = Closed, NoTwist = NoTwist, Ruled = Ruled, Simplify = Simplify };
     }
 
-    public class Solid3d : Entity
+    public partial class Solid3d : Entity
     {
         internal SolidBody body; int changes;
         public Solid3d() { }
@@ -212,7 +213,7 @@ namespace Teigha.DatabaseServices
             b.M = new Matrix3d(new[] { pl.XAxis.X, pl.YAxis.X, direction.X, pl.Origin.X, pl.XAxis.Y, pl.YAxis.Y, direction.Y, pl.Origin.Y, pl.XAxis.Z, pl.YAxis.Z, direction.Z, pl.Origin.Z, 0, 0, 0, 1 });
             Set(b);
         }
-        public void CreateSweptSolid(Entity profile, Entity path, SweepOptions options) { var c = path as Curve ?? throw new Exception(ErrorStatus.InvalidInput); CreateExtrudedSolid(profile, (c.EndPoint - c.StartPoint).Length > 1e-12 ? c.EndPoint - c.StartPoint : Profile(profile).Normal * c.GetDistanceAtParameter(c.EndParam), options); }
+        public void CreateSweptSolid(Entity profile, Entity path, SweepOptions options) { if (path is Arc arc) { CreateRevolvedSolid(profile, arc.Center, arc.Normal, arc.TotalAngle, 0, null); return; } var c = path as Curve ?? throw new Exception(ErrorStatus.InvalidInput); CreateExtrudedSolid(profile, (c.EndPoint - c.StartPoint).Length > 1e-12 ? c.EndPoint - c.StartPoint : Profile(profile).Normal * c.GetDistanceAtParameter(c.EndParam), options); }
         static Plane Profile(Entity e) => SolidBody.Profile(e).plane;
         public void CreateRevolvedSolid(Entity profile, Point3d axisPoint, Vector3d axisDir, double revAngle, double startAngle, RevolveOptions options)
         {
@@ -221,7 +222,7 @@ namespace Teigha.DatabaseServices
             var toLocal = new List<List<Point2d>>();
             foreach (var l in loops) toLocal.Add(l.Select(p => { var w = pl.ToWorld(p) - axisPoint; return new Point2d(w.DotProduct(x), w.DotProduct(z)); }).ToList());
             var rot = Matrix3d.Rotation(startAngle, z, axisPoint);
-            var b = new SolidBody { Kind = SolidBody.K.Revolve, Loops = toLocal, Angle = Math.Min(Math.Abs(revAngle), 2 * Math.PI) };
+            var b = new SolidBody { Kind = SolidBody.K.Revolve, Loops = toLocal, CircleR = circle, Angle = Math.Min(Math.Abs(revAngle), 2 * Math.PI) };
             b.M = rot * new Matrix3d(new[] { x.X, y.X, z.X, axisPoint.X, x.Y, y.Y, z.Y, axisPoint.Y, x.Z, y.Z, z.Z, axisPoint.Z, 0, 0, 0, 1 }); Set(b);
         }
         public void CreateLoftedSolid(Entity[] crossSections, Entity[] guideCurves, Entity pathCurve, LoftOptions options)
@@ -248,7 +249,7 @@ namespace Teigha.DatabaseServices
             if (body == null || other?.body == null) return false;
             var t = new SolidBody { Kind = SolidBody.K.Bool, A = body, B = other.body, Op = BooleanOperationType.BoolIntersect }; return t.Volume > 1e-9;
         }
-        public Solid3d[] SeparateBody() => Array.Empty<Solid3d>();
+        public Solid3d[] SeparateBody() { var parts = body?.Parts().ToList(); if (parts == null || parts.Count < 2) return Array.Empty<Solid3d>(); Set(parts[0]); return parts.Skip(1).Select(p => new Solid3d { body = p }).ToArray(); }
         public Solid3d Slice(Plane plane, bool getNegHalfToo)
         {
             if (body == null) throw new Exception(ErrorStatus.NullPtr);
@@ -261,20 +262,32 @@ namespace Teigha.DatabaseServices
         }
         public void OffsetBody(double offset)
         {
-            if (body == null) return; var c = body.Centroid3; var e = body.Ext; var size = Math.Max(1e-9, (e.MaxPoint - e.MinPoint).Length / 2);
+            if (body == null) return;
+            if (body.IsBox) { var l = body.Loops[0]; var sx = Vector3d.XAxis.TransformBy(body.M).Length; var sy = Vector3d.YAxis.TransformBy(body.M).Length; var sz = Vector3d.ZAxis.TransformBy(body.M).Length; Set(body.LocalBox(l.Min(p => p.X) - offset / sx, l.Max(p => p.X) + offset / sx, l.Min(p => p.Y) - offset / sy, l.Max(p => p.Y) + offset / sy, -offset / sz, body.H + offset / sz)); return; } // a box offset with sharp edges
+            var c = body.Centroid3; var e = body.Ext; var size = Math.Max(1e-9, (e.MaxPoint - e.MinPoint).Length / 2);
             var s = Math.Max(0, 1 + offset / size); var b = body.Copy(); b.Transform(Matrix3d.Scaling(s, c)); Set(b);
         }
         public void ShellBody(ObjectId[] faces, double offset) => OffsetBody(-Math.Abs(offset));
-        public void ShellBody(SubentityId[] faces, double offset) => Shell(offset);
+        public void ShellBody(SubentityId[] faces, double offset) { if (body?.IsBox == true) ShellBox(faces, offset); else Shell(offset); }
         void Shell(double offset) { if (body == null) return; var inner = body.Copy(); var c = body.Centroid3; var e = body.Ext; var size = Math.Max(1e-9, (e.MaxPoint - e.MinPoint).Length / 2); inner.Transform(Matrix3d.Scaling(Math.Max(0, 1 - Math.Abs(offset) / size), c)); Set(new SolidBody { Kind = SolidBody.K.Bool, A = body, B = inner, Op = BooleanOperationType.BoolSubtract }); }
-        public void ExtrudeFaces(SubentityId[] faces, double height, double taper) { if (body?.Kind == SolidBody.K.Prism && body.TopScale == 1) { var b = body.Copy(); b.M = b.M * new Matrix3d(new[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, (b.H + height) / b.H, 0, 0, 0, 0, 1.0 }); Set(b); } else changes++; }
-        public void ExtrudeFacesAlongPath(SubentityId[] faces, Curve path) => ExtrudeFaces(faces, path.GetDistanceAtParameter(path.EndParam), 0);
+        public void ExtrudeFaces(SubentityId[] faces, double height, double taper) { if (taper == 0 && body != null && FaceOf(faces).All(f => f.planar) && FaceOf(faces).Count == 1 && GrowFace(FaceOf(faces)[0].loops, height)) return; if (body?.Kind == SolidBody.K.Prism && body.TopScale == 1) { var b = body.Copy(); b.M = b.M * new Matrix3d(new[] { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, (b.H + height) / b.H, 0, 0, 0, 0, 1.0 }); Set(b); } else changes++; }
+        public void ExtrudeFacesAlongPath(SubentityId[] faces, Curve path)
+        {
+            // a straight path along the face's outward normal moves the face that far; other paths are not kept by the plain body
+            var d = path.EndPoint - path.StartPoint; if (body == null || path is not Line || faces.Length != 1 || FaceOf(faces)[0] is not { planar: true } f || !d.IsParallelTo(Outward(f.loops), new Tolerance(1e-9, 1e-9)) || !GrowFace(f.loops, d.DotProduct(Outward(f.loops)))) throw new Exception(ErrorStatus.NotImplementedYet);
+        }
         public void OffsetFaces(SubentityId[] faces, double offset) => ExtrudeFaces(faces, offset, 0);
-        public void TaperFaces(SubentityId[] faces, Point3d basePoint, Vector3d draftVector, double draftAngle) { changes++; }
-        public void TransformFaces(SubentityId[] faces, Matrix3d m) { if (body != null && faces.Length >= FaceCount) { var b = body.Copy(); b.Transform(m); Set(b); } else changes++; }
-        public void RemoveFaces(SubentityId[] faces) { changes++; }
-        public void FilletEdges(SubentityId[] edges, DoubleCollection radius, DoubleCollection startSetback, DoubleCollection endSetback) { changes++; }
-        public void ChamferEdges(SubentityId[] edges, SubentityId baseFace, double baseDist, double otherDist) { changes++; }
+        public void TaperFaces(SubentityId[] faces, Point3d basePoint, Vector3d draftVector, double draftAngle) { foreach (var f in faces) Taper(f, basePoint, draftVector.GetNormal(), draftAngle); }
+        public void TransformFaces(SubentityId[] faces, Matrix3d m)
+        {
+            if (body != null && faces.Length >= FaceCount) { var b = body.Copy(); b.Transform(m); Set(b); return; }
+            // one planar face moved along its own normal is the face grown that far; other changes are not kept by the plain body
+            var d = Point3d.Origin.TransformBy(m) - Point3d.Origin; bool shift = Matrix3d.Displacement(d).IsEqualTo(m);
+            if (body == null || !shift || faces.Length != 1 || FaceOf(faces)[0] is not { planar: true } f || !d.IsParallelTo(Outward(f.loops), new Tolerance(1e-9, 1e-9)) || !GrowFace(f.loops, d.DotProduct(Outward(f.loops)))) throw new Exception(ErrorStatus.NotImplementedYet);
+        }
+        public void RemoveFaces(SubentityId[] faces) => throw new Exception(ErrorStatus.NotImplementedYet);
+        public void FilletEdges(SubentityId[] edges, DoubleCollection radius, DoubleCollection startSetback, DoubleCollection endSetback) { for (int i = 0; i < edges.Length; i++) Fillet(edges[i], radius[Math.Min(i, radius.Count - 1)]); }
+        public void ChamferEdges(SubentityId[] edges, SubentityId baseFace, double baseDist, double otherDist) { foreach (var e in edges) Chamfer(e, baseFace, baseDist, otherDist); }
         // the plain body keeps no imprinted edges: the curve is checked and the change counted
         public void ImprintEntity(Entity entity) { if (body == null) throw new Exception(ErrorStatus.NullPtr); if (entity is not Curve && entity is not Region) throw new Exception(ErrorStatus.InvalidInput); W(); changes++; }
         int FaceCount => body?.Faces().Count ?? 0;
@@ -286,6 +299,7 @@ namespace Teigha.DatabaseServices
             foreach (var (planar, loops, edges) in body.Faces())
             {
                 var f = new BrepFace(); if (planar && loops.Count > 0 && loops[0].Count > 2) f.Surface = new Plane(loops[0][0], (loops[0][1] - loops[0][0]).CrossProduct(loops[0][2] - loops[0][1]));
+                else if (!planar && SolidBody.CylinderOf(edges, out var area) is { } cyl) { f.Surface = cyl; f.Area = area; }
                 foreach (var l in edges.Where(l => l.Count > 0)) f.Loops.Add(l.Select(c => (c, Id(c))).ToList()); b.Faces.Add(f);
             }
             var sb = body; b.Contains = p => { bool a = sb.Contains(p); const double h = 1e-7; foreach (var d in new[] { Vector3d.XAxis, Vector3d.YAxis, Vector3d.ZAxis }) if (sb.Contains(p + d * h) != a || sb.Contains(p - d * h) != a) return PC.OnBoundary; return a ? PC.Inside : PC.Outside; };
@@ -299,7 +313,7 @@ namespace Teigha.DatabaseServices
         }
         public Region GetSection(Plane plane)
         {
-            var b = body ?? throw new Exception(ErrorStatus.NullPtr); var inv = b.M.Inverse(); var q0 = plane.PointOnPlane.TransformBy(inv);
+            var b = body ?? throw new Exception(ErrorStatus.NullPtr); if (b.Kind == SolidBody.K.Bool) return SectionOf(b, plane); var inv = b.M.Inverse(); var q0 = plane.PointOnPlane.TransformBy(inv);
             if (b.Kind == SolidBody.K.Sphere)
             {
                 var d = q0.GetAsVector().DotProduct(plane.Normal.TransformBy(b.M.Transpose()).GetNormal()); if (Math.Abs(d) >= b.R1) return null;
@@ -323,6 +337,8 @@ namespace Teigha.DatabaseServices
     public class Region : Entity
     {
         internal Plane plane = new Plane(); internal List<List<Point2d>> loops = new(); internal double circle = -1;
+        internal Dictionary<int, double> rings = new(); // loops after the first that are circles: radius by loop index
+        int Depth(int i) => Enumerable.Range(0, loops.Count).Count(j => j != i && loops[i].Count > 0 && SolidBody.Inside(loops[j], loops[i][0])); // a loop inside an odd number of others is a hole
         public Region() { }
         public static DBObjectCollection CreateFromCurves(DBObjectCollection curves)
         {
@@ -348,11 +364,11 @@ namespace Teigha.DatabaseServices
         }
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
         public bool IsNull => loops.Count == 0;
-        double LoopArea(int i) => i == 0 && circle > 0 ? Math.PI * circle * circle : Math.Abs(HatchLoop.SignedArea(loops[i]));
-        double LoopLen(int i) => i == 0 && circle > 0 ? 2 * Math.PI * circle : loops[i].Select((p, k) => p.GetDistanceTo(loops[i][(k + 1) % loops[i].Count])).Sum();
-        public double Area => loops.Count == 0 ? 0 : LoopArea(0) - Enumerable.Range(1, loops.Count - 1).Sum(LoopArea);
+        double LoopArea(int i) => i == 0 && circle > 0 ? Math.PI * circle * circle : rings.TryGetValue(i, out var r) ? Math.PI * r * r : Math.Abs(HatchLoop.SignedArea(loops[i]));
+        double LoopLen(int i) => i == 0 && circle > 0 ? 2 * Math.PI * circle : rings.TryGetValue(i, out var r) ? 2 * Math.PI * r : loops[i].Select((p, k) => p.GetDistanceTo(loops[i][(k + 1) % loops[i].Count])).Sum();
+        public double Area => loops.Count == 0 ? 0 : Enumerable.Range(0, loops.Count).Sum(i => Depth(i) % 2 == 0 ? LoopArea(i) : -LoopArea(i));
         public double Perimeter => Enumerable.Range(0, loops.Count).Sum(LoopLen);
-        public Point2d Centroid2 { get { double a = 0, x = 0, y = 0; for (int i = 0; i < loops.Count; i++) { var s = LoopArea(i) * (i == 0 ? 1 : -1); var c = SolidBody.Centroid(loops[i]); a += s; x += c.X * s; y += c.Y * s; } return a == 0 ? Point2d.Origin : new Point2d(x / a, y / a); } }
+        public Point2d Centroid2 { get { double a = 0, x = 0, y = 0; for (int i = 0; i < loops.Count; i++) { var s = LoopArea(i) * (Depth(i) % 2 == 0 ? 1 : -1); var c = SolidBody.Centroid(loops[i]); a += s; x += c.X * s; y += c.Y * s; } return a == 0 ? Point2d.Origin : new Point2d(x / a, y / a); } }
         internal override BrepBody BrepBody()
         {
             if (loops.Count == 0) return null; var f = new BrepFace { Surface = plane }; int id = 1;
@@ -360,6 +376,7 @@ namespace Teigha.DatabaseServices
             {
                 var w = loops[i].Select(p => plane.ToWorld(p)).ToList(); var l = new List<(Curve3d, int)>();
                 if (i == 0 && circle > 0) l.Add((new CircularArc3d(plane.ToWorld(SolidBody.Centroid(loops[0])), plane.Normal, circle), id++));
+                else if (rings.TryGetValue(i, out var r)) l.Add((new CircularArc3d(plane.ToWorld(SolidBody.Centroid(loops[i])), plane.Normal, r), id++));
                 else for (int k = 0; k < w.Count; k++) l.Add((new LineSegment3d(w[k], w[(k + 1) % w.Count]), id++));
                 f.Loops.Add(l);
             }
@@ -378,9 +395,9 @@ namespace Teigha.DatabaseServices
             bool apart = !inside && !contains && !theirs[0].Any(p => SolidBody.Inside(mine, p)) && !mine.Any(p => SolidBody.Inside(theirs[0], p));
             switch (op)
             {
-                case BooleanOperationType.BoolSubtract: if (inside) { loops.Add(theirs[0]); } else if (contains) { loops.Clear(); circle = -1; } else if (!apart) throw new Exception(ErrorStatus.NotImplementedYet); break;
-                case BooleanOperationType.BoolIntersect: if (contains) { } else if (inside) { loops = theirs; circle = other.circle; } else if (apart) { loops.Clear(); circle = -1; } else throw new Exception(ErrorStatus.NotImplementedYet); break;
-                default: if (inside) { } else if (contains) { loops = theirs; circle = other.circle; } else if (apart) loops.AddRange(theirs) ; else throw new Exception(ErrorStatus.NotImplementedYet); break;
+                case BooleanOperationType.BoolSubtract: if (inside) { loops.Add(theirs[0]); if (other.circle > 0) rings[loops.Count - 1] = other.circle; } else if (contains) { loops.Clear(); circle = -1; rings.Clear(); } else if (!apart) throw new Exception(ErrorStatus.NotImplementedYet); break;
+                case BooleanOperationType.BoolIntersect: if (contains) { } else if (inside) { loops = theirs; circle = other.circle; rings = new(other.rings); } else if (apart) { loops.Clear(); circle = -1; rings.Clear(); } else throw new Exception(ErrorStatus.NotImplementedYet); break;
+                default: if (inside) { } else if (contains) { loops = theirs; circle = other.circle; rings = new(other.rings); } else if (apart) { if (other.circle > 0) rings[loops.Count] = other.circle; foreach (var (k, r) in other.rings) rings[loops.Count + k] = r; loops.AddRange(theirs); } else throw new Exception(ErrorStatus.NotImplementedYet); break;
             }
             other.loops = new(); other.circle = -1;
         }
@@ -390,6 +407,7 @@ namespace Teigha.DatabaseServices
             for (int i = 0; i < loops.Count; i++)
             {
                 if (i == 0 && circle > 0) { yield return new Circle(plane.ToWorld(SolidBody.Centroid(loops[0])), plane.Normal, circle) { Layer = Layer }; continue; }
+                if (rings.TryGetValue(i, out var r)) { yield return new Circle(plane.ToWorld(SolidBody.Centroid(loops[i])), plane.Normal, r) { Layer = Layer }; continue; }
                 var l = loops[i]; for (int k = 0; k < l.Count; k++) yield return new Line(plane.ToWorld(l[k]), plane.ToWorld(l[(k + 1) % l.Count])) { Layer = Layer };
             }
         }
@@ -397,10 +415,10 @@ namespace Teigha.DatabaseServices
         {
             var world = loops.Select(l => l.Select(p => plane.ToWorld(p).TransformBy(m)).ToList()).ToList();
             var o = plane.Origin.TransformBy(m); var x = plane.XAxis.TransformBy(m); var y = plane.YAxis.TransformBy(m); var s = x.Length;
-            plane = new Plane(o, x, y); if (circle > 0) circle *= s; Normal = plane.Normal;
+            plane = new Plane(o, x, y); if (circle > 0) circle *= s; rings = rings.ToDictionary(k => k.Key, k => k.Value * s); Normal = plane.Normal;
             loops = world.Select(l => l.Select(p => plane.ToPlane(p)).ToList()).ToList();
         }
-        public override object Clone() { var c = (Region)base.Clone(); c.loops = loops.Select(l => l.ToList()).ToList(); return c; }
+        public override object Clone() { var c = (Region)base.Clone(); c.loops = loops.Select(l => l.ToList()).ToList(); c.rings = new(rings); return c; }
     }
     public class RegionAreaProperties
     {
