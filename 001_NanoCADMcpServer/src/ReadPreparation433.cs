@@ -64,7 +64,8 @@ public static class ReadPreparation433 {
     if(!result.success||result.context is null||result.data is null)return preparation;
     var data=NanoCAD.Contracts.Wire.Element(result.data);
     var bindings=new JsonArray();
-    var schema=selection.Schema.GetProperty("properties");
+    // A schema that is only a oneOf of closed variants (manage_document) has no top-level fields to bind.
+    var schema=selection.Schema.TryGetProperty("properties",out var topFields)?topFields:JsonSerializer.SerializeToElement(new JsonObject());
     if(schema.TryGetProperty("bridge_instance_id",out _))Bind("/bridge_instance_id",JsonValue.Create(result.context.bridge_instance_id),"/context/bridge_instance_id","read_context");
     if(schema.TryGetProperty("document_id",out _))Bind("/document_id",JsonValue.Create(result.context.document_id),"/context/document_id","read_context");
     if(schema.TryGetProperty("expected_revision",out _))Bind("/expected_revision",JsonValue.Create(result.context.revision),"/context/revision","read_context");

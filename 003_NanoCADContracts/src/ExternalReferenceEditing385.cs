@@ -28,23 +28,23 @@ public static class ExternalReferenceValidation385
  /// </summary>
  public static double Rotation(double value){double normalized=value%(2*Math.PI);return normalized<0?normalized+2*Math.PI:normalized==0?0:normalized;}
  public static string NormalizePath(string path,string kind)
- {path=path.Replace('/','\\');int depth=path.Length;if(depth<4||depth>240||!char.IsAsciiLetter(path[0])||path[1]!=':'||path[2]!='\\'||path.Skip(2).Any(c=>c<' '||":*?\"<>|".Contains(c)))throw new DomainException("INVALID_PATH","Use an absolute local drive path of at most240 characters; network/device/relative paths are outside this route.",false,null);
+ {path=path.Replace(Path.AltDirectorySeparatorChar,Path.DirectorySeparatorChar);string root=Path.IsPathFullyQualified(path)&&!path.StartsWith(@"\\",StringComparison.Ordinal)?Path.GetPathRoot(path)!:"";int depth=path.Length;if(root.Length==0||depth<=root.Length||depth>240||path.Skip(root.Length-1).Any(c=>c<' '||":*?\"<>|".Contains(c)))throw new DomainException("INVALID_PATH","Use an absolute local drive path of at most240 characters; network/device/relative paths are outside this route.",false,null);
   // The stem is the text before the first dot, so "nul.txt" and "com1.log" are rejected too. Only
   // COM1–COM9 and LPT1–LPT9 count: "COM0" and "COM10" pass.
-  foreach(string component in path[3..].Split('\\')){string stem=component.Split('.')[0].ToUpperInvariant();if(component.Length==0||component is "."or".."||component.EndsWith(' ')||component.EndsWith('.')||stem is "CON"or"PRN"or"AUX"or"NUL"||(stem.Length==4&&(stem.StartsWith("COM",StringComparison.Ordinal)||stem.StartsWith("LPT",StringComparison.Ordinal))&&stem[3]is>='1'and<='9'))throw new DomainException("INVALID_PATH","Path contains an ambiguous or reserved Win32 component.",false,null);}
+  foreach(string component in path[root.Length..].Split(Path.DirectorySeparatorChar)){string stem=component.Split('.')[0].ToUpperInvariant();if(component.Length==0||component is "."or".."||component.EndsWith(' ')||component.EndsWith('.')||stem is "CON"or"PRN"or"AUX"or"NUL"||(stem.Length==4&&(stem.StartsWith("COM",StringComparison.Ordinal)||stem.StartsWith("LPT",StringComparison.Ordinal))&&stem[3]is>='1'and<='9'))throw new DomainException("INVALID_PATH","Path contains an ambiguous or reserved Win32 component.",false,null);}
  // raster_image has no extension rule here. Any extension passes for it.
  string extension=Path.GetExtension(path).ToLowerInvariant();if(kind=="xref"&&extension!=".dwg"||kind=="dwf"&&extension is not(".dwf"or".dwfx")||kind=="dgn"&&extension!=".dgn"||kind=="pdf"&&extension!=".pdf")throw new DomainException("UNSUPPORTED_FORMAT","Xrefs use DWG; DWF/DGN/PDF underlays use their declared format. Raster files must be decodable by the native image loader.",false,null);
  return Path.GetFullPath(path);}
  public static string StoredPath(string path,string kind){
-  path=path.Replace('/','\\');if(Path.IsPathFullyQualified(path))return NormalizePath(path,kind);
+  path=path.Replace(Path.AltDirectorySeparatorChar,Path.DirectorySeparatorChar);if(Path.IsPathFullyQualified(path))return NormalizePath(path,kind);
   // Only relative paths reach this point. Rooted ("\x") and drive-relative ("C:x") forms are
   // rejected.
   if(path.Length==0||path.Length>240||path[0]=='\\'||path.Contains(':'))throw new DomainException("INVALID_PATH","Use a local drive path or a path relative to the named host DWG.",false,null);
-  string[] components=path.Split('\\');if(components[^1]is""or"."or"..")throw new DomainException("INVALID_PATH","A reference path must identify a file.",false,null);
-  // Each relative component is checked as a lone file under a drive root. Inner components use
+  string[] components=path.Split(Path.DirectorySeparatorChar);if(components[^1]is""or"."or"..")throw new DomainException("INVALID_PATH","A reference path must identify a file.",false,null);
+  // Each relative component is checked as a lone file under a local root. Inner components use
   // raster_image so no extension rule applies, and only the last one must match the kind. "." and
   // ".." are allowed except at the end. The relative text is returned unchanged, not resolved.
-  foreach(string part in components.Where(part=>part is not("."or"..")))NormalizePath("C:\\"+part,"raster_image");NormalizePath("C:\\"+components[^1],kind);return path;}
+  foreach(string part in components.Where(part=>part is not("."or"..")))NormalizePath(Path.GetPathRoot(Path.GetTempPath())+part,"raster_image");NormalizePath(Path.GetPathRoot(Path.GetTempPath())+components[^1],kind);return path;}
  static string Name(JsonElement value,string path){string name=StructureWriteValidation.Text(value,"name",path,255,false);if(!BlockWriteValidation.OrdinaryName(name)||name.StartsWith('*'))throw StructureWriteValidation.Invalid(path+".name","Expected a unique ordinary definition name.","INVALID_ARGUMENT");return name;}
  /// <summary>
  /// The token must be exactly 64 hex digits. It is upper-cased so later comparisons do not depend

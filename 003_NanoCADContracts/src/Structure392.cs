@@ -24,7 +24,7 @@ public static class BlockDefinitionMembersValidation392
                 // The additions are checked by wrapping them in a throwaway define_block with a
                 // fixed name and origin, which reuses the entity rules for new definitions; only
                 // the parsed entities are kept.
-                var template=BlockWriteValidation.ParseDefine(JsonSerializer.SerializeToElement(new{operation="define_block",definition_name="MCP_MEMBER_TEMPLATE",insertion_point=new[]{0,0},entities=additions},Wire.Json),path+".add_entities");
+                var template=BlockWriteValidation.ParseDefine(JsonSerializer.SerializeToElement(new{operation="define_block",name="MCP_MEMBER_TEMPLATE",base_point=new[]{0,0},entities=additions},Wire.Json),path+".add_entities");
                 added=template.Entities;
             }
         }

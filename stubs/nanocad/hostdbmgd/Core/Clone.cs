@@ -42,7 +42,14 @@ namespace Teigha.DatabaseServices
                 else if (v is List<KeyValuePair<string, long>> kv) f.SetValue(c, kv.Where(p => pairs.ContainsKey(p.Value) || srcDb == target).Select(p => new KeyValuePair<string, long>(p.Key, H(p.Value))).ToList());
                 else if (v is ObjectId id && id.Db == srcDb && !id.IsNull) { var h = H(id.H); f.SetValue(c, h == 0 ? ObjectId.Null : new ObjectId(target, h)); }
             }
-            if (srcDb != target && c is Entity e) { if (!target.LayerTable.Has(e.layer) && srcDb.LayerTable.Get(e.layer).Peek() is DBObject lay) Foreign(lay, target, pairs, map, drc); if (!target.LinetypeTable.Has(e.linetype) && srcDb.LinetypeTable.Get(e.linetype).Peek() is DBObject lt) Foreign(lt, target, pairs, map, drc); }
+            if (srcDb != target && c is Entity e) { Named(srcDb.LayerTable.Get(e.layer).Peek(), target.LayerTable.Get(e.layer).Peek(), target, pairs, map, drc); Named(srcDb.LinetypeTable.Get(e.linetype).Peek(), target.LinetypeTable.Get(e.linetype).Peek(), target, pairs, map, drc); }
+        }
+        // an entity names its layer and linetype: a same-named target record is reused (mapped, not cloned), a missing one is copied in
+        static void Named(DBObject o, DBObject existing, Database target, Dictionary<long, DBObject> pairs, IdMapping map, DuplicateRecordCloning drc)
+        {
+            if (o == null || pairs.ContainsKey(o.handle)) return;
+            if (existing == null) { Foreign(o, target, pairs, map, drc); return; }
+            pairs[o.handle] = existing; map.Add(new IdPair(o.ObjectId, existing.ObjectId, false, false, true));
         }
         // a referenced object of another database: a symbol record is matched by name or copied in (with its content)
         static DBObject Foreign(DBObject o, Database target, Dictionary<long, DBObject> pairs, IdMapping map, DuplicateRecordCloning drc)

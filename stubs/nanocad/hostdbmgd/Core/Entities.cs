@@ -140,14 +140,16 @@ namespace Teigha.DatabaseServices
     public partial class BlockReference : Entity
     {
         internal long btr; internal List<long> attrs = new();
+        // the drawing of the definition, for an insert not yet in a drawing
+        [NonSerialized] internal Database btrDb;
         public BlockReference() { Annotative = AnnotativeStates.False; }
-        public BlockReference(Point3d position, ObjectId blockTableRecord) : this() { Position = position; btr = blockTableRecord.H; }
+        public BlockReference(Point3d position, ObjectId blockTableRecord) : this() { Position = position; btr = blockTableRecord.H; btrDb = blockTableRecord.Db; }
         public Point3d Position { get; set; }
         public double Rotation { get; set; }
         public Scale3d ScaleFactors { get; set; } = new Scale3d(1);
         public Vector3d Normal { get; set; } = Vector3d.ZAxis;
-        public ObjectId BlockTableRecord { get => btr == 0 || db == null ? ObjectId.Null : new ObjectId(db, btr); set { W(); btr = value.H; } }
-        internal BlockTableRecord Btr => db?.Find(btr) as BlockTableRecord;
+        public ObjectId BlockTableRecord { get => btr == 0 || (db ?? btrDb) == null ? ObjectId.Null : new ObjectId(db ?? btrDb, btr); set { W(); btr = value.H; btrDb = value.Db; } }
+        internal BlockTableRecord Btr => (db ?? btrDb)?.Find(btr) as BlockTableRecord;
         public string Name => Btr?.Name ?? "";
         public ObjectId DynamicBlockTableRecord => BlockTableRecord;
         public ObjectId AnonymousBlockTableRecord => ObjectId.Null;
