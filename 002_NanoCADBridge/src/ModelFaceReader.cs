@@ -84,7 +84,7 @@ internal static class ModelFaceReader {
          }
          var face = new Face(marker.ToString(CultureInfo.InvariantCulture), fevId.ToString(), plane?.GetType().Name ?? geom?.GeometryType.ToString(),
             descriptor, descriptor != null ? null : geom == null ? "native_surface_unavailable" : cylinderGeometry != null ? null : cylinder != null ? "native_cylindrical_support_unavailable" : "not_a_finite_planar_support", cylinderGeometry);
-         // Every face is written to the hash stream, even with a query, so snapshot_sha256 covers
+         // Every face is written to the hash stream, even with a query, so face_token covers
          // the whole body and not just the returned page.
          JsonSerializer.Serialize(json, face, Wire.Json);
          if (query == null) { budget.Add(face); faces.Add(face); }
@@ -132,11 +132,11 @@ internal static class ModelFaceReader {
          // StartIndex equal to matching is allowed and returns an empty, complete page.
          if (query.StartIndex > matching) throw new DomainException("INVALID_ARGUMENT", "start_index exceeds the number of matching model faces.");
          var end = query.StartIndex + selected.Count;
-         return new { source, body_mc_id = bodyId.ToString(), snapshot_sha256 = digest, coordinate_system = "native_model_supports_in_WCS", surface = query.Surface,
+         return new { source_ref = source, body_mc_id = bodyId.ToString(), face_token = digest, coordinate_system = "native_model_supports_in_WCS", surface = query.Surface,
             support_kind = query.Surface == "plane" ? "supporting_plane" : "infinite_axis_line", total_faces = markers.Length, excluded_faces = excluded, classification_complete = excluded == 0,
             matching_faces = matching, start_index = query.StartIndex, next_start_index = end < matching ? end : (int?)null, complete = end == matching, faces = selected };
       }
-      return new { source, body_mc_id = bodyId.ToString(), last_item_id = last, snapshot_sha256 = digest, snapshot_scope = "current_bridge_document_revision_model_snapshot", complete = true, faces };
+      return new { source_ref = source, body_mc_id = bodyId.ToString(), last_item_id = last, face_token = digest, identity_scope = "current_bridge_document_revision_model_snapshot", complete = true, faces };
    }
 
    private sealed record Plane(double[] origin, double[] normal);

@@ -78,7 +78,7 @@ internal static class ModelFeatureSuppressionState414
             native_path_source_object_ids = (recovery is null
                 ? NativePathSources.Read(nativeHistory, cancel) : pathRecovery!.Sources)
                 .OrderBy(id => id, StringComparer.OrdinalIgnoreCase).ToArray(),
-            dependency_graph = graph
+            nodes = graph
         });
         var sketches = new List<object>();
         var profiles = new List<object>();
@@ -165,8 +165,8 @@ internal static class ModelFeatureSuppressionState414
                 using var plane = profile.Plane;
                 profiles.Add(new
                 {
-                    mc_id = Key(id),
-                    sketch_id = Key(profile.ParentSketchID),
+                    profile_id = Key(id),
+                    parent_sketch_id = Key(profile.ParentSketchID),
                     owner_document_id = Key(owner.ID),
                     host_solid_id = ModelProfileDiscovery348.Id(profile.HostSolidID),
                     name = profile.Name,
@@ -186,7 +186,7 @@ internal static class ModelFeatureSuppressionState414
             body, new[] { selected }, cancel, views);
         var result = new Snapshot(
             model,
-            Wire.Element(new { dependency_graph = graph, sketches, profiles }),
+            Wire.Element(new { nodes = graph, sketches, profiles }),
             constraints, affected,
             warnings.Distinct(StringComparer.Ordinal).ToArray(), recovery?.Pending);
         // The finished model and construction payload are charged to the inventory budget so an
@@ -212,7 +212,7 @@ internal static class ModelFeatureSuppressionState414
             Need(objects != null, "SKETCH_BINDING_UNAVAILABLE", "Retained sketch membership is unavailable.");
             sketches.Add(new
             {
-                mc_id = Key(sketch.ID),
+                id = Key(sketch.ID),
                 owner_document_id = Key(owner.ID),
                 host_solid_id = ModelProfileDiscovery348.Id(((HistoryItem)sketch).HostSolidID),
                 name = ((HistoryItem)sketch).Name,
@@ -287,7 +287,7 @@ internal static class ModelFeatureSuppressionState414
         // Stationary sketches are recorded sketches outside the affected closure. Their geometry
         // must stay identical, while affected sketches are compared only in part-derived form.
         var stationary = before.Construction.GetProperty("sketches").EnumerateArray()
-            .Select(row => row.GetProperty("mc_id").GetString()!)
+            .Select(row => row.GetProperty("id").GetString()!)
             .Where(id => !before.Affected.Contains(id))
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
         JsonElement Construction(Snapshot value)
