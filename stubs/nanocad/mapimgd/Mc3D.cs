@@ -524,7 +524,7 @@ namespace Multicad.Mc3D
             // A standalone sketch and its profile that the feature consumes join the part just before it.
             if (item.ProfileID.GetObject() is SketchProfile sp && sp.HostSolidID.IsNull) { if (sp.Sketch is { } sk && sk.HostSolidID.IsNull) Adopt(sk); Adopt(sp); }
             Adopt(item); if (item.ProfileID.GetObject() is SketchProfile used && used.Dependent3dFeatureID.IsNull) used.Dependent3dFeatureID = item.ID; // the profile's forward link to its consumer
-            if (!DocumentID.IsNull) McObjectManager.Add2Document(item, Document); Refresh(); return item;
+            if (!DocumentID.IsNull && item.DocumentID.IsNull) { item.ID.Entry.Document = DocumentID; item.OnAdded(Document); } Refresh(); return item; // the part's items belong to its document but stay out of Model Space
         }
         void Adopt(HistoryItem item) { item.HostSolidID = ID; var at = end.IsNull ? items.Count : items.IndexOf(end) + 1; items.Insert(at, item.ID); if (!end.IsNull) end = item.ID; }
         public PlanarSketch AddPlanarSketch() => Add(new PlanarSketch());
@@ -578,6 +578,15 @@ namespace Multicad.Mc3D
         }
         public static McObjectId GetFeatureObjectIdForFEV(McObjectId id) => (id.ParentId.GetObject() as Mc3dSolid)?.GetSolidBody().Creator(id.GsMarker) ?? McObjectId.Null;
         public static List<McObjectId> GetLinkedFEVsToObject(McObjectId feature, EntityGeomType kind, bool exact = false)
-        { var body = (feature.GetObject() as HistoryItem)?.HostSolidID ?? McObjectId.Null; var s = body.GetObject() as Mc3dSolid; return s == null ? new() : s.GetSolidBody().MarkersOf(feature).Select(m => McObjectId.FromGsMarker(body, m)).Where(i => kind == EntityGeomType.ALL_ELEMENTS || kind == EntityGeomType.Face && i.IsFace || kind != EntityGeomType.Face && i.IsEdge).ToList(); }
+        {
+            // A face's linked edges: the body's edges lying on its plane, or the circles around its cylinder's axis at its radius.
+            if (feature.IsFace && feature.ParentId.GetObject() is Mc3dSolid fs)
+            {
+                var b = fs.GetSolidBody(); var g = b.Geometry(feature.GsMarker);
+                bool On(Curve3d c) => g?.Plane is { } pl ? new[] { c.StartPoint, c.EndPoint, c.PointAt(0.5) }.All(q => Math.Abs(pl.SignedDistanceTo(q)) < 1e-7)
+                    : g?.CylinderSurf is { } cy && c is CircArc3d a && Math.Abs(a.Radius - cy.Radius) < 1e-7 && (a.Center - cy.Origin).CrossProduct(cy.Axis.GetNormal()).Length < 1e-7;
+                return b.GetEdges().Where(m => b.Geometry(m)?.AsCurve() is { } c && On(c)).Select(m => McObjectId.FromGsMarker(feature.ParentId, m)).ToList();
+            }
+            var body = (feature.GetObject() as HistoryItem)?.HostSolidID ?? McObjectId.Null; var s = body.GetObject() as Mc3dSolid; return s == null ? new() : s.GetSolidBody().MarkersOf(feature).Select(m => McObjectId.FromGsMarker(body, m)).Where(i => kind == EntityGeomType.ALL_ELEMENTS || kind == EntityGeomType.Face && i.IsFace || kind != EntityGeomType.Face && i.IsEdge).ToList(); }
     }
 }
