@@ -47,6 +47,7 @@ static class Host
         var documents = HostMgd.ApplicationServices.Application.DocumentManager;
         var active = drawing != null && File.Exists(drawing) ? documents.Open(drawing, false) : documents.Add("");
         Console.WriteLine("nCad: drawing " + active.Name);
+        LoadNativeModelHistory();
         foreach (var plugin in plugins)
         {
             try { Load(plugin); }
@@ -70,6 +71,19 @@ static class Host
         }
         Console.WriteLine("nCad: stopped");
         return 0;
+    }
+
+    /// <summary>
+    /// Loads the stand-in of the native model-history module from bin/, hands it the host's functions and
+    /// answers a plug-in's load of that module (beside the plug-in, where it is not) with it.
+    /// </summary>
+    static void LoadNativeModelHistory()
+    {
+        const string name = "NanoCAD.NativeModelHistory421.dll";
+        var path = Path.Combine(AppContext.BaseDirectory, "bin", name);
+        if (!File.Exists(path)) return;
+        Multicad.Mc3D.NativeModelHistoryHost.Bind(NativeLibrary.Load(path));
+        AssemblyLoadContext.Default.ResolvingUnmanagedDll += (_, requested) => Path.GetFileName(requested) == name ? NativeLibrary.Load(path) : 0;
     }
 
     /// <summary>Loads a plug-in and initializes its extension application, as NETLOAD does.</summary>
