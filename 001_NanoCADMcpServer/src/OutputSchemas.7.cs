@@ -19,7 +19,7 @@ internal static partial class OutputSchemas
         // This overrides the const solver set by Common, because the metrics mode can also report
         // the analytic spline variant.
         metrics["properties"]!["solver"] = new JsonObject { ["type"] = "string", ["enum"] = new JsonArray("native_kernel", "native_kernel_with_analytic_linear_spline_metrics") };
-        Required(metrics, "items", Array(Object(
+        Required(metrics, "measurements", Array(Object(
             ("ref", Ref("ref")), ("type", Text()), ("length", Number()), ("closed", Bool()), ("area", Nullable(Number())),
             ("area_source", new JsonObject { ["type"] = "string", ["enum"] = new JsonArray("native_kernel", "analytic_degree1_simple_xy_polygon", "unavailable") }),
             ("bounds", Object(("min", Point(3)), ("max", Point(3)))),

@@ -307,10 +307,10 @@ internal static partial class OutputSchemas
             "modify_entities" => ModifiedData(),
             "create_entities" => CreateData409(),
             "get_status" => Object(
-                ("server_version", Text()), ("contract_version", Text()), ("available", Bool()),
+                ("nanocad_version", Text()), ("schema_version", Text()), ("has_instance", Bool()),
                 ("instances", Array(Object(
-                    ("descriptor", Ref("descriptor")), ("reachable", Bool()), ("status", Nullable(AnyObject())),
-                    ("error", Nullable(Ref("error")))))), ("unavailable_reason", Nullable(Text()))),
+                    ("descriptor", Ref("descriptor")), ("reachable", Bool()), ("data", Nullable(AnyObject())),
+                    ("error", Nullable(Ref("error")))))), ("guidance", Nullable(Text()))),
             "get_document" => DocumentWithOptionalView(),
             "set_view" => Object(
                 ("operation_id", Text()),

@@ -153,7 +153,7 @@ internal static class StructureSchema
         if (operation == "get_structure")
         {
             var appearance = O(("is_off", B()), ("is_frozen", B()), ("is_locked", B()), ("is_dependent", B()),
-                ("is_current", B()), ("is_plottable", B()), ("color", O(("method", S()), ("aci", Null(I())), ("rgb", Null(P())))),
+                ("is_current", B()), ("is_plottable", B()), ("color", O(("method", S()), ("index", Null(I())), ("rgb", Null(P())))),
                 ("linetype", R("ref")), ("lineweight", I()));
             AppearancePropertySchema.ExtendRead(appearance, supportsUnresolvedColor: true);
             // oneOf requires exactly one branch to match, so the variants must stay mutually

@@ -238,7 +238,7 @@ internal sealed class CadReader
             ["document_id"] = state.Id, ["name"] = Path.GetFileName(document.Name),
             ["path"] = document.IsNamedDrawing ? document.Name : null,
             ["is_named"] = document.IsNamedDrawing, ["is_read_only"] = document.IsReadOnly,
-            ["units"] = new { name = database.Insunits.ToString(), code = (int)database.Insunits },
+            ["units"] = new { name = database.Insunits.ToString(), value = (int)database.Insunits },
             ["active_space"] = database.CurrentSpaceId == modelId ? "model" : "paper",
             ["revision"] = state.Revision, ["fingerprint_guid"] = database.FingerprintGuid
         };

@@ -77,16 +77,16 @@ internal static class GeometryAnalyzer
                 throw new DomainException("DEGENERATE_GEOMETRY", "A zero-length line has no curve direction.", false, new { handle });
             curves.Add((Curve)entity);
         }
-        // The unit code is the integer value of the drawing's Insunits enum, reported next to its
+        // The unit value is the integer value of the drawing's Insunits enum, reported next to its
         // name.
         var units = document.Database.Insunits;
-        var unit = new { name = units.ToString(), code = (int)document.Database.Insunits };
+        var unit = new { name = units.ToString(), value = (int)document.Database.Insunits };
         if (args.Mode == "containment")
         {
             // Containment uses only the first picked curve.
             var containment = CadPointContainment.Read(curves[0], args.Point!, Check, args.Workplane);
             Check();
-            return new { mode = args.Mode, coordinateSpace = "WCS", unit, precisionSource = "native_bounds_and_brep", entity = EntityOf(curves[0]), point = args.Point!, containment, classification = "native_bounds_then_brep_face", disqualificationClassification = "native_kernel_with_conservative_bounds_exclusion", curveScope = args.Workplane is null ? "single_simple_contour_in_WCS_XY_Z0" : "single_simple_contour_in_explicit_workplane" };
+            return new { mode = args.Mode, coordinate_system = "WCS", units = unit, solver = "native_bounds_and_brep", boundary = EntityOf(curves[0]), point = args.Point!, classification = containment, method = "native_bounds_then_brep_face", tolerance_policy = "native_kernel_with_conservative_bounds_exclusion", result_scope = args.Workplane is null ? "single_simple_contour_in_WCS_XY_Z0" : "single_simple_contour_in_explicit_workplane" };
         }
         if (args.Mode == "relations")
         {
@@ -96,16 +96,16 @@ internal static class GeometryAnalyzer
             return new
             {
                 mode = args.Mode,
-                coordinateSpace = "WCS",
-                unit,
-                precisionSource = "native_kernel",
+                coordinate_system = "WCS",
+                units = unit,
+                solver = "native_kernel",
                 first = EntityOf(curves[0]),
                 second = EntityOf(curves[1]),
                 points = result.Intersections,
                 overlaps = result.Overlaps,
-                sampled = true,
-                curveScope = args.Workplane is null ? "finite_curves_in_WCS_XY_Z0" : "finite_curves_in_explicit_workplane",
-                caveat = "Native kernel tolerance is used. Overlap intervals have positive length; no containment or simple-boundary classification is performed."
+                overlap_evaluated = true,
+                result_scope = args.Workplane is null ? "finite_curves_in_WCS_XY_Z0" : "finite_curves_in_explicit_workplane",
+                warning = "Native kernel tolerance is used. Overlap intervals have positive length; no containment or simple-boundary classification is performed."
             };
         }
         if (args.Mode == "distance")
@@ -122,17 +122,17 @@ internal static class GeometryAnalyzer
             return new
             {
                 mode = args.Mode,
-                coordinateSpace = "WCS",
-                unit,
-                precisionSource = combinesAnalyticAndSampled ? "analytic_segment_arc" : usesAnalyticCircle ? "analytic_segment_circle" : hasLinearSpline ? "analytic_finite_segments" : "native_kernel",
+                coordinate_system = "WCS",
+                units = unit,
+                solver = combinesAnalyticAndSampled ? "analytic_segment_arc" : usesAnalyticCircle ? "analytic_segment_circle" : hasLinearSpline ? "analytic_finite_segments" : "native_kernel",
                 first = EntityOf(curves[0]),
                 second = EntityOf(curves[1]),
-                firstPoint = measured.First,
-                secondPoint = measured.Second,
+                first_point = measured.First,
+                second_point = measured.Second,
                 distance = measured.Distance,
-                metric = "minimum_euclidean_distance_between_finite_curves",
-                sampled = false,
-                caveat = hasLinearSpline ? "All actual finite segments are checked against the other segments, exact circle or finite arc, without curve approximation. Closest points may be nonunique; zero distance does not classify overlap. No extension or projection out of WCS XY/Z0." : "The closest pair need not be unique. Zero distance does not classify overlap. Native kernel tolerance is used; curves are not extended or projected."
+                result_scope = "minimum_euclidean_distance_between_finite_curves",
+                overlap_evaluated = false,
+                warning = hasLinearSpline ? "All actual finite segments are checked against the other segments, exact circle or finite arc, without curve approximation. Closest points may be nonunique; zero distance does not classify overlap. No extension or projection out of WCS XY/Z0." : "The closest pair need not be unique. Zero distance does not classify overlap. Native kernel tolerance is used; curves are not extended or projected."
             };
         }
         if (args.Mode == "intersections")
@@ -145,15 +145,15 @@ internal static class GeometryAnalyzer
                 return new
                 {
                     mode = args.Mode,
-                    coordinateSpace = "WCS",
-                    unit,
-                    precisionSource = "native_kernel",
+                    coordinate_system = "WCS",
+                    units = unit,
+                    solver = "native_kernel",
                     first = EntityOf(curves[0]),
                     second = EntityOf(curves[1]),
                     points = native.Cast<Point3d>().Select(Emit).ToArray(),
-                    curveScope = "isolated_points_on_both_finite_curves",
-                    sampled = false,
-                    caveat = "An empty point list does not rule out coincident or overlapping curves. Native kernel tolerance is used; curves are not extended or projected."
+                    result_scope = "isolated_points_on_both_finite_curves",
+                    overlap_evaluated = false,
+                    warning = "An empty point list does not rule out coincident or overlapping curves. Native kernel tolerance is used; curves are not extended or projected."
                 };
             }
         var measurements = new List<object>();
@@ -197,15 +197,15 @@ internal static class GeometryAnalyzer
                 }
                 var measurement = new
                 {
-                    entity = EntityOf(curve),
+                    @ref = EntityOf(curve),
                     type = curve.GetType().Name,
                     length = Number(length),
                     closed,
                     area = linear?.Area ?? (closed && linearGeometry is null ? Number(curve.Area) : (double?)null),
-                    areaPrecisionSource = linear?.Area is not null ? "analytic_degree1_simple_xy_polygon" : closed && linearGeometry is null ? "native_kernel" : "unavailable",
+                    area_source = linear?.Area is not null ? "analytic_degree1_simple_xy_polygon" : closed && linearGeometry is null ? "native_kernel" : "unavailable",
                     bounds = new { min = Point(box.MinPoint), max = Point(box.MaxPoint) },
                     nearest,
-                    precisionSource = linear is null ? "native_kernel" : "analytic_degree1_nurbs_length_and_bounds"
+                    metric_source = linear is null ? "native_kernel" : "analytic_degree1_nurbs_length_and_bounds"
                 };
                 // The budget is charged before the list add, so a measurement that overflows it is
                 // never included in the output.
@@ -222,14 +222,14 @@ internal static class GeometryAnalyzer
         return new
         {
             mode = args.Mode,
-            coordinateSpace = "WCS",
-            unit,
-            precisionSource = hasLinearSplineMetric ? "native_kernel_with_analytic_linear_spline_metrics" : "native_kernel",
+            coordinate_system = "WCS",
+            units = unit,
+            solver = hasLinearSplineMetric ? "native_kernel_with_analytic_linear_spline_metrics" : "native_kernel",
             measurements,
             complete = !truncated,
-            unprocessedHandles = truncated ? curves.Skip(measurements.Count).Select(HandleOf).ToArray() : Array.Empty<string>(),
-            areaPrecisionSource = "native_area_for_other_closed_curves;_analytic_area_for_simple_closed_degree1_xy_spline;_other_spline_area_unavailable",
-            nearestPrecisionSource = "euclidean_distance_from_point_to_finite_curve"
+            remaining_handles = truncated ? curves.Skip(measurements.Count).Select(HandleOf).ToArray() : Array.Empty<string>(),
+            area_scope = "native_area_for_other_closed_curves;_analytic_area_for_simple_closed_degree1_xy_spline;_other_spline_area_unavailable",
+            distance_scope = "euclidean_distance_from_point_to_finite_curve"
         };
     }
     /// <summary>
