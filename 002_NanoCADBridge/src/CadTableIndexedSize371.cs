@@ -22,7 +22,7 @@ for(int r=0;r<table.Rows.Count;r++)for(int c=0;c<table.Columns.Count;c++){cancel
 var raw=CadTableContentsReader364.Capture(table,tr,cancel);Need(raw.Contents.SelectMany(slots=>slots).All(CadTableContentsReader364.Ordinary),"Indexed resizing requires actual ordinary scalar storage/types/units.");
 string[]roles=new string[raw.Rows];for(int r=0;r<roles.Length;r++){cancel();roles[r]=table.RowType(r).ToString();}
 double width=table.Width,height=table.Height;Need(double.IsFinite(width)&&double.IsFinite(height)&&width>0&&height>0&&width<=1e9&&height<=1e9,"Native Table physical sizes are unavailable or invalid.","INVALID_GEOMETRY");
-return new State(raw,NanoCAD.Contracts.Wire.Element(new{raw.Rows,raw.Columns,Width=width,Height=height,raw.RowHeights,raw.ColumnWidths}),roles);}
+return new State(raw,NanoCAD.Contracts.Wire.Element(new{raw.Rows,raw.Columns,width,height,row_heights=raw.RowHeights,column_widths=raw.ColumnWidths}),roles);}
 /// <summary>
 /// Runs the edits in order on captured sizes only and never touches the table. A later edit is
 /// checked against the sizes an earlier edit would leave, so a bad edit anywhere fails before any

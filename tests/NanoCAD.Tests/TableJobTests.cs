@@ -54,7 +54,7 @@ public class TableJobTests
     static object Range(int top, int left, int bottom, int right) => new { range = new { top_row = top, left_column = left, bottom_row = bottom, right_column = right } };
 
     [Fact]
-    public async Task Table_structure_edits_resize_text_merge_and_rows_and_columns_and_a_stale_token_is_refused()
+    public async Task Table_structure_edits_resize_text_merge_rows_and_columns_and_a_stale_token_is_refused()
     {
         await using var s = await JobSession.StartAsync();
         var h = await Table(s, new[] { new[] { "H1", "H2", "H3" }, new[] { "a", "b", "c" }, new[] { "d", "e", "f" }, new[] { "g", "h", "i" } }, 8.0, 30.0);
@@ -88,6 +88,13 @@ public class TableJobTests
         Assert.Equal("ok", Outcome(await Edit(s, h, "delete_table_columns", new { index = 0, count = 1 })));
         g = await Read(s, h);
         Assert.Equal(("4", "3", "[12,8,8,8]", "[40,30,17]", "bb", "H2"), (At(g, "rows"), At(g, "columns"), At(g, "row_heights"), At(g, "column_widths"), At(Cell(g, 1, 0), "text"), At(Cell(g, 0, 0), "text")));
+
+        // the cells emptied by the merge hold no content now: resizing takes the indexed-contents path
+        resize = await Write(s, "modify_entities", "operations", new { operation = "resize_table", handles = new[] { h },
+            rows = new[] { new { index = 0, expected_size = 12.0, size = 14.0 } }, columns = new[] { new { index = 0, expected_size = 40.0, size = 45.0 } } });
+        Assert.Equal("ok", Outcome(resize));
+        g = await Read(s, h);
+        Assert.Equal(("[14,8,8,8]", "[45,30,17]", "92", "38"), (At(g, "row_heights"), At(g, "column_widths"), At(g, "total_width"), At(g, "total_height")));
     }
 
     [Fact]
