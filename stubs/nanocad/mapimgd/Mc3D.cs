@@ -370,7 +370,7 @@ namespace Multicad.Mc3D
             var g = Service.GetFEVGeometry(source) ?? (source.GetObject() as Multicad.DatabaseServices.StandardObjects.DbEntity)?.Geometry; if (g == null) return null;
             var p = new ProjectionSketchEnt { SrcObjectID = source, HostSketchID = ID, HostSolidID = HostSolidID };
             Put(p.ID, g);
-            if (Solid is { } s) { var i = s.items.IndexOf(ID); var after = s.items.Skip(i + 1).TakeWhile(x => x.GetObject() is HistoryItem h && h.HostSketchID == ID).Count(); s.items.Insert(i < 0 ? s.items.Count : i + 1 + after, p.ID); } // the projection is part of the body's contents, after its sketch
+            if (Solid is { } s) { var i = s.items.IndexOf(ID); var after = s.items.Skip(i + 1).TakeWhile(x => x.GetObject() is HistoryItem h && h.HostSketchID == ID).Count(); s.items.Insert(i < 0 ? s.items.Count : i + 1 + after, p.ID); if (!s.items.Contains(source)) s.items.Insert(s.items.IndexOf(p.ID), source); } // the projection and its drawing source are part of the body's contents, after its sketch
             return p;
         }
         internal override void OnErased() { foreach (var p in GetProfiles().ToList()) p.GetObjectOfType<HistoryItem>()?.Erase(); base.OnErased(); }
