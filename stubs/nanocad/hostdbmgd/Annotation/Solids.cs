@@ -55,7 +55,9 @@ namespace Teigha.DatabaseServices
                 case K.Prism: var all = Loops.SelectMany(l => l).ToList(); if (all.Count == 0) all.Add(Point2d.Origin); x0 = all.Min(p => Math.Min(p.X, p.X * TopScale)); x1 = all.Max(p => Math.Max(p.X, p.X * TopScale)); y0 = all.Min(p => Math.Min(p.Y, p.Y * TopScale)); y1 = all.Max(p => Math.Max(p.Y, p.Y * TopScale)); z0 = 0; z1 = H; break;
                 case K.Sphere: x0 = y0 = z0 = -R1; x1 = y1 = z1 = R1; break;
                 case K.Torus: x0 = y0 = -(R1 + R2); x1 = y1 = R1 + R2; z0 = -R2; z1 = R2; break;
-                default: var pts = Loops.SelectMany(l => l).ToList(); double rmax = pts.Max(p => Math.Abs(p.X)); x0 = y0 = -rmax; x1 = y1 = rmax; z0 = pts.Min(p => p.Y); z1 = pts.Max(p => p.Y); break;
+                default: var pts = Loops.SelectMany(l => l).ToList(); double rmax = pts.Max(p => Math.Abs(p.X)); x0 = y0 = -rmax; x1 = y1 = rmax; z0 = pts.Min(p => p.Y); z1 = pts.Max(p => p.Y);
+                    if (Angle < 2 * Math.PI - 1e-12) { double rmin = pts.Min(p => Math.Abs(p.X)); var rim = new[] { 0, Angle }.SelectMany(a => new[] { (rmin, a), (rmax, a) }).Concat(new[] { 0.5, 1, 1.5 }.Where(k => k * Math.PI < Angle).Select(k => (rmax, k * Math.PI))).ToList(); x0 = rim.Min(q => q.Item1 * Math.Cos(q.Item2)); x1 = rim.Max(q => q.Item1 * Math.Cos(q.Item2)); y0 = rim.Min(q => q.Item1 * Math.Sin(q.Item2)); y1 = rim.Max(q => q.Item1 * Math.Sin(q.Item2)); } // a part turn spans only its own sector
+                    break;
             }
             if (z0 == z1) z1 = z0;
             foreach (var x in new[] { x0, x1 }) foreach (var y in new[] { y0, y1 }) foreach (var z in new[] { z0, z1 }) yield return new Point3d(x, y, z);
