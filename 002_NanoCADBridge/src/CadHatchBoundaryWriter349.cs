@@ -76,7 +76,7 @@ internal static class CadHatchBoundaryWriter349 {
                 // Loops are removed from the last index down, so each removal leaves the remaining
                 // lower indexes unchanged.
                 for(int index=hatch.NumberOfLoops-1;index>=0;index--){job.CheckCancellation();hatch.RemoveLoopAt(index);}
-                Append(hatch,binding.Edit.Outer,HatchLoopTypes.Outermost,job.CheckCancellation);
+                Append(hatch,binding.Edit.Outer,HatchLoopTypes.External,job.CheckCancellation);
                 foreach(var hole in binding.Edit.Holes)Append(hatch,hole,HatchLoopTypes.Default,job.CheckCancellation);
                 stage="native_evaluation";job.CheckCancellation();hatch.EvaluateHatch(true);hatch.RecordGraphicsModified(true);
                 job.CheckCancellation();var read=CadHatchEditingReader.Capture(hatch,state.Document.Database,tr,job.CheckCancellation);

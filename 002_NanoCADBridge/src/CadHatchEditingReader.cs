@@ -79,7 +79,7 @@ internal static class CadHatchEditingReader {
             common.properties, common.layer_handle, common.linetype_handle, common.reactors,
             xdata = xdataPayload,
             common.extension_handle, common.annotative,
-            migration_dictionary_entries = migrationNative
+            owned_metadata = migrationNative
         });
     }
     static double[] Numbers(int count, Func<int, double> getter, Action cancel, Budget budget) {

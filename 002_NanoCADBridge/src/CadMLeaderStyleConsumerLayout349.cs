@@ -45,7 +45,7 @@ internal static class CadMLeaderStyleConsumerLayout349
         if(text.ColumnType==ColumnType.StaticColumns)
             for(int i=0;i<columnCount.Value;i++)
                 { cancel(); double h=N(text.GetColumnHeight(i)); b.Add(h); texts.Add(h); }
-        var value=Wire.Element(new { roots, textLocation = R(leader.TextLocation),
+        var value=Wire.Element(new { branches = roots, text_location = R(leader.TextLocation),
             normal = V3(leader.Normal), textAlignmentType = leader.TextAlignmentType.ToString(),
             textAngleType = leader.TextAngleType.ToString(), textAttachmentDirection = leader.TextAttachmentDirection.ToString(),
             textAttachmentType = leader.TextAttachmentType.ToString(), enableFrameText = leader.EnableFrameText,

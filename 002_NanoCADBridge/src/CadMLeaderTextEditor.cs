@@ -27,7 +27,7 @@ internal static class CadMLeaderTextEditor
             content.GetRawText())!.AsObject();
         // The contents are reported separately as "text", so they are dropped from the content
         // copy to avoid sending them twice.
-        object_.Remove("contents");
+        object_.Remove("text");
         var lines = new List<object>();
         // Every attachment point adds to one 8 MiB budget, so a leader with very many lines fails
         // partway through instead of building an oversized reply.
