@@ -42,7 +42,7 @@ internal static class AnnotationReader {
   var instance=CadMLeaderInstance442.TryRead(leader,cancel.ThrowIfCancellationRequested);
   // Rebuilding through Sig keeps the base fields identical across retries; only the optional parts
   // and their reasons change.
-  object Sig(object? styleDetails,string? reasonText)=>new{subtype="MLeader",content_type=contentType,contents,plain_text=plain,text_location=location,block_id=block,normal=V(leader.Normal),leader_line_type=leader.LeaderLineType.ToString(),leader_lines=lines,style=styleDetails,style_unavailable_reason=reasonText,editing_geometry=editing.Item1,editing_unsupported_reason=editing.Item2,instance_geometry=instance.Item1,instance_unsupported_reason=instance.Item2};
+  object Sig(object? styleDetails,string? reasonText)=>new{subtype="MLeader",content_type=contentType,contents,plain_text=plain,text_location=location,block_id=block,normal=V(leader.Normal),leader_line_type=leader.LeaderLineType.ToString(),leader_lines=lines,style=styleDetails,style_unavailable_reason=reasonText,leader_editing=editing.Item1,leader_editing_unavailable_reason=editing.Item2,instance_geometry=instance.Item1,instance_unsupported_reason=instance.Item2};
   var result=Sig(style,styleReason);
   // Optional detail is shed in a fixed order (instance state, then style, then editing geometry),
   // and each step runs only while the serialized result is over the limit, so detail that fits is
@@ -64,7 +64,7 @@ internal static class AnnotationReader {
   bool gradient=hatch.HatchObjectType==Teigha.DatabaseServices.HatchObjectType.GradientObject;
   // Gradient hatches report null for every pattern field because a gradient has no pattern. Origin
   // is 2D, unlike the other points here.
-  object Sig(object? fd,string? fr,object? fil,string? filr)=>new{entity_type="Hatch",pattern_name=gradient?null:T(hatch.PatternName),pattern_type=gradient?null:hatch.PatternType.ToString(),pattern_angle_radians=gradient?null:(double?)N(hatch.PatternAngle),pattern_scale=gradient?null:(double?)N(hatch.PatternScale),pattern_double=gradient?null:(bool?)hatch.PatternDouble,associative=hatch.Associative,associated_space=editing?.Space,origin=new[]{N(hatch.Origin.X),N(hatch.Origin.Y)},style=CadHatchEditingReader.Style(hatch.HatchStyle),normal=V(hatch.Normal),elevation=N(hatch.Elevation),complete=complete,loops=loops,details=fd,details_unavailable_reason=fr,fill_details=fil,fill_unavailable_reason=filr};
+  object Sig(object? fd,string? fr,object? fil,string? filr)=>new{entity_type="Hatch",pattern_name=gradient?null:T(hatch.PatternName),pattern_type=gradient?null:hatch.PatternType.ToString(),pattern_angle_radians=gradient?null:(double?)N(hatch.PatternAngle),pattern_scale=gradient?null:(double?)N(hatch.PatternScale),pattern_double=gradient?null:(bool?)hatch.PatternDouble,associative=hatch.Associative,associated_space=editing?.Space,origin=new[]{N(hatch.Origin.X),N(hatch.Origin.Y)},style=CadHatchEditingReader.Style(hatch.HatchStyle),normal=V(hatch.Normal),elevation=N(hatch.Elevation),complete=complete,loops=loops,editing=fd,editing_unavailable_reason=fr,fill_editing=fil,fill_editing_unavailable_reason=filr};
   var result=Sig(details,reason,fill,fillReason);
   // Fill goes first; if that is still too large, edit details go too, and the fill reason is
   // restated because the second rebuild replaces the first result.

@@ -214,7 +214,7 @@ static partial class CadDimensionAssociation385
     /// </summary>
     internal static object TryRead(Dimension dimension,Action cancel)
     {cancel();const string scope="local_resident_native_dimassoc";
-     object Empty(string state,string? reason,bool? active)=>new{association_token=(string?)null,association_handle=(string?)null,active,points=state=="no_native_dimassoc"?new{association_handle=(string?)null}:null,source_handles=(string[]?)null,editing_unavailable_reason=reason,scope,binding_state=state,notification_links=(object?)null,notification_unavailable_reason=reason};
+     object Empty(string state,string? reason,bool? active,string? token=null)=>new{association_token=token,association_handle=(string?)null,active,points=state=="no_native_dimassoc"?new{association_handle=(string?)null}:null,source_handles=(string[]?)null,editing_unavailable_reason=reason,scope,binding_state=state,notification_links=(object?)null,notification_unavailable_reason=reason};
      var db=dimension.Database;var tr=db?.TransactionManager.TopTransaction;
      if(db is null||tr is null||dimension.ObjectId.IsNull)return Empty("unavailable","The dimension is not resident in an open read.",null);
      if(!Supported(dimension.GetType()))return Empty("unavailable","This dimension type has no supported native association route.",null);
@@ -225,7 +225,7 @@ static partial class CadDimensionAssociation385
       if(found.IsNull)return Empty("unavailable",error.Error.message,null);
       using var binding=CadNativeDimAssocBinding434.TryBind(tr.GetObject(found,OpenMode.ForRead));
       return binding is null?Empty("unavailable",error.Error.message,null):ReadPartial(dimension,binding.Value,cancel,error.Error.message);}
-     if(snapshot.Association.IsNull)return Empty("no_native_dimassoc",null,false);
+     if(snapshot.Association.IsNull)return Empty("no_native_dimassoc",null,false,snapshot.Token);
      object? links=null;string? linksReason=null;
      try{links=Connections(dimension,snapshot.Association,snapshot.Points,tr,cancel);}catch(DomainException error){linksReason=error.Error.message;}
      var association=(DimAssoc)tr.GetObject(snapshot.Association,OpenMode.ForRead);

@@ -66,16 +66,16 @@ internal static class DimensionGeometryReader
         var sheet = CadProjectedDimensionAssociationReader.TryRead(dimension, summary, association, cancellation.ThrowIfCancellationRequested);
         var result = new
         {
-            type = dimension.GetType().Name,
+            dimension_kind = dimension.GetType().Name,
             definition,
             measurement,
             measurement_unavailable_reason = measurementReason,
-            text_angle_unit = dimension is LineAngularDimension2 || dimension is Point3AngularDimension ? "radians" : "drawing_units",
+            measurement_unit = dimension is LineAngularDimension2 || dimension is Point3AngularDimension ? "radians" : "drawing_units",
             normal = new[] { Number(normal.X), Number(normal.Y), Number(normal.Z) },
             elevation = Number(dimension.Elevation),
             dimension_style = new NanoCAD.Contracts.EntityRef(summary.@ref.bridge_instance_id, summary.@ref.document_id, NanoCAD.Contracts.Validation.NormalizeHandle(style.Handle.ToString())),
-            text = text,
-            text_content_mode = NanoCAD.Contracts.DimensionTextContent.DisplayMode(text, dimension.HasFields),
+            dimension_text = text,
+            dimension_text_mode = NanoCAD.Contracts.DimensionTextContent.DisplayMode(text, dimension.HasFields),
             text_position = Point(dimension.TextPosition),
             text_rotation = Number(dimension.TextRotation),
             formatting = format,

@@ -7,7 +7,8 @@ using Teigha.Colors;
 using Teigha.Geometry;
 namespace Teigha.DatabaseServices
 {
-    public enum DimAssocPointType { CenterPoint = 0, ChordPoint = 1, FarChordPoint = 2, XLine1Point = 3, XLine2Point = 4, XLine3Point = 5, XLine4Point = 6, TextPoint = 7 }
+    // Point slots as the bridge reads the association mask: the two defining points of each dimension kind are bits 0 and 1.
+    public enum DimAssocPointType { XLine1Point = 0, XLine2Point = 1, ChordPoint = 0, FarChordPoint = 1, CenterPoint = 1, XLine3Point = 2, XLine4Point = 3, TextPoint = 4 }
     public enum RotatedDimType { Unknown = 0, Parallel = 1, Perpendicular = 2 }
     [Flags] public enum ObjectSnapModes { ModeEnd = 1, ModeMid = 2, ModeCenter = 4, ModeNode = 8, ModeQuad = 16, ModeIns = 64, ModePerp = 128, ModeTan = 256, ModeNear = 512, ModeStart = 4096, ModeCen = 8192 }
 
