@@ -19,6 +19,7 @@ namespace Teigha.DatabaseServices
         public string Layer { get => layer; set { if (db != null && !db.LayerTable.Has(value)) throw new Exception(ErrorStatus.KeyNotFound, value); W(); layer = db?.LayerTable.Get(value).Peek() is SymbolTableRecord r ? r.name : value; } }
         public ObjectId LayerId { get => (db ?? home)?.LayerTable.Get(layer) ?? ObjectId.Null; set { W(); layer = (value.Peek() as LayerTableRecord)?.name ?? throw new Exception(ErrorStatus.InvalidInput); home = value.Db; } }
         [NonSerialized] internal Database home; // an entity not yet in a drawing resolves its layer and linetype in the drawing they came from
+        public override object Clone() { var c = (Entity)base.Clone(); c.home = db ?? home; return c; }
         public string Linetype { get => linetype; set { if (db != null && !db.LinetypeTable.Has(value)) throw new Exception(ErrorStatus.KeyNotFound, value); W(); linetype = value; } }
         public ObjectId LinetypeId { get => (db ?? home)?.LinetypeTable.Get(linetype) ?? ObjectId.Null; set { W(); linetype = (value.Peek() as LinetypeTableRecord)?.name ?? throw new Exception(ErrorStatus.InvalidInput); home = value.Db; } }
         public Color Color { get => color; set { W(); color = value ?? Color.FromColorIndex(ColorMethod.ByLayer, 256); } }
