@@ -84,9 +84,9 @@ internal static partial class DrawingProfileWriter{
     McObjectManager.UpdateAll();stage="network_verify";network=VerifyNetwork(edit,b,added.ToArray(),state,job.CheckCancellation,variables);
     if(variables!=null)variableChanges=VerifyVariables(edit,b,variables,variableCollection,job.CheckCancellation);
     if(removal!=null)removedOrdinals=VerifyRemoval(b,removal,job.CheckCancellation);
-    // Relations that are themselves among the selected objects are excluded from the reported
-    // relation list.
-    foreach(var r in network.Relations.Where(r=>!b.Selected.ContainsKey(Key(r.Id))))
+    // Relations that are themselves among the selected objects, and relations of unselected
+    // sources (recorded without a decoded spec), are excluded from the reported relation list.
+    foreach(var r in network.Relations.Where(r=>r.Spec!=null&&!b.Selected.ContainsKey(Key(r.Id))))
     {var spec=r.Spec;relations.Add(new(r.Id.ToString(),
      spec.Kind,spec.First,spec.Second,
      r.Variable.IsNull?null:r.Variable.ToString(),r.Value,spec.Third,

@@ -5,6 +5,7 @@ using System.Text.RegularExpressions;
 using Multicad.DatabaseServices.DocumentVariables;
 using Multicad.Geometry;
 using Multicad.Mc3D;
+using Tdb = Teigha.DatabaseServices;
 
 namespace Multicad.DatabaseServices.Constraints
 {
@@ -98,24 +99,27 @@ namespace Multicad.DatabaseServices.Constraints
     public class Constraints2D : IDisposable
     {
         readonly McDocument doc;
-        internal Constraints2D(McDocument doc, Constraint2dNetType type, McObjectId scope, object plane) { this.doc = doc; ConstraintsNetworkType = type; ScopeId = scope.IsNull ? doc.ID : scope; PlanarSketchId = scope.GetObject() is PlanarSketch ? scope : McObjectId.Null; }
+        internal Constraints2D(McDocument doc, Constraint2dNetType type, McObjectId scope, object plane) { this.doc = doc; ConstraintsNetworkType = type; key = scope.IsNull ? doc.ID : scope; PlanarSketchId = scope.GetObject() is PlanarSketch ? scope : McObjectId.Null; }
         public Constraints2D(Plane3d plane) : this(McDocumentsManager.GetActiveSheet(), Constraint2dNetType.DrawingConstraints, McObjectId.Null, plane) { }
         public Constraints2D(McObjectId scope) : this(McDocumentsManager.GetDocument(scope) ?? McDocument.ActiveDocument, Constraint2dNetType.LocalSketch, scope, null) { }
-        public McObjectId ScopeId { get; }
+        readonly McObjectId key; // what the constraints of this scope are stored under
+        /// <summary>A sketch; for a sheet, the drawing's constraint group once it has one (the sheet before).</summary>
+        public McObjectId ScopeId => PlanarSketchId.IsNull && HostLink.Group(doc.Database, false) is var g && g != 0 ? McObjectId.FromHandle(g, doc.ID) : key;
         public McObjectId DocumentId => doc.ID;
         public McObjectId PlanarSketchId { get; }
         public Constraint2dNetType ConstraintsNetworkType { get; }
-        IEnumerable<ConstraintRecord> All => McIdTable.Entries.Values.Select(e => e.Object).OfType<ConstraintRecord>().Where(c => !c.Erased && c.Scope == ScopeId).OrderBy(c => c.ID.Entry.Serial);
+        IEnumerable<ConstraintRecord> All => McIdTable.Entries.Values.Select(e => e.Object).OfType<ConstraintRecord>().Where(c => !c.Erased && c.Scope == key).OrderBy(c => c.ID.Entry.Serial);
         DocumentVariablesManager Vars => doc.GetDocumentVariablesManager(PlanarSketchId.IsNull ? Constraint2dNetType.DrawingConstraints : Constraint2dNetType.Variables); // a sheet's dimensions drive drawing variables, a sketch's model ones
         McObjectId Add(ConstraintType type, McObjectId a, McObjectId b = default, McObjectId c = default, McObjectId pa = default, McObjectId pb = default, double? value = null)
         {
             if (a.IsNull) return McObjectId.Null;
-            var r = new ConstraintRecord { Type = type, First = ObjectRef.Of(a, pa), Second = ObjectRef.Of(b, pb), Third = ObjectRef.Of(c), Scope = ScopeId };
+            var r = new ConstraintRecord { Type = type, First = ObjectRef.Of(a, pa), Second = ObjectRef.Of(b, pb), Third = ObjectRef.Of(c), Scope = key };
             if (r.Dimensional)
             {
                 var v = value ?? Measure(r); var vars = Vars; var name = "d" + (All.Count(x => x.Dimensional) + 1);
                 while (!vars.ValidateName(McObjectId.Null, name)) name += "_";
                 r.VarId = vars.AddVariable(name, v.ToString("R", CultureInfo.InvariantCulture)); vars.Bind(r.VarId, r.ID, type == ConstraintType.Angle); r.DimId = McObjectId.NewID(); r.DimId.Entry.Parent = r.ID;
+                if ((r.VarId.GetObject() as DocumentVariable)?.Native is { } native) HostLink.Drives(native);
             }
             return r.ID;
         }
@@ -157,7 +161,7 @@ namespace Multicad.DatabaseServices.Constraints
         public McObjectId AddGeomSymmetric(McObjectId a, McObjectId b, McObjectId axis) => Add(ConstraintType.Symmetric, a, b, axis);
         public McObjectId AddGeomHorizontal(McObjectId a) => Add(ConstraintType.Horizontal, a);
         public McObjectId AddGeomVertical(McObjectId a) => Add(ConstraintType.Vertical, a);
-        public bool DeleteConstraint(McObjectId id) { if (id.GetObject() is not ConstraintRecord r || r.Scope != ScopeId) return false; r.Erased = true; if (!r.VarId.IsNull) Vars.DeleteVariable(r.VarId); return true; }
+        public bool DeleteConstraint(McObjectId id) { if (id.GetObject() is not ConstraintRecord r || r.Scope != key) return false; r.Erased = true; if (!r.VarId.IsNull) Vars.DeleteVariable(r.VarId); return true; }
         public List<McObjectId> GetAllConstraints() => All.Select(c => c.ID).ToList();
         public List<McObjectId> GetAllConstraints(ref Dictionary<McObjectId, List<McObjectId>> byObject) { byObject = GetAllObjectsToConstraints(); return GetAllConstraints(); }
         public Dictionary<McObjectId, List<McObjectId>> GetAllObjectsToConstraints()
@@ -177,7 +181,47 @@ namespace Multicad.DatabaseServices.Constraints
         public McObjectId GetConstraintParamId(McObjectId id) => (id.GetObject() as ConstraintRecord)?.VarId ?? McObjectId.Null;
         public double GetConstraintParamValue(McObjectId id) { var v = GetConstraintParamId(id); return !v.IsNull && Vars.GetVariableValue(v, out double x) ? x : 0; }
         public bool SetConstraintParamValue(McObjectId id, double value) { var v = GetConstraintParamId(id); return !v.IsNull && Vars.SetVariableExpression(v, value.ToString("R", CultureInfo.InvariantCulture)); }
-        public bool ApplyAllConstraints(bool update = true) => true;
+        /// <summary>Gives the drawing geometry the values of this scope's dimensions: a radius or diameter sets the circle's (arc's)
+        /// radius; a length or distance moves the second point along the line from the first (a horizontal or vertical one along X or Y).</summary>
+        public bool ApplyAllConstraints(bool update = true)
+        {
+            foreach (var r in All.Where(c => c.Dimensional && !c.VarId.IsNull && c.Type != ConstraintType.Angle).ToList())
+            {
+                if (!Vars.GetVariableValue(r.VarId, out var v)) return false;
+                if (r.Type is ConstraintType.Radius or ConstraintType.Diameter) { var radius = r.Type == ConstraintType.Radius ? v : v / 2; HostLink.Edit(Host(r.First), o => { if (o is Tdb.Circle c) c.Radius = radius; else if (o is Tdb.Arc a) a.Radius = radius; }); continue; }
+                bool one = r.Second == null || r.Second.ObjectId.IsNull || r.Second.ObjectId == r.First.ObjectId && r.Second.SubentId == r.First.SubentId;
+                ObjectRef to = one ? r.First : (ObjectRef)r.Second; char pk = one ? 'a' : Kind(r.First, 'a'), qk = one ? 'b' : Kind(to, 'a');
+                if (PointOf(r.First, pk) is not { } p || PointOf(to, qk) is not { } q) continue;
+                var d = q - p; Teigha.Geometry.Point3d n;
+                if (r.Type == ConstraintType.HorizontalDistance) n = new(p.X + (d.X < 0 ? -v : v), q.Y, q.Z);
+                else if (r.Type == ConstraintType.VerticalDistance) n = new(q.X, p.Y + (d.Y < 0 ? -v : v), q.Z);
+                else n = p + (d.Length == 0 ? Teigha.Geometry.Vector3d.XAxis : d.GetNormal()) * v;
+                Move(to, qk, n);
+            }
+            return true;
+        }
+        static Tdb.ObjectId Host(IConstraintObjectInfo o) => (o?.ObjectId.GetObject() as McDbObject)?.HostId ?? Tdb.ObjectId.Null;
+        static char Kind(IConstraintObjectInfo o, char whole) => o.SubentId.Entry?.Kind is char k and ('a' or 'b' or 'c') ? k : whole;
+        /// <summary>The start ('a'), end ('b') or center ('c') of a line, arc, circle or polyline segment.</summary>
+        static Teigha.Geometry.Point3d? PointOf(IConstraintObjectInfo o, char kind) => HostLink.Open(Host(o)) switch
+        {
+            Tdb.Line l => kind == 'b' ? l.EndPoint : l.StartPoint,
+            Tdb.Arc a => kind == 'c' ? a.Center : kind == 'b' ? a.EndPoint : a.StartPoint,
+            Tdb.Circle c => c.Center,
+            Tdb.Polyline pl when pl.NumberOfVertices > 0 => pl.GetPoint3dAt(Vertex(pl, o, kind)),
+            _ => null,
+        };
+        static int Vertex(Tdb.Polyline pl, IConstraintObjectInfo o, char kind) { int n = pl.NumberOfVertices, i = o.PolylineSegmentIndex; return i < 0 ? (kind == 'b' ? n - 1 : 0) : kind == 'b' ? (i + 1) % n : i; }
+        static void Move(IConstraintObjectInfo o, char kind, Teigha.Geometry.Point3d to) => HostLink.Edit(Host(o), e =>
+        {
+            switch (e)
+            {
+                case Tdb.Line l: if (kind == 'b') l.EndPoint = to; else l.StartPoint = to; break;
+                case Tdb.Circle c: c.Center = to; break;
+                case Tdb.Arc a when kind == 'c': a.Center = to; break;
+                case Tdb.Polyline pl: pl.SetPointAt(Vertex(pl, o, kind), new Teigha.Geometry.Point2d(to.X, to.Y)); break;
+            }
+        });
         public void Dispose() { }
     }
 }
@@ -198,8 +242,17 @@ namespace Multicad.DatabaseServices.DocumentVariables
     /// <summary>A user or driving parameter. A driving one is bound to a value of a feature or a constraint.</summary>
     internal sealed class DocumentVariable : McObject
     {
-        public string Name, Expression; public bool Angular, Erased, Drawing; public McObjectId Document, Host; public string HostProperty;
-        internal override bool IsErasedObject => Erased;
+        string name, expression; public bool Angular, Erased, Drawing; public McObjectId Document, Host; public string HostProperty;
+        internal Tdb.AssocVariable Native; // a drawing variable is the drawing's AssocVariable: its name and expression are that object's
+        public string Name { get => Native?.Name ?? name; set { if (Native == null) name = value; else HostLink.Edit(Native.ObjectId, o => ((Tdb.AssocVariable)o).SetName(value, false)); } }
+        public string Expression { get => Native?.Expression ?? expression; set { if (Native == null) expression = value; else HostLink.Edit(Native.ObjectId, o => ((Tdb.AssocVariable)o).Store(value)); } }
+        internal override bool IsErasedObject => Erased || Native?.IsErased == true;
+        /// <summary>The variable standing for a drawing's AssocVariable (made once, found by its handle after).</summary>
+        internal static McObjectId Of(McDocument top, Tdb.AssocVariable native)
+        {
+            var v = new DocumentVariable { Native = native, Document = top.ID, Drawing = true }; var e = v.ID.Entry; e.Handle = native.Handle.Value; e.Document = top.ID;
+            return top.byHandle[e.Handle] = v.ID;
+        }
     }
 
     /// <summary>Variables of a document. Expressions are evaluated as plain arithmetic over numbers and other variables' names.</summary>
@@ -211,12 +264,15 @@ namespace Multicad.DatabaseServices.DocumentVariables
         public McObjectId DocumentId => asked.ID;
         public Constraint2dNetType ConstraintsNetworkType { get; }
         bool Drawing => ConstraintsNetworkType == Constraint2dNetType.DrawingConstraints;
-        IEnumerable<DocumentVariable> All => McIdTable.Entries.Values.Select(e => e.Object).OfType<DocumentVariable>().Where(v => !v.Erased && v.Document == doc.ID && v.Drawing == Drawing).OrderBy(v => v.ID.Entry.Serial);
+        IEnumerable<DocumentVariable> All => Adopt().Values.Select(e => e.Object).OfType<DocumentVariable>().Where(v => !v.IsErasedObject && v.Document == doc.ID && v.Drawing == Drawing).OrderBy(v => v.ID.Entry.Serial);
         static DocumentVariable V(McObjectId id) => id.GetObject() as DocumentVariable;
+        // the drawing's AssocVariables made by others get their variable here
+        Dictionary<Guid, McIdEntry> Adopt() { if (Drawing) foreach (var h in HostLink.Variables(doc.Database)) McObjectId.FromHandle(h, doc.ID); return McIdTable.Entries; }
         public List<McObjectId> GetAllVariables() => All.Select(v => v.ID).ToList();
         public McObjectId AddVariable(string name, string expression)
         {
             if (!ValidateName(McObjectId.Null, name) || !TryEval(expression, null, out _)) return McObjectId.Null;
+            if (Drawing) return DocumentVariable.Of(doc, HostLink.NewVariable(doc.Database, name, expression));
             return new DocumentVariable { Name = name, Expression = expression, Document = doc.ID, Drawing = Drawing }.ID;
         }
         /// <summary>Binds a variable to a numeric property of a feature (or to a constraint), so changing it changes that value.</summary>
@@ -251,7 +307,7 @@ namespace Multicad.DatabaseServices.DocumentVariables
         public List<McObjectId> GetDependentOn3dObjects(McObjectId id)
         { var h = V(id)?.Host ?? McObjectId.Null; return h.GetObject() is HistoryItem ? new List<McObjectId> { h } : new List<McObjectId>(); } // direct consumers only; dependent variables name their own
         public bool CanVariableBeDeleted(McObjectId id) => V(id) is { } v && v.Host.IsNull && !GetDependentOnVariables(id).Any();
-        public bool DeleteVariable(McObjectId id) { var v = V(id); if (v == null || GetDependentOnVariables(id).Any()) return false; v.Erased = true; return true; }
+        public bool DeleteVariable(McObjectId id) { var v = V(id); if (v == null || GetDependentOnVariables(id).Any()) return false; v.Erased = true; if (v.Native != null) HostLink.Erase(v.Native.ObjectId); return true; }
         /// <summary>Sets the expression if it evaluates (no cycles); a bound feature value follows it.</summary>
         public bool SetVariableExpression(McObjectId id, string expression)
         {

@@ -141,6 +141,8 @@ namespace Multicad.DatabaseServices
             if (obj is IMcHostProxy p && p.Owner != null) return p.Owner.ID;
             if (obj != null && HostLink.Owners.TryGetValue(obj, out var owned)) return owned.ID;
             if (obj is Tdb.BlockTableRecord) return Sheet(hostId, HostLink.IsLayout(obj)).ID;
+            if (obj is Tdb.AssocVariable variable) return DocumentVariable.Of(top, variable);
+            if (obj is Tdb.Assoc2dConstraintGroup) return top.byHandle[handle] = new McDbObject(hostId, top.ID).ID;
             var owner = Sheet(obj?.OwnerId ?? Tdb.ObjectId.Null, false);
             McDbObject wrapper = obj switch
             {

@@ -30,6 +30,25 @@ namespace Multicad
         }
         public static Tdb.ObjectId Append(Tdb.Database db, Tdb.ObjectId space, Tdb.Entity entity)
             => Read(db, tr => { var btr = (Tdb.BlockTableRecord)tr.GetObject(space, Tdb.OpenMode.ForWrite); var id = btr.AppendEntity(entity); tr.AddNewlyCreatedDBObject(entity, true); return id; });
+        /// <summary>Changes a drawing object (in a transaction of its own, nested in the running one).</summary>
+        public static void Edit(Tdb.ObjectId id, Action<Tdb.DBObject> change) { if (id.IsNull || id.IsErased || id.Database == null) return; Read(id.Database, tr => { change(tr.GetObject(id, Tdb.OpenMode.ForWrite)); return 0; }); }
+        // The drawing's variables and its constraint group live in the association network of the model space.
+        static Tdb.ObjectId Network(Tdb.Database db, bool create) => create ? Read(db, tr => Tdb.AssocNetwork.GetInstanceFromObject(ModelSpaceId(db), true, true, "")) : Tdb.AssocNetwork.GetInstanceFromObject(ModelSpaceId(db), false, true, "");
+        static IEnumerable<Tdb.DBObject> Actions(Tdb.Database db) => Network(db, false).Peek() is Tdb.AssocNetwork n ? n.GetActions.Cast<Tdb.ObjectId>().Select(i => i.Peek()).ToList() : new List<Tdb.DBObject>();
+        public static List<long> Variables(Tdb.Database db) => Actions(db).OfType<Tdb.AssocVariable>().Select(v => v.Handle.Value).ToList();
+        public static Tdb.AssocVariable NewVariable(Tdb.Database db, string name, string expression) => Read(db, tr =>
+        {
+            var net = (Tdb.AssocNetwork)tr.GetObject(Network(db, true), Tdb.OpenMode.ForWrite); var v = new Tdb.AssocVariable(); db.AddDBObject(v); tr.AddNewlyCreatedDBObject(v, true);
+            net.AddAction(v.ObjectId, true); v.SetName(name, false); v.Store(expression); return v;
+        });
+        /// <summary>Handle of the drawing's constraint group (0: none yet); made when asked to.</summary>
+        public static long Group(Tdb.Database db, bool create)
+        {
+            if (Actions(db).OfType<Tdb.Assoc2dConstraintGroup>().FirstOrDefault() is { } g) return g.Handle.Value; if (!create) return 0;
+            return Read(db, tr => { var net = (Tdb.AssocNetwork)tr.GetObject(Network(db, true), Tdb.OpenMode.ForWrite); var n = new Tdb.Assoc2dConstraintGroup(); db.AddDBObject(n); tr.AddNewlyCreatedDBObject(n, true); net.AddAction(n.ObjectId, true); return n.Handle.Value; });
+        }
+        /// <summary>The constraint group reads the variable that drives one of its dimensions.</summary>
+        public static void Drives(Tdb.AssocVariable v) { var db = v.Database; var g = FindHandle(db, Group(db, true)); Edit(g, o => ((Tdb.Assoc2dConstraintGroup)o).AddDependency(v.ObjectId, true, false)); }
         static Mg.Point3d P(Teigha.Geometry.Point3d p) => new(p.X, p.Y, p.Z);
         static Mg.Vector3d V(Teigha.Geometry.Vector3d p) => new(p.X, p.Y, p.Z);
         /// <summary>Geometry of a plain drawing entity (line, arc, circle, polyline of straight segments).</summary>

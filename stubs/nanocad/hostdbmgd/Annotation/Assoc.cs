@@ -96,17 +96,50 @@ namespace Teigha.DatabaseServices
         public ObjectId EvaluatorId { get; set; }
         public string Description { get; set; } = "";
         double value0;
-        public ResultBuffer Value => new ResultBuffer(new TypedValue(40, value0));
-        public void SetName(string name, bool updateReferencingExpressions) { W(); Name = name; }
+        public ResultBuffer Value => new ResultBuffer(new TypedValue(40, Eval(Expression, new HashSet<long> { handle }, out var v) ? v : value0));
+        /// <summary>Renames; with <paramref name="updateReferencingExpressions"/> the other variables of its network that name it follow.</summary>
+        public void SetName(string name, bool updateReferencingExpressions)
+        {
+            W(); var old = Name; Name = name; if (!updateReferencingExpressions || string.IsNullOrEmpty(old)) return;
+            foreach (var o in Siblings().Where(o => o != this)) { var e = System.Text.RegularExpressions.Regex.Replace(o.Expression, $@"\b{System.Text.RegularExpressions.Regex.Escape(old)}\b", name); if (e != o.Expression) { o.W(); o.Expression = e; } }
+        }
         public void ValidateNameAndExpression(string name, string expression, ref string errorMessage)
         {
-            errorMessage = string.IsNullOrWhiteSpace(name) || !char.IsLetter(name[0]) ? "Invalid name" : !Field.TryCompute(expression ?? "", out _) ? "Invalid expression" : "";
+            errorMessage = string.IsNullOrWhiteSpace(name) || !char.IsLetter(name[0]) ? "Invalid name" : !Eval(expression, new HashSet<long> { handle }, out _) ? "Invalid expression" : "";
             if (errorMessage.Length > 0) throw new Exception(ErrorStatus.InvalidInput, errorMessage);
         }
         public void SetExpression(string expression, ObjectId evaluatorId, bool checkForCyclicalDependencies, bool updateDependentOnObjects, ref string errorMessage)
         {
-            if (!Field.TryCompute(expression ?? "", out var v)) { errorMessage = "Invalid expression"; throw new Exception(ErrorStatus.InvalidInput, errorMessage); }
-            W(); Expression = expression; EvaluatorId = evaluatorId; value0 = v; errorMessage = "";
+            if (!Eval(expression, new HashSet<long> { handle }, out var v)) { errorMessage = "Invalid expression"; throw new Exception(ErrorStatus.InvalidInput, errorMessage); }
+            W(); Expression = expression; EvaluatorId = evaluatorId; value0 = v; errorMessage = ""; Relink();
+        }
+        /// <summary>Sets the expression as given (its owner has checked it).</summary>
+        internal void Store(string expression) { W(); Expression = expression ?? ""; if (Eval(Expression, new HashSet<long> { handle }, out var v)) value0 = v; Relink(); }
+        IEnumerable<AssocVariable> Siblings() => OwnerId.Peek() is AssocNetwork n ? n.GetActions.Cast<ObjectId>().Select(i => i.Peek()).OfType<AssocVariable>() : Enumerable.Empty<AssocVariable>();
+        /// <summary>Plain arithmetic over numbers and the names of the other variables of its network.</summary>
+        bool Eval(string expression, HashSet<long> seen, out double value)
+        {
+            value = 0; if (string.IsNullOrWhiteSpace(expression)) return false; bool ok = true; var others = Siblings().ToList();
+            var text = System.Text.RegularExpressions.Regex.Replace(expression, @"[A-Za-z_][A-Za-z0-9_]*", m =>
+            {
+                var o = others.FirstOrDefault(x => string.Equals(x.Name, m.Value, StringComparison.OrdinalIgnoreCase));
+                if (o == null || !seen.Add(o.handle) || !o.Eval(o.Expression, seen, out var x)) { ok = false; return "0"; }
+                seen.Remove(o.handle); return "(" + x.ToString("R", System.Globalization.CultureInfo.InvariantCulture) + ")";
+            });
+            return ok && Field.TryCompute(text, out value);
+        }
+        /// <summary>A variable reads the variables its expression names: one read dependency on each.</summary>
+        void Relink()
+        {
+            if (db == null) return;
+            foreach (var d in deps.Select(h => db.Find(h)).OfType<AssocDependency>().Where(d => !d.IsErased).ToList()) { d.Erase(); d.DependentOnObject.Peek()?.RemovePersistentReactor(d.ObjectId); deps.Remove(d.handle); }
+            var names = System.Text.RegularExpressions.Regex.Matches(Expression, @"[A-Za-z_][A-Za-z0-9_]*").Select(m => m.Value).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            foreach (var o in Siblings().Where(o => o != this && names.Contains(o.Name))) AddDependency(o.ObjectId, true, false);
+        }
+        public override void Erase(bool erasing)
+        {
+            base.Erase(erasing);
+            if (erasing && db != null) foreach (var d in deps.Select(h => db.Find(h)).OfType<AssocDependency>().Where(d => !d.IsErased).ToList()) d.Erase();
         }
     }
     public class Assoc2dConstraintGroup : AssocAction { public Plane WorkPlane { get; set; } = new Plane(); }
