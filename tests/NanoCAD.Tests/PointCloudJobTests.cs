@@ -146,6 +146,27 @@ public sealed class PointCloudJobTests
     }
 
     [Fact]
+    public async Task Transform_moves_and_turns_the_insertion()
+    {
+        await using var s = await JobSession.StartAsync();
+        var cloud = await Attach(s, WriteFile(s));
+        async Task Transform(object transform)
+        {
+            var documents = (await s.Call("get_documents", new { })).GetProperty("data").GetProperty("documents")[0];
+            Data(await s.Call("modify_entities", new { document_id = cloud["document_id"], expected_revision = documents.GetProperty("revision").GetString(), operation_id = Guid.NewGuid().ToString("D"),
+                operations = new[] { new { operation = "transform_point_cloud", handles = new[] { cloud["handle"] }, transform } } }));
+            cloud["expected_revision"] = (await s.Call("get_documents", new { })).GetProperty("data").GetProperty("documents")[0].GetProperty("revision").GetString();
+        }
+        // bounds (0, -2, 0)..(12, 4, 2) moved by (100, -50, 7), then turned a quarter about the vertical axis through (100, -50, 7)
+        await Transform(new { kind = "translation", displacement = new[] { 100, -50, 7 } });
+        Near([100, -52, 7], Data(await s.Call("inspect_point_cloud", cloud)).GetProperty("bounds").GetProperty("min"));
+        await Transform(new { kind = "rotation", axis_origin = new[] { 100, -50, 7 }, axis_direction = new[] { 0, 0, 1 }, angle = Math.PI / 2 });
+        var bounds = Data(await s.Call("inspect_point_cloud", cloud)).GetProperty("bounds");
+        Near([96, -50, 7], bounds.GetProperty("min"));
+        Near([102, -38, 9], bounds.GetProperty("max"));
+    }
+
+    [Fact]
     public async Task Invalid_analysis_requests_answer_their_codes()
     {
         await using var s = await JobSession.StartAsync();
