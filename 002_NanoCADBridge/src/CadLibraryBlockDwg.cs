@@ -623,8 +623,8 @@ internal static partial class CadLibraryBlockDwg
         var block = CadBlockDefinitionGeometry388.Definition(id, db, tr, true);
         Plane(block.Origin);
         Independent(block);
-        // This rejects a target whose Annotative state is anything other than NotApplicable.
-        Need(block.Annotative != Teigha.DatabaseServices.AnnotativeStates.NotApplicable,
+        // This rejects an annotative target, as the other definition routes do.
+        Need(block.Annotative != Teigha.DatabaseServices.AnnotativeStates.True,
             "An annotative target definition requires its owning context route.",
             "UNSUPPORTED_BLOCK_LIBRARY");
         var members = CadBlockDefinitionGeometry388.Members(block, db, tr, cancel);
@@ -802,7 +802,9 @@ internal static partial class CadLibraryBlockDwg
                             "The native clone omitted a referenced source identifier mapping.", Mismatch);
                         obj[property.Key] = mapped;
                     }
-                    else Walk(property.Value);
+                    // The stored display properties ("Base" of the preserved properties) name their
+                    // linetype rather than hold its handle; they are compared as they are.
+                    else if (property.Key != "Base") Walk(property.Value);
                 }
                 if (obj["code"] is System.Text.Json.Nodes.JsonValue codeValue &&
                     codeValue.TryGetValue<int>(out var code) && code == 1005)

@@ -50,6 +50,7 @@ namespace Teigha.DatabaseServices
             if (o == null || pairs.ContainsKey(o.handle)) return;
             if (existing == null) { Foreign(o, target, pairs, map, drc); return; }
             pairs[o.handle] = existing; map.Add(new IdPair(o.ObjectId, existing.ObjectId, false, false, true));
+            if (o is LayerTableRecord l && l.LinetypeObjectId.Peek() is LinetypeTableRecord lt) Named(lt, target.LinetypeTable.Get(lt.name).Peek(), target, pairs, map, drc);
         }
         // a referenced object of another database: a symbol record is matched by name or copied in (with its content)
         static DBObject Foreign(DBObject o, Database target, Dictionary<long, DBObject> pairs, IdMapping map, DuplicateRecordCloning drc)
