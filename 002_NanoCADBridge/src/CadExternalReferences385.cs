@@ -224,7 +224,7 @@ internal static partial class CadExternalReferences385
             native_loaded = item is RasterImageDef raster ? raster.IsLoaded : item is UnderlayDefinition underlay ? underlay.Loaded : (bool?)null,
             image_pixels = item is RasterImageDef pixels ? new[] { N(pixels.Size.X), N(pixels.Size.Y) } : null,
             xref_status = item is BlockTableRecord xref ? xref.XrefStatus.ToString() : null,
-            edit_token = editToken, read_error = failure };
+            reference_token = editToken, read_error = failure };
     }
 
     internal static object? Read(Entity entity, EntityRef context, Transaction tr, Action cancel)
@@ -241,7 +241,7 @@ internal static partial class CadExternalReferences385
         catch (DomainException exception) { failure = exception.Error.message; }
         var value = new { kind, runtime_type = entity.GetType().Name, owner_id = Ref(entity.OwnerId, context),
             definition_id = Ref(definitionId, context), properties = Pose(entity),
-            definition = ReadDefinition(item, kind, context, db, tr, cancel), edit_token = token, read_error = failure,
+            definition = ReadDefinition(item, kind, context, db, tr, cancel), reference_token = token, read_error = failure,
             // Host rasters keep their targeted transform/acquisition contract; reference placement is separate.
             calibration = entity is RasterImage image ? CadRasterCalibration.Observe(image) : null };
         Element(value, cancel);

@@ -18,7 +18,7 @@ internal static bool Closed(Point2dCollection ring)=>ring.Count>=4&&ring[0].X==r
 /// the whole read.
 /// </summary>
 internal static object Read(RasterImage image){double[][]? boundary=null;string? error=null;try{Matrix3d to=image.PixelToModelTransform;using var path=image.GetClipBoundary();boundary=path.Cast<Point2d>().Select(p=>P(new Point3d(p.X,p.Y,0).TransformBy(to))).ToArray();}catch(System.Exception ex){error=ex.GetType().Name+": "+ex.Message;if(error.Length>1024)error=error[..1024];}
-return new{clip_enabled=Enabled(image),boundary,unavailable_reason=error};}
+return new{enabled=Enabled(image),boundary_world=boundary,unavailable_reason=error};}
 /// <summary>
 /// Drops a duplicated closing point, then repeatedly removes vertices lying within tolerance on the
 /// segment between their neighbours; stops at three vertices or after a full lap with no removal.

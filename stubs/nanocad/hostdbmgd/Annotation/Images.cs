@@ -77,7 +77,7 @@ namespace Teigha.DatabaseServices
     public class RasterImageDef : DBObject
     {
         public string SourceFileName { get; set; } = "";
-        public string ActiveFileName => IsLoaded ? SourceFileName : "";
+        public string ActiveFileName => IsLoaded ? Database.Found(db, SourceFileName) : "";
         public bool IsLoaded { get; private set; }
         public Vector2d Size { get; private set; }
         public Vector2d ResolutionMMPerPixel { get; set; } = new Vector2d(1, 1);
@@ -87,7 +87,7 @@ namespace Teigha.DatabaseServices
             nod.UpgradeOpen(); var d = new DBDictionary(); var id = nod.SetAt("ACAD_IMAGE_DICT", d); db.TransactionManager.TopTransaction?.AddNewlyCreatedDBObject(d, true); return id;
         }
         public static ObjectId GetImageDictionary(Database db) { var nod = (DBDictionary)db.NamedObjectsDictionaryId.Peek(); return nod.Contains("ACAD_IMAGE_DICT") ? nod.GetAt("ACAD_IMAGE_DICT") : ObjectId.Null; }
-        public void Load() { W(); var s = PixelSize(SourceFileName); IsLoaded = s != null; Size = s ?? Size; if (!IsLoaded) throw new Exception(ErrorStatus.FileNotFound, SourceFileName); }
+        public void Load() { W(); var s = PixelSize(Database.Found(db, SourceFileName)); IsLoaded = s != null; Size = s ?? Size; if (!IsLoaded) throw new Exception(ErrorStatus.FileNotFound, SourceFileName); }
         public void Unload(bool modifyDatabase) { W(); IsLoaded = false; }
         /// <summary>Pixel size from a PNG, BMP, GIF or JPEG header.</summary>
         internal static Vector2d? PixelSize(string path)
@@ -112,9 +112,9 @@ namespace Teigha.DatabaseServices
         public string SourceFileName { get; set; } = "";
         public string ItemName { get; set; } = "";
         public bool Loaded { get; private set; }
-        public string ActiveFileName => Loaded ? SourceFileName : "";
+        public string ActiveFileName => Loaded ? Database.Found(db, SourceFileName) : "";
         public static string GetDictionaryKey(Type underlayDefinitionType) => underlayDefinitionType == typeof(DwfDefinition) ? "ACAD_DWFDEFINITIONS" : underlayDefinitionType == typeof(DgnDefinition) ? "ACAD_DGNDEFINITIONS" : "ACAD_PDFDEFINITIONS";
-        public void Load(string password) { W(); Loaded = File.Exists(SourceFileName); if (!Loaded) throw new Exception(ErrorStatus.FileNotFound, SourceFileName); }
+        public void Load(string password) { W(); Loaded = File.Exists(Database.Found(db, SourceFileName)); if (!Loaded) throw new Exception(ErrorStatus.FileNotFound, SourceFileName); }
         public void Unload() { W(); Loaded = false; }
     }
     public class PdfDefinition : UnderlayDefinition { }
@@ -151,6 +151,8 @@ namespace Teigha.DatabaseServices
 
     public partial class Database
     {
+        // a reference path relative to the drawing is found beside the named drawing
+        internal static string Found(Database db, string path) => string.IsNullOrEmpty(path) || Path.IsPathRooted(path) || string.IsNullOrEmpty(db?.Filename) ? path : Path.GetFullPath(Path.Combine(Path.GetDirectoryName(db.Filename), path));
         ObjectId NewXref(string path, string name, bool overlay)
         {
             var bt = (BlockTable)BlockTableId.Peek(); if (bt.Has(name)) throw new Exception(ErrorStatus.DuplicateRecordName, name);

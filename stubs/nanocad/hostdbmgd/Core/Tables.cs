@@ -66,7 +66,7 @@ namespace Teigha.DatabaseServices
         public bool IsFromOverlayReference { get; set; }
         public bool IsUnloaded { get; set; }
         public bool IsDynamicBlock => false;
-        public XrefStatus XrefStatus => IsFromExternalReference ? (IsUnloaded ? XrefStatus.Unloaded : System.IO.File.Exists(PathName) ? XrefStatus.Resolved : XrefStatus.FileNotFound) : XrefStatus.NotAnXref;
+        public XrefStatus XrefStatus => IsFromExternalReference ? (IsUnloaded ? XrefStatus.Unloaded : System.IO.File.Exists(Database.Found(db, PathName)) ? XrefStatus.Resolved : XrefStatus.FileNotFound) : XrefStatus.NotAnXref;
         public ObjectId LayoutId { get => layout == 0 ? ObjectId.Null : new ObjectId(db, layout); set { W(); layout = value.IsNull ? 0 : value.H; } }
         public ObjectId BlockBeginId => Aux(ref beginH, () => new BlockBegin());
         public ObjectId BlockEndId => Aux(ref endH, () => new BlockEnd());
@@ -85,7 +85,7 @@ namespace Teigha.DatabaseServices
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
         public BlockTableRecord IncludingErased => this;
         public ObjectIdCollection GetBlockReferenceIds(bool directOnly, bool forceValidity) => new ObjectIdCollection(db == null ? new ObjectId[0] : db.objs.Values.OfType<BlockReference>().Where(r => !r.erased && r.btr == handle && !(r.Owner is BlockTableRecord b && b.erased)).Select(r => r.ObjectId).ToArray());
-        public Database GetXrefDatabase(bool includeUnresolved) { if (!IsFromExternalReference || !System.IO.File.Exists(PathName)) return null; var d = new Database(false, true); d.ReadDwgFile(PathName, FileOpenMode.OpenForReadAndAllShare, true, ""); return d; }
+        public Database GetXrefDatabase(bool includeUnresolved) { if (!IsFromExternalReference || !System.IO.File.Exists(Database.Found(db, PathName))) return null; var d = new Database(false, true); d.ReadDwgFile(Database.Found(db, PathName), FileOpenMode.OpenForReadAndAllShare, true, ""); return d; }
     }
     public class BlockBegin : Entity { }
     public class BlockEnd : Entity { }
