@@ -209,7 +209,9 @@ namespace Teigha.DatabaseServices
         public bool On { get; set; } = true;
         public int Number => db == null ? -1 : (Owner as BlockTableRecord)?.Entities().OfType<Viewport>().ToList().IndexOf(this) + 1 ?? -1;
         public ObjectId NonRectClipEntityId { get; set; }
-        public bool NonRectClipOn { get; set; }
+        bool nonRectClipOn;
+        // turning the clip on fits the frame to the clip entity's extents
+        public bool NonRectClipOn { get => nonRectClipOn; set { W(); nonRectClipOn = value; if (value && NonRectClipEntityId.Peek() is Entity clip) { var e = clip.GeometricExtents; CenterPoint = new Point3d((e.MinPoint.X + e.MaxPoint.X) / 2, (e.MinPoint.Y + e.MaxPoint.Y) / 2, 0); Width = e.MaxPoint.X - e.MinPoint.X; Height = e.MaxPoint.Y - e.MinPoint.Y; } } }
         public double CustomScale { get => ViewHeight == 0 ? 1 : Height / ViewHeight; set { if (value != 0) ViewHeight = Height / value; } }
         public StandardScaleType StandardScale { get; set; } = StandardScaleType.CustomScale;
         public ObjectId VisualStyleId { get; set; }

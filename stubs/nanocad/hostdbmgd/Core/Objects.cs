@@ -220,7 +220,7 @@ namespace Teigha.DatabaseServices
         public string CurrentLayout { get => All(Db).FirstOrDefault(l => l.ModelType == Db.TileMode && (Db.TileMode || l.btrH == Db.ps))?.LayoutName ?? "Model"; set => SetCurrentLayoutId(GetLayoutId(value)); }
         public ObjectId GetLayoutId(string name) => All(Db).FirstOrDefault(l => string.Equals(l.LayoutName, name, StringComparison.OrdinalIgnoreCase))?.ObjectId ?? ObjectId.Null;
         public bool LayoutExists(string name) => !GetLayoutId(name).IsNull;
-        public ObjectId GetNonRectangularViewportIdFromClipId(ObjectId id) => ObjectId.Null;
+        public ObjectId GetNonRectangularViewportIdFromClipId(ObjectId id) => id.IsNull || id.Db == null ? ObjectId.Null : id.Db.objs.Values.OfType<Viewport>().FirstOrDefault(v => !v.erased && v.NonRectClipEntityId == id)?.ObjectId ?? ObjectId.Null;
         public void SetCurrentLayoutId(ObjectId id)
         {
             var d = Db; var l = id.Obj as Layout ?? throw new Exception(ErrorStatus.InvalidInput);
