@@ -171,7 +171,7 @@ namespace Multicad.DatabaseServices
             if (obj == null || document == null || obj.IsErasedObject) return false;
             if (!obj.HostId.IsNull) return obj.DocumentID == document.ID;
             var space = document.IsSub ? document.SpaceId : HostLink.ModelSpaceId(document.Database);
-            Tdb.Entity proxy = obj is Mc3dSolid s ? s.NewProxy() : new McProxyEntity { Owner = obj }; HostLink.Owners.AddOrUpdate(proxy, obj);
+            Tdb.Entity proxy = obj is Mc3dSolid s ? s.NewProxy() : obj is DrawingView ? new Tdb.ImpCurve { Owner = obj } : new McProxyEntity { Owner = obj }; HostLink.Owners.AddOrUpdate(proxy, obj);
             obj.HostId = HostLink.Append(document.Database, space, proxy);
             var e = obj.ID.Entry; e.Handle = obj.HostId.Handle.Value; e.Document = document.ID;
             document.TopDoc.byHandle[e.Handle] = obj.ID;
@@ -290,4 +290,10 @@ namespace Multicad.ApplicationServices
         public bool GetCamera(out Multicad.Geometry.Point3d eye, out Multicad.Geometry.Point3d target, out Multicad.Geometry.Vector3d up, out bool perspective, out double scaleOrAngle)
         { eye = this.eye; target = this.target; up = this.up; perspective = this.perspective; scaleOrAngle = this.scaleOrAngle; return true; }
     }
+}
+
+namespace Teigha.DatabaseServices
+{
+    /// <summary>The drawing entity that stands for a drawing view.</summary>
+    public class ImpCurve : Multicad.DatabaseServices.McProxyEntity { }
 }

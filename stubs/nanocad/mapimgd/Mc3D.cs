@@ -423,6 +423,8 @@ namespace Multicad.Mc3D
     {
         // each name the bridge sets is its own value, so a view reports back the direction it was given
         public enum ViewDirectionType { Front, kViewFront, Top, TopDown, Bottom, BottomUp, Left, LeftSide, Right, RightSide, Back, IsoTopLeft, IsometricLeftTop, IsoLeftFront, IsoTopRight, IsometricRightTop, IsoRightFront, IsoBottomLeft, IsometricLeftBottom, FrontLeftBottom, IsoBottomRight, IsometricRightBottom, IsoLeftBack, IsoRightBack }
+        // a drawing view follows its model unless told not to
+        public DrawingView() { EnableAutoUpdate = true; }
         public bool AlignOnParent { get; set; }
         public bool AutoCalcProjPlaneByViewDirection { get; set; }
         public McObjectId OuterCutSketch { get; set; }
