@@ -65,7 +65,7 @@ internal static class CadDrawingViewEditState
             root = Id(view.RootViewID),
             children = Ids(view.ChildViews, "View children"),
             previous = Id(view.OrderObjBefore),
-            body = Id(view.HostSolidID),
+            host_solid = Id(view.HostSolidID),
             sources = Ids(view.GetTop3dEntitiesInView(), "View sources"),
             tree = Id(native.ParentId),
             db_children = Ids(native.ChildrenIds, "Native entity children"),
@@ -162,7 +162,7 @@ internal static class CadDrawingViewEditState
                         // Only history items that resolve natively get a predecessor entry; Skip
                         // later fails if a deleted id has no entry here.
                         if (native is not null) { Need(native.ID == source, "History identity differs from its native lookup."); predecessors.Add(source, native.OrderObjBefore); }
-                        nodes.Add(Wire.Element(new { id = source.ToString(), prev = native is null ? null : Id(native.OrderObjBefore), status = native?.Status.ToString(), off = native?.IsSuppressed })); account?.Invoke(nodes[^1]); }
+                        nodes.Add(Wire.Element(new { id = source.ToString(), previous = native is null ? null : Id(native.OrderObjBefore), status = native?.Status.ToString(), off = native?.IsSuppressed })); account?.Invoke(nodes[^1]); }
                     if (account is not null) account(geometry);
                     bodies.Add(new(mid, item, layout.ModelType, geometry, history, part?.LastPartItemID ?? McObjectId.Null, predecessors, Wire.Element(nodes.OrderBy(node => node.GetProperty("id").GetString(), StringComparer.Ordinal))));
                 } } }

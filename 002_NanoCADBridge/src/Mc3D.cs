@@ -158,7 +158,7 @@ internal static class CadDrawingViewLifecycleState345
         foreach (ObjectId id in reactors) { cancel(); CadDrawingViewEditState.Need(!id.IsNull && !CadDrawingViewEditState.Gone(id), "A selected view persistent reactor is unavailable.", "DRAWING_VIEW_DEPENDENTS"); var dependent = transaction.GetObject(id,OpenMode.ForRead); CadDrawingViewEditState.Need(dependent.Database==entity.Database,"A selected view reactor belongs to another drawing.","DRAWING_VIEW_DEPENDENTS"); var item = new { handle = Handle(id), owner = dependent.OwnerId.IsNull ? null : Handle(dependent.OwnerId), @class = dependent.GetType().FullName }; budget.Add(item); dependents.Add(item); }
         // Dependents are sorted by handle before serialization so reactor enumeration order does
         // not affect the token.
-        var result = Wire.Element(new { entity = entityMetadata, buffers, persistentReactors = dependents.OrderBy(item=>Wire.Element(item).GetProperty("handle").GetString(),StringComparer.Ordinal) }); Bytes(result,cancel,SnapshotBytes); return result; }
+        var result = Wire.Element(new { entity = entityMetadata, buffers, persistent_reactors = dependents.OrderBy(item=>Wire.Element(item).GetProperty("handle").GetString(),StringComparer.Ordinal) }); Bytes(result,cancel,SnapshotBytes); return result; }
     internal static void ReactorGroup(CadDrawingViewEditState.View view, CadDrawingViewEditState.Snapshot snapshot, HashSet<McObjectId> group, Transaction transaction, Action cancel)
     {
         using var reactors = ((Entity)transaction.GetObject(view.Entity, OpenMode.ForRead)).GetPersistentReactorIds(); var budget=new ModelInventoryBudget(cancel);
