@@ -205,13 +205,19 @@ namespace Multicad.Mc3D
             }
             Copies(a, a.objects, moves);
         }
+        /// <summary>Moves the material built so far (a placement feature).</summary>
+        public void Place(Matrix3d m)
+        {
+            var d = new Teigha.Geometry.Matrix3d(Enumerable.Range(0, 16).Select(i => m[i / 4, i % 4]).ToArray());
+            foreach (var p in prims) { p.Shape?.Transform(d); p.Centroid = p.Centroid.TransformBy(m); for (int i = 0; i < p.Hull.Count; i++) p.Hull[i] = p.Hull[i].TransformBy(m); for (int i = 0; i < p.Items.Count; i++) p.Items[i] = (p.Items[i].Kind, Move(p.Items[i].G, m)); }
+        }
         public void Mirror(HistoryItem f, List<McObjectId> sources, Plane3d plane)
         {
             var n = plane.Normal.GetNormal(); var o = plane.Origin; var k = 2 * new Vector3d(o.X, o.Y, o.Z).DotProduct(n);
             var m = new Matrix3d(new[] { 1 - 2 * n.X * n.X, -2 * n.X * n.Y, -2 * n.X * n.Z, k * n.X, -2 * n.Y * n.X, 1 - 2 * n.Y * n.Y, -2 * n.Y * n.Z, k * n.Y, -2 * n.Z * n.X, -2 * n.Z * n.Y, 1 - 2 * n.Z * n.Z, k * n.Z, 0, 0, 0, 1 });
             Copies(f, sources, new[] { m });
         }
-        static Matrix3d Rotation(Point3d o, Vector3d u, double t)
+        internal static Matrix3d Rotation(Point3d o, Vector3d u, double t)
         {
             double c = Math.Cos(t), s = Math.Sin(t), x = u.X, y = u.Y, z = u.Z, C = 1 - c;
             var r = new Matrix3d(new[] { c + x * x * C, x * y * C - z * s, x * z * C + y * s, 0, y * x * C + z * s, c + y * y * C, y * z * C - x * s, 0, z * x * C - y * s, z * y * C + x * s, c + z * z * C, 0, 0, 0, 0, 1 });

@@ -8,7 +8,7 @@ namespace Multicad.Mc3D
     public enum HoleFeatureType { Simple, Hole = Simple, Regular = Simple }
     public enum HoleSeatType { None, Simple = None, Counterbore, Countersink }
     public enum LoftCondition { EmptyCondition, PlanarNormal }
-    public enum LoftType { Regular, Normal = Regular, EmptyLoftType = Regular, Side = Regular, LINE_CURVE = Regular, Path, AlongPath = Path, ByPath = Path, LoftWithPath = Path, PathAndSections = Path, AlongCenterLine, Guides, Guide = Guides, ltGuideRails = Guides }
+    public enum LoftType { Regular, Normal = Regular, EmptyLoftType = Regular, Side = Regular, Path, AlongPath = Path, ByPath = Path, LoftWithPath = Path, PathAndSections = Path, AlongCenterLine, Guides, Guide = Guides, ltGuideRails = Guides, LINE_CURVE }
     public enum Mc3dBooleanOp { Join, Cut }
     public enum PartFeatureOperation { Join, Add = Join, Addition = Join, Boss = Join, Union = Join, pfoAdd = Join, Cut, Subtract = Cut, Subtraction = Cut, Difference = Cut, Remove = Cut, poCut = Cut, New = Join, NewPart = Join } // the base feature adds material like a join
     public enum FeaturePartOperation { Adding, Subtraction }
@@ -57,7 +57,7 @@ namespace Multicad.Mc3D
             o.IsGCSObject = true; o.GCSItemType = type; o.Name = type.ToString();
             var n = type switch { GCSElementType.YOZ or GCSElementType.AxisX => Vector3d.XAxis, GCSElementType.XOZ or GCSElementType.AxisY => Vector3d.YAxis, _ => Vector3d.ZAxis };
             o.Plane = type == GCSElementType.XOZ ? new Plane3d(Point3d.Origin, Vector3d.ZAxis, Vector3d.XAxis) : type == GCSElementType.YOZ ? new Plane3d(Point3d.Origin, Vector3d.YAxis, Vector3d.ZAxis) : new Plane3d(Point3d.Origin, Vector3d.XAxis, Vector3d.YAxis);
-            o.Axis = n; gcs[type] = o.ID; return o;
+            o.Axis = n; if (o is WorkAxis) o.PositionAsLineSeg = new LineSeg3d(Point3d.Origin, Point3d.Origin + n); o.ID.Entry.Document = doc.ModelSheet.ID; gcs[type] = o.ID; return o;
         }
     }
 
@@ -78,13 +78,16 @@ namespace Multicad.Mc3D
         public bool IsBeyondEndOfPart => Solid is { } s && s.IsBeyondEnd(ID);
         public bool SetAsLastPartItem(bool rebuild = true) { var s = Solid; if (s == null || !s.items.Contains(ID)) return false; s.end = ID; if (rebuild) s.Refresh(); return true; }
         /// <summary>The item ordered just before this one in the part's history (its predecessor), or Null when first.</summary>
-        // A feature's predecessor is the previous feature (its own sketch and profile sit between them); a sketch's or profile's is the previous item.
-        public McObjectId OrderObjBefore { get { var s = Solid; if (s == null) return McObjectId.Null; var i = s.items.IndexOf(ID); if (this is not PlanarSketch and not SketchProfile) while (i > 0 && s.items[i - 1].GetObject() is PlanarSketch or SketchProfile) i--; return i > 0 ? s.items[i - 1] : McObjectId.Null; } set => SetOrderObjBefore(value); }
+        // A feature's predecessor is the previous feature (its own sketch, profile and projections sit between them) unless a sketch or profile was set as its predecessor; a sketch's or profile's is the previous item.
+        public McObjectId OrderObjBefore { get { var s = Solid; if (s == null) return McObjectId.Null; var i = s.items.IndexOf(ID); if (i > 0 && s.items[i - 1] == setBefore) return setBefore; if (this is not PlanarSketch and not SketchProfile) while (i > 0 && s.items[i - 1].GetObject() is PlanarSketch or SketchProfile or ProjectionSketchEnt or not HistoryItem) i--; return i > 0 ? s.items[i - 1] : McObjectId.Null; } set => SetOrderObjBefore(value); }
+        McObjectId setBefore;
         /// <summary>Moves this item to just after <paramref name="before"/> (Null: to the front).</summary>
         public bool SetOrderObjBefore(McObjectId before, bool toRemake = true)
         {
-            var s = Solid; if (s == null || before == ID || !before.IsNull && !s.items.Contains(before)) return false;
-            s.items.Remove(ID); var i = before.IsNull ? 0 : s.items.IndexOf(before) + 1; s.items.Insert(i, ID); if (toRemake) s.Refresh(); return true;
+            var s = Solid ?? (before.GetObject() as HistoryItem)?.Solid ?? definition.Select(p => p.ID.ParentId.GetObject()).OfType<Mc3dSolid>().FirstOrDefault(); // an unhosted item enters the part of its predecessor or of the body its definition uses
+            if (s == null || before == ID || !before.IsNull && !s.items.Contains(before)) return false; HostSolidID = s.ID;
+            if (s.items.Contains(ID) && OrderObjBefore == before) return true; // already there (a feature keeps its own sketch and profile before it)
+            s.items.Remove(ID); var i = before.IsNull ? 0 : s.items.IndexOf(before) + 1; s.items.Insert(i, ID); setBefore = before; if (toRemake) s.Refresh(); return true;
         }
         public bool IsInEditMode => editing;
         public override HistoryItemStatus Status => StatusInfo.Records.Any(r => r.Severity >= StatusSeverity.Error) ? HistoryItemStatus.Error : HistoryItemStatus.Ok;
@@ -151,7 +154,7 @@ namespace Multicad.Mc3D
         public List<McGeomParam> GetPath() => path.ToList();
         public bool SetPath(List<McGeomParam> p) { foreach (var x in path) dependsOn.Remove(x.ID); path.Clear(); path.AddRange(p); foreach (var x in p) dependsOn.Add(x.ID); Changed(); return true; }
         // A profile lies in its sketch's plane (a copy: callers dispose what they get).
-        public Plane3d Plane { get => this is SketchProfile sp && sp.Sketch is { } sk && !ReferenceEquals(sk, this) ? new Plane3d(sk.Plane.Origin, sk.Plane.DirU, sk.Plane.DirV) : plane; set => plane = value; }
+        public Plane3d Plane { get => this is SketchProfile sp && sp.Sketch is { } sk && !ReferenceEquals(sk, this) ? new Plane3d(sk.Plane.Origin, sk.Plane.DirU, sk.Plane.DirV) : this is WorkPlane { DefinitionType: WPLDefinitionType.Driven } && definition.Count == 2 && definition[0].ID.GetObject() is WorkPlane r && r != this ? new Plane3d(r.Plane.Origin + r.Plane.Normal * ParamVal, r.Plane.DirU, r.Plane.DirV) : plane; set => plane = value; } // a driven plane lies ParamVal along its reference's normal
         Plane3d plane = new Plane3d();
         // Element suppression of patterns, face thickness of shells.
         internal readonly List<ArrayElementIndex> suppressedElements = new(); internal readonly Dictionary<McObjectId, double> faceThickness = new();
@@ -221,7 +224,10 @@ namespace Multicad.Mc3D
         /// <summary>Numeric values driven by a document variable: (value property, variable id property, angular).</summary>
         internal virtual (string Value, string Id, bool Angular)[] Drivers => this switch
         {
-            ExtrudeFeature => new[] { ("Distance", "DistanceParamVarID", false), ("Distance2", "Distance2ParamVarID", false) },
+            ExtrudeFeature => new[] { ("Distance", "DistanceParamVarID", false), ("Distance2", "Distance2ParamVarID", false), ("Angle", "TaperAngleParamVarID", true) },
+            ExtrudeAlongPathFeature => new[] { ("Angle", "TaperAngleParamVarID", true) },
+            AssocMoveFeature => new[] { ("OffsetX", "OffsetXParamVarID", false), ("OffsetY", "OffsetYParamVarID", false), ("OffsetZ", "OffsetZParamVarID", false) },
+            AssocRotateFeature => new[] { ("RotateX", "RotateXParamVarID", false), ("RotateY", "RotateYParamVarID", false), ("RotateZ", "RotateZParamVarID", false) },
             RevolveFeature => new[] { ("Angle", "RotationAngleParamVarID", true) },
             FilletFeature => new[] { ("Radius", "RadiusParamVarID", false) },
             ChamferFeature => new[] { ("Distance", "DistanceParamVarID", false) },
@@ -284,8 +290,14 @@ namespace Multicad.Mc3D
         internal override void Build(BodyBuilder b)
         { if (ProfileID.GetObject() is SketchProfile p) b.Sweep(this, p, path.Sum(x => x.GetGeometry()?.AsCurve()?.Length ?? x.GetGeometry()?.Polyline?.Length ?? 0), PartOperation == PartFeatureOperation.Cut); }
     }
-    public class AssocMoveFeature : FeatureEntity { }
-    public class AssocRotateFeature : FeatureEntity { }
+    public class AssocMoveFeature : FeatureEntity
+    {
+        public double OffsetX { get => AssocOffset.X; set => AssocOffset = new Vector3d(value, AssocOffset.Y, AssocOffset.Z); }
+        public double OffsetY { get => AssocOffset.Y; set => AssocOffset = new Vector3d(AssocOffset.X, value, AssocOffset.Z); }
+        public double OffsetZ { get => AssocOffset.Z; set => AssocOffset = new Vector3d(AssocOffset.X, AssocOffset.Y, value); }
+        internal override void Build(BodyBuilder b) => b.Place(Matrix3d.Displacement(AssocOffset));
+    }
+    public class AssocRotateFeature : FeatureEntity { internal override void Build(BodyBuilder b) => b.Place(BodyBuilder.Rotation(BasePoint, Vector3d.ZAxis, RotateZ * Math.PI / 180) * BodyBuilder.Rotation(BasePoint, Vector3d.YAxis, RotateY * Math.PI / 180) * BodyBuilder.Rotation(BasePoint, Vector3d.XAxis, RotateX * Math.PI / 180)); }
     public class McCustom3dFeature : FeatureEntity { }
     public class MirrorFeature : ArrayFeature
     {
@@ -313,10 +325,10 @@ namespace Multicad.Mc3D
     /// <summary>Work plane, axis or point. Its definition parameters are kept; a fixed definition gives its placement.</summary>
     public class CoordSysObject : FeatureEntity
     {
-        public bool SetDefinition(object definitionType, IEnumerable<McGeomParam> parameters) { definition.Clear(); if (parameters != null) { definition.AddRange(parameters); foreach (var p in parameters) dependsOn.Add(p.ID); } IsFixedDef = false; if (definitionType is WPLDefinitionType t) DefinitionType = t; Changed(); return true; }
-        public bool SetFixedDefinition(Plane3d plane, bool keepOrigin = false) { Plane = plane; IsFixedDef = true; Axis = plane.Normal; Position = plane.Origin; return true; }
+        public bool SetDefinition(object definitionType, IEnumerable<McGeomParam> parameters) { definition.Clear(); if (parameters != null) { definition.AddRange(parameters); foreach (var p in parameters) dependsOn.Add(p.ID); } IsFixedDef = false; if (definitionType is WPLDefinitionType t) DefinitionType = t; if (DefinitionType == WPLDefinitionType.Driven && definition.Count == 2) ParamVal = definition[1].Param; Changed(); return true; }
+        public bool SetFixedDefinition(Plane3d plane, bool keepOrigin = false) { Plane = plane; IsFixedDef = true; Axis = plane.Normal; Normal = plane.Normal; Position = plane.Origin; return true; }
         public bool SetFixedDefinition(Point3d point) { Position = point; Plane = new Plane3d(point, Plane.Normal); IsFixedDef = true; return true; }
-        public bool SetFixedDefinition(Point3d point, Vector3d axis) { Position = point; Axis = axis; Plane = new Plane3d(point, axis); IsFixedDef = true; return true; }
+        public bool SetFixedDefinition(Point3d point, Vector3d axis) { Position = point; Axis = axis; Plane = new Plane3d(point, axis); PositionAsLineSeg = new LineSeg3d(point, point + axis); IsFixedDef = true; return true; }
         public bool SetFixedDefinition(Point3d start, Point3d end) => SetFixedDefinition(start, end - start);
         public bool SetFixedDefinition(LineSeg3d line, bool reverse = false) => SetFixedDefinition(line.StartPoint, line.EndPoint - line.StartPoint);
         public List<Mc3dConstraint> GetAttached3dConstraints() => new();
@@ -369,7 +381,9 @@ namespace Multicad.Mc3D
         {
             var g = Service.GetFEVGeometry(source) ?? (source.GetObject() as Multicad.DatabaseServices.StandardObjects.DbEntity)?.Geometry; if (g == null) return null;
             var p = new ProjectionSketchEnt { SrcObjectID = source, HostSketchID = ID, HostSolidID = HostSolidID };
-            Put(p.ID, g); return p;
+            Put(p.ID, g);
+            if (Solid is { } s) { var i = s.items.IndexOf(ID); var after = s.items.Skip(i + 1).TakeWhile(x => x.GetObject() is HistoryItem h && h.HostSketchID == ID).Count(); s.items.Insert(i < 0 ? s.items.Count : i + 1 + after, p.ID); if (!s.items.Contains(source)) s.items.Insert(s.items.IndexOf(p.ID), source); } // the projection and its drawing source are part of the body's contents, after its sketch
+            return p;
         }
         internal override void OnErased() { foreach (var p in GetProfiles().ToList()) p.GetObjectOfType<HistoryItem>()?.Erase(); base.OnErased(); }
     }
@@ -538,7 +552,7 @@ namespace Multicad.Mc3D
         public FilletFeature AddFilletFeature(List<McObjectId> edges, double radius) { var f = new FilletFeature { Radius = radius }; f.Edges.AddRange(edges); f.dependsOn.AddRange(edges.Select(e => e.ParentId)); return Add(f); }
         public ChamferFeature AddChamferFeature(List<McObjectId> edges, double distance) { var f = new ChamferFeature { Distance = distance, Distance2 = distance }; f.Edges.AddRange(edges); return Add(f); }
         public HistoryItem AddThicknessFeature(McObjectId face, FeatureExtentDirection direction, double thickness, double thickness2) { var t = new ThicknessFeature { Distance = thickness, Distance2 = thickness2, Direction = direction }; if (!face.IsNull) t.OutFaces.Add(face); return Add(t); }
-        public LoftFeature AddLoftFeature(McObjectId first, IEnumerable<McObjectId> rest) { var l = new LoftFeature(); foreach (var s in rest.Prepend(first)) { l.sections.Add(s); l.dependsOn.Add(s); } return Add(l); }
+        public LoftFeature AddLoftFeature(McObjectId first, IEnumerable<McObjectId> rest) { var l = new LoftFeature { ProfileID = first }; foreach (var s in rest.Prepend(first)) { l.sections.Add(s); l.dependsOn.Add(s); } return Add(l); }
         public ExtrudeAlongPathFeature AddExtrudeAlongPathFeature(McObjectId profile, List<McGeomParam> path) { var s = new ExtrudeAlongPathFeature { ProfileID = profile }; s.path.AddRange(path); s.dependsOn.AddRange(path.Select(p => p.ID)); return Add(s); }
         public ExtrudeAlongPathFeature AddExtrudeAlongPathFeature(McObjectId profile, McGeomParam path) => AddExtrudeAlongPathFeature(profile, new List<McGeomParam> { path });
         public MirrorFeature AddMirrorFeature(IEnumerable<McObjectId> sources, McObjectId plane) { var m = new MirrorFeature { PlanarEntityID = plane }; m.Plane = Service.GetFEVGeometry(plane)?.Plane ?? (plane.GetObject() as HistoryItem)?.Plane ?? new Plane3d(); foreach (var s in sources) m.AddObject(s, false); return Add(m); }
