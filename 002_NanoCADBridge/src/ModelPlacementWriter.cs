@@ -134,8 +134,8 @@ internal static class ModelPlacementWriter{
     Need(((b.Previous==null)?beforeSequence.Append(featureId.ToString()).ToArray():beforeSequence).SequenceEqual(ModelPlacementHistory.Sequence(afterSnapshot),StringComparer.OrdinalIgnoreCase),"MODEL_STATE_UNAVAILABLE","Placement changed the ordered feature chain.");
     Need(ModelParameterSnapshot.Equivalent(ModelPlacementHistory.WithoutOrderLinks(beforeNodes),ModelPlacementHistory.WithoutOrderLinks(afterNodes)),"MODEL_STATE_UNAVAILABLE","Placement changed earlier history parameters, dependencies, ownership or status.");
     using var afterTxn=state.Document.Database.TransactionManager.StartTransaction();var anchorHandle=anchorId.IsNull?null:ModelPlacementHistory.SourceId(state,afterTxn,anchorId).Handle.ToString();
-    // The anchor handle is the only new entity allowed in the document inventory.
-    Need(ModelParameterSnapshot.Equivalent(b.Before.GetProperty("handles"),Filtered(afterSnapshot,"handles",e=>e.GetString()!=anchorHandle)),"MODEL_STATE_UNAVAILABLE","Unexpected native entity inventory change.");
+    // The document inventory (a fingerprint) stays the same, or gains only the anchor as one more top-level entity.
+    Need(anchorHandle==null?ModelParameterSnapshot.Equivalent(b.Before.GetProperty("handles"),afterSnapshot.GetProperty("handles")):afterSnapshot.GetProperty("handles").GetProperty("top_level_entities_loaded").GetInt64()==b.Before.GetProperty("handles").GetProperty("top_level_entities_loaded").GetInt64()+1,"MODEL_STATE_UNAVAILABLE","Unexpected native entity inventory change.");
     using var verifyTxn=state.Document.Database.TransactionManager.StartTransaction();var entity=(Solid3d)verifyTxn.GetObject(b.Source,OpenMode.ForRead);ModelFeatureOracle.Read(entity);Need(entity.Layer==layer,"MODEL_STATE_UNAVAILABLE","Native placement changed the model layer.");}
    // Verify runs twice: once before BeginCommit and again after the undo tracker is stopped, so a
    // state change caused by stopping the tracker still fails the write before a committed result

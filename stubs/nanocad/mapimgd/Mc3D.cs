@@ -19,7 +19,7 @@ namespace Multicad.Mc3D
     public enum GCSElementType { XOY, XYPlane = XOY, YOZ, YZPlane = YOZ, XOZ, ZXPlane = XOZ, AxisX, AxisY, AxisZ, Origin }
     public enum SweepProfileOrientation { NormalToPath, DefaultNormal = NormalToPath, ProfilePlane, VerticalToPlaneProfile }
     public enum IppDefinitionType { TwoEdges, AroundFace, Concentric, ConcentricHole = Concentric, FixedAxis, FixedCoordinate, FixedFrame, Placement3D, Radial, TwoVertices }
-    public enum WPLDefinitionType { Planar, Offset, wplDOffsetDist = Offset, AngleToFace, wplDOffsetAngle = AngleToFace, PlaneLineNAngle = AngleToFace, Driven, wplDFinn = Driven, WPLDef_ByParams = Driven }
+    public enum WPLDefinitionType { Planar, Offset, wplDOffsetDist = Offset, AngleToFace, wplDOffsetAngle = AngleToFace, PlaneLineNAngle = AngleToFace, Driven, wplDFinn, WPLDef_ByParams = wplDFinn } // wplDFinn: a fixed plane
     public enum WPTDefinitionType { Fixed, Point, wptByObjectsAndUV }
     public enum WADefinitionType { Fixed, waByObjectsAndUV }
 
@@ -326,7 +326,7 @@ namespace Multicad.Mc3D
     public class CoordSysObject : FeatureEntity
     {
         public bool SetDefinition(object definitionType, IEnumerable<McGeomParam> parameters) { definition.Clear(); if (parameters != null) { definition.AddRange(parameters); foreach (var p in parameters) dependsOn.Add(p.ID); } IsFixedDef = false; if (definitionType is WPLDefinitionType t) DefinitionType = t; if (DefinitionType == WPLDefinitionType.Driven && definition.Count == 2) ParamVal = definition[1].Param; Changed(); return true; }
-        public bool SetFixedDefinition(Plane3d plane, bool keepOrigin = false) { Plane = plane; IsFixedDef = true; Axis = plane.Normal; Normal = plane.Normal; Position = plane.Origin; return true; }
+        public bool SetFixedDefinition(Plane3d plane, bool keepOrigin = false) { Plane = plane; IsFixedDef = true; DefinitionType = WPLDefinitionType.wplDFinn; Axis = plane.Normal; Normal = plane.Normal; Position = plane.Origin; return true; }
         public bool SetFixedDefinition(Point3d point) { Position = point; Plane = new Plane3d(point, Plane.Normal); IsFixedDef = true; return true; }
         public bool SetFixedDefinition(Point3d point, Vector3d axis) { Position = point; Axis = axis; Plane = new Plane3d(point, axis); PositionAsLineSeg = new LineSeg3d(point, point + axis); IsFixedDef = true; return true; }
         public bool SetFixedDefinition(Point3d start, Point3d end) => SetFixedDefinition(start, end - start);
