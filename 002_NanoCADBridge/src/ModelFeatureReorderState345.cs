@@ -556,7 +556,7 @@ internal static partial class ModelFeatureReorderState345 {
                                                     StringComparer.Ordinal).ToArray(),
             profiles = profileItems.OrderBy(value => value.GetProperty("profile_id").GetString(),
                                                       StringComparer.Ordinal).ToArray(),
-            curve_lifecycles = curveProfiles.OrderBy(value => Wire.Element(value).GetProperty("id").GetString(),
+            construction = curveProfiles.OrderBy(value => Wire.Element(value).GetProperty("id").GetString(),
                                                      StringComparer.OrdinalIgnoreCase).ToArray(),
             source_profiles = sourceProfiles,
             path_profiles = pathProfiles.OrderBy(pair => pair.Key,

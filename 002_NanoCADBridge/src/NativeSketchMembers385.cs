@@ -323,7 +323,7 @@ internal static class NativeSketchMembers385
             objects = objectStates.Select(Wire.Element).OrderBy(row => row.GetProperty("id").GetString(), StringComparer.OrdinalIgnoreCase).ToArray(),
             construction = construct.Select(c => new { id = Key(c.Id), geometry = c.Geometry }).ToArray(),
             constraint_helpers = internalRows,
-            helpers = projections.Select(Key).OrderBy(id => id, StringComparer.OrdinalIgnoreCase).ToArray() });
+            projection_ids = projections.Select(Key).OrderBy(id => id, StringComparer.OrdinalIgnoreCase).ToArray() });
         budget.Add(stored);
         // The token is the uppercase hex SHA-256 of the serialized stored JSON. Any change to
         // members, objects, construction points, helper rows or projection IDs therefore changes

@@ -191,7 +191,8 @@ public sealed class ModelJobTests
         var deleted = await Write(s, "modify_entities", new { operations = new[] { new { operation = "delete_model_feature", handles = new[] { handle }, feature_id = a,
             expected_deletion_token = deletion.GetProperty("deletion_token").GetString(), expected_last_item_id = a, expected_remaining_last_item_id = b,
             retirable_driver_ids = deletion.GetProperty("retirable_driver_ids"), expected_retained_profile_id = deletion.GetProperty("retained_profile").GetProperty("profile_id").GetString() } } });
-        Assert.Equal("not_started", deleted.GetProperty("error").GetProperty("details").GetProperty("outcome").GetString());
+        Assert.True(deleted.GetProperty("success").GetBoolean(), deleted.ToString());
+        Assert.Equal(b, (await History(s, handle)).GetProperty("items")[0].GetProperty("last_item_id").GetString());
     }
 
     // Rules the jobs rest on: history writes bind the current terminal, parameter writes the

@@ -98,7 +98,9 @@ namespace Multicad.DatabaseServices.Constraints
     public class Constraints2D : IDisposable
     {
         readonly McDocument doc;
-        internal Constraints2D(McDocument doc, Constraint2dNetType type, McObjectId scope, object plane) { this.doc = doc; ConstraintsNetworkType = type; ScopeId = scope.IsNull ? doc.ID : scope; PlanarSketchId = scope.GetObject() is PlanarSketch ? scope : McObjectId.Null; }
+        internal Constraints2D(McDocument doc, Constraint2dNetType type, McObjectId scope, object plane) { this.doc = doc; ConstraintsNetworkType = type; ScopeId = scope.IsNull ? doc.ID : scope; PlanarSketchId = scope.GetObject() is PlanarSketch ? scope : McObjectId.Null;
+            // asked for no particular network (transient), a sketch's manager is the one its relations live in: MCS while edited, else WCS
+            if (type == Constraint2dNetType.Transient && scope.GetObject() is PlanarSketch sk) ConstraintsNetworkType = sk.IsInEditMode ? Constraint2dNetType.MCS : Constraint2dNetType.WCS; }
         public Constraints2D(Plane3d plane) : this(McDocumentsManager.GetActiveSheet(), Constraint2dNetType.DrawingConstraints, McObjectId.Null, plane) { }
         public Constraints2D(McObjectId scope) : this(McDocumentsManager.GetDocument(scope) ?? McDocument.ActiveDocument, Constraint2dNetType.LocalSketch, scope, null) { }
         public McObjectId ScopeId { get; }

@@ -76,7 +76,7 @@ namespace Multicad.Mc3D
         public bool Unsuppress(bool withDependsOn = true) { suppressed = false; if (withDependsOn) foreach (var d in GetAllDependsOn(false)) if (d.GetObject() is HistoryItem h) h.suppressed = false; Changed(); return true; }
         public bool CanBeSafelyUnsuppressed => GetAllDependsOn(false).All(d => d.GetObject() is not HistoryItem h || !h.IsErasedObject);
         public bool IsBeyondEndOfPart => Solid is { } s && s.IsBeyondEnd(ID);
-        public bool SetAsLastPartItem(bool rebuild = true) { var s = Solid; if (s == null || !s.items.Contains(ID)) return false; s.end = ID; if (rebuild) s.Refresh(); return true; }
+        public bool SetAsLastPartItem(bool tryOnly = false) { var s = Solid; if (s == null || !s.items.Contains(ID)) return false; if (tryOnly) return true; s.end = ID; s.Refresh(); return true; } // tryOnly: only asks whether it may be
         /// <summary>The item ordered just before this one in the part's history (its predecessor), or Null when first.</summary>
         // A feature's predecessor is the previous feature (its own sketch and profile sit between them); a sketch's or profile's is the previous item.
         public McObjectId OrderObjBefore { get { var s = Solid; if (s == null) return McObjectId.Null; var i = s.items.IndexOf(ID); if (this is not PlanarSketch and not SketchProfile) while (i > 0 && s.items[i - 1].GetObject() is PlanarSketch or SketchProfile) i--; return i > 0 ? s.items[i - 1] : McObjectId.Null; } set => SetOrderObjBefore(value); }
@@ -507,7 +507,9 @@ namespace Multicad.Mc3D
         public string PartName { get => Name; set => Name = value; }
         public McObjectId HostSmFlattenFeature => McObjectId.Null;
         public List<McObjectId> GetCriticalDependsOn() => new();
-        internal bool IsBeyondEnd(McObjectId id) { if (end.IsNull) return false; int i = items.IndexOf(id), e = items.IndexOf(end); return e >= 0 && i > e; }
+        internal bool IsBeyondEnd(McObjectId id) { if (end.IsNull) return false; int i = items.IndexOf(id), e = items.IndexOf(end); if (e < 0 || i <= e) return false;
+            // End-of-Part cuts the chain of features: a sketch or profile is beyond it with the features it feeds, one that feeds none stays in scope
+            return id.GetObject() is not (PlanarSketch or SketchProfile) || ((HistoryItem)id.GetObject()).GetAllDependent().Any(d => d.GetObject() is FeatureEntity && IsBeyondEnd(d)); }
         internal bool IsSuppressedBy(HistoryItem h) => false;
         public override McObjectId LastPartItemID => !end.IsNull && items.Contains(end) ? end : items.LastOrDefault();
         public override List<McObjectId> GetPartContents(bool ordered = true) => items.Where(i => i.GetObject() != null).ToList();

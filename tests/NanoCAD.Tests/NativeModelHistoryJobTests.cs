@@ -1,0 +1,115 @@
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Xunit;
+
+namespace NanoCAD.Tests;
+
+// Issue [stand-in: native model history]: the model writes that load NanoCAD.NativeModelHistory421.dll
+// (the stand-in module nCad.exe hands its functions at start) through the server and the bridge in the
+// stand-in host: a 40x20x10 box with a r=2 through cut at (10, 10).
+public sealed class NativeModelHistoryJobTests
+{
+    static async Task<JsonElement> Call(JobSession s, string operation, object extra, bool write)
+    {
+        var data = (await s.Call("get_documents", new { })).GetProperty("data");
+        var active = data.GetProperty("documents").EnumerateArray().Single(d => d.GetProperty("is_active").GetBoolean());
+        var arguments = JsonSerializer.SerializeToNode(extra)!.AsObject();
+        arguments["document_id"] = active.GetProperty("document_id").GetString();
+        arguments["expected_revision"] = active.GetProperty("revision").GetString();
+        if (write) arguments["operation_id"] = Guid.NewGuid().ToString();
+        else arguments["bridge_instance_id"] = data.GetProperty("bridge_instance_id").GetString();
+        return await s.Call(operation, arguments);
+    }
+
+    static JsonElement Ok(JsonElement reply)
+    {
+        Assert.True(reply.GetProperty("success").GetBoolean(), reply.ToString());
+        return reply.GetProperty("data");
+    }
+
+    static Task<JsonElement> Modify(JobSession s, object operation) => Call(s, "modify_entities", new { operations = new[] { operation } }, true);
+
+    static async Task<JsonElement> Item(JobSession s, string handle, object? extra = null)
+    {
+        var arguments = JsonSerializer.SerializeToNode(extra ?? new { })!.AsObject();
+        arguments["handles"] = new JsonArray(handle);
+        return Ok(await Call(s, "inspect_model_history", arguments, false));
+    }
+
+    static async Task<string> Last(JobSession s, string handle) => (await Item(s, handle)).GetProperty("items")[0].GetProperty("last_item_id").GetString()!;
+
+    static async Task<double[]> PlaneAreas(JobSession s, string handle) =>
+        Ok(await Call(s, "inspect_solid_topology", new { handle }, false)).GetProperty("faces").EnumerateArray()
+            .Where(f => f.GetProperty("surface_runtime_type").GetString() == "Plane").Select(f => Math.Round(f.GetProperty("area").GetDouble(), 3)).OrderBy(a => a).ToArray();
+
+    /// <summary>The box (its sketch with three relations), optionally with the cut; answers the handle and the box's creation record.</summary>
+    static async Task<(JobSession Session, string Handle, JsonElement Creation)> Box(bool cut)
+    {
+        var s = await JobSession.StartAsync();
+        Ok(await Call(s, "manage_document", new { action = "save", path = Path.Combine(s.Data, "part.dwg") }, true));
+        static object Line(string key, double[] a, double[] b) => new { key, kind = "line", points = new[] { a, b } };
+        var created = Ok(await Call(s, "create_entities", new { entities = new[] { new {
+            type = "Solid3d", kind = "model_extrusion", name = "Box", distance = 10, direction = "positive",
+            plane = new { origin = new[] { 0, 0, 0 }, x_axis = new[] { 1, 0, 0 }, y_axis = new[] { 0, 1, 0 } },
+            native_geometry = new[] { Line("b", [0, 0, 0], [40, 0, 0]), Line("r", [40, 0, 0], [40, 20, 0]), Line("t", [40, 20, 0], [0, 20, 0]), Line("l", [0, 20, 0], [0, 0, 0]) },
+            region_point = new[] { 20, 10, 0 },
+            initial_constraints = new object[] { new { kind = "horizontal", first = "b" }, new { kind = "vertical", first = "r" }, new { kind = "perpendicular", first = "b", second = "l" } } } } }, true));
+        var handle = created.GetProperty("created")[0].GetProperty("handle").GetString()!;
+        if (cut)
+            Ok(await Modify(s, new { operation = "add_model_extrusion", handles = new[] { handle }, expected_last_item_id = await Last(s, handle), part_operation = "cut", definition = new {
+                plane = new { origin = new[] { 0, 0, 10 }, x_axis = new[] { 1, 0, 0 }, y_axis = new[] { 0, 1, 0 } }, profile = new { kind = "circle", center = new[] { 10, 10 }, radius = 2 }, distance = 10, direction = "negative", name = "Cut" } }));
+        return (s, handle, created.GetProperty("model_sketch_creation")[0]);
+    }
+
+    static readonly double Face = Math.Round(800 - Math.PI * 4, 3);
+
+    [Fact]
+    public async Task RebuildModelReEvaluatesThePart()
+    {
+        var (s, handle, _) = await Box(true);
+        await using var _s = s;
+        var last = await Last(s, handle);
+        var rebuilt = Ok(await Modify(s, new { operation = "rebuild_model", handles = new[] { handle }, expected_last_item_id = last })).GetProperty("model_rebuilds")[0];
+        Assert.True(rebuilt.GetProperty("native_rebuild_accepted").GetBoolean());
+        Assert.True(rebuilt.GetProperty("model_healthy").GetBoolean());
+        Assert.Equal(last, rebuilt.GetProperty("last_item_id").GetString());
+        Assert.Equal(new[] { 200, 200, 400, 400, Face, Face }, await PlaneAreas(s, handle));
+    }
+
+    [Fact]
+    public async Task DeleteModelFeatureRemovesTheCutAndRebuilds()
+    {
+        var (s, handle, box) = await Box(true);
+        await using var _s = s;
+        var cut = await Last(s, handle);
+        var read = (await Item(s, handle, new { feature_deletion_ids = new[] { cut } })).GetProperty("feature_deletions")[0];
+        Assert.True(read.GetProperty("eligible").GetBoolean(), read.ToString());
+        var deleted = Ok(await Modify(s, new { operation = "delete_model_feature", handles = new[] { handle }, feature_id = cut, expected_last_item_id = cut,
+            expected_deletion_token = read.GetProperty("deletion_token").GetString(), expected_remaining_last_item_id = read.GetProperty("resulting_last_item_id").GetString(),
+            retirable_driver_ids = read.GetProperty("retirable_driver_ids"), expected_retained_profile_id = read.GetProperty("retained_profile").GetProperty("profile_id").GetString() }));
+        Assert.Equal(cut, deleted.GetProperty("model_feature_deletions")[0].GetProperty("deleted_history_ids")[0].GetString());
+        var item = (await Item(s, handle)).GetProperty("items")[0];
+        Assert.Equal(box.GetProperty("feature_id").GetString(), item.GetProperty("last_item_id").GetString());
+        Assert.DoesNotContain(item.GetProperty("nodes").EnumerateArray(), n => n.GetProperty("mc_id").GetString() == cut);
+        Assert.Equal(new double[] { 200, 200, 400, 400, 800, 800 }, await PlaneAreas(s, handle));
+    }
+
+    [Fact]
+    public async Task DeleteSketchConstraintsRemovesTheRelation()
+    {
+        var (s, handle, box) = await Box(false);
+        await using var _s = s;
+        var sketch = box.GetProperty("sketch_id").GetString()!;
+        var token = (await Item(s, handle, new { sketch_ids = new[] { sketch } })).GetProperty("document_sketches")[0].GetProperty("native_inputs").GetProperty("binding_token").GetString();
+        async Task<string[]> Kinds() => Ok(await Call(s, "inspect_sketch_constraints", new { handle, sketch_id = sketch }, false)).GetProperty("constraints").EnumerateArray()
+            .Select(c => c.GetProperty("native_constraint_type").GetString()!).OrderBy(k => k).ToArray();
+        var horizontal = Ok(await Call(s, "inspect_sketch_constraints", new { handle, sketch_id = sketch }, false)).GetProperty("constraints").EnumerateArray()
+            .Single(c => c.GetProperty("native_constraint_type").GetString() == "GeomHorizontal").GetProperty("constraint").GetString();
+        var deleted = Ok(await Modify(s, new { operation = "delete_sketch_constraints", handles = new[] { handle }, sketch_id = sketch, expected_binding_token = token, constraint_ids = new[] { horizontal } }))
+            .GetProperty("sketch_constraint_deletions")[0];
+        Assert.Equal(horizontal, deleted.GetProperty("deleted_constraint_ids")[0].GetString());
+        Assert.True(deleted.GetProperty("native_rebuild_accepted").GetBoolean());
+        Assert.Equal(new[] { "GeomPerpendicular", "GeomVertical" }, await Kinds());
+        Assert.Equal(new double[] { 200, 200, 400, 400, 800, 800 }, await PlaneAreas(s, handle));
+    }
+}
