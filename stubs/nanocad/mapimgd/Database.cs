@@ -110,6 +110,7 @@ namespace Multicad.DatabaseServices
             if (db == null) return null;
             lock (tops) { if (!tops.TryGetValue(db, out var d)) tops[db] = d = new McDocument(db, null, HostLink.ModelSpaceId(db), false); return d; }
         }
+        internal static List<McDocument> Tops { get { lock (tops) return tops.Values.ToList(); } }
         internal readonly Dictionary<Tdb.ObjectId, McDocument> sheets = new();
         internal McDocument Sheet(Tdb.ObjectId space, bool layout)
         {

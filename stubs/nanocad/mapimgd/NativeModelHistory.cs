@@ -6,6 +6,8 @@
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using Multicad.DatabaseServices;
+using Multicad.DatabaseServices.DocumentVariables;
+using Tdb = Teigha.DatabaseServices;
 
 namespace Multicad.Mc3D
 {
@@ -20,6 +22,19 @@ namespace Multicad.Mc3D
             var table = new nint[]
             {
                 (nint)(delegate* unmanaged[Cdecl]<char*, char*, int*, int>)&TargetedRebuild,
+                (nint)(delegate* unmanaged[Cdecl]<char*, char*, char*, int, int>)&SetHoleExtent,
+                (nint)(delegate* unmanaged[Cdecl]<char*, char*, char*, double, int>)&ApplyMeasuredThroughDepth,
+                (nint)(delegate* unmanaged[Cdecl]<char*, char*, char*, char*, uint*, int*, int>)&ReadHoleControlState,
+                (nint)(delegate* unmanaged[Cdecl]<uint>)&AbiVersion,
+                (nint)(delegate* unmanaged[Cdecl]<char*, char*, int, char*, int, double*, int>)&ReadShellThickness,
+                (nint)(delegate* unmanaged[Cdecl]<char*, char*, int*, char*, int, double*, char*, int, double*, int>)&ReadHolePlacement,
+                (nint)(delegate* unmanaged[Cdecl]<char*, char*, char*, int, char*, int, double*, int*, long*, int*, int*, int>)&ReadPatternDirection,
+                0, // ReadSketchFrameReferences440
+                0, // ReassignSketchSupportPreservingFrameWithUpdate440
+                0, // ReassignSketchSupportUsingTargetFrame440
+                (nint)(delegate* unmanaged[Cdecl]<uint>)&AbiVersion,
+                (nint)(delegate* unmanaged[Cdecl]<char*, ulong, uint*, int>)&ReadBodyTransparency,
+                (nint)(delegate* unmanaged[Cdecl]<char*, ulong, uint, int>)&RestoreBodyTransparency,
             };
             fixed (nint* t = table) bind(t, table.Length);
         }
@@ -27,11 +42,7 @@ namespace Multicad.Mc3D
         static string S(char* text) => text == null ? null : new string(text);
         static McObjectId Id(char* text) => Guid.TryParseExact(S(text) ?? "", "B", out var g) ? new McObjectId(g) : McObjectId.Null;
         /// <summary>The part named by its id text, when it belongs to the document named by its id text.</summary>
-        static Mc3dSolid Part(char* document, char* body)
-        {
-            var part = Id(body).GetObject() as Mc3dSolid; var doc = Id(document);
-            return part != null && !doc.IsNull && (part.DocumentID == doc || part.Document?.TopDoc.ID == doc) ? part : null;
-        }
+        static Mc3dSolid Part(char* document, char* body) => Part(document, body, Id(body).GetObject() as Mc3dSolid);
         /// <summary>A history item of the part, by its id text.</summary>
         static T Item<T>(Mc3dSolid part, char* feature) where T : HistoryItem
         { var item = Id(feature).GetObject() as T; return part != null && item != null && item.HostSolidID == part.ID && part.items.Contains(item.ID) ? item : null; }
@@ -42,6 +53,19 @@ namespace Multicad.Mc3D
             for (int i = 0; i < text.Length; i++) buffer[i] = text[i]; buffer[text.Length] = '\0'; return true;
         }
 
+        /// <summary>The feature named by its id text, in a part of the document named by its id text.</summary>
+        static T Feature<T>(char* document, char* feature) where T : HistoryItem
+        { var item = Id(feature).GetObject() as T; return item?.Solid is { } part && Part(document, (char*)0, part) != null ? item : null; }
+        static Mc3dSolid Part(char* document, char* body, Mc3dSolid known)
+        { var doc = Id(document); return known != null && !doc.IsNull && (known.DocumentID == doc || known.Document?.TopDoc.ID == doc) ? known : null; }
+        /// <summary>The live driving variable bound to a value of an item, or null.</summary>
+        static DocumentVariable Driver(HistoryItem item, string property) => McIdTable.Entries.Values.Select(e => e.Object).OfType<DocumentVariable>()
+            .FirstOrDefault(v => !v.Erased && v.Host == item.ID && v.HostProperty == property);
+        static string Text(DocumentVariable v) => v?.ID.ToString() ?? "";
+
+        [UnmanagedCallersOnly(CallConvs = new[] { typeof(CallConvCdecl) })]
+        static uint AbiVersion() => 1;
+
         /// <summary>Targeted rebuild: the part's body is evaluated again from its history.</summary>
         [UnmanagedCallersOnly(CallConvs = new[] { typeof(CallConvCdecl) })]
         static int TargetedRebuild(char* document, char* body, int* accepted)
@@ -49,6 +73,140 @@ namespace Multicad.Mc3D
             *accepted = 0;
             var part = Part(document, body); if (part == null) return InvalidArg;
             try { *accepted = part.RebuildPart() ? 1 : 0; return Ok; } catch { return Fail; }
+        }
+
+        /// <summary>Hole extent: through all (1) or blind to its depth (0).</summary>
+        [UnmanagedCallersOnly(CallConvs = new[] { typeof(CallConvCdecl) })]
+        static int SetHoleExtent(char* document, char* body, char* feature, int through)
+        {
+            try
+            {
+                var hole = Item<HoleFeature>(Part(document, body), feature); if (hole == null || through is not (0 or 1)) return InvalidArg;
+                hole.IsFullDepth = through == 1; hole.Changed(); return Ok;
+            }
+            catch { return Fail; }
+        }
+
+        /// <summary>A through-all hole keeps its extent and stores the measured depth of its bore.</summary>
+        [UnmanagedCallersOnly(CallConvs = new[] { typeof(CallConvCdecl) })]
+        static int ApplyMeasuredThroughDepth(char* document, char* body, char* feature, double depth)
+        {
+            try
+            {
+                var hole = Item<HoleFeature>(Part(document, body), feature); if (hole == null || !hole.IsFullDepth || !double.IsFinite(depth) || depth <= 0) return InvalidArg;
+                hole.Depth = depth; hole.Changed(); return Ok;
+            }
+            catch { return Fail; }
+        }
+
+        /// <summary>
+        /// The value category of a variable that drives a value of the hole (0 length, 1 angle, 3 count) and the
+        /// hole's extent (0 blind, 1 through all).
+        /// </summary>
+        [UnmanagedCallersOnly(CallConvs = new[] { typeof(CallConvCdecl) })]
+        static int ReadHoleControlState(char* document, char* body, char* feature, char* variable, uint* category, int* extent)
+        {
+            *category = 0; *extent = 0;
+            try
+            {
+                var hole = Item<HoleFeature>(Part(document, body), feature); var v = Id(variable).GetObject() as DocumentVariable;
+                if (hole == null || v == null || v.Erased || v.Host != hole.ID || v.HostProperty == null) return NotFound;
+                var type = hole.GetType().GetProperty(v.HostProperty)?.PropertyType; if (type == null) return NotFound;
+                *category = v.Angular ? 1u : type == typeof(int) ? 3u : 0u; *extent = hole.IsFullDepth ? 1 : 0; return Ok;
+            }
+            catch { return Fail; }
+        }
+
+        /// <summary>Shell thickness: slot 0 the thickness, slot 1 the second thickness, with the variable that drives it.</summary>
+        [UnmanagedCallersOnly(CallConvs = new[] { typeof(CallConvCdecl) })]
+        static int ReadShellThickness(char* document, char* feature, int channel, char* variable, int capacity, double* value)
+        {
+            *value = double.NaN; Put(variable, capacity, "");
+            try
+            {
+                var shell = Feature<ThicknessFeature>(document, feature); if (shell == null || channel is not (0 or 1)) return InvalidArg;
+                var property = channel == 0 ? "Distance" : "Distance2";
+                if (!Put(variable, capacity, Text(Driver(shell, property)))) return InvalidArg;
+                *value = channel == 0 ? shell.Distance : shell.Distance2; return Ok;
+            }
+            catch { return Fail; }
+        }
+
+        /// <summary>Hole placement: its definition code and its two offsets with the variables that drive them.</summary>
+        [UnmanagedCallersOnly(CallConvs = new[] { typeof(CallConvCdecl) })]
+        static int ReadHolePlacement(char* document, char* feature, int* definition, char* first, int firstCapacity, double* firstValue, char* second, int secondCapacity, double* secondValue)
+        {
+            *definition = 0; *firstValue = *secondValue = double.NaN; Put(first, firstCapacity, ""); Put(second, secondCapacity, "");
+            try
+            {
+                var hole = Feature<HoleFeature>(document, feature); var placement = hole?.placement; if (placement == null) return InvalidArg;
+                *definition = placement.DefType switch
+                {
+                    IppDefinitionType.TwoEdges => 1, IppDefinitionType.TwoVertices => 2, IppDefinitionType.Concentric => 3, IppDefinitionType.Radial => 4,
+                    IppDefinitionType.FixedAxis or IppDefinitionType.FixedCoordinate or IppDefinitionType.FixedFrame or IppDefinitionType.Placement3D => 5, _ => 0,
+                };
+                if (!Put(first, firstCapacity, Text(Driver(hole, "Param1"))) || !Put(second, secondCapacity, Text(Driver(hole, "Param2")))) return InvalidArg;
+                *firstValue = placement.Param1; *secondValue = placement.Param2; return Ok;
+            }
+            catch { return Fail; }
+        }
+
+        /// <summary>
+        /// A pattern direction: the object it is taken from (a rectangular pattern's X or Y direction, a circular
+        /// pattern's axis) with its parameter, marker and data; the stand-in's patterns space by step (51), unreversed.
+        /// </summary>
+        [UnmanagedCallersOnly(CallConvs = new[] { typeof(CallConvCdecl) })]
+        static int ReadPatternDirection(char* document, char* body, char* feature, int dimension, char* source, int capacity, double* parameter, int* marker, long* data, int* mode, int* reversed)
+        {
+            *parameter = double.NaN; *marker = 0; *data = 0; *mode = 0; *reversed = 0; Put(source, capacity, "");
+            try
+            {
+                var pattern = Item<ArrayFeature>(Part(document, body), feature); if (pattern == null) return InvalidArg;
+                var direction = pattern is CircularPatternFeature ? (dimension == 0 ? pattern.Path : null) : dimension is 0 or 1 && dimension < pattern.definition.Count ? pattern.definition[dimension] : null;
+                if (direction == null || direction.IsNull) return NotFound;
+                if (!Put(source, capacity, direction.ID.ToString())) return InvalidArg;
+                *parameter = direction.Param; *marker = direction.GSMarker; *data = direction.Data; *mode = 51; return Ok;
+            }
+            catch { return Fail; }
+        }
+
+        /// <summary>The open drawing saved at the path (full path, any case).</summary>
+        static Tdb.Database Drawing(char* path)
+        {
+            var text = S(path); if (string.IsNullOrEmpty(text)) return null;
+            return McDocument.Tops.Select(d => d.Database).FirstOrDefault(db => !string.IsNullOrEmpty(db.Filename) && string.Equals(System.IO.Path.GetFullPath(db.Filename), text, StringComparison.OrdinalIgnoreCase));
+        }
+        /// <summary>Raw transparency: the method in the high byte, the alpha in the low byte.</summary>
+        static uint Raw(Teigha.Colors.Transparency t) => ((uint)t.TransparencyMethod << 24) | t.Alpha;
+
+        /// <summary>The raw transparency of the drawing's top-level solid with the handle.</summary>
+        [UnmanagedCallersOnly(CallConvs = new[] { typeof(CallConvCdecl) })]
+        static int ReadBodyTransparency(char* path, ulong handle, uint* raw)
+        {
+            *raw = 0;
+            try
+            {
+                var db = Drawing(path); var id = db == null ? Tdb.ObjectId.Null : HostLink.FindHandle(db, (long)handle);
+                if (HostLink.Open(id) is not Tdb.Solid3d solid) return NotFound;
+                *raw = Raw(solid.Transparency); return Ok;
+            }
+            catch { return Fail; }
+        }
+
+        /// <summary>Sets the raw transparency on the drawing's top-level solid with the handle.</summary>
+        [UnmanagedCallersOnly(CallConvs = new[] { typeof(CallConvCdecl) })]
+        static int RestoreBodyTransparency(char* path, ulong handle, uint raw)
+        {
+            try
+            {
+                var db = Drawing(path); var id = db == null ? Tdb.ObjectId.Null : HostLink.FindHandle(db, (long)handle);
+                var method = (Teigha.Colors.TransparencyMethod)(raw >> 24);
+                if (HostLink.Open(id) is not Tdb.Solid3d || method is not (Teigha.Colors.TransparencyMethod.ByLayer or Teigha.Colors.TransparencyMethod.ByBlock or Teigha.Colors.TransparencyMethod.ByAlpha)) return InvalidArg;
+                using var tr = db.TransactionManager.StartTransaction();
+                ((Tdb.Solid3d)tr.GetObject(id, Tdb.OpenMode.ForWrite)).Transparency = method == Teigha.Colors.TransparencyMethod.ByAlpha ? new Teigha.Colors.Transparency((byte)(raw & 0xFF)) : new Teigha.Colors.Transparency(method);
+                tr.Commit(); return Ok;
+            }
+            catch { return Fail; }
         }
     }
 }
