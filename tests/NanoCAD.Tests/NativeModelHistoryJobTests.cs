@@ -112,4 +112,22 @@ public sealed class NativeModelHistoryJobTests
         Assert.Equal(new[] { "GeomPerpendicular", "GeomVertical" }, await Kinds());
         Assert.Equal(new double[] { 200, 200, 400, 400, 800, 800 }, await PlaneAreas(s, handle));
     }
+
+    [Fact]
+    public async Task ReplaceSolidHandsTheSourceShapeToTheTarget()
+    {
+        await using var s = await JobSession.StartAsync();
+        Ok(await Call(s, "manage_document", new { action = "save", path = Path.Combine(s.Data, "solids.dwg") }, true));
+        var created = Ok(await Call(s, "create_entities", new { entities = new object[] {
+            new { type = "Solid3d", kind = "box", center = new[] { 100, 0, 0 }, size = new[] { 10, 20, 30 } },
+            new { type = "Solid3d", kind = "cylinder", center = new[] { 0, 300, 0 }, radius = 3, height = 10 } } }, true)).GetProperty("created");
+        string target = created[0].GetProperty("handle").GetString()!, source = created[1].GetProperty("handle").GetString()!;
+        async Task<double> Volume(string handle) => Ok(await Call(s, "inspect_objects", new { handles = new[] { handle }, sections = new[] { "geometry" } }, false))
+            .GetProperty("items")[0].GetProperty("entity").GetProperty("geometry").GetProperty("volume").GetDouble();
+        Assert.Equal(6000, await Volume(target), 6);
+        var replaced = Ok(await Modify(s, new { operation = "replace_solid", handles = new[] { target }, source_handle = source }));
+        Assert.Equal(target, replaced.GetProperty("modified")[0].GetProperty("handle").GetString());
+        Assert.Equal(Math.PI * 90, await Volume(target), 6);
+        Assert.Equal(Math.PI * 90, await Volume(source), 6);
+    }
 }

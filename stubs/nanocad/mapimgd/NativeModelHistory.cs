@@ -35,6 +35,8 @@ namespace Multicad.Mc3D
                 (nint)(delegate* unmanaged[Cdecl]<uint>)&AbiVersion,
                 (nint)(delegate* unmanaged[Cdecl]<char*, ulong, uint*, int>)&ReadBodyTransparency,
                 (nint)(delegate* unmanaged[Cdecl]<char*, ulong, uint, int>)&RestoreBodyTransparency,
+                (nint)(delegate* unmanaged[Cdecl]<uint>)&AbiVersion,
+                (nint)(delegate* unmanaged[Cdecl]<nint, ulong, ulong, delegate* unmanaged[Cdecl]<nint, int>, nint, Report*, int>)&SolidReplacement,
             };
             fixed (nint* t = table) bind(t, table.Length);
         }
@@ -207,6 +209,59 @@ namespace Multicad.Mc3D
                 tr.Commit(); return Ok;
             }
             catch { return Fail; }
+        }
+
+        /// <summary>The report of a solid replacement, field for field as the bridge reads it (200 bytes).</summary>
+        [StructLayout(LayoutKind.Sequential, Pack = 8)]
+        struct Report
+        {
+            public uint Size, Version, Phase, FailurePhase, ContextChecked, NativeTransactionCount, CloneCreated, CloneQuarantined, BeginWriteCalled, BeginWriteReturned,
+                HandoverStarted, HandoverReturned, CleanupEntered, CleanupReturned, CleanupSucceeded, PostHandoverObserved;
+            public int SourceOpenStatus, TargetOpenStatus, PropertiesStatus, BeginWriteStatus, HandoverStatus, OperationStatus, DonorCleanupStatus, TargetCleanupStatus, SourceCleanupStatus;
+            public uint DonorCleanupKind, TargetCleanupKind, SourceCleanupKind, DonorCleanupCompleted, TargetCleanupCompleted, SourceCleanupCompleted;
+            public ulong TargetInput, SourceInput, ModelOwner, TargetCurrentId, TargetCurrentOwner, DonorCurrentId, DonorCurrentOwner, SourceCurrentId, SourceCurrentOwner;
+        }
+
+        /// <summary>
+        /// Replaces the target solid's body by a clone of the source's: the clone (the donor) is handed over to the
+        /// target's identity, the source stays. The caller's callback runs just before the hand-over; the report
+        /// tells each step (phase 12 when all ran) and the identities and owners observed afterwards.
+        /// </summary>
+        [UnmanagedCallersOnly(CallConvs = new[] { typeof(CallConvCdecl) })]
+        static int SolidReplacement(nint database, ulong target, ulong source, delegate* unmanaged[Cdecl]<nint, int> beginWrite, nint state, Report* report)
+        {
+            if (report == null || report->Size != (uint)sizeof(Report)) return InvalidArg;
+            var r = report; r->Version = 1; r->TargetInput = target; r->SourceInput = source;
+            int Failed(uint phase, int status) { r->FailurePhase = phase; r->OperationStatus = status; return status; }
+            try
+            {
+                var db = McDocument.Tops.Select(d => d.Database).FirstOrDefault(d => ((Teigha.Runtime.DisposableWrapper)d).UnmanagedObject == database);
+                if (db == null || target == 0 || source == 0 || target == source) return Failed(1, InvalidArg);
+                var model = HostLink.ModelSpaceId(db); r->ModelOwner = (ulong)model.Handle.Value;
+                Tdb.ObjectId targetId = HostLink.FindHandle(db, (long)target), sourceId = HostLink.FindHandle(db, (long)source);
+                var before = HostLink.Open(targetId) as Tdb.Solid3d; var from = HostLink.Open(sourceId) as Tdb.Solid3d;
+                r->TargetOpenStatus = before == null ? NotFound : Ok; r->SourceOpenStatus = from == null ? NotFound : Ok;
+                if (before == null || from == null || before.OwnerId != model || from.OwnerId != model || from.body == null) return Failed(2, NotFound);
+                r->ContextChecked = 1; r->Phase = 3;
+                var clone = from.body.Copy(); r->CloneCreated = 1; r->PropertiesStatus = Ok; r->Phase = 5;
+                r->BeginWriteCalled = 1; var status = beginWrite(state); r->BeginWriteReturned = 1; r->BeginWriteStatus = status; r->Phase = 7;
+                if (status != 0) { r->CloneQuarantined = 1; return Failed(7, status); }
+                r->HandoverStarted = 1; r->Phase = 8;
+                using (var tr = db.TransactionManager.StartTransaction()) { ((Tdb.Solid3d)tr.GetObject(targetId, Tdb.OpenMode.ForWrite)).body = clone; tr.Commit(); }
+                r->HandoverReturned = 1; r->HandoverStatus = 0x29; r->Phase = 9;
+                // after the hand-over the donor holds the target's identity; the former target object is no more
+                var donor = HostLink.Open(targetId) as Tdb.Solid3d; var kept = HostLink.Open(sourceId) as Tdb.Solid3d;
+                r->PostHandoverObserved = 1; r->Phase = 10;
+                r->DonorCurrentId = donor?.body == clone ? target : 0; r->DonorCurrentOwner = donor == null ? 0 : (ulong)donor.OwnerId.Handle.Value;
+                r->SourceCurrentId = kept == null ? 0 : source; r->SourceCurrentOwner = kept == null ? 0 : (ulong)kept.OwnerId.Handle.Value;
+                r->TargetCurrentId = 0; r->TargetCurrentOwner = 0;
+                // cleanup: the donor and the source are closed (kind 2), the former target is deleted (kind 1, nothing left to close)
+                r->CleanupEntered = 1; r->DonorCleanupKind = 2; r->SourceCleanupKind = 2; r->TargetCleanupKind = 1;
+                r->DonorCleanupStatus = Ok; r->SourceCleanupStatus = Ok; r->TargetCleanupStatus = int.MinValue;
+                r->DonorCleanupCompleted = r->SourceCleanupCompleted = r->TargetCleanupCompleted = 1;
+                r->CleanupReturned = 1; r->CleanupSucceeded = 1; r->Phase = 12; r->OperationStatus = Ok; return Ok;
+            }
+            catch { return Failed(r->Phase, Fail); }
         }
     }
 }
