@@ -173,8 +173,7 @@ namespace Multicad.DatabaseServices
             if (!obj.HostId.IsNull) return obj.DocumentID == document.ID;
             var space = document.IsSub ? document.SpaceId : HostLink.ModelSpaceId(document.Database);
             Tdb.Entity proxy = obj is Mc3dSolid s ? s.NewProxy() : new McProxyEntity { Owner = obj }; HostLink.Owners.AddOrUpdate(proxy, obj);
-            // a part's own history items live in the part, not among the drawing's space entities
-            obj.HostId = obj is HistoryItem { HostSolidID.IsNull: false } and not Mc3dSolid ? HostLink.AddUnowned(document.Database, proxy) : HostLink.Append(document.Database, space, proxy);
+            obj.HostId = HostLink.Append(document.Database, space, proxy);
             var e = obj.ID.Entry; e.Handle = obj.HostId.Handle.Value; e.Document = document.ID;
             document.TopDoc.byHandle[e.Handle] = obj.ID;
             if (obj is HistoryItem h) h.OnAdded(document);

@@ -30,7 +30,6 @@ namespace Multicad
         }
         public static Tdb.ObjectId Append(Tdb.Database db, Tdb.ObjectId space, Tdb.Entity entity)
             => Read(db, tr => { var btr = (Tdb.BlockTableRecord)tr.GetObject(space, Tdb.OpenMode.ForWrite); var id = btr.AppendEntity(entity); tr.AddNewlyCreatedDBObject(entity, true); return id; });
-        public static Tdb.ObjectId AddUnowned(Tdb.Database db, Tdb.DBObject o) => Read(db, tr => { var id = db.AddDBObject(o); tr.AddNewlyCreatedDBObject(o, true); return id; });
         static Mg.Point3d P(Teigha.Geometry.Point3d p) => new(p.X, p.Y, p.Z);
         static Mg.Vector3d V(Teigha.Geometry.Vector3d p) => new(p.X, p.Y, p.Z);
         /// <summary>Geometry of a plain drawing entity (line, arc, circle, polyline of straight segments).</summary>
