@@ -348,7 +348,8 @@ namespace Multicad.Mc3D
             var g = Service.GetFEVGeometry(planar); var plane = g?.Plane ?? (planar.GetObject() as HistoryItem)?.Plane; if (plane == null) return false;
             PlanarEntityID = planar; return SetPlane(plane, keepGeometry);
         }
-        public bool SetAssocCoordSystem(McGeomParam origin, McGeomParam axis, McGeomParam third, bool axisIsX, bool reverse, bool update) { definition.Clear(); definition.AddRange(new[] { origin, axis }); PlanarObjectID = origin.ID; return origin.ID.IsNull || SetPlane(origin.ID) || true; }
+        internal bool frameAxisIsX = true, frameReverse; // how the frame's axis reference is taken
+        public bool SetAssocCoordSystem(McGeomParam origin, McGeomParam axis, McGeomParam third, bool axisIsX, bool reverse, bool update) { definition.Clear(); definition.AddRange(new[] { origin, axis }); frameAxisIsX = axisIsX; frameReverse = reverse; PlanarObjectID = origin.ID; return origin.ID.IsNull || SetPlane(origin.ID) || true; }
         public bool EnterEditMode() { if (editing) return false; editing = true; return true; }
         public bool ExitEditMode() { if (!editing) return false; editing = false; Changed(); return true; }
         public Matrix3d GetSketchToWorldTransform() => Plane.ToWorldMatrix();

@@ -29,9 +29,9 @@ namespace Multicad.Mc3D
                 (nint)(delegate* unmanaged[Cdecl]<char*, char*, int, char*, int, double*, int>)&ReadShellThickness,
                 (nint)(delegate* unmanaged[Cdecl]<char*, char*, int*, char*, int, double*, char*, int, double*, int>)&ReadHolePlacement,
                 (nint)(delegate* unmanaged[Cdecl]<char*, char*, char*, int, char*, int, double*, int*, long*, int*, int*, int>)&ReadPatternDirection,
-                0, // ReadSketchFrameReferences440
-                0, // ReassignSketchSupportPreservingFrameWithUpdate440
-                0, // ReassignSketchSupportUsingTargetFrame440
+                (nint)(delegate* unmanaged[Cdecl]<char*, char*, char*, char*, char*, char*, int, double*, int*, long*, int*, int*, int*, int*, int*, int>)&ReadSketchFrameReferences,
+                (nint)(delegate* unmanaged[Cdecl]<char*, char*, char*, char*, char*, int*, int*, int*, int*, int*, int>)&ReassignPreservingFrame,
+                (nint)(delegate* unmanaged[Cdecl]<char*, char*, char*, char*, char*, int*, int*, int*, int*, int>)&ReassignUsingTargetFrame,
                 (nint)(delegate* unmanaged[Cdecl]<uint>)&AbiVersion,
                 (nint)(delegate* unmanaged[Cdecl]<char*, ulong, uint*, int>)&ReadBodyTransparency,
                 (nint)(delegate* unmanaged[Cdecl]<char*, ulong, uint, int>)&RestoreBodyTransparency,
@@ -262,6 +262,77 @@ namespace Multicad.Mc3D
                 r->CleanupReturned = 1; r->CleanupSucceeded = 1; r->Phase = 12; r->OperationStatus = Ok; return Ok;
             }
             catch { return Failed(r->Phase, Fail); }
+        }
+
+        /// <summary>
+        /// A part sketch's frame references: its origin and axis references (the third is not kept by the
+        /// stand-in, so it reads empty), each with parameter, marker and data, and how the axis is taken.
+        /// </summary>
+        [UnmanagedCallersOnly(CallConvs = new[] { typeof(CallConvCdecl) })]
+        static int ReadSketchFrameReferences(char* document, char* body, char* sketch, char* point, char* axis, char* axis2, int capacity,
+            double* parameters, int* markers, long* data, int* empty, int* complexPresent, int* axisIsX, int* invertAxis, int* unsupportedIndex)
+        {
+            *axisIsX = *invertAxis = 0; *unsupportedIndex = -1; var names = new[] { (nint)point, (nint)axis, (nint)axis2 };
+            for (int i = 0; i < 3; i++) { parameters[i] = double.NaN; markers[i] = 0; data[i] = 0; empty[i] = 1; complexPresent[i] = 0; Put((char*)names[i], capacity, ""); }
+            try
+            {
+                var item = Item<PlanarSketch>(Part(document, body), sketch); if (item == null) return InvalidArg;
+                for (int i = 0; i < 3; i++)
+                {
+                    var reference = i < item.definition.Count ? item.definition[i] : null; if (reference == null || reference.IsNull) continue;
+                    if (!Put((char*)names[i], capacity, reference.ID.ToString())) { *unsupportedIndex = i; return InvalidArg; }
+                    empty[i] = 0; parameters[i] = reference.Param; markers[i] = reference.GSMarker; data[i] = reference.Data;
+                }
+                *axisIsX = item.frameAxisIsX ? 1 : 0; *invertAxis = item.frameReverse ? 1 : 0; return Ok;
+            }
+            catch { return Fail; }
+        }
+
+        /// <summary>The sketch of the part, on the expected support, and the target support's plane; phase 0 when they are not.</summary>
+        static (PlanarSketch Sketch, Plane3dLike Target) Support(char* document, char* body, char* sketch, char* expected, char* target)
+        {
+            var item = Item<PlanarSketch>(Part(document, body), sketch); var support = Id(target);
+            if (item == null || support.IsNull || item.PlanarEntityID != Id(expected)) return default;
+            var plane = Service.GetFEVGeometry(support)?.Plane ?? (support.GetObject() as HistoryItem)?.Plane; return plane == null ? default : (item, new Plane3dLike(plane, support));
+        }
+        readonly record struct Plane3dLike(Multicad.Geometry.Plane3d Plane, McObjectId Id);
+        static bool Same(Multicad.Geometry.Plane3d a, Multicad.Geometry.Plane3d b) => a.Origin.DistanceTo(b.Origin) < 1e-9 && (a.DirU - b.DirU).Length < 1e-9 && (a.DirV - b.DirV).Length < 1e-9;
+
+        /// <summary>
+        /// Moves a part sketch from its (lost) support to the target support keeping its frame where it is, then
+        /// updates the sketch and the model; phase 7 when the kept frame is read back unchanged on the new support.
+        /// </summary>
+        [UnmanagedCallersOnly(CallConvs = new[] { typeof(CallConvCdecl) })]
+        static int ReassignPreservingFrame(char* document, char* body, char* sketch, char* expected, char* target, int* phase, int* supportResult, int* frameResult, int* sketchUpdateResult, int* updateAllResult)
+        {
+            *phase = 0; *supportResult = *frameResult = *sketchUpdateResult = *updateAllResult = Fail;
+            try
+            {
+                var (item, support) = Support(document, body, sketch, expected, target); if (item == null) return InvalidArg;
+                var plane = item.Plane; var frame = new Multicad.Geometry.Plane3d(plane.Origin, plane.DirU, plane.DirV); *phase = 1;
+                *phase = 2; item.PlanarEntityID = support.Id; *supportResult = item.PlanarEntityID == support.Id ? Ok : Fail; *phase = 3;
+                if (*supportResult != Ok) return Fail;
+                *phase = 4; item.Plane = frame; *frameResult = Ok; *phase = 5;
+                *phase = 6; if (!Same(item.Plane, frame) || item.PlanarEntityID != support.Id) return Fail; *phase = 7;
+                item.Changed(); *sketchUpdateResult = Ok; McObjectManager.UpdateAll(); *updateAllResult = Ok; return Ok;
+            }
+            catch { return Fail; }
+        }
+
+        /// <summary>Moves a part sketch onto the target support taking the target's frame (its former frame references are dropped), then updates.</summary>
+        [UnmanagedCallersOnly(CallConvs = new[] { typeof(CallConvCdecl) })]
+        static int ReassignUsingTargetFrame(char* document, char* body, char* sketch, char* expected, char* target, int* phase, int* supportResult, int* sketchUpdateResult, int* updateAllResult)
+        {
+            *phase = 0; *supportResult = *sketchUpdateResult = *updateAllResult = Fail;
+            try
+            {
+                var (item, support) = Support(document, body, sketch, expected, target); if (item == null) return InvalidArg; *phase = 1;
+                *phase = 2; item.definition.Clear(); item.PlanarObjectID = McObjectId.Null; item.frameAxisIsX = true; item.frameReverse = false;
+                *supportResult = item.SetPlane(support.Id) && item.PlanarEntityID == support.Id ? Ok : Fail; *phase = 3; if (*supportResult != Ok) return Fail;
+                *phase = 6; if (!Same(item.Plane, support.Plane)) return Fail; *phase = 7;
+                item.Changed(); *sketchUpdateResult = Ok; McObjectManager.UpdateAll(); *updateAllResult = Ok; return Ok;
+            }
+            catch { return Fail; }
         }
     }
 }
