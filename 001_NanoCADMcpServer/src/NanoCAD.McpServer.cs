@@ -797,8 +797,8 @@ public static class ReadPreparationBindings433
             }
             if (!Variant("name_drawing_parameter", "set_drawing_expression", "remove_drawing_variable")) return;
             // Variable candidates need the inventory object; without it no variables are listed.
-            if (!Get(data, "variable_inventory", out var inventory)) return;
-            foreach (var row in Array(inventory, "variables", "/data/variable_inventory"))
+            if (!Get(data, "variables", out var inventory)) return;
+            foreach (var row in Array(inventory, "variables", "/data/variables"))
             {
                 var variable = row.Value; var pointer = row.Pointer;
                 var candidate = Candidate(pointer, new JsonObject { ["scope"] =

@@ -59,7 +59,7 @@ internal static partial class OutputSchemas
         output["properties"]!["workplane"] = WorkplaneSchema.Input();
         // The whole variable inventory may be null. When it is present, each downstream list is
         // independently nullable, while constraint_ids and source_refs are always arrays.
-        output["properties"]!["variable_inventory"] = Nullable(Object(
+        output["properties"]!["variables"] = Nullable(Object(
             ("scope", Text()),
             ("dependency_direction", Text()),
             ("value_scope", Text()),

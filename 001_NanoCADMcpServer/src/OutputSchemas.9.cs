@@ -47,8 +47,8 @@ internal static partial class OutputSchemas
             ("host_version", Text()), ("bridge_version", Text()), ("created_at_utc", Text()));
         // Point(3) is a three-component coordinate and Point(2) a two-component one. OCS values
         // use Point(2) where only the plane position is reported.
-        definitions["line"] = Object(("start", Point(3)), ("end", Point(3)), ("normal", Point(3)), ("thickness", Number()));
-        definitions["point"] = Object(("position", Point(3)), ("normal", Point(3)), ("thickness", Number()));
+        definitions["line"] = Object(("start_point", Point(3)), ("end_point", Point(3)), ("normal", Point(3)), ("thickness", Number()));
+        definitions["point"] = Object(("coordinate_frame", Text()), ("position", Point(3)), ("normal", Point(3)), ("thickness", Number()), ("ecs_rotation", Number()));
         // The const extent tells a reader that base_point and unit_direction describe a half-line,
         // and not a segment with an end point.
         definitions["ray"] = Object(
@@ -91,13 +91,13 @@ internal static partial class OutputSchemas
         definitions["external_reference"] = ExternalReferenceSchema385.Read(Ref("ref"));
         definitions["arc"] = Object(
             ("center", Point(3)), ("radius", Number()), ("normal", Point(3)), ("start_point", Point(3)),
-            ("end_point", Point(3)), ("start_angle_ocs", Number()), ("end_angle_ocs", Number()),
-            ("sweep_angle", Number()), ("thickness", Number()));
+            ("end_point", Point(3)), ("start_angle", Number()), ("end_angle", Number()),
+            ("total_angle", Number()), ("thickness", Number()));
         definitions["polyline"] = Object(
             ("closed", Bool()), ("elevation", Number()), ("normal", Point(3)), ("thickness", Number()),
             ("constant_width", Number()), ("vertex_count", Integer()),
             ("vertices", Array(Object(
-                ("point_wcs", Point(3)), ("point_ocs", Point(2)), ("bulge", Number()),
+                ("point", Point(3)), ("xy", Point(2)), ("bulge", Number()),
                 ("start_width", Number()), ("end_width", Number())))));
         // The legacy 2D polyline keeps a per-vertex handle and stored OCS position, unlike
         // "polyline", which reports only point_ocs without handles.

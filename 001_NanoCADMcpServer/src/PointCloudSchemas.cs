@@ -293,15 +293,15 @@ internal static class PointCloudSchemas
 
     private static JsonObject Statistics() => Object(
         ("count", DecimalCount()),
-        ("bounds_wcs", Nullable(Bounds())),
-        ("centroid_wcs", Nullable(Point())),
-        ("standard_deviation_wcs", Nullable(Point())),
+        ("bounds", Nullable(Bounds())),
+        ("mean", Nullable(Point())),
+        ("population_standard_deviation", Nullable(Point())),
         ("section_bounds", Nullable(Object(("min", Pair()), ("max", Pair())))),
-        ("signed_section_distance_range", Nullable(Object(("min", Number()), ("max", Number())))),
+        ("signed_section_distance", Nullable(Object(("min", Number()), ("max", Number())))),
         ("query_point", Nullable(Point())),
-        ("nearest_point", Nullable(PointRecord())),
+        ("nearest", Nullable(PointRecord())),
         ("nearest_distance", Nullable(Number())),
-        ("scope", Text()));
+        ("note", Text()));
 
     private static JsonObject Measurement() => Object(
         ("kind", new JsonObject { ["type"] = "string", ["enum"] = new JsonArray("point_distance", "point_plane_distance", "feature_diameter") }),
@@ -322,27 +322,27 @@ internal static class PointCloudSchemas
 
     internal static JsonObject InspectData(JsonNode reference) => Object(
         ("mode", new JsonObject { ["type"] = "string", ["enum"] = new JsonArray("metadata", "features") }),
-        ("source_ref", reference.DeepClone()),
-        ("definition_ref", reference.DeepClone()),
+        ("insertion", reference.DeepClone()),
+        ("definition", reference.DeepClone()),
         ("loaded", Boolean()),
-        ("source_path", Nullable(Text())),
-        ("cloud_name", Nullable(Text())),
-        ("point_count", Nullable(DecimalCount())),
-        ("insertion_bounds", Nullable(Bounds())),
+        ("path", Nullable(Text())),
+        ("name", Nullable(Text())),
+        ("points", Nullable(DecimalCount())),
+        ("bounds", Nullable(Bounds())),
         ("coordinate_system", new JsonObject { ["type"] = "string", ["const"] = "WCS" }),
-        ("units", DrawingUnit()),
+        ("drawing_units", Object(("unit", Text()), ("value", Integer()))),
         ("source_units_known", new JsonObject { ["type"] = "boolean", ["const"] = false }),
         ("source_units_note", Text()),
-        ("data_scope", Text()),
+        ("scope_note", Text()),
         ("data_scheme", Nullable(DecimalCount())),
-        ("has_intensity", Nullable(Boolean())),
-        ("has_classification", Nullable(Boolean())),
-        ("has_rgb", Nullable(Boolean())),
-        ("tree_depth", Nullable(Integer())),
+        ("local_data_valid", Nullable(Boolean())),
+        ("layer_attributes_valid", Nullable(Boolean())),
+        ("native_features_valid", Nullable(Boolean())),
+        ("depth", Nullable(Integer())),
         ("transformation", Described(Nullable(Matrix()), "Native CloudInfo metadata, not a further transformation to apply to point_wcs or a confirmed BaseVertex-to-WCS mapping.")),
         ("back_transformation", Described(Nullable(Matrix()), "Native CloudInfo inverse metadata; its relationship to Vertex/BaseVertex is a diagnostic observation, not a guaranteed coordinate conversion.")),
         ("features", Nullable(Array(Feature()))),
-        ("features_geometry_scope", Text()),
+        ("feature_scope", Text()),
         ("complete", Nullable(Boolean())),
         ("next_cursor", Nullable(Text())));
 

@@ -111,20 +111,20 @@ internal static class EntityAdapter
                 normal = Vector(text.Normal),
                 horizontal_mode = text.HorizontalMode.ToString(),
                 vertical_mode = text.VerticalMode.ToString(),
-                style = Text(text.TextStyleName),
+                text_style = Text(text.TextStyleName),
                 formatting = TextFormatReader.Read(text, summary.@ref, cancellationToken, includeTextEditing),
             },
             MText mText => new
             {
-                text = plainText,
-                contents_plain_text = contentsPlainText,
+                contents = plainText,
+                plain_text = contentsPlainText,
                 location = Point(mText.Location),
                 normal = Vector(mText.Normal),
                 direction = Vector(mText.Direction),
-                height = Number(mText.TextHeight),
+                text_height = Number(mText.TextHeight),
                 width = Number(mText.Width),
                 attachment = mText.Attachment.ToString(),
-                style = Text(mText.TextStyleName),
+                text_style = Text(mText.TextStyleName),
                 formatting = MTextFormatReader.Read(mText, summary.@ref, cancellationToken, includeTextEditing),
             },
             _ => throw new NanoCAD.Contracts.DomainException("UNSUPPORTED_ENTITY_TYPE", "Unsupported entity geometry."),
@@ -239,11 +239,11 @@ internal static class EntityAdapter
             },
             linetype = entity.Linetype,
             linetype_scale = Number(entity.LinetypeScale),
-            line_weight = new
+            lineweight = new
             {
-                kind = lineWeight < 0 ? lineWeight switch { -1 => "by_layer", -2 => "by_block", -3 => "default", _ => "unknown" } : "explicit",
-                value_cm = lineWeight < 0 ? (int?)null : lineWeight,
-                opaque_value = lineWeight,
+                mode = lineWeight < 0 ? lineWeight switch { -1 => "by_layer", -2 => "by_block", -3 => "default", _ => "unknown" } : "explicit",
+                value_hundredth_mm = lineWeight < 0 ? (int?)null : lineWeight,
+                native_value = lineWeight,
             },
         };
     }

@@ -448,18 +448,18 @@ static partial class PointCloudAnalysisReader
         return new
         {
             mode = args.Mode,
-            source = source.SourceRef,
-            drawing = source.DefinitionRef,
-            source_file_units = "drawing_units",
-            drawing_units = new
+            source_ref = source.SourceRef,
+            definition_ref = source.DefinitionRef,
+            units = "drawing_units",
+            drawing_unit = new
             {
                 name = source.State.Document.Database.Insunits.ToString(),
-                code = (int)source.State.Document.Database.Insunits
+                value = (int)source.State.Document.Database.Insunits
             },
-            source_file_units_verified = false,
-            source_file_units_note = "The original import-source units are not established by this read. Coordinates and linear results use the current insertion and drawing units; no millimeter conversion is assumed.",
+            source_units_known = false,
+            source_units_note = "The original import-source units are not established by this read. Coordinates and linear results use the current insertion and drawing units; no millimeter conversion is assumed.",
             coordinate_frame = "WCS",
-            query_predicate_coordinate_frame = coordinateFrame,
+            selection_method = coordinateFrame,
             items,
             scan,
             frame_observation = observation,

@@ -25,7 +25,7 @@ internal static partial class CadPointEditor408
     private static bool SamePosition(Point3d first,Point3d second)=>Near(first.X,second.X)&&Near(first.Y,second.Y)&&Near(first.Z,second.Z);
     private static Point3d Native(Point3 point)=>new(point.X,point.Y,point.Z);
     internal static bool Ordinary(EditSpec edit)=>edit is MoveSpec or CopySpec or RotateSpec or ScaleSpec or Mirror2dSpec or PropertiesSpec or EraseSpec or PointPositionEdit408 or CopyTransform2d407 or PolarRepeat2d407;
-    internal static object Geometry(DBPoint point){CheckGeometry(point,()=>{});return new{frame="WCS",position=new double[]{point.Position.X,point.Position.Y,point.Position.Z},normal=new double[]{point.Normal.X,point.Normal.Y,point.Normal.Z},thickness=point.Thickness,ecs_rotation=point.EcsRotation};}
+    internal static object Geometry(DBPoint point){CheckGeometry(point,()=>{});return new{coordinate_frame="WCS",position=new double[]{point.Position.X,point.Position.Y,point.Position.Z},normal=new double[]{point.Normal.X,point.Normal.Y,point.Normal.Z},thickness=point.Thickness,ecs_rotation=point.EcsRotation};}
     internal static void CheckGeometry(Entity entity,Action cancel)
     {
         // Checks for cancellation first, so even the checks on geometry that only reads values can
