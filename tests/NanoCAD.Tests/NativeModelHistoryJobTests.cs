@@ -130,4 +130,21 @@ public sealed class NativeModelHistoryJobTests
         Assert.Equal(Math.PI * 90, await Volume(target), 6);
         Assert.Equal(Math.PI * 90, await Volume(source), 6);
     }
+
+    [Fact]
+    public async Task SetModelHoleChangesTheHoleExtent()
+    {
+        var (s, handle, _) = await Box(false);
+        await using var _s = s;
+        var faces = Ok(await Call(s, "inspect_solid_topology", new { handle, include_native_model_faces = true }, false)).GetProperty("native_model_faces");
+        var top = faces.GetProperty("faces").EnumerateArray().Single(f => f.GetProperty("plane").GetProperty("normal")[2].GetDouble() == 1).GetProperty("model_face_id").GetString();
+        Ok(await Modify(s, new { operation = "add_model_hole", handles = new[] { handle }, expected_last_item_id = await Last(s, handle), definition = new {
+            diameter = 5, through = true, depth = 0, seat = "none", flat_bottom = true, face_token = faces.GetProperty("face_token").GetString(), face_id = top, center = new[] { 30, 10, 10 } } }));
+        var hole = await Last(s, handle);
+        double through = Math.Round(800 - Math.PI * 6.25, 3), floor = Math.Round(Math.PI * 6.25, 3);
+        Assert.Equal(new[] { 200, 200, 400, 400, through, through }, await PlaneAreas(s, handle));
+        // through -> blind 4 deep: the top keeps the bore, the bottom closes and the bore gets a floor
+        Ok(await Modify(s, new { operation = "set_model_hole", handles = new[] { handle }, expected_last_item_id = hole, feature_id = hole, definition = new { diameter = 5, through = false, depth = 4, seat = "none", flat_bottom = true, center = new[] { 30, 10, 10 } } }));
+        Assert.Equal(new[] { floor, 200, 200, 400, 400, through, 800 }, await PlaneAreas(s, handle));
+    }
 }
