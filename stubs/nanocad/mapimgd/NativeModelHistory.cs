@@ -37,6 +37,7 @@ namespace Multicad.Mc3D
                 (nint)(delegate* unmanaged[Cdecl]<char*, ulong, uint, int>)&RestoreBodyTransparency,
                 (nint)(delegate* unmanaged[Cdecl]<uint>)&AbiVersion,
                 (nint)(delegate* unmanaged[Cdecl]<nint, ulong, ulong, delegate* unmanaged[Cdecl]<nint, int>, nint, Report*, int>)&SolidReplacement,
+                (nint)(delegate* unmanaged[Cdecl]<char*, char*, char*, ulong, char*, char*, char*, int, int*, int>)&ReadOwnedAlienDataAssociation,
             };
             fixed (nint* t = table) bind(t, table.Length);
         }
@@ -331,6 +332,35 @@ namespace Multicad.Mc3D
                 *supportResult = item.SetPlane(support.Id) && item.PlanarEntityID == support.Id ? Ok : Fail; *phase = 3; if (*supportResult != Ok) return Fail;
                 *phase = 6; if (!Same(item.Plane, support.Plane)) return Fail; *phase = 7;
                 item.Changed(); *sketchUpdateResult = Ok; McObjectManager.UpdateAll(); *updateAllResult = Ok; return Ok;
+            }
+            catch { return Fail; }
+        }
+
+        /// <summary>
+        /// The owner of a data object: nine 39-character slots (drawing, top document, owner document, the root found
+        /// by its handle in the drawing, the data, the data's parent, and the documents the data and the root live in);
+        /// phase 9 when all were found.
+        /// </summary>
+        [UnmanagedCallersOnly(CallConvs = new[] { typeof(CallConvCdecl) })]
+        static int ReadOwnedAlienDataAssociation(char* drawing, char* ownerDocument, char* topDocument, ulong physicalRootHandle, char* expectedRoot, char* expectedData, char* ids, int idCapacity, int* phase)
+        {
+            const int width = 39, slots = 9; *phase = 0;
+            if (ids == null || idCapacity != width * slots) return InvalidArg;
+            for (int i = 0; i < idCapacity; i++) ids[i] = '\0';
+            try
+            {
+                var sheet = Id(drawing).GetObject() as McDocument; if (sheet == null) return NotFound; *phase = 1;
+                var top = Id(topDocument).GetObject() as McDocument; if (top == null || sheet.TopDoc != top) return NotFound; *phase = 2;
+                var owner = Id(ownerDocument).GetObject() as McDocument; if (owner == null || owner.TopDoc != top) return NotFound; *phase = 3;
+                var root = McObjectId.FromHandle((long)physicalRootHandle, sheet.ID); if (root.IsNull) return NotFound; *phase = 4;
+                if (root != Id(expectedRoot)) return InvalidArg; *phase = 5;
+                var data = Id(expectedData); if (data.GetObject() is not McDbObject item) return NotFound; *phase = 6;
+                var parent = data.ParentId.IsNull ? data.HostFeatureOrParentId : data.ParentId; if (parent.IsNull) return NotFound; *phase = 7;
+                var rootDocument = (root.GetObject() as McDbObject)?.DocumentID ?? McObjectId.Null;
+                var values = new[] { sheet.ID, top.ID, item.DocumentID, root, data, parent, item.DocumentID, rootDocument, rootDocument.GetObject() is McDocument d ? d.TopDoc.ID : McObjectId.Null };
+                *phase = 8;
+                for (int i = 0; i < slots; i++) if (!values[i].IsNull) Put(ids + i * width, width, values[i].ToString());
+                *phase = 9; return Ok;
             }
             catch { return Fail; }
         }
