@@ -9,7 +9,7 @@ namespace Multicad.Geometry
     {
         public readonly int Code; public GeomKind(int code) { Code = code; }
         public const int None = 0, Point = 1, Line = 2, Arc = 3, Ellipse = 4, Nurbs = 5, Polyline = 6, Plane = 7, Cylinder = 8, Surface = 9;
-        public static implicit operator GeomKind(EntityGeomType v) => new((int)v & 15);
+        public static implicit operator GeomKind(EntityGeomType v) => new((int)v & 15 | (int)v & 0xFF00); // 0xFF00: the curve class
         public static implicit operator GeomKind(GeomType v) => new((int)v & 15);
         public static implicit operator GeomKind(GeomTypes v) => new((int)v & 15);
         public static implicit operator GeomKind(GeType v) => new((int)v & 15);
@@ -25,7 +25,7 @@ namespace Multicad.Geometry
         public static implicit operator GeomKind(Multicad.Constants.GeometryType v) => new(v switch { Constants.GeometryType.LineSeg => Line, Constants.GeometryType.CircArc => Arc, Constants.GeometryType.PolyLine => Polyline, Constants.GeometryType.Nurbs => Nurbs, _ => None });
         public static implicit operator GeomKind(int code) => new(code);
         public static explicit operator int(GeomKind k) => k.Code;
-        public static GeomKind operator &(GeomKind a, GeomKind b) => new(a.Code & b.Code);
+        public static GeomKind operator &(GeomKind a, GeomKind b) => b.Code == 0xFF00 ? (a.Code is Line or Arc or Ellipse or Nurbs or Polyline ? a : new(None)) : new(a.Code & b.Code);
         public static bool operator ==(GeomKind a, GeomKind b) => a.Code == b.Code;
         public static bool operator !=(GeomKind a, GeomKind b) => a.Code != b.Code;
         public bool Equals(GeomKind o) => Code == o.Code;

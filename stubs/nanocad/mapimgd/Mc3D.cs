@@ -203,7 +203,7 @@ namespace Multicad.Mc3D
         public McObjectId OffsetXParamVarID { get; set; } public McObjectId OffsetYParamVarID { get; set; } public McObjectId OffsetZParamVarID { get; set; }
         public List<McObjectId> OutFaces { get; set; } = new(); public double ParamVal { get; set; } public McObjectId ParamVarID { get; set; } public McObjectId ParentSketchID { get; set; }
         public McObjectId ParentViewID { get; set; } public PartFeatureOperation PartOperation { get; set; } public double Pitch { get; set; } public McObjectId PitchVarID { get; set; }
-        public McObjectId PlanarEntityID { get; set; } public McObjectId PlanarObjectID { get; set; } public LineSeg3d PositionAsLineSeg { get; set; } public object ProfileGeomType { get; set; }
+        public McObjectId PlanarEntityID { get; set; } public McObjectId PlanarObjectID { get; set; } public LineSeg3d PositionAsLineSeg { get; set; } public object ProfileGeomType { get; set; } = "Region";
         public McObjectId ProfileID { get; set; } public SweepProfileOrientation ProfileOrientation { get; set; } public Plane3d ProjPlane { get; set; } = new Plane3d(); public double Radius { get; set; }
         public McObjectId RadiusParamVarID { get; set; } public McObjectId RootViewID { get; set; } public double RotateX { get; set; } public McObjectId RotateXParamVarID { get; set; }
         public double RotateY { get; set; } public McObjectId RotateYParamVarID { get; set; } public double RotateZ { get; set; } public McObjectId RotateZParamVarID { get; set; }
@@ -325,7 +325,9 @@ namespace Multicad.Mc3D
     /// <summary>Work plane, axis or point. Its definition parameters are kept; a fixed definition gives its placement.</summary>
     public class CoordSysObject : FeatureEntity
     {
-        public bool SetDefinition(object definitionType, IEnumerable<McGeomParam> parameters) { definition.Clear(); if (parameters != null) { definition.AddRange(parameters); foreach (var p in parameters) dependsOn.Add(p.ID); } IsFixedDef = false; if (definitionType is WPLDefinitionType t) DefinitionType = t; if (DefinitionType == WPLDefinitionType.Driven && definition.Count == 2) ParamVal = definition[1].Param; Changed(); return true; }
+        public bool SetDefinition(object definitionType, IEnumerable<McGeomParam> parameters) { definition.Clear(); if (parameters != null) { definition.AddRange(parameters); foreach (var p in parameters) dependsOn.Add(p.ID); } IsFixedDef = false; if (definitionType is WPLDefinitionType t) DefinitionType = t; if (DefinitionType == WPLDefinitionType.Driven && definition.Count == 2) ParamVal = definition[1].Param;
+            var p0 = definition.FirstOrDefault(); var at = Point3d.Origin; if (this is WorkAxis && p0?.GetGeometry()?.LineSeg is { } l) SetFixedDefinition(l.StartPoint, l.EndPoint); else if (this is WorkPoint && p0 != null && p0.CalculatePoint(ref at)) Position = at; IsFixedDef = false; // an axis or point on references lies on them
+            Changed(); return true; }
         public bool SetFixedDefinition(Plane3d plane, bool keepOrigin = false) { Plane = plane; IsFixedDef = true; DefinitionType = WPLDefinitionType.wplDFinn; Axis = plane.Normal; Normal = plane.Normal; Position = plane.Origin; return true; }
         public bool SetFixedDefinition(Point3d point) { Position = point; Plane = new Plane3d(point, Plane.Normal); IsFixedDef = true; return true; }
         public bool SetFixedDefinition(Point3d point, Vector3d axis) { Position = point; Axis = axis; Plane = new Plane3d(point, axis); PositionAsLineSeg = new LineSeg3d(point, point + axis); IsFixedDef = true; return true; }
@@ -360,7 +362,11 @@ namespace Multicad.Mc3D
             var g = Service.GetFEVGeometry(planar); var plane = g?.Plane ?? (planar.GetObject() as HistoryItem)?.Plane; if (plane == null) return false;
             PlanarEntityID = planar; return SetPlane(plane, keepGeometry);
         }
-        public bool SetAssocCoordSystem(McGeomParam origin, McGeomParam axis, McGeomParam third, bool axisIsX, bool reverse, bool update) { definition.Clear(); definition.AddRange(new[] { origin, axis }); PlanarObjectID = origin.ID; return origin.ID.IsNull || SetPlane(origin.ID) || true; }
+        public bool SetAssocCoordSystem(McGeomParam origin, McGeomParam axis, McGeomParam third, bool axisIsX, bool reverse, bool update) { foreach (var d in definition) dependsOn.Remove(d.ID); definition.Clear(); definition.AddRange(new[] { origin, axis }); dependsOn.AddRange(new[] { origin.ID, axis.ID }.Where(i => !i.IsNull)); /* the sketch depends on its frame */ PlanarObjectID = origin.ID;
+            // the frame: origin at the point, the axis (projected into the sketch plane) as X or Y; the plane itself stays
+            var o = Point3d.Origin; if (!origin.CalculatePoint(ref o) || axis.GetGeometry()?.LineSeg is not { } l) return true;
+            var n = Plane.Normal; var w = l.EndPoint - l.StartPoint; w = (w - n * w.DotProduct(n)).GetNormal(); if (reverse) w = -w;
+            Plane = axisIsX ? new Plane3d(o, w, n.CrossProduct(w)) : new Plane3d(o, w.CrossProduct(n), w); return true; }
         public bool EnterEditMode() { if (editing) return false; editing = true; return true; }
         public bool ExitEditMode() { if (!editing) return false; editing = false; Changed(); return true; }
         public Matrix3d GetSketchToWorldTransform() => Plane.ToWorldMatrix();
