@@ -160,7 +160,7 @@ internal static class ModelProfileDiscovery348
         // made.
         if(!includeInventory&&(profileIds==null||profileIds.Length==0))return new ModelProfileDiscoveryRead348(null,Array.Empty<ModelProfileRead340>());
         var namedDoc=DrawingDocument(state);
-        var ownersById=new Dictionary<McObjectId,McDocument>();
+        var ownersById=new Dictionary<McObjectId,McDocument>();var bodies=new List<Mc3dSolid>();
         foreach(var bodyHandle in bodyHandles)
         {
             cancel();
@@ -170,7 +170,7 @@ internal static class ModelProfileDiscovery348
             var body=bodyId.IsNull?null:bodyId.GetObjectOfType<Mc3dSolid>();
             Need(body!=null&&body.ID==bodyId,"OBJECT_IDENTITY_MISMATCH","Document profile scope requires the selected current native bodies.");
             var owner=OwnerDocument(body,state);
-            ownersById[owner.ID]=owner;
+            ownersById[owner.ID]=owner;bodies.Add(body);
         }
         // Every body handle must resolve to the same owner document; an empty handle list leaves
         // zero owners and fails here too.
@@ -209,7 +209,8 @@ internal static class ModelProfileDiscovery348
         {
             cancel();
             var profile=Resolve(id,document,cancel);
-            var read=ModelProfileLifecycleState340.Read(profile,null,state,tx,cancel,document);
+            // A profile hosted by a selected body is read with that body, as the writers capture it.
+            var read=ModelProfileLifecycleState340.Read(profile,bodies.FirstOrDefault(b=>b.ID==profile.HostSolidID),state,tx,cancel,document);
             readBudget.Add(read);reads.Add(read);
         }
         return new ModelProfileDiscoveryRead348(inventory,reads.ToArray());
