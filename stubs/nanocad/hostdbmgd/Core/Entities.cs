@@ -129,8 +129,9 @@ namespace Teigha.DatabaseServices
     }
     public class DynamicBlockReferenceProperty
     {
-        public string PropertyName { get; set; } = ""; public object Value { get; set; } public bool ReadOnly { get; set; } public bool Show { get; set; } = true; public string Description { get; set; } = ""; public DynamicBlockReferencePropertyUnitsType UnitsType { get; set; }
-        public object[] GetAllowedValues() => new object[0];
+        internal BlockReference owner; internal object value; internal object[] allowed = new object[0]; // an occurrence's property keeps its value on the occurrence
+        public string PropertyName { get; set; } = ""; public object Value { get => value; set { this.value = value; owner?.SetDynamic(PropertyName, value); } } public bool ReadOnly { get; set; } public bool Show { get; set; } = true; public string Description { get; set; } = ""; public DynamicBlockReferencePropertyUnitsType UnitsType { get; set; }
+        public object[] GetAllowedValues() => (object[])allowed.Clone();
         public ObjectId BlockId { get; set; }
         public short PropertyTypeCode { get; set; }
         public bool VisibleInCurrentVisibilityState { get; set; } = true;
@@ -151,8 +152,19 @@ namespace Teigha.DatabaseServices
         public string Name => Btr?.Name ?? "";
         public ObjectId DynamicBlockTableRecord => BlockTableRecord;
         public ObjectId AnonymousBlockTableRecord => ObjectId.Null;
-        public bool IsDynamicBlock => false;
-        public DynamicBlockReferencePropertyCollection DynamicBlockReferencePropertyCollection => new();
+        internal Dictionary<string, object> dynamicValues; // the values set on this occurrence (the definition's defaults otherwise)
+        public bool IsDynamicBlock => Btr?.IsDynamicBlock == true;
+        public DynamicBlockReferencePropertyCollection DynamicBlockReferencePropertyCollection
+        {
+            get
+            {
+                var c = new DynamicBlockReferencePropertyCollection(); if (Btr?.dynamicProperties is not { } defs) return c;
+                foreach (var d in defs) c.Add(new DynamicBlockReferenceProperty { PropertyName = d.PropertyName, Description = d.Description, ReadOnly = d.ReadOnly, Show = d.Show, UnitsType = d.UnitsType, PropertyTypeCode = d.PropertyTypeCode,
+                    VisibleInCurrentVisibilityState = d.VisibleInCurrentVisibilityState, allowed = d.allowed ?? new object[0], BlockId = ObjectId, owner = this, value = dynamicValues != null && dynamicValues.TryGetValue(d.PropertyName, out var v) ? v : d.value });
+                return c;
+            }
+        }
+        internal void SetDynamic(string name, object value) { W(); (dynamicValues ??= new())[name] = value; }
         public AttributeCollection AttributeCollection => new AttributeCollection(this);
         public Matrix3d BlockTransform
         {

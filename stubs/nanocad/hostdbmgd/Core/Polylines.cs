@@ -11,7 +11,7 @@ namespace Teigha.DatabaseServices
     public enum SegmentType { Line = 0, Arc = 1, Coincident = 2, Point = 3, Empty = 4 }
     public enum Poly2dType { SimplePoly = 0, FitCurvePoly = 1, QuadSplinePoly = 2, CubicSplinePoly = 3 }
     public enum Poly3dType { SimplePoly = 0, QuadSplinePoly = 1, CubicSplinePoly = 2 }
-    public enum Vertex2dType { Vertex = 0, SplineCtlVertex = 1, SplineFitVertex = 2, CurveFitVertex = 3 }
+    public enum Vertex2dType { SimpleVertex = 0, SplineCtlVertex = 1, SplineFitVertex = 2, CurveFitVertex = 3 }
     public enum Vertex3dType { SimpleVertex = 0, ControlVertex = 1, FitVertex = 2 }
     internal struct Vtx { public Point2d P; public double B, Sw, Ew; }
     // planar bulge polyline geometry in an OCS (shared by Polyline and Polyline2d)

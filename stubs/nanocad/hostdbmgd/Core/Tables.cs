@@ -65,7 +65,9 @@ namespace Teigha.DatabaseServices
         public bool IsFromExternalReference => !string.IsNullOrEmpty(PathName);
         public bool IsFromOverlayReference { get; set; }
         public bool IsUnloaded { get; set; }
-        public bool IsDynamicBlock => false;
+        // a dynamic definition: the parameters its occurrences carry (names, units, allowed values and defaults)
+        internal List<DynamicBlockReferenceProperty> dynamicProperties;
+        public bool IsDynamicBlock => dynamicProperties is { Count: > 0 };
         public XrefStatus XrefStatus => IsFromExternalReference ? (IsUnloaded ? XrefStatus.Unloaded : System.IO.File.Exists(PathName) ? XrefStatus.Resolved : XrefStatus.FileNotFound) : XrefStatus.NotAnXref;
         public ObjectId LayoutId { get => layout == 0 ? ObjectId.Null : new ObjectId(db, layout); set { W(); layout = value.IsNull ? 0 : value.H; } }
         public ObjectId BlockBeginId => Aux(ref beginH, () => new BlockBegin());
