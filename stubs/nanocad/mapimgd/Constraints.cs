@@ -116,7 +116,7 @@ namespace Multicad.DatabaseServices.Constraints
             var r = new ConstraintRecord { Type = type, First = ObjectRef.Of(a, pa), Second = ObjectRef.Of(b, pb), Third = ObjectRef.Of(c), Scope = key };
             if (r.Dimensional)
             {
-                var v = value ?? Measure(r); var vars = Vars; var name = "d" + (All.Count(x => x.Dimensional) + 1);
+                var v = value ?? Measure(r); var vars = Vars; var name = "d" + All.Count(x => x.Dimensional);
                 while (!vars.ValidateName(McObjectId.Null, name)) name += "_";
                 r.VarId = vars.AddVariable(name, v.ToString("R", CultureInfo.InvariantCulture)); vars.Bind(r.VarId, r.ID, type == ConstraintType.Angle); r.DimId = McObjectId.NewID(); r.DimId.Entry.Parent = r.ID;
                 if ((r.VarId.GetObject() as DocumentVariable)?.Native is { } native) HostLink.Drives(native);
