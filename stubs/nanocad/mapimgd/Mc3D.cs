@@ -425,6 +425,8 @@ namespace Multicad.Mc3D
         public enum ViewDirectionType { Front, kViewFront, Top, TopDown, Bottom, BottomUp, Left, LeftSide, Right, RightSide, Back, IsoTopLeft, IsometricLeftTop, IsoLeftFront, IsoTopRight, IsometricRightTop, IsoRightFront, IsoBottomLeft, IsometricLeftBottom, FrontLeftBottom, IsoBottomRight, IsometricRightBottom, IsoLeftBack, IsoRightBack }
         // a drawing view follows its model unless told not to
         public DrawingView() { EnableAutoUpdate = true; }
+        // an erased view leaves its parent's children
+        internal override void OnErased() { if (ParentViewID.GetObject() is DrawingView parent) parent.ChildViews.Remove(ID); base.OnErased(); }
         public bool AlignOnParent { get; set; }
         public bool AutoCalcProjPlaneByViewDirection { get; set; }
         public McObjectId OuterCutSketch { get; set; }
