@@ -191,7 +191,7 @@ internal static partial class PaperDrawingViewWriter356
     {
         var actualElement = Wire.Element(CadDrawingViewEditState.Plane(actual));
         var requestedElement = Wire.Element(CadDrawingViewEditState.Plane(requested));
-        foreach (var name in new[] { "origin", "axis_u", "axis_v", "normal" })
+        foreach (var name in new[] { "origin", "dir_u", "dir_v", "normal" })
             for (var index = 0; index < 3; index++)
                 if (Math.Abs(actualElement.GetProperty(name)[index].GetDouble()
                         - requestedElement.GetProperty(name)[index].GetDouble()) > 0.00000001) return false;

@@ -423,8 +423,8 @@ namespace Multicad.Mc3D
     {
         // each name the bridge sets is its own value, so a view reports back the direction it was given
         public enum ViewDirectionType { Front, kViewFront, Top, TopDown, Bottom, BottomUp, Left, LeftSide, Right, RightSide, Back, IsoTopLeft, IsometricLeftTop, IsoLeftFront, IsoTopRight, IsometricRightTop, IsoRightFront, IsoBottomLeft, IsometricLeftBottom, FrontLeftBottom, IsoBottomRight, IsometricRightBottom, IsoLeftBack, IsoRightBack }
-        // a drawing view follows its model unless told not to
-        public DrawingView() { EnableAutoUpdate = true; }
+        // a drawing view follows its model unless told not to; a new view is the root of its own tree
+        public DrawingView() { EnableAutoUpdate = true; RootViewID = ID; }
         // an erased view leaves its parent's children
         internal override void OnErased() { if (ParentViewID.GetObject() is DrawingView parent) parent.ChildViews.Remove(ID); base.OnErased(); }
         public bool AlignOnParent { get; set; }
