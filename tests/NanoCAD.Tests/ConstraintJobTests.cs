@@ -65,11 +65,11 @@ public class ConstraintJobTests
         await Edit(s, new { operation = "set_drawing_dimension", handles = new[] { h[2] }, constraint_id = cid, expected_expression = "14", expected_value = 14.0, value = 12.0 });
         Assert.Equal("12", At(await Geometry(s, h[2]), "radius"));
         // the line's length moves its end point; the distance between the two starts moves the second line's start
-        var dims = (await Constraints(s, [h[0], h[1]])).GetProperty("constraints").EnumerateArray().Where(c => c.GetProperty("dimensional").GetBoolean()).ToArray();
+        var dims = (await Constraints(s, [h[0], h[1]])).GetProperty("constraints").EnumerateArray().Where(c => c.GetProperty("is_dimensional").GetBoolean()).ToArray();
         foreach (var c in dims)
         {
-            var value = c.GetProperty("value").GetDouble();
-            await Edit(s, new { operation = "set_drawing_dimension", handles = new[] { h[0], h[1] }, constraint_id = At(c, "id"), expected_expression = value.ToString("R"), expected_value = value, value = value + 5 });
+            var value = c.GetProperty("parameter_value").GetDouble();
+            await Edit(s, new { operation = "set_drawing_dimension", handles = new[] { h[0], h[1] }, constraint_id = At(c, "mc_id"), expected_expression = value.ToString("R"), expected_value = value, value = value + 5 });
         }
         Assert.Equal("[45,0,0]", At(await Geometry(s, h[0]), "end_point"));
         Assert.Equal("[0,15,0]", At(await Geometry(s, h[1]), "start_point"));
@@ -88,16 +88,16 @@ public class ConstraintJobTests
         var all = Variables(await Constraints(s, [c], true));
         var driver = all.Single(v => At(v, "type") == "Dim2DConstraint"); var wd = all.Single(v => At(v, "name") == "Wd");
         Assert.Equal("User", At(wd, "type"));
-        await Edit(s, new { operation = "set_drawing_expression", handles = new[] { c }, variable_id = At(driver, "id"), expected_expression = "10", expected_value = 10.0, expression = "Wd/2" });
+        await Edit(s, new { operation = "set_drawing_expression", handles = new[] { c }, variable_id = At(driver, "mc_id"), expected_expression = "10", expected_value = 10.0, expression = "Wd/2" });
         Assert.Equal("12.5", At(await Geometry(s, c), "radius"));
-        await Edit(s, new { operation = "set_drawing_expression", handles = new[] { c }, variable_id = At(wd, "id"), expected_expression = "25", expected_value = 25.0, expression = "30" });
+        await Edit(s, new { operation = "set_drawing_expression", handles = new[] { c }, variable_id = At(wd, "mc_id"), expected_expression = "25", expected_value = 25.0, expression = "30" });
         Assert.Equal("15", At(await Geometry(s, c), "radius"));
-        await Edit(s, new { operation = "name_drawing_parameter", handles = new[] { c }, variable_id = At(wd, "id"), expected_name = "Wd", name = "Width" });
+        await Edit(s, new { operation = "name_drawing_parameter", handles = new[] { c }, variable_id = At(wd, "mc_id"), expected_name = "Wd", name = "Width" });
         all = Variables(await Constraints(s, [c], true));
-        Assert.Equal("Width/2", At(all.Single(v => At(v, "id") == At(driver, "id")), "expression"));
-        Assert.Equal(At(driver, "id"), At(all.Single(v => At(v, "name") == "Width"), "downstream.0"));
-        await Edit(s, new { operation = "set_drawing_expression", handles = new[] { c }, variable_id = At(driver, "id"), expected_expression = "Width/2", expected_value = 15.0, expression = "15" });
-        await Edit(s, new { operation = "remove_drawing_variable", handles = new[] { c }, variable_id = At(wd, "id"), expected_name = "Width", expected_expression = "30", expected_value = 30.0 });
+        Assert.Equal("Width/2", At(all.Single(v => At(v, "mc_id") == At(driver, "mc_id")), "expression"));
+        Assert.Equal(At(driver, "mc_id"), At(all.Single(v => At(v, "name") == "Width"), "downstream_variables.0"));
+        await Edit(s, new { operation = "set_drawing_expression", handles = new[] { c }, variable_id = At(driver, "mc_id"), expected_expression = "Width/2", expected_value = 15.0, expression = "15" });
+        await Edit(s, new { operation = "remove_drawing_variable", handles = new[] { c }, variable_id = At(wd, "mc_id"), expected_name = "Width", expected_expression = "30", expected_value = 30.0 });
         Assert.DoesNotContain(Variables(await Constraints(s, [c], true)), v => At(v, "name") == "Width");
     }
 

@@ -102,9 +102,9 @@ public sealed class NativeModelHistoryJobTests
         var sketch = box.GetProperty("sketch_id").GetString()!;
         var token = (await Item(s, handle, new { sketch_ids = new[] { sketch } })).GetProperty("document_sketches")[0].GetProperty("native_inputs").GetProperty("binding_token").GetString();
         async Task<string[]> Kinds() => Ok(await Call(s, "inspect_sketch_constraints", new { handle, sketch_id = sketch }, false)).GetProperty("constraints").EnumerateArray()
-            .Select(c => c.GetProperty("native_constraint_type").GetString()!).OrderBy(k => k).ToArray();
+            .Select(c => c.GetProperty("type").GetString()!).OrderBy(k => k).ToArray();
         var horizontal = Ok(await Call(s, "inspect_sketch_constraints", new { handle, sketch_id = sketch }, false)).GetProperty("constraints").EnumerateArray()
-            .Single(c => c.GetProperty("native_constraint_type").GetString() == "GeomHorizontal").GetProperty("constraint").GetString();
+            .Single(c => c.GetProperty("type").GetString() == "GeomHorizontal").GetProperty("mc_id").GetString();
         var deleted = Ok(await Modify(s, new { operation = "delete_sketch_constraints", handles = new[] { handle }, sketch_id = sketch, expected_binding_token = token, constraint_ids = new[] { horizontal } }))
             .GetProperty("sketch_constraint_deletions")[0];
         Assert.Equal(horizontal, deleted.GetProperty("deleted_constraint_ids")[0].GetString());
