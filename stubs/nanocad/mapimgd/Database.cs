@@ -141,7 +141,7 @@ namespace Multicad.DatabaseServices
             if (obj is IMcHostProxy p && p.Owner != null) return p.Owner.ID;
             if (obj != null && HostLink.Owners.TryGetValue(obj, out var owned)) return owned.ID;
             if (obj is Tdb.BlockTableRecord) return Sheet(hostId, HostLink.IsLayout(obj)).ID;
-            var owner = Sheet(obj?.OwnerId ?? Tdb.ObjectId.Null, false);
+            var owner = Sheet(obj?.OwnerId ?? Tdb.ObjectId.Null, obj != null && HostLink.IsLayout(HostLink.Open(obj.OwnerId)));
             McDbObject wrapper = obj switch
             {
                 Tdb.BlockReference => new StandardObjects.McBlockRef(hostId, owner.ID),
