@@ -144,7 +144,7 @@ namespace Multicad.DatabaseServices
             if (obj is Tdb.BlockTableRecord) return Sheet(hostId, HostLink.IsLayout(obj)).ID;
             if (obj is Tdb.AssocVariable variable) return DocumentVariable.Of(top, variable);
             if (obj is Tdb.Assoc2dConstraintGroup) return top.byHandle[handle] = new McDbObject(hostId, top.ID).ID;
-            var owner = Sheet(obj?.OwnerId ?? Tdb.ObjectId.Null, false);
+            var owner = Sheet(obj?.OwnerId ?? Tdb.ObjectId.Null, obj != null && HostLink.IsLayout(HostLink.Open(obj.OwnerId)));
             McDbObject wrapper = obj switch
             {
                 Tdb.BlockReference => new StandardObjects.McBlockRef(hostId, owner.ID),
