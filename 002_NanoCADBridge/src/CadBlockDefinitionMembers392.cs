@@ -93,15 +93,15 @@ try
  BlockTableRecord definition=CadBlockDefinitionGeometry388.Definition(target,db,tr); block=definition.Name; DefinitionWrite(definition);
  // Each member reports whether it can be retired and, if not, why. Cancellation is passed through
  // rather than being turned into a reason.
- foreach(var id in CadBlockDefinitionGeometry388.Members(definition,db,tr,cancel)){ cancel(); var entity=(Entity)tr.GetObject(id,OpenMode.ForRead); string? reason=null; try{ RequireRetirement(entity,db,tr,cancel);} catch(OperationCanceledException){throw;} catch(Exception e){ reason=Reason(e); } var member=new { entity=Reference(id),type=entity.GetType()==typeof(DBText)?"Text":entity.GetType().Name,retirement_available=reason is null,reason }; budget.Add(member); members.Add(member); }
+ foreach(var id in CadBlockDefinitionGeometry388.Members(definition,db,tr,cancel)){ cancel(); var entity=(Entity)tr.GetObject(id,OpenMode.ForRead); string? reason=null; try{ RequireRetirement(entity,db,tr,cancel);} catch(OperationCanceledException){throw;} catch(Exception e){ reason=Reason(e); } var member=new { @ref=Reference(id),type=entity.GetType()==typeof(DBText)?"Text":entity.GetType().Name,can_remove=reason is null,unavailable_reason=reason }; budget.Add(member); members.Add(member); }
  var state=CadBlockDefinitionGeometry388.Capture(target,new HashSet<ObjectId>(),db,tr,cancel,true,false,true,false);
  token=CadBlockDefinitionGeometry388.Token(state); references=state.References.Select(Reference).ToArray();
- // A write problem only clears write_available. The read itself stays available, so failure and
+ // A write problem only clears can_add. The read itself stays available, so failure and
  // error are tracked separately.
  try{CadBlockDefinitionGeometry388.Definition(target,db,tr,true); var layers=(LayerTable)tr.GetObject(db.LayerTableId,OpenMode.ForRead); var layer=(LayerTableRecord)tr.GetObject(layers["0"],OpenMode.ForRead); new NanoCAD.Contracts.LayerWriteState(layer.Name,layer.ObjectId==db.Clayer,layer.IsDependent,layer.IsOff,layer.IsFrozen,layer.IsLocked).RequireAttributeWrite();}catch(OperationCanceledException){throw;}catch(Exception e){error=Reason(e);}
 }
 catch(OperationCanceledException){throw;} catch(Exception e){failure=Reason(e);error=failure;}
-var value=new{target=Reference(target),block,block_role="parent_definition",token,available=failure is null,failure,write_available=failure is null&&error is null,error,members=members.ToArray(),consumer_references=references};
+var value=new{definition_ref=Reference(target),definition_name=block,coordinate_system="parent_definition",definition_token=token,can_edit=failure is null,unavailable_reason=failure,can_add=failure is null&&error is null,add_unavailable_reason=error,members=members.ToArray(),referencing_insertions=references};
 // The response size is capped before it is returned.
 NanoCAD.Contracts.SerializedCapacity357.Check(value,237568,cancel);return value;
 }

@@ -64,12 +64,12 @@ public class ReferenceJobTests
         var imported = Made(await Structure(s, new { operation = "import_block_dwg", path = a, name = "ImpA", expected_file_sha256 = Sha(a) }));
         var line = (await Nodes(s, imported)).Single().GetProperty("entity").GetProperty("geometry");
         Assert.Equal("[30,40,0]", At(line, "end_point"));
-        var token = At(await Read(s, "inspect_block", new { handle = imported }), "definition_membership.token");
+        var token = At(await Read(s, "inspect_block", new { handle = imported }), "definition_membership.definition_token");
         await Structure(s, new { operation = "redefine_block_from_dwg", path = b, definition_handle = imported, expected_definition_token = token, expected_file_sha256 = Sha(b) });
         Assert.Equal(new[] { "Circle:7", "Line:" }, (await Nodes(s, imported)).Select(n => At(n, "summary.type") + ":" + (n.GetProperty("entity").GetProperty("geometry").TryGetProperty("radius", out var r) ? r.GetRawText() : "")).Order());
 
         var cell = Made(await Structure(s, new { operation = "define_block", name = "Cell", base_point = new[] { 0.0, 0.0 }, entities = new[] { new { type = "Circle", center = new[] { 0.0, 0.0 }, radius = 1.5 } } }));
-        token = At(await Read(s, "inspect_block", new { handle = cell }), "definition_membership.token");
+        token = At(await Read(s, "inspect_block", new { handle = cell }), "definition_membership.definition_token");
         await Structure(s, new { operation = "set_block_definition_members", definition_handle = cell, expected_definition_token = token, add_entities = new[] { new { type = "Line", start = new[] { 0.0, -3.0 }, end = new[] { 0.0, 3.0 } } } });
         Assert.Equal(new[] { "Circle", "Line" }, (await Nodes(s, cell)).Select(n => At(n, "summary.type")));
 
