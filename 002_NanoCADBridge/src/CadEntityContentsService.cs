@@ -324,10 +324,10 @@ internal static Snapshot Capture(Teigha.DatabaseServices.Table table,Teigha.Data
 	// native zero as a failed read.
 	var tableValue=NanoCAD.Contracts.Wire.Element(new{
 		table_style_handle=Handle(table.TableStyle),position=Point(position),direction=Vector(direction),normal=Vector(normal),
-		owned_storage=common,table_style_overrides=table.TableStyleOverrides().Select(m=>(int)m).OrderBy(v=>v).ToArray(),
+		owned_storage=common,table_overrides=table.TableStyleOverrides().Select(m=>(int)m).OrderBy(v=>v).ToArray(),
 		title_cell_style_suppressed=titleSuppressed,
 		header_cell_style_suppressed=headerSuppressed,flow_direction=flow,
-		cell_horizontal_margin=hMargin,cell_vertical_margin=vMargin,row_type_defaults=rowDefaults
+		horizontal_margin=hMargin,vertical_margin=vMargin,row_defaults=rowDefaults
 	});
 	// The xdata buffer and the reactor collection are disposed in nested finally blocks, in
 	// reverse order of acquisition, on every path including a failed budget check.

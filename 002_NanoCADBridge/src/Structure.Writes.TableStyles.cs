@@ -124,7 +124,7 @@ internal static partial class CadTableStyleWriter337
                         line = lineType.ToString(),
                         color = StoredColor(gridColor),
                         lineweight = (int)style.GridLineWeight(lineType, role),
-                        invisible = !style.GridVisibility(lineType, role),
+                        visible = style.GridVisibility(lineType, role),
                     }
                 );
             }

@@ -150,9 +150,11 @@ namespace Teigha.DatabaseServices
         public int NumRows => rows.Count;
         public int NumColumns => cols.Count;
         public CellCollection Cells => new CellCollection(this);
-        // a table takes its style's row formats when the style is assigned (the stand-in records no table-level format overrides)
-        ObjectId tableStyle;
-        public ObjectId TableStyle { get => tableStyle; set { tableStyle = value; if (value.Obj is DatabaseServices.TableStyle s) foreach (var kv in s.roles) roles[kv.Key] = kv.Value.Copy(); } }
+        // a table's row formats are its style's (an edit of the style shows in the table) except those it sets itself after the style is assigned
+        ObjectId tableStyle; internal Dictionary<DatabaseServices.RowType, RoleFormat> own = new();
+        public ObjectId TableStyle { get => tableStyle; set { tableStyle = value; own.Clear(); } }
+        RoleFormat Fmt(DatabaseServices.RowType role) => own.TryGetValue(role, out var f) ? f : tableStyle.Obj is DatabaseServices.TableStyle s ? s.roles[role] : roles[role];
+        RoleFormat Own(DatabaseServices.RowType role) => own.TryGetValue(role, out var f) ? f : own[role] = Fmt(role).Copy();
         public Vector3d Direction { get; set; } = Vector3d.XAxis;
         public FlowDirection FlowDirection { get; set; } = FlowDirection.TopToBottom;
         public double HorizontalCellMargin { get => hMargin; set { hMargin = value; Ov(TableStyleOverride.HorizontalCellMargin); } }
@@ -242,7 +244,7 @@ namespace Teigha.DatabaseServices
             int first = 0; if (!titleSuppressed) { if (row == 0) return DatabaseServices.RowType.TitleRow; first = 1; }
             return !headerSuppressed && row == first ? DatabaseServices.RowType.HeaderRow : DatabaseServices.RowType.DataRow;
         }
-        RoleFormat Role(int r) => roles[RowType(r)];
+        RoleFormat Role(int r) => Fmt(RowType(r));
         public string GetCellStyle(int r, int c) => D(r, c).Style ?? (RowType(r) == DatabaseServices.RowType.TitleRow ? "_TITLE" : RowType(r) == DatabaseServices.RowType.HeaderRow ? "_HEADER" : "_DATA");
         public void SetCellStyle(int r, int c, string style) => D(r, c).Style = style;
         // the cell's own override codes as the bridge reads them: 130 alignment, 131/132 background, 133 content color, 134 text style,
@@ -349,31 +351,31 @@ namespace Teigha.DatabaseServices
         // format
         public ObjectId TextStyle(int r, int c) => !D(r, c).TextStyle.IsNull ? D(r, c).TextStyle : TextStyle(RowType(r));
         // a role without its own text style takes the table style's
-        public ObjectId TextStyle(DatabaseServices.RowType role) => !roles[role].TextStyle.IsNull ? roles[role].TextStyle : TableStyle.Obj is DatabaseServices.TableStyle s ? s.TextStyle(role) : ObjectId.Null;
+        public ObjectId TextStyle(DatabaseServices.RowType role) => !Fmt(role).TextStyle.IsNull ? Fmt(role).TextStyle : TableStyle.Obj is DatabaseServices.TableStyle s ? s.TextStyle(role) : ObjectId.Null;
         public void SetTextStyle(int r, int c, ObjectId id) { D(r, c).TextStyle = id; D(r, c).Overrides |= CellProperties.TextStyle; }
-        public void SetTextStyle(ObjectId id, int rowTypes) { foreach (var kv in roles) if (((int)kv.Key & rowTypes) != 0) kv.Value.TextStyle = id; }
+        public void SetTextStyle(ObjectId id, int rowTypes) { foreach (var k in roles.Keys.ToList()) if (((int)k & rowTypes) != 0) Own(k).TextStyle = id; }
         public ObjectId GetTextStyleId(int r, int c, int i) { var x = C(r, c, i); return !x.textStyle.IsNull ? x.textStyle : TextStyle(r, c); }
         public void SetTextStyleId(int r, int c, int i, ObjectId id) { var x = C(r, c, i); x.textStyle = id; x.overrides |= CellProperties.TextStyle; }
         public double TextHeight(int r, int c) => D(r, c).TextHeight ?? Role(r).TextHeight;
-        public double TextHeight(DatabaseServices.RowType role) => roles[role].TextHeight;
+        public double TextHeight(DatabaseServices.RowType role) => Fmt(role).TextHeight;
         public void SetTextHeight(int r, int c, double h) { D(r, c).TextHeight = h; D(r, c).Overrides |= CellProperties.TextHeight; }
         public double GetTextHeight(int r, int c, int i) => C(r, c, i).height ?? TextHeight(r, c);
         public void SetTextHeight(int r, int c, int i, double h) { var x = C(r, c, i); x.height = h; x.overrides |= CellProperties.TextHeight; }
         public CellAlignment Alignment(int r, int c) => D(r, c).Alignment ?? Role(r).Alignment;
-        public CellAlignment Alignment(DatabaseServices.RowType role) => roles[role].Alignment;
+        public CellAlignment Alignment(DatabaseServices.RowType role) => Fmt(role).Alignment;
         public void SetAlignment(int r, int c, CellAlignment a) { D(r, c).Alignment = a; D(r, c).Overrides |= CellProperties.Alignment; }
         public CellContentLayout GetContentLayout(int r, int c) => D(r, c).Layout;
         public void SetContentLayout(int r, int c, CellContentLayout l) { D(r, c).Layout = l; D(r, c).Overrides |= CellProperties.ContentLayout; }
         public Teigha.Colors.Color ContentColor(int r, int c) => D(r, c).ContentColor ?? Role(r).Color;
-        public Teigha.Colors.Color ContentColor(DatabaseServices.RowType role) => roles[role].Color;
+        public Teigha.Colors.Color ContentColor(DatabaseServices.RowType role) => Fmt(role).Color;
         public void SetContentColor(int r, int c, Color color) { D(r, c).ContentColor = color; D(r, c).Overrides |= CellProperties.ContentColor; }
         public Color GetContentColor(int r, int c, int i) => C(r, c, i).color ?? ContentColor(r, c);
         public void SetContentColor(int r, int c, int i, Color color) { var x = C(r, c, i); x.color = color; x.overrides |= CellProperties.ContentColor; }
         public Teigha.Colors.Color BackgroundColor(int r, int c) => D(r, c).Background ?? Role(r).Background;
-        public Teigha.Colors.Color BackgroundColor(DatabaseServices.RowType role) => roles[role].Background;
+        public Teigha.Colors.Color BackgroundColor(DatabaseServices.RowType role) => Fmt(role).Background;
         public void SetBackgroundColor(int r, int c, Color color) { var d = D(r, c); d.Background = color; d.BackgroundNone = false; d.Overrides |= CellProperties.BackgroundColor; }
         public bool IsBackgroundColorNone(int r, int c) => D(r, c).BackgroundNone ?? Role(r).BackgroundNone;
-        public bool IsBackgroundColorNone(DatabaseServices.RowType role) => roles[role].BackgroundNone;
+        public bool IsBackgroundColorNone(DatabaseServices.RowType role) => Fmt(role).BackgroundNone;
         public void SetBackgroundColorNone(int r, int c, bool none) { D(r, c).BackgroundNone = none; D(r, c).Overrides |= CellProperties.BackgroundColor; }
         public double GetMargin(int r, int c, CellMargins m) => D(r, c).Margins.TryGetValue(m, out var v) ? v : m is CellMargins.Left or CellMargins.Right ? hMargin : vMargin;
         public void SetMargin(int r, int c, CellMargins m, double v) { D(r, c).Margins[m] = v; D(r, c).Overrides |= m switch { CellMargins.Left => CellProperties.MarginLeft, CellMargins.Top => CellProperties.MarginTop, CellMargins.Right => CellProperties.MarginRight, _ => CellProperties.MarginBottom }; }
@@ -400,9 +402,9 @@ namespace Teigha.DatabaseServices
         public double GetGridDoubleLineSpacing(int r, int c, GridLineType g) => Gr(r, c, g).Spacing;
         public void SetGridDoubleLineSpacing(int r, int c, GridLineType g, double s) { foreach (var x in Each(g)) { var l = G(r, c, x); l.Spacing = s; l.Overrides |= CellProperties.GridDoubleLineSpacing; } }
         static IEnumerable<GridLineType> Each(GridLineType g) => Enum.GetValues<GridLineType>().Where(x => x != GridLineType.InvalidGridLine && x != GridLineType.AllGridLines && (g & x) != 0);
-        public Teigha.Colors.Color GridColor(GridLineType g, DatabaseServices.RowType role) => roles[role].Grid(g).Color;
-        public LineWeight GridLineWeight(GridLineType g, DatabaseServices.RowType role) => roles[role].Grid(g).Weight;
-        public Visibility GridVisibility(GridLineType g, DatabaseServices.RowType role) => roles[role].Grid(g).Visible;
+        public Teigha.Colors.Color GridColor(GridLineType g, DatabaseServices.RowType role) => Fmt(role).Grid(g).Color;
+        public LineWeight GridLineWeight(GridLineType g, DatabaseServices.RowType role) => Fmt(role).Grid(g).Weight;
+        public Visibility GridVisibility(GridLineType g, DatabaseServices.RowType role) => Fmt(role).Grid(g).Visible;
         // layout
         public void GenerateLayout() { }
         public void RecomputeTableBlock(bool recursive) { }
@@ -416,7 +418,7 @@ namespace Teigha.DatabaseServices
         protected internal override void Transform(Matrix3d m)
         {
             var x = Direction.TransformBy(m); var s = x.Length; Position = Position.TransformBy(m); Direction = x.GetNormal();
-            if (Math.Abs(s - 1) > 1e-12) { foreach (var r in rows.items) r.Height *= s; foreach (var c in cols.items) c.Width *= s; foreach (var role in roles.Values) role.TextHeight *= s; }
+            if (Math.Abs(s - 1) > 1e-12) { foreach (var r in rows.items) r.Height *= s; foreach (var c in cols.items) c.Width *= s; foreach (var k in roles.Keys.ToList()) Own(k).TextHeight *= s; }
         }
         public override object Clone()
         {
@@ -425,6 +427,7 @@ namespace Teigha.DatabaseServices
             t.rows = new RowsCollection(); t.rows.items.AddRange(rows.items.Select(r => new Row { Height = r.Height }));
             t.cols = new ColumnsCollection(); t.cols.items.AddRange(cols.items.Select(c => new Column { Width = c.Width }));
             foreach (var kv in roles) t.roles[kv.Key] = kv.Value.Copy();
+            t.own = own.ToDictionary(kv => kv.Key, kv => kv.Value.Copy());
             foreach (var r in t.cells) foreach (var d in r) d.Merge = null;
             foreach (var m in cells.SelectMany(r => r).Select(d => d.Merge).Where(m => m != null).Distinct()) t.ApplyMerge(new CellRange(t, m.TopRow, m.LeftColumn, m.BottomRow, m.RightColumn));
             return t;
@@ -449,7 +452,8 @@ namespace Teigha.DatabaseServices
         public string[] CellStyles => cellStyles.ToArray();
         public void CreateCellStyle(string name) { if (!cellStyles.Contains(name)) cellStyles.Add(name); }
         public int CellClass(string cellStyle) => cellStyle == "_TITLE" ? 2 : cellStyle == "_HEADER" ? 4 : 1;
-        IEnumerable<RoleFormat> R(int rowTypes) => roles.Where(kv => ((int)kv.Key & rowTypes) != 0).Select(kv => kv.Value);
+        // a setter replaces the row format it changes (so an aborted transaction's snapshot keeps the old one)
+        IEnumerable<RoleFormat> R(int rowTypes) => roles.Keys.Where(k => ((int)k & rowTypes) != 0).ToList().Select(k => roles[k] = roles[k].Copy());
         RoleFormat R1(DatabaseServices.RowType t) => roles.TryGetValue(t, out var r) ? r : roles[DatabaseServices.RowType.DataRow];
         public ObjectId TextStyle(DatabaseServices.RowType t) => R1(t).TextStyle;
         public void SetTextStyle(ObjectId id, int rowTypes) { foreach (var r in R(rowTypes)) r.TextStyle = id; }
