@@ -157,8 +157,9 @@ namespace Teigha.DatabaseServices
         RoleFormat Own(DatabaseServices.RowType role) => own.TryGetValue(role, out var f) ? f : own[role] = Fmt(role).Copy();
         public Vector3d Direction { get; set; } = Vector3d.XAxis;
         public FlowDirection FlowDirection { get; set; } = FlowDirection.TopToBottom;
-        public double HorizontalCellMargin { get => hMargin; set { hMargin = value; Ov(TableStyleOverride.HorizontalCellMargin); } }
-        public double VerticalCellMargin { get => vMargin; set { vMargin = value; Ov(TableStyleOverride.VerticalCellMargin); } }
+        // the cell margins are the style's until the table sets its own
+        public double HorizontalCellMargin { get => tableOverrides.Contains(TableStyleOverride.HorizontalCellMargin) || tableStyle.Obj is not DatabaseServices.TableStyle s ? hMargin : s.HorizontalCellMargin; set { hMargin = value; Ov(TableStyleOverride.HorizontalCellMargin); } }
+        public double VerticalCellMargin { get => tableOverrides.Contains(TableStyleOverride.VerticalCellMargin) || tableStyle.Obj is not DatabaseServices.TableStyle s ? vMargin : s.VerticalCellMargin; set { vMargin = value; Ov(TableStyleOverride.VerticalCellMargin); } }
         public bool IsTitleSuppressed { get => titleSuppressed; set { titleSuppressed = value; Ov(TableStyleOverride.TitleSuppressed); } }
         public bool IsHeaderSuppressed { get => headerSuppressed; set { headerSuppressed = value; Ov(TableStyleOverride.HeaderSuppressed); } }
         void Ov(TableStyleOverride o) { if (!tableOverrides.Contains(o)) tableOverrides.Add(o); }
@@ -228,10 +229,10 @@ namespace Teigha.DatabaseServices
         public bool? IsMergedCell(int r, int c) => D(r, c).Merge != null;
         public double RowHeight(int row)
         {
-            double min = 0; for (int c = 0; c < cols.Count; c++) { var d = D(row, c); if (d.Merge != null && d.Merge.BottomRow != d.Merge.TopRow) continue; int lines = Math.Max(1, d.Contents.Sum(x => Lines(x, row, c))); min = Math.Max(min, lines * TextHeight(row, c) * 5 / 3 - TextHeight(row, c) * 2 / 3 + 2 * vMargin); }
+            double min = 0; for (int c = 0; c < cols.Count; c++) { var d = D(row, c); if (d.Merge != null && d.Merge.BottomRow != d.Merge.TopRow) continue; int lines = Math.Max(1, d.Contents.Sum(x => Lines(x, row, c))); min = Math.Max(min, lines * TextHeight(row, c) * 5 / 3 - TextHeight(row, c) * 2 / 3 + 2 * VerticalCellMargin); }
             return Math.Max(rows.items[row].Height, min);
         }
-        int Lines(CellContent x, int r, int c) { var s = Text(x, r, c); var w = Math.Max(1e-9, cols.items[c].Width - 2 * hMargin); return s.Split('\n').Sum(l => Math.Max(1, (int)Math.Ceiling(l.Length * TextHeight(r, c) * 0.6 / w))); }
+        int Lines(CellContent x, int r, int c) { var s = Text(x, r, c); var w = Math.Max(1e-9, cols.items[c].Width - 2 * HorizontalCellMargin); return s.Split('\n').Sum(l => Math.Max(1, (int)Math.Ceiling(l.Length * TextHeight(r, c) * 0.6 / w))); }
         public double ColumnWidth(int column) => cols.items[column].Width;
         public void SetRowHeight(int row, double height) => rows.items[row].Height = height;
         public void SetRowHeight(double height) { foreach (var r in rows.items) r.Height = height; }
@@ -349,27 +350,29 @@ namespace Teigha.DatabaseServices
         public void SetScale(int r, int c, int i, double scale) { var x = C(r, c, i); x.scale = scale; x.autoScale = false; x.overrides |= CellProperties.Scale; }
         public void SetAutoScale(int r, int c, int i, bool auto) => C(r, c, i).autoScale = auto;
         // format
-        public ObjectId TextStyle(int r, int c) => !D(r, c).TextStyle.IsNull ? D(r, c).TextStyle : TextStyle(RowType(r));
+        // a cell without its own text style, height or color shows its first content's own one (the cell's format follows its first content)
+        CellContent First(int r, int c) => D(r, c).Contents.Count > 0 ? D(r, c).Contents[0] : null;
+        public ObjectId TextStyle(int r, int c) => !D(r, c).TextStyle.IsNull ? D(r, c).TextStyle : First(r, c) is { textStyle.IsNull: false } x ? x.textStyle : TextStyle(RowType(r));
         // a role without its own text style takes the table style's
         public ObjectId TextStyle(DatabaseServices.RowType role) => !Fmt(role).TextStyle.IsNull ? Fmt(role).TextStyle : TableStyle.Obj is DatabaseServices.TableStyle s ? s.TextStyle(role) : ObjectId.Null;
         public void SetTextStyle(int r, int c, ObjectId id) { D(r, c).TextStyle = id; D(r, c).Overrides |= CellProperties.TextStyle; }
         public void SetTextStyle(ObjectId id, int rowTypes) { foreach (var k in roles.Keys.ToList()) if (((int)k & rowTypes) != 0) Own(k).TextStyle = id; }
-        public ObjectId GetTextStyleId(int r, int c, int i) { var x = C(r, c, i); return !x.textStyle.IsNull ? x.textStyle : TextStyle(r, c); }
+        public ObjectId GetTextStyleId(int r, int c, int i) { var x = C(r, c, i); return !x.textStyle.IsNull ? x.textStyle : !D(r, c).TextStyle.IsNull ? D(r, c).TextStyle : TextStyle(RowType(r)); }
         public void SetTextStyleId(int r, int c, int i, ObjectId id) { var x = C(r, c, i); x.textStyle = id; x.overrides |= CellProperties.TextStyle; }
-        public double TextHeight(int r, int c) => D(r, c).TextHeight ?? Role(r).TextHeight;
+        public double TextHeight(int r, int c) => D(r, c).TextHeight ?? First(r, c)?.height ?? Role(r).TextHeight;
         public double TextHeight(DatabaseServices.RowType role) => Fmt(role).TextHeight;
         public void SetTextHeight(int r, int c, double h) { D(r, c).TextHeight = h; D(r, c).Overrides |= CellProperties.TextHeight; }
-        public double GetTextHeight(int r, int c, int i) => C(r, c, i).height ?? TextHeight(r, c);
+        public double GetTextHeight(int r, int c, int i) => C(r, c, i).height ?? D(r, c).TextHeight ?? Role(r).TextHeight;
         public void SetTextHeight(int r, int c, int i, double h) { var x = C(r, c, i); x.height = h; x.overrides |= CellProperties.TextHeight; }
         public CellAlignment Alignment(int r, int c) => D(r, c).Alignment ?? Role(r).Alignment;
         public CellAlignment Alignment(DatabaseServices.RowType role) => Fmt(role).Alignment;
         public void SetAlignment(int r, int c, CellAlignment a) { D(r, c).Alignment = a; D(r, c).Overrides |= CellProperties.Alignment; }
         public CellContentLayout GetContentLayout(int r, int c) => D(r, c).Layout;
         public void SetContentLayout(int r, int c, CellContentLayout l) { D(r, c).Layout = l; D(r, c).Overrides |= CellProperties.ContentLayout; }
-        public Teigha.Colors.Color ContentColor(int r, int c) => D(r, c).ContentColor ?? Role(r).Color;
+        public Teigha.Colors.Color ContentColor(int r, int c) => D(r, c).ContentColor ?? First(r, c)?.color ?? Role(r).Color;
         public Teigha.Colors.Color ContentColor(DatabaseServices.RowType role) => Fmt(role).Color;
         public void SetContentColor(int r, int c, Color color) { D(r, c).ContentColor = color; D(r, c).Overrides |= CellProperties.ContentColor; }
-        public Color GetContentColor(int r, int c, int i) => C(r, c, i).color ?? ContentColor(r, c);
+        public Color GetContentColor(int r, int c, int i) => C(r, c, i).color ?? D(r, c).ContentColor ?? Role(r).Color;
         public void SetContentColor(int r, int c, int i, Color color) { var x = C(r, c, i); x.color = color; x.overrides |= CellProperties.ContentColor; }
         public Teigha.Colors.Color BackgroundColor(int r, int c) => D(r, c).Background ?? Role(r).Background;
         public Teigha.Colors.Color BackgroundColor(DatabaseServices.RowType role) => Fmt(role).Background;
@@ -377,7 +380,7 @@ namespace Teigha.DatabaseServices
         public bool IsBackgroundColorNone(int r, int c) => D(r, c).BackgroundNone ?? Role(r).BackgroundNone;
         public bool IsBackgroundColorNone(DatabaseServices.RowType role) => Fmt(role).BackgroundNone;
         public void SetBackgroundColorNone(int r, int c, bool none) { D(r, c).BackgroundNone = none; D(r, c).Overrides |= CellProperties.BackgroundColor; }
-        public double GetMargin(int r, int c, CellMargins m) => D(r, c).Margins.TryGetValue(m, out var v) ? v : m is CellMargins.Left or CellMargins.Right ? hMargin : vMargin;
+        public double GetMargin(int r, int c, CellMargins m) => D(r, c).Margins.TryGetValue(m, out var v) ? v : m is CellMargins.Left or CellMargins.Right ? HorizontalCellMargin : VerticalCellMargin;
         public void SetMargin(int r, int c, CellMargins m, double v) { D(r, c).Margins[m] = v; D(r, c).Overrides |= m switch { CellMargins.Left => CellProperties.MarginLeft, CellMargins.Top => CellProperties.MarginTop, CellMargins.Right => CellProperties.MarginRight, _ => CellProperties.MarginBottom }; }
         public CellStates GetCellState(int r, int c) => D(r, c).State;
         public void SetCellState(int r, int c, CellStates s) => D(r, c).State = s;
