@@ -147,4 +147,24 @@ public class TableJobTests
         var cells = g.GetProperty("cells").EnumerateArray().ToDictionary(c => (c.GetProperty("row").GetInt32(), c.GetProperty("column").GetInt32()), c => At(c, "fragments"));
         Assert.Equal(("[\"42\"]", "[\"W\",\"W2\"]"), (cells[(1, 0)], cells[(0, 2)]));
     }
+
+    // modify_structure set_table_style_properties on the style a table uses: the table's cells without their own format take the
+    // new row height and the new margin, a cell with its own height keeps it, and get_structure reads the style back
+    [Fact]
+    public async Task Table_style_edit_reaches_the_table_that_uses_it_and_an_explicit_cell_height_stays()
+    {
+        await using var s = await JobSession.StartAsync();
+        var h = await Table(s, new[] { new[] { "T", "", "" }, new[] { "H1", "H2", "H3" }, new[] { "1", "2", "3" } }, 10.0, 25.0);
+        Assert.Equal("ok", Outcome(await Edit(s, h, "set_table_cell_format", new { cells = new[] { new { row = 2, column = 0, properties = new { text_height = 0.5 } } } })));
+        async Task<JsonElement> Standard() => (await s.Call("get_structure", new { document_id = At(await Context(s), "document_id"), section = "table_styles" })).GetProperty("data").GetProperty("items")[0];
+        var style = await Standard();
+        var edit = await Write(s, "modify_structure", "operations", new { operation = "set_table_style_properties", handle = At(style, "ref.handle"), expected_name = "Standard",
+            table_style_token = At(style, "properties.properties.editing.table_style_token"), properties = new { vertical_margin = 0.2, rows = new[] { new { row_type = "DataRow", text_height = 0.3 } } } });
+        Assert.Equal(("ok", "1"), (Outcome(edit), At(edit, "data.table_style_changes.0.affected_table_count")));
+        style = await Standard();
+        Assert.Equal(("DataRow", "0.3", "0.2"), (At(style, "properties.properties.rows.2.row_type"), At(style, "properties.properties.rows.2.text_height"), At(style, "properties.properties.vertical_margin")));
+        var g = await Read(s, h);
+        Assert.Equal(("0.3", "0.5", "0.25"), (At(Cell(g, 2, 1), "format.text_height"), At(Cell(g, 2, 0), "format.text_height"), At(Cell(g, 0, 0), "format.text_height")));
+        Assert.Equal("[0.2,0.06,0.2,0.06]", At(Appearance(g, Cell(g, 2, 1)), "margins"));
+    }
 }
