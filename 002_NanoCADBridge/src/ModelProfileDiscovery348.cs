@@ -106,9 +106,9 @@ internal static class ModelProfileDiscovery348
             }
             var descriptor=new
             {
-                projection = projection.ID.ToString(),
-                host_sketch = sketch.ID.ToString(),
-                source = projection.SrcObjectID.ToString(),
+                id = projection.ID.ToString(),
+                host_sketch_id = sketch.ID.ToString(),
+                source_object_id = projection.SrcObjectID.ToString(),
                 planar = Id(projection.PlanarObjectID),
                 dependencies = dependencies.Select(id=>id.ToString()).OrderBy(id=>id,StringComparer.Ordinal).ToArray(),
                 resolution = projection.SrcObjectID.IsEdge?"native_part_edge":"drawing_object",

@@ -201,8 +201,8 @@ internal static class ModelSketchLifecycleReader362
                     "Native metadata observation requires its exact current local resident object.");
                 return Wire.Element(new
                 {
-                    identity_observation = "exact_resident_DWG_owned_metadata",
-                    properties,
+                    scope = "exact_resident_DWG_owned_metadata",
+                    metadata = properties,
                     local_identity = new
                     {
                         entity_id = Key(identity),
@@ -211,20 +211,20 @@ internal static class ModelSketchLifecycleReader362
                         resident_owner_handle = resident.OwnerId.Handle.ToString(),
                         resident_database_class = resident.GetType().FullName,
                     },
-                    reactors = reactorObservation,
+                    reactor_observation = reactorObservation,
                 });
             }
             return Wire.Element(new
             {
-                identity_observation = "exact_resident_DWG_owned_metadata",
+                scope = "exact_resident_DWG_owned_metadata",
                 properties,
-                reactors = reactorObservation,
+                reactor_observation = reactorObservation,
             });
         }
 
         return Wire.Element(new
         {
-            identity_observation = "no_proved_resident_DWG_representation; native_properties_geometry_and_relationships_observed",
+            scope = "no_proved_resident_DWG_representation; native_properties_geometry_and_relationships_observed",
         });
     }
 
@@ -426,8 +426,8 @@ internal static class ModelSketchLifecycleReader362
             JsonElement profile = Wire.Element(new
             {
                 profile_id = Key(resolved.ID),
-                native_dependency = new { resolved.DbEntity.Layer, resolved.DbEntity.Visibility },
-                properties = Metadata(resolved.ID, resolved.DbEntity, owner, state, tx, cancel),
+                properties = new { resolved.DbEntity.Layer, resolved.DbEntity.Visibility },
+                native_metadata = Metadata(resolved.ID, resolved.DbEntity, owner, state, tx, cancel),
                 state = profileElements.Stored,
             });
             // Each profile counts against the same entity budget as the geometry, so a sketch with

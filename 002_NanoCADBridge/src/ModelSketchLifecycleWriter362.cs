@@ -251,17 +251,17 @@ internal static partial class ModelSketchLifecycleWriter362 {
     if (before.Sketch is null) return; bool acquiredHost=feature is not null && before.Sketch.Stored.GetProperty("host_solid_id").ValueKind==JsonValueKind.Null;
     // The profile list is always allowed to change here. Each profile is checked individually
     // below.
-    var acquired = new List<string>{"profiles"}; if (acquiredHost) acquired.AddRange(new[]{"host_solid_id","previous"});
+    var acquired = new List<string>{"profiles"}; if (acquiredHost) acquired.AddRange(new[]{"host_solid_id","order_before_id"});
     var additions = new List<string>(); if (added is not null) additions.Add(Key(added.ID)); if (acquiredHost) additions.Add(Key(before.Body.ID));
-    RequireMetadata(before.Sketch.Stored.GetProperty("native_metadata"),after.Stored.GetProperty("native_metadata"),
+    RequireMetadata(before.Sketch.Stored.GetProperty("properties"),after.Stored.GetProperty("properties"),
       Key(after.Sketch.ID),additions.ToArray(),cancel);
-    acquired.Add("native_metadata");
+    acquired.Add("properties");
     var oldContains=before.Sketch.Containing.ToHashSet(); var newContains=after.Containing.ToHashSet();
     // Containing membership may only grow, and only by the newly added profile, which the sketch
     // must actually contain.
     Need(oldContains.IsSubsetOf(newContains) && newContains.Except(oldContains).All(id => added is not null && id==added.ID && after.Sketch.ContainsObject(id)),
       "SKETCH_OWNERSHIP_MISMATCH", "Unexpected native sketch containing-membership change.");
-    acquired.Add("containing_ids");
+    acquired.Add("containing");
     Need(Equal(Without(before.Sketch.Stored,acquired.ToArray()),Without(after.Stored,acquired.ToArray()),cancel),"SKETCH_GEOMETRY_MISMATCH","Retained sketch geometry, source bindings, support, metadata or observed constraints changed.");
     JsonElement afterProfiles=after.Profiles; var afterById=afterProfiles.EnumerateArray().ToDictionary(item=>item.GetProperty("profile_id").GetString()!,StringComparer.OrdinalIgnoreCase);
     foreach (JsonElement old in before.Sketch.Profiles.EnumerateArray()) {

@@ -150,7 +150,7 @@ namespace Multicad.Mc3D
         public int GuideRailsCount => rails.Count;
         public List<McGeomParam> GetGuideRailsParams(int index = 0) => rails.ToList();
         public bool AddGuideRailsParams(List<McGeomParam> p) { rails.AddRange(p); foreach (var x in p) dependsOn.Add(x.ID); Changed(); return true; }
-        public McGeomParam Path { get => path.FirstOrDefault(); set { path.Clear(); if (value != null) path.Add(value); Changed(); } }
+        public McGeomParam Path { get => path.FirstOrDefault(); set { foreach (var x in path) dependsOn.Remove(x.ID); path.Clear(); if (value != null) { path.Add(value); dependsOn.Add(value.ID); } Changed(); } } // an item depends on its path or axis
         public List<McGeomParam> GetPath() => path.ToList();
         public bool SetPath(List<McGeomParam> p) { foreach (var x in path) dependsOn.Remove(x.ID); path.Clear(); path.AddRange(p); foreach (var x in p) dependsOn.Add(x.ID); Changed(); return true; }
         // A profile lies in its sketch's plane (a copy: callers dispose what they get).
