@@ -230,7 +230,7 @@ namespace Multicad.Mc3D
             foreach (var p in prims) { var s = p.Cut ? -p.Volume : p.Volume; v += s; cx += s * p.Centroid.X; cy += s * p.Centroid.Y; cz += s * p.Centroid.Z; }
             b.Volume = v; b.Centroid = v == 0 ? Point3d.Origin : new Point3d(cx / v, cy / v, cz / v);
             foreach (var p in prims.Where(p => p.Shape != null)) b.Shape = b.Shape == null ? (p.Cut ? null : p.Shape) : Teigha.DatabaseServices.SolidBody.Combine(b.Shape, p.Shape, p.Cut);
-            if (b.Shape?.Kind == Teigha.DatabaseServices.SolidBody.K.Bool) b.Shape.WithFigures(v, new Teigha.Geometry.Point3d(b.Centroid.X, b.Centroid.Y, b.Centroid.Z));
+            if (b.Shape != null && (b.Shape.Kind == Teigha.DatabaseServices.SolidBody.K.Bool || prims.Any(p => p.Shape == null))) b.Shape = b.Shape.Copy().WithFigures(v, new Teigha.Geometry.Point3d(b.Centroid.X, b.Centroid.Y, b.Centroid.Z)); // features without a shape (edge blends, shells, sweeps, lofts, copies) still count in the figures
             var hull = prims.Where(p => !p.Cut).SelectMany(p => p.Hull).ToList();
             if (hull.Count > 0) { b.Min = new Point3d(hull.Min(p => p.X), hull.Min(p => p.Y), hull.Min(p => p.Z)); b.Max = new Point3d(hull.Max(p => p.X), hull.Max(p => p.Y), hull.Max(p => p.Z)); }
             foreach (var g in prims.GroupBy(p => p.Creator))

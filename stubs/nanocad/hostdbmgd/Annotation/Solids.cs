@@ -44,8 +44,8 @@ namespace Teigha.DatabaseServices
             K.Revolve => Angle * ProfArea * Math.Abs(ProfCentroid.X),
             _ => 0
         };
-        internal double Volume => Kind == K.Bool ? Sampled().vol : LocalVolume * Det;
-        internal Point3d Centroid3 { get { if (Kind == K.Bool) return Sampled().c; Point3d c; switch (Kind) { case K.Prism: var pc = ProfCentroid; double s = TopScale, zb = (1 + 2 * s + 3 * s * s) / (4 * (1 + s + s * s)) * H; c = new Point3d(pc.X * Cs(s), pc.Y * Cs(s), zb); break; case K.Revolve: var rc = ProfCentroid; var rr = Angle >= 2 * Math.PI - 1e-12 ? 0 : rc.X * 2 * Math.Sin(Angle / 2) / Angle; c = new Point3d(rr * Math.Cos(Angle / 2), rr * Math.Sin(Angle / 2), rc.Y); break; default: c = Point3d.Origin; break; } return c.TransformBy(M); } }
+        internal double Volume => cached ? cache.vol : Kind == K.Bool ? Sampled().vol : LocalVolume * Det; // figures given by the part's features win
+        internal Point3d Centroid3 { get { if (cached || Kind == K.Bool) return Sampled().c; Point3d c; switch (Kind) { case K.Prism: var pc = ProfCentroid; double s = TopScale, zb = (1 + 2 * s + 3 * s * s) / (4 * (1 + s + s * s)) * H; c = new Point3d(pc.X * Cs(s), pc.Y * Cs(s), zb); break; case K.Revolve: var rc = ProfCentroid; var rr = Angle >= 2 * Math.PI - 1e-12 ? 0 : rc.X * 2 * Math.Sin(Angle / 2) / Angle; c = new Point3d(rr * Math.Cos(Angle / 2), rr * Math.Sin(Angle / 2), rc.Y); break; default: c = Point3d.Origin; break; } return c.TransformBy(M); } }
         static double Cs(double s) => 3 * (1 + s) * (1 + s * s) / (4 * (1 + s + s * s));
         IEnumerable<Point3d> LocalCorners()
         {

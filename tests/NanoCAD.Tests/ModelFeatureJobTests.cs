@@ -1,0 +1,186 @@
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Xunit;
+
+namespace NanoCAD.Tests;
+
+// Issue [3D model: every operation]: the parametric feature operations on a 40x20x10 part made as
+// ModelJobTests makes it, through the server and the bridge in the stand-in host; each change read
+// back and compared with hand-computed values.
+public sealed class ModelFeatureJobTests
+{
+    static readonly object Top = new { origin = new[] { 0, 0, 10 }, x_axis = new[] { 1, 0, 0 }, y_axis = new[] { 0, 1, 0 } };
+    static readonly object Mid = new { origin = new[] { 0, 0, 5 }, x_axis = new[] { 1, 0, 0 }, y_axis = new[] { 0, 1, 0 } };
+
+    static async Task<(string Bridge, string Document, string Revision)> Context(JobSession s)
+    {
+        var data = (await s.Call("get_documents", new { })).GetProperty("data");
+        var active = data.GetProperty("documents").EnumerateArray().Single(d => d.GetProperty("is_active").GetBoolean());
+        return (data.GetProperty("bridge_instance_id").GetString()!, active.GetProperty("document_id").GetString()!, active.GetProperty("revision").GetString()!);
+    }
+
+    static async Task<JsonElement> Call(JobSession s, string operation, object extra, bool write)
+    {
+        var (bridge, document, revision) = await Context(s);
+        var arguments = JsonSerializer.SerializeToNode(extra)!.AsObject();
+        if (write) arguments["operation_id"] = Guid.NewGuid().ToString(); else arguments["bridge_instance_id"] = bridge;
+        arguments["document_id"] = document; arguments["expected_revision"] = revision;
+        return await s.Call(operation, arguments);
+    }
+
+    static async Task<JsonElement> Edit(JobSession s, object item)
+    {
+        var result = await Call(s, "modify_entities", new { operations = new[] { item } }, true);
+        Assert.True(result.GetProperty("success").GetBoolean(), result.ToString());
+        return result.GetProperty("data");
+    }
+
+    static async Task<JsonElement> Read(JobSession s, string operation, object extra) => (await Call(s, operation, extra, false)).GetProperty("data");
+
+    static async Task<JobSession> Start()
+    {
+        var s = await JobSession.StartAsync();
+        var (_, document, revision) = await Context(s);
+        var saved = await s.Call("manage_document", new { operation_id = Guid.NewGuid().ToString(), action = "save", document_id = document, expected_revision = revision, path = Path.Combine(s.Data, "part.dwg") });
+        Assert.True(saved.GetProperty("success").GetBoolean(), saved.ToString());
+        return s;
+    }
+
+    // A 40x20x10 box from a native rectangle on XY; returns its handle and the creation receipt.
+    static async Task<(string Handle, JsonElement Creation)> Box(JobSession s)
+    {
+        double[] P(double x, double y) => [x, y, 0];
+        var rectangle = new[] { (P(0, 0), P(40, 0)), (P(40, 0), P(40, 20)), (P(40, 20), P(0, 20)), (P(0, 20), P(0, 0)) }
+            .Select((l, i) => new { key = "k" + i, kind = "line", points = new[] { l.Item1, l.Item2 } }).ToArray();
+        var created = await Call(s, "create_entities", new { entities = new[] { new { type = "Solid3d", kind = "model_extrusion", name = "Box", distance = 10, direction = "positive",
+            plane = new { origin = new[] { 0, 0, 0 }, x_axis = new[] { 1, 0, 0 }, y_axis = new[] { 0, 1, 0 } }, native_geometry = rectangle, region_point = new[] { 20, 10, 0 } } } }, true);
+        Assert.True(created.GetProperty("success").GetBoolean(), created.ToString());
+        var data = created.GetProperty("data");
+        return (data.GetProperty("created")[0].GetProperty("handle").GetString()!, data.GetProperty("model_sketch_creation")[0]);
+    }
+
+    static async Task<string> Last(JobSession s, string handle) =>
+        (await Read(s, "inspect_model_history", new { handles = new[] { handle } })).GetProperty("items")[0].GetProperty("last_item_id").GetString()!;
+
+    static async Task<string[]> Drawn(JobSession s, params object[] entities)
+    {
+        var data = (await Call(s, "create_entities", new { entities }, true)).GetProperty("data");
+        return data.GetProperty("created").EnumerateArray().Select(c => c.GetProperty("handle").GetString()!).ToArray();
+    }
+
+    static async Task<JsonElement> Profile(JobSession s, string handle, string name, object plane, object circle) =>
+        (await Edit(s, new { operation = "create_model_profile", handles = new[] { handle }, expected_last_item_id = await Last(s, handle), name, plane,
+            source_handles = await Drawn(s, circle) })).GetProperty("model_profile_changes")[0];
+
+    static object Circle(object plane, double x, double y, double r) => new { type = "Circle", workplane = plane, center = new[] { x, y }, radius = r };
+
+    static async Task<double[]> Areas(JobSession s, string handle) =>
+        (await Read(s, "inspect_solid_topology", new { handle })).GetProperty("faces").EnumerateArray()
+            .Where(f => f.GetProperty("area").ValueKind == JsonValueKind.Number).Select(f => Math.Round(f.GetProperty("area").GetDouble(), 3)).ToArray();
+
+    static async Task<JsonElement> Native(JobSession s, string handle) =>
+        await Read(s, "inspect_solid_topology", new { handle, include_native_model_faces = true, include_native_model_edges = true });
+
+    // A bore cut from a drawn profile, a second cut, then the bore suppressed while not last.
+    [Fact]
+    public async Task Profile_cut_and_a_middle_suppression_read_back()
+    {
+        await using var s = await Start();
+        var (handle, _) = await Box(s);
+        var bore = await Profile(s, handle, "P1", Top, Circle(Top, 20, 10, 3));
+        Assert.Equal(bore.GetProperty("profile_token").GetString(), (await Read(s, "inspect_model_history", new { handles = new[] { handle }, profile_ids = new[] { bore.GetProperty("profile_id").GetString() } }))
+            .GetProperty("document_profiles")[0].GetProperty("profile_editing").GetProperty("profile_token").GetString());
+        await Edit(s, new { operation = "add_model_extrusion_from_profile", handles = new[] { handle }, expected_last_item_id = await Last(s, handle), name = "Bore", profile_id = bore.GetProperty("profile_id").GetString(),
+            expected_sketch_id = bore.GetProperty("sketch_id").GetString(), expected_profile_token = bore.GetProperty("profile_token").GetString(), part_operation = "cut", distance = 10, direction = "negative" });
+        Assert.Equal(2, (await Areas(s, handle)).Count(a => a == Math.Round(800 - 9 * Math.PI, 3)));
+        var boreId = await Last(s, handle);
+        await Edit(s, new { operation = "add_model_extrusion", handles = new[] { handle }, expected_last_item_id = boreId, part_operation = "cut",
+            definition = new { plane = Top, profile = new { kind = "circle", center = new[] { 5, 10 }, radius = 2 }, distance = 10, direction = "negative", name = "Pin" } });
+        var last = await Last(s, handle);
+        await Edit(s, new { operation = "set_model_feature_suppressed", handles = new[] { handle }, expected_last_item_id = last, feature_id = boreId, expected_suppressed = false, suppressed = true });
+        Assert.Equal(2, (await Areas(s, handle)).Count(a => a == Math.Round(800 - 4 * Math.PI, 3)));
+    }
+
+    // Fillet on a top edge, a shell open at the top, and a thread on a boss edited to pitch 2.
+    [Fact]
+    public async Task Edge_and_face_features_change_the_body_as_computed()
+    {
+        await using var s = await Start();
+        var (handle, _) = await Box(s);
+        var edges = (await Native(s, handle)).GetProperty("native_model_edges");
+        var top = edges.GetProperty("edges").EnumerateArray().First(e => e.GetProperty("start")[2].GetDouble() == 10 && e.GetProperty("end")[2].GetDouble() == 10 && e.GetProperty("length").GetDouble() == 40);
+        var fillet = (await Edit(s, new { operation = "add_model_fillet", handles = new[] { handle }, expected_last_item_id = await Last(s, handle), edge_token = edges.GetProperty("edge_token").GetString(),
+            model_edge_ids = new[] { top.GetProperty("model_edge_id").GetString() }, radius = 2 })).GetProperty("model_edge_features")[0];
+        Assert.Equal(8000 - 40 * 4 * (1 - Math.PI / 4), fillet.GetProperty("volume_after").GetDouble(), 6);
+
+        var (shelled, _) = await Box(s);
+        var faces = (await Native(s, shelled)).GetProperty("native_model_faces");
+        var lid = faces.GetProperty("faces").EnumerateArray().First(f => f.GetProperty("plane").ValueKind == JsonValueKind.Object && f.GetProperty("plane").GetProperty("normal")[2].GetDouble() == 1);
+        var shell = (await Edit(s, new { operation = "add_model_shell", handles = new[] { shelled }, expected_last_item_id = await Last(s, shelled), face_token = faces.GetProperty("face_token").GetString(),
+            open_face_id = lid.GetProperty("model_face_id").GetString(), thickness = 1 })).GetProperty("model_shell_changes")[0];
+        Assert.Equal(8000 - 38 * 18 * 9, shell.GetProperty("volume_after").GetDouble(), 6);
+
+        var (bossed, _) = await Box(s);
+        await Edit(s, new { operation = "add_model_extrusion", handles = new[] { bossed }, expected_last_item_id = await Last(s, bossed), part_operation = "join",
+            definition = new { plane = Top, profile = new { kind = "circle", center = new[] { 20, 10 }, radius = 3 }, distance = 5, direction = "positive", name = "Boss" } });
+        var native = await Native(s, bossed);
+        var cylinder = native.GetProperty("native_model_faces").GetProperty("faces").EnumerateArray().Single(f => f.TryGetProperty("cylinder", out var c) && c.ValueKind == JsonValueKind.Object);
+        var rim = native.GetProperty("native_model_edges").GetProperty("edges").EnumerateArray().First(e => e.GetProperty("curve_type").GetString() != "LineSeg3d" && e.GetProperty("start")[2].GetDouble() == 15);
+        await Edit(s, new { operation = "add_model_thread", handles = new[] { bossed }, expected_last_item_id = await Last(s, bossed), definition = new { pitch = 1, right_handed = true, @internal = false, full_length = true,
+            face_token = native.GetProperty("native_model_faces").GetProperty("face_token").GetString(), face_id = cylinder.GetProperty("model_face_id").GetString(),
+            edge_token = native.GetProperty("native_model_edges").GetProperty("edge_token").GetString(), front_edge_id = rim.GetProperty("model_edge_id").GetString() } });
+        var thread = await Last(s, bossed);
+        await Edit(s, new { operation = "set_model_thread", handles = new[] { bossed }, expected_last_item_id = thread, feature_id = thread, definition = new { pitch = 2, right_handed = true, @internal = false, full_length = true } });
+        var pitch = (await Read(s, "get_model_variables", new { handle = bossed, feature_id = thread })).GetProperty("variables").EnumerateArray().Select(v => v.GetProperty("value").GetDouble());
+        Assert.Contains(2.0, pitch);
+    }
+
+    // A move placement of 100 along X and a fixed datum plane at z = 5.
+    [Fact]
+    public async Task Placement_and_fixed_datum_plane_read_back()
+    {
+        await using var s = await Start();
+        var (handle, _) = await Box(s);
+        await Edit(s, new { operation = "add_model_placement", handles = new[] { handle }, expected_last_item_id = await Last(s, handle), placement = new { kind = "move", displacement = new[] { 100, 0, 0 } } });
+        var xs = (await Native(s, handle)).GetProperty("native_model_edges").GetProperty("edges").EnumerateArray().Select(e => e.GetProperty("start")[0].GetDouble()).ToArray();
+        Assert.Equal((100.0, 140.0), (xs.Min(), xs.Max()));
+
+        var (datum, _) = await Box(s);
+        var plane = (await Edit(s, new { operation = "create_model_datum_plane", handles = new[] { datum }, expected_last_item_id = await Last(s, datum), name = "DP1",
+            definition = new { kind = "fixed", workplane = Mid } })).GetProperty("model_datum_planes")[0].GetProperty("datum");
+        Assert.Equal("DP1", plane.GetProperty("name").GetString());
+        Assert.Equal([0.0, 0, 1], plane.GetProperty("plane_wcs").GetProperty("normal_wcs").EnumerateArray().Select(v => v.GetDouble()));
+        Assert.Equal(5, plane.GetProperty("plane_wcs").GetProperty("oriented_plane_offset").GetDouble(), 9);
+    }
+
+    // Forming features from profiles (revolution, sweep, loft), a sketch frame on part edges, an
+    // offset sketch support and the sketch's presentation token.
+    [Fact]
+    public async Task Sketches_and_profiles_form_features()
+    {
+        await using var s = await Start();
+        var (handle, creation) = await Box(s);
+        var axis = (await Drawn(s, new { type = "Line", workplane = Top, start = new[] { 0, 4 }, end = new[] { 40, 4 } }))[0];
+        var ring = await Profile(s, handle, "R", Top, Circle(Top, 20, 10, 2));
+        await Edit(s, new { operation = "add_model_revolution_from_profile", handles = new[] { handle }, expected_last_item_id = await Last(s, handle), name = "Rev", profile_id = ring.GetProperty("profile_id").GetString(),
+            expected_sketch_id = ring.GetProperty("sketch_id").GetString(), expected_profile_token = ring.GetProperty("profile_token").GetString(), part_operation = "cut", axis_handle = axis, angle_degrees = 360 });
+
+        var (swept, _) = await Box(s);
+        var section = await Profile(s, swept, "S", Top, Circle(Top, 20, 10, 2));
+        var path = await Drawn(s, new { type = "Line", workplane = new { origin = new[] { 0, 10, 0 }, x_axis = new[] { 1, 0, 0 }, y_axis = new[] { 0, 0, 1 } }, start = new[] { 20, 10 }, end = new[] { 20, 0 } });
+        await Edit(s, new { operation = "add_model_sweep_from_profile", handles = new[] { swept }, expected_last_item_id = await Last(s, swept), name = "Sw", profile_id = section.GetProperty("profile_id").GetString(),
+            expected_sketch_id = section.GetProperty("sketch_id").GetString(), expected_profile_token = section.GetProperty("profile_token").GetString(), path_handles = path, orientation = "normal_to_path", taper_angle = 0, part_operation = "cut" });
+
+        var (lofted, _) = await Box(s);
+        var low = await Profile(s, lofted, "A", Top, Circle(Top, 20, 10, 3));
+        var high = await Profile(s, lofted, "B", Mid, Circle(Mid, 20, 10, 1));
+        await Edit(s, new { operation = "add_model_loft_from_profiles", handles = new[] { lofted }, expected_last_item_id = await Last(s, lofted), part_operation = "cut", name = "Cone",
+            profiles = new[] { low, high }.Select(p => new { profile_id = p.GetProperty("profile_id").GetString(), expected_sketch_id = p.GetProperty("sketch_id").GetString(), expected_profile_token = p.GetProperty("profile_token").GetString() }) });
+
+        var sketch = creation.GetProperty("sketch_id").GetString();
+        await Edit(s, new { operation = "set_model_sketch_support", handles = new[] { handle }, expected_last_item_id = await Last(s, handle), feature_id = sketch, definition = new { reference_plane = "XY", offset = 2 } });
+        var presentation = (await Read(s, "inspect_sketch_constraints", new { handle, sketch_id = sketch })).GetProperty("presentation");
+        await Edit(s, new { operation = "set_model_sketch_visibility", handles = new[] { handle }, sketch_id = sketch, expected_visibility_token = presentation.GetProperty("visibility_token").GetString(), sketch_visible = true });
+        Assert.True((await Read(s, "inspect_sketch_constraints", new { handle, sketch_id = sketch })).GetProperty("presentation").GetProperty("sketch_visible").GetBoolean());
+    }
+}
