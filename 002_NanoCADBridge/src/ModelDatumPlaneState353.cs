@@ -149,7 +149,7 @@ internal static partial class ModelDatumPlaneState353
         var relation=ModelFaceDatumPlaneState356.Relation(plane,body,cancel);
         JsonElement parameterArray=Wire.Element(subentities);
         string kind=plane.DefinitionType.ToString();
-        JsonElement semanticJson=Wire.Element(new{name=plane.Name,kind,normal,oriented_plane_offset=offset,parameter=definition,driverId=Id(driverId),driver,objectParameters=parameterArray,attachedConstraints=attachedIds});
+        JsonElement semanticJson=Wire.Element(new{name=plane.Name,kind,normal,oriented_plane_offset=offset,parameter=definition,driverId=Id(driverId),driver,objectParameters=parameterArray,constraint_ids=attachedIds});
         JsonElement design=Wire.Element(new{planeId=Key(plane.ID),
             hostObjectId=Key(owner.ID),
             physicalPlane=semanticJson,

@@ -183,4 +183,51 @@ public sealed class ModelFeatureJobTests
         await Edit(s, new { operation = "set_model_sketch_visibility", handles = new[] { handle }, sketch_id = sketch, expected_visibility_token = presentation.GetProperty("visibility_token").GetString(), sketch_visible = true });
         Assert.True((await Read(s, "inspect_sketch_constraints", new { handle, sketch_id = sketch })).GetProperty("presentation").GetProperty("sketch_visible").GetBoolean());
     }
+
+    // The follow-up edits of features made here: shell thickness, placement, mirror plane, sweep
+    // taper and loft section order.
+    [Fact]
+    public async Task Follow_up_edits_of_the_features_made()
+    {
+        await using var s = await Start();
+        var (shelled, _) = await Box(s);
+        var faces = (await Native(s, shelled)).GetProperty("native_model_faces");
+        var lid = faces.GetProperty("faces").EnumerateArray().First(f => f.GetProperty("plane").ValueKind == JsonValueKind.Object && f.GetProperty("plane").GetProperty("normal")[2].GetDouble() == 1);
+        await Edit(s, new { operation = "add_model_shell", handles = new[] { shelled }, expected_last_item_id = await Last(s, shelled), face_token = faces.GetProperty("face_token").GetString(),
+            open_face_id = lid.GetProperty("model_face_id").GetString(), thickness = 1 });
+        var shell = await Last(s, shelled);
+        var thicker = (await Edit(s, new { operation = "set_model_shell_thickness", handles = new[] { shelled }, expected_last_item_id = shell, feature_id = shell, expected_thickness = 1, thickness = 2 }))
+            .GetProperty("model_shell_changes")[0];
+        Assert.Equal(8000 - 36 * 16 * 8, thicker.GetProperty("volume_after").GetDouble(), 6);
+
+        var (moved, _) = await Box(s);
+        await Edit(s, new { operation = "add_model_placement", handles = new[] { moved }, expected_last_item_id = await Last(s, moved), placement = new { kind = "move", displacement = new[] { 100, 0, 0 } } });
+        await Edit(s, new { operation = "set_model_placement", handles = new[] { moved }, expected_last_item_id = await Last(s, moved), placement = new { kind = "move", displacement = new[] { 50, 0, 0 } },
+            expected_placement = new { kind = "move", displacement = new[] { 100, 0, 0 } } });
+        var xs = (await Native(s, moved)).GetProperty("native_model_edges").GetProperty("edges").EnumerateArray().Select(e => e.GetProperty("start")[0].GetDouble()).ToArray();
+        Assert.Equal((50.0, 90.0), (xs.Min(), xs.Max()));
+
+        var (mirrored, _) = await Box(s);
+        await Edit(s, new { operation = "add_model_extrusion", handles = new[] { mirrored }, expected_last_item_id = await Last(s, mirrored), part_operation = "cut",
+            definition = new { plane = Top, profile = new { kind = "circle", center = new[] { 5, 10 }, radius = 2 }, distance = 10, direction = "negative", name = "Pin" } });
+        var pin = await Last(s, mirrored);
+        await Edit(s, new { operation = "add_model_mirror", handles = new[] { mirrored }, expected_last_item_id = pin, definition = new { reference_plane = "YZ", source_feature_ids = new[] { pin } } });
+        var mirror = await Last(s, mirrored);
+        await Edit(s, new { operation = "set_model_mirror", handles = new[] { mirrored }, expected_last_item_id = mirror, feature_id = mirror, definition = new { reference_plane = "XY" } });
+
+        var (swept, _) = await Box(s);
+        var section = await Profile(s, swept, "S", Top, Circle(Top, 20, 10, 2));
+        var path = await Drawn(s, new { type = "Line", workplane = new { origin = new[] { 0, 10, 0 }, x_axis = new[] { 1, 0, 0 }, y_axis = new[] { 0, 0, 1 } }, start = new[] { 20, 10 }, end = new[] { 20, 0 } });
+        object Sweep(double taper) => new { profile_id = section.GetProperty("profile_id").GetString(), path_handles = path, orientation = "normal_to_path", taper_angle = taper, part_operation = "cut" };
+        await Edit(s, new { operation = "add_model_sweep", handles = new[] { swept }, expected_last_item_id = await Last(s, swept), definition = Sweep(0) });
+        var sweep = await Last(s, swept);
+        await Edit(s, new { operation = "set_model_sweep", handles = new[] { swept }, expected_last_item_id = sweep, feature_id = sweep, definition = Sweep(0.1) });
+
+        var (lofted, _) = await Box(s);
+        var low = (await Profile(s, lofted, "A", Top, Circle(Top, 20, 10, 3))).GetProperty("profile_id").GetString();
+        var high = (await Profile(s, lofted, "B", Mid, Circle(Mid, 20, 10, 1))).GetProperty("profile_id").GetString();
+        await Edit(s, new { operation = "add_model_loft", handles = new[] { lofted }, expected_last_item_id = await Last(s, lofted), definition = new { profile_ids = new[] { low, high }, part_operation = "cut" } });
+        var loft = await Last(s, lofted);
+        await Edit(s, new { operation = "set_model_loft", handles = new[] { lofted }, expected_last_item_id = loft, feature_id = loft, definition = new { profile_ids = new[] { high, low }, part_operation = "cut" } });
+    }
 }

@@ -143,7 +143,7 @@ namespace Multicad.Mc3D
         // Sections (loft) and guide rails / path (sweep, loft).
         internal readonly List<McObjectId> sections = new(); internal readonly List<McGeomParam> rails = new(), path = new();
         public int SectionsCount => sections.Count;
-        public SketchProfile GetSection(int index) => index >= 0 && index < sections.Count ? sections[index].GetObject() as SketchProfile : null;
+        public SketchProfile GetSection(int index) => index >= 0 && index < sections.Count ? (index == 0 && this is LoftFeature && !ProfileID.IsNull ? ProfileID : sections[index]).GetObject() as SketchProfile : null; // a loft's first section is its base profile
         public bool AddSection(McObjectId profile) { if (profile.IsNull) return false; sections.Add(profile); dependsOn.Add(profile); Changed(); return true; }
         public bool SetSection(int index, McObjectId profile) { if (index < 0 || index >= sections.Count) return false; dependsOn.Remove(sections[index]); sections[index] = profile; dependsOn.Add(profile); Changed(); return true; }
         public bool RemoveSection(int index) { if (index < 0 || index >= sections.Count) return false; dependsOn.Remove(sections[index]); sections.RemoveAt(index); Changed(); return true; }
@@ -277,13 +277,13 @@ namespace Multicad.Mc3D
         internal override void Build(BodyBuilder b) { if (placement != null) b.Hole(this, placement, Diameter, IsFullDepth ? double.NaN : Depth); }
     }
     public class ThreadFeature : FeatureEntity { }
-    public class ThicknessFeature : FeatureEntity { internal override void Build(BodyBuilder b) => b.Shell(this, Distance, OutFaces.Count); }
+    public class ThicknessFeature : FeatureEntity { internal override void Build(BodyBuilder b) => b.Shell(this, GetFaceThickness(McObjectId.Null), OutFaces.Count); } // the wall thickness as last set
     public class FilletFeature : FeatureEntity { internal override void Build(BodyBuilder b) => b.EdgeBlend(this, Edges, Radius, true); }
     public class ChamferFeature : FeatureEntity { internal override void Build(BodyBuilder b) => b.EdgeBlend(this, Edges, Distance, false); }
     public class LoftFeature : FeatureEntity
     {
         internal override void Build(BodyBuilder b)
-        { var s = sections.Select(x => x.GetObject()).OfType<SketchProfile>().ToList(); if (s.Count >= 2) b.Loft(this, s[0], s[^1], PartOperation == PartFeatureOperation.Cut); }
+        { var s = Enumerable.Range(0, SectionsCount).Select(GetSection).Where(x => x != null).ToList(); if (s.Count >= 2) b.Loft(this, s[0], s[^1], PartOperation == PartFeatureOperation.Cut); }
     }
     public class ExtrudeAlongPathFeature : FeatureEntity
     {
