@@ -151,6 +151,18 @@ public sealed class ModelFeatureJobTests
         Assert.Equal("DP1", plane.GetProperty("name").GetString());
         Assert.Equal([0.0, 0, 1], plane.GetProperty("plane_wcs").GetProperty("normal_wcs").EnumerateArray().Select(v => v.GetDouble()));
         Assert.Equal(5, plane.GetProperty("plane_wcs").GetProperty("oriented_plane_offset").GetDouble(), 9);
+
+        // Through a top edge at y = 0, turned 0.5 rad from the top face: normal (0, -sin 0.5, cos 0.5).
+        var (tilted, _) = await Box(s);
+        var native = await Native(s, tilted);
+        var lid = native.GetProperty("native_model_faces").GetProperty("faces").EnumerateArray().First(f => f.GetProperty("plane").ValueKind == JsonValueKind.Object && f.GetProperty("plane").GetProperty("normal")[2].GetDouble() == 1);
+        var edge = native.GetProperty("native_model_edges").GetProperty("edges").EnumerateArray().First(e => e.GetProperty("start")[2].GetDouble() == 10 && e.GetProperty("end")[2].GetDouble() == 10
+            && e.GetProperty("start")[1].GetDouble() == 0 && e.GetProperty("end")[1].GetDouble() == 0);
+        var angled = (await Edit(s, new { operation = "create_model_datum_plane", handles = new[] { tilted }, expected_last_item_id = await Last(s, tilted), name = "DP2", definition = new { kind = "face_angle",
+            face_token = native.GetProperty("native_model_faces").GetProperty("face_token").GetString(), face_id = lid.GetProperty("model_face_id").GetString(),
+            edge_token = native.GetProperty("native_model_edges").GetProperty("edge_token").GetString(), edge_id = edge.GetProperty("model_edge_id").GetString(), native_angle_radians = 0.5 } }));
+        var normal = angled.GetProperty("model_datum_planes")[0].GetProperty("datum").GetProperty("plane_wcs").GetProperty("normal_wcs").EnumerateArray().Select(v => Math.Abs(v.GetDouble())).ToArray();
+        Assert.Equal([0, Math.Sin(0.5), Math.Cos(0.5)], normal.Select(v => Math.Round(v, 9)).ToArray(), (a, b) => Math.Abs(a - b) < 1e-9);
     }
 
     // Forming features from profiles (revolution, sweep, loft), a sketch frame on part edges, an

@@ -326,6 +326,9 @@ namespace Multicad.Mc3D
     public class CoordSysObject : FeatureEntity
     {
         public bool SetDefinition(object definitionType, IEnumerable<McGeomParam> parameters) { definition.Clear(); if (parameters != null) { definition.AddRange(parameters); foreach (var p in parameters) dependsOn.Add(p.ID); } IsFixedDef = false; if (definitionType is WPLDefinitionType t) DefinitionType = t; if (DefinitionType == WPLDefinitionType.Driven && definition.Count == 2) ParamVal = definition[1].Param;
+            // a face-angle plane holds the edge and turns from the face about it by the angle
+            if (DefinitionType == WPLDefinitionType.AngleToFace && definition.Count == 3 && Service.GetFEVGeometry(definition[0].ID)?.Plane is { } fp && definition[1].GetGeometry()?.LineSeg is { } e)
+            { ParamVal = definition[2].Param; var d = (e.EndPoint - e.StartPoint).GetNormal(); var v = fp.Normal.CrossProduct(d) * Math.Cos(ParamVal) + fp.Normal * Math.Sin(ParamVal); Plane = new Plane3d(e.StartPoint, d, v); Normal = Plane.Normal; }
             var p0 = definition.FirstOrDefault(); var at = Point3d.Origin; if (this is WorkAxis && p0?.GetGeometry()?.LineSeg is { } l) SetFixedDefinition(l.StartPoint, l.EndPoint); else if (this is WorkPoint && p0 != null && p0.CalculatePoint(ref at)) Position = at; IsFixedDef = false; // an axis or point on references lies on them
             Changed(); return true; }
         public bool SetFixedDefinition(Plane3d plane, bool keepOrigin = false) { Plane = plane; IsFixedDef = true; DefinitionType = WPLDefinitionType.wplDFinn; Axis = plane.Normal; Normal = plane.Normal; Position = plane.Origin; return true; }
