@@ -37,7 +37,7 @@ internal static partial class ModelSketchLifecycleWriter362 {
     var allowed = new HashSet<McObjectId>{ sketch.ID };
     if (profile is not null) allowed.Add(profile.ID);
     if (feature is not null) allowed.Add(feature.ID);
-    allowed.UnionWith(projections);
+    allowed.UnionWith(projections); allowed.UnionWith(ModelSketchLifecycleMembership366.ProjectionSources(resolvedSketch, cancel)); // their sources join the history with them, as for loft sections
     if (nativeCreated is not null) { allowed.UnionWith(nativeCreated.ObjectIds); allowed.UnionWith(nativeCreated.ConstraintIds); allowed.UnionWith(nativeCreated.DimensionIds); allowed.UnionWith(nativeCreated.VariableIds); }
     AllowSections446(binding, allowed, cancel);
     var contents = ModelInventoryBudget.History(binding.Body, cancel).ToArray();
