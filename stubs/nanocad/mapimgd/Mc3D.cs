@@ -143,14 +143,14 @@ namespace Multicad.Mc3D
         // Sections (loft) and guide rails / path (sweep, loft).
         internal readonly List<McObjectId> sections = new(); internal readonly List<McGeomParam> rails = new(), path = new();
         public int SectionsCount => sections.Count;
-        public SketchProfile GetSection(int index) => index >= 0 && index < sections.Count ? sections[index].GetObject() as SketchProfile : null;
+        public SketchProfile GetSection(int index) => index >= 0 && index < sections.Count ? (index == 0 && this is LoftFeature && !ProfileID.IsNull ? ProfileID : sections[index]).GetObject() as SketchProfile : null; // a loft's first section is its base profile
         public bool AddSection(McObjectId profile) { if (profile.IsNull) return false; sections.Add(profile); dependsOn.Add(profile); Changed(); return true; }
         public bool SetSection(int index, McObjectId profile) { if (index < 0 || index >= sections.Count) return false; dependsOn.Remove(sections[index]); sections[index] = profile; dependsOn.Add(profile); Changed(); return true; }
         public bool RemoveSection(int index) { if (index < 0 || index >= sections.Count) return false; dependsOn.Remove(sections[index]); sections.RemoveAt(index); Changed(); return true; }
         public int GuideRailsCount => rails.Count;
         public List<McGeomParam> GetGuideRailsParams(int index = 0) => rails.ToList();
         public bool AddGuideRailsParams(List<McGeomParam> p) { rails.AddRange(p); foreach (var x in p) dependsOn.Add(x.ID); Changed(); return true; }
-        public McGeomParam Path { get => path.FirstOrDefault(); set { path.Clear(); if (value != null) path.Add(value); Changed(); } }
+        public McGeomParam Path { get => path.FirstOrDefault(); set { foreach (var x in path) dependsOn.Remove(x.ID); path.Clear(); if (value != null) { path.Add(value); dependsOn.Add(value.ID); } Changed(); } } // an item depends on its path or axis
         public List<McGeomParam> GetPath() => path.ToList();
         public bool SetPath(List<McGeomParam> p) { foreach (var x in path) dependsOn.Remove(x.ID); path.Clear(); path.AddRange(p); foreach (var x in p) dependsOn.Add(x.ID); Changed(); return true; }
         // A profile lies in its sketch's plane (a copy: callers dispose what they get).
@@ -277,13 +277,13 @@ namespace Multicad.Mc3D
         internal override void Build(BodyBuilder b) { if (placement != null) b.Hole(this, placement, Diameter, IsFullDepth ? double.NaN : Depth); }
     }
     public class ThreadFeature : FeatureEntity { }
-    public class ThicknessFeature : FeatureEntity { internal override void Build(BodyBuilder b) => b.Shell(this, Distance, OutFaces.Count); }
+    public class ThicknessFeature : FeatureEntity { internal override void Build(BodyBuilder b) => b.Shell(this, GetFaceThickness(McObjectId.Null), OutFaces.Count); } // the wall thickness as last set
     public class FilletFeature : FeatureEntity { internal override void Build(BodyBuilder b) => b.EdgeBlend(this, Edges, Radius, true); }
     public class ChamferFeature : FeatureEntity { internal override void Build(BodyBuilder b) => b.EdgeBlend(this, Edges, Distance, false); }
     public class LoftFeature : FeatureEntity
     {
         internal override void Build(BodyBuilder b)
-        { var s = sections.Select(x => x.GetObject()).OfType<SketchProfile>().ToList(); if (s.Count >= 2) b.Loft(this, s[0], s[^1], PartOperation == PartFeatureOperation.Cut); }
+        { var s = Enumerable.Range(0, SectionsCount).Select(GetSection).Where(x => x != null).ToList(); if (s.Count >= 2) b.Loft(this, s[0], s[^1], PartOperation == PartFeatureOperation.Cut); }
     }
     public class ExtrudeAlongPathFeature : FeatureEntity
     {
@@ -326,6 +326,9 @@ namespace Multicad.Mc3D
     public class CoordSysObject : FeatureEntity
     {
         public bool SetDefinition(object definitionType, IEnumerable<McGeomParam> parameters) { definition.Clear(); if (parameters != null) { definition.AddRange(parameters); foreach (var p in parameters) dependsOn.Add(p.ID); } IsFixedDef = false; if (definitionType is WPLDefinitionType t) DefinitionType = t; if (DefinitionType == WPLDefinitionType.Driven && definition.Count == 2) ParamVal = definition[1].Param;
+            // a face-angle plane holds the edge and turns from the face about it by the angle
+            if (DefinitionType == WPLDefinitionType.AngleToFace && definition.Count == 3 && Service.GetFEVGeometry(definition[0].ID)?.Plane is { } fp && definition[1].GetGeometry()?.LineSeg is { } e)
+            { ParamVal = definition[2].Param; var d = (e.EndPoint - e.StartPoint).GetNormal(); var v = fp.Normal.CrossProduct(d) * Math.Cos(ParamVal) + fp.Normal * Math.Sin(ParamVal); Plane = new Plane3d(e.StartPoint, d, v); Normal = Plane.Normal; }
             var p0 = definition.FirstOrDefault(); var at = Point3d.Origin; if (this is WorkAxis && p0?.GetGeometry()?.LineSeg is { } l) SetFixedDefinition(l.StartPoint, l.EndPoint); else if (this is WorkPoint && p0 != null && p0.CalculatePoint(ref at)) Position = at; IsFixedDef = false; // an axis or point on references lies on them
             Changed(); return true; }
         public bool SetFixedDefinition(Plane3d plane, bool keepOrigin = false) { Plane = plane; IsFixedDef = true; DefinitionType = WPLDefinitionType.wplDFinn; Axis = plane.Normal; Normal = plane.Normal; Position = plane.Origin; return true; }
