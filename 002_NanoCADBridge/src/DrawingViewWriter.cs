@@ -148,13 +148,13 @@ internal static class DrawingViewWriter
         return new
         {
             handle,
-            id = view.ID.ToString(),
+            mc_id = view.ID.ToString(),
             name = view.Name,
-            kind = view.DirectionType.ToString(),
-            root_id = view.RootViewID.ToString(),
+            direction = view.DirectionType.ToString(),
+            root = view.RootViewID.ToString(),
             parent_id = view.ParentViewID.ToString(),
-            child_ids = children?.Select(x => x.ToString()).OrderBy(x => x, StringComparer.Ordinal).ToArray() ?? [],
-            visible_top3d_ids = visible.Select(x => x.ToString()).OrderBy(x => x, StringComparer.Ordinal).ToArray(),
+            children = children?.Select(x => x.ToString()).OrderBy(x => x, StringComparer.Ordinal).ToArray() ?? [],
+            sources = visible.Select(x => x.ToString()).OrderBy(x => x, StringComparer.Ordinal).ToArray(),
             status = view.Status.ToString(),
             suppressed = view.IsSuppressed,
             auto_update = view.EnableAutoUpdate,
@@ -163,9 +163,9 @@ internal static class DrawingViewWriter
             show_tangent_edges = view.ShowTangentEdges,
             view_plane = Plane(view.ViewPlane),
             projection_plane = Plane(view.ProjPlane),
-            database_scale = Finite(view.DbEntity.DScale),
-            native_scale = Finite(view.DbEntity.Scale),
-            section_plane_origin = new[] { Finite(view.ViewPlane.Origin.X), Finite(view.ViewPlane.Origin.Y), Finite(view.ViewPlane.Origin.Z) }
+            scale = Finite(view.DbEntity.DScale),
+            design_scale = Finite(view.DbEntity.Scale),
+            origin = new[] { Finite(view.ViewPlane.Origin.X), Finite(view.ViewPlane.Origin.Y), Finite(view.ViewPlane.Origin.Z) }
         };
     }
     internal static JsonElement Observe(Document doc, Action cancel, bool allowPaperViews = false)
@@ -236,7 +236,7 @@ internal static class DrawingViewWriter
                 var body = mc.IsNull ? null : mc.GetObjectOfType<Mc3dSolid>();
                 var parts = body?.GetPartContents(false);
                 Need(body is null || body.ID == mc && parts is not null, "MODEL_STATE_UNAVAILABLE", "Body part inventory unavailable.");
-                bodiesList.Add(new { handle = id.Handle.ToString(), native_id = mc.IsNull ? null : mc.ToString(), body_id = body is null ? null : mc.ToString(), part_ids = parts?.Select(x => x.ToString()).OrderBy(x => x, StringComparer.Ordinal).ToArray() ?? Array.Empty<string>(), geometry = new { volume = Finite(m.Volume), centroid = new[] { Finite(m.Centroid.X), Finite(m.Centroid.Y), Finite(m.Centroid.Z) }, min = new[] { Finite(e.MinPoint.X), Finite(e.MinPoint.Y), Finite(e.MinPoint.Z) }, max = new[] { Finite(e.MaxPoint.X), Finite(e.MaxPoint.Y), Finite(e.MaxPoint.Z) } } });
+                bodiesList.Add(new { handle = id.Handle.ToString(), projection_id = mc.IsNull ? null : mc.ToString(), mc_id = body is null ? null : mc.ToString(), contents = parts?.Select(x => x.ToString()).OrderBy(x => x, StringComparer.Ordinal).ToArray() ?? Array.Empty<string>(), geometry = new { volume = Finite(m.Volume), centroid = new[] { Finite(m.Centroid.X), Finite(m.Centroid.Y), Finite(m.Centroid.Z) }, min = new[] { Finite(e.MinPoint.X), Finite(e.MinPoint.Y), Finite(e.MinPoint.Z) }, max = new[] { Finite(e.MaxPoint.X), Finite(e.MaxPoint.Y), Finite(e.MaxPoint.Z) } } });
                 measured?.Add(bodiesList[^1]);
             }
         }
@@ -267,7 +267,7 @@ internal static class DrawingViewWriter
                     Need(paperSection is not null && paperSection.ID == view.SectionID, "MODEL_STATE_UNAVAILABLE", "Retained Paper view section identity is unavailable.");
                     paperSectionState = SectionViewState.Read(paperSection!, cancel);
                 }
-                var entry = new { handle = id.Handle.ToString(), layout_handle = layoutId.Handle.ToString(), layout_id = layout.LayoutId.Handle.ToString(), properties = EntityAdapter.StoredProperties(paperView), metadata = CadDrawingViewEditState.Metadata(view), section_state = paperSectionState };
+                var entry = new { handle = id.Handle.ToString(), layout = layoutId.Handle.ToString(), layout_id = layout.LayoutId.Handle.ToString(), properties = EntityAdapter.StoredProperties(paperView), metadata = CadDrawingViewEditState.Metadata(view), section_state = paperSectionState };
                 measured!.Add(entry);
                 paperViews.Add(entry);
             }
@@ -297,10 +297,10 @@ internal static class DrawingViewWriter
         measured?.Add(item);
         return item;
     }).OrderBy(x => x.handle, StringComparer.Ordinal).ToArray();
-        var snapshot = new { current_layer = doc.Database.Clayer.Handle.ToString(), views_layer = vLayers["VIEWS"].Handle.ToString(), layers = snapshotLayers, entities = layers, blocks = entities.Select(x => x.Handle.ToString()).OrderBy(x => x, StringComparer.Ordinal).ToArray(), top_level_bodies = bodiesList, drawing_views = viewsList, section_views = sections };
+        var snapshot = new { current_layer = doc.Database.Clayer.Handle.ToString(), view_layer = vLayers["VIEWS"].Handle.ToString(), layers = snapshotLayers, entities = layers, blocks = entities.Select(x => x.Handle.ToString()).OrderBy(x => x, StringComparer.Ordinal).ToArray(), bodies = bodiesList, views = viewsList, sections };
         if (!allowPaperViews)
-            return Wire.Element(new { snapshot.current_layer, snapshot.views_layer, snapshot.layers, snapshot.entities, snapshot.blocks, snapshot.top_level_bodies, snapshot.drawing_views, snapshot.section_views });
-        var paperSnapshot = new { snapshot.current_layer, snapshot.views_layer, snapshot.layers, snapshot.entities, snapshot.blocks, snapshot.top_level_bodies, snapshot.drawing_views, snapshot.section_views, paper_drawing_views = paperViews };
+            return Wire.Element(new { snapshot.current_layer, snapshot.view_layer, snapshot.layers, snapshot.entities, snapshot.blocks, snapshot.bodies, snapshot.views, snapshot.sections });
+        var paperSnapshot = new { snapshot.current_layer, snapshot.view_layer, snapshot.layers, snapshot.entities, snapshot.blocks, snapshot.bodies, snapshot.views, snapshot.sections, paper_views = paperViews };
         var element = Wire.Element(paperSnapshot);
         // The serialized paper snapshot is limited to 8 MiB (8 * 1024 * 1024 bytes).
         CadDrawingViewLifecycleState345.Bytes(element, cancel, 8 * 1024 * 1024);

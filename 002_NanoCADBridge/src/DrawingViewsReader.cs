@@ -217,6 +217,8 @@ internal static class DrawingViewsReader
             Check();
             var breaks = DrawingViewBreakReader.Read(view.Attached2dBreaks?.ToArray() ?? [], id, layoutHandles, instance, state.Id, Check);
             var sources = view.GetTop3dEntitiesInView();
+            var sectionObject = view.SectionID.IsNull ? null : view.SectionID.GetObjectOfType<Multicad.Mc3D.Section>();
+            var cut = sectionObject is null ? (null, null) : CadSectionCutState351.Describe(sectionObject, state, tx, instance, Check);
             string? token = null, tokenReason = null;
             try { token = CadDrawingViewLifecycleState345.Token(view, entity, layoutId, tx, Check); }
             catch (DomainException error) { tokenReason = error.Message; }
@@ -230,6 +232,8 @@ internal static class DrawingViewsReader
                 ["direction"] = view.DirectionType.ToString(),
                 ["section_id"] = Id(view.SectionID),
                 ["section"] = SectionOf(view.SectionID),
+                ["section_cut"] = cut.Read,
+                ["section_cut_unavailable_reason"] = cut.Error,
                 ["parent_view_id"] = Id(view.ParentViewID),
                 ["root_view_id"] = Id(view.RootViewID),
                 ["child_view_ids"] = (view.ChildViews ?? []).Select(v => v.ToString()).ToArray(),

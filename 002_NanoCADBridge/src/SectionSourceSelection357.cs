@@ -120,8 +120,8 @@ internal static class SectionSourceSelection357 {
   // change the API made on its own fails before commit.
   var expected=Wire.Element(expectedNode);ExactSettings(expected,Wire.Element(CadSectionCutState351.Settings(raw,tx,cancel)),"fresh_configuration",cancel);
   // Changing source settings must not switch the Section to live sectioning or move it out of the
-  // Cut state.
-  Need(section.State==Multicad.Mc3D.Section.StateType.Cut&&!section.LiveSectionEnabled,"Source selection must not enable live sectioning or change the cut state.","MODEL_UPDATE_FAILED");
+  // Plane state.
+  Need(section.State==Multicad.Mc3D.Section.StateType.Plane&&!section.LiveSectionEnabled,"Source selection must not enable live sectioning or change the cut state.","MODEL_UPDATE_FAILED");
   // On success the source handles are returned sorted ordinally. The McObjectIds are copied in
   // request order.
   tx.Commit();return new(section.ID,raw.ObjectId,settingsId,expected,hs.OrderBy(value=>value,StringComparer.Ordinal).ToArray(),sources.ToArray());}

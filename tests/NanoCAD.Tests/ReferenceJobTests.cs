@@ -208,6 +208,29 @@ public class ReferenceJobTests
     }
 
     [Fact]
+    public async Task Section_view_is_cut_through_the_model_solids_and_its_cut_moved()
+    {
+        await using var s = await JobSession.StartAsync();
+        await Write(s, "manage_document", new { action = "save", path = Path.Combine(s.Data, "host.dwg") });
+        var box = At(await Write(s, "create_entities", new { entities = new[] { Box("Box", 0, 0, 40, 20) } }), "data.created.0.handle");
+        var box2 = At(await Write(s, "create_entities", new { entities = new[] { Box("Box2", 0, 30, 20, 50) } }), "data.created.0.handle");
+        await Structure(s, new { operation = "create_layer", name = "VIEWS" });
+        var model = At((await Items(s, "layouts"))["Model"], "ref.handle");
+        await Structure(s, new { operation = "create_drawing_views", source_handle = box, name_prefix = "P", front_origin = new[] { 200.0, 0.0 }, scale = 1.0 });
+        async Task<JsonElement> View(string name) => (await Read(s, "get_drawing_views", new { layout_handle = model })).GetProperty("items").EnumerateArray().Single(v => At(v, "name") == name);
+
+        // the default viewing direction is +X, so the line runs along +Y through the middle of Box (x 0..40)
+        await Structure(s, new { operation = "create_section_view", source_handles = new[] { box, box2 }, name = "S1", section_line = new[] { new[] { 20.0, -5, 0 }, new[] { 20.0, 60, 0 } }, origin = new[] { 200.0, -150 }, scale = 1.0 });
+        var view = await View("S1");
+        Assert.Equal("[[20,-5,0],[20,60,0]]", At(view, "section.vertices"));
+        Assert.Equal("[200,-150,0]", At(view, "view_plane.origin"));
+        Assert.Equal(2, view.GetProperty("top_source_ids").GetArrayLength());
+        await Structure(s, new { operation = "set_section_view_cut", section_id = At(view, "section_cut.section_id"), section_token = At(view, "section_cut.section_token"),
+            targets = new[] { new { layout_handle = model, handle = At(view, "ref.handle"), expected_name = "S1", view_token = At(view, "view_token") } }, section_line = new[] { new[] { 30.0, -5, 0 }, new[] { 30.0, 60, 0 } } });
+        Assert.Equal("[[30,-5,0],[30,60,0]]", At(await View("S1"), "section.vertices"));
+    }
+
+    [Fact]
     public async Task Prepare_for_a_write_whose_schema_is_only_variants_still_reads()
     {
         await using var s = await JobSession.StartAsync();

@@ -174,8 +174,12 @@ namespace Multicad.DatabaseServices
             if (obj == null || document == null || obj.IsErasedObject) return false;
             if (!obj.HostId.IsNull) return obj.DocumentID == document.ID;
             var space = document.IsSub ? document.SpaceId : HostLink.ModelSpaceId(document.Database);
-            Tdb.Entity proxy = obj is Mc3dSolid s ? s.NewProxy() : obj is DrawingView ? new Tdb.ImpCurve { Owner = obj } : new McProxyEntity { Owner = obj }; HostLink.Owners.AddOrUpdate(proxy, obj);
+            Tdb.Entity proxy = obj is Mc3dSolid s ? s.NewProxy() : obj is DrawingView ? new Tdb.ImpCurve { Owner = obj } : obj is Multicad.Mc3D.Section ? new Tdb.Section() : new McProxyEntity { Owner = obj }; HostLink.Owners.AddOrUpdate(proxy, obj);
             obj.HostId = HostLink.Append(document.Database, space, proxy);
+            // a section is a drawing Section entity with its own settings object
+            if (proxy is Tdb.Section) HostLink.NewSectionSettings(document.Database, obj.HostId);
+            // the host puts a drawing view on the VIEWS layer when the drawing has one
+            if (obj is DrawingView) HostLink.OnLayerIfPresent(obj.HostId, "VIEWS");
             var e = obj.ID.Entry; e.Handle = obj.HostId.Handle.Value; e.Document = document.ID;
             document.TopDoc.byHandle[e.Handle] = obj.ID;
             if (obj is HistoryItem h) h.OnAdded(document);

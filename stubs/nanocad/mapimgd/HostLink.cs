@@ -30,6 +30,17 @@ namespace Multicad
         }
         public static Tdb.ObjectId Append(Tdb.Database db, Tdb.ObjectId space, Tdb.Entity entity)
             => Read(db, tr => { var btr = (Tdb.BlockTableRecord)tr.GetObject(space, Tdb.OpenMode.ForWrite); var id = btr.AppendEntity(entity); tr.AddNewlyCreatedDBObject(entity, true); return id; });
+        /// <summary>Gives a Section entity a settings object of its own, owned by the section.</summary>
+        public static void NewSectionSettings(Tdb.Database db, Tdb.ObjectId section) => Read(db, tr =>
+        {
+            var st = new Tdb.SectionSettings(); db.AddDBObject(st); tr.AddNewlyCreatedDBObject(st, true); st.OwnerId = section;
+            ((Tdb.Section)tr.GetObject(section, Tdb.OpenMode.ForWrite)).Settings = st.ObjectId; return 0;
+        });
+        /// <summary>Puts an entity on the named layer if the drawing has that layer.</summary>
+        public static void OnLayerIfPresent(Tdb.ObjectId id, string layer) => Read(id.Database, tr =>
+        {
+            if (((Tdb.LayerTable)tr.GetObject(id.Database.LayerTableId, Tdb.OpenMode.ForRead)).Has(layer)) ((Tdb.Entity)tr.GetObject(id, Tdb.OpenMode.ForWrite)).Layer = layer; return 0;
+        });
         /// <summary>Changes a drawing object (in a transaction of its own, nested in the running one).</summary>
         public static void Edit(Tdb.ObjectId id, Action<Tdb.DBObject> change) { if (id.IsNull || id.IsErased || id.Database == null) return; Read(id.Database, tr => { change(tr.GetObject(id, Tdb.OpenMode.ForWrite)); return 0; }); }
         // The drawing's variables and its constraint group live in the association network of the model space.

@@ -457,7 +457,8 @@ namespace Multicad.Mc3D
         public List<McObjectComplexId> GetAll3dEntitiesInView() => objects.Select(o => new McObjectComplexId(o)).ToList();
         public IEnumerable<McObjectId> GetSliced3dEntsIds() => IsSlice ? objects.ToList() : new();
         public void Set3dEntsIds(IEnumerable<McObjectId> ids, bool update = true) { objects.Clear(); objects.AddRange(ids); }
-        public void SetIsSection(bool value) { IsBasedOnSection = value; }
+        // a section view with no parent is the root view of its section
+        public void SetIsSection(bool value) { IsBasedOnSection = value; IsRootSectionView = value && ParentViewID.IsNull; }
         public DrawingView CreateChildView(ViewDirectionType direction, Plane3d placement)
         {
             var v = new DrawingView { ParentViewID = ID, RootViewID = RootViewID.IsNull ? ID : RootViewID, DirectionType = direction, Position = placement.Origin, ViewPlane = placement };
@@ -475,7 +476,12 @@ namespace Multicad.Mc3D
         public StateType State { get; set; }
         List<Point3d> vertices = new();
         public List<Point3d> GetVertices() => vertices.ToList();
-        public bool SetVertices(IEnumerable<Point3d> v) { if (v == null || v.Count() < 2) return false; vertices = v.ToList(); return true; }
+        public bool SetVertices(IEnumerable<Point3d> v) { if (v == null || v.Count() < 2) return false; vertices = v.ToList(); Follow(); return true; }
+        internal override void OnAdded(McDocument doc) { base.OnAdded(doc); Follow(); }
+        // the drawing's Section entity carries the same cut line
+        void Follow() => HostLink.Edit(HostId, o => ((Teigha.DatabaseServices.Section)o).Follow(vertices.Select(p => new Teigha.Geometry.Point3d(p.X, p.Y, p.Z)), new Teigha.Geometry.Vector3d(VerticalDirection.X, VerticalDirection.Y, VerticalDirection.Z)));
+        // the views of a section are the live drawing views made from it
+        public new List<McObjectId> GetViews() => McIdTable.Entries.Values.OrderBy(e => e.Serial).Select(e => e.Object).OfType<DrawingView>().Where(v => !v.IsErasedObject && v.SectionID == ID).Select(v => v.ID).ToList();
     }
 
     /// <summary>Interface of sheet-metal bodies; none are made by this stand-in.</summary>

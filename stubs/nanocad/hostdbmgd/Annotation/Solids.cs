@@ -448,6 +448,8 @@ namespace Teigha.DatabaseServices
         readonly List<Point3d> vertices = new();
         public Section() { }
         public Section(Point3dCollection pts, Vector3d verticalDir) { foreach (Point3d p in pts) vertices.Add(p); VerticalDirection = verticalDir; }
+        // a model section's cut line and vertical direction, kept on its drawing entity
+        internal void Follow(IEnumerable<Point3d> pts, Vector3d verticalDir) { W(); vertices.Clear(); vertices.AddRange(pts); VerticalDirection = verticalDir; }
         public string Name { get; set; } = "";
         public SectionState State { get; set; } = SectionState.Plane;
         public Vector3d VerticalDirection { get; set; } = Vector3d.ZAxis;
