@@ -174,7 +174,7 @@ namespace Multicad.DatabaseServices
             if (obj == null || document == null || obj.IsErasedObject) return false;
             if (!obj.HostId.IsNull) return obj.DocumentID == document.ID;
             var space = document.IsSub ? document.SpaceId : HostLink.ModelSpaceId(document.Database);
-            Tdb.Entity proxy = obj is Mc3dSolid s ? s.NewProxy() : obj is DrawingView ? new Tdb.ImpCurve { Owner = obj } : new McProxyEntity { Owner = obj }; HostLink.Owners.AddOrUpdate(proxy, obj);
+            Tdb.Entity proxy = obj is Mc3dSolid s ? s.NewProxy() : obj is DrawingView ? new Tdb.ImpCurve { Owner = obj } : obj is Multicad.Dimensions.McDimension dim ? dim.NewHost() : new McProxyEntity { Owner = obj }; HostLink.Owners.AddOrUpdate(proxy, obj);
             obj.HostId = HostLink.Append(document.Database, space, proxy);
             var e = obj.ID.Entry; e.Handle = obj.HostId.Handle.Value; e.Document = document.ID;
             document.TopDoc.byHandle[e.Handle] = obj.ID;
@@ -218,7 +218,7 @@ namespace Multicad.DatabaseServices
         public bool Init(McObjectId id, Multicad.Geometry.Point3d pick, McObjectId sub = default, GeomParamCoordSys sys = GeomParamCoordSys.World) { ID = id; Pick = pick; return !id.IsNull; }
         internal Multicad.Geometry.Point3d Pick;
         public bool Init(McObjectId id, int marker, Multicad.Geometry.Point3d pick, GeomParamCoordSys sys = GeomParamCoordSys.World) { ID = id; GSMarker = marker; Data = marker; return !id.IsNull; }
-        public EntityGeometry GetGeometry() => Service.GetFEVGeometry(ID) is { } g ? g : null;
+        public EntityGeometry GetGeometry() => ID.GetObject() is Multicad.Mc3D.DrawingView view ? Multicad.Mc3D.ViewProjection.At(view, GSMarker)?.Geometry : Service.GetFEVGeometry(ID) is { } g ? g : null; // on a drawing view: its primitive with the marker
         public bool CalculatePoint(ref Multicad.Geometry.Point3d point)
         {
             var g = GetGeometry(); if (g == null) return false;

@@ -180,7 +180,7 @@ namespace Multicad.Mc3D
         public List<McObjectId> GetTop3dEntitiesInView() => objects.ToList();
         public List<McObjectId> GetTop3dEntitiesForSectioning() => objects.ToList();
         public List<McObjectId> GetViews() => ChildViews.ToList();
-        public List<EntityGeometry> GetViewGeometry(bool asSections = false, int hidden = 0) => objects.Select(o => o.GetObject()).OfType<Mc3dSolid>().SelectMany(s => s.GetSolidBody()?.EdgeGeometry() ?? new()).ToList();
+        public List<EntityGeometry> GetViewGeometry(bool asSections = false, int hidden = 0) => this is DrawingView view ? ViewProjection.Elements(view).Select(e => e.Geometry).ToList() : objects.Select(o => o.GetObject()).OfType<Mc3dSolid>().SelectMany(s => s.GetSolidBody()?.EdgeGeometry() ?? new()).ToList();
         public List<EntityGeometry> GetShiftedBreakLines() => new();
         public object Geometry => GetItemGeometry(ID);
         public double Angle { get; set; } public double Angle2 { get; set; } public McObjectId AngleParamVarID { get; set; } public Vector3d AssocOffset { get; set; }

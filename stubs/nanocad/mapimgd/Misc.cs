@@ -1,6 +1,7 @@
 // Part of the nanoCAD stand-in (plain replacement of the CAD host API for this project's bridge).
 using Multicad.DatabaseServices;
 using Multicad.Geometry;
+using Tdb = Teigha.DatabaseServices;
 
 namespace Multicad.Dimensions
 {
@@ -20,8 +21,29 @@ namespace Multicad.Dimensions
         public Point3d GetPosition(int index) => points.TryGetValue(index, out var p) ? p : index == 0 ? Position : default;
         public McStatus SetPosition(int index, Point3d p) { if (index < 0 || index > 2) return new McStatus(false); points[index] = p; if (index == 0) Position = p; return new McStatus(true); }
         public virtual double Value => (GetPosition(1) - GetPosition(0)).Length * DimensionScale;
-        public McStatus SetAssociative(bool associative, McGeomParam[] anchors) { Anchors = associative ? anchors?.ToArray() : null; return new McStatus(anchors != null && anchors.All(a => !a.IsNull)); }
+        public McStatus SetAssociative(bool associative, McGeomParam[] anchors)
+        {
+            Anchors = associative ? anchors?.ToArray() : null;
+            // the drawing's dimension keeps a link to each object it is anchored on
+            if (Anchors != null && !HostId.IsNull) foreach (var a in Anchors) if ((a?.ID.GetObject() as McDbObject)?.HostId is { IsNull: false } on && on.Database == HostId.Database) HostLink.Edit(HostId, o => o.AddPersistentReactor(on));
+            return new McStatus(anchors != null && anchors.All(a => !a.IsNull));
+        }
         internal McGeomParam[] Anchors;
+        /// <summary>The drawing's dimension of this kind, with its points, text position and layer (made when it is added to a document).</summary>
+        internal Tdb.Dimension NewHost()
+        {
+            Tdb.Dimension d = this switch
+            {
+                McRadialDimension => new Tdb.RadialDimension { Center = T(Center), ChordPoint = T(Position) },
+                McDiametralDimension => new Tdb.DiametricDimension { ChordPoint = T(GetPosition(0)), FarChordPoint = T(GetPosition(1)) },
+                McArcDimension => new Tdb.ArcDimension { CenterPoint = T(Center), XLine1Point = T(GetPosition(0)), XLine2Point = T(GetPosition(1)), ArcPoint = T(LinePosition) },
+                McAngularDimension => new Tdb.Point3AngularDimension { CenterPoint = T(Center), XLine1Point = T(GetPosition(0)), XLine2Point = T(GetPosition(1)), ArcPoint = T(LinePosition) },
+                _ => new Tdb.AlignedDimension { XLine1Point = T(GetPosition(0)), XLine2Point = T(GetPosition(1)), DimLinePoint = T(LinePosition) },
+            };
+            if (!IsTextPositionDefault) d.TextPosition = T(TextPosition);
+            d.Layer = Layer; return d;
+        }
+        static Teigha.Geometry.Point3d T(Point3d p) => new(p.X, p.Y, p.Z);
     }
     public class McLinearDimension : McDimension { public McLinearDimensionType Type { get; set; } }
     public class McAngularDimension : McDimension

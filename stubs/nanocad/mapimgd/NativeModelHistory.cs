@@ -11,7 +11,7 @@ using Tdb = Teigha.DatabaseServices;
 
 namespace Multicad.Mc3D
 {
-    public static unsafe class NativeModelHistoryHost
+    public static unsafe partial class NativeModelHistoryHost
     {
         const int Ok = 0, InvalidArg = unchecked((int)0x80070057), Fail = unchecked((int)0x80004005), NotFound = unchecked((int)0x80070490);
 
@@ -38,6 +38,12 @@ namespace Multicad.Mc3D
                 (nint)(delegate* unmanaged[Cdecl]<uint>)&AbiVersion,
                 (nint)(delegate* unmanaged[Cdecl]<nint, ulong, ulong, delegate* unmanaged[Cdecl]<nint, int>, nint, Report*, int>)&SolidReplacement,
                 (nint)(delegate* unmanaged[Cdecl]<char*, char*, char*, ulong, char*, char*, char*, int, int*, int>)&ReadOwnedAlienDataAssociation,
+                0, 0, // ReadDrawingViewLocalCutData, ReadOwnedDrawingViewLocalCutData
+                (nint)(delegate* unmanaged[Cdecl]<char*, char*, int, double*, double*, long*, int>)&ReadProjectedDimensionAnchors,
+                (nint)(delegate* unmanaged[Cdecl]<char*, char*, int, double*, double*, long*, int>)&ReadProjectedDiameterAnchors,
+                (nint)(delegate* unmanaged[Cdecl]<char*, char*, int, double*, double*, double*, long*, int>)&ReadProjectedCircularArcAnchors,
+                (nint)(delegate* unmanaged[Cdecl]<char*, char*, int*, int*, int*, double*, long*, double*, int*, char*, int, int*, int>)&ReadProjectedDimensionAssociation,
+                (nint)(delegate* unmanaged[Cdecl]<char*, char*, int, long*, int>)&ReadOriginalProjectionMarker,
             };
             fixed (nint* t = table) bind(t, table.Length);
         }
