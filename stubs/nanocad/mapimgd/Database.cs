@@ -176,6 +176,7 @@ namespace Multicad.DatabaseServices
             var space = document.IsSub ? document.SpaceId : HostLink.ModelSpaceId(document.Database);
             Tdb.Entity proxy = obj is Mc3dSolid s ? s.NewProxy() : obj is DrawingView ? new Tdb.ImpCurve { Owner = obj } : obj is Multicad.Dimensions.McDimension dim ? dim.NewHost() : new McProxyEntity { Owner = obj }; HostLink.Owners.AddOrUpdate(proxy, obj);
             obj.HostId = HostLink.Append(document.Database, space, proxy);
+            if (obj is Multicad.Dimensions.McDimension made) HostLink.Edit(obj.HostId, o => made.Styled((Tdb.Dimension)o, document.Database));
             var e = obj.ID.Entry; e.Handle = obj.HostId.Handle.Value; e.Document = document.ID;
             document.TopDoc.byHandle[e.Handle] = obj.ID;
             if (obj is HistoryItem h) h.OnAdded(document);

@@ -44,6 +44,8 @@ namespace Multicad.Dimensions
             d.Layer = Layer; return d;
         }
         static Teigha.Geometry.Point3d T(Point3d p) => new(p.X, p.Y, p.Z);
+        /// <summary>Once in the drawing: its current dimension style, and (but for angles) this dimension's measurement scale.</summary>
+        internal void Styled(Tdb.Dimension d, Tdb.Database db) { d.DimensionStyle = db.Dimstyle; if (this is not McAngularDimension) d.Dimlfac = DimensionScale; }
     }
     public class McLinearDimension : McDimension { public McLinearDimensionType Type { get; set; } }
     public class McAngularDimension : McDimension

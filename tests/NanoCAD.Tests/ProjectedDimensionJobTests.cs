@@ -1,0 +1,78 @@
+using System.Text.Json;
+using Xunit;
+
+namespace NanoCAD.Tests;
+
+// Projected dimensions on the drawing views of a Paper layout, end to end through the server and the bridge in the
+// stand-in host: each kind binds to a primitive of a view's projection and measures it at the view's scale.
+public class ProjectedDimensionJobTests
+{
+    static string At(JsonElement e, string path)
+    {
+        foreach (var name in path.Split('.')) e = e.ValueKind == JsonValueKind.Array ? e[int.Parse(name)] : e.GetProperty(name);
+        return e.ValueKind == JsonValueKind.String ? e.GetString()! : e.GetRawText();
+    }
+
+    static async Task<JsonElement> Call(JobSession s, string tool, object fields, bool write)
+    {
+        var context = (await s.Call("get_document", new { })).GetProperty("context");
+        var arguments = JsonSerializer.SerializeToNode(fields)!.AsObject();
+        arguments["document_id"] = At(context, "document_id"); arguments["expected_revision"] = At(context, "revision");
+        if (write) arguments["operation_id"] = Guid.NewGuid().ToString("D"); else arguments["bridge_instance_id"] = At(context, "bridge_instance_id");
+        var reply = await s.Call(tool, arguments);
+        Assert.True(reply.GetProperty("success").GetBoolean(), reply.GetRawText());
+        return reply.GetProperty("data");
+    }
+
+    static object Part(string name, double x, object profile) => new
+    {
+        type = "Solid3d", kind = "model_extrusion", name, distance = 10, direction = "positive", profile,
+        plane = new { origin = new[] { x, 0, 0 }, x_axis = new[] { 1, 0, 0 }, y_axis = new[] { 0, 1, 0 } }
+    };
+
+    [Fact]
+    public async Task Each_projected_kind_measures_its_primitive_on_a_paper_view_at_the_view_scale()
+    {
+        await using var s = await JobSession.StartAsync();
+        await Call(s, "manage_document", new { action = "save", path = Path.Combine(s.Data, "part.dwg") }, true);
+        // a 40 x 20 plate with a half-round end of radius 10 about (40, 10), and a cylinder of radius 5 about (100, 0)
+        var plate = At(await Call(s, "create_entities", new { entities = new[] { Part("Plate", 0, new { kind = "polycurve", vertices = new[] { new[] { 0, 0 }, new[] { 40, 0 }, new[] { 40, 20 }, new[] { 0, 20 } }, bulges = new[] { 0, 1, 0, 0 } }) } }, true), "created.0.handle");
+        var cylinder = At(await Call(s, "create_entities", new { entities = new[] { Part("Cyl", 100, new { kind = "circle", center = new[] { 0, 0 }, radius = 5 }) } }, true), "created.0.handle");
+        await Call(s, "modify_structure", new { operations = new[] { new { operation = "create_layer", name = "VIEWS" } } }, true);
+        var sheet = At((await Call(s, "get_structure", new { section = "layouts" }, false)).GetProperty("items").EnumerateArray().Single(l => At(l, "name") == "Layout1"), "ref.handle");
+        await Call(s, "manage_document", new { action = "activate_layout", layout_handle = sheet }, true);
+        foreach (var (source, prefix, origin) in new[] { (plate, "P", new[] { 100.0, 100.0 }), (cylinder, "C", new[] { 250.0, 100.0 }) })
+            await Call(s, "modify_structure", new { target_space = "paper", operations = new[] { new { operation = "create_drawing_views", layout_handle = sheet, source_handle = source, name_prefix = prefix, front_origin = origin, scale = 2.0,
+                projection_plane = new { origin = new[] { 0, 0, 0 }, x_axis = new[] { 1, 0, 0 }, y_axis = new[] { 0, 1, 0 } } } } }, true);
+        var views = (await Call(s, "get_drawing_views", new { layout_handle = sheet }, false)).GetProperty("items").EnumerateArray().ToDictionary(v => At(v, "name"), v => At(v, "ref.handle"));
+        async Task<JsonElement[]> Primitives(string view) => (await Call(s, "get_drawing_views", new { layout_handle = sheet, geometry_view_handle = view }, false)).GetProperty("selected_geometry").GetProperty("items").EnumerateArray().ToArray();
+
+        // the plate's front at 1:2 about (100, 100): its edges halved on the sheet, the end arc about (120, 105) of radius 5
+        var plateView = await Primitives(views["P Front"]);
+        Assert.Equal("[100,100,0]-[120,100,0]", At(plateView[0], "geometry.start") + "-" + At(plateView[0], "geometry.end"));
+        var arc = Array.FindIndex(plateView, p => At(p, "geometry.kind") == "circular_arc");
+        Assert.Equal(("[120,105,0]", "5"), (At(plateView[arc], "geometry.center"), At(plateView[arc], "geometry.radius")));
+        Assert.Equal(("circle", "[300,100,0]", "2.5"), (At((await Primitives(views["C Front"]))[0], "geometry.kind"), At((await Primitives(views["C Front"]))[0], "geometry.center"), At((await Primitives(views["C Front"]))[0], "geometry.radius")));
+
+        async Task<JsonElement> Dimension(string kind, string view, object index, double[] at)
+        {
+            var entity = JsonSerializer.SerializeToNode(new { type = "Dimension", kind, view_handle = view, dimline_point = at })!.AsObject();
+            foreach (var p in JsonSerializer.SerializeToNode(index)!.AsObject().ToList()) entity[p.Key] = p.Value!.DeepClone();
+            var handle = At(await Call(s, "create_entities", new { target_space = "paper", entities = new[] { entity } }, true), "created.0.handle");
+            return (await Call(s, "inspect_objects", new { handles = new[] { handle }, sections = new[] { "geometry" } }, false)).GetProperty("items")[0].GetProperty("entity").GetProperty("geometry");
+        }
+        // each dimension keeps the sheet points of its primitive, shows them at the view's denominator (dimlfac 2: 40, 10,
+        // 10 pi, 10) and stays anchored on the view's primitive
+        var aligned = await Dimension("projected_aligned", views["P Front"], new { line_index = 0 }, [110, 90]);
+        Assert.Equal(("AlignedDimension", "[100,100,0]", "[120,100,0]", "2"), (At(aligned, "dimension_kind"), At(aligned, "definition.xline1_point"), At(aligned, "definition.xline2_point"), At(aligned, "formatting.dimlfac")));
+        var radial = await Dimension("projected_radial", views["P Front"], new { arc_index = arc }, [130, 105]);
+        Assert.Equal(("[120,105,0]", "[120,100,0]", "2"), (At(radial, "definition.center"), At(radial, "definition.chord_point"), At(radial, "formatting.dimlfac")));
+        var length = await Dimension("projected_arc_length", views["P Front"], new { arc_index = arc }, [130, 105]);
+        Assert.Equal(("ArcDimension", "[120,100,0]", "[120,110,0]", "2"), (At(length, "dimension_kind"), At(length, "definition.XLine1Point"), At(length, "definition.XLine2Point"), At(length, "formatting.dimlfac")));
+        var angle = await Dimension("projected_angular", views["P Front"], new { arc_index = arc }, [130, 105]);
+        Assert.Equal(("Point3AngularDimension", "[120,105,0]", "[120,100,0]", "[120,110,0]"), (At(angle, "dimension_kind"), At(angle, "definition.center_point"), At(angle, "definition.xline1_point"), At(angle, "definition.xline2_point")));
+        var diameter = await Dimension("projected_diametric", views["C Front"], new { arc_index = 0 }, [270, 100]);
+        Assert.Equal(("[297.5,100,0]", "[302.5,100,0]", "2"), (At(diameter, "definition.chord_point"), At(diameter, "definition.far_chord_point"), At(diameter, "formatting.dimlfac")));
+        Assert.Equal(("true", (arc + 1).ToString(), "[120,110,0]"), (At(length, "sheet.native_associative"), At(length, "sheet.anchors.1.gs_marker"), At(length, "sheet.anchors.1.evaluated_point_wcs")));
+    }
+}
