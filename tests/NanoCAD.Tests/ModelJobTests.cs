@@ -104,10 +104,10 @@ public sealed class ModelJobTests
         var (s, handle, creation) = await Start();
         await using var _ = s;
         var history = (await History(s, handle)).GetProperty("items")[0];
-        Assert.Equal(["Multicad.Mc3D.PlanarSketch", "Multicad.Mc3D.SketchProfile", "Multicad.Mc3D.ExtrudeFeature"],
+        Assert.Equal(["Multicad.Mc3D.Mc3dSolid", "Multicad.Mc3D.PlanarSketch", "Multicad.Mc3D.SketchProfile", "Multicad.Mc3D.ExtrudeFeature"],
             history.GetProperty("nodes").EnumerateArray().Select(n => n.GetProperty("runtime_type").GetString()));
         Assert.Equal(creation.GetProperty("feature_id").GetString(), history.GetProperty("last_item_id").GetString());
-        Assert.Equal(10, history.GetProperty("nodes")[2].GetProperty("parameters").GetProperty("distance").GetDouble());
+        Assert.Equal(10, history.GetProperty("nodes")[3].GetProperty("parameters").GetProperty("distance").GetDouble());
 
         var topology = (await Read(s, "inspect_solid_topology", new { handle, include_native_model_edges = true })).GetProperty("data");
         Assert.Equal(6, topology.GetProperty("faces").GetArrayLength());

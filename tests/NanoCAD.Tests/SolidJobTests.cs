@@ -94,4 +94,25 @@ public sealed class SolidJobTests
         var fit = await Analyze("cylindrical_fit", [h[0], bore], [await Side(h[0]), await Side(bore)]);
         Assert.Equal(1, fit.GetProperty("minimum_radial_clearance").GetDouble(), 6);
     }
+
+    [Fact]
+    public async Task Drawn_rectangle_is_extruded_and_revolved_into_bodies_of_computed_volume()
+    {
+        await using var s = await JobSession.StartAsync();
+        await Call(s, "manage_document", new { action = "save", path = Path.Combine(s.Data, "profile.dwg") }, true); // model history needs a named drawing
+        object Line(double x0, double y0, double x1, double y1) => new { type = "Line", start = new[] { x0, y0 }, end = new[] { x1, y1 } };
+        Task<string[]> Rectangle(double x0, double y0, double x1, double y1) => Create(s, Line(x0, y0, x1, y0), Line(x1, y0, x1, y1), Line(x1, y1, x0, y1), Line(x0, y1, x0, y0));
+        async Task<string> Made(object item) => (await Call(s, "modify_entities", new { operations = new[] { item } }, true)).GetProperty("created")[0].GetProperty("handle").GetString()!;
+
+        // 20 x 10 extruded 5: 1000.
+        var plate = await Made(new { operation = "extrude_drawing_profile", handles = await Rectangle(0, 0, 20, 10), distance = 5.0, direction = "positive", name = "Plate" });
+        Assert.Equal(1000, await Volume(s, plate), 6);
+        // The rectangle x 2..10 turned about the line x = 0: a ring pi * (10^2 - 2^2) * 10 in full, a quarter of it for 90 degrees.
+        var axis = (await Create(s, Line(0, 90, 0, 120)))[0];
+        var ring = await Made(new { operation = "revolve_drawing_profile", handles = await Rectangle(2, 100, 10, 110), axis_handle = axis, name = "Ring" });
+        Assert.Equal(Math.PI * 96 * 10, await Volume(s, ring), 6);
+        axis = (await Create(s, Line(100, 90, 100, 120)))[0];
+        var quarter = await Made(new { operation = "revolve_drawing_profile", handles = await Rectangle(102, 100, 110, 110), axis_handle = axis, name = "Quarter", angle_degrees = 90.0 });
+        Assert.Equal(Math.PI * 96 * 10 / 4, await Volume(s, quarter), 6);
+    }
 }

@@ -529,6 +529,8 @@ namespace Multicad.Mc3D
     public class Mc3dSolid : HistoryItem // a part is a history item too (its critical inputs are read like a feature's)
     {
         internal readonly List<McObjectId> items = new(); internal McObjectId end; SolidBody body;
+        public Mc3dSolid() { HostSolidID = ID; } // the part is the first item of its own contents and hosts itself
+        internal override McObjectId HostFeatureOrParent => McObjectId.Null;
         public string PartName { get => Name; set => Name = value; }
         public McObjectId HostSmFlattenFeature => McObjectId.Null;
         public List<McObjectId> GetCriticalDependsOn() => new();
@@ -537,7 +539,7 @@ namespace Multicad.Mc3D
             return id.GetObject() is not (PlanarSketch or SketchProfile) || ((HistoryItem)id.GetObject()).GetAllDependent().Any(d => d.GetObject() is FeatureEntity && IsBeyondEnd(d)); }
         internal bool IsSuppressedBy(HistoryItem h) => false;
         public override McObjectId LastPartItemID => !end.IsNull && items.Contains(end) ? end : items.LastOrDefault();
-        public override List<McObjectId> GetPartContents(bool ordered = true) => items.Where(i => i.GetObject() != null).ToList();
+        public override List<McObjectId> GetPartContents(bool ordered = true) => items.Prepend(ID).Where(i => i.GetObject() != null).ToList();
         internal BodyBuilder building;
         public override SolidBody GetSolidBody() => body ?? building?.Result() ?? (body = BodyBuilder.Build(this));
         public override bool RebuildPart() { Refresh(); return body != null; }
