@@ -216,7 +216,7 @@ internal static class BlockDefinitionGeometrySchema388
                 { ["anyOf"] = new JsonArray { Text(), new JsonObject { ["type"] = "null" } } }),
             ("members", new JsonObject
                 { ["type"] = "array", ["items"] = member }),
-            ("referencing_insertions", new JsonObject
+            ("references", new JsonObject
                 { ["type"] = "array", ["items"] = Ref() }));
     }
 

@@ -159,7 +159,7 @@ public static class ReadPreparationBindings433
                 "set_dimension_text_position" => ["dimension_kind", "text_position", "display"],
                 "replace_mleader_text" => ["plain_text", "contents", "content_location", "content_type"],
                 "set_mleader_vertices" => ["lines", "content_location", "normal", "leader_editing_unavailable_reason"],
-                "set_hatch_properties" => ["pattern_name", "pattern_type", "pattern_angle", "pattern_scale",
+                "set_hatch_properties" => ["pattern_name", "pattern_type", "pattern_angle_radians", "pattern_scale",
                     "pattern_space", "pattern_double", "origin_ocs", "hatch_style", "normal", "elevation",
                     "associative", "editing_unavailable_reason"],
                 "set_hatch_boundary" => ["normal", "elevation", "boundary_complete", "loops",

@@ -143,7 +143,7 @@ internal static partial class OutputSchemas
         // keep its position in the list.
         definitions["hatch"] = Object(
             ("annotation_kind", new JsonObject { ["const"] = "Hatch" }), ("pattern_name", Text()),
-            ("pattern_type", Text()), ("pattern_angle", Number()), ("pattern_scale", Number()),
+            ("pattern_type", Text()), ("pattern_angle_radians", Number()), ("pattern_scale", Number()),
             ("pattern_double", Bool()), ("associative", Bool()), ("normal", Point(3)), ("elevation", Number()),
             ("boundary_complete", Bool()),
             ("loops", Array(Object(
@@ -157,7 +157,7 @@ internal static partial class OutputSchemas
             ("rows", Integer()), ("columns", Integer()), ("row_heights", Array(Number())),
             ("column_widths", Array(Number())),
             ("cells", Array(Object(
-                ("row", Integer()), ("column", Integer()), ("text_contents", Array(Text())),
+                ("row", Integer()), ("column", Integer()), ("fragments", Array(Text())),
                 ("text_observations", Array(Object(
                     ("content_index", Integer()), ("text_source", Text()),
                     ("text_unavailable_reason", Nullable(Text())))))))),
@@ -209,7 +209,7 @@ internal static partial class OutputSchemas
         // above with nullable versions. They must stay after that definition.
         definitions["hatch"]!["properties"]!["pattern_name"] = Nullable(Text());
         definitions["hatch"]!["properties"]!["pattern_type"] = Nullable(Text());
-        definitions["hatch"]!["properties"]!["pattern_angle"] = Nullable(Number());
+        definitions["hatch"]!["properties"]!["pattern_angle_radians"] = Nullable(Number());
         definitions["hatch"]!["properties"]!["pattern_scale"] = Nullable(Number());
         definitions["hatch"]!["properties"]!["pattern_double"] = Nullable(Bool());
         definitions["hatch"]!["properties"]!["pattern_space"] = Nullable(Number());

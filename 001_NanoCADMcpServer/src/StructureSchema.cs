@@ -157,8 +157,8 @@ internal static class StructureSchema
                 ("linetype", R("ref")), ("lineweight", I()));
             AppearancePropertySchema.ExtendRead(appearance, supportsUnresolvedColor: true);
             // oneOf requires exactly one branch to match, so the variants must stay mutually
-            // distinguishable; the two TableStyle branches differ only by table_style versus
-            // table_style_unavailable_reason, each being required in its own branch.
+            // distinguishable; the two TableStyle branches differ only by properties versus
+            // properties_error, each being required in its own branch.
             definitions["structure_record"] = O(("ref", R("ref")), ("kind", S()), ("name", S()), ("properties", new JsonObject
             {
                 ["oneOf"] = new JsonArray(
@@ -172,10 +172,10 @@ internal static class StructureSchema
                     R("block_info"),
                     JsonNode.Parse(LayoutReadSchema.Layout().GetRawText())!,
                     JsonNode.Parse(LayoutReadSchema.Viewport().GetRawText())!,
-                    O(("native_type", S()), ("is_local", B()), ("can_reference", B())),
-                    O(("native_type", new JsonObject { ["type"] = "string", ["const"] = "TableStyle" }), ("is_local", B()), ("can_reference", B()), ("is_current", B()),
-                    ("table_style", TableStyleSchema337.ReadProperties())),
-                    O(("native_type", new JsonObject { ["type"] = "string", ["const"] = "TableStyle" }), ("is_local", B()), ("can_reference", B()), ("is_current", B()), ("table_style_unavailable_reason", S())),
+                    O(("native_type", S()), ("is_local", B()), ("properties_supported", B())),
+                    O(("native_type", new JsonObject { ["type"] = "string", ["const"] = "TableStyle" }), ("is_local", B()), ("properties_supported", B()), ("is_current", B()),
+                    ("properties", TableStyleSchema337.ReadProperties())),
+                    O(("native_type", new JsonObject { ["type"] = "string", ["const"] = "TableStyle" }), ("is_local", B()), ("properties_supported", B()), ("is_current", B()), ("properties_error", S())),
                     MLeaderStyleSchema337.ReadProperties(),
                     ViewportClippingSchema.ReadWithReason(R("ref")))
             }));

@@ -831,7 +831,7 @@ internal static partial class CadBlockDefinitionGeometry388
                 }
 
                 object geometry = EditingGeometry(entity, cancel);
-                items.Add(new { entity = Ref(id), geometry, editable = reason is null, reason });
+                items.Add(new { @ref = Ref(id), geometry, eligible = reason is null, unavailable_reason = reason });
             }
 
             // The token is computed with only the eligible members selected, matching what a later
@@ -853,13 +853,13 @@ internal static partial class CadBlockDefinitionGeometry388
 
         object result = new
         {
-            entity = Ref(target),
-            name,
-            role = "parent_definition",
-            token,
-            editable = parentReason is null,
-            reason = parentReason,
-            items = items.ToArray(),
+            definition_ref = Ref(target),
+            definition_name = name,
+            coordinate_system = "parent_definition",
+            definition_token = token,
+            can_edit = parentReason is null,
+            unavailable_reason = parentReason,
+            members = items.ToArray(),
             references
         };
         // The whole read is checked against the same 237568 serialized-size limit used for spline

@@ -61,7 +61,7 @@ internal static class CadCurveStations
                     // Tangents that differ by more than the global vector tolerance make a corner;
                     // when reading from the end, incoming and outgoing swap and both are negated.
                     if (incoming is Vector3d ni && outgoing is Vector3d nf && (ni - nf).Length > Tolerance.Global.EqualVector)
-                        return new { distance, status = "corner", point = pos, incoming = Directed(reverse ? nf : ni, reverse), outgoing = Directed(reverse ? ni : nf, reverse) };
+                        return new { distance, status = "corner", point = pos, incoming_tangent = Directed(reverse ? nf : ni, reverse), outgoing_tangent = Directed(reverse ? ni : nf, reverse) };
                     routed = incoming ?? outgoing;
                 }
                 else
@@ -74,16 +74,16 @@ internal static class CadCurveStations
             }
             else routed = Unit(curve.GetFirstDerivative(parameter));
             if (routed is not Vector3d direction) return new { distance, status = "direction_unavailable", point = Point(point) };
-            return new { distance, status = "oriented", point = Point(point), direction = Directed(direction, reverse) };
+            return new { distance, status = "oriented", point = Point(point), tangent = Directed(direction, reverse) };
         }
 
         var stations = new List<object>();
         var budget = new SerializedCapacity357(237568L, check);
         // Every station counts against the serialized budget before it is added to the result.
         foreach (var distance in spec.Distances) { check(); var station = At(distance); budget.Add(station); stations.Add(station); }
-        // The linear scale field is the numeric value of the Insunits enum.
-        var units = new { linear = db.Insunits.ToString(), model_linear_scale_to_mm = (int)db.Insunits };
-        return new { operation = "curve_stations", coordinate_space = "WCS", units, source = "native_kernel", entity = new EntityRef(instance, state.Id, handle), arc_length = length, from = spec.From, convention_plane = new { origin = Triple(workplane.Origin), x_axis = Triple(workplane.XAxis), y_axis = Triple(workplane.YAxis) }, stations };
+        // The unit value is the numeric value of the Insunits enum.
+        var units = new { name = db.Insunits.ToString(), value = (int)db.Insunits };
+        return new { mode = "curve_stations", coordinate_system = "WCS", units, solver = "native_kernel", source = new EntityRef(instance, state.Id, handle), length, station_from = spec.From, workplane = new { origin = Triple(workplane.Origin), x_axis = Triple(workplane.XAxis), y_axis = Triple(workplane.YAxis) }, stations };
     }
     private static Vector3d? SegmentTangent(Polyline poly, int segment, Point3d position)
     {

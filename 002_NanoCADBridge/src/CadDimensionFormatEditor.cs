@@ -34,7 +34,7 @@ internal static class CadDimensionFormatEditor
     /// Lower deviation is reported negated from Dimtm, and Apply stores it negated back, so a round
     /// trip of Read and Apply keeps the same number: lower_deviation 0.1 is stored as Dimtm -0.1.
     /// </summary>
-    internal static object Read(Dimension d) => new { dimtxt=d.Dimtxt, dimasz=d.Dimasz, dimscale=d.Dimscale, dimdec=(int)d.Dimdec, dimadec=(int)d.Dimadec, dimdsep=d.Dimdsep.ToString(), tolerance_mode=d.Dimlim ? "limits" : d.Dimtol ? "deviation" : "none", upper_deviation=d.Dimtp, lower_deviation=-d.Dimtm, tolerance_decimal_precision=(int)d.Dimtdec, deviation_sign="native_DIMTP_signed_DIMTM_no_conversion", dimlfac=d.Dimlfac, dimlunit=d.Dimlunit, dimaunit=d.Dimaunit, dimension_style_handle=FontCoverage.DimensionStyle(d).Handle.ToString() };
+    internal static object Read(Dimension d) => new { text_height=d.Dimtxt, arrow_size=d.Dimasz, dimension_scale=d.Dimscale, linear_precision=(int)d.Dimdec, angular_precision=(int)d.Dimadec, decimal_separator=d.Dimdsep.ToString(), tolerance_mode=d.Dimlim ? "limits" : d.Dimtol ? "deviation" : "none", upper_deviation=d.Dimtp, lower_deviation=-d.Dimtm, tolerance_precision=(int)d.Dimtdec, deviation_units="native_DIMTP_signed_DIMTM_no_conversion", linear_factor=d.Dimlfac, linear_unit_format=d.Dimlunit, angular_unit_format=d.Dimaunit, text_style_handle=FontCoverage.DimensionStyle(d).Handle.ToString() };
 
     internal static void Resolve(Entity source, DimensionFormatSpec edit, Database db, Transaction tr)
     {

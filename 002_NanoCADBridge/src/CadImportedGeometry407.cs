@@ -17,9 +17,9 @@ namespace NanoCADBridge
         internal static object PointGeometry(DBPoint point)
             => new {point = Point(point.Position), normal = Vector(point.Normal), thickness = Finite(point.Thickness)};
         internal static object RayGeometry(Ray ray)
-            => new {basePoint = Point(ray.BasePoint), unitDirection = Vector(ray.UnitDir), extent = "half_infinite"};
+            => new {base_point = Point(ray.BasePoint), unit_direction = Vector(ray.UnitDir), extent = "half_infinite"};
         internal static object XlineGeometry(Xline line)
-            => new {basePoint = Point(line.BasePoint), unitDirection = Vector(line.UnitDir), extent = "infinite_both_directions"};
+            => new {base_point = Point(line.BasePoint), unit_direction = Vector(line.UnitDir), extent = "infinite_both_directions"};
         internal static object PolylineGeometry(Polyline2d polyline, Action cancel, bool includeEditing = true)
         {
             // Vertices are opened through the caller's top transaction, so this must run inside an

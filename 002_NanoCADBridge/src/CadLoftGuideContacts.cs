@@ -10,12 +10,12 @@ private sealed record SectionContacts(EntityRef section,string status,double[][]
 /// against it.
 /// </summary>
 internal static object Read(GeometryAnalysisArguments args,DocumentState state,GET.Transaction tx,GET.ObjectId model,string instance,Action cancel){GET.Database db=state.Document.Database;var budget=new SerializedCapacity357(237568L,cancel);
-var unitsName=db.Insunits.ToString();var units=new { name=unitsName, code=(int)db.Insunits };
+var unitsName=db.Insunits.ToString();var units=new { name=unitsName, value=(int)db.Insunits };
 GuideContacts one(string handle){var guide=(GET.Curve)CadLoftSource409.Resolve(handle,false,db,tx,model,cancel);if(guide is GET.Ray or GET.Xline)throw new DomainException("UNSUPPORTED_ENTITY_TYPE","Select a finite loft guide.",false,null);var gr=new EntityRef(instance,state.Id,handle);budget.Add(gr);return new(gr,ReadSections(guide,args.Read.Handles,db,tx,model,state,instance,budget,cancel));}
-if(args.GuideHandles==null){var one1=one(args.GuideHandle);return new{kind="loft_guide_contacts",coordinate_space="WCS",method="native_kernel",units,one1.guide,one1.sections,truncated=false};}
+if(args.GuideHandles==null){var one1=one(args.GuideHandle);return new{mode="loft_guide_contacts",coordinate_system="WCS",units,solver="native_kernel",one1.guide,one1.sections,overlap_evaluated=false};}
 // The fan summary is reported only when there are at least two sections and every guide meets
 // every section at exactly one point.
-var bound=args.GuideHandles.Select(one).ToArray();var fan=args.Read.Handles.Length>=2&&bound.All(row=>row.sections.All(section=>section.points.Length==1&&section.status=="points_reported"))?new {section_handles=args.Read.Handles,guide_handles=args.GuideHandles,reason=(string?)null}:null;budget.Add(fan);return new{kind="loft_guide_contacts",coordinate_space="WCS",method="native_kernel",units,guides=bound,fan,truncated=false};}
+var bound=args.GuideHandles.Select(one).ToArray();var fan=args.Read.Handles.Length>=2&&bound.All(row=>row.sections.All(section=>section.points.Length==1&&section.status=="points_reported"))?new {section_handles=args.Read.Handles,guide_handles=args.GuideHandles,path_handle=(string?)null}:null;budget.Add(fan);return new{mode="loft_guide_contacts",coordinate_system="WCS",units,solver="native_kernel",guides=bound,loft_sources=fan,overlap_evaluated=false};}
 /// <summary>
 /// Each section is resolved as a loft section and met with the guide; a section the guide does not
 /// touch is reported with no points and a reason rather than failing the read.

@@ -173,9 +173,9 @@ internal static class CadNestedAttributeEditor393
                     catch (OperationCanceledException) { throw; }
                     catch (Exception error) { unavailable = Reason(error); }
                     if (unavailable is null) eligible++;
-                    var row = new { block = Ref(member), attribute = Ref(id), tag = value.Tag,
+                    var row = new { block_ref = Ref(member), attribute_ref = Ref(id), tag = value.Tag,
                         content_type = kind, contents = CadBlockAttributeEditor.Contents(value, cancel),
-                        is_write_eligible = unavailable is null, unavailable_reason = unavailable };
+                        can_edit = unavailable is null, unavailable_reason = unavailable };
                     budget.Add(row); members.Add(row);
                 }
             }
@@ -188,9 +188,9 @@ internal static class CadNestedAttributeEditor393
         // A definition that reads cleanly but has no eligible attribute is still reported as not
         // writable.
         if (failure is null && eligible == 0) failure = "No currently eligible direct nested variable literal attributes in this definition.";
-        var row_ = new { target = Ref(target), token, scope = "parent_definition",
-            is_write_eligible = failure is null && eligible > 0, unavailable_reason = failure,
-            attributes = members.ToArray(), references };
+        var row_ = new { definition_ref = Ref(target), definition_token = token, coordinate_system = "parent_definition",
+            can_edit = failure is null && eligible > 0, unavailable_reason = failure,
+            members = members.ToArray(), referencing_insertions = references };
         // The inventory is capped at 232 KiB (237568 bytes) once serialized; the budget also
         // limits rows while they are gathered.
         SerializedCapacity357.Check(row_, maximum: 232L * 1024L, cancel);

@@ -358,7 +358,7 @@ internal sealed class CadReader
         object Finish(HandlePages<EncodedPageItem>.Page page)
         {
             // With no targeted filter, the page is returned unchanged; otherwise the same fields
-            // are copied and a semantics block is added.
+            // are copied and a match_semantics block is added.
             if (args.QueryBounds is null && args.QueryText is null && args.QueryBlock is null && args.BodyName is null) return page;
             return new
             {
@@ -368,7 +368,7 @@ internal sealed class CadReader
                 complete = page.complete,
                 next_cursor = page.next_cursor,
                 selection_revision = page.selection_revision,
-                semantics = CadTargetedRead407.Semantics(args, unavailableBounds, unavailableBodyNames)
+                match_semantics = CadTargetedRead407.Semantics(args, unavailableBounds, unavailableBodyNames)
             };
         }
         // Page filling stops once 200 ms have passed since enumeration ended, even if the page is

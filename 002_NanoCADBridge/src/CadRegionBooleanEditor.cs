@@ -310,10 +310,10 @@ internal static class CadRegionBooleanEditor
     }
 
     internal static (object? Diagnostic, string? Error) TryRead(TV.Region region, Action cancel)
-    { try { var geometry = Capture(region, cancel, new()); return (new { shape = "native_planar_region_brep", geometry.Plane, geometry.Perimeter, geometry.Topology }, null); }
+    { try { var geometry = Capture(region, cancel, new()); return (new { scope = "native_planar_region_brep", plane = geometry.Plane, perimeter = geometry.Perimeter, topology = geometry.Topology }, null); }
         catch (OperationCanceledException) { throw; } catch (DomainException error) { return (null, error.Error.code + ": " + error.Error.message); } catch (Exception error) { return (null, "Native Region Boolean geometry unavailable: " + error.GetType().Name); } }
 
-    internal static object Read(TV.Region region, Action cancel) { var state = TryRead(region, cancel); return new { area = Number(region.Area), normal = Vector(region.Normal), geometry = state.Diagnostic, geometryError = state.Error }; }
+    internal static object Read(TV.Region region, Action cancel) { var state = TryRead(region, cancel); return new { area = Number(region.Area), normal = Vector(region.Normal), boolean_geometry = state.Diagnostic, boolean_geometry_unavailable_reason = state.Error }; }
     private sealed class Budget
     {
         /// <summary>

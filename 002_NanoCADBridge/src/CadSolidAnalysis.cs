@@ -12,7 +12,7 @@ internal static class CadSolidAnalysis
         var units = new { name = state.Document.Database.Insunits.ToString(), value = (int)state.Document.Database.Insunits };
         // Interference runs on detached clones so the native check cannot alter the database
         // bodies; a false result is reported without any claim of clearance.
-        if (args.Mode == "solid_interference") { using var first = (Solid3d)bodies[0].Clone(); using var second = (Solid3d)bodies[1].Clone(); if (first.ObjectId != ObjectId.Null || second.ObjectId != ObjectId.Null) throw new DomainException("OBJECT_IDENTITY_MISMATCH", "Solid interference requires detached native shape copies.", false); Check(); var interferes = first.CheckInterference(second); Check(); return new { mode = args.Mode, coordinateSystem = "WCS", units, method = "native_solid_check_interference", first = E(bodies[0]), second = E(bodies[1]), interferes, clearanceEstablished = false, contactClassified = false, note = "This result detects solid interference. A false result does not establish positive clearance or classify tangential contact." }; }
+        if (args.Mode == "solid_interference") { using var first = (Solid3d)bodies[0].Clone(); using var second = (Solid3d)bodies[1].Clone(); if (first.ObjectId != ObjectId.Null || second.ObjectId != ObjectId.Null) throw new DomainException("OBJECT_IDENTITY_MISMATCH", "Solid interference requires detached native shape copies.", false); Check(); var interferes = first.CheckInterference(second); Check(); return new { mode = args.Mode, coordinate_system = "WCS", units, solver = "native_solid_check_interference", first = E(bodies[0]), second = E(bodies[1]), interference = interferes, distance_evaluated = false, contact_evaluated = false, warning = "This result detects solid interference. A false result does not establish positive clearance or classify tangential contact." }; }
         if (args.Mode != "solid_containment") throw new DomainException("INVALID_ARGUMENT", "Unknown solid analysis mode.", false);
         var point = args.Point!;
         var extents = bodies[0].GeometricExtents; bool? insideBounds = null; string? nativeLabel = null;
@@ -20,7 +20,7 @@ internal static class CadSolidAnalysis
         // any other point goes to the B-rep classifier.
         var containment = NanoCAD.Contracts.PointContainment.OutsideNativeBounds(point, [extents.MinPoint.X, extents.MinPoint.Y, extents.MinPoint.Z], [extents.MaxPoint.X, extents.MaxPoint.Y, extents.MaxPoint.Z]) ? ("outside", "conservative_native_bounds_exclusion") : NativeContainment();
         // nativeLabel and insideBounds stay null when the bounds exclusion decided the result.
-        return new { mode = args.Mode, coordinateSystem = "WCS", units, method = "native_bounds_and_body_brep", body = E(bodies[0]), point, classification = containment.Item1, basis = containment.Item2, nativeLabel, insideBounds, authority = "native_kernel_with_conservative_bounds_exclusion" };
+        return new { mode = args.Mode, coordinate_system = "WCS", units, solver = "native_bounds_and_body_brep", body = E(bodies[0]), point, classification = containment.Item1, method = containment.Item2, native_classification = nativeLabel, container_available = insideBounds, tolerance_policy = "native_kernel_with_conservative_bounds_exclusion" };
         void Check() => cancellation.ThrowIfCancellationRequested();
         EntityRef E(Solid3d body) => new(instance, state.Id, Validation.NormalizeHandle(body.Handle.ToString()));
         ValueTuple<string, string> NativeContainment()

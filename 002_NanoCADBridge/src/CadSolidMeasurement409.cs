@@ -126,7 +126,7 @@ internal static class CadSolidMeasurement409
             mode = "cylindrical_fit",
             space = "WCS",
             basis = "native_trimmed_cylindrical_faces",
-            unit = units,
+            units,
             shaft = BandData(faces[0], shaft, shaftLow, shaftHigh),
             bore = BandData(faces[1], bore, boreLow, boreEnd),
             axial_overlap = fit.axial_overlap,
@@ -510,16 +510,16 @@ internal static class CadSolidMeasurement409
     {
         object Accuracy() => new
         {
-            point_coincidence = Tolerance.Global.EqualPoint,
-            vector_parallel = Tolerance.Global.EqualVector,
-            planar_coordinate_eps = 1e-7,
-            basis = "native finite-edge closest pairs and trimmed-face containment; double-precision planar projections; no tessellation or certified error bound"
+            point_tolerance = Tolerance.Global.EqualPoint,
+            vector_tolerance = Tolerance.Global.EqualVector,
+            finite_edge_verification_tolerance = 1e-7,
+            policy = "native finite-edge closest pairs and trimmed-face containment; double-precision planar projections; no tessellation or certified error bound"
         };
         void Check() => cancellation.ThrowIfCancellationRequested();
         EntityRef Reference(Solid3d body) => new(instance, state.Id,
             Validation.NormalizeHandle(body.Handle.ToString()));
         object Face(PlanarFace face, Boundary owner) =>
-            new { body = Reference(owner.Body), native_id = face.Id };
+            new { body_ref = Reference(owner.Body), native_id = face.Id };
         var measurement = args.SolidMeasurement
             ?? throw new DomainException("INVALID_ARGUMENT", "Solid measurement data is missing.");
         // Deterministic order: the evidence/request order is also the reference order.
@@ -555,8 +555,8 @@ internal static class CadSolidMeasurement409
         {
             // The unit is the drawing's Insunits. Coordinates are reported as stored, with no
             // conversion.
-            var unit = new { @value = state.Document.Database.Insunits.ToString(),
-                database_units = (int)state.Document.Database.Insunits };
+            var unit = new { name = state.Document.Database.Insunits.ToString(),
+                value = (int)state.Document.Database.Insunits };
             if (measurement.Mode == "cylindrical_fit")
                 return ReadCylindricalFit(
                     measurement.Faces, bodies, Reference, unit, Check);
@@ -586,16 +586,16 @@ internal static class CadSolidMeasurement409
                 Check();
                 return new
                 {
-                    mode = measurement.Mode, space = "WCS", unit,
-                    basis = "native_planar_topology_material_chord",
-                    first = Face(first, boundary), second = Face(second, boundary),
-                    start = Point(start), end = Point(end),
-                    distance = Number(start.DistanceTo(end)),
+                    mode = measurement.Mode, coordinate_system = "WCS", units = unit,
+                    solver = "native_planar_topology_material_chord",
+                    first_face = Face(first, boundary), second_face = Face(second, boundary),
+                    first_point = Point(start), second_point = Point(end),
+                    thickness = Number(start.DistanceTo(end)),
                     direction = Point((end - start).GetNormal()),
-                    inside_first = true, inside_second = false,
+                    material_chord_verified = true, global_minimum_evaluated = false,
                     accuracy = Accuracy(),
-                    scope = "one local normal material chord between selected opposed parallel planar faces of a complete straight-edged planar body",
-                    note = "This is the thickness at the requested first-face interior point. It is not a minimum thickness map, rolling-ball thickness or a curved-wall measurement."
+                    result_scope = "one local normal material chord between selected opposed parallel planar faces of a complete straight-edged planar body",
+                    warning = "This is the thickness at the requested first-face interior point. It is not a minimum thickness map, rolling-ball thickness or a curved-wall measurement."
                 };
             }
             Witness? witness = null;
@@ -653,18 +653,18 @@ internal static class CadSolidMeasurement409
             }
             return new
             {
-                mode = measurement.Mode, space = "WCS", unit,
-                basis = "native_finite_edges_and_trimmed_planar_faces",
-                first = Face(witness.First, a),
-                second = Face(witness.Second, b),
-                closest_point_first = Point(witness.A), closest_point_second = Point(witness.B),
-                distance = witness.Distance, method = witness.Method,
-                boundary_edge_first = witness.FirstEdge, boundary_edge_second = witness.SecondEdge,
-                interferes, penetration_depth = depth, accuracy = Accuracy(),
-                scope = measurement.Mode == "solid_distance"
+                mode = measurement.Mode, coordinate_system = "WCS", units = unit,
+                solver = "native_finite_edges_and_trimmed_planar_faces",
+                first_face = Face(witness.First, a),
+                second_face = Face(witness.Second, b),
+                first_point = Point(witness.A), second_point = Point(witness.B),
+                distance = witness.Distance, witness_method = witness.Method,
+                first_edge_native_id = witness.FirstEdge, second_edge_native_id = witness.SecondEdge,
+                solid_interference = interferes, material_clearance = depth, accuracy = Accuracy(),
+                result_scope = measurement.Mode == "solid_distance"
                     ? "minimum Euclidean distance between complete planar straight-edged body boundaries"
                     : "minimum Euclidean distance between the two bounded trimmed planar straight-edged faces",
-                note = measurement.Mode == "solid_distance"
+                warning = measurement.Mode == "solid_distance"
                     ? "Distance witnesses lie on body boundaries. Interfering "
                         + "material has zero clearance even if one boundary "
                         + "encloses the other and boundary distance is positive. "
@@ -750,7 +750,7 @@ internal static class CadSolidMeasurement409
             {
                 mode = request.Mode,
                 space = "WCS",
-                unit = units,
+                units,
                 basis = "native_analytic_supporting_surfaces",
                 axis = axisData
             };
@@ -773,7 +773,7 @@ internal static class CadSolidMeasurement409
             {
                 mode = request.Mode,
                 space = "WCS",
-                unit = units,
+                units,
                 basis = "native_analytic_supporting_surfaces",
                 first_axis = axisData,
                 second_axis = CylinderData(selection[1], other),
@@ -795,7 +795,7 @@ internal static class CadSolidMeasurement409
         {
             mode = request.Mode,
             space = "WCS",
-            unit = units,
+            units,
             basis = "native_analytic_supporting_surfaces",
             axis = axisData,
             plane = new

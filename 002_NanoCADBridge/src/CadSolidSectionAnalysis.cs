@@ -20,9 +20,9 @@ internal static class CadSolidSectionAnalysis
     private static object Unavailable(Point2[] endpoints, string reason) => new
     {
         status = "unavailable",
-        endpoints = endpoints.Select(p => new[] { p.X, p.Y }).ToArray(),
-        reason,
-        details = (object?)null
+        local_endpoints = endpoints.Select(p => new[] { p.X, p.Y }).ToArray(),
+        unavailable_reason = reason,
+        intervals = (object?)null
     };
 
     /// <summary>
@@ -129,9 +129,9 @@ internal static class CadSolidSectionAnalysis
             return new
             {
                 status = "unsupported_boundary",
-                reason = $"Segment intersection is unverified for {unsupported.GetType().Name}",
-                endpoints = new object[] { At(0), At(length) },
-                details = (object?)null
+                unavailable_reason = $"Segment intersection is unverified for {unsupported.GetType().Name}",
+                segment = new object[] { At(0), At(length) },
+                intervals = (object?)null
             };
         }
 
@@ -265,11 +265,11 @@ internal static class CadSolidSectionAnalysis
             return new
             {
                 status = complete ? "complete" : "partial",
-                endpoints = new object[] { At(0), At(length) },
+                segment = new object[] { At(0), At(length) },
                 length,
-                contacts = contacts.Select(RelationAt).ToArray(),
-                parallel_spans = spans,
-                tolerance
+                boundary_contacts = contacts.Select(RelationAt).ToArray(),
+                intervals = spans,
+                point_tolerance = tolerance
             };
         }
         finally
@@ -282,9 +282,9 @@ internal static class CadSolidSectionAnalysis
             var point = from + (axis * t);
             return new
             {
-                parameter = t,
+                distance = t,
                 local = section.Local(point),
-                point = P(point)
+                wcs = P(point)
             };
         }
 
@@ -339,10 +339,10 @@ internal static class CadSolidSectionAnalysis
             var point = from + (axis * t);
             return new
             {
-                parameter = t,
+                distance = t,
                 local = section.Local(point),
-                point = P(point),
-                relation = kind
+                wcs = P(point),
+                kind
             };
         }
     }

@@ -235,25 +235,25 @@ internal static class CadTargetedRead407
         {
             selector = "and",
             read_space = args.ReadSpace,
-            bounds = args.QueryBounds is null
+            spatial = args.QueryBounds is null
                 ? null
                 : new
                 {
                     coordinate_system = args.QueryBounds.Min.Length == 3
                         ? "WCS_XYZ"
                         : "WCS_XY",
-                    containment = $"candidate_envelope_{args.QueryBounds.Mode}",
-                    edge_contact_matches = false,
-                    non_finite_extents = "excluded",
-                    unavailable_extents = unavailableBounds,
-                    extents_source = "reported_native_extents",
-                    sparse_block_array_bounds =
+                    predicate = $"candidate_envelope_{args.QueryBounds.Mode}",
+                    exact_geometry_intersection = false,
+                    unavailable_bounds_policy = "excluded",
+                    unavailable_bounds_count_on_page = unavailableBounds,
+                    ordinary_bounds_kind = "reported_native_extents",
+                    bounds_kind =
                         "entity_specific_candidate_envelope",
-                    sparse_block_array_method =
+                    minsert_bounds_kind =
                         "conservative_minsert_spacing_envelope",
-                    sparse_block_array_translation =
+                    minsert_bounds_scope =
                         "reported_native_extents_expanded_by_absolute_grid_travel_and_maximum_of_owner_or_definition_space_scale",
-                    conservative_note =
+                    minsert_within_semantics =
                         "sufficient_conservative_envelope_containment_may_exclude_other_geometrically_inside_arrays"
                 },
             text = args.QueryText is null
@@ -272,9 +272,9 @@ internal static class CadTargetedRead407
                 ? null
                 : new
                 {
-                    fields = "top_level_model_solid_part_name_history_name_or_group_description",
+                    scope = "top_level_model_solid_part_name_history_name_or_group_description",
                     match = "ordinal_ignore_case_equals",
-                    unavailable_property_values = unavailableBodyNames
+                    page_solids_excluded_unavailable_name = unavailableBodyNames
                 },
             block = args.QueryBlock is null
                 ? null

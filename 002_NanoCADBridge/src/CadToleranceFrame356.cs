@@ -32,11 +32,11 @@ internal static class CadToleranceFrame356
    static double[] P(CadPoint3d p)=>new[]{N(p.X),N(p.Y),N(p.Z)};
     static double[] V(CadVector3d v)=>new[]{N(v.X),N(v.Y),N(v.Z)};
     static bool Equal(JsonElement a,JsonElement b)=>ModelParameterSnapshot.Equivalent(a,b);
-    static object Color(CadColor c)=>new{method=c.ColorMethod.ToString(),index=c.ColorIndex,r=c.Red,g=c.Green,b=c.Blue,full=c.HasColorName,name=c.ColorName,book=c.BookName};
+    static object Color(CadColor c)=>new{method=c.ColorMethod.ToString(),ColorIndex=c.ColorIndex,Red=c.Red,Green=c.Green,Blue=c.Blue,HasColorName=c.HasColorName,ColorName=c.ColorName,BookName=c.BookName};
     static JsonElement Geometry(CadFeatureControlFrame f,Action cancel){cancel();
         using CadColor a=f.Dimclrd,b=f.Dimclrt;var result=Wire.Element(new{codes=f.Text,position=P(f.Location),normal=V(f.Normal),direction=V(f.Direction),
             dimension_style_handle=Id(f.DimensionStyle),text_style_handle=Id(f.TextStyleId),text_height=N(f.Dimtxt),dimension_scale=N(f.Dimscale),
-            text_gap=N(f.Dimgap),dimension_opposite_color=Color(a),text_color=Color(b)});
+            text_gap=N(f.Dimgap),border_color=Color(a),text_color=Color(b)});
         // Each captured element is charged to a budget, which can stop capture of oversized data.
         new ModelInventoryBudget(cancel).Add(result);return result; }
     static JsonElement Metadata(CadFeatureControlFrame f,CadTransaction tr,Action cancel){cancel();

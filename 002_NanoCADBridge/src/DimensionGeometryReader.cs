@@ -78,14 +78,14 @@ internal static class DimensionGeometryReader
             dimension_text_mode = NanoCAD.Contracts.DimensionTextContent.DisplayMode(text, dimension.HasFields),
             text_position = Point(dimension.TextPosition),
             text_rotation = Number(dimension.TextRotation),
-            formatting = format,
-            formatting_unavailable_reason = formatReason,
+            format,
+            format_unavailable_reason = formatReason,
             display,
             display_unavailable_reason = displayReason,
             association,
-            sheet,
-            extended_geometry = CadExtendedDimensions356.Details(dimension),
-            native = new { requested_type = nativeType, opened_type = dimension.GetType().FullName, borrowed_from_page = binding.IsBorrowed, source = binding.IsBorrowed ? "exact_native_RX_descriptor_binding; borrowed_wrapper_does_not_own_database_entity" : "ordinary_exact_managed_dimension_adapter; no_pointer_binding" }
+            view_association = sheet,
+            native_details = CadExtendedDimensions356.Details(dimension),
+            native_binding = new { definition_runtime_type = nativeType, opened_runtime_type = dimension.GetType().FullName, borrowed_wrapper = binding.IsBorrowed, scope = binding.IsBorrowed ? "exact_native_RX_descriptor_binding; borrowed_wrapper_does_not_own_database_entity" : "ordinary_exact_managed_dimension_adapter; no_pointer_binding" }
         };
         // This final cancellation check means a result built after cancellation is not returned.
         cancellation.ThrowIfCancellationRequested();

@@ -90,7 +90,7 @@ internal static class EntityAdapter
             Line line => new { start_point = Point(line.StartPoint), end_point = Point(line.EndPoint), normal = Vector(line.Normal), thickness = Number(line.Thickness) },
             Circle circle => new { center = Point(circle.Center), radius = Number(circle.Radius), normal = Vector(circle.Normal), thickness = Number(circle.Thickness) },
             Ellipse ellipse => CadEllipseReader.Read(ellipse, cancellationToken.ThrowIfCancellationRequested),
-            Helix helix => new { center = Point(helix.GetAxisPoint()), axis = Vector(helix.AxisVector), start_point = Point(helix.StartPoint), base_radius = Number(helix.BaseRadius), top_radius = Number(helix.TopRadius), height = Number(helix.Height), turns = Number(helix.Turns), clockwise = !helix.Twist },
+            Helix helix => new { axis_origin = Point(helix.GetAxisPoint()), axis_direction = Vector(helix.AxisVector), start_point = Point(helix.StartPoint), base_radius = Number(helix.BaseRadius), top_radius = Number(helix.TopRadius), height = Number(helix.Height), turns = Number(helix.Turns), right_handed = helix.Twist },
             Region region => CadRegionBooleanEditor.Read(region, cancellationToken.ThrowIfCancellationRequested),
             Spline spline => CadSplineReader.ReadReported(spline, cancellationToken.ThrowIfCancellationRequested),
             Arc arc => new { center = Point(arc.Center), radius = Number(arc.Radius), normal = Vector(arc.Normal), start_point = Point(arc.StartPoint), end_point = Point(arc.EndPoint), start_angle = Number(arc.StartAngle), end_angle = Number(arc.EndAngle), total_angle = Number(arc.TotalAngle), thickness = Number(arc.Thickness) },

@@ -25,7 +25,7 @@ internal static class HatchLoopGeometry
             foreach (BulgeVertex vertex in loop.Polyline)
             {
                 cancel.ThrowIfCancellationRequested();
-                vertices.Add(new { point = P(vertex.Vertex), bulge = N(vertex.Bulge) });
+                vertices.Add(new { point_ocs = P(vertex.Vertex), bulge = N(vertex.Bulge) });
             }
             return new("polyline", vertices.ToArray(), [], vertices.Count > 0);
         }

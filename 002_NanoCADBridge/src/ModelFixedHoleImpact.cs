@@ -138,7 +138,7 @@ internal sealed class ModelFixedHoleImpact
                 : "complete";
         return new
         {
-            status,
+            coverage = status,
             holes = Supports.Select(s => new
             {
                 s.hole_feature_id,
@@ -149,7 +149,7 @@ internal sealed class ModelFixedHoleImpact
                 s.center,
                 s.support_normal_wcs,
                 s.position_unavailable_reason,
-                SupportRelation = direct.Contains(s.hole_feature_id)
+                parameter_path = direct.Contains(s.hole_feature_id)
                     ? "direct_consumer"
                     : reached?.Contains(s.hole_feature_id) == true
                         ? "downstream"
@@ -157,7 +157,7 @@ internal sealed class ModelFixedHoleImpact
                             ? "no_observed_path"
                             : "unknown"
             }),
-            unclassified
+            unclassified_features = unclassified
         };
     }
     private void Syn(McObjectId id, string reason, ref ModelInventoryBudget budget)

@@ -57,9 +57,9 @@ internal sealed class ModelVariableImpact
             // A null list means the native read failed. A null child or one outside the body's
             // inventory marks the edge incomplete and is never followed.
             if (links.Variables == null || links.Variables.Any(child => child.IsNull || !known.Contains(child)))
-                incompleteEdges.Add(new { variable = id.ToString(), side = "downstream_variables" });
+                incompleteEdges.Add(new { variable_id = id.ToString(), inventory = "downstream_variables" });
             if (links.Objects == null || links.Objects.Any(child => child.IsNull))
-                incompleteEdges.Add(new { variable = id.ToString(), side = "downstream_objects" });
+                incompleteEdges.Add(new { variable_id = id.ToString(), inventory = "downstream_objects" });
             foreach (var child in links.Variables ?? new())
             {
                 cancel();
@@ -103,13 +103,13 @@ internal sealed class ModelVariableImpact
         Result = new
         {
             variable_id = variableId,
-            body_id = body.ID.ToString(),
-            downstream_variables = externalVariables,
-            downstream_operations = downstreamIds,
-            downstream_objects = externalObjects,
-            incomplete_edges = incompleteEdges,
-            unavailable_reason = status,
-            fixed_holes = fixedHoles.Describe(externalVariables, downstreamIds, status == null && incompleteEdges.Count == 0)
+            part_mc_id = body.ID.ToString(),
+            variable_consumer_feature_ids = externalVariables,
+            downstream_history_ids = downstreamIds,
+            other_consumer_ids = externalObjects,
+            unavailable_inventories = incompleteEdges,
+            history_unavailable_reason = status,
+            fixed_hole_supports = fixedHoles.Describe(externalVariables, downstreamIds, status == null && incompleteEdges.Count == 0)
         };
     }
 

@@ -9,7 +9,7 @@ public sealed record LayoutChanges(int TabOrder);
 /// <summary>Set a paper layout's tab position; AutoCAD has no layout-description API.</summary>
 public sealed record SetLayoutPropertiesEdit(string Handle, string ExpectedName, LayoutChanges Properties) : StructureEdit("set_layout_properties");
 /// <summary>Lightweight layout identity, live layout relationship, and non-destructive recovery hint.</summary>
-public sealed record StructureDependency(string target_kind, string state, EntityRef @ref, string label, string reason);
+public sealed record StructureDependency(string target_kind, string state, EntityRef? @ref, string? label, string? reason);
 /// <summary>Layout edit boundary validation.</summary>
 public static class LayoutEditValidation
 {

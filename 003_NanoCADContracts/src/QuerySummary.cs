@@ -41,7 +41,7 @@ public sealed class QuerySummary {
         var byType = _types.Select(count => new { type = count.Key, count = count.Value }).ToArray();
         var byLayer = _layers.Select(count => new { layer = count.Key, count = count.Value }).ToArray();
         var bounds = _bounds is { } envelope
-            ? new { min=new[] { envelope.MinX, envelope.MinY, envelope.MinZ },max=new[] { envelope.MaxX, envelope.MaxY, envelope.MaxZ },units="WCS",method="combined_candidate_envelope" }
+            ? new { min=new[] { envelope.MinX, envelope.MinY, envelope.MinZ },max=new[] { envelope.MaxX, envelope.MaxY, envelope.MaxZ },coordinate_system="WCS",kind="combined_candidate_envelope" }
             : null;
         var unavailable = _unavailable;
         var spatiallyExcluded = _spatiallyExcluded;

@@ -121,7 +121,7 @@ public class ConstraintJobTests
         var h = await Create(s,
             new { type = "Helix", layer = "0", axis_origin = new[] { 0.0, 0, 0 }, axis_direction = new[] { 0.0, 0, 1 }, radial_direction = new[] { 1.0, 0, 0 }, base_radius = 10.0, top_radius = 10.0, height = 30.0, turns = 3.0, right_handed = true },
             new { type = "Polyline3d", vertices = new[] { new[] { 50.0, 0, 0 }, new[] { 50.0, 0, 30 } } }, new { type = "Circle", center = P(50, 0), radius = 2.0 });
-        Assert.Equal("false", At(await Geometry(s, h[0]), "clockwise"));
+        Assert.Equal("true", At(await Geometry(s, h[0]), "right_handed"));
         var solid = (await Create(s, new { type = "Solid3d", kind = "sweep", layer = "0", profile_handle = h[2], path_handle = h[1], base_point = new[] { 50.0, 0, 0 }, align = true, bank = false, twist_angle = 0.0, scale_factor = 1.0 }))[0];
         Assert.Equal(Math.PI * 120, (await Geometry(s, solid)).GetProperty("volume").GetDouble(), 6);
     }

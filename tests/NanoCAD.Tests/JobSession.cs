@@ -36,7 +36,10 @@ sealed class JobSession : IAsyncDisposable
         return candidates.FirstOrDefault(File.Exists) ?? throw new FileNotFoundException(file + " is not built: " + string.Join(", ", candidates));
     }
 
-    public static async Task<JobSession> StartAsync(params string[] hostArguments)
+    public static Task<JobSession> StartAsync(params string[] hostArguments) => StartAsync(null, hostArguments);
+
+    // responseMode sets NANOCAD_MCP_RESPONSE_MODE for the server (null: unset, compact mode).
+    public static async Task<JobSession> StartAsync(string? responseMode, string[] hostArguments)
     {
         var data = Directory.CreateTempSubdirectory("nanocad-job-").FullName;
         var start = new ProcessStartInfo(Output("nCad", "stubs/nanocad/nCad", "nCad.exe"))
@@ -53,7 +56,7 @@ sealed class JobSession : IAsyncDisposable
         var transport = new StdioClientTransport(new StdioClientTransportOptions
         {
             Name = "nanocad", Command = "dotnet", Arguments = [typeof(ToolCatalog).Assembly.Location],
-            EnvironmentVariables = new Dictionary<string, string?> { ["XDG_DATA_HOME"] = data }
+            EnvironmentVariables = new Dictionary<string, string?> { ["XDG_DATA_HOME"] = data, ["NANOCAD_MCP_RESPONSE_MODE"] = responseMode }
         });
         session.Client = await McpClient.CreateAsync(transport);
         return session;
