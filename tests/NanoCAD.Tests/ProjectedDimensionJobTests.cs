@@ -64,15 +64,15 @@ public class ProjectedDimensionJobTests
         // each dimension keeps the sheet points of its primitive, shows them at the view's denominator (dimlfac 2: 40, 10,
         // 10 pi, 10) and stays anchored on the view's primitive
         var aligned = await Dimension("projected_aligned", views["P Front"], new { line_index = 0 }, [110, 90]);
-        Assert.Equal(("AlignedDimension", "[100,100,0]", "[120,100,0]", "2"), (At(aligned, "dimension_kind"), At(aligned, "definition.xline1_point"), At(aligned, "definition.xline2_point"), At(aligned, "formatting.dimlfac")));
+        Assert.Equal(("AlignedDimension", "[100,100,0]", "[120,100,0]", "2"), (At(aligned, "dimension_kind"), At(aligned, "definition.xline1_point"), At(aligned, "definition.xline2_point"), At(aligned, "format.linear_factor")));
         var radial = await Dimension("projected_radial", views["P Front"], new { arc_index = arc }, [130, 105]);
-        Assert.Equal(("[120,105,0]", "[120,100,0]", "2"), (At(radial, "definition.center"), At(radial, "definition.chord_point"), At(radial, "formatting.dimlfac")));
+        Assert.Equal(("[120,105,0]", "[120,100,0]", "2"), (At(radial, "definition.center"), At(radial, "definition.chord_point"), At(radial, "format.linear_factor")));
         var length = await Dimension("projected_arc_length", views["P Front"], new { arc_index = arc }, [130, 105]);
-        Assert.Equal(("ArcDimension", "[120,100,0]", "[120,110,0]", "2"), (At(length, "dimension_kind"), At(length, "definition.XLine1Point"), At(length, "definition.XLine2Point"), At(length, "formatting.dimlfac")));
+        Assert.Equal(("ArcDimension", "[120,100,0]", "[120,110,0]", "2"), (At(length, "dimension_kind"), At(length, "definition.XLine1Point"), At(length, "definition.XLine2Point"), At(length, "format.linear_factor")));
         var angle = await Dimension("projected_angular", views["P Front"], new { arc_index = arc }, [130, 105]);
         Assert.Equal(("Point3AngularDimension", "[120,105,0]", "[120,100,0]", "[120,110,0]"), (At(angle, "dimension_kind"), At(angle, "definition.center_point"), At(angle, "definition.xline1_point"), At(angle, "definition.xline2_point")));
         var diameter = await Dimension("projected_diametric", views["C Front"], new { arc_index = 0 }, [270, 100]);
-        Assert.Equal(("[297.5,100,0]", "[302.5,100,0]", "2"), (At(diameter, "definition.chord_point"), At(diameter, "definition.far_chord_point"), At(diameter, "formatting.dimlfac")));
-        Assert.Equal(("true", (arc + 1).ToString(), "[120,110,0]"), (At(length, "sheet.native_associative"), At(length, "sheet.anchors.1.gs_marker"), At(length, "sheet.anchors.1.evaluated_point_wcs")));
+        Assert.Equal(("[297.5,100,0]", "[302.5,100,0]", "2"), (At(diameter, "definition.chord_point"), At(diameter, "definition.far_chord_point"), At(diameter, "format.linear_factor")));
+        Assert.Equal(("true", (arc + 1).ToString(), "[120,110,0]"), (At(length, "view_association.native_associative"), At(length, "view_association.anchors.1.gs_marker"), At(length, "view_association.anchors.1.evaluated_point_wcs")));
     }
 }
