@@ -189,6 +189,13 @@ public sealed class ModelFeatureJobTests
         await Edit(s, new { operation = "add_model_loft_from_profiles", handles = new[] { lofted }, expected_last_item_id = await Last(s, lofted), part_operation = "cut", name = "Cone",
             profiles = new[] { low, high }.Select(p => new { profile_id = p.GetProperty("profile_id").GetString(), expected_sketch_id = p.GetProperty("sketch_id").GetString(), expected_profile_token = p.GetProperty("profile_token").GetString() }) });
 
+        var drawn = await Drawn(s, Circle(Top, 8, 10, 2));
+        var added = (await Edit(s, new { operation = "create_model_sketch", handles = new[] { lofted }, expected_last_item_id = await Last(s, lofted), name = "S2", plane = Top, source_handles = drawn }))
+            .GetProperty("model_sketch_lifecycle")[0];
+        var members = (await Read(s, "inspect_model_history", new { handles = new[] { lofted }, sketch_ids = new[] { added.GetProperty("sketch_id").GetString() } }))
+            .GetProperty("document_sketches")[0].GetProperty("native_inputs").GetProperty("members");
+        Assert.Equal([8.0, 10, 10], members.EnumerateArray().Single().GetProperty("geometry").GetProperty("center").EnumerateArray().Select(v => v.GetDouble()));
+
         var sketch = creation.GetProperty("sketch_id").GetString();
         await Edit(s, new { operation = "set_model_sketch_support", handles = new[] { handle }, expected_last_item_id = await Last(s, handle), feature_id = sketch, definition = new { reference_plane = "XY", offset = 2 } });
         var presentation = (await Read(s, "inspect_sketch_constraints", new { handle, sketch_id = sketch })).GetProperty("presentation");
