@@ -204,10 +204,10 @@ internal static class CadTableValueEditor336
                 var name=cell.format.cell_style;
                 // A cell style name that is inherited but missing from the new TableStyle is
                 // rejected before any write, so assignment never leaves a cell without a
-                // resolvable style.
-                CadTableEditingReader.Need(tableStyle.CellStyles.Contains(name),
+                // resolvable style. An empty name falls back to the cell's row type.
+                CadTableEditingReader.Need(name.Length==0 || tableStyle.CellStyles.Contains(name),
                     "The selected TableStyle lacks an inherited native cell-style name used by this table; choose a compatible style.","STYLE_UNAVAILABLE");
-                var after=tableStyle.TextStyle(name);
+                var after=name.Length==0 ? tableStyle.TextStyle(table.RowType(cell.row)) : tableStyle.TextStyle(name);
                 if(after.IsNull || after.Handle.ToString()!=cell.format.text_style_handle)
                     Coverage(table,cell,after,tr,cancel,warnings);
             }
