@@ -149,7 +149,7 @@ public class TableJobTests
     }
 
     // modify_structure set_table_style_properties on the style a table uses: the table's cells without their own format take the
-    // new row height and the new margin, a cell with its own height keeps it, and get_structure reads the style back
+    // new row height, alignment and margin (other rows keep theirs), a cell with its own height keeps it, and get_structure reads the style back
     [Fact]
     public async Task Table_style_edit_reaches_the_table_that_uses_it_and_an_explicit_cell_height_stays()
     {
@@ -159,12 +159,13 @@ public class TableJobTests
         async Task<JsonElement> Standard() => (await s.Call("get_structure", new { document_id = At(await Context(s), "document_id"), section = "table_styles" })).GetProperty("data").GetProperty("items")[0];
         var style = await Standard();
         var edit = await Write(s, "modify_structure", "operations", new { operation = "set_table_style_properties", handle = At(style, "ref.handle"), expected_name = "Standard",
-            table_style_token = At(style, "properties.properties.editing.table_style_token"), properties = new { vertical_margin = 0.2, rows = new[] { new { row_type = "DataRow", text_height = 0.3 } } } });
+            table_style_token = At(style, "properties.properties.editing.table_style_token"), properties = new { vertical_margin = 0.2, rows = new[] { new { row_type = "DataRow", text_height = 0.3, alignment = "MiddleRight" } } } });
         Assert.Equal(("ok", "1"), (Outcome(edit), At(edit, "data.table_style_changes.0.affected_table_count")));
         style = await Standard();
         Assert.Equal(("DataRow", "0.3", "0.2"), (At(style, "properties.properties.rows.2.row_type"), At(style, "properties.properties.rows.2.text_height"), At(style, "properties.properties.vertical_margin")));
         var g = await Read(s, h);
         Assert.Equal(("0.3", "0.5", "0.25"), (At(Cell(g, 2, 1), "format.text_height"), At(Cell(g, 2, 0), "format.text_height"), At(Cell(g, 0, 0), "format.text_height")));
         Assert.Equal("[0.2,0.06,0.2,0.06]", At(Appearance(g, Cell(g, 2, 1)), "margins"));
+        Assert.Equal(("MiddleRight", "TopCenter"), (At(Cell(g, 2, 1), "format.alignment"), At(Cell(g, 1, 1), "format.alignment")));
     }
 }

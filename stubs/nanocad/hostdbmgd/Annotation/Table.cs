@@ -59,13 +59,13 @@ namespace Teigha.DatabaseServices
     internal class CellGrid { public Color Color; public LineWeight Weight = LineWeight.ByBlock; public ObjectId Linetype; public Visibility Visible = Visibility.Visible; public GridLineStyle Style = GridLineStyle.Single; public double Spacing = 0.045; public CellProperties Overrides; }
     internal class CellData
     {
-        public readonly List<CellContent> Contents = new(); public string Style; public CellAlignment? Alignment; public Color Background, ContentColor; public bool? BackgroundNone;
+        public readonly List<CellContent> Contents = new(); public string Style; public RowType? Role; public CellAlignment? Alignment; public Color Background, ContentColor; public bool? BackgroundNone;
         public ObjectId TextStyle; public double? TextHeight; public string Format = ""; public DataTypeParameter? Type; public CellContentLayout Layout = CellContentLayout.Flow;
         public readonly Dictionary<CellMargins, double> Margins = new(); public readonly Dictionary<GridLineType, CellGrid> Grids = new(); public CellStates State; public CellRange Merge;
         public CellProperties Overrides;
         public CellData Copy()
         {
-            var c = new CellData { Style = Style, Alignment = Alignment, Background = Background, ContentColor = ContentColor, BackgroundNone = BackgroundNone, TextStyle = TextStyle, TextHeight = TextHeight, Format = Format, Type = Type, Layout = Layout, State = State, Overrides = Overrides };
+            var c = new CellData { Style = Style, Role = Role, Alignment = Alignment, Background = Background, ContentColor = ContentColor, BackgroundNone = BackgroundNone, TextStyle = TextStyle, TextHeight = TextHeight, Format = Format, Type = Type, Layout = Layout, State = State, Overrides = Overrides };
             c.Contents.AddRange(Contents.Select(x => x.Copy())); foreach (var kv in Margins) c.Margins[kv.Key] = kv.Value; foreach (var kv in Grids) c.Grids[kv.Key] = (CellGrid)kv.Value.MemberwiseCloneGrid(); return c;
         }
     }
@@ -192,7 +192,7 @@ namespace Teigha.DatabaseServices
         public void InsertColumns(int index, double width, int count)
         {
             FreezeStyles();
-            for (int k = 0; k < count; k++) { cols.items.Insert(index, new Column { Width = width }); foreach (var row in cells) row.Insert(index, new CellData { Style = row.Count > 1 ? row[index == 0 ? 1 : 0].Style : null }); }
+            for (int k = 0; k < count; k++) { cols.items.Insert(index, new Column { Width = width }); foreach (var row in cells) row.Insert(index, new CellData { Style = row.Count > 1 ? row[index == 0 ? 1 : 0].Style : null, Role = row.Count > 1 ? row[index == 0 ? 1 : 0].Role : null }); }
             ShiftMerges(false, index, count);
         }
         public void InsertRowsAndInherit(int index, int inheritFrom, int count)
@@ -207,8 +207,8 @@ namespace Teigha.DatabaseServices
         }
         public void DeleteRows(int index, int count) { FreezeStyles(); rows.items.RemoveRange(index, count); cells.RemoveRange(index, count); ShiftMerges(true, index, -count); }
         public void DeleteColumns(int index, int count) { FreezeStyles(); cols.items.RemoveRange(index, count); foreach (var row in cells) row.RemoveRange(index, count); ShiftMerges(false, index, -count); }
-        // a cell keeps its cell style when rows or columns move: the positional role is stored on each cell first
-        void FreezeStyles() { for (int r = 0; r < cells.Count; r++) for (int c = 0; c < cells[r].Count; c++) cells[r][c].Style ??= GetCellStyle(r, c); }
+        // a row keeps its role when rows or columns move: the positional role is stored on each cell first
+        void FreezeStyles() { for (int r = 0; r < cells.Count; r++) for (int c = 0; c < cells[r].Count; c++) cells[r][c].Role ??= RowType(r); }
         void ShiftMerges(bool isRows, int index, int delta)
         {
             var ranges = cells.SelectMany(r => r).Select(d => d.Merge).Where(m => m != null).Distinct().ToList();
@@ -241,12 +241,14 @@ namespace Teigha.DatabaseServices
         public DatabaseServices.RowType RowType(int row)
         {
             var s = D(row, 0).Style;
-            if (s != null) return s == "_TITLE" ? DatabaseServices.RowType.TitleRow : s == "_HEADER" ? DatabaseServices.RowType.HeaderRow : DatabaseServices.RowType.DataRow;
+            if (!string.IsNullOrEmpty(s)) return s == "_TITLE" ? DatabaseServices.RowType.TitleRow : s == "_HEADER" ? DatabaseServices.RowType.HeaderRow : DatabaseServices.RowType.DataRow;
+            if (D(row, 0).Role is { } role) return role;
             int first = 0; if (!titleSuppressed) { if (row == 0) return DatabaseServices.RowType.TitleRow; first = 1; }
             return !headerSuppressed && row == first ? DatabaseServices.RowType.HeaderRow : DatabaseServices.RowType.DataRow;
         }
         RoleFormat Role(int r) => Fmt(RowType(r));
-        public string GetCellStyle(int r, int c) => D(r, c).Style ?? (RowType(r) == DatabaseServices.RowType.TitleRow ? "_TITLE" : RowType(r) == DatabaseServices.RowType.HeaderRow ? "_HEADER" : "_DATA");
+        // a cell never given a cell style of its own has the empty name; it takes its row role's defaults
+        public string GetCellStyle(int r, int c) => D(r, c).Style ?? "";
         public void SetCellStyle(int r, int c, string style) => D(r, c).Style = style;
         // the cell's own override codes as the bridge reads them: 130 alignment, 131/132 background, 133 content color, 134 text style,
         // 135 text height, 136/140/144 + outer line (top, right, bottom, left) for grid color/lineweight/visibility
