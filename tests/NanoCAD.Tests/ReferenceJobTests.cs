@@ -225,9 +225,12 @@ public class ReferenceJobTests
         Assert.Equal("[[20,-5,0],[20,60,0]]", At(view, "section.vertices"));
         Assert.Equal("[200,-150,0]", At(view, "view_plane.origin"));
         Assert.Equal(2, view.GetProperty("top_source_ids").GetArrayLength());
+        Assert.Equal(1, view.GetProperty("section").GetProperty("top_source_ids").GetArrayLength()); // Box2 (x 0..20) only touches the plane x=20
         await Structure(s, new { operation = "set_section_view_cut", section_id = At(view, "section_cut.section_id"), section_token = At(view, "section_cut.section_token"),
-            targets = new[] { new { layout_handle = model, handle = At(view, "ref.handle"), expected_name = "S1", view_token = At(view, "view_token") } }, section_line = new[] { new[] { 30.0, -5, 0 }, new[] { 30.0, 60, 0 } } });
-        Assert.Equal("[[30,-5,0],[30,60,0]]", At(await View("S1"), "section.vertices"));
+            targets = new[] { new { layout_handle = model, handle = At(view, "ref.handle"), expected_name = "S1", view_token = At(view, "view_token") } }, section_line = new[] { new[] { 10.0, -5, 0 }, new[] { 10.0, 60, 0 } } });
+        view = await View("S1");
+        Assert.Equal("[[10,-5,0],[10,60,0]]", At(view, "section.vertices"));
+        Assert.Equal(2, view.GetProperty("section").GetProperty("top_source_ids").GetArrayLength()); // x=10 passes through both boxes
     }
 
     [Fact]

@@ -36,6 +36,25 @@ namespace Multicad
             var st = new Tdb.SectionSettings(); db.AddDBObject(st); tr.AddNewlyCreatedDBObject(st, true); st.OwnerId = section;
             ((Tdb.Section)tr.GetObject(section, Tdb.OpenMode.ForWrite)).Settings = st.ObjectId; return 0;
         });
+        /// <summary>Handles of the Model solids a Section entity processes (its settings' selected sources for the current kind, else every
+        /// Model solid) whose extents the plane through the point with the given normal passes strictly through.</summary>
+        public static List<long> SectionedSolids(Tdb.ObjectId section, Mg.Point3d point, Mg.Vector3d normal) => section.IsNull ? new() : Read(section.Database, tr =>
+        {
+            var db = section.Database; var settings = (Tdb.SectionSettings)tr.GetObject(((Tdb.Section)tr.GetObject(section, Tdb.OpenMode.ForRead)).Settings, Tdb.OpenMode.ForRead); var kind = settings.CurrentSectionType;
+            var ids = new Tdb.ObjectIdCollection();
+            if ((settings.GenerationOptions(kind) & Tdb.SectionGeneration.SourceSelectedObjects) != 0) settings.GetSourceObjects(kind, ids);
+            else foreach (Tdb.ObjectId id in (Tdb.BlockTableRecord)tr.GetObject(ModelSpaceId(db), Tdb.OpenMode.ForRead)) ids.Add(id);
+            var result = new List<long>();
+            foreach (Tdb.ObjectId id in ids)
+            {
+                if (id.IsErased || tr.GetObject(id, Tdb.OpenMode.ForRead) is not Tdb.Solid3d solid) continue;
+                var e = solid.GeometricExtents; double lower = 0, upper = 0;
+                foreach (var (lo, hi, o, n) in new[] { (e.MinPoint.X, e.MaxPoint.X, point.X, normal.X), (e.MinPoint.Y, e.MaxPoint.Y, point.Y, normal.Y), (e.MinPoint.Z, e.MaxPoint.Z, point.Z, normal.Z) })
+                { var a = (lo - o) * n; var b = (hi - o) * n; lower += Math.Min(a, b); upper += Math.Max(a, b); }
+                if (lower < 0 && upper > 0) result.Add(id.Handle.Value);
+            }
+            return result;
+        });
         /// <summary>Puts an entity on the named layer if the drawing has that layer.</summary>
         public static void OnLayerIfPresent(Tdb.ObjectId id, string layer) => Read(id.Database, tr =>
         {

@@ -480,6 +480,8 @@ namespace Multicad.Mc3D
         internal override void OnAdded(McDocument doc) { base.OnAdded(doc); Follow(); }
         // the drawing's Section entity carries the same cut line
         void Follow() => HostLink.Edit(HostId, o => ((Teigha.DatabaseServices.Section)o).Follow(vertices.Select(p => new Teigha.Geometry.Point3d(p.X, p.Y, p.Z)), new Teigha.Geometry.Vector3d(VerticalDirection.X, VerticalDirection.Y, VerticalDirection.Z)));
+        // the solids a section processes: those of its settings' sources that its plane passes through
+        public new List<McObjectId> GetTop3dEntitiesForSectioning() => vertices.Count < 2 ? new() : HostLink.SectionedSolids(HostId, vertices[0], ViewingDirection).Select(h => McObjectId.FromHandle(h, DocumentID)).ToList();
         // the views of a section are the live drawing views made from it
         public new List<McObjectId> GetViews() => McIdTable.Entries.Values.OrderBy(e => e.Serial).Select(e => e.Object).OfType<DrawingView>().Where(v => !v.IsErasedObject && v.SectionID == ID).Select(v => v.ID).ToList();
     }
