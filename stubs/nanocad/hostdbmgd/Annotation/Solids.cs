@@ -449,7 +449,7 @@ namespace Teigha.DatabaseServices
         public Section() { }
         public Section(Point3dCollection pts, Vector3d verticalDir) { foreach (Point3d p in pts) vertices.Add(p); VerticalDirection = verticalDir; }
         // a model section's cut line and vertical direction, kept on its drawing entity
-        internal void Follow(IEnumerable<Point3d> pts, Vector3d verticalDir) { W(); vertices.Clear(); vertices.AddRange(pts); VerticalDirection = verticalDir; }
+        internal void Follow(IEnumerable<Point3d> pts, Vector3d verticalDir) { W(); vertices.Clear(); vertices.AddRange(pts); if (verticalDir.Length > 0) VerticalDirection = verticalDir; }
         public string Name { get; set; } = "";
         public SectionState State { get; set; } = SectionState.Plane;
         public Vector3d VerticalDirection { get; set; } = Vector3d.ZAxis;
