@@ -2,7 +2,7 @@
 // A drawing view's geometry: the edges of its source parts projected orthographically through the view's
 // direction onto its sheet plane, at its origin and scale (sheet length = model length * Scale / DScale).
 // The view direction is taken from the root view's projection plane (DirU, DirV across, Normal toward the
-// viewer of the front view). Edges seen end-on and circles seen obliquely are left out, coincident
+// viewer of the front view), with the side outlines of cylindrical faces. Edges seen end-on and circles seen obliquely are left out, coincident
 // primitives are kept once; each primitive's view marker is its position + 1 and it remembers the body
 // marker of the edge it shows.
 using Multicad.Geometry;
@@ -53,6 +53,7 @@ namespace Multicad.Mc3D
                 list.Add(new Element(new EntityGeometry(c) { GSMarker = list.Count + 1 }, source));
             }
             foreach (var body in view.objects.Select(o => o.GetObject()).OfType<Mc3dSolid>().Select(s => s.GetSolidBody()).Where(b => b != null))
+            {
                 foreach (var m in body.GetEdges())
                 {
                     var c = body.Geometry(m)?.AsCurve();
@@ -65,14 +66,31 @@ namespace Multicad.Mc3D
                         else if (Math.Abs(nz) < 1e-9)
                         {
                             // seen edge-on: the segment between the extreme points of the arc along the sheet
-                            var e = arc.Normal.CrossProduct(aw).GetNormal(); var y = arc.Normal.CrossProduct(arc.RefVector);
-                            bool On(Point3d p) { var q = p - arc.Center; var a = Math.Atan2(q.DotProduct(y), q.DotProduct(arc.RefVector)) - arc.StartAng; a -= Math.Floor(a / (2 * Math.PI)) * 2 * Math.PI; return arc.IsClosed() || a <= Math.Abs(arc.EndAng - arc.StartAng) + 1e-12; }
-                            var t = new[] { arc.StartPoint, arc.EndPoint, arc.Center + e * arc.Radius, arc.Center - e * arc.Radius }.Where(On).Select(p => (p - arc.Center).DotProduct(e)).ToList();
+                            var e = arc.Normal.CrossProduct(aw).GetNormal();
+                            var t = new[] { arc.StartPoint, arc.EndPoint, arc.Center + e * arc.Radius, arc.Center - e * arc.Radius }.Where(p => OnArc(arc, p)).Select(p => (p - arc.Center).DotProduct(e)).ToList();
                             Add(new LineSeg3d(P(arc.Center + e * t.Min()), P(arc.Center + e * t.Max())), m);
                         }
                     }
                 }
+                // the outline of a cylindrical face seen from its side: its two generators at the radius across the view,
+                // where the face (bounded by its edge arcs) reaches them
+                foreach (var m in body.GetFaces())
+                    if (body.Geometry(m)?.CylinderSurf is { Height: > 0 } cy && Math.Abs(cy.Axis.GetNormal().DotProduct(aw)) < 1e-9)
+                    {
+                        var axis = cy.Axis.GetNormal(); var e = axis.CrossProduct(aw).GetNormal() * cy.Radius;
+                        foreach (var p in new[] { cy.Origin + e, cy.Origin - e })
+                            if (body.GetEdges().Select(x => body.Geometry(x)?.AsCurve()).OfType<CircArc3d>().Any(a => Math.Abs(a.Radius - cy.Radius) < 1e-9 && (a.Center - cy.Origin).Length < 1e-9 && OnArc(a, p)))
+                                Add(new LineSeg3d(P(p), P(p + axis * cy.Height)), m);
+                    }
+            }
             return list;
+        }
+
+        static bool OnArc(CircArc3d arc, Point3d p)
+        {
+            var q = p - arc.Center; var y = arc.Normal.CrossProduct(arc.RefVector);
+            var a = Math.Atan2(q.DotProduct(y), q.DotProduct(arc.RefVector)) - arc.StartAng; a -= Math.Floor(a / (2 * Math.PI)) * 2 * Math.PI;
+            return arc.IsClosed() || a <= Math.Abs(arc.EndAng - arc.StartAng) + 1e-12 || a >= 2 * Math.PI - 1e-12;
         }
 
         static bool Same(Curve3d a, Curve3d b) => (a, b) switch
