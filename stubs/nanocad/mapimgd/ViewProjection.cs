@@ -2,7 +2,7 @@
 // A drawing view's geometry: the edges of its source parts projected orthographically through the view's
 // direction onto its sheet plane, at its origin and scale (sheet length = model length * Scale / DScale).
 // The view direction is taken from the root view's projection plane (DirU, DirV across, Normal toward the
-// viewer of the front view), with the side outlines of cylindrical faces. Edges seen end-on and circles seen obliquely are left out, coincident
+// viewer of the front view), with the side outlines of cylindrical faces. Edges seen end-on are left out (circles seen obliquely become ellipses), coincident
 // primitives are kept once; each primitive's view marker is its position + 1 and it remembers the body
 // marker of the edge it shows.
 using Multicad.Geometry;
@@ -25,12 +25,11 @@ namespace Multicad.Mc3D
                 DrawingView.ViewDirectionType.Bottom or DrawingView.ViewDirectionType.BottomUp => (-v, n),
                 DrawingView.ViewDirectionType.Left or DrawingView.ViewDirectionType.LeftSide => (-u, v),
                 DrawingView.ViewDirectionType.Right or DrawingView.ViewDirectionType.RightSide => (u, v),
-                DrawingView.ViewDirectionType.IsoTopLeft or DrawingView.ViewDirectionType.IsometricLeftTop or DrawingView.ViewDirectionType.IsoLeftFront => (n - u + v, v),
+                // the iso names as the bridge uses them (DrawingViewWriter.Projection)
+                DrawingView.ViewDirectionType.IsoTopLeft or DrawingView.ViewDirectionType.IsometricLeftTop or DrawingView.ViewDirectionType.IsoRightBack => (n - u + v, v),
                 DrawingView.ViewDirectionType.IsoTopRight or DrawingView.ViewDirectionType.IsometricRightTop or DrawingView.ViewDirectionType.IsoRightFront => (n + u + v, v),
-                DrawingView.ViewDirectionType.IsoBottomLeft or DrawingView.ViewDirectionType.IsometricLeftBottom => (n - u - v, v),
-                DrawingView.ViewDirectionType.IsoBottomRight or DrawingView.ViewDirectionType.IsometricRightBottom => (n + u - v, v),
-                DrawingView.ViewDirectionType.IsoLeftBack => (-n - u + v, v),
-                DrawingView.ViewDirectionType.IsoRightBack => (-n + u + v, v),
+                DrawingView.ViewDirectionType.IsoBottomLeft or DrawingView.ViewDirectionType.IsometricLeftBottom or DrawingView.ViewDirectionType.IsoLeftFront => (n - u - v, v),
+                DrawingView.ViewDirectionType.IsoBottomRight or DrawingView.ViewDirectionType.IsometricRightBottom or DrawingView.ViewDirectionType.IsoLeftBack => (n + u - v, v),
                 _ => (n, v), // Front, kViewFront, FrontLeftBottom (the front the bridge makes)
             };
             w = w.GetNormal(); var x = up.CrossProduct(w).GetNormal(); return (x, w.CrossProduct(x), w);
@@ -70,6 +69,13 @@ namespace Multicad.Mc3D
                             var t = new[] { arc.StartPoint, arc.EndPoint, arc.Center + e * arc.Radius, arc.Center - e * arc.Radius }.Where(p => OnArc(arc, p)).Select(p => (p - arc.Center).DotProduct(e)).ToList();
                             Add(new LineSeg3d(P(arc.Center + e * t.Min()), P(arc.Center + e * t.Max())), m);
                         }
+                        else
+                        {
+                            // seen obliquely: an ellipse, its major axis the arc's direction across the view, its minor one shortened by |n.w|
+                            var major = arc.Normal.CrossProduct(aw).GetNormal(); var minor = arc.Normal.CrossProduct(major); var q = arc.StartPoint - arc.Center;
+                            var start = Math.Atan2(q.DotProduct(minor), q.DotProduct(major));
+                            Add(new EllipArc3d(P(arc.Center), D(major), D(minor).GetNormal(), arc.Radius * k, arc.Radius * Math.Abs(nz) * k, start, start + arc.EndAng - arc.StartAng), m);
+                        }
                     }
                 }
                 // the outline of a cylindrical face seen from its side: its two generators at the radius across the view,
@@ -96,6 +102,7 @@ namespace Multicad.Mc3D
         static bool Same(Curve3d a, Curve3d b) => (a, b) switch
         {
             (LineSeg3d p, LineSeg3d q) => (Near(p.StartPoint, q.StartPoint) && Near(p.EndPoint, q.EndPoint)) || (Near(p.StartPoint, q.EndPoint) && Near(p.EndPoint, q.StartPoint)),
+            (EllipArc3d p, EllipArc3d q) => Near(p.Center, q.Center) && Near(p.StartPoint, q.StartPoint) && Near(p.EndPoint, q.EndPoint) && Math.Abs(p.MajorRadius - q.MajorRadius) < 1e-9 && Math.Abs(p.MinorRadius - q.MinorRadius) < 1e-9 && p.IsClosed() == q.IsClosed(),
             (CircArc3d p, CircArc3d q) => Near(p.Center, q.Center) && Math.Abs(p.Radius - q.Radius) < 1e-9 && (p.IsClosed() && q.IsClosed()
                 || (Near(p.StartPoint, q.StartPoint) && Near(p.EndPoint, q.EndPoint)) || (Near(p.StartPoint, q.EndPoint) && Near(p.EndPoint, q.StartPoint))),
             _ => false,
