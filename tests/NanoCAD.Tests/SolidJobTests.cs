@@ -114,5 +114,9 @@ public sealed class SolidJobTests
         axis = (await Create(s, Line(100, 90, 100, 120)))[0];
         var quarter = await Made(new { operation = "revolve_drawing_profile", handles = await Rectangle(102, 100, 110, 110), axis_handle = axis, name = "Quarter", angle_degrees = 90.0 });
         Assert.Equal(Math.PI * 96 * 10 / 4, await Volume(s, quarter), 6);
+        // Its centroid lies 4 (10^3 - 2^3) / (3 pi (10^2 - 2^2)) from the axis along each side of the quarter turn (+x, -z).
+        var centroid = (await Call(s, "inspect_objects", new { handles = new[] { quarter }, sections = new[] { "geometry" } }, false)).GetProperty("items")[0].GetProperty("entity").GetProperty("geometry").GetProperty("centroid");
+        var offset = 4 * 992 / (3 * Math.PI * 96);
+        foreach (var (expected, axisIndex) in new[] { (100 + offset, 0), (105, 1), (-offset, 2) }) Assert.Equal(expected, centroid[axisIndex].GetDouble(), 6);
     }
 }

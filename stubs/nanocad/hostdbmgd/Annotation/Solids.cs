@@ -36,6 +36,10 @@ namespace Teigha.DatabaseServices
         double ProfArea => CircleR > 0 ? Math.PI * CircleR * CircleR : Loops.Count == 0 ? 0 : Math.Abs(Area(Loops[0])) - Loops.Skip(1).Sum(l => Math.Abs(Area(l))) + ArcExcess;
         Point2d ProfCentroid { get { if (CircleR > 0 || Loops.Count == 0) return CircleR > 0 ? Centroid(Loops[0]) : Point2d.Origin; double a = 0, x = 0, y = 0; for (int i = 0; i < Loops.Count; i++) { var s = Math.Abs(Area(Loops[i])) * (i == 0 ? 1 : -1); var c = Centroid(Loops[i]); a += s; x += c.X * s; y += c.Y * s; } return a == 0 ? Point2d.Origin : new Point2d(x / a, y / a); } }
         double Det => Math.Abs(M.Determinant);
+        // revolve: moments of the profile (x = radius) weighting its centroid by radius: integrals of x, x^2 and x*y over the area, holes taken off
+        (double X, double XX, double XY) ProfMoments { get { if (CircleR > 0) { var o = Centroid(Loops[0]); var a = Math.PI * CircleR * CircleR; return (a * o.X, a * (o.X * o.X + CircleR * CircleR / 4), a * o.X * o.Y); } double m = 0, mm = 0, my = 0;
+            for (int k = 0; k < Loops.Count; k++) { var l = Loops[k]; double s = 0, x = 0, xx = 0, xy = 0; for (int i = 0; i < l.Count; i++) { var u = l[i]; var v = l[(i + 1) % l.Count]; var c = u.X * v.Y - v.X * u.Y; s += c; x += (u.X + v.X) * c; xx += (u.X * u.X + u.X * v.X + v.X * v.X) * c; xy += (u.X * v.Y + 2 * u.X * u.Y + 2 * v.X * v.Y + v.X * u.Y) * c; }
+                var sign = (k == 0 ? 1 : -1) * Math.Sign(s); m += sign * x / 6; mm += sign * xx / 12; my += sign * xy / 24; } return (m, mm, my); } }
         double LocalVolume => Kind switch
         {
             K.Prism => ProfArea * H * (1 + TopScale + TopScale * TopScale) / 3,
@@ -45,7 +49,7 @@ namespace Teigha.DatabaseServices
             _ => 0
         };
         internal double Volume => cached ? cache.vol : Kind == K.Bool ? Sampled().vol : LocalVolume * Det; // figures given by the part's features win
-        internal Point3d Centroid3 { get { if (cached || Kind == K.Bool) return Sampled().c; Point3d c; switch (Kind) { case K.Prism: var pc = ProfCentroid; double s = TopScale, zb = (1 + 2 * s + 3 * s * s) / (4 * (1 + s + s * s)) * H; c = new Point3d(pc.X * Cs(s), pc.Y * Cs(s), zb); break; case K.Revolve: var rc = ProfCentroid; var rr = Angle >= 2 * Math.PI - 1e-12 ? 0 : rc.X * 2 * Math.Sin(Angle / 2) / Angle; c = new Point3d(rr * Math.Cos(Angle / 2), rr * Math.Sin(Angle / 2), rc.Y); break; default: c = Point3d.Origin; break; } return c.TransformBy(M); } }
+        internal Point3d Centroid3 { get { if (cached || Kind == K.Bool) return Sampled().c; Point3d c; switch (Kind) { case K.Prism: var pc = ProfCentroid; double s = TopScale, zb = (1 + 2 * s + 3 * s * s) / (4 * (1 + s + s * s)) * H; c = new Point3d(pc.X * Cs(s), pc.Y * Cs(s), zb); break; case K.Revolve: var rc = ProfCentroid; var pm = ProfMoments; if (Math.Abs(pm.X) > 1e-300) rc = new Point2d(pm.XX / pm.X, pm.XY / pm.X); var rr = Angle >= 2 * Math.PI - 1e-12 ? 0 : rc.X * 2 * Math.Sin(Angle / 2) / Angle; c = new Point3d(rr * Math.Cos(Angle / 2), rr * Math.Sin(Angle / 2), rc.Y); break; default: c = Point3d.Origin; break; } return c.TransformBy(M); } }
         static double Cs(double s) => 3 * (1 + s) * (1 + s * s) / (4 * (1 + s + s * s));
         IEnumerable<Point3d> LocalCorners()
         {
