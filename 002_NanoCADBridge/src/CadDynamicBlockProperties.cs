@@ -64,12 +64,12 @@ namespace NanoCADBridge
         private static DynamicBlockPropertyValue ObjectIdentity(ObjectId id, Database database, out bool complete)
         {
             complete = true;
-            // A null ObjectId is serialized with the handle "none" and no validity fields, and is
+            // A null ObjectId is serialized with database_scope "none" and no validity fields, and is
             // always treated as completely observed.
             if (id.IsNull) return new("object_id", Wire.Element(new
             {
-                present = true,
-                handle = "none"
+                is_null = true,
+                database_scope = "none"
             }));
             try
             {
@@ -78,17 +78,17 @@ namespace NanoCADBridge
                 var valid = id.IsValid;
                 return new("object_id", Wire.Element(new
                 {
-                    present = false,
-                    valid,
+                    is_null = false,
+                    is_valid = valid,
                     handle = valid ? OptionalId(id) : null,
-                    old_id_value_witness = id.OldIdPtr.ToInt64().ToString("X16"),
-                    erased = valid ? id.IsErased : (bool?)null,
-                    effectively_erased = valid ? id.IsEffectivelyErased : (bool?)null,
-                    database_relation = id.Database == null ? "unavailable" : id.Database.UnmanagedObject == database.UnmanagedObject ? "current_document" : "foreign_database",
-                    identity_basis = "current_native_ObjectId; no_foreign_EntityRef_or_persistent_alias"
+                    raw_id_token = id.OldIdPtr.ToInt64().ToString("X16"),
+                    is_erased = valid ? id.IsErased : (bool?)null,
+                    is_effectively_erased = valid ? id.IsEffectivelyErased : (bool?)null,
+                    database_scope = id.Database == null ? "unavailable" : id.Database.UnmanagedObject == database.UnmanagedObject ? "current_document" : "foreign_database",
+                    identity_scope = "current_native_ObjectId; no_foreign_EntityRef_or_persistent_alias"
                 }));
             }
-            catch (TeighaException error) { complete = false; return new("object_id", Wire.Element(new { present = false, error_status = error.ErrorStatus.ToString(), database_relation = "unavailable" })); }
+            catch (TeighaException error) { complete = false; return new("object_id", Wire.Element(new { is_null = false, observation_error = error.ErrorStatus.ToString(), database_scope = "unavailable" })); }
         }
         private static bool WritableType(string type) => type is "double" or "int16" or "int32" or "string" or "point2d" or "point3d";
         private static object NativeInput(DynamicBlockPropertyValue value) => value.type switch

@@ -175,15 +175,15 @@ internal static partial class CadExternalReferences385
     private static object Pose(Entity entity)
     {
         if (entity is BlockReference reference) return new { position = P(reference.Position), rotation = N(reference.Rotation),
-            scale = new[] { N(reference.ScaleFactors.X), N(reference.ScaleFactors.Y), N(reference.ScaleFactors.Z) }, normal = V(reference.Normal) };
+            scale_factors = new[] { N(reference.ScaleFactors.X), N(reference.ScaleFactors.Y), N(reference.ScaleFactors.Z) }, normal = V(reference.Normal) };
         if (entity is RasterImage raster) return CadRasterImageDisplay390.Read(raster);
         UnderlayReference underlay = (UnderlayReference)entity;
         return new { position = P(underlay.Position), rotation = N(underlay.Rotation),
-            scale = new[] { N(underlay.ScaleFactors.X), N(underlay.ScaleFactors.Y), N(underlay.ScaleFactors.Z) }, normal = V(underlay.Normal),
-            enabled = underlay.IsOn, clipped = underlay.IsClipped,
+            scale_factors = new[] { N(underlay.ScaleFactors.X), N(underlay.ScaleFactors.Y), N(underlay.ScaleFactors.Z) }, normal = V(underlay.Normal),
+            is_on = underlay.IsOn, is_clipped = underlay.IsClipped,
             clip_boundary = underlay.GetClipBoundary().Cast<Point2d>().Select(p => new[] { N(p.X), N(p.Y) }).ToArray(),
             fade = underlay.Fade, contrast = underlay.Contrast, monochrome = underlay.Monochrome,
-            adjust_background = underlay.AdjustColorForBackground };
+            adjust_color_for_background = underlay.AdjustColorForBackground };
     }
     /// <summary>
     /// With pose false, the snapshot leaves out placement, so the before/after comparison around a
@@ -211,20 +211,20 @@ internal static partial class CadExternalReferences385
         JsonElement before = DefinitionState(item, kind, db, tr, cancel);
         string? editToken = null, failure = null;
         // A failed eligibility check still returns the snapshot but with no edit token, and the
-        // message is reported as read_error.
+        // message is reported as editing_unavailable_reason.
         try { RequireDefinition(item.ObjectId, kind, db, tr); References(item.ObjectId, kind, db, tr, cancel); editToken = Token(before); }
         catch (DomainException exception) { failure = exception.Error.message; }
         string? source = null;
         try { source = SourcePath(item, kind, db); }
         catch (DomainException) { }
-        return new { entity_id = Ref(item.ObjectId, context), resolved_source_path = source, active_source_path = ActiveSource(item),
-            stored_runtime_type = item.GetType().Name, kind,
+        return new { definition_ref = Ref(item.ObjectId, context), resolved_source_path = source, native_active_source_path = ActiveSource(item),
+            native_type = item.GetType().Name, reference_kind = kind,
             name = before.GetProperty("name").GetString(), source_path = before.GetProperty("source_path").GetString(), item_name = before.GetProperty("item_name"), overlay = before.GetProperty("overlay"),
-            reference_handles = before.GetProperty("reference_handles").EnumerateArray().Select(h => new EntityRef(context.bridge_instance_id, context.document_id, h.GetString()!)).ToArray(),
-            native_loaded = item is RasterImageDef raster ? raster.IsLoaded : item is UnderlayDefinition underlay ? underlay.Loaded : (bool?)null,
-            image_pixels = item is RasterImageDef pixels ? new[] { N(pixels.Size.X), N(pixels.Size.Y) } : null,
-            xref_status = item is BlockTableRecord xref ? xref.XrefStatus.ToString() : null,
-            reference_token = editToken, read_error = failure };
+            reference_refs = before.GetProperty("reference_handles").EnumerateArray().Select(h => new EntityRef(context.bridge_instance_id, context.document_id, h.GetString()!)).ToArray(),
+            loaded = item is RasterImageDef raster ? raster.IsLoaded : item is UnderlayDefinition underlay ? underlay.Loaded : (bool?)null,
+            image_pixel_size = item is RasterImageDef pixels ? new[] { N(pixels.Size.X), N(pixels.Size.Y) } : null,
+            status = item is BlockTableRecord xref ? xref.XrefStatus.ToString() : null,
+            reference_token = editToken, editing_unavailable_reason = failure };
     }
 
     internal static object? Read(Entity entity, EntityRef context, Transaction tr, Action cancel)
@@ -236,14 +236,14 @@ internal static partial class CadExternalReferences385
         DBObject item = tr.GetObject(definitionId, OpenMode.ForRead);
         string? token = null, failure = null;
         // The token is issued only when definition, root and owning space all pass their checks;
-        // otherwise the read still succeeds and carries read_error.
+        // otherwise the read still succeeds and carries editing_unavailable_reason.
         try { RequireDefinition(definitionId, kind, db, tr); RequireRoot(entity, db, tr); CadBlockSpace.RequireSpace(db, tr, entity.OwnerId); token = Token(Root(entity, tr, cancel)); }
         catch (DomainException exception) { failure = exception.Error.message; }
-        var value = new { kind, runtime_type = entity.GetType().Name, owner_id = Ref(entity.OwnerId, context),
-            definition_id = Ref(definitionId, context), properties = Pose(entity),
-            definition = ReadDefinition(item, kind, context, db, tr, cancel), reference_token = token, read_error = failure,
+        var value = new { reference_kind = kind, native_type = entity.GetType().Name, owner_ref = Ref(entity.OwnerId, context),
+            definition_ref = Ref(definitionId, context), placement = Pose(entity),
+            definition = ReadDefinition(item, kind, context, db, tr, cancel), reference_token = token, editing_unavailable_reason = failure,
             // Host rasters keep their targeted transform/acquisition contract; reference placement is separate.
-            calibration = entity is RasterImage image ? CadRasterCalibration.Observe(image) : null };
+            raster_pixel_frame = entity is RasterImage image ? CadRasterCalibration.Observe(image) : null };
         Element(value, cancel);
         return value;
     }

@@ -29,8 +29,8 @@ internal static class CadRasterCalibration
         catch(Exception error) when(error is Teigha.Runtime.Exception||
             error is InvalidOperationException||error is NotSupportedException)
         {reason="native_pixel_transform_unavailable";}
-        return new{status="native_pixel_to_model_transform",
-            coordinate_space="WCS",units="drawing_units",origin,x_axis=xAxis,y_axis=yAxis,reason};
+        return new{source="native_pixel_to_model_transform",
+            coordinate_system="WCS",unit="drawing_units",origin_wcs=origin,step_x_wcs=xAxis,step_y_wcs=yAxis,unavailable_reason=reason};
     }
 
     internal static Plan Prepare(RasterImage image,RasterCalibration calibration)

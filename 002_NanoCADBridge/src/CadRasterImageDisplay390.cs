@@ -10,7 +10,7 @@ namespace NanoCADBridge;
 internal static class CadRasterImageDisplay390{internal static object Read(RasterImage image){double[] Point(Point3d p)=>new[]{p.X,p.Y,p.Z};
 double[] Vector(Vector3d v)=>new[]{v.X,v.Y,v.Z};
 var orientation=image.Orientation;using var path=image.GetClipBoundary();
-return new{origin=Point(orientation.Origin),x_axis=Vector(orientation.Xaxis),y_axis=Vector(orientation.Yaxis),show_image=image.ShowImage,is_clipped=image.IsClipped,brightness=image.Brightness,contrast=image.Contrast,fade=image.Fade,image_transparency=image.ImageTransparency,show_unaligned=(image.DisplayOptions&ImageDisplayOptions.ShowUnaligned)!=0,display_options_raw=(int)image.DisplayOptions,clip_boundary_type=image.ClipBoundaryType.ToString(),clip_boundary=path.Cast<Point2d>().Select(p=>new[]{p.X,p.Y}).ToArray(),clip_editing=CadRasterImageClip391.Read(image)};}
+return new{position=Point(orientation.Origin),x_axis=Vector(orientation.Xaxis),y_axis=Vector(orientation.Yaxis),show_image=image.ShowImage,is_clipped=image.IsClipped,brightness=image.Brightness,contrast=image.Contrast,fade=image.Fade,image_transparency=image.ImageTransparency,show_unaligned=(image.DisplayOptions&ImageDisplayOptions.ShowUnaligned)!=0,display_options_raw=(int)image.DisplayOptions,clip_boundary_type=image.ClipBoundaryType.ToString(),clip_boundary=path.Cast<Point2d>().Select(p=>new[]{p.X,p.Y}).ToArray(),clip_editing=CadRasterImageClip391.Read(image)};}
 internal static void Apply(RasterImage image,RasterImageDisplay390 change){var before=Wire.Element(Read(image));
 // Each property is written only when the request supplies it; absent values leave the image as is.
 if(change.Brightness is{} brightness)image.Brightness=(byte)brightness;

@@ -48,13 +48,13 @@ internal static class CadSolidMeasurement409
         }
         object BandData(SolidFaceSelection409 selection, CylinderBand band, double start, double end) => new
         {
-            face = new { body = reference(bodies[selection.Handle]), native_id = selection.NativeId },
+            face = new { body_ref = reference(bodies[selection.Handle]), native_id = selection.NativeId },
             role = band.IsShaft ? "shaft" : "bore",
             diameter = band.Cylinder.Diameter!.Value,
-            origin = Point(band.Cylinder.Origin),
-            direction = Point(band.Cylinder.Direction),
-            start_along = start,
-            end_along = end
+            axis_origin = Point(band.Cylinder.Origin),
+            axis_direction = Point(band.Cylinder.Direction),
+            start_station = start,
+            end_station = end
         };
         var shaft = ReadSelected(faces[0]);
         var bore = ReadSelected(faces[1]);
@@ -124,8 +124,8 @@ internal static class CadSolidMeasurement409
         return new
         {
             mode = "cylindrical_fit",
-            space = "WCS",
-            basis = "native_trimmed_cylindrical_faces",
+            coordinate_system = "WCS",
+            solver = "native_trimmed_cylindrical_faces",
             units,
             shaft = BandData(faces[0], shaft, shaftLow, shaftHigh),
             bore = BandData(faces[1], bore, boreLow, boreEnd),
@@ -133,10 +133,10 @@ internal static class CadSolidMeasurement409
             axial_gap = fit.axial_gap,
             minimum_radial_clearance = fit.minimum_radial_clearance,
             fit_status = fit.fit_status,
-            measured_offset = measuredOffset,
-            tolerance_point = tol,
-            tolerance_vector = angularTol,
-            note = "Selected finite cylindrical bands. Stations use the shaft "
+            axis_offset = measuredOffset,
+            point_tolerance = tol,
+            vector_tolerance = angularTol,
+            result_scope = "Selected finite cylindrical bands. Stations use the shaft "
                 + "origin and direction. Axis offset is greatest over their "
                 + "overlap, or measured at the bore midpoint for separated "
                 + "bands. Radial margin uses axes parallel within the reported "
@@ -693,14 +693,14 @@ internal static class CadSolidMeasurement409
         var selection = request.Faces;
         object FaceReference(SolidFaceSelection409 face) => new
         {
-            body = reference(bodies[face.Handle]),
+            body_ref = reference(bodies[face.Handle]),
             native_id = face.NativeId
         };
         object CylinderData(SolidFaceSelection409 face, AnalyticSupport geometry) => new
         {
             face = FaceReference(face),
-            origin = Point(geometry.Origin),
-            direction = Point(geometry.Direction),
+            axis_origin = Point(geometry.Origin),
+            axis_direction = Point(geometry.Direction),
             diameter = geometry.Diameter!.Value
         };
 
@@ -749,10 +749,10 @@ internal static class CadSolidMeasurement409
             return new
             {
                 mode = request.Mode,
-                space = "WCS",
+                coordinate_system = "WCS",
                 units,
-                basis = "native_analytic_supporting_surfaces",
-                axis = axisData
+                solver = "native_analytic_supporting_surfaces",
+                cylinder = axisData
             };
 
         var other = observed[selection[1]];
@@ -772,16 +772,16 @@ internal static class CadSolidMeasurement409
             return new
             {
                 mode = request.Mode,
-                space = "WCS",
+                coordinate_system = "WCS",
                 units,
-                basis = "native_analytic_supporting_surfaces",
-                first_axis = axisData,
-                second_axis = CylinderData(selection[1], other),
+                solver = "native_analytic_supporting_surfaces",
+                first_cylinder = axisData,
+                second_cylinder = CylinderData(selection[1], other),
                 distance = Number(distance),
-                angular_difference = Math.Atan2(orthogonal, parallel),
-                intersects,
-                tolerance_vector = vectorTolerance,
-                note = "Infinite supporting axes. Within the native vector "
+                angle_radians = Math.Atan2(orthogonal, parallel),
+                parallel_within_native_tolerance = intersects,
+                vector_tolerance = vectorTolerance,
+                result_scope = "Infinite supporting axes. Within the native vector "
                     + "tolerance, distance is the second axis origin's offset "
                     + "from the first axis."
             };
@@ -794,22 +794,22 @@ internal static class CadSolidMeasurement409
         return new
         {
             mode = request.Mode,
-            space = "WCS",
+            coordinate_system = "WCS",
             units,
-            basis = "native_analytic_supporting_surfaces",
-            axis = axisData,
+            solver = "native_analytic_supporting_surfaces",
+            cylinder = axisData,
             plane = new
             {
                 face = FaceReference(selection[1]),
-                point = Point(other.Origin),
+                origin = Point(other.Origin),
                 normal = Point(other.Direction)
             },
             distance = parallelToPlane
                 ? Number(Math.Abs(ray.DotProduct(other.Direction))) : 0d,
-            angular_difference = Math.Atan2(parallel, orthogonal),
-            intersects = parallelToPlane,
-            tolerance_vector = vectorTolerance,
-            note = "Infinite axis and supporting plane. Distance is zero for an "
+            angle_radians = Math.Atan2(parallel, orthogonal),
+            parallel_within_native_tolerance = parallelToPlane,
+            vector_tolerance = vectorTolerance,
+            result_scope = "Infinite axis and supporting plane. Distance is zero for an "
                 + "intersection; within the native vector tolerance it is the "
                 + "first axis origin's offset from the plane."
         };

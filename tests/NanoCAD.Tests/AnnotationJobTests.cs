@@ -50,7 +50,7 @@ public class AnnotationJobTests
 
     static object Polyline(params double[][] points) => new { type = "Polyline", closed = true, vertices = points.Select(p => new { point = p }).ToArray() };
 
-    static string Loop(JsonElement hatch, int index) => string.Join(" ", hatch.GetProperty("loops")[index].GetProperty("vertices").EnumerateArray().Select(v => At(v, "point")));
+    static string Loop(JsonElement hatch, int index) => string.Join(" ", hatch.GetProperty("loops")[index].GetProperty("vertices").EnumerateArray().Select(v => At(v, "point_ocs")));
 
     [Fact]
     public async Task Plain_entities_stretch_explode_as_a_region_and_take_a_new_hatch_fill()
@@ -119,7 +119,7 @@ public class AnnotationJobTests
         var holed = Made(await Write(s, "create_entities", "entities", new { type = "Hatch", boundary_handle = h[5], pattern_name = "SOLID" }));
         Assert.Equal("ok", Outcome(await Edit(s, new { operation = "set_hatch_association", handles = new[] { holed }, hatch_token = At(await Geometry(s, holed), "editing.hatch_token"), action = "rebind", outer_boundary_handle = h[5], hole_boundary_handles = new[] { h[6] } })));
         var circle = await Edit(s, new { operation = "set_curve_geometry", handles = new[] { h[6] }, expected_geometry = new { type = "Circle", center = P(30, 20), radius = 5.0 }, geometry = new { type = "Circle", center = P(25, 20), radius = 8.0 } });
-        var hole = (await Geometry(s, holed)).GetProperty("loops")[1].GetProperty("curves")[0];
+        var hole = (await Geometry(s, holed)).GetProperty("loops")[1].GetProperty("curves_ocs")[0];
         Assert.Equal(("ok", "[25,20]", "8"), (Outcome(circle), At(hole, "center"), At(hole, "radius")));
     }
 
@@ -133,11 +133,11 @@ public class AnnotationJobTests
         Assert.Equal("Note B", At(await Geometry(s, h[0]), "plain_text"));
         var vertices = await Edit(s, new { operation = "set_mleader_vertices", handles = new[] { h[0] }, expected_geometry_token = At(await Geometry(s, h[0]), "leader_editing.geometry_token"),
             leader_line_index = 0, vertices = new[] { new { index = 0, point_wcs = new[] { 5.0, -5.0, 0.0 } } } });
-        Assert.Equal(("ok", "[[5,-5,0],[20,20,0]]"), (Outcome(vertices), At(await Geometry(s, h[0]), "leader_lines.0.points")));
+        Assert.Equal(("ok", "[[5,-5,0],[20,20,0]]"), (Outcome(vertices), At(await Geometry(s, h[0]), "lines.0.vertices")));
         var topology = await Edit(s, new { operation = "edit_mleader_topology", handles = new[] { h[0] }, expected_geometry_token = At(await Geometry(s, h[0]), "leader_editing.geometry_token"),
             edits = new object[] { new { action = "add_line", vertices_wcs = new[] { new[] { 40.0, 0.0, 0.0 }, new[] { 22.0, 20.0, 0.0 } } }, new { action = "insert_vertex", leader_line_index = 0, vertex_index = 1, point_wcs = new[] { 10.0, 10.0, 0.0 } } } });
         var leader = await Geometry(s, h[0]);
-        Assert.Equal(("ok", "[[5,-5,0],[10,10,0],[20,20,0]]", "[[40,0,0],[22,20,0]]"), (Outcome(topology), At(leader, "leader_lines.0.points"), At(leader, "leader_lines.1.points")));
+        Assert.Equal(("ok", "[[5,-5,0],[10,10,0],[20,20,0]]", "[[40,0,0],[22,20,0]]"), (Outcome(topology), At(leader, "lines.0.vertices"), At(leader, "lines.1.vertices")));
 
         var boundary = await Edit(s, new { operation = "set_hatch_boundary", handles = new[] { h[1] }, hatch_token = At(await Geometry(s, h[1]), "editing.hatch_token"),
             outer_loop = new { kind = "polygon", vertices = new[] { P(300, 0), P(360, 0), P(360, 40), P(300, 40) } }, holes = new[] { new { kind = "circle", center = P(330, 20), radius = 5.0 } } });

@@ -94,20 +94,20 @@ public class ReferenceJobTests
         g = await Geometry(s, image);
         await Structure(s, new { operation = "set_reference_placement", reference_kind = "raster_image", handle = image, reference_token = At(g, "reference_token"), properties = new { position = new[] { 400.0, 200.0 }, width = 60.0, height = 30.0 } });
         g = await Geometry(s, image);
-        Assert.Equal(("70", "10", "[400,200,0]", "[60,0,0]", "30"), (At(g, "properties.brightness"), At(g, "properties.fade"), At(g, "properties.origin"), At(g, "properties.x_axis"), At(g, "properties.y_axis.1")));
-        await Structure(s, new { operation = "reload_reference", reference_kind = "raster_image", handle = At(g, "definition.entity_id.handle"), reference_token = At(g, "definition.reference_token"), source_path = "img2.png" });
+        Assert.Equal(("70", "10", "[400,200,0]", "[60,0,0]", "30"), (At(g, "placement.brightness"), At(g, "placement.fade"), At(g, "placement.position"), At(g, "placement.x_axis"), At(g, "placement.y_axis.1")));
+        await Structure(s, new { operation = "reload_reference", reference_kind = "raster_image", handle = At(g, "definition.definition_ref.handle"), reference_token = At(g, "definition.reference_token"), source_path = "img2.png" });
         g = await Geometry(s, image);
-        Assert.Equal(("img2.png", "[30,30]"), (At(g, "definition.source_path"), At(g, "definition.image_pixels")));
+        Assert.Equal(("img2.png", "[30,30]"), (At(g, "definition.source_path"), At(g, "definition.image_pixel_size")));
         await Structure(s, new { operation = "set_raster_image_clip", reference_kind = "raster_image", handle = image, reference_token = At(g, "reference_token"), mode = "polygon",
             boundary = new[] { new[] { 410.0, 210.0, 0 }, new[] { 440.0, 210.0, 0 }, new[] { 440.0, 220.0, 0 }, new[] { 410.0, 220.0, 0 } } });
         g = await Geometry(s, image);
-        Assert.Equal(("true", "[440,220,0]"), (At(g, "properties.clip_editing.enabled"), At(g, "properties.clip_editing.boundary_world.2")));
+        Assert.Equal(("true", "[440,220,0]"), (At(g, "placement.clip_editing.enabled"), At(g, "placement.clip_editing.boundary_world.2")));
         await Structure(s, new { operation = "delete_reference", reference_kind = "raster_image", handle = image, reference_token = At(g, "reference_token") });
 
         var xref = Made(await Structure(s, new { operation = "attach_xref", source_path = "src.dwg", name = "XSrc", position = new[] { 500.0, 0.0 }, layer = "0", rotation = 0.5, scale = 2.0 }));
         g = await Geometry(s, xref);
         await Structure(s, new { operation = "set_reference_placement", reference_kind = "xref", handle = xref, reference_token = At(g, "reference_token"), properties = new { position = new[] { 600.0, 50.0 }, rotation = 1.0 } });
-        Assert.Equal("[600,50,0]", At(await Geometry(s, xref), "properties.position"));
+        Assert.Equal("[600,50,0]", At(await Geometry(s, xref), "placement.position"));
         var definition = (await Items(s, "blocks"))["XSrc"];
         await Structure(s, new { operation = "reload_xref", reference_kind = "xref", handle = At(definition, "ref.handle"), reference_token = At(definition, "properties.external_reference.reference_token") });
         definition = (await Items(s, "blocks"))["XSrc"];
@@ -116,8 +116,8 @@ public class ReferenceJobTests
 
         var underlay = Made(await Structure(s, new { operation = "attach_underlay", format = "pdf", source_path = "sheet.pdf", item_name = "1", name = "Sheet", position = new[] { 0.0, -200.0 }, layer = "0", rotation = 0.0, scale = 3.0 }));
         g = await Geometry(s, underlay);
-        Assert.Equal("[3,3,3]", At(g, "properties.scale"));
-        await Structure(s, new { operation = "reload_reference", reference_kind = "pdf", handle = At(g, "definition.entity_id.handle"), reference_token = At(g, "definition.reference_token") });
+        Assert.Equal("[3,3,3]", At(g, "placement.scale_factors"));
+        await Structure(s, new { operation = "reload_reference", reference_kind = "pdf", handle = At(g, "definition.definition_ref.handle"), reference_token = At(g, "definition.reference_token") });
         await Structure(s, new { operation = "delete_reference", reference_kind = "pdf", handle = underlay, reference_token = At(await Geometry(s, underlay), "reference_token") });
     }
 

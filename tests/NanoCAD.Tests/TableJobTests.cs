@@ -37,17 +37,17 @@ public class TableJobTests
             .GetProperty("data").GetProperty("items")[0].GetProperty("entity").GetProperty("geometry");
 
     static JsonElement Cell(JsonElement geometry, int row, int column) =>
-        geometry.GetProperty("details").GetProperty("cells").EnumerateArray().Single(c => c.GetProperty("row").GetInt32() == row && c.GetProperty("column").GetInt32() == column);
+        geometry.GetProperty("editing").GetProperty("cells").EnumerateArray().Single(c => c.GetProperty("row").GetInt32() == row && c.GetProperty("column").GetInt32() == column);
 
     static JsonElement Appearance(JsonElement geometry, JsonElement cell) =>
-        geometry.GetProperty("details").GetProperty("appearance_formats").EnumerateArray().Single(a => a.GetProperty("id").GetInt32() == cell.GetProperty("format").GetProperty("appearance_id").GetInt32());
+        geometry.GetProperty("editing").GetProperty("appearance_formats").EnumerateArray().Single(a => a.GetProperty("id").GetInt32() == cell.GetProperty("format").GetProperty("appearance_id").GetInt32());
 
     // One table operation with the table's current token (or the token given).
     static async Task<JsonElement> Edit(JobSession s, string handle, string operation, object fields, string? token = null)
     {
         var item = JsonSerializer.Deserialize<Dictionary<string, object>>(JsonSerializer.Serialize(fields))!;
         item["operation"] = operation; item["handles"] = new[] { handle };
-        item["table_token"] = token ?? At(await Read(s, handle), "details.table_token");
+        item["table_token"] = token ?? At(await Read(s, handle), "editing.table_token");
         return await Write(s, "modify_entities", "operations", item);
     }
 
@@ -63,9 +63,9 @@ public class TableJobTests
             rows = new[] { new { index = 0, expected_size = 8.0, size = 12.0 } }, columns = new[] { new { index = 1, expected_size = 30.0, size = 40.0 } } });
         Assert.Equal("ok", Outcome(resize));
         var g = await Read(s, h);
-        Assert.Equal(("[12,8,8,8]", "[30,40,30]", "100", "36"), (At(g, "row_heights"), At(g, "column_widths"), At(g, "total_width"), At(g, "total_height")));
+        Assert.Equal(("[12,8,8,8]", "[30,40,30]", "100", "36"), (At(g, "row_heights"), At(g, "column_widths"), At(g, "width"), At(g, "height")));
 
-        var old = At(g, "details.table_token");
+        var old = At(g, "editing.table_token");
         Assert.Equal("ok", Outcome(await Edit(s, h, "set_table_cell_text", new { cells = new[] { new { row = 1, column = 1, text = "bb" } } })));
         var stale = await Edit(s, h, "set_table_cell_text", new { cells = new[] { new { row = 1, column = 1, text = "zz" } } }, old);
         Assert.Equal("TABLE_STATE_CHANGED", At(stale, "error.details.cause.preflight_error.code"));
@@ -80,10 +80,10 @@ public class TableJobTests
 
         Assert.Equal("ok", Outcome(await Edit(s, h, "insert_table_rows", new { index = 1, count = 2, height = 11.0, values = new[] { new[] { "r1", "r2", "r3" }, new[] { "s1", "s2", "s3" } } })));
         g = await Read(s, h);
-        Assert.Equal(("6", "[12,11,11,8,8,8]", "58", "s3", "bb"), (At(g, "rows"), At(g, "row_heights"), At(g, "total_height"), At(Cell(g, 2, 2), "text"), At(Cell(g, 3, 1), "text")));
+        Assert.Equal(("6", "[12,11,11,8,8,8]", "58", "s3", "bb"), (At(g, "rows"), At(g, "row_heights"), At(g, "height"), At(Cell(g, 2, 2), "text"), At(Cell(g, 3, 1), "text")));
         Assert.Equal("ok", Outcome(await Edit(s, h, "insert_table_columns", new { index = 3, count = 1, width = 17.0, values = Enumerable.Range(0, 6).Select(i => new[] { "x" + i }).ToArray() })));
         g = await Read(s, h);
-        Assert.Equal(("4", "[30,40,30,17]", "117", "x5"), (At(g, "columns"), At(g, "column_widths"), At(g, "total_width"), At(Cell(g, 5, 3), "text")));
+        Assert.Equal(("4", "[30,40,30,17]", "117", "x5"), (At(g, "columns"), At(g, "column_widths"), At(g, "width"), At(Cell(g, 5, 3), "text")));
         Assert.Equal("ok", Outcome(await Edit(s, h, "delete_table_rows", new { index = 1, count = 2 })));
         Assert.Equal("ok", Outcome(await Edit(s, h, "delete_table_columns", new { index = 0, count = 1 })));
         g = await Read(s, h);
@@ -94,7 +94,7 @@ public class TableJobTests
             rows = new[] { new { index = 0, expected_size = 12.0, size = 14.0 } }, columns = new[] { new { index = 0, expected_size = 40.0, size = 45.0 } } });
         Assert.Equal("ok", Outcome(resize));
         g = await Read(s, h);
-        Assert.Equal(("[14,8,8,8]", "[45,30,17]", "92", "38"), (At(g, "row_heights"), At(g, "column_widths"), At(g, "total_width"), At(g, "total_height")));
+        Assert.Equal(("[14,8,8,8]", "[45,30,17]", "92", "38"), (At(g, "row_heights"), At(g, "column_widths"), At(g, "width"), At(g, "height")));
     }
 
     [Fact]
@@ -136,7 +136,7 @@ public class TableJobTests
         var big = At(created, "data.changes.0.ref.handle");
         Assert.Equal("ok", Outcome(await Edit(s, h, "set_table_style", new { table_style_handle = big })));
         g = await Read(s, h);
-        Assert.Equal((big, "0.5", "MiddleRight", "2.5"), (At(g, "details.table_style_handle"), At(Cell(g, 2, 1), "format.text_height"), At(Cell(g, 2, 1), "format.alignment"), At(Cell(g, 0, 0), "format.text_height")));
+        Assert.Equal((big, "0.5", "MiddleRight", "2.5"), (At(g, "editing.table_style_handle"), At(Cell(g, 2, 1), "format.text_height"), At(Cell(g, 2, 1), "format.alignment"), At(Cell(g, 0, 0), "format.text_height")));
 
         var contents = await Write(s, "modify_entities", "operations", new { operation = "edit_table_contents", handles = new[] { h }, contents_token = At(g, "contents_editing.contents_token"),
             actions = new object[] {
