@@ -365,20 +365,20 @@ var value=Capture(table,tr,cancel);var rowTypes=new string[value.Rows];
 for(int row=0;row < rowTypes.Length;row++){cancel();rowTypes[row]=table.RowType(row).ToString();}
 	var metadata=new {contents_token=value.Token,table_style_handle=value.Common.GetProperty(
 		"table_style_handle").GetString(),
-		row_types=rowTypes,
-		Observation=
+		row_roles=rowTypes,
+		scope=
 		"actual_indexed_native_Table_contents; actual_Field_binding_and_owned_storage; selected_Field_delete_and_static_block_content_availability; no_link_refresh",
 		cells=value.Cells.Select((cell,i)=>new{cell.row,cell.column,cell.content_count,cell.content_layout,cell.content_editable,cell.format_editable,cell.merged_range,cell.format,
 			contents=value.Contents[i].Select(slot=>new{slot.content_index,slot.native_content_type,slot.stored_text,slot.data_type,
 				slot.unit_type,slot.native_value,slot.double_bits,slot.data_format,slot.rotation,slot.scale,slot.auto_scale,slot.overrides,slot.text_height,
 				slot.text_style_handle,slot.content_color,slot.has_formula,slot.formula,slot.field_handle,slot.block_handle,
 				slot.field_definition,slot.block_attributes,slot.evaluation_unavailable_reason,slot.native_value_source,slot.stored_text_unavailable_reason,
-				ordinary_value_edit_available=Ordinary(slot),
-				formula_workflows=CadTableFieldDeletion379.Read(table,tr,value,cell,slot,cancel),
-				block_content_workflows=CadTableBlockContents384.Read(table,value,cell,slot,tr,cancel) }).ToArray()}).ToArray(),
-		writable_dwg_table_content_methods=new[] {"set_value","set_format","set_layout","set_cell_format","insert_value","insert_block","set_block_attribute","move","delete"},
-		indexing="zero_based; actions_in_order; destination_is_final_index_in_same_cell; layout_and_cell_format_are_cell_scoped",
-		removal_scope="all_retained_slots; exact_raw_storage_and_bindings; native_display_cache_may_recalculate; private_Field_state_not_claimed_complete"
+				can_edit_scalar=Ordinary(slot),
+				field_delete=CadTableFieldDeletion379.Read(table,tr,value,cell,slot,cancel),
+				block_editing=CadTableBlockContents384.Read(table,value,cell,slot,tr,cancel) }).ToArray()}).ToArray(),
+		actions=new[] {"set_value","set_format","set_layout","set_cell_format","insert_value","insert_block","set_block_attribute","move","delete"},
+		indices="zero_based; actions_in_order; destination_is_final_index_in_same_cell; layout_and_cell_format_are_cell_scoped",
+		preservation="all_retained_slots; exact_raw_storage_and_bindings; native_display_cache_may_recalculate; private_Field_state_not_claimed_complete"
 	};
 	// The editing data has its own 229_376-byte (224 KiB) limit. When it is exceeded, no metadata
 	// and no token are returned.

@@ -10,11 +10,11 @@ internal static class CadTableNativeLayout356
 {
     internal const string Warning = "TABLE_NATIVE_LAYOUT_REFLOWED: Native scalar/style layout changed observed row heights or column widths. Read current geometry.row_heights/column_widths and inspect readability/spacing; topology, stored raw values/types/units/formulas, merge/protection, explicit appearance, identity/owner and requested style remain checked. Explicit resize requests retain their own size verification.";
     internal static object Describe() => new {
-        confirmation = "native_scalar_formula_style_layout_observed_separately_from_stored_content",
-        affected = new[] { "set_table_cell_value", "set_table_cell_formula", "set_table_style" },
-        geometry = "observed_with_warning; no promised_fixed_row_column_sizes_for_content_or_style_edit",
-        observed_geometry_fields = "geometry.row_heights and geometry.column_widths",
-        explicit_size_boundary = "requested_physical_sizes_verified_by_resize_table"
+        scope = "native_scalar_formula_style_layout_observed_separately_from_stored_content",
+        operations = new[] { "set_table_cell_value", "set_table_cell_formula", "set_table_style" },
+        native_size_reflow = "observed_with_warning; no promised_fixed_row_column_sizes_for_content_or_style_edit",
+        size_observation = "geometry.row_heights and geometry.column_widths",
+        explicit_resize = "requested_physical_sizes_verified_by_resize_table"
     };
     internal static bool VerifyTopology(CadTableEditingReader.Snapshot before, CadTableEditingReader.Snapshot after, Action cancel)
     {

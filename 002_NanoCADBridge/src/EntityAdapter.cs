@@ -209,14 +209,14 @@ internal static class EntityAdapter
         var bridgeScale = reference.ScaleFactors;
         var geometry = new
         {
-            kind = "reference_only",
-            owner = Identity(reference.OwnerId),
-            definition = Identity(reference.BlockTableRecord),
+            inspection_scope = "reference_only",
+            owner_ref = Identity(reference.OwnerId),
+            definition_ref = Identity(reference.BlockTableRecord),
             position = Point(reference.Position),
             rotation = Number(reference.Rotation),
-            scale = new[] { Number(bridgeScale.X), Number(bridgeScale.Y), Number(bridgeScale.Z) },
+            scale_factors = new[] { Number(bridgeScale.X), Number(bridgeScale.Y), Number(bridgeScale.Z) },
             normal = Vector(reference.Normal),
-            dynamic = reference.IsDynamicBlock,
+            is_dynamic = reference.IsDynamicBlock,
         };
         cancellation.ThrowIfCancellationRequested();
         return geometry;
