@@ -249,4 +249,30 @@ public sealed class ModelFeatureJobTests
         var loft = await Last(s, lofted);
         await Edit(s, new { operation = "set_model_loft", handles = new[] { lofted }, expected_last_item_id = loft, feature_id = loft, definition = new { profile_ids = new[] { high, low }, part_operation = "cut" } });
     }
+
+    // Parts that begin with a sweep (a circle along a line and along a quarter arc) or a loft (a 10x10
+    // square to a 4x4 one 10 higher): pi r^2 times the path length, and the prismatoid h/3 (A1 + A2 + sqrt(A1 A2)).
+    [Fact]
+    public async Task Parts_begin_with_a_sweep_or_a_loft()
+    {
+        await using var s = await Start();
+        var xz = new { origin = new[] { 300, 0, 0 }, x_axis = new[] { 1, 0, 0 }, y_axis = new[] { 0, 0, 1 } };
+        var paths = await Drawn(s, new { type = "Line", workplane = xz, start = new[] { 0, 0 }, end = new[] { 0, 30 } }, new { type = "Arc", center = new[] { 490, 0 }, radius = 10, start_angle = 0, sweep_angle = Math.PI / 2 });
+        object Sweep(string path, object plane, double radius) => new { type = "Solid3d", kind = "model_sweep", name = "Rod" + path, plane, profile = new { kind = "circle", center = new[] { 0, 0 }, radius }, path_handles = new[] { path }, orientation = "normal_to_path", taper_angle = 0 };
+        object Square(double z, double a) => new { plane = new { origin = new[] { 400, 0, z }, x_axis = new[] { 1, 0, 0 }, y_axis = new[] { 0, 1, 0 } }, profile = new { kind = "polygon", vertices = new[] { new[] { -a, -a }, new[] { a, -a }, new[] { a, a }, new[] { -a, a } } } };
+        async Task<string> Part(object entity)
+        {
+            var made = await Call(s, "create_entities", new { entities = new[] { entity } }, true);
+            Assert.True(made.GetProperty("success").GetBoolean(), made.ToString());
+            return made.GetProperty("data").GetProperty("created")[0].GetProperty("handle").GetString()!;
+        }
+        var parts = new[] { await Part(Sweep(paths[0], new { origin = new[] { 300, 0, 0 }, x_axis = new[] { 1, 0, 0 }, y_axis = new[] { 0, 1, 0 } }, 3)),
+            await Part(Sweep(paths[1], new { origin = new[] { 500, 0, 0 }, x_axis = new[] { 1, 0, 0 }, y_axis = new[] { 0, 0, 1 } }, 1)),
+            await Part(new { type = "Solid3d", kind = "model_loft", sections = new[] { Square(0, 5), Square(10, 2) }, guide_handles = Array.Empty<string>() }) };
+        var volumes = (await Read(s, "inspect_objects", new { handles = parts, sections = new[] { "geometry" } })).GetProperty("items").EnumerateArray()
+            .Select(i => i.GetProperty("entity").GetProperty("geometry").GetProperty("volume").GetDouble()).ToArray();
+        Assert.Equal(Math.PI * 9 * 30, volumes[0], 6);
+        Assert.Equal(Math.PI * 10 * Math.PI / 2, volumes[1], 6);
+        Assert.Equal(10.0 / 3 * (100 + 16 + 40), volumes[2], 6);
+    }
 }

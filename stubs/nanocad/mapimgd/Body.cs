@@ -145,14 +145,30 @@ namespace Multicad.Mc3D
             var ra = a.Regions(); var rb = b.Regions(); if (ra.Count == 0 || rb.Count == 0) return;
             double A1 = ra.Sum(x => x.Outer.Area), A2 = rb.Sum(x => x.Outer.Area), h = Math.Abs(b.Frame.SignedDistanceTo(a.Frame.Origin));
             var pr = Start(f, cut); pr.Volume = h / 3 * (A1 + A2 + Math.Sqrt(A1 * A2)); pr.Centroid = a.Frame.Origin + (b.Frame.Origin - a.Frame.Origin) * 0.5;
+            if (ra.Count == 1 && rb.Count == 1) // one section to another: the first outline, scaled about its centroid, carried to the second's centroid
+            {
+                var o = ra[0].Outer; var fa = a.Frame; Point3d C(Loop l, Plane3d fr) => fr.Origin + fr.DirU * l.Centroid.X + fr.DirV * l.Centroid.Y; var c0 = C(o, fa);
+                pr.Shape = Teigha.DatabaseServices.SolidBody.Prism(Frame(c0, fa.DirU, fa.DirV, C(rb[0].Outer, b.Frame) - c0), new() { o.Poly.Select(q => P2((q.X - o.Centroid.X, q.Y - o.Centroid.Y))).ToList() }, 1, o.Curves.Count == 1 && o.Curves[0] is CircArc3d oc ? oc.Radius : -1);
+                pr.Shape.TopScale = A1 == 0 ? 1 : Math.Sqrt(A2 / A1);
+            }
             foreach (var (s, fr) in new[] { (ra, a.Frame), (rb, b.Frame) }) { Face(new EntityGeometry(fr)); foreach (var c in s.SelectMany(x => x.Outer.Curves)) Edge(c); pr.Hull.AddRange(s.SelectMany(x => x.Outer.Poly).Select(q => fr.Origin + fr.DirU * q.X + fr.DirV * q.Y)); }
             foreach (var c in ra.SelectMany(x => x.Outer.Curves)) Face(new EntityGeometry(new Plane3d(c.StartPoint, (c.EndPoint - c.StartPoint).GetNormal(), b.Frame.Origin - a.Frame.Origin)));
         }
-        public void Sweep(HistoryItem f, SketchProfile p, double length, bool cut)
+        public void Sweep(HistoryItem f, SketchProfile p, double length, Curve3d along, bool cut)
         {
             var fr = p.Frame; foreach (var (outer, holes) in p.Regions())
             {
                 var pr = Start(f, cut); pr.Volume = (outer.Area - holes.Sum(h => h.Area)) * length; pr.Centroid = fr.Origin;
+                var loops = holes.Prepend(outer).ToList(); var circle = holes.Count == 0 && outer.Curves.Count == 1 && outer.Curves[0] is CircArc3d oc ? oc.Radius : -1;
+                var cw = fr.Origin + fr.DirU * outer.Centroid.X + fr.DirV * outer.Centroid.Y;
+                if (along is LineSeg3d ls) pr.Shape = Teigha.DatabaseServices.SolidBody.Prism(Frame(fr.Origin, fr.DirU, fr.DirV, (ls.EndPoint - ls.StartPoint) * ((cw - ls.StartPoint).Length <= (cw - ls.EndPoint).Length ? 1 : -1)), loops.Select(l => l.Poly.Select(P2).ToList()).ToList(), 1, circle); // a straight path: the profile carried along it
+                else if (along is CircArc3d arc) // an arc path: the profile turned about the arc's axis, from the end it stands at
+                {
+                    Point3d Wp((double X, double Y) q) => fr.Origin + fr.DirU * q.X + fr.DirV * q.Y;
+                    var axis = (cw - arc.StartPoint).Length <= (cw - arc.EndPoint).Length ? arc.Normal : -arc.Normal; var x0 = (cw - arc.Center) - axis * (cw - arc.Center).DotProduct(axis); var xa = x0.Length < 1e-12 ? arc.RefVector : x0.GetNormal();
+                    pr.Shape = Teigha.DatabaseServices.SolidBody.Revolution(Frame(arc.Center, xa, axis.CrossProduct(xa), axis), loops.Select(l => l.Poly.Select(q => new Teigha.Geometry.Point2d((Wp(q) - arc.Center).DotProduct(xa), (Wp(q) - arc.Center).DotProduct(axis))).ToList()).ToList(), Math.Abs(arc.EndAng - arc.StartAng));
+                    pr.Shape.CircleR = circle;
+                }
                 pr.Hull.AddRange(outer.Poly.Select(q => fr.Origin + fr.DirU * q.X + fr.DirV * q.Y)); Face(new EntityGeometry(fr)); Face(new EntityGeometry(fr));
                 foreach (var c in outer.Curves) { Edge(c); Face(new EntityGeometry(new Cylinder { Origin = c.StartPoint, Axis = fr.Normal })); }
             }

@@ -288,7 +288,7 @@ namespace Multicad.Mc3D
     public class ExtrudeAlongPathFeature : FeatureEntity
     {
         internal override void Build(BodyBuilder b)
-        { if (ProfileID.GetObject() is SketchProfile p) b.Sweep(this, p, path.Sum(x => x.GetGeometry()?.AsCurve()?.Length ?? x.GetGeometry()?.Polyline?.Length ?? 0), PartOperation == PartFeatureOperation.Cut); }
+        { if (ProfileID.GetObject() is SketchProfile p) b.Sweep(this, p, path.Sum(x => x.GetGeometry()?.AsCurve()?.Length ?? x.GetGeometry()?.Polyline?.Length ?? 0), path.Count == 1 ? path[0].GetGeometry()?.AsCurve() : null, PartOperation == PartFeatureOperation.Cut); }
     }
     public class AssocMoveFeature : FeatureEntity
     {
