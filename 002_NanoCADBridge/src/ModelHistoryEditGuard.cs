@@ -35,7 +35,7 @@ internal static class ModelHistoryEditGuard
      ModelParameterSnapshot.Healthy(snapshot);
      var closure=ModelDependencyGraph410.Closure(snapshot,new[]{target.ToString()},cancel);
      var deps=ModelDependencyGraph410.ProtectedNodes(snapshot,closure,null,new HashSet<string>(StringComparer.OrdinalIgnoreCase){target.ToString()},cancel,false);
-     return Wire.Element(new{body=snapshot.GetProperty("body"),last_item=snapshot.GetProperty("last_item"),external_sources=snapshot.GetProperty("external_sources"),closure=deps});}
+     return Wire.Element(new{body=snapshot.GetProperty("body"),last_item=snapshot.GetProperty("last_item"),external_sources=snapshot.GetProperty("external_sources"),nodes=deps});}
     /// <summary>
     /// Capture must be called with the same target before the edit so both sides describe the same
     /// protected set.

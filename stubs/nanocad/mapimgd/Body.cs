@@ -179,6 +179,7 @@ namespace Multicad.Mc3D
             foreach (var m in moves) foreach (var s in src)
             {
                 var pr = Start(f, s.Cut); pr.Volume = s.Volume; pr.Centroid = s.Centroid.TransformBy(m); pr.Hull.AddRange(s.Hull.Select(p => p.TransformBy(m)));
+                pr.Shape = s.Shape?.Copy(); pr.Shape?.Transform(new Teigha.Geometry.Matrix3d(Enumerable.Range(0, 16).Select(i => m[i / 4, i % 4]).ToArray())); // the copy's own shape, so the body's faces show it
                 foreach (var (k, g) in s.Items) pr.Items.Add((k, Move(g, m)));
             }
         }
