@@ -143,7 +143,16 @@ namespace Multicad.DatabaseServices.Constraints
             }
         }
         public McObjectId AddConstraint(ConstraintType type, List<McObjectId> objects) => Add(type, objects.ElementAtOrDefault(0), objects.ElementAtOrDefault(1), objects.ElementAtOrDefault(2));
-        public McObjectId AddConstraint(ConstraintInfo info, bool apply = true) => info == null ? McObjectId.Null : Add(info.Type, info.FirstObject?.ObjectId ?? default, info.SecondObject?.ObjectId ?? default, info.ThirdObject?.ObjectId ?? default, info.FirstObject?.SubentId ?? default, info.SecondObject?.SubentId ?? default, info.IsDimensional && info.Param != 0 ? info.Param : null);
+        public McObjectId AddConstraint(ConstraintInfo info, bool apply = true) => info == null ? McObjectId.Null : Add(info.Type, info.FirstObject?.ObjectId ?? default, info.SecondObject?.ObjectId ?? default, info.ThirdObject?.ObjectId ?? default, PointOf(info.FirstObject), PointOf(info.SecondObject), info.IsDimensional && info.Param != 0 ? info.Param : null);
+        /// <summary>The point subentity a reference names: its own, else the start, end or center of its object at the reference's point.</summary>
+        static McObjectId PointOf(IConstraintObjectInfo o)
+        {
+            if (o == null || !o.SubentId.IsNull || o.ObjectId.IsNull || !double.IsFinite(o.PointRefOnObject.X)) return o?.SubentId ?? default;
+            var g = Service.GetFEVGeometry(o.ObjectId); var c = g?.AsCurve(); var p = o.PointRefOnObject;
+            bool At(Point3d? q) => q is { } v && v.DistanceTo(p) < 1e-6;
+            return At(c?.StartPoint) ? ConstraintInfo.MakeCurvePointId(o.ObjectId, SubentSubType.SubentTypeCurveStartPt) : At(c?.EndPoint) ? ConstraintInfo.MakeCurvePointId(o.ObjectId, SubentSubType.SubentTypeCurveEndPt)
+                : At(g?.CircArc?.Center) ? ConstraintInfo.MakeCurvePointId(o.ObjectId, SubentSubType.SubentTypeCurveCenterPt) : default;
+        }
         public McObjectId AddDimAligned(McObjectId a, McObjectId b, McObjectId pa, McObjectId pb) => Add(ConstraintType.Distance, a, b, default, pa, pb);
         public McObjectId AddDimHorizontal(McObjectId a, McObjectId b, McObjectId pa, McObjectId pb) => Add(ConstraintType.HorizontalDistance, a, b, default, pa, pb);
         public McObjectId AddDimVertical(McObjectId a, McObjectId b, McObjectId pa, McObjectId pb) => Add(ConstraintType.VerticalDistance, a, b, default, pa, pb);

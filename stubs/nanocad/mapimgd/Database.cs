@@ -160,7 +160,7 @@ namespace Multicad.DatabaseServices
 
     public static class McDocumentsManager
     {
-        public static McDocument GetActiveSheet() { var d = McDocument.ActiveDocument; return d == null ? null : d.Sheet(HostLink.CurrentSpaceId(d.Database), HostLink.CurrentSpaceId(d.Database) != HostLink.ModelSpaceId(d.Database)); }
+        public static McDocument GetActiveSheet() { var d = McDocument.ActiveDocument; if (Multicad.Mc3D.Service.GetActiveEditSketch() is { editSheet: { } e } && e.TopDoc == d) return e; return d == null ? null : d.Sheet(HostLink.CurrentSpaceId(d.Database), HostLink.CurrentSpaceId(d.Database) != HostLink.ModelSpaceId(d.Database)); }
         public static McDocument GetDocument(McObjectId id) => id.GetObject() as McDocument ?? (id.GetObject() as McDbObject)?.Document;
     }
 

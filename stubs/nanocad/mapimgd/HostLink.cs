@@ -30,6 +30,8 @@ namespace Multicad
         }
         public static Tdb.ObjectId Append(Tdb.Database db, Tdb.ObjectId space, Tdb.Entity entity)
             => Read(db, tr => { var btr = (Tdb.BlockTableRecord)tr.GetObject(space, Tdb.OpenMode.ForWrite); var id = btr.AppendEntity(entity); tr.AddNewlyCreatedDBObject(entity, true); return id; });
+        /// <summary>A new block of the drawing (an edited sketch's own sheet).</summary>
+        public static Tdb.ObjectId NewBlock(Tdb.Database db, string name) => Read(db, tr => { var bt = (Tdb.BlockTable)tr.GetObject(db.BlockTableId, Tdb.OpenMode.ForWrite); var r = new Tdb.BlockTableRecord { Name = name }; var id = bt.Add(r); tr.AddNewlyCreatedDBObject(r, true); return id; });
         /// <summary>Gives a Section entity a settings object of its own, owned by the section.</summary>
         public static void NewSectionSettings(Tdb.Database db, Tdb.ObjectId section) => Read(db, tr =>
         {

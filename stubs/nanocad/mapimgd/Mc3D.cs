@@ -131,15 +131,15 @@ namespace Multicad.Mc3D
             if (this is PlanarSketch sk && id.GetObject() is Multicad.DatabaseServices.StandardObjects.DbEntity curve && curve.Geometry is { } g) { if (sk.items.Any(x => x.Id == id)) return false; sk.Put(id, g); return true; }
             if (id.IsNull || objects.Contains(id)) return false; objects.Add(id); dependsOn.Add(id); if (update) Changed(); return true;
         }
-        public bool ContainsObject(McObjectId id) => objects.Contains(id) || this is PlanarSketch sk && sk.items.Any(x => x.Id == id);
+        public bool ContainsObject(McObjectId id) => objects.Contains(id) || this is PlanarSketch sk && (sk.items.Any(x => x.Id == id) || sk.GetProfiles().Contains(id));
         public bool Clear(bool update = true) { foreach (var o in objects) dependsOn.Remove(o); objects.Clear(); OnClear(); if (update) Changed(); return true; }
         internal virtual void OnClear() { }
         public virtual bool IsEmpty => objects.Count == 0;
         public int SourceItemsCount => objects.Count;
         public bool HasSubFeatureItems => objects.Any(o => o.GetObject() is FeatureEntity);
         public McObjectId GetSourceItemFeature(int index) => index >= 0 && index < objects.Count ? objects[index] : McObjectId.Null;
-        // A sketch's own members with the first flag, its projections of other objects with the second (the stand-in keeps no construction helpers).
-        public List<McObjectId> GetContainingObjects(bool includeReferences = false, bool includeExternalReferences = false, bool includeReferencesOrigins = false) => ((this as PlanarSketch)?.items.Select(x => x.Id).Where(i => i.GetObject() is ProjectionSketchEnt ? includeExternalReferences : includeReferences) ?? Enumerable.Empty<McObjectId>()).Concat(objects).Distinct().ToList();
+        // A sketch's own members and the profiles made on it with the first flag, its projections of other objects with the second (the stand-in keeps no construction helpers).
+        public List<McObjectId> GetContainingObjects(bool includeReferences = false, bool includeExternalReferences = false, bool includeReferencesOrigins = false) => ((this as PlanarSketch)?.items.Select(x => x.Id).Where(i => i.GetObject() is ProjectionSketchEnt ? includeExternalReferences : includeReferences).Concat(includeReferences ? ((PlanarSketch)this).GetProfiles() : Enumerable.Empty<McObjectId>()) ?? Enumerable.Empty<McObjectId>()).Concat(objects).Distinct().ToList();
         // Sections (loft) and guide rails / path (sweep, loft).
         internal readonly List<McObjectId> sections = new(); internal readonly List<McGeomParam> rails = new(), path = new();
         public int SectionsCount => sections.Count;
@@ -173,7 +173,7 @@ namespace Multicad.Mc3D
         public bool IsValidVarValForObject(McObjectId variable, double value) => double.IsFinite(value) && value > 0;
         public bool ApplyConstraints(bool all = true) => true;
         public EntityGeometry GetItemGeometry(McObjectId item, bool useTransform = false) => Service.GetFEVGeometry(item);
-        public Dictionary<McObjectId, EntityGeometry> GetAllItemsGeometry(bool useTransform = false) => GetContainingObjects(true, true).ToDictionary(o => o, o => Service.GetFEVGeometry(o));
+        public Dictionary<McObjectId, EntityGeometry> GetAllItemsGeometry(bool useTransform = false) => GetContainingObjects(true, true).Where(o => o.GetObject() is not SketchProfile).ToDictionary(o => o, o => Service.GetFEVGeometry(o));
         public List<LocationLoops> GetContours(bool all = true) => (this as SketchProfile)?.Loops() ?? new();
         public List<McGeomParam> GetDefinitionParams() => definition.ToList();
         internal readonly List<McGeomParam> definition = new();
@@ -371,8 +371,12 @@ namespace Multicad.Mc3D
             var o = Point3d.Origin; if (!origin.CalculatePoint(ref o) || axis.GetGeometry()?.LineSeg is not { } l) return true;
             var n = Plane.Normal; var w = l.EndPoint - l.StartPoint; w = (w - n * w.DotProduct(n)).GetNormal(); if (reverse) w = -w;
             Plane = axisIsX ? new Plane3d(o, w, n.CrossProduct(w)) : new Plane3d(o, w.CrossProduct(n), w); return true; }
-        public bool EnterEditMode() { if (editing) return false; editing = true; return true; }
-        public bool ExitEditMode() { if (!editing) return false; editing = false; Changed(); return true; }
+        // An edited sketch has a sheet of its own (a block of the drawing): what is added to the active sheet while editing lands there, not in Model Space.
+        // Its drawing members are on that sheet while it is edited and with the sketch in its document otherwise.
+        internal McDocument editSheet;
+        void Rehome(McObjectId document) { foreach (var x in items) if (x.Id.GetObject() is McDbObject o && !o.HostId.IsNull && x.Id.Entry is { } e) e.Document = document; }
+        public bool EnterEditMode() { if (editing) return false; editing = true; var d = Document?.TopDoc; if (d != null && editSheet == null) editSheet = d.Sheet(HostLink.NewBlock(d.Database, "*SKETCH" + ID.Entry.Serial), false); if (editSheet != null) Rehome(editSheet.ID); return true; }
+        public bool ExitEditMode() { if (!editing) return false; editing = false; if (editSheet != null) Rehome(DocumentID); Changed(); return true; }
         public Matrix3d GetSketchToWorldTransform() => Plane.ToWorldMatrix();
         public Point3d TransformPointSketchToWorld(Point3d p) => p.TransformBy(GetSketchToWorldTransform());
         public Point3d TransformPointWorldToSketch(Point3d p) => p.TransformBy(GetSketchToWorldTransform().Inverse());
