@@ -348,7 +348,7 @@ internal static class PointCloudSchemas
 
     private static JsonObject ProfileComparison(JsonNode reference) => Object(
         ("solid_ref", reference.DeepClone()),
-        ("section_status", Text()),
+        ("coordinate_space", Object(("kind", Text()), ("origin", Point()), ("x_axis", Point()), ("y_axis", Point()), ("normal", Point()))),
         ("section", Object(("origin", Point()), ("normal", Point()), ("x_axis", Point()), ("thickness", Number()))),
         ("observation_region_wcs", Bounds()),
         ("segment_length", Number()),

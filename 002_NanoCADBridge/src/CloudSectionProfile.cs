@@ -146,24 +146,24 @@ sealed class CloudSectionProfile:IDisposable
             for(var segment=Math.Max(_spec.StartSegment,edge.First);segment<Math.Min(_spec.StartSegment+_bins.Length,edge.First+edge.Count);segment++)
             {_check();var step=segment-edge.First;
             var begin=edge.Length*(step/(double)edge.Count);var end=edge.Length*((step+1)/(double)edge.Count);var bin=_bins[segment-_spec.StartSegment];
-            segments.Add(new{index=segment,native_type=edge.Curve.GetType().Name,bulb_index=edge.First,start=begin,end=end,
-            model_start=_section.Local(edge.At(begin)),model_end=_section.Local(edge.At(end)),
-            model_midpoint=_section.Local(edge.At(begin/2+end/2)),
-            completeness=bin.Count>0?"observed":complete?"unobserved_in_subset":"scan_incomplete",
-            scanned_points=bin.Count.ToString(CultureInfo.InvariantCulture),signed_observations=bin.Signed.ToString(CultureInfo.InvariantCulture),
-            first_observed_point=bin.Count>0?bin.FirstPoint.ToString(CultureInfo.InvariantCulture):null,
-            worst_observed_point=bin.Signed>0?bin.WorstPoint.ToString(CultureInfo.InvariantCulture):null,
-            residual=bin.Signed>0?new{min=bin.Min,max=bin.Max,mean=bin.Mean}:null});}
+            segments.Add(new{segment,curve_type=edge.Curve.GetType().Name,edge_first_segment=edge.First,station_from=begin,station_to=end,
+            from_uv=_section.Local(edge.At(begin)),to_uv=_section.Local(edge.At(end)),
+            midpoint_uv=_section.Local(edge.At(begin/2+end/2)),
+            coverage=bin.Count>0?"observed":complete?"unobserved_in_subset":"scan_incomplete",
+            observed_points=bin.Count.ToString(CultureInfo.InvariantCulture),signed_points=bin.Signed.ToString(CultureInfo.InvariantCulture),
+            first_point_index=bin.Count>0?bin.FirstPoint.ToString(CultureInfo.InvariantCulture):null,
+            largest_absolute_residual_point_index=bin.Signed>0?bin.WorstPoint.ToString(CultureInfo.InvariantCulture):null,
+            signed_residual=bin.Signed>0?new{min=bin.Min,max=bin.Max,mean=bin.Mean}:null});}
         return new
         {
-            solid,coordinate_space=_section.Status,
-            scan_slab=new{origin=_slab.Origin,normal=_slab.Normal,x_axis=_slab.XAxis,thickness=_slab.Thickness},
-            actual_cloud_region=new{min=_region.Min,max=_region.Max},segment_length=_spec.SegmentLength,
+            solid_ref=solid,coordinate_space=_section.Status,
+            section=new{origin=_slab.Origin,normal=_slab.Normal,x_axis=_slab.XAxis,thickness=_slab.Thickness},
+            observation_region_wcs=new{min=_region.Min,max=_region.Max},segment_length=_spec.SegmentLength,
             capture_distance=_spec.CaptureDistance,start_segment=_spec.StartSegment,total_segments=_total,
             next_start_segment=complete&&_spec.StartSegment+_bins.Length is {} next and<long.MaxValue && next<_total?next:(long?)null,
-            outside_reach_points=_outsideReach.ToString(CultureInfo.InvariantCulture),
+            outside_capture_distance=_outsideReach.ToString(CultureInfo.InvariantCulture),
             ambiguous_points=_ambiguous.ToString(CultureInfo.InvariantCulture),
-            assignment="Project actual native cloud vertices onto the section plane and assign each to the nearest finite native boundary curve. Ties between edges and nonunique stations at circular centres are unassigned within native tolerance. Negative residuals are in material, positive residuals in void and zero is on the native boundary. Points without a reliable native side count as observed but contribute no signed value. One witness indicates observation somewhere in its arclength bin; empty bins carry no residual. The WCS region filters the cloud, while the full model boundary is reported. Each segment group scans the same cloud subset; scan and rejection counts are cumulative within that group.",
+            method="Project actual native cloud vertices onto the section plane and assign each to the nearest finite native boundary curve. Ties between edges and nonunique stations at circular centres are unassigned within native tolerance. Negative residuals are in material, positive residuals in void and zero is on the native boundary. Points without a reliable native side count as observed but contribute no signed value. One witness indicates observation somewhere in its arclength bin; empty bins carry no residual. The WCS region filters the cloud, while the full model boundary is reported. Each segment group scans the same cloud subset; scan and rejection counts are cumulative within that group.",
             segments};
     }
     public void Dispose()=>_section.Dispose();
