@@ -156,7 +156,13 @@ namespace Multicad.Mc3D
         }
         public void Sweep(HistoryItem f, SketchProfile p, double length, Curve3d along, bool cut)
         {
-            var fr = p.Frame; foreach (var (outer, holes) in p.Regions())
+            var fr = p.Frame;
+            if (along is LineSeg3d ln && (ln.EndPoint - ln.StartPoint).GetNormal().CrossProduct(fr.Normal).Length < 1e-9 && p.Regions().FirstOrDefault().Outer is { } first) // a straight path normal to the profile: a prism from the end the profile stands at
+            {
+                var at = fr.Origin + fr.DirU * first.Centroid.X + fr.DirV * first.Centroid.Y; var h = (ln.EndPoint - ln.StartPoint).DotProduct(fr.Normal) * ((at - ln.StartPoint).Length <= (at - ln.EndPoint).Length ? 1 : -1);
+                Prism(f, p, Math.Min(0, h), Math.Max(0, h), cut); return;
+            }
+            foreach (var (outer, holes) in p.Regions())
             {
                 var pr = Start(f, cut); pr.Volume = (outer.Area - holes.Sum(h => h.Area)) * length; pr.Centroid = fr.Origin;
                 var loops = holes.Prepend(outer).ToList(); var circle = holes.Count == 0 && outer.Curves.Count == 1 && outer.Curves[0] is CircArc3d oc ? oc.Radius : -1;
@@ -246,7 +252,7 @@ namespace Multicad.Mc3D
             foreach (var p in prims) { var s = p.Cut ? -p.Volume : p.Volume; v += s; cx += s * p.Centroid.X; cy += s * p.Centroid.Y; cz += s * p.Centroid.Z; }
             b.Volume = v; b.Centroid = v == 0 ? Point3d.Origin : new Point3d(cx / v, cy / v, cz / v);
             foreach (var p in prims.Where(p => p.Shape != null)) b.Shape = b.Shape == null ? (p.Cut ? null : p.Shape) : Teigha.DatabaseServices.SolidBody.Combine(b.Shape, p.Shape, p.Cut);
-            if (b.Shape != null && (b.Shape.Kind == Teigha.DatabaseServices.SolidBody.K.Bool || prims.Any(p => p.Shape == null))) b.Shape = b.Shape.Copy().WithFigures(v, new Teigha.Geometry.Point3d(b.Centroid.X, b.Centroid.Y, b.Centroid.Z)); // features without a shape (edge blends, shells, sweeps, lofts, copies) still count in the figures
+            if (b.Shape != null && (b.Shape.Kind == Teigha.DatabaseServices.SolidBody.K.Bool || prims.Any(p => p.Shape == null))) b.Shape = b.Shape.Copy().WithFigures(v, new Teigha.Geometry.Point3d(b.Centroid.X, b.Centroid.Y, b.Centroid.Z)); // features without a shape (edge blends, shells, sweeps along other paths, lofts of more sections, copies) still count in the figures
             var hull = prims.Where(p => !p.Cut).SelectMany(p => p.Hull).ToList();
             if (hull.Count > 0) { b.Min = new Point3d(hull.Min(p => p.X), hull.Min(p => p.Y), hull.Min(p => p.Z)); b.Max = new Point3d(hull.Max(p => p.X), hull.Max(p => p.Y), hull.Max(p => p.Z)); }
             foreach (var g in prims.GroupBy(p => p.Creator))
