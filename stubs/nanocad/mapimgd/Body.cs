@@ -153,6 +153,7 @@ namespace Multicad.Mc3D
             }
             foreach (var (s, fr) in new[] { (ra, a.Frame), (rb, b.Frame) }) { Face(new EntityGeometry(fr)); foreach (var c in s.SelectMany(x => x.Outer.Curves)) Edge(c); pr.Hull.AddRange(s.SelectMany(x => x.Outer.Poly).Select(q => fr.Origin + fr.DirU * q.X + fr.DirV * q.Y)); }
             foreach (var c in ra.SelectMany(x => x.Outer.Curves)) Face(new EntityGeometry(new Plane3d(c.StartPoint, (c.EndPoint - c.StartPoint).GetNormal(), b.Frame.Origin - a.Frame.Origin)));
+            if (pr.Shape != null) foreach (var c in ra[0].Outer.Curves.OfType<LineSeg3d>()) { var a0 = ra[0].Outer; var q = Loop.ToPlane(c.StartPoint, a.Frame); var s = pr.Shape.TopScale; var cb = rb[0].Outer.Centroid; Edge(new LineSeg3d(c.StartPoint, b.Frame.Origin + b.Frame.DirU * cb.X + b.Frame.DirV * cb.Y + (a.Frame.DirU * (q.X - a0.Centroid.X) + a.Frame.DirV * (q.Y - a0.Centroid.Y)) * s)); } // the side edges from corner to corner
         }
         public void Sweep(HistoryItem f, SketchProfile p, double length, Curve3d along, bool cut)
         {
@@ -167,16 +168,17 @@ namespace Multicad.Mc3D
                 var pr = Start(f, cut); pr.Volume = (outer.Area - holes.Sum(h => h.Area)) * length; pr.Centroid = fr.Origin;
                 var loops = holes.Prepend(outer).ToList(); var circle = holes.Count == 0 && outer.Curves.Count == 1 && outer.Curves[0] is CircArc3d oc ? oc.Radius : -1;
                 var cw = fr.Origin + fr.DirU * outer.Centroid.X + fr.DirV * outer.Centroid.Y;
-                if (along is LineSeg3d ls) pr.Shape = Teigha.DatabaseServices.SolidBody.Prism(Frame(fr.Origin, fr.DirU, fr.DirV, (ls.EndPoint - ls.StartPoint) * ((cw - ls.StartPoint).Length <= (cw - ls.EndPoint).Length ? 1 : -1)), loops.Select(l => l.Poly.Select(P2).ToList()).ToList(), 1, circle); // a straight path: the profile carried along it
+                var end = Matrix3d.Displacement(fr.Normal * length); // where the profile ends up
+                if (along is LineSeg3d ls) { var d = (ls.EndPoint - ls.StartPoint) * ((cw - ls.StartPoint).Length <= (cw - ls.EndPoint).Length ? 1 : -1); end = Matrix3d.Displacement(d); pr.Shape = Teigha.DatabaseServices.SolidBody.Prism(Frame(fr.Origin, fr.DirU, fr.DirV, d), loops.Select(l => l.Poly.Select(P2).ToList()).ToList(), 1, circle); } // a straight path: the profile carried along it
                 else if (along is CircArc3d arc) // an arc path: the profile turned about the arc's axis, from the end it stands at
                 {
                     Point3d Wp((double X, double Y) q) => fr.Origin + fr.DirU * q.X + fr.DirV * q.Y;
                     var axis = (cw - arc.StartPoint).Length <= (cw - arc.EndPoint).Length ? arc.Normal : -arc.Normal; var x0 = (cw - arc.Center) - axis * (cw - arc.Center).DotProduct(axis); var xa = x0.Length < 1e-12 ? arc.RefVector : x0.GetNormal();
                     pr.Shape = Teigha.DatabaseServices.SolidBody.Revolution(Frame(arc.Center, xa, axis.CrossProduct(xa), axis), loops.Select(l => l.Poly.Select(q => new Teigha.Geometry.Point2d((Wp(q) - arc.Center).DotProduct(xa), (Wp(q) - arc.Center).DotProduct(axis))).ToList()).ToList(), Math.Abs(arc.EndAng - arc.StartAng));
-                    pr.Shape.CircleR = circle;
+                    pr.Shape.CircleR = circle; end = Rotation(arc.Center, axis, Math.Abs(arc.EndAng - arc.StartAng));
                 }
-                pr.Hull.AddRange(outer.Poly.Select(q => fr.Origin + fr.DirU * q.X + fr.DirV * q.Y)); Face(new EntityGeometry(fr)); Face(new EntityGeometry(fr));
-                foreach (var c in outer.Curves) { Edge(c); Face(new EntityGeometry(new Cylinder { Origin = c.StartPoint, Axis = fr.Normal })); }
+                pr.Hull.AddRange(outer.Poly.Select(q => fr.Origin + fr.DirU * q.X + fr.DirV * q.Y)); Face(new EntityGeometry(fr)); Face(Move(new EntityGeometry(fr), end));
+                foreach (var c in outer.Curves) { Edge(c); current.Items.Add(('E', Move(new EntityGeometry(c), end))); Face(new EntityGeometry(new Cylinder { Origin = c.StartPoint, Axis = fr.Normal })); }
             }
         }
         public void Shell(HistoryItem f, double t, int openFaces)
