@@ -23,7 +23,7 @@ public static class NativeCurvePointBinding445
         if (hasSubentity)
         {
             var fixedRole = subtype switch
-            { "Start" => "start", "End" => "end", "Center" => "center", _ => null };
+            { "SubentTypeCurveStartPt" => "start", "SubentTypeCurveEndPt" => "end", "SubentTypeCurveCenterPt" => "center", _ => null };
             // A named Start, End or Center subtype is bound without comparing reportedPoint. Only
             // that role's actual point must exist and be finite.
             if (fixedRole is not null)

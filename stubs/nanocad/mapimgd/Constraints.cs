@@ -211,6 +211,24 @@ namespace Multicad.DatabaseServices.Constraints
             }
             return true;
         }
+        /// <summary>A sketch's geometry takes the values of its length and distance dimensions: the second point moves along the line from the first
+        /// (a horizontal or vertical distance along the sketch's X or Y) and the outline follows it.</summary>
+        internal bool ApplySketch(PlanarSketch sk)
+        {
+            foreach (var r in All.Where(c => c.Dimensional && !c.VarId.IsNull && c.Type is ConstraintType.Distance or ConstraintType.HorizontalDistance or ConstraintType.VerticalDistance).ToList())
+            {
+                if (!Vars.GetVariableValue(r.VarId, out var v)) return false;
+                bool one = r.Second == null || r.Second.ObjectId.IsNull || r.Second.ObjectId == r.First.ObjectId && r.Second.SubentId == r.First.SubentId;
+                ObjectRef to = one ? r.First : r.Second; char pk = one ? 'a' : Kind(r.First, 'a'), qk = one ? 'b' : Kind(to, 'a');
+                Point3d? At(ObjectRef o, char k) => sk.items.FirstOrDefault(x => x.Id == o.ObjectId).Geometry is { } g ? k == 'c' ? g.CircArc?.Center : g.AsCurve() is { } c ? k == 'b' ? c.EndPoint : c.StartPoint : null : null;
+                if (At(r.First, pk) is not { } p || At(to, qk) is not { } q) continue;
+                Vector3d d = q - p, axis = r.Type == ConstraintType.HorizontalDistance ? sk.Plane.DirU : sk.Plane.DirV; Point3d n;
+                if (r.Type is ConstraintType.HorizontalDistance or ConstraintType.VerticalDistance) n = q + axis * ((d.DotProduct(axis) < 0 ? -v : v) - d.DotProduct(axis));
+                else n = p + (d.Length == 0 ? sk.Plane.DirU : d.GetNormal()) * v;
+                if ((n - q).Length > 1e-12) sk.MovePoint(q, n - q);
+            }
+            return true;
+        }
         static Tdb.ObjectId Host(IConstraintObjectInfo o) => (o?.ObjectId.GetObject() as McDbObject)?.HostId ?? Tdb.ObjectId.Null;
         static char Kind(IConstraintObjectInfo o, char whole) => o.SubentId.Entry?.Kind is char k and ('a' or 'b' or 'c') ? k : whole;
         /// <summary>The start ('a'), end ('b') or center ('c') of a line, arc, circle or polyline segment.</summary>

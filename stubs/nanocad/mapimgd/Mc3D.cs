@@ -171,7 +171,8 @@ namespace Multicad.Mc3D
         internal IppDefinition placement;
         public HistoryItem GetThread() => this is ThreadFeature ? this : null;
         public bool IsValidVarValForObject(McObjectId variable, double value) => double.IsFinite(value) && value > 0;
-        public bool ApplyConstraints(bool all = true) => true;
+        // A sketch takes the values of its length and distance dimensions.
+        public bool ApplyConstraints(bool all = true) => this is not PlanarSketch sk || new Multicad.DatabaseServices.Constraints.Constraints2D(ID).ApplySketch(sk);
         public EntityGeometry GetItemGeometry(McObjectId item, bool useTransform = false) => Service.GetFEVGeometry(item);
         public Dictionary<McObjectId, EntityGeometry> GetAllItemsGeometry(bool useTransform = false) => GetContainingObjects(true, true).Where(o => o.GetObject() is not SketchProfile).ToDictionary(o => o, o => Service.GetFEVGeometry(o));
         public List<LocationLoops> GetContours(bool all = true) => (this as SketchProfile)?.Loops() ?? new();
@@ -358,6 +359,25 @@ namespace Multicad.Mc3D
         public McObjectId ViewIdForLocalCut { get; set; }
         internal void Put(McObjectId id, EntityGeometry g) { var e = id.Entry; if (e != null) { e.Parent = ID; e.Kind = 'S'; } items.RemoveAll(x => x.Id == id); g.GSMarker = items.Count + 1; items.Add((id, g)); Changed(); }
         public bool AddGeometry(McObjectId id, EntityGeometry geometry, bool update = true) { if (id.IsNull || geometry == null) return false; Put(id, geometry); return true; }
+        /// <summary>Moves the line ends at <paramref name="at"/> by <paramref name="delta"/>; the other end of a line along the sketch's X (Y) axis
+        /// follows the part of the move across it, so axis-aligned outlines stay closed and aligned.</summary>
+        internal void MovePoint(Point3d at, Vector3d delta)
+        {
+            Vector3d u = Plane.DirU, w = Plane.DirV; var done = new HashSet<(McObjectId, bool)>(); var queue = new Queue<(Point3d, Vector3d)>(); queue.Enqueue((at, delta));
+            while (queue.Count > 0)
+            {
+                var (p, d) = queue.Dequeue();
+                foreach (var (id, g) in items) if (g.LineSeg is { } l) foreach (var end in new[] { false, true })
+                {
+                    var q = end ? l.EndPoint : l.StartPoint; if ((q - p).Length > 1e-9 || !done.Add((id, end))) continue;
+                    var dir = l.EndPoint - l.StartPoint; var other = end ? l.StartPoint : l.EndPoint;
+                    if (end) l.EndPoint = q + d; else l.StartPoint = q + d;
+                    var across = Math.Abs(dir.DotProduct(w)) < 1e-9 ? w * d.DotProduct(w) : Math.Abs(dir.DotProduct(u)) < 1e-9 ? u * d.DotProduct(u) : new Vector3d();
+                    if (across.Length > 1e-12 && !done.Contains((id, !end))) queue.Enqueue((other, across));
+                }
+            }
+            Changed();
+        }
         public bool RemoveObject(McObjectId id) { var r = items.RemoveAll(x => x.Id == id) > 0; Changed(); return r; }
         public bool SetPlane(Plane3d plane, bool keepGeometry = true) { if (plane == null) return false; Plane = new Plane3d(plane.Origin, plane.DirU, plane.DirV); Changed(); return true; }
         public bool SetPlane(McObjectId planar, bool keepGeometry = true)
