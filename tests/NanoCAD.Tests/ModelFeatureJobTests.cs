@@ -249,4 +249,26 @@ public sealed class ModelFeatureJobTests
         var loft = await Last(s, lofted);
         await Edit(s, new { operation = "set_model_loft", handles = new[] { lofted }, expected_last_item_id = loft, feature_id = loft, definition = new { profile_ids = new[] { high, low }, part_operation = "cut" } });
     }
+
+    // A sketch of a native circle on the top face, a profile picked on it, and a 40 length dimension on the box sketch's bottom line.
+    [Fact]
+    public async Task Native_sketch_its_profile_and_a_length_dimension_read_back()
+    {
+        await using var s = await Start();
+        var (handle, creation) = await Box(s);
+        var sketch = (await Edit(s, new { operation = "create_model_sketch", handles = new[] { handle }, expected_last_item_id = await Last(s, handle), name = "S", plane = Top,
+            native_geometry = new[] { new { key = "c", kind = "circle", points = new[] { new[] { 32, 10, 10 } }, radius = 2 } } })).GetProperty("model_sketch_lifecycle")[0];
+        await Edit(s, new { operation = "create_model_profile_on_sketch", handles = new[] { handle }, expected_last_item_id = await Last(s, handle), name = "P",
+            sketch_id = sketch.GetProperty("sketch_id").GetString(), expected_sketch_token = sketch.GetProperty("sketch_token").GetString(), region_point = new[] { 32, 10, 10 } });
+        var nodes = (await Read(s, "inspect_model_history", new { handles = new[] { handle } })).GetProperty("items")[0].GetProperty("nodes").EnumerateArray();
+        Assert.Contains(nodes, n => n.GetProperty("name").GetString() == "P" && n.GetProperty("parameters").GetProperty("parent_sketch_id").GetString() == sketch.GetProperty("sketch_id").GetString());
+
+        var boxSketch = creation.GetProperty("sketch_id").GetString();
+        var inputs = (await Read(s, "inspect_model_history", new { handles = new[] { handle }, sketch_ids = new[] { boxSketch } })).GetProperty("document_sketches")[0].GetProperty("native_inputs");
+        var bottom = inputs.GetProperty("members").EnumerateArray().First(m => m.GetProperty("geometry").GetProperty("start")[0].GetDouble() == 0 && m.GetProperty("geometry").GetProperty("start")[1].GetDouble() == 0).GetProperty("member_id").GetString();
+        await Edit(s, new { operation = "add_sketch_constraints", handles = new[] { handle }, sketch_id = boxSketch, expected_binding_token = inputs.GetProperty("binding_token").GetString(),
+            constraints = new[] { new { kind = "length", first = bottom, value = 40 } } });
+        var dimension = (await Read(s, "inspect_sketch_constraints", new { handle, sketch_id = boxSketch })).GetProperty("constraints").EnumerateArray().Single(c => c.GetProperty("is_dimensional").GetBoolean());
+        Assert.Equal(40, dimension.GetProperty("parameter_value").GetDouble());
+    }
 }
