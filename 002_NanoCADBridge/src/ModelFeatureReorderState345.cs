@@ -397,7 +397,7 @@ internal static partial class ModelFeatureReorderState345 {
                     id = Key(id),
                     entity = Id(sketch.PlanarEntityID),
                     geometry,
-                    lifecycle
+                    retained = lifecycle
                 });
                 budget.Add(sketchValue);
                 sketchItems.Add(sketchValue);

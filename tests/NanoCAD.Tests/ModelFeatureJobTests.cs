@@ -270,5 +270,12 @@ public sealed class ModelFeatureJobTests
             constraints = new[] { new { kind = "length", first = bottom, value = 40 } } });
         var dimension = (await Read(s, "inspect_sketch_constraints", new { handle, sketch_id = boxSketch })).GetProperty("constraints").EnumerateArray().Single(c => c.GetProperty("is_dimensional").GetBoolean());
         Assert.Equal(40, dimension.GetProperty("parameter_value").GetDouble());
+
+        // The dimension set to 30 drives the outline: the box becomes 30x20x10.
+        var id = dimension.GetProperty("mc_id").GetString();
+        var parameter = (await Read(s, "inspect_model_history", new { handles = new[] { handle }, sketch_ids = new[] { boxSketch }, sketch_constraint_parameter_ids = new[] { id } })).GetProperty("sketch_constraint_parameter_edits")[0];
+        await Edit(s, new { operation = "set_sketch_constraint_parameter", handles = new[] { handle }, sketch_id = boxSketch, constraint_id = id,
+            expected_parameter_token = parameter.GetProperty("parameter_token").GetString(), expected_variable_id = dimension.GetProperty("variable_id").GetString(), value = 30 });
+        Assert.Equal(new[] { 200.0, 200, 300, 300, 600, 600 }, (await Areas(s, handle)).Order());
     }
 }
