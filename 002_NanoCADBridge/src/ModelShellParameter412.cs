@@ -21,9 +21,9 @@ internal static class ModelShellParameter412
     internal static Binding[] Observe(ThicknessFeature feature, Action? cancel = null)
     {
         cancel?.Invoke();
-        // Only the default thickness of a whole-body, two-sided shell has a single observable
+        // Only the default thickness of a whole-body, inward shell has a single observable
         // variable; any other mode reports no bindings rather than failing.
-        if (!feature.SurfaceId.IsNull || feature.Direction != FeatureExtentDirection.Both)
+        if (!feature.SurfaceId.IsNull || feature.Direction != FeatureExtentDirection.Inward)
             return Array.Empty<Binding>();
         var document = feature.DbEntity.Document;
         Need(document is not null && !feature.ID.IsNull, "MODEL_STATE_UNAVAILABLE",

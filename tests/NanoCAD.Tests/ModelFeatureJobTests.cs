@@ -249,4 +249,53 @@ public sealed class ModelFeatureJobTests
         var loft = await Last(s, lofted);
         await Edit(s, new { operation = "set_model_loft", handles = new[] { lofted }, expected_last_item_id = loft, feature_id = loft, definition = new { profile_ids = new[] { high, low }, part_operation = "cut" } });
     }
+
+    // A rectangular pattern of a hole cut, then its edits: 3 copies step 10 -> 2 copies step 15 -> the second copy suppressed.
+    [Fact]
+    public async Task Pattern_edits_change_the_patterned_cuts()
+    {
+        await using var s = await Start();
+        var (handle, _) = await Box(s);
+        await Edit(s, new { operation = "add_model_extrusion", handles = new[] { handle }, expected_last_item_id = await Last(s, handle), part_operation = "cut",
+            definition = new { plane = Top, profile = new { kind = "circle", center = new[] { 5, 10 }, radius = 2 }, distance = 10, direction = "negative", name = "H" } });
+        var cut = await Last(s, handle);
+        await Edit(s, new { operation = "add_model_rectangular_pattern", handles = new[] { handle }, expected_last_item_id = cut, count_x = 3, count_y = 1, step_x = 10, step_y = 5,
+            source_feature_ids = new[] { cut }, direction_x = new { kind = "global_axis", axis = "X" }, direction_y = new { kind = "global_axis", axis = "Y" } });
+        var pattern = await Last(s, handle);
+        double Lid(int holes) => Math.Round(800 - holes * Math.PI * 4, 3);
+        Assert.Equal(new[] { Lid(3), Lid(3), 125.664, 125.664, 125.664 }, (await Areas(s, handle)).Where(a => a is < 130 or > 700).ToArray());
+        await Edit(s, new { operation = "set_model_rectangular_pattern", handles = new[] { handle }, expected_last_item_id = pattern, feature_id = pattern,
+            expected_count_x = 3, expected_count_y = 1, expected_step_x = 10, expected_step_y = 5, count_x = 2, count_y = 1, step_x = 15, step_y = 5 });
+        Assert.Equal(new[] { Lid(2), Lid(2), 125.664, 125.664 }, (await Areas(s, handle)).Where(a => a is < 130 or > 700).ToArray());
+        await Edit(s, new { operation = "set_model_pattern_element", handles = new[] { handle }, expected_last_item_id = pattern, feature_id = pattern, expected_source_feature_id = cut,
+            expected_count_x = 2, expected_count_y = 1, expected_step_x = 15, expected_step_y = 5, index_x = 1, index_y = 0, expected_suppressed = false, suppressed = true });
+        Assert.Equal(new[] { Lid(1), Lid(1), 125.664 }, (await Areas(s, handle)).Where(a => a is < 130 or > 700).ToArray());
+    }
+
+    // set_model_parameter on the variables a blind hole (diameter, depth) and a shell (thickness) host.
+    [Fact]
+    public async Task Hole_and_shell_variables_drive_the_body()
+    {
+        await using var s = await Start();
+        async Task<JsonElement[]> Variables(string handle) => (await Read(s, "get_model_variables", new { handle, feature_id = await Last(s, handle) })).GetProperty("variables").EnumerateArray().ToArray();
+        async Task<double> Set(string handle, JsonElement variable, double value) =>
+            (await Call(s, "set_model_parameter", new { handle, variable_id = variable.GetProperty("mc_id").GetString(), expected_expression = variable.GetProperty("expression").GetString(), value }, true))
+                .GetProperty("data").GetProperty("volume").GetDouble();
+        var (holed, _) = await Box(s);
+        var faces = (await Native(s, holed)).GetProperty("native_model_faces");
+        var top = faces.GetProperty("faces").EnumerateArray().First(f => f.GetProperty("plane").ValueKind == JsonValueKind.Object && f.GetProperty("plane").GetProperty("normal")[2].GetDouble() == 1);
+        await Edit(s, new { operation = "add_model_hole", handles = new[] { holed }, expected_last_item_id = await Last(s, holed), definition = new { diameter = 4, through = false, depth = 5, seat = "none", flat_bottom = true,
+            face_token = faces.GetProperty("face_token").GetString(), face_id = top.GetProperty("model_face_id").GetString(), center = new[] { 30, 10, 10 } } });
+        var hole = await Variables(holed);
+        Assert.Equal(new[] { "4", "5" }, hole.Select(v => v.GetProperty("expression").GetString()).ToArray());
+        Assert.Equal(8000 - Math.PI * 9 * 5, await Set(holed, hole[0], 6), 6);
+        Assert.Equal(8000 - Math.PI * 9 * 6, await Set(holed, hole[1], 6), 6);
+
+        var (shelled, _) = await Box(s);
+        faces = (await Native(s, shelled)).GetProperty("native_model_faces");
+        var lid = faces.GetProperty("faces").EnumerateArray().First(f => f.GetProperty("plane").ValueKind == JsonValueKind.Object && f.GetProperty("plane").GetProperty("normal")[2].GetDouble() == 1);
+        await Edit(s, new { operation = "add_model_shell", handles = new[] { shelled }, expected_last_item_id = await Last(s, shelled), face_token = faces.GetProperty("face_token").GetString(),
+            open_face_id = lid.GetProperty("model_face_id").GetString(), thickness = 1 });
+        Assert.Equal(8000 - 36 * 16 * 8, await Set(shelled, (await Variables(shelled)).Single(), 2), 6);
+    }
 }

@@ -18,7 +18,7 @@ namespace Multicad.Mc3D
     [Flags] public enum FEVGeometryQueryMode { DtModel = 0, DtExact = 1, Exactly = 1, DtValueUndo = 2, FEV_FACE = 4, FEV_EDGE = 8, FEV_VERT = 16, FEV_IGNORED_HOST = 32, FEVAllInfo = 60, RequireNativeSurfaceAndNativeBoundedCurveTopology = 64, kMode_GetRelativeToParent = 128 }
     public enum GCSElementType { XOY, XYPlane = XOY, YOZ, YZPlane = YOZ, XOZ, ZXPlane = XOZ, AxisX, AxisY, AxisZ, Origin }
     public enum SweepProfileOrientation { NormalToPath, DefaultNormal = NormalToPath, ProfilePlane, VerticalToPlaneProfile }
-    public enum IppDefinitionType { TwoEdges, AroundFace, Concentric, ConcentricHole = Concentric, FixedAxis, FixedCoordinate, FixedFrame, Placement3D, Radial, TwoVertices }
+    public enum IppDefinitionType { TwoEdges, AroundFace, Concentric, ConcentricHole = Concentric, FixedAxis, FixedCoordinate, FixedFrame = FixedCoordinate, Placement3D = FixedCoordinate, Radial = 7, TwoVertices } // one fixed placement kind under three names (the native reader has one code for it)
     public enum WPLDefinitionType { Planar, Offset, wplDOffsetDist = Offset, AngleToFace, wplDOffsetAngle = AngleToFace, PlaneLineNAngle = AngleToFace, Driven, wplDFinn, WPLDef_ByParams = wplDFinn } // wplDFinn: a fixed plane
     public enum WPTDefinitionType { Fixed, Point, wptByObjectsAndUV }
     public enum WADefinitionType { Fixed, waByObjectsAndUV }
@@ -234,12 +234,14 @@ namespace Multicad.Mc3D
             ThreadFeature => new[] { ("Pitch", "PitchVarID", false), ("Length", "LengthVarID", false) },
             RectangularPatternFeature => new[] { ("SizeX", "SizeXParamVarID", false), ("SizeY", "SizeYParamVarID", false), ("DistancesX", "DistancesXParamVarID", false), ("DistancesY", "DistancesYParamVarID", false) },
             CircularPatternFeature => new[] { ("Size", "CountParamVarID", false), ("Angle", "AngleParamVarID", true) },
+            HoleFeature => new[] { ("Diameter", "DiameterVarID", false), ("Depth", "DepthVarID", false) }, // found by the bridge among the variables the hole hosts
+            ThicknessFeature => new[] { ("Distance", "DistanceParamVarID", false) }, // the wall thickness (GetFaceThickness of no face)
             _ => Array.Empty<(string, string, bool)>(),
         };
         internal override void OnAdded(McDocument doc)
         {
             var vars = doc.GetDocumentVariablesManager();
-            foreach (var (value, id, angular) in Drivers) { var p = GetType().GetProperty(id); if (p.GetValue(this) is McObjectId v && v.IsNull) p.SetValue(this, vars.Driving(this, value, angular)); }
+            foreach (var (value, id, angular) in Drivers) { var p = GetType().GetProperty(id, System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance); if (p.GetValue(this) is McObjectId v && v.IsNull) p.SetValue(this, vars.Driving(this, value, angular)); }
         }
     }
 
@@ -273,6 +275,7 @@ namespace Multicad.Mc3D
     }
     public class HoleFeature : FeatureEntity
     {
+        internal McObjectId DiameterVarID { get; set; } internal McObjectId DepthVarID { get; set; }
         public bool SetPlacement(IppDefinition p) { placement = p?.Clone() as IppDefinition; if (p != null) { dependsOn.Add(p.TargetPlaneId); foreach (var x in p.assoc) dependsOn.Add(x.ID); } Changed(); return p != null; }
         internal override void Build(BodyBuilder b) { if (placement != null) b.Hole(this, placement, Diameter, IsFullDepth ? double.NaN : Depth); }
     }

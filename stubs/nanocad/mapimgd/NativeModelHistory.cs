@@ -152,7 +152,7 @@ namespace Multicad.Mc3D
                 *definition = placement.DefType switch
                 {
                     IppDefinitionType.TwoEdges => 1, IppDefinitionType.TwoVertices => 2, IppDefinitionType.Concentric => 3, IppDefinitionType.Radial => 4,
-                    IppDefinitionType.FixedAxis or IppDefinitionType.FixedCoordinate or IppDefinitionType.FixedFrame or IppDefinitionType.Placement3D => 5, _ => 0,
+                    IppDefinitionType.FixedAxis or IppDefinitionType.FixedCoordinate => 5, _ => 0,
                 };
                 if (!Put(first, firstCapacity, Text(Driver(hole, "Param1"))) || !Put(second, secondCapacity, Text(Driver(hole, "Param2")))) return InvalidArg;
                 *firstValue = placement.Param1; *secondValue = placement.Param2; return Ok;
