@@ -368,6 +368,15 @@ namespace Multicad.Mc3D
             var g = Service.GetFEVGeometry(planar); var plane = g?.Plane ?? (planar.GetObject() as HistoryItem)?.Plane; if (plane == null) return false;
             PlanarEntityID = planar; return SetPlane(plane, keepGeometry);
         }
+        /// <summary>A sketch bound to a face or work plane comes to rest in that support's plane (its in-plane axes kept when they lie in it).</summary>
+        public override bool Update()
+        {
+            var support = PlanarEntityID.IsNull ? null : Service.GetFEVGeometry(PlanarEntityID)?.Plane ?? (PlanarEntityID.GetObject() as HistoryItem)?.Plane;
+            if (support != null && Math.Abs(Math.Abs(support.Normal.GetNormal().DotProduct(Plane.Normal.GetNormal())) - 1) > 1e-9) SetPlane(support);
+            else if (support != null) SetPlane(new Plane3d(Plane.Origin + support.Normal.GetNormal() * support.Normal.GetNormal().DotProduct(support.Origin - Plane.Origin), Plane.DirU, Plane.DirV));
+            foreach (var projection in McIdTable.Entries.Values.Select(e => e.Object).OfType<ProjectionSketchEnt>().Where(p => !p.IsErasedObject && p.HostSketchID == ID)) projection.PlanarObjectID = PlanarEntityID; // its projections lie on the same support
+            return base.Update();
+        }
         internal bool frameAxisIsX = true, frameReverse; // how the frame's axis reference is taken
         public bool SetAssocCoordSystem(McGeomParam origin, McGeomParam axis, McGeomParam third, bool axisIsX, bool reverse, bool update) { foreach (var d in definition) dependsOn.Remove(d.ID); definition.Clear(); definition.AddRange(new[] { origin, axis }); frameAxisIsX = axisIsX; frameReverse = reverse; dependsOn.AddRange(new[] { origin.ID, axis.ID }.Where(i => !i.IsNull)); /* the sketch depends on its frame */ PlanarObjectID = origin.ID;
             // the frame: origin at the point, the axis (projected into the sketch plane) as X or Y; the plane itself stays
