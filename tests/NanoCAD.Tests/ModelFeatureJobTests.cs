@@ -298,4 +298,22 @@ public sealed class ModelFeatureJobTests
             open_face_id = lid.GetProperty("model_face_id").GetString(), thickness = 1 });
         Assert.Equal(8000 - 36 * 16 * 8, await Set(shelled, (await Variables(shelled)).Single(), 2), 6);
     }
+
+    // A sketch on the top face of a boss (z = 15) rests in that face's plane.
+    [Fact]
+    public async Task Sketch_on_a_face_lies_in_the_face()
+    {
+        await using var s = await Start();
+        var (handle, _) = await Box(s);
+        await Edit(s, new { operation = "add_model_extrusion", handles = new[] { handle }, expected_last_item_id = await Last(s, handle), part_operation = "join",
+            definition = new { plane = Top, profile = new { kind = "circle", center = new[] { 20, 10 }, radius = 8 }, distance = 5, direction = "positive", name = "Boss" } });
+        var faces = (await Native(s, handle)).GetProperty("native_model_faces");
+        var boss = faces.GetProperty("faces").EnumerateArray().Single(f => f.GetProperty("plane").ValueKind == JsonValueKind.Object && f.GetProperty("plane").GetProperty("origin")[2].GetDouble() == 15);
+        var at15 = new { origin = new[] { 0, 0, 15 }, x_axis = new[] { 1, 0, 0 }, y_axis = new[] { 0, 1, 0 } };
+        var created = await Edit(s, new { operation = "create_model_sketch", handles = new[] { handle }, expected_last_item_id = await Last(s, handle), name = "S",
+            support = new { kind = "face", face_id = boss.GetProperty("model_face_id").GetString(), face_token = faces.GetProperty("face_token").GetString() }, source_handles = await Drawn(s, Circle(at15, 20, 10, 2)) });
+        var sketch = created.GetProperty("model_sketch_lifecycle")[0].GetProperty("sketch_id").GetString();
+        var node = (await Read(s, "inspect_model_history", new { handles = new[] { handle } })).GetProperty("items")[0].GetProperty("nodes").EnumerateArray().Single(n => n.GetProperty("mc_id").GetString() == sketch);
+        Assert.Equal(boss.GetProperty("model_face_id").GetString(), node.GetProperty("parameters").GetProperty("support_id").GetString());
+    }
 }
