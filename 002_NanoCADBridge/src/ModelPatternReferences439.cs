@@ -137,7 +137,7 @@ internal static class ModelPatternReferences439
         var definition = axis.GetDefinitionParams(); Need(definition is not null, "DATUM_DEFINITION_UNAVAILABLE", "The WorkAxis definition bindings are unavailable."); var constraints = axis.GetAttached3dConstraints(); Need(constraints is not null, "DATUM_DEFINITION_UNAVAILABLE", "The selected WorkAxis attached constraints are unavailable.");
         return Wire.Element(new
         {
-            supported = true, id = axis.ID.ToString(), document_id = axis.DbEntity.Document.ID.ToString(),
+            native_axis_state = true, id = axis.ID.ToString(), document_id = axis.DbEntity.Document.ID.ToString(),
             definition_type = axis.DefinitionType.ToString(), unit_direction = new[] { raw.X, raw.Y, raw.Z },
             infinite_origin = new[] { origin.X - dot * raw.X, origin.Y - dot * raw.Y, origin.Z - dot * raw.Z },
             definition_bindings = definition!.Select(p => { cancel(); return new { id = p.ID.IsNull ? null : p.ID.ToString(), p.Param, p.GSMarker, p.Data }; }).ToArray(),

@@ -325,6 +325,12 @@ public sealed class ModelFeatureJobTests
         await Edit(s, new { operation = "set_model_pattern_element", handles = new[] { handle }, expected_last_item_id = pattern, feature_id = pattern, expected_source_feature_id = cut,
             expected_count_x = 2, expected_count_y = 1, expected_step_x = 15, expected_step_y = 5, index_x = 1, index_y = 0, expected_suppressed = false, suppressed = true });
         Assert.Equal(new[] { Lid(1), Lid(1), 125.664 }, (await Areas(s, handle)).Where(a => a is < 130 or > 700).ToArray());
+        var (round, _) = await Box(s);
+        await Edit(s, new { operation = "add_model_extrusion", handles = new[] { round }, expected_last_item_id = await Last(s, round), part_operation = "cut",
+            definition = new { plane = Top, profile = new { kind = "circle", center = new[] { 5, 10 }, radius = 2 }, distance = 10, direction = "negative", name = "H" } });
+        await Edit(s, new { operation = "add_model_circular_pattern", handles = new[] { round }, expected_last_item_id = cut = await Last(s, round),
+            definition = new { count = 2, angle_degrees = 180, axis = new { kind = "fixed_axis", origin = new[] { 20, 10, 0 }, direction = new[] { 0, 0, 1 } }, source_feature_ids = new[] { cut } } });
+        Assert.Equal(new[] { Lid(2), Lid(2), 125.664, 125.664 }, (await Areas(s, round)).Where(a => a is < 130 or > 700).ToArray());
     }
 
     // set_model_parameter on the variables a blind hole (diameter, depth) and a shell (thickness) host.
