@@ -57,11 +57,11 @@ internal static class ModelDatumPlaneRevisionWriter354
         Writable(before, tx);
         bool explicitMembers = edit.ExpectedDirectConsumerIds is not null;
         // When explicit direct consumer ids are given they must match exactly; otherwise the
-        // expected mirror ids stand in. In both cases the actual direct consumers must be exactly
-        // the mirrors, so a datum used by any non-mirror consumer is rejected.
-        bool expectedDirect = (explicitMembers
+        // expected mirror ids stand in, and then the actual direct consumers must be exactly the
+        // mirrors, so a legacy mirror-only request on a datum with other consumers is rejected.
+        bool expectedDirect = explicitMembers
             ? edit.ExpectedDirectConsumerIds!.ToHashSet(StringComparer.OrdinalIgnoreCase).SetEquals(before.DirectConsumers)
-            : edit.ExpectedMirrorIds.ToHashSet(StringComparer.OrdinalIgnoreCase).SetEquals(before.Mirrors.Select(item => item.feature_id)))
+            : edit.ExpectedMirrorIds.ToHashSet(StringComparer.OrdinalIgnoreCase).SetEquals(before.Mirrors.Select(item => item.feature_id))
             && before.DirectConsumers.ToHashSet(StringComparer.OrdinalIgnoreCase).SetEquals(before.Mirrors.Select(item => item.feature_id));
         Need(body.LastPartItemID.ToString().Equals(edit.ExpectedLastItemId, StringComparison.OrdinalIgnoreCase)
             && before.Datum.Token.Equals(edit.ExpectedDatumToken, StringComparison.OrdinalIgnoreCase)

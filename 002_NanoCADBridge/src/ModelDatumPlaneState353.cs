@@ -144,7 +144,7 @@ internal static partial class ModelDatumPlaneState353
         Need(reachable.Length<=1,"OBJECT_IDENTITY_MISMATCH","The datum has multiple current top-level native representations.");
         ObjectId? representation=reachable.Length==1?reachable[0]:null;
         JsonElement? display=null;
-        if(representation is ObjectId shown){Entity entity=(Entity)tx.GetObject(shown,OpenMode.ForRead);display=Wire.Element(new{handle=Validation.NormalizeHandle(entity.Handle.ToString()),properties=EntityAdapter.StoredProperties(entity),nativeStyle=CadNativeStyleIdentityMetadata352.Metadata(entity,state.Document.Database,tx,cancel)});}
+        if(representation is ObjectId shown){Entity entity=(Entity)tx.GetObject(shown,OpenMode.ForRead);display=Wire.Element(new{handle=Validation.NormalizeHandle(entity.Handle.ToString()),properties=EntityAdapter.StoredProperties(entity),metadata=CadNativeStyleIdentityMetadata352.Metadata(entity,state.Document.Database,tx,cancel)});}
         JsonElement metadata=Wire.Element(new{origin_wcs=originWcs,u_wcs=uWcs,v_wcs=vWcs,normal_wcs=normal,oriented_plane_offset=offset});
         var relation=ModelFaceDatumPlaneState356.Relation(plane,body,cancel);
         JsonElement parameterArray=Wire.Element(subentities);

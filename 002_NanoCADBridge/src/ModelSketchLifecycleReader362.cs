@@ -458,7 +458,7 @@ internal static class ModelSketchLifecycleReader362
                 id, StringComparer.OrdinalIgnoreCase).ToArray(),
             dependencies = dependsOn!.Select(Key).OrderBy(id =>
                 id, StringComparer.OrdinalIgnoreCase).ToArray(),
-            bindings = projections.Bindings,
+            projection_bindings = projections.Bindings,
             sources = projections.Sources,
             constraint_observation = constraints,
             profiles = selectedProfiles,

@@ -152,6 +152,18 @@ public sealed class ModelFeatureJobTests
         Assert.Equal([0.0, 0, 1], plane.GetProperty("plane_wcs").GetProperty("normal_wcs").EnumerateArray().Select(v => v.GetDouble()));
         Assert.Equal(5, plane.GetProperty("plane_wcs").GetProperty("oriented_plane_offset").GetDouble(), 9);
 
+        // A sketch on DP1 is its consumer; set_model_datum_plane moves DP1 from z = 5 to z = 7.
+        var planeId = plane.GetProperty("plane_id").GetString();
+        await Edit(s, new { operation = "create_model_sketch", handles = new[] { datum }, expected_last_item_id = await Last(s, datum), name = "S",
+            support = new { kind = "workplane", plane_id = planeId, expected_datum_token = plane.GetProperty("datum_token").GetString() },
+            native_geometry = new[] { new { key = "c", kind = "circle", points = new[] { new[] { 20, 10, 5 } }, radius = 3 } } });
+        var revision = (await Read(s, "inspect_model_history", new { handles = new[] { datum }, datum_plane_revision_ids = new[] { planeId } })).GetProperty("datum_plane_revisions")[0];
+        await Edit(s, new { operation = "set_model_datum_plane", handles = new[] { datum }, plane_id = planeId, expected_datum_token = revision.GetProperty("datum").GetProperty("datum_token").GetString(),
+            expected_revision_token = revision.GetProperty("revision_token").GetString(), expected_last_item_id = await Last(s, datum),
+            expected_direct_consumer_ids = revision.GetProperty("direct_consumer_ids"), definition = new { kind = "fixed", workplane = new { origin = new[] { 0, 0, 7 }, x_axis = new[] { 1, 0, 0 }, y_axis = new[] { 0, 1, 0 } } } });
+        Assert.Equal(7, (await Read(s, "inspect_model_history", new { handles = new[] { datum }, datum_plane_revision_ids = new[] { planeId } }))
+            .GetProperty("datum_plane_revisions")[0].GetProperty("datum").GetProperty("plane_wcs").GetProperty("oriented_plane_offset").GetDouble(), 9);
+
         // Through a top edge at y = 0, turned 0.5 rad from the top face: normal (0, -sin 0.5, cos 0.5).
         var (tilted, _) = await Box(s);
         var native = await Native(s, tilted);
