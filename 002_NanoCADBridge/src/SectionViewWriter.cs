@@ -187,7 +187,7 @@ internal static class SectionViewWriter
         if(layout)
         {
             Retained(oldCommon.GetProperty("paper_views"),newCommon.GetProperty("paper_views"));
-            SectionViewState.Need(view.GetProperty("layout").GetString()==spec.LayoutHandle&&
+            SectionViewState.Need(view.GetProperty("layout_id").GetString()==spec.LayoutHandle&&
                 view.GetProperty("metadata").GetProperty("id").GetString()==resident.ID.ToString(),
                 "Fresh Paper view ownership or identity differs from the selected layout.","MODEL_UPDATE_FAILED");
             // The Paper entry is replaced by a summary of the resident view, so the checks below

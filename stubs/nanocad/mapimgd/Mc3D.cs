@@ -360,6 +360,7 @@ namespace Multicad.Mc3D
         public bool AutoeraseOfInclObjects { get; set; }
         public bool IsLocalCutSketch { get; set; }
         public McObjectId ViewIdForLocalCut { get; set; }
+        internal McObjectId localCutDepthView; internal Point3d localCutDepthPoint; internal double localCutDepth; // a local cut's depth: to a point seen in another view, or a distance
         internal void Put(McObjectId id, EntityGeometry g) { var e = id.Entry; if (e != null) { e.Parent = ID; e.Kind = 'S'; } items.RemoveAll(x => x.Id == id); g.GSMarker = items.Count + 1; items.Add((id, g)); Changed(); }
         public bool AddGeometry(McObjectId id, EntityGeometry geometry, bool update = true) { if (id.IsNull || geometry == null) return false; Put(id, geometry); return true; }
         /// <summary>Moves the line ends at <paramref name="at"/> by <paramref name="delta"/>; the other end of a line along the sketch's X (Y) axis

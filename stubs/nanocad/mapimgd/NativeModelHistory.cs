@@ -38,7 +38,8 @@ namespace Multicad.Mc3D
                 (nint)(delegate* unmanaged[Cdecl]<uint>)&AbiVersion,
                 (nint)(delegate* unmanaged[Cdecl]<nint, ulong, ulong, delegate* unmanaged[Cdecl]<nint, int>, nint, Report*, int>)&SolidReplacement,
                 (nint)(delegate* unmanaged[Cdecl]<char*, char*, char*, ulong, char*, char*, char*, int, int*, int>)&ReadOwnedAlienDataAssociation,
-                0, 0, // ReadDrawingViewLocalCutData, ReadOwnedDrawingViewLocalCutData
+                (nint)(delegate* unmanaged[Cdecl]<char*, char*, char*, ulong, char*, char*, int, double*, int*, int>)&ReadDrawingViewLocalCutData,
+                (nint)(delegate* unmanaged[Cdecl]<char*, char*, char*, ulong, char*, char*, char*, int, double*, int*, int>)&ReadOwnedDrawingViewLocalCutData,
                 (nint)(delegate* unmanaged[Cdecl]<char*, char*, int, double*, double*, long*, int>)&ReadProjectedDimensionAnchors,
                 (nint)(delegate* unmanaged[Cdecl]<char*, char*, int, double*, double*, long*, int>)&ReadProjectedDiameterAnchors,
                 (nint)(delegate* unmanaged[Cdecl]<char*, char*, int, double*, double*, double*, long*, int>)&ReadProjectedCircularArcAnchors,
