@@ -174,12 +174,14 @@ namespace Multicad.DatabaseServices
             if (obj == null || document == null || obj.IsErasedObject) return false;
             if (!obj.HostId.IsNull) return obj.DocumentID == document.ID;
             var space = document.IsSub ? document.SpaceId : HostLink.ModelSpaceId(document.Database);
-            Tdb.Entity proxy = obj is Mc3dSolid s ? s.NewProxy() : obj is DrawingView ? new Tdb.ImpCurve { Owner = obj } : obj is Multicad.Mc3D.Section ? new Tdb.Section() : obj is Multicad.Dimensions.McDimension dim ? dim.NewHost() : new McProxyEntity { Owner = obj }; HostLink.Owners.AddOrUpdate(proxy, obj);
+            Tdb.Entity proxy = obj is Mc3dSolid s ? s.NewProxy() : obj is DrawingView ? new Tdb.ImpCurve { Owner = obj } : obj is Multicad.Mc3D.Section ? new Tdb.Section() : obj is Multicad.Dimensions.McDimension dim ? dim.NewHost() : obj is StandardObjects.DbGeometry g && HostLink.Curve(g.Geometry) is { } curve ? curve : new McProxyEntity { Owner = obj }; HostLink.Owners.AddOrUpdate(proxy, obj);
             obj.HostId = HostLink.Append(document.Database, space, proxy);
             // a section is a drawing Section entity with its own settings object
             if (proxy is Tdb.Section) HostLink.NewSectionSettings(document.Database, obj.HostId);
             // the host puts a drawing view on the VIEWS layer when the drawing has one
             if (obj is DrawingView) HostLink.OnLayerIfPresent(obj.HostId, "VIEWS");
+            // a line, circle or arc geometry object is a drawing curve on the layer set on it
+            if (proxy is Tdb.Curve && !string.IsNullOrEmpty(obj.Layer)) HostLink.OnLayerIfPresent(obj.HostId, obj.Layer);
             if (obj is Multicad.Dimensions.McDimension made) HostLink.Edit(obj.HostId, o => made.Styled((Tdb.Dimension)o, document.Database));
             var e = obj.ID.Entry; e.Handle = obj.HostId.Handle.Value; e.Document = document.ID;
             document.TopDoc.byHandle[e.Handle] = obj.ID;
@@ -264,7 +266,10 @@ namespace Multicad.DatabaseServices.StandardObjects
         public long? CreationTime { get; set; }
         internal DbEntity() { }
         internal DbEntity(Tdb.ObjectId hostId, McObjectId document) { HostId = hostId; var e = ID.Entry; e.Handle = hostId.Handle.Value; e.Document = document; }
-        public EntityGeometry Geometry { get => own ?? HostLink.Geometry(HostEntity); set => own = value; }
+        // A line, circle or arc in the drawing keeps its geometry there: it is read from and written to that entity.
+        public EntityGeometry Geometry { get => HostLink.Geometry(HostEntity) ?? own; set { if (!HostLink.SetCurve(HostId, value)) own = value; } }
+        // Sketch projections of this object follow its geometry when it is updated.
+        public override bool Update() { if (!base.Update()) return false; Multicad.Mc3D.PlanarSketch.Follow(ID); return true; }
     }
     public class DbGeometry : DbEntity { public DbGeometry() { } internal DbGeometry(Tdb.ObjectId h, McObjectId d) : base(h, d) { } }
     public class DbLine : DbGeometry { public DbLine() { } internal DbLine(Tdb.ObjectId h, McObjectId d) : base(h, d) { } public static explicit operator DbLine(LineSeg3d l) => new DbLine { Geometry = new EntityGeometry(l) }; }

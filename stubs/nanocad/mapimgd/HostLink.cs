@@ -92,5 +92,24 @@ namespace Multicad
             Tdb.Polyline p => new Mg.EntityGeometry(new Mg.Polyline3d(Enumerable.Range(0, p.NumberOfVertices).Select(i => P(p.GetPoint3dAt(i))), p.Closed)),
             _ => null,
         };
+        static Teigha.Geometry.Point3d T(Mg.Point3d p) => new(p.X, p.Y, p.Z);
+        static Teigha.Geometry.Vector3d T(Mg.Vector3d v) => new(v.X, v.Y, v.Z);
+        // Arc angles are read back from the X axis (Geometry above), so they are written from it: the arc's own reference direction turns them.
+        static double Turn(Mg.CircArc3d a) => Math.Atan2(a.RefVector.DotProduct(a.Normal.CrossProduct(Mg.Vector3d.XAxis)), a.RefVector.DotProduct(Mg.Vector3d.XAxis));
+        /// <summary>The drawing entity a line or circular-arc geometry object is stored as (a line, a circle, an arc); null for other geometry.</summary>
+        public static Tdb.Entity Curve(Mg.EntityGeometry g) => g?.LineSeg is { } l ? new Tdb.Line(T(l.StartPoint), T(l.EndPoint))
+            : g?.CircArc is { } a ? (a.IsClosed() ? new Tdb.Circle(T(a.Center), T(a.Normal), a.Radius) : new Tdb.Arc(T(a.Center), T(a.Normal), a.Radius, Turn(a) + a.StartAng, Turn(a) + a.EndAng)) : null;
+        /// <summary>Stores new geometry of the same kind in a drawing line, circle or arc; false when the entity is not one of these or the kind differs.</summary>
+        public static bool SetCurve(Tdb.ObjectId id, Mg.EntityGeometry g)
+        {
+            if (id.IsNull || id.IsErased || id.Database == null || g == null || Curve(g) is not { } c || Open(id)?.GetType() != c.GetType()) return false;
+            Edit(id, o =>
+            {
+                if (o is Tdb.Line l && c is Tdb.Line n) { l.StartPoint = n.StartPoint; l.EndPoint = n.EndPoint; }
+                else if (o is Tdb.Circle ci && c is Tdb.Circle nc) { ci.Center = nc.Center; ci.Normal = nc.Normal; ci.Radius = nc.Radius; }
+                else if (o is Tdb.Arc a && c is Tdb.Arc na) { a.Center = na.Center; a.Normal = na.Normal; a.Radius = na.Radius; a.StartAngle = na.StartAngle; a.EndAngle = na.EndAngle; }
+            });
+            return true;
+        }
     }
 }

@@ -361,6 +361,8 @@ namespace Multicad.Mc3D
         public bool IsLocalCutSketch { get; set; }
         public McObjectId ViewIdForLocalCut { get; set; }
         internal void Put(McObjectId id, EntityGeometry g) { var e = id.Entry; if (e != null) { e.Parent = ID; e.Kind = 'S'; } items.RemoveAll(x => x.Id == id); g.GSMarker = items.Count + 1; items.Add((id, g)); Changed(); }
+        /// <summary>Every projection of the source takes the source's current geometry (in place, keeping its marker).</summary>
+        internal static void Follow(McObjectId source) { foreach (var p in McIdTable.Entries.Values.Select(e => e.Object).OfType<ProjectionSketchEnt>().Where(p => !p.IsErasedObject && p.SrcObjectID == source).ToList()) if (p.HostSketchID.GetObject() is PlanarSketch s && s.items.FindIndex(x => x.Id == p.ID) is var i and >= 0 && (source.GetObject() as Multicad.DatabaseServices.StandardObjects.DbEntity)?.Geometry is { } g) { g.GSMarker = s.items[i].Geometry.GSMarker; s.items[i] = (p.ID, g); s.Changed(); } }
         public bool AddGeometry(McObjectId id, EntityGeometry geometry, bool update = true) { if (id.IsNull || geometry == null) return false; Put(id, geometry); return true; }
         /// <summary>Moves the line ends at <paramref name="at"/> by <paramref name="delta"/>; the other end of a line along the sketch's X (Y) axis
         /// follows the part of the move across it, so axis-aligned outlines stay closed and aligned.</summary>

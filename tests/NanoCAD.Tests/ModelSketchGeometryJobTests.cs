@@ -1,0 +1,80 @@
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Xunit;
+
+namespace NanoCAD.Tests;
+
+// Issue [3D model: every operation]: set_model_sketch_geometry on the 40x20x10 part made as
+// ModelFeatureJobTests makes it, through the server and the bridge in the stand-in host; the change
+// read back and compared with hand-computed values.
+public sealed class ModelSketchGeometryJobTests
+{
+    static readonly object Top = new { origin = new[] { 0, 0, 10 }, x_axis = new[] { 1, 0, 0 }, y_axis = new[] { 0, 1, 0 } };
+
+    static async Task<(string Bridge, string Document, string Revision)> Context(JobSession s)
+    {
+        var data = (await s.Call("get_documents", new { })).GetProperty("data");
+        var active = data.GetProperty("documents").EnumerateArray().Single(d => d.GetProperty("is_active").GetBoolean());
+        return (data.GetProperty("bridge_instance_id").GetString()!, active.GetProperty("document_id").GetString()!, active.GetProperty("revision").GetString()!);
+    }
+
+    static async Task<JsonElement> Call(JobSession s, string operation, object extra, bool write)
+    {
+        var (bridge, document, revision) = await Context(s);
+        var arguments = JsonSerializer.SerializeToNode(extra)!.AsObject();
+        if (write) arguments["operation_id"] = Guid.NewGuid().ToString(); else arguments["bridge_instance_id"] = bridge;
+        arguments["document_id"] = document; arguments["expected_revision"] = revision;
+        return await s.Call(operation, arguments);
+    }
+
+    static async Task<JsonElement> Edit(JobSession s, object item)
+    {
+        var result = await Call(s, "modify_entities", new { operations = new[] { item } }, true);
+        Assert.True(result.GetProperty("success").GetBoolean(), result.ToString());
+        return result.GetProperty("data");
+    }
+
+    static async Task<JsonElement> History(JobSession s, string handle, object? extra = null)
+    {
+        var arguments = JsonSerializer.SerializeToNode(extra ?? new { })!.AsObject(); arguments["handles"] = new JsonArray(handle);
+        return (await Call(s, "inspect_model_history", arguments, false)).GetProperty("data").GetProperty("items")[0];
+    }
+
+    // A 40x20x10 box from a native rectangle on XY, as ModelFeatureJobTests.Box makes it.
+    static async Task<string> Box(JobSession s)
+    {
+        double[] P(double x, double y) => [x, y, 0];
+        var rectangle = new[] { (P(0, 0), P(40, 0)), (P(40, 0), P(40, 20)), (P(40, 20), P(0, 20)), (P(0, 20), P(0, 0)) }
+            .Select((l, i) => new { key = "k" + i, kind = "line", points = new[] { l.Item1, l.Item2 } }).ToArray();
+        var created = await Call(s, "create_entities", new { entities = new[] { new { type = "Solid3d", kind = "model_extrusion", name = "Box", distance = 10, direction = "positive",
+            plane = new { origin = new[] { 0, 0, 0 }, x_axis = new[] { 1, 0, 0 }, y_axis = new[] { 0, 1, 0 } }, native_geometry = rectangle, region_point = new[] { 20, 10, 0 } } } }, true);
+        Assert.True(created.GetProperty("success").GetBoolean(), created.ToString());
+        return created.GetProperty("data").GetProperty("created")[0].GetProperty("handle").GetString()!;
+    }
+
+    // A bore of radius 3 cut through the box from a retained (editable) circle; its sketch circle
+    // set to radius 4: volume 8000 - 16*pi*10, top and bottom 800 - 16*pi, bore wall 2*pi*4*10.
+    [Fact]
+    public async Task Sketch_circle_edit_rebuilds_the_cut_it_drives()
+    {
+        await using var s = await JobSession.StartAsync();
+        var (_, document, revision) = await Context(s);
+        var saved = await s.Call("manage_document", new { operation_id = Guid.NewGuid().ToString(), action = "save", document_id = document, expected_revision = revision, path = Path.Combine(s.Data, "part.dwg") });
+        Assert.True(saved.GetProperty("success").GetBoolean(), saved.ToString());
+        var handle = await Box(s);
+        var cut = (await Edit(s, new { operation = "add_model_extrusion", handles = new[] { handle }, expected_last_item_id = (await History(s, handle)).GetProperty("last_item_id").GetString(), part_operation = "cut",
+            definition = new { plane = Top, profile = new { kind = "circle", center = new[] { 20, 10 }, radius = 3 }, distance = 10, direction = "negative", name = "Bore", editable_profile = true } }))
+            .GetProperty("model_history_changes")[0];
+        var sketch = cut.GetProperty("sketch_id").GetString()!;
+        JsonElement Element(JsonElement item) => item.GetProperty("nodes").EnumerateArray().Single(n => n.GetProperty("mc_id").GetString() == sketch).GetProperty("parameters").GetProperty("elements")[0];
+        var before = await History(s, handle, new { sketch_geometry_ids = new[] { sketch } });
+        var circle = Element(before);
+        var wider = JsonNode.Parse(circle.GetProperty("geometry").GetRawText())!; wider["radius"] = 4;
+        var change = (await Edit(s, new { operation = "set_model_sketch_geometry", handles = new[] { handle }, expected_last_item_id = before.GetProperty("last_item_id").GetString(), sketch_id = sketch,
+            elements = new[] { new { element_id = circle.GetProperty("element_id").GetString(), expected_geometry = circle.GetProperty("geometry"), geometry = wider } } })).GetProperty("model_sketch_changes")[0];
+        Assert.Equal(8000 - 160 * Math.PI, change.GetProperty("volume_after").GetDouble(), 6);
+        Assert.Equal(4, Element(await History(s, handle, new { sketch_geometry_ids = new[] { sketch } })).GetProperty("geometry").GetProperty("radius").GetDouble(), 9);
+        var areas = (await Call(s, "inspect_solid_topology", new { handle }, false)).GetProperty("data").GetProperty("faces").EnumerateArray().Select(f => Math.Round(f.GetProperty("area").GetDouble(), 6)).OrderBy(a => a).ToArray();
+        Assert.Equal(new[] { 200, 200, 80 * Math.PI, 400, 400, 800 - 16 * Math.PI, 800 - 16 * Math.PI }.Select(a => Math.Round(a, 6)).OrderBy(a => a), areas);
+    }
+}
