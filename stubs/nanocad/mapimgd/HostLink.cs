@@ -87,7 +87,8 @@ namespace Multicad
         public static Mg.EntityGeometry Geometry(Tdb.Entity e) => e switch
         {
             Tdb.Line l => new Mg.EntityGeometry(new Mg.LineSeg3d(P(l.StartPoint), P(l.EndPoint))),
-            Tdb.Arc a => new Mg.EntityGeometry(new Mg.CircArc3d(P(a.Center), V(a.Normal), Mg.Vector3d.XAxis, a.Radius, a.StartAngle, a.EndAngle)),
+            // a drawing arc runs counterclockwise from its start angle through its total angle (its end angle may be the smaller number)
+            Tdb.Arc a => new Mg.EntityGeometry(new Mg.CircArc3d(P(a.Center), V(a.Normal), Mg.Vector3d.XAxis, a.Radius, a.StartAngle, a.StartAngle + a.TotalAngle)),
             Tdb.Circle c => new Mg.EntityGeometry(new Mg.CircArc3d(P(c.Center), V(c.Normal), c.Radius)),
             Tdb.Polyline p => new Mg.EntityGeometry(new Mg.Polyline3d(Enumerable.Range(0, p.NumberOfVertices).Select(i => P(p.GetPoint3dAt(i))), p.Closed)),
             _ => null,
