@@ -31,7 +31,7 @@ namespace Multicad.Geometry
         public bool Equals(GeomKind o) => Code == o.Code;
         public override bool Equals(object o) => o is GeomKind k && k.Code == Code;
         public override int GetHashCode() => Code;
-        public override string ToString() => ((EntityGeomType)Code).ToString();
+        public override string ToString() => Code == Surface ? "Surface" : ((EntityGeomType)Code).ToString(); // a surface of another kind (a cone, a swept side) has no name among the enum's
     }
     // Values: low 4 bits give the kind (see GeomKind); higher bits only keep aliases distinct.
     public enum EntityGeomType { None = 0, ptPoint = 1, ptConstructionPoint = 17, kLineSeg = 2, EntityGeomType_LineSeg = 18, ptLineSeg = 34, kArc = 3, Circle = 19, ptCircArc = 35, kEllipArc = 4, Ellipse = 20, ptEllipArc = 36, kNurb = 5, EntityGeomType_Spline = 21, ptCompSpline = 37, RC_CURVE = 53, ptPolyline = 6, PLANE = 7, kGeRPlane = 23, RC_PLANE = 39, Face = 55, kGeCylinder = 8, Edge = 66, EDGES = 82, ALL_ELEMENTS = 96 }

@@ -85,13 +85,22 @@ namespace Multicad.Mc3D
         public void Prism(HistoryItem f, SketchProfile p, double lo, double hi, bool cut)
         {
             var fr = p.Frame; var n = fr.Normal; Point3d W((double X, double Y) q, double h) => fr.Origin + fr.DirU * q.X + fr.DirV * q.Y + n * h;
-            if (cut && hi - lo > 0) { var span = Span(n); if (span > 0 && hi - lo > span) { if (lo < 0) lo = hi - span; else hi = lo + span; } }
+            // a cut removes only the material within the joined body's extent: its depth and its outline are trimmed to the body's box in the sketch's frame
+            var mass = cut ? prims.Where(q => !q.Cut).SelectMany(q => q.Hull).ToList() : new();
+            if (mass.Count > 0) { var along = mass.Select(q => (q - fr.Origin).DotProduct(n)).ToList(); lo = Math.Max(lo, along.Min()); hi = Math.Max(lo, Math.Min(hi, along.Max())); }
             foreach (var (outer, holes) in p.Regions())
             {
-                var pr = Start(f, cut); var area = outer.Area - holes.Sum(h => h.Area); pr.Volume = area * (hi - lo);
+                var pr = Start(f, cut); var area = outer.Area - holes.Sum(h => h.Area);
                 var circle = holes.Count == 0 && outer.Curves.Count == 1 && outer.Curves[0] is CircArc3d oc ? oc.Radius : -1;
                 pr.Shape = Teigha.DatabaseServices.SolidBody.Prism(Frame(fr.Origin + n * lo, fr.DirU, fr.DirV, n), holes.Prepend(outer).Select(l => l.Poly.Select(P2).ToList()).ToList(), hi - lo, circle);
                 var c2 = ((outer.Centroid.X * outer.Area - holes.Sum(h => h.Centroid.X * h.Area)) / area, (outer.Centroid.Y * outer.Area - holes.Sum(h => h.Centroid.Y * h.Area)) / area);
+                if (mass.Count > 0)
+                {
+                    var us = mass.Select(q => (q - fr.Origin).DotProduct(fr.DirU)).ToList(); var vs = mass.Select(q => (q - fr.Origin).DotProduct(fr.DirV)).ToList();
+                    var parts = holes.Prepend(outer).Select((l, i) => (Part: Within(l, us.Min(), us.Max(), vs.Min(), vs.Max()), Sign: i == 0 ? 1 : -1)).ToList();
+                    area = parts.Sum(x => x.Sign * x.Part.A); if (area > 1e-12) c2 = (parts.Sum(x => x.Sign * x.Part.A * x.Part.X) / area, parts.Sum(x => x.Sign * x.Part.A * x.Part.Y) / area); else area = 0;
+                }
+                pr.Volume = area * (hi - lo);
                 pr.Centroid = W(c2, (lo + hi) / 2); pr.Hull.AddRange(outer.Poly.SelectMany(q => new[] { W(q, lo), W(q, hi) }));
                 Face(new EntityGeometry(new Plane3d(fr.Origin + n * lo, -n))); Face(new EntityGeometry(new Plane3d(fr.Origin + n * hi, n)));
                 foreach (var loop in holes.Prepend(outer))
@@ -103,6 +112,39 @@ namespace Multicad.Mc3D
                         if (!(c is CircArc3d ca && ca.IsClosed())) Edge(new LineSeg3d(c.StartPoint + n * lo, c.StartPoint + n * hi));
                     }
             }
+        }
+        /// <summary>Area and centroid of the part of a loop inside the rectangle [x0, x1] x [y0, y1] of its plane: a circle by integrating its chords, a polygon clipped side by side.</summary>
+        static (double A, double X, double Y) Within(Loop l, double x0, double x1, double y0, double y1)
+        {
+            if (l.Curves.Count == 1 && l.Curves[0] is CircArc3d c && c.IsClosed())
+            {
+                double r = c.Radius, cx = l.Centroid.X, cy = l.Centroid.Y, b0 = y0 - cy, b1 = y1 - cy, lo = Math.Max(x0 - cx, -r), hi = Math.Min(x1 - cx, r);
+                if (lo <= -r && hi >= r && b0 <= -r && b1 >= r) return (l.Area, cx, cy);
+                double S(double x) => (x * Math.Sqrt(Math.Max(0, r * r - x * x)) + r * r * Math.Asin(Math.Clamp(x / r, -1, 1))) / 2; double T(double x) => -Math.Pow(Math.Max(0, r * r - x * x), 1.5) / 3; double U(double x) => r * r * x - x * x * x / 3;
+                var cuts = new List<double> { lo, hi }; foreach (var b in new[] { b0, b1 }) if (Math.Abs(b) < r) cuts.AddRange(new[] { -Math.Sqrt(r * r - b * b), Math.Sqrt(r * r - b * b) });
+                var xs = cuts.Where(x => x >= lo && x <= hi).Distinct().OrderBy(x => x).ToList(); double a = 0, mx = 0, my = 0;
+                for (int i = 0; i + 1 < xs.Count; i++)
+                {
+                    double p = xs[i], q = xs[i + 1], m = (p + q) / 2, s = Math.Sqrt(r * r - m * m); bool flatTop = b1 < s, flatBottom = b0 > -s; if (Math.Min(b1, s) <= Math.Max(b0, -s)) continue;
+                    double top = flatTop ? b1 * (q - p) : S(q) - S(p), bottom = flatBottom ? b0 * (q - p) : -(S(q) - S(p)); a += top - bottom;
+                    mx += (flatTop ? b1 * (q * q - p * p) / 2 : T(q) - T(p)) - (flatBottom ? b0 * (q * q - p * p) / 2 : -(T(q) - T(p)));
+                    my += ((flatTop ? b1 * b1 * (q - p) : U(q) - U(p)) - (flatBottom ? b0 * b0 * (q - p) : U(q) - U(p))) / 2;
+                }
+                return a <= 0 ? (0, cx, cy) : (a, cx + mx / a, cy + my / a);
+            }
+            var poly = l.Poly.ToList();
+            foreach (var (ax, k, keepAbove) in new[] { (true, x0, true), (true, x1, false), (false, y0, true), (false, y1, false) })
+            {
+                double V((double X, double Y) q) => (ax ? q.X : q.Y) - k; bool In((double X, double Y) q) => keepAbove ? V(q) >= 0 : V(q) <= 0; var next = new List<(double X, double Y)>();
+                for (int i = 0; i < poly.Count; i++)
+                {
+                    var e = poly[i]; var b = poly[(i + 1) % poly.Count];
+                    if (In(e)) next.Add(e); if (In(e) != In(b)) { var t = V(e) / (V(e) - V(b)); next.Add((e.X + (b.X - e.X) * t, e.Y + (b.Y - e.Y) * t)); }
+                }
+                poly = next;
+            }
+            double s2 = 0, sx = 0, sy = 0; for (int i = 0, j = poly.Count - 1; i < poly.Count; j = i++) { var cr = poly[j].X * poly[i].Y - poly[i].X * poly[j].Y; s2 += cr; sx += (poly[j].X + poly[i].X) * cr; sy += (poly[j].Y + poly[i].Y) * cr; }
+            return Math.Abs(s2) < 1e-300 ? (0, 0, 0) : (Math.Abs(s2 / 2), sx / (3 * s2), sy / (3 * s2));
         }
         static Teigha.Geometry.Point2d P2((double X, double Y) q) => new(q.X, q.Y);
         /// <summary>Teigha matrix whose X, Y, Z axes and origin are the given ones.</summary>
@@ -144,20 +186,29 @@ namespace Multicad.Mc3D
         {
             var ra = a.Regions(); var rb = b.Regions(); if (ra.Count == 0 || rb.Count == 0) return;
             double A1 = ra.Sum(x => x.Outer.Area), A2 = rb.Sum(x => x.Outer.Area), h = Math.Abs(b.Frame.SignedDistanceTo(a.Frame.Origin));
-            var pr = Start(f, cut); pr.Volume = h / 3 * (A1 + A2 + Math.Sqrt(A1 * A2)); pr.Centroid = a.Frame.Origin + (b.Frame.Origin - a.Frame.Origin) * 0.5;
-            if (ra.Count == 1 && rb.Count == 1) // one section to another: the first outline, scaled about its centroid, carried to the second's centroid
+            if (ra.Count == rb.Count) // the sections' regions paired in order of place, one piece each
             {
-                var o = ra[0].Outer; var fa = a.Frame; Point3d C(Loop l, Plane3d fr) => fr.Origin + fr.DirU * l.Centroid.X + fr.DirV * l.Centroid.Y; var c0 = C(o, fa);
-                pr.Shape = Teigha.DatabaseServices.SolidBody.Prism(Frame(c0, fa.DirU, fa.DirV, C(rb[0].Outer, b.Frame) - c0), new() { o.Poly.Select(q => P2((q.X - o.Centroid.X, q.Y - o.Centroid.Y))).ToList() }, 1, o.Curves.Count == 1 && o.Curves[0] is CircArc3d oc ? oc.Radius : -1);
-                pr.Shape.TopScale = A1 == 0 ? 1 : Math.Sqrt(A2 / A1);
+                List<Loop> Placed(List<(Loop Outer, List<Loop> Holes)> r) => r.Select(x => x.Outer).OrderBy(l => Math.Round(l.Centroid.X, 6)).ThenBy(l => Math.Round(l.Centroid.Y, 6)).ToList();
+                var pa = Placed(ra); var pb = Placed(rb); for (int i = 0; i < pa.Count; i++) LoftPiece(f, a.Frame, pa[i], b.Frame, pb[i], h, cut); return;
             }
+            var pr = Start(f, cut); pr.Volume = h / 3 * (A1 + A2 + Math.Sqrt(A1 * A2)); pr.Centroid = a.Frame.Origin + (b.Frame.Origin - a.Frame.Origin) * 0.5;
             foreach (var (s, fr) in new[] { (ra, a.Frame), (rb, b.Frame) }) { Face(new EntityGeometry(fr)); foreach (var c in s.SelectMany(x => x.Outer.Curves)) Edge(c); pr.Hull.AddRange(s.SelectMany(x => x.Outer.Poly).Select(q => fr.Origin + fr.DirU * q.X + fr.DirV * q.Y)); }
             foreach (var c in ra.SelectMany(x => x.Outer.Curves)) Face(new EntityGeometry(new Plane3d(c.StartPoint, (c.EndPoint - c.StartPoint).GetNormal(), b.Frame.Origin - a.Frame.Origin)));
-            if (pr.Shape != null) foreach (var c in ra[0].Outer.Curves.OfType<LineSeg3d>()) { var a0 = ra[0].Outer; var q = Loop.ToPlane(c.StartPoint, a.Frame); var s = pr.Shape.TopScale; var cb = rb[0].Outer.Centroid; Edge(new LineSeg3d(c.StartPoint, b.Frame.Origin + b.Frame.DirU * cb.X + b.Frame.DirV * cb.Y + (a.Frame.DirU * (q.X - a0.Centroid.X) + a.Frame.DirV * (q.Y - a0.Centroid.Y)) * s)); } // the side edges from corner to corner
         }
-        public void Sweep(HistoryItem f, SketchProfile p, double length, Curve3d along, bool cut)
+        /// <summary>One outline to another: the first, scaled about its centroid, carried to the second's centroid (a circle to a circle: a frustum with a conical side).</summary>
+        void LoftPiece(HistoryItem f, Plane3d fa, Loop o, Plane3d fb, Loop q, double h, bool cut)
         {
-            var fr = p.Frame;
+            double A1 = o.Area, A2 = q.Area; Point3d C(Loop l, Plane3d fr) => fr.Origin + fr.DirU * l.Centroid.X + fr.DirV * l.Centroid.Y; var c0 = C(o, fa); var c1 = C(q, fb);
+            var pr = Start(f, cut); pr.Volume = h / 3 * (A1 + A2 + Math.Sqrt(A1 * A2)); pr.Centroid = c0 + (c1 - c0) * 0.5;
+            pr.Shape = Teigha.DatabaseServices.SolidBody.Prism(Frame(c0, fa.DirU, fa.DirV, c1 - c0), new() { o.Poly.Select(x => P2((x.X - o.Centroid.X, x.Y - o.Centroid.Y))).ToList() }, 1, o.Curves.Count == 1 && o.Curves[0] is CircArc3d oc ? oc.Radius : -1);
+            pr.Shape.TopScale = A1 == 0 ? 1 : Math.Sqrt(A2 / A1);
+            foreach (var (l, fr) in new[] { (o, fa), (q, fb) }) { Face(new EntityGeometry(fr)); foreach (var c in l.Curves) Edge(c); pr.Hull.AddRange(l.Poly.Select(x => fr.Origin + fr.DirU * x.X + fr.DirV * x.Y)); }
+            foreach (var c in o.Curves) Face(c is CircArc3d ? new EntityGeometry { GeometryType = GeomKind.Surface } : new EntityGeometry(new Plane3d(c.StartPoint, (c.EndPoint - c.StartPoint).GetNormal(), c1 - c0))); // an arc's side is no plane (a cone's)
+            foreach (var c in o.Curves.OfType<LineSeg3d>()) { var x = Loop.ToPlane(c.StartPoint, fa); Edge(new LineSeg3d(c.StartPoint, c1 + (fa.DirU * (x.X - o.Centroid.X) + fa.DirV * (x.Y - o.Centroid.Y)) * pr.Shape.TopScale)); } // the side edges from corner to corner
+        }
+        public void Sweep(HistoryItem f, SketchProfile p, double length, Curve3d along, bool cut, List<Curve3d> pieces = null)
+        {
+            var fr = p.Frame; if (along == null && pieces?.Count > 1) { SweepPieces(f, p, pieces, cut); return; }
             if (along is LineSeg3d ln && (ln.EndPoint - ln.StartPoint).GetNormal().CrossProduct(fr.Normal).Length < 1e-9 && p.Regions().FirstOrDefault().Outer is { } first) // a straight path normal to the profile: a prism from the end the profile stands at
             {
                 var at = fr.Origin + fr.DirU * first.Centroid.X + fr.DirV * first.Centroid.Y; var h = (ln.EndPoint - ln.StartPoint).DotProduct(fr.Normal) * ((at - ln.StartPoint).Length <= (at - ln.EndPoint).Length ? 1 : -1);
@@ -179,6 +230,48 @@ namespace Multicad.Mc3D
                 }
                 pr.Hull.AddRange(outer.Poly.Select(q => fr.Origin + fr.DirU * q.X + fr.DirV * q.Y)); Face(new EntityGeometry(fr)); Face(Move(new EntityGeometry(fr), end));
                 foreach (var c in outer.Curves) { Edge(c); current.Items.Add(('E', Move(new EntityGeometry(c), end))); Face(new EntityGeometry(new Cylinder { Origin = c.StartPoint, Axis = fr.Normal })); }
+            }
+        }
+        /// <summary>A path of several curves: from the end nearest the profile, each line carries the profile along it and each arc turns it about its axis;
+        /// at a corner the profile turns to stay normal to the path. The body is the pieces together, the volume the sum of theirs (area times length).</summary>
+        void SweepPieces(HistoryItem f, SketchProfile p, List<Curve3d> pieces, bool cut)
+        {
+            var fr = p.Frame;
+            foreach (var (outer, holes) in p.Regions())
+            {
+                var pr = Start(f, cut); var area = outer.Area - holes.Sum(h => h.Area); var loops = holes.Prepend(outer).ToList(); var circle = holes.Count == 0 && outer.Curves.Count == 1 && outer.Curves[0] is CircArc3d oc ? oc.Radius : -1;
+                var at = fr.Origin + fr.DirU * outer.Centroid.X + fr.DirV * outer.Centroid.Y; var m = Matrix3d.Identity; var dir = fr.Normal; var left = pieces.ToList(); double vol = 0; var sum = new Vector3d(); bool first = true;
+                Face(new EntityGeometry(fr)); foreach (var c in outer.Curves) Edge(c); pr.Hull.AddRange(outer.Poly.Select(q => fr.Origin + fr.DirU * q.X + fr.DirV * q.Y));
+                while (left.Count > 0)
+                {
+                    var k = Enumerable.Range(0, left.Count).OrderBy(i => Math.Min((left[i].StartPoint - at).Length, (left[i].EndPoint - at).Length)).First(); var c = left[k]; left.RemoveAt(k);
+                    var fwd = (c.StartPoint - at).Length <= (c.EndPoint - at).Length; var from = fwd ? c.StartPoint : c.EndPoint; var to = fwd ? c.EndPoint : c.StartPoint;
+                    var arc = c as CircArc3d; var t = arc != null ? (fwd ? arc.Normal.CrossProduct(from - arc.Center) : (from - arc.Center).CrossProduct(arc.Normal)).GetNormal() : (to - from).GetNormal();
+                    if (first) { if (dir.DotProduct(t) < 0) dir = -dir; first = false; }
+                    else if (dir.CrossProduct(t).Length > 1e-9) { var turn = Rotation(from, dir.CrossProduct(t).GetNormal(), Math.Atan2(dir.CrossProduct(t).Length, dir.DotProduct(t))); m = turn * m; dir = t; } // a corner: the profile turns to the new direction
+                    Point3d Wp((double X, double Y) q) => (fr.Origin + fr.DirU * q.X + fr.DirV * q.Y).TransformBy(m); var centre = Wp(outer.Centroid);
+                    Teigha.DatabaseServices.SolidBody piece; Matrix3d step; Point3d mid;
+                    if (arc == null)
+                    {
+                        var d = to - from; piece = Teigha.DatabaseServices.SolidBody.Prism(Frame(Wp((0, 0)), fr.DirU.TransformBy(m), fr.DirV.TransformBy(m), d), loops.Select(l => l.Poly.Select(P2).ToList()).ToList(), 1, circle);
+                        step = Matrix3d.Displacement(d); mid = centre + d * 0.5;
+                        foreach (var e in outer.Curves) { var g = Move(new EntityGeometry(e), m).AsCurve(); Face(g is CircArc3d ga ? new EntityGeometry(new Cylinder { Origin = ga.Center, Axis = d.GetNormal(), Radius = ga.Radius, Height = d.Length }) : new EntityGeometry(new Plane3d(g.StartPoint, (g.EndPoint - g.StartPoint).GetNormal(), d.GetNormal()))); }
+                    }
+                    else
+                    {
+                        var axis = fwd ? arc.Normal : -arc.Normal; var sweep = Math.Abs(arc.EndAng - arc.StartAng); var x0 = (centre - arc.Center) - axis * (centre - arc.Center).DotProduct(axis); var xa = x0.Length < 1e-12 ? arc.RefVector : x0.GetNormal();
+                        piece = Teigha.DatabaseServices.SolidBody.Revolution(Frame(arc.Center, xa, axis.CrossProduct(xa), axis), loops.Select(l => l.Poly.Select(q => new Teigha.Geometry.Point2d((Wp(q) - arc.Center).DotProduct(xa), (Wp(q) - arc.Center).DotProduct(axis))).ToList()).ToList(), sweep); piece.CircleR = circle;
+                        step = Rotation(arc.Center, axis, sweep); var half = Rotation(arc.Center, axis, sweep / 2); var r0 = centre - arc.Center; var along = axis * r0.DotProduct(axis);
+                        mid = arc.Center + along + ((centre.TransformBy(half) - arc.Center) - along) * (sweep < 1e-12 ? 1 : Math.Sin(sweep / 2) / (sweep / 2));
+                        foreach (var e in outer.Curves) Face(new EntityGeometry { GeometryType = GeomKind.Surface }); // turned about the arc's axis: no plane or cylinder
+                    }
+                    pr.Shape = pr.Shape == null ? piece : Teigha.DatabaseServices.SolidBody.Combine(pr.Shape, piece, false);
+                    vol += area * c.Length; sum += new Vector3d(mid.X, mid.Y, mid.Z) * (area * c.Length); m = step * m; dir = dir.TransformBy(step); at = to;
+                    pr.Hull.AddRange(outer.Poly.Select(q => Wp(q).TransformBy(step)));
+                    foreach (var e in outer.Curves) current.Items.Add(('E', Move(new EntityGeometry(e), m))); // the profile's outline where the piece ends
+                }
+                pr.Volume = vol; pr.Centroid = vol == 0 ? fr.Origin : Point3d.Origin + sum * (1 / vol); if (pr.Shape != null) pr.Shape = pr.Shape.WithFigures(vol, new Teigha.Geometry.Point3d(pr.Centroid.X, pr.Centroid.Y, pr.Centroid.Z));
+                Face(Move(new EntityGeometry(fr), m));
             }
         }
         public void Shell(HistoryItem f, double t, int openFaces)

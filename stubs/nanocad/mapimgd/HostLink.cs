@@ -83,13 +83,14 @@ namespace Multicad
         public static void Drives(Tdb.AssocVariable v) { var db = v.Database; var g = FindHandle(db, Group(db, true)); Edit(g, o => ((Tdb.Assoc2dConstraintGroup)o).AddDependency(v.ObjectId, true, false)); }
         static Mg.Point3d P(Teigha.Geometry.Point3d p) => new(p.X, p.Y, p.Z);
         static Mg.Vector3d V(Teigha.Geometry.Vector3d p) => new(p.X, p.Y, p.Z);
-        /// <summary>Geometry of a plain drawing entity (line, arc, circle, polyline of straight segments).</summary>
+        /// <summary>Geometry of a plain drawing entity (line, arc, circle, polyline or 3d polyline of straight segments).</summary>
         public static Mg.EntityGeometry Geometry(Tdb.Entity e) => e switch
         {
             Tdb.Line l => new Mg.EntityGeometry(new Mg.LineSeg3d(P(l.StartPoint), P(l.EndPoint))),
             Tdb.Arc a => new Mg.EntityGeometry(new Mg.CircArc3d(P(a.Center), V(a.Normal), Mg.Vector3d.XAxis, a.Radius, a.StartAngle, a.EndAngle)),
             Tdb.Circle c => new Mg.EntityGeometry(new Mg.CircArc3d(P(c.Center), V(c.Normal), c.Radius)),
             Tdb.Polyline p => new Mg.EntityGeometry(new Mg.Polyline3d(Enumerable.Range(0, p.NumberOfVertices).Select(i => P(p.GetPoint3dAt(i))), p.Closed)),
+            Tdb.Polyline3d p => new Mg.EntityGeometry(new Mg.Polyline3d(p.Pts.Select(P), p.Closed)),
             _ => null,
         };
     }

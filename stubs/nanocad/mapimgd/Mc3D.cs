@@ -292,7 +292,11 @@ namespace Multicad.Mc3D
     public class ExtrudeAlongPathFeature : FeatureEntity
     {
         internal override void Build(BodyBuilder b)
-        { if (ProfileID.GetObject() is SketchProfile p) b.Sweep(this, p, path.Sum(x => x.GetGeometry()?.AsCurve()?.Length ?? x.GetGeometry()?.Polyline?.Length ?? 0), path.Count == 1 ? path[0].GetGeometry()?.AsCurve() : null, PartOperation == PartFeatureOperation.Cut); }
+        {
+            if (ProfileID.GetObject() is not SketchProfile p) return; // the path's curves, a polyline's by its segments
+            var pieces = path.Select(x => x.GetGeometry()).SelectMany(g => g?.AsCurve() is { } c ? new[] { c } : g?.Polyline?.Segments.Select(s => s.Curve) ?? Enumerable.Empty<Curve3d>()).ToList();
+            b.Sweep(this, p, pieces.Sum(c => c.Length), pieces.Count == 1 ? pieces[0] : null, PartOperation == PartFeatureOperation.Cut, pieces);
+        }
     }
     public class AssocMoveFeature : FeatureEntity
     {
@@ -391,12 +395,26 @@ namespace Multicad.Mc3D
         /// <summary>A sketch bound to a face or work plane comes to rest in that support's plane (its in-plane axes kept when they lie in it).</summary>
         public override bool Update()
         {
-            var support = PlanarEntityID.IsNull ? null : Service.GetFEVGeometry(PlanarEntityID)?.Plane ?? (PlanarEntityID.GetObject() as HistoryItem)?.Plane;
+            var support = PlanarEntityID.IsNull ? null : Service.GetFEVGeometry(PlanarEntityID)?.Plane ?? (PlanarEntityID.GetObject() as HistoryItem)?.Plane; var was = Plane;
             if (support != null && Math.Abs(Math.Abs(support.Normal.GetNormal().DotProduct(Plane.Normal.GetNormal())) - 1) > 1e-9) SetPlane(support);
             else if (support != null) SetPlane(new Plane3d(Plane.Origin + support.Normal.GetNormal() * support.Normal.GetNormal().DotProduct(support.Origin - Plane.Origin), Plane.DirU, Plane.DirV));
+            if (support != null) Carry(was, Plane);
             foreach (var projection in McIdTable.Entries.Values.Select(e => e.Object).OfType<ProjectionSketchEnt>().Where(p => !p.IsErasedObject && p.HostSketchID == ID)) projection.PlanarObjectID = PlanarEntityID; // its projections lie on the same support
             return base.Update();
         }
+        /// <summary>The sketch's own shapes that lay in its old plane move with it to the new one (projections of other objects stay).</summary>
+        void Carry(Plane3d from, Plane3d to)
+        {
+            var m = to.ToWorldMatrix() * from.ToWorldMatrix().Inverse(); if (Enumerable.Range(0, 12).All(i => Math.Abs(m[i / 4, i % 4] - (i / 4 == i % 4 ? 1 : 0)) < 1e-12)) return;
+            bool In(Curve3d c) => new[] { c.StartPoint, c.EndPoint, c.PointAt(0.5) }.All(p => Math.Abs(from.SignedDistanceTo(p)) < 1e-7);
+            foreach (var (id, g) in items.Where(x => x.Id.GetObject() is not ProjectionSketchEnt))
+                if (g.AsCurve() is LineSeg3d or CircArc3d && In(g.AsCurve())) g.AsCurve().TransformBy(m);
+                else if (g.Polyline is { } pl && pl.Segments.All(x => x.Curve is LineSeg3d or CircArc3d && In(x.Curve))) foreach (var x in pl.Segments) x.Curve.TransformBy(m);
+                else if (g.GeometryType == GeomKind.Point && Math.Abs(from.SignedDistanceTo(g.Point)) < 1e-7) g.Point = g.Point.TransformBy(m);
+            Changed();
+        }
+        /// <summary>A sketch on a datum plane comes back to rest on it when the datum has moved.</summary>
+        internal void Rest() { if (PlanarEntityID.GetObject() is WorkPlane w && !w.IsGCSObject && !w.IsErasedObject && w.ID != ID && (Math.Abs(Math.Abs(w.Plane.Normal.GetNormal().DotProduct(Plane.Normal.GetNormal())) - 1) > 1e-9 || Math.Abs(w.Plane.SignedDistanceTo(Plane.Origin)) > 1e-9)) Update(); }
         internal bool frameAxisIsX = true, frameReverse; // how the frame's axis reference is taken
         public bool SetAssocCoordSystem(McGeomParam origin, McGeomParam axis, McGeomParam third, bool axisIsX, bool reverse, bool update) { foreach (var d in definition) dependsOn.Remove(d.ID); definition.Clear(); definition.AddRange(new[] { origin, axis }); frameAxisIsX = axisIsX; frameReverse = reverse; dependsOn.AddRange(new[] { origin.ID, axis.ID }.Where(i => !i.IsNull)); /* the sketch depends on its frame */ PlanarObjectID = origin.ID;
             // the frame: origin at the point, the axis (projected into the sketch plane) as X or Y; the plane itself stays
@@ -590,7 +608,7 @@ namespace Multicad.Mc3D
         internal BodyBuilder building;
         public override SolidBody GetSolidBody() => body ?? building?.Result() ?? (body = BodyBuilder.Build(this));
         public override bool RebuildPart() { Refresh(); return body != null; }
-        internal void Refresh() { body = null; GetSolidBody(); if (HostLink.Open(HostId) is Teigha.DatabaseServices.Solid3d p) p.body = body.Shape; }
+        internal void Refresh() { foreach (var sk in items.Select(i => i.GetObject()).OfType<PlanarSketch>().ToList()) sk.Rest(); body = null; GetSolidBody(); if (HostLink.Open(HostId) is Teigha.DatabaseServices.Solid3d p) p.body = body.Shape; }
         /// <summary>The drawing entity that stands for the part: a Solid3d carrying the part's body (volume, centroid, extents, faces and edges).</summary>
         internal Teigha.DatabaseServices.Entity NewProxy() => new Teigha.DatabaseServices.Solid3d { body = GetSolidBody().Shape };
         internal override char SubentKind(long marker) => GetSolidBody().Kind(marker);

@@ -89,6 +89,14 @@ namespace Teigha.DatabaseServices
             if (h.Length < 1e-12 || !h.IsParallelTo(axis, new Tolerance(1e-9, 1e-9)) || arcs.Any(x => Math.Abs(x.Radius - a.Radius) > 1e-9 * Math.Max(1, a.Radius) || !x.Normal.IsParallelTo(axis, new Tolerance(1e-9, 1e-9)))) return null;
             area = a.Radius * (a.EndAngle - a.StartAngle) * h.Length; return new Cylinder(a.Radius, a.Center, h);
         }
+        /// <summary>The side of a frustum: two circles (or like arcs) of different radii about one axis; area pi (r1 + r2) times the slant, for the arcs' share of a turn.</summary>
+        internal static Cone ConeOf(List<List<Curve3d>> edges, out double area)
+        {
+            area = 0; var arcs = edges.SelectMany(e => e).OfType<CircularArc3d>().ToList(); if (arcs.Count != 2) return null;
+            var (a, b) = (arcs[0], arcs[1]); var h = b.Center - a.Center; var t = new Tolerance(1e-9, 1e-9);
+            if (h.Length < 1e-12 || !h.IsParallelTo(a.Normal, t) || !b.Normal.IsParallelTo(a.Normal, t) || Math.Abs(a.Radius - b.Radius) < 1e-9 * Math.Max(1, a.Radius)) return null;
+            area = (a.Radius + b.Radius) * Math.Sqrt(h.Length * h.Length + (a.Radius - b.Radius) * (a.Radius - b.Radius)) * (a.EndAngle - a.StartAngle) / 2; return new Cone(a.Center, h.GetNormal(), a.Radius, b.Radius);
+        }
         /// <summary>The apart pieces of a union (bodies whose extents do not meet), or the body itself.</summary>
         internal IEnumerable<SolidBody> Parts()
         {

@@ -114,7 +114,7 @@ namespace Teigha.DatabaseServices
                     {
                         double s = z == 0 ? 1 : TopScale; if (s == 0) continue;
                         var loops = Loops.Select(l => l.Select(p => W(p.X * s, p.Y * s, z)).ToList()).ToList();
-                        var edges = CircleR > 0 ? new List<List<Curve3d>> { new() { new CircularArc3d(W(Centroid(Loops[0]).X * s, Centroid(Loops[0]).Y * s, z), Vector3d.ZAxis.TransformBy(M).GetNormal(), CircleR * s * Math.Pow(Det, 1.0 / 3)) } } : loops.Select(l => Segs(l).ToList()).ToList();
+                        var edges = CircleR > 0 ? new List<List<Curve3d>> { new() { new CircularArc3d(W(Centroid(Loops[0]).X * s, Centroid(Loops[0]).Y * s, z), Vector3d.ZAxis.TransformBy(M).GetNormal(), CircleR * s * Vector3d.XAxis.TransformBy(M).Length) } } : loops.Select(l => Segs(l).ToList()).ToList(); // the radius scales with the profile plane (a loft's or extrusion's height axis may be longer)
                         r.Add((true, loops, edges));
                     }
                     if (CircleR > 0) r.Add((false, new List<List<Point3d>>(), r.Skip(r.Count - 2).Select(f => f.edges[0].ToList()).ToList()));
@@ -306,6 +306,7 @@ namespace Teigha.DatabaseServices
             {
                 var f = new BrepFace(); if (planar && loops.Count > 0 && loops[0].Count > 2) f.Surface = new Plane(loops[0][0], (loops[0][1] - loops[0][0]).CrossProduct(loops[0][2] - loops[0][1]));
                 else if (!planar && SolidBody.CylinderOf(edges, out var area) is { } cyl) { f.Surface = cyl; f.Area = area; }
+                else if (!planar && SolidBody.ConeOf(edges, out var side) is { } cone) { f.Surface = cone; f.Area = side; }
                 foreach (var l in edges.Where(l => l.Count > 0)) f.Loops.Add(l.Select(c => (c, Id(c))).ToList()); b.Faces.Add(f);
             }
             var sb = body; b.Contains = p => { bool a = sb.Contains(p); const double h = 1e-7; foreach (var d in new[] { Vector3d.XAxis, Vector3d.YAxis, Vector3d.ZAxis }) if (sb.Contains(p + d * h) != a || sb.Contains(p - d * h) != a) return PC.OnBoundary; return a ? PC.Inside : PC.Outside; };

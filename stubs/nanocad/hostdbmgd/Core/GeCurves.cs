@@ -542,6 +542,13 @@ namespace Teigha.Geometry
         public override double Radius => RadiusValue;
         public override Point3d Origin => O;
     }
+    // the side of a frustum: circles of two radii about one axis (the bridge reads its kind by name)
+    public class Cone : Surface
+    {
+        internal Cone(Point3d origin, Vector3d axis, double baseRadius, double topRadius) { O = origin; Axis = axis; BaseRadius = baseRadius; TopRadius = topRadius; }
+        internal Point3d O; internal Vector3d Axis; internal double BaseRadius, TopRadius;
+        public override Point3d Origin => O;
+    }
     public class Sphere : Surface
     {
         public Sphere(double radius, Point3d center) { RadiusValue = radius; Center = center; }
