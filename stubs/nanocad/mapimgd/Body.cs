@@ -306,6 +306,7 @@ namespace Multicad.Mc3D
             if (g.CylinderSurf is { } cy) return new EntityGeometry(new Cylinder { Origin = cy.Origin.TransformBy(m), Axis = cy.Axis.TransformBy(m), Radius = cy.Radius, Height = cy.Height });
             if (g.AsCurve() is CircArc3d a) { var c = new CircArc3d(a.Center, a.Normal, a.RefVector, a.Radius, a.StartAng, a.EndAng); c.TransformBy(m); return new EntityGeometry(c); }
             if (g.AsCurve() is { } l) return new EntityGeometry(new LineSeg3d(l.StartPoint.TransformBy(m), l.EndPoint.TransformBy(m)));
+            if (g.GeometryType == GeomKind.Surface) return new EntityGeometry { GeometryType = GeomKind.Surface }; // a cone's or a swept side stays a surface
             return new EntityGeometry(g.Point.TransformBy(m));
         }
         public void Pattern(ArrayFeature a)
