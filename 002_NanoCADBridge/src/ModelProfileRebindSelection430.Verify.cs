@@ -34,7 +34,7 @@ static partial class ModelProfileRebindSelection430{
   var afterProfiles=after.Profiles.EnumerateArray().ToDictionary(row=>row.GetProperty("profile_id").GetString()!,StringComparer.OrdinalIgnoreCase);
   foreach(var old in plan.Sketch.Profiles.EnumerateArray()){
    cancel();
-   Need(afterProfiles.Remove(old.GetProperty("profile_id").GetString()!,out var current)&&Equal(old,current,cancel),
+   Need(afterProfiles.Remove(old.GetProperty("profile_id").GetString()!,out var current)&&Equal(NativeInternals(old),NativeInternals(current),cancel),
     "PROFILE_OWNERSHIP_MISMATCH","Replacement selection changed or removed a peer profile of the acquired sketch.");
   }
   Need(afterProfiles.Keys.All(id=>id.Equals(added,StringComparison.OrdinalIgnoreCase)),"PROFILE_OWNERSHIP_MISMATCH",

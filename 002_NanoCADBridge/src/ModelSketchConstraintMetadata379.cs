@@ -248,8 +248,8 @@ internal static class ModelSketchConstraintMetadata379
         JsonElement beforeBody, JsonElement afterBody,
         Binding[] beforeBindings, Binding[] afterBindings, Action cancel)
     {
-        JsonObject prior = JsonNode.Parse(beforeDesign.GetRawText())!.AsObject();
-        JsonObject actual = JsonNode.Parse(afterDesign.GetRawText())!.AsObject();
+        JsonNode prior = JsonNode.Parse(beforeDesign.GetRawText())!;
+        JsonNode actual = JsonNode.Parse(afterDesign.GetRawText())!;
         var old = beforeBindings.Where(item => item.proved && item.raw_handle is not null)
             .ToDictionary(item => item.native_id, Ids);
         var now = afterBindings.Where(item => item.proved && item.raw_handle is not null)

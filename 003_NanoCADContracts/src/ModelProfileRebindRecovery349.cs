@@ -92,7 +92,7 @@ public static class ModelProfileRebindValidation349
         string target = hasRegions ? expected : Id(item, "profile_id", path);
         if (!hasRegions && expected == target)
             throw Invalid($"{path}.profile_id", "Select a different replacement profile.");
-        Point3[] selected = [];
+        Point3[] selected = null;
         if (hasRegions)
         {
             if (regions.ValueKind != JsonValueKind.Array || regions.GetArrayLength() == 0)

@@ -205,7 +205,14 @@ namespace Multicad.Mc3D
         public List<McObjectId> OutFaces { get; set; } = new(); public double ParamVal { get; set; } public McObjectId ParamVarID { get; set; } public McObjectId ParentSketchID { get; set; }
         public McObjectId ParentViewID { get; set; } public PartFeatureOperation PartOperation { get; set; } public double Pitch { get; set; } public McObjectId PitchVarID { get; set; }
         public McObjectId PlanarEntityID { get; set; } public McObjectId PlanarObjectID { get; set; } public LineSeg3d PositionAsLineSeg { get; set; } public object ProfileGeomType { get; set; } = "Region";
-        public McObjectId ProfileID { get; set; } public SweepProfileOrientation ProfileOrientation { get; set; } public Plane3d ProjPlane { get; set; } = new Plane3d(); public double Radius { get; set; }
+        public McObjectId ProfileID { get => profileId; set => Rebind(value); } public SweepProfileOrientation ProfileOrientation { get; set; } public Plane3d ProjPlane { get; set; } = new Plane3d(); public double Radius { get; set; }
+        McObjectId profileId;
+        /// <summary>A feature on a part that is given another profile moves the profile's forward link (Dependent3dFeatureID) from the old profile to the new one.</summary>
+        void Rebind(McObjectId value)
+        {
+            if (!HostSolidID.IsNull && value != profileId) { if (profileId.GetObject() is HistoryItem old && old.Dependent3dFeatureID == ID) old.Dependent3dFeatureID = McObjectId.Null; if (value.GetObject() is HistoryItem next && next.Dependent3dFeatureID.IsNull) next.Dependent3dFeatureID = ID; }
+            profileId = value;
+        }
         public McObjectId RadiusParamVarID { get; set; } public McObjectId RootViewID { get; set; } public double RotateX { get; set; } public McObjectId RotateXParamVarID { get; set; }
         public double RotateY { get; set; } public McObjectId RotateYParamVarID { get; set; } public double RotateZ { get; set; } public McObjectId RotateZParamVarID { get; set; }
         public McObjectId RotationAngle2ParamVarID { get; set; } public McObjectId RotationAngleParamVarID { get; set; } public double SeatAngle { get; set; } public double SeatDepth { get; set; }

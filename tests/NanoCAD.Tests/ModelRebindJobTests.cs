@@ -1,0 +1,101 @@
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Xunit;
+
+namespace NanoCAD.Tests;
+
+// Issue [3D model: every operation]: set_model_extrusion_profile on a 40x20x10 part made as
+// ModelFeatureJobTests makes it, through the server and the bridge in the stand-in host; the
+// rebound cut read back and compared with hand-computed values.
+public sealed class ModelRebindJobTests
+{
+    static readonly object Top = new { origin = new[] { 0, 0, 10 }, x_axis = new[] { 1, 0, 0 }, y_axis = new[] { 0, 1, 0 } };
+
+    static async Task<(string Bridge, string Document, string Revision)> Context(JobSession s)
+    {
+        var data = (await s.Call("get_documents", new { })).GetProperty("data");
+        var active = data.GetProperty("documents").EnumerateArray().Single(d => d.GetProperty("is_active").GetBoolean());
+        return (data.GetProperty("bridge_instance_id").GetString()!, active.GetProperty("document_id").GetString()!, active.GetProperty("revision").GetString()!);
+    }
+
+    static async Task<JsonElement> Call(JobSession s, string operation, object extra, bool write)
+    {
+        var (bridge, document, revision) = await Context(s);
+        var arguments = JsonSerializer.SerializeToNode(extra)!.AsObject();
+        if (write) arguments["operation_id"] = Guid.NewGuid().ToString(); else arguments["bridge_instance_id"] = bridge;
+        arguments["document_id"] = document; arguments["expected_revision"] = revision;
+        return await s.Call(operation, arguments);
+    }
+
+    static async Task<JsonElement> Edit(JobSession s, object item)
+    {
+        var result = await Call(s, "modify_entities", new { operations = new[] { item } }, true);
+        Assert.True(result.GetProperty("success").GetBoolean(), result.ToString());
+        return result.GetProperty("data");
+    }
+
+    static async Task<JsonElement> Read(JobSession s, string operation, object extra) => (await Call(s, operation, extra, false)).GetProperty("data");
+
+    static async Task<string> Last(JobSession s, string handle) =>
+        (await Read(s, "inspect_model_history", new { handles = new[] { handle } })).GetProperty("items")[0].GetProperty("last_item_id").GetString()!;
+
+    static async Task<string> Token(JobSession s, string handle, string profile) =>
+        (await Read(s, "inspect_model_history", new { handles = new[] { handle }, profile_ids = new[] { profile } }))
+            .GetProperty("document_profiles")[0].GetProperty("profile_editing").GetProperty("profile_token").GetString()!;
+
+    static async Task<double[]> Areas(JobSession s, string handle) =>
+        (await Read(s, "inspect_solid_topology", new { handle })).GetProperty("faces").EnumerateArray()
+            .Select(f => Math.Round(f.GetProperty("area").GetDouble(), 3)).Order().ToArray();
+
+    static async Task<double> Volume(JobSession s, string handle) =>
+        (await Read(s, "inspect_objects", new { handles = new[] { handle }, sections = new[] { "geometry" } })).GetProperty("items")[0]
+            .GetProperty("entity").GetProperty("geometry").GetProperty("volume").GetDouble();
+
+    // A bore cut from one of two circle profiles on a top-face sketch, rebound to the other
+    // profile, then to a fresh selection of both circle regions.
+    [Fact]
+    public async Task Cut_rebound_to_another_profile_and_to_selected_regions()
+    {
+        await using var s = await JobSession.StartAsync();
+        var (_, document, revision) = await Context(s);
+        Assert.True((await s.Call("manage_document", new { operation_id = Guid.NewGuid().ToString(), action = "save", document_id = document, expected_revision = revision,
+            path = Path.Combine(s.Data, "part.dwg") })).GetProperty("success").GetBoolean());
+        double[] P(double x, double y) => [x, y, 0];
+        var rectangle = new[] { (P(0, 0), P(40, 0)), (P(40, 0), P(40, 20)), (P(40, 20), P(0, 20)), (P(0, 20), P(0, 0)) }
+            .Select((l, i) => new { key = "k" + i, kind = "line", points = new[] { l.Item1, l.Item2 } }).ToArray();
+        var box = await Call(s, "create_entities", new { entities = new[] { new { type = "Solid3d", kind = "model_extrusion", name = "Box", distance = 10, direction = "positive",
+            plane = new { origin = new[] { 0, 0, 0 }, x_axis = new[] { 1, 0, 0 }, y_axis = new[] { 0, 1, 0 } }, native_geometry = rectangle, region_point = new[] { 20, 10, 0 } } } }, true);
+        var handle = box.GetProperty("data").GetProperty("created")[0].GetProperty("handle").GetString()!;
+        var circles = (await Call(s, "create_entities", new { entities = new[] { new { type = "Circle", workplane = Top, center = new[] { 20, 10 }, radius = 3 },
+            new { type = "Circle", workplane = Top, center = new[] { 8, 10 }, radius = 2 } } }, true)).GetProperty("data").GetProperty("created").EnumerateArray().Select(c => c.GetProperty("handle").GetString()).ToArray();
+        var sketch = (await Edit(s, new { operation = "create_model_sketch", handles = new[] { handle }, expected_last_item_id = await Last(s, handle), plane = Top, source_handles = circles }))
+            .GetProperty("model_sketch_lifecycle")[0];
+        var sketchId = sketch.GetProperty("sketch_id").GetString();
+        var sketchToken = sketch.GetProperty("sketch_token").GetString();
+        async Task<string> Profile(double x, string name)
+        {
+            var created = (await Edit(s, new { operation = "create_model_profile_on_sketch", handles = new[] { handle }, expected_last_item_id = await Last(s, handle), sketch_id = sketchId,
+                expected_sketch_token = sketchToken, region_point = new double[] { x, 10, 10 }, name })).GetProperty("model_sketch_lifecycle")[0];
+            sketchToken = created.GetProperty("sketch_token").GetString();
+            return created.GetProperty("profile_id").GetString()!;
+        }
+        var (large, small) = (await Profile(20, "P1"), await Profile(8, "P2"));
+        await Edit(s, new { operation = "add_model_extrusion_from_profile", handles = new[] { handle }, expected_last_item_id = await Last(s, handle), name = "Bore", profile_id = large,
+            expected_sketch_id = sketchId, expected_profile_token = await Token(s, handle, large), part_operation = "cut", distance = 10, direction = "negative" });
+        var bore = await Last(s, handle);
+
+        var rebound = (await Edit(s, new { operation = "set_model_extrusion_profile", handles = new[] { handle }, feature_id = bore, expected_current_profile_id = large, expected_last_item_id = bore,
+            profile_id = small, expected_sketch_id = sketchId, expected_profile_token = await Token(s, handle, small) })).GetProperty("model_profile_rebinds")[0];
+        Assert.Equal(small, rebound.GetProperty("profile_id").GetString());
+        Assert.Equal(new[] { 125.664, 200, 200, 400, 400, 787.434, 787.434 }, await Areas(s, handle));
+        Assert.Equal(8000 - Math.PI * 4 * 10, await Volume(s, handle), 6);
+        var node = (await Read(s, "inspect_model_history", new { handles = new[] { handle } })).GetProperty("items")[0].GetProperty("nodes").EnumerateArray().Single(n => n.GetProperty("mc_id").GetString() == bore);
+        Assert.Equal(small, node.GetProperty("parameters").GetProperty("profile_id").GetString());
+
+        var selected = (await Edit(s, new { operation = "set_model_extrusion_profile", handles = new[] { handle }, feature_id = bore, expected_current_profile_id = small, expected_last_item_id = bore,
+            expected_sketch_id = sketchId, expected_profile_token = await Token(s, handle, small), replacement_regions = new[] { new[] { 20, 10, 10 }, new[] { 8, 10, 10 } } })).GetProperty("model_profile_rebinds")[0];
+        Assert.True(selected.GetProperty("profile_selection_created").GetBoolean());
+        Assert.Equal(new[] { 125.664, 188.496, 200, 200, 400, 400, 759.159, 759.159 }, await Areas(s, handle));
+        Assert.Equal(8000 - Math.PI * 13 * 10, await Volume(s, handle), 6);
+    }
+}
