@@ -51,10 +51,10 @@ public sealed class ModelRebindJobTests
         (await Read(s, "inspect_objects", new { handles = new[] { handle }, sections = new[] { "geometry" } })).GetProperty("items")[0]
             .GetProperty("entity").GetProperty("geometry").GetProperty("volume").GetDouble();
 
-    // A bore cut from one of two circle profiles on a top-face sketch, rebound to the other
-    // profile, then to a fresh selection of both circle regions.
+    // A bore cut from a circle profile on a top-face sketch, rebound to a rectangle profile on a
+    // second top-face sketch, then to a fresh selection of that rectangle and a circle beside it.
     [Fact]
-    public async Task Cut_rebound_to_another_profile_and_to_selected_regions()
+    public async Task Cut_rebound_to_another_sketch_profile_and_to_selected_regions()
     {
         await using var s = await JobSession.StartAsync();
         var (_, document, revision) = await Context(s);
@@ -66,36 +66,36 @@ public sealed class ModelRebindJobTests
         var box = await Call(s, "create_entities", new { entities = new[] { new { type = "Solid3d", kind = "model_extrusion", name = "Box", distance = 10, direction = "positive",
             plane = new { origin = new[] { 0, 0, 0 }, x_axis = new[] { 1, 0, 0 }, y_axis = new[] { 0, 1, 0 } }, native_geometry = rectangle, region_point = new[] { 20, 10, 0 } } } }, true);
         var handle = box.GetProperty("data").GetProperty("created")[0].GetProperty("handle").GetString()!;
-        var circles = (await Call(s, "create_entities", new { entities = new[] { new { type = "Circle", workplane = Top, center = new[] { 20, 10 }, radius = 3 },
-            new { type = "Circle", workplane = Top, center = new[] { 8, 10 }, radius = 2 } } }, true)).GetProperty("data").GetProperty("created").EnumerateArray().Select(c => c.GetProperty("handle").GetString()).ToArray();
-        var sketch = (await Edit(s, new { operation = "create_model_sketch", handles = new[] { handle }, expected_last_item_id = await Last(s, handle), plane = Top, source_handles = circles }))
-            .GetProperty("model_sketch_lifecycle")[0];
-        var sketchId = sketch.GetProperty("sketch_id").GetString();
-        var sketchToken = sketch.GetProperty("sketch_token").GetString();
-        async Task<string> Profile(double x, string name)
+        async Task<(string Sketch, string Profile)> Sketch(double x, params object[] sources)
         {
-            var created = (await Edit(s, new { operation = "create_model_profile_on_sketch", handles = new[] { handle }, expected_last_item_id = await Last(s, handle), sketch_id = sketchId,
-                expected_sketch_token = sketchToken, region_point = new double[] { x, 10, 10 }, name })).GetProperty("model_sketch_lifecycle")[0];
-            sketchToken = created.GetProperty("sketch_token").GetString();
-            return created.GetProperty("profile_id").GetString()!;
+            var drawn = (await Call(s, "create_entities", new { entities = sources }, true)).GetProperty("data").GetProperty("created").EnumerateArray().Select(c => c.GetProperty("handle").GetString()).ToArray();
+            var sketch = (await Edit(s, new { operation = "create_model_sketch", handles = new[] { handle }, expected_last_item_id = await Last(s, handle), plane = Top, source_handles = drawn }))
+                .GetProperty("model_sketch_lifecycle")[0];
+            var id = sketch.GetProperty("sketch_id").GetString()!;
+            var profile = (await Edit(s, new { operation = "create_model_profile_on_sketch", handles = new[] { handle }, expected_last_item_id = await Last(s, handle), sketch_id = id,
+                expected_sketch_token = sketch.GetProperty("sketch_token").GetString(), region_point = new double[] { x, 10, 10 } })).GetProperty("model_sketch_lifecycle")[0];
+            return (id, profile.GetProperty("profile_id").GetString()!);
         }
-        var (large, small) = (await Profile(20, "P1"), await Profile(8, "P2"));
-        await Edit(s, new { operation = "add_model_extrusion_from_profile", handles = new[] { handle }, expected_last_item_id = await Last(s, handle), name = "Bore", profile_id = large,
-            expected_sketch_id = sketchId, expected_profile_token = await Token(s, handle, large), part_operation = "cut", distance = 10, direction = "negative" });
+        object Line(double x0, double y0, double x1, double y1) => new { type = "Line", workplane = Top, start = new[] { x0, y0 }, end = new[] { x1, y1 } };
+        var (circleSketch, circle) = await Sketch(20, new { type = "Circle", workplane = Top, center = new[] { 20, 10 }, radius = 3 });
+        await Edit(s, new { operation = "add_model_extrusion_from_profile", handles = new[] { handle }, expected_last_item_id = await Last(s, handle), name = "Bore", profile_id = circle,
+            expected_sketch_id = circleSketch, expected_profile_token = await Token(s, handle, circle), part_operation = "cut", distance = 10, direction = "negative" });
         var bore = await Last(s, handle);
+        var (slotSketch, slot) = await Sketch(10, Line(5, 7, 15, 7), Line(15, 7, 15, 13), Line(15, 13, 5, 13), Line(5, 13, 5, 7),
+            new { type = "Circle", workplane = Top, center = new[] { 30, 10 }, radius = 2 });
 
-        var rebound = (await Edit(s, new { operation = "set_model_extrusion_profile", handles = new[] { handle }, feature_id = bore, expected_current_profile_id = large, expected_last_item_id = bore,
-            profile_id = small, expected_sketch_id = sketchId, expected_profile_token = await Token(s, handle, small) })).GetProperty("model_profile_rebinds")[0];
-        Assert.Equal(small, rebound.GetProperty("profile_id").GetString());
-        Assert.Equal(new[] { 125.664, 200, 200, 400, 400, 787.434, 787.434 }, await Areas(s, handle));
-        Assert.Equal(8000 - Math.PI * 4 * 10, await Volume(s, handle), 6);
+        var rebound = (await Edit(s, new { operation = "set_model_extrusion_profile", handles = new[] { handle }, feature_id = bore, expected_current_profile_id = circle, expected_last_item_id = await Last(s, handle),
+            profile_id = slot, expected_sketch_id = slotSketch, expected_profile_token = await Token(s, handle, slot) })).GetProperty("model_profile_rebinds")[0];
+        Assert.Equal(slot, rebound.GetProperty("profile_id").GetString());
+        Assert.Equal(new double[] { 60, 60, 100, 100, 200, 200, 400, 400, 740, 740 }, await Areas(s, handle));
+        Assert.Equal(8000 - 10 * 6 * 10, await Volume(s, handle), 6);
         var node = (await Read(s, "inspect_model_history", new { handles = new[] { handle } })).GetProperty("items")[0].GetProperty("nodes").EnumerateArray().Single(n => n.GetProperty("mc_id").GetString() == bore);
-        Assert.Equal(small, node.GetProperty("parameters").GetProperty("profile_id").GetString());
+        Assert.Equal(slot, node.GetProperty("parameters").GetProperty("profile_id").GetString());
 
-        var selected = (await Edit(s, new { operation = "set_model_extrusion_profile", handles = new[] { handle }, feature_id = bore, expected_current_profile_id = small, expected_last_item_id = bore,
-            expected_sketch_id = sketchId, expected_profile_token = await Token(s, handle, small), replacement_regions = new[] { new[] { 20, 10, 10 }, new[] { 8, 10, 10 } } })).GetProperty("model_profile_rebinds")[0];
+        var selected = (await Edit(s, new { operation = "set_model_extrusion_profile", handles = new[] { handle }, feature_id = bore, expected_current_profile_id = slot, expected_last_item_id = await Last(s, handle),
+            expected_sketch_id = slotSketch, expected_profile_token = await Token(s, handle, slot), replacement_regions = new[] { new[] { 10, 10, 10 }, new[] { 30, 10, 10 } } })).GetProperty("model_profile_rebinds")[0];
         Assert.True(selected.GetProperty("profile_selection_created").GetBoolean());
-        Assert.Equal(new[] { 125.664, 188.496, 200, 200, 400, 400, 759.159, 759.159 }, await Areas(s, handle));
-        Assert.Equal(8000 - Math.PI * 13 * 10, await Volume(s, handle), 6);
+        Assert.Equal(new[] { 60, 60, 100, 100, 125.664, 200, 200, 400, 400, 727.434, 727.434 }, await Areas(s, handle));
+        Assert.Equal(8000 - 10 * 6 * 10 - Math.PI * 4 * 10, await Volume(s, handle), 6);
     }
 }

@@ -113,7 +113,7 @@ namespace Multicad.Mc3D
             if (e.Object == null && e.Parent.GetObject() is PlanarSketch sk) return sk.items.Any(x => x.Id == id);
             return id.GetObject() != null || e.Object == null && !e.Parent.IsNull && e.Parent.GetObject() != null;
         }
-        public override List<McObjectId> GetDependsOn(bool all = false, bool critical = false) => all ? GetAllDependsOn(false) : Deps.ToList();
+        public override List<McObjectId> GetDependsOn(bool all = false, bool critical = false) => Deps.ToList(); // the item's own inputs; the closure is GetAllDependsOn
         public List<McObjectId> DependsOn => GetDependsOn().ToList();
         public List<McObjectId> GetAllDependsOn(bool critical = false)
         { var r = new List<McObjectId>(); var q = new Queue<McObjectId>(Deps); while (q.Count > 0) { var d = q.Dequeue(); if (d.IsNull || r.Contains(d)) continue; r.Add(d); if (d.GetObject() is HistoryItem h) foreach (var x in h.Deps) q.Enqueue(x); } return r; }
