@@ -39,7 +39,7 @@ namespace Multicad
         public McObjectId GetParentId() => ParentId;
         public McObjectId GetParentId(bool top) { var p = ParentId; while (top && !p.ParentId.IsNull) p = p.ParentId; return p; }
         public McObjectId HostFeatureOrParentId => GetHostFeatureOrParentId();
-        public McObjectId GetHostFeatureOrParentId(bool top = false) => Entry?.Object?.HostFeatureOrParent ?? GetParentId(top);
+        public McObjectId GetHostFeatureOrParentId(bool top = false) { var e = Entry; var creator = e?.Object == null && e != null ? e.Parent.GetObject()?.SubentCreator(e.GsMarker) ?? Null : Null; return e?.Object?.HostFeatureOrParent ?? (creator.IsNull ? GetParentId(top) : creator); }
         public McObjectId IdHostDoc => Entry?.Document ?? Null;
         public McObjectId IdHostTopDoc => Entry?.Document.GetObject()?.TopDocumentId ?? IdHostDoc;
         public string ClassName => QueryObjectType()?.Name ?? "";
@@ -110,6 +110,8 @@ namespace Multicad
         internal virtual bool IsErasedObject => false;
         internal virtual McObjectId ResolveHandle(long handle) => McObjectId.Null;
         internal virtual char SubentKind(long marker) => ' ';
+        /// <summary>The feature that made a face/edge/vertex of this body, or null.</summary>
+        internal virtual McObjectId SubentCreator(long marker) => McObjectId.Null;
         internal virtual McObjectId HostFeatureOrParent => McObjectId.Null;
         internal virtual McObjectId TopDocumentId => ID;
         internal virtual IntPtr OldIdPtr => IntPtr.Zero;

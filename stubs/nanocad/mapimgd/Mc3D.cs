@@ -622,6 +622,7 @@ namespace Multicad.Mc3D
         /// <summary>The drawing entity that stands for the part: a Solid3d carrying the part's body (volume, centroid, extents, faces and edges).</summary>
         internal Teigha.DatabaseServices.Entity NewProxy() => new Teigha.DatabaseServices.Solid3d { body = GetSolidBody().Shape };
         internal override char SubentKind(long marker) => GetSolidBody().Kind(marker);
+        internal override McObjectId SubentCreator(long marker) => GetSolidBody().Creator(marker);
         internal override void OnErased() { foreach (var i in items.ToList()) (i.GetObject() as HistoryItem)?.Erase(); }
         T Add<T>(T item) where T : HistoryItem
         {
