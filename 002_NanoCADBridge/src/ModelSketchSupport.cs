@@ -85,9 +85,9 @@ internal static class ModelSketchSupport
         {
             kind = "sketch",
             support_id = id.IsNull ? null : id.ToString(),
-            support_type = plane?.DefinitionType.ToString(),
-            offset = Offset(plane),
-            formula = plane is null || plane.ParamVarID.IsNull ? null : plane.ParamVarID.ToString()
+            support_definition = plane?.DefinitionType.ToString(),
+            support_offset = Offset(plane),
+            support_parameter_id = plane is null || plane.ParamVarID.IsNull ? null : plane.ParamVarID.ToString()
         };
     }
 }

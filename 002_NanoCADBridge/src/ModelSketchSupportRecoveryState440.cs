@@ -426,13 +426,13 @@ internal static class ModelSketchSupportRecoveryState440
         return JsonWire.Element(new
         {
             mc_id = Key(sketch.ID), owner_document_id = Key(owner.ID),
-            value_family = "native_sketch_local", stored_plane = frame,
+            value_family = "native_sketch_local", frame_references = frame,
             constraint_manager_document_id = Key(constraints.DocumentId),
             constraint_manager_scope_id = Key(constraints.ScopeId),
             constraint_network = constraints.ConstraintsNetworkType.ToString(),
-            registry_scope_ids = Sorted(helpers), element_geometry = geometry.OrderBy(pair => pair.Key,
+            registry_scope_ids = Sorted(helpers), local_geometry = geometry.OrderBy(pair => pair.Key,
                 StringComparer.OrdinalIgnoreCase).Select(pair => new { mc_id = pair.Key, geometry = pair.Value }).ToArray(),
-            relations, retained_inputs_and_featured_helpers = inputs
+            controls = relations, retained_inputs_and_featured_helpers = inputs
         });
     }
 
@@ -603,8 +603,8 @@ internal static class ModelSketchSupportRecoveryState440
                 {
                     mc_id = Key(id), source_type = id.QueryObjectType()?.FullName, name = (string?)null,
                     status = (string?)null, suppressed = (bool?)null, part_id = (string?)null,
-                    preserved_previous_id = (string?)null,
-                    metadata_dependencies = Array.Empty<string>(),
+                    native_order_before_id = (string?)null,
+                    dependencies = Array.Empty<string>(),
                     parameters = new
                     {
                         value_family = observedSet.Contains(id) ? "selected_local_sketch_member_or_control" :
@@ -622,7 +622,7 @@ internal static class ModelSketchSupportRecoveryState440
             {
                 mc_id = Key(id), source_type = id.QueryObjectType()?.FullName, name = item.Name,
                 status = item.Status.ToString(), suppressed = (bool?)item.IsSuppressed, part_id = Id(item.HostSolidID),
-                preserved_previous_id = Id(item.OrderObjBefore), metadata_dependencies = Sorted(deps),
+                native_order_before_id = Id(item.OrderObjBefore), dependencies = Sorted(deps),
                 parameters, detail_unavailable_reason = (string?)null
             });
         }

@@ -113,7 +113,7 @@ namespace Multicad.Mc3D
             if (e.Object == null && e.Parent.GetObject() is PlanarSketch sk) return sk.items.Any(x => x.Id == id);
             return id.GetObject() != null || e.Object == null && !e.Parent.IsNull && e.Parent.GetObject() != null;
         }
-        public override List<McObjectId> GetDependsOn(bool all = false, bool critical = false) => all ? GetAllDependsOn(false) : Deps.ToList();
+        public override List<McObjectId> GetDependsOn(bool sources = false, bool critical = false) => Deps.ToList(); // with sources: the same direct inputs (the source list the item is built from), not the upstream closure
         public List<McObjectId> DependsOn => GetDependsOn().ToList();
         public List<McObjectId> GetAllDependsOn(bool critical = false)
         { var r = new List<McObjectId>(); var q = new Queue<McObjectId>(Deps); while (q.Count > 0) { var d = q.Dequeue(); if (d.IsNull || r.Contains(d)) continue; r.Add(d); if (d.GetObject() is HistoryItem h) foreach (var x in h.Deps) q.Enqueue(x); } return r; }
@@ -131,7 +131,7 @@ namespace Multicad.Mc3D
             if (this is PlanarSketch sk && id.GetObject() is Multicad.DatabaseServices.StandardObjects.DbEntity curve && curve.Geometry is { } g) { if (sk.items.Any(x => x.Id == id)) return false; sk.Put(id, g); return true; }
             if (id.IsNull || objects.Contains(id)) return false; objects.Add(id); dependsOn.Add(id); if (update) Changed(); return true;
         }
-        public bool ContainsObject(McObjectId id) => objects.Contains(id) || this is PlanarSketch sk && (sk.items.Any(x => x.Id == id) || sk.GetProfiles().Contains(id));
+        public bool ContainsObject(McObjectId id) => objects.Contains(id) || this is PlanarSketch sk && (sk.items.Any(x => x.Id == id && !(x.Geometry.Nurb != null && id.GetObject() == null)) || sk.GetProfiles().Contains(id)); // a spline given as bare geometry is in the sketch's geometry, not among its objects
         public bool Clear(bool update = true) { foreach (var o in objects) dependsOn.Remove(o); objects.Clear(); OnClear(); if (update) Changed(); return true; }
         internal virtual void OnClear() { }
         public virtual bool IsEmpty => objects.Count == 0;
