@@ -600,7 +600,7 @@ namespace Multicad.Mc3D
             // A standalone sketch and its profile that the feature consumes join the part just before it.
             if (item.ProfileID.GetObject() is SketchProfile sp && sp.HostSolidID.IsNull) { if (sp.Sketch is { } sk && sk.HostSolidID.IsNull) Adopt(sk); Adopt(sp); }
             Adopt(item); if (item.ProfileID.GetObject() is SketchProfile used && used.Dependent3dFeatureID.IsNull) used.Dependent3dFeatureID = item.ID; // the profile's forward link to its consumer
-            if (!DocumentID.IsNull && item.DocumentID.IsNull) { item.ID.Entry.Document = DocumentID; item.OnAdded(Document); } Refresh(); return item; // the part's items belong to its document but stay out of Model Space
+            if (!DocumentID.IsNull && item.DocumentID.IsNull && item is not PlanarSketch) { item.ID.Entry.Document = DocumentID; item.OnAdded(Document); } Refresh(); return item; // the part's items belong to its document but stay out of Model Space; a new sketch is registered by its caller (Add2Document: a record with a handle)
         }
         void Adopt(HistoryItem item) { item.HostSolidID = ID; var at = end.IsNull ? items.Count : items.IndexOf(end) + 1; items.Insert(at, item.ID); if (!end.IsNull) end = item.ID; }
         public PlanarSketch AddPlanarSketch() => Add(new PlanarSketch());
