@@ -111,8 +111,9 @@ public sealed class ModelSupportJobTests
         Assert.Contains(Math.Round(12 * Math.PI, 3), areas);
     }
 
-    // A sketch of a line and a cubic spline on the top face; a horizontal relation on the line is solved through the
-    // editor (the body's raw transparency read before and after): it commits, and the spline is kept as drawn.
+    // A sketch of a slanted line and a cubic spline on the top face; a horizontal relation on the line is solved through
+    // the editor (the body's raw transparency read before and after): it commits, the line's end comes level with its
+    // start (15, 6) -> (15, 5), and the spline is kept as drawn.
     [Fact]
     public async Task Sketch_with_a_spline_takes_a_relation_and_keeps_the_spline()
     {
@@ -120,7 +121,7 @@ public sealed class ModelSupportJobTests
         var handle = await Box(s);
         var controls = new[] { new[] { 20, 5, 10 }, new[] { 24, 12, 10 }, new[] { 28, 3, 10 }, new[] { 32, 10, 10 } };
         var sketch = (await Edit(s, new { operation = "create_model_sketch", handles = new[] { handle }, expected_last_item_id = await Last(s, handle), name = "SS", plane = Top,
-            native_geometry = new object[] { new { key = "l", kind = "line", points = new[] { new[] { 5, 5, 10 }, new[] { 15, 5, 10 } } },
+            native_geometry = new object[] { new { key = "l", kind = "line", points = new[] { new[] { 5, 5, 10 }, new[] { 15, 6, 10 } } },
                 new { key = "s", kind = "spline", points = controls, degree = 3, knots = new[] { 0, 0, 0, 0, 1, 1, 1, 1 } } } })).GetProperty("model_sketch_lifecycle")[0].GetProperty("sketch_id").GetString();
         async Task<JsonElement> Inputs() => (await Read(s, "inspect_model_history", new { handles = new[] { handle }, sketch_ids = new[] { sketch } })).GetProperty("document_sketches")[0].GetProperty("native_inputs");
         var inputs = await Inputs();
@@ -129,7 +130,9 @@ public sealed class ModelSupportJobTests
             constraints = new[] { new { kind = "horizontal", first = line } } });
         var constraints = (await Read(s, "inspect_sketch_constraints", new { handle, sketch_id = sketch })).GetProperty("constraints").EnumerateArray();
         Assert.Contains(constraints, c => c.GetProperty("type").GetString() == "GeomHorizontal" && c.GetProperty("first").GetProperty("object_id").GetString() == line);
-        var spline = (await Inputs()).GetProperty("members").EnumerateArray().Single(m => m.GetProperty("geometry").GetProperty("kind").GetString() == "spline").GetProperty("geometry").GetProperty("definition");
+        var members = (await Inputs()).GetProperty("members").EnumerateArray().ToArray();
+        Assert.Equal([15.0, 5, 10], members.Single(m => m.GetProperty("member_id").GetString() == line).GetProperty("geometry").GetProperty("end").EnumerateArray().Select(v => v.GetDouble()));
+        var spline = members.Single(m => m.GetProperty("geometry").GetProperty("kind").GetString() == "spline").GetProperty("geometry").GetProperty("definition");
         Assert.Equal(controls.SelectMany(p => p.Select(v => (double)v)), spline.GetProperty("control_points").EnumerateArray().SelectMany(p => p.EnumerateArray().Select(v => v.GetDouble())));
     }
 }

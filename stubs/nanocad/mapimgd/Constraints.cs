@@ -215,6 +215,13 @@ namespace Multicad.DatabaseServices.Constraints
         /// (a horizontal or vertical distance along the sketch's X or Y) and the outline follows it.</summary>
         internal bool ApplySketch(PlanarSketch sk)
         {
+            // a horizontal (vertical) line: its end comes level with its start along the sketch's Y (X)
+            foreach (var r in All.Where(c => c.Type is ConstraintType.Horizontal or ConstraintType.Vertical).ToList())
+                if (sk.items.FirstOrDefault(x => x.Id == r.First.ObjectId).Geometry?.LineSeg is { } line)
+                {
+                    var axis = r.Type == ConstraintType.Horizontal ? sk.Plane.DirV : sk.Plane.DirU; var off = (line.EndPoint - line.StartPoint).DotProduct(axis);
+                    if (Math.Abs(off) > 1e-12) sk.MovePoint(line.EndPoint, axis * -off);
+                }
             foreach (var r in All.Where(c => c.Dimensional && !c.VarId.IsNull && c.Type is ConstraintType.Distance or ConstraintType.HorizontalDistance or ConstraintType.VerticalDistance).ToList())
             {
                 if (!Vars.GetVariableValue(r.VarId, out var v)) return false;
