@@ -68,8 +68,11 @@ public sealed class ModelSupportJobTests
 
     // A sketch on a boss's top face (z = 15) with a r = 2 pin extruded 3 from it; the boss suppressed, the sketch
     // loses its face, and recover_lost_support puts it on a datum plane at z = 12: the pin is rebuilt from 12 to 15.
-    [Fact]
-    public async Task Lost_sketch_support_is_recovered_onto_a_datum_plane()
+    // Both frame policies (each its own native export): keep the sketch's frame references, or take the datum's frame.
+    [Theory]
+    [InlineData("preserve")]
+    [InlineData("use_target_datum")]
+    public async Task Lost_sketch_support_is_recovered_onto_a_datum_plane(string policy)
     {
         await using var s = await Start();
         var handle = await Box(s);
@@ -97,7 +100,8 @@ public sealed class ModelSupportJobTests
 
         var recovered = (await Edit(s, new { operation = "set_model_sketch_support", handles = new[] { handle }, expected_last_item_id = await Last(s, handle), feature_id = sketchId,
             definition = new { kind = "workplane", plane_id = datum.GetProperty("plane_id").GetString(), expected_datum_token = datum.GetProperty("datum_token").GetString(),
-                recover_lost_support = true, expected_support_id = failed.GetProperty("parameters").GetProperty("support_id").GetString() } })).GetProperty("manufacturing_changes")[0].GetProperty("parameters");
+                recover_lost_support = true, expected_support_id = failed.GetProperty("parameters").GetProperty("support_id").GetString(), frame_reference_policy = policy } })).GetProperty("manufacturing_changes")[0].GetProperty("parameters");
+        Assert.Equal(policy, recovered.GetProperty("recovery").GetProperty("policy").GetString());
         Assert.Equal(12, recovered.GetProperty("recovery").GetProperty("actual_wcs_frame").GetProperty("Origin").GetProperty("Z").GetDouble(), 9);
         var nodes = await Nodes(s, handle);
         Assert.Equal(datum.GetProperty("plane_id").GetString(), nodes.Single(n => n.GetProperty("mc_id").GetString() == sketchId).GetProperty("parameters").GetProperty("support_id").GetString());
