@@ -131,7 +131,7 @@ namespace Multicad.Mc3D
             if (this is PlanarSketch sk && id.GetObject() is Multicad.DatabaseServices.StandardObjects.DbEntity curve && curve.Geometry is { } g) { if (sk.items.Any(x => x.Id == id)) return false; sk.Put(id, g); return true; }
             if (id.IsNull || objects.Contains(id)) return false; objects.Add(id); dependsOn.Add(id); if (update) Changed(); return true;
         }
-        public bool ContainsObject(McObjectId id) => objects.Contains(id) || this is PlanarSketch sk && (sk.items.Any(x => x.Id == id) || sk.GetProfiles().Contains(id));
+        public bool ContainsObject(McObjectId id) => objects.Contains(id) || this is PlanarSketch sk && (sk.items.Any(x => x.Id == id && !(x.Geometry.Nurb != null && id.GetObject() == null)) || sk.GetProfiles().Contains(id)); // a spline given as bare geometry is in the sketch's geometry, not among its objects
         public bool Clear(bool update = true) { foreach (var o in objects) dependsOn.Remove(o); objects.Clear(); OnClear(); if (update) Changed(); return true; }
         internal virtual void OnClear() { }
         public virtual bool IsEmpty => objects.Count == 0;
@@ -629,7 +629,7 @@ namespace Multicad.Mc3D
             // A standalone sketch and its profile that the feature consumes join the part just before it.
             if (item.ProfileID.GetObject() is SketchProfile sp && sp.HostSolidID.IsNull) { if (sp.Sketch is { } sk && sk.HostSolidID.IsNull) Adopt(sk); Adopt(sp); }
             Adopt(item); if (item.ProfileID.GetObject() is SketchProfile used && used.Dependent3dFeatureID.IsNull) used.Dependent3dFeatureID = item.ID; // the profile's forward link to its consumer
-            if (!DocumentID.IsNull && item.DocumentID.IsNull) { item.ID.Entry.Document = DocumentID; item.OnAdded(Document); } Refresh(); return item; // the part's items belong to its document but stay out of Model Space
+            if (!DocumentID.IsNull && item.DocumentID.IsNull && item is not PlanarSketch) { item.ID.Entry.Document = DocumentID; item.OnAdded(Document); } Refresh(); return item; // the part's items belong to its document but stay out of Model Space; a new sketch is registered by its caller (Add2Document: a record with a handle)
         }
         void Adopt(HistoryItem item) { item.HostSolidID = ID; var at = end.IsNull ? items.Count : items.IndexOf(end) + 1; items.Insert(at, item.ID); if (!end.IsNull) end = item.ID; }
         public PlanarSketch AddPlanarSketch() => Add(new PlanarSketch());
