@@ -14,7 +14,7 @@ internal static partial class ModelProfileElementsState358
     /// fresh projections; the selected boundaries match the surviving design (VerifySelected); and
     /// history items (CanonicalNode), variables, other profiles (UnchangedProfile), untouched sources,
     /// order, downstream, owners, body metadata, display and Model Space stay as they were, apart
-    /// from the body representation.
+    /// from the body representation and the fresh projections' own entities.
     /// </summary>
     internal static void Verify(Snapshot before, Snapshot after, McObjectId[] removed, McObjectId[] projections,
         SketchConstraintCurve[] desired, ModelCircleRegion350[]? regions, Action cancel)
@@ -25,12 +25,15 @@ internal static partial class ModelProfileElementsState358
             after.Owners.SequenceEqual(before.Owners, StringComparer.OrdinalIgnoreCase),
             "PROFILE_OWNERSHIP_MISMATCH", "The element edit changed the part, consumer, profile or sketch identity.");
         var gone = removed.ToHashSet(); var fresh = projections.ToHashSet();
+        // Each fresh projection brings its drawing source into the part's contents, where
+        // ProjectedHistorySources reads it.
+        var entered = fresh.Concat(projections.Select(id => id.GetObjectOfType<ProjectionSketchEnt>()).Where(item => item is not null).Select(item => item!.SrcObjectID)).ToHashSet();
         Need(fresh.All(after.Selected.Projections.Ids.Contains) &&
             after.Selected.ElementIds.ToHashSet().SetEquals(before.Selected.ElementIds.Where(id => !gone.Contains(id)).Concat(fresh)) &&
             !after.Selected.Containing.Any(gone.Contains),
             "SKETCH_OWNERSHIP_MISMATCH", "The sketch did not lose exactly the removed elements and gain exactly the fresh projections.");
         Need(before.Contents.Where(id => !gone.Contains(id)).All(after.Contents.Contains) &&
-            after.Contents.Where(id => !before.Contents.Contains(id)).All(fresh.Contains) &&
+            after.Contents.Where(id => !before.Contents.Contains(id)).All(entered.Contains) &&
             before.Construction.Where(id => !gone.Contains(id)).All(after.Construction.Contains) &&
             after.Construction.Where(id => !before.Construction.Contains(id)).All(fresh.Contains),
             "PROFILE_OWNERSHIP_MISMATCH", "The element edit added or removed native construction other than the requested elements.");
@@ -48,7 +51,7 @@ internal static partial class ModelProfileElementsState358
                 Equal(CanonicalNode(node, sketch, profile, changing, cancel), CanonicalNode(current, sketch, profile, changing, cancel), cancel),
                 "MODEL_STATE_UNAVAILABLE", "The element edit changed an existing history item's identity, parameters, dependencies or order.");
         }
-        Need(afterNodes.Keys.Where(id => !beforeIds.Contains(id)).All(changing.Contains), "MODEL_STATE_UNAVAILABLE",
+        Need(afterNodes.Keys.Where(id => !beforeIds.Contains(id)).All(id => changing.Contains(id) || entered.Any(item => Key(item).Equals(id, StringComparison.OrdinalIgnoreCase))), "MODEL_STATE_UNAVAILABLE",
             "The element edit added an unrelated history item.");
         var afterVariables = after.Parameters.GetProperty("variables").EnumerateArray()
             .ToDictionary(value => value.GetProperty("mc_id").GetString()!, StringComparer.OrdinalIgnoreCase);
@@ -79,7 +82,7 @@ internal static partial class ModelProfileElementsState358
             "The element edit changed the feature order or the consumer's downstream.");
         Need(Equal(before.BodyMetadata, after.BodyMetadata, cancel) && Equal(before.Display, after.Display, cancel), "MODEL_STATE_UNAVAILABLE",
             "The element edit changed the body's owned metadata or display.");
-        Need(after.Inventory.Except(before.Inventory).All(id => id == after.Representation) &&
+        Need(after.Inventory.Except(before.Inventory).All(id => id == after.Representation || fresh.Any(projection => projection.Handle == id.Handle.Value)) &&
             before.Inventory.Except(after.Inventory).All(id => id == before.Representation), "MODEL_STATE_UNAVAILABLE",
             "The element edit added or removed an unrelated Model Space object.");
     }

@@ -62,16 +62,22 @@ internal static partial class ModelProfileElementsState358
                     NormalizeHandle(value.Handle.ToString()))
                     common["owner_handle"] = "$CURRENT_BODY_REPRESENTATION";
             }
+        // The object's own record is "root" and its owned records are "owned", the names every
+        // reader of this metadata reads (ModelFeatureDeletionMetadata383.BodyShadow and the
+        // assoc_manager_observation scans).
         JsonElement withCommon = Wire.Element(new
         {
-            nanocad_type = value.GetType().FullName,
-            owner_handle = body ? null : value.OwnerId.Handle.ToString(),
-            has_fields = value.HasFields,
-            extension_dictionary_handle =
-                value.ExtensionDictionary.IsNull ? null : value.ExtensionDictionary.Handle.ToString(),
-            owned = owned,
-            reactors = reactors.OrderBy(id => id, StringComparer.Ordinal).ToArray(),
-            root = entries
+            root = new
+            {
+                type = value.GetType().FullName,
+                owner = body ? null : value.OwnerId.Handle.ToString(),
+                has_fields = value.HasFields,
+                extension =
+                    value.ExtensionDictionary.IsNull ? null : value.ExtensionDictionary.Handle.ToString(),
+                xdata = owned,
+                reactors = reactors.OrderBy(id => id, StringComparer.Ordinal).ToArray()
+            },
+            owned = entries
         });
         // The exact-type check keeps subclasses of ProxyObject out of the native proxy
         // observation; it is also skipped unless the caller asked for it.

@@ -12,7 +12,7 @@ internal static partial class ModelProfileRegionsState350 {
     /// The only new objects allowed are the fresh source projections, which the sketch must hold;
     /// history items (normalized by Node), variables, peer profiles, sources, constraints, order,
     /// downstream, owners, body metadata, display and Model Space stay as they were, apart from the
-    /// body representation.
+    /// body representation and the fresh projections' own entities.
     /// </summary>
     internal static void Verify(Snapshot before, Snapshot after, ModelCircleRegion350[] desired, McObjectId[] additions, Action cancel) {
         Need(after.Body.ID == before.Body.ID && after.Feature.ID == before.Feature.ID &&
@@ -29,11 +29,13 @@ internal static partial class ModelProfileRegionsState350 {
         Need(Equal(Wire.Element(desired.OrderBy(region => region.outer_element_id, StringComparer.OrdinalIgnoreCase).ToArray()),
                 Wire.Element(ModelProfileRegionsReader350.SourceKeys(after.Selected.Regions, after.Selected.Loops)), cancel),
             "PROFILE_GEOMETRY_MISMATCH", "Actual selected native regions differ from the requested region design.");
-        // The fresh projections must be the only new objects, held by the sketch.
+        // The fresh projections must be the only new objects, held by the sketch; each brings its
+        // drawing source into the part's contents, where ProjectedHistorySources reads it.
         var fresh = additions.ToHashSet();
+        var entered = fresh.Concat(additions.Select(id => id.GetObjectOfType<Multicad.Mc3D.ProjectionSketchEnt>()).Where(p => p is not null).Select(p => p!.SrcObjectID)).ToHashSet();
         Need(fresh.All(after.Selected.Projections.Ids.Contains) &&
             after.Selected.Projections.Ids.ToHashSet().SetEquals(before.Selected.Projections.Ids.Concat(fresh)) &&
-            before.Contents.All(after.Contents.Contains) && after.Contents.Where(id => !before.Contents.Contains(id)).All(fresh.Contains) &&
+            before.Contents.All(after.Contents.Contains) && after.Contents.Where(id => !before.Contents.Contains(id)).All(entered.Contains) &&
             before.Construction.All(after.Construction.Contains) && after.Construction.Where(id => !before.Construction.Contains(id)).All(fresh.Contains),
             "PROFILE_OWNERSHIP_MISMATCH", "The region edit added or removed native construction other than the fresh source projections.");
         var loops = ModelProfileRegionsReader350.SourceKeys(after.Selected.Loops);
@@ -42,7 +44,7 @@ internal static partial class ModelProfileRegionsState350 {
         Need(ModelSketchConstraintObservation353.Equivalent(before.Selected.Constraints, after.Selected.Constraints, cancel),
             "SKETCH_CONSTRAINT_CHANGED", "The region edit changed the sketch's observed constraints.");
         string sketch = Key(before.Selected.Sketch.ID), profile = Key(before.Selected.Profile.ID);
-        var added = additions.Select(Key).ToHashSet(StringComparer.OrdinalIgnoreCase);
+        var added = entered.Select(Key).ToHashSet(StringComparer.OrdinalIgnoreCase);
         var afterNodes = after.Parameters.GetProperty("nodes").EnumerateArray()
             .ToDictionary(node => node.GetProperty("mc_id").GetString()!, StringComparer.OrdinalIgnoreCase);
         var beforeNodes = before.Parameters.GetProperty("nodes").EnumerateArray().ToArray();
@@ -80,7 +82,7 @@ internal static partial class ModelProfileRegionsState350 {
             "The region edit changed the feature order or the extrusion's downstream.");
         Need(Equal(before.BodyMetadata, after.BodyMetadata, cancel) && Equal(before.Display, after.Display, cancel), "MODEL_STATE_UNAVAILABLE",
             "The region edit changed the body's owned metadata or display.");
-        Need(after.Inventory.Except(before.Inventory).All(id => id == after.Representation) &&
+        Need(after.Inventory.Except(before.Inventory).All(id => id == after.Representation || fresh.Any(projection => projection.Handle == id.Handle.Value)) &&
             before.Inventory.Except(after.Inventory).All(id => id == before.Representation), "MODEL_STATE_UNAVAILABLE",
             "The region edit added or removed an unrelated Model Space object.");
     }

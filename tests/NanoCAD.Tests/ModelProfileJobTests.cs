@@ -1,0 +1,116 @@
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Xunit;
+
+namespace NanoCAD.Tests;
+
+// Issue [3D model: every operation]: the region and element edits of a consumed circle profile, on
+// a 40x20x10 part made as ModelJobTests makes it with a bore cut from a drawn circle on its top,
+// through the server and the bridge in the stand-in host; the body read back against hand-computed
+// face areas (top/bottom 800 - sum(pi r^2), bore walls 2 pi r 10).
+public sealed class ModelProfileJobTests
+{
+    static readonly object Top = new { origin = new[] { 0, 0, 10 }, x_axis = new[] { 1, 0, 0 }, y_axis = new[] { 0, 1, 0 } };
+
+    static async Task<(string Bridge, string Document, string Revision)> Context(JobSession s)
+    {
+        var data = (await s.Call("get_documents", new { })).GetProperty("data");
+        var active = data.GetProperty("documents").EnumerateArray().Single(d => d.GetProperty("is_active").GetBoolean());
+        return (data.GetProperty("bridge_instance_id").GetString()!, active.GetProperty("document_id").GetString()!, active.GetProperty("revision").GetString()!);
+    }
+
+    static async Task<JsonElement> Call(JobSession s, string operation, object extra, bool write)
+    {
+        var (bridge, document, revision) = await Context(s);
+        var arguments = JsonSerializer.SerializeToNode(extra)!.AsObject();
+        if (write) arguments["operation_id"] = Guid.NewGuid().ToString(); else arguments["bridge_instance_id"] = bridge;
+        arguments["document_id"] = document; arguments["expected_revision"] = revision;
+        return await s.Call(operation, arguments);
+    }
+
+    static async Task<JsonElement> Edit(JobSession s, object item)
+    {
+        var result = await Call(s, "modify_entities", new { operations = new[] { item } }, true);
+        Assert.True(result.GetProperty("success").GetBoolean(), result.ToString());
+        return result.GetProperty("data");
+    }
+
+    static async Task<JsonElement> Read(JobSession s, string operation, object extra) => (await Call(s, operation, extra, false)).GetProperty("data");
+
+    static async Task<JobSession> Start()
+    {
+        var s = await JobSession.StartAsync();
+        var (_, document, revision) = await Context(s);
+        var saved = await s.Call("manage_document", new { operation_id = Guid.NewGuid().ToString(), action = "save", document_id = document, expected_revision = revision, path = Path.Combine(s.Data, "part.dwg") });
+        Assert.True(saved.GetProperty("success").GetBoolean(), saved.ToString());
+        return s;
+    }
+
+    // A 40x20x10 box from a native rectangle on XY; returns its handle.
+    static async Task<string> Box(JobSession s)
+    {
+        double[] P(double x, double y) => [x, y, 0];
+        var rectangle = new[] { (P(0, 0), P(40, 0)), (P(40, 0), P(40, 20)), (P(40, 20), P(0, 20)), (P(0, 20), P(0, 0)) }
+            .Select((l, i) => new { key = "k" + i, kind = "line", points = new[] { l.Item1, l.Item2 } }).ToArray();
+        var created = await Call(s, "create_entities", new { entities = new[] { new { type = "Solid3d", kind = "model_extrusion", name = "Box", distance = 10, direction = "positive",
+            plane = new { origin = new[] { 0, 0, 0 }, x_axis = new[] { 1, 0, 0 }, y_axis = new[] { 0, 1, 0 } }, native_geometry = rectangle, region_point = new[] { 20, 10, 0 } } } }, true);
+        Assert.True(created.GetProperty("success").GetBoolean(), created.ToString());
+        return created.GetProperty("data").GetProperty("created")[0].GetProperty("handle").GetString()!;
+    }
+
+    static async Task<string> Last(JobSession s, string handle) =>
+        (await Read(s, "inspect_model_history", new { handles = new[] { handle } })).GetProperty("items")[0].GetProperty("last_item_id").GetString()!;
+
+    static async Task<string[]> Circle(JobSession s, double x, double r) =>
+        (await Call(s, "create_entities", new { entities = new[] { new { type = "Circle", workplane = Top, center = new[] { x, 10 }, radius = r } } }, true))
+            .GetProperty("data").GetProperty("created").EnumerateArray().Select(c => c.GetProperty("handle").GetString()!).ToArray();
+
+    // The box with a through bore of r 3 at (10,10) cut from a profile of a drawn circle.
+    static async Task<(string Handle, JsonElement Profile)> Bored(JobSession s)
+    {
+        var handle = await Box(s);
+        var profile = (await Edit(s, new { operation = "create_model_profile", handles = new[] { handle }, expected_last_item_id = await Last(s, handle), name = "P", plane = Top,
+            source_handles = await Circle(s, 10, 3) })).GetProperty("model_profile_changes")[0];
+        await Edit(s, new { operation = "add_model_extrusion_from_profile", handles = new[] { handle }, expected_last_item_id = await Last(s, handle), name = "Bore", profile_id = profile.GetProperty("profile_id").GetString(),
+            expected_sketch_id = profile.GetProperty("sketch_id").GetString(), expected_profile_token = profile.GetProperty("profile_token").GetString(), part_operation = "cut", distance = 10, direction = "negative" });
+        return (handle, profile);
+    }
+
+    static async Task<double[]> Areas(JobSession s, string handle) =>
+        (await Read(s, "inspect_solid_topology", new { handle })).GetProperty("faces").EnumerateArray()
+            .Select(f => Math.Round(f.GetProperty("area").GetDouble(), 3)).Order().ToArray();
+
+    static double[] Expected(params double[] radii) =>
+        new[] { 200.0, 200, 400, 400, 800 - radii.Sum(r => Math.PI * r * r), 800 - radii.Sum(r => Math.PI * r * r) }.Concat(radii.Select(r => 2 * Math.PI * r * 10))
+            .Select(a => Math.Round(a, 3)).Order().ToArray();
+
+    // A second circle added to the bore's sketch and both circles selected: two bores.
+    [Fact]
+    public async Task Profile_regions_add_a_circle_and_select_both()
+    {
+        await using var s = await Start();
+        var (handle, profile) = await Bored(s);
+        var id = profile.GetProperty("profile_id").GetString();
+        var regions = (await Read(s, "inspect_model_history", new { handles = new[] { handle }, profile_region_ids = new[] { id } })).GetProperty("profile_regions")[0];
+        var change = (await Edit(s, new { operation = "set_model_profile_regions", handles = new[] { handle }, feature_id = regions.GetProperty("feature_id").GetString(), profile_id = id,
+            expected_sketch_id = profile.GetProperty("sketch_id").GetString(), expected_region_token = regions.GetProperty("region_token").GetString(), expected_last_item_id = await Last(s, handle),
+            add_source_handles = await Circle(s, 30, 2), region_points = new[] { new[] { 10, 10, 10 }, new[] { 30, 10, 10 } } })).GetProperty("model_profile_regions")[0];
+        Assert.Equal(2, change.GetProperty("region_count").GetInt32());
+        Assert.Equal(Expected(3, 2), await Areas(s, handle));
+    }
+
+    // The bore's circle removed while a new circle of r 1.5 is added and selected: the bore moves
+    // and shrinks.
+    [Fact]
+    public async Task Profile_elements_remove_one_circle_and_add_another()
+    {
+        await using var s = await Start();
+        var (handle, profile) = await Bored(s);
+        var id = profile.GetProperty("profile_id").GetString();
+        var elements = (await Read(s, "inspect_model_history", new { handles = new[] { handle }, profile_element_ids = new[] { id } })).GetProperty("profile_elements")[0];
+        await Edit(s, new { operation = "edit_model_profile_elements", handles = new[] { handle }, profile_id = id, expected_sketch_id = profile.GetProperty("sketch_id").GetString(),
+            expected_element_token = elements.GetProperty("element_token").GetString(), expected_last_item_id = await Last(s, handle),
+            remove_element_ids = new[] { elements.GetProperty("elements")[0].GetProperty("element_id").GetString() }, add_source_handles = await Circle(s, 22, 1.5), region_points = new[] { new[] { 22, 10, 10 } } });
+        Assert.Equal(Expected(1.5), await Areas(s, handle));
+    }
+}
