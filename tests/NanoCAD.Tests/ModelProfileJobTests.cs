@@ -1,5 +1,7 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using Json.Schema;
+using ModelContextProtocol.Client;
 using Xunit;
 
 namespace NanoCAD.Tests;
@@ -37,9 +39,9 @@ public sealed class ModelProfileJobTests
 
     static async Task<JsonElement> Read(JobSession s, string operation, object extra) => (await Call(s, operation, extra, false)).GetProperty("data");
 
-    static async Task<JobSession> Start()
+    static async Task<JobSession> Start(string? mode = null)
     {
-        var s = await JobSession.StartAsync();
+        var s = await JobSession.StartAsync(mode, []);
         var (_, document, revision) = await Context(s);
         var saved = await s.Call("manage_document", new { operation_id = Guid.NewGuid().ToString(), action = "save", document_id = document, expected_revision = revision, path = Path.Combine(s.Data, "part.dwg") });
         Assert.True(saved.GetProperty("success").GetBoolean(), saved.ToString());
@@ -100,17 +102,23 @@ public sealed class ModelProfileJobTests
     }
 
     // The bore's circle removed while a new circle of r 1.5 is added and selected: the bore moves
-    // and shrinks.
+    // and shrinks; in structured mode the receipt conforms to the published output schema.
     [Fact]
     public async Task Profile_elements_remove_one_circle_and_add_another()
     {
-        await using var s = await Start();
+        await using var s = await Start("structured");
         var (handle, profile) = await Bored(s);
         var id = profile.GetProperty("profile_id").GetString();
         var elements = (await Read(s, "inspect_model_history", new { handles = new[] { handle }, profile_element_ids = new[] { id } })).GetProperty("profile_elements")[0];
-        await Edit(s, new { operation = "edit_model_profile_elements", handles = new[] { handle }, profile_id = id, expected_sketch_id = profile.GetProperty("sketch_id").GetString(),
+        var item = new { operation = "edit_model_profile_elements", handles = new[] { handle }, profile_id = id, expected_sketch_id = profile.GetProperty("sketch_id").GetString(),
             expected_element_token = elements.GetProperty("element_token").GetString(), expected_last_item_id = await Last(s, handle),
-            remove_element_ids = new[] { elements.GetProperty("elements")[0].GetProperty("element_id").GetString() }, add_source_handles = await Circle(s, 22, 1.5), region_points = new[] { new[] { 22, 10, 10 } } });
+            remove_element_ids = new[] { elements.GetProperty("elements")[0].GetProperty("element_id").GetString() }, add_source_handles = await Circle(s, 22, 1.5), region_points = new[] { new[] { 22, 10, 10 } } };
+        var (_, document, revision) = await Context(s);
+        var arguments = JsonSerializer.Deserialize<Dictionary<string, object?>>(JsonSerializer.Serialize(new { operation_id = Guid.NewGuid().ToString(), document_id = document, expected_revision = revision, operations = new[] { item } }));
+        var reply = Assert.IsType<JsonElement>((await s.Client.CallToolAsync("nanocad.modify_entities", arguments)).StructuredContent, exactMatch: false);
+        Assert.True(reply.GetProperty("success").GetBoolean(), reply.ToString());
+        var tool = (await s.Client.ListToolsAsync()).Single(t => t.Name == "nanocad.modify_entities").ProtocolTool;
+        Assert.True(JsonSchema.FromText(tool.OutputSchema!.Value.GetRawText()).Evaluate(reply).IsValid);
         Assert.Equal(Expected(1.5), await Areas(s, handle));
     }
 }
