@@ -99,6 +99,9 @@ public sealed class ModelProfileJobTests
             add_source_handles = await Circle(s, 30, 2), region_points = new[] { new[] { 10, 10, 10 }, new[] { 30, 10, 10 } } })).GetProperty("model_profile_regions")[0];
         Assert.Equal(2, change.GetProperty("region_count").GetInt32());
         Assert.Equal(Expected(3, 2), await Areas(s, handle));
+        // The two-area profile reads back with its token.
+        Assert.True((await Read(s, "inspect_model_history", new { handles = new[] { handle }, profile_ids = new[] { id } })).GetProperty("document_profiles")[0]
+            .GetProperty("profile_editing").TryGetProperty("profile_token", out _));
     }
 
     // The bore's circle removed while a new circle of r 1.5 is added and selected: the bore moves
