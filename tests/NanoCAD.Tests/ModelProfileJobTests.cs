@@ -86,7 +86,8 @@ public sealed class ModelProfileJobTests
         new[] { 200.0, 200, 400, 400, 800 - radii.Sum(r => Math.PI * r * r), 800 - radii.Sum(r => Math.PI * r * r) }.Concat(radii.Select(r => 2 * Math.PI * r * 10))
             .Select(a => Math.Round(a, 3)).Order().ToArray();
 
-    // A second circle added to the bore's sketch and both circles selected: two bores.
+    // A second circle (r 4, whose end point at 2 pi differs from its start in the last bit) added
+    // to the bore's sketch and both circles selected: two bores.
     [Fact]
     public async Task Profile_regions_add_a_circle_and_select_both()
     {
@@ -96,9 +97,9 @@ public sealed class ModelProfileJobTests
         var regions = (await Read(s, "inspect_model_history", new { handles = new[] { handle }, profile_region_ids = new[] { id } })).GetProperty("profile_regions")[0];
         var change = (await Edit(s, new { operation = "set_model_profile_regions", handles = new[] { handle }, feature_id = regions.GetProperty("feature_id").GetString(), profile_id = id,
             expected_sketch_id = profile.GetProperty("sketch_id").GetString(), expected_region_token = regions.GetProperty("region_token").GetString(), expected_last_item_id = await Last(s, handle),
-            add_source_handles = await Circle(s, 30, 2), region_points = new[] { new[] { 10, 10, 10 }, new[] { 30, 10, 10 } } })).GetProperty("model_profile_regions")[0];
+            add_source_handles = await Circle(s, 30, 4), region_points = new[] { new[] { 10, 10, 10 }, new[] { 30, 10, 10 } } })).GetProperty("model_profile_regions")[0];
         Assert.Equal(2, change.GetProperty("region_count").GetInt32());
-        Assert.Equal(Expected(3, 2), await Areas(s, handle));
+        Assert.Equal(Expected(3, 4), await Areas(s, handle));
         // The two-area profile reads back with its token.
         Assert.True((await Read(s, "inspect_model_history", new { handles = new[] { handle }, profile_ids = new[] { id } })).GetProperty("document_profiles")[0]
             .GetProperty("profile_editing").TryGetProperty("profile_token", out _));

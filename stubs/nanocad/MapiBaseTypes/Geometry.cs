@@ -320,7 +320,7 @@ namespace Multicad.Geometry
         { var p = points.ToList(); for (int i = 0; i + 1 < p.Count; i++) Segments.Add(new PolylineSegment { Type = SegPlType.Line, Curve = new LineSeg3d(p[i], p[i + 1]) }); if (closed && p.Count > 2) Segments.Add(new PolylineSegment { Type = SegPlType.Line, Curve = new LineSeg3d(p[^1], p[0]) }); }
         public PolylineSegments Segments { get; } = new();
         public GeomKind GeometryType => new(GeomKind.Polyline);
-        public bool IsClosed() => Segments.Count > 0 && Segments[0].Start == Segments[^1].End; // a full circle is one closed segment
+        public bool IsClosed() => Segments.Count > 0 && Segments[0].Start.DistanceTo(Segments[^1].End) < 1e-9; // a full circle is one closed segment (its end point computed at 2 pi)
         public bool ClosedLogically => IsClosed();
         public double Length => Segments.Sum(s => s.Curve.Length);
         public List<Point3d> Vertices => Segments.Select(s => s.Start).Concat(Segments.Count > 0 && !IsClosed() ? new[] { Segments[^1].End } : Array.Empty<Point3d>()).ToList();
