@@ -44,9 +44,9 @@ internal static class ModelSketchConstraintObservation353
                 constraint_type = info.Type.ToString(),
                 is_geometrical = info.IsGeometrical,
                 is_dimensional = info.IsDimensional,
-                first_object = ConstraintObject(info.FirstObject),
-                second_object = ConstraintObject(info.SecondObject),
-                third_object = ConstraintObject(info.ThirdObject),
+                first = ConstraintObject(info.FirstObject),
+                second = ConstraintObject(info.SecondObject),
+                third = ConstraintObject(info.ThirdObject),
                 param = double.IsFinite(parameter) ? parameter : (double?)null,
                 variable_id = ModelProfileDiscovery348.Id(info.VarId),
                 variable_name = info.VarName,
@@ -90,15 +90,16 @@ internal static class ModelSketchConstraintObservation353
     internal static object? ConstraintObject(IConstraintObjectInfo? info)
     {
         // A missing or null object id yields null, so unused first, second or third slots
-        // serialize as null.
+        // serialize as null. The operand names (first/second/third, object_id, subentity_id,
+        // point) are the ones every reader of the observation and the sketch constraint schemas use.
         if (info is null || info.ObjectId.IsNull) return null;
         var point = info.PointRefOnObject;
         var values = new[] { point.X, point.Y, point.Z };
         return new
         {
-            object_id = info.ObjectId.ToString(), sub_ent_id = ModelProfileDiscovery348.Id(info.SubentId),
+            object_id = info.ObjectId.ToString(), subentity_id = ModelProfileDiscovery348.Id(info.SubentId),
             polyline_segment_index = info.PolylineSegmentIndex,
-            point_ref_on_object = values.All(double.IsFinite) ? values : null,
+            point = values.All(double.IsFinite) ? values : null,
             point_ref_on_object_status = values.All(double.IsFinite) ? "reported_native_reference" : "unspecified_or_nonfinite",
         };
     }
