@@ -113,7 +113,7 @@ namespace Multicad.Mc3D
             if (e.Object == null && e.Parent.GetObject() is PlanarSketch sk) return sk.items.Any(x => x.Id == id);
             return id.GetObject() != null || e.Object == null && !e.Parent.IsNull && e.Parent.GetObject() != null;
         }
-        public override List<McObjectId> GetDependsOn(bool all = false, bool critical = false) => all ? GetAllDependsOn(false) : Deps.ToList();
+        public override List<McObjectId> GetDependsOn(bool all = false, bool critical = false) => Deps.ToList(); // the item's own inputs; the closure is GetAllDependsOn
         public List<McObjectId> DependsOn => GetDependsOn().ToList();
         public List<McObjectId> GetAllDependsOn(bool critical = false)
         { var r = new List<McObjectId>(); var q = new Queue<McObjectId>(Deps); while (q.Count > 0) { var d = q.Dequeue(); if (d.IsNull || r.Contains(d)) continue; r.Add(d); if (d.GetObject() is HistoryItem h) foreach (var x in h.Deps) q.Enqueue(x); } return r; }
@@ -205,7 +205,14 @@ namespace Multicad.Mc3D
         public List<McObjectId> OutFaces { get; set; } = new(); public double ParamVal { get; set; } public McObjectId ParamVarID { get; set; } public McObjectId ParentSketchID { get; set; }
         public McObjectId ParentViewID { get; set; } public PartFeatureOperation PartOperation { get; set; } public double Pitch { get; set; } public McObjectId PitchVarID { get; set; }
         public McObjectId PlanarEntityID { get; set; } public McObjectId PlanarObjectID { get; set; } public LineSeg3d PositionAsLineSeg { get; set; } public object ProfileGeomType { get; set; } = "Region";
-        public McObjectId ProfileID { get; set; } public SweepProfileOrientation ProfileOrientation { get; set; } public Plane3d ProjPlane { get; set; } = new Plane3d(); public double Radius { get; set; }
+        public McObjectId ProfileID { get => profileId; set => Rebind(value); } public SweepProfileOrientation ProfileOrientation { get; set; } public Plane3d ProjPlane { get; set; } = new Plane3d(); public double Radius { get; set; }
+        McObjectId profileId;
+        /// <summary>A feature on a part that is given another profile moves the profile's forward link (Dependent3dFeatureID) from the old profile to the new one.</summary>
+        void Rebind(McObjectId value)
+        {
+            if (!HostSolidID.IsNull && value != profileId) { if (profileId.GetObject() is HistoryItem old && old.Dependent3dFeatureID == ID) old.Dependent3dFeatureID = McObjectId.Null; if (value.GetObject() is HistoryItem next && next.Dependent3dFeatureID.IsNull) next.Dependent3dFeatureID = ID; }
+            profileId = value;
+        }
         public McObjectId RadiusParamVarID { get; set; } public McObjectId RootViewID { get; set; } public double RotateX { get; set; } public McObjectId RotateXParamVarID { get; set; }
         public double RotateY { get; set; } public McObjectId RotateYParamVarID { get; set; } public double RotateZ { get; set; } public McObjectId RotateZParamVarID { get; set; }
         public McObjectId RotationAngle2ParamVarID { get; set; } public McObjectId RotationAngleParamVarID { get; set; } public double SeatAngle { get; set; } public double SeatDepth { get; set; }
@@ -292,7 +299,11 @@ namespace Multicad.Mc3D
     public class ExtrudeAlongPathFeature : FeatureEntity
     {
         internal override void Build(BodyBuilder b)
-        { if (ProfileID.GetObject() is SketchProfile p) b.Sweep(this, p, path.Sum(x => x.GetGeometry()?.AsCurve()?.Length ?? x.GetGeometry()?.Polyline?.Length ?? 0), path.Count == 1 ? path[0].GetGeometry()?.AsCurve() : null, PartOperation == PartFeatureOperation.Cut); }
+        {
+            if (ProfileID.GetObject() is not SketchProfile p) return; // the path's curves, a polyline's by its segments
+            var pieces = path.Select(x => x.GetGeometry()).SelectMany(g => g?.AsCurve() is { } c ? new[] { c } : g?.Polyline?.Segments.Select(s => s.Curve) ?? Enumerable.Empty<Curve3d>()).ToList();
+            b.Sweep(this, p, pieces.Sum(c => c.Length), pieces.Count == 1 ? pieces[0] : null, PartOperation == PartFeatureOperation.Cut, pieces);
+        }
     }
     public class AssocMoveFeature : FeatureEntity
     {
@@ -360,7 +371,10 @@ namespace Multicad.Mc3D
         public bool AutoeraseOfInclObjects { get; set; }
         public bool IsLocalCutSketch { get; set; }
         public McObjectId ViewIdForLocalCut { get; set; }
+        internal McObjectId localCutDepthView; internal Point3d localCutDepthPoint; internal double localCutDepth; // a local cut's depth: to a point seen in another view, or a distance
         internal void Put(McObjectId id, EntityGeometry g) { var e = id.Entry; if (e != null) { e.Parent = ID; e.Kind = 'S'; } items.RemoveAll(x => x.Id == id); g.GSMarker = items.Count + 1; items.Add((id, g)); Changed(); }
+        /// <summary>Every projection of the source takes the source's current geometry (in place, keeping its marker).</summary>
+        internal static void Follow(McObjectId source) { foreach (var p in McIdTable.Entries.Values.Select(e => e.Object).OfType<ProjectionSketchEnt>().Where(p => !p.IsErasedObject && p.SrcObjectID == source).ToList()) if (p.HostSketchID.GetObject() is PlanarSketch s && s.items.FindIndex(x => x.Id == p.ID) is var i and >= 0 && (source.GetObject() as Multicad.DatabaseServices.StandardObjects.DbEntity)?.Geometry is { } g) { g.GSMarker = s.items[i].Geometry.GSMarker; s.items[i] = (p.ID, g); s.Changed(); } }
         public bool AddGeometry(McObjectId id, EntityGeometry geometry, bool update = true) { if (id.IsNull || geometry == null) return false; Put(id, geometry); return true; }
         /// <summary>Moves the line ends at <paramref name="at"/> by <paramref name="delta"/>; the other end of a line along the sketch's X (Y) axis
         /// follows the part of the move across it, so axis-aligned outlines stay closed and aligned.</summary>
@@ -391,12 +405,26 @@ namespace Multicad.Mc3D
         /// <summary>A sketch bound to a face or work plane comes to rest in that support's plane (its in-plane axes kept when they lie in it).</summary>
         public override bool Update()
         {
-            var support = PlanarEntityID.IsNull ? null : Service.GetFEVGeometry(PlanarEntityID)?.Plane ?? (PlanarEntityID.GetObject() as HistoryItem)?.Plane;
+            var support = PlanarEntityID.IsNull ? null : Service.GetFEVGeometry(PlanarEntityID)?.Plane ?? (PlanarEntityID.GetObject() as HistoryItem)?.Plane; var was = Plane;
             if (support != null && Math.Abs(Math.Abs(support.Normal.GetNormal().DotProduct(Plane.Normal.GetNormal())) - 1) > 1e-9) SetPlane(support);
             else if (support != null) SetPlane(new Plane3d(Plane.Origin + support.Normal.GetNormal() * support.Normal.GetNormal().DotProduct(support.Origin - Plane.Origin), Plane.DirU, Plane.DirV));
+            if (support != null) Carry(was, Plane);
             foreach (var projection in McIdTable.Entries.Values.Select(e => e.Object).OfType<ProjectionSketchEnt>().Where(p => !p.IsErasedObject && p.HostSketchID == ID)) projection.PlanarObjectID = PlanarEntityID; // its projections lie on the same support
             return base.Update();
         }
+        /// <summary>The sketch's own shapes that lay in its old plane move with it to the new one (projections of other objects stay).</summary>
+        void Carry(Plane3d from, Plane3d to)
+        {
+            var m = to.ToWorldMatrix() * from.ToWorldMatrix().Inverse(); if (Enumerable.Range(0, 12).All(i => Math.Abs(m[i / 4, i % 4] - (i / 4 == i % 4 ? 1 : 0)) < 1e-12)) return;
+            bool In(Curve3d c) => new[] { c.StartPoint, c.EndPoint, c.PointAt(0.5) }.All(p => Math.Abs(from.SignedDistanceTo(p)) < 1e-7);
+            foreach (var (id, g) in items.Where(x => x.Id.GetObject() is not ProjectionSketchEnt))
+                if (g.AsCurve() is LineSeg3d or CircArc3d && In(g.AsCurve())) g.AsCurve().TransformBy(m);
+                else if (g.Polyline is { } pl && pl.Segments.All(x => x.Curve is LineSeg3d or CircArc3d && In(x.Curve))) foreach (var x in pl.Segments) x.Curve.TransformBy(m);
+                else if (g.GeometryType == GeomKind.Point && Math.Abs(from.SignedDistanceTo(g.Point)) < 1e-7) g.Point = g.Point.TransformBy(m);
+            Changed();
+        }
+        /// <summary>A sketch on a datum plane comes back to rest on it when the datum has moved.</summary>
+        internal void Rest() { if (PlanarEntityID.GetObject() is WorkPlane w && !w.IsGCSObject && !w.IsErasedObject && w.ID != ID && (Math.Abs(Math.Abs(w.Plane.Normal.GetNormal().DotProduct(Plane.Normal.GetNormal())) - 1) > 1e-9 || Math.Abs(w.Plane.SignedDistanceTo(Plane.Origin)) > 1e-9)) Update(); }
         internal bool frameAxisIsX = true, frameReverse; // how the frame's axis reference is taken
         public bool SetAssocCoordSystem(McGeomParam origin, McGeomParam axis, McGeomParam third, bool axisIsX, bool reverse, bool update) { foreach (var d in definition) dependsOn.Remove(d.ID); definition.Clear(); definition.AddRange(new[] { origin, axis }); frameAxisIsX = axisIsX; frameReverse = reverse; dependsOn.AddRange(new[] { origin.ID, axis.ID }.Where(i => !i.IsNull)); /* the sketch depends on its frame */ PlanarObjectID = origin.ID;
             // the frame: origin at the point, the axis (projected into the sketch plane) as X or Y; the plane itself stays
@@ -590,7 +618,7 @@ namespace Multicad.Mc3D
         internal BodyBuilder building;
         public override SolidBody GetSolidBody() => body ?? building?.Result() ?? (body = BodyBuilder.Build(this));
         public override bool RebuildPart() { Refresh(); return body != null; }
-        internal void Refresh() { body = null; GetSolidBody(); if (HostLink.Open(HostId) is Teigha.DatabaseServices.Solid3d p) p.body = body.Shape; }
+        internal void Refresh() { foreach (var sk in items.Select(i => i.GetObject()).OfType<PlanarSketch>().ToList()) sk.Rest(); body = null; GetSolidBody(); if (HostLink.Open(HostId) is Teigha.DatabaseServices.Solid3d p) p.body = body.Shape; }
         /// <summary>The drawing entity that stands for the part: a Solid3d carrying the part's body (volume, centroid, extents, faces and edges).</summary>
         internal Teigha.DatabaseServices.Entity NewProxy() => new Teigha.DatabaseServices.Solid3d { body = GetSolidBody().Shape };
         internal override char SubentKind(long marker) => GetSolidBody().Kind(marker);
