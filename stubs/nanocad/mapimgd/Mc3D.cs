@@ -47,8 +47,8 @@ namespace Multicad.Mc3D
     {
         readonly McDocument doc; readonly Dictionary<GCSElementType, McObjectId> gcs = new();
         internal History3d(McDocument doc) { this.doc = doc; }
-        public McDocument Document => doc;
-        public McObjectId DocumentID => doc.ID;
+        public McDocument Document => doc.ModelSheet; // the sheet whose global planes these are
+        public McObjectId DocumentID => doc.ModelSheet.ID;
         public List<McObjectId> GetExistingGCSElementsIDs() => gcs.Values.Where(i => i.GetObject() != null).ToList();
         public CoordSysObject GetGCSElement(GCSElementType type)
         {
@@ -57,7 +57,7 @@ namespace Multicad.Mc3D
             o.IsGCSObject = true; o.GCSItemType = type; o.Name = type.ToString();
             var n = type switch { GCSElementType.YOZ or GCSElementType.AxisX => Vector3d.XAxis, GCSElementType.XOZ or GCSElementType.AxisY => Vector3d.YAxis, _ => Vector3d.ZAxis };
             o.Plane = type == GCSElementType.XOZ ? new Plane3d(Point3d.Origin, Vector3d.ZAxis, Vector3d.XAxis) : type == GCSElementType.YOZ ? new Plane3d(Point3d.Origin, Vector3d.YAxis, Vector3d.ZAxis) : new Plane3d(Point3d.Origin, Vector3d.XAxis, Vector3d.YAxis);
-            o.Axis = n; if (o is WorkAxis) o.PositionAsLineSeg = new LineSeg3d(Point3d.Origin, Point3d.Origin + n); o.ID.Entry.Document = doc.ModelSheet.ID; gcs[type] = o.ID; return o;
+            o.Axis = n; o.Normal = o.Plane.Normal; if (o is WorkAxis) o.PositionAsLineSeg = new LineSeg3d(Point3d.Origin, Point3d.Origin + n); o.ID.Entry.Document = doc.ModelSheet.ID; gcs[type] = o.ID; return o;
         }
     }
 
