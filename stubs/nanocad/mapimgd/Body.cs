@@ -42,9 +42,27 @@ namespace Multicad.Mc3D
                 double a = 0, cx = 0, cy = 0; for (int i = 0, j = l.Poly.Count - 1; i < l.Poly.Count; j = i++) { var cr = l.Poly[j].X * l.Poly[i].Y - l.Poly[i].X * l.Poly[j].Y; a += cr; cx += (l.Poly[j].X + l.Poly[i].X) * cr; cy += (l.Poly[j].Y + l.Poly[i].Y) * cr; }
                 l.Area = Math.Abs(a / 2); l.Centroid = a == 0 ? l.Poly[0] : (cx / (3 * a), cy / (3 * a));
                 if (l.Curves.Count == 1 && l.Curves[0] is CircArc3d ci) { l.Area = Math.PI * ci.Radius * ci.Radius; l.Centroid = ToPlane(ci.Center, frame); }
+                else if (l.Curves.Any(c => c is CircArc3d) && l.Curves.All(c => c is LineSeg3d or CircArc3d)) l.Exact(frame);
                 l.Inside = l.Contains(l.Centroid) ? l.Centroid : Enumerable.Range(0, l.Poly.Count).Select(i => ((l.Poly[i].X + l.Poly[(i + 1) % l.Poly.Count].X + l.Poly[(i + 2) % l.Poly.Count].X) / 3, (l.Poly[i].Y + l.Poly[(i + 1) % l.Poly.Count].Y + l.Poly[(i + 2) % l.Poly.Count].Y) / 3)).FirstOrDefault(l.Contains, l.Centroid);
             }
             return loops;
+        }
+        /// <summary>Where each arc of the loop starts in Poly (an arc is sampled with 32 points, a line with its start point).</summary>
+        public IEnumerable<(int At, CircArc3d Arc)> ArcRuns() { int i = 0; foreach (var c in Curves) { if (c is CircArc3d a) yield return (i, a); i += c is LineSeg3d ? 1 : 32; } }
+        /// <summary>Exact area and centroid of a loop of lines and arcs: the polygon of its curves' ends plus, for each arc, the segment between arc and chord
+        /// (area r^2/2 (t - sin t) for the signed turn t, centroid 4 r sin^3(t/2) / (3 (t - sin t)) from the centre towards the arc's middle).</summary>
+        void Exact(Plane3d frame)
+        {
+            var ends = new List<(double X, double Y)>(); int k = 0; foreach (var c in Curves) { ends.Add(Poly[k]); k += c is LineSeg3d ? 1 : 32; }
+            double s = 0, mx = 0, my = 0; for (int i = 0, j = ends.Count - 1; i < ends.Count; j = i++) { var cr = ends[j].X * ends[i].Y - ends[i].X * ends[j].Y; s += cr / 2; mx += (ends[j].X + ends[i].X) * cr / 6; my += (ends[j].Y + ends[i].Y) * cr / 6; }
+            foreach (var (at, a) in ArcRuns())
+            {
+                var st = ToPlane(a.StartPoint, frame); var forward = Math.Abs(st.X - Poly[at].X) + Math.Abs(st.Y - Poly[at].Y) < 1e-6;
+                var t = (a.EndAng - a.StartAng) * (a.Normal.DotProduct(frame.Normal) >= 0 ? 1 : -1) * (forward ? 1 : -1); var r = a.Radius; var seg = r * r / 2 * (t - Math.Sin(t));
+                var c = ToPlane(a.Center, frame); var m = ToPlane(a.PointAt((a.StartAng + a.EndAng) / 2), frame); var u = Math.Abs(t); var d = u < 1e-12 ? 0 : 4 * r * Math.Pow(Math.Sin(u / 2), 3) / (3 * (u - Math.Sin(u)));
+                s += seg; mx += seg * (c.X + (m.X - c.X) / r * d); my += seg * (c.Y + (m.Y - c.Y) / r * d);
+            }
+            if (Math.Abs(s) < 1e-300) return; Area = Math.Abs(s); Centroid = (mx / s, my / s);
         }
         public Polyline3d ToPolyline(Plane3d frame) { var p = new Polyline3d(); foreach (var c in Curves) p.Segments.Add(new PolylineSegment { Type = c is LineSeg3d ? SegPlType.Line : SegPlType.Arc, Curve = c }); return p; }
     }
@@ -93,6 +111,7 @@ namespace Multicad.Mc3D
                 var pr = Start(f, cut); var area = outer.Area - holes.Sum(h => h.Area);
                 var circle = holes.Count == 0 && outer.Curves.Count == 1 && outer.Curves[0] is CircArc3d oc ? oc.Radius : -1;
                 pr.Shape = Teigha.DatabaseServices.SolidBody.Prism(Frame(fr.Origin + n * lo, fr.DirU, fr.DirV, n), holes.Prepend(outer).Select(l => l.Poly.Select(P2).ToList()).ToList(), hi - lo, circle);
+                if (circle < 0) pr.Shape.Arcs = outer.ArcRuns().Select(x => (x.At, 32, P2(Loop.ToPlane(x.Arc.Center, fr)), x.Arc.Radius)).ToList(); // each arc edge of the outline: one cylindrical side face
                 var c2 = ((outer.Centroid.X * outer.Area - holes.Sum(h => h.Centroid.X * h.Area)) / area, (outer.Centroid.Y * outer.Area - holes.Sum(h => h.Centroid.Y * h.Area)) / area);
                 if (mass.Count > 0)
                 {
@@ -101,7 +120,7 @@ namespace Multicad.Mc3D
                     area = parts.Sum(x => x.Sign * x.Part.A); if (area > 1e-12) c2 = (parts.Sum(x => x.Sign * x.Part.A * x.Part.X) / area, parts.Sum(x => x.Sign * x.Part.A * x.Part.Y) / area); else area = 0;
                 }
                 pr.Volume = area * (hi - lo);
-                pr.Centroid = W(c2, (lo + hi) / 2); pr.Hull.AddRange(outer.Poly.SelectMany(q => new[] { W(q, lo), W(q, hi) }));
+                pr.Centroid = W(c2, (lo + hi) / 2); if (pr.Shape.Arcs.Count > 0 && mass.Count == 0) pr.Shape.WithFigures(pr.Volume, new Teigha.Geometry.Point3d(pr.Centroid.X, pr.Centroid.Y, pr.Centroid.Z)); pr.Hull.AddRange(outer.Poly.SelectMany(q => new[] { W(q, lo), W(q, hi) }));
                 Face(new EntityGeometry(new Plane3d(fr.Origin + n * lo, -n))); Face(new EntityGeometry(new Plane3d(fr.Origin + n * hi, n)));
                 foreach (var loop in holes.Prepend(outer))
                     foreach (var c in loop.Curves)
@@ -132,6 +151,7 @@ namespace Multicad.Mc3D
                 }
                 return a <= 0 ? (0, cx, cy) : (a, cx + mx / a, cy + my / a);
             }
+            if (l.Poly.All(q => q.X >= x0 && q.X <= x1 && q.Y >= y0 && q.Y <= y1)) return (l.Area, l.Centroid.X, l.Centroid.Y); // wholly inside: the loop's own (exact) figures
             var poly = l.Poly.ToList();
             foreach (var (ax, k, keepAbove) in new[] { (true, x0, true), (true, x1, false), (false, y0, true), (false, y1, false) })
             {

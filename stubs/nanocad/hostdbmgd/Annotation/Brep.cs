@@ -84,8 +84,19 @@ namespace Teigha.BoundaryRepresentation
             if (f.Area is double known) return known;
             if (f.Surface is not Plane pl) throw new Teigha.Runtime.Exception(ErrorStatus.NotApplicable);
             double a = 0; int i = 0;
-            foreach (var l in f.Loops) { double x = l.Count == 1 && l[0].curve is CircularArc3d c && c.IsClosed() ? Math.PI * c.Radius * c.Radius : Math.Abs(Teigha.DatabaseServices.HatchLoop.SignedArea(Poly(l).Select(p => pl.ToPlane(p)).ToList())); a += i++ == 0 ? x : -x; }
+            foreach (var l in f.Loops) { double x = l.Count == 1 && l[0].curve is CircularArc3d c && c.IsClosed() ? Math.PI * c.Radius * c.Radius : l.Any(e => e.curve is CircularArc3d) ? Within(pl, l) : Math.Abs(Teigha.DatabaseServices.HatchLoop.SignedArea(Poly(l).Select(p => pl.ToPlane(p)).ToList())); a += i++ == 0 ? x : -x; }
             return a;
+        }
+        /// <summary>Area inside a loop of lines and arcs: the polygon of its edges' ends plus, for each arc, the segment between arc and chord (r^2/2 (t - sin t) for its signed turn t).</summary>
+        static double Within(Plane pl, List<(Curve3d curve, int edgeId)> l)
+        {
+            double s = 0;
+            foreach (var (c, _) in l)
+            {
+                var a = pl.ToPlane(c.StartPoint); var b = pl.ToPlane(c.EndPoint); s += (a.X * b.Y - b.X * a.Y) / 2;
+                if (c is CircularArc3d arc) { var t = (arc.EndAngle - arc.StartAngle) * (arc.Normal.DotProduct(pl.Normal) >= 0 ? 1 : -1); s += arc.Radius * arc.Radius / 2 * (t - Math.Sin(t)); }
+            }
+            return Math.Abs(s);
         }
         public BoundBlock3d BoundBlock => new BoundBlock3d(f.Loops.SelectMany(Poly).DefaultIfEmpty(Point3d.Origin));
         internal static List<Point3d> Poly(List<(Curve3d curve, int edgeId)> loop) { var r = new List<Point3d>(); foreach (var (c, _) in loop) { var iv = c.GetInterval(); int n = c is LinearEntity3d ? 1 : 64; for (int i = 0; i < n; i++) r.Add(c.EvaluatePoint(iv.LowerBound + iv.Length * i / n)); } return r; }

@@ -18,8 +18,8 @@ namespace Teigha.DatabaseServices
         /// <summary>Keeps what a plain copy leaves out: the arc runs and the exact figures of a combined body.</summary>
         internal SolidBody Keep(SolidBody from) { Arcs = from.Arcs.ToList(); if (from.cached) { cache = from.cache; cached = true; } return this; }
         internal void MoveFigures(Matrix3d m) { if (cached) cache = (cache.vol * Math.Abs(m.Determinant), cache.c.TransformBy(m)); }
-        /// <summary>Area between the arcs and their chords: added where the arc's centre lies in the material, taken away elsewhere.</summary>
-        double ArcExcess => Loops.Count == 0 ? 0 : Arcs.Sum(a => { var l = Loops[0]; var phi = Math.Abs(Angle2(l[a.Start] - a.C, l[a.Start + a.Count] - a.C)) / a.Count; return (Inside(l, a.C) ? 1 : -1) * a.Count * a.R * a.R / 2 * (phi - Math.Sin(phi)); });
+        /// <summary>Area between the arcs and their chords (each chord's turn t about the centre: r^2/2 (t - sin t)): added where the arc turns the loop's way, taken away elsewhere.</summary>
+        double ArcExcess => Loops.Count == 0 ? 0 : Arcs.Sum(a => { var l = Loops[0]; var phi = Angle2(l[a.Start] - a.C, l[(a.Start + 1) % l.Count] - a.C); return Math.Sign(Area(l)) * a.Count * a.R * a.R / 2 * (phi - Math.Sin(phi)); });
         static double Angle2(Vector2d u, Vector2d v) => Math.Atan2(u.X * v.Y - u.Y * v.X, u.X * v.X + u.Y * v.Y);
         internal bool IsBox => Kind == K.Prism && Loops.Count == 1 && Loops[0].Count == 4 && CircleR <= 0 && TopScale == 1 && Arcs.Count == 0 && H > 0
             && Enumerable.Range(0, 4).All(i => { var d = Loops[0][(i + 1) % 4] - Loops[0][i]; return Math.Abs(d.X) < 1e-9 || Math.Abs(d.Y) < 1e-9; });
@@ -55,7 +55,7 @@ namespace Teigha.DatabaseServices
             var l = Loops[0]; var axis = (W(Point2d.Origin, 1) - W(Point2d.Origin, 0)).GetNormal(); var scale = (W(new Point2d(1, 0), 0) - W(Point2d.Origin, 0)).Length;
             // pieces of loop 0: (first vertex, last vertex, arc index or -1)
             var pieces = new List<(int a, int b, int arc)>();
-            for (int i = 0; i < l.Count;) { int k = Arcs.FindIndex(x => x.Start == i); if (k >= 0) { pieces.Add((i, i + Arcs[k].Count, k)); i += Arcs[k].Count; } else { pieces.Add((i, (i + 1) % l.Count, -1)); i++; } }
+            for (int i = 0; i < l.Count;) { int k = Arcs.FindIndex(x => x.Start == i); if (k >= 0) { pieces.Add((i, (i + Arcs[k].Count) % l.Count, k)); i += Arcs[k].Count; } else { pieces.Add((i, (i + 1) % l.Count, -1)); i++; } }
             Curve3d Edge((int a, int b, int arc) p, double z)
             {
                 if (p.arc < 0) return new LineSegment3d(W(l[p.a], z), W(l[p.b], z));

@@ -107,7 +107,7 @@ namespace Teigha.DatabaseServices
             Point3d W(double x, double y, double z) => new Point3d(x, y, z).TransformBy(M);
             switch (Kind)
             {
-                case K.Bool: r.AddRange(A.Faces()); if (Op != BooleanOperationType.BoolSubtract || B.Ext.MinPoint.X < A.Ext.MaxPoint.X) foreach (var f in B.Faces()) { var host = Op == BooleanOperationType.BoolSubtract && f.planar ? r.FindIndex(h => h.planar && OnFace(h.loops, f.loops)) : -1; if (host < 0) r.Add(f); else { r[host].loops.AddRange(f.loops); r[host].edges.AddRange(f.edges); } } break;
+                case K.Bool: r.AddRange(A.Faces()); if (Op != BooleanOperationType.BoolSubtract || B.Ext.MinPoint.X < A.Ext.MaxPoint.X) foreach (var f in B.Faces()) { var host = (Op == BooleanOperationType.BoolSubtract || Op == BooleanOperationType.BoolUnite && Joined(f.loops)) && f.planar ? r.FindIndex(h => h.planar && OnFace(h.loops, f.loops)) : -1; if (host < 0) r.Add(f); else { r[host].loops.AddRange(f.loops); r[host].edges.AddRange(f.edges); } } break;
                 case K.Prism:
                     if (Arcs.Count > 0) { r.AddRange(ArcPrismFaces()); break; }
                     foreach (var z in new[] { 0.0, H })
@@ -127,6 +127,13 @@ namespace Teigha.DatabaseServices
                 default: r.Add((false, new List<List<Point3d>>(), new List<List<Curve3d>>())); break;
             }
             return r;
+        }
+        /// <summary>True when a face of B is where B stands on A (A's material on one side of it, B's on the other): a joined body's footprint, an inner loop of A's face.</summary>
+        bool Joined(List<List<Point3d>> loops)
+        {
+            if (loops.Count == 0 || loops[0].Count < 3) return false; var l = loops[0]; var n = (l[1] - l[0]).CrossProduct(l[2] - l[1]).GetNormal() * 1e-6;
+            var p = new Point3d(l.Average(q => q.X), l.Average(q => q.Y), l.Average(q => q.Z)); bool a = A.Contains(p + n);
+            return a != A.Contains(p - n) && B.Contains(p - n) == a && B.Contains(p + n) != a;
         }
         /// <summary>True when the loop <paramref name="inner"/> lies in the plane of <paramref name="face"/>, inside its outer loop.</summary>
         static bool OnFace(List<List<Point3d>> face, List<List<Point3d>> inner)
