@@ -52,7 +52,7 @@ public sealed class ModelFaceJobTests
         return (faces.Select(f => Math.Round(f.GetProperty("area").GetDouble(), 3)).Order().ToArray(), faces.Select(f => f.GetProperty("surface_runtime_type").GetString()!).ToArray(), volume);
     }
 
-    // A r3 boss joined on the top of the 40x20x10 box (height 5): the top face loses the footprint, the boss adds its top and side.
+    // A r3 boss joined on the top of the 40x20x10 box (height 5): the top face loses the footprint, the boss adds its top and side (no footprint face).
     [Fact]
     public async Task Joined_boss_trims_the_face_it_stands_on()
     {
@@ -67,6 +67,7 @@ public sealed class ModelFaceJobTests
         var (areas, _, volume) = await Body(s, handle);
         Assert.Equal(new[] { 28.274, 94.248, 200, 200, 400, 400, Math.Round(800 - 9 * Math.PI, 3), 800 }, areas);
         Assert.Equal(8000 + 45 * Math.PI, volume, 6);
+        Assert.Equal(8, (await Read(s, "inspect_solid_topology", new { handle, include_native_model_faces = true })).GetProperty("native_model_faces").GetProperty("faces").GetArrayLength());
     }
 
     // A 40x20 outline whose right edge is a half circle (bulge 1), extruded 10: one cylinder side, caps and volume of rectangle plus half disc.

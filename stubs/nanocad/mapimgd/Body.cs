@@ -106,6 +106,8 @@ namespace Multicad.Mc3D
             // a cut removes only the material within the joined body's extent: its depth and its outline are trimmed to the body's box in the sketch's frame
             var mass = cut ? prims.Where(q => !q.Cut).SelectMany(q => q.Hull).ToList() : new();
             if (mass.Count > 0) { var along = mass.Select(q => (q - fr.Origin).DotProduct(n)).ToList(); lo = Math.Max(lo, along.Min()); hi = Math.Max(lo, Math.Min(hi, along.Max())); }
+            // a joined end that stands on the material already there is no face of the part (its outline stays an edge)
+            var before = cut ? null : Result().Shape; bool OnMaterial(Point3d q) => before != null && before.Contains(new Teigha.Geometry.Point3d(q.X, q.Y, q.Z));
             foreach (var (outer, holes) in p.Regions())
             {
                 var pr = Start(f, cut); var area = outer.Area - holes.Sum(h => h.Area);
@@ -121,7 +123,7 @@ namespace Multicad.Mc3D
                 }
                 pr.Volume = area * (hi - lo);
                 pr.Centroid = W(c2, (lo + hi) / 2); if (pr.Shape.Arcs.Count > 0 && mass.Count == 0) pr.Shape.WithFigures(pr.Volume, new Teigha.Geometry.Point3d(pr.Centroid.X, pr.Centroid.Y, pr.Centroid.Z)); pr.Hull.AddRange(outer.Poly.SelectMany(q => new[] { W(q, lo), W(q, hi) }));
-                Face(new EntityGeometry(new Plane3d(fr.Origin + n * lo, -n))); Face(new EntityGeometry(new Plane3d(fr.Origin + n * hi, n)));
+                if (!OnMaterial(W(outer.Inside, lo) - n * 1e-6)) Face(new EntityGeometry(new Plane3d(fr.Origin + n * lo, -n))); if (!OnMaterial(W(outer.Inside, hi) + n * 1e-6)) Face(new EntityGeometry(new Plane3d(fr.Origin + n * hi, n)));
                 foreach (var loop in holes.Prepend(outer))
                     foreach (var c in loop.Curves)
                     {
