@@ -783,7 +783,7 @@ internal static class ModelSketchSupportRecoveryState440
                 // The loop walks backwards so RemoveAt does not shift rows that have not been
                 // examined yet.
                 for (var index = rows.Count - 1; index >= 0; index--)
-                    if (rows[index]?[collection == "nodes" ? "mc_id" : "id"]?.GetValue<string>() ==
+                    if (rows[index]?[collection == "nodes" ? "mc_id" : "sketch_id"]?.GetValue<string>() ==
                         Key(scope.NewSupport))
                         rows.RemoveAt(index);
             }
@@ -840,8 +840,8 @@ internal static class ModelSketchSupportRecoveryState440
             .GetProperty("dependencies").EnumerateArray().Select(id => id.GetString()!).ToArray();
         var beforeNodes = KeyedRows(prior.GetProperty("nodes"), "mc_id");
         var afterNodes = KeyedRows(storage.design.GetProperty("nodes"), "mc_id");
-        var oldConstruction = KeyedRows(prior.GetProperty("construction"), "id");
-        var newConstruction = KeyedRows(storage.design.GetProperty("construction"), "id");
+        var oldConstruction = KeyedRows(prior.GetProperty("construction"), "sketch_id");
+        var newConstruction = KeyedRows(storage.design.GetProperty("construction"), "sketch_id");
         bool ChangedConstruction(System.Text.Json.JsonProperty row) =>
             !newConstruction.TryGetProperty(row.Name, out var other) || !Equal(row.Value, other, cancel);
         bool AddedConstruction(System.Text.Json.JsonProperty row) =>

@@ -173,9 +173,10 @@ namespace Multicad.Mc3D
         public bool IsValidVarValForObject(McObjectId variable, double value) => double.IsFinite(value) && value > 0;
         // A sketch takes the values of its length and distance dimensions.
         public bool ApplyConstraints(bool all = true) => this is not PlanarSketch sk || new Multicad.DatabaseServices.Constraints.Constraints2D(ID).ApplySketch(sk);
-        public EntityGeometry GetItemGeometry(McObjectId item, bool useTransform = false) => Service.GetFEVGeometry(item);
-        public Dictionary<McObjectId, EntityGeometry> GetAllItemsGeometry(bool useTransform = false) => GetContainingObjects(true, true).Where(o => o.GetObject() is not SketchProfile).ToDictionary(o => o, o => Service.GetFEVGeometry(o));
-        public List<LocationLoops> GetContours(bool all = true) => (this as SketchProfile)?.Loops() ?? new();
+        // with useTransform (local), in the sketch's own coordinates: its plane's origin and axes
+        public EntityGeometry GetItemGeometry(McObjectId item, bool useTransform = false) => useTransform ? PlanarSketch.Local(Service.GetFEVGeometry(item), Plane) : Service.GetFEVGeometry(item);
+        public Dictionary<McObjectId, EntityGeometry> GetAllItemsGeometry(bool useTransform = false) => GetContainingObjects(true, true).Where(o => o.GetObject() is not SketchProfile).ToDictionary(o => o, o => GetItemGeometry(o, useTransform));
+        public List<LocationLoops> GetContours(bool local = true) => (this as SketchProfile)?.Loops(local) ?? new();
         public List<McGeomParam> GetDefinitionParams() => definition.ToList();
         internal readonly List<McGeomParam> definition = new();
         public List<McObjectId> GetTop3dEntitiesInView() => objects.ToList();
@@ -413,7 +414,7 @@ namespace Multicad.Mc3D
             return base.Update();
         }
         /// <summary>The sketch's own shapes that lay in its old plane move with it to the new one (projections of other objects stay).</summary>
-        void Carry(Plane3d from, Plane3d to)
+        internal void Carry(Plane3d from, Plane3d to)
         {
             var m = to.ToWorldMatrix() * from.ToWorldMatrix().Inverse(); if (Enumerable.Range(0, 12).All(i => Math.Abs(m[i / 4, i % 4] - (i / 4 == i % 4 ? 1 : 0)) < 1e-12)) return;
             bool In(Curve3d c) => new[] { c.StartPoint, c.EndPoint, c.PointAt(0.5) }.All(p => Math.Abs(from.SignedDistanceTo(p)) < 1e-7);
@@ -423,6 +424,15 @@ namespace Multicad.Mc3D
                 else if (g.GeometryType == GeomKind.Point && Math.Abs(from.SignedDistanceTo(g.Point)) < 1e-7) g.Point = g.Point.TransformBy(m);
             Changed();
         }
+        /// <summary>A copy of a line, arc, polyline of them or point in the frame's own coordinates (its origin and axes); other geometry as it is.</summary>
+        internal static EntityGeometry Local(EntityGeometry g, Plane3d frame)
+        {
+            if (g == null) return null; var m = frame.ToWorldMatrix().Inverse();
+            var r = g.AsCurve() is { } c && Local(c, m) is { } lc ? new EntityGeometry(lc) : g.Polyline != null ? new EntityGeometry(Local(g.Polyline, frame)) : g.GeometryType == GeomKind.Point ? new EntityGeometry(g.Point.TransformBy(m)) : null;
+            if (r == null) return g; r.GeometryType = g.GeometryType; r.GSMarker = g.GSMarker; return r;
+        }
+        internal static Polyline3d Local(Polyline3d p, Plane3d frame) { var m = frame.ToWorldMatrix().Inverse(); var r = new Polyline3d(); foreach (var x in p.Segments) r.Segments.Add(new PolylineSegment { Type = x.Type, Curve = Local(x.Curve, m) ?? x.Curve }); return r; }
+        static Curve3d Local(Curve3d c, Matrix3d m) => c switch { LineSeg3d l => new LineSeg3d(l.StartPoint.TransformBy(m), l.EndPoint.TransformBy(m)), CircArc3d a => new CircArc3d(a.Center.TransformBy(m), a.Normal.TransformBy(m), a.RefVector.TransformBy(m), a.Radius, a.StartAng, a.EndAng), _ => null };
         /// <summary>A sketch on a datum plane comes back to rest on it when the datum has moved.</summary>
         internal void Rest() { if (PlanarEntityID.GetObject() is WorkPlane w && !w.IsGCSObject && !w.IsErasedObject && w.ID != ID && (Math.Abs(Math.Abs(w.Plane.Normal.GetNormal().DotProduct(Plane.Normal.GetNormal())) - 1) > 1e-9 || Math.Abs(w.Plane.SignedDistanceTo(Plane.Origin)) > 1e-9)) Update(); }
         internal bool frameAxisIsX = true, frameReverse; // how the frame's axis reference is taken
@@ -477,7 +487,7 @@ namespace Multicad.Mc3D
                 r.Add((loops[i], loops.Where((l, j) => j != i && loops[i].Contains(l.Inside) && !loops.Any(m => m != loops[i] && m != l && loops[i].Contains(m.Inside) && m.Contains(l.Inside))).ToList()));
             return r;
         }
-        internal List<LocationLoops> Loops() => Regions().Select(r => new LocationLoops(r.Outer, r.Holes, Frame)).ToList();
+        internal List<LocationLoops> Loops(bool local = false) => Regions().Select(r => new LocationLoops(r.Outer, r.Holes, Frame, local)).ToList();
         public override bool IsEmpty => selected.Count == 0;
         internal override void OnClear() => selected.Clear();
         public bool AutoProcessExternalContours()
@@ -499,7 +509,7 @@ namespace Multicad.Mc3D
     public class LocationLoops
     {
         readonly Loop outer; readonly List<Loop> holes;
-        internal LocationLoops(Loop outer, List<Loop> holes, Plane3d frame) { this.outer = outer; this.holes = holes; External = outer.ToPolyline(frame); Internal = holes.Select(h => h.ToPolyline(frame)).ToList(); }
+        internal LocationLoops(Loop outer, List<Loop> holes, Plane3d frame, bool local = false) { this.outer = outer; this.holes = holes; External = outer.ToPolyline(frame); Internal = holes.Select(h => h.ToPolyline(frame)).ToList(); if (local) { External = PlanarSketch.Local(External, frame); Internal = Internal.Select(h => PlanarSketch.Local(h, frame)).ToList(); } }
         public Polyline3d External { get; }
         public List<Polyline3d> Internal { get; }
         public double GetArea() => outer.Area - holes.Sum(h => h.Area);

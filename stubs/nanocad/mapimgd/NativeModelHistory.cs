@@ -335,8 +335,9 @@ namespace Multicad.Mc3D
             try
             {
                 var (item, support) = Support(document, body, sketch, expected, target); if (item == null) return InvalidArg; *phase = 1;
-                *phase = 2; item.definition.Clear(); item.PlanarObjectID = McObjectId.Null; item.frameAxisIsX = true; item.frameReverse = false;
+                *phase = 2; item.definition.Clear(); item.PlanarObjectID = McObjectId.Null; item.frameAxisIsX = true; item.frameReverse = false; var was = item.Plane;
                 *supportResult = item.SetPlane(support.Id) && item.PlanarEntityID == support.Id ? Ok : Fail; *phase = 3; if (*supportResult != Ok) return Fail;
+                item.Carry(was, item.Plane); // the sketch's shapes keep their local coordinates in the target's frame
                 *phase = 6; if (!Same(item.Plane, support.Plane)) return Fail; *phase = 7;
                 item.Changed(); *sketchUpdateResult = Ok; McObjectManager.UpdateAll(); *updateAllResult = Ok; return Ok;
             }
