@@ -1,6 +1,7 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Xunit;
+using static NanoCAD.Tests.ModelCalls;
 
 namespace NanoCAD.Tests;
 
@@ -9,34 +10,6 @@ namespace NanoCAD.Tests;
 public sealed class ModelFaceJobTests
 {
     static readonly object XY = new { origin = new[] { 0, 0, 0 }, x_axis = new[] { 1, 0, 0 }, y_axis = new[] { 0, 1, 0 } };
-    static readonly object Top = new { origin = new[] { 0, 0, 10 }, x_axis = new[] { 1, 0, 0 }, y_axis = new[] { 0, 1, 0 } };
-
-    static async Task<(string Bridge, string Document, string Revision)> Context(JobSession s)
-    {
-        var data = (await s.Call("get_documents", new { })).GetProperty("data");
-        var active = data.GetProperty("documents").EnumerateArray().Single(d => d.GetProperty("is_active").GetBoolean());
-        return (data.GetProperty("bridge_instance_id").GetString()!, active.GetProperty("document_id").GetString()!, active.GetProperty("revision").GetString()!);
-    }
-
-    static async Task<JsonElement> Call(JobSession s, string operation, object extra, bool write)
-    {
-        var (bridge, document, revision) = await Context(s);
-        var arguments = JsonSerializer.SerializeToNode(extra)!.AsObject();
-        if (write) arguments["operation_id"] = Guid.NewGuid().ToString(); else arguments["bridge_instance_id"] = bridge;
-        arguments["document_id"] = document; arguments["expected_revision"] = revision;
-        return await s.Call(operation, arguments);
-    }
-
-    static async Task<JsonElement> Read(JobSession s, string operation, object extra) => (await Call(s, operation, extra, false)).GetProperty("data");
-
-    static async Task<JobSession> Start()
-    {
-        var s = await JobSession.StartAsync();
-        var (_, document, revision) = await Context(s);
-        var saved = await s.Call("manage_document", new { operation_id = Guid.NewGuid().ToString(), action = "save", document_id = document, expected_revision = revision, path = Path.Combine(s.Data, "part.dwg") });
-        Assert.True(saved.GetProperty("success").GetBoolean(), saved.ToString());
-        return s;
-    }
 
     static async Task<string> Create(JobSession s, object entity)
     {

@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Xunit;
+using static NanoCAD.Tests.ModelCalls;
 
 namespace NanoCAD.Tests;
 
@@ -16,13 +17,6 @@ public sealed class ModelJobTests
         new { key = "t", kind = "line", points = new[] { new[] { 40d, 20, 0 }, new[] { 0d, 20, 0 } } },
         new { key = "l", kind = "line", points = new[] { new[] { 0d, 20, 0 }, new[] { 0d, 0, 0 } } },
     ];
-
-    static async Task<(string Bridge, string Document, string Revision)> Context(JobSession s)
-    {
-        var data = (await s.Call("get_documents", new { })).GetProperty("data");
-        var active = data.GetProperty("documents").EnumerateArray().Single(d => d.GetProperty("is_active").GetBoolean());
-        return (data.GetProperty("bridge_instance_id").GetString()!, active.GetProperty("document_id").GetString()!, active.GetProperty("revision").GetString()!);
-    }
 
     static async Task<JsonElement> Create(JobSession s, bool save = true)
     {
@@ -53,21 +47,9 @@ public sealed class ModelJobTests
         return new(s, data.GetProperty("created")[0].GetProperty("handle").GetString()!, data.GetProperty("model_sketch_creation")[0]);
     }
 
-    static async Task<JsonElement> Read(JobSession s, string operation, object extra)
-    {
-        var (bridge, document, revision) = await Context(s);
-        var arguments = JsonSerializer.SerializeToNode(extra)!.AsObject();
-        arguments["bridge_instance_id"] = bridge; arguments["document_id"] = document; arguments["expected_revision"] = revision;
-        return await s.Call(operation, arguments);
-    }
+    static Task<JsonElement> Read(JobSession s, string operation, object extra) => Call(s, operation, extra, false);
 
-    static async Task<JsonElement> Write(JobSession s, string operation, object extra)
-    {
-        var (_, document, revision) = await Context(s);
-        var arguments = JsonSerializer.SerializeToNode(extra)!.AsObject();
-        arguments["operation_id"] = Guid.NewGuid().ToString(); arguments["document_id"] = document; arguments["expected_revision"] = revision;
-        return await s.Call(operation, arguments);
-    }
+    static Task<JsonElement> Write(JobSession s, string operation, object extra) => Call(s, operation, extra, true);
 
     static async Task<JsonElement> Hole(JobSession s, string handle, string last, string name, double x) =>
         await Write(s, "modify_entities", new { operations = new[] { new { operation = "add_model_extrusion", handles = new[] { handle }, expected_last_item_id = last, part_operation = "cut", definition = new {

@@ -3,6 +3,7 @@ using System.Text.Json.Nodes;
 using Json.Schema;
 using ModelContextProtocol.Client;
 using Xunit;
+using static NanoCAD.Tests.ModelCalls;
 
 namespace NanoCAD.Tests;
 
@@ -12,57 +13,6 @@ namespace NanoCAD.Tests;
 // face areas (top/bottom 800 - sum(pi r^2), bore walls 2 pi r 10).
 public sealed class ModelProfileJobTests
 {
-    static readonly object Top = new { origin = new[] { 0, 0, 10 }, x_axis = new[] { 1, 0, 0 }, y_axis = new[] { 0, 1, 0 } };
-
-    static async Task<(string Bridge, string Document, string Revision)> Context(JobSession s)
-    {
-        var data = (await s.Call("get_documents", new { })).GetProperty("data");
-        var active = data.GetProperty("documents").EnumerateArray().Single(d => d.GetProperty("is_active").GetBoolean());
-        return (data.GetProperty("bridge_instance_id").GetString()!, active.GetProperty("document_id").GetString()!, active.GetProperty("revision").GetString()!);
-    }
-
-    static async Task<JsonElement> Call(JobSession s, string operation, object extra, bool write)
-    {
-        var (bridge, document, revision) = await Context(s);
-        var arguments = JsonSerializer.SerializeToNode(extra)!.AsObject();
-        if (write) arguments["operation_id"] = Guid.NewGuid().ToString(); else arguments["bridge_instance_id"] = bridge;
-        arguments["document_id"] = document; arguments["expected_revision"] = revision;
-        return await s.Call(operation, arguments);
-    }
-
-    static async Task<JsonElement> Edit(JobSession s, object item)
-    {
-        var result = await Call(s, "modify_entities", new { operations = new[] { item } }, true);
-        Assert.True(result.GetProperty("success").GetBoolean(), result.ToString());
-        return result.GetProperty("data");
-    }
-
-    static async Task<JsonElement> Read(JobSession s, string operation, object extra) => (await Call(s, operation, extra, false)).GetProperty("data");
-
-    static async Task<JobSession> Start(string? mode = null)
-    {
-        var s = await JobSession.StartAsync(mode, []);
-        var (_, document, revision) = await Context(s);
-        var saved = await s.Call("manage_document", new { operation_id = Guid.NewGuid().ToString(), action = "save", document_id = document, expected_revision = revision, path = Path.Combine(s.Data, "part.dwg") });
-        Assert.True(saved.GetProperty("success").GetBoolean(), saved.ToString());
-        return s;
-    }
-
-    // A 40x20x10 box from a native rectangle on XY; returns its handle.
-    static async Task<string> Box(JobSession s)
-    {
-        double[] P(double x, double y) => [x, y, 0];
-        var rectangle = new[] { (P(0, 0), P(40, 0)), (P(40, 0), P(40, 20)), (P(40, 20), P(0, 20)), (P(0, 20), P(0, 0)) }
-            .Select((l, i) => new { key = "k" + i, kind = "line", points = new[] { l.Item1, l.Item2 } }).ToArray();
-        var created = await Call(s, "create_entities", new { entities = new[] { new { type = "Solid3d", kind = "model_extrusion", name = "Box", distance = 10, direction = "positive",
-            plane = new { origin = new[] { 0, 0, 0 }, x_axis = new[] { 1, 0, 0 }, y_axis = new[] { 0, 1, 0 } }, native_geometry = rectangle, region_point = new[] { 20, 10, 0 } } } }, true);
-        Assert.True(created.GetProperty("success").GetBoolean(), created.ToString());
-        return created.GetProperty("data").GetProperty("created")[0].GetProperty("handle").GetString()!;
-    }
-
-    static async Task<string> Last(JobSession s, string handle) =>
-        (await Read(s, "inspect_model_history", new { handles = new[] { handle } })).GetProperty("items")[0].GetProperty("last_item_id").GetString()!;
-
     static async Task<string[]> Circle(JobSession s, double x, double r) =>
         (await Call(s, "create_entities", new { entities = new[] { new { type = "Circle", workplane = Top, center = new[] { x, 10 }, radius = r } } }, true))
             .GetProperty("data").GetProperty("created").EnumerateArray().Select(c => c.GetProperty("handle").GetString()!).ToArray();
@@ -70,7 +20,7 @@ public sealed class ModelProfileJobTests
     // The box with a through bore of r 3 at (10,10) cut from a profile of a drawn circle.
     static async Task<(string Handle, JsonElement Profile)> Bored(JobSession s)
     {
-        var handle = await Box(s);
+        var handle = (await Box(s)).Handle;
         var profile = (await Edit(s, new { operation = "create_model_profile", handles = new[] { handle }, expected_last_item_id = await Last(s, handle), name = "P", plane = Top,
             source_handles = await Circle(s, 10, 3) })).GetProperty("model_profile_changes")[0];
         await Edit(s, new { operation = "add_model_extrusion_from_profile", handles = new[] { handle }, expected_last_item_id = await Last(s, handle), name = "Bore", profile_id = profile.GetProperty("profile_id").GetString(),

@@ -1,6 +1,7 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Xunit;
+using static NanoCAD.Tests.ModelCalls;
 
 namespace NanoCAD.Tests;
 
@@ -9,53 +10,10 @@ namespace NanoCAD.Tests;
 // read back and compared with hand-computed values.
 public sealed class ModelSketchGeometryJobTests
 {
-    static readonly object Top = new { origin = new[] { 0, 0, 10 }, x_axis = new[] { 1, 0, 0 }, y_axis = new[] { 0, 1, 0 } };
-
-    static async Task<(string Bridge, string Document, string Revision)> Context(JobSession s)
-    {
-        var data = (await s.Call("get_documents", new { })).GetProperty("data");
-        var active = data.GetProperty("documents").EnumerateArray().Single(d => d.GetProperty("is_active").GetBoolean());
-        return (data.GetProperty("bridge_instance_id").GetString()!, active.GetProperty("document_id").GetString()!, active.GetProperty("revision").GetString()!);
-    }
-
-    static async Task<JsonElement> Call(JobSession s, string operation, object extra, bool write)
-    {
-        var (bridge, document, revision) = await Context(s);
-        var arguments = JsonSerializer.SerializeToNode(extra)!.AsObject();
-        if (write) arguments["operation_id"] = Guid.NewGuid().ToString(); else arguments["bridge_instance_id"] = bridge;
-        arguments["document_id"] = document; arguments["expected_revision"] = revision;
-        return await s.Call(operation, arguments);
-    }
-
-    static async Task<JsonElement> Edit(JobSession s, object item)
-    {
-        var result = await Call(s, "modify_entities", new { operations = new[] { item } }, true);
-        Assert.True(result.GetProperty("success").GetBoolean(), result.ToString());
-        return result.GetProperty("data");
-    }
-
     static async Task<JsonElement> History(JobSession s, string handle, object? extra = null)
     {
         var arguments = JsonSerializer.SerializeToNode(extra ?? new { })!.AsObject(); arguments["handles"] = new JsonArray(handle);
         return (await Call(s, "inspect_model_history", arguments, false)).GetProperty("data").GetProperty("items")[0];
-    }
-
-    // A 40x20x10 box from a native rectangle on XY, as ModelFeatureJobTests.Box makes it.
-    static async Task<string> Box(JobSession s)
-    {
-        double[] P(double x, double y) => [x, y, 0];
-        var rectangle = new[] { (P(0, 0), P(40, 0)), (P(40, 0), P(40, 20)), (P(40, 20), P(0, 20)), (P(0, 20), P(0, 0)) }
-            .Select((l, i) => new { key = "k" + i, kind = "line", points = new[] { l.Item1, l.Item2 } }).ToArray();
-        var created = await Call(s, "create_entities", new { entities = new[] { new { type = "Solid3d", kind = "model_extrusion", name = "Box", distance = 10, direction = "positive",
-            plane = new { origin = new[] { 0, 0, 0 }, x_axis = new[] { 1, 0, 0 }, y_axis = new[] { 0, 1, 0 } }, native_geometry = rectangle, region_point = new[] { 20, 10, 0 } } } }, true);
-        Assert.True(created.GetProperty("success").GetBoolean(), created.ToString());
-        return created.GetProperty("data").GetProperty("created")[0].GetProperty("handle").GetString()!;
-    }
-
-    static async Task<JsonElement> Save(JobSession s)
-    {
-        var (_, document, revision) = await Context(s);
-        return await s.Call("manage_document", new { operation_id = Guid.NewGuid().ToString(), action = "save", document_id = document, expected_revision = revision, path = Path.Combine(s.Data, "part.dwg") });
     }
 
     static JsonElement Circle(JsonElement item, string sketch) =>
@@ -79,9 +37,8 @@ public sealed class ModelSketchGeometryJobTests
     [Fact]
     public async Task Sketch_circle_edit_rebuilds_the_cut_it_drives()
     {
-        await using var s = await JobSession.StartAsync();
-        Assert.True((await Save(s)).GetProperty("success").GetBoolean());
-        var handle = await Box(s);
+        await using var s = await Start();
+        var handle = (await Box(s)).Handle;
         var sketch = (await Edit(s, new { operation = "add_model_extrusion", handles = new[] { handle }, expected_last_item_id = (await History(s, handle)).GetProperty("last_item_id").GetString(), part_operation = "cut",
             definition = new { plane = Top, profile = new { kind = "circle", center = new[] { 20, 10 }, radius = 3 }, distance = 10, direction = "negative", name = "Bore", editable_profile = true } }))
             .GetProperty("model_history_changes")[0].GetProperty("sketch_id").GetString()!;
@@ -96,9 +53,8 @@ public sealed class ModelSketchGeometryJobTests
     [Fact]
     public async Task Sketch_circle_edit_rebuilds_a_threaded_boss()
     {
-        await using var s = await JobSession.StartAsync();
-        Assert.True((await Save(s)).GetProperty("success").GetBoolean());
-        var handle = await Box(s);
+        await using var s = await Start();
+        var handle = (await Box(s)).Handle;
         var sketch = (await Edit(s, new { operation = "add_model_extrusion", handles = new[] { handle }, expected_last_item_id = (await History(s, handle)).GetProperty("last_item_id").GetString(), part_operation = "join",
             definition = new { plane = Top, profile = new { kind = "circle", center = new[] { 20, 10 }, radius = 3 }, distance = 5, direction = "positive", name = "Boss", editable_profile = true } }))
             .GetProperty("model_history_changes")[0].GetProperty("sketch_id").GetString()!;

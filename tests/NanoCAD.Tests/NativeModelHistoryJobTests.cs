@@ -1,6 +1,7 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Xunit;
+using static NanoCAD.Tests.ModelCalls;
 
 namespace NanoCAD.Tests;
 
@@ -9,18 +10,6 @@ namespace NanoCAD.Tests;
 // stand-in host: a 40x20x10 box with a r=2 through cut at (10, 10).
 public sealed class NativeModelHistoryJobTests
 {
-    static async Task<JsonElement> Call(JobSession s, string operation, object extra, bool write)
-    {
-        var data = (await s.Call("get_documents", new { })).GetProperty("data");
-        var active = data.GetProperty("documents").EnumerateArray().Single(d => d.GetProperty("is_active").GetBoolean());
-        var arguments = JsonSerializer.SerializeToNode(extra)!.AsObject();
-        arguments["document_id"] = active.GetProperty("document_id").GetString();
-        arguments["expected_revision"] = active.GetProperty("revision").GetString();
-        if (write) arguments["operation_id"] = Guid.NewGuid().ToString();
-        else arguments["bridge_instance_id"] = data.GetProperty("bridge_instance_id").GetString();
-        return await s.Call(operation, arguments);
-    }
-
     static JsonElement Ok(JsonElement reply)
     {
         Assert.True(reply.GetProperty("success").GetBoolean(), reply.ToString());
