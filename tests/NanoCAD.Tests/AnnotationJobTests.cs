@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Xunit;
+using static NanoCAD.Tests.DrawingCalls;
 
 namespace NanoCAD.Tests;
 
@@ -8,23 +9,6 @@ namespace NanoCAD.Tests;
 // boundary, MLeader and Hatch boundary edits, and dimension association.
 public class AnnotationJobTests
 {
-    static string At(JsonElement e, string path)
-    {
-        foreach (var name in path.Split('.')) e = e.ValueKind == JsonValueKind.Array ? e[int.Parse(name)] : e.GetProperty(name);
-        return e.ValueKind == JsonValueKind.String ? e.GetString()! : e.GetRawText();
-    }
-
-    static string Outcome(JsonElement r) => r.GetProperty("success").GetBoolean() ? "ok" : At(r, "error.code");
-
-    static async Task<JsonElement> Context(JobSession s) => (await s.Call("get_document", new { })).GetProperty("context");
-
-    static async Task<JsonElement> Write(JobSession s, string tool, string field, params object[] items)
-    {
-        var context = await Context(s);
-        return await s.Call(tool, new Dictionary<string, object> { ["document_id"] = At(context, "document_id"), ["expected_revision"] = At(context, "write_revision"),
-            ["operation_id"] = Guid.NewGuid().ToString("D"), [field] = items });
-    }
-
     static Task<JsonElement> Edit(JobSession s, object operation) => Write(s, "modify_entities", "operations", operation);
 
     static Task<JsonElement> Structure(JobSession s, object operation) => Write(s, "modify_structure", "operations", operation);

@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Xunit;
+using static NanoCAD.Tests.DrawingCalls;
 
 namespace NanoCAD.Tests;
 
@@ -7,22 +8,7 @@ namespace NanoCAD.Tests;
 // the bridge in the stand-in host. The constraint jobs need a named drawing, so each saves first.
 public class ConstraintJobTests
 {
-    static string At(JsonElement e, string path)
-    {
-        foreach (var name in path.Split('.')) e = e.ValueKind == JsonValueKind.Array ? e[int.Parse(name)] : e.GetProperty(name);
-        return e.ValueKind == JsonValueKind.String ? e.GetString()! : e.GetRawText();
-    }
-
     static JsonElement Data(JsonElement r) => r.GetProperty("success").GetBoolean() ? r.GetProperty("data") : throw new Xunit.Sdk.XunitException(r.GetRawText());
-
-    static async Task<JsonElement> Context(JobSession s) => (await s.Call("get_document", new { })).GetProperty("context");
-
-    static async Task<JsonElement> Write(JobSession s, string tool, string field, params object[] items)
-    {
-        var context = await Context(s);
-        return await s.Call(tool, new Dictionary<string, object> { ["document_id"] = At(context, "document_id"), ["expected_revision"] = At(context, "write_revision"),
-            ["operation_id"] = Guid.NewGuid().ToString("D"), [field] = items });
-    }
 
     static async Task<string[]> Create(JobSession s, params object[] entities) =>
         Data(await Write(s, "create_entities", "entities", entities)).GetProperty("created").EnumerateArray().Select(c => At(c, "handle")).ToArray();

@@ -1,6 +1,7 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Xunit;
+using static NanoCAD.Tests.DrawingCalls;
 
 namespace NanoCAD.Tests;
 
@@ -9,15 +10,7 @@ namespace NanoCAD.Tests;
 // those kinds, and has the host open it.
 public class OpenedDrawingJobTests
 {
-    static string At(JsonElement e, string path)
-    {
-        foreach (var name in path.Split('.')) e = e.ValueKind == JsonValueKind.Array ? e[int.Parse(name)] : e.GetProperty(name);
-        return e.ValueKind == JsonValueKind.String ? e.GetString()! : e.GetRawText();
-    }
-
     static JsonElement Data(JsonElement r) => r.GetProperty("success").GetBoolean() ? r.GetProperty("data") : throw new Xunit.Sdk.XunitException(r.GetRawText());
-
-    static async Task<JsonElement> Context(JobSession s) => (await s.Call("get_document", new { })).GetProperty("context");
 
     static async Task<JsonElement> Write(JobSession s, string tool, object operation)
     {

@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Xunit;
+using static NanoCAD.Tests.DrawingCalls;
 
 namespace NanoCAD.Tests;
 
@@ -7,23 +8,6 @@ namespace NanoCAD.Tests;
 // stand-in host: each kind binds to a primitive of a view's projection and measures it at the view's scale.
 public class ProjectedDimensionJobTests
 {
-    static string At(JsonElement e, string path)
-    {
-        foreach (var name in path.Split('.')) e = e.ValueKind == JsonValueKind.Array ? e[int.Parse(name)] : e.GetProperty(name);
-        return e.ValueKind == JsonValueKind.String ? e.GetString()! : e.GetRawText();
-    }
-
-    static async Task<JsonElement> Call(JobSession s, string tool, object fields, bool write)
-    {
-        var context = (await s.Call("get_document", new { })).GetProperty("context");
-        var arguments = JsonSerializer.SerializeToNode(fields)!.AsObject();
-        arguments["document_id"] = At(context, "document_id"); arguments["expected_revision"] = At(context, "revision");
-        if (write) arguments["operation_id"] = Guid.NewGuid().ToString("D"); else arguments["bridge_instance_id"] = At(context, "bridge_instance_id");
-        var reply = await s.Call(tool, arguments);
-        Assert.True(reply.GetProperty("success").GetBoolean(), reply.GetRawText());
-        return reply.GetProperty("data");
-    }
-
     static object Part(string name, double x, object profile) => new
     {
         type = "Solid3d", kind = "model_extrusion", name, distance = 10, direction = "positive", profile,

@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using System.Text.Json;
 using Xunit;
+using static NanoCAD.Tests.DrawingCalls;
 
 namespace NanoCAD.Tests;
 
@@ -8,12 +9,6 @@ namespace NanoCAD.Tests;
 // end to end through the server and the bridge in the stand-in host; the files they read are made here.
 public class ReferenceJobTests
 {
-    static string At(JsonElement e, string path)
-    {
-        foreach (var name in path.Split('.')) e = e.ValueKind == JsonValueKind.Array ? e[int.Parse(name)] : e.GetProperty(name);
-        return e.ValueKind == JsonValueKind.String ? e.GetString()! : e.GetRawText();
-    }
-
     static async Task<string> Document(JobSession s) => At(await s.Call("get_document", new { }), "context.document_id");
 
     static async Task<JsonElement> Write(JobSession s, string tool, object fields)

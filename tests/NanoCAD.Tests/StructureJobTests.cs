@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Xunit;
+using static NanoCAD.Tests.DrawingCalls;
 
 namespace NanoCAD.Tests;
 
@@ -7,12 +8,6 @@ namespace NanoCAD.Tests;
 // the bridge in the stand-in host, then the rules they rest on: names, in-use refusal, paging.
 public class StructureJobTests
 {
-    static string At(JsonElement e, string path)
-    {
-        foreach (var name in path.Split('.')) e = e.ValueKind == JsonValueKind.Array ? e[int.Parse(name)] : e.GetProperty(name);
-        return e.ValueKind == JsonValueKind.String ? e.GetString()! : e.GetRawText();
-    }
-
     static async Task<string> Document(JobSession s) => At(await s.Call("get_document", new { }), "context.document_id");
 
     static Task<JsonElement> Section(JobSession s, string doc, string section) => s.Call("get_structure", new { document_id = doc, section });
@@ -35,8 +30,6 @@ public class StructureJobTests
     }
 
     static Task<JsonElement> Structure(JobSession s, string doc, params object[] operations) => Write(s, doc, "modify_structure", "operations", operations);
-
-    static string Outcome(JsonElement r) => r.GetProperty("success").GetBoolean() ? "ok" : At(r, "error.code");
 
     [Fact]
     public async Task Get_structure_lists_what_a_new_drawing_holds()

@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Xunit;
+using static NanoCAD.Tests.DrawingCalls;
 
 namespace NanoCAD.Tests;
 
@@ -7,16 +8,6 @@ namespace NanoCAD.Tests;
 // table_token that inspect_objects publishes, each change read back through inspect_objects.
 public class TableJobTests
 {
-    static string At(JsonElement e, string path)
-    {
-        foreach (var name in path.Split('.')) e = e.ValueKind == JsonValueKind.Array ? e[int.Parse(name)] : e.GetProperty(name);
-        return e.ValueKind == JsonValueKind.String ? e.GetString()! : e.GetRawText();
-    }
-
-    static string Outcome(JsonElement r) => r.GetProperty("success").GetBoolean() ? "ok" : At(r, "error.code");
-
-    static async Task<JsonElement> Context(JobSession s) => (await s.Call("get_document", new { })).GetProperty("context");
-
     static async Task<JsonElement> Write(JobSession s, string tool, string field, object item)
     {
         var context = await Context(s);
