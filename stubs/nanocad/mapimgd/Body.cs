@@ -39,8 +39,7 @@ namespace Multicad.Mc3D
             foreach (var l in loops)
             {
                 if (l.Poly.Count == 0) l.Poly.AddRange(Sample(l.Curves[0]).Select(p => ToPlane(p, frame)));
-                double a = 0, cx = 0, cy = 0; for (int i = 0, j = l.Poly.Count - 1; i < l.Poly.Count; j = i++) { var cr = l.Poly[j].X * l.Poly[i].Y - l.Poly[i].X * l.Poly[j].Y; a += cr; cx += (l.Poly[j].X + l.Poly[i].X) * cr; cy += (l.Poly[j].Y + l.Poly[i].Y) * cr; }
-                l.Area = Math.Abs(a / 2); l.Centroid = a == 0 ? l.Poly[0] : (cx / (3 * a), cy / (3 * a));
+                var (sa, sx, sy) = Shoelace(l.Poly); l.Area = Math.Abs(sa); l.Centroid = sa == 0 ? l.Poly[0] : (sx, sy);
                 if (l.Curves.Count == 1 && l.Curves[0] is CircArc3d ci) { l.Area = Math.PI * ci.Radius * ci.Radius; l.Centroid = ToPlane(ci.Center, frame); }
                 else if (l.Curves.Any(c => c is CircArc3d) && l.Curves.All(c => c is LineSeg3d or CircArc3d)) l.Exact(frame);
                 l.Inside = l.Contains(l.Centroid) ? l.Centroid : Enumerable.Range(0, l.Poly.Count).Select(i => ((l.Poly[i].X + l.Poly[(i + 1) % l.Poly.Count].X + l.Poly[(i + 2) % l.Poly.Count].X) / 3, (l.Poly[i].Y + l.Poly[(i + 1) % l.Poly.Count].Y + l.Poly[(i + 2) % l.Poly.Count].Y) / 3)).FirstOrDefault(l.Contains, l.Centroid);
@@ -54,7 +53,7 @@ namespace Multicad.Mc3D
         void Exact(Plane3d frame)
         {
             var ends = new List<(double X, double Y)>(); int k = 0; foreach (var c in Curves) { ends.Add(Poly[k]); k += c is LineSeg3d ? 1 : 32; }
-            double s = 0, mx = 0, my = 0; for (int i = 0, j = ends.Count - 1; i < ends.Count; j = i++) { var cr = ends[j].X * ends[i].Y - ends[i].X * ends[j].Y; s += cr / 2; mx += (ends[j].X + ends[i].X) * cr / 6; my += (ends[j].Y + ends[i].Y) * cr / 6; }
+            var (s, ex, ey) = Shoelace(ends); double mx = s * ex, my = s * ey;
             foreach (var (at, a) in ArcRuns())
             {
                 var st = ToPlane(a.StartPoint, frame); var forward = Math.Abs(st.X - Poly[at].X) + Math.Abs(st.Y - Poly[at].Y) < 1e-6;
@@ -63,6 +62,12 @@ namespace Multicad.Mc3D
                 s += seg; mx += seg * (c.X + (m.X - c.X) / r * d); my += seg * (c.Y + (m.Y - c.Y) / r * d);
             }
             if (Math.Abs(s) < 1e-300) return; Area = Math.Abs(s); Centroid = (mx / s, my / s);
+        }
+        /// <summary>Signed area and centroid of a polygon (zeros when it has no area).</summary>
+        internal static (double A, double X, double Y) Shoelace(List<(double X, double Y)> q)
+        {
+            double a = 0, cx = 0, cy = 0; for (int i = 0, j = q.Count - 1; i < q.Count; j = i++) { var cr = q[j].X * q[i].Y - q[i].X * q[j].Y; a += cr; cx += (q[j].X + q[i].X) * cr; cy += (q[j].Y + q[i].Y) * cr; }
+            return a == 0 ? (0, 0, 0) : (a / 2, cx / (3 * a), cy / (3 * a));
         }
         public Polyline3d ToPolyline(Plane3d frame) { var p = new Polyline3d(); foreach (var c in Curves) p.Segments.Add(new PolylineSegment { Type = c is LineSeg3d ? SegPlType.Line : SegPlType.Arc, Curve = c }); return p; }
     }
@@ -165,8 +170,7 @@ namespace Multicad.Mc3D
                 }
                 poly = next;
             }
-            double s2 = 0, sx = 0, sy = 0; for (int i = 0, j = poly.Count - 1; i < poly.Count; j = i++) { var cr = poly[j].X * poly[i].Y - poly[i].X * poly[j].Y; s2 += cr; sx += (poly[j].X + poly[i].X) * cr; sy += (poly[j].Y + poly[i].Y) * cr; }
-            return Math.Abs(s2) < 1e-300 ? (0, 0, 0) : (Math.Abs(s2 / 2), sx / (3 * s2), sy / (3 * s2));
+            var (pa, px, py) = Loop.Shoelace(poly); return Math.Abs(pa) < 1e-300 ? (0, 0, 0) : (Math.Abs(pa), px, py);
         }
         static Teigha.Geometry.Point2d P2((double X, double Y) q) => new(q.X, q.Y);
         /// <summary>Teigha matrix whose X, Y, Z axes and origin are the given ones.</summary>
