@@ -17,7 +17,8 @@ public class IpcTests
             case "ping": return Result.Ok(request.requestId, new { echo = request.arguments.GetProperty("text").GetString() });
             case "fail": throw new DomainException("HOST_BUSY", "busy", true);
             case "big": return Result.Ok(request.requestId, new { blob = new string('x', Wire.MaxResponseBytes) });
-            default: await Task.Delay(Timeout.Infinite, cancellation); return Result.Ok(request.requestId, new { });
+            // Outlives the client's deadline whatever the listener's own time budget does, so the client always gives up first.
+            default: await Task.Delay(request.timeoutMs + 2000, CancellationToken.None); return Result.Ok(request.requestId, new { });
         }
     }
 
