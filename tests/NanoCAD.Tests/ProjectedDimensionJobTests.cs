@@ -55,6 +55,9 @@ public class ProjectedDimensionJobTests
         Assert.Equal(("ArcDimension", "[120,100,0]", "[120,110,0]", "2"), (At(length, "dimension_kind"), At(length, "definition.XLine1Point"), At(length, "definition.XLine2Point"), At(length, "format.linear_factor")));
         var angle = await Dimension("projected_angular", views["P Front"], new { arc_index = arc }, [130, 105]);
         Assert.Equal(("Point3AngularDimension", "[120,105,0]", "[120,100,0]", "[120,110,0]"), (At(angle, "dimension_kind"), At(angle, "definition.center_point"), At(angle, "definition.xline1_point"), At(angle, "definition.xline2_point")));
+        // the corner (100, 100) of lines 0 and 3 measured in its 270-degree sector: the rays swap so the sweep runs from line 3
+        var reflex = await Dimension("projected_angular", views["P Front"], new { line_indices = new[] { 0, 3 } }, [90, 90]);
+        Assert.Equal(("[100,100,0]", "[100,110,0]", "[120,100,0]"), (At(reflex, "definition.center_point"), At(reflex, "definition.xline1_point"), At(reflex, "definition.xline2_point")));
         var diameter = await Dimension("projected_diametric", views["C Front"], new { arc_index = 0 }, [270, 100]);
         Assert.Equal(("[297.5,100,0]", "[302.5,100,0]", "2"), (At(diameter, "definition.chord_point"), At(diameter, "definition.far_chord_point"), At(diameter, "format.linear_factor")));
         Assert.Equal(("true", (arc + 1).ToString(), "[120,110,0]"), (At(length, "view_association.native_associative"), At(length, "view_association.anchors.1.gs_marker"), At(length, "view_association.anchors.1.evaluated_point_wcs")));

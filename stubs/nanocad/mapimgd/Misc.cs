@@ -43,14 +43,14 @@ namespace Multicad.Dimensions
             if (!IsTextPositionDefault) d.TextPosition = T(TextPosition);
             d.Layer = Layer; return d;
         }
-        static Teigha.Geometry.Point3d T(Point3d p) => new(p.X, p.Y, p.Z);
+        private protected static Teigha.Geometry.Point3d T(Point3d p) => new(p.X, p.Y, p.Z);
         /// <summary>Once in the drawing: its current dimension style, and (but for angles) this dimension's measurement scale.</summary>
         internal void Styled(Tdb.Dimension d, Tdb.Database db) { d.DimensionStyle = db.Dimstyle; if (this is not McAngularDimension) d.Dimlfac = DimensionScale; }
     }
     public class McLinearDimension : McDimension { public McLinearDimensionType Type { get; set; } }
     public class McAngularDimension : McDimension
     {
-        public override double Value { get { var a = GetPosition(0) - Center; var b = GetPosition(1) - Center; return Math.Acos(Math.Clamp(a.GetNormal().DotProduct(b.GetNormal()), -1, 1)); } }
+        public override double Value => Tdb.CenteredAngleDimension.Sweep(T(Center), T(GetPosition(0)), T(GetPosition(1)), T(LinePosition));
     }
     public class McArcDimension : McDimension
     {

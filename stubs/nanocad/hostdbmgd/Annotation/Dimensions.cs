@@ -237,6 +237,13 @@ namespace Teigha.DatabaseServices
         public Point3d ArcPoint { get; set; }
         protected override bool Angular => true;
         internal static double Sweep(Point3d c, Point3d a, Point3d b) { var u = a - c; var v = b - c; return u.Length == 0 || v.Length == 0 ? 0 : u.GetAngleTo(v); }
+        /// <summary>The angle between the rays c-a and c-b on the side that holds the arc point: the smaller one when the arc point lies between the rays, else the reflex one.</summary>
+        internal static double Sweep(Point3d c, Point3d a, Point3d b, Point3d arc)
+        {
+            var minor = Sweep(c, a, b); var w = arc - c;
+            if (minor == 0 || w.Length == 0) return minor;
+            return (a - c).GetAngleTo(w) + w.GetAngleTo(b - c) <= minor + 1e-9 ? minor : 2 * Math.PI - minor;
+        }
         protected override Point3d DefaultTextPosition => ArcPoint;
     }
 
@@ -248,7 +255,7 @@ namespace Teigha.DatabaseServices
         public Point3d CenterPoint { get; set; }
         public Point3d XLine1Point { get; set; }
         public Point3d XLine2Point { get; set; }
-        public override double Measurement => Sweep(CenterPoint, XLine1Point, XLine2Point);
+        public override double Measurement => Sweep(CenterPoint, XLine1Point, XLine2Point, ArcPoint);
         internal override IEnumerable<Point3d> Points => new[] { CenterPoint, XLine1Point, XLine2Point, ArcPoint };
         internal override IEnumerable<(Point3d, Point3d)> Segments => new[] { (CenterPoint, XLine1Point), (CenterPoint, XLine2Point) };
         protected override void MovePoints(Matrix3d m) { CenterPoint = CenterPoint.TransformBy(m); XLine1Point = XLine1Point.TransformBy(m); XLine2Point = XLine2Point.TransformBy(m); ArcPoint = ArcPoint.TransformBy(m); }
