@@ -22,10 +22,12 @@ public class ProjectedDimensionJobTests
         // a 40 x 20 plate with a half-round end of radius 10 about (40, 10), and a cylinder of radius 5 about (100, 0)
         var plate = At(await Call(s, "create_entities", new { entities = new[] { Part("Plate", 0, new { kind = "polycurve", vertices = new[] { new[] { 0, 0 }, new[] { 40, 0 }, new[] { 40, 20 }, new[] { 0, 20 } }, bulges = new[] { 0, 1, 0, 0 } }) } }, true), "created.0.handle");
         var cylinder = At(await Call(s, "create_entities", new { entities = new[] { Part("Cyl", 100, new { kind = "circle", center = new[] { 0, 0 }, radius = 5 }) } }, true), "created.0.handle");
+        // a 40 x 20 plate whose right end is a 270-degree arc of radius 10 sqrt 2 about (250, 10)
+        var cam = At(await Call(s, "create_entities", new { entities = new[] { Part("Cam", 200, new { kind = "polycurve", vertices = new[] { new[] { 0, 0 }, new[] { 40, 0 }, new[] { 40, 20 }, new[] { 0, 20 } }, bulges = new[] { 0, Math.Tan(3 * Math.PI / 8), 0, 0 } }) } }, true), "created.0.handle");
         await Call(s, "modify_structure", new { operations = new[] { new { operation = "create_layer", name = "VIEWS" } } }, true);
         var sheet = At((await Call(s, "get_structure", new { section = "layouts" }, false)).GetProperty("items").EnumerateArray().Single(l => At(l, "name") == "Layout1"), "ref.handle");
         await Call(s, "manage_document", new { action = "activate_layout", layout_handle = sheet }, true);
-        foreach (var (source, prefix, origin) in new[] { (plate, "P", new[] { 100.0, 100.0 }), (cylinder, "C", new[] { 250.0, 100.0 }) })
+        foreach (var (source, prefix, origin) in new[] { (plate, "P", new[] { 100.0, 100.0 }), (cylinder, "C", new[] { 250.0, 100.0 }), (cam, "K", new[] { 350.0, 100.0 }) })
             await Call(s, "modify_structure", new { target_space = "paper", operations = new[] { new { operation = "create_drawing_views", layout_handle = sheet, source_handle = source, name_prefix = prefix, front_origin = origin, scale = 2.0,
                 projection_plane = new { origin = new[] { 0, 0, 0 }, x_axis = new[] { 1, 0, 0 }, y_axis = new[] { 0, 1, 0 } } } } }, true);
         var views = (await Call(s, "get_drawing_views", new { layout_handle = sheet }, false)).GetProperty("items").EnumerateArray().ToDictionary(v => At(v, "name"), v => At(v, "ref.handle"));
@@ -58,6 +60,10 @@ public class ProjectedDimensionJobTests
         // the corner (100, 100) of lines 0 and 3 measured in its 270-degree sector: the rays swap so the sweep runs from line 3
         var reflex = await Dimension("projected_angular", views["P Front"], new { line_indices = new[] { 0, 3 } }, [90, 90]);
         Assert.Equal(("[100,100,0]", "[100,110,0]", "[120,100,0]"), (At(reflex, "definition.center_point"), At(reflex, "definition.xline1_point"), At(reflex, "definition.xline2_point")));
+        // the cam's 270-degree end arc: the arc length spans the arc's long side, where its dimline point lies
+        var camView = await Primitives(views["K Front"]);
+        var camLength = await Dimension("projected_arc_length", views["K Front"], new { arc_index = Array.FindIndex(camView, p => At(p, "geometry.kind") == "circular_arc") }, [490, 105]);
+        Assert.Equal(("ArcDimension", "[470,100,0]", "[470,110,0]"), (At(camLength, "dimension_kind"), At(camLength, "definition.XLine1Point"), At(camLength, "definition.XLine2Point")));
         var diameter = await Dimension("projected_diametric", views["C Front"], new { arc_index = 0 }, [270, 100]);
         Assert.Equal(("[297.5,100,0]", "[302.5,100,0]", "2"), (At(diameter, "definition.chord_point"), At(diameter, "definition.far_chord_point"), At(diameter, "format.linear_factor")));
         Assert.Equal(("true", (arc + 1).ToString(), "[120,110,0]"), (At(length, "view_association.native_associative"), At(length, "view_association.anchors.1.gs_marker"), At(length, "view_association.anchors.1.evaluated_point_wcs")));

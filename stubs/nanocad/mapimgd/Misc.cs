@@ -54,7 +54,7 @@ namespace Multicad.Dimensions
     }
     public class McArcDimension : McDimension
     {
-        public override double Value { get { var a = GetPosition(0) - Center; var b = GetPosition(1) - Center; return a.Length * Math.Acos(Math.Clamp(a.GetNormal().DotProduct(b.GetNormal()), -1, 1)) * DimensionScale; } }
+        public override double Value => (GetPosition(0) - Center).Length * Tdb.CenteredAngleDimension.Sweep(T(Center), T(GetPosition(0)), T(GetPosition(1)), T(LinePosition)) * DimensionScale;
     }
     public class McRadialDimension : McDimension { public override double Value => (Position - Center).Length * DimensionScale; }
     public class McDiametralDimension : McDimension { public McDimensionSymbol Symbol { get; set; } = McDimensionSymbol.Diameter; }

@@ -302,7 +302,7 @@ namespace Teigha.DatabaseServices
         public Point3d Leader1Point { get; set; }
         public Point3d Leader2Point { get; set; }
         public int ArcSymbolType { get; set; }
-        public override double Measurement => CenterPoint.DistanceTo(XLine1Point) * CenteredAngleDimension.Sweep(CenterPoint, XLine1Point, XLine2Point);
+        public override double Measurement => CenterPoint.DistanceTo(XLine1Point) * CenteredAngleDimension.Sweep(CenterPoint, XLine1Point, XLine2Point, ArcPoint);
         protected override Point3d DefaultTextPosition => ArcPoint;
         internal override IEnumerable<Point3d> Points => new[] { CenterPoint, XLine1Point, XLine2Point, ArcPoint };
         protected override void MovePoints(Matrix3d m) { CenterPoint = CenterPoint.TransformBy(m); XLine1Point = XLine1Point.TransformBy(m); XLine2Point = XLine2Point.TransformBy(m); ArcPoint = ArcPoint.TransformBy(m); Leader1Point = Leader1Point.TransformBy(m); Leader2Point = Leader2Point.TransformBy(m); }
