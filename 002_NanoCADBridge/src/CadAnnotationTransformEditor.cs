@@ -48,9 +48,9 @@ internal static class CadAnnotationTransformEditor
         // The cancel callback runs before any native query, and fields or non-organizational
         // reactors reject the source. Group membership is not treated as a dependency.
         cancel();Need(!source.HasFields&&!CadDrawingGroups431.HasNonOrganizationalReactors(source,tr,cancel),"Placement requires no fields or geometric persistent dependencies; selection Group membership is retained.");
-        // The default AnnotativeStates value is rejected here, so only entities reporting a
-        // non-default annotative state continue.
-        Need(source.Annotative!=default(AnnotativeStates),"Annotative context placement requires its owning context adapter.");
+        // Annotative entities are rejected here, so only entities that are not annotative or
+        // cannot be annotative continue.
+        Need(source.Annotative!=AnnotativeStates.True,"Annotative context placement requires its owning context adapter.");
         var seen=new HashSet<ObjectId>();var pending=new Stack<ObjectId>();var identities=new ModelInventoryBudget(cancel);
         // Every id queued passes through the inventory budget, which bounds how many dictionary
         // entries one source may pull in.
