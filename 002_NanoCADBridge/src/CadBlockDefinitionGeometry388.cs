@@ -271,7 +271,7 @@ internal static partial class CadBlockDefinitionGeometry388
                 {
                     type = "Spline",
                     degree = data.degree,
-                    periodic = data.closed,
+                    periodic = data.periodic,
                     control_points = data.control_points,
                     normalized_knots = data.knots.Select(k => (k - data.start_parameter) / span).ToArray(),
                     weights = data.rational ? data.weights : Array.Empty<double>()
