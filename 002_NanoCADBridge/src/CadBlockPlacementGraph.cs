@@ -41,7 +41,7 @@ internal static class CadBlockPlacementGraph{
     /// <summary>
     /// Hatches, attribute references and other leaves each go through their own geometry check.
     /// </summary>
-    static void LeafScope(Entity entity,Action check){Require(Primitive(entity),"Existing placement supports native planar curves, text, native single/multiline attributes and MText leaves; other definition members require their owning adapter.");Require(entity.Annotative!=0,"Annotative definition leaves require their owning context adapter.");if(entity.GetType()==typeof(Hatch))CadBlockTemplate391.RequireHatch((Hatch)entity,check);else if(entity is AttributeReference attribute)CadBlockMover.RequireAttributeGeometry(attribute);else CadModifier.CheckGeometry(entity,check,false);}
+    static void LeafScope(Entity entity,Action check){Require(Primitive(entity),"Existing placement supports native planar curves, text, native single/multiline attributes and MText leaves; other definition members require their owning adapter.");Require(entity.Annotative!=AnnotativeStates.True,"Annotative definition leaves require their owning context adapter.");if(entity.GetType()==typeof(Hatch))CadBlockTemplate391.RequireHatch((Hatch)entity,check);else if(entity is AttributeReference attribute)CadBlockMover.RequireAttributeGeometry(attribute);else CadModifier.CheckGeometry(entity,check,false);}
     /// <summary>
     /// The cancellation callback runs first, so a cancelled operation stops before any object is
     /// inspected.
