@@ -15,7 +15,7 @@ internal static class CadHatchBoundaryReader349
         var editable = !hatch.Associative &&
                        hatch.HatchObjectType == HatchObjectType.HatchObject &&
                        !hatch.HasFields &&
-                       hatch.Annotative != default(AnnotativeStates);
+                       hatch.Annotative != AnnotativeStates.True;
         return new HatchBoundaryRead349(
             editable,
             "candidate_only_existing_independent_native_hatch_polygon_or_circle_outer_and_holes",
