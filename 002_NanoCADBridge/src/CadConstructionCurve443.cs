@@ -63,7 +63,7 @@ internal static class CadConstructionCurve443
         // original error as the inner detail.
         try { CadIndependentCurve.Require(source, database, transaction, cancel); }
         catch (DomainException error) when (error.Error.code == "UNSUPPORTED_CURVE_DEPENDENCIES") { throw new DomainException("UNSUPPORTED_CONSTRUCTION_CURVE_DEPENDENCIES", "Construction curve belongs to native dependencies or model history; use its owning adapter.", false, error.Error); }
-        Need(source.Annotative != 0, "Construction-curve annotation contexts require their owning adapter.", "UNSUPPORTED_CONSTRUCTION_CURVE_DEPENDENCIES");
+        Need(source.Annotative != AnnotativeStates.True, "Construction-curve annotation contexts require their owning adapter.", "UNSUPPORTED_CONSTRUCTION_CURVE_DEPENDENCIES");
         Capture(source, transaction, cancel);
     }
 
