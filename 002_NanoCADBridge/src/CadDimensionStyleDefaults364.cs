@@ -77,10 +77,10 @@ internal static class CadDimensionStyleDefaults364
                 "A referring dimension requires its native owning source route.",
                 details: new { dimension = Id(dimension.ObjectId), owner = Id(dimension.OwnerId) });
         using var consumerReactors = dimension.GetPersistentReactorIds();
-        // Dimensions with fields, persistent reactors (for example associativity) or an Annotative
-        // value of zero are refused; they need their owning route before inherited defaults
+        // Dimensions with fields, persistent reactors (for example associativity) or an annotative
+        // (contextual) state are refused; they need their owning route before inherited defaults
         // change.
-        Need(!dimension.HasFields && consumerReactors.Count == 0 && (int)dimension.Annotative != 0,
+        Need(!dimension.HasFields && consumerReactors.Count == 0 && dimension.Annotative != Mgdb.AnnotativeStates.True,
              "Associated, field-bearing or contextual dimensions require their owning route before changing inherited defaults.",
              new { dimension = Id(dimension.ObjectId), fields = dimension.HasFields, persistentReactors = consumerReactors.Count, annotative = (int)dimension.Annotative });
         // The budget counts xdata and both snapshots, and is handed cancel.
