@@ -282,8 +282,8 @@ namespace NanoCADBridge
             Need(Live(id) && tr.GetObject(id, OpenMode.ForRead) is BlockReference, "The selected dynamic occurrence is unavailable.", "OBJECT_NOT_FOUND");
             var reference = (BlockReference)tr.GetObject(id, OpenMode.ForRead); var systemSpace = CadBlockSpace.RequireWriteSpace(db, tr, args.TargetSpace, cancel);
             Need(reference.OwnerId == systemSpace, "The dynamic occurrence must belong directly to the requested active native Model or paper space.", "OUT_OF_SCOPE");
-            // A default annotative state is refused here.
-            Need(reference.Annotative != default, "Annotative occurrences require their owning context lifecycle.");
+            // An annotative state is refused here.
+            Need(reference.Annotative != AnnotativeStates.True, "Annotative occurrences require their owning context lifecycle.");
             ProtectObject(reference, tr, cancel);
             // Layer checks use the same rules as attribute writes, and they apply to the reference
             // layer and to each attribute layer.
