@@ -780,7 +780,8 @@ internal static partial class CadExternalReferences385
         bool detached = resolved.Edit is ReferenceLifecycle385 { Action: "detach_xref" };
         // For edits that keep the definition, every stored definition field except the occurrence
         // list, and the source path when a path was requested, must be byte-identical to the
-        // preflight snapshot, and the occurrence list may only lose the deleted target.
+        // preflight snapshot, and the occurrence list may only lose the deleted target or an
+        // occurrence deleted by another operation of the same batch.
         if (!created && !detached)
         {
             JsonElement after = DefinitionState(RequireDefinition(definition, resolved.Kind, db, tr), resolved.Kind, db, tr, job.CheckCancellation);
@@ -790,9 +791,11 @@ internal static partial class CadExternalReferences385
                     Need(Exact(property.Value, after.GetProperty(property.Name)),
                         "Reference operation changed definition identity, path/item or overlay mode.", "API_EXCEPTION");
             string? retired = resolved.Edit is ReferenceLifecycle385 { Action: "delete_reference" } ? Handle(target) : null;
+            string[] afterReferences = after.GetProperty("reference_handles").EnumerateArray().Select(h => h.GetString()!).ToArray();
+            var kept = resolved.Peers.Keys.Select(Handle).ToHashSet(StringComparer.Ordinal);
             string[] oldReferences = old.GetProperty("reference_handles").EnumerateArray().Select(h => h.GetString()!)
-                .Where(h => h != retired).ToArray();
-            Need(oldReferences.SequenceEqual(after.GetProperty("reference_handles").EnumerateArray().Select(h => h.GetString()!)),
+                .Where(h => h != retired && ((!target.IsNull && h == Handle(target)) || kept.Contains(h) || afterReferences.Contains(h))).ToArray();
+            Need(oldReferences.SequenceEqual(afterReferences),
                 "Reference operation changed unrequested occurrence bindings.", "API_EXCEPTION");
         }
         // Every unselected occurrence of the same definition must still be live and byte-identical
@@ -822,12 +825,14 @@ internal static partial class CadExternalReferences385
         {
             // Creations have no target and take part in no conflict checks.
             if (operation.Target.IsNull) continue;
-            bool placement = operation.Edit is SetReferencePlacement385 or SetRasterImageDisplay390 or SetRasterImageClip391;
+            bool placement = operation.Edit is SetReferencePlacement385 or SetRasterImageDisplay390 or SetRasterImageClip391
+                or ReferenceLifecycle385 { Action: "delete_reference" };
             if (placement)
             {
                 // A smaller target set is the requested set, not an omitted occurrence.
                 foreach (Resolved peer in values.Where(peer => peer.Target != operation.Target && peer.Definition == operation.Definition))
-                    if (peer.Edit is SetReferencePlacement385 or SetRasterImageDisplay390 or SetRasterImageClip391)
+                    if (peer.Edit is SetReferencePlacement385 or SetRasterImageDisplay390 or SetRasterImageClip391
+                        or ReferenceLifecycle385 { Action: "delete_reference" })
                         operation.Peers.Remove(peer.Target);
             }
             bool lifecycle = operation.Edit is ReferenceLifecycle385 { Action: "reload_xref" or "detach_xref" or "reload_reference" };
