@@ -441,7 +441,7 @@ internal static partial class CadLegacyPolyline408
                 && tr.GetObject(source.OwnerId, OpenMode.ForRead) is BlockTableRecord { IsLayout: true },
             "Legacy editing requires a live top-level root in the selected ordinary drawing space.",
             "OUT_OF_SCOPE");
-        Need(!source.HasFields && source.Annotative != default(AnnotativeStates),
+        Need(!source.HasFields && source.Annotative != AnnotativeStates.True,
             "Field-bearing or annotative legacy roots need their owning adapter.",
             "UNSUPPORTED_CURVE_DEPENDENCIES");
         State state = Capture(source, tr, cancel);
