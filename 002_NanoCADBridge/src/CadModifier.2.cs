@@ -216,6 +216,8 @@ static partial class CadModifier
                         {
                             using var detached = CadConstructionCurve443.Is(target) ? CadConstructionCurve443.Detached(target) :
                                 target.GetType() == typeof(DBPoint) ? CadPointEditor408.Detached((DBPoint)target) :
+                                target is Dimension ? CadNativeDimensionBinding357.Clone(target) :
+                                CadAnnotationMirrorEditor340.Supported(target.GetType()) ? CadAnnotationMirrorEditor340.Detached(target) :
                                 target is Curve ? CadContourBudget344.Detached(target) :
                                 target.GetType() == typeof(Wipeout) ? CadWipeout431.Detached((Wipeout)target) :
                                 (Entity)target.Clone();
