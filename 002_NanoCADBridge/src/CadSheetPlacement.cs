@@ -35,7 +35,7 @@ internal static partial class CadSheetPlacement {
   foreach(var label in labels){ check();
    // A label's obstacles are the views, arrows and other owners' labels. Labels sharing its own
    // handle are left out so a dimension's parts do not conflict with each other.
-   var nearby=obstacleLabels.Concat(arrows).Concat(labels.Where(l=>l.Handle!=label.Handle)).ToArray();
+   var nearby=obstacleLabels.Concat(arrows.Where(a=>a.Handle!=label.Handle)).Concat(labels.Where(l=>l.Handle!=label.Handle)).ToArray();
    string[] owners=nearby.Where(o=>label.Box.Conflicts(o.Box,clearance)).Select(o=>o.Handle).Distinct(StringComparer.Ordinal).ToArray();
    bool fixedObject=obstacles.Any(b=>label.Box.Conflicts(b,clearance));
    if(owners.Length!=0 || fixedObject){
