@@ -21,9 +21,9 @@ internal static class CadEmptyLayoutDeletionWriter
     private static void Dependencies(DBObject item)
     {
         using var ids = item.GetPersistentReactorIds();
-        // Fields or persistent reactors mean other objects depend on this one, so it is not
-        // treated as removable.
-        Need(!item.HasFields && ids.Count == 0,
+        // Fields or persistent reactors other than the owner mean other objects depend on this
+        // one, so it is not treated as removable.
+        Need(!item.HasFields && ids.Cast<ObjectId>().All(id => id == item.OwnerId),
             "Empty layout deletion excludes fields and persistent external dependencies.");
     }
 

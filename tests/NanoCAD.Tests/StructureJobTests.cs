@@ -142,6 +142,9 @@ public class StructureJobTests
         Assert.Equal("STRUCTURE_PROTECTED", Outcome(await Structure(s, doc, new { operation = "delete_text_style", handle = standard, expected_name = "Standard" })));
         Assert.Equal("ok", Outcome(await Structure(s, doc, new { operation = "set_current_layer", handle = walls, expected_current_handle = await Handle(s, doc, "layers", "0") })));
         Assert.Equal("true", At(await Read(s, doc, "layers", "Walls"), "properties.is_current"));
+        var sheet = Made(await Structure(s, doc, new { operation = "create_layout", name = "Spare sheet", base_layout_handle = await Handle(s, doc, "layouts", "Layout1") }));
+        Assert.Equal("ok", Outcome(await Structure(s, doc, new { operation = "delete_layout", handle = sheet, expected_name = "Spare sheet" })));
+        Assert.DoesNotContain("Spare sheet", (await Records(s, doc, "layouts")).Keys);
     }
 
     [Fact]

@@ -125,6 +125,7 @@ namespace Teigha.DatabaseServices
             if (db == null) throw new Exception(ErrorStatus.NotInDatabase);
             W(); int i = items.FindIndex(kv => string.Equals(kv.Key, key, StringComparison.OrdinalIgnoreCase));
             var id = db.AddObject(o, this); o.owner = handle;
+            if (o is Layout) (o.reactors ??= new()).Add(handle); // a layout names its owning dictionary as a persistent reactor
             if (i >= 0) { var old = db.Find(items[i].Value); if (old != null && old != o && !old.erased) old.Erase(); items[i] = new(key, o.handle); } else items.Add(new(key, o.handle));
             return id;
         }
