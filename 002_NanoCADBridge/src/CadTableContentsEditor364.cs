@@ -97,11 +97,17 @@ namespace NanoCADBridge
                 // actions on the same cell are merged into the earlier ones, so the last request
                 // for each property wins.
                 if (item.Action == "set_layout")
+                {
                     layouts[flat] = item.ContentLayout;
-                else if (item.Action == "set_cell_format")
+                    continue;
+                }
+                if (item.Action == "set_cell_format")
+                {
                     appearance[flat] = CadTableContentsAppearance365.Merge(
                         appearance.GetValueOrDefault(flat), item.CellFormat);
-                else if (item.Action is "set_value" or "insert_value")
+                    continue;
+                }
+                if (item.Action is "set_value" or "insert_value")
                     CadTableContentsReader364.Need(cell.format_editable,
                         "Typed value edits also set an explicit native scalar format.",
                         "CELL_PROTECTED");

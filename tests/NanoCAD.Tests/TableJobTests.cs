@@ -139,6 +139,27 @@ public class TableJobTests
         Assert.Equal(("[\"42\"]", "[\"W\",\"W2\"]"), (cells[(1, 0)], cells[(0, 2)]));
     }
 
+    // edit_table_contents set_layout and set_cell_format address the whole cell, so a cell whose only content was deleted takes them too
+    [Fact]
+    public async Task Table_contents_layout_and_cell_format_reach_an_empty_cell()
+    {
+        await using var s = await JobSession.StartAsync();
+        var h = await Table(s, new[] { new[] { "N", "V" }, new[] { "1", "2" } }, 10.0, 25.0);
+        var g = await Read(s, h);
+        Assert.Equal("ok", Outcome(await Write(s, "modify_entities", "operations", new { operation = "edit_table_contents", handles = new[] { h }, contents_token = At(g, "contents_editing.contents_token"),
+            actions = new object[] { new { action = "delete", row = 1, column = 1, content_index = 0 } } })));
+        g = await Read(s, h);
+        Assert.Equal("0", At(Cell(g, 1, 1), "content_count"));
+        var contents = await Write(s, "modify_entities", "operations", new { operation = "edit_table_contents", handles = new[] { h }, contents_token = At(g, "contents_editing.contents_token"),
+            actions = new object[] {
+                new { action = "set_layout", row = 1, column = 1, content_layout = "StackedVertical" },
+                new { action = "set_cell_format", row = 1, column = 1, properties = new { alignment = "MiddleCenter" } } } });
+        Assert.Equal("ok", Outcome(contents));
+        g = await Read(s, h);
+        var cell = g.GetProperty("contents_editing").GetProperty("cells").EnumerateArray().Single(c => c.GetProperty("row").GetInt32() == 1 && c.GetProperty("column").GetInt32() == 1);
+        Assert.Equal(("StackedVertical", "MiddleCenter"), (At(cell, "content_layout"), At(Cell(g, 1, 1), "format.alignment")));
+    }
+
     // modify_structure set_table_style_properties on the style a table uses: the table's cells without their own format take the
     // new row height, alignment and margin (other rows keep theirs), a cell with its own height keeps it, and get_structure reads the style back
     [Fact]
