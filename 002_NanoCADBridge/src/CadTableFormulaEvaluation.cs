@@ -106,10 +106,10 @@ static class CadTableFormulaEvaluation
             foreach (var target in item.References)
             {
                 cancel();
-                // Only references to cells that hold a formula become graph edges; constant inputs
-                // do not delay evaluation. The index is row-major, so row 2, column 3 in a
-                // 5-column table is 13.
-                if (layout.Values[target.Row * layout.Columns + target.Column]?.formula is null) continue;
+                // Only references to cells that hold an accepted formula become graph edges; constant
+                // inputs and skipped formulas do not delay evaluation. The index is row-major, so
+                // row 2, column 3 in a 5-column table is 13.
+                if (layout.Values[target.Row * layout.Columns + target.Column]?.formula is null || !authored.ContainsKey(target)) continue;
                 references++;
                 if (!dependents.TryGetValue(target, out var list)) dependents.Add(target, list = []);
                 list.Add(reference);
