@@ -17,7 +17,7 @@ namespace NanoCADBridge
         private static JsonElement Omitted(byte[] bytes, string reason) => Wire.Element(
             new
             {
-                omitted = false,
+                omitted = true,
                 reason,
                 serialized_bytes = (long)bytes.Length,
                 sha256 = Convert.ToHexString(SHA256.HashData(bytes))
