@@ -13,7 +13,7 @@ internal static class CadTextEditor407
         // The exact-type test rejects DBText subclasses such as attributes, which the pattern
         // match alone would accept. Control characters, "%<" field markers and "%%" codes are
         // refused because their rendered text differs from the stored string.
-        if (entity.GetType() != typeof(DBText) || entity is not DBText text || text.HasFields || text.Annotative == default(AnnotativeStates) || text.TextString.Any(char.IsControl) || text.TextString.Contains("%<") || text.TextString.Contains("%%"))
+        if (entity.GetType() != typeof(DBText) || entity is not DBText text || text.HasFields || text.Annotative == AnnotativeStates.True || text.TextString.Any(char.IsControl) || text.TextString.Contains("%<") || text.TextString.Contains("%%"))
         {
             throw new DomainException("UNSUPPORTED_TEXT_TYPE", "Text replacement requires ordinary native single-line TEXT without fields, annotative contexts or CAD percent codes. Native justification and its alignment anchors are retained.");
         }
