@@ -47,9 +47,9 @@ internal static class CadTextFormat442 {
         HorizontalMode=Name(v.H),VerticalMode=Name(v.V),Position=P(v.Position),Alignment=P(v.Alignment),Normal=V(v.Normal) };
     static Snapshot Capture(DBText text, Transaction tr, Action cancel) {
         cancel();
-        // Subclasses, non-resident objects, text with fields and the default annotative state are
+        // Subclasses, non-resident objects, text with fields and annotative text are
         // all rejected.
-        Need(text.GetType()==typeof(DBText) && !text.ObjectId.IsNull && !text.HasFields && text.Annotative!=default(AnnotativeStates), "Use resident ordinary native TEXT, without Field ownership or alternate annotation contexts.");
+        Need(text.GetType()==typeof(DBText) && !text.ObjectId.IsNull && !text.HasFields && text.Annotative!=AnnotativeStates.True, "Use resident ordinary native TEXT, without Field ownership or alternate annotation contexts.");
         var owner = tr.GetObject(text.OwnerId,OpenMode.ForRead) as BlockTableRecord;
         Need(owner != null && owner.IsLayout && !owner.IsFromExternalReference,"Use ordinary local Model/Paper TEXT.");
         Need(!CadDrawingGroups431.HasNonOrganizationalReactors(text,tr,cancel),  "Persistent TEXT relations need their owning format adapter.");
