@@ -21,9 +21,9 @@ static partial class DrawingProfileWriter
         // sweeps do not.
         if (edit.Action is not "extrude_drawing_profile" and not "revolve_drawing_profile" && selected.Values.Any(s => s.Curve.Kind == "spline"))
             DrawingWorkplaneNative.RequireArcSolverFrame(sheet, selected.Values.First().Workplane, state, tx);
-        // Axis-aligned distances off the XY plane are refused unless a native variable service
+        // Angular constraints off the XY plane are refused unless a native variable service
         // already exists on the sheet.
-        if (edit.Action == "add_drawing_constraints" && edit.Constraints.Any(c => c.Kind is "distance_x" or "distance_y") &&
+        if (edit.Action == "add_drawing_constraints" && edit.Constraints.Any(c => c.Kind is "angle") &&
             selected.Values.First().Workplane != DrawingWorkplane.XY && !DrawingVariablesAccess.ServiceExists(sheet))
             throw new DomainException("OUT_OF_SCOPE", "Stored angular units are not verified without an existing native XY variable service. This angular constraint was refused before writing; linear dimensions and User formulas remain available in the requested plane.", false);
         Source? axis = null;
