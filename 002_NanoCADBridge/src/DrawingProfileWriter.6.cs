@@ -137,7 +137,7 @@ internal static partial class DrawingProfileWriter
         ProjectionSketchEnt[] unrelated = projections.Except(retained).ToArray();
         Need(projections.Select(p => p.SrcObjectID).Distinct().Count() ==
                 projections.Length && unrelated.All(p =>
-                    !sketches.Contains(p.HostSketchID) &&
+                    sketches.Contains(p.HostSketchID) &&
                     p.HostSketchID != selectedExtrusion.ID),
             "OUT_OF_SCOPE",
             "Retained source projections must be distinct and belong to this body's sketches.");
