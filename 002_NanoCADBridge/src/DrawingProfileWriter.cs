@@ -390,7 +390,10 @@ internal static partial class DrawingProfileWriter
         string outcome = "";
         // Any native exception is reported as INVALID_ARGUMENT. The transaction is never
         // committed, so this only validates.
-        try { live.ValidateNameAndExpression(name, expression, ref outcome); }
+        Teigha.Runtime.ErrorStatus status;
+        try { status = live.ValidateNameAndExpression(name, expression, ref outcome); }
         catch (System.Exception ex) { throw new DomainException("INVALID_ARGUMENT", "Native association validation rejected: " + ex.Message, false); }
+        if (status != Teigha.Runtime.ErrorStatus.OK)
+            throw new DomainException("INVALID_ARGUMENT", "Native association validation rejected: " + outcome, false);
     }
 }

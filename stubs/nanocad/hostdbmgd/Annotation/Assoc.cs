@@ -103,10 +103,10 @@ namespace Teigha.DatabaseServices
             W(); var old = Name; Name = name; if (!updateReferencingExpressions || string.IsNullOrEmpty(old)) return;
             foreach (var o in Siblings().Where(o => o != this)) { var e = System.Text.RegularExpressions.Regex.Replace(o.Expression, $@"\b{System.Text.RegularExpressions.Regex.Escape(old)}\b", name); if (e != o.Expression) { o.W(); o.Expression = e; } }
         }
-        public void ValidateNameAndExpression(string name, string expression, ref string errorMessage)
+        public ErrorStatus ValidateNameAndExpression(string name, string expression, ref string errorMessage)
         {
             errorMessage = string.IsNullOrWhiteSpace(name) || !char.IsLetter(name[0]) ? "Invalid name" : !Eval(expression, new HashSet<long> { handle }, out _) ? "Invalid expression" : "";
-            if (errorMessage.Length > 0) throw new Exception(ErrorStatus.InvalidInput, errorMessage);
+            return errorMessage.Length > 0 ? ErrorStatus.InvalidInput : ErrorStatus.OK;
         }
         public void SetExpression(string expression, ObjectId evaluatorId, bool checkForCyclicalDependencies, bool updateDependentOnObjects, ref string errorMessage)
         {
