@@ -72,7 +72,7 @@ public sealed class Entry : IExtensionApplication {
       // A heartbeat of zero means OnIdle has not run yet, and the age is reported as null.
       var h = System.Threading.Interlocked.Read(ref _heartbeat);
       return Task.FromResult(Result.Ok(request.requestId, new {
-        bridge_instance_id=_descriptor!.bridge_instance_id,host_version=_descriptor.host_version,bridge_version=_descriptor.bridge_version,ready=false,ui_thread_verified=_uiVerified,document_checks_ready=_ready,heartbeat_age_ms=h==0?null:(double?)((DateTime.UtcNow.Ticks-h)/10000.0),
+        bridge_instance_id=_descriptor!.bridge_instance_id,host_version=_descriptor.host_version,bridge_version=_descriptor.bridge_version,ready=_uiVerified&&_ready,ui_thread_verified=_uiVerified,document_checks_ready=_ready,heartbeat_age_ms=h==0?null:(double?)((DateTime.UtcNow.Ticks-h)/10000.0),
         reads_queued=_queue.Count,last_native_accessibility_start=_accessibilityGuard?.LastStart,
         operations=Wire.Operations,write_queue=_writeQueue?.Count,write_ledger=_writeQueue?.LedgerCount,writes_active=_writeQueue?.ActiveExecutions,
         response_timeout_ms=8000,write_response_timeout_ms=300000,

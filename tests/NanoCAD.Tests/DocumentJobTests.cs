@@ -51,6 +51,7 @@ public class DocumentJobTests
         Assert.Equal(S(instance.GetProperty("descriptor"), "bridge_instance_id"), S(bridge, "bridge_instance_id"));
         Assert.True(bridge.GetProperty("ui_thread_verified").GetBoolean());
         Assert.True(bridge.GetProperty("document_checks_ready").GetBoolean());
+        Assert.True(bridge.GetProperty("ready").GetBoolean());
         Assert.False(string.IsNullOrEmpty(S(bridge, "host_version")) || string.IsNullOrEmpty(S(bridge, "bridge_version")));
         Assert.Equal((0, 0), (bridge.GetProperty("reads_queued").GetInt32(), bridge.GetProperty("write_queue").GetInt32()));
     }
