@@ -275,7 +275,7 @@ ModelExtrusionExtentsWriter351
    feature.Direction=(edit.Direction=="different"
     ?FeatureExtentDirection.Different
     :FeatureExtentDirection.Symmetric);
-   feature.Extent=ExtrudeParamExtType.AllBody;
+   feature.Extent=ExtrudeParamExtType.Distance;
    if(edit.Direction=="different")
     feature.Extent2=ModelExtrusionExtentsState351.SecondaryMode(edit);
    var observedIds=ModelExtrusionExtentsState351.Variables(feature);

@@ -295,6 +295,21 @@ public sealed class ModelFeatureJobTests
         Assert.Equal(new[] { Lid(2), Lid(2), 125.664, 125.664 }, (await Areas(s, round)).Where(a => a is < 130 or > 700).ToArray());
     }
 
+    // A one-sided extrusion revised to a symmetric native distance of 12 keeps a distance extent.
+    [Fact]
+    public async Task Extrusion_extent_is_revised_to_a_symmetric_distance()
+    {
+        await using var s = await Start();
+        var (handle, creation) = await Box(s);
+        JsonElement Extent(JsonElement data) => data.GetProperty("extrusion_extents")[0];
+        var extent = Extent(await Read(s, "inspect_model_history", new { handles = new[] { handle }, extrusion_extent_ids = new[] { creation.GetProperty("feature_id").GetString() } }));
+        await Edit(s, new { operation = "set_model_extrusion_extent", handles = new[] { handle }, feature_id = extent.GetProperty("feature_id").GetString(), expected_profile_id = extent.GetProperty("profile_id").GetString(),
+            expected_sketch_id = extent.GetProperty("parent_sketch_id").GetString(), expected_extent_token = extent.GetProperty("extent_token").GetString(), expected_last_item_id = await Last(s, handle),
+            definition = new { extent = "distance", direction = "symmetric", native_distance = 12, taper_angle = 0 } });
+        extent = Extent(await Read(s, "inspect_model_history", new { handles = new[] { handle }, extrusion_extent_ids = new[] { creation.GetProperty("feature_id").GetString() } }));
+        Assert.Equal(("Symmetric", "Dist", 12.0), (extent.GetProperty("direction").GetString(), extent.GetProperty("extent").GetString(), extent.GetProperty("native_distance").GetDouble()));
+    }
+
     // set_model_parameter on the variables a blind hole (diameter, depth) and a shell (thickness) host.
     [Fact]
     public async Task Hole_and_shell_variables_drive_the_body()
