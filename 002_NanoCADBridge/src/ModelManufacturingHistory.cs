@@ -153,7 +153,7 @@ namespace NanoCADBridge
                 using var line = axis.PositionAsLineSeg;
                 return new { kind = "construction_axis", mode = axis.DefinitionType.ToString(),
                     point = new[] { line.StartPoint.X, line.StartPoint.Y, line.StartPoint.Z },
-                    direction = new[] { line.EndPoint.X, line.EndPoint.Y, line.EndPoint.Z },
+                    direction = new[] { line.EndPoint.X - line.StartPoint.X, line.EndPoint.Y - line.StartPoint.Y, line.EndPoint.Z - line.StartPoint.Z },
                     source_ids = ((CoordSysObject)axis).GetDefinitionParams().Where(x => !x.IsNull).Select(x => x.ID.ToString()).ToArray() };
             }
             if (id.GetObjectOfType<PlanarSketch>() is { } sketch)
@@ -226,7 +226,7 @@ namespace NanoCADBridge
                 bool countersink = !hole.IsFullDepth && !hole.FlatBottom;
                 // Angles are stored in radians and converted to degrees. For example, π/2 becomes
                 // 90.
-                return new { kind = "hole", diameter = hole.Diameter, threaded = hole.IsFullDepth, depth = hole.Depth,
+                return new { kind = "hole", diameter = hole.Diameter, threaded = hole.GetThread() is not null, depth = hole.Depth,
                     seat_type = hole.SeatType.ToString(), seat_diameter = hole.SeatDiameter, seat_depth = hole.SeatDepth, seat_angle = hole.SeatAngle * 180 / Math.PI,
                     flat_bottom = hole.FlatBottom, countersink, bottom_angle = countersink ? (double?)(hole.BottomAngle * 180 / Math.PI) : null,
                     face_id = hole.FaceId.ToString(), terminal_face_id = hole.TerminalFaceId.ToString(),
