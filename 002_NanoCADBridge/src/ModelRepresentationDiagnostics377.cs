@@ -127,7 +127,8 @@ internal static class ModelRepresentationDiagnostics377 {
     var complete = nested is null ? (JsonElement?)null : Wire.Element(nested);
     var value = ErrorEnvelope(complete, ref snapshot);
     if (Bytes(value) <= ErrorBytes) return value;
-    snapshot.observed = complete!.Value;
+    if (complete is null) return value;
+    snapshot.observed = complete.Value;
     // Descends through nested_details and snapshot_diagnostics objects to the innermost one, where
     // the counts and identity are expected to sit.
     while (snapshot.observed.ValueKind == JsonValueKind.Object) {
@@ -289,7 +290,8 @@ internal static class ModelRepresentationDiagnostics377 {
     cause = Text(snapshot.cause, 128),
     stage = snapshot.stage is null ? null : Text(snapshot.stage, 128),
     message = Text(snapshot.message, 768),
-    body = snapshot.body, feature = snapshot.feature,
+    body = snapshot.body is null ? null : Text(snapshot.body, 128),
+    feature = snapshot.feature is null ? null : Text(snapshot.feature, 128),
     before_representation_handle = snapshot.beforeRepresentation,
     cleanup = snapshot.cleanup is null ? null : Text(snapshot.cleanup, 128),
     nested_details = value
