@@ -62,6 +62,14 @@ internal static class ModelSketchConstraintMetadata379
 
     private static string Handle(JsonNode value) => Text(value["common"]?["handle"]);
 
+    private static bool Resident(JsonNode node) => node switch
+    {
+        JsonObject item => Text(item["scope"]) == "exact_resident_DWG_owned_metadata"
+            || item.Any(pair => Resident(pair.Value)),
+        JsonArray items => items.Any(Resident),
+        _ => false,
+    };
+
     private static bool Links(JsonArray before, JsonArray after,
         HashSet<string> allowed, Action cancel)
     {
@@ -312,15 +320,19 @@ internal static class ModelSketchConstraintMetadata379
                     changed = true;
                     return;
                 }
-                // Properties missing from the current object are skipped, and arrays of different
-                // length are not descended.
+                // Properties missing from the current object and arrays of different length are not
+                // descended; losing resident metadata that way fails retention.
                 foreach (var item in before)
                     if (after.TryGetPropertyValue(item.Key, out JsonNode value)) Compare(item.Value, value, identity);
+                    else if (Resident(item.Value)) retained = false;
             }
             else if (a is JsonArray beforeArray && b is JsonArray afterArray
                 && beforeArray.Count == afterArray.Count)
+            {
                 for (int index = 0; index < beforeArray.Count; index++)
                     Compare(beforeArray[index], afterArray[index], identity);
+            }
+            else if (Resident(a)) retained = false;
         }
         Compare(prior, actual, null);
         JsonObject priorBody = JsonNode.Parse(beforeBody.GetRawText())!.AsObject();
