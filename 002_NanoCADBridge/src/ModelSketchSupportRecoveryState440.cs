@@ -765,7 +765,7 @@ internal static class ModelSketchSupportRecoveryState440
         if (!scope.DatumDriver.IsNull)
         {
             foreach (var variable in root["variables"]!["variables"]!.AsArray())
-                if (variable?["id"]?.GetValue<string>() == Key(scope.DatumDriver) &&
+                if (variable?["mc_id"]?.GetValue<string>() == Key(scope.DatumDriver) &&
                     variable["host_object_id"]?.GetValue<string>() == Key(scope.NewSupport) &&
                     variable["downstream_objects"] is JsonArray downstream)
                     variable["downstream_objects"] = JsonSerializer.SerializeToNode(downstream.Select(entry =>
@@ -946,11 +946,11 @@ internal static class ModelSketchSupportRecoveryState440
         if (!scope.DatumDriver.IsNull)
         {
             var variable = before.Design.GetProperty("variables").GetProperty("variables").EnumerateArray()
-                .Single(row => row.GetProperty("id").GetString() == Key(scope.DatumDriver) &&
+                .Single(row => row.GetProperty("mc_id").GetString() == Key(scope.DatumDriver) &&
                     row.GetProperty("host_object_id").GetString() == Key(scope.NewSupport));
             Need(ModelProfileConsumers410.RetainedVariable(variable, after.Design.GetProperty("variables")
                 .GetProperty("variables").EnumerateArray().Single(row =>
-                    row.GetProperty("id").GetString() == Key(scope.DatumDriver) &&
+                    row.GetProperty("mc_id").GetString() == Key(scope.DatumDriver) &&
                     row.GetProperty("host_object_id").GetString() == Key(scope.NewSupport)),
                 scope.Affected, cancel), "MODEL_DRIVER_CHANGED",
                 "The chosen native datum driver changed ID, value, formula or an existing/foreign consumer outside its observed recovered-sketch graph.");
