@@ -159,10 +159,10 @@ internal static class NativeSketchSupportReassignment440
                 expectedSupport.ToString(), targetSupport.ToString(),
                 out phase, out supportResult, out frameResult, out sketchUpdateResult, out updateAllResult);
 
-        // Phase 7 is the only accepted end phase; support and frame results must be exactly zero,
+        // Phase 12 is the only accepted end phase; support and frame results must be exactly zero,
         // while update results need only be non-negative, so success codes above zero such as
         // S_FALSE are still accepted.
-        if (status != 0 || phase != 7 || supportResult != 0 || frameResult != 0 ||
+        if (status != 0 || phase != 12 || supportResult != 0 || frameResult != 0 ||
             sketchUpdateResult < 0 || updateAllResult < 0)
         {
             var failedStatus = Hex(status);

@@ -308,7 +308,8 @@ namespace Multicad.Mc3D
 
         /// <summary>
         /// Moves a part sketch from its (lost) support to the target support keeping its frame where it is, then
-        /// updates the sketch and the model; phase 7 when the kept frame is read back unchanged on the new support.
+        /// updates the sketch and the model; phase 7 when the kept frame is read back unchanged on the new support,
+        /// phases 8 to 11 around the two updates, phase 12 when the sketch is still on the new support afterwards.
         /// </summary>
         [UnmanagedCallersOnly(CallConvs = new[] { typeof(CallConvCdecl) })]
         static int ReassignPreservingFrame(char* document, char* body, char* sketch, char* expected, char* target, int* phase, int* supportResult, int* frameResult, int* sketchUpdateResult, int* updateAllResult)
@@ -322,7 +323,9 @@ namespace Multicad.Mc3D
                 if (*supportResult != Ok) return Fail;
                 *phase = 4; item.Plane = frame; *frameResult = Ok; *phase = 5;
                 *phase = 6; if (!Same(item.Plane, frame) || item.PlanarEntityID != support.Id) return Fail; *phase = 7;
-                item.Changed(); *sketchUpdateResult = Ok; McObjectManager.UpdateAll(); *updateAllResult = Ok; return Ok;
+                *phase = 8; item.Changed(); *sketchUpdateResult = Ok; *phase = 9;
+                *phase = 10; McObjectManager.UpdateAll(); *updateAllResult = Ok; *phase = 11;
+                if (item.PlanarEntityID != support.Id) return Fail; *phase = 12; return Ok;
             }
             catch { return Fail; }
         }
@@ -339,7 +342,9 @@ namespace Multicad.Mc3D
                 *supportResult = item.SetPlane(support.Id) && item.PlanarEntityID == support.Id ? Ok : Fail; *phase = 3; if (*supportResult != Ok) return Fail;
                 item.Carry(was, item.Plane); // the sketch's shapes keep their local coordinates in the target's frame
                 *phase = 6; if (!Same(item.Plane, support.Plane)) return Fail; *phase = 7;
-                item.Changed(); *sketchUpdateResult = Ok; McObjectManager.UpdateAll(); *updateAllResult = Ok; return Ok;
+                *phase = 8; item.Changed(); *sketchUpdateResult = Ok; *phase = 9;
+                *phase = 10; McObjectManager.UpdateAll(); *updateAllResult = Ok; *phase = 11;
+                if (item.PlanarEntityID != support.Id) return Fail; *phase = 12; return Ok;
             }
             catch { return Fail; }
         }
