@@ -38,7 +38,7 @@ namespace NanoCADBridge;internal static class NativeSplinePlacement407{internal 
  Need(!source.OwnerId.IsNull&&transaction.GetObject(source.OwnerId,CadDb.OpenMode.ForRead)is CadDb.BlockTableRecord owner&&owner.IsLayout,"A nested/block-owned Spline requires its owning definition edit route.","OUT_OF_SCOPE");
  var inspected=CheckGeometry(source,cancel);
  CadIndependentCurve.Require(source,database,transaction,cancel);
- Need(source.Annotative!=default(CadDb.AnnotativeStates),"Native annotation contexts require their owning placement route.","UNSUPPORTED_CURVE_DEPENDENCIES");
+ Need(source.Annotative!=CadDb.AnnotativeStates.True,"Native annotation contexts require their owning placement route.","UNSUPPORTED_CURVE_DEPENDENCIES");
  // An extension dictionary only blocks copying operations, and only when it holds at least one
  // entry.
  if(operations.Any(Copies)&&!source.ExtensionDictionary.IsNull){cancel();Need(transaction.GetObject(source.ExtensionDictionary,CadDb.OpenMode.ForRead)is CadDb.DBDictionary extension&&extension.Count==0,"A fitted/periodic Spline with owned extension records requires a resident deep-clone route; ordinary detached copies cannot certify those records.","UNSUPPORTED_CURVE_CLONE_DEPENDENCIES");}
