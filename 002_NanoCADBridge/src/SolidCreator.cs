@@ -257,6 +257,7 @@ internal static class SolidCreator{
    double positionTolerance=Math.Max(1e-6,radius*1e-7);
    // A circle of radius r centred at c has extents c±(r,r,0), perimeter 2πr and area πr².
    bool ok=Near(properties.Area,expectedArea,Math.Max(1e-7,expectedArea*1e-7))&&Near(properties.Perimeter,expectedPerimeter,positionTolerance)&&Near(centroid.DistanceTo(c),0,positionTolerance)&&Near(extents.MinPoint.DistanceTo(c-new Vector3d(radius,radius,0)),0,positionTolerance)&&Near(extents.MaxPoint.DistanceTo(c+new Vector3d(radius,radius,0)),0,positionTolerance);
+   if(!ok)throw new DomainException("NATIVE_GEOMETRY_MISMATCH","Loft section does not match the requested circle.",false,new{index=i});
   }
  }
  /// <summary>
