@@ -77,9 +77,9 @@ internal static class NativePostCommandVerification422
             {
                 // A committed result that is already recorded wins over a failed read.
                 if(job.CommittedResult is {} committed) return committed;
-                // The failure handler may return null, and that null is passed back to the caller
-                // as is.
-                try{if(failure!=null) return failure(exception)!;}
+                // The failure handler may return null, and then the unknown outcome below is
+                // returned instead.
+                try{if(failure?.Invoke(exception) is {} handled) return handled;}
                 catch(Exception failureException)
                 {return job.Error("WRITE_OUTCOME_UNKNOWN",
                     "Final native observation failed; inspect the model before a dependent write. Do not repeat this operation with a new ID.",
