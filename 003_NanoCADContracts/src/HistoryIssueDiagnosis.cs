@@ -51,6 +51,7 @@ public static class HistoryIssueDiagnosis
                     if (!nodes.TryGetValue(dependencyId, out var dependency))
                     {
                         Boundary(node.Id, dependencyId, "outside_part_history");
+                        intrinsic.Add(first.Id);
                         continue;
                     }
                     if (errors.ContainsKey(dependencyId))
