@@ -106,10 +106,15 @@ public static class NativeSketchValidation385
         {
             "line" => new SketchConstraintCurve(row.Key, row.Kind, Local(row, 0), Local(row, 1), null, 0, 0),
             "circle" => new SketchConstraintCurve(row.Key, row.Kind, null, null, Local(row, 0), row.Radius!.Value, 0),
-            "arc" => (NativeSketchArcGeometry390.Curve(row.Points, plane, path + "." + row.Key) with { Id = row.Key, Start = Local(row, 0), End = Local(row, 2) }),
+            "arc" => (NativeSketchArcGeometry390.Curve(row.Points, plane, path + "." + row.Key) with { Id = row.Key }),
             _ => new SketchConstraintCurve(row.Key, row.Kind, null, null, null, 0, 0)
         }).ToArray();
         Point2 Local(NativeSketchPrimitive385 row, int i) => DrawingWorkplane.Local(plane, row.Points[i]);
+        // A clockwise arc is stored counterclockwise from its requested end, so its endpoint names
+        // swap, as the bridge does for a native arc whose normal opposes the sketch.
+        var reversed = input.Geometry.Where((row, i) => row.Kind == "arc" && !DrawingProfileGeometry.Same(curves[i].Start, Local(row, 0))).Select(row => row.Key).ToHashSet();
+        string Role(string id, string name) => name is "start" or "end" && reversed.Contains(id) ? (name == "start" ? "end" : "start") : name;
+        constraints = constraints.Select(spec => spec with { FirstPoint = Role(spec.First, spec.FirstPoint), SecondPoint = spec.Second is null ? spec.SecondPoint : Role(spec.Second, spec.SecondPoint) }).ToArray();
         // With reference IDs present, preserve-motion input is dropped and verified-constraint
         // checking is turned off.
         SketchMobility.Plan(curves, [], constraints, true, input.ReferenceIds, null, input.ReferenceIds is { Length: > 0 } ? null : input.PreserveMotion, false)

@@ -80,6 +80,30 @@ public sealed class ModelJobTests
         Assert.Equal(0, drawing.GetProperty("data").GetProperty("variables").GetProperty("variables").GetArrayLength());
     }
 
+    // A sketch arc may be given clockwise (start, through, end): its start stays the point named
+    // start, so a verified coincidence with the end of the line before it is certified, not refused.
+    [Fact]
+    public async Task Part_is_built_from_a_sketch_with_a_clockwise_arc_joined_at_its_start()
+    {
+        await using var s = await JobSession.StartAsync();
+        var (_, document, revision) = await Context(s);
+        var saved = await s.Call("manage_document", new { operation_id = Guid.NewGuid().ToString(), action = "save", document_id = document, expected_revision = revision, path = Path.Combine(s.Data, "part.dwg") });
+        var created = await s.Call("create_entities", new
+        {
+            operation_id = Guid.NewGuid().ToString(), document_id = document, expected_revision = saved.GetProperty("context").GetProperty("revision").GetString(),
+            entities = new[] { new {
+                type = "Solid3d", kind = "model_extrusion", name = "Arch", distance = 10, direction = "positive",
+                plane = new { origin = new[] { 0, 0, 0 }, x_axis = new[] { 1, 0, 0 }, y_axis = new[] { 0, 1, 0 } },
+                native_geometry = new object[] {
+                    new { key = "b", kind = "line", points = new[] { new[] { 40d, 0, 0 }, new[] { 0d, 0, 0 } } },
+                    new { key = "a", kind = "arc", points = new[] { new[] { 0d, 0, 0 }, new[] { 20d, 8, 0 }, new[] { 40d, 0, 0 } } } },
+                region_point = new[] { 20, 4, 0 }, require_verified_constraints = true,
+                initial_constraints = new object[] { new { kind = "horizontal", first = "b" }, new { kind = "coincident", first = "b", first_point = "end", second = "a", second_point = "start" } } } }
+        });
+        Assert.True(created.GetProperty("success").GetBoolean(), created.ToString());
+        Assert.Equal(2, created.GetProperty("data").GetProperty("model_sketch_creation")[0].GetProperty("constraint_changes").GetArrayLength());
+    }
+
     [Fact]
     public async Task History_variables_topology_and_constraints_read_back()
     {
