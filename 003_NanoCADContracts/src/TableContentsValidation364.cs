@@ -77,6 +77,8 @@ public static class TableContentsValidation364
         {
             // The index counts every element, so error paths read like "x.actions[2].row".
             string a = $"{path}.actions[{actionIndex++}]";
+            if( value.ValueKind != JsonValueKind.Object )
+                throw Invalid( a, "Expected object." );
             string action = Text( Required( value, "action", a ), $"{a}.action" );
             // set_layout and set_cell_format target the whole cell and take no content_index.
             string[] allowedAction = action is "set_layout" or "set_cell_format" ?

@@ -137,6 +137,11 @@ public class TableJobTests
         g = await Read(s, h);
         var cells = g.GetProperty("cells").EnumerateArray().ToDictionary(c => (c.GetProperty("row").GetInt32(), c.GetProperty("column").GetInt32()), c => At(c, "fragments"));
         Assert.Equal(("[\"42\"]", "[\"W\",\"W2\"]"), (cells[(1, 0)], cells[(0, 2)]));
+
+        // an action that is not an object is refused at its own path
+        var loose = await Write(s, "modify_entities", "operations", new { operation = "edit_table_contents", handles = new[] { h }, contents_token = At(g, "contents_editing.contents_token"),
+            actions = new object[] { "set_value" } });
+        Assert.Equal(("INVALID_ARGUMENT", "$.operations[0].actions[0]"), (Outcome(loose), At(loose, "error.details.path")));
     }
 
     // edit_table_contents set_layout and set_cell_format address the whole cell, so a cell whose only content was deleted takes them too
