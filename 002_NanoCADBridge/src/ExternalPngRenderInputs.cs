@@ -190,7 +190,7 @@ namespace NanoCADBridge
             using var source = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
             var digestBuffer = new byte[64 * 1024];
             int digestRead;
-            // The digest covers whatever Validate left unread, hashed in 64 KiB chunks so
+            // The digest covers the whole file (Validate rewinds it to the start), hashed in 64 KiB chunks so
             // cancellation is checked between chunks.
             while ((digestRead = file.Read(digestBuffer, 0, digestBuffer.Length)) != 0)
             {

@@ -96,7 +96,7 @@ internal static class SolidCreator{
    target.BooleanOperation(BooleanOperationType.BoolSubtract,current);
    RequireVolume(target);
    // The callback returns (volume where the cutter meets the original body, part of that volume
-   // still present after drilling). (0,0) means the cutter never touched the body.
+   // removed by drilling). (0,0) means the cutter never touched the body.
    DrilledSolidCopySpec.VerifyRemoval(before,target.MassProperties.Volume,()=>{
     try{
     if(!original.CheckInterference(cutter))return(0,0);
@@ -105,7 +105,7 @@ internal static class SolidCreator{
     double interferenceVolume=interference.IsNull?0:interference.MassProperties.Volume;
     if(interferenceVolume==0)return(0,0);
     using var residual=(Solid3d)target.Clone();
-    // Subtracting the drilled body leaves only the material the cut failed to remove.
+    // Subtracting the drilled body leaves only the material the cut removed.
     interference.BooleanOperation(BooleanOperationType.BoolSubtract,residual);
     double residualVolume=interference.IsNull?0:interference.MassProperties.Volume;
      return(interferenceVolume,residualVolume);
