@@ -50,7 +50,7 @@ static void Source(Entity source,Teigha.DatabaseServices.Transaction tr,Action c
 Need(source is Dimension&&DimensionGeometryReader.Supported(source.GetType()),"Use one of the nine exact ordinary native dimension kinds.","UNSUPPORTED_DIMENSION_CONTENT");
 var d=(Dimension)source;
 using ObjectIdCollection reactors=d.GetPersistentReactorIds();
-Need(!d.HasFields&&reactors.Count==0&&(uint)d.Annotative!=0,"Associated, field-bearing or contextual dimensions need their owning adapter.","UNSUPPORTED_DIMENSION_CONTENT");
+Need(!d.HasFields&&reactors.Count==0&&d.Annotative!=AnnotativeStates.True,"Associated, field-bearing or contextual dimensions need their owning adapter.","UNSUPPORTED_DIMENSION_CONTENT");
 // The style id must be non-null, valid and not erased before it is opened.
 Need(!d.DimensionStyle.IsNull&&d.DimensionStyle.IsValid&&!d.DimensionStyle.IsErased,"Dimension style is unavailable.","DIMENSION_STYLE_UNAVAILABLE");
 // Only an exact DimStyleTableRecord that is not dependent is accepted.

@@ -394,7 +394,7 @@ internal static partial class CadLegacyPolyline408
         Need(hatch.GetType() == typeof(Hatch)
                 && ReferenceEquals(hatch.Database, source.Database)
                 && hatch.OwnerId == source.OwnerId && hatch.Associative
-                && !hatch.HasFields && hatch.Annotative != default(AnnotativeStates),
+                && !hatch.HasFields && hatch.Annotative != AnnotativeStates.True,
             "The contour's Hatch relationship needs its owning context.",
             "UNSUPPORTED_CURVE_DEPENDENCIES");
         LayerTableRecord layer = (LayerTableRecord)tr.GetObject(hatch.LayerId, OpenMode.ForRead);
@@ -1036,7 +1036,7 @@ internal static partial class CadLegacyPolyline408
         try {
             State before = Capture(source, tr, cancel);
             CheckGeometry(before.Geometry, cancel);
-            Need(!source.HasFields && source.Annotative != default(AnnotativeStates),
+            Need(!source.HasFields && source.Annotative != AnnotativeStates.True,
                 "Field-bearing/annotative legacy geometry needs its owning adapter.",
                 "UNSUPPORTED_CURVE_DEPENDENCIES");
             foreach (JsonElement child in before.Children.Values) Need(

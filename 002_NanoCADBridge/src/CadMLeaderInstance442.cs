@@ -63,16 +63,16 @@ internal static class CadMLeaderInstance442 {
   sealed record Definition(ObjectId Id,JsonElement State,AttributeDefinition[] Attributes);
   static Definition Block(string handle,Database db,Transaction tr,Action cancel){
     ObjectId id=Symbol(handle,typeof(BlockTableRecord),db.BlockTableId,db,tr); var block=(BlockTableRecord)tr.GetObject(id,OpenMode.ForRead);
-    // The block must be ordinary and local, without Fields. Its Annotative value must not be the
-    // enum default.
-    Need(!block.IsAnonymous&&!block.IsLayout&&!block.IsDynamicBlock&&!block.IsFromExternalReference&&!block.IsFromOverlayReference&&!block.HasFields&&block.Annotative!=default,"Block balloons use an ordinary local static nonannotative definition without Fields.");
+    // The block must be ordinary and local, without Fields. Its Annotative value must not be
+    // AnnotativeStates.True.
+    Need(!block.IsAnonymous&&!block.IsLayout&&!block.IsDynamicBlock&&!block.IsFromExternalReference&&!block.IsFromOverlayReference&&!block.HasFields&&block.Annotative!=AnnotativeStates.True,"Block balloons use an ordinary local static nonannotative definition without Fields.");
     // Only Unitless or Millimeters is accepted, so no unit scaling applies to the content.
     Need(block.Units is UnitsValue.Undefined or UnitsValue.Millimeters,"Block balloon definition must be Unitless or Millimeters; no implicit unit conversion.","BLOCK_UNITS_MISMATCH");
     var content=new List<object>();var attributes=new List<AttributeDefinition>();var budget=new SerializedCapacity357(8_388_608,cancel);
     // Every member must be live and owned by this block. Only flat curve, text and single-line
     // attribute members are captured.
     foreach(ObjectId member in block){cancel();Need(!member.IsNull&&member.IsValid&&!member.IsErased&&!member.IsEffectivelyErased,"Native block membership is unavailable.",UNSUPPORTED);
-      var item=tr.GetObject(member,OpenMode.ForRead);Need(item is Entity&&item.OwnerId==id&&item.Database?.UnmanagedObject==db.UnmanagedObject,"Native block member ownership differs.",UNSUPPORTED);var entity=(Entity)item;Need(!entity.HasFields&&entity.Annotative!=default,"Block members with Fields or annotation contexts need their owning adapter.",UNSUPPORTED);
+      var item=tr.GetObject(member,OpenMode.ForRead);Need(item is Entity&&item.OwnerId==id&&item.Database?.UnmanagedObject==db.UnmanagedObject,"Native block member ownership differs.",UNSUPPORTED);var entity=(Entity)item;Need(!entity.HasFields&&entity.Annotative!=AnnotativeStates.True,"Block members with Fields or annotation contexts need their owning adapter.",UNSUPPORTED);
       var type=entity.GetType();Need(type==typeof(Line)||type==typeof(Circle)||type==typeof(Arc)||type==typeof(Ellipse)||type==typeof(Polyline)||type==typeof(Spline)||type==typeof(DBText)||type==typeof(MText)||type==typeof(AttributeDefinition),"This block-content route uses native ordinary curve/Text/MText/AttributeDefinition members; nested/custom members need their own adapter.",UNSUPPORTED);
       object? definition=null; if(entity is AttributeDefinition a){Need(!a.IsMTextAttributeDefinition&&MLeaderTextLiteral.Supported(a.TextString,0,4096),"Block balloon attributes use native single-line literal definitions.",UNSUPPORTED);attributes.Add(a);
         definition=new{tag=a.Tag,constant=a.Constant,invisible=a.Invisible,preset=a.Preset,verifiable=a.Verifiable,lock_position_in_block=a.LockPositionInBlock};
@@ -249,9 +249,9 @@ internal static class CadMLeaderInstance442 {
 
   /// <summary>
   /// The style is looked up by name and must be an exact, local MLeaderStyle without Fields. Its
-  /// Annotative value must not be the enum default.
+  /// Annotative value must not be AnnotativeStates.True.
   /// </summary>
-  internal static ObjectId ResolveCreation(MLeaderBlockSpec442 spec,Database db,Transaction tr,Action cancel){var definition=Block(spec.BlockHandle,db,tr,cancel);var styles=(DBDictionary)tr.GetObject(db.MLeaderStyleDictionaryId,OpenMode.ForRead);Need(styles.Contains(spec.MLeaderStyle),"Explicit native MLeaderStyle does not exist.",STYLE);var id=styles.GetAt(spec.MLeaderStyle);Need(tr.GetObject(id,OpenMode.ForRead) is MLeaderStyle style&&style.GetType()==typeof(MLeaderStyle)&&style.OwnerId==db.MLeaderStyleDictionaryId&&!style.HasFields&&style.Annotative!=default,"Use an ordinary local nonannotative MLeaderStyle.",STYLE);
+  internal static ObjectId ResolveCreation(MLeaderBlockSpec442 spec,Database db,Transaction tr,Action cancel){var definition=Block(spec.BlockHandle,db,tr,cancel);var styles=(DBDictionary)tr.GetObject(db.MLeaderStyleDictionaryId,OpenMode.ForRead);Need(styles.Contains(spec.MLeaderStyle),"Explicit native MLeaderStyle does not exist.",STYLE);var id=styles.GetAt(spec.MLeaderStyle);Need(tr.GetObject(id,OpenMode.ForRead) is MLeaderStyle style&&style.GetType()==typeof(MLeaderStyle)&&style.OwnerId==db.MLeaderStyleDictionaryId&&!style.HasFields&&style.Annotative!=AnnotativeStates.True,"Use an ordinary local nonannotative MLeaderStyle.",STYLE);
     // Every requested attribute must name a variable attribute of this block. Constant attributes
     // cannot take creation values.
     foreach(var change in spec.Attributes){var attribute=definition.Attributes.SingleOrDefault(a=>Id(a.ObjectId)==change.AttributeDefinitionHandle);Need(attribute is not null&&!attribute.Constant,"Creation attributes must identify variable members of this block.",UNSUPPORTED);}

@@ -85,7 +85,7 @@ internal static partial class CadTableContentsMTextOwner364
             if (owned.GetType() != typeof(MText)) continue;
             var text = (MText)owned;
             var field = text.HasFields ? text.GetField() : ObjectId.Null;
-            Need(text.Annotative != default,
+            Need(text.Annotative != AnnotativeStates.True,
                 "Annotative native Table layout MText requires its context owner adapter.",
                 new { table = Id(table.ObjectId), block = Id(block), text = Id(id), Annotative = text.Annotative.ToString() });
             // A Field counts as classified only when no cell binds it, it is live, it is in the

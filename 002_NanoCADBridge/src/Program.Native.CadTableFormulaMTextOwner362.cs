@@ -177,10 +177,9 @@ namespace NanoCADBridge
 
                 var text = (MText)member;
                 var fieldId = text.HasFields ? text.GetField() : ObjectId.Null;
-                // The value zero (AnnotativeStates.True) marks an annotative MText, which is
-                // rejected here.
+                // AnnotativeStates.True marks an annotative MText, which is rejected here.
                 Need(
-                    (uint)text.Annotative != 0,
+                    text.Annotative != AnnotativeStates.True,
                     "Annotative native Table layout MText requires its context owner adapter.",
                     new
                     {
