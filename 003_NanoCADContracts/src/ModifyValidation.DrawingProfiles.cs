@@ -10,7 +10,7 @@ public static partial class ModifyValidation
     private static DrawingProfileEdit ParseDrawingProfileCore(JsonElement item, string path,
         string[] handles, string action)
     {
-        string Id(JsonElement value) => V2StrictId.Parse(value, path);
+        string Id(JsonElement value) => BracedNativeId.Parse(value, path);
         double NativeValue(string field) => NativeNumber(item, field, path);
         // Both remove actions are handled before the variable-action check. The order matters if
         // IsAction also accepts remove_drawing_variable.
@@ -114,7 +114,7 @@ public static partial class ModifyValidation
             var kind = Text(entry, "kind", p, 24);
             string Source(string name)
             {
-                var source = Text(entry, name, p, V2StrictId.Length);
+                var source = Text(entry, name, p, BracedNativeId.Length);
                 if (!selected.Contains(source))
                     throw Invalid(p + "." + name, "Every relation source must be in this edit's handles.",
                         "INVALID_ARGUMENT");
@@ -359,7 +359,7 @@ public static partial class ModifyValidation
     }
 
     /// <summary>Native IDs are braced GUIDs, 38 characters long.</summary>
-    private static class V2StrictId
+    private static class BracedNativeId
     {
         internal const int Length = 38;
 

@@ -35,7 +35,7 @@ public static partial class ModifyValidation
             var position = v.TryGetProperty("position", out var positionValue) ? Point(v, "position", vp) : null;
             // Each property is optional. Bulge has a lower bound of -1e9 and the widths a lower
             // bound of 0, so negative widths are rejected.
-            var edited_ = new LegacyPolylineVertex408(base_, position, bfb(v, "bulge", vp, -1e9), bfb(v, "start_width", vp, 0), bfb(v, "end_width", vp, 0));
+            var edited_ = new LegacyPolylineVertex408(base_, position, OptionalNumber(v, "bulge", vp, -1e9), OptionalNumber(v, "start_width", vp, 0), OptionalNumber(v, "end_width", vp, 0));
             // An entry that only names a vertex would change nothing, so at least one of position,
             // bulge or widths is required.
             if (edited_.Position == null && edited_.Bulge == null && edited_.StartWidth == null && edited_.EndWidth == null) throw Invalid(vp, "Supply at least one requested vertex change.", "INVALID_ARGUMENT");
@@ -290,6 +290,6 @@ public static partial class ModifyValidation
     }
 
     /// <summary>An optional number of at least min: null when the field is absent.</summary>
-    private static double? bfb(JsonElement value, string field, string path, double min) =>
+    private static double? OptionalNumber(JsonElement value, string field, string path, double min) =>
         value.TryGetProperty(field, out var number) ? Number(number, path + "." + field, min) : null;
 }

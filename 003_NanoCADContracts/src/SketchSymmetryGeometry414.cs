@@ -11,10 +11,10 @@ public static class SketchSymmetryGeometry414
         SketchConstraintCurve second, SketchConstraintCurve axis)
     {
         Boolean Line(SketchConstraintCurve value) => value.Kind == "line" &&
-            gxb(value.Start) && gxb(value.End) && DrawingProfileGeometry.Distance(
+            Finite(value.Start) && Finite(value.End) && DrawingProfileGeometry.Distance(
             value.Start, value.End) > 1e-7;
         Boolean Circle(SketchConstraintCurve value) => value.Kind == "circle" &&
-            gxb(value.Center) && Double.IsFinite(value.Radius) && value.Radius > 0;
+            Finite(value.Center) && Double.IsFinite(value.Radius) && value.Radius > 0;
         if (!Line(axis) || (!Line(first) || !Line(second)) &&
             (!Circle(first) || !Circle(second)))
         {
@@ -70,6 +70,6 @@ public static class SketchSymmetryGeometry414
                 "Actual sketch geometry is not symmetric about the requested native Line axis.");
         }
     }
-    internal static Boolean gxb(Point2 value) => value is not null &&
+    internal static Boolean Finite(Point2 value) => value is not null &&
         Double.IsFinite(value.X) && Double.IsFinite(value.Y);
 }
