@@ -43,7 +43,7 @@ public sealed record DrawingProfileEdit(
     public bool RequireVerifiedConstraints { get; init; }
 }
 
-/// <summary>Strict per-variable response after an APPLY mutation. WIRE.md §3.5.1.</summary>
+/// <summary>Strict per-variable response after an APPLY mutation.</summary>
 public sealed record DrawingVariableChange(
     string variable_id,
     string name,

@@ -92,7 +92,7 @@ public static class HatchBoundaryGeometry
     public readonly record struct Piece(string Kind, (double X, double Y) Start, (double X, double Y) End,
         (double X, double Y) Center, double Radius, double Sweep, bool Clockwise);
 
-    /// <summary>Native-clamped parameter range consumed by exact #443 coverage.</summary>
+    /// <summary>Native-clamped parameter range consumed by exact coverage.</summary>
     public sealed record ParameterSpan443(double Start, double End);
 
     private static bool Distance((double X, double Y) a, (double X, double Y) b,

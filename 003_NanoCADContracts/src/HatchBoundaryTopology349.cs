@@ -1,6 +1,6 @@
 namespace NanoCAD.Contracts;
 
-/// <summary>Exact candidate-authoritative type-1 loop validation for #349.</summary>
+/// <summary>Exact candidate-authoritative type-1 loop validation.</summary>
 public static class HatchBoundaryTopology349
 {
     private const double Epsilon = 1e-9;

@@ -31,7 +31,7 @@ public sealed record ModelManufacturingChange
 
     public string feature_id { get; init; }
 
-    /// <summary>Operation parameters copied untouched from the M3.5.7 envelope.</summary>
+    /// <summary>Operation parameters copied untouched from the native feature history.</summary>
     public JsonElement parameters { get; init; }
 
     /// <summary>Reviewer prerequisite, present only for the approved datum-offset intent.</summary>

@@ -42,7 +42,7 @@ public sealed record ModelParameterArguments(
         // Member order here sets the JSON field order, so reordering or renaming a member changes
         // every fingerprint. OperationId is not hashed, so requests differing only in it match.
         var legacy = new { Operation, BridgeId, DocumentId, ExpectedRevision, Units, Handle, VariableId, ExpectedExpression, Value, RequestedExpression, Propagate, ScopeHandles };
-        // The proof set is omitted until supplied, preserving the M3.5.3 digest for old callers.
+        // The proof set is omitted until supplied, preserving the earlier digest for old callers.
         var digest = ObserveDimensionHandles is null
             ? JsonSerializer.SerializeToUtf8Bytes(legacy, Wire.Json)
             : JsonSerializer.SerializeToUtf8Bytes(new { legacy, ObserveDimensionHandles }, Wire.Json);

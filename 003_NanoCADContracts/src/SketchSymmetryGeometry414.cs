@@ -1,6 +1,6 @@
 using System.Text.Json;
 namespace NanoCAD.Contracts;
-/// <summary>Shared 4.14 reflective-symmetry axes.</summary>
+/// <summary>Shared reflective-symmetry axes.</summary>
 public static class SketchSymmetryGeometry414
 {
     /// <summary>
