@@ -1,7 +1,7 @@
 using System.Runtime.CompilerServices;
 using System.Text.Json.Nodes;
 namespace NanoCAD.McpServer;
-/// <summary>Native explode operation and change wire schema (386).</summary>
+/// <summary>Native explode operation and change wire schema.</summary>
 internal static class NativeExplodeSchema386 {
     /// <summary>
     /// Leaf schema for a plain JSON string; used for runtime type, owner handle, layer and warning

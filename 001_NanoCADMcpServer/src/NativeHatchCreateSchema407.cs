@@ -2,7 +2,7 @@ using System;
 using System.Text.Json.Nodes;
 namespace NanoCAD.McpServer;
 
-/// <summary>Native associative Hatch create wire schema (407).</summary>
+/// <summary>Native associative Hatch create wire schema.</summary>
 internal static class NativeHatchCreateSchema407 {
     /// <summary>
     /// Builds the Hatch entity schema; grouped selects multi-loop boundary_groups, otherwise a

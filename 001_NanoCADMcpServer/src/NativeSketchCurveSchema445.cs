@@ -3,7 +3,7 @@ using System.Linq;
 using System.Text.Json.Nodes;
 namespace NanoCAD.McpServer;
 
-/// <summary>Complete spline/ellipse sketch curve schema (445).</summary>
+/// <summary>Complete spline/ellipse sketch curve schema.</summary>
 internal static class NativeSketchCurveSchema445 {
     static JsonObject Numbers()=>new JsonObject{["type"]="array",["items"]=new JsonObject{["type"]="number"}};
     /// <summary>
