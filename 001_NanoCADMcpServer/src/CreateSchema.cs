@@ -540,9 +540,9 @@ namespace NanoCAD.McpServer
       {
         // The center is required only for sphere; box and cylinder can be placed by base_frame
         // instead through AllowStockBase.
-        var fields = new List<(string, JsonObject, bool)> { ("kind", new JsonObject { ["const"] = shape }, true), ("center", nb(), shape == "sphere") };
+        var fields = new List<(string, JsonObject, bool)> { ("kind", new JsonObject { ["const"] = shape }, true), ("center", CenterOrSize(), shape == "sphere") };
         if (shape == "box")
-          fields.Add(("size", nb(true), true));
+          fields.Add(("size", CenterOrSize(true), true));
         else
           fields.Add(("radius", Number(0.001, 1e6), true));
         if (shape == "cylinder")
@@ -552,22 +552,22 @@ namespace NanoCAD.McpServer
           AllowStockBase(schema);
         create.Add(schema);
       }
-      var frustum = Entity("Solid3d", ("kind", new JsonObject { ["const"] = "frustum" }, true), ("center", nb(), false),
+      var frustum = Entity("Solid3d", ("kind", new JsonObject { ["const"] = "frustum" }, true), ("center", CenterOrSize(), false),
         ("base_radius", Number(0.001, 1e6), true),
         ("top_radius", Number(0.001, 1e6), true), ("height", Number(0.001, 1e6), true));
       frustum["description"] = "Creates direct circular stock with the given positive base and top radii and axial height in millimeters.";
       AllowStockBase(frustum);
       create.Add(frustum);
       var torus = Entity("Solid3d", ("kind", new JsonObject { ["const"] = "torus" }, true),
-        ("center", nb(), true),
+        ("center", CenterOrSize(), true),
         ("major_radius", Number(0.001, 1e6), true),
         ("minor_radius", Number(0.001, 1e6), true));
       torus["description"] = "Create one direct native ring torus in Model Space. major_radius is the ring " +
         "radius and minor_radius is the circular tube radius, in millimeters; require 0 < minor_radius < " +
         "major_radius. center is the WCS native center of volume. The native initial orientation is retained without a workplane or extra rotation; use existing native transforms for another pose. No self-intersecting spindle/horn torus or retained feature graph is requested. Inspect the actual body and useful view for the intended radii, placement and orientation.";
       create.Add(torus);
-      var wedge = Entity("Solid3d", ("kind", new JsonObject { ["const"] = "wedge" }, true), ("center", nb(), false),
-        ("size", nb(true), true));
+      var wedge = Entity("Solid3d", ("kind", new JsonObject { ["const"] = "wedge" }, true), ("center", CenterOrSize(), false),
+        ("size", CenterOrSize(true), true));
       wedge["description"] = "Creates a direct wedge of the requested native X/Y/Z dimensions. The stock frame carries its native slope direction into WCS.";
       AllowStockBase(wedge);
       create.Add(wedge);
@@ -582,7 +582,7 @@ namespace NanoCAD.McpServer
         ["type"] = "integer", ["minimum"] = 3, ["maximum"] = int.MaxValue,
         ["description"] = "Polygon side count. At least three; maximum is the actual native Int32 parameter representation, not a model-size ceiling."
       };
-      var pyramid = Entity("Solid3d", ("kind", new JsonObject { ["const"] = "pyramid" }, true), ("center", nb(), false),
+      var pyramid = Entity("Solid3d", ("kind", new JsonObject { ["const"] = "pyramid" }, true), ("center", CenterOrSize(), false),
         ("base_radius", Number(0.001, 1e6), true), ("top_radius", top, true),
         ("height", Number(0.001, 1e6), true), ("sides", sides, true));
       pyramid["description"] = "Creates a regular polygonal pyramid with the specified native polygon radii and axial height. A zero top radius gives a pointed apex.";
@@ -654,6 +654,6 @@ namespace NanoCAD.McpServer
     /// With size true, every axis must be at least 0.001; otherwise the center takes any value
     /// within +/-1e9.
     /// </summary>
-    internal static JsonObject nb(bool size = false) => new() { ["type"] = "array", ["minItems"] = 3, ["maxItems"] = 3, ["items"] = size ? Number(0.001, 1e6) : Number(), ["description"] = size ? "WCS X/Y/Z lengths in millimeters." : "WCS XYZ center of volume in millimeters." };
+    internal static JsonObject CenterOrSize(bool size = false) => new() { ["type"] = "array", ["minItems"] = 3, ["maxItems"] = 3, ["items"] = size ? Number(0.001, 1e6) : Number(), ["description"] = size ? "WCS X/Y/Z lengths in millimeters." : "WCS XYZ center of volume in millimeters." };
   }
 }

@@ -24,11 +24,11 @@ internal static class DimensionFormatSchema
             ["minimum"]=0,
             ["maximum"]=8
         };
-        // Deviations share the signed range from nq() and differ only in their description. The
+        // Deviations share the signed range from BoundedNumber() and differ only in their description. The
         // lower one is stored negated, so 0.1 becomes a DIMTM of -0.1.
         static JsonObject Deviation(string description)
         {
-            JsonObject n=nq();
+            JsonObject n=BoundedNumber();
             n["description"]=description;
             return n;
         }
@@ -41,10 +41,10 @@ internal static class DimensionFormatSchema
         JsonObject format=new() {
             ["type"]="object",["additionalProperties"]=false,["minProperties"]=1,
             ["properties"]=new JsonObject {
-                ["dimension_style"]=S(),["text_height"]=nq(true),["arrow_size"]=new JsonObject{
+                ["dimension_style"]=S(),["text_height"]=BoundedNumber(true),["arrow_size"]=new JsonObject{
                     ["type"]="number",["minimum"]=0,["maximum"]=1e9
                 },
-                ["dimension_scale"]=nq(true),
+                ["dimension_scale"]=BoundedNumber(true),
                 ["linear_precision"]=Precision(),["angular_precision"]=Precision(),
                 ["decimal_separator"]=new JsonObject{["enum"]=new JsonArray(".",",")},
                 ["tolerance_mode"]=new JsonObject{["enum"]=new JsonArray("none","deviation","limits")},
@@ -88,7 +88,7 @@ internal static class DimensionFormatSchema
     /// (exclusiveMinimum 0); otherwise any signed value in [-1e9, 1e9] is allowed, as deviations
     /// need.
     /// </summary>
-    internal static JsonObject nq(bool positive=false)
+    internal static JsonObject BoundedNumber(bool positive=false)
     {
         if(positive) return new(){["type"]="number",["exclusiveMinimum"]=0,["maximum"]=1e9};
         return new(){["type"]="number",["minimum"]=-1e9,["maximum"]=1e9};

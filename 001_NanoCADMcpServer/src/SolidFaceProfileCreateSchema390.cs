@@ -21,7 +21,7 @@ internal static class SolidFaceProfileCreateSchema390
                     ["description"] = "Canonical positive Int64 native face ID from this source's current inspect_solid_topology snapshot." }});
             // type and kind are string constants, so each yielded schema accepts exactly one
             // operation kind.
-            var p = new JsonObject { ["type"] = rn("Solid3d"), ["kind"] = rn(kind),
+            var p = new JsonObject { ["type"] = ConstString("Solid3d"), ["kind"] = ConstString(kind),
                 ["layer"] = new JsonObject { ["type"] = "string" }, ["profile_face"] = face };
             if (kind == "extrusion")
             {
@@ -64,7 +64,7 @@ internal static class SolidFaceProfileCreateSchema390
     }
 
     /// <summary>
-    /// rn produces a string schema fixed to one value.
+    /// ConstString produces a string schema fixed to one value.
     /// </summary>
-    internal static JsonObject rn(string value) => new() { ["type"] = "string", ["const"] = value };
+    internal static JsonObject ConstString(string value) => new() { ["type"] = "string", ["const"] = value };
 }
