@@ -149,18 +149,18 @@ internal static class ModelDatumPlaneRevisionSchema354
         operation["oneOf"] = new JsonArray(
             new JsonObject
             {
-                ["required"] = new JsonArray((JsonNode)"expected_direct_consumer_ids"),
+                ["required"] = new JsonArray("expected_direct_consumer_ids"),
                 ["not"] = new JsonObject
                 {
-                    ["required"] = new JsonArray((JsonNode)"expected_mirror_ids")
+                    ["required"] = new JsonArray("expected_mirror_ids")
                 }
             },
             new JsonObject
             {
-                ["required"] = new JsonArray((JsonNode)"expected_mirror_ids"),
+                ["required"] = new JsonArray("expected_mirror_ids"),
                 ["not"] = new JsonObject
                 {
-                    ["required"] = new JsonArray((JsonNode)"expected_direct_consumer_ids")
+                    ["required"] = new JsonArray("expected_direct_consumer_ids")
                 }
             });
         operation["description"] =

@@ -72,7 +72,7 @@ internal static class ModelFeatureSchema
             ["distance"] = Number(.001, 1e6),
             ["direction"] = new JsonObject
             {
-                ["enum"] = new JsonArray((JsonNode)"positive", "negative")
+                ["enum"] = new JsonArray("positive", "negative")
             },
             ["name"] = new JsonObject { ["type"] = "string", ["minLength"] = 1, ["maxLength"] = 64 },
             ["editable_profile"] = new JsonObject
@@ -114,7 +114,7 @@ internal static class ModelFeatureSchema
             },
             ["part_operation"] = new JsonObject
             {
-                ["enum"] = new JsonArray((JsonNode)"join", "cut")
+                ["enum"] = new JsonArray("join", "cut")
             },
             ["definition"] = definition
         };

@@ -19,7 +19,7 @@ internal static class ModelFeatureSuppressionSchema
     internal static JsonObject Operation() => new()
     {
         ["type"] = "object", ["additionalProperties"] = false,
-        ["required"] = new JsonArray((JsonNode)"operation", "handles", "expected_last_item_id", "feature_id", "expected_suppressed", "suppressed"),
+        ["required"] = new JsonArray("operation", "handles", "expected_last_item_id", "feature_id", "expected_suppressed", "suppressed"),
         ["properties"] = new JsonObject
         {
             ["operation"] = new JsonObject { ["const"] = "set_model_feature_suppressed" },

@@ -24,7 +24,7 @@ namespace NanoCAD.McpServer
         internal static IEnumerable<JsonObject> Operations()
         {
             var supportProperties=new JsonObject(){["operation"]=new JsonObject{["type"]="string",["const"]="set_model_sketch_support"},["handles"]=BasicModelingSchema.List(BasicModelingSchema.Handle()),["expected_last_item_id"]=Id(),["feature_id"]=Id()};
-            supportProperties["definition"]=Object(new JsonObject{["reference_plane"]=new JsonObject{["type"]="string",["enum"]=new JsonArray((JsonNode)"XY",(JsonNode)"YZ",(JsonNode)"ZX")},["offset"]=Number(-1_000_000,1_000_000)});
+            supportProperties["definition"]=Object(new JsonObject{["reference_plane"]=new JsonObject{["type"]="string",["enum"]=new JsonArray("XY","YZ","ZX")},["offset"]=Number(-1_000_000,1_000_000)});
             var support=Object(supportProperties);
             // These are added after Object() has computed "required", so update_support_id stays
             // optional and handles is capped at one entry.
@@ -43,15 +43,15 @@ namespace NanoCAD.McpServer
             // The recovery variant requires recover_lost_support=true together with
             // expected_support_id, as the required list below confirms.
             var recovery=(JsonObject)retained.DeepClone();recovery["properties"]["definition"]["properties"]["recover_lost_support"]=new JsonObject{["const"]=true};recovery["properties"]["definition"]["properties"]["expected_support_id"]=Id();
-            recovery["properties"]["definition"]["properties"]["frame_reference_policy"]=new JsonObject{["type"]="string",["enum"]=new JsonArray((JsonNode)"preserve",(JsonNode)"use_target_datum"),["default"]="preserve",["description"]="preserve retains the observed native point/axis/second-axis frame references. use_target_datum explicitly retires only those sketch-frame references and uses the chosen WorkPlane's actual native frame; it does not remove internal sketch controls or authorize dropping other dependencies."};
+            recovery["properties"]["definition"]["properties"]["frame_reference_policy"]=new JsonObject{["type"]="string",["enum"]=new JsonArray("preserve","use_target_datum"),["default"]="preserve",["description"]="preserve retains the observed native point/axis/second-axis frame references. use_target_datum explicitly retires only those sketch-frame references and uses the chosen WorkPlane's actual native frame; it does not remove internal sketch controls or authorize dropping other dependencies."};
             // Rebuilt by hand because fields added after Object() are missing from the cloned
             // list. frame_reference_policy is left out so that it stays optional and defaults to
             // preserve.
-            recovery["properties"]["definition"]["required"]=new JsonArray((JsonNode)"kind",(JsonNode)"plane_id",(JsonNode)"expected_datum_token",(JsonNode)"recover_lost_support",(JsonNode)"expected_support_id");
+            recovery["properties"]["definition"]["required"]=new JsonArray("kind","plane_id","expected_datum_token","recover_lost_support","expected_support_id");
             recovery["description"]="Explicit native recovery of an existing sketch whose retained planar support cannot be evaluated. Select the actual sketch, its observed failed expected_support_id, and an exact healthy upstream WorkPlane/token. Optional frame_reference_policy defaults to preserve, retaining observed native frame references. use_target_datum explicitly replaces that placement condition with the chosen datum's actual native frame and retires only the observed old point/axis/second-axis frame references. Neither policy removes internal sketch controls or waives other dependencies. recover_lost_support=true does not ignore unrelated model errors or authorize coordinate reconstruction. Recovery preserves readable native local sketch elements, controls, profile selections and dependent feature identities through native reassignment/rebuild. An unreadable old world frame is unknown; unchanged former WCS placement is not claimed. Read recovery_preparation.frame_references when present, inspect returned observations and the rebuilt part through MCP before accepting the result. Available only where native local geometry and relations can be read; no automatic face guessing, general healing or guaranteed Undo.";
             yield return recovery;
             var frameProperties=new JsonObject{["operation"]=new JsonObject{["type"]="string",["const"]="set_model_sketch_frame"},["handles"]=BasicModelingSchema.List(BasicModelingSchema.Handle()),["expected_last_item_id"]=Id(),["feature_id"]=Id()};
-            frameProperties["definition"]=Object(new JsonObject{["edge_token"]=Token(),["origin_edge_id"]=Id(),["axis_edge_id"]=Id(),["origin_point"]=new JsonObject{["type"]="string",["enum"]=new JsonArray((JsonNode)"start",(JsonNode)"end",(JsonNode)"midpoint")},["axis_is_x"]=Flag(),["reverse_axis"]=Flag()});
+            frameProperties["definition"]=Object(new JsonObject{["edge_token"]=Token(),["origin_edge_id"]=Id(),["axis_edge_id"]=Id(),["origin_point"]=new JsonObject{["type"]="string",["enum"]=new JsonArray("start","end","midpoint")},["axis_is_x"]=Flag(),["reverse_axis"]=Flag()});
             var frame=Object(frameProperties);
             frame["properties"]["handles"]["maxItems"]=1;
             frame["description"]="Native associative sketch frame. feature_id selects a PlanarSketch. Choose current straight native model edges from this same part: origin_point on origin_edge_id defines an associative WorkPoint, axis_edge_id defines a WorkAxis. Native preflight rejects downstream/cyclic references or an axis normal to the sketch plane. Sketch consumes the point and axis; its support plane remains unchanged. Can move/rotate the sketch and dependent features: choose engineering datums before applying, then inspect the group. Not a geometric constraint between sketch elements. ROLLBACK_NOT_GUARANTEED.";
@@ -59,13 +59,13 @@ namespace NanoCAD.McpServer
             var extentProperties=new JsonObject{["operation"]=new JsonObject{["type"]="string",["const"]="set_model_extrusion_extent"},["handles"]=BasicModelingSchema.List(BasicModelingSchema.Handle()),["expected_last_item_id"]=Id(),["feature_id"]=Id()};
             // The taper limit is a little below π/2 in magnitude, which keeps exactly
             // perpendicular taper out of range.
-            var extentDefinition=new JsonObject{["extent"]=new JsonObject{["type"]="string",["enum"]=new JsonArray((JsonNode)"distance",(JsonNode)"through_all",(JsonNode)"to_face")},["direction"]=new JsonObject{["type"]="string",["enum"]=new JsonArray((JsonNode)"positive",(JsonNode)"negative")},["distance"]=Number(0.001,1_000_000),["taper_angle"]=Number(-1.5707953267948966,1.5707953267948966),["target_body_handle"]=BasicModelingSchema.Handle(),["face_token"]=Token(),["face_id"]=Id()};
+            var extentDefinition=new JsonObject{["extent"]=new JsonObject{["type"]="string",["enum"]=new JsonArray("distance","through_all","to_face")},["direction"]=new JsonObject{["type"]="string",["enum"]=new JsonArray("positive","negative")},["distance"]=Number(0.001,1_000_000),["taper_angle"]=Number(-1.5707953267948966,1.5707953267948966),["target_body_handle"]=BasicModelingSchema.Handle(),["face_token"]=Token(),["face_id"]=Id()};
             extentProperties["definition"]=Object(extentDefinition);
             var extent=Object(extentProperties);
             extent["properties"]["handles"]["maxItems"]=1;
             // Replaces the full list from Object() so target_body_handle, face_token and face_id
             // stay optional. The description makes them mandatory only for to_face.
-            extent["properties"]["definition"]["required"]=new JsonArray((JsonNode)"extent",(JsonNode)"direction",(JsonNode)"distance",(JsonNode)"taper_angle");
+            extent["properties"]["definition"]["required"]=new JsonArray("extent","direction","distance","taper_angle");
             // Optional and false by default. A formula-driven value changes only when this is
             // explicitly true.
             extent["properties"]["definition"]["properties"]["replace_driver_formulas"]=new JsonObject{["type"]="boolean",["default"]=false};
@@ -83,20 +83,20 @@ namespace NanoCAD.McpServer
                         // A second argument of 2 presumably sets the minimum profile count that a
                         // loft needs.
                         definitionProperties["profile_ids"]=BasicModelingSchema.List(Id(),2);
-                        definitionProperties["part_operation"]=new JsonObject{["type"]="string",["enum"]=new JsonArray((JsonNode)"join",(JsonNode)"cut")};
+                        definitionProperties["part_operation"]=new JsonObject{["type"]="string",["enum"]=new JsonArray("join","cut")};
                     }
                     else if(kind=="sweep")
                     {
                         definitionProperties["profile_id"]=Id();definitionProperties["path_handles"]=BasicModelingSchema.List(BasicModelingSchema.Handle());
-                        definitionProperties["orientation"]=new JsonObject{["type"]="string",["enum"]=new JsonArray((JsonNode)"normal_to_path",(JsonNode)"parallel_to_profile")};
+                        definitionProperties["orientation"]=new JsonObject{["type"]="string",["enum"]=new JsonArray("normal_to_path","parallel_to_profile")};
                         definitionProperties["taper_angle"]=Number(-1.5707953267948966,1.5707953267948966);
-                        definitionProperties["part_operation"]=new JsonObject{["type"]="string",["enum"]=new JsonArray((JsonNode)"join",(JsonNode)"cut")};
+                        definitionProperties["part_operation"]=new JsonObject{["type"]="string",["enum"]=new JsonArray("join","cut")};
                     }
                     else if(kind=="hole")
                     {
                         // sector is limited to 0..3. Offsets are signed, and diameter must be at
                         // least 0.001.
-                        definitionProperties["diameter"]=Number(0.001,1_000_000);definitionProperties["through"]=Flag();definitionProperties["depth"]=Number(0,1_000_000);definitionProperties["seat"]=new JsonObject{["type"]="string",["enum"]=new JsonArray((JsonNode)"none",(JsonNode)"counterbore",(JsonNode)"countersink")};definitionProperties["seat_diameter"]=Number(0,1_000_000);definitionProperties["seat_depth"]=Number(0,1_000_000);definitionProperties["seat_angle_degrees"]=Number(0.001,179.999);definitionProperties["flat_bottom"]=Flag();definitionProperties["bottom_angle_degrees"]=new JsonObject{["anyOf"]=new JsonArray((JsonNode)Number(0.001,180),(JsonNode)new JsonObject{["type"]="null"}),["description"]="Only a blind conical hole uses the bottom angle. Inactive readback may be null or a legacy numeric angle."};definitionProperties["offset1"]=Number(-1_000_000,1_000_000);definitionProperties["offset2"]=Number(-1_000_000,1_000_000);definitionProperties["sector"]=new JsonObject{["type"]="integer",["minimum"]=0,["maximum"]=3};
+                        definitionProperties["diameter"]=Number(0.001,1_000_000);definitionProperties["through"]=Flag();definitionProperties["depth"]=Number(0,1_000_000);definitionProperties["seat"]=new JsonObject{["type"]="string",["enum"]=new JsonArray("none","counterbore","countersink")};definitionProperties["seat_diameter"]=Number(0,1_000_000);definitionProperties["seat_depth"]=Number(0,1_000_000);definitionProperties["seat_angle_degrees"]=Number(0.001,179.999);definitionProperties["flat_bottom"]=Flag();definitionProperties["bottom_angle_degrees"]=new JsonObject{["anyOf"]=new JsonArray((JsonNode)Number(0.001,180),(JsonNode)new JsonObject{["type"]="null"}),["description"]="Only a blind conical hole uses the bottom angle. Inactive readback may be null or a legacy numeric angle."};definitionProperties["offset1"]=Number(-1_000_000,1_000_000);definitionProperties["offset2"]=Number(-1_000_000,1_000_000);definitionProperties["sector"]=new JsonObject{["type"]="integer",["minimum"]=0,["maximum"]=3};
                         if(add)
                         {
                             definitionProperties["face_token"]=Token();definitionProperties["face_id"]=Id();
@@ -133,7 +133,7 @@ namespace NanoCAD.McpServer
                     }
                     else
                     {
-                        definitionProperties["plane_id"]=Id();definitionProperties["reference_plane"]=new JsonObject{["type"]="string",["enum"]=new JsonArray((JsonNode)"XY",(JsonNode)"YZ",(JsonNode)"ZX")};
+                        definitionProperties["plane_id"]=Id();definitionProperties["reference_plane"]=new JsonObject{["type"]="string",["enum"]=new JsonArray("XY","YZ","ZX")};
                     }
                     if(add)
                     {
@@ -152,7 +152,7 @@ namespace NanoCAD.McpServer
                         // seat_diameter and seat_angle_degrees. A blind, non-flat hole must give
                         // bottom_angle_degrees within 0.001..179.999. That is tighter than the
                         // base anyOf, which also allows null and values up to 180.
-                        definition["allOf"]=new JsonArray(RequireHoleSeatFields("counterbore","seat_diameter","seat_depth"),RequireHoleSeatFields("countersink","seat_diameter","seat_angle_degrees"),new JsonObject{["if"]=new JsonObject{["properties"]=new JsonObject{["flat_bottom"]=new JsonObject{["const"]=false},["through"]=new JsonObject{["const"]=false}}},["then"]=new JsonObject{["required"]=new JsonArray((JsonNode)"bottom_angle_degrees"),["properties"]=new JsonObject{["bottom_angle_degrees"]=Number(0.001,179.999)}}});
+                        definition["allOf"]=new JsonArray(RequireHoleSeatFields("counterbore","seat_diameter","seat_depth"),RequireHoleSeatFields("countersink","seat_diameter","seat_angle_degrees"),new JsonObject{["if"]=new JsonObject{["properties"]=new JsonObject{["flat_bottom"]=new JsonObject{["const"]=false},["through"]=new JsonObject{["const"]=false}}},["then"]=new JsonObject{["required"]=new JsonArray("bottom_angle_degrees"),["properties"]=new JsonObject{["bottom_angle_degrees"]=Number(0.001,179.999)}}});
                     }
                     if(kind=="thread")
                     {
@@ -160,7 +160,7 @@ namespace NanoCAD.McpServer
                         // full_length is false. The allOf then requires it and raises its minimum
                         // from 0 to 0.001.
                         definition["required"]=new JsonArray(definitionProperties.Where(pair=>pair.Key!="length").Select(pair=>JsonValue.Create(pair.Key)).ToArray());
-                        definition["allOf"]=new JsonArray(new JsonObject{["if"]=new JsonObject{["properties"]=new JsonObject{["full_length"]=new JsonObject{["const"]=false}}},["then"]=new JsonObject{["required"]=new JsonArray((JsonNode)"length"),["properties"]=new JsonObject{["length"]=Number(0.001,1_000_000)}}});
+                        definition["allOf"]=new JsonArray(new JsonObject{["if"]=new JsonObject{["properties"]=new JsonObject{["full_length"]=new JsonObject{["const"]=false}}},["then"]=new JsonObject{["required"]=new JsonArray("length"),["properties"]=new JsonObject{["length"]=Number(0.001,1_000_000)}}});
                     }
                     if(kind=="circular_pattern")
                     {
@@ -173,14 +173,14 @@ namespace NanoCAD.McpServer
                             // Exactly one axis form is accepted on creation: the axis selector
                             // alone, or the edge_token and axis_edge_id pair alone. The not
                             // clauses stop either form being combined with the other.
-                            definition["oneOf"]=new JsonArray(new JsonObject{["required"]=new JsonArray((JsonNode)"axis"),["not"]=new JsonObject{["anyOf"]=new JsonArray(new JsonObject{["required"]=new JsonArray((JsonNode)"axis_edge_id")},new JsonObject{["required"]=new JsonArray((JsonNode)"edge_token")})}},new JsonObject{["required"]=new JsonArray((JsonNode)"axis_edge_id",(JsonNode)"edge_token"),["not"]=new JsonObject{["required"]=new JsonArray((JsonNode)"axis")}});
+                            definition["oneOf"]=new JsonArray(new JsonObject{["required"]=new JsonArray("axis"),["not"]=new JsonObject{["anyOf"]=new JsonArray(new JsonObject{["required"]=new JsonArray("axis_edge_id")},new JsonObject{["required"]=new JsonArray("edge_token")})}},new JsonObject{["required"]=new JsonArray("axis_edge_id","edge_token"),["not"]=new JsonObject{["required"]=new JsonArray("axis")}});
                         }
                         else
                         {
                             // On update, axis and expected_axis_id must appear together, as a
                             // precondition on the current axis. A new source_feature_ids needs
                             // expected_source_feature_ids, but the reverse is not required.
-                            definition["allOf"]=new JsonArray(new JsonObject{["if"]=new JsonObject{["required"]=new JsonArray((JsonNode)"axis")},["then"]=new JsonObject{["required"]=new JsonArray((JsonNode)"expected_axis_id")}},new JsonObject{["if"]=new JsonObject{["required"]=new JsonArray((JsonNode)"expected_axis_id")},["then"]=new JsonObject{["required"]=new JsonArray((JsonNode)"axis")}},new JsonObject{["if"]=new JsonObject{["required"]=new JsonArray((JsonNode)"source_feature_ids")},["then"]=new JsonObject{["required"]=new JsonArray((JsonNode)"expected_source_feature_ids")}});
+                            definition["allOf"]=new JsonArray(new JsonObject{["if"]=new JsonObject{["required"]=new JsonArray("axis")},["then"]=new JsonObject{["required"]=new JsonArray("expected_axis_id")}},new JsonObject{["if"]=new JsonObject{["required"]=new JsonArray("expected_axis_id")},["then"]=new JsonObject{["required"]=new JsonArray("axis")}},new JsonObject{["if"]=new JsonObject{["required"]=new JsonArray("source_feature_ids")},["then"]=new JsonObject{["required"]=new JsonArray("expected_source_feature_ids")}});
                         }
                     }
                     if(kind=="mirror")
@@ -188,7 +188,7 @@ namespace NanoCAD.McpServer
                         // Updates require nothing, so a set_model_mirror may change only the
                         // plane. oneOf still forces exactly one of plane_id or reference_plane.
                         definition["required"]=new JsonArray(add ? new JsonNode[]{JsonValue.Create("source_feature_ids")} : Array.Empty<JsonNode>());
-                        definition["oneOf"]=new JsonArray(new JsonObject{["required"]=new JsonArray((JsonNode)"plane_id")},new JsonObject{["required"]=new JsonArray((JsonNode)"reference_plane")});
+                        definition["oneOf"]=new JsonArray(new JsonObject{["required"]=new JsonArray("plane_id")},new JsonObject{["required"]=new JsonArray("reference_plane")});
                     }
                     // Handles here use a 1–16 hex-digit string pattern instead of
                     // BasicModelingSchema.Handle(), and exactly one is required.

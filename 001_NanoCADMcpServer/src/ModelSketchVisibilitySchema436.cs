@@ -47,13 +47,13 @@ public static class ModelSketchVisibilitySchema436
         },"operation","handles","sketch_id","expected_visibility_token");
         // At least one visibility flag must be present; a request carrying only the selectors and
         // token fails validation.
-        schema["anyOf"]=new JsonArray(new JsonObject{["required"]=new JsonArray((JsonNode)"sketch_visible")},new JsonObject{["required"]=new JsonArray((JsonNode)"dimensions_visible")});
+        schema["anyOf"]=new JsonArray(new JsonObject{["required"]=new JsonArray("sketch_visible")},new JsonObject{["required"]=new JsonArray("dimensions_visible")});
         // constraint_ids is only accepted alongside dimensions_visible, so a sketch-only request
         // cannot carry a selector that would be ignored.
-        schema["dependentRequired"]=new JsonObject{["constraint_ids"]=new JsonArray((JsonNode)"dimensions_visible")};
+        schema["dependentRequired"]=new JsonObject{["constraint_ids"]=new JsonArray("dimensions_visible")};
         // Rejects showing dimensions together with an explicit sketch_visible=false. Either flag
         // alone, or any other pair, still passes.
-        schema["not"]=new JsonObject{["required"]=new JsonArray((JsonNode)"sketch_visible",(JsonNode)"dimensions_visible"),["properties"]=new JsonObject{["sketch_visible"]=new JsonObject{["const"]=false},["dimensions_visible"]=new JsonObject{["const"]=true}}};
+        schema["not"]=new JsonObject{["required"]=new JsonArray("sketch_visible","dimensions_visible"),["properties"]=new JsonObject{["sketch_visible"]=new JsonObject{["const"]=false},["dimensions_visible"]=new JsonObject{["const"]=true}}};
         schema["description"]="Set existing native sketch and dimensional-control presentation through the selected Model Space part. Read inspect_sketch_constraints presentation.visibility_token first. Select dimensional controls by their actual constraint_ids; omit constraint_ids to select all current dimensional controls. Set at least one visibility flag; boolean writes set native visibility to 0 or 1 and read back the actual value. Showing dimensions may enable the selected sketch as its native parent prerequisite; the receipt discloses that change. Showing dimensions together with explicit sketch_visible=false is invalid. A control with no native annotation (null dimension_id/DimId) is reported unavailable; its retained driving constraint and parameter are not missing, and the result must not imply every requested annotation was shown. A dimensions-only request with no available selected annotations fails before writing; available annotations can otherwise change with explicit unavailable IDs in the receipt. Does not enter or exit sketch edit mode, create dimensions or change geometry, parameters or dependencies. Native visibility is a presentation property, not a guarantee of screen rendering. Sole operation.";
         return schema;
     }

@@ -15,7 +15,7 @@ internal static class ModelVariablesSchema
         schema["properties"]!["variable_id"]!["description"]="Trace a driver through native dependent variables and the selected part's history. Read parameter_impact.fixed_hole_supports for stored Fixed-hole target faces, verified same-part creators, evaluated positions and coverage. An unknown or absent path leaves physical motion unresolved.";
         // feature_id and variable_id may each be given alone, but a request that supplies both is
         // rejected.
-        schema["not"]=new JsonObject{["required"]=new JsonArray((JsonNode)"feature_id",(JsonNode)"variable_id")};
+        schema["not"]=new JsonObject{["required"]=new JsonArray("feature_id","variable_id")};
         return JsonSerializer.SerializeToElement(schema);
     }
     /// <summary>

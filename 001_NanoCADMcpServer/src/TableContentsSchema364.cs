@@ -53,13 +53,13 @@ internal static class TableContentsSchema364
   var set=Action("set_format",("data_format",Text()),("rotation",Number()),("scale",scale),("text_height",height),("text_style_handle",handle),("color_aci",new(){["type"]="integer",["minimum"]=0,["maximum"]=256}),("color_rgb",new(){["type"]="array",["minItems"]=3,["maxItems"]=3,["items"]=new JsonObject{["type"]="integer",["minimum"]=0,["maximum"]=255}}));
   // Action marks every field required, so this list is narrowed to the addressing keys; otherwise
   // a set_format call would need every format property at once.
-  set["required"]=new JsonArray((JsonNode)"action",(JsonNode)"row",(JsonNode)"column",(JsonNode)"content_index");
+  set["required"]=new JsonArray("action","row","column","content_index");
   // With the narrowed required list, this anyOf makes at least one format property mandatory, so
   // an action that only names a slot is rejected.
   set["anyOf"]=new JsonArray(new[]{"data_format","rotation","scale","text_height","text_style_handle","color_aci","color_rgb"}.Select(name=>(JsonNode)new JsonObject{["required"]=new JsonArray((JsonNode)name)}).ToArray());
   // Rejects any object that carries both color_aci and color_rgb, so a content color is given by
   // exactly one of the two methods.
-  set["not"]=new JsonObject{["required"]=new JsonArray((JsonNode)"color_aci",(JsonNode)"color_rgb")};
+  set["not"]=new JsonObject{["required"]=new JsonArray("color_aci","color_rgb")};
   var styleProperties=Object(("alignment",Enum(TableEditingValidation.Alignments)),("background",RoleBackground()),("grids",RoleGrids()));
   // Object makes every property required; dropping that list and requiring one property lets a
   // caller change alignment, background or grids alone, while an empty properties object still
@@ -74,7 +74,7 @@ internal static class TableContentsSchema364
  overrides["description"]="Optional complete initial values keyed by actual nonconstant ATTDEF handles. Omit to explicitly use their current ordinary single-line definition defaults; [] is complete only for a definition without nonconstant attributes. Constants remain untouched.";
  var insert=Action("insert_block",("block_handle",handle.DeepClone().AsObject()),("auto_fit",Bool()),("attributes",overrides));
  // Narrowed so attributes can be omitted, while block_handle and auto_fit stay mandatory.
- insert["required"]=new JsonArray((JsonNode)"action",(JsonNode)"row",(JsonNode)"column",(JsonNode)"content_index",(JsonNode)"block_handle",(JsonNode)"auto_fit");
+ insert["required"]=new JsonArray("action","row","column","content_index","block_handle","auto_fit");
  insert["description"]="Insert a native block slot at current index0..count. Select an existing ordinary named static local BlockTableRecord from get_structure section=blocks; no definition is created or edited. auto_fit passes the native assignment autoFit boolean; current scale and automatic scaling are read back rather than calculated. Source geometry, ATTDEF/member metadata and all other slots remain retained.";
  var setAttribute=Action("set_block_attribute",("attribute_definition_handle",handle.DeepClone().AsObject()),("value",text.DeepClone().AsObject()));
  setAttribute["description"]="Edit one literal nonconstant single-line attribute value of the actual current block slot. Read block_attributes and block_editing first; use its actual attribute_definition_handle. No shared ATTDEF, source definition or other occurrence is rewritten.";

@@ -47,7 +47,7 @@ internal static class TableGridLayoutSchema341
                 ["line_style"] = new JsonObject
                 {
                     ["type"] = "string",
-                    ["enum"] = new JsonArray((JsonNode)"Single",(JsonNode)"Double")
+                    ["enum"] = new JsonArray("Single","Double")
                 },
                 ["double_spacing"] = new JsonObject
                 {
@@ -61,8 +61,8 @@ internal static class TableGridLayoutSchema341
             // At least one of line_style or double_spacing must be present, so a grid entry naming
             // only a line is rejected as a no-op.
             _ = result["anyOf"] = new JsonArray(new JsonObject{
-                ["required"] = new JsonArray((JsonNode)"line_style") },
-                new JsonObject{ ["required"] = new JsonArray((JsonNode)"double_spacing") });
+                ["required"] = new JsonArray("line_style") },
+                new JsonObject{ ["required"] = new JsonArray("double_spacing") });
             return result;
         }
 

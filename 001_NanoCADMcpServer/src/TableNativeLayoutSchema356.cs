@@ -21,11 +21,11 @@ internal static class TableNativeLayoutSchema356
         ["type"] = "object",
         ["additionalProperties"] = false,
         ["required"] = new JsonArray(
-            (JsonNode)"scope",
-            (JsonNode)"operations",
-            (JsonNode)"native_size_reflow",
-            (JsonNode)"size_observation",
-            (JsonNode)"explicit_resize"),
+            "scope",
+            "operations",
+            "native_size_reflow",
+            "size_observation",
+            "explicit_resize"),
         ["properties"] = new JsonObject
         {
             ["scope"] = Text(),
