@@ -4,7 +4,7 @@ namespace NanoCAD.McpServer;
 
 internal static partial class OutputSchemas
 {
-    private static JsonObject CameraRendererData370() => Object(
+    private static JsonObject CameraRendererData() => Object(
         ("view_document_id", Text()),
         ("view_window_handle", Text()),
         ("eye_mm", Point(3)),

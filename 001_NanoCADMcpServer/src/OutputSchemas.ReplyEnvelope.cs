@@ -305,7 +305,7 @@ internal static partial class OutputSchemas
             "set_model_parameter" => ModelParameterData(),
             "modify_structure" => StructureData(createdEntity),
             "modify_entities" => ModifiedData(),
-            "create_entities" => CreateData409(),
+            "create_entities" => CreateData(),
             "get_status" => Object(
                 ("nanocad_version", Text()), ("schema_version", Text()), ("has_instance", Bool()),
                 ("instances", Array(Object(
@@ -318,8 +318,8 @@ internal static partial class OutputSchemas
                 ("replayed", Bool()), ("before", CameraViewData()), ("after", CameraViewData()),
                 ("restore_token", Text()), ("scope", Text()),
                 ("saved", new JsonObject { ["const"] = false }),
-                ("renderer_before", Nullable(CameraRendererData370())),
-                ("renderer_after", Nullable(CameraRendererData370())),
+                ("renderer_before", Nullable(CameraRendererData())),
+                ("renderer_after", Nullable(CameraRendererData())),
                 ("renderer_scope", Text())),
             "query_objects" or "get_selection" => Object(
                 ("items", Array(Ref("summary"))), ("total_count", Nullable(Integer())), ("returned_count", Integer()),

@@ -12,7 +12,7 @@ namespace NanoCAD.McpServer;
 /// </summary>
 static partial class OutputSchemas
 {
-    private static JsonObject CreateData409()
+    private static JsonObject CreateData()
     {
         var schema = Object(
             ("operation_id", Text()),
@@ -154,7 +154,7 @@ static partial class OutputSchemas
         );
         baseDocument["properties"]!["view"] = Nullable(CameraViewData());
         baseDocument["properties"]!["view_unavailable_reason"] = Nullable(Text());
-        baseDocument["properties"]!["render_camera"] = Nullable(CameraRendererData370());
+        baseDocument["properties"]!["render_camera"] = Nullable(CameraRendererData());
         return baseDocument;
     }
 
