@@ -2,7 +2,7 @@ using System.Text.Json.Nodes;
 
 namespace NanoCAD.McpServer;
 
-/// <summary>Exact strict JSON Schema for the compact v351 Section route and read.</summary>
+/// <summary>Exact strict JSON Schema for the compact Section route and read.</summary>
 internal static class SectionCutSchema351
 {
     /// <summary>
