@@ -1,5 +1,0 @@
-namespace NanoCADBridge;
-
-internal static partial class CadModifier
-{
-}
