@@ -14,47 +14,47 @@ internal static partial class DrawingProfileWriter
         /// Each property is init-only, so a Consumer is fixed once built and can only be changed by
         /// copying it with a with-expression.
         /// </summary>
-        private McObjectId[] aayv = Projections;
-        private string[] aayw = Sources;
-        private double aayx = Height;
-        private ProcessedBody aayy = Processed;
-        private RevolvedBody aayz = Revolved;
-        private RetainedSweepBody aaza = RetainedSweeps;
+        private McObjectId[] projections = Projections;
+        private string[] sources = Sources;
+        private double height = Height;
+        private ProcessedBody processed = Processed;
+        private RevolvedBody revolved = Revolved;
+        private RetainedSweepBody retainedSweeps = RetainedSweeps;
 
         public McObjectId[] Projections
         {
-            get => aayv;
-            init => aayv = value;
+            get => projections;
+            init => projections = value;
         }
 
         public string[] Sources
         {
-            get => aayw;
-            init => aayw = value;
+            get => sources;
+            init => sources = value;
         }
 
         public double Height
         {
-            get => aayx;
-            init => aayx = value;
+            get => height;
+            init => height = value;
         }
 
         public ProcessedBody Processed
         {
-            get => aayy;
-            init => aayy = value;
+            get => processed;
+            init => processed = value;
         }
 
         public RevolvedBody Revolved
         {
-            get => aayz;
-            init => aayz = value;
+            get => revolved;
+            init => revolved = value;
         }
 
         public RetainedSweepBody RetainedSweeps
         {
-            get => aaza;
-            init => aaza = value;
+            get => retainedSweeps;
+            init => retainedSweeps = value;
         }
 
         // A consumer read through the processed (manufacturing) route keeps that route after rebuild.

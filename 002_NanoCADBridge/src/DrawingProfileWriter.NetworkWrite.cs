@@ -52,7 +52,7 @@ static partial class DrawingProfileWriter {
             return ConstraintInfo.MakePolylineSegmentId(s.Native, segment.Value);
         }
         // Point subentity of the operand: the start, end or center of the curve or of its segment.
-        Multicad.McObjectId psid(Source s, string? point, int? segment) => ConstraintInfo.MakeCurvePointId(Operand(s, segment), point switch {
+        Multicad.McObjectId PointId(Source s, string? point, int? segment) => ConstraintInfo.MakeCurvePointId(Operand(s, segment), point switch {
             "start" => SubentSubType.SubentTypeCurveStartPt, "end" => SubentSubType.SubentTypeCurveEndPt, "center" => SubentSubType.SubentTypeCurveCenterPt,
             _ => throw new DomainException("INVALID_ARGUMENT", "Unsupported drawing relation point.", false) });
         // For smooth, the spec is reordered from the kinds of both operands before the operands
@@ -80,15 +80,15 @@ static partial class DrawingProfileWriter {
             // For a split Polyline row, fix only the isolated native segment instead of the complete parent curve.
             "fix" => manager.AddGeomFix(first),
             "symmetric" => manager.AddGeomSymmetric(first, second, Operand(sources[spec.Third!], spec.ThirdSegmentIndex)),
-            "fix_point" => manager.AddGeomFix(first, psid(a, spec.FirstPoint, spec.FirstSegmentIndex)),
-            "coincident" => manager.AddGeomCoincident(first, second, psid(a, spec.FirstPoint, spec.FirstSegmentIndex), psid(b, spec.SecondPoint, spec.SecondSegmentIndex)),
-            "smooth" => manager.AddGeomSmooth(first, second, psid(a, spec.FirstPoint, spec.FirstSegmentIndex), psid(b, spec.SecondPoint, spec.SecondSegmentIndex)),
+            "fix_point" => manager.AddGeomFix(first, PointId(a, spec.FirstPoint, spec.FirstSegmentIndex)),
+            "coincident" => manager.AddGeomCoincident(first, second, PointId(a, spec.FirstPoint, spec.FirstSegmentIndex), PointId(b, spec.SecondPoint, spec.SecondSegmentIndex)),
+            "smooth" => manager.AddGeomSmooth(first, second, PointId(a, spec.FirstPoint, spec.FirstSegmentIndex), PointId(b, spec.SecondPoint, spec.SecondSegmentIndex)),
             "radius" => manager.AddDimRadial(first),
             "diameter" => manager.AddDimDiametrical(first),
-            "length" => manager.AddDimAligned(first, first, psid(a, "start", spec.FirstSegmentIndex), psid(a, "end", spec.FirstSegmentIndex)),
-            "distance" => manager.AddDimAligned(first, second, psid(a, spec.FirstPoint, spec.FirstSegmentIndex), psid(b, spec.SecondPoint, spec.SecondSegmentIndex)),
-            "distance_x" => manager.AddDimHorizontal(first, second, psid(a, spec.FirstPoint, spec.FirstSegmentIndex), psid(b, spec.SecondPoint, spec.SecondSegmentIndex)),
-            "distance_y" => manager.AddDimVertical(first, second, psid(a, spec.FirstPoint, spec.FirstSegmentIndex), psid(b, spec.SecondPoint, spec.SecondSegmentIndex)),
+            "length" => manager.AddDimAligned(first, first, PointId(a, "start", spec.FirstSegmentIndex), PointId(a, "end", spec.FirstSegmentIndex)),
+            "distance" => manager.AddDimAligned(first, second, PointId(a, spec.FirstPoint, spec.FirstSegmentIndex), PointId(b, spec.SecondPoint, spec.SecondSegmentIndex)),
+            "distance_x" => manager.AddDimHorizontal(first, second, PointId(a, spec.FirstPoint, spec.FirstSegmentIndex), PointId(b, spec.SecondPoint, spec.SecondSegmentIndex)),
+            "distance_y" => manager.AddDimVertical(first, second, PointId(a, spec.FirstPoint, spec.FirstSegmentIndex), PointId(b, spec.SecondPoint, spec.SecondSegmentIndex)),
             "angle" => manager.AddDimAngular(first, second, Sector()),
             _ => throw new DomainException("INVALID_ARGUMENT", "Unsupported drawing relation.", false)
         };
