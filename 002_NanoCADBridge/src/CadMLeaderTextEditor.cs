@@ -50,13 +50,13 @@ internal static class CadMLeaderTextEditor
                 cancel();
                 // The reported vertex is the landing end, which is the last vertex moved along the
                 // dogleg by the branch's dogleg length.
-                var p = sns(
+                var p = Coordinates(
                     leader.GetLastVertex(line) + dogleg * leader.GetDoglegLength(branch));
                 allocation.Add(p);
                 vertices.Add(p);
             }
             var cross = new { leader_index = branch,
-                attachment_point_wcs = sns(leader.ConnectionPoint(
+                attachment_point_wcs = Coordinates(leader.ConnectionPoint(
                     -dogleg, leader.TextAttachmentDirection)),
                 vertices_wcs = vertices };
             allocation.Add(cross);
@@ -107,5 +107,5 @@ internal static class CadMLeaderTextEditor
             Capture(leader, cancel), edit.Text);
     }
 
-    internal static double[] sns(Point3d p) => [p.X, p.Y, p.Z];
+    internal static double[] Coordinates(Point3d p) => [p.X, p.Y, p.Z];
 }

@@ -24,14 +24,14 @@ static internal class CadPlaneCurveGeometry393
             var g = CadEllipseReader.Read(ellipse, cancel);
             // In plane coordinates an in-plane ellipse has z of center and axes near zero and
             // normal (0,0,1); a normal of (0,0,-1) is rejected too, so orientation counts.
-            if (!sot(g.center[2]) || !sot(g.major_axis[2]) || !sot(g.minor_axis[2]) || !sot(g.normal[0]) || !sot(g.normal[1]) || !sot(g.normal[2] - 1)) throw new NanoCAD.Contracts.DomainException("OUT_OF_SCOPE", "The existing Ellipse is not in the declared oriented plane; no projection is performed.");
+            if (!NearZero(g.center[2]) || !NearZero(g.major_axis[2]) || !NearZero(g.minor_axis[2]) || !NearZero(g.normal[0]) || !NearZero(g.normal[1]) || !NearZero(g.normal[2] - 1)) throw new NanoCAD.Contracts.DomainException("OUT_OF_SCOPE", "The existing Ellipse is not in the declared oriented plane; no projection is performed.");
         }
         else if (entity is Spline spline)
         {
             var g = CadSplineReader.Read(spline, cancel);
             // A closed spline must repeat its first control point as its last, coordinate for
             // coordinate.
-            if (!g.planar || g.control_points.Any(p => !sot(p[2])) || (g.closed && !g.control_points[0].SequenceEqual(g.control_points[^1]))) throw new NanoCAD.Contracts.DomainException("OUT_OF_SCOPE", "The existing complete clamped Spline is not in the declared plane; no projection is performed.");
+            if (!g.planar || g.control_points.Any(p => !NearZero(p[2])) || (g.closed && !g.control_points[0].SequenceEqual(g.control_points[^1]))) throw new NanoCAD.Contracts.DomainException("OUT_OF_SCOPE", "The existing complete clamped Spline is not in the declared plane; no projection is performed.");
         }
         else CadModifier.CheckGeometry(entity, cancel, false);
     }
@@ -99,5 +99,5 @@ static internal class CadPlaneCurveGeometry393
     /// <summary>
     /// True only for finite values within 1e-7 of zero; NaN and infinities fail.
     /// </summary>
-    static internal bool sot(double value) => double.IsFinite(value) && Math.Abs(value) <= 1e-7;
+    static internal bool NearZero(double value) => double.IsFinite(value) && Math.Abs(value) <= 1e-7;
 }

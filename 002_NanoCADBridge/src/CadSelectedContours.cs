@@ -29,5 +29,5 @@ sealed record Piece(string Handle,int Segment,Teigha.DatabaseServices.Curve Curv
 /// <summary>
 /// Closed curves never count as having an endpoint at p.
 /// </summary>
-internal static bool spu(Teigha.DatabaseServices.Curve c,Teigha.Geometry.Point3d p)=>!c.Closed && (c.StartPoint.DistanceTo(p)<=Tol||c.EndPoint.DistanceTo(p)<=Tol);
+internal static bool HasEndpointAt(Teigha.DatabaseServices.Curve c,Teigha.Geometry.Point3d p)=>!c.Closed && (c.StartPoint.DistanceTo(p)<=Tol||c.EndPoint.DistanceTo(p)<=Tol);
 }

@@ -45,7 +45,7 @@ internal sealed partial record DrawingReferenceStatus
             }
             catch (Exception ex) when (ex is Teigha.Runtime.Exception or IOException)
             {
-                issues.Add(sub("Raster definition " + definition.Handle + " could not be loaded in the detached drawing: " + ex.Message));
+                issues.Add(Shorten("Raster definition " + definition.Handle + " could not be loaded in the detached drawing: " + ex.Message));
             }
         }
         var detached = loads > 0 ? Placed(side, tx, space, cancel, png is not null) : first;
@@ -80,8 +80,8 @@ internal sealed partial record DrawingReferenceStatus
         int relative = definitions.Count(r => !string.IsNullOrWhiteSpace(r.Stored) && !Path.IsPathFullyQualified(r.Stored)
             && !SameFile(PathAt(r.Stored, sourceName ?? side.Filename), PathAt(r.Active, null)));
         foreach (var r in definitions.Where(r => !Ready(r)))
-            issues.Add(sub((r.Kind == "raster" ? "Raster" : r.Kind == "dwg" ? "DWG reference" : r.Kind == "underlay" ? "Underlay" : "Block insertion")
-                + " " + suc(r) + " is unavailable or unloaded in the rendered frame."));
+            issues.Add(Shorten((r.Kind == "raster" ? "Raster" : r.Kind == "dwg" ? "DWG reference" : r.Kind == "underlay" ? "Underlay" : "Block insertion")
+                + " " + ShortStoredPath(r) + " is unavailable or unloaded in the rendered frame."));
         int missing = 0;
         if (current is not null)
         {
@@ -91,7 +91,7 @@ internal sealed partial record DrawingReferenceStatus
                 if (!current.Destination.TryGetValue(pair.Key, out var clone) || !detached.Items.ContainsKey(clone))
                 {
                     missing++;
-                    issues.Add(sub("Live reference " + pair.Key.Handle + " (" + suc(pair.Value) + ") has no placed clone in the rendered frame."));
+                    issues.Add(Shorten("Live reference " + pair.Key.Handle + " (" + ShortStoredPath(pair.Value) + ") has no placed clone in the rendered frame."));
                 }
             }
             // Each detached raster must load the live drawing's file at the same pixel size.
@@ -100,9 +100,9 @@ internal sealed partial record DrawingReferenceStatus
             {
                 var key = PathAt(r.Stored, sourceName ?? side.Filename);
                 if (key is null || !files.TryGetValue(key, out var size))
-                    issues.Add(sub("Detached raster " + suc(r) + " has no matching live source occurrence."));
+                    issues.Add(Shorten("Detached raster " + ShortStoredPath(r) + " has no matching live source occurrence."));
                 else if (size is { } known && (known.w != r.Width || known.h != r.Height))
-                    issues.Add(sub("Detached raster " + suc(r) + " loaded a different pixel size than the live drawing's file."));
+                    issues.Add(Shorten("Detached raster " + ShortStoredPath(r) + " loaded a different pixel size than the live drawing's file."));
             }
         }
         bool sameRasters = SameExternalRasterInventory(current, detached);
@@ -133,8 +133,8 @@ internal sealed partial record DrawingReferenceStatus
             {
                 kind = r.Kind,
                 definition = r.Definition.IsNull ? null : r.Definition.Handle.ToString(),
-                stored = suc(r),
-                active = r.Active is null ? null : sub(r.Active),
+                stored = ShortStoredPath(r),
+                active = r.Active is null ? null : Shorten(r.Active),
                 loaded = r.Loaded,
                 width = r.Width,
                 height = r.Height

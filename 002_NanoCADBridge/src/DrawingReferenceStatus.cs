@@ -214,7 +214,7 @@ internal sealed partial record DrawingReferenceStatus(
     /// <summary>Stable exact-source/size identity. It excludes owner handles because those
     /// are the expected clone delta; stored authoring text can be intentionally translated while
     /// an external file supplier remaps the actually loaded target.</summary>
-    internal static (string path, double width, double height) sua(Resource r) =>
+    internal static (string path, double width, double height) SourceKey(Resource r) =>
         (PathAt(r.Active, null)!.ToUpperInvariant(), r.Width, r.Height);
 
     private static bool Ready(Resource r) =>
@@ -225,12 +225,12 @@ internal sealed partial record DrawingReferenceStatus(
     /// Caps length at 260 characters, keeping the last 257 after an ellipsis so the file name stays
     /// visible.
     /// </summary>
-    internal static string sub(string value) => value.Length <= 260 ? value : "..." + value[^257..];
+    internal static string Shorten(string value) => value.Length <= 260 ? value : "..." + value[^257..];
 
     /// <summary>
     /// The stored path is shortened to 120 characters the same way, keeping the tail.
     /// </summary>
-    internal static string suc(Resource r) =>
+    internal static string ShortStoredPath(Resource r) =>
         string.IsNullOrEmpty(r.Stored) ? "(unbound definition)"
         : r.Stored.Length <= 120 ? r.Stored : "..." + r.Stored[^117..];
 
@@ -248,15 +248,15 @@ internal sealed partial record DrawingReferenceStatus(
         var need = new Dictionary<(string path, double w, double h), int>();
         foreach (var r in refs)
         {
-            var key = sua(r);
+            var key = SourceKey(r);
             need[key] = need.GetValueOrDefault(key) + 1;
         }
         foreach (var r in live.Items.Values.Where(r => r.Kind == "raster"))
         {
             // Any live raster that is not ready, or has no remaining detached counterpart, ends
             // the comparison at once.
-            if (!Ready(r) || !need.TryGetValue(sua(r), out var left) || left <= 0) return false;
-            need[sua(r)] = left - 1;
+            if (!Ready(r) || !need.TryGetValue(SourceKey(r), out var left) || left <= 0) return false;
+            need[SourceKey(r)] = left - 1;
         }
         // A leftover count above zero means the detached copy holds rasters that the live drawing
         // lacks.

@@ -65,7 +65,7 @@ internal static partial class ModelDatumPlaneRevisionState354
             }
             // Keyed by sketch identity, so a sketch reached both directly and through one of its
             // profiles is recorded once, with the last write holding the same content.
-            sketches[Key(sketch.ID)] = Wire.Element(new apn<string, string, string[]>(Key(sketch.ID), Key(plane.ID),
+            sketches[Key(sketch.ID)] = Wire.Element(new DatumSketchRow<string, string, string[]>(Key(sketch.ID), Key(plane.ID),
                 profiles.Select(Key).OrderBy(id => id, System.StringComparer.OrdinalIgnoreCase).ToArray()));
             roots.Add(sketch.ID);
         }
@@ -137,12 +137,12 @@ internal static partial class ModelDatumPlaneRevisionState354
         var dependents = ModelDatumDependents411.Capture(body, part.Representation, args, state, tx, roots, cancel);
         var sketchArray = Wire.Element(sketches.OrderBy(pair => pair.Key, System.StringComparer.OrdinalIgnoreCase).Select(pair => pair.Value).ToArray());
         var direct = Ids(directIds, cancel);
-        var compound = Wire.Element(new apo<JsonElement, JsonElement, JsonElement, JsonElement,
-            ModelDatumMirrorConsumer354[], JsonElement, string[], string[], JsonElement, apm<string, JsonElement>[],
+        var compound = Wire.Element(new RevisionCompound<JsonElement, JsonElement, JsonElement, JsonElement,
+            ModelDatumMirrorConsumer354[], JsonElement, string[], string[], JsonElement, KeyedStoredInput<string, JsonElement>[],
             ModelSketchConstraintMetadata379.Binding[], string[]>(
             datum.Stored, part.Parameters, part.Metadata, part.Display, mirrorArray, sketchArray, direct,
             downstream, dependents.Part.Preserved,
-            dependents.Inputs.OrderBy(pair => pair.Key, System.StringComparer.OrdinalIgnoreCase).Select(pair => new apm<string, JsonElement>(pair.Key, pair.Value.Stored)).ToArray(),
+            dependents.Inputs.OrderBy(pair => pair.Key, System.StringComparer.OrdinalIgnoreCase).Select(pair => new KeyedStoredInput<string, JsonElement>(pair.Key, pair.Value.Stored)).ToArray(),
             dependents.Storage,
             dependents.Affected.OrderBy(id => id, System.StringComparer.OrdinalIgnoreCase).ToArray()));
         new ModelInventoryBudget(cancel).Add(compound);

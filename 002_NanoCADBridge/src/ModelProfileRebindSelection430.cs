@@ -119,7 +119,7 @@ static partial class ModelProfileRebindSelection430{
    out _,out _,out _),"PROFILE_SOURCE_CHANGED",
    "Native selection changed retained sketch user metadata or unrelated reactors.");
   JsonElement WithoutKey(JsonElement value)=>
-   Wire.Element(new awq<string,string,
+   Wire.Element(new RetainedSourceRow<string,string,
       JsonElement,JsonElement>(identity,identity,value.GetProperty("metadata"),
       value.GetProperty("reactor_observation")));
  }
@@ -160,4 +160,4 @@ static partial class ModelProfileRebindSelection430{
 /// One source row for ModelProfileSourcePreservation360.Retained: keyed by handle and native_id,
 /// with the metadata and reactor observation it compares.
 /// </summary>
-internal sealed record awq<THandle, TNative, TMetadata, TReactors>(THandle handle, TNative native_id, TMetadata metadata, TReactors reactor_observation);
+internal sealed record RetainedSourceRow<THandle, TNative, TMetadata, TReactors>(THandle handle, TNative native_id, TMetadata metadata, TReactors reactor_observation);

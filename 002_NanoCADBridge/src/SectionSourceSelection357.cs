@@ -15,9 +15,9 @@ internal static class SectionSourceSelection357 {
  private static void Need([DoesNotReturnIf(false)] bool value,string message,string code="MODEL_UPDATE_FAILED") { if(!value)throw new DomainException(code,message); }
  private static bool Gone(ObjectId id)=>id.IsNull||!id.IsValid||id.IsErased||id.IsEffectivelyErased; private static string H(ObjectId id)=>Validation.NormalizeHandle(id.Handle.ToString());
  internal static void RequireSupportedScope(CreateSectionViewEdit spec,JsonElement snapshot,Action cancel){
-  cancel(); var canwork=snapshot.GetProperty("common"); var selected=spec.SourceHandles.ToHashSet(StringComparer.Ordinal);
-  var entities=canwork.GetProperty("entities").EnumerateArray().ToDictionary(row=>row.GetProperty("handle").GetString()!,StringComparer.Ordinal);
-  var layers=canwork.GetProperty("layers").EnumerateArray().ToDictionary(row=>row.GetProperty("handle").GetString()!,StringComparer.Ordinal);
+  cancel(); var common=snapshot.GetProperty("common"); var selected=spec.SourceHandles.ToHashSet(StringComparer.Ordinal);
+  var entities=common.GetProperty("entities").EnumerateArray().ToDictionary(row=>row.GetProperty("handle").GetString()!,StringComparer.Ordinal);
+  var layers=common.GetProperty("layers").EnumerateArray().ToDictionary(row=>row.GetProperty("handle").GetString()!,StringComparer.Ordinal);
   object Detail(List<object> rows){
    cancel(); var b=JsonSerializer.SerializeToUtf8Bytes(rows,Wire.Json);
    // Row lists of at most 2048 serialized bytes are inlined. Larger lists keep only the count, the
@@ -25,7 +25,7 @@ internal static class SectionSourceSelection357 {
    // so rows[0] is never read on empty input.
    return new{count=rows.Count,sha256=Convert.ToHexString(SHA256.HashData(b)),rows=b.Length<=2048?rows:null,first=b.Length<=2048?null:rows[0],truncated_reason=b.Length<=2048?null:"full_inventory_exceeds_diagnostic_byte_slice"};}
   var remaining=new List<object>();var stored=new List<object>();
-  foreach(var row in canwork.GetProperty("bodies").EnumerateArray()){
+  foreach(var row in common.GetProperty("bodies").EnumerateArray()){
    cancel();var handle=row.GetProperty("handle").GetString()!;var entity=entities[handle];var layer=layers[entity.GetProperty("layer").GetString()!];
    bool included=entity.GetProperty("visible").GetBoolean()&&!layer.GetProperty("off").GetBoolean()&&!layer.GetProperty("frozen").GetBoolean();
    var cells=new{handle,projection_id=row.GetProperty("projection_id"),entity_type=entity.GetProperty("type"),visible_and_displayed=included,layer=entity.GetProperty("layer"),off=layer.GetProperty("off"),frozen=layer.GetProperty("frozen")};
