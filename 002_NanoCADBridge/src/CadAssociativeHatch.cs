@@ -32,14 +32,14 @@ internal static class CadAssociativeHatch {
         if (!(reactor is Hatch) && dimensions.Observe(reactor, entity, tr, budget, cancel, false)) continue;
         Need(reactor is Hatch && reactor.GetType() == typeof(Hatch) && reactor.OwnerId == space && reactor.Database == db, "Boundary has an unclassified or foreign persistent dependency.", "UNSUPPORTED_HATCH_BOUNDARY_DEPENDENCY");
         var hatch = (Hatch)reactor; using var links = hatch.GetAssociatedObjectIds(); Need(hatch.Associative && links.Cast<ObjectId>().Contains(id), "A retained Hatch reverse link has no matching forward source ID.", "UNSUPPORTED_HATCH_BOUNDARY_DEPENDENCY"); }
-      var captured = CadHatchEditingReader.CaptureBoundary358(entity, tr, cancel);
+      var captured = CadHatchEditingReader.CaptureBoundary(entity, tr, cancel);
       budget.Add(captured);
       sources.Add(new(id, captured));
     }
     var (normal, elevation, geometry) = BoundaryGeometry(groups.Select(group => group.Select(id => (Entity)tr.GetObject(id, OpenMode.ForRead)).ToArray()).ToArray(), cancel);
     // Validating the topology in BoundaryGeometry builds a native hatch. Each source is therefore
     // captured again here and compared with its first snapshot before anything is written.
-    foreach (var source in sources) { cancel(); var current = CadHatchEditingReader.CaptureBoundary358((Entity)tr.GetObject(source.Id, OpenMode.ForRead), tr, cancel); Need(BlockMoveGeometry.SameProperties(source.Before, current), "Native topology preparation changed a retained boundary source.", "NATIVE_HATCH_SOURCE_CHANGED"); }
+    foreach (var source in sources) { cancel(); var current = CadHatchEditingReader.CaptureBoundary((Entity)tr.GetObject(source.Id, OpenMode.ForRead), tr, cancel); Need(BlockMoveGeometry.SameProperties(source.Before, current), "Native topology preparation changed a retained boundary source.", "NATIVE_HATCH_SOURCE_CHANGED"); }
     return new Boundary(spec, groups, normal, elevation, geometry, sources.ToArray(), dimensions);
   }
     internal static (Vector3d Normal, double Elevation, CadHatchAssociationGeometry362.Boundary[] Geometry) BoundaryGeometry(Entity[][] groups, Action check) {
@@ -98,7 +98,7 @@ internal static class CadAssociativeHatch {
       cancel(); var entity = (Entity)tr.GetObject(source.Id, OpenMode.ForRead);
       // After evaluation, each source must hold exactly one link back to this hatch.
       using var links = entity.GetPersistentReactorIds(); Need(links.Cast<ObjectId>().Count(id => id == hatch.ObjectId) == 1, "Native Hatch did not retain exactly one reverse source link.", "NATIVE_HATCH_MISMATCH");
-      var current = CadHatchEditingReader.CaptureBoundary358(entity, tr, cancel);
+      var current = CadHatchEditingReader.CaptureBoundary(entity, tr, cancel);
       // Apart from the new link, the source's geometry, properties and other dependencies must
       // match the snapshot taken in Resolve.
       Need(BlockMoveGeometry.SameProperties(WithoutOwnLink(source.Before, owner), WithoutOwnLink(current, owner)), "Native Hatch creation changed its source geometry, properties, identity or other retained dependencies.", "NATIVE_HATCH_MISMATCH"); }

@@ -277,9 +277,9 @@ static partial class CadDimensionAssociation385
      // midpoint and quadrant references carry a near parameter. Centre references keep the
      // default.
      if(mode!=ObjectSnapModes.ModeCenter){Need(source is Teigha.DatabaseServices.Curve,"Selected ordinary snap requires its actual native Curve.");var parameter=((Teigha.DatabaseServices.Curve)source).GetParameterAtPoint(point);Need(double.IsFinite(parameter),"Native source parameter is non-finite.");reference.NearPointParam=parameter;}return reference;}catch{reference.Dispose();throw;}}
-    internal static string SafeId434(ObjectId id){try{return Id(id);}catch{return null;}}
-    internal static object ObservePosted434(Dimension dimension,PointState[] points,ObjectId association,Transaction tr,string stage)
-    {var handle=SafeId434(association);
+    internal static string SafeId(ObjectId id){try{return Id(id);}catch{return null;}}
+    internal static object ObservePosted(Dimension dimension,PointState[] points,ObjectId association,Transaction tr,string stage)
+    {var handle=SafeId(association);
      int Links(DBObject value){using var reactors=value.GetPersistentReactorIds();int count=0;foreach(ObjectId id in reactors)if(id==association)count++;return count;}
      try{var live=!association.IsNull&&association.IsValid;var erased=live&&association.IsErased;var ghost=live&&association.IsEffectivelyErased;var absent=erased||ghost;object state=null;int? flags=null;string token=null,owner=null;
       if(live&&!absent){var o=tr.GetObject(association,OpenMode.ForRead);state=CadNativeDimAssocBinding434.Observe(o);owner=Id(o.OwnerId);using var raw=CadNativeDimAssocBinding434.TryBind(o);if(raw!=null){flags=(int)raw.Value.AssocFlag;token=Id(raw.Value.DimObjId);}}
@@ -333,11 +333,11 @@ static partial class CadDimensionAssociation385
       // A missing dimension link is accepted only when the association is owned by the dimension.
       // Missing source links or a mask other than 3 always fail.
       if(links.dimensionMissing&&!ownedByDimension||links.sourcesMissing.Length!=0||assocFlags!=3)throw new DomainException("NATIVE_DIMENSION_ASSOCIATION_MISMATCH","Native point association did not retain both active references and their actual dimension/source links before update.",details:new{association=Id(association.ObjectId),dimension=Id(dimension.ObjectId),flags=assocFlags,expected_flags=3,dimension_reactor_missing=links.dimensionMissing,source_handles=links.sourcesMissing,stage="after_native_reactor_registration"});
-      var observationBeforeUpdate=ObservePosted434(dimension,points,posted,tr,"before_UpdateDimension");
+      var observationBeforeUpdate=ObservePosted(dimension,points,posted,tr,"before_UpdateDimension");
       // Source notification completion runs after UpdateDimension, in case the native update
       // altered reactor links.
       cancel();association.UpdateDimension(true,false);cancel();CompleteNewSourceNotifications(association,dimension,points,tr,cancel);
-      var observationAfterUpdate=ObservePosted434(dimension,points,posted,tr,"after_UpdateDimension_before_PointRef_cleanup");
+      var observationAfterUpdate=ObservePosted(dimension,points,posted,tr,"after_UpdateDimension_before_PointRef_cleanup");
       MatchPoints(dimension,points);return new PostObservation434(posted,observationBeforeUpdate,observationAfterUpdate);}
      finally{foreach(var reference in refs)reference.Dispose();if(!registered){if(!committedByApi)association.Dispose();else GC.SuppressFinalize(association);}}
     }
@@ -498,7 +498,7 @@ static partial class CadDimensionAssociation385
         VerifyDefinition(before,after,updating:true);Retained(before.Metadata,after.Metadata,after.Association,tr,db,cancel,before.Containers);VerifySources(before.Sources,after.Sources,after.Association,tr,db,cancel);}
       return true;}
      finally{if(!source.IsDisposed&&!source.IsWriteEnabled)source.UpgradeOpen();}}
-    internal static void RefreshRetainedLegacyEndpoints408(Dimension dimension,Snapshot original,IReadOnlyDictionary<string,Point3d> endpointPoints,Database db,Transaction tr,Action cancel)
+    internal static void RefreshRetainedLegacyEndpoints(Dimension dimension,Snapshot original,IReadOnlyDictionary<string,Point3d> endpointPoints,Database db,Transaction tr,Action cancel)
     {Need(original.Flags==3&&Live(original.Association),"The retained legacy follower must have its active ordinary native association.");
      var before=Capture(dimension,db,tr,cancel);Need(before.Association==original.Association&&before.Flags==original.Flags&&before.Kind==original.Kind,"Contour editing replaced the retained dimension association identity/kind/flags.","NATIVE_DIMENSION_ASSOCIATION_MISMATCH");
      using var bound=CadNativeDimAssocBinding434.TryBind(tr.GetObject(original.Association,OpenMode.ForWrite));Need(bound!=null,"The selected native association descriptor changed.");

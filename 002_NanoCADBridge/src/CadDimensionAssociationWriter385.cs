@@ -203,10 +203,10 @@ internal static class CadDimensionAssociationWriter385
             throw new DomainException(failure.Error.code, failure.Error.message, failure.Error.retryable, new
             {
                 failure.Error.details,
-                association = CadDimensionAssociation385.SafeId434(after.Association),
+                association = CadDimensionAssociation385.SafeId(after.Association),
                 before_update = after.BeforeUpdate,
                 after_update = after.AfterUpdate,
-                observed = CadDimensionAssociation385.ObservePosted434(
+                observed = CadDimensionAssociation385.ObservePosted(
                     dimension, points, after.Association, tr, "after_PointRef_cleanup")
             });
         }

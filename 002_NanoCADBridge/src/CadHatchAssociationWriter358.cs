@@ -171,7 +171,7 @@ internal static class CadHatchAssociationWriter358
                 Layer(boundary, tr);
                 CadHatchBoundaryState349.Need(boundary.Annotative != AnnotativeStates.True,
                     "UNSUPPORTED_HATCH_BOUNDARY", "Annotative source association needs its adapter.");
-                var snapshot = CadHatchEditingReader.CaptureBoundary358(boundary, tr, cancel);
+                var snapshot = CadHatchEditingReader.CaptureBoundary(boundary, tr, cancel);
                 var willLink = replacementIds.Contains(boundaryId);
                 // A closed native Hatch forward association makes Hatch itself a persistent reverse
                 // reactor on the boundary. That is this Hatch's own intentional dependency.
@@ -232,7 +232,7 @@ internal static class CadHatchAssociationWriter358
             {
                 cancel();
                 CadHatchBoundaryState349.Need(
-                    Exact(source.Before, CadHatchEditingReader.CaptureBoundary358(
+                    Exact(source.Before, CadHatchEditingReader.CaptureBoundary(
                         (Entity)tr.GetObject(source.Id, OpenMode.ForRead), tr, cancel)),
                     "NATIVE_HATCH_SOURCE_CHANGED",
                     "Native topology preparation changed an actual retained source.");
@@ -327,7 +327,7 @@ internal static class CadHatchAssociationWriter358
         {
             cancel();
             var after = (Entity)tr.GetObject(source.Id, OpenMode.ForRead);
-            var current = CadHatchEditingReader.CaptureBoundary358(after, tr, cancel);
+            var current = CadHatchEditingReader.CaptureBoundary(after, tr, cancel);
             CadHatchBoundaryState349.Need(Exact(
                     WithoutOwnLink(source.Before, Id(plan.Id)),
                     WithoutOwnLink(current, Id(plan.Id))),

@@ -165,7 +165,7 @@ internal static class CadHatchEditingReader {
         }
         throw new DomainException("UNSUPPORTED_HATCH_CONTENT", "Stored native hatch curve type requires its owning adapter; no curve sampling/reconstruction was used.", false, new { runtime_type = curve.GetType().FullName });
     }
-    static GeometryValue377 Geometry377(Hatch hatch, Action cancel,
+    static GeometryValue377 Geometry(Hatch hatch, Action cancel,
         Transaction? tr = null, bool allowGradient = false) {
         cancel();
         Need(hatch.GetType() == typeof(Hatch), "Expected an exact native Hatch.", "UNSUPPORTED_ENTITY_TYPE");
@@ -226,7 +226,7 @@ internal static class CadHatchEditingReader {
     }
 
     internal static StoredValue Stored(Hatch hatch, Action cancel, Transaction? tr = null) {
-        GeometryValue377 geometry = Geometry377(hatch, cancel, tr);
+        GeometryValue377 geometry = Geometry(hatch, cancel, tr);
         // The pattern data uses a fresh budget, separate from the geometry budget, so each is
         // limited on its own. The combined size is checked again below.
         var budget = new Budget(); var definitionsValue = new List<object>();
@@ -253,7 +253,7 @@ internal static class CadHatchEditingReader {
         return new(preserved, pattern, Wire.Element(definitionsValue), geometry.SourceHandles);
     }
 
-    internal static JsonElement CaptureBoundary358(Entity entity, Transaction tr, Action cancel)
+    internal static JsonElement CaptureBoundary(Entity entity, Transaction tr, Action cancel)
         => Boundary(entity, cancel, new Budget(), tr);
     static JsonElement Boundary(Entity entity, Action cancel, Budget budget, Transaction tr) {
         cancel();
@@ -309,7 +309,7 @@ internal static class CadHatchEditingReader {
             metadata = Metadata(entity, cancel, budget, tr) });
     }
 
-    static JsonElement Sources377(Hatch hatch, Database db, Transaction tr, GeometryValue377 geometry, Action cancel) {
+    static JsonElement Sources(Hatch hatch, Database db, Transaction tr, GeometryValue377 geometry, Action cancel) {
         var owner = tr.GetObject(hatch.OwnerId, OpenMode.ForRead) as BlockTableRecord;
         // Only an ordinary layout block record qualifies as the owner. Dependent,
         // external-reference and overlay spaces are out of scope.
@@ -344,14 +344,14 @@ internal static class CadHatchEditingReader {
         return Wire.Element(result);
     }
 
-    internal static FillBoundary377 CaptureFillBoundary377(Hatch hatch, Database db, Transaction tr,
+    internal static FillBoundary377 CaptureFillBoundary(Hatch hatch, Database db, Transaction tr,
         Action cancel) {
         // The hatch's handle must resolve in this database to the very same ObjectId, so a hatch
         // from another document, or one not yet added to a database, is refused.
         Need(!hatch.ObjectId.IsNull && db.TryGetObjectId(hatch.Handle, out ObjectId resident)
             && resident == hatch.ObjectId, "Hatch fill token requires its resident document.", "OUT_OF_SCOPE");
-        GeometryValue377 geometry = Geometry377(hatch, cancel, tr, true);
-        JsonElement sources = Sources377(hatch, db, tr, geometry, cancel);
+        GeometryValue377 geometry = Geometry(hatch, cancel, tr, true);
+        JsonElement sources = Sources(hatch, db, tr, geometry, cancel);
         return new(geometry, sources, Id(hatch.ObjectId) + ":" + Id(hatch.OwnerId),
             Point(hatch.Origin), Style(hatch.HatchStyle));
     }
@@ -362,7 +362,7 @@ internal static class CadHatchEditingReader {
             && resident == hatch.ObjectId, "Hatch editing token requires its resident document.", "OUT_OF_SCOPE");
         var stored = Stored(hatch, cancel, tr);
         string identity = Id(hatch.ObjectId), owner = Id(hatch.OwnerId);
-        JsonElement sources = Sources377(hatch, db, tr, new(stored.Preserved, stored.SourceHandles), cancel);
+        JsonElement sources = Sources(hatch, db, tr, new(stored.Preserved, stored.SourceHandles), cancel);
         // The identity ties the token to both the hatch handle and its owner handle, so the same
         // state in a different space produces a different token.
         string sourceIdentity = identity + ":" + owner;

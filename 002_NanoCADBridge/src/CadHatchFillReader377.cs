@@ -46,7 +46,7 @@ internal static class CadHatchFillReader377 {
   // Annotative hatches are rejected before any boundary is captured. The token is a SHA-256 hex
   // digest of the boundary identity, preserved geometry, sources, origin, style and the active
   // fill, so any change to the fill or its boundary changes the token.
-  Need(hatch.Annotative!=AnnotativeStates.True,"Annotative fill changes require their owning context adapter.","UNSUPPORTED_HATCH_CONTENT");var boundary=CadHatchEditingReader.CaptureFillBoundary377(hatch,db,tr,cancel);var active=observed??Active(hatch,cancel,tr);var payload=new{boundary.Identity,boundary.Geometry.Preserved,boundary.Sources,boundary.Origin,boundary.HatchStyle,active.Kind,active.Value};Bytes(payload,8388608,cancel);
+  Need(hatch.Annotative!=AnnotativeStates.True,"Annotative fill changes require their owning context adapter.","UNSUPPORTED_HATCH_CONTENT");var boundary=CadHatchEditingReader.CaptureFillBoundary(hatch,db,tr,cancel);var active=observed??Active(hatch,cancel,tr);var payload=new{boundary.Identity,boundary.Geometry.Preserved,boundary.Sources,boundary.Origin,boundary.HatchStyle,active.Kind,active.Value};Bytes(payload,8388608,cancel);
   return(new Snapshot(boundary,active.Kind,active.Value,Convert.ToHexString(SHA256.HashData(JsonSerializer.SerializeToUtf8Bytes(payload,Wire.Json)))));
  }
  internal static (object? Value,string? Error)TryRead(Hatch hatch,Action cancel){

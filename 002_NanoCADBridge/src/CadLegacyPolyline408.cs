@@ -1021,7 +1021,7 @@ internal static partial class CadLegacyPolyline408
             Dictionary<string, Point3d> evaluated = dimension.Endpoints.ToDictionary(endpoint => endpoint.Role,
                 endpoint => Read((Polyline2d)tr.GetObject(endpoint.Source, OpenMode.ForRead), tr, cancel)
                     .Vertices.Single(vertex => vertex.Handle == endpoint.VertexHandle).Wcs, StringComparer.Ordinal);
-            CadDimensionAssociation385.RefreshRetainedLegacyEndpoints408(value,
+            CadDimensionAssociation385.RefreshRetainedLegacyEndpoints(value,
                 dimension.Before, evaluated, value.Database, tr, cancel);
         }
         if (plan.Dimensions.Length != 0) warnings?.Add(

@@ -33,7 +33,7 @@ internal static partial class DrawingProfileWriter
     bool sweepPath = history.Any(v => (object)v.GetObjectOfType<ExtrudeAlongPathFeature>() != null);
     if (sweepPath)
     {
-      DrawingProfileWriter.RetainedSweepBody bound = CaptureRetainedSweeps366(body, id, selected, state, tx, cancel);
+      DrawingProfileWriter.RetainedSweepBody bound = CaptureRetainedSweeps(body, id, selected, state, tx, cancel);
       return new DrawingProfileWriter.Consumer(body.ID, id, bound.Sketch, McObjectId.Null, bound.Projections, bound.Sources, 0.0, null, null, bound);
     }
     if (history.Any(v => (object)v.GetObjectOfType<RevolveFeature>() != null))
@@ -273,7 +273,7 @@ internal static partial class DrawingProfileWriter
         // The sweep route must be present both before and after, or absent in both.
         DrawingProfileWriter.Need(before.RetainedSweeps == null == (consumer.RetainedSweeps == null), "OBJECT_IDENTITY_MISMATCH", "The native shared-sketch sweep binding route changed during the source edit.");
         if (before.RetainedSweeps != null && consumer.RetainedSweeps != null)
-          DrawingProfileWriter.VerifyRetainedSweeps366(before.RetainedSweeps, consumer.RetainedSweeps, before.Id, consumer.Id, cancel);
+          DrawingProfileWriter.VerifyRetainedSweeps(before.RetainedSweeps, consumer.RetainedSweeps, before.Id, consumer.Id, cancel);
         revisedConsumers.Add(consumer);
       }
       return revisedConsumers;

@@ -33,7 +33,7 @@ internal static partial class DrawingProfileWriter{
      var reportedExisting=new ModifiedEntities(args.OperationId,"committed",false,[],[],[],[],"not_applicable",null,null,null,null,null,null,null,[unchangedChange]);
      var existing=Result.Ok(job.OriginalRequestId,reportedExisting,context,[]);job.RecordCommit(existing);return existing;
     }}
-    var previousConsumers=consumers.ToArray();RequireRetainedSweepEdit366(edit,b,consumers);Consumer? created=null;Network? network=null;
+    var previousConsumers=consumers.ToArray();RequireRetainedSweepEdit(edit,b,consumers);Consumer? created=null;Network? network=null;
     var relations=new List<DrawingRelationChange>();
     VariablePlan? variables=DrawingVariablePlanning.IsAction(edit.Action)?
      PrepareVariables(edit,b,state,job.CheckCancellation):null;

@@ -42,30 +42,30 @@ internal static partial class DrawingProfileWriter
         return removed.Select(Key).OrderBy(v=>v,StringComparer.Ordinal).ToArray();
     }
 
-    private static JsonElement Without366(JsonElement value, params string[] fields)
+    private static JsonElement Without(JsonElement value, params string[] fields)
     {
         var copy=JsonNode.Parse(value.GetRawText())!.AsObject();
         foreach(var f in fields) copy.Remove(f);
         return Wire.Element(copy);
     }
 
-    private static JsonElement SourceDesign366(JsonElement value)
+    private static JsonElement SourceDesign(JsonElement value)
     {
         var copy=JsonNode.Parse(value.GetRawText())!.AsArray();
         foreach(JsonNode? row in copy) row!.AsObject().Remove("geometry");
         return Wire.Element(copy);
     }
 
-    private static JsonElement ProfileDesign366(JsonElement value,Action cancel)
+    private static JsonElement ProfileDesign(JsonElement value,Action cancel)
     {
         var copy=JsonNode.Parse(ModelProfileRebindState349.ProfileDesign(value,false,cancel).GetRawText())!.AsObject();
         // Geometry is dropped at both the profile and source level, so only design data is
         // compared.
-        copy.Remove("geometry");copy.Remove("profile_geometry");copy["sources"]=JsonNode.Parse(SourceDesign366(value.GetProperty("sources")).GetRawText());
+        copy.Remove("geometry");copy.Remove("profile_geometry");copy["sources"]=JsonNode.Parse(SourceDesign(value.GetProperty("sources")).GetRawText());
         return Wire.Element(copy);
     }
 
-    private static JsonElement Variables366(JsonElement values)
+    private static JsonElement Variables(JsonElement values)
     {
         var rows=new List<JsonElement>();
         foreach(JsonElement value in values.EnumerateArray())
@@ -80,7 +80,7 @@ internal static partial class DrawingProfileWriter
         return Wire.Element(rows.OrderBy(row=>row.GetProperty("mc_id").GetString(),StringComparer.OrdinalIgnoreCase).ToArray());
     }
 
-    private static string[] Dependents366(HistoryItem feature,Mc3dSolid body,McObjectId[] contents,ModelViewFollowers.Snapshot views,bool all,Action cancel)
+    private static string[] Dependents(HistoryItem feature,Mc3dSolid body,McObjectId[] contents,ModelViewFollowers.Snapshot views,bool all,Action cancel)
     {
         var dependent=all?feature.GetAllDependent(false):feature.GetDependent();
         // A null inventory is rejected rather than treated as having no dependents.

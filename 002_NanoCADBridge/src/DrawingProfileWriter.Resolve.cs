@@ -189,7 +189,7 @@ static partial class DrawingProfileWriter
         // A null effective set counts as one change; retained sweep consumers are checked unless
         // nothing effective remains or the action is an extrusion.
         if (edit.Action != "extrude_drawing_profile" && (binding.Effective?.Length ?? 1) > 0)
-            RequireRetainedSweepEdit366(edit, binding, Consumers(binding.Selected, state, tx, cancel));
+            RequireRetainedSweepEdit(edit, binding, Consumers(binding.Selected, state, tx, cancel));
     }
 
     private sealed partial record Consumer(McObjectId Native, ObjectId Id, McObjectId Sketch, McObjectId Feature,

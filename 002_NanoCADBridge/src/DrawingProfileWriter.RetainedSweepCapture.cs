@@ -7,7 +7,7 @@ private static string Name(ObjectId id,Transaction tx,DocumentState state){Need(
 /// Captures the shared sketch, its projections, profiles, sweeps, paths, variables, constraints and
 /// history for one edited Circle, refusing any state it cannot replay.
 /// </summary>
-private static RetainedSweepBody CaptureRetainedSweeps366(Mc3dSolid body,ObjectId representation,Dictionary<string,Source> selected,DocumentState state,Transaction tx,Action cancel){
+private static RetainedSweepBody CaptureRetainedSweeps(Mc3dSolid body,ObjectId representation,Dictionary<string,Source> selected,DocumentState state,Transaction tx,Action cancel){
  Need(selected.Count==1&&selected.Values.Single().Curve.Kind=="circle","OUT_OF_SCOPE",
   "Shared retained sweep editing currently selects one existing Circle source radius/diameter driver.");var edited=selected.Values.Single();
  var drawing=ModelProfileDiscovery348.DrawingDocument(state);var owner=ModelProfileDiscovery348.OwnerDocument(body,state);var resolved=tx.GetObject(representation,OpenMode.ForRead) as Solid3d;
@@ -27,8 +27,8 @@ private static RetainedSweepBody CaptureRetainedSweeps366(Mc3dSolid body,ObjectI
  void add(string key,JsonElement geometry,bool driven){var shape=new DrawingRetainedShape366(key,geometry,driven);use.Add(shape);shapes.Add(shape);}
  foreach(var contentId in contents.OrderBy(Key,StringComparer.OrdinalIgnoreCase)){cancel();if(contentId.GetObjectOfType<PlanarSketch>()is not PlanarSketch sketch)continue;
   var state362=ModelSketchLifecycleReader362.Capture(body,sketch,state,tx,cancel);localConstraints.Add(state362.Constraints);
-  var stored=Without366(state362.Stored,"geometry","profiles","constraint_observation");
-  var sketchNode=JsonNode.Parse(stored.GetRawText())!.AsObject();sketchNode["sources"]=JsonNode.Parse(SourceDesign366(state362.Stored.GetProperty("sources")).GetRawText());
+  var stored=Without(state362.Stored,"geometry","profiles","constraint_observation");
+  var sketchNode=JsonNode.Parse(stored.GetRawText())!.AsObject();sketchNode["sources"]=JsonNode.Parse(SourceDesign(state362.Stored.GetProperty("sources")).GetRawText());
   sketchNode["geometry_frame"]=JsonNode.Parse(state362.Geometry.GetProperty("frame").GetRawText());sketchGraphs.Add(Wire.Element(sketchNode));
   foreach(var geometry in state362.Geometry.GetProperty("elements").EnumerateArray()){cancel();var elementId=geometry.GetProperty("element_id").GetString()!;
    var geom=geometry.GetProperty("geometry");var projection=state362.Projections.Ids.SingleOrDefault(p=>Key(p).Equals(elementId,StringComparison.OrdinalIgnoreCase));
@@ -75,7 +75,7 @@ private static RetainedSweepBody CaptureRetainedSweeps366(Mc3dSolid body,ObjectI
  var retained=new List<DrawingRetainedSweepConsumer366>();var consumerIds=new HashSet<McObjectId>();var profileToSource=new Dictionary<McObjectId,McObjectId>();
  foreach(var profileId in contents.OrderBy(Key,StringComparer.OrdinalIgnoreCase)){cancel();if(profileId.GetObjectOfType<SketchProfile>()is not SketchProfile profile)continue;
   var upstream=ModelProfileLifecycleState340.Capture(profile,body,state,tx,cancel,true,owner);localGraphs.Add(new{mc_id=Key(profileId),
-   design=ProfileDesign366(upstream.Stored,cancel),layer=new{name=profile.DbEntity.Layer,visibility=profile.DbEntity.Visibility},
+   design=ProfileDesign(upstream.Stored,cancel),layer=new{name=profile.DbEntity.Layer,visibility=profile.DbEntity.Visibility},
    metadata=ModelSketchLifecycleReader362.Metadata(profileId,profile.DbEntity,owner,state,tx,cancel)});
   if(upstream.Contour is not {} spec)throw new DomainException("OUT_OF_SCOPE","This source-driven Circle edit requires an actual single-contour native profile.");
   bool api=false;JsonElement graph=Wire.Element(spec);if(profile.ParentSketchID==shared){
@@ -147,7 +147,7 @@ private static RetainedSweepBody CaptureRetainedSweeps366(Mc3dSolid body,ObjectI
   Need(raw==((McObject)body).ID||raw.GetObjectOfType<PlanarSketch>()is not null||raw.GetObjectOfType<SketchProfile>()is not null||raw.GetObjectOfType<ProjectionSketchEnt>()is not null||raw.GetObjectOfType<ExtrudeFeature>()is not null||raw.GetObjectOfType<ExtrudeAlongPathFeature>()is not null||raw.GetObjectOfType<DrawingView>()is not null,
    "OUT_OF_SCOPE","This shared Circle-source adapter retains extrusion/sweep construction and associative views; another downstream feature needs its typed source-edit adapter.");
   historyStates.Add(new{mc_id=Key(raw),layer=new{name=item2.DbEntity.Layer,visibility=item2.DbEntity.Visibility},metadata=ModelSketchLifecycleReader362.Metadata(raw,item2.DbEntity,owner,state,tx,cancel)});
-  var sweep=raw.GetObjectOfType<ExtrudeAlongPathFeature>();if(sweep!=null)associationStates.Add(new{mc_id=Key(raw),observed_dependents=Dependents366(sweep,body,contents,followers,false,cancel),observed_profiles=Dependents366(sweep,body,contents,followers,true,cancel)});}
+  var sweep=raw.GetObjectOfType<ExtrudeAlongPathFeature>();if(sweep!=null)associationStates.Add(new{mc_id=Key(raw),observed_dependents=Dependents(sweep,body,contents,followers,false,cancel),observed_profiles=Dependents(sweep,body,contents,followers,true,cancel)});}
  var variableInventory=NanoCAD.Contracts.Wire.Element(ModelVariablesReader.Read(read,state,tx,Model(state,tx),"",System.Threading.CancellationToken.None,cancel));
  // Variables read from another document would not be the ones this edit drives, so their owner
  // must be this part's owner.
@@ -157,7 +157,7 @@ private static RetainedSweepBody CaptureRetainedSweeps366(Mc3dSolid body,ObjectI
   // Each taper variable must be owned by its own sweep feature and have a readable value.
   Need(string.Equals(matches[0].GetProperty("host_object_id").GetString(),consumer.feature_id,StringComparison.OrdinalIgnoreCase)&&matches[0].GetProperty("value_available").GetBoolean(),"MODEL_DRIVER_CHANGED","The sweep taper variable lacks its actual current owning feature/value.");}
  var manifest=Wire.Element(new{body=Key(body.ID),owner=Key(owner.ID),drawing=Key(drawing.ID),provenance=Key(body.LastPartItemID),history=dependencyNodes,
-  profileConstruction=ModelProfileDiscovery348.ConstructionIds(owner,cancel).Select(Key).OrderBy(id=>id,StringComparer.OrdinalIgnoreCase).ToArray(),variables=Variables366(variableInventory.GetProperty("variables")),relations=relationStates,sourceVariables=sourceVars,
+  profileConstruction=ModelProfileDiscovery348.ConstructionIds(owner,cancel).Select(Key).OrderBy(id=>id,StringComparer.OrdinalIgnoreCase).ToArray(),variables=Variables(variableInventory.GetProperty("variables")),relations=relationStates,sourceVariables=sourceVars,
   sheet=Key(sheet.ID),driver=Key(driver.Id),variable=Key(driver.Variable),projections=sketchGraphs,profiles=localGraphs,historyGraph=historyStates,associationGraph=associationStates,sourceStates=sourceStates.OrderBy(p=>p.Key,StringComparer.OrdinalIgnoreCase).Select(p=>p.Value).ToArray(),
   source=EntityAdapter.StoredProperties(resolved),geometry=ModelProfileElementsState358.Metadata(resolved,tx,cancel,true,false)});use.Add(manifest);
  var warnings=ModelSketchConstraintObservation353.Warnings(localConstraints).ToList();

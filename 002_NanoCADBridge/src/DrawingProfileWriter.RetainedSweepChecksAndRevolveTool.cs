@@ -9,7 +9,7 @@ namespace NanoCADBridge;
 
 internal static partial class DrawingProfileWriter
 {
-    private static void RequireRetainedSweepEdit366(DrawingProfileEdit edit, Binding binding, IEnumerable<Consumer> consumers)
+    private static void RequireRetainedSweepEdit(DrawingProfileEdit edit, Binding binding, IEnumerable<Consumer> consumers)
     {
         var retained = consumers.Where(c => c.RetainedSweeps is not null).ToArray();
         // Consumers without a retained sweep impose no extra scope rule.
@@ -30,7 +30,7 @@ internal static partial class DrawingProfileWriter
             "CONSTRAINT_SCOPE_MISMATCH", "The requested dimension is not the actual captured source Circle driver.");
     }
 
-    private static void VerifyRetainedSweeps366(RetainedSweepBody before, RetainedSweepBody after,
+    private static void VerifyRetainedSweeps(RetainedSweepBody before, RetainedSweepBody after,
         ObjectId oldRepresentation, ObjectId representation, Action cancel)
     {
         Need(before.Body == after.Body && before.Sketch == after.Sketch &&

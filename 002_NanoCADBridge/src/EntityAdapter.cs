@@ -10,7 +10,7 @@ namespace NanoCADBridge;
 
 internal static class EntityAdapter
 {
-    private static object SpatialGeometry441(Polyline3d polyline, Action cancel)
+    private static object SpatialGeometry(Polyline3d polyline, Action cancel)
     {
         var shape = CadSpatialCurveCreator441.ReadPolyline3d(polyline, cancel);
         return new { kind = "polyline3d", polyline_type = shape.polyline_type, closed = shape.closed, planar = shape.planar, vertex_count = shape.vertex_count, vertices = shape.vertices };
@@ -96,7 +96,7 @@ internal static class EntityAdapter
             Arc arc => new { center = Point(arc.Center), radius = Number(arc.Radius), normal = Vector(arc.Normal), start_point = Point(arc.StartPoint), end_point = Point(arc.EndPoint), start_angle = Number(arc.StartAngle), end_angle = Number(arc.EndAngle), total_angle = Number(arc.TotalAngle), thickness = Number(arc.Thickness) },
             Polyline polyline => PolylineGeometry(polyline, cancellationToken),
             Polyline2d polyline => CadImportedGeometry407.PolylineGeometry(polyline, cancellationToken.ThrowIfCancellationRequested),
-            Polyline3d polyline3d => SpatialGeometry441(polyline3d, cancellationToken.ThrowIfCancellationRequested),
+            Polyline3d polyline3d => SpatialGeometry(polyline3d, cancellationToken.ThrowIfCancellationRequested),
             DBPoint point => CadPointEditor408.Geometry(point),
             Ray ray => CadImportedGeometry407.RayGeometry(ray),
             Xline xline => CadImportedGeometry407.XlineGeometry(xline),

@@ -13,7 +13,7 @@ internal static partial class ModelSketchLifecycleWriter362 {
   /// initialized sketch objects (membership diagnostic otherwise). A fresh sketch lies on its
   /// requested or attached plane and holds its sources; a retained sketch passes RequireSketch; a
   /// consumed profile passes RequireProfileDesign and keeps its other consumers; a loft verifies
-  /// every section (VerifySections446); history and variables pass RequireParameters; retained
+  /// every section (VerifySections); history and variables pass RequireParameters; retained
   /// sources, body display and metadata are unchanged and Model Space gains only new construction.
   /// </summary>
   static (EntityRef Reopened, ModelSketchLifecycleReader362.Snapshot Sketch, ModelProfileLifecycleState340.Snapshot? Profile) VerifyLifecycle(
@@ -39,7 +39,7 @@ internal static partial class ModelSketchLifecycleWriter362 {
     if (feature is not null) allowed.Add(feature.ID);
     allowed.UnionWith(projections); allowed.UnionWith(ModelSketchLifecycleMembership366.ProjectionSources(resolvedSketch, cancel)); // their sources join the history with them, as for loft sections
     if (nativeCreated is not null) { allowed.UnionWith(nativeCreated.ObjectIds); allowed.UnionWith(nativeCreated.ConstraintIds); allowed.UnionWith(nativeCreated.DimensionIds); allowed.UnionWith(nativeCreated.VariableIds); }
-    AllowSections446(binding, allowed, cancel);
+    AllowSections(binding, allowed, cancel);
     var contents = ModelInventoryBudget.History(binding.Body, cancel).ToArray();
     var construction = ModelProfileDiscovery348.ConstructionIds(binding.Owner, cancel);
     void Membership(string scope, McObjectId[] before, McObjectId[] after) {
@@ -83,7 +83,7 @@ internal static partial class ModelSketchLifecycleWriter362 {
       var dependencies = ((McEntity)feature).GetDependsOn(false, false);
       Need(dependencies is not null && FeatureReferences(binding).All(dependencies.Contains), "OBJECT_IDENTITY_MISMATCH",
         "The new native feature does not depend on its exact retained path or axis.");
-      if (feature is LoftFeature loft) consumedReceipt446 = VerifySections446(binding, loft, resolvedProfile!, resolvedSketch, contents, state, tx, cancel);
+      if (feature is LoftFeature loft) consumedReceipt446 = VerifySections(binding, loft, resolvedProfile!, resolvedSketch, contents, state, tx, cancel);
       else {
         RequireProfileDesign(binding.Profile!.Stored, resolvedProfile!.Stored, binding.Sketch!.Stored.GetProperty("host_solid_id").ValueKind==JsonValueKind.Null,
           binding.Profile.Stored.GetProperty("profile_host_solid_id").ValueKind==JsonValueKind.Null, true, cancel);

@@ -143,7 +143,7 @@ internal static partial class ModelSketchLifecycleWriter362 {
       // (0,0,0.001) on a Z-normal plane fails.
       Need(new[]{profileCreation.RegionPoint.X,profileCreation.RegionPoint.Y,profileCreation.RegionPoint.Z}.All(double.IsFinite) && Math.Abs(DrawingWorkplane.Dot(offs,normal))<1e-7,"INVALID_ARGUMENT","Select a finite WCS region point on the actual sketch plane.");
     } else if (edit is ModelProfileLoft446 loft) {
-      sections = ReadSections446(loft, bodyObject, owner, state, tx, cancel);
+      sections = ReadSections(loft, bodyObject, owner, state, tx, cancel);
       primaryProfile = sections[0].Profile; primarySketch = sections[0].Sketch;
       loftRails = loft.GuideHandles.Select(chain => ModelSweepFactory.ResolvePaths(chain,state,tx))
         .Concat(loft.PathHandle is null ? Array.Empty<McObjectId[]>() : new[]{ModelSweepFactory.ResolvePaths(new[]{loft.PathHandle},state,tx)}).ToArray();
@@ -270,7 +270,7 @@ internal static partial class ModelSketchLifecycleWriter362 {
       Need(old.GetProperty("properties").GetRawText()==current.GetProperty("properties").GetRawText(),"PROFILE_SOURCE_CHANGED","Existing native profile display properties changed.");
       // A profile counts as selected when the new feature consumes it. For a loft, this covers
       // every section profile.
-      bool selected=feature is not null && FeatureProfiles446(feature,cancel).Any(id=>identity.Equals(Key(id),StringComparison.OrdinalIgnoreCase));
+      bool selected=feature is not null && FeatureProfiles(feature,cancel).Any(id=>identity.Equals(Key(id),StringComparison.OrdinalIgnoreCase));
       bool hostAcquired=feature is not null && old.GetProperty("state").GetProperty("profile_host_solid_id").ValueKind==JsonValueKind.Null &&
         current.GetProperty("state").GetProperty("profile_host_solid_id").GetString()==Key(before.Body.ID);
       var addedMetadata=new List<string>(); if (selected) addedMetadata.Add(Key(feature!.ID)); if (hostAcquired) addedMetadata.Add(Key(before.Body.ID));
@@ -332,7 +332,7 @@ internal static partial class ModelSketchLifecycleWriter362 {
       // parent.  Ignore only those identity-bound transitions.
       bool sketchAcquiredHost = feature is not null && before.Sketch!.Stored.GetProperty("host_solid_id").ValueKind==JsonValueKind.Null;
       // These exemptions apply only to the primary sketch and the selected profile. Other loft
-      // sections are handled in NormalizeAdditionalSections446.
+      // sections are handled in NormalizeAdditionalSections.
       if (feature is not null && (identity==Key(sketch.ID) || identity==selectedProfileId)) {
         if (sketchAcquiredHost) { copy["host_solid_id"]=null; copy["native_order_before_id"]=null; }
         if (copy["parameters"] is System.Text.Json.Nodes.JsonObject parameters) {
@@ -360,7 +360,7 @@ internal static partial class ModelSketchLifecycleWriter362 {
       // revolution_axis_ids. Any other entries must still match.
       if (feature is Multicad.Mc3D.RevolveFeature && before.Axis is not null && identity==Key(before.Axis.Native) && copy["parameters"] is System.Text.Json.Nodes.JsonObject revolveParameters && revolveParameters["revolution_axis_ids"] is System.Text.Json.Nodes.JsonArray axes)
         revolveParameters["revolution_axis_ids"]=new System.Text.Json.Nodes.JsonArray(axes.Where(id=>id?.GetValue<string>()!=Key(feature.ID)).Select(id=>id is null?null:System.Text.Json.Nodes.JsonNode.Parse(id.ToJsonString())).ToArray());
-      NormalizeAdditionalSections446(copy,before,feature);
+      NormalizeAdditionalSections(copy,before,feature);
       return Wire.Element(copy);
     }
   }
@@ -434,7 +434,7 @@ internal static partial class ModelSketchLifecycleWriter362 {
       // created.
       Need(JsonSerializer.SerializeToUtf8Bytes(oldResult,Wire.Json).Length +
         JsonSerializer.SerializeToUtf8Bytes(newResult,Wire.Json).Length +
-        JsonSerializer.SerializeToUtf8Bytes(SectionBaseline446(binding),Wire.Json).Length + 16384 < 245760,
+        JsonSerializer.SerializeToUtf8Bytes(SectionBaseline(binding),Wire.Json).Length + 16384 < 245760,
         "RESPONSE_LIMIT_EXCEEDED", "The complete lifecycle receipt exceeds transport bytes.");
       // The binding is resolved again and compared field by field with the first one. Any change
       // to the document between the two reads fails as PRECONDITION_FAILED before the first
@@ -448,7 +448,7 @@ internal static partial class ModelSketchLifecycleWriter362 {
             (current.Consumers is {} currentConsumers && binding.Consumers is {} retainedConsumers && Equal(Wire.Element(currentConsumers),Wire.Element(retainedConsumers),job.CheckCancellation))) &&
           current.Axis?.Native == binding.Axis?.Native &&
           current.Profile?.Token == binding.Profile?.Token &&
-          current.Sketch?.Token == binding.Sketch?.Token && Equal(Wire.Element(SectionBaseline446(current)),Wire.Element(SectionBaseline446(binding)),job.CheckCancellation) &&
+          current.Sketch?.Token == binding.Sketch?.Token && Equal(Wire.Element(SectionBaseline(current)),Wire.Element(SectionBaseline(binding)),job.CheckCancellation) &&
           (current.Support is null && binding.Support is null || current.Support is not null && binding.Support is not null && current.Support.Token==binding.Support.Token &&
             Equal(current.Support.Stored,binding.Support.Stored,job.CheckCancellation)), "PRECONDITION_FAILED",
           "Native part/construction/source/support/consumer state changed before the first setter.");
@@ -658,7 +658,7 @@ internal static partial class ModelSketchLifecycleWriter362 {
     internal McObjectId[][] LoftRails446 { get; init; } = Array.Empty<McObjectId[]>();
   }
   sealed record Section446(ModelProfileLifecycleState340.Snapshot Profile,ModelSketchLifecycleReader362.Snapshot Sketch,ModelProfileConsumers410.Snapshot? Consumers);
-  static Section446[] ReadSections446(ModelProfileLoft446 edit, Mc3dSolid body, McDocument owner, DocumentState state, Transaction tx, Action cancel) {
+  static Section446[] ReadSections(ModelProfileLoft446 edit, Mc3dSolid body, McDocument owner, DocumentState state, Transaction tx, Action cancel) {
     var result=new List<Section446>();
     foreach (var selected in edit.Profiles) {
       cancel(); SketchProfile profile=ModelProfileDiscovery348.Resolve(selected.ProfileId,owner,cancel);
@@ -675,10 +675,10 @@ internal static partial class ModelSketchLifecycleWriter362 {
     }
     return result.ToArray();
   }
-  static McObjectId[] FeatureProfiles446(HistoryItem feature, Action cancel) =>
+  static McObjectId[] FeatureProfiles(HistoryItem feature, Action cancel) =>
     feature is LoftFeature loft ? ModelProfileLoftNative446.Profiles(loft,cancel)
       : new[]{FeatureProfile(feature)};
-  static void AllowSections446(Binding binding, HashSet<McObjectId> allowed, Action cancel) {
+  static void AllowSections(Binding binding, HashSet<McObjectId> allowed, Action cancel) {
     foreach (Section446 section in binding.Sections446) {
       cancel(); allowed.Add(section.Profile.Profile.ID); allowed.Add(section.Sketch.Sketch.ID);
       allowed.UnionWith(section.Profile.ProjectionIds); allowed.UnionWith(section.Sketch.Projections.NativeReferences);
@@ -686,8 +686,8 @@ internal static partial class ModelSketchLifecycleWriter362 {
       if (!section.Sketch.Sketch.PlanarEntityID.IsNull) allowed.Add(section.Sketch.Sketch.PlanarEntityID);
     }
   }
-  static object SectionBaseline446(Binding binding) => binding.Sections446.Select(s=>new{profile_id=Key(s.Profile.Profile.ID),profile_token=s.Profile.Token,sketch_id=Key(s.Sketch.Sketch.ID),sketch_token=s.Sketch.Token,consumers=s.Consumers}).ToArray();
-  static void NormalizeAdditionalSections446(System.Text.Json.Nodes.JsonObject copy, Binding binding, HistoryItem? feature) {
+  static object SectionBaseline(Binding binding) => binding.Sections446.Select(s=>new{profile_id=Key(s.Profile.Profile.ID),profile_token=s.Profile.Token,sketch_id=Key(s.Sketch.Sketch.ID),sketch_token=s.Sketch.Token,consumers=s.Consumers}).ToArray();
+  static void NormalizeAdditionalSections(System.Text.Json.Nodes.JsonObject copy, Binding binding, HistoryItem? feature) {
     if (feature is not LoftFeature) return;
     string identity=copy["mc_id"]!.GetValue<string>();
     // The first section is the primary one, which Normalize already handles through the sketch and
@@ -703,7 +703,7 @@ internal static partial class ModelSketchLifecycleWriter362 {
       if (copy["parameters"] is System.Text.Json.Nodes.JsonObject p) { p.Remove("profile_editing"); if (profile) { p.Remove("dependent_feature_id"); p.Remove("ownership"); p.Remove("forward_consumers"); } }
     }
   }
-  static ModelProfileConsumed446[]? VerifySections446(Binding binding, LoftFeature feature, ModelProfileLifecycleState340.Snapshot primary,
+  static ModelProfileConsumed446[]? VerifySections(Binding binding, LoftFeature feature, ModelProfileLifecycleState340.Snapshot primary,
       ModelSketchLifecycleReader362.Snapshot primarySketch, McObjectId[] contents, DocumentState state, Transaction tx, Action cancel) {
     // Each section profile must appear among the loft's direct dependencies.
     var dependencies=((McEntity)feature).GetDependsOn(false,false); Need(dependencies!=null,"PROFILE_OWNERSHIP_MISMATCH","Native loft dependencies are unavailable.");

@@ -31,7 +31,7 @@ internal static partial class NativeModelHistory421
     /// </summary>
     internal static void EnsureAvailable() => _ = Load();
 
-    internal static NativeSolidReplacement409.InvokeNative LoadSolidReplacement409()
+    internal static NativeSolidReplacement409.InvokeNative LoadSolidReplacement()
     {
         var library = Load().Library;
         // Both the version export and the function export must be present; the function is never

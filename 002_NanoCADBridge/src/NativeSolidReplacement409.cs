@@ -98,7 +98,7 @@ internal static class NativeSolidReplacement409
     {
         if (Marshal.SizeOf<NativeReport>() != 200)
             throw new DomainException("CAPABILITY_UNAVAILABLE", "The native solid-replacement transport layout differs.");
-        return NativeModelHistory421.LoadSolidReplacement409();
+        return NativeModelHistory421.LoadSolidReplacement();
     }
 
     internal static void EnsureAvailable() => Load();
