@@ -20,7 +20,7 @@ internal static class CadAssociativeArray431 {        internal const string Warn
             var array=Teigha.DatabaseServices.AssocArray.GetAssociativeArray(entity.ObjectId);
             Need(array!=null&&array.EntityId==entity.ObjectId,"Native array action cannot be bound to this root.","NATIVE_ARRAY_UNAVAILABLE");
             using var parameters=array!.GetParameters();
-            // Arrays with non-rectangular parameters are read by the 441 route.
+            // Arrays with non-rectangular parameters are read by CadAssociativeArray441.
             if(parameters is not Teigha.DatabaseServices.AssocArrayRectangularParameters rect)return CadAssociativeArray441.Read(entity,array,parameters,tr,cancel);
             // Only a BlockReference root exposes the position, scale and rotation that the
             // observation records.
@@ -96,7 +96,7 @@ internal static class CadAssociativeArray431 {        internal const string Warn
         }
 
         /// <summary>
-        /// Requests containing any 441 operation are preflighted entirely by the 441 route;
+        /// Requests containing any AssociativeArrayValidation441 operation are preflighted entirely by CadAssociativeArray441;
         /// otherwise Resolve runs all validation without mutating anything.
         /// </summary>
         internal static void Preflight(NanoCAD.Contracts.ModifyArguments args,DocumentState state,Teigha.DatabaseServices.Transaction tr,System.Action? cancel=null){if(args.Operations.Any(NanoCAD.Contracts.AssociativeArrayValidation441.Handles))CadAssociativeArray441.Preflight(args,state,tr,cancel??(()=>{}));else Resolve(args,state,tr,cancel??(()=>{}));}

@@ -401,7 +401,7 @@ internal static class CadSolidMeasurement409
                 check();
                 var id = Identity(face, body, SubentityType.Face);
                 // Remove serves as both a filter and a check. Each page id must be met exactly
-                // once during traversal. Anything left over fails at line 375.
+                // once during traversal. Anything left over fails the check after the loop.
                 if (!selected.Remove(id)) continue;
                 try
                 {

@@ -4,7 +4,7 @@ using Teigha.Runtime;
 
 namespace NanoCADBridge;
 
-/// <summary>Exact same-document native text-style creation (386-4/5).</summary>
+/// <summary>Exact same-document native text-style creation.</summary>
 internal static class CadStyleWriter
 {
     /// <summary>

@@ -5,7 +5,7 @@ using Teigha.Geometry;
 
 namespace NanoCADBridge;
 
-/// <summary>386-23 transaction-local geometry helpers.</summary>
+/// <summary>Transaction-local geometry helpers.</summary>
 internal static class CadSupportingLineCorner386
 {
     private static void Need([DoesNotReturnIf(false)] bool valid, string message, string code = "AMBIGUOUS_CORNER")

@@ -5,7 +5,7 @@ using Teigha.Runtime;
 
 namespace NanoCADBridge;
 
-// v3.4.1 native grid border layout.
+// Native grid border layout.
 internal static class CadTableGridLayoutEditor341
 {
     private static CadTableEditingReader.Snapshot Read(Table table, Action cancel)

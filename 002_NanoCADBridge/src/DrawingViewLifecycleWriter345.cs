@@ -227,7 +227,7 @@ internal static class DrawingViewLifecycleWriter345
                 var expectedOwned = plan.Owned[old.Id];
                 if (child is not null && edit is AddDrawingViewChild345 addOwner && addOwner.Parent.Target.Handle == CadDrawingViewLifecycleState345.Handle(old.Entity))
                 {
-                    // Owning protocol 345 adds its reactor after this shared
+                    // The owning add-child route adds its reactor after this shared
                     // view-lifecycle verifier. Account only for that exact
                     // completed child link; every other foreign field still
                     // participates in the equality check.

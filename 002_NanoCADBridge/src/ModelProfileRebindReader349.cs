@@ -1,6 +1,6 @@
 using Multicad.Mc3D; using NanoCAD.Contracts; using static NanoCADBridge.ModelProfileDiscovery348;
 namespace NanoCADBridge;
-/// <summary>Blueprint 349 boundary-scoped reader for existing ExtrudeFeature candidates.</summary>
+/// <summary>Boundary-scoped reader for existing ExtrudeFeature candidates.</summary>
 internal static class ModelProfileRebindReader349
 {
     /// <summary>

@@ -6,7 +6,7 @@ using NanoCAD.Contracts;
 
 namespace NanoCADBridge;
 
-/// <summary>A bounded, observation-only window on the actual positioned lifecycle -362 receipt construction.</summary>
+/// <summary>A bounded, observation-only window on the actual positioned lifecycle receipt construction.</summary>
 internal static class ModelSketchLifecycleDiagnostics362
 {
     private static string Hash(byte[] bytes) => Convert.ToHexString(SHA256.HashData(bytes));
