@@ -337,21 +337,6 @@ public sealed class ModelFeatureJobTests
         Assert.Equal(8000 - 36 * 16 * 8, await Set(shelled, (await Variables(shelled)).Single(), 2), 6);
     }
 
-    // A plain through hole (no thread) reads back unthreaded in the model history.
-    [Fact]
-    public async Task Through_hole_reads_back_unthreaded()
-    {
-        await using var s = await Start();
-        var (handle, _) = await Box(s);
-        var faces = (await Native(s, handle)).GetProperty("native_model_faces");
-        var top = faces.GetProperty("faces").EnumerateArray().First(f => f.GetProperty("plane").ValueKind == JsonValueKind.Object && f.GetProperty("plane").GetProperty("normal")[2].GetDouble() == 1);
-        await Edit(s, new { operation = "add_model_hole", handles = new[] { handle }, expected_last_item_id = await Last(s, handle), definition = new { diameter = 4, through = true, depth = 0, seat = "none", flat_bottom = true,
-            face_token = faces.GetProperty("face_token").GetString(), face_id = top.GetProperty("model_face_id").GetString(), center = new[] { 30, 10, 10 } } });
-        var hole = (await Read(s, "inspect_model_history", new { handles = new[] { handle } })).GetProperty("items")[0].GetProperty("nodes").EnumerateArray().Last().GetProperty("parameters");
-        Assert.Equal("hole", hole.GetProperty("kind").GetString());
-        Assert.False(hole.GetProperty("threaded").GetBoolean());
-    }
-
     // A sketch on the top face of a boss (z = 15) rests in that face's plane.
     [Fact]
     public async Task Sketch_on_a_face_lies_in_the_face()

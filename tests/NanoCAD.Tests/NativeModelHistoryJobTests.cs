@@ -129,7 +129,12 @@ public sealed class NativeModelHistoryJobTests
         var top = faces.GetProperty("faces").EnumerateArray().Single(f => f.GetProperty("plane").GetProperty("normal")[2].GetDouble() == 1).GetProperty("model_face_id").GetString();
         Ok(await Modify(s, new { operation = "add_model_hole", handles = new[] { handle }, expected_last_item_id = await Last(s, handle), definition = new {
             diameter = 5, through = true, depth = 0, seat = "none", flat_bottom = true, face_token = faces.GetProperty("face_token").GetString(), face_id = top, center = new[] { 30, 10, 10 } } }));
-        var hole = await Last(s, handle);
+        var item = (await Item(s, handle)).GetProperty("items")[0];
+        var hole = item.GetProperty("last_item_id").GetString()!;
+        // a plain through hole (no thread) reads back unthreaded
+        var parameters = item.GetProperty("nodes").EnumerateArray().Last().GetProperty("parameters");
+        Assert.Equal("hole", parameters.GetProperty("kind").GetString());
+        Assert.False(parameters.GetProperty("threaded").GetBoolean());
         double through = Math.Round(800 - Math.PI * 6.25, 3), floor = Math.Round(Math.PI * 6.25, 3);
         Assert.Equal(new[] { 200, 200, 400, 400, through, through }, await PlaneAreas(s, handle));
         // through -> blind 4 deep: the top keeps the bore, the bottom closes and the bore gets a floor
