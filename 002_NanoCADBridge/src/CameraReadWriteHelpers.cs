@@ -55,10 +55,11 @@ internal static class CameraObjectFraming
         cancel();return Fit(view,bounds.ToArray(),padding);
     }
     internal static CameraView Fit(CameraView view,CameraBounds[] bounds,double padding){
-        // The view plane axes come from the current direction, so only target, center and size
-        // change. Direction, twist, clipping and render style carry over. Width over height gives
-        // the aspect, e.g. 1600 by 900 gives about 1.78.
-        var plane=Matrix3d.PlaneToWorld(new Vector3d(view.direction_wcs[0],view.direction_wcs[1],view.direction_wcs[2]));var x=Vector3d.XAxis.TransformBy(plane);var y=Vector3d.YAxis.TransformBy(plane);var frame=CameraFraming.Calculate(bounds,new(x.X,x.Y,x.Z),new(y.X,y.Y,y.Z),view.width/view.height,padding);frame=CameraFraming.WithTarget(frame,new(view.target_wcs[0],view.target_wcs[1],view.target_wcs[2]),new(x.X,x.Y,x.Z),new(y.X,y.Y,y.Z));return view with{target_wcs=[frame.Target.X,frame.Target.Y,frame.Target.Z],center_view=[frame.Center.X,frame.Center.Y],width=frame.Width,height=frame.Height};}
+        // The view plane axes come from the current direction, turned back by the twist so they
+        // are the screen axes, so only target, center and size change. Direction, twist, clipping
+        // and render style carry over. Width over height gives the aspect, e.g. 1600 by 900 gives
+        // about 1.78.
+        var normal=new Vector3d(view.direction_wcs[0],view.direction_wcs[1],view.direction_wcs[2]);var plane=Matrix3d.PlaneToWorld(normal);var x=Vector3d.XAxis.TransformBy(plane).RotateBy(-view.twist_radians,normal);var y=Vector3d.YAxis.TransformBy(plane).RotateBy(-view.twist_radians,normal);var frame=CameraFraming.Calculate(bounds,new(x.X,x.Y,x.Z),new(y.X,y.Y,y.Z),view.width/view.height,padding);frame=CameraFraming.WithTarget(frame,new(view.target_wcs[0],view.target_wcs[1],view.target_wcs[2]),new(x.X,x.Y,x.Z),new(y.X,y.Y,y.Z));return view with{target_wcs=[frame.Target.X,frame.Target.Y,frame.Target.Z],center_view=[frame.Center.X,frame.Center.Y],width=frame.Width,height=frame.Height};}
     /// <summary>
     /// The type is compared by name, and both map assemblies must be loaded before MatchDrawingView
     /// runs.
