@@ -7,8 +7,8 @@ namespace NanoCADBridge;
 
 internal static class ModelProfileConsumerOwnership362{
  /// <summary>
- /// Nothing is returned here; this relies only on Capture throwing when the profile already has
- /// consumers.
+ /// Nothing is returned here; this relies only on Capture throwing when the profile, its sketch or
+ /// an existing consumer is unavailable or unhealthy. Healthy existing consumers are admitted.
  /// </summary>
  internal static void RequireUnused(MulticadMc3D.SketchProfile selected,McDocument owner,Action cancel)=>ModelProfileConsumers410.Capture(selected,owner,cancel);
  /// <summary>

@@ -157,8 +157,8 @@ internal static partial class ModelSketchLifecycleWriter362 {
     } else {
       var consumer = edit switch { ModelProfileSweep362 item => (item.ProfileId,item.ExpectedSketchId,item.ExpectedProfileToken), ModelProfileRevolution411 item => (item.ProfileId,item.ExpectedSketchId,item.ExpectedProfileToken), _ => throw new DomainException("INVALID_ARGUMENT","Unknown profile consumer request.") };
       SketchProfile selectedProfile = ModelProfileDiscovery348.Resolve(consumer.Item1, owner, cancel);
-      // A sweep or revolution profile must have no existing consumer at resolution. Execute checks
-      // this again just before consuming it.
+      // A sweep or revolution profile and its existing consumers must be healthy at resolution.
+      // Execute checks this again just before consuming it.
       ModelProfileConsumerOwnership362.RequireUnused(selectedProfile,owner,cancel);
       primaryProfile = ModelProfileLifecycleState340.Capture(selectedProfile,bodyObject,state,tx,cancel,true,null,true);
       primarySketch = ModelSketchLifecycleReader362.Capture(bodyObject,primaryProfile.Sketch,state,tx,cancel);

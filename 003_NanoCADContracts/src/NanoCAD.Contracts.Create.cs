@@ -430,9 +430,8 @@ public static class CreateValidation {
                 "projected_arc_length"=>new ProjectedArcLengthDimensionSpec(view,value,clickedWcs,layer),
                 _=>new ProjectedAngularDimensionSpec(view,value,clickedWcs,layer)};
         }
-        // A snap-capable kind with any snap field goes entirely to the snap parser. This happens
-        // before dimension_style is read, because there the style is optional while here it is
-        // required.
+        // A snap-capable kind with any snap field goes entirely to the snap parser, which reads
+        // dimension_style itself; both routes require it.
         if(DimensionCreateSnaps.Supports(kind)&&DimensionCreateSnaps.HasSnap(item))
             return ParseSnappedDimension(item,kind,path,layer);
         var style=Text(item,"dimension_style",path,255);
