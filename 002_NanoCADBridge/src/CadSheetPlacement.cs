@@ -50,9 +50,12 @@ internal static partial class CadSheetPlacement {
      // Labels already placed are added as obstacles, so later labels do not take the same spot.
      if(position!=null) moved.Add(label.Box.Shift(position.X,position.Y));
     }
+    // The solver returns a shift, so the suggested position is the dimension's text position,
+    // carried by its owner's group translation, plus that shift.
+    var dimension=dimensions.First(d=>d.Footprint.Handle==label.Handle);var text=Local(new SheetBox(dimension.Text.X,dimension.Text.Y,dimension.Text.X,dimension.Text.Y),dimension.Owner);
     results.Add(new{handle=label.Handle,reason="dimension_text_envelope_overlap",overlapping_handles=owners,
      fixed_object_overlap=obstacles.Any(b=>label.Box.Conflicts(b,clearance)),text_bounds=label.Box.Coordinates(),
-     suggested_text_position=position==null?null:new[]{position.X,position.Y},
+     suggested_text_position=position==null?null:new[]{text.Left+position.X,text.Bottom+position.Y},
      suggested_operation="set_dimension_text_position"});
    }
   }
@@ -136,7 +139,7 @@ internal static partial class CadSheetPlacement {
       // A dimension travels with the group only if all its anchors lie on one member view. If its
       // anchors touch a member but also something else, it cannot be moved as a unit.
       if(owners.Length==1 && viewIndex.TryGetValue(owners[0],out int owner)){
-       dimensions.Add(new GroupDimension(footprint,owner));
+       dimensions.Add(new GroupDimension(footprint,owner,new Point2(dimension.TextPosition.X,dimension.TextPosition.Y)));
        continue;
       }
       if(owners.Any(viewIndex.ContainsKey))
@@ -494,7 +497,7 @@ internal static partial class CadSheetPlacement {
  }
  sealed record GroupView(Entity Entity,McObjectId Id,DrawingView View,Footprint Footprint,
   int Parent,string Side);
- sealed record GroupDimension(Footprint Footprint,int Owner);
+ sealed record GroupDimension(Footprint Footprint,int Owner,Point2 Text);
  sealed record Mark(string Kind,SheetBox Bounds);
  sealed record Parts(string Status,List<Mark> Marks);
  sealed record Footprint(string Handle,string Kind,string Source,SheetBox? Box,
